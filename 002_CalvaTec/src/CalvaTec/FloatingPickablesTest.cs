@@ -1,0 +1,77 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace CalvaTec
+{
+    /// <summary>
+    /// Helpers for the floating pickables check: clean-up, drop count, a clear spot to spawn at,
+    /// and waiting for a decision.
+    /// </summary>
+    internal static class FloatingPickablesTest
+    {
+        private static bool Gone(GameObject g)
+        {
+            if (g == null) return true;
+            ZNetView z = g.GetComponent<ZNetView>();
+            return z == null || !z.IsValid();
+        }
+
+        /// <summary>
+        /// Destroying through the network scene needs ownership, so it is claimed first.
+        /// </summary>
+        private static void Kill(GameObject go)
+        {
+            if (go == null) return;
+            ZNetView z = go.GetComponent<ZNetView>();
+            if (z != null && z.IsValid())
+            {
+                if (!z.IsOwner()) z.ClaimOwnership();
+                ZNetScene.instance.Destroy(go);
+                return;
+            }
+            UnityEngine.Object.Destroy(go);
+        }
+
+        /// <summary>Counts colliders belonging to item drops within <paramref name="r"/> of a point.</summary>
+        private static int Drops(Vector3 at, float r)
+        {
+            int n = 0;
+            foreach (Collider col in Physics.OverlapSphere(at, r))
+                if (col != null && col.GetComponentInParent<ItemDrop>() != null) n++;
+            return n;
+        }
+
+        /// <summary>The first point along the steps from a spot with no solid collider near it, snapped to the ground.</summary>
+        private static Vector3 Clear(Vector3 at, Vector3 step)
+        {
+            int solids = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "vehicle");
+            // Eight steps are tried: steps 0 to 7 along the step vector.
+            for (int i = 0; i < 8; i++)
+            {
+                Vector3 p = at + step * i;
+                p.y = ZoneSystem.instance.GetGroundHeight(p);
+                // The sphere is raised 0.5 m so ground contact itself is not counted; triggers are
+                // ignored.
+                if (Physics.OverlapSphere(p + Vector3.up * 0.5f, 1.5f, solids,
+                        QueryTriggerInteraction.Ignore).Length == 0) return p;
+            }
+            // If no step is clear the start spot is used anyway, snapped to the ground.
+            Vector3 fallback = at;
+            fallback.y = ZoneSystem.instance.GetGroundHeight(fallback);
+            return fallback;
+        }
+
+        /// <summary>Polls until a decision exists or the object is gone, then lets the tick settle.</summary>
+        private static IEnumerator WaitDecision(GameObject g, int id, float seconds)
+        {
+            // Waits at most the given seconds in 0.25 s steps, stopping early on a decision or
+            // when the object is gone.
+            for (float w = 0f; w < seconds && SmallPickables.FloatDecision(id) == null && !Gone(g);
+                    w += 0.25f)
+                yield return new WaitForSecondsRealtime(0.25f);
+            yield return new WaitForSecondsRealtime(0.3f);
+        }
+    }
+}

@@ -1,0 +1,64 @@
+using HarmonyLib;
+using System;
+using System.Collections.Generic;
+
+namespace CalvaTec
+{
+    // ---------------------------------------------------------------
+    // ScytheBerries (flag "scythe/enabled")
+    // Marks the configured berry bushes as harvestable so the scythe can reap them.
+    // Does nothing when a bush is already harvestable, and only reverts bushes it changed itself.
+    // ---------------------------------------------------------------
+    internal static class ScytheBerries
+    {
+        private static readonly HashSet<string> s_ours = new HashSet<string>();
+
+        internal static string List()
+        {
+            // When disabled, "," matches no item, so Set reverts every bush it promoted.
+            if (!PrireTo.BalanceExtra.Flag("scythe", "enabled", true)) { return ","; }
+            // Spaces are stripped and commas wrap the list so lookups match whole names:
+            // ",Raspberry,Cloudberry," contains ",Cloudberry," but not ",berry,".
+            return "," + PrireTo.BalanceExtra.StrList("scythe", "extra_items", "Raspberry,Blueberries,Cloudberry,Lingonberry,Vineberry").Replace(" ", "") + ",";
+        }
+
+        internal static void Set(Pickable pk, string list)
+        {
+            if (pk == null || pk.m_itemPrefab == null) { return; }
+            string item = pk.m_itemPrefab.name;
+            bool want = list.IndexOf("," + item + ",") >= 0;
+            if (want && !pk.m_harvestable)
+            {
+                pk.m_harvestable = true;
+                // Recorded by item name, so a later revert covers every bush yielding that item.
+                s_ours.Add(item);
+            }
+            else if (!want && pk.m_harvestable && s_ours.Contains(item))
+            {
+                pk.m_harvestable = false; // undo our own promotion only
+            }
+        }
+
+        internal static void Reapply()
+        {
+            string list = List();
+
+            // Templates cover bushes spawned later; bushes already in the world are updated below.
+            if (ZNetScene.instance != null)
+            {
+                foreach (var prefab in ZNetScene.instance.m_prefabs)
+                {
+                    Pickable prefabPickable = prefab != null ? prefab.GetComponent<Pickable>() : null;
+                    if (prefabPickable != null) { Set(prefabPickable, list); }
+                }
+            }
+
+            foreach (Pickable instance in UnityEngine.Object.FindObjectsByType<Pickable>(UnityEngine.FindObjectsSortMode.None))
+            {
+                Set(instance, list);
+            }
+
+            Pickable_Awake_ScytheBerries.ResetCache();
+        }
+    }
+}
