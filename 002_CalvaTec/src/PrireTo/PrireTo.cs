@@ -5,7 +5,6 @@ using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using WearNTear = global::WearNTear;
 
 namespace PrireTo
 {
@@ -161,7 +160,7 @@ namespace PrireTo
             OffSwitch["ships"] = "light_intensity_max = 0, lamp_heat = heat, passenger_hud = false, passenger_zoom = false, wind_speed_hud = false";
             OffSwitch["qol"] = "<feature> = false for each feature (harvest_radius, longhouse_pieces, arch_pieces, vanilla_recipes, kingdom_ale_drunk and fun_drinks stay OFF until the file says = true); no_skill_drain_minutes = 0, ward_radius = 0";
             // Section names whose lines are kept as raw strings for BalanceExtra to read.
-            ExtraSections = new[] { "ship_load", "join_guard", "enemy_fire", "ocean", "drop_rates", "bosses", "clock", "water", "terrain_cost", "scythe", "hoe_tiers", "weather", "raids", "pickables", "pieces", "armorstand", "fires", "raid_ai", "map_reveal", "raid_persist", "path_speed", "planbuild", "map_item", "black_cultivator", "cultivator_block", "weapon_sets", "enemy_fire_all", "fire_wear", "hammer_merge", "auto_feed", "portals", "ship_zoom" };
+            ExtraSections = new[] { "ship_load", "join_guard", "enemy_fire", "ocean", "drop_rates", "bosses", "clock", "water", "terrain_cost", "scythe", "hoe_tiers", "weather", "raids", "pickables", "pieces", "armorstand", "fires", "raid_ai", "map_reveal", "raid_persist", "path_speed", "planbuild", "map_item", "black_cultivator", "cultivator_block", "weapon_sets", "enemy_fire_all", "fire_wear", "hammer_merge", "auto_feed", "portals", "ship_zoom", "star_scaling", "star_home", "ship_wind", "tar_map", "photo_map", "forge", "size_meads", "idol_recipes", "extra_slots", "ships_look_only", "pet_portals", "pet_ships", "climbing" };
             // default greenhouse pieces
             DefaultGreenhousePieces = new[] { "crystal_wall_1x1", "wood_window", "gabro_oriel4m_bal", "crystal_wall_2x2_bal", "crystal_tile_floor_2x2_bal", "gabro_window_glass_3m_bal", "gabro_window1m_bal", "gabro_window2m_bal", "gabro_window_large2m_bal", "gabro_window_round2m_bal", "gabro_window_triangle2m_bal", "blackmarble_Wall_Window_2x2_bal", "stone_window_bal", "wood_frame_window_bal", "wood_frame_window_half_bal", "wood_window2m_bal", "wood_windowiron_bal", "GB_Castle_Glass_Roof_26", "GB_Castle_Glass_Roof_45", "GB_Castle_Glass_Roof_67", "GB_Glass_Door", "GB_Glass_Door_OdinPlus", "GB_Large_Window", "GB_Large_Window_OdinPlus", "GB_StoneWindow", "GB_StoneWindow_OdinPlus", "GB_Stone_Circle_Window", "GB_Stone_RoundWall_Window", "GB_Stone_RoundWall_Window_OP", "GB_WoodWindow", "GB_WoodWindow_OdinPlus", "GB_Wood_Circle_Window", "GB_Wood_RoundWall_Window", "GB_Wood_RoundWall_Window_OP", "rae_bigcrystal_w", "rae_crystal_floorslab", "piece_crystalbeam_25_thin", "piece_crystalbeam_45_thin", "rae_crystal_beam_long", "rae_crystal_beam_short", "rae_crystal_pole_long", "rae_crystal_pole_short", "thin_rae_crystal_beam_1", "thin_rae_crystal_beam_2", "thin_rae_crystal_pole_1", "thin_rae_crystal_pole_2", "stone_window_big", "stone_window_small", "wooden_window_big", "wooden_window_small", "bcw_corewood_window1", "bcw_corewood_windowhalf", "bfp_glasswindow1", "BFP_GlassWindow3", "bfp_window", "bfp_window_half", "bfp_window_quarter" };
             Log = BepInEx.Logging.Logger.CreateLogSource("ZalneNex Balance");
@@ -225,6 +224,10 @@ namespace PrireTo
             ImmersionEnabled = true;
             // These player ids start excluded even when the file names none.
             ImmersionExcludePlayers = new HashSet<long> { 1723951585L, -357758456L };
+            DeathSkillLossVanillaPlayers = new HashSet<long>();
+            DeathSkillLossNonCombatSkills = new HashSet<string>();
+            DeathSkillLossStaminaSkills = new HashSet<string>();
+            ShipStormCameraPlayers = new HashSet<long>();
             WardRadiusPlayers = new Dictionary<long, float>();
             BuildingHealth = true;
             SeasonExemptGrowth = 1.4f;

@@ -44,11 +44,11 @@ namespace ZalveVo
                 "Shown in the middle of every player's screen when they try to sleep again the same night.");
 
             _harmony = new Harmony(GUID);
-            new PrireTo.HookReport(Logger, NAME)
-                .Patch(_harmony, typeof(EnvMan_SkipToMorning_Cap))
-                .Patch(_harmony, typeof(Game_EverybodyIsTryingToSleep_OnePerNight))
-                .Patch(_harmony, typeof(ZNet_Awake_ResetSleep))
-                .Summary();
+            var report = new PrireTo.HookReport(Logger, NAME);
+            report.Patch(_harmony, typeof(EnvMan_SkipToMorning_Cap));
+            report.Patch(_harmony, typeof(Game_EverybodyIsTryingToSleep_OnePerNight));
+            report.Patch(_harmony, typeof(ZNet_Awake_ResetSleep));
+            report.Summary();
             Log.LogInfo(NAME + " " + VERSION + " loaded: max " + MaxSleepMinutes.Value.ToString("0.#") + " min per sleep, one sleep per night = " + OneSleepPerNight.Value + ".");
         }
     }

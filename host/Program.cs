@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Host
+{
+    // The host's part and no more: a loader root, the plugins, the world boot, frames and the console.
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length < 1)
+            {
+                System.Console.Error.WriteLine("usage: host.exe ROOT [< commands.txt]");
+                return 2;
+            }
+            Start(args[0]);
+            string line;
+            while ((line = System.Console.In.ReadLine()) != null)
+            {
+                if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) { continue; }
+                global::Console.instance.TryRunCommand(line);
+                StubEngine.Run(1f);
+            }
+            // Time for work that plugins leave for later (coroutines, Invokes).
+            StubEngine.Run(30f);
+            System.Console.WriteLine("[host] input ended, quitting.");
+            return 0;
+        }
+
+        // Lays out ROOT (config/, plugins/ with the built DLLs, cache/), starts the loader, boots the world.
+        public static void Start(string root)
+        {
+            Paths.SetRoot(root);
+            Directory.CreateDirectory(Paths.ConfigPath);
+            Directory.CreateDirectory(Paths.PluginPath);
+            Directory.CreateDirectory(Paths.CachePath);
+            string mods = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "mods");
+            foreach (string dll in Directory.GetFiles(mods, "*.dll"))
+            {
+                string to = Path.Combine(Paths.PluginPath, Path.GetFileName(dll));
+                if (!File.Exists(to) || File.GetLastWriteTimeUtc(to) != File.GetLastWriteTimeUtc(dll)) { File.Copy(dll, to, true); }
+            }
+            Chainloader.Start();
+            BootWorld();
+        }
+
+        // As the game does: the menu scene, then the world with its registries, then the local player.
+        public static void BootWorld()
+        {
+            SceneManager.LoadScene("start");
+            new GameObject("FejdStartup").AddComponent<FejdStartup>();
+            StubEngine.Run(1f);
+            SceneManager.LoadScene("main");
+            var main = new GameObject("_GameMain");
+            main.AddComponent<ZNet>();
+            main.AddComponent<ZNetScene>();
+            main.AddComponent<ObjectDB>();
+            main.AddComponent<EnvMan>();
+            main.AddComponent<MessageHud>();
+            main.AddComponent<global::Console>();
+            main.AddComponent<Game>();
+            StubEngine.Run(1f);
+        }
+    }
+}

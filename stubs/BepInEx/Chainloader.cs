@@ -1,0 +1,87 @@
+// Stand-in for the BepInEx chainloader: loads plugin DLLs, orders them by dependency and starts each plugin.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace BepInEx.Bootstrap
+{
+    public static class Chainloader
+    {
+        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+        public static GameObject ManagerObject { get; private set; }
+
+        public static void Start()
+        {
+            ManualLogSource log = Logging.Logger.CreateLogSource("BepInEx");
+            var found = new List<PluginInfo>();
+            foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal))
+            {
+                Assembly asm;
+                try { asm = Load(dll); }
+                catch (Exception e) { log.LogWarning("Could not load " + dll + ": " + e.Message); continue; }
+                Type[] types;
+                try { types = asm.GetTypes(); }
+                catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+                foreach (Type t in types)
+                {
+                    var meta = (BepInPlugin)Attribute.GetCustomAttribute(t, typeof(BepInPlugin));
+                    if (meta == null || !typeof(BaseUnityPlugin).IsAssignableFrom(t) || t.IsAbstract) { continue; }
+                    found.Add(new PluginInfo
+                    {
+                        Metadata = meta, Type = t, Location = dll,
+                        Dependencies = Attribute.GetCustomAttributes(t, typeof(BepInDependency)).Cast<BepInDependency>().ToArray(),
+                    });
+                }
+            }
+            ManagerObject = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
+            var known = new HashSet<string>(found.Select(p => p.Metadata.GUID));
+            foreach (PluginInfo info in Order(found))
+            {
+                BepInDependency missing = info.Dependencies.FirstOrDefault(d =>
+                    (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0 && !known.Contains(d.DependencyGUID));
+                if (missing != null)
+                {
+                    log.LogError("Could not load [" + info.Metadata.Name + "] because it has a missing dependency: " + missing.DependencyGUID);
+                    known.Remove(info.Metadata.GUID);
+                    continue;
+                }
+                PluginInfos[info.Metadata.GUID] = info;
+                log.LogInfo("Loading [" + info.Metadata.Name + " " + info.Metadata.Version + "]");
+                try { ManagerObject.AddComponent(info.Type); }
+                catch (Exception e) { log.LogError("Error loading [" + info.Metadata.Name + "]: " + (e.InnerException ?? e)); }
+            }
+        }
+
+        // An assembly already in the process (a test run references it) is used as it is.
+        private static Assembly Load(string dll)
+        {
+            string name = AssemblyName.GetAssemblyName(dll).Name;
+            return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name) ?? Assembly.LoadFrom(dll);
+        }
+
+        // By dependency first, then by GUID.
+        private static List<PluginInfo> Order(List<PluginInfo> plugins)
+        {
+            var byGuid = plugins.GroupBy(p => p.Metadata.GUID).ToDictionary(g => g.Key, g => g.First());
+            var done = new HashSet<string>();
+            var order = new List<PluginInfo>();
+            void Visit(PluginInfo p, HashSet<string> path)
+            {
+                if (done.Contains(p.Metadata.GUID) || !path.Add(p.Metadata.GUID)) { return; }
+                foreach (BepInDependency d in p.Dependencies.OrderBy(d => d.DependencyGUID, StringComparer.Ordinal))
+                {
+                    if (byGuid.TryGetValue(d.DependencyGUID, out PluginInfo dep)) { Visit(dep, path); }
+                }
+                done.Add(p.Metadata.GUID);
+                order.Add(p);
+            }
+            foreach (PluginInfo p in byGuid.Values.OrderBy(p => p.Metadata.GUID, StringComparer.Ordinal)) { Visit(p, new HashSet<string>()); }
+            return order;
+        }
+    }
+}

@@ -1,0 +1,47 @@
+// Stand-in for the game's network objects: ZDO (a key-value record) and ZNetView (the component that owns one).
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ZDO
+{
+    public int m_prefab;
+    public readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+    public int GetPrefab() { return m_prefab; }
+}
+
+public class ZNetView : MonoBehaviour
+{
+    public ZDO m_zdo;
+
+    private void Awake()
+    {
+        m_zdo = new ZDO { m_prefab = Utils.GetPrefabName(gameObject.name).GetStableHashCode() };
+    }
+
+    public ZDO GetZDO() { return m_zdo; }
+    public bool IsValid() { return m_zdo != null; }
+}
+
+public static class Utils
+{
+    // The prefab name of an instance: the name without "(Clone)" and anything after it.
+    public static string GetPrefabName(string name)
+    {
+        int i = name.IndexOf("(Clone)", System.StringComparison.Ordinal);
+        return i >= 0 ? name.Substring(0, i) : name;
+    }
+}
+
+public static class StringExtensionMethods
+{
+    // A hash that is the same on every machine and every run (FNV-1a).
+    public static int GetStableHashCode(this string s)
+    {
+        unchecked
+        {
+            uint h = 2166136261;
+            foreach (char c in s) { h = (h ^ c) * 16777619; }
+            return (int)h;
+        }
+    }
+}

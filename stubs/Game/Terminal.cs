@@ -1,0 +1,52 @@
+// Stand-in for the game's console: a command table and a terminal that runs typed lines and prints their output.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Terminal : MonoBehaviour
+{
+    public delegate void ConsoleEvent(ConsoleEventArgs args);
+
+    public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+
+    public class ConsoleEventArgs
+    {
+        public string[] Args;
+        public string FullLine;
+        public Terminal Context;
+    }
+
+    public class ConsoleCommand
+    {
+        public string Command;
+        public string Description;
+        public ConsoleEvent action;
+
+        public ConsoleCommand(string command, string description, ConsoleEvent action)
+        {
+            Command = command;
+            Description = description;
+            this.action = action;
+            commands[command.ToLowerInvariant()] = this;
+        }
+    }
+
+    public void AddString(string text) { System.Console.WriteLine("[Console] " + text); }
+
+    public void TryRunCommand(string text)
+    {
+        string[] args = text.Trim().Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
+        if (args.Length == 0) { return; }
+        if (!commands.TryGetValue(args[0].ToLowerInvariant(), out ConsoleCommand cmd))
+        {
+            AddString("Unknown command: " + args[0]);
+            return;
+        }
+        cmd.action(new ConsoleEventArgs { Args = args, FullLine = text, Context = this });
+    }
+}
+
+public class Console : Terminal
+{
+    public static Console instance;
+    private void Awake() { instance = this; }
+}

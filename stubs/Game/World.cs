@@ -1,0 +1,166 @@
+// Stand-in for the game's world objects: network clock, scene and item registries, environment, game loop and players.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class FejdStartup : MonoBehaviour
+{
+    public static FejdStartup instance;
+    private void Awake() { instance = this; }
+}
+
+public class ZNet : MonoBehaviour
+{
+    public static ZNet instance;
+    public double m_netTime = 2040.0;
+
+    private void Awake()
+    {
+        instance = this;
+        ZRoutedRpc.instance = ZRoutedRpc.instance ?? new ZRoutedRpc();
+    }
+
+    private void OnDestroy() { if (instance == this) { instance = null; } }
+    private void Update() { m_netTime += Time.deltaTime; }
+    public double GetTimeSeconds() { return m_netTime; }
+    public void SetNetTime(double time) { m_netTime = time; }
+    public bool IsServer() { return true; }
+}
+
+public class ZRoutedRpc
+{
+    public static ZRoutedRpc instance;
+    public const long Everybody = 0L;
+    private readonly Dictionary<string, Delegate> m_handlers = new Dictionary<string, Delegate>();
+
+    public void Register<T1, T2>(string name, Action<long, T1, T2> f) { m_handlers[name] = f; }
+
+    // One machine: every target is this one, so the call reaches the local handler.
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
+    {
+        if (!m_handlers.TryGetValue(methodName, out Delegate d)) { return; }
+        var args = new object[parameters.Length + 1];
+        args[0] = 0L;
+        parameters.CopyTo(args, 1);
+        d.DynamicInvoke(args);
+    }
+}
+
+public class MessageHud : MonoBehaviour
+{
+    public enum MessageType { TopLeft = 1, Center = 2 }
+
+    public static MessageHud instance;
+    public readonly List<string> m_shown = new List<string>();
+
+    private void Awake()
+    {
+        instance = this;
+        ZRoutedRpc.instance?.Register<int, string>("ShowMessage", (sender, type, text) => ShowMessage((MessageType)type, text));
+    }
+
+    public void ShowMessage(MessageType type, string text) { m_shown.Add(text); }
+}
+
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+    public long m_dayLengthSec = 1200L;
+    public bool m_skipTime;
+    public double m_skipToTime;
+    public double m_timeSkipSpeed = 1.0;
+
+    private void Awake() { instance = this; }
+
+    public bool IsTimeSkipping() { return m_skipTime; }
+
+    // Skips to the next morning (a quarter into the next day) over about 12 seconds.
+    public void SkipToMorning()
+    {
+        double now = ZNet.instance.GetTimeSeconds();
+        long day = (long)(now / m_dayLengthSec);
+        m_skipToTime = (day + 1) * m_dayLengthSec + m_dayLengthSec * 0.25;
+        m_timeSkipSpeed = (m_skipToTime - now) / 12.0;
+        m_skipTime = true;
+    }
+
+    private void Update()
+    {
+        if (!m_skipTime || ZNet.instance == null) { return; }
+        double t = ZNet.instance.GetTimeSeconds() + m_timeSkipSpeed * Time.deltaTime;
+        if (t >= m_skipToTime) { t = m_skipToTime; m_skipTime = false; }
+        ZNet.instance.SetNetTime(t);
+    }
+}
+
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+    public bool m_sleeping;
+
+    private void Awake() { instance = this; }
+    private void Start() { SpawnPlayer(Vector3.zero); }
+
+    public Player SpawnPlayer(Vector3 spawnPoint)
+    {
+        var go = new GameObject("Player");
+        go.transform.position = spawnPoint;
+        Player p = go.AddComponent<Player>();
+        Player.m_localPlayer = p;
+        p.OnSpawned();
+        return p;
+    }
+
+    private void Update() { UpdateSleeping(); }
+
+    private void UpdateSleeping()
+    {
+        if (EnvMan.instance == null) { return; }
+        if (m_sleeping) { m_sleeping = EnvMan.instance.IsTimeSkipping(); return; }
+        if (!EnvMan.instance.IsTimeSkipping() && EverybodyIsTryingToSleep())
+        {
+            EnvMan.instance.SkipToMorning();
+            m_sleeping = true;
+        }
+    }
+
+    private bool EverybodyIsTryingToSleep()
+    {
+        if (Player.s_players.Count == 0) { return false; }
+        foreach (Player p in Player.s_players) { if (!p.InBed()) { return false; } }
+        return true;
+    }
+}
+
+public class Character : MonoBehaviour { }
+
+public class Humanoid : Character { }
+
+public class Player : Humanoid
+{
+    public static Player m_localPlayer;
+    public static readonly List<Player> s_players = new List<Player>();
+    public bool m_inBed;
+
+    private void Awake() { s_players.Add(this); }
+    private void OnDestroy() { s_players.Remove(this); }
+    public bool InBed() { return m_inBed; }
+    public void OnSpawned() { }
+}
+
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+    public List<GameObject> m_prefabs = new List<GameObject>();
+    private void Awake() { instance = this; }
+}
+
+public class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
+    private void Awake() { instance = this; }
+}
+
+public class Recipe : ScriptableObject { }
