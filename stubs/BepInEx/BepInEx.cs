@@ -10,7 +10,7 @@ using UnityEngine;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public class BepInPlugin : Attribute
+    public partial class BepInPlugin : Attribute
     {
         public string GUID { get; }
         public string Name { get; }
@@ -25,7 +25,7 @@ namespace BepInEx
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInDependency : Attribute
+    public partial class BepInDependency : Attribute
     {
         [Flags]
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
@@ -40,7 +40,7 @@ namespace BepInEx
         }
     }
 
-    public class PluginInfo
+    public partial class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
@@ -49,7 +49,7 @@ namespace BepInEx
         internal Type Type;
     }
 
-    public static class Paths
+    public static partial class Paths
     {
         public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get { return Path.Combine(BepInExRootPath, "config"); } }
@@ -60,7 +60,7 @@ namespace BepInEx
         public static void SetRoot(string root) { BepInExRootPath = Path.GetFullPath(root); }
     }
 
-    public abstract class BaseUnityPlugin : MonoBehaviour
+    public abstract partial class BaseUnityPlugin : MonoBehaviour
     {
         public PluginInfo Info { get; }
         public ConfigFile Config { get; }

@@ -8,7 +8,7 @@ using System.Text;
 
 namespace BepInEx.Configuration
 {
-    public class ConfigDefinition : IEquatable<ConfigDefinition>
+    public partial class ConfigDefinition : IEquatable<ConfigDefinition>
     {
         public string Section { get; }
         public string Key { get; }
@@ -19,7 +19,7 @@ namespace BepInEx.Configuration
         public override string ToString() { return Section + "." + Key; }
     }
 
-    public class ConfigDescription
+    public partial class ConfigDescription
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
@@ -35,7 +35,7 @@ namespace BepInEx.Configuration
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
-    public abstract class AcceptableValueBase
+    public abstract partial class AcceptableValueBase
     {
         public Type ValueType { get; }
         protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
@@ -43,7 +43,7 @@ namespace BepInEx.Configuration
         public abstract string ToDescriptionString();
     }
 
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
+    public partial class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
         public T MinValue { get; }
         public T MaxValue { get; }
@@ -59,7 +59,7 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString() { return "# Acceptable value range: From " + MinValue + " to " + MaxValue; }
     }
 
-    public abstract class ConfigEntryBase
+    public abstract partial class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
@@ -95,7 +95,7 @@ namespace BepInEx.Configuration
         }
     }
 
-    public sealed class ConfigEntry<T> : ConfigEntryBase
+    public sealed partial class ConfigEntry<T> : ConfigEntryBase
     {
         private T m_value;
         public event EventHandler SettingChanged;
@@ -122,13 +122,13 @@ namespace BepInEx.Configuration
         public override object BoxedValue { get { return Value; } set { Value = (T)value; } }
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
+    public sealed partial class SettingChangedEventArgs : EventArgs
     {
         public ConfigEntryBase ChangedSetting { get; }
         public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
     }
 
-    public class ConfigFile
+    public partial class ConfigFile
     {
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> m_entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         private readonly Dictionary<ConfigDefinition, string> m_orphans = new Dictionary<ConfigDefinition, string>();
@@ -219,7 +219,7 @@ namespace BepInEx.Configuration
         }
     }
 
-    public static class TomlTypeConverter
+    public static partial class TomlTypeConverter
     {
         public static string ConvertToString(object value, Type type)
         {

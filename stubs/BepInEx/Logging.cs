@@ -7,7 +7,7 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
 
-    public class LogEventArgs : EventArgs
+    public partial class LogEventArgs : EventArgs
     {
         public object Data { get; }
         public LogLevel Level { get; }
@@ -20,7 +20,7 @@ namespace BepInEx.Logging
 
     public interface ILogListener : IDisposable { void LogEvent(object sender, LogEventArgs eventArgs); }
 
-    public static class Logger
+    public static partial class Logger
     {
         public static ICollection<ILogListener> Listeners { get; } = new List<ILogListener>();
         public static ManualLogSource CreateLogSource(string sourceName) { return new ManualLogSource(sourceName); }
@@ -35,7 +35,7 @@ namespace BepInEx.Logging
         }
     }
 
-    public class ManualLogSource : ILogSource
+    public partial class ManualLogSource : ILogSource
     {
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }

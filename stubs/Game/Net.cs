@@ -2,14 +2,14 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class ZDO
+public partial class ZDO
 {
     public int m_prefab;
     public readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
     public int GetPrefab() { return m_prefab; }
 }
 
-public class ZNetView : MonoBehaviour
+public partial class ZNetView : MonoBehaviour
 {
     public ZDO m_zdo;
 
@@ -22,7 +22,7 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() { return m_zdo != null; }
 }
 
-public static class Utils
+public static partial class Utils
 {
     // The prefab name of an instance: the name without "(Clone)" and anything after it.
     public static string GetPrefabName(string name)
@@ -32,7 +32,7 @@ public static class Utils
     }
 }
 
-public static class StringExtensionMethods
+public static partial class StringExtensionMethods
 {
     // A hash that is the same on every machine and every run (FNV-1a).
     public static int GetStableHashCode(this string s)

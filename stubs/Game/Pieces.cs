@@ -1,12 +1,12 @@
 // Stand-in for the game's building pieces: Piece and WearNTear.
 using UnityEngine;
 
-public class Piece : MonoBehaviour
+public partial class Piece : MonoBehaviour
 {
     public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet, Display, Decor, Garland, Lantern, Leisure }
 }
 
-public class WearNTear : MonoBehaviour
+public partial class WearNTear : MonoBehaviour
 {
     public enum MaterialType { Wood, Stone, Iron, HardWood, Marble, Ashstone, Ancient }
 

@@ -2,20 +2,20 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Terminal : MonoBehaviour
+public partial class Terminal : MonoBehaviour
 {
     public delegate void ConsoleEvent(ConsoleEventArgs args);
 
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
 
-    public class ConsoleEventArgs
+    public partial class ConsoleEventArgs
     {
         public string[] Args;
         public string FullLine;
         public Terminal Context;
     }
 
-    public class ConsoleCommand
+    public partial class ConsoleCommand
     {
         public string Command;
         public string Description;
@@ -45,7 +45,7 @@ public class Terminal : MonoBehaviour
     }
 }
 
-public class Console : Terminal
+public partial class Console : Terminal
 {
     public static Console instance;
     private void Awake() { instance = this; }

@@ -3,13 +3,13 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class FejdStartup : MonoBehaviour
+public partial class FejdStartup : MonoBehaviour
 {
     public static FejdStartup instance;
     private void Awake() { instance = this; }
 }
 
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     public double m_netTime = 2040.0;
@@ -27,7 +27,7 @@ public class ZNet : MonoBehaviour
     public bool IsServer() { return true; }
 }
 
-public class ZRoutedRpc
+public partial class ZRoutedRpc
 {
     public static ZRoutedRpc instance;
     public const long Everybody = 0L;
@@ -46,7 +46,7 @@ public class ZRoutedRpc
     }
 }
 
-public class MessageHud : MonoBehaviour
+public partial class MessageHud : MonoBehaviour
 {
     public enum MessageType { TopLeft = 1, Center = 2 }
 
@@ -62,7 +62,7 @@ public class MessageHud : MonoBehaviour
     public void ShowMessage(MessageType type, string text) { m_shown.Add(text); }
 }
 
-public class EnvMan : MonoBehaviour
+public partial class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
     public long m_dayLengthSec = 1200L;
@@ -93,7 +93,7 @@ public class EnvMan : MonoBehaviour
     }
 }
 
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance;
     public bool m_sleeping;
@@ -132,11 +132,11 @@ public class Game : MonoBehaviour
     }
 }
 
-public class Character : MonoBehaviour { }
+public partial class Character : MonoBehaviour { }
 
-public class Humanoid : Character { }
+public partial class Humanoid : Character { }
 
-public class Player : Humanoid
+public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
@@ -148,19 +148,43 @@ public class Player : Humanoid
     public void OnSpawned() { }
 }
 
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    private void Awake() { instance = this; }
+    public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+
+    private void Awake()
+    {
+        instance = this;
+        m_prefabs.AddRange(GameContent.Prefabs);
+        foreach (GameObject p in m_prefabs) { m_namedPrefabs[p.name.GetStableHashCode()] = p; }
+    }
+
+    public GameObject GetPrefab(string name) { return GetPrefab(name.GetStableHashCode()); }
+    public GameObject GetPrefab(int hash) { return m_namedPrefabs.TryGetValue(hash, out GameObject p) ? p : null; }
 }
 
-public class ObjectDB : MonoBehaviour
+public partial class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
-    private void Awake() { instance = this; }
-}
 
-public class Recipe : ScriptableObject { }
+    private void Awake()
+    {
+        instance = this;
+        m_items.AddRange(GameContent.Prefabs.FindAll(p => p.GetComponent<ItemDrop>() != null));
+        m_recipes.AddRange(GameContent.Recipes);
+    }
+
+    // The menu's copy of the database is copied into the world's.
+    public void CopyOtherDB(ObjectDB other)
+    {
+        m_items = new List<GameObject>(other.m_items);
+        m_recipes = new List<Recipe>(other.m_recipes);
+    }
+
+    public GameObject GetItemPrefab(string name) { return m_items.Find(p => p.name == name); }
+    public GameObject GetItemPrefab(int hash) { return m_items.Find(p => p.name.GetStableHashCode() == hash); }
+}

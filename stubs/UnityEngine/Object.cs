@@ -9,7 +9,7 @@ namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
 
-    public class Object
+    public partial class Object
     {
         internal static int s_nextId;
         internal int m_id = ++s_nextId;
@@ -105,7 +105,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class GameObject : Object
+    public sealed partial class GameObject : Object
     {
         internal static readonly List<GameObject> s_all = new List<GameObject>();
         internal readonly List<Component> m_components = new List<Component>();
@@ -286,7 +286,7 @@ namespace UnityEngine
 
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
-    public class Component : Object
+    public partial class Component : Object
     {
         internal GameObject m_go;
 
@@ -320,7 +320,7 @@ namespace UnityEngine
         public void SendMessage(string method, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) { m_go.SendMessage(method, value, options); }
     }
 
-    public class Behaviour : Component
+    public partial class Behaviour : Component
     {
         private bool m_enabled = true;
 
@@ -338,7 +338,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled { get { return m_enabled && gameObject != null && gameObject.activeInHierarchy; } }
     }
 
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
         internal bool m_awake;
         internal bool m_started;

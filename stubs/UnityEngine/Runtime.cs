@@ -4,7 +4,7 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public static class Debug
+    public static partial class Debug
     {
         public static void Log(object message) { Console.WriteLine("[Unity] " + message); }
         public static void LogWarning(object message) { Console.WriteLine("[Unity warning] " + message); }
@@ -12,7 +12,7 @@ namespace UnityEngine
         public static void LogException(Exception e) { Console.WriteLine("[Unity exception] " + e); }
     }
 
-    public static class Application
+    public static partial class Application
     {
         public static bool isBatchMode { get; set; }
         public static bool isPlaying { get { return true; } }
@@ -20,7 +20,7 @@ namespace UnityEngine
         public static void Quit() { isQuitting = true; }
     }
 
-    public class AssetBundle : Object
+    public partial class AssetBundle : Object
     {
         internal byte[] m_data;
 
@@ -55,7 +55,7 @@ namespace UnityEngine
         public void Unload(bool unloadAllLoadedObjects) { m_destroyed = true; }
     }
 
-    public class AssetBundleRecompressOperation : AsyncOperation
+    public partial class AssetBundleRecompressOperation : AsyncOperation
     {
         public bool success { get; internal set; }
         public string humanReadableResult { get; internal set; }
@@ -63,7 +63,7 @@ namespace UnityEngine
 
     public enum ThreadPriority { Low, BelowNormal, Normal, High }
 
-    public struct BuildCompression
+    public partial struct BuildCompression
     {
         internal string m_kind;
         public static BuildCompression LZ4Runtime { get { return new BuildCompression { m_kind = "LZ4" }; } }
@@ -73,7 +73,7 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
+    public partial struct Scene
     {
         private readonly string m_name;
         internal Scene(string name) { m_name = name; }
@@ -83,7 +83,7 @@ namespace UnityEngine.SceneManagement
 
     public enum LoadSceneMode { Single, Additive }
 
-    public static class SceneManager
+    public static partial class SceneManager
     {
         private static Scene s_active = new Scene("");
 
@@ -106,7 +106,7 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine
 {
-    public class ScriptableObject : Object
+    public partial class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject, new() { return new T(); }
     }

@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public static class StubEngine
+    public static partial class StubEngine
     {
         private static readonly Dictionary<string, MethodInfo> s_messages = new Dictionary<string, MethodInfo>();
         private static readonly List<Coroutine> s_routines = new List<Coroutine>();
@@ -185,7 +185,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed partial class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_owner;
         internal IEnumerator m_routine;
@@ -195,15 +195,15 @@ namespace UnityEngine
         internal bool m_done;
     }
 
-    public class YieldInstruction { }
+    public partial class YieldInstruction { }
 
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed partial class WaitForSeconds : YieldInstruction
     {
         internal float m_seconds;
         public WaitForSeconds(float seconds) { m_seconds = seconds; }
     }
 
-    public class WaitForSecondsRealtime : CustomYieldInstruction
+    public partial class WaitForSecondsRealtime : CustomYieldInstruction
     {
         public float waitTime { get; set; }
         private float m_until = -1f;
@@ -221,10 +221,10 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
+    public sealed partial class WaitForEndOfFrame : YieldInstruction { }
+    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
 
-    public abstract class CustomYieldInstruction : IEnumerator
+    public abstract partial class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
         public object Current { get { return null; } }
@@ -232,27 +232,27 @@ namespace UnityEngine
         public virtual void Reset() { }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
+    public sealed partial class WaitUntil : CustomYieldInstruction
     {
         private readonly Func<bool> m_pred;
         public WaitUntil(Func<bool> predicate) { m_pred = predicate; }
         public override bool keepWaiting { get { return !m_pred(); } }
     }
 
-    public sealed class WaitWhile : CustomYieldInstruction
+    public sealed partial class WaitWhile : CustomYieldInstruction
     {
         private readonly Func<bool> m_pred;
         public WaitWhile(Func<bool> predicate) { m_pred = predicate; }
         public override bool keepWaiting { get { return m_pred(); } }
     }
 
-    public class AsyncOperation : YieldInstruction
+    public partial class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
         public float progress { get { return isDone ? 1f : 0f; } }
     }
 
-    public static class Time
+    public static partial class Time
     {
         public static float time { get; private set; }
         public static float deltaTime { get; private set; } = 0.02f;

@@ -1,0 +1,112 @@
+// Stand-in for the game's own content: the prefabs, items and recipes of content.txt, built once and
+// handed to ZNetScene and ObjectDB when they wake.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+public static class GameContent
+{
+    private static List<GameObject> s_prefabs;
+    private static List<Recipe> s_recipes;
+    private static GameObject s_holder;
+
+    public static List<GameObject> Prefabs { get { Load(); return s_prefabs; } }
+    public static List<Recipe> Recipes { get { Load(); return s_recipes; } }
+
+    private static void Load()
+    {
+        if (s_prefabs != null) { return; }
+        s_prefabs = new List<GameObject>();
+        s_recipes = new List<Recipe>();
+        // Prefabs are templates: they sit under an inactive holder, so they never run.
+        s_holder = new GameObject("_GamePrefabs");
+        UnityEngine.Object.DontDestroyOnLoad(s_holder);
+        s_holder.SetActive(false);
+        string file = Path.Combine(Path.GetDirectoryName(typeof(GameContent).Assembly.Location), "content.txt");
+        var fields = new List<KeyValuePair<object, string[]>>();
+        foreach (string raw in File.ReadAllLines(file))
+        {
+            string line = raw.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) { continue; }
+            string[] parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts[0] == "recipe")
+            {
+                var r = ScriptableObject.CreateInstance<Recipe>();
+                r.name = parts[1];
+                s_recipes.Add(r);
+                fields.Add(new KeyValuePair<object, string[]>(r, parts.Skip(2).ToArray()));
+                continue;
+            }
+            var go = new GameObject(parts[0]);
+            go.transform.SetParent(s_holder.transform, false);
+            if (parts.Length > 1 && parts[1] != "-")
+            {
+                foreach (string c in parts[1].Split(',')) { go.AddComponent(ComponentType(c)); }
+            }
+            s_prefabs.Add(go);
+            fields.Add(new KeyValuePair<object, string[]>(go, parts.Skip(2).ToArray()));
+        }
+        // Field values are set once every prefab exists, so they can name each other.
+        foreach (KeyValuePair<object, string[]> kv in fields)
+        {
+            foreach (string assign in kv.Value) { Assign(kv.Key, assign); }
+        }
+    }
+
+    private static Type ComponentType(string name)
+    {
+        return typeof(GameContent).Assembly.GetType(name) ?? typeof(Component).Assembly.GetType("UnityEngine." + name)
+            ?? throw new InvalidDataException("content.txt: unknown component " + name);
+    }
+
+    // "Component.field.field=value" on a prefab, "field=value" on a recipe.
+    private static void Assign(object target, string assign)
+    {
+        int eq = assign.IndexOf('=');
+        string[] path = assign.Substring(0, eq).Split('.');
+        string value = assign.Substring(eq + 1);
+        object obj = target;
+        int i = 0;
+        if (target is GameObject go) { obj = go.GetComponent(ComponentType(path[0])); i = 1; }
+        for (; i < path.Length; i++)
+        {
+            FieldInfo f = obj.GetType().GetField(path[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                ?? throw new InvalidDataException("content.txt: no field " + assign);
+            if (i == path.Length - 1) { f.SetValue(obj, Convert(value, f.FieldType)); break; }
+            object next = f.GetValue(obj);
+            if (next == null) { next = Activator.CreateInstance(f.FieldType, true); f.SetValue(obj, next); }
+            obj = next;
+        }
+    }
+
+    private static object Convert(string value, Type t)
+    {
+        value = value.Replace('_', ' ').Replace("  ", "_");
+        if (t == typeof(string)) { return value; }
+        if (t.IsEnum) { return Enum.Parse(t, value.Replace('|', ','), true); }
+        if (t == typeof(GameObject)) { return Find(value); }
+        if (typeof(Component).IsAssignableFrom(t)) { return Find(value).GetComponent(t); }
+        if (t == typeof(Sprite)) { return new Sprite { name = value }; }
+        if (t == typeof(Sprite[])) { return value.Split(',').Select(v => new Sprite { name = v }).ToArray(); }
+        if (t == typeof(Piece.Requirement[]))
+        {
+            // Item:amount[:perLevel], ...
+            return value.Split(',').Select(r => r.Split(':')).Select(r => new Piece.Requirement
+            {
+                m_resItem = Find(r[0]).GetComponent<ItemDrop>(),
+                m_amount = int.Parse(r[1], CultureInfo.InvariantCulture),
+                m_amountPerLevel = r.Length > 2 ? int.Parse(r[2], CultureInfo.InvariantCulture) : 0,
+            }).ToArray();
+        }
+        return System.Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
+    }
+
+    private static GameObject Find(string name)
+    {
+        return s_prefabs.FirstOrDefault(p => p.name == name) ?? throw new InvalidDataException("content.txt: unknown prefab " + name);
+    }
+}
