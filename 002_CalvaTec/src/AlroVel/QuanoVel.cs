@@ -380,10 +380,17 @@ internal static class DirectFire
 
 	private static ChainInfo ChainFor(Character owner)
 	{
+		// Ownerless fire (a lava blob's explosion) shares one chain.
+		if (owner == null) return ChainForId("ownerless");
 		ZDOID oid = owner.GetZDOID();
 		string ownerId = oid.IsNone()
 			? "i" + owner.GetInstanceID().ToString(CultureInfo.InvariantCulture)
 			: EF.IdStr(oid);
+		return ChainForId(ownerId);
+	}
+
+	private static ChainInfo ChainForId(string ownerId)
+	{
 		ChainInfo ci;
 		// A shooter keeps one chain until it goes stale. A stale chain is replaced by a new one
 		// keyed with the current millisecond time.
@@ -459,7 +466,7 @@ internal static class DirectFire
 			if (fire == null) { LastWhy = "no house-fire prefab"; return false; }
 			ChainInfo fc = ChainFor(owner);
 			if (fc == null) { LastWhy = "no chain (budget " + EF.BudgetNow() + " - before the Elder?)"; return false; }
-			Vector3 vel = p.GetVelocity();
+			Vector3 vel = p != null ? p.GetVelocity() : Vector3.zero;
 			// The fire is pushed back against the projectile's flight.
 			Vector3 push = vel.sqrMagnitude > 0.01f ? -vel.normalized : Vector3.up;
 			EF.SendFireRequest(fire, fc, fc.Chain, w, col, point, push);

@@ -10,7 +10,17 @@ namespace BralaRen
     /// </summary>
     internal static partial class LonghouseIcons
     {
-        private static readonly Dictionary<string, string> s_png;
+        private static readonly Dictionary<string, string> s_png = Placeholders(Array.ConvertAll(LhTable.Pieces, row => row[0]));
+
+        // The icon art is not shipped: every piece gets the same blank 64x64 placeholder PNG.
+        internal const string BlankPng = "iVBORw0KGgoAAAANSUhEUgAAAEAAAABACAYAAACqaXHeAAAAJ0lEQVR42u3BAQ0AAADCoPdPbQ43oAAAAAAAAAAAAAAAAAAAAIB3A0BAAAGveg7oAAAAAElFTkSuQmCC";
+
+        internal static Dictionary<string, string> Placeholders(IEnumerable<string> names)
+        {
+            var table = new Dictionary<string, string>();
+            foreach (string n in names) table[n] = BlankPng;
+            return table;
+        }
 
         /// <summary>
         /// Built on demand from the embedded PNG; null where no icon exists, under the null

@@ -71,8 +71,18 @@ namespace BralaRen
             new string[] { "zalnenex_darkwood_wall_45", "wood_wall_roof_45",      "Darkwood Wall 45°",
                 "A dark-plank gable triangle, 2 x 2 m, with the same snaps as the Wood Wall 45°.", "400", "1", "Wood:2,Tar:1" },
             new string[] { "zalnenex_darkwood_wall_26", "wood_wall_roof",         "Darkwood Wall 26°",
-                "A dark-plank gable triangle, 2 x 1 m, with the same snaps as the Wood Wall 26°.", "400", "1", "Wood:2,Tar:1" }
+                "A dark-plank gable triangle, 2 x 1 m, with the same snaps as the Wood Wall 26°.", "400", "1", "Wood:2,Tar:1" },
+            new string[] { "zalnenex_darkwood_wall_half", "wood_wall_half",      "Darkwood Half Wall",
+                "A dark-plank panel, 2 x 1 m, of upright planks, with the same snaps as the Wood Half Wall.", "400", "1", "Wood:2,Tar:1" },
+            new string[] { "zalnenex_darkwood_wall_half_h", "wood_wall_half",    "Darkwood Half Wall (boards)",
+                "A dark-plank panel, 2 x 1 m, of four level boards, with the same snaps as the Wood Half Wall.", "400", "1", "Wood:2,Tar:1" }
         };
+
+        internal static bool IsLonghouse(string name)
+        {
+            foreach (string[] row in Pieces) if (row[0] == name) return true;
+            return false;
+        }
     }
 
     // ------------------------------------------------------------ mesh assembly

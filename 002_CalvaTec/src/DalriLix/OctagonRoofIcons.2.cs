@@ -8,7 +8,7 @@ namespace DalriLix
         /// <summary>
         /// Maps a prefab name to its icon image as base64 text; a name with no entry gets no icon.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, string> s_png;
+        private static readonly System.Collections.Generic.Dictionary<string, string> s_png = BralaRen.LonghouseIcons.Placeholders(RoofSet.All().ConvertAll(g => g.Name));
 
         internal static Sprite Get(string prefab)
         {

@@ -53,5 +53,19 @@ namespace VelreVan
             ["ZalneNex_BoundStone"]     = "ZalneNex_BoundStone.png",
             ["ZalneNex_BoundClean"]     = "ZalneNex_LinkedGate.png",
         };
+
+        /// <summary>
+        /// The listed image files are not shipped, so a listed prefab gets a blank placeholder
+        /// named after its file; others get none, and none is built on a headless server.
+        /// </summary>
+        internal static UnityEngine.Sprite Get(string prefab)
+        {
+            string file;
+            if (!s_png.TryGetValue(prefab, out file) || UnityEngine.SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null) return null;
+            var tex = new UnityEngine.Texture2D(2, 2, UnityEngine.TextureFormat.RGBA32, false);
+            if (!UnityEngine.ImageConversion.LoadImage(tex, System.Convert.FromBase64String(BralaRen.LonghouseIcons.BlankPng))) return null;
+            tex.name = file;
+            return UnityEngine.Sprite.Create(tex, new UnityEngine.Rect(0f, 0f, tex.width, tex.height), new UnityEngine.Vector2(0.5f, 0.5f), 100f);
+        }
     }
 }

@@ -1,0 +1,65 @@
+// Build staging only (Build part): other parts' own classes that the piece, fire and star files call,
+// with plain bodies. Each entry goes when the file that declares it comes into the build.
+using System;
+using UnityEngine;
+
+namespace GarnoTia
+{
+    internal static class VanillaRecipes
+    {
+        internal static bool SkipZalneNexCost(string name) { return false; }
+        internal static void LogSkippedCost(string name) { }
+    }
+}
+
+namespace PrireTo
+{
+    internal static class PieceRegistry
+    {
+        internal static bool AddPrefab(ZNetScene scene, GameObject go, string family)
+        {
+            if (!scene.m_prefabs.Contains(go)) { scene.m_prefabs.Add(go); }
+            scene.m_namedPrefabs[go.name.GetStableHashCode()] = go;
+            return true;
+        }
+
+        internal static GameObject Fallback(ZNetScene scene, GameObject template, string name, string family, string why) { return null; }
+    }
+
+    internal static class SafetyNet
+    {
+        internal static void Run(string guid, ObjectDB db, Action body) { body(); }
+    }
+}
+
+namespace CalvaTec
+{
+    internal static class SeasonExempt
+    {
+        internal static bool ProfileExempt { get { return false; } }
+    }
+
+    internal static class WarStars
+    {
+        internal static bool TryApply(TalsaVan.StarCfg c, SpawnSystem.SpawnData d, Vector3 pos, ref TalsaVan.StarCtx.Saved state) { return false; }
+    }
+
+    internal static class CharacterDrop_DropRates
+    {
+        internal static bool TestNoItemMult;
+        internal static float RareBelow { get { return 0.5f; } }
+        internal static int Stars(int level) { return Math.Max(0, level - 1); }
+        internal static float CommonFactor(int stars) { return 1f; }
+        internal static float RareFactor(int stars) { return 1f; }
+        internal static float RaidCut(int stars) { return 1f; }
+        internal static bool IsRare(CharacterDrop.Drop d, float rareBelow) { return false; }
+        internal static bool IsFixed(string item) { return false; }
+        internal static float ItemMultConfigured(string creature, string item) { return 1f; }
+        internal static int VanillaMult(int level) { return level; }
+    }
+
+    internal static class CharacterDrop_RaidDrops
+    {
+        internal static bool IsRaidCreature(GameObject go) { return false; }
+    }
+}
