@@ -59,6 +59,7 @@ namespace Host
             main.AddComponent<ZNet>();
             main.AddComponent<ZNetScene>();
             main.AddComponent<ObjectDB>();
+            main.AddComponent<ZoneSystem>();
             main.AddComponent<EnvMan>();
             main.AddComponent<MessageHud>();
             main.AddComponent<global::Console>();

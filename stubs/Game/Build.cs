@@ -204,7 +204,7 @@ public partial class ZRoutedRpc
     public void InvokeRoutedRPC(string methodName, params object[] parameters) { InvokeRoutedRPC(0L, methodName, parameters); }
 }
 
-public enum GlobalKeys { PlayerDamage, EnemyDamage, WorldLevel, EventRate, ResourceRate, StaminaRate, MoveStaminaRate, StaminaRegenRate, SkillGainRate, SkillReductionRate, EnemySpeedSize, EnemyLevelUpRate, PlayerEvents, Fire, DeathKeepEquip, DeathDeleteItems, DeathDeleteUnequipped, DeathSkillsReset, NoBuildCost, NoCraftCost, AllPiecesUnlocked, NoWorkbench, AllRecipesUnlocked, WorldLevelLockedTools, PassiveMobs, NoMap, NoPortals, NoBossPortals, DungeonBuild, TeleportAll, Preset, NonServerOption, PowerUp, Burning = Fire }
+public enum GlobalKeys { PlayerDamage, EnemyDamage, WorldLevel, EventRate, ResourceRate, StaminaRate, MoveStaminaRate, StaminaRegenRate, SkillGainRate, SkillReductionRate, EnemySpeedSize, EnemyLevelUpRate, PlayerEvents, Fire, DeathKeepEquip, DeathDeleteItems, DeathDeleteUnequipped, DeathSkillsReset, NoBuildCost, NoCraftCost, AllPiecesUnlocked, NoWorkbench, AllRecipesUnlocked, WorldLevelLockedTools, PassiveMobs, NoMap, NoPortals, NoBossPortals, DungeonBuild, TeleportAll, Preset, NonServerOption, PowerUp }
 
 // The world's global keys, lower-case as the game keeps them.
 public partial class ZoneSystem
@@ -250,6 +250,8 @@ public partial class ZoneSystem
     public void RPC_RemoveGlobalKey(long sender, string name) { m_globalKeys.Remove(name); }
     public void RPC_GlobalKeys(long sender, List<string> keys) { m_globalKeys = new HashSet<string>(keys); }
     public void ResetGlobalKeys() { m_globalKeys.Clear(); }
+    // World saves are not simulated: a loaded world has the keys it holds.
+    public void Load() { }
     public float GetGroundHeight(Vector3 p) { return m_waterLevel + 1f; }
 }
 
@@ -352,11 +354,52 @@ public partial class Player
     public long m_playerID = 1L;
     public Piece m_hoveringPiece;
     public GameObject m_placementGhost;
-    public int m_placementStatus;
+    public PlacementStatus m_placementStatus;
+    public readonly List<GameObject> m_placed = new List<GameObject>();
     public HashSet<string> m_knownRecipes = new HashSet<string>();
     public PieceTable m_buildPieces;
 
+    public enum PlacementStatus { Valid, Invalid, NeedsWater }
+
     public override bool IsPlayer() { return true; }
+
+    // The ghost of the selected piece: a water piece's ghost rides on the water, and it may not stand on land.
+    public void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        if (m_placementGhost == null || ZoneSystem.instance == null) { return; }
+        Piece piece = m_placementGhost.GetComponent<Piece>();
+        Vector3 pos = m_placementGhost.transform.position;
+        if (piece.m_waterPiece) { pos.y = Mathf.Max(pos.y, ZoneSystem.instance.m_waterLevel); m_placementGhost.transform.position = pos; }
+        m_placementStatus = PlacementStatus.Valid;
+        if (piece.m_waterPiece && ZoneSystem.instance.GetGroundHeight(pos) > ZoneSystem.instance.m_waterLevel) { m_placementStatus = PlacementStatus.NeedsWater; }
+    }
+
+    // Places the piece where the ghost stands.
+    public bool TryPlacePiece(Piece piece)
+    {
+        Vector3 pos = m_placementGhost != null ? m_placementGhost.transform.position : transform.position;
+        Quaternion rot = m_placementGhost != null ? m_placementGhost.transform.rotation : Quaternion.identity;
+        m_placed.Add(UnityEngine.Object.Instantiate(piece.gameObject, pos, rot));
+        return true;
+    }
+
+    public void AddKnownPiece(Piece piece) { m_knownRecipes.Add(piece.m_name); }
+
+    // Every piece of the build table is learned; known pieces form the build menu.
+    public void UpdateKnownRecipesList()
+    {
+        if (m_buildPieces == null) { return; }
+        foreach (GameObject go in m_buildPieces.m_pieces)
+        {
+            Piece p = go != null ? go.GetComponent<Piece>() : null;
+            if (p != null && !m_knownRecipes.Contains(p.m_name)) { AddKnownPiece(p); }
+        }
+    }
+
+    public void UpdateAvailablePiecesList()
+    {
+        if (m_buildPieces != null) { m_buildPieces.UpdateAvailable(m_knownRecipes, this, false, false); }
+    }
     public bool InGodMode() { return m_godMode; }
     public void SetGodMode(bool god) { m_godMode = god; }
     public long GetPlayerID() { return m_playerID; }
@@ -513,6 +556,20 @@ public partial class SmokeSpawner
     public float m_testRadius = 0.5f;
     public bool m_stopFireOnStart;
     public float m_lastSpawnTime;
+    public int m_puffs;
+
+    private void Update()
+    {
+        if (Time.time > m_lastSpawnTime + m_interval) { Spawn(Time.time); }
+    }
+
+    // A puff, unless something blocks the smoke's way out.
+    public void Spawn(float time)
+    {
+        m_lastSpawnTime = time;
+        if (Physics.CheckSphere(transform.position, m_testRadius, m_testMask.value)) { return; }
+        m_puffs++;
+    }
 }
 
 public partial class Fireplace
@@ -534,6 +591,17 @@ public partial class Fireplace
     public ItemDrop m_fuelItem;
     public EffectList m_fuelAddedEffects = new EffectList();
     public EffectList m_toggleOnEffects = new EffectList();
+    public ZNetView m_nview;
+
+    // A new fire starts with its start fuel; the flame shows while it has fuel.
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview == null || !m_nview.IsValid()) { return; }
+        ZDO z = m_nview.GetZDO();
+        if (!z.m_values.ContainsKey(ZDOVars.s_fuel)) { z.Set(ZDOVars.s_fuel, m_startFuel); }
+        if (m_enabledObject != null) { m_enabledObject.SetActive(m_infiniteFuel || z.GetFloat(ZDOVars.s_fuel) > 0f); }
+    }
 }
 
 public partial class CraftingStation

@@ -83,7 +83,7 @@ namespace AlroVel
         {
             internal List<string> All = new List<string>();   // every boss tier key plus the first key
             internal List<string> Had = new List<string>();   // the ones already set before the test
-            internal bool FireKey;                            // GlobalKeys.Burning
+            internal bool FireKey;                            // GlobalKeys.Fire
             internal string Weather = "";
         }
 
@@ -113,10 +113,10 @@ namespace AlroVel
             }
             zs.SetGlobalKey(EFCfg.FirstKey);
 
-            env.FireKey = zs.GetGlobalKey(GlobalKeys.Burning);
+            env.FireKey = zs.GetGlobalKey(GlobalKeys.Fire);
             // The Burning key is removed so vanilla burning does not light the walls and mask the
             // rule under test.
-            if (env.FireKey) zs.RemoveGlobalKey(GlobalKeys.Burning);   // off for the duration of the test
+            if (env.FireKey) zs.RemoveGlobalKey(GlobalKeys.Fire);   // off for the duration of the test
 
             env.Weather = EnvMan.instance.m_debugEnv ?? "";
             // Forcing Clear weather keeps the dry checks from being decided by whatever weather
@@ -143,7 +143,7 @@ namespace AlroVel
                 {
                     zs.SetGlobalKey(key);
                 }
-                if (e.FireKey) zs.SetGlobalKey(GlobalKeys.Burning);
+                if (e.FireKey) zs.SetGlobalKey(GlobalKeys.Fire);
                 if (EnvMan.instance != null) EnvMan.instance.m_debugEnv = e.Weather;
             }
             catch (Exception ex)

@@ -209,7 +209,7 @@ namespace DalriLix
             // tab is made.
             if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null)
             {
-                s_categoryNote = "server: no menu"; return Piece.PieceCategory.Building;
+                s_categoryNote = "server: no menu"; return Piece.PieceCategory.BuildingWorkbench;
             }
             try
             {
@@ -229,7 +229,7 @@ namespace DalriLix
                 s_categoryNote = "Building tab (Jotunn not found)";
             }
             catch (Exception ex) { s_categoryNote = "Building tab (Jotunn category failed: " + (ex.InnerException != null ? ex.InnerException.Message : ex.Message) + ")"; }
-            return Piece.PieceCategory.Building;
+            return Piece.PieceCategory.BuildingWorkbench;
         }
 
         // ---- materials -----------------------------------------------------------------------
