@@ -13,7 +13,7 @@ public partial class ZNetView : MonoBehaviour
 {
     public ZDO m_zdo;
 
-    private void Awake()
+    public void Awake()
     {
         m_zdo = new ZDO { m_prefab = Utils.GetPrefabName(gameObject.name).GetStableHashCode() };
     }

@@ -48,5 +48,5 @@ public partial class Terminal : MonoBehaviour
 public partial class Console : Terminal
 {
     public static Console instance;
-    private void Awake() { instance = this; }
+    public void Awake() { instance = this; }
 }

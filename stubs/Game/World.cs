@@ -6,7 +6,7 @@ using UnityEngine;
 public partial class FejdStartup : MonoBehaviour
 {
     public static FejdStartup instance;
-    private void Awake() { instance = this; }
+    public void Awake() { instance = this; }
 }
 
 public partial class ZNet : MonoBehaviour
@@ -14,14 +14,14 @@ public partial class ZNet : MonoBehaviour
     public static ZNet instance;
     public double m_netTime = 2040.0;
 
-    private void Awake()
+    public void Awake()
     {
         instance = this;
         ZRoutedRpc.instance = ZRoutedRpc.instance ?? new ZRoutedRpc();
     }
 
-    private void OnDestroy() { if (instance == this) { instance = null; } }
-    private void Update() { m_netTime += Time.deltaTime; }
+    public void OnDestroy() { if (instance == this) { instance = null; } }
+    public void Update() { m_netTime += Time.deltaTime; }
     public double GetTimeSeconds() { return m_netTime; }
     public void SetNetTime(double time) { m_netTime = time; }
     public bool IsServer() { return true; }
@@ -53,7 +53,7 @@ public partial class MessageHud : MonoBehaviour
     public static MessageHud instance;
     public readonly List<string> m_shown = new List<string>();
 
-    private void Awake()
+    public void Awake()
     {
         instance = this;
         ZRoutedRpc.instance?.Register<int, string>("ShowMessage", (sender, type, text) => ShowMessage((MessageType)type, text));
@@ -70,7 +70,7 @@ public partial class EnvMan : MonoBehaviour
     public double m_skipToTime;
     public double m_timeSkipSpeed = 1.0;
 
-    private void Awake() { instance = this; }
+    public void Awake() { instance = this; }
 
     public bool IsTimeSkipping() { return m_skipTime; }
 
@@ -84,7 +84,7 @@ public partial class EnvMan : MonoBehaviour
         m_skipTime = true;
     }
 
-    private void Update()
+    public void Update()
     {
         if (!m_skipTime || ZNet.instance == null) { return; }
         double t = ZNet.instance.GetTimeSeconds() + m_timeSkipSpeed * Time.deltaTime;
@@ -98,8 +98,8 @@ public partial class Game : MonoBehaviour
     public static Game instance;
     public bool m_sleeping;
 
-    private void Awake() { instance = this; }
-    private void Start() { SpawnPlayer(Vector3.zero); }
+    public void Awake() { instance = this; }
+    public void Start() { SpawnPlayer(Vector3.zero); }
 
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
@@ -111,9 +111,9 @@ public partial class Game : MonoBehaviour
         return p;
     }
 
-    private void Update() { UpdateSleeping(); }
+    public void Update() { UpdateSleeping(); }
 
-    private void UpdateSleeping()
+    public void UpdateSleeping()
     {
         if (EnvMan.instance == null) { return; }
         if (m_sleeping) { m_sleeping = EnvMan.instance.IsTimeSkipping(); return; }
@@ -124,7 +124,7 @@ public partial class Game : MonoBehaviour
         }
     }
 
-    private bool EverybodyIsTryingToSleep()
+    public bool EverybodyIsTryingToSleep()
     {
         if (Player.s_players.Count == 0) { return false; }
         foreach (Player p in Player.s_players) { if (!p.InBed()) { return false; } }
@@ -142,8 +142,8 @@ public partial class Player : Humanoid
     public static readonly List<Player> s_players = new List<Player>();
     public bool m_inBed;
 
-    private void Awake() { s_players.Add(this); }
-    private void OnDestroy() { s_players.Remove(this); }
+    public void Awake() { s_players.Add(this); }
+    public void OnDestroy() { s_players.Remove(this); }
     public bool InBed() { return m_inBed; }
     public void OnSpawned() { }
 }
@@ -154,7 +154,7 @@ public partial class ZNetScene : MonoBehaviour
     public List<GameObject> m_prefabs = new List<GameObject>();
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
 
-    private void Awake()
+    public void Awake()
     {
         instance = this;
         m_prefabs.AddRange(GameContent.Prefabs);
@@ -171,7 +171,7 @@ public partial class ObjectDB : MonoBehaviour
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
 
-    private void Awake()
+    public void Awake()
     {
         instance = this;
         m_items.AddRange(GameContent.Prefabs.FindAll(p => p.GetComponent<ItemDrop>() != null));
