@@ -5,6 +5,7 @@ using UnityEngine;
 public partial class Terminal : MonoBehaviour
 {
     public delegate void ConsoleEvent(ConsoleEventArgs args);
+    public delegate object ConsoleEventFailable(ConsoleEventArgs args);
 
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
 

@@ -121,6 +121,9 @@ public partial class Skills
 
 public partial class HitData
 {
+    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
+    public partial struct DamageTypes { }
+    public partial struct DamageModifiers { }
     [Flags] public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4, Chop = 8, Pickaxe = 16, Fire = 32, Frost = 64, Lightning = 128, Poison = 256, Spirit = 512 }
 }
 
@@ -140,3 +143,16 @@ public partial class StatusEffect
 }
 
 public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7 }
+
+public partial class SpawnSystem { public partial class SpawnData { } }
+public partial class SpawnArea { public partial class SpawnData { } }
+public partial class TerrainOp { public partial class Settings { } }
+public partial class CharacterDrop { public partial class Drop { } }
+public partial class Ship { public enum Speed { Stop, Back, Slow, Half, Full } }
+public partial class TerrainModifier { public enum PaintType { Dirt, Cultivate, Paved, Reset, ClearVegetation } }
+public partial class Minimap
+{
+    public enum MapMode { None, Small, Large }
+    public partial class PinData { }
+}
+public partial class Plant { public enum Status { Healthy, NoSun, NotEnoughSpace, WrongBiome, NoAttachPiece, TooHot, TooCold } }
