@@ -132,18 +132,14 @@ public partial class Game : MonoBehaviour
     }
 }
 
-public partial class Character : MonoBehaviour { }
-
-public partial class Humanoid : Character { }
-
 public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
     public bool m_inBed;
 
-    public void Awake() { s_players.Add(this); }
-    public void OnDestroy() { s_players.Remove(this); }
+    public override void Awake() { base.Awake(); s_players.Add(this); }
+    public override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); }
     public bool InBed() { return m_inBed; }
     public void OnSpawned() { }
 }

@@ -61,4 +61,5 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine.EventSystems
 {
+    public partial class EventSystem : Behaviour { }
 }

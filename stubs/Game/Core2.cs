@@ -1,0 +1,204 @@
+// Stand-in for game members that many parts reach: ladders, map, stations, crops, status effects.
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Ladder
+{
+    public Transform m_targetPos;
+    public float m_useDistance = 2f;
+
+    // Climbing moves the user to the ladder's top.
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || character == null || m_targetPos == null) { return false; }
+        character.transform.position = m_targetPos.position;
+        return true;
+    }
+
+    public string GetHoverText() { return "[<color=yellow><b>$KEY_Use</b></color>] $piece_ladder_climb"; }
+}
+
+public partial class Minimap
+{
+    public partial class PinData
+    {
+        public string m_name = "";
+        public PinType m_type;
+        public Vector3 m_pos;
+        public long m_ownerID;
+        public bool m_save = true;
+        public bool m_checked;
+        public GameObject m_NamePinData;
+    }
+
+    public MapMode m_mode;
+    public List<PinData> m_pins = new List<PinData>();
+
+    public void SetMapMode(MapMode mode) { m_mode = mode; }
+}
+
+public partial class CraftingStation
+{
+    public string m_name = "";
+
+    public bool Interact(Humanoid user, bool repeat, bool alt) { return !repeat; }
+}
+
+public partial class Plant
+{
+    public string m_name = "";
+    public Status m_status;
+
+    public Status GetStatus() { return m_status; }
+    public string GetHoverText() { return m_name; }
+}
+
+public partial class Pickable
+{
+    public string m_overrideName = "";
+
+    public string GetHoverText() { return m_overrideName; }
+}
+
+public partial class StatusEffect
+{
+    public string m_name = "";
+    public string m_tooltip = "";
+    public float m_ttl;
+    public float m_time;
+    public Sprite m_icon;
+
+    public virtual void UpdateStatusEffect(float dt) { m_time += dt; }
+    public virtual string GetIconText() { return ""; }
+}
+
+public partial class Switch
+{
+    public string m_hoverText = "";
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
+    public string GetHoverText() { return m_hoverText; }
+}
+
+public partial class ItemStand
+{
+    public string m_name = "";
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
+    public string GetHoverText() { return m_name; }
+}
+
+public partial class Container
+{
+    public string m_name = "";
+    public bool Interact(Humanoid character, bool hold, bool alt) { return !hold; }
+    public string GetHoverText() { return m_name; }
+}
+
+public partial class Fermenter
+{
+    public string m_name = "";
+    public string GetHoverText() { return m_name; }
+}
+
+public partial class Fireplace
+{
+    public bool IsBurning() { return true; }
+}
+
+public partial class EnvMan
+{
+    public bool m_wet;
+    public bool IsWet() { return m_wet; }
+}
+
+public partial class Character
+{
+    public void UpdateHeatEffects(float dt) { }
+}
+
+public partial class SEMan
+{
+    public readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
+
+    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, short fallback = 0)
+    {
+        StatusEffect se = m_statusEffects.Find(s => s.NameHash() == nameHash);
+        if (se != null) { if (resetTime) { se.m_time = 0f; } return se; }
+        se = ObjectDB.instance == null ? null : ObjectDB.instance.GetStatusEffect(nameHash);
+        if (se == null) { return null; }
+        se = Object.Instantiate(se);
+        m_statusEffects.Add(se);
+        return se;
+    }
+
+    public bool RemoveStatusEffect(int nameHash, bool quiet = false) { return m_statusEffects.RemoveAll(s => s.NameHash() == nameHash) > 0; }
+}
+
+public partial class StatusEffect
+{
+    public int NameHash() { return name.GetStableHashCode(); }
+    public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
+}
+
+public partial class ObjectDB
+{
+    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
+    public StatusEffect GetStatusEffect(int nameHash) { return m_StatusEffects.Find(s => s.NameHash() == nameHash); }
+}
+
+public partial class RandEventSystem
+{
+    public static RandEventSystem instance;
+    public RandomEvent m_randomEvent;
+    public void SetRandomEvent(RandomEvent ev, Vector3 pos) { m_randomEvent = ev; }
+}
+
+public partial class Player
+{
+    public GameObject m_placementGhost;
+    public void UpdatePlacementGhost(bool flashGuardStone) { }
+}
+
+public partial class PieceTable
+{
+    public List<GameObject> m_pieces = new List<GameObject>();
+    public List<List<Piece>> m_availablePiecesByCategory = new List<List<Piece>>();
+
+    // The pieces the player may build, by category.
+    public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)
+    {
+        m_availablePiecesByCategory = new List<List<Piece>>();
+        foreach (GameObject go in m_pieces)
+        {
+            Piece p = go == null ? null : go.GetComponent<Piece>();
+            if (p == null) { continue; }
+            int c = (int)p.m_category;
+            while (m_availablePiecesByCategory.Count <= c) { m_availablePiecesByCategory.Add(new List<Piece>()); }
+            m_availablePiecesByCategory[c].Add(p);
+        }
+    }
+}
+
+public partial class Piece
+{
+    public string m_name = "";
+    public string m_description = "";
+    public PieceCategory m_category;
+    public Sprite m_icon;
+}
+
+public partial class MonsterAI
+{
+    public bool m_eventCreature;
+    public void SetEventCreature(bool despawn) { m_eventCreature = despawn; }
+}
+
+public partial class Minimap
+{
+    public float m_exploreRadius = 100f;
+    public void UpdateExplore(float dt, Player player) { }
+}
+
+public partial class ByUsagePieceList
+{
+    public void UpdateAvailableTags(PieceTable pieceTable) { }
+}
