@@ -36,7 +36,7 @@ public partial class ArmorStand : MonoBehaviour { }
 public partial class Tameable : MonoBehaviour { }
 public partial class InventoryGui : MonoBehaviour { }
 public partial class Destructible : MonoBehaviour { }
-public partial class ZoneSystem : MonoBehaviour { }
+
 public partial class TeleportWorld : MonoBehaviour { }
 public partial class Switch : MonoBehaviour { }
 public partial class Pathfinding : MonoBehaviour { }

@@ -1,0 +1,209 @@
+// Stand-in for more of the game's world: zones and global keys, environment, pieces and their health, wards,
+// the HUD, camera and inventory screen singletons, and the text localizer.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+    public const float c_ZoneSize = 64f;
+    public readonly HashSet<string> m_globalKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+    public void Awake() { instance = this; }
+
+    // The stand-in world is flat ground at height 0, under whatever colliders stand on it.
+    public float GetGroundHeight(Vector3 p) { return 0f; }
+    public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
+
+    public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name); }
+
+    public bool GetGlobalKey(string name, out string value)
+    {
+        foreach (string k in m_globalKeys)
+        {
+            int sp = k.IndexOf(' ');
+            if (sp > 0 && string.Equals(k.Substring(0, sp), name, StringComparison.OrdinalIgnoreCase)) { value = k.Substring(sp + 1); return true; }
+        }
+        value = null;
+        return false;
+    }
+
+    public void SetGlobalKey(string name) { m_globalKeys.Add(name); }
+    public void RemoveGlobalKey(string name) { m_globalKeys.Remove(name); }
+    public List<string> GetGlobalKeys() { return new List<string>(m_globalKeys); }
+    public static Vector2i GetZone(Vector3 point) { return new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize)); }
+    public static Vector3 GetZonePos(Vector2i id) { return new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize); }
+    public bool IsZoneLoaded(Vector3 point) { return true; }
+}
+
+public partial class EnvSetup
+{
+    public string m_name = "Clear";
+}
+
+public partial class EnvMan
+{
+    public string m_debugEnv = "";
+    public bool m_debugTimeOfDay;
+    public float m_debugTime = 0.5f;
+    public EnvSetup m_currentEnv = new EnvSetup();
+    public Vector3 m_windDir = Vector3.forward;
+    public float m_windIntensity = 0.5f;
+
+    public EnvSetup GetCurrentEnvironment() { return m_debugEnv.Length > 0 ? new EnvSetup { m_name = m_debugEnv } : m_currentEnv; }
+    public Vector3 GetWindDir() { return m_windDir; }
+    public float GetWindIntensity() { return m_windIntensity; }
+
+    public void SetDebugWind(float angle, float intensity)
+    {
+        m_windDir = Quaternion.Euler(0f, angle, 0f) * Vector3.forward;
+        m_windIntensity = intensity;
+    }
+}
+
+public partial class ZNet
+{
+    public DateTime GetTime() { return new DateTime(2000, 1, 1).AddSeconds(m_netTime); }
+    public bool IsDedicated() { return false; }
+    public List<ZNetPeer> GetPeers() { return new List<ZNetPeer>(); }
+    public int GetNrOfPlayers() { return Player.s_players.Count; }
+    public string GetWorldName() { return "StandInWorld"; }
+}
+
+public partial class ZNetPeer
+{
+    public long m_uid;
+    public string m_playerName = "";
+    public ZDOID m_characterID;
+    public Vector3 m_refPos;
+    public ZRpc m_rpc;
+    public ISocket m_socket;
+}
+
+public partial class Piece
+{
+    public Requirement[] m_resources = new Requirement[0];
+    public UsageTagFlags m_usage;
+    public CraftingStation m_craftingStation;
+    public int m_comfort;
+    public ComfortGroup m_comfortGroup;
+    public long m_creator;
+
+    public long GetCreator() { return m_creator; }
+    public void SetCreator(long uid) { m_creator = uid; }
+}
+
+public partial class Piece
+{
+    public partial class Requirement
+    {
+        public bool m_upgraderResource;
+    }
+}
+
+public partial class WearNTear
+{
+    public float m_health = 100f;
+    public GameObject m_new;
+    public GameObject m_worn;
+    public GameObject m_broken;
+    public GameObject[] m_fragmentRoots = new GameObject[0];
+    public float m_healthNow = -1f;
+
+    public float GetHealthPercentage() { return m_healthNow < 0f ? 1f : Mathf.Clamp01(m_healthNow / m_health); }
+
+    public void Damage(HitData hit)
+    {
+        if (m_healthNow < 0f) { m_healthNow = m_health; }
+        m_healthNow -= hit.GetTotalDamage();
+        if (m_healthNow <= 0f) { Destroy(gameObject); }
+    }
+}
+
+public partial class PieceTable
+{
+    public List<Piece> m_availablePieces = new List<Piece>();
+}
+
+public partial class Player
+{
+    public Piece m_selectedPiece;
+    public bool m_attached;
+    public bool m_attachedToShip;
+    public bool m_onGround = true;
+
+    public bool InPlaceMode() { return m_selectedPiece != null; }
+    public Piece GetSelectedPiece() { return m_selectedPiece; }
+    public bool IsAttached() { return m_attached; }
+    public bool IsAttachedToShip() { return m_attachedToShip; }
+    public bool IsOnGround() { return m_onGround; }
+}
+
+public partial class PrivateArea
+{
+    public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
+    public float m_radius = 10f;
+    public GameObject m_areaMarker;
+    public bool m_enabled = true;
+
+    public void Awake() { m_allAreas.Add(this); }
+    public void OnDestroy() { m_allAreas.Remove(this); }
+
+    // Whether the local player may act at this point: no enabled ward of another covers it.
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
+    {
+        foreach (PrivateArea a in m_allAreas)
+        {
+            if (a.m_enabled && Vector3.Distance(a.transform.position, point) <= a.m_radius + radius) { return false; }
+        }
+        return true;
+    }
+}
+
+public partial class Container
+{
+    public int m_width = 4;
+    public int m_height = 2;
+    public Inventory m_inventory;
+
+    public Inventory GetInventory() { return m_inventory ?? (m_inventory = new Inventory(m_name, null, m_width, m_height)); }
+}
+
+public partial class InventoryGui
+{
+    public static InventoryGui instance;
+    public bool m_visible;
+    public void Awake() { instance = this; }
+    public static bool IsVisible() { return instance != null && instance.m_visible; }
+}
+
+public partial class Hud
+{
+    public static Hud instance;
+    public void Awake() { instance = this; }
+}
+
+public partial class GameCamera
+{
+    public static GameCamera instance;
+    public float m_maxDistance = 6f;
+    public float m_maxDistanceBoat = 6f;
+    public void Awake() { instance = this; }
+}
+
+public partial class Localization
+{
+    public static Localization instance = new Localization();
+    public readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
+
+    // "$token" words are looked up; words without a translation keep their token name.
+    public string Localize(string text)
+    {
+        if (string.IsNullOrEmpty(text)) { return text; }
+        foreach (KeyValuePair<string, string> kv in m_translations) { text = text.Replace("$" + kv.Key, kv.Value); }
+        return text;
+    }
+
+    public void AddWord(string key, string value) { m_translations[key] = value; }
+}
