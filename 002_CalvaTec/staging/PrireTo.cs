@@ -1,0 +1,57 @@
+// Build staging only: other parts' own classes that PrireTo (ModSplit, ArchTabTest, ModLabelsTest) reads,
+// until their files come in. Each entry goes when the file that declares it comes into the build.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace DalriLix
+{
+    internal sealed class PieceGeo { internal string Name; }
+    internal static class RoofSet { internal static List<PieceGeo> All() { return new List<PieceGeo>(); } }
+    internal static class OctagonRoofs
+    {
+        internal static List<GameObject> AllPieces { get { return s_pieces; } }
+        internal static bool Enabled { get { return false; } }
+        static readonly List<GameObject> s_pieces = new List<GameObject>();
+    }
+}
+
+namespace BralaRen
+{
+    internal static class LhTable { internal static readonly string[][] Pieces = new string[0][]; }
+    internal static class LonghousePieces { internal static bool Enabled { get { return false; } } }
+}
+
+namespace VelreVan
+{
+    internal static class ArchTable { internal static readonly string[][] Pieces = new string[0][]; }
+    static class ArchPieces { internal static bool Enabled { get { return false; } } }
+}
+
+namespace CalvaTec
+{
+    internal sealed class FenceSpec { internal readonly string Name; }
+    internal static class FenceSizes { internal static bool Enabled { get { return false; } } internal static readonly FenceSpec[] Specs = new FenceSpec[0]; }
+    internal sealed class GrandSpec { internal readonly string Name; }
+    internal static class GrandGates { internal static bool Enabled { get { return false; } } internal static readonly GrandSpec[] Specs = new GrandSpec[0]; }
+    internal sealed class BeamSpec { internal readonly string Name; }
+    internal static class Beam67 { internal static readonly BeamSpec[] Specs = new BeamSpec[0]; }
+    internal static class LadderSix { internal static bool Enabled { get { return false; } } }
+    internal static class HeavyGateWood { internal static bool Enabled { get { return false; } } }
+    internal static class DoorCategory
+    {
+        internal static bool IsDoor(Piece p) { return false; }
+        internal static List<PieceTable> Tables() { return new List<PieceTable>(); }
+    }
+}
+
+namespace AlbeVik
+{
+    internal static class SmoothTool { internal static readonly string[] WaterToolNames = new string[0]; }
+    internal static class WaterPieces { internal static readonly string[] Names = new string[0]; }
+}
+
+namespace TelveTra
+{
+    internal sealed class DrinkDef { internal readonly string BaseName, DrinkName; }
+    internal static class FunDrinks { internal static readonly DrinkDef[] Drinks = new DrinkDef[0]; }
+}
