@@ -163,14 +163,16 @@ public partial class PieceTable
     public List<GameObject> m_pieces = new List<GameObject>();
     public List<List<Piece>> m_availablePiecesByCategory = new List<List<Piece>>();
 
-    // The pieces the player may build, by category.
+    // The pieces the player may build now (here every piece of the table), also by category.
     public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)
     {
+        m_availablePieces.Clear();
         m_availablePiecesByCategory = new List<List<Piece>>();
         foreach (GameObject go in m_pieces)
         {
             Piece p = go == null ? null : go.GetComponent<Piece>();
             if (p == null) { continue; }
+            m_availablePieces.Add(p);
             int c = (int)p.m_category;
             while (m_availablePiecesByCategory.Count <= c) { m_availablePiecesByCategory.Add(new List<Piece>()); }
             m_availablePiecesByCategory[c].Add(p);

@@ -3,31 +3,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class Piece
-{
-    public string m_name = "";
-    public string m_description = "";
-    public PieceCategory m_category;
-    public UsageTagFlags m_usage;
-}
-
-public partial class PieceTable
-{
-    public List<GameObject> m_pieces = new List<GameObject>();
-    public List<Piece> m_availablePieces = new List<Piece>();
-
-    // The pieces of this table that the player may place now; here every piece of the table.
-    public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)
-    {
-        m_availablePieces.Clear();
-        foreach (GameObject go in m_pieces)
-        {
-            Piece p = go != null ? go.GetComponent<Piece>() : null;
-            if (p != null) { m_availablePieces.Add(p); }
-        }
-    }
-}
-
 // The build menu's "by usage" listing: the available pieces that carry the selected usage tag.
 public partial class ByUsagePieceList
 {

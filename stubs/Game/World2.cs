@@ -178,12 +178,6 @@ public partial class InventoryGui
     public static bool IsVisible() { return instance != null && instance.m_visible; }
 }
 
-public partial class Hud
-{
-    public static Hud instance;
-    public void Awake() { instance = this; }
-}
-
 public partial class GameCamera
 {
     public static GameCamera instance;
