@@ -32,21 +32,24 @@ public partial class Terminal : MonoBehaviour
 
     public void AddString(string text) { System.Console.WriteLine("[Console] " + text); }
 
-    public void TryRunCommand(string text)
+    // A command that fails reports its message as an error line.
+    public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
     {
         string[] args = text.Trim().Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
         if (args.Length == 0) { return; }
         if (!commands.TryGetValue(args[0].ToLowerInvariant(), out ConsoleCommand cmd))
         {
-            AddString("Unknown command: " + args[0]);
+            if (!silentFail) { AddString("Unknown command: " + args[0]); }
             return;
         }
-        cmd.action(new ConsoleEventArgs { Args = args, FullLine = text, Context = this });
+        var e = new ConsoleEventArgs { Args = args, FullLine = text, Context = this };
+        if (cmd.action != null) { cmd.action(e); return; }
+        if (cmd.actionFailable(e) is string error) { AddString("Error: " + error); }
     }
 }
 
 public partial class Console : Terminal
 {
     public static Console instance;
-    private void Awake() { instance = this; }
+    private void Awake() { instance = this; InitTerminal(); }
 }

@@ -79,12 +79,13 @@ public partial class ZInput { }
 public partial class ByUsagePieceList { }
 public partial class ZPackage { }
 public partial class ZRpc { }
+public static partial class ZLog { }
 public partial class Inventory { }
 public partial class StatusEffect : ScriptableObject { }
 public partial struct ZDOID { }
 public partial struct Vector2i { }
 public interface TextReceiver { }
-public interface ISocket { }
+public partial interface ISocket { }
 public interface IDestructible { }
 
 public partial class Character

@@ -31,6 +31,10 @@ namespace UnityEngine
     public partial struct Bounds { }
     public partial struct Vector4 { }
     public partial struct AnimatorStateInfo { }
+    public partial struct LayerMask { }
+    public static partial class Physics { }
+    public static partial class Resources { }
+    public enum FindObjectsSortMode { None, InstanceID }
     public static partial class Random { }
     public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9, A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, Delete = 127, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt, Mouse0 = 323, Mouse1, Mouse2 }
     public enum FilterMode { Point, Bilinear, Trilinear }
@@ -52,6 +56,7 @@ namespace UnityEngine.UI
 {
     public partial class RawImage : Behaviour { }
     public partial class Toggle : Behaviour { }
+    public partial class Text : Behaviour { }
 }
 
 namespace UnityEngine.Audio

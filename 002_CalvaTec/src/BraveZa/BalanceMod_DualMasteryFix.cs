@@ -441,4 +441,48 @@ namespace BraveZa
             }
         }
     }
+    // A speed held back by a hit pause is applied once the pause ends. Also the watchdog: a changed speed
+    // goes back to 1.0 after WATCHDOG_MAX_BOOST_SECONDS, or once the animator has left the attack.
+    [HarmonyPatch(typeof(CharacterAnimEvent), "CustomFixedUpdate")]
+    internal static class CharacterAnimEvent_CustomFixedUpdate_DMFix
+    {
+        private static void Postfix(Character ___m_character, Animator ___m_animator, float ___m_pauseTimer)
+        {
+            if (!DualMasteryFixTuning.ENABLED || ___m_animator == null || ___m_character == null || ___m_character != Player.m_localPlayer) return;
+            if (___m_pauseTimer > 0f) return;
+            try
+            {
+                if (SpeedState.PendingValid) SpeedState.Set(___m_animator, SpeedState.PendingSpeed, 0f);
+                if (!SpeedState.Active) return;
+                AnimatorStateInfo st;
+                if (Time.time - SpeedState.ActiveSince > DualMasteryFixTuning.WATCHDOG_MAX_BOOST_SECONDS)
+                    SpeedState.Restore(___m_animator, 0f, "watchdog");
+                else if (!SpeedState.TryAttackState(___m_animator, true, out st))
+                    SpeedState.Restore(___m_animator, 0f, "attack over");
+            }
+            catch (Exception ex) { PrireTo.Quiet.Once("DualMasteryFix: CustomFixedUpdate", ex); }
+        }
+    }
+
+    // A new swing starts clean: nothing held from the last one, and the animator at 1/state speed.
+    [HarmonyPatch(typeof(Humanoid), "StartAttack")]
+    internal static class Humanoid_StartAttack_DMFix
+    {
+        private static void Postfix(Humanoid __instance, bool __result)
+        {
+            if (!DualMasteryFixTuning.ENABLED || !__result || __instance != Player.m_localPlayer) return;
+            try
+            {
+                SpeedState.PendingValid = false;
+                SpeedState.Active = false;
+                Animator a = __instance.GetComponentInChildren<Animator>();
+                // A paused animator is left to its pause.
+                if (a == null || a.speed <= 0.01f) return;
+                AnimatorStateInfo st;
+                bool attack = DualMasteryFixTuning.NORMALISE_STATE_SPEED && SpeedState.TryAttackState(a, true, out st);
+                SpeedState.Set(a, attack ? 1f / SpeedState.ClampStateSpeed(st.speed) : 1f, 0f);
+            }
+            catch (Exception ex) { PrireTo.Quiet.Once("DualMasteryFix: StartAttack", ex); }
+        }
+    }
 }

@@ -11,9 +11,9 @@ using CalvaTec;
 
 namespace GalraDex
 {
-    // Requires Seasons for its torch warmth and summer heat hooks.
+    // Seasons is optional: without it only its torch warmth and summer heat hooks stay off.
     [BepInPlugin(GUID, NAME, VERSION)]
-    [BepInDependency("shudnal.Seasons", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency("shudnal.Seasons", BepInDependency.DependencyFlags.SoftDependency)]
     public class TorchWarmthPlugin : BaseUnityPlugin
     {
         public const string GUID = "zalnenex.torchwarmth";
@@ -44,6 +44,16 @@ namespace GalraDex
             report.Patch(harmony, typeof(Player_OnSpawned_TorchWarmthExempt));
             report.Summary();
             Log.LogInfo(NAME + " " + VERSION + " loaded: lit torches give a warm area (radius from the balance file; no Rested); a held torch adds summer daytime heat.");
+        }
+
+        // Settings that change in play, such as a server's file on joining, reach the fires already burning.
+        Balance m_seen;
+
+        void Update()
+        {
+            if (Balance.Current == m_seen) return;
+            if (m_seen != null) Fireplace_Start_TorchWarmth.Reapply();
+            m_seen = Balance.Current;
         }
     }
 

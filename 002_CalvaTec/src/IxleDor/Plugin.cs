@@ -366,4 +366,28 @@ namespace IxleDor
             return cfg != null && cfg.Value;
         }
     }
+    // Shifts the Seasons calendar by the offset days. Seasons reads its clock through SeasonState.GetTotalSeconds,
+    // so whole Seasons days are added there; the world clock itself is not moved.
+    [HarmonyPatch]
+    internal static class Seasons_DayOfYear_Offset
+    {
+        private static System.Reflection.MethodBase s_target;
+        private static System.Reflection.MethodInfo s_dayLength;
+
+        private static bool Prepare()
+        {
+            System.Type st = AccessTools.TypeByName("Seasons.SeasonState");
+            s_target = st != null ? AccessTools.Method(st, "GetTotalSeconds", System.Type.EmptyTypes) : null;
+            s_dayLength = st != null ? AccessTools.Method(st, "GetDayLengthInSeconds", System.Type.EmptyTypes) : null;
+            return s_target != null && s_dayLength != null;
+        }
+
+        private static System.Reflection.MethodBase TargetMethod() { return s_target; }
+
+        private static void Postfix(object __instance, ref double __result)
+        {
+            int days = SeasonSkip.OffsetDays();
+            if (days > 0) __result += days * System.Convert.ToDouble(s_dayLength.Invoke(__instance, null));
+        }
+    }
 }

@@ -1,0 +1,23 @@
+// Build staging only: members of other parts' classes that the small plugins call, until their files come in.
+namespace CalvaTec
+{
+    internal static class SeasonsLookOnly
+    {
+        internal static bool Active { get { return false; } }
+    }
+
+    internal static class SeasonExempt
+    {
+        internal static bool LocalExempt { get { return false; } }
+        internal static bool ProfileExempt { get { return false; } }
+    }
+}
+
+namespace PrireTo
+{
+    internal static class SeasonsApi
+    {
+        internal static System.Type SeasonsType { get { return HarmonyLib.AccessTools.TypeByName("Seasons.Seasons"); } }
+        internal static System.Type StateType { get { return HarmonyLib.AccessTools.TypeByName("Seasons.SeasonState"); } }
+    }
+}
