@@ -14,8 +14,19 @@ namespace Host
         {
             if (args.Length < 1)
             {
-                System.Console.Error.WriteLine("usage: host.exe ROOT [< commands.txt]");
+                System.Console.Error.WriteLine("usage: host.exe ROOT [--dedicated [SECONDS]] [< commands.txt]");
                 return 2;
+            }
+            if (args.Length > 1 && args[1] == "--dedicated")
+            {
+                // A dedicated server: standard input is left to the plugins, and the world runs in real time.
+                ZNet.s_dedicated = true;
+                double seconds = args.Length > 2 ? double.Parse(args[2], System.Globalization.CultureInfo.InvariantCulture) : double.MaxValue;
+                Start(args[0]);
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                while (clock.Elapsed.TotalSeconds < seconds) { StubEngine.Frame(); System.Threading.Thread.Sleep(20); }
+                System.Console.WriteLine("[host] dedicated server stopped.");
+                return 0;
             }
             Start(args[0]);
             string line;
@@ -39,9 +50,12 @@ namespace Host
             Directory.CreateDirectory(Paths.PluginPath);
             Directory.CreateDirectory(Paths.CachePath);
             string mods = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "mods");
-            foreach (string dll in Directory.GetFiles(mods, "*.dll"))
+            // Other mods' stand-ins come with a new root only, so that one taken out of plugins/ stays out.
+            bool fresh = !File.Exists(Path.Combine(Paths.PluginPath, "CalvaTec.dll"));
+            foreach (string dll in Directory.GetFiles(mods, "*.dll", SearchOption.AllDirectories))
             {
                 string to = Path.Combine(Paths.PluginPath, Path.GetFileName(dll));
+                if (!fresh && Path.GetDirectoryName(dll) != mods) { continue; }
                 if (!File.Exists(to) || File.GetLastWriteTimeUtc(to) != File.GetLastWriteTimeUtc(dll)) { File.Copy(dll, to, true); }
             }
             Chainloader.Start();
@@ -57,6 +71,7 @@ namespace Host
             SceneManager.LoadScene("main");
             var main = new GameObject("_GameMain");
             main.AddComponent<ZNet>();
+            main.AddComponent<ZoneSystem>();
             main.AddComponent<ZNetScene>();
             main.AddComponent<ObjectDB>();
             main.AddComponent<EnvMan>();

@@ -18,22 +18,23 @@ namespace BepInEx.Bootstrap
         {
             ManualLogSource log = Logging.Logger.CreateLogSource("BepInEx");
             var found = new List<PluginInfo>();
+            // As BepInEx does, plugins are found from each DLL's metadata alone; an assembly is loaded when its first plugin starts.
+            AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve += ResolveMetadata;
             foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal))
             {
-                Assembly asm;
-                try { asm = Load(dll); }
-                catch (Exception e) { log.LogWarning("Could not load " + dll + ": " + e.Message); continue; }
                 Type[] types;
-                try { types = asm.GetTypes(); }
+                try { types = Assembly.ReflectionOnlyLoadFrom(dll).GetTypes(); }
                 catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+                catch (Exception e) { log.LogWarning("Could not load " + dll + ": " + e.Message); continue; }
                 foreach (Type t in types)
                 {
-                    var meta = (BepInPlugin)Attribute.GetCustomAttribute(t, typeof(BepInPlugin));
-                    if (meta == null || !typeof(BaseUnityPlugin).IsAssignableFrom(t) || t.IsAbstract) { continue; }
+                    IList<CustomAttributeData> attrs = CustomAttributeData.GetCustomAttributes(t);
+                    IList<CustomAttributeTypedArgument> meta = Args(attrs, typeof(BepInPlugin)).FirstOrDefault();
+                    if (meta == null || !IsPlugin(t) || t.IsAbstract) { continue; }
                     found.Add(new PluginInfo
                     {
-                        Metadata = meta, Type = t, Location = dll,
-                        Dependencies = Attribute.GetCustomAttributes(t, typeof(BepInDependency)).Cast<BepInDependency>().ToArray(),
+                        Metadata = new BepInPlugin((string)meta[0].Value, (string)meta[1].Value, (string)meta[2].Value), TypeName = t.FullName, Location = dll,
+                        Dependencies = Args(attrs, typeof(BepInDependency)).Select(a => new BepInDependency((string)a[0].Value, (BepInDependency.DependencyFlags)(int)a[1].Value)).ToArray(),
                     });
                 }
             }
@@ -52,7 +53,7 @@ namespace BepInEx.Bootstrap
                 }
                 PluginInfos[info.Metadata.GUID] = info;
                 log.LogInfo("Loading [" + info.Metadata.Name + " " + info.Metadata.Version + "]");
-                try { ManagerObject.AddComponent(info.Type); }
+                try { info.Type = Load(info.Location).GetType(info.TypeName, true); ManagerObject.AddComponent(info.Type); }
                 catch (Exception e) { log.LogError("Error loading [" + info.Metadata.Name + "]: " + (e.InnerException ?? e)); }
             }
         }
@@ -64,7 +65,27 @@ namespace BepInEx.Bootstrap
             return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name) ?? Assembly.LoadFrom(dll);
         }
 
-        // By dependency first, then by GUID.
+        private static IEnumerable<IList<CustomAttributeTypedArgument>> Args(IList<CustomAttributeData> attrs, Type type)
+        {
+            return attrs.Where(a => a.AttributeType.FullName == type.FullName).Select(a => a.ConstructorArguments);
+        }
+
+        private static bool IsPlugin(Type t)
+        {
+            for (; t != null; t = t.BaseType) { if (t.FullName == typeof(BaseUnityPlugin).FullName) { return true; } }
+            return false;
+        }
+
+        // References of a DLL read for its metadata: from this program's folder, else beside the plugins.
+        private static Assembly ResolveMetadata(object sender, ResolveEventArgs e)
+        {
+            try { return Assembly.ReflectionOnlyLoad(e.Name); }
+            catch (Exception) { }
+            string dll = Directory.GetFiles(Paths.PluginPath, new AssemblyName(e.Name).Name + ".dll", SearchOption.AllDirectories).FirstOrDefault();
+            return dll != null ? Assembly.ReflectionOnlyLoadFrom(dll) : null;
+        }
+
+        // By dependency first, then by GUID, as BepInEx orders them.
         private static List<PluginInfo> Order(List<PluginInfo> plugins)
         {
             var byGuid = plugins.GroupBy(p => p.Metadata.GUID).ToDictionary(g => g.Key, g => g.First());
@@ -80,7 +101,7 @@ namespace BepInEx.Bootstrap
                 done.Add(p.Metadata.GUID);
                 order.Add(p);
             }
-            foreach (PluginInfo p in byGuid.Values.OrderBy(p => p.Metadata.GUID, StringComparer.Ordinal)) { Visit(p, new HashSet<string>()); }
+            foreach (PluginInfo p in byGuid.Values.OrderBy(p => p.Metadata.GUID, StringComparer.InvariantCultureIgnoreCase)) { Visit(p, new HashSet<string>()); }
             return order;
         }
     }

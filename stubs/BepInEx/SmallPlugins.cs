@@ -6,3 +6,11 @@ namespace BepInEx.Configuration
         public bool ContainsKey(ConfigDefinition key) { return m_entries.ContainsKey(key); }
     }
 }
+
+namespace BepInEx
+{
+    public partial class PluginInfo
+    {
+        internal string TypeName;
+    }
+}

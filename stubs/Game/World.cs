@@ -99,7 +99,8 @@ public partial class Game : MonoBehaviour
     public bool m_sleeping;
 
     private void Awake() { instance = this; }
-    private void Start() { SpawnPlayer(Vector3.zero); }
+    // A dedicated server has no player of its own.
+    private void Start() { if (!ZNet.instance.IsDedicated()) { SpawnPlayer(Vector3.zero); } }
 
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
