@@ -5,7 +5,6 @@ using UnityEngine;
 
 public partial class Terminal
 {
-    public delegate object ConsoleEventFailable(ConsoleEventArgs args);
     public delegate List<string> ConsoleOptionsFetcher();
 
     public bool m_commandsInitialized;
@@ -99,7 +98,6 @@ public partial class ZNetPeer
     public bool IsReady() { return m_ready; }
 }
 
-public partial class ZPackage { }
 
 // One RPC end of a connection: Invoke reaches the handlers registered on the other end.
 public partial class ZRpc
@@ -186,21 +184,13 @@ public partial class ItemDrop
 
 public partial class Character
 {
-    public int m_level = 1;
-    public SEMan m_seman = new SEMan();
     public HitData.DamageModifiers m_damageModifiers;
-    public bool m_dead;
 
-    public void SetLevel(int level) { m_level = level; }
-    public SEMan GetSEMan() { return m_seman; }
     public HitData.DamageModifiers GetDamageModifiers() { return m_damageModifiers; }
-    public bool IsDead() { return m_dead; }
 }
 
 public partial class HitData
 {
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
-
     public partial struct DamageModifiers
     {
         public DamageModifier m_fire;
@@ -210,8 +200,7 @@ public partial class HitData
 
 public partial class StatusEffect
 {
-    public int m_nameHash;
-    public HitData.DamageModifier m_fireModifier;
+    public virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers) { }
 }
 
 // The status effects a character has, by name hash.
@@ -223,22 +212,11 @@ public partial class SEMan
     public static readonly int s_statusEffectFreezing = "Freezing".GetStableHashCode();
     public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
 
-    public readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-
-    public bool HaveStatusEffect(int nameHash) { return m_statusEffects.Exists(s => s.m_nameHash == nameHash); }
-
-    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, short source = -1)
-    {
-        StatusEffect se = m_statusEffects.Find(s => s.m_nameHash == nameHash);
-        if (se == null) { se = ScriptableObject.CreateInstance<StatusEffect>(); se.m_nameHash = nameHash; m_statusEffects.Add(se); }
-        return se;
-    }
-
-    public bool RemoveStatusEffect(int nameHash, bool quiet = false) { return m_statusEffects.RemoveAll(s => s.m_nameHash == nameHash) > 0; }
+    public bool HaveStatusEffect(int nameHash) { return m_statusEffects.Exists(s => s.NameHash() == nameHash); }
 
     public void ApplyDamageMods(ref HitData.DamageModifiers mods)
     {
-        foreach (StatusEffect s in m_statusEffects) { if (s.m_fireModifier != HitData.DamageModifier.Normal) { mods.m_fire = s.m_fireModifier; } }
+        foreach (StatusEffect s in m_statusEffects) { s.ModifyDamageMods(ref mods); }
     }
 }
 
@@ -255,8 +233,6 @@ public partial class EnvMan
 public partial class Humanoid
 {
     public VisEquipment m_visEquipment;
-    public ItemDrop.ItemData m_rightItem;
-    public ItemDrop.ItemData m_leftItem;
 
     // The swing itself plays on the animator; the stand-in only reports that it started.
     public bool StartAttack(Character target, bool secondaryAttack) { return true; }
@@ -270,15 +246,13 @@ public partial class VisEquipment
 
 public partial class Player
 {
-    public string m_playerName = "Player";
     public float m_nearFireTimer = 1000f;
     public bool m_inShelter;
     public Ship m_standingOnShip;
     public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
 
-    public string GetPlayerName() { return m_playerName; }
     public bool InShelter() { return m_inShelter; }
-    public Ship GetStandingOnShip() { return m_standingOnShip; }
+    public override Ship GetStandingOnShip() { return m_standingOnShip; }
     public Heightmap.Biome GetCurrentBiome() { return m_currentBiome; }
     public bool InInterior() { return transform.position.y > 3000f; }
 

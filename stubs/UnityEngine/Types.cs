@@ -66,4 +66,5 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine.EventSystems
 {
+    public partial class EventSystem : Behaviour { }
 }
