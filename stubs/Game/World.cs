@@ -99,7 +99,8 @@ public partial class Game : MonoBehaviour
     public bool m_sleeping;
 
     public void Awake() { instance = this; }
-    public void Start() { SpawnPlayer(Vector3.zero); }
+    // A dedicated server has no player of its own.
+    public void Start() { if (!ZNet.instance.IsDedicated()) { SpawnPlayer(Vector3.zero); } }
 
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
@@ -172,6 +173,7 @@ public partial class ObjectDB : MonoBehaviour
         instance = this;
         m_items.AddRange(GameContent.Prefabs.FindAll(p => p.GetComponent<ItemDrop>() != null));
         m_recipes.AddRange(GameContent.Recipes);
+        m_StatusEffects.AddRange(GameContent.StatusEffects);
     }
 
     // The menu's copy of the database is copied into the world's.
