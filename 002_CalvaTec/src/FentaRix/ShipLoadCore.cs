@@ -166,7 +166,7 @@ namespace FentaRix
             internal float Max;
             // Everything measured, for the tooltip. All kilograms.
             internal float Load, Strain, Factor;
-            internal float CargoKg, CarryKg, UpgradeKg, DeckKg, CartKg;
+            internal float CargoKg, CarryKg, UpgradeKg, DeckKg, CartKg, PetKg;
             internal BoxCollider Hull;      // the ship's own deck space
             internal bool HullIsFloat;      // the deck space is the float collider, not a trigger
             internal bool Oars, Ropes;
@@ -282,8 +282,10 @@ namespace FentaRix
 
                 float deckKg = 0f, cartKg = 0f;
                 if (c.DeckItems) ScanDeck(ship, st, out deckKg, out cartKg);
-                st.CargoKg = cargo; st.CarryKg = carries; st.UpgradeKg = upgrades; st.DeckKg = deckKg; st.CartKg = cartKg;
-                st.Load = cargo + carries + upgrades + deckKg + cartKg;
+                // Pets settled on the deck weigh what their ZDO says (zalnenex_pet_kg).
+                float petKg = IxteVel.PetShips.KgOn(ship);
+                st.CargoKg = cargo; st.CarryKg = carries; st.UpgradeKg = upgrades; st.DeckKg = deckKg; st.CartKg = cartKg; st.PetKg = petKg;
+                st.Load = cargo + carries + upgrades + deckKg + cartKg + petKg;
                 st.Crew = crew;
                 st.Oars = oars;
                 // Ropes only count on these two hulls; elsewhere the flag is read but has no

@@ -14,6 +14,9 @@ namespace ObraTec
     /// Otherwise the pool closes the walk. Walks that reach sea level drain.
     /// Walks that reach the length limit end in a small closing pool.
     /// </summary>
+    /// <summary>Why a walk stopped; saved as an int in FlowData.</summary>
+    internal enum FlowEnd { Blocked, WorkCap, Sea, LengthCap, Flat }
+
     internal sealed class FlowStreamPoint
     {
         public int X, Z; public float Y, Dist;
