@@ -1035,6 +1035,7 @@ public partial class Tameable
         return (ZNet.instance.GetTime() - fed).TotalSeconds > m_fedDuration;
     }
 
+    public void Tame() { if (m_character != null) { m_character.m_tamed = true; } }
     public void ResetFeedingTimer() { m_nview?.GetZDO()?.Set(s_lastFed, ZNet.instance.GetTime().Ticks); }
     private void OnConsumedItem(ItemDrop item) { ResetFeedingTimer(); }
 }

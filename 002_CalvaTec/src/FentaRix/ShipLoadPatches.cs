@@ -62,6 +62,8 @@ namespace FentaRix
     {
         private static float s_next;
         private static Ship s_ship; private static bool s_over;
+        // ships_look_only players get no overload notice.
+        internal static bool Suppressed { get { return ObriRen.ShipsLookOnly.HideLoadHud; } }
         private static void Postfix(Player __instance)
         {
             // The throttle is checked before the try, so a throw still waits a second before the
@@ -70,6 +72,7 @@ namespace FentaRix
             s_next = Time.time + 1f;
             try
             {
+                if (Suppressed) return;
                 Ship ship = __instance.GetStandingOnShip();
                 if (ship == null) { s_ship = null; s_over = false; return; }
                 ShipLoadCore.State st = ShipLoadCore.Evaluate(ship);

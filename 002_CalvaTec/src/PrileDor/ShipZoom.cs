@@ -18,6 +18,7 @@ namespace PrileDor
         internal const string Sec = "ship_zoom";
         internal const bool DefaultEnabled = true;
         internal const float DefaultStepPercent = 10f;
+        internal const float DefaultBoostPercent = 50f;
         internal const string DefaultBaseShip = "Karve";
         internal const string DefaultOverrides = "";
 
@@ -39,6 +40,11 @@ namespace PrileDor
         internal static float StepPercent
         {
             get { return Balance.Current != null ? BalanceExtra.Num(Sec, "step_percent", DefaultStepPercent) : DefaultStepPercent; }
+        }
+
+        internal static float BoostPercent
+        {
+            get { return Balance.Current != null ? BalanceExtra.Num(Sec, "boost_percent", DefaultBoostPercent) : DefaultBoostPercent; }
         }
 
         internal static string BaseShip
@@ -267,10 +273,10 @@ namespace PrileDor
         internal static int StepOf(Ship ship) { return StepOf(PrefabName(ship), LengthOf(ship)); }
 
         /// <summary>
-        /// Example: step -2 at 10 % gives 0.8. The 0.1 floor keeps a large negative step or a large
-        /// step_percent from giving zero or a negative limit.
+        /// Example: step -2 at 10 % gives 0.8, and boost_percent 50 makes it 1.2. The 0.1 floor keeps a
+        /// large negative step or a large step_percent from giving zero or a negative limit.
         /// </summary>
-        internal static float Factor(int step) { return Mathf.Max(0.1f, 1f + step * StepPercent / 100f); }
+        internal static float Factor(int step) { return Mathf.Max(0.1f, 1f + step * StepPercent / 100f) * Mathf.Max(0f, 1f + BoostPercent / 100f); }
 
         // A shrunk limit never goes below the land distance (or the vanilla limit, if smaller).
         internal static float Scaled(float max, float foot, float factor)
