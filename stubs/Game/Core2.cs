@@ -164,7 +164,7 @@ public partial class PieceTable
     public List<List<Piece>> m_availablePiecesByCategory = new List<List<Piece>>();
 
     // The pieces the player may build now (here every piece of the table), also by category.
-    public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)
+    public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnknown, bool noPlacementCost)
     {
         m_availablePieces.Clear();
         m_availablePiecesByCategory = new List<List<Piece>>();
