@@ -12,33 +12,8 @@ namespace GarnoTia
     }
 }
 
-namespace PrireTo
-{
-    internal static class PieceRegistry
-    {
-        internal static bool AddPrefab(ZNetScene scene, GameObject go, string family)
-        {
-            if (!scene.m_prefabs.Contains(go)) { scene.m_prefabs.Add(go); }
-            scene.m_namedPrefabs[go.name.GetStableHashCode()] = go;
-            return true;
-        }
-
-        internal static GameObject Fallback(ZNetScene scene, GameObject template, string name, string family, string why) { return null; }
-    }
-
-    internal static class SafetyNet
-    {
-        internal static void Run(string guid, ObjectDB db, Action body) { body(); }
-    }
-}
-
 namespace CalvaTec
 {
-    internal static class SeasonExempt
-    {
-        internal static bool ProfileExempt { get { return false; } }
-    }
-
     internal static class WarStars
     {
         internal static bool TryApply(TalsaVan.StarCfg c, SpawnSystem.SpawnData d, Vector3 pos, ref TalsaVan.StarCtx.Saved state) { return false; }
