@@ -1,8 +1,13 @@
-// Stand-in for the BalrondShipyard mod's ship extension manager: it lights a ship's lamps at the mod's own intensity.
+// Stand-in for the BalrondShipyard mod: the plugin, and its ship extension manager, which lights a ship's lamps
+// at the mod's own intensity.
+using BepInEx;
 using UnityEngine;
 
 namespace BalrondShipyard
 {
+    [BepInPlugin("balrond.astafaraios.BalrondShipyard", "BalrondShipyard", "1.0.0")]
+    public class BalrondShipyardPlugin : BaseUnityPlugin { }
+
     public class ShipExtensionManager : MonoBehaviour
     {
         public float m_lightIntensity = 3f;
