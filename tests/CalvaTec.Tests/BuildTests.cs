@@ -1,0 +1,308 @@
+using System;
+using System.IO;
+using System.Linq;
+using AlroVel;
+using HarmonyLib;
+using PrireTo;
+using TalriRo;
+using UnityEngine;
+using Xunit;
+
+namespace CalvaTec.Tests
+{
+    // Piece Balance (started by the host) and the rules of the fire, piece and star code.
+    [Collection("world")]
+    public class BuildTests
+    {
+        private static GameObject Prefab(string name) { return ZNetScene.instance.GetPrefab(name); }
+
+        // The world's scene wakes again, as when a world loads, so the profile's apply runs on the prefabs.
+        private static void Rescan(string balance)
+        {
+            if (balance != null) { Balance.UseServer(balance); } else { Balance.ResetToLocal(); }
+            ZNetScene keep = ZNetScene.instance;
+            var go = new GameObject("rescan");
+            go.AddComponent<ZNetScene>();
+            UnityEngine.Object.DestroyImmediate(go);
+            ZNetScene.instance = keep;
+        }
+
+        private static void WithBalance(string balance, Action body)
+        {
+            try { Rescan(balance); body(); }
+            finally { Rescan(null); }
+        }
+
+        [Fact]
+        public void PieceBalanceStartsHookedAndAppliesTheProfileFile()
+        {
+            string root = HostRun.NewRoot();
+            File.WriteAllText(Path.Combine(root, "config", "QuanoVel.balance.txt"), "[health]\nwoodwall = 1000\n[cost]\nwoodwall = Wood 3\n");
+            string log = HostRun.Run(root);
+            Assert.Contains("Piece Balance: 11 patch classes, 15 hooks attached, 0 patched nothing", log);
+            Assert.Contains("1/1 health, 1/1 costs", log);
+        }
+
+        // Health and costs go onto the prefab; the next profile undoes them first; ObjectDB's wake puts costs back.
+        [Fact]
+        public void HealthAndCostsApplyUndoAndAreReasserted()
+        {
+            WearNTear wall = Prefab("woodwall").GetComponent<WearNTear>();
+            Piece piece = wall.GetComponent<Piece>();
+            WithBalance("[health]\nwoodwall = 1000\n[cost]\nwoodwall = Wood 3, Stone 2\n", () =>
+            {
+                Assert.Equal(1000f, wall.m_health);
+                Assert.Equal(new[] { "Wood:3", "Stone:2" }, piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
+                piece.m_resources = new Piece.Requirement[0];
+                var db = new GameObject("db2");
+                db.AddComponent<ObjectDB>();
+                UnityEngine.Object.DestroyImmediate(db);
+                Assert.Equal(2, piece.m_resources.Length);
+            });
+            Assert.Equal(400f, wall.m_health);
+            Assert.Equal("Wood:1", string.Join(",", piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount)));
+        }
+
+        // Stored health above the maximum is lowered when the piece wakes; below it is kept.
+        [Fact]
+        public void StoredHealthIsClampedToTheMaximum()
+        {
+            foreach (float stored in new[] { 1200f, 50f })
+            {
+                var go = new GameObject("clamp");
+                ZNetView nv = go.AddComponent<ZNetView>();
+                nv.GetZDO().Set(ZDOVars.s_health, stored);
+                go.AddComponent<WearNTear>();
+                Assert.Equal(Math.Min(stored, 100f), nv.GetZDO().GetFloat(ZDOVars.s_health));
+                UnityEngine.Object.DestroyImmediate(go);
+            }
+        }
+
+        // A listed piece is off the build menu; a locked one is refused and unlearned until its key is set.
+        [Fact]
+        public void HiddenAndLockedPiecesLeaveTheMenu()
+        {
+            Player p = Player.m_localPlayer;
+            PieceTable keepTable = p.m_buildPieces;
+            var table = new GameObject("hammer table").AddComponent<PieceTable>();
+            table.m_pieces.Add(Prefab("woodwall"));
+            table.m_pieces.Add(Prefab("fire_pit"));
+            p.m_buildPieces = table;
+            Piece wall = Prefab("woodwall").GetComponent<Piece>();
+            try
+            {
+                WithBalance("[hidden_pieces]\nfire_pit\n[unlock_after]\nwoodwall = defeated_gdking\n", () =>
+                {
+                    p.m_knownRecipes.Clear();
+                    p.UpdateKnownRecipesList();
+                    Assert.DoesNotContain(wall.m_name, p.m_knownRecipes);
+                    p.UpdateAvailablePiecesList();
+                    Assert.Empty(table.m_availablePieces);
+                    Assert.False(p.TryPlacePiece(wall));
+                    Assert.Contains("Unlocks after The Elder is defeated", MessageHud.instance.m_shown.Concat(p.m_messages));
+
+                    ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                    Assert.Contains(wall.m_name, p.m_knownRecipes);
+                    Assert.Equal(new[] { "woodwall" }, table.m_availablePieces.Select(x => x.name));
+                    Assert.True(p.TryPlacePiece(wall));
+                });
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+                foreach (GameObject placed in p.m_placed) { UnityEngine.Object.DestroyImmediate(placed); }
+                p.m_placed.Clear();
+                p.m_buildPieces = keepTable;
+                UnityEngine.Object.DestroyImmediate(table.gameObject);
+            }
+        }
+
+        // Ships may be placed on land: the needs-water read is replaced once; other water pieces still need water.
+        [Fact]
+        public void ShipPiecesMayStandOnLand()
+        {
+            Assert.Equal(1, ShipsOnLand.Inserted);
+            Assert.Contains("Karve", ShipsOnLand.Names);
+            Player p = Player.m_localPlayer;
+            var raft = UnityEngine.Object.Instantiate(Prefab("woodwall"));
+            raft.GetComponent<Piece>().m_waterPiece = true;
+            try
+            {
+                foreach (GameObject ghost in new[] { UnityEngine.Object.Instantiate(Prefab("Karve")), raft })
+                {
+                    ghost.transform.position = new Vector3(0f, 40f, 0f);
+                    p.m_placementGhost = ghost;
+                    p.UpdatePlacementGhost(false);
+                    Assert.Equal(ghost == raft ? Player.PlacementStatus.NeedsWater : Player.PlacementStatus.Valid, p.m_placementStatus);
+                    UnityEngine.Object.DestroyImmediate(ghost);
+                }
+            }
+            finally { p.m_placementGhost = null; }
+        }
+
+        // Shipyard lamps are capped, and in warm mode their heat becomes cosy warmth; the Holk keeps its heat.
+        [Fact]
+        public void ShipLampsAreCappedAndWarm()
+        {
+            Type manager = AccessTools.TypeByName("BalrondShipyard.ShipExtensionManager");
+            foreach (string ship in new[] { "VikingShip", "Holk" })
+            {
+                var go = new GameObject(ship);
+                var light = go.AddComponent<Light>();
+                var heat = go.AddComponent<EffectArea>();
+                heat.m_type = EffectArea.Type.Heat | EffectArea.Type.Fire;
+                var m = go.AddComponent(manager);
+                manager.GetMethod("ApplyLights").Invoke(m, null);
+                Assert.Equal(Balance.Current.ShipLightMax, light.intensity);
+                Assert.Equal(ship == "Holk" ? EffectArea.Type.Heat | EffectArea.Type.Fire : EffectArea.Type.Fire | EffectArea.Type.WarmCozyArea, heat.m_type);
+                UnityEngine.Object.DestroyImmediate(go);
+            }
+        }
+
+        // A listed fireplace near the player drops every fourth puff at smoke_mult 0.75; others keep all.
+        [Fact]
+        public void FireSmokeIsThinnedNearThePlayer()
+        {
+            var near = UnityEngine.Object.Instantiate(Prefab("fire_pit"), Player.m_localPlayer.transform.position, Quaternion.identity);
+            var far = UnityEngine.Object.Instantiate(Prefab("fire_pit"), new Vector3(500f, 0f, 0f), Quaternion.identity);
+            try
+            {
+                StubEngine.Run(20f);
+                SmokeSkip.Counts(near.GetComponent<SmokeSpawner>(), out int real, out int dropped);
+                Assert.InRange(dropped / (float)(real + dropped), 0.2f, 0.3f);
+                SmokeSkip.Counts(far.GetComponent<SmokeSpawner>(), out real, out dropped);
+                Assert.Equal(0, dropped);
+                Assert.True(far.GetComponent<SmokeSpawner>().m_puffs > near.GetComponent<SmokeSpawner>().m_puffs);
+            }
+            finally { UnityEngine.Object.DestroyImmediate(near); UnityEngine.Object.DestroyImmediate(far); }
+        }
+
+        // The chain budget: nothing before the Elder, first tier after it, more per boss, capped.
+        [Fact]
+        public void FireBudgetFollowsBossKills()
+        {
+            string[] keys = { "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking", "defeated_queen", "defeated_fader", "defeated_frozenking_p3" };
+            try
+            {
+                EFCfg.ForceRefresh();
+                Assert.Equal(0, EF.BudgetNow());
+                ZoneSystem.instance.SetGlobalKey("defeated_bonemass");
+                Assert.Equal(0, EF.BudgetNow());
+                ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                Assert.Equal(EFCfg.FirstTier + EFCfg.PerBoss, EF.BudgetNow());
+                foreach (string k in keys) { ZoneSystem.instance.SetGlobalKey(k); }
+                Assert.Equal(EFCfg.MaxBudget, EF.BudgetNow());
+            }
+            finally { foreach (string k in keys) { ZoneSystem.instance.RemoveGlobalKey(k); } }
+        }
+
+        // Direct ignition refuses what is not a dry, burnable piece above the sea, and counts the wet refusals.
+        [Fact]
+        public void IgnitionIsRefusedForWetUnburnableAndSunkPieces()
+        {
+            var wall = UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(0f, 40f, 10f), Quaternion.identity);
+            var col = wall.AddComponent<BoxCollider>();
+            var rock = new GameObject("rock").AddComponent<BoxCollider>();
+            var enemy = UnityEngine.Object.Instantiate(Prefab("Greydwarf"));
+            Character owner = enemy.GetComponent<Character>();
+            try
+            {
+                Assert.False(DirectFire.TryIgnite(null, owner, null, rock, new Vector3(0f, 40f, 0f)));
+                Assert.Equal("hit rock: not a burnable piece", DirectFire.LastWhy);
+                Assert.False(DirectFire.TryIgnite(null, owner, null, col, new Vector3(0f, 20f, 10f)));
+                Assert.Equal("below sea level / under water", DirectFire.LastWhy);
+                int wet = DirectFire.WetRefused;
+                DirectFire.TestWet = 1;
+                Assert.False(DirectFire.TryIgnite(null, owner, null, col, wall.transform.position));
+                Assert.Equal("wet (rain stops it)", DirectFire.LastWhy);
+                Assert.Equal(wet + 1, DirectFire.WetRefused);
+                DirectFire.TestWet = 0;
+                Assert.False(DirectFire.TryIgnite(null, owner, null, col, wall.transform.position));
+                Assert.StartsWith("no chain", DirectFire.LastWhy);
+
+                // After the Elder the server books the piece and the fire appears on it.
+                ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                EF.RegisterRpc();
+                StubEngine.Run(0.1f);
+                Assert.True(DirectFire.TryIgnite(null, owner, null, col, wall.transform.position));
+                Assert.Equal("request sent", DirectFire.LastWhy);
+                string id = EF.IdStr(wall.GetComponent<ZNetView>().GetZDO().m_uid);
+                Fire fire = Fire.s_fires.Single(f => f.GetComponent<ZNetView>().GetZDO().GetString(EF.K_PIECE, "") == id);
+                Assert.NotEqual("", fire.GetComponent<ZNetView>().GetZDO().GetString(EF.K_CHAIN, ""));
+                UnityEngine.Object.DestroyImmediate(fire.gameObject);
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+                DirectFire.TestWet = -1;
+                UnityEngine.Object.DestroyImmediate(wall);
+                UnityEngine.Object.DestroyImmediate(rock.gameObject);
+                UnityEngine.Object.DestroyImmediate(enemy);
+            }
+        }
+
+        // Any enemy's fire follows the rule unless excluded; players, tamed and excluded creatures never light.
+        [Fact]
+        public void AnyEnemyFireSkipsPlayersTamedAndExcluded()
+        {
+            var enemy = UnityEngine.Object.Instantiate(Prefab("Greydwarf"));
+            Character c = enemy.GetComponent<Character>();
+            try
+            {
+                FireAllCfg.ForceRefresh();
+                Assert.True(FireAll.IsFireEnemy(c));
+                Assert.False(FireAll.IsFireEnemy(Player.m_localPlayer));
+                FireAllCfg.Exclude.Add("Greydwarf");
+                Assert.False(FireAll.IsFireEnemy(c));
+                FireAllCfg.Exclude.Clear();
+                FireAllCfg.AllFireEnemies = false;
+                Assert.False(FireAll.IsFireEnemy(c));
+                c.SetTamed(true);
+                FireAllCfg.AllFireEnemies = true;
+                Assert.False(FireAll.IsFireEnemy(c));
+            }
+            finally { FireAllCfg.ForceRefresh(); UnityEngine.Object.DestroyImmediate(enemy); }
+        }
+
+        // Spawn stars: boss share from the home biome's boss on, plus the distance share, never above max_chance.
+        [Fact]
+        public void LevelChanceGrowsWithBossesAndDistance()
+        {
+            string[] keys = { "defeated_gdking", "defeated_bonemass", "defeated_dragon" };
+            try
+            {
+                TalsaVan.StarCore.Invalidate();
+                TalsaVan.StarCfg cfg = TalsaVan.StarCore.Cfg();
+                TalsaVan.StarInfo info = TalsaVan.StarCore.Info(Prefab("Greydwarf"));
+                Vector3 far = new Vector3(5000f, 0f, 0f);
+                Assert.Equal(TalsaVan.StarCore.DistancePart(cfg, far), TalsaVan.StarCore.Bonus(cfg, info, far), 3);
+                foreach (string k in keys) { ZoneSystem.instance.SetGlobalKey(k); }
+                float bonus = TalsaVan.StarCore.Bonus(cfg, info, far);
+                Assert.Equal(3 * cfg.BossStep + TalsaVan.StarCore.DistancePart(cfg, far), bonus, 3);
+                Assert.Equal(10f + bonus, TalsaVan.StarCore.Combine(cfg, 10f, bonus), 3);
+                Assert.Equal(cfg.MaxChance, TalsaVan.StarCore.Combine(cfg, 10f, 1000f), 3);
+                Assert.True(TalsaVan.StarCore.MaxLevel(info, 1) >= info.Cap + 1);
+            }
+            finally { foreach (string k in keys) { ZoneSystem.instance.RemoveGlobalKey(k); } }
+        }
+
+        // The generated sets: 15 longhouse geometries (each with a table row), 11 arch pieces whose beams
+        // run joint to joint of the profile, and 90 octagon roof pieces.
+        [Fact]
+        public void PieceGeometriesCoverTheirTables()
+        {
+            Assert.Equal(15, BralaRen.LhGeoBuild.All().Count);
+            Assert.True(BralaRen.LhTable.IsLonghouse("zalnenex_darkwood_wall_half_h"));
+            var arch = VelreVan.ArchGeoBuild.All();
+            Assert.Equal(11, arch.Count);
+            foreach (VelreVan.ArchGeo g in arch.Where(a => a.Kind == "beam"))
+            {
+                Vector3 run = g.Snaps[1] - g.Snaps[0];
+                Assert.Equal(g.Run, run.x, 3);
+                Assert.Equal(g.Rise, run.y, 3);
+            }
+            Assert.All(arch.Where(a => a.Kind != "beam" && a.Kind != "pole"), g => Assert.True(g.Look.Triangles > 0 && g.Hulls.Count == 1));
+            Assert.Equal(90, DalriLix.RoofSet.All().Count);
+        }
+    }
+}
