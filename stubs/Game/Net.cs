@@ -15,7 +15,8 @@ public partial class ZNetView : MonoBehaviour
 
     private void Awake()
     {
-        m_zdo = new ZDO { m_prefab = Utils.GetPrefabName(gameObject.name).GetStableHashCode() };
+        if (m_forceDisableInit) { return; }
+        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject.name).GetStableHashCode());
     }
 
     public ZDO GetZDO() { return m_zdo; }

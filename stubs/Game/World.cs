@@ -143,7 +143,7 @@ public partial class Player : Humanoid
     public bool m_inBed;
 
     private void Awake() { s_players.Add(this); }
-    private void OnDestroy() { s_players.Remove(this); }
+    public void OnDestroy() { s_players.Remove(this); }
     public bool InBed() { return m_inBed; }
     public void OnSpawned() { }
 }

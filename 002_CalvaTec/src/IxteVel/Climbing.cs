@@ -76,8 +76,8 @@ namespace IxteVel
 			if (!(Time.unscaledTime < s_next))
 			{
 				s_next = Time.unscaledTime + 3f;
-				s_enabled = BalanceExtra.Flag("climbing", "enabled", def: true);
-				s_push = BalanceExtra.Flag("climbing", "push", def: true);
+				s_enabled = BalanceExtra.Flag("climbing", "enabled", fallback: true);
+				s_push = BalanceExtra.Flag("climbing", "push", fallback: true);
 				s_speed = Mathf.Clamp(BalanceExtra.Num("climbing", "push_speed", 2f), 0.5f, 5f);
 				s_maxTime = Mathf.Clamp(BalanceExtra.Num("climbing", "push_max_time", 1.5f), 0.2f, 5f);
 				s_riseMult = Mathf.Clamp(BalanceExtra.Num("climbing", "max_rise_mult", 2f), 1f, 6f);
@@ -134,7 +134,7 @@ namespace IxteVel
 				AgentLine = "m_agentSettings not found - step heights unchanged";
 				return;
 			}
-			bool enabled = BalanceExtra.Flag("climbing", "enabled", def: true);
+			bool enabled = BalanceExtra.Flag("climbing", "enabled", fallback: true);
 			float stepMult = Mathf.Clamp(BalanceExtra.Num("climbing", "step_mult", 2f), 1f, 4f);
 			string line = "";
 			foreach (object item in settings)

@@ -898,15 +898,15 @@ namespace TelveTra
                     string lookDetail = "";
                     switch (drink.Look)
                     {
-                        case DrinkLook.Fire:
+                        case DrinkLook.Spritz:
                             lookOn = DrunkLook.GlowSpawns > 0;
                             lookDetail = DrunkLook.GlowSpawns + " glow sets, " + DrunkLook.FireBurps + " fire burps so far";
                             break;
-                        case DrinkLook.Ghost:
+                        case DrinkLook.Wraith:
                             lookOn = DrunkLook.OverlayCount > 0 || DrunkLook.OverlayFrames > 0;
                             lookDetail = DrunkLook.OverlayCount + " renderers shimmering (" + DrunkLook.GhostNote + "), " + DrunkLook.Whispers + " whispers so far";
                             break;
-                        case DrinkLook.Forest:
+                        case DrinkLook.Grog:
                             lookOn = DrunkLook.VignetteFrames > 0 && DrunkLook.LeafPuffs > 0;
                             lookDetail = "vignette frames " + DrunkLook.VignetteFrames + " (" + DrunkLook.VignetteModel.Note + "), "
                                 + DrunkLook.LeafPuffs + " leaf puffs, " + DrunkLook.Grunts + " grunts so far";
@@ -949,15 +949,15 @@ namespace TelveTra
                     bool repeats = false;
                     switch (drink.Look)
                     {
-                        case DrinkLook.Fire:
+                        case DrinkLook.Spritz:
                             // Minimum counts each look must reach over the whole 120 s to count as
                             // repeating.
                             repeats = DrunkLook.FireBurps >= 4 && DrunkLook.GlowSpawns >= 12;
                             break;
-                        case DrinkLook.Ghost:
+                        case DrinkLook.Wraith:
                             repeats = DrunkLook.Whispers >= 6;
                             break;
-                        case DrinkLook.Forest:
+                        case DrinkLook.Grog:
                             repeats = DrunkLook.LeafPuffs >= 40 && DrunkLook.Grunts >= 3;
                             break;
                         case DrinkLook.Moonshine:
