@@ -102,6 +102,16 @@ public static class GameContent
                 m_amountPerLevel = r.Length > 2 ? int.Parse(r[2], CultureInfo.InvariantCulture) : 0,
             }).ToArray();
         }
+        if (t == typeof(List<Fermenter.ItemConversion>))
+        {
+            // From:To:produced, ...
+            return value.Split(',').Select(c => c.Split(':')).Select(c => new Fermenter.ItemConversion
+            {
+                m_from = Find(c[0]).GetComponent<ItemDrop>(),
+                m_to = Find(c[1]).GetComponent<ItemDrop>(),
+                m_producedItems = int.Parse(c[2], CultureInfo.InvariantCulture),
+            }).ToList();
+        }
         return System.Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
     }
 

@@ -488,8 +488,8 @@ public partial class GameCamera
 public partial class CameraEffects
 {
     public static CameraEffects instance;
-    public MonoBehaviour m_postProcessing;
-    private void Awake() { instance = this; }
+    public UnityEngine.PostProcessing.PostProcessingBehaviour m_postProcessing;
+    private void Awake() { instance = this; m_postProcessing = gameObject.AddComponent<UnityEngine.PostProcessing.PostProcessingBehaviour>(); }
     private void LateUpdate() { }
 }
 
@@ -828,7 +828,7 @@ public partial class Character
 
     private void OnEnable() { if (!s_characters.Contains(this)) { s_characters.Add(this); } m_nview = GetComponent<ZNetView>(); }
     private void OnDisable() { s_characters.Remove(this); }
-    private void FixedUpdate() { CustomFixedUpdate(Time.fixedDeltaTime); }
+    private void FixedUpdate() { CustomFixedUpdate(Time.deltaTime); }
 
     public virtual void CustomFixedUpdate(float dt) { GetSEMan().Update(dt); }
 
@@ -1058,7 +1058,7 @@ public partial class BaseAI
     public bool m_lastFindPathResult;
     public Character m_character;
 
-    private void FixedUpdate() { UpdateAI(Time.fixedDeltaTime); }
+    private void FixedUpdate() { UpdateAI(Time.deltaTime); }
     public virtual bool UpdateAI(float dt) { return true; }
     public void StopMoving() { m_path.Clear(); Character c = GetComponent<Character>(); if (c != null) { c.m_moveDir = Vector3.zero; } }
 }
@@ -1109,7 +1109,7 @@ public partial class Ship
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); m_body = GetComponent<Rigidbody>(); s_currentShips.Add(this); }
     private void OnDisable() { s_currentShips.Remove(this); }
-    private void FixedUpdate() { CustomFixedUpdate(Time.fixedDeltaTime); }
+    private void FixedUpdate() { CustomFixedUpdate(Time.deltaTime); }
 
     public bool IsOwner() { return m_nview != null && m_nview.IsOwner(); }
     public Speed GetSpeedSetting() { return m_speed; }

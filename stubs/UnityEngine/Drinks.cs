@@ -346,3 +346,32 @@ namespace UnityEngine.AI
         public float agentHeight { get; set; }
     }
 }
+
+namespace UnityEngine.PostProcessing
+{
+    // Stand-in for the camera's post-processing stack: a profile of models, each switched on or off with its settings.
+    public partial class PostProcessingBehaviour : MonoBehaviour
+    {
+        public PostProcessingProfile profile = new PostProcessingProfile();
+    }
+
+    public partial class PostProcessingProfile
+    {
+        public VignetteModel vignette = new VignetteModel();
+        public DepthOfFieldModel depthOfField = new DepthOfFieldModel();
+    }
+
+    public partial class VignetteModel
+    {
+        public struct Settings { public Color color; public float intensity, smoothness; }
+        public bool enabled { get; set; }
+        public Settings settings { get; set; }
+    }
+
+    public partial class DepthOfFieldModel
+    {
+        public struct Settings { public float focusDistance, aperture, focalLength; }
+        public bool enabled { get; set; }
+        public Settings settings { get; set; } = new Settings { focusDistance = 10f, aperture = 5.6f, focalLength = 50f };
+    }
+}

@@ -398,6 +398,7 @@ m_hooks = new PrireTo.HookReport(Logger, NAME);
             Safe(harmony, typeof(GarnoTia.Container_Load_VanillaCargo));
             Safe(harmony, typeof(GarnoTia.Shipyard_ManagerStats_VanillaShips));
             Safe(harmony, typeof(GarnoTia.Shipyard_RamDamage_VanillaShips));
+            Safe(harmony, typeof(GarnoTia.Shipyard_RuntimeCompatibility_VanillaShips));
             Safe(harmony, typeof(GarnoTia.RandEventSystem_Awake_VanillaRaids));
             Safe(harmony, typeof(GarnoTia.RandEventSystem_Start_VanillaRaidsProof));
             Safe(harmony, typeof(GarnoTia.RandEventSystem_GetPossible_VanillaRaids));

@@ -594,6 +594,8 @@ namespace GarnoTia
         private static void Postfix(ref List<KeyValuePair<RandomEvent, Vector3>> __result)
         {
             RaidGuard.FilterPossible(ref __result);
+            // Recently run raid types leave the roll too.
+            RaidNoRepeat.Filter(ref __result);
         }
     }
 

@@ -258,6 +258,23 @@ namespace GarnoTia
                 if (nv != null && nv.IsValid()) { nv.ClaimOwnership(); ZNetScene.instance.Destroy(c.gameObject); }
             }
         }
+    }
 
+    // A raid that starts is recorded, so the next rolls leave its type out (RaidNoRepeat.Filter,
+    // joined to the roll in RandEventSystem_GetPossible_VanillaRaids).
+    [HarmonyPatch(typeof(RandEventSystem), "SetRandomEvent", new Type[] { typeof(RandomEvent), typeof(Vector3) })]
+    internal static class RandEventSystem_SetRandomEvent_NoRepeat
+    {
+        private static bool Prepare()
+        {
+            return AccessTools.Method(typeof(RandEventSystem), "SetRandomEvent", new Type[] { typeof(RandomEvent), typeof(Vector3) }) != null;
+        }
+
+        // A raid blocked by a prefix never started, so it is not recorded.
+        private static void Postfix(RandomEvent ev, bool __runOriginal)
+        {
+            try { if (__runOriginal && ev != null) { RaidNoRepeat.Started(ev.m_name); } }
+            catch (Exception e) { PrireTo.Quiet.Once("Raid no-repeat: SetRandomEvent", e); }
+        }
     }
 }
