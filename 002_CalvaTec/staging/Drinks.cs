@@ -64,14 +64,6 @@ namespace SelvaVo
     }
 }
 
-namespace PrireTo
-{
-    internal static class SafetyNet
-    {
-        internal static void Run(string guid, ObjectDB db, Action body) { body(); }
-    }
-}
-
 namespace CalvaTec
 {
     internal static class SeasonsLookOnly

@@ -74,8 +74,11 @@ public static class GameContent
         if (target is GameObject go) { obj = go.GetComponent(ComponentType(path[0])); i = 1; }
         for (; i < path.Length; i++)
         {
-            FieldInfo f = obj.GetType().GetField(path[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                ?? throw new InvalidDataException("content.txt: no field " + assign);
+            FieldInfo f = obj.GetType().GetField(path[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            // The engine's components keep their values in properties.
+            PropertyInfo pr = f == null && i == path.Length - 1 ? obj.GetType().GetProperty(path[i]) : null;
+            if (pr != null) { pr.SetValue(obj, Convert(value, pr.PropertyType)); break; }
+            if (f == null) { throw new InvalidDataException("content.txt: no field " + assign); }
             if (i == path.Length - 1) { f.SetValue(obj, Convert(value, f.FieldType)); break; }
             object next = f.GetValue(obj);
             if (next == null) { next = Activator.CreateInstance(f.FieldType, true); f.SetValue(obj, next); }

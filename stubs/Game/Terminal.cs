@@ -5,6 +5,7 @@ using UnityEngine;
 public partial class Terminal : MonoBehaviour
 {
     public delegate void ConsoleEvent(ConsoleEventArgs args);
+    public delegate object ConsoleEventFailable(ConsoleEventArgs args);
 
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
 
@@ -48,5 +49,5 @@ public partial class Terminal : MonoBehaviour
 public partial class Console : Terminal
 {
     public static Console instance;
-    private void Awake() { instance = this; }
+    public void Awake() { instance = this; }
 }
