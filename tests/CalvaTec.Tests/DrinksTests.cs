@@ -1,0 +1,238 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GarnoTia;
+using IxteVel;
+using ObriRen;
+using TelveTra;
+using UnityEngine;
+using Xunit;
+
+namespace CalvaTec.Tests
+{
+    [Collection("world")]
+    public class DrinksTests
+    {
+        // One frame of the world, then the drunk hooks as the game camera and the player run them.
+        private static void Frame(float dt)
+        {
+            StubEngine.Frame(dt);
+            DrunkLook.CameraTick(GameCamera.instance);
+            DrunkLook.DofTick(CameraEffects.instance);
+            DrunkLook.AfterVanillaHeat(Player.m_localPlayer);
+        }
+
+        private static bool Drink(Player p, string item)
+        {
+            ItemDrop.ItemData d = p.GetInventory().AddItem(item, 1, 1, 0, 0L, "", false, false);
+            return d != null && p.ConsumeItem(p.GetInventory(), d, false);
+        }
+
+        // Odin's Kingdom's ale (another mod's item) stands in the database while the test runs; a long ttl gives many sounds.
+        [Fact]
+        public void KingdomAleSoundsEverySixToFifteenSecondsNeverFourAlikeAndPukesOnceAtTheEnd()
+        {
+            var holder = new GameObject("odin");
+            holder.SetActive(false);
+            GameObject ale = new GameObject("GB_Kingdom_Ale");
+            ale.transform.SetParent(holder.transform, false);
+            var se = ScriptableObject.CreateInstance<StatusEffect>();
+            se.name = "SE_Kingdom_Ale";
+            se.m_ttl = 600f;
+            se.m_category = FunDrinks.Category;
+            ItemDrop drop = ale.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "Kingdom Ale";
+            drop.m_itemData.m_shared.m_consumeStatusEffect = se;
+            ObjectDB.instance.m_items.Add(ale);
+            Player p = Player.m_localPlayer;
+            try
+            {
+                DrunkLook.SetAleTestOverride(0);
+                Assert.Equal(0, DrunkLook.AleHash());
+                DrunkLook.SetAleTestOverride(1);
+                DrunkLook.ResetCounters();
+                Assert.True(Drink(p, "GB_Kingdom_Ale"));
+                Assert.Equal(DrinkLook.Ale, DrunkLook.Active);
+
+                var sounds = new List<KeyValuePair<float, bool>>();
+                float start = Time.time;
+                int seen = 0;
+                bool heatSeen = false;
+                while (p.GetSEMan().HaveStatusEffect(se.NameHash()) && Time.time - start < 620f)
+                {
+                    Frame(0.1f);
+                    heatSeen |= DrunkLook.HeatScreenValue(out bool on) > 0f && on;
+                    if (DrunkLook.Burps + DrunkLook.Hiccups > seen)
+                    {
+                        seen++;
+                        sounds.Add(new KeyValuePair<float, bool>(Time.time - start, DrunkLook.Hiccups > sounds.Count(s => s.Value)));
+                    }
+                }
+                Frame(0.1f);
+                Assert.True(DrunkLook.SwayFrames > 0 && DrunkLook.BlurFrames > 0 && heatSeen && DrunkLook.DofSaved == false);
+                Assert.InRange(sounds.Count, 600 / 15, 600 / 6);
+                float last = 0f;
+                int run = 0;
+                for (int i = 0; i < sounds.Count; i++)
+                {
+                    Assert.InRange(sounds[i].Key - last, 6f - 0.01f, 15f + 0.2f);
+                    last = sounds[i].Key;
+                    run = i > 0 && sounds[i].Value == sounds[i - 1].Value ? run + 1 : 1;
+                    Assert.True(run <= 3, "four of a kind in a row at " + i);
+                }
+                Assert.Contains(sounds, s => s.Value);
+                Assert.Contains(sounds, s => !s.Value);
+
+                // The end: every look given back and exactly one puke, which stays one.
+                Assert.Equal(DrinkLook.None, DrunkLook.Active);
+                Assert.Equal(1, DrunkLook.Pukes);
+                Assert.True(DrunkLook.LastRoll == 0f && !DrunkLook.HeatTouched && !DrunkLook.PostSaved);
+                Assert.False(GameCamera.instance.m_heatDistortImageEffect.enabled);
+                for (int i = 0; i < 30; i++) { Frame(0.1f); }
+                Assert.Equal(1, DrunkLook.Pukes);
+            }
+            finally
+            {
+                DrunkLook.SetAleTestOverride(-1);
+                ObjectDB.instance.m_items.Remove(ale);
+                UnityEngine.Object.Destroy(holder);
+            }
+        }
+
+        // The fun drinks are made from the meads, brewed at the Mead ketill and fermented in the Fermenter;
+        // Moonshine's look tints the view and leaves footprints, with no light and no harm, and is given back.
+        [Fact]
+        public void FunDrinksRegisterAndMoonshineLooksThenRestores()
+        {
+            FunDrinks.SetTestOverride(1);
+            Player p = Player.m_localPlayer;
+            try
+            {
+                FunDrinks.Apply(ObjectDB.instance);
+                foreach (DrinkDef d in FunDrinks.Drinks)
+                {
+                    Assert.NotNull(ObjectDB.instance.GetItemPrefab(d.BaseName));
+                    Assert.Equal(0f, ObjectDB.instance.GetItemPrefab(d.DrinkName).GetComponent<ItemDrop>().m_itemData.m_shared.m_food);
+                    StatusEffect dse = ObjectDB.instance.GetStatusEffect(d.Se.NameHash());
+                    Assert.True(dse.m_ttl == 120f && dse.m_category == "zalnenex_drunk");
+                    Assert.True(d.Recipe.m_enabled && d.Recipe.m_craftingStation.m_name == "$piece_MeadCauldron");
+                }
+                Fermenter fer = ZNetScene.instance.GetPrefab("fermenter").GetComponent<Fermenter>();
+                Assert.Equal(5, fer.m_conversion.Count);
+                Assert.All(fer.m_conversion, c => Assert.Equal(6, c.m_producedItems));
+                Assert.Contains("GB_Kingdom_Ale_Keg not found", FunDrinks.KegNote);
+
+                bool vignetteWas = CameraEffects.instance.m_postProcessing.profile.vignette.enabled;
+                DrunkLook.ResetCounters();
+                Assert.True(Drink(p, "ZalneNex_Moonshine"));
+                Vector3 from = p.transform.position;
+                for (int i = 0; i < 100; i++)
+                {
+                    p.transform.position = from + Vector3.forward * (i * 0.05f);
+                    Frame(0.1f);
+                }
+                Assert.Equal(DrinkLook.Moonshine, DrunkLook.Active);
+                Assert.True(DrunkLook.VignetteFrames > 0 && CameraEffects.instance.m_postProcessing.profile.vignette.enabled);
+                Assert.True(DrunkLook.Footprints >= 4 && DrunkLook.LiveCount > 0);
+                Assert.Equal(0, DrunkLook.LiveLightsOn() + DrunkLook.LiveHarmful());
+                Assert.False(p.CanConsumeItem(ObjectDB.instance.GetItemPrefab("ZalneNex_WraithGin").GetComponent<ItemDrop>().m_itemData));
+
+                for (int i = 0; i < 1150; i++) { Frame(0.1f); }
+                Assert.Equal(DrinkLook.None, DrunkLook.Active);
+                Assert.True(DrunkLook.LiveCount == 0 && !DrunkLook.PostSaved && DrunkLook.Pukes == 0);
+                Assert.Equal(vignetteWas, CameraEffects.instance.m_postProcessing.profile.vignette.enabled);
+                p.transform.position = from;
+            }
+            finally
+            {
+                FunDrinks.SetTestOverride(-1);
+            }
+        }
+
+        // Pets through a portal: a stone portal takes every tame, stone_only never goes through a wood one,
+        // the wood list goes, and others go by body size against the wolf's.
+        [Fact]
+        public void PetFitsPortalByListThenBodySize()
+        {
+            GameObject Body(float radius, float height, bool capsule)
+            {
+                var go = new GameObject("pet");
+                if (capsule)
+                {
+                    var c = go.AddComponent<CapsuleCollider>();
+                    c.radius = radius;
+                    c.height = height;
+                    c.direction = 2;
+                }
+                return go;
+            }
+
+            GameObject lox = ZNetScene.instance.GetPrefab("Lox"), wolf = ZNetScene.instance.GetPrefab("Wolf");
+            GameObject small = Body(0.4f, 1.5f, true), big = Body(0.8f, 2f, true), none = Body(0f, 0f, false);
+            try
+            {
+                Assert.True(PetPortals.Fits("Lox", lox, true, out _));
+                Assert.False(PetPortals.Fits("Lox", lox, false, out string why));
+                Assert.Equal("stone_only list", why);
+                Assert.True(PetPortals.Fits("Wolf", wolf, false, out _));
+                Assert.True(PetPortals.Fits("Fox", small, false, out _));
+                Assert.False(PetPortals.Fits("Bear", big, false, out why));
+                Assert.Contains("x a wolf", why);
+                Assert.False(PetPortals.Fits("Ghost", none, false, out _));
+            }
+            finally
+            {
+                foreach (GameObject go in new[] { small, big, none }) { UnityEngine.Object.Destroy(go); }
+            }
+        }
+    }
+
+    public class RaidNoRepeatTests
+    {
+        // The last N raid types stay out of the roll; variants count as one type; a roll is never emptied; 0 is off.
+        [Fact]
+        public void RecentRaidTypesLeaveTheRollWithinTheWindow()
+        {
+            RandomEvent Ev(string n) { return new RandomEvent { m_name = n }; }
+            List<KeyValuePair<RandomEvent, Vector3>> Roll(params string[] names) { return names.Select(n => new KeyValuePair<RandomEvent, Vector3>(Ev(n), Vector3.zero)).ToList(); }
+            string[] Names(List<KeyValuePair<RandomEvent, Vector3>> l) { return l.Select(e => e.Key.m_name).ToArray(); }
+
+            RaidNoRepeat.Clear();
+            RaidNoRepeat.TestLast = 2;
+            try
+            {
+                Assert.Equal("army_theelder", RaidNoRepeat.TypeOf("Vanilla_army_theelder_Hard_S5_2"));
+                Assert.Equal("horde", RaidNoRepeat.TypeOf("Horde_T2b"));
+                var roll = Roll("Vanilla_army_theelder_3", "Horde_T1");
+                RaidNoRepeat.Filter(ref roll);
+                Assert.Equal(2, roll.Count);
+
+                RaidNoRepeat.Started("Vanilla_army_theelder_Hard_S5_2");
+                roll = Roll("Vanilla_army_theelder_3", "Horde_T1");
+                RaidNoRepeat.Filter(ref roll);
+                Assert.Equal(new[] { "Horde_T1" }, Names(roll));
+
+                RaidNoRepeat.Started("Horde_T0");
+                RaidNoRepeat.Started("GiantsMarch_T2");
+                roll = Roll("Vanilla_army_theelder_3", "Horde_T1", "GiantsMarch");
+                RaidNoRepeat.Filter(ref roll);
+                Assert.Equal(new[] { "Vanilla_army_theelder_3" }, Names(roll));
+                Assert.Equal("giantsmarch, horde, army_theelder", RaidNoRepeat.Recent);
+
+                roll = Roll("Horde_T3", "GiantsMarch_T1");
+                RaidNoRepeat.Filter(ref roll);
+                Assert.Equal(2, roll.Count);
+
+                RaidNoRepeat.TestLast = 0;
+                roll = Roll("GiantsMarch", "Vanilla_army_theelder_3");
+                RaidNoRepeat.Filter(ref roll);
+                Assert.Equal(2, roll.Count);
+            }
+            finally
+            {
+                RaidNoRepeat.TestLast = -1;
+                RaidNoRepeat.Clear();
+            }
+        }
+    }
+}
