@@ -54,9 +54,3 @@ namespace AlbeVik
         internal static UnityEngine.GameObject Prefab(int i) { return null; }
     }
 }
-
-namespace TelveTra
-{
-    internal sealed class DrinkDef { internal readonly string BaseName, DrinkName; }
-    internal static class FunDrinks { internal static readonly DrinkDef[] Drinks = new DrinkDef[0]; }
-}

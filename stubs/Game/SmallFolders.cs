@@ -52,14 +52,6 @@ public partial class CraftingStation
 
 public partial class ItemDrop
 {
-    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
-    {
-        GameObject go = UnityEngine.Object.Instantiate(item.m_dropPrefab, position, rotation);
-        ItemDrop d = go.GetComponent<ItemDrop>();
-        d.m_itemData = item.Clone();
-        if (amount > 0) { d.m_itemData.m_stack = amount; }
-        return d;
-    }
 
     public void SetStack(int stack) { m_itemData.m_stack = stack; }
 
@@ -75,7 +67,6 @@ public partial class ItemDrop
             public float m_breakChance;
             public float m_breakReturnIngreientsAmount;
             public bool m_isDrink;
-            public float m_food, m_foodStamina, m_foodEitr;
         }
     }
 }
@@ -101,14 +92,6 @@ public partial class Inventory
 
 
 
-    public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
-    {
-        if (GetItemAt(pos.x, pos.y) != null) { return false; }
-        item.m_gridPos = pos;
-        m_inventory.Add(item);
-        Changed();
-        return true;
-    }
 
     public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
     {
@@ -185,9 +168,7 @@ public partial class Inventory
 
 public partial class Character
 {
-    public bool m_flying;
     public float m_radius = 0.5f;
-    public bool IsFlying() { return m_flying; }
     public float GetRadius() { return m_radius; }
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { MessageHud.instance?.ShowMessage(type, msg); }
     public Heightmap.Biome GetCurrentBiome() { return Heightmap.FindBiome(transform.position); }
@@ -207,25 +188,19 @@ public partial class Player
     public float m_placeRotationDegrees = 22.5f;
     public Transform m_attachPoint;
     public Ship m_controlledShip, m_standingOnShip;
-    public CraftingStation m_currentStation;
 
     public bool PlacementCostDisabled { get { return m_noPlacementCost; } }
     public bool AlternativePlacementActive { get { return false; } }
 
     public bool NoCostCheat() { return m_noPlacementCost; }
-    public float GetMaxCarryWeight() { return m_maxCarryWeight; }
-    public bool IsEncumbered() { return m_inventory.GetTotalWeight() > GetMaxCarryWeight(); }
     public CraftingStation GetCurrentCraftingStation() { return m_currentStation; }
     public Transform GetAttachPoint() { return m_attachPoint; }
-    public void AttachStop() { m_attached = m_attachedToShip = false; m_attachPoint = null; m_controlledShip = null; }
     public Ship GetStandingOnShip() { return m_standingOnShip; }
     public void StopDoodadControl() { m_controlledShip = null; }
     public void SetPlaceMode(PieceTable buildPieces) { m_buildPieces = buildPieces; }
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack) { UnityEngine.Object.Instantiate(piece.gameObject, pos, rot); return true; }
     public bool RemovePiece() { return true; }
-    public void UpdateEnvStatusEffects(float dt) { }
     public bool FindClosestSnapPoints(Transform ghost, float maxSnapDistance, out Transform a, out Transform b, List<Piece> pieces) { a = null; b = null; return false; }
-    private void Update() { }
 }
 
 public partial class Player
@@ -246,44 +221,17 @@ public partial class Player
 public partial class Ship
 {
 
-    public static readonly List<Ship> s_currentShips = new List<Ship>();
-    public float m_sailForceFactor = 0.1f, m_sailForceOffset, m_stearForce = 0.5f, m_stearVelForceFactor = 0.1f, m_backwardForce = 0.5f;
-    public float m_waterImpactDamage = 10f, m_angularDamping = 0.3f;
     public float m_lastWaterImpactTime, m_lastUpdateWaterForceTime;
-    public BoxCollider m_floatCollider;
-    public List<Player> m_players = new List<Player>();
-    public Rigidbody m_body;
-    public ZNetView m_nview;
-    public Speed m_speed;
     public float m_rudderValue, m_windAngle;
 
-    private void Awake()
-    {
-        m_body = GetComponent<Rigidbody>();
-        m_nview = GetComponent<ZNetView>();
-        s_currentShips.Add(this);
-    }
 
     private void OnDestroy() { s_currentShips.Remove(this); }
-    private void FixedUpdate() { CustomFixedUpdate(Time.fixedDeltaTime); }
 
-    public void CustomFixedUpdate(float fixedDeltaTime)
-    {
-        UpdateWaterForce(fixedDeltaTime);
-        if (m_body == null) { return; }
-        float sail = m_speed == Speed.Full ? 1f : m_speed == Speed.Half ? 0.5f : 0f;
-        m_body.velocity += transform.forward * (sail * m_sailForceFactor * fixedDeltaTime);
-    }
 
     public void UpdateWaterForce(float dt) { m_lastUpdateWaterForceTime = Time.time; }
 
-    public static Ship GetLocalShip() { return s_currentShips.FirstOrDefault(s => Player.m_localPlayer != null && s.IsPlayerInBoat(Player.m_localPlayer)); }
-    public bool IsPlayerInBoat(Player p) { return m_players.Contains(p); }
-    public bool IsOwner() { return m_nview == null || m_nview.IsOwner(); }
-    public Speed GetSpeedSetting() { return m_speed; }
     public float GetRudderValue() { return m_rudderValue; }
     public float GetWindAngle() { return m_windAngle; }
-    public float GetWindAngleFactor() { return 1f; }
     public float GetShipYawAngle() { return -transform.rotation.eulerAngles.y; }
 }
 
@@ -347,12 +295,9 @@ public partial class Hud
 
 public partial class GameCamera
 {
-    public float m_distance = 4f, m_minDistance = 1f;
-    public bool m_freeFly;
     public float m_freeFlyYaw, m_freeFlyPitch;
     public Vector3 m_freeFlyVel;
 
-    private void LateUpdate() { UpdateCamera(Time.deltaTime); }
 
     // The zoom limit: on a ship the boat limit, else the on-foot limit.
     public void UpdateCamera(float dt)
@@ -398,7 +343,6 @@ public enum GlobalKeys { NoCraftCost, NoBuildCost, AllPiecesUnlocked, PlayerEven
 public partial class ZoneSystem
 {
     public static ZoneSystem instance;
-    public float m_waterLevel = 30f;
     public readonly Dictionary<string, string> m_globalKeysValues = new Dictionary<string, string>();
 
     private void Awake() { instance = this; }
@@ -409,15 +353,8 @@ public partial class ZoneSystem
 // The world's shape: a height field (flat land at 40 m unless a caller sets another) and one biome.
 public partial class WorldGenerator
 {
-    public static WorldGenerator instance = new WorldGenerator();
     public Func<float, float, float> m_height = (x, z) => 40f;
-    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
 
-    public float GetHeight(float x, float z) { return m_height(x, z); }
-    public Heightmap.Biome GetBiome(float x, float z, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
-    {
-        return GetHeight(x, z) < ZoneSystemLevel() ? Heightmap.Biome.Ocean : m_biome;
-    }
     public static float GetAshlandsOceanGradient(float x, float z) { return -10f; }
     public static bool IsDeepnorth(float x, float z) { return false; }
     private static float ZoneSystemLevel() { return ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f; }
@@ -443,13 +380,7 @@ public partial class Heightmap
     public bool HaveBiome(Biome biome) { return (FindBiome(transform.position) & biome) != 0; }
     public float GetOceanDepth(Vector3 p) { return Mathf.Max(0f, ZoneSystem.instance.m_waterLevel - WorldGenerator.instance.GetHeight(p.x, p.z)); }
     public Vector3 VertexMaskToWorld(int x, int y) { return transform.position + new Vector3(x - 32, 0f, y - 32); }
-    public void Poke(bool delayed, bool doNotUpdateAll = false) { }
 
-    public TerrainComp GetAndCreateTerrainCompiler()
-    {
-        if (m_terrainComp == null) { m_terrainComp = gameObject.AddComponent<TerrainComp>(); m_terrainComp.m_hmap = this; }
-        return m_terrainComp;
-    }
 }
 
 public partial class TerrainComp
@@ -476,11 +407,9 @@ public partial class ClutterSystem : MonoBehaviour
     public void ResetGrass(Vector3 center, float radius) { }
 }
 
-public enum LiquidType { Water, Tar, All = 10 }
 
-public static partial class Floating
+public partial class Floating
 {
-    public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All) { return ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f; }
 }
 
 public partial class WaterVolume : MonoBehaviour
@@ -507,7 +436,6 @@ public partial class Fireplace
 
 public partial class HitData
 {
-    public Character GetAttacker() { return Character.s_characters.Find(c => c.GetZDOID() == m_attacker); }
 
     public partial struct DamageTypes
     {
@@ -540,7 +468,6 @@ public static partial class Utils
 
 public partial class ZNetScene
 {
-    public void Destroy(GameObject go) { UnityEngine.Object.Destroy(go); }
 }
 
 public static partial class ZDOVars
@@ -638,9 +565,6 @@ public partial class SpawnSystemList : MonoBehaviour
 
 public partial class Pathfinding
 {
-    public enum AgentType { Humanoid = 1, TrollSize, HugeSize, HorseSize, GoblinBruteSize, Troll, Abomination }
-    public static Pathfinding instance;
-    private void Awake() { instance = this; }
 
     // Open ground: the path is the straight line to the target.
     public bool GetPath(Vector3 from, Vector3 to, List<Vector3> path, AgentType agentType, bool requireFullPath = false, bool cleanup = true, bool havePath = false)
@@ -686,7 +610,6 @@ public partial class Game
 
 public partial class BaseAI
 {
-    public Pathfinding.AgentType m_pathAgentType = Pathfinding.AgentType.Humanoid;
     public Animator m_animator;
     public Character m_character;
 

@@ -187,7 +187,6 @@ public partial class HitData
 
 public partial class StatusEffect
 {
-    public virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers) { }
 }
 
 // The status effects a character has, by name hash.
@@ -197,9 +196,7 @@ public partial class SEMan
     public static readonly int s_statusEffectResting = "Resting".GetStableHashCode();
     public static readonly int s_statusEffectCold = "Cold".GetStableHashCode();
     public static readonly int s_statusEffectFreezing = "Freezing".GetStableHashCode();
-    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
 
-    public bool HaveStatusEffect(int nameHash) { return m_statusEffects.Exists(s => s.NameHash() == nameHash); }
 
     public void ApplyDamageMods(ref HitData.DamageModifiers mods)
     {
@@ -239,7 +236,7 @@ public partial class Player
     public Heightmap.Biome GetCurrentBiome() { return m_currentBiome; }
     public bool InInterior() { return transform.position.y > 3000f; }
 
-    private void FixedUpdate() { UpdateEnvStatusEffects(Time.fixedDeltaTime); }
+    public new void FixedUpdate() { base.FixedUpdate(); UpdateEnvStatusEffects(Time.fixedDeltaTime); }
 
 }
 
@@ -259,7 +256,6 @@ public partial class Fireplace
 
 public partial class EffectArea
 {
-    public Type m_type;
     public bool m_isHeatType;
 }
 

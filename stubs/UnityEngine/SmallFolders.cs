@@ -6,11 +6,6 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public partial class Collider
-    {
-        public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(); } }
-    }
-
     public partial class BoxCollider
     {
     }
@@ -140,13 +135,6 @@ namespace UnityEngine
 
     public static partial class SystemInfo
     {
-    }
-
-    public partial class AudioSource
-    {
-        public AudioClip clip;
-        public float volume = 1f, spatialBlend, maxDistance = 500f;
-        public bool loop, isPlaying;
     }
 
     public partial class AudioListener : Behaviour

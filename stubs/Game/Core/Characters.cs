@@ -37,7 +37,7 @@ public partial class Character : MonoBehaviour
     public virtual bool IsPlayer() { return false; }
     public SEMan GetSEMan() { return m_seman; }
     public ZDOID GetZDOID() { return m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None; }
-    public virtual Ship GetStandingOnShip() { return null; }
+    public virtual Ship GetStandingOnShip() { return Ship.s_currentShips.Find(s => s.Holds(transform.position)); }
 
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
@@ -104,6 +104,10 @@ public partial class Player : Humanoid
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
+        if (m_teleporting) { return false; }
+        m_teleporting = true;
+        m_teleportTimer = 0f;
+        m_teleportTargetPos = pos;
         transform.position = pos;
         transform.rotation = rot;
         return true;

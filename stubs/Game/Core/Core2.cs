@@ -124,10 +124,7 @@ public partial class SEMan
         StatusEffect se = m_statusEffects.Find(s => s.NameHash() == nameHash);
         if (se != null) { if (resetTime) { se.m_time = 0f; } return se; }
         se = ObjectDB.instance == null ? null : ObjectDB.instance.GetStatusEffect(nameHash);
-        if (se == null) { return null; }
-        se = Object.Instantiate(se);
-        m_statusEffects.Add(se);
-        return se;
+        return AddStatusEffect(se, resetTime, itemLevel, skillLevel);
     }
 
     public bool RemoveStatusEffect(int nameHash, bool quiet = false) { return m_statusEffects.RemoveAll(s => s.NameHash() == nameHash) > 0; }
