@@ -90,6 +90,7 @@ public static class GameContent
         if (t.IsEnum) { return Enum.Parse(t, value.Replace('|', ','), true); }
         if (t == typeof(GameObject)) { return Find(value); }
         if (typeof(Component).IsAssignableFrom(t)) { return Find(value).GetComponent(t); }
+        if (t == typeof(List<GameObject>)) { return value.Split(',').Select(Find).ToList(); }
         if (t == typeof(Sprite)) { return new Sprite { name = value }; }
         if (t == typeof(Sprite[])) { return value.Split(',').Select(v => new Sprite { name = v }).ToArray(); }
         if (t == typeof(Piece.Requirement[]))

@@ -8,7 +8,7 @@ public partial class Piece : MonoBehaviour
 
 public partial class WearNTear : MonoBehaviour
 {
-    public enum MaterialType { Wood, Stone, Iron, HardWood, Marble, Ashstone, Ancient }
+    public enum MaterialType { Wood, Stone, Iron, HardWood, Marble, Ashstone, Ancient, Ice, Timberwood }
 
     public MaterialType m_materialType;
 

@@ -214,8 +214,9 @@ namespace CalvaTec
             {
                 // Apply runs after the other database patches from the same owner, so the item is
                 // added to a database already changed by them; it runs both on Awake and on
-                // CopyOtherDB, since either can fill a database.
-                PrireTo.SafetyNet.Run("zalnenex.tools", __instance, () => MapItem.Apply(__instance));
+                // CopyOtherDB, since either can fill a database. QoL hosts the map item, so its
+                // switch, not the terrain host's, hides it.
+                PrireTo.SafetyNet.Run("zalnenex.tools", PrireTo.ModSplit.QolGuid, __instance, () => MapItem.Apply(__instance));
             }
             catch (Exception ex) { MapItem.Warn("Map item could not be registered: " + ex); }
         }
@@ -232,7 +233,7 @@ namespace CalvaTec
         {
             try
             {
-                PrireTo.SafetyNet.Run("zalnenex.tools", __instance, () => MapItem.Apply(__instance));
+                PrireTo.SafetyNet.Run("zalnenex.tools", PrireTo.ModSplit.QolGuid, __instance, () => MapItem.Apply(__instance));
             }
             catch (Exception ex) { MapItem.Warn("Map item could not be registered: " + ex); }
         }
@@ -250,7 +251,7 @@ namespace CalvaTec
         {
             try
             {
-                PrireTo.SafetyNet.Run("zalnenex.tools", null, delegate
+                PrireTo.SafetyNet.Run("zalnenex.tools", PrireTo.ModSplit.QolGuid, null, delegate
                 {
                     MapItem.RegisterScene(__instance);
                     // The scene can wake after the database; applying again here lets the item's

@@ -467,8 +467,7 @@ namespace PrireTo
                         else if (qolKey == "building_health")
                             balance.BuildingHealth = on;
                         else if (qolKey == "right_click_split")
-                        {
-                        }
+                            balance.RightClickSplit = on;
                         else if (qolKey == "snow_sweep")
                             balance.SnowSweep = on;
                         else if (qolKey == "snow_fresh_clean")
@@ -1079,9 +1078,39 @@ namespace PrireTo
                     }
                     else if (section == "cleanup")
                     {
-                        // Lines here are only counted. Their content is ignored and never
-                        // reported.
                         balance.RetiredCleanupLines++;
+                        string setting = key.ToLowerInvariant();
+                        if (setting == "allow_local_host")
+                        {
+                            string flag = (value ?? "").Trim().ToLowerInvariant();
+                            if (flag != "true" && flag != "false")
+                                throw new FormatException();
+                            balance.CleanupLocalHost = flag == "true";
+                        }
+                        else if (setting == "hashes" || setting == "count_hashes")
+                        {
+                            // Comma-separated prefab hashes, "none" skipped; one bad entry fails
+                            // the whole line, which then adds nothing.
+                            List<int> hashes = new List<int>();
+                            foreach (string item in (value ?? "").Split(','))
+                            {
+                                string trimmed = item.Trim();
+                                if (trimmed.Length != 0 && trimmed.ToLowerInvariant() != "none")
+                                    hashes.Add(int.Parse(trimmed, NumberStyles.Integer, CultureInfo.InvariantCulture));
+                            }
+                            (setting == "hashes" ? balance.CleanupHashes : balance.CountHashes).AddRange(hashes);
+                        }
+                        else if (setting == "count_mods")
+                        {
+                            foreach (string item in (value ?? "").Split(','))
+                            {
+                                string name = item.Trim();
+                                if (name.Length != 0 && name.ToLowerInvariant() != "none")
+                                    balance.CountMods.Add(name);
+                            }
+                        }
+                        else
+                            throw new FormatException();
                     }
                     else if (section == "support_fine_wood")
                     {

@@ -291,6 +291,9 @@ namespace PrireTo
             Support = new Dictionary<string, WearNTear.MaterialType>(StringComparer.Ordinal);
             SupportLoss = new Dictionary<string, float[]>(StringComparer.OrdinalIgnoreCase);
             SupportFineWood = new HashSet<string>(StringComparer.Ordinal);
+            CleanupHashes = new List<int>();
+            CountHashes = new List<int>();
+            CountMods = new List<string>();
             ShipLightMax = 1.5f;
             ShipLampHeat = "warm";
             ShipPassengerHud = true;

@@ -81,6 +81,7 @@ namespace PrireTo
         public float WardRadius;
         public Dictionary<long, float> WardRadiusPlayers;
         public bool BuildingHealth;
+        public bool RightClickSplit;
         public bool SeasonExemptOwnPickables;
         public float SeasonExemptGrowth;
         public static readonly string[] ExtraSections;
@@ -159,6 +160,12 @@ namespace PrireTo
         public Dictionary<string, float[]> SupportLoss;
         public HashSet<string> SupportFineWood;
         public int RetiredCleanupLines;
+        // [cleanup] (opt-in, hosting server only): prefab hashes removed, hashes and mods counted, and
+        // whether a local host runs it too.
+        public List<int> CleanupHashes;
+        public List<int> CountHashes;
+        public List<string> CountMods;
+        public bool CleanupLocalHost;
 
         public float ShipLightMax;
         public string ShipLampHeat;

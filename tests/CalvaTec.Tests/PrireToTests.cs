@@ -1,0 +1,279 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using PrireTo;
+using UnityEngine;
+using Xunit;
+
+namespace CalvaTec.Tests
+{
+    // The log lines written while it is open.
+    public sealed class LogCapture : ILogListener
+    {
+        public readonly List<string> Lines = new List<string>();
+        public LogCapture() { lock (BepInEx.Logging.Logger.Listeners) { BepInEx.Logging.Logger.Listeners.Add(this); } }
+        public void LogEvent(object sender, LogEventArgs e) { Lines.Add(e.Data + ""); }
+        public void Dispose() { lock (BepInEx.Logging.Logger.Listeners) { BepInEx.Logging.Logger.Listeners.Remove(this); } }
+    }
+
+    [Collection("world")]
+    public class PrireToTests
+    {
+        // The loader's read of QuanoVel.balance.txt, as the first use of Balance.Local runs it.
+        private static Balance LoadLocal()
+        {
+            return (Balance)typeof(Balance).GetMethod("LoadLocal", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+        }
+
+        private static PieceTable Hammer()
+        {
+            return ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+        }
+
+        private static GameObject AddPrefab(string name)
+        {
+            var go = new GameObject(name);
+            ZNetScene.instance.m_prefabs.Add(go);
+            ZNetScene.instance.m_namedPrefabs[name.GetStableHashCode()] = go;
+            return go;
+        }
+
+        private static void RemovePrefab(GameObject go)
+        {
+            ZNetScene.instance.m_prefabs.Remove(go);
+            ZNetScene.instance.m_namedPrefabs.Remove(go.name.GetStableHashCode());
+            UnityEngine.Object.Destroy(go);
+        }
+
+        // First start writes the built-in file; an edit is read on the next start, its bad line skipped and
+        // logged, the sections it lacks appended (opt-in ones left out) and written back once.
+        [Fact]
+        public void BalanceFileIsWrittenThenAnEditIsReadAndCompleted()
+        {
+            GC.KeepAlive(Balance.Local);
+            string path = Balance.FilePath;
+            string keep = File.ReadAllText(path);
+            try
+            {
+                File.Delete(path);
+                Balance first = LoadLocal();
+                Assert.Equal(DefaultBalance.Text, File.ReadAllText(path));
+                Assert.Empty(first.Problems);
+
+                File.WriteAllText(path, "[Torch] # mine\nradius = 2 # brighter\nsmall_radius = x\n");
+                string merged;
+                using (var log = new LogCapture())
+                {
+                    Balance edited = LoadLocal();
+                    Assert.Equal(2f, edited.TorchRadius);
+                    Assert.Equal(new[] { "line 3 [torch]: small_radius = x" }, edited.Problems);
+                    Assert.False(edited.HarvestRadius);
+                    Assert.True(edited.AutoRepair);
+                    Assert.Contains(log.Lines, l => l.StartsWith(path + ": skipped line 3 [torch]: small_radius = x (to switch this section off: radius = 0"));
+                    Assert.Contains(log.Lines, l => l.StartsWith("Added ") && l.Contains(" missing sections from the built-in defaults: ") && l.Contains("qol"));
+                    merged = File.ReadAllText(path);
+                }
+                Assert.StartsWith("[Torch] # mine\nradius = 2 # brighter\nsmall_radius = x\n\n# ---- added from the built-in defaults", merged);
+                Assert.DoesNotContain("\n[torch]", merged);
+                Assert.Contains("\n[qol]\n", merged);
+                Assert.DoesNotContain("harvest_radius = true", merged);
+                Assert.DoesNotContain("arch_pieces = true", merged);
+                Assert.DoesNotContain("[support_loss]", merged);
+
+                LoadLocal();
+                Assert.Equal(merged, File.ReadAllText(path));
+            }
+            finally { File.WriteAllText(path, keep); }
+        }
+
+        // Bad numbers, blank values, unknown sections and keys are skipped by line; comments go; the
+        // [qol] and [cleanup] keys reach the fields their readers use.
+        [Fact]
+        public void ParseRules()
+        {
+            Balance b = Balance.Parse("radius = 1\n[torch]\n  # only a comment\nradius =\nsmall_radius = 0.25 # inline\nheld_summer_heat = NaN\n"
+                + "[no_such]\nx = 1\n[qol]\nright_click_split = true\nauto_repair = maybe\n"
+                + "[cleanup]\nhashes = 12, none, -34\ncount_hashes = 5\ncount_mods = Odin's Hares, none\nallow_local_host = true\nhashes = 7, 8x\n", "test");
+            Assert.Equal(new[]
+            {
+                "line 1 []: radius = 1", "line 4 [torch]: radius =", "line 6 [torch]: held_summer_heat = NaN",
+                "line 8 [no_such]: x = 1", "line 11 [qol]: auto_repair = maybe", "line 17 [cleanup]: hashes = 7, 8x",
+            }, b.Problems);
+            Assert.Equal(1.5f, b.TorchRadius);
+            Assert.Equal(0.25f, b.SmallRadius);
+            Assert.True(b.RightClickSplit);
+            Assert.Equal(new[] { 12, -34 }, b.CleanupHashes);
+            Assert.Equal(new[] { 5 }, b.CountHashes);
+            Assert.Equal(new[] { "Odin's Hares" }, b.CountMods);
+            Assert.True(b.CleanupLocalHost);
+            Assert.False(Balance.Parse("", "test").RightClickSplit);
+
+            var ids = new HashSet<long>();
+            Balance.PlayerIds("1, none, 2", ids);
+            Assert.Equal(new long[] { 1, 2 }, ids.OrderBy(i => i));
+            Assert.Throws<FormatException>(() => Balance.PlayerIds("12a", ids));
+        }
+
+        // A complete file is handed back as it is; an old one gets only what it lacks.
+        [Fact]
+        public void SectionMergeRules()
+        {
+            List<string> added;
+            Assert.Same(DefaultBalance.Text, Balance.WithMissingSections(DefaultBalance.Text, out added));
+            Assert.Empty(added);
+            string merged = Balance.WithMissingSections("[anchor]\nblunt = 40\n", out added);
+            Assert.DoesNotContain("anchor", added);
+            Assert.Contains("qol", added);
+            Assert.DoesNotContain("support_loss", added);
+            Assert.Empty(Balance.Parse(merged, "test").Problems);
+            Assert.Equal(40f, Balance.Parse(merged, "test").Blunt);
+        }
+
+        // A client in a server's world uses the server's file, Local stays as it was; leaving goes back.
+        [Fact]
+        public void ServerFileIsUsedAndDroppedOnLeaving()
+        {
+            Balance local = Balance.Local;
+            float radius = local.TorchRadius;
+            try
+            {
+                Balance.UseServer("[torch]\nradius = 3\n");
+                Assert.Equal(3f, Balance.Current.TorchRadius);
+                Assert.Equal("Server", Balance.Current.Source);
+                Assert.Same(local, Balance.Local);
+                Assert.Equal(radius, Balance.Local.TorchRadius);
+            }
+            finally { Balance.ResetToLocal(); }
+            Assert.Same(local, Balance.Current);
+        }
+
+        // Raw sections (the new ones too) keep their strings for BalanceExtra; bad or blank values fall back.
+        [Fact]
+        public void RawSectionSettings()
+        {
+            try
+            {
+                Balance.UseServer("[clock]\nenabled = off\nmode = maybe\n[pieces]\nnote =\n[climbing]\nspeed = 1.5\nstep = fast\n");
+                Assert.Empty(Balance.Current.Problems);
+                Assert.False(BalanceExtra.Flag("clock", "enabled", true));
+                Assert.True(BalanceExtra.Flag("clock", "mode", true));
+                Assert.Equal("fb", BalanceExtra.Str("pieces", "note", "fb"));
+                Assert.Equal("", BalanceExtra.StrList("pieces", "note", "fb"));
+                Assert.Equal("fb", BalanceExtra.StrList("pieces", "absent", "fb"));
+                Assert.Equal(1.5f, BalanceExtra.Num("climbing", "speed", 1f));
+                Assert.Equal(7f, BalanceExtra.Num("climbing", "step", 7f));
+            }
+            finally { Balance.ResetToLocal(); }
+        }
+
+        // What a host added, but its own mod did not register, is registered and warned about once, next frame.
+        [Fact]
+        public void SafetyNetRegistersAndWarnsOnce()
+        {
+            int before = SafetyNet.Warnings("zalnenex.tools");
+            GameObject made = null;
+            using (var log = new LogCapture())
+            {
+                try
+                {
+                    SafetyNet.Run("zalnenex.tools", null, () => { made = AddPrefab("zalnenex_watertool"); });
+                    Assert.Contains("zalnenex_watertool", SafetyNet.Session("zalnenex.tools"));
+                    Assert.Same(made, ZNetScene.instance.GetPrefab("zalnenex_watertool"));
+                    StubEngine.Run(0.1f);
+                    StubEngine.Run(0.1f);
+                    Assert.Equal(before + 1, SafetyNet.Warnings("zalnenex.tools"));
+                    Assert.Single(log.Lines, l => l.StartsWith("ZalneNex Tools did not register 1 prefab for this world - QuanoVel registered them so built pieces keep loading (it is not loaded: ")
+                        && l.EndsWith("): zalnenex_watertool."));
+                }
+                finally { if (made != null) { RemovePrefab(made); } }
+            }
+        }
+
+        // A switched-off host's pieces stay registered but leave every build tool and the recipe list.
+        [Fact]
+        public void SwitchedOffHostsPiecesAreHiddenButRegistered()
+        {
+            ObjectDB db = ObjectDB.instance;
+            PieceTable hammer = Hammer();
+            int pieces = ModSplit.HiddenPieces, recipes = ModSplit.HiddenRecipes;
+            GameObject ladder = null, drink = null;
+            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+            Kill.TestOff.Add(ModSplit.QolGuid);
+            using (var log = new LogCapture())
+            {
+                try
+                {
+                    SafetyNet.Run(ModSplit.ArchGuid, db, () =>
+                    {
+                        ladder = AddPrefab("ladder_wood_6m_dh");
+                        ladder.AddComponent<Piece>();
+                        hammer.m_pieces.Add(ladder);
+                        drink = new GameObject("zalnenex_probe_drink");
+                        recipe.m_item = drink.AddComponent<ItemDrop>();
+                        db.m_items.Add(drink);
+                        db.m_recipes.Add(recipe);
+                    });
+                    Assert.DoesNotContain(ladder, hammer.m_pieces);
+                    Assert.DoesNotContain(recipe, db.m_recipes);
+                    Assert.Same(ladder, ZNetScene.instance.GetPrefab("ladder_wood_6m_dh"));
+                    Assert.Contains(drink, db.m_items);
+                    Assert.Equal(pieces + 1, ModSplit.HiddenPieces);
+                    Assert.Equal(recipes + 1, ModSplit.HiddenRecipes);
+                    Assert.Contains(log.Lines, l => l.StartsWith(ModSplit.QolGuid + " is switched off in QuanoVel.disable.txt: its ")
+                        && l.EndsWith(" stay REGISTERED (placed pieces keep loading) but hidden - 1 build-tool entry and 1 recipe(s) removed."));
+                }
+                finally
+                {
+                    Kill.TestOff.Remove(ModSplit.QolGuid);
+                    db.m_items.Remove(drink);
+                    if (ladder != null) { RemovePrefab(ladder); }
+                    UnityEngine.Object.Destroy(drink);
+                }
+            }
+        }
+
+        // A piece that could not be built is registered as one inactive, untouched copy on no tool;
+        // a name that another prefab holds is left to it.
+        [Fact]
+        public void PieceFallbackIsOneUntouchedCopy()
+        {
+            ZNetScene scene = ZNetScene.instance;
+            GameObject wall = scene.GetPrefab("woodwall");
+            try
+            {
+                GameObject a = PieceRegistry.Fallback(scene, wall, "lh_x", "Longhouse pieces", "why");
+                Assert.NotSame(wall, a);
+                Assert.Same(a, scene.GetPrefab("lh_x"));
+                Assert.Contains(a, scene.m_prefabs);
+                Assert.False(a.activeInHierarchy);
+                Assert.Equal("$piece_woodwall", a.GetComponent<Piece>().m_name);
+                Assert.Equal("woodwall", wall.name);
+                Assert.DoesNotContain(a, Hammer().m_pieces);
+                Assert.True(PieceRegistry.IsFallback(a));
+                Assert.Same(a, PieceRegistry.Fallback(scene, wall, "lh_x", "Longhouse pieces", "why"));
+                Assert.Null(PieceRegistry.Fallback(scene, wall, "Wood", "Longhouse pieces", "why"));
+                Assert.NotNull(scene.GetPrefab("Wood").GetComponent<ItemDrop>());
+            }
+            finally { PieceRegistry.TestRemove(scene, "lh_x"); }
+            Assert.Null(scene.GetPrefab("lh_x"));
+        }
+
+        // The Seasons mod's types are found by name in the loaded mod, and kept.
+        [Fact]
+        public void SeasonsTypesAreFoundInTheLoadedMod()
+        {
+            Assert.True(Chainloader.PluginInfos.ContainsKey("shudnal.Seasons"));
+            Type seasons = SeasonsApi.SeasonsType;
+            Assert.Equal("Seasons.Seasons", seasons.FullName);
+            Assert.Equal("Seasons", seasons.Assembly.GetName().Name);
+            Assert.Same(seasons, SeasonsApi.SeasonsType);
+            Assert.Equal("Seasons.SeasonState", SeasonsApi.StateType.FullName);
+            Assert.True(SeasonsApi.SeasonEnum.IsEnum);
+            Assert.Same(seasons, SeasonsApi.SeasonEnum.DeclaringType);
+        }
+    }
+}
