@@ -262,6 +262,55 @@ namespace CalvaTec.Tests
             Assert.Null(scene.GetPrefab("lh_x"));
         }
 
+        // The architecture family moves into its own Jotunn tab, keeping only the Doors and Windows tag;
+        // bypassed, each piece goes back to its own category and tags, a change made elsewhere becoming
+        // its new home; a headless run touches nothing.
+        [Fact]
+        public void ArchitectureTabMovesTheFamilyAndPutsItBack()
+        {
+            GameObject ladder = AddPrefab("ladder_wood_6m_dh");
+            Piece piece = ladder.AddComponent<Piece>();
+            piece.m_category = Piece.PieceCategory.Furniture;
+            piece.m_usage = Piece.UsageTagFlags.GateDoor | Piece.UsageTagFlags.Wall;
+            try
+            {
+                ArchTab.Apply();
+                Piece.PieceCategory tab, found;
+                Assert.True(ArchTab.Tab(out tab));
+                Assert.True(ArchTab.Existing(ArchTab.TabName, out found));
+                Assert.Equal(tab, found);
+                Assert.True(tab > Piece.PieceCategory.Max);
+                Assert.Equal(tab, piece.m_category);
+                Assert.Equal(Piece.UsageTagFlags.GateDoor, piece.m_usage);
+                Assert.False(ArchTab.Existing("Octagon", out found));
+
+                ArchTab.Bypass = true;
+                ArchTab.Apply();
+                Assert.Equal(Piece.PieceCategory.Furniture, piece.m_category);
+                Assert.Equal(Piece.UsageTagFlags.GateDoor | Piece.UsageTagFlags.Wall, piece.m_usage);
+
+                ArchTab.Bypass = false;
+                ArchTab.Apply();
+                piece.m_category = Piece.PieceCategory.Misc;
+                ArchTab.Apply();
+                Assert.Equal(tab, piece.m_category);
+                ArchTab.Bypass = true;
+                ArchTab.Apply();
+                Assert.Equal(Piece.PieceCategory.Misc, piece.m_category);
+
+                ArchTab.Bypass = false;
+                Application.isBatchMode = true;
+                Assert.Equal(0, ArchTab.Apply());
+                Assert.Equal(Piece.PieceCategory.Misc, piece.m_category);
+            }
+            finally
+            {
+                Application.isBatchMode = false;
+                ArchTab.Bypass = false;
+                RemovePrefab(ladder);
+            }
+        }
+
         // The Seasons mod's types are found by name in the loaded mod, and kept.
         [Fact]
         public void SeasonsTypesAreFoundInTheLoadedMod()
