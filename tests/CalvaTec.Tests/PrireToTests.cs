@@ -311,6 +311,40 @@ namespace CalvaTec.Tests
             }
         }
 
+        // A place that keeps failing is logged once, with the exception Harmony wrapped.
+        [Fact]
+        public void RepeatedFailuresAreLoggedOnce()
+        {
+            string where = "PrireToTests " + Guid.NewGuid().ToString("N");
+            using (var log = new LogCapture())
+            {
+                Quiet.Once(where, new TargetInvocationException(new InvalidOperationException("boom")));
+                Quiet.Once(where, new InvalidOperationException("again"));
+                Assert.Single(log.Lines, l => l.StartsWith(where + " failed (first time; later failures here are not logged): InvalidOperationException: boom"));
+                Assert.DoesNotContain(log.Lines, l => l.Contains("again"));
+            }
+        }
+
+        // Restore puts back the value before the first change, last change first, and skips destroyed objects.
+        [Fact]
+        public void UndoRestoresFirstValuesLastFirst()
+        {
+            var order = new List<string>();
+            var gone = new GameObject("gone");
+            int value = 1;
+            Undo.Remember("PrireToTests", order, "a", () => { value = 1; order.Add("a"); });
+            value = 2;
+            Undo.Remember("PrireToTests", order, "a", () => { value = 2; order.Add("a again"); });
+            Undo.Remember("PrireToTests", order, "b", () => order.Add("b"));
+            Undo.Remember("PrireToTests", gone, "name", () => order.Add("gone"));
+            UnityEngine.Object.DestroyImmediate(gone);
+            Undo.Restore("PrireToTests");
+            Assert.Equal(new[] { "b", "a" }, order);
+            Assert.Equal(1, value);
+            Undo.Restore("PrireToTests");
+            Assert.Equal(2, order.Count);
+        }
+
         // The Seasons mod's types are found by name in the loaded mod, and kept.
         [Fact]
         public void SeasonsTypesAreFoundInTheLoadedMod()
