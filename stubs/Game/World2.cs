@@ -6,31 +6,20 @@ using UnityEngine;
 
 public partial class ZoneSystem : MonoBehaviour
 {
-    public static ZoneSystem instance;
     public const float c_ZoneSize = 64f;
-    public readonly HashSet<string> m_globalKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-
-    public void Awake() { instance = this; }
 
     // The stand-in world is flat ground at height 0, under whatever colliders stand on it.
     public float GetGroundHeight(Vector3 p) { return 0f; }
-    public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
 
-    public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name); }
+    public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLowerInvariant()); }
+    public bool GetGlobalKey(string name, out string value) { return m_globalKeysValues.TryGetValue(name.ToLowerInvariant(), out value); }
 
-    public bool GetGlobalKey(string name, out string value)
+    public void RemoveGlobalKey(string name)
     {
-        foreach (string k in m_globalKeys)
-        {
-            int sp = k.IndexOf(' ');
-            if (sp > 0 && string.Equals(k.Substring(0, sp), name, StringComparison.OrdinalIgnoreCase)) { value = k.Substring(sp + 1); return true; }
-        }
-        value = null;
-        return false;
+        m_globalKeys.Remove(name.ToLowerInvariant());
+        m_globalKeysValues.Remove(name.ToLowerInvariant());
     }
 
-    public void SetGlobalKey(string name) { m_globalKeys.Add(name); }
-    public void RemoveGlobalKey(string name) { m_globalKeys.Remove(name); }
     public List<string> GetGlobalKeys() { return new List<string>(m_globalKeys); }
     public static Vector2i GetZone(Vector3 point) { return new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize)); }
     public static Vector3 GetZonePos(Vector2i id) { return new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize); }
@@ -65,8 +54,6 @@ public partial class EnvMan
 public partial class ZNet
 {
     public DateTime GetTime() { return new DateTime(2000, 1, 1).AddSeconds(m_netTime); }
-    public bool IsDedicated() { return false; }
-    public List<ZNetPeer> GetPeers() { return new List<ZNetPeer>(); }
     public int GetNrOfPlayers() { return Player.s_players.Count; }
     public string GetWorldName() { return "StandInWorld"; }
 }
@@ -74,10 +61,7 @@ public partial class ZNet
 public partial class ZNetPeer
 {
     public long m_uid;
-    public string m_playerName = "";
     public ZDOID m_characterID;
-    public Vector3 m_refPos;
-    public ZRpc m_rpc;
     public ISocket m_socket;
 }
 

@@ -1,5 +1,12 @@
-// Stand-in for the Jotunn mod library: its piece manager, which hands out custom build-menu categories by name.
+// Stand-in for the Jotunn mod library: its plugin, and its piece manager, which hands out custom build-menu categories by name.
 using System.Collections.Generic;
+using BepInEx;
+
+namespace Jotunn
+{
+    [BepInPlugin("com.jotunn.jotunn", "Jotunn", "2.30.2")]
+    public partial class Main : BaseUnityPlugin { }
+}
 
 namespace Jotunn.Managers
 {
