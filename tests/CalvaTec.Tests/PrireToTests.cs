@@ -23,12 +23,6 @@ namespace CalvaTec.Tests
     [Collection("world")]
     public class PrireToTests
     {
-        // The loader's read of QuanoVel.balance.txt, as the first use of Balance.Local runs it.
-        private static Balance LoadLocal()
-        {
-            return (Balance)typeof(Balance).GetMethod("LoadLocal", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
-        }
-
         private static PieceTable Hammer()
         {
             return ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
@@ -47,47 +41,6 @@ namespace CalvaTec.Tests
             ZNetScene.instance.m_prefabs.Remove(go);
             ZNetScene.instance.m_namedPrefabs.Remove(go.name.GetStableHashCode());
             UnityEngine.Object.Destroy(go);
-        }
-
-        // First start writes the built-in file; an edit is read on the next start, its bad line skipped and
-        // logged, the sections it lacks appended (opt-in ones left out) and written back once.
-        [Fact]
-        public void BalanceFileIsWrittenThenAnEditIsReadAndCompleted()
-        {
-            GC.KeepAlive(Balance.Local);
-            string path = Balance.FilePath;
-            string keep = File.ReadAllText(path);
-            try
-            {
-                File.Delete(path);
-                Balance first = LoadLocal();
-                Assert.Equal(DefaultBalance.Text, File.ReadAllText(path));
-                Assert.Empty(first.Problems);
-
-                File.WriteAllText(path, "[Torch] # mine\nradius = 2 # brighter\nsmall_radius = x\n");
-                string merged;
-                using (var log = new LogCapture())
-                {
-                    Balance edited = LoadLocal();
-                    Assert.Equal(2f, edited.TorchRadius);
-                    Assert.Equal(new[] { "line 3 [torch]: small_radius = x" }, edited.Problems);
-                    Assert.False(edited.HarvestRadius);
-                    Assert.True(edited.AutoRepair);
-                    Assert.Contains(log.Lines, l => l.StartsWith(path + ": skipped line 3 [torch]: small_radius = x (to switch this section off: radius = 0"));
-                    Assert.Contains(log.Lines, l => l.StartsWith("Added ") && l.Contains(" missing sections from the built-in defaults: ") && l.Contains("qol"));
-                    merged = File.ReadAllText(path);
-                }
-                Assert.StartsWith("[Torch] # mine\nradius = 2 # brighter\nsmall_radius = x\n\n# ---- added from the built-in defaults", merged);
-                Assert.DoesNotContain("\n[torch]", merged);
-                Assert.Contains("\n[qol]\n", merged);
-                Assert.DoesNotContain("harvest_radius = true", merged);
-                Assert.DoesNotContain("arch_pieces = true", merged);
-                Assert.DoesNotContain("[support_loss]", merged);
-
-                LoadLocal();
-                Assert.Equal(merged, File.ReadAllText(path));
-            }
-            finally { File.WriteAllText(path, keep); }
         }
 
         // Bad numbers, blank values, unknown sections and keys are skipped by line; comments go; the
@@ -111,6 +64,7 @@ namespace CalvaTec.Tests
             Assert.Equal(new[] { "Odin's Hares" }, b.CountMods);
             Assert.True(b.CleanupLocalHost);
             Assert.False(Balance.Parse("", "test").RightClickSplit);
+            Assert.Empty(Balance.Parse(DefaultBalance.Text, "test").Problems);
 
             var ids = new HashSet<long>();
             Balance.PlayerIds("1, none, 2", ids);
@@ -118,7 +72,7 @@ namespace CalvaTec.Tests
             Assert.Throws<FormatException>(() => Balance.PlayerIds("12a", ids));
         }
 
-        // A complete file is handed back as it is; an old one gets only what it lacks.
+        // A complete file is handed back as it is; an old one gets only what it lacks, opt-in lines left off.
         [Fact]
         public void SectionMergeRules()
         {
@@ -129,16 +83,21 @@ namespace CalvaTec.Tests
             Assert.DoesNotContain("anchor", added);
             Assert.Contains("qol", added);
             Assert.DoesNotContain("support_loss", added);
-            Assert.Empty(Balance.Parse(merged, "test").Problems);
-            Assert.Equal(40f, Balance.Parse(merged, "test").Blunt);
+            Balance b = Balance.Parse(merged, "test");
+            Assert.Empty(b.Problems);
+            Assert.Equal(40f, b.Blunt);
+            Assert.False(b.HarvestRadius);
+            Assert.True(b.AutoRepair);
         }
 
-        // A client in a server's world uses the server's file, Local stays as it was; leaving goes back.
+        // A client in a server's world uses the server's file, Local stays as it was; leaving the world
+        // (its ZNet going, where SellaVia resets) goes back to the local file.
         [Fact]
         public void ServerFileIsUsedAndDroppedOnLeaving()
         {
             Balance local = Balance.Local;
             float radius = local.TorchRadius;
+            ZNet world = ZNet.instance;
             try
             {
                 Balance.UseServer("[torch]\nradius = 3\n");
@@ -146,9 +105,10 @@ namespace CalvaTec.Tests
                 Assert.Equal("Server", Balance.Current.Source);
                 Assert.Same(local, Balance.Local);
                 Assert.Equal(radius, Balance.Local.TorchRadius);
+                UnityEngine.Object.DestroyImmediate(new GameObject("left").AddComponent<ZNet>().gameObject);
+                Assert.Same(local, Balance.Current);
             }
-            finally { Balance.ResetToLocal(); }
-            Assert.Same(local, Balance.Current);
+            finally { Balance.ResetToLocal(); ZNet.instance = world; }
         }
 
         // Raw sections (the new ones too) keep their strings for BalanceExtra; bad or blank values fall back.
@@ -357,6 +317,37 @@ namespace CalvaTec.Tests
             Assert.Equal("Seasons.SeasonState", SeasonsApi.StateType.FullName);
             Assert.True(SeasonsApi.SeasonEnum.IsEnum);
             Assert.Same(seasons, SeasonsApi.SeasonEnum.DeclaringType);
+        }
+    }
+
+    public class BalanceFileTests
+    {
+        // First start writes the built-in file; a user's edit is read on the next, its bad line named in
+        // the log, and the sections it lacks appended once (opt-in ones left off).
+        [Fact]
+        public void BalanceFileIsWrittenThenAnEditIsReadAndCompleted()
+        {
+            string root = HostRun.NewRoot();
+            string path = Path.Combine(root, "config", "QuanoVel.balance.txt");
+            string first = HostRun.Run(root);
+            Assert.Contains("Wrote the built-in balance file " + path, first);
+            Assert.Equal(DefaultBalance.Text, File.ReadAllText(path));
+            Assert.DoesNotContain(": skipped line", first);
+
+            File.WriteAllText(path, "[Torch] # mine\nradius = 2 # brighter\nsmall_radius = x\n");
+            string second = HostRun.Run(root);
+            Assert.Contains(path + ": skipped line 3 [torch]: small_radius = x (to switch this section off: radius = 0", second);
+            Assert.Single(second.Split('\n'), l => l.Contains(": skipped line"));
+            Assert.Matches("Added [0-9]+ missing sections from the built-in defaults: .*qol", second);
+            string merged = File.ReadAllText(path);
+            Assert.StartsWith("[Torch] # mine\nradius = 2 # brighter\nsmall_radius = x\n\n# ---- added from the built-in defaults", merged);
+            Assert.DoesNotContain("\n[torch]", merged);
+            Assert.DoesNotContain("harvest_radius = true", merged);
+            Assert.DoesNotContain("[support_loss]", merged);
+
+            string third = HostRun.Run(root);
+            Assert.DoesNotContain("missing sections", third);
+            Assert.Equal(merged, File.ReadAllText(path));
         }
     }
 }
