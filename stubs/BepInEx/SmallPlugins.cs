@@ -3,7 +3,6 @@ namespace BepInEx.Configuration
 {
     public partial class ConfigFile
     {
-        public bool ContainsKey(ConfigDefinition key) { return m_entries.ContainsKey(key); }
     }
 }
 

@@ -59,7 +59,6 @@ public partial class ZNet
     public bool m_isServer = true;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
-    public bool IsDedicated() { return s_dedicated; }
     public List<ZNetPeer> GetPeers() { return m_peers; }
     public static ConnectionStatus GetConnectionStatus() { return m_connectionStatus; }
 
@@ -159,27 +158,15 @@ public partial class FejdStartup
 
 public partial class ZoneSystem
 {
-    public static ZoneSystem instance;
     public HashSet<string> m_globalKeys = new HashSet<string>();
-    public Dictionary<string, string> m_globalKeysValues = new Dictionary<string, string>();
 
-    public void Awake() { instance = this; }
 
-    // "name value" keeps the value under the name.
-    public void SetGlobalKey(string name)
-    {
-        string[] kv = name.Trim().Split(new[] { ' ' }, 2);
-        string key = kv[0].ToLowerInvariant();
-        m_globalKeys.Add(key);
-        m_globalKeysValues[key] = kv.Length > 1 ? kv[1] : "";
-    }
 
     public bool GetGroundHeight(Vector3 p, out float height) { height = 0f; return true; }
 }
 
 public partial class ItemDrop
 {
-    public void SetStack(int stack) { m_itemData.m_stack = stack; }
 }
 
 public partial class Character
@@ -223,8 +210,6 @@ public partial class SEMan
 public partial class EnvMan
 {
     public static bool s_isFreezing;
-    public static bool s_isCold;
-    public static bool s_isWet;
 
     public static bool IsFreezing() { return s_isFreezing; }
     public static bool IsCold() { return s_isCold; }
@@ -248,27 +233,14 @@ public partial class Player
 {
     public float m_nearFireTimer = 1000f;
     public bool m_inShelter;
-    public Ship m_standingOnShip;
     public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
 
     public bool InShelter() { return m_inShelter; }
-    public override Ship GetStandingOnShip() { return m_standingOnShip; }
     public Heightmap.Biome GetCurrentBiome() { return m_currentBiome; }
     public bool InInterior() { return transform.position.y > 3000f; }
 
     private void FixedUpdate() { UpdateEnvStatusEffects(Time.fixedDeltaTime); }
 
-    // The weather's effects: Freezing or Cold away from fire, Resting by a fire under a roof.
-    public void UpdateEnvStatusEffects(float dt)
-    {
-        m_nearFireTimer += dt;
-        bool fire = m_nearFireTimer < 0.25f;
-        if (EnvMan.IsFreezing() && !fire) { m_seman.AddStatusEffect(SEMan.s_statusEffectFreezing); m_seman.RemoveStatusEffect(SEMan.s_statusEffectCold); }
-        else if (EnvMan.IsCold() && !fire) { m_seman.AddStatusEffect(SEMan.s_statusEffectCold); m_seman.RemoveStatusEffect(SEMan.s_statusEffectFreezing); }
-        else { m_seman.RemoveStatusEffect(SEMan.s_statusEffectCold); m_seman.RemoveStatusEffect(SEMan.s_statusEffectFreezing); }
-        if (fire && InShelter()) { m_seman.AddStatusEffect(SEMan.s_statusEffectResting); }
-        else { m_seman.RemoveStatusEffect(SEMan.s_statusEffectResting); }
-    }
 }
 
 public partial class Fireplace
