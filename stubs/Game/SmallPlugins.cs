@@ -75,7 +75,7 @@ public partial class ZNet
     public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
     {
         ZNetPeer peer = m_peers.Find(p => p.m_rpc == rpc);
-        if (peer != null) { peer.m_server = !m_isServer; peer.m_ready = true; }
+        if (peer != null) { peer.m_ready = true; }
     }
 
     // A client told by the server why it was dropped.
@@ -128,11 +128,11 @@ public partial class ZLoopbackSocket : ISocket
     public bool IsConnected() { return m_connected; }
     public string GetEndPointString() { return m_endPoint; }
 
-    // Two peers joined by one connection, the first on this machine's side.
+    // The two ends of one connection: this machine's peer for the other side, and the other side's.
     public static ZNetPeer[] Connect(string endPoint)
     {
         var a = new ZNetPeer(new ZLoopbackSocket(endPoint), false);
-        var b = new ZNetPeer(new ZLoopbackSocket("server"), true);
+        var b = new ZNetPeer(new ZLoopbackSocket("local"), false);
         a.m_rpc.m_remote = b.m_rpc;
         b.m_rpc.m_remote = a.m_rpc;
         return new[] { a, b };

@@ -24,7 +24,7 @@ public partial class ZNet : MonoBehaviour
     public void Update() { m_netTime += Time.deltaTime; }
     public double GetTimeSeconds() { return m_netTime; }
     public void SetNetTime(double time) { m_netTime = time; }
-    public bool IsServer() { return true; }
+    public bool IsServer() { return m_isServer; }
 }
 
 public partial class ZRoutedRpc

@@ -35,9 +35,9 @@ namespace CalvaTec.Tests
             return root;
         }
 
-        public static string Run(string root, string input = "")
+        public static string Run(string root, string input = "", string args = "")
         {
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "host.exe") + "\" \"" + root + "\"")
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "host.exe") + "\" \"" + root + "\" " + args)
             {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             };
