@@ -13,11 +13,3 @@ namespace CalvaTec
     }
 }
 
-namespace PrireTo
-{
-    internal static class SeasonsApi
-    {
-        internal static System.Type SeasonsType { get { return HarmonyLib.AccessTools.TypeByName("Seasons.Seasons"); } }
-        internal static System.Type StateType { get { return HarmonyLib.AccessTools.TypeByName("Seasons.SeasonState"); } }
-    }
-}

@@ -163,7 +163,7 @@ public partial class ZoneSystem
     public HashSet<string> m_globalKeys = new HashSet<string>();
     public Dictionary<string, string> m_globalKeysValues = new Dictionary<string, string>();
 
-    private void Awake() { instance = this; }
+    public void Awake() { instance = this; }
 
     // "name value" keeps the value under the name.
     public void SetGlobalKey(string name)

@@ -5,70 +5,14 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public partial class Object
-    {
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object { return FindObjectsOfType<T>(); }
-    }
-
-    public partial class Transform
-    {
-        public bool IsChildOf(Transform parent) { for (Transform t = this; t != null; t = t.m_parent) { if (t == parent) { return true; } } return false; }
-    }
-
-    public static partial class Random
-    {
-        private static readonly System.Random s_rng = new System.Random(1);
-        public static float value { get { return (float)s_rng.NextDouble(); } }
-        public static float Range(float min, float max) { return min + (max - min) * value; }
-        public static int Range(int min, int max) { return max <= min ? min : s_rng.Next(min, max); }
-
-        public static Vector2 insideUnitCircle
-        {
-            get { float a = Range(0f, 2f * (float)Math.PI), r = Mathf.Sqrt(value); return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r); }
-        }
-
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                Vector3 v;
-                do { v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); } while (v.sqrMagnitude > 1f);
-                return v;
-            }
-        }
-    }
-
-    public partial struct LayerMask
-    {
-        private static readonly List<string> s_names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-
-        // Layers are numbered in the order they are first named.
-        public static int NameToLayer(string name)
-        {
-            int i = s_names.IndexOf(name);
-            if (i < 0) { s_names.Add(name); i = s_names.Count - 1; }
-            return i;
-        }
-
-        public static int GetMask(params string[] names) { return names.Aggregate(0, (m, n) => m | (1 << NameToLayer(n))); }
-    }
-
     public partial class Collider
     {
-        public bool isTrigger;
-        public bool enabled = true;
-
         // How far a point lies outside the collider; at most 0 inside.
         internal virtual float Distance(Vector3 p) { return Vector3.Distance(p, transform.position); }
     }
 
     public partial class CapsuleCollider
     {
-        public float radius = 0.5f;
-        public float height = 1f;
-        public Vector3 center;
-        public int direction = 1;
-
         internal override float Distance(Vector3 p)
         {
             Vector3 s = transform.lossyScale;
@@ -154,8 +98,4 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
-    public partial class Text
-    {
-        public string text { get; set; } = "";
-    }
 }
