@@ -125,7 +125,9 @@ public partial class SEMan
         if (se != null) { if (resetTime) { se.m_time = 0f; } return se; }
         se = ObjectDB.instance == null ? null : ObjectDB.instance.GetStatusEffect(nameHash);
         if (se == null) { return null; }
+        string name = se.name;
         se = Object.Instantiate(se);
+        se.name = name;
         m_statusEffects.Add(se);
         return se;
     }

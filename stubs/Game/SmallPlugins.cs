@@ -179,6 +179,8 @@ public partial class ZoneSystem
 
 public partial class ItemDrop
 {
+    // Each copy of a drop has its own item data, as the engine's copy of a prefab gives it.
+    public void Awake() { m_itemData = m_itemData.Clone(); }
     public void SetStack(int stack) { m_itemData.m_stack = stack; }
 }
 
