@@ -1,11 +1,4 @@
-// Stand-in for the mod loader's config file lookups by definition.
-namespace BepInEx.Configuration
-{
-    public partial class ConfigFile
-    {
-    }
-}
-
+// Stand-in for the mod loader's plugin records: the plugin class's name, read before its assembly loads.
 namespace BepInEx
 {
     public partial class PluginInfo

@@ -95,7 +95,6 @@ public partial class ZNetPeer
     public bool IsReady() { return m_ready; }
 }
 
-
 // One RPC end of a connection: Invoke reaches the handlers registered on the other end.
 public partial class ZRpc
 {
