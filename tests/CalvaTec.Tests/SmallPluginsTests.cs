@@ -213,6 +213,7 @@ namespace CalvaTec.Tests
             var go = new GameObject("Extra Slots");
             var mod = go.AddComponent<ExtraSlotsMod>();
             ConfigEntry<int> x = mod.Config.Bind("General", "X", 1, "");
+            Chainloader.PluginInfos.TryGetValue("shudnal.ExtraSlots", out PluginInfo installed);
             Chainloader.PluginInfos["shudnal.ExtraSlots"] = mod.Info;
             ZNetScene scene = ZNetScene.instance;
             using (var log = new LogLines())
@@ -231,6 +232,7 @@ namespace CalvaTec.Tests
                     Object.Destroy(ZNetScene.instance.gameObject);
                     ZNetScene.instance = scene;
                     Chainloader.PluginInfos.Remove("shudnal.ExtraSlots");
+                    if (installed != null) { Chainloader.PluginInfos["shudnal.ExtraSlots"] = installed; }
                     Object.Destroy(go);
                     Balance.ResetToLocal();
                 }
