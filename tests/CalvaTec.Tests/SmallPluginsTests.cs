@@ -254,15 +254,15 @@ namespace CalvaTec.Tests
             return pair[1].m_rpc;
         }
 
-        // The client's full list: every plugin the server runs and every pinned mod, at the same versions.
+        // The client's full list: every pinned mod, then every plugin the server runs at the server's version (a repeated GUID keeps the last).
         private static string MatchingList()
         {
-            string list = SellaVia.JoinGuard.BuildLocalList();
+            string list = "";
             for (int i = 0; i + 2 < SellaVia.PackPins.List.Length; i += 3)
             {
                 list += SellaVia.PackPins.List[i] + "\t" + SellaVia.PackPins.List[i + 1] + "\t" + SellaVia.PackPins.List[i + 2] + "\n";
             }
-            return list;
+            return list + SellaVia.JoinGuard.BuildLocalList();
         }
 
         // A connection without the hello is refused with a version error; a matching one gets the server's settings and joins.
@@ -288,23 +288,26 @@ namespace CalvaTec.Tests
             ZNet.instance.m_peers.Clear();
         }
 
-        // A verified client whose mods differ is refused with a readable list.
+        // A verified client whose mods differ from the server's, or from a pin the server lacks, is refused with a readable
+        // list: three lines, then how many more; the log has them all.
         [Fact]
         public void JoinGuardRefusesDifferentModVersions()
         {
+            string list = MatchingList().Replace("_shudnal.ConditionalConfigSync\t1.0.11", "_shudnal.ConditionalConfigSync\t1.0.10");
+            foreach (string guid in new[] { "zalnenex.tweaks", "zalnenex.loadspeed", "zalnenex.modsettings", "zalnenex.winterfreeze", "zalnenex.torchwarmth" })
+            {
+                list += guid + "\t0.0.1\t" + guid + "\n";
+            }
             ZRpc client = Connect(ZNet.instance, out ZNetPeer peer, out List<object> got);
             client.Invoke("QuanoVel_Version", "2.0.9");
-            client.Invoke("QuanoVel_Mods", MatchingList().Replace("zalnenex.tweaks\t2.0.9", "zalnenex.tweaks\t2.0.8")
-                .Replace("shudnal.Seasons\t1.10.5", "shudnal.Seasons\t1.9.0").Replace("marcopogo.PlanBuild\t", "x\t")
-                .Replace("Raelaziel.OdinArchitect\t1.9.5", "Raelaziel.OdinArchitect\t1.9.4"));
-            client.Invoke("PeerInfo", new ZPackage());
+            client.Invoke("QuanoVel_Mods", list);
+            using (var log = new LogLines()) { client.Invoke("PeerInfo", new ZPackage()); Assert.Contains(log.Lines, l => l.EndsWith("; Conditional Config Sync 1.0.10 (pack 1.0.11)")); }
             ZNet.instance.m_peers.Clear();
             Assert.Equal(3, got.Count);
-            string text = (string)got[1];
-            Assert.StartsWith("QuanoVel_Refuse: Your mods don't match the server:\n", text);
-            Assert.Contains("ZalneNex Tweaks 2.0.8 (server 2.0.9)\n", text);
-            Assert.Contains("Seasons 1.9.0 (server 1.10.5)\n", text);
-            Assert.Contains("and 1 more\n", text);
+            string[] lines = ((string)got[1]).Split('\n');
+            Assert.Equal("QuanoVel_Refuse: Your mods don't match the server:", lines[0]);
+            Assert.All(lines.Skip(1).Take(3), l => Assert.Matches(@"^[A-Za-z ]+ 0\.0\.1 \(server \d+\.\d+\.\d+\)$", l));
+            Assert.Equal("and 3 more", lines[4]);
             Assert.Equal("Error 3", got[2]);
             Assert.False(peer.IsReady());
         }
