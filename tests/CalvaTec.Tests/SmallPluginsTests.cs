@@ -66,6 +66,14 @@ namespace CalvaTec.Tests
 
         private static void Run(string line) { global::Console.instance.TryRunCommand(line); }
 
+        // The objects of that type that the lines made.
+        private static T[] Made<T>(params string[] lines) where T : Object
+        {
+            T[] before = Object.FindObjectsOfType<T>();
+            foreach (string line in lines) { Run(line); }
+            return Object.FindObjectsOfType<T>().Except(before).ToArray();
+        }
+
         private static object Seasons(string member, params object[] args)
         {
             object state = AccessTools.Field(AccessTools.TypeByName("Seasons.Seasons"), "seasonState").GetValue(null);
@@ -106,10 +114,8 @@ namespace CalvaTec.Tests
             Vector3 at = Me.transform.position;
             Run("announce Storm at sea");
             Assert.Contains("Storm at sea", MessageHud.instance.m_shown);
-            Run("give tester Wood 120");
-            Run("summon tes Boar 2 3");
-            ItemDrop[] drops = Object.FindObjectsOfType<ItemDrop>();
-            Character[] boars = Object.FindObjectsOfType<Character>().Where(c => c.name == "Boar(Clone)").ToArray();
+            ItemDrop[] drops = Made<ItemDrop>("give tester Wood 120");
+            Character[] boars = Made<Character>("summon tes Boar 2 3");
             try
             {
                 Assert.Equal(new[] { 20, 50, 50 }, drops.Select(d => d.m_itemData.m_stack).OrderBy(n => n));
@@ -139,11 +145,7 @@ namespace CalvaTec.Tests
             Peer("Carl", Vector3.zero);
             try
             {
-                Run("give bob Wood 1");
-                Run("give bo Stone 1");
-                Run("give carl Wood 1");
-                Run("give bob NoSuchItem 1");
-                ItemDrop[] drops = Object.FindObjectsOfType<ItemDrop>();
+                ItemDrop[] drops = Made<ItemDrop>("give bob Wood 1", "give bo Stone 1", "give carl Wood 1", "give bob NoSuchItem 1");
                 Assert.Equal(2, drops.Length);
                 Assert.InRange(drops.Single(d => d.name == "Wood(Clone)").transform.position.x, 99.4f, 100.6f);
                 Assert.InRange(drops.Single(d => d.name == "Stone(Clone)").transform.position.x, 199.4f, 200.6f);
