@@ -438,7 +438,6 @@ public partial class Player
     public void Update()
     {
         if (m_teleporting && (m_teleportTimer += Time.deltaTime) >= 2f) { m_teleporting = false; }
-        UpdateEnvStatusEffects(Time.deltaTime);
         foreach (Food f in m_foods.ToArray()) { f.m_time -= Time.deltaTime; if (f.m_time <= 0f) { m_foods.Remove(f); } }
     }
 

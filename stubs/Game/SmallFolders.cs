@@ -347,7 +347,14 @@ public partial class ZoneSystem
 
     private void Awake() { instance = this; }
     public bool GetGlobalKey(GlobalKeys key) { return GetGlobalKey(key.ToString()); }
-    public void SetGlobalKey(string name) { m_globalKeysValues[name.ToLowerInvariant()] = ""; }
+    // "name value" keeps the value under the name.
+    public void SetGlobalKey(string name)
+    {
+        string[] kv = name.Trim().Split(new[] { ' ' }, 2);
+        string key = kv[0].ToLowerInvariant();
+        m_globalKeys.Add(key);
+        m_globalKeysValues[key] = kv.Length > 1 ? kv[1] : "";
+    }
 }
 
 // The world's shape: a height field (flat land at 40 m unless a caller sets another) and one biome.
