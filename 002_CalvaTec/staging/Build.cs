@@ -3,15 +3,6 @@
 using System;
 using UnityEngine;
 
-namespace GarnoTia
-{
-    internal static class VanillaRecipes
-    {
-        internal static bool SkipZalneNexCost(string name) { return false; }
-        internal static void LogSkippedCost(string name) { }
-    }
-}
-
 namespace CalvaTec
 {
     internal static class WarStars

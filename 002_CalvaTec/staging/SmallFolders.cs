@@ -25,18 +25,3 @@ namespace CalvaTec
     }
 }
 
-namespace ObriRen
-{
-    internal static class ShipsLookOnly
-    {
-        internal static bool HideLoadHud { get { return false; } }
-    }
-}
-
-namespace IxteVel
-{
-    internal static class PetShips
-    {
-        internal static float KgOn(Ship ship) { return 0f; }
-    }
-}

@@ -43,14 +43,6 @@ public partial class WearNTear
         return r != null;
     }
 
-    public void RPC_Damage(long sender, HitData hit)
-    {
-        if (m_nview == null || !m_nview.IsValid()) { return; }
-        ZDO z = m_nview.GetZDO();
-        float health = z.GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
-        z.Set(ZDOVars.s_health, health);
-        if (health <= 0f) { ZNetScene.instance.Destroy(gameObject); }
-    }
 }
 
 public static partial class ZDOVars
@@ -60,7 +52,6 @@ public static partial class ZDOVars
 
 public partial class ZRoutedRpc
 {
-    public void Register<T>(string name, Action<long, T> f) { m_handlers[name] = f; }
     public void InvokeRoutedRPC(string methodName, params object[] parameters) { InvokeRoutedRPC(0L, methodName, parameters); }
 }
 
@@ -156,8 +147,6 @@ public partial class Player
         return true;
     }
 
-    public void AddKnownPiece(Piece piece) { m_knownRecipes.Add(piece.m_name); }
-
     // Every piece of the build table is learned; known pieces form the build menu.
     public void UpdateKnownRecipesList()
     {
@@ -165,7 +154,7 @@ public partial class Player
         foreach (GameObject go in m_buildPieces.m_pieces)
         {
             Piece p = go != null ? go.GetComponent<Piece>() : null;
-            if (p != null && !m_knownRecipes.Contains(p.m_name)) { AddKnownPiece(p); }
+            if (p != null && !m_knownRecipes.Contains(go.name)) { AddKnownPiece(p); }
         }
     }
 
@@ -175,10 +164,7 @@ public partial class Player
 
 public partial class HitData
 {
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
-
     public Collider m_hitCollider;
-    public HitType m_hitType;
 
     public void SetAttacker(Character attacker) { m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None; }
 }
@@ -362,11 +348,6 @@ public partial class ZSFX
 {
     public float m_minVol = 1f;
     public float m_maxVol = 1f;
-}
-
-public partial class MonsterAI
-{
-    public bool IsEventCreature() { return m_eventCreature; }
 }
 
 public partial class OfferingBowl

@@ -1,5 +1,5 @@
 // Stand-in for the engine's members that the building-piece, fire and star code reaches beyond the shared ones:
-// texture scales, image loading, LOD groups, lights and matrix columns (no rendering).
+// texture scales, image loading, LOD groups and matrix columns (no rendering).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -36,13 +36,6 @@ namespace UnityEngine
         public LOD[] GetLODs() { return m_lods; }
         public void SetLODs(LOD[] lods) { m_lods = lods; }
         public void RecalculateBounds() { }
-    }
-
-    public partial class Light : Behaviour
-    {
-        public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public Color color { get; set; } = Color.white;
     }
 
     public partial struct Bounds

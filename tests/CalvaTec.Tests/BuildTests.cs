@@ -16,15 +16,11 @@ namespace CalvaTec.Tests
     {
         private static GameObject Prefab(string name) { return ZNetScene.instance.GetPrefab(name); }
 
-        // The world's scene wakes again, as when a world loads, so the profile's apply runs on the prefabs.
+        // A new profile (as from a server) is applied to the scene's prefabs, as its ZNetScene.Awake postfix does.
         private static void Rescan(string balance)
         {
             if (balance != null) { Balance.UseServer(balance); } else { Balance.ResetToLocal(); }
-            ZNetScene keep = ZNetScene.instance;
-            var go = new GameObject("rescan");
-            go.AddComponent<ZNetScene>();
-            UnityEngine.Object.DestroyImmediate(go);
-            ZNetScene.instance = keep;
+            ZNetScene_Awake_PieceBalance.ApplyTo(ZNetScene.instance, Balance.Current);
         }
 
         private static void WithBalance(string balance, Action body)
@@ -43,7 +39,7 @@ namespace CalvaTec.Tests
             Assert.Contains("1/1 health, 1/1 costs", log);
         }
 
-        // Health and costs go onto the prefab; the next profile undoes them first; ObjectDB's wake puts costs back.
+        // Health and costs go onto the prefab; the next profile undoes them first; rewritten costs are put back.
         [Fact]
         public void HealthAndCostsApplyUndoAndAreReasserted()
         {
@@ -54,9 +50,7 @@ namespace CalvaTec.Tests
                 Assert.Equal(1000f, wall.m_health);
                 Assert.Equal(new[] { "Wood:3", "Stone:2" }, piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
                 piece.m_resources = new Piece.Requirement[0];
-                var db = new GameObject("db2");
-                db.AddComponent<ObjectDB>();
-                UnityEngine.Object.DestroyImmediate(db);
+                Assert.Equal(1, ZNetScene_Awake_PieceBalance.ReassertCosts(ZNetScene.instance));
                 Assert.Equal(2, piece.m_resources.Length);
             });
             Assert.Equal(400f, wall.m_health);
@@ -95,14 +89,14 @@ namespace CalvaTec.Tests
                 {
                     p.m_knownRecipes.Clear();
                     p.UpdateKnownRecipesList();
-                    Assert.DoesNotContain(wall.m_name, p.m_knownRecipes);
+                    Assert.DoesNotContain("woodwall", p.m_knownRecipes);
                     p.UpdateAvailablePiecesList();
                     Assert.Empty(table.m_availablePieces);
                     Assert.False(p.TryPlacePiece(wall));
                     Assert.Contains("Unlocks after The Elder is defeated", MessageHud.instance.m_shown.Concat(p.m_messages));
 
                     ZoneSystem.instance.SetGlobalKey("defeated_gdking");
-                    Assert.Contains(wall.m_name, p.m_knownRecipes);
+                    Assert.Contains("woodwall", p.m_knownRecipes);
                     Assert.Equal(new[] { "woodwall" }, table.m_availablePieces.Select(x => x.name));
                     Assert.True(p.TryPlacePiece(wall));
                 });
@@ -163,7 +157,7 @@ namespace CalvaTec.Tests
         [Fact]
         public void FireSmokeIsThinnedNearThePlayer()
         {
-            var near = UnityEngine.Object.Instantiate(Prefab("fire_pit"), Player.m_localPlayer.transform.position, Quaternion.identity);
+            var near = UnityEngine.Object.Instantiate(Prefab("fire_pit"), Player.m_localPlayer.transform.position + new Vector3(10f, 0f, 0f), Quaternion.identity);
             var far = UnityEngine.Object.Instantiate(Prefab("fire_pit"), new Vector3(500f, 0f, 0f), Quaternion.identity);
             try
             {

@@ -84,8 +84,11 @@ public static class GameContent
         if (target is GameObject go) { obj = go.GetComponent(ComponentType(path[0])); i = 1; }
         for (; i < path.Length; i++)
         {
-            FieldInfo f = obj.GetType().GetField(path[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                ?? throw new InvalidDataException("content.txt: no field " + assign);
+            FieldInfo f = obj.GetType().GetField(path[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            // The engine's components keep their values in properties.
+            PropertyInfo pr = f == null && i == path.Length - 1 ? obj.GetType().GetProperty(path[i]) : null;
+            if (pr != null) { pr.SetValue(obj, Convert(value, pr.PropertyType)); break; }
+            if (f == null) { throw new InvalidDataException("content.txt: no field " + assign); }
             if (i == path.Length - 1) { f.SetValue(obj, Convert(value, f.FieldType)); break; }
             object next = f.GetValue(obj);
             if (next == null) { next = Activator.CreateInstance(f.FieldType, true); f.SetValue(obj, next); }
@@ -100,6 +103,7 @@ public static class GameContent
         if (t.IsEnum) { return Enum.Parse(t, value.Replace('|', ','), true); }
         if (t == typeof(GameObject)) { return Find(value); }
         if (typeof(Component).IsAssignableFrom(t)) { return Find(value).GetComponent(t); }
+        if (t == typeof(List<GameObject>)) { return value.Split(',').Select(Find).ToList(); }
         if (t == typeof(Sprite)) { return new Sprite { name = value }; }
         if (t == typeof(Sprite[])) { return value.Split(',').Select(v => new Sprite { name = v }).ToArray(); }
         if (t == typeof(Piece.Requirement[]))
@@ -111,6 +115,16 @@ public static class GameContent
                 m_amount = int.Parse(r[1], CultureInfo.InvariantCulture),
                 m_amountPerLevel = r.Length > 2 ? int.Parse(r[2], CultureInfo.InvariantCulture) : 0,
             }).ToArray();
+        }
+        if (t == typeof(List<Fermenter.ItemConversion>))
+        {
+            // From:To:produced, ...
+            return value.Split(',').Select(c => c.Split(':')).Select(c => new Fermenter.ItemConversion
+            {
+                m_from = Find(c[0]).GetComponent<ItemDrop>(),
+                m_to = Find(c[1]).GetComponent<ItemDrop>(),
+                m_producedItems = int.Parse(c[2], CultureInfo.InvariantCulture),
+            }).ToList();
         }
         return System.Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
     }

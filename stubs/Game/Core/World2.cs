@@ -93,7 +93,10 @@ public partial class WearNTear
 
     public float GetHealthPercentage() { return m_healthNow < 0f ? 1f : Mathf.Clamp01(m_healthNow / m_health); }
 
-    public void Damage(HitData hit)
+    public void Damage(HitData hit) { RPC_Damage(0L, hit); }
+
+    // The owner applies the hit.
+    public void RPC_Damage(long sender, HitData hit)
     {
         if (m_healthNow < 0f) { m_healthNow = m_health; }
         m_healthNow -= hit.GetTotalDamage();
