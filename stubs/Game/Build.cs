@@ -445,3 +445,16 @@ public partial class StationExtension : MonoBehaviour { }
 public partial class ShieldGenerator : MonoBehaviour { }
 public interface IProjectile { }
 public delegate void OnProjectileHit(Collider collider, Vector3 hitPoint, bool water);
+
+public partial class EnemyHud
+{
+    public partial class HudData
+    {
+        public Character m_character;
+        public GameObject m_gui;
+        public RectTransform m_level2;
+        public RectTransform m_level3;
+    }
+
+    public Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
+}

@@ -280,6 +280,23 @@ namespace CalvaTec.Tests
             finally { foreach (string k in keys) { ZoneSystem.instance.RemoveGlobalKey(k); } }
         }
 
+        // The capped HUD shows 0 stars for 0-1, one for 2-3 and two for 4 and more, in Enhuddlement's own symbol.
+        [Fact]
+        public void CappedStarHudShowsAtMostTwoInEnhuddlementsSymbol()
+        {
+            Assert.Equal(new[] { 0, 0, 1, 1, 2, 2 }, new[] { 0, 1, 2, 3, 4, 7 }.Select(TalsaVan.StarScaling_TwoStarDisplay.Shown));
+            var entry = BepInEx.Bootstrap.Chainloader.PluginInfos["redseiko.valheim.enhuddlement"].Instance.Config.Bind("EnemyLevel", "enemyLevelStarSymbol", "");
+            string keep = entry.Value;
+            try
+            {
+                entry.Value = "*";
+                Assert.Equal("*", TalsaVan.StarScaling_TwoStarDisplay.Symbol());
+                entry.Value = "";
+                Assert.Equal("\u2605", TalsaVan.StarScaling_TwoStarDisplay.Symbol());
+            }
+            finally { entry.Value = keep; }
+        }
+
         // The generated sets: 15 longhouse geometries (each with a table row), 11 arch pieces whose beams
         // run joint to joint of the profile, and 90 octagon roof pieces.
         [Fact]
