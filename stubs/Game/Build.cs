@@ -458,3 +458,212 @@ public partial class EnemyHud
 
     public Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
 }
+
+// The hook targets of the fire and star patches, with the game's plain behaviour.
+public partial class WearNTear : IDestructible { }
+
+public partial class Fire
+{
+    public float m_radius = 1f;
+    private float m_nextDot;
+
+    private void Update() { UpdateFire(); }
+
+    // Every dot interval the fire damages the pieces it touches.
+    public void UpdateFire()
+    {
+        if (Time.time < m_nextDot) { return; }
+        m_nextDot = Time.time + m_dotInterval;
+        foreach (Collider c in Physics.OverlapSphere(transform.position, m_radius))
+        {
+            WearNTear w = c.GetComponentInParent<WearNTear>();
+            if (w != null) { DoDamage(w); }
+        }
+    }
+
+    public void DoDamage(IDestructible toHit)
+    {
+        var hit = new HitData { m_hitType = HitData.HitType.CinderFire, m_point = transform.position };
+        hit.m_damage.m_fire = m_fireDamage;
+        hit.m_damage.m_chop = m_chopDamage;
+        (toHit as WearNTear)?.Damage(hit);
+    }
+}
+
+public partial class Cinder
+{
+    // Flies with gravity; the first collider on its way is its hit.
+    private void FixedUpdate()
+    {
+        if (m_haveHit) { return; }
+        float dt = Time.fixedDeltaTime;
+        m_vel += Vector3.down * 9.81f * dt;
+        Vector3 step = m_vel * dt;
+        if (Physics.Raycast(transform.position, step.normalized, out RaycastHit hit, step.magnitude)) { OnHit(hit.collider, hit.point, hit.normal); return; }
+        transform.position += step;
+    }
+
+    public void OnHit(Collider collider, Vector3 point, Vector3 normal)
+    {
+        m_haveHit = true;
+        if (CanBurn(collider, point, out bool isTerrain, m_chanceToIgniteGrass))
+        {
+            GameObject prefab = isTerrain ? m_firePrefab : m_houseFirePrefab;
+            if (prefab != null) { UnityEngine.Object.Instantiate(prefab, point + normal * 0.1f, Quaternion.identity); }
+        }
+        UnityEngine.Object.Destroy(gameObject);
+    }
+}
+
+public partial class CinderSpawner
+{
+    public float m_spawnInterval = 5f;
+    private float m_nextSpawn;
+
+    private void Update()
+    {
+        if (Time.time < m_nextSpawn) { return; }
+        m_nextSpawn = Time.time + m_spawnInterval;
+        if (CanSpawnCinder()) { SpawnCinder(); }
+    }
+
+    public bool CanSpawnCinder()
+    {
+        Heightmap.Biome biome = Heightmap.Biome.None;
+        return m_spread > 0 && CanSpawnCinder(transform, ref biome);
+    }
+
+    // A cinder leaves upwards with one hop less than this fire.
+    public void SpawnCinder()
+    {
+        if (m_cinderPrefab == null) { return; }
+        Vector3 dir = UnityEngine.Random.insideUnitSphere;
+        dir.y = Mathf.Abs(dir.y) + 0.5f;
+        GameObject go = UnityEngine.Object.Instantiate(m_cinderPrefab, transform.position + Vector3.up * m_spawnOffset, Quaternion.identity);
+        Cinder c = go.GetComponent<Cinder>();
+        if (c != null) { c.Setup(dir.normalized * m_cinderVel, m_spread - 1); }
+    }
+}
+
+public partial class Projectile
+{
+    // The hit: the hit handlers, then what it spawns, then the projectile is gone.
+    public void OnHit(Collider collider, Vector3 hitPoint, bool water)
+    {
+        m_onHit?.Invoke(collider, hitPoint, water);
+        SpawnOnHit(collider != null ? collider.gameObject : null, collider);
+        UnityEngine.Object.Destroy(gameObject);
+    }
+
+    public void SpawnOnHit(GameObject go, Collider collider)
+    {
+        if (m_spawnOnHit == null) { return; }
+        GameObject spawned = UnityEngine.Object.Instantiate(m_spawnOnHit, transform.position, Quaternion.identity);
+        Aoe aoe = spawned.GetComponentInChildren<Aoe>();
+        if (aoe != null) { aoe.Setup(m_owner, m_vel, -1f, null, null, null); }
+    }
+}
+
+public partial class Aoe
+{
+    public Character m_owner;
+    public float m_radius = 2f;
+
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo) { m_owner = owner; }
+
+    // A hit damages the piece or creature the collider belongs to.
+    public bool OnHit(Collider collider, Vector3 hitPoint)
+    {
+        WearNTear w = collider != null ? collider.GetComponentInParent<WearNTear>() : null;
+        if (w == null) { return false; }
+        var hit = new HitData { m_damage = m_damage, m_point = hitPoint };
+        hit.SetAttacker(m_owner);
+        w.Damage(hit);
+        return true;
+    }
+}
+
+public partial class Player
+{
+    // A repair swing: the hovered piece is back to full health.
+    public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece)
+    {
+        WearNTear w = repairPiece != null ? repairPiece.GetComponent<WearNTear>() : null;
+        if (w == null || w.m_nview == null || !w.m_nview.IsValid()) { return; }
+        w.m_nview.GetZDO().Set(ZDOVars.s_health, w.m_health);
+    }
+}
+
+public static partial class Spawning
+{
+    // A spawn's level: each further level is rolled at the given chance (in percent), up to the maximum.
+    public static GameObject Spawn(GameObject prefab, Vector3 at, int minLevel, int maxLevel, float chance)
+    {
+        GameObject go = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
+        int level = Mathf.Max(1, minLevel);
+        while (level < maxLevel && UnityEngine.Random.Range(0f, 100f) <= chance) { level++; }
+        Character c = go.GetComponent<Character>();
+        if (c != null) { c.SetLevel(level); }
+        return go;
+    }
+}
+
+public partial class SpawnSystem
+{
+    public float m_levelupChance = 10f;
+
+    public GameObject Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner)
+    {
+        return Spawning.Spawn(critter.m_prefab, spawnPoint, critter.m_minLevel, critter.m_maxLevel, GetLevelUpChance(spawnPoint, critter.m_overrideLevelupChance));
+    }
+
+    public float GetLevelUpChance(Vector3 point, float overrideChance) { return overrideChance >= 0f ? overrideChance : m_levelupChance; }
+}
+
+public partial class CreatureSpawner
+{
+    public int m_minLevel = 1;
+    public float m_levelupChance = 10f;
+    public GameObject Spawn() { return Spawning.Spawn(m_creaturePrefab, transform.position, m_minLevel, m_maxLevel, m_levelupChance); }
+}
+
+public partial class SpawnArea
+{
+    public List<SpawnData> m_prefabs = new List<SpawnData>();
+    public float m_levelupChance = 15f;
+
+    public GameObject SpawnOne()
+    {
+        SpawnData d = SelectWeightedPrefab();
+        return d == null ? null : Spawning.Spawn(d.m_prefab, transform.position, d.m_minLevel, d.m_maxLevel, GetLevelUpChance());
+    }
+
+    public SpawnData SelectWeightedPrefab()
+    {
+        float total = 0f;
+        foreach (SpawnData d in m_prefabs) { total += d.m_weight; }
+        float pick = UnityEngine.Random.Range(0f, total);
+        foreach (SpawnData d in m_prefabs) { pick -= d.m_weight; if (pick <= 0f) { return d; } }
+        return m_prefabs.Count > 0 ? m_prefabs[m_prefabs.Count - 1] : null;
+    }
+
+    public float GetLevelUpChance() { return m_levelupChance; }
+}
+
+public partial class TriggerSpawner
+{
+    public int m_minLevel = 1;
+
+    public GameObject Spawn()
+    {
+        if (m_creaturePrefabs.Length == 0) { return null; }
+        GameObject prefab = m_creaturePrefabs[UnityEngine.Random.Range(0, m_creaturePrefabs.Length)];
+        return Spawning.Spawn(prefab, transform.position, m_minLevel, m_maxLevel, m_levelupChance);
+    }
+}
+
+public partial class OfferingBowl
+{
+    public Vector3 m_bossSpawnPoint;
+    public GameObject DelayedSpawnBoss() { return UnityEngine.Object.Instantiate(m_bossPrefab, m_bossSpawnPoint, Quaternion.identity); }
+}
