@@ -297,6 +297,45 @@ namespace CalvaTec.Tests
             finally { entry.Value = keep; }
         }
 
+        // Longhouse (15), arch (11) and octagon roof (90) pieces are built from the game's templates, as their
+        // ZNetScene.Awake postfixes do, and follow their [qol] switches on the hammer; darkwood walls follow [pieces].
+        [Fact]
+        public void GeneratedPiecesFollowTheirSwitchesOnTheHammer()
+        {
+            PieceTable table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+            Func<string[]> ours = () => table.m_pieces.Where(p => p.name.StartsWith("zalnenex_")).Select(p => p.name).ToArray();
+            Action sync = () => { BralaRen.LonghousePieces.SyncHammer(); VelreVan.ArchPieces.SyncHammer(); DalriLix.OctagonRoofs.SyncHammer(); };
+            try
+            {
+                Balance.UseServer("[qol]\nlonghouse_pieces = true\narch_pieces = true\noctagon_roofs = true\n");
+                BralaRen.LonghousePieces.Register(ZNetScene.instance);
+                VelreVan.ArchPieces.Register(ZNetScene.instance);
+                // The roofs are built as on a headless server (no menu tab, no icons).
+                Application.isBatchMode = true;
+                try { DalriLix.OctagonRoofs.Register(ZNetScene.instance); }
+                finally { Application.isBatchMode = false; }
+                Assert.Equal(116, ours().Length);
+                Assert.Equal(90, ours().Count(n => DalriLix.OctagonRoofs.AllPieces.Any(p => p.name == n)));
+                GameObject half = ZNetScene.instance.GetPrefab("zalnenex_darkwood_wall_half_h");
+                Assert.Equal("Darkwood Half Wall (boards)", half.GetComponent<Piece>().m_name);
+                Assert.NotNull(half.GetComponent<Piece>().m_icon);
+
+                Balance.UseServer("[qol]\nlonghouse_pieces = false\narch_pieces = false\noctagon_roofs = false\n");
+                sync();
+                Assert.Equal(BralaRen.LonghousePieces.Standalone.OrderBy(n => n), ours().OrderBy(n => n));
+                Balance.UseServer("[qol]\nlonghouse_pieces = false\narch_pieces = false\noctagon_roofs = false\n[pieces]\ndarkwood_walls = false\n");
+                sync();
+                Assert.Empty(ours());
+            }
+            finally
+            {
+                Balance.ResetToLocal();
+                table.m_pieces.RemoveAll(p => p.name.StartsWith("zalnenex_"));
+                ZNetScene.instance.m_prefabs.RemoveAll(p => p.name.StartsWith("zalnenex_"));
+                foreach (int k in ZNetScene.instance.m_namedPrefabs.Where(kv => kv.Value.name.StartsWith("zalnenex_")).Select(kv => kv.Key).ToList()) { ZNetScene.instance.m_namedPrefabs.Remove(k); }
+            }
+        }
+
         // The generated sets: 15 longhouse geometries (each with a table row), 11 arch pieces whose beams
         // run joint to joint of the profile, and 90 octagon roof pieces.
         [Fact]

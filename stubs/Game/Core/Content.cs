@@ -51,13 +51,15 @@ public static class GameContent
                 fields.Add(new KeyValuePair<object, string[]>(r, parts.Skip(2).ToArray()));
                 continue;
             }
-            var go = new GameObject(parts[0]);
-            go.transform.SetParent(s_holder.transform, false);
+            // "prefab/child/..." is a child object of a prefab, not a prefab itself.
+            int slash = parts[0].LastIndexOf('/');
+            var go = new GameObject(parts[0].Substring(slash + 1));
+            go.transform.SetParent(slash < 0 ? s_holder.transform : Find(parts[0].Substring(0, slash)).transform, false);
             if (parts.Length > 1 && parts[1] != "-")
             {
                 foreach (string c in parts[1].Split(',')) { go.AddComponent(ComponentType(c)); }
             }
-            s_prefabs.Add(go);
+            if (slash < 0) { s_prefabs.Add(go); }
             fields.Add(new KeyValuePair<object, string[]>(go, parts.Skip(2).ToArray()));
         }
         // Field values are set once every prefab exists, so they can name each other.
@@ -105,6 +107,9 @@ public static class GameContent
         if (typeof(Component).IsAssignableFrom(t)) { return Find(value).GetComponent(t); }
         if (t == typeof(List<GameObject>)) { return value.Split(',').Select(Find).ToList(); }
         if (t == typeof(Sprite)) { return new Sprite { name = value }; }
+        // Materials and meshes are shared by name, as the game's assets are.
+        if (t == typeof(Material)) { return Asset(value, () => new Material((Shader)null) { name = value }); }
+        if (t == typeof(Mesh)) { return Asset(value, () => new Mesh { name = value }); }
         if (t == typeof(Sprite[])) { return value.Split(',').Select(v => new Sprite { name = v }).ToArray(); }
         if (t == typeof(Piece.Requirement[]))
         {
@@ -129,8 +134,20 @@ public static class GameContent
         return System.Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
     }
 
+    private static readonly Dictionary<string, UnityEngine.Object> s_assets = new Dictionary<string, UnityEngine.Object>();
+
+    private static UnityEngine.Object Asset(string name, Func<UnityEngine.Object> make)
+    {
+        if (!s_assets.TryGetValue(name, out UnityEngine.Object a)) { a = s_assets[name] = make(); }
+        return a;
+    }
+
+    // A prefab by name, or a child of one by "prefab/child/...".
     private static GameObject Find(string name)
     {
-        return s_prefabs.FirstOrDefault(p => p.name == name) ?? throw new InvalidDataException("content.txt: unknown prefab " + name);
+        string[] path = name.Split('/');
+        GameObject go = s_prefabs.FirstOrDefault(p => p.name == path[0]);
+        Transform t = go != null && path.Length > 1 ? go.transform.Find(string.Join("/", path.Skip(1).ToArray())) : go?.transform;
+        return t != null ? t.gameObject : throw new InvalidDataException("content.txt: unknown prefab " + name);
     }
 }

@@ -39,9 +39,15 @@ namespace UnityEngine
             if (worldPositionStays) { position = pos; rotation = rot; }
         }
 
+        // A child by name, or a descendant by "child/grandchild/...".
         public Transform Find(string n)
         {
-            foreach (Transform c in m_children) { if (c.name == n) { return c; } }
+            int slash = n.IndexOf('/');
+            string first = slash < 0 ? n : n.Substring(0, slash);
+            foreach (Transform c in m_children)
+            {
+                if (c.name == first) { return slash < 0 ? c : c.Find(n.Substring(slash + 1)); }
+            }
             return null;
         }
 
