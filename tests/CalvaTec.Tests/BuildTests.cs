@@ -280,6 +280,30 @@ namespace CalvaTec.Tests
             finally { foreach (string k in keys) { ZoneSystem.instance.RemoveGlobalKey(k); } }
         }
 
+        // A summoned boss gets a star per counted kill of its kind; each boss's death counts once.
+        [Fact]
+        public void BossStarsFollowCountedKills()
+        {
+            GameObject prefab = Prefab("Eikthyr");
+            var first = UnityEngine.Object.Instantiate(prefab);
+            var second = UnityEngine.Object.Instantiate(prefab);
+            TalsaVan.StarCfg cfg = TalsaVan.StarCore.Cfg();
+            try
+            {
+                Assert.Equal(1, TalsaVan.StarBoss.Level(prefab));
+                Assert.Equal(1, TalsaVan.StarBoss.CountDeath(first.GetComponent<Character>()));
+                Assert.Equal(0, TalsaVan.StarBoss.CountDeath(first.GetComponent<Character>()));
+                Assert.Equal(2, TalsaVan.StarBoss.CountDeath(second.GetComponent<Character>()));
+                Assert.Equal(1 + Math.Min(2, cfg.BossMaxStars), TalsaVan.StarBoss.Level(prefab));
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey(TalsaVan.StarBoss.KillKey(cfg, "Eikthyr"));
+                UnityEngine.Object.DestroyImmediate(first);
+                UnityEngine.Object.DestroyImmediate(second);
+            }
+        }
+
         // The capped HUD shows 0 stars for 0-1, one for 2-3 and two for 4 and more, in Enhuddlement's own symbol.
         [Fact]
         public void CappedStarHudShowsAtMostTwoInEnhuddlementsSymbol()
