@@ -5,12 +5,6 @@ using UnityEngine;
 
 namespace AlbeVik
 {
-    internal static class WaterPieces
-    {
-        internal static readonly float[] Sizes = { 2f, 4f, 8f };
-        internal static GameObject Prefab(int i) { return null; }
-    }
-
     internal static class RemoteOp
     {
         internal static bool Ready { get { return false; } }
@@ -46,21 +40,6 @@ namespace ObriRen
     internal static class ShipsLookOnly
     {
         internal static bool HideLoadHud { get { return false; } }
-    }
-}
-
-namespace PrireTo
-{
-    internal static class ArchTab
-    {
-        internal static bool Enabled { get { return false; } }
-        internal static bool Tab(out Piece.PieceCategory cat) { cat = Piece.PieceCategory.Misc; return false; }
-        internal static bool Existing(string name, out Piece.PieceCategory cat) { cat = Piece.PieceCategory.BuildingWorkbench; return false; }
-    }
-
-    internal static class ModSplit
-    {
-        internal static List<string> FamilyNames(string guid) { return new List<string>(); }
     }
 }
 
