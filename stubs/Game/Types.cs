@@ -45,7 +45,6 @@ public partial class Fire : MonoBehaviour { }
 public partial class MapTable : MonoBehaviour { }
 public partial class ItemStand : MonoBehaviour { }
 public partial class InventoryGrid : MonoBehaviour { }
-public partial class FlowEnd : MonoBehaviour { }
 public partial class Fermenter : MonoBehaviour { }
 public partial class CameraEffects : MonoBehaviour { }
 public partial class ZSFX : MonoBehaviour { }
