@@ -92,6 +92,7 @@ public static class GameContent
         if (typeof(Component).IsAssignableFrom(t)) { return Find(value).GetComponent(t); }
         if (t == typeof(Sprite)) { return new Sprite { name = value }; }
         if (t == typeof(Sprite[])) { return value.Split(',').Select(v => new Sprite { name = v }).ToArray(); }
+        if (t == typeof(List<GameObject>)) { return value.Split(',').Select(Find).ToList(); }
         if (t == typeof(Piece.Requirement[]))
         {
             // Item:amount[:perLevel], ...

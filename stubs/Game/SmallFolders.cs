@@ -94,6 +94,8 @@ public partial class Inventory
         return AddItem(item) ? item : null;
     }
 
+    public void Changed(bool changed, bool cheat) { Changed(); }
+
     public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
     {
         if (fromInventory.ContainsItem(item) && AddItem(item)) { fromInventory.m_inventory.Remove(item); }

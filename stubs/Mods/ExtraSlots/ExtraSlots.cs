@@ -1,0 +1,140 @@
+// Stand-in for the Extra Slots mod: a row of ammo and quick slots below the player's regular grid.
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx;
+using BepInEx.Configuration;
+using UnityEngine;
+
+namespace ExtraSlots
+{
+    [BepInPlugin("shudnal.ExtraSlots", "Extra Slots", "1.2.24")]
+    public class ExtraSlots : BaseUnityPlugin
+    {
+        public static ConfigEntry<bool> preventAutoPickup;
+
+        public void Awake() { preventAutoPickup = Config.Bind("General", "Prevent auto pickup", false, "Auto pickup never fills the extra slots."); }
+    }
+
+    public static class Slots
+    {
+        private static Slot[] s_ammo, s_quick;
+
+        public static Inventory PlayerInventory { get { return Player.m_localPlayer != null ? Player.m_localPlayer.GetInventory() : null; } }
+        public static int InventoryHeightPlayer { get { return PlayerInventory != null ? PlayerInventory.GetHeight() : 4; } }
+
+        // The extra row: three ammo slots, then three quick slots.
+        public static Slot[] GetAmmoSlots() { return s_ammo ?? (s_ammo = Enumerable.Range(0, 3).Select(i => new Slot("AmmoSlot" + (i + 1), i, true)).ToArray()); }
+        public static Slot[] GetQuickSlots() { return s_quick ?? (s_quick = Enumerable.Range(0, 3).Select(i => new Slot("QuickSlot" + (i + 1), 3 + i, false)).ToArray()); }
+        public static IEnumerable<Slot> All() { return GetAmmoSlots().Concat(GetQuickSlots()); }
+
+        public static bool TryFindFreeSlotForItem(ItemDrop.ItemData item, out Slot slot)
+        {
+            slot = All().FirstOrDefault(s => s.IsActive && s.Item == null && s.ItemFits(item));
+            return slot != null;
+        }
+
+        public class Slot
+        {
+            private readonly int m_x;
+            private readonly bool m_ammo;
+
+            public Slot(string id, int x, bool ammo) { ID = id; m_x = x; m_ammo = ammo; }
+
+            public string ID { get; }
+            public bool IsAmmoSlot { get { return m_ammo; } }
+            public bool IsQuickSlot { get { return !m_ammo; } }
+            public bool IsActive { get { return true; } }
+            public Vector2i GridPosition { get { return new Vector2i(m_x, InventoryHeightPlayer); } }
+            public ItemDrop.ItemData Item { get { Inventory inv = PlayerInventory; return inv != null ? inv.GetItemAt(GridPosition.x, GridPosition.y) : null; } }
+
+            public bool ItemFits(ItemDrop.ItemData item)
+            {
+                if (item == null) { return false; }
+                ItemDrop.ItemData.ItemType t = item.m_shared.m_itemType;
+                return !m_ammo || t == ItemDrop.ItemData.ItemType.Ammo || t == ItemDrop.ItemData.ItemType.AmmoNonEquipable;
+            }
+
+            public bool IsFreeQuickSlot() { return IsQuickSlot && IsActive && Item == null; }
+        }
+    }
+
+    public static class PlayerInventoryOperations
+    {
+        public static bool InsertExisting(ItemDrop.ItemData item, Vector2i pos)
+        {
+            Inventory inv = Slots.PlayerInventory;
+            return inv != null && inv.AddItem(item, pos);
+        }
+
+        public static bool MoveToSlot(ItemDrop.ItemData item, Slots.Slot slot)
+        {
+            Inventory inv = Slots.PlayerInventory;
+            if (inv == null || slot.Item != null || !slot.ItemFits(item) || !inv.ContainsItem(item)) { return false; }
+            item.m_gridPos = slot.GridPosition;
+            return true;
+        }
+
+        // An item in the extra row must fit the slot it sits in.
+        public static bool IsPlacementValid(ItemDrop.ItemData item)
+        {
+            if (item.m_gridPos.y < Slots.InventoryHeightPlayer) { return true; }
+            Slots.Slot slot = Slots.All().FirstOrDefault(s => s.GridPosition == item.m_gridPos);
+            return slot != null && slot.ItemFits(item);
+        }
+    }
+
+    public static class ItemsSlotsValidation
+    {
+        public static void Validate() { ValidateItems(); ValidateSlots(); }
+
+        // Items that no longer fit their extra slot go back to the regular grid.
+        public static void ValidateItems()
+        {
+            Inventory inv = Slots.PlayerInventory;
+            if (inv == null) { return; }
+            foreach (ItemDrop.ItemData item in inv.GetAllItems().ToList())
+            {
+                if (PlayerInventoryOperations.IsPlacementValid(item)) { continue; }
+                inv.RemoveItem(item);
+                inv.AddItem(item);
+            }
+        }
+
+        public static void ValidateSlots() { }
+    }
+
+    public static class TombStoneInteraction
+    {
+        public class KeptItem
+        {
+            public ItemDrop.ItemData item;
+            public Vector2i pos;
+        }
+
+        public static readonly List<KeptItem> itemsToKeep = new List<KeptItem>();
+
+        // The items kept on death go back where they were.
+        public static void OnDeathPostfix(Player player, string reason)
+        {
+            foreach (KeptItem k in itemsToKeep)
+            {
+                if (!player.GetInventory().AddItem(k.item, k.pos)) { player.GetInventory().AddItem(k.item); }
+            }
+            itemsToKeep.Clear();
+            ItemsSlotsValidation.Validate();
+        }
+    }
+
+    public static class InventoryInteraction
+    {
+        public static class Player_AutoPickup_PreventAutoPickupInExtraSlots
+        {
+            public static bool preventAddItem;
+        }
+
+        public static class Inventory_AddItem_ByName_FindAppropriateSlot
+        {
+            public static ItemDrop.ItemData itemToFindSlot;
+        }
+    }
+}
