@@ -382,6 +382,8 @@ namespace AlbeVik
                 // A NaN or infinite position would slip through the distance test below, so it is
                 // refused before any other check.
                 if (!SenderCheck.Finite(pos)) return;
+                // Flowing water paints its lake beds from the spring's owner, not from a tool.
+                if (count == ObraTec.FlowPaint.Marker) { ObraTec.FlowPaint.Handle(comp, p, pos); return; }
                 // A pickaxe stroke is sent with hash 0 and the full field count, and only that
                 // shape gets the wider crater reach; every other message is held to the tool
                 // reach.

@@ -82,6 +82,9 @@ namespace AlbeVik
             report.Patch(harmony, typeof(Player_CanRotatePiece_SquareSizes));
             report.Patch(harmony, typeof(AtmRadiusGuard));
             report.Patch(harmony, typeof(TerrainComp_Awake_RemoteOp));
+            report.Patch(harmony, typeof(ObraTec.TerrainOp_Awake_Flow));
+            report.Patch(harmony, typeof(ObraTec.Player_PlacePiece_Flow));
+            report.Patch(harmony, typeof(ObraTec.Player_RemovePiece_Flow));
             // Each Patch call above is reported through HookReport, and Summary closes that report
             // once all have been tried.
             report.Summary();

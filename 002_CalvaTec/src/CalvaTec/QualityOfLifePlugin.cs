@@ -67,6 +67,8 @@ m_hooks = new PrireTo.HookReport(Logger, NAME);
             catch (Exception e) { Logger.LogWarning("ZalneNex keys: " + e.Message); }
             try { WeaponSetKeys.Bind(Config); }
             catch (Exception e) { Logger.LogWarning("ZalneNex weapon set keys: " + e.Message); }
+            try { NortaNex.GridState.Bind(Config); }
+            catch (Exception e) { Logger.LogWarning("ZalneNex grid: " + e.Message); }
             Safe(harmony, typeof(Tameable_Awake));
             Safe(harmony, typeof(ObdeNix.MonsterAI_UpdateConsumeItem_AutoFeed339));
             Safe(harmony, typeof(ObdeNix.Tameable_Awake_AutoFeed339));
@@ -195,6 +197,7 @@ m_hooks = new PrireTo.HookReport(Logger, NAME);
             Safe(harmony, typeof(FentaRix.ShipLoad_Hover));
             Safe(harmony, typeof(FentaRix.ShipLoad_OverloadNotice));
             Safe(harmony, typeof(FentaRix.ShipLoad_HelmHud));
+            Safe(harmony, typeof(FentaRix.GameCamera_UpdateCamera_PassengerZoom));
             Safe(harmony, typeof(AlroVel.EnemyFire_Register));
             Safe(harmony, typeof(AlroVel.EnemyFire_CanSpawnCinder));
             Safe(harmony, typeof(AlroVel.EnemyFire_SpawnCinderContext));
@@ -373,6 +376,8 @@ m_hooks = new PrireTo.HookReport(Logger, NAME);
             Safe(harmony, typeof(Attack_SpawnOnHitTerrain_Ward));
             Safe(harmony, typeof(Player_UpdatePlacementGhost_Ward));
             Safe(harmony, typeof(Player_UpdatePlacementGhost_AshlandsCrops));
+            Safe(harmony, typeof(NortaNex.Player_UpdatePlacementGhost_Grid));
+            Safe(harmony, typeof(NortaNex.Player_PieceRayTest_Grid));
             Safe(harmony, typeof(WardFreeUse_Lift));
             Safe(harmony, typeof(Player_ToggleDebugFly_NoFly));
             Safe(harmony, typeof(Player_Update_NoFly));

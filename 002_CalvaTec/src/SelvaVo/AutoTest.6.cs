@@ -332,8 +332,13 @@ internal static partial class AutoTest
   {
     // Commands are matched case-sensitively, so "funDrinks" and "fundrinks" are both listed.
     // Positional arguments follow the command name, and unknown names fall through to RunBasic.
+    if (JalmeNo.SensesTest.Handles(c[0])) return JalmeNo.SensesTest.Run(c, Log, Check, Skip);
     switch (c[0])
     {
+      case "forgeodds": return ElmeTix.ForgeOdds.Test(Log, Check, Skip);
+      case "idolrecipes": return ElmeTix.IdolRecipes.Test(Log, Check, Skip);
+      case "xsammo": return IxveZo.ExtraSlotsTest350.RunAmmo(Log, Check, Skip);
+      case "xsquick": return IxveZo.ExtraSlotsTest350.RunQuick(Log, Check, Skip);
       case "bosstest": return BossTest(c[1]);
       case "sparktest": return SparkTest(c[1], F(c[2]), c.Length > 3 ? c[3] : null);
       case "sparkproj": return SparkProj();
