@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ElmeTix;
 using FentaRix;
 using ObdeNix;
@@ -138,6 +139,182 @@ namespace CalvaTec.Tests
             Assert.Equal(-1, ShipZoom.StepOf("Raft", 6.91f));
             Assert.Equal(1, ShipZoom.StepOf("VikingShip", 17f));
             Assert.Equal(2, ShipZoom.StepOf("VikingShip_Ashlands", 22.5f));
+        }
+
+        private static PieceTable Table(string name)
+        {
+            foreach (GameObject item in ObjectDB.instance.m_items)
+            {
+                PieceTable t = item.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces;
+                if (t != null && t.name == name) { return t; }
+            }
+            return null;
+        }
+
+        private static Piece NewPiece(string name, Piece.PieceCategory cat)
+        {
+            var go = new GameObject(name);
+            Piece p = go.AddComponent<Piece>();
+            p.m_name = "$" + name;
+            p.m_category = cat;
+            return p;
+        }
+
+        // Odin Architect's pieces move onto the hammer with their tabs mapped, its hammer can no
+        // longer be crafted, and enabled = false puts everything back.
+        [Fact]
+        public void HammerMergeMovesRowsOntoTheHammerAndBack()
+        {
+            PieceTable hammer = Table("_HammerPieceTable");
+            var odinTable = new GameObject("_HammerPieceTable2").AddComponent<PieceTable>();
+            Piece misc = NewPiece("odin_bench", Piece.PieceCategory.Misc);
+            Piece other = NewPiece("odin_lamp", Piece.PieceCategory.Feasts);
+            odinTable.m_pieces.Add(misc.gameObject);
+            odinTable.m_pieces.Add(other.gameObject);
+            var odinHammer = new GameObject("OdinHammer").AddComponent<ItemDrop>();
+            odinHammer.m_itemData.m_shared.m_buildPieces = odinTable;
+            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.m_item = odinHammer;
+            ObjectDB.instance.m_items.Add(odinHammer.gameObject);
+            ObjectDB.instance.m_recipes.Add(recipe);
+            try
+            {
+                GarviFen.HammerMerge339.Apply("test");
+                Assert.Empty(odinTable.m_pieces);
+                Assert.Contains(misc.gameObject, hammer.m_pieces);
+                Assert.Contains(other.gameObject, hammer.m_pieces);
+                Assert.Equal(Piece.PieceCategory.Crafting, misc.m_category);
+                Assert.Equal(Piece.PieceCategory.Feasts, other.m_category);
+                Assert.False(recipe.m_enabled);
+                // A mod that puts a piece back on its own table is merged again at the next menu refresh.
+                Piece late = NewPiece("odin_door", Piece.PieceCategory.Misc);
+                odinTable.m_pieces.Add(late.gameObject);
+                GarviFen.HammerMerge339.Reassert(hammer);
+                Assert.Contains(late.gameObject, hammer.m_pieces);
+
+                GarviFen.HammerMerge339.TestEnabled = 0;
+                GarviFen.HammerMerge339.Apply("test off");
+                Assert.Equal(3, odinTable.m_pieces.Count);
+                Assert.DoesNotContain(misc.gameObject, hammer.m_pieces);
+                Assert.Equal(Piece.PieceCategory.Misc, misc.m_category);
+                Assert.True(recipe.m_enabled);
+            }
+            finally
+            {
+                GarviFen.HammerMerge339.TestEnabled = -1;
+                ObjectDB.instance.m_items.Remove(odinHammer.gameObject);
+                ObjectDB.instance.m_recipes.Remove(recipe);
+                GarviFen.HammerMerge339.Apply("test cleanup");
+            }
+        }
+
+        // The [planbuild] costs and weights replace PlanBuild's own, and the bypass puts PlanBuild's back.
+        [Fact]
+        public void PlanBuildCostsAndWeightsFollowTheFile()
+        {
+            Recipe hammerRecipe = ObjectDB.instance.m_recipes.Find(r => r.m_item != null && r.m_item.name == "PlanHammer");
+            Assert.NotNull(hammerRecipe);
+            try
+            {
+                Assert.Equal(5, EvbeZa.PlanBuildCosts338.ApplyAll("test"));
+                EvbeZa.PlanBuildCosts338.Entry e = EvbeZa.PlanBuildCosts338.Entries[0];
+                Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out string station, out int level, out string cost));
+                Assert.Equal("Bronze:2,FineWood:5,GreydwarfEye:5 @ $piece_forge 1", cost + " @ " + station + " " + level);
+                Assert.Equal(2f, hammerRecipe.m_item.m_itemData.m_shared.m_weight);
+                Piece totem = ZNetScene.instance.GetPrefab("piece_plan_totem").GetComponent<Piece>();
+                Assert.Equal("FineWood:10,Bronze:2,SurtlingCore:1,GreydwarfEye:5", string.Join(",", Array.ConvertAll(totem.m_resources, r => r.m_resItem.name + ":" + r.m_amount)));
+
+                EvbeZa.PlanBuildCosts338.TestBypass = true;
+                EvbeZa.PlanBuildCosts338.ApplyAll("test bypass");
+                Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out station, out level, out cost));
+                Assert.Equal("Wood:1 @ $piece_workbench 1", cost + " @ " + station + " " + level);
+                Assert.Equal(0f, hammerRecipe.m_item.m_itemData.m_shared.m_weight);
+
+                // An unknown item keeps PlanBuild's own cost for that one thing.
+                EvbeZa.PlanBuildCosts338.TestBypass = false;
+                WithBalance("[planbuild]\nhammer_cost = Unobtainium:3\n", () => EvbeZa.PlanBuildCosts338.ApplyAll("test unknown"));
+                Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out station, out level, out cost));
+                Assert.Equal("Wood:1", cost);
+            }
+            finally
+            {
+                EvbeZa.PlanBuildCosts338.TestBypass = false;
+                EvbeZa.PlanBuildCosts338.ApplyAll("test cleanup");
+            }
+        }
+
+        // Plans take their original's category and tags, and hide while the original is locked on the hammer.
+        [Fact]
+        public void PlanHammerMirrorsTheHammer()
+        {
+            PieceTable plans = EvbeZa.PbApi338.PlanTable();
+            Player player = Player.m_localPlayer;
+            var known = new HashSet<string> { "$piece_woodwall", "$piece_stonewall2x1" };
+            Piece woodwall = ZNetScene.instance.GetPrefab("woodwall").GetComponent<Piece>();
+            Piece wallPlan = ZNetScene.instance.GetPrefab("woodwall_planned").GetComponent<Piece>();
+            Piece stonePlan = ZNetScene.instance.GetPrefab("stone_wall_2x1_planned").GetComponent<Piece>();
+            Piece.UsageTagFlags usage = woodwall.m_usage;
+            try
+            {
+                woodwall.m_usage |= Piece.UsageTagFlags.Door;
+                HashSet<Piece> allowed = EvbeZa.PlanBuildMirror338.Before(plans, known, player, false);
+                Assert.Equal(woodwall.m_usage, wallPlan.m_usage);
+                Assert.Contains(wallPlan, allowed);
+                known.Remove("$piece_stonewall2x1");
+                known.Add(stonePlan.m_name);
+                plans.UpdateAvailable(known, player, false, false);
+                allowed = EvbeZa.PlanBuildMirror338.Before(plans, known, player, false);
+                EvbeZa.PlanBuildMirror338.After(plans, allowed, plans.m_availablePiecesByCategory);
+                Assert.DoesNotContain(stonePlan, plans.m_availablePieces);
+                EvbeZa.PlanBuildMirror338.TestBypass = true;
+                Assert.Null(EvbeZa.PlanBuildMirror338.Before(plans, known, player, false));
+            }
+            finally
+            {
+                EvbeZa.PlanBuildMirror338.TestBypass = false;
+                woodwall.m_usage = usage;
+            }
+        }
+
+        // While a blueprint is placed, the pieces the player has not unlocked are left out, and the lists come back.
+        [Fact]
+        public void BlueprintSkipsLockedPieces()
+        {
+            Player player = Player.m_localPlayer;
+            Type bpType = HarmonyLib.AccessTools.TypeByName("PlanBuild.Blueprints.Blueprint");
+            Type entryType = HarmonyLib.AccessTools.TypeByName("PlanBuild.Blueprints.PieceEntry");
+            var local = (System.Collections.IDictionary)HarmonyLib.AccessTools.Field(HarmonyLib.AccessTools.TypeByName("PlanBuild.Blueprints.BlueprintManager"), "LocalBlueprints").GetValue(null);
+            Array entries = Array.CreateInstance(entryType, 3);
+            string[] names = { "woodwall", "stone_wall_2x1", "foo" };
+            for (int i = 0; i < 3; i++)
+            {
+                object e = Activator.CreateInstance(entryType);
+                entryType.GetField("name").SetValue(e, names[i]);
+                entries.SetValue(e, i);
+            }
+            object bp = Activator.CreateInstance(bpType);
+            bpType.GetField("PieceEntries").SetValue(bp, entries);
+            bpType.GetField("MirroredPieceEntries").SetValue(bp, entries);
+            Func<string[]> now = () => ((Array)bpType.GetField("PieceEntries").GetValue(bp)).Cast<object>().Select(e => (string)entryType.GetField("name").GetValue(e)).ToArray();
+            local["bp"] = bp;
+            var bpPiece = new GameObject("bp").AddComponent<Piece>();
+            player.m_knownRecipes.Add("$piece_woodwall");
+            try
+            {
+                EvbeZa.PlanBuildLocked338.Swap swap = EvbeZa.PlanBuildLocked338.Filter(bpPiece);
+                Assert.Equal(new[] { "woodwall", "foo" }, now());
+                Assert.Null(bpType.GetField("MirroredPieceEntries").GetValue(bp));
+                EvbeZa.PlanBuildLocked338.Restore(swap, true);
+                Assert.Equal(names, now());
+                Assert.NotNull(bpType.GetField("MirroredPieceEntries").GetValue(bp));
+                Assert.Equal("Blueprint: 1 of 3 pieces skipped (not unlocked yet)", EvbeZa.PlanBuildLocked338.LastMessage);
+                WithBalance("[planbuild]\nblueprint_locked = place\n", () => Assert.Null(EvbeZa.PlanBuildLocked338.Filter(bpPiece)));
+            }
+            finally
+            {
+                player.m_knownRecipes.Remove("$piece_woodwall");
+                local.Remove("bp");
+            }
         }
     }
 }

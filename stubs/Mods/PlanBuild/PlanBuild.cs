@@ -80,7 +80,7 @@ namespace PlanBuild.Plans
                 if (orig == null || OriginalToPlanMap.ContainsKey(go.name) || blacklist.Contains(go.name) || go.GetComponent<PlanPiece>() != null) { continue; }
                 GameObject plan = Make(go.name + "_planned");
                 Piece p = plan.AddComponent<Piece>();
-                p.m_name = orig.m_name;
+                p.m_name = orig.m_name + "_planned";
                 p.m_category = orig.m_category;
                 p.m_usage = orig.m_usage;
                 plan.AddComponent<PlanPiece>().originalPiece = orig;
