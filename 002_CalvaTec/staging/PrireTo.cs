@@ -51,12 +51,6 @@ namespace AlbeVik
     {
         internal static readonly string[] Names = new string[0];
         internal static readonly float[] Sizes = { 2f, 4f, 8f };
-        internal static GameObject Prefab(int i) { return null; }
+        internal static UnityEngine.GameObject Prefab(int i) { return null; }
     }
-}
-
-namespace TelveTra
-{
-    internal sealed class DrinkDef { internal readonly string BaseName, DrinkName; }
-    internal static class FunDrinks { internal static readonly DrinkDef[] Drinks = new DrinkDef[0]; }
 }

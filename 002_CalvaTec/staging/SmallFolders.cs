@@ -19,34 +19,9 @@ namespace AlbeVik
 
 namespace CalvaTec
 {
-    internal static class SeasonsLookOnly
-    {
-        internal static bool Active { get { return false; } }
-    }
-
-    internal static class SeasonExempt
-    {
-        internal static bool LocalExempt { get { return false; } }
-    }
-
     internal static class TorchRain
     {
         internal static bool IsSnowing() { return false; }
     }
 }
 
-namespace ObriRen
-{
-    internal static class ShipsLookOnly
-    {
-        internal static bool HideLoadHud { get { return false; } }
-    }
-}
-
-namespace IxteVel
-{
-    internal static class PetShips
-    {
-        internal static float KgOn(Ship ship) { return 0f; }
-    }
-}

@@ -220,7 +220,7 @@ namespace CalvaTec.Tests
                 EvbeZa.PlanBuildCosts338.Entry e = EvbeZa.PlanBuildCosts338.Entries[0];
                 Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out string station, out int level, out string cost));
                 Assert.Equal("Bronze:2,FineWood:5,GreydwarfEye:5 @ $piece_forge 1", cost + " @ " + station + " " + level);
-                Assert.Equal(2f, hammerRecipe.m_item.m_itemData.m_shared.m_weight);
+                Assert.Equal(ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_weight, hammerRecipe.m_item.m_itemData.m_shared.m_weight);
                 Piece totem = ZNetScene.instance.GetPrefab("piece_plan_totem").GetComponent<Piece>();
                 Assert.Equal("FineWood:10,Bronze:2,SurtlingCore:1,GreydwarfEye:5", string.Join(",", Array.ConvertAll(totem.m_resources, r => r.m_resItem.name + ":" + r.m_amount)));
 
