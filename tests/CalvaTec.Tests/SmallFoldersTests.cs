@@ -316,5 +316,104 @@ namespace CalvaTec.Tests
                 local.Remove("bp");
             }
         }
+
+        // Storms grow with the wind between its start and full marks; a beam sea slams hardest,
+        // and the storm multiplier never pushes past the cap left by the load multiplier.
+        [Fact]
+        public void OceanStormScalesWithWindAndWaveAngle()
+        {
+            WelvoTec.OceanCfg c = WelvoTec.OceanCore.GetCfg();
+            float wind = EnvMan.instance.m_windIntensity;
+            Vector3 dir = EnvMan.instance.m_windDir;
+            var ship = new GameObject("Karve").AddComponent<Ship>();
+            try
+            {
+                EnvMan.instance.m_windIntensity = c.StormStart;
+                Assert.Equal(0f, WelvoTec.OceanCore.Storm(c), 3);
+                EnvMan.instance.m_windIntensity = (c.StormStart + c.StormFull) / 2f;
+                Assert.Equal(0.5f, WelvoTec.OceanCore.Storm(c), 3);
+                EnvMan.instance.m_windIntensity = c.StormFull;
+                Assert.Equal(1f, WelvoTec.OceanCore.Storm(c), 3);
+
+                EnvMan.instance.m_windDir = -ship.transform.forward;
+                Assert.Equal(c.WaveFront, WelvoTec.OceanCore.WaveSlamFactor(ship, c), 3);
+                EnvMan.instance.m_windDir = ship.transform.right;
+                Assert.Equal(c.WaveSide, WelvoTec.OceanCore.WaveSlamFactor(ship, c), 3);
+                Assert.Equal(1.183f, WelvoTec.OceanCore.Blend(0.5f, 0.75f, 1.25f, 0.5f), 3);
+
+                Assert.Equal(1.25f, WelvoTec.OceanCore.CappedMultiplier(1.8f, 2f, 2.5f), 3);
+                Assert.Equal(1f, WelvoTec.OceanCore.CappedMultiplier(1.8f, 3f, 2.5f), 3);
+                Assert.Equal(0.9f, WelvoTec.OceanCore.CappedMultiplier(0.9f, 3f, 2.5f), 3);
+            }
+            finally
+            {
+                EnvMan.instance.m_windIntensity = wind;
+                EnvMan.instance.m_windDir = dir;
+                UnityEngine.Object.DestroyImmediate(ship.gameObject);
+            }
+        }
+
+        // A picked-up stack of arrows goes into the empty ammo slot and leaves the bag stack alone;
+        // the quick slots take drinks only.
+        [Fact]
+        public void ArrowsFillTheAmmoSlotAndQuickSlotsTakeOnlyDrinks()
+        {
+            Assert.True(IxveZo.XS.Ready, IxveZo.XS.Missing);
+            Inventory inv = Player.m_localPlayer.GetInventory();
+            var arrow = new GameObject("ArrowWood").AddComponent<ItemDrop>();
+            arrow.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_arrowwood", m_itemType = ItemDrop.ItemData.ItemType.Ammo, m_maxStackSize = 100 };
+            ItemDrop.ItemData regular = arrow.m_itemData.Clone();
+            regular.m_stack = 12;
+            ItemDrop.ItemData picked = arrow.m_itemData.Clone();
+            picked.m_stack = 7;
+            object ammoSlot = IxveZo.XS.Slots(IxveZo.XS.mGetAmmoSlots, true)[0];
+            object quickSlot = IxveZo.XS.Slots(IxveZo.XS.mGetQuickSlots, true)[0];
+            try
+            {
+                Assert.True(inv.AddItem(regular, new Vector2i(7, 3)));
+                regular = inv.GetItemAt(7, 3);
+                Assert.True(IxveZo.XS.AmmoFirst(inv, picked));
+                Assert.Same(picked, IxveZo.XS.SlotItem(ammoSlot));
+                Assert.Equal(7, picked.m_stack);
+                Assert.Equal(12, regular.m_stack);
+
+                var wood = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_wood" } };
+                var mead = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData
+                {
+                    m_name = "$item_mead_hp_minor", m_itemType = ItemDrop.ItemData.ItemType.Consumable, m_isDrink = true,
+                    m_consumeStatusEffect = ScriptableObject.CreateInstance<StatusEffect>(),
+                } };
+                Assert.True(IxveZo.XS.RefuseQuick(quickSlot, wood));
+                Assert.False(IxveZo.XS.RefuseQuick(quickSlot, mead));
+                mead.m_shared.m_food = 10f;
+                Assert.False(IxveZo.XS.IsDrink(mead));
+            }
+            finally
+            {
+                inv.RemoveItem(regular);
+                inv.RemoveItem(picked);
+            }
+        }
+
+        // Each rotate notch turns the ghost a whole grid cell (four 22.5 degree notches).
+        [Fact]
+        public void GridRotationSnapsToWholeCells()
+        {
+            NortaNex.GridState.Bind(new BepInEx.Configuration.ConfigFile(System.IO.Path.Combine(WorldFixture.Root, "grid-test.cfg"), false));
+            var prefix = HarmonyLib.AccessTools.Method(typeof(NortaNex.Player_UpdatePlacementGhost_Grid), "Prefix");
+            object[] args = { Player.m_localPlayer, null, null, 0, 22.5f };
+            prefix.Invoke(null, args);
+            Assert.Equal(0, args[3]);
+            args[3] = 1;
+            prefix.Invoke(null, args);
+            Assert.Equal(4, args[3]);
+            args[3] = 3;
+            prefix.Invoke(null, args);
+            Assert.Equal(0, args[3]);
+            NortaNex.GridState.SnapRotation.Value = false;
+            args[3] = 5;
+            prefix.Invoke(null, args);
+            Assert.Equal(5, args[3]);
+        }
     }
 }

@@ -60,10 +60,15 @@ namespace ExtraSlots
 
     public static class PlayerInventoryOperations
     {
+        // The item itself goes into the free cell.
         public static bool InsertExisting(ItemDrop.ItemData item, Vector2i pos)
         {
             Inventory inv = Slots.PlayerInventory;
-            return inv != null && inv.AddItem(item, pos);
+            if (inv == null || inv.GetItemAt(pos.x, pos.y) != null) { return false; }
+            item.m_gridPos = pos;
+            inv.m_inventory.Add(item);
+            inv.Changed();
+            return true;
         }
 
         public static bool MoveToSlot(ItemDrop.ItemData item, Slots.Slot slot)
@@ -118,7 +123,7 @@ namespace ExtraSlots
         {
             foreach (KeptItem k in itemsToKeep)
             {
-                if (!player.GetInventory().AddItem(k.item, k.pos)) { player.GetInventory().AddItem(k.item); }
+                if (!PlayerInventoryOperations.InsertExisting(k.item, k.pos)) { player.GetInventory().AddItem(k.item); }
             }
             itemsToKeep.Clear();
             ItemsSlotsValidation.Validate();
