@@ -415,5 +415,30 @@ namespace CalvaTec.Tests
             prefix.Invoke(null, args);
             Assert.Equal(5, args[3]);
         }
+
+        // A Karve's cargo sets its load: the hover line names it with the speed left, and an
+        // overloaded hull takes more damage.
+        [Fact]
+        public void ShipLoadReadsTheCargoOfAKnownHull()
+        {
+            var karve = new GameObject("Karve(Clone)");
+            Ship ship = karve.AddComponent<Ship>();
+            var chest = new GameObject("piece_chest_wood(Clone)");
+            chest.transform.SetParent(karve.transform, false);
+            Inventory cargo = chest.AddComponent<Container>().GetInventory();
+            var crate = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_crate", m_weight = 1430f } };
+            cargo.m_inventory.Add(crate);
+            try
+            {
+                Assert.Equal("Load 1430 kg (normal 300, limit 2560) - 70% speed", FentaRix.ShipLoad_Hover.LoadLine(ship));
+                FentaRix.ShipLoadCore.State st = FentaRix.ShipLoadCore.Evaluate(ship);
+                Assert.Equal(1.125f, FentaRix.ShipLoadCore.DamageMultiplier(st, FentaRix.ShipLoadCore.GetCfg()), 3);
+                Assert.Null(FentaRix.ShipLoad_Hover.LoadLine(new GameObject("NoSuchHull").AddComponent<Ship>()));
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(karve);
+            }
+        }
     }
 }
