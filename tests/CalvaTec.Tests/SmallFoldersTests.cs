@@ -440,5 +440,40 @@ namespace CalvaTec.Tests
                 UnityEngine.Object.DestroyImmediate(karve);
             }
         }
+
+        // Each [idol_recipes] line becomes an enabled recipe at the workbench; a missing
+        // ingredient keeps it off, and an Idol another mod made craftable keeps that mod's recipe.
+        [Fact]
+        public void IdolRecipesComeFromTheFile()
+        {
+            ObjectDB db = ObjectDB.instance;
+            var idol = new GameObject("Upgrader0Weapon").AddComponent<ItemDrop>();
+            var other = new GameObject("Upgrader0Armor").AddComponent<ItemDrop>();
+            Recipe theirs = ScriptableObject.CreateInstance<Recipe>();
+            theirs.m_item = other;
+            db.m_items.Add(idol.gameObject);
+            db.m_items.Add(other.gameObject);
+            db.m_recipes.Add(theirs);
+            try
+            {
+                WithBalance("[idol_recipes]\nUpgrader0Weapon = Stone 5, Wood 10\nUpgrader0Armor = Stone 1\n", () => ElmeTix.IdolRecipes.Apply(db));
+                Recipe ours = ElmeTix.IdolRecipes.Ours("Upgrader0Weapon");
+                Assert.True(ours.m_enabled);
+                Assert.Equal(2, ours.m_resources.Length);
+                Assert.Equal("$piece_workbench", ours.m_craftingStation.m_name);
+                Assert.Equal(1, ours.m_minStationLevel);
+                Assert.Null(ElmeTix.IdolRecipes.Ours("Upgrader0Armor"));
+                Assert.Single(db.m_recipes.FindAll(r => r.m_item == other));
+                WithBalance("[idol_recipes]\nUpgrader0Weapon = Stone 5, Unobtainium 1\n", () => ElmeTix.IdolRecipes.Apply(db));
+                Assert.False(ours.m_enabled);
+            }
+            finally
+            {
+                db.m_items.Remove(idol.gameObject);
+                db.m_items.Remove(other.gameObject);
+                db.m_recipes.Remove(theirs);
+                db.m_recipes.Remove(ElmeTix.IdolRecipes.Ours("Upgrader0Weapon"));
+            }
+        }
     }
 }
