@@ -475,5 +475,107 @@ namespace CalvaTec.Tests
                 db.m_recipes.Remove(ElmeTix.IdolRecipes.Ours("Upgrader0Weapon"));
             }
         }
+
+        // A hungry tame walks to a player chest in range that holds food it eats, eats one item
+        // and is fed; hits from tames leave player chests whole.
+        [Fact]
+        public void HungryTameFeedsFromAChestAndSparesIt()
+        {
+            GameObject berry = ObjectDB.instance.GetItemPrefab("Raspberry");
+            var boar = new GameObject("Boar(Clone)");
+            boar.AddComponent<ZNetView>();
+            Humanoid body = boar.AddComponent<Humanoid>();
+            MonsterAI ai = boar.AddComponent<MonsterAI>();
+            Tameable tame = boar.AddComponent<Tameable>();
+            ai.m_consumeItems.Add(berry.GetComponent<ItemDrop>());
+            var chestGo = new GameObject("piece_chest_wood(Clone)");
+            chestGo.AddComponent<ZNetView>();
+            chestGo.transform.position = new Vector3(5f, 0f, 0f);
+            Container chest = chestGo.AddComponent<Container>();
+            WearNTear wall = chestGo.AddComponent<WearNTear>();
+            ItemDrop.ItemData food = berry.GetComponent<ItemDrop>().m_itemData.Clone();
+            food.m_dropPrefab = berry;
+            food.m_stack = 3;
+            chest.GetInventory().m_inventory.Add(food);
+            AutoFeed339.Add(chest);
+            AutoFeed339.TestEnabled = 1;
+            AutoFeed339.TestMustReach = 0;
+            AutoFeed339.TestOnly = new List<Container> { chest };
+            var postfix = HarmonyLib.AccessTools.Method(typeof(MonsterAI_UpdateConsumeItem_AutoFeed339), "Postfix");
+            try
+            {
+                Assert.True(tame.IsHungry());
+                int before = AutoFeed339.Consumed;
+                for (int i = 0; i < 40 && AutoFeed339.Consumed == before; i++)
+                {
+                    object[] args = { ai, body, 0.1f, false };
+                    postfix.Invoke(null, args);
+                    Assert.True((bool)args[3]);
+                }
+                Assert.Equal(2, food.m_stack);
+                Assert.False(tame.IsHungry());
+                Assert.InRange(Vector3.Distance(boar.transform.position, chestGo.transform.position), 0f, AutoFeed339.ReachDistance(body));
+
+                var hit = new HitData { m_attacker = body.GetZDOID() };
+                hit.m_damage.m_blunt = 50f;
+                var protect = HarmonyLib.AccessTools.Method(typeof(WearNTear_Damage_AutoFeed339), "Prefix");
+                Assert.False((bool)protect.Invoke(null, new object[] { wall, hit }));
+                hit.m_attacker = ZDOID.None;
+                Assert.True((bool)protect.Invoke(null, new object[] { wall, hit }));
+            }
+            finally
+            {
+                AutoFeed339.TestEnabled = -1;
+                AutoFeed339.TestMustReach = -1;
+                AutoFeed339.TestOnly = null;
+                AutoFeed339.Remove(chest);
+                UnityEngine.Object.DestroyImmediate(boar);
+                UnityEngine.Object.DestroyImmediate(chestGo);
+            }
+        }
+
+        // The camera's far limit on a ship grows with the hull's size step; a seated passenger
+        // gets the boat limit for the frame, and the own limit comes back after it.
+        [Fact]
+        public void ShipCameraLimitFollowsHullAndSeat()
+        {
+            Player p = Player.m_localPlayer;
+            GameCamera gc = new GameObject("ZoomCamera").AddComponent<GameCamera>();
+            gc.m_maxDistance = 8f;
+            gc.m_maxDistanceBoat = 16f;
+            var hull = new GameObject("ZoomTestLongship");
+            Ship ship = hull.AddComponent<Ship>();
+            BoxCollider box = hull.AddComponent<BoxCollider>();
+            box.size = new Vector3(4f, 2f, 17f);
+            ship.m_floatCollider = box;
+            var seat = new GameObject("seat");
+            seat.transform.SetParent(hull.transform, false);
+            try
+            {
+                p.m_controlledShip = ship;
+                Assert.Equal(26.4f, ShipZoom.Limit(16f, gc), 2);
+                Assert.Equal(1, ShipZoom.LastRole);
+                p.m_controlledShip = null;
+                Assert.Equal(8f, ShipZoom.Limit(8f, gc));
+
+                p.m_attached = p.m_attachedToShip = true;
+                p.m_attachPoint = seat.transform;
+                var prefix = HarmonyLib.AccessTools.Method(typeof(FentaRix.GameCamera_UpdateCamera_PassengerZoom), "Prefix");
+                var finalizer = HarmonyLib.AccessTools.Method(typeof(FentaRix.GameCamera_UpdateCamera_PassengerZoom), "Finalizer");
+                prefix.Invoke(null, new object[] { gc });
+                Assert.Equal(16f, gc.m_maxDistance);
+                Assert.Equal(16f, FentaRix.GameCamera_UpdateCamera_PassengerZoom.LastLimit);
+                finalizer.Invoke(null, new object[] { gc });
+                Assert.Equal(8f, gc.m_maxDistance);
+            }
+            finally
+            {
+                p.m_controlledShip = null;
+                p.m_attached = p.m_attachedToShip = false;
+                p.m_attachPoint = null;
+                UnityEngine.Object.DestroyImmediate(hull);
+                UnityEngine.Object.DestroyImmediate(gc.gameObject);
+            }
+        }
     }
 }

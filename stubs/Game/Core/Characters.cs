@@ -100,7 +100,7 @@ public partial class Player : Humanoid
     public bool InGhostMode() { return m_ghostMode; }
     public void SetGhostMode(bool ghostmode) { m_ghostMode = ghostmode; }
     public bool IsTeleporting() { return m_teleporting; }
-    public Ship GetControlledShip() { return null; }
+    public Ship GetControlledShip() { return m_controlledShip; }
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
