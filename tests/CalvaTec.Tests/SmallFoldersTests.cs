@@ -422,6 +422,7 @@ namespace CalvaTec.Tests
         public void ShipLoadReadsTheCargoOfAKnownHull()
         {
             var karve = new GameObject("Karve(Clone)");
+            karve.AddComponent<ZNetView>();
             Ship ship = karve.AddComponent<Ship>();
             var chest = new GameObject("piece_chest_wood(Clone)");
             chest.transform.SetParent(karve.transform, false);
@@ -434,6 +435,15 @@ namespace CalvaTec.Tests
                 FentaRix.ShipLoadCore.State st = FentaRix.ShipLoadCore.Evaluate(ship);
                 Assert.Equal(1.125f, FentaRix.ShipLoadCore.DamageMultiplier(st, FentaRix.ShipLoadCore.GetCfg()), 3);
                 Assert.Null(FentaRix.ShipLoad_Hover.LoadLine(new GameObject("NoSuchHull").AddComponent<Ship>()));
+                // Under full sail the step sails with the load's speed factor squared, and the
+                // stock force comes back after it.
+                ship.m_speed = Ship.Speed.Full;
+                float sail = ship.m_sailForceFactor;
+                var saved = new FentaRix.ShipLoadCore.Saved();
+                FentaRix.ShipLoadCore.Apply(ship, ref saved);
+                Assert.Equal(sail * 0.49f, ship.m_sailForceFactor, 3);
+                FentaRix.ShipLoadCore.Restore(ship, ref saved);
+                Assert.Equal(sail, ship.m_sailForceFactor);
             }
             finally
             {
