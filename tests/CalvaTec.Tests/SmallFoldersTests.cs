@@ -444,9 +444,24 @@ namespace CalvaTec.Tests
                 Assert.Equal(sail * 0.49f, ship.m_sailForceFactor, 3);
                 FentaRix.ShipLoadCore.Restore(ship, ref saved);
                 Assert.Equal(sail, ship.m_sailForceFactor);
+
+                // Standing on it while the load passes the limit gives one notice.
+                Player p = Player.m_localPlayer;
+                var notice = HarmonyLib.AccessTools.Method(typeof(FentaRix.ShipLoad_OverloadNotice), "Postfix");
+                p.m_standingOnShip = ship;
+                notice.Invoke(null, new object[] { p });
+                crate.m_shared.m_weight = 2900f;
+                StubEngine.Run(2.1f);
+                int shown = p.m_messages.Count;
+                notice.Invoke(null, new object[] { p });
+                Assert.Equal("The ship is overloaded", p.m_messages[p.m_messages.Count - 1]);
+                StubEngine.Run(1.1f);
+                notice.Invoke(null, new object[] { p });
+                Assert.Equal(shown + 1, p.m_messages.Count);
             }
             finally
             {
+                Player.m_localPlayer.m_standingOnShip = null;
                 UnityEngine.Object.DestroyImmediate(karve);
             }
         }
