@@ -95,7 +95,7 @@ namespace CalvaTec.Tests
         {
             EnvMan.s_isFreezing = false;
             Me.m_inShelter = false;
-            Me.m_currentBiome = Heightmap.Biome.Meadows;
+            Me.m_currentBiome = Heightmap.Biome.None;
             Me.GetSEMan().m_statusEffects.Clear();
             StubEngine.Run(0.1f);
         }

@@ -37,7 +37,8 @@ public partial class Character : MonoBehaviour
     public virtual bool IsPlayer() { return false; }
     public SEMan GetSEMan() { return m_seman; }
     public ZDOID GetZDOID() { return m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None; }
-    public virtual Ship GetStandingOnShip() { return Ship.s_currentShips.Find(s => s.Holds(transform.position)); }
+    public Ship m_standingOnShip;
+    public virtual Ship GetStandingOnShip() { return m_standingOnShip ?? Ship.s_currentShips.Find(s => s.Holds(transform.position)); }
 
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
@@ -100,7 +101,8 @@ public partial class Player : Humanoid
     public bool InGhostMode() { return m_ghostMode; }
     public void SetGhostMode(bool ghostmode) { m_ghostMode = ghostmode; }
     public bool IsTeleporting() { return m_teleporting; }
-    public Ship GetControlledShip() { return null; }
+    public Ship m_controlledShip;
+    public Ship GetControlledShip() { return m_controlledShip; }
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {

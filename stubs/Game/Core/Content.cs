@@ -106,6 +106,7 @@ public static class GameContent
         if (t == typeof(List<GameObject>)) { return value.Split(',').Select(Find).ToList(); }
         if (t == typeof(Sprite)) { return new Sprite { name = value }; }
         if (t == typeof(Sprite[])) { return value.Split(',').Select(v => new Sprite { name = v }).ToArray(); }
+        if (t == typeof(List<GameObject>)) { return value.Split(',').Select(Find).ToList(); }
         if (t == typeof(Piece.Requirement[]))
         {
             // Item:amount[:perLevel], ...

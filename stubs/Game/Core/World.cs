@@ -25,6 +25,8 @@ public partial class ZNet : MonoBehaviour
     public double GetTimeSeconds() { return m_netTime; }
     public void SetNetTime(double time) { m_netTime = time; }
     public bool IsServer() { return m_isServer; }
+    public bool m_dedicated;
+    public bool IsDedicated() { return m_dedicated; }
 }
 
 public partial class ZRoutedRpc
