@@ -189,7 +189,7 @@ namespace FentaRix
         internal static State Evaluate(Ship ship)
         {
             if (ship == null) return null;
-            if (SeasonsLookOnly.Active) return null;
+            if (ObriRen.ShipsLookOnly.LoadOff) return null;
             Cfg c = GetCfg();
             if (c == null || !c.Enabled) return null;
             State st = s_states.GetOrCreateValue(ship);

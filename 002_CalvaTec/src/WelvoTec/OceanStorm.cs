@@ -77,7 +77,7 @@ namespace WelvoTec
                 if (t.Night != null) t.Night.m_enabled = false;
                 if (t.Storm != null) t.Storm.m_enabled = false;
 
-                if (CalvaTec.SeasonsLookOnly.Active) return;
+                if (ObriRen.ShipsLookOnly.SerpentsOff) return;
                 OceanCfg c = OceanCore.GetCfg();
                 if (c == null || !c.Enabled || !c.Serpents) return;
 
@@ -204,7 +204,7 @@ namespace WelvoTec
             {
                 if (s_wet == null || s_cold == null) return;
                 if (__instance == null || __instance != Player.m_localPlayer) return;
-                if (CalvaTec.SeasonsLookOnly.Active) return;
+                if (ObriRen.ShipsLookOnly.NightColdOff) return;
                 OceanCfg c = OceanCore.GetCfg();
                 if (c == null || !c.Enabled || !c.NightCold) return;
                 if (CalvaTec.SeasonExempt.LocalExempt) return;

@@ -154,7 +154,7 @@ namespace WelvoTec
         // 0 below the start wind, 1 at full wind.
         internal static float Storm(OceanCfg c)
         {
-            if (SeasonsLookOnly.Active) return 0f;
+            if (ObriRen.ShipsLookOnly.StormsOff) return 0f;
 
             try
             {
@@ -234,7 +234,7 @@ namespace WelvoTec
 
         internal static float WaveSlamFactor(Ship ship, OceanCfg c)
         {
-            if (SeasonsLookOnly.Active) return 1f;
+            if (ObriRen.ShipsLookOnly.StormsOff) return 1f;
             if (!c.WaveDir) return 1f;
 
             try
@@ -274,7 +274,7 @@ namespace WelvoTec
 
         internal static void Hurt(Ship ship, float damage, Vector3 point, bool noLoadFactor)
         {
-            if (SeasonsLookOnly.Active) return;
+            if (ObriRen.ShipsLookOnly.ImpactOff) return;
             // With noLoadFactor set, damage is divided by the load multiplier, presumably because
             // load damage scaling is applied elsewhere on the hull; collision damage already
             // counts load through mass, so this avoids counting it twice.
@@ -353,7 +353,7 @@ namespace WelvoTec
 
         internal static void OnCollision(Ship ship, Collision col, ref float next)
         {
-            if (SeasonsLookOnly.Active) return;
+            if (ObriRen.ShipsLookOnly.ImpactOff) return;
 
             OceanCfg c = GetCfg();
             if (c == null || !c.Enabled || !c.Impact || ship == null || col == null) return;
@@ -480,13 +480,13 @@ namespace WelvoTec
                 __state.Orig = __instance.m_waterImpactDamage;
                 __state.LastImpact = ___m_lastWaterImpactTime;
 
-                if (SeasonsLookOnly.Active) return;
+                if (ObriRen.ShipsLookOnly.ImpactOff && ObriRen.ShipsLookOnly.StormsOff) return;
 
                 OceanCfg c = OceanCore.GetCfg();
                 if (c == null || !c.Enabled) return;
 
                 OceanCore.Watch(__instance);
-                if (!c.StormSlams) return;
+                if (!c.StormSlams || ObriRen.ShipsLookOnly.StormsOff) return;
 
                 float storm = OceanCore.Storm(c);
                 float share = OceanCore.SailShare(__instance);
@@ -517,7 +517,7 @@ namespace WelvoTec
                 if (__state.Applied && __instance.m_waterImpactDamage == __state.Scaled)
                     __instance.m_waterImpactDamage = __state.Orig;
 
-                if (SeasonsLookOnly.Active) return __exception;
+                if (ObriRen.ShipsLookOnly.UnmannedOff) return __exception;
 
                 // A slam on a ship with nobody aboard is applied to the hull here.
                 if (___m_lastWaterImpactTime != __state.LastImpact && ___m_players != null && ___m_players.Count == 0)
@@ -559,7 +559,7 @@ namespace WelvoTec
         {
             try
             {
-                if (SeasonsLookOnly.Active) return;
+                if (ObriRen.ShipsLookOnly.UnmannedOff) return;
                 // Runs only on frames where the stock code updated water force, which keeps the
                 // drift in step with stock physics ticks instead of every fixed update.
                 if (___m_lastUpdateWaterForceTime == __state) return;
@@ -612,7 +612,7 @@ namespace WelvoTec
             __state = new Roll();
             try
             {
-                if (SeasonsLookOnly.Active) return;
+                if (ObriRen.ShipsLookOnly.StormsOff) return;
 
                 OceanCfg c = OceanCore.GetCfg();
                 if (c == null || !c.Enabled || !c.WaveDir) return;
