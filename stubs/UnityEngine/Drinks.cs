@@ -11,12 +11,10 @@ namespace UnityEngine
 
     public partial class AudioSource
     {
-        public AudioClip clip;
-        public bool loop, playOnAwake;
-        public float volume = 1f, pitch = 1f, spatialBlend, dopplerLevel = 1f, minDistance = 1f, maxDistance = 500f;
+        public bool playOnAwake;
+        public float pitch = 1f, dopplerLevel = 1f, minDistance = 1f;
         public AudioRolloffMode rolloffMode;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
-        public bool isPlaying { get; private set; }
         public void Play() { isPlaying = true; }
         public void Stop() { isPlaying = false; }
     }
@@ -121,10 +119,6 @@ namespace UnityEngine
         public Vector3 GetPointVelocity(Vector3 worldPoint) { return linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass); }
     }
 
-    public partial class Collider
-    {
-        public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(); } }
-    }
 }
 
 namespace UnityEngine.AI
