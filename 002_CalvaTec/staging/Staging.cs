@@ -4,6 +4,6 @@ namespace CalvaTec
 {
     public class QualityOfLifePlugin
     {
-        internal static BepInEx.Logging.ManualLogSource Log;
+        internal static BepInEx.Logging.ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("Quality of Life");
     }
 }

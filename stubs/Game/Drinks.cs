@@ -193,7 +193,7 @@ public partial class EnvMan
 // The camera follows the local player from behind at m_distance.
 public partial class GameCamera
 {
-    public float m_shipCameraTilt;
+    public bool m_shipCameraTilt;
     public HeatDistortImageEffect m_heatDistortImageEffect;
 
     public void Start() { m_heatDistortImageEffect = GetComponent<HeatDistortImageEffect>() ?? gameObject.AddComponent<HeatDistortImageEffect>(); }

@@ -185,6 +185,111 @@ namespace CalvaTec.Tests
                 foreach (GameObject go in new[] { small, big, none }) { UnityEngine.Object.Destroy(go); }
             }
         }
+        // A listed player on a ship in a storm: the camera rolls 0.4 of the hull's roll, at most 3 degrees, after a
+        // 1.5 s fade; off the list it fades back to level.
+        [Fact]
+        public void StormCameraRollsWithTheHullCappedAndFades()
+        {
+            StormCamera.TestListed = 1;
+            StormCamera.TestStorm = 1;
+            StormCamera.TestOnShip = 1;
+            try
+            {
+                foreach (float roll in new[] { 5f, 10f })
+                {
+                    StormCamera.TestShipRoll = roll;
+                    StormCamera.ForceEvaluate();
+                    for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); StormCamera.Tick(GameCamera.instance); }
+                    Assert.InRange(StormCamera.LastRoll, Mathf.Min(roll * 0.4f, 3f) - 0.001f, Mathf.Min(roll * 0.4f, 3f) + 0.001f);
+                    Assert.True(StormCamera.RollApplied);
+                }
+                StubEngine.Frame(0.05f);
+                StormCamera.Tick(GameCamera.instance);
+                Assert.InRange(StormCamera.RollAngleWritten, 2.99f, 3.01f);
+                StormCamera.TestListed = 0;
+                StormCamera.ForceEvaluate();
+                for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); StormCamera.Tick(GameCamera.instance); }
+                Assert.Equal(0f, StormCamera.Blend);
+                Assert.False(StormCamera.RollApplied);
+            }
+            finally
+            {
+                StormCamera.TestListed = StormCamera.TestStorm = StormCamera.TestOnShip = -1;
+                StormCamera.TestShipRoll = float.NaN;
+                StormCamera.ForceEvaluate();
+                StubEngine.Frame(0.05f);
+                StormCamera.Tick(GameCamera.instance);
+            }
+        }
+
+        // Ship speed follows the wind: the sail force is scaled by (target / vanilla speed) to the force law, and the
+        // heel lever is divided by the same factor around the ship's step and put back after it.
+        [Fact]
+        public void ShipWindScalesSailForceAndKeepsTheHeel()
+        {
+            var c = new ShipWind.Cfg { Enabled = true, RefWind = 0.5f, Power = 1f, Min = 0.3f, Max = 1.5f };
+            float power = ShipWind.ForcePower();
+            Assert.Equal(Mathf.Pow(1.5f / Mathf.Sqrt(1f / 0.625f), power), ShipWind.ForceFactor(1f, c), 3);
+            Assert.Equal(1f, ShipWind.ForceFactor(0.5f, c), 3);
+            Assert.Equal(Mathf.Pow(0.3f / ShipWind.VanillaSpeed(0f, 0.5f), power), ShipWind.ForceFactor(0f, c), 3);
+            ShipWind.TestEnabled = 0;
+            Assert.Equal(1f, ShipWind.ForceFactor(1f, c));
+            ShipWind.TestEnabled = 1;
+
+            var go = new GameObject("Karve");
+            go.AddComponent<ZNetView>();
+            Ship ship = go.AddComponent<Ship>();
+            float wind = EnvMan.instance.m_windIntensity;
+            try
+            {
+                EnvMan.instance.m_windIntensity = 1f;
+                ship.m_speed = Ship.Speed.Full;
+                ship.m_sailForceOffset = 2f;
+                float f = ShipWind.ForceFactor(1f, ShipWind.Get());
+                var h = default(ShipWind.Heel);
+                ShipWind.HeelApply(ship, ref h);
+                Assert.True(h.Applied);
+                Assert.Equal(2f / f, ship.m_sailForceOffset, 4);
+                ShipWind.HeelRestore(ship, ref h);
+                Assert.Equal(2f, ship.m_sailForceOffset);
+                ShipWind.HeelApply(ship, ref h);
+                ship.m_sailForceOffset = 3f;
+                ShipWind.HeelRestore(ship, ref h);
+                Assert.Equal(3f * f, ship.m_sailForceOffset, 4);
+                ship.m_speed = Ship.Speed.Slow;
+                ShipWind.HeelApply(ship, ref h);
+                Assert.False(h.Applied);
+            }
+            finally
+            {
+                ShipWind.TestEnabled = -1;
+                EnvMan.instance.m_windIntensity = wind;
+                UnityEngine.Object.Destroy(go);
+            }
+        }
+
+        // Creatures climb: every agent's step height is doubled (capped below its height), fish agents keep theirs.
+        [Fact]
+        public void ClimbingDoublesNavmeshStepsExceptFish()
+        {
+            Pathfinding was = Pathfinding.instance;
+            Pathfinding pf = new GameObject("pf").AddComponent<Pathfinding>();
+            try
+            {
+                Climbing.ApplyStep(pf);
+                foreach (Pathfinding.AgentSettings a in pf.m_agentSettings)
+                {
+                    float want = Climbing.IsFishAgent((int)a.m_agentType) ? 0.4f : 0.8f;
+                    Assert.Equal(want, a.m_build.agentClimb, 4);
+                    Assert.Equal(want, Climbing.StepOf((int)a.m_agentType), 4);
+                }
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(pf.gameObject);
+                Pathfinding.instance = was;
+            }
+        }
     }
 
     public class RaidNoRepeatTests
