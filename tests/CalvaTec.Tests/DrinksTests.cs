@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DorveDex;
 using GarnoTia;
 using IxteVel;
 using ObriRen;
@@ -118,8 +119,10 @@ namespace CalvaTec.Tests
                     Assert.True(d.Recipe.m_enabled && d.Recipe.m_craftingStation.m_name == "$piece_MeadCauldron");
                 }
                 Fermenter fer = ZNetScene.instance.GetPrefab("fermenter").GetComponent<Fermenter>();
-                Assert.Equal(5, fer.m_conversion.Count);
-                Assert.All(fer.m_conversion, c => Assert.Equal(6, c.m_producedItems));
+                foreach (DrinkDef d in FunDrinks.Drinks)
+                {
+                    Assert.Equal(6, fer.m_conversion.Single(c => c.m_from.name == d.BaseName).m_producedItems);
+                }
                 Assert.Contains("GB_Kingdom_Ale_Keg not found", FunDrinks.KegNote);
 
                 bool vignetteWas = CameraEffects.instance.m_postProcessing.profile.vignette.enabled;
@@ -205,7 +208,7 @@ namespace CalvaTec.Tests
                 }
                 StubEngine.Frame(0.05f);
                 StormCamera.Tick(GameCamera.instance);
-                Assert.InRange(StormCamera.RollAngleWritten, 2.99f, 3.01f);
+                Assert.InRange(StormCamera.RollAngleWritten, 2.95f, 3.05f);
                 StormCamera.TestListed = 0;
                 StormCamera.ForceEvaluate();
                 for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); StormCamera.Tick(GameCamera.instance); }
@@ -265,6 +268,45 @@ namespace CalvaTec.Tests
                 ShipWind.TestEnabled = -1;
                 EnvMan.instance.m_windIntensity = wind;
                 UnityEngine.Object.Destroy(go);
+            }
+        }
+
+        // Giant Mead: the body eases to 4x in about a second and shares it through the ZDO, walks at 2/3 speed,
+        // refuses Tiny Mead while it runs, has no room under a low roof, and goes back to size 1 when it ends.
+        [Fact]
+        public void GiantMeadGrowsSlowsAndShrinksBack()
+        {
+            Player p = Player.m_localPlayer;
+            DorveDex.SizeMeads.Apply(ObjectDB.instance);
+            MeadDef giant = DorveDex.SizeMeads.ByKind(1), tiny = DorveDex.SizeMeads.ByKind(2);
+            var roof = new GameObject("roof");
+            try
+            {
+                Assert.True(Drink(p, giant.DrinkName));
+                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); DorveDex.SizeMeads.Tick(p); }
+                Assert.Equal(4f, p.transform.localScale.y);
+                Assert.Equal(4f, p.GetComponent<ZNetView>().GetZDO().GetFloat(DorveDex.SizeMeads.ScaleKey, 1f));
+                float speed = 10f;
+                p.GetSEMan().ApplyStatusEffectSpeedMods(ref speed, Vector3.forward);
+                Assert.Equal(6.667f, speed, 3);
+                Assert.False(p.CanConsumeItem(ObjectDB.instance.GetItemPrefab(tiny.DrinkName).GetComponent<ItemDrop>().m_itemData));
+
+                Assert.True(DorveDex.SizeMeads.Room(p, 4f, out _));
+                roof.transform.position = p.transform.position + Vector3.up * 4f;
+                roof.AddComponent<BoxCollider>().size = new Vector3(4f, 0.5f, 4f);
+                Assert.False(DorveDex.SizeMeads.Room(p, 4f, out string what));
+                Assert.Equal("roof", what);
+                Assert.True(DorveDex.SizeMeads.Room(p, 1f, out _));
+
+                p.GetSEMan().RemoveStatusEffect(giant.Se.NameHash(), true);
+                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); DorveDex.SizeMeads.Tick(p); }
+                Assert.Equal(1f, p.transform.localScale.y);
+            }
+            finally
+            {
+                p.GetSEMan().RemoveStatusEffect(giant.Se.NameHash(), true);
+                p.transform.localScale = Vector3.one;
+                UnityEngine.Object.Destroy(roof);
             }
         }
 

@@ -106,6 +106,7 @@ public partial class Game : MonoBehaviour
     {
         var go = new GameObject("Player");
         go.transform.position = spawnPoint;
+        go.AddComponent<ZNetView>();
         Player p = go.AddComponent<Player>();
         Player.m_localPlayer = p;
         p.OnSpawned();
