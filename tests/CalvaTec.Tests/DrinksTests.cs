@@ -310,6 +310,37 @@ namespace CalvaTec.Tests
             }
         }
 
+        // Vanilla recipes: the costs captured before other mods load are forced back while the switch is on, a
+        // later mod's recipe for a vanilla item leaves the list, and switching off gives the live state back.
+        [Fact]
+        public void VanillaRecipesForceCapturedCostsAndGiveThemBack()
+        {
+            GarnoTia.VanillaRecipes.CaptureScene(ZNetScene.instance);
+            GarnoTia.VanillaRecipes.CaptureObjectDB(ObjectDB.instance);
+            Piece wall = ZNetScene.instance.GetPrefab("wood_wall").GetComponent<Piece>();
+            Recipe modded = ScriptableObject.CreateInstance<Recipe>();
+            modded.m_item = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>();
+            try
+            {
+                wall.m_resources[0].m_amount = 5;
+                ObjectDB.instance.m_recipes.Add(modded);
+                GarnoTia.VanillaRecipes.SetTestOverride(1);
+                Assert.Equal(2, wall.m_resources[0].m_amount);
+                Assert.DoesNotContain(modded, ObjectDB.instance.m_recipes);
+                Assert.True(GarnoTia.VanillaRecipes.SkipZalneNexCost("wood_wall"));
+
+                GarnoTia.VanillaRecipes.SetTestOverride(0);
+                Assert.Equal(5, wall.m_resources[0].m_amount);
+                Assert.Contains(modded, ObjectDB.instance.m_recipes);
+                Assert.False(GarnoTia.VanillaRecipes.SkipZalneNexCost("wood_wall"));
+            }
+            finally
+            {
+                wall.m_resources[0].m_amount = 2;
+                ObjectDB.instance.m_recipes.Remove(modded);
+            }
+        }
+
         // Creatures climb: every agent's step height is doubled (capped below its height), fish agents keep theirs.
         [Fact]
         public void ClimbingDoublesNavmeshStepsExceptFish()
