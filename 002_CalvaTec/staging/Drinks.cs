@@ -29,6 +29,12 @@ namespace SelvaVo
 
 namespace CalvaTec
 {
+    internal static class SeasonsLookOnly
+    {
+        internal static bool Active { get { return false; } }
+        internal static bool ForceForTest(int value) { return false; }
+    }
+
     internal static class RaidGroup
     {
         internal static int TestSwitch = -1;

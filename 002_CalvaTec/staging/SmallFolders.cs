@@ -24,3 +24,4 @@ namespace CalvaTec
         internal static bool IsSnowing() { return false; }
     }
 }
+

@@ -36,6 +36,7 @@ public partial class StatusEffect
     public virtual void ModifyStagger(float baseValue, ref float use) { }
     public virtual void ModifyWalkVelocity(ref Vector3 vel) { }
     public virtual void ModifyJump(Vector3 baseJump, ref Vector3 jump) { }
+    public virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers) { }
     public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
     public virtual void ModifySkillLevel(Skills.SkillType skill, ref float level) { }
     public virtual void ModifyRaiseSkill(Skills.SkillType skill, ref float value) { }
@@ -69,10 +70,12 @@ public partial class SE_Harpooned : StatusEffect { }
 // The effects on one character: added as copies under their own name, ticked, and dropped when done.
 public partial class SEMan
 {
+    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
     public static readonly int s_statusEffectEncumbered = "Encumbered".GetStableHashCode();
     public Character m_character;
 
     public List<StatusEffect> GetStatusEffects() { return m_statusEffects; }
+    public bool HaveStatusEffect(int nameHash) { return GetStatusEffect(nameHash) != null; }
     public StatusEffect GetStatusEffect(int nameHash) { return m_statusEffects.Find(s => s.NameHash() == nameHash); }
 
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int worldLevel = 0)
@@ -127,6 +130,12 @@ public partial class HitData
         m_damage.m_damage *= m; m_damage.m_blunt *= m; m_damage.m_slash *= m; m_damage.m_pierce *= m; m_damage.m_chop *= m; m_damage.m_pickaxe *= m;
         m_damage.m_fire *= m; m_damage.m_frost *= m; m_damage.m_lightning *= m; m_damage.m_poison *= m; m_damage.m_spirit *= m;
     }
+
+    public Character GetAttacker()
+    {
+        if (m_attacker.IsNone()) { return null; }
+        return Character.GetAllCharacters().Find(c => c.GetZDOID() == m_attacker);
+    }
 }
 
 public partial class ZDOExtraData
@@ -150,6 +159,13 @@ public partial class ZNetScene
     }
 
     public bool IsAreaReady(Vector3 point) { return true; }
+
+    public void Destroy(GameObject go)
+    {
+        ZNetView v = go != null ? go.GetComponent<ZNetView>() : null;
+        if (v != null && v.GetZDO() != null) { ZDOMan.instance.DestroyZDO(v.GetZDO()); }
+        UnityEngine.Object.Destroy(go);
+    }
 }
 
 public partial class ZNet
@@ -171,16 +187,38 @@ public partial class TextInput : MonoBehaviour { public static bool IsVisible() 
 public partial class Minimap { public static bool IsOpen() { return false; } }
 public partial class Console { public static bool IsVisible() { return false; } }
 
+[Flags] public enum LiquidType { Water = 0, Tar = 1, All = 10 }
+
+public partial class Floating : MonoBehaviour
+{
+    // Only the sea: its level, wherever one asks.
+    public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All)
+    {
+        return ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : -10000f;
+    }
+}
+
+public partial class ZoneSystem
+{
+    // The sea lies below the flat ground of the stand-in world.
+    public float m_waterLevel = -5f;
+}
 
 public partial class WorldGenerator
 {
-    public Heightmap.Biome GetBiome(Vector3 point) { return GetBiome(point.x, point.z); }
+    public static WorldGenerator instance = new WorldGenerator();
+    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
+    public float GetHeight(float wx, float wy) { return ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(new Vector3(wx, 0f, wy)) : 0f; }
+    public Heightmap.Biome GetBiome(Vector3 point) { return m_biome; }
+    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) { return m_biome; }
 }
 
 public partial class Heightmap
 {
     public float m_scale = 1f;
-    public static void FindHeightmap(Vector3 point, float radius, List<Heightmap> heightmaps) { heightmaps.AddRange(s_heightmaps); }
+    public static void FindHeightmap(Vector3 point, float radius, List<Heightmap> heightmaps) { heightmaps.AddRange(UnityEngine.Object.FindObjectsOfType<Heightmap>()); }
+    public TerrainComp GetAndCreateTerrainCompiler() { return GetComponent<TerrainComp>() ?? gameObject.AddComponent<TerrainComp>(); }
+    public void Poke(bool delayed, bool forceBuild = false) { }
 }
 
 public partial class EnvMan
@@ -193,11 +231,19 @@ public partial class EnvMan
 // The camera follows the local player from behind at m_distance.
 public partial class GameCamera
 {
-    public bool m_shipCameraTilt;
+    public float m_distance = 4f, m_minDistance = 1f;
+    public bool m_freeFly, m_shipCameraTilt;
     public HeatDistortImageEffect m_heatDistortImageEffect;
 
     public void Start() { m_heatDistortImageEffect = GetComponent<HeatDistortImageEffect>() ?? gameObject.AddComponent<HeatDistortImageEffect>(); }
     public void OnDestroy() { if (instance == this) { instance = null; } }
+
+    public void LateUpdate()
+    {
+        if (Player.m_localPlayer == null) { return; }
+        GetCameraPosition(Time.deltaTime, out Vector3 pos, out Quaternion rot);
+        transform.SetPositionAndRotation(pos, rot);
+    }
 
     public void GetCameraPosition(float dt, out Vector3 pos, out Quaternion rot)
     {
@@ -225,6 +271,8 @@ public partial class CamShaker : MonoBehaviour { }
 
 public partial class EffectArea
 {
+    public Type m_type;
+
     // The areas of this type within their 3 m reach of the point.
     public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius = 0f)
     {
@@ -267,6 +315,8 @@ public partial class Container
 
 public partial class Inventory
 {
+    public bool AddItem(ItemDrop.ItemData item, Vector2i pos) { return AddItem(item, item.m_stack, pos.x, pos.y); }
+
     public void Save(ZPackage pkg)
     {
         pkg.Write(m_inventory.Count);
@@ -311,8 +361,19 @@ public partial class ItemDrop
         {
             public int m_value;
             public bool m_teleportable = true;
-            public float m_foodBurnTime, m_foodRegen;
+            public float m_food, m_foodStamina, m_foodEitr, m_foodBurnTime, m_foodRegen;
         }
+    }
+
+    // A stack lying in the world, as the game drops it.
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        GameObject go = item.m_dropPrefab != null ? UnityEngine.Object.Instantiate(item.m_dropPrefab, position, rotation) : new GameObject("ItemDrop");
+        ItemDrop d = go.GetComponent<ItemDrop>() ?? go.AddComponent<ItemDrop>();
+        d.m_itemData = item.Clone();
+        d.m_itemData.m_stack = amount > 0 ? amount : item.m_stack;
+        go.transform.position = position;
+        return d;
     }
 }
 
@@ -321,7 +382,7 @@ public partial class Recipe { public bool m_noCraftOnlyUpgrade; }
 public partial class Character
 {
     public float m_swimDepth = 1.5f;
-    public bool m_swimming;
+    public bool m_flying, m_swimming;
     public Vector3 m_moveDir;
     public int InNumShipVolumes;
 
@@ -333,6 +394,7 @@ public partial class Character
         m_seman.Update(dt);
     }
 
+    public bool IsFlying() { return m_flying; }
     public bool IsSwimming() { return m_swimming; }
     public bool IsOnGround() { return !m_flying && !m_swimming; }
     public Vector3 GetMoveDir() { return m_moveDir; }
@@ -357,16 +419,29 @@ public partial class Player
     public bool m_debugFly, m_inCutscene, m_inWater;
     public float m_teleportTimer, m_baseStamina = 50f;
     public Vector3 m_teleportTargetPos;
+    public CraftingStation m_currentStation;
     public Skills m_skills;
 
     public List<Food> GetFoods() { return m_foods; }
     public Skills GetSkills() { return m_skills ?? (m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>()); }
+    public void AttachStop() { m_attached = false; m_attachedToShip = false; }
     public bool InCutscene() { return m_inCutscene; }
     public bool IsDebugFlying() { return m_debugFly; }
     public bool InWater() { return m_inWater; }
+    public float GetMaxCarryWeight() { float w = m_maxCarryWeight; m_seman.ModifyMaxCarryWeight(m_maxCarryWeight, ref w); return w; }
+    public bool IsEncumbered() { return GetInventory().GetTotalWeight() > GetMaxCarryWeight(); }
     public bool IsTeleportable(bool showMessage = false) { return GetInventory().GetAllItems().TrueForAll(d => d.m_shared.m_teleportable); }
     public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge) { m_moveDir = movedir; }
+
+    // A teleport takes two seconds; foods burn down.
+    public void Update()
+    {
+        if (m_teleporting && (m_teleportTimer += Time.deltaTime) >= 2f) { m_teleporting = false; }
+        foreach (Food f in m_foods.ToArray()) { f.m_time -= Time.deltaTime; if (f.m_time <= 0f) { m_foods.Remove(f); } }
+    }
+
+    private void UpdateEnvStatusEffects(float dt) { }
 
     private void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
     {
@@ -427,13 +502,18 @@ public partial class Tameable
 
 public partial class Pathfinding
 {
+    public enum AgentType { None, Humanoid, TrollSize, HugeSize, HorseSize, HumanoidNoSwim, HumanoidAvoidWater, Fish, HumanoidBig, BigFish, GoblinBruteSize, HumanoidBigNoSwim, Abomination, SeekerQueen }
+
     public class AgentSettings
     {
         public AgentType m_agentType;
         public UnityEngine.AI.NavMeshBuildSettings m_build;
     }
 
+    public static Pathfinding instance;
     public List<AgentSettings> m_agentSettings = new List<AgentSettings>();
+
+    public void Awake() { instance = this; SetupAgents(); }
 
     // Every agent type steps 0.4 m and stands 2 m tall.
     private void SetupAgents()
@@ -441,13 +521,14 @@ public partial class Pathfinding
         m_agentSettings.Clear();
         foreach (AgentType t in Enum.GetValues(typeof(AgentType)))
         {
-            m_agentSettings.Add(new AgentSettings { m_agentType = t, m_build = new UnityEngine.AI.NavMeshBuildSettings { agentClimb = 0.4f, agentHeight = 2f } });
+            if (t != AgentType.None) { m_agentSettings.Add(new AgentSettings { m_agentType = t, m_build = new UnityEngine.AI.NavMeshBuildSettings { agentClimb = 0.4f, agentHeight = 2f } }); }
         }
     }
 }
 
 public partial class BaseAI
 {
+    public Pathfinding.AgentType m_pathAgentType = Pathfinding.AgentType.Humanoid;
     public List<Vector3> m_path = new List<Vector3>();
     public bool m_lastFindPathResult;
 
@@ -487,6 +568,10 @@ public partial class WearNTear
 {
     public HitData.DamageModifiers m_damages;
     public bool m_noRoofWear = true;
+}
+
+public partial class SpawnSystem
+{
 }
 
 public partial class RandomEvent
@@ -569,23 +654,43 @@ public partial class Fermenter
 
 public partial class Ship
 {
-    public float m_rudderSpeed = 0.5f, m_stearForceOffset = -10f, m_rudderRotationMax = 30f, m_minWaterImpactForce = 2.5f, m_minWaterImpactInterval = 2f;
-    public float m_upsideDownDmgInterval = 1f, m_upsideDownDmg = 20f, m_forceDistance = 1f, m_force = 0.5f, m_damping = 0.05f, m_dampingSideway = 0.05f, m_dampingForward = 0.01f;
+    public static readonly List<Ship> s_currentShips = new List<Ship>();
+    public float m_sailForceOffset, m_sailForceFactor = 0.1f, m_rudderSpeed = 0.5f, m_stearForceOffset = -10f, m_stearForce = 0.5f, m_stearVelForceFactor = 0.1f;
+    public float m_backwardForce = 50f, m_rudderRotationMax = 30f, m_minWaterImpactForce = 2.5f, m_minWaterImpactInterval = 2f, m_waterImpactDamage = 10f;
+    public float m_upsideDownDmgInterval = 1f, m_upsideDownDmg = 20f, m_forceDistance = 1f, m_force = 0.5f, m_damping = 0.05f, m_dampingSideway = 0.05f, m_dampingForward = 0.01f, m_angularDamping = 0.01f;
     public float m_disableLevel = -0.5f;
     public bool m_ashlandsReady;
+    public BoxCollider m_floatCollider;
+    public Speed m_speed;
     public Vector3 m_sailForce, m_windChangeVelocity;
+    public List<Player> m_players = new List<Player>();
+    public ZNetView m_nview;
+    public Rigidbody m_body;
 
-    private void OnDisable() { }
+    private void Awake() { m_nview = GetComponent<ZNetView>(); m_body = GetComponent<Rigidbody>(); s_currentShips.Add(this); }
+    private void OnDisable() { s_currentShips.Remove(this); }
+    private void FixedUpdate() { CustomFixedUpdate(Time.deltaTime); }
+
+    public bool IsOwner() { return m_nview != null && m_nview.IsOwner(); }
+    public Speed GetSpeedSetting() { return m_speed; }
+    public bool IsPlayerInBoat(Player player) { return m_players.Contains(player); }
+    public static Ship GetLocalShip() { return Player.m_localPlayer != null ? Player.m_localPlayer.GetStandingOnShip() : null; }
 
     internal bool Holds(Vector3 p)
     {
         if (m_floatCollider == null) { return false; }
         Bounds b = m_floatCollider.bounds;
         b.size += new Vector3(0f, 4f, 0f);
-        return b.Contains(p);
+        return b.Intersects(new Bounds(p, Vector3.zero));
     }
 
-    // The wind in the sail, eased toward the wind's push on the set sail size.
+    // Wind from behind gives the full sail factor, wind against it a tenth.
+    public float GetWindAngleFactor()
+    {
+        Vector3 wind = EnvMan.instance != null ? EnvMan.instance.GetWindDir() : Vector3.forward;
+        return Mathf.Lerp(0.1f, 1f, (Vector3.Dot(wind, transform.forward) + 1f) * 0.5f);
+    }
+
     private Vector3 GetSailForce(float sailSize, float dt)
     {
         Vector3 wind = EnvMan.instance != null ? EnvMan.instance.GetWindDir() : Vector3.forward;
@@ -594,4 +699,13 @@ public partial class Ship
         m_sailForce = Vector3.SmoothDamp(m_sailForce, target, ref m_windChangeVelocity, 1f, 99f, dt);
         return m_sailForce;
     }
+
+    // The owner pushes the hull by the sail at half or full sail.
+    public void CustomFixedUpdate(float fixedDeltaTime)
+    {
+        if (!IsOwner() || m_body == null) { return; }
+        float sail = m_speed == Speed.Full ? 1f : m_speed == Speed.Half ? 0.5f : 0f;
+        if (sail > 0f) { m_body.linearVelocity += GetSailForce(sail, fixedDeltaTime) * m_sailForceFactor * fixedDeltaTime; }
+    }
 }
+

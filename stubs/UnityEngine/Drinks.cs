@@ -11,10 +11,12 @@ namespace UnityEngine
 
     public partial class AudioSource
     {
-        public bool playOnAwake;
-        public float pitch = 1f, dopplerLevel = 1f, minDistance = 1f;
+        public AudioClip clip;
+        public bool loop, playOnAwake;
+        public float volume = 1f, pitch = 1f, spatialBlend, dopplerLevel = 1f, minDistance = 1f, maxDistance = 500f;
         public AudioRolloffMode rolloffMode;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
+        public bool isPlaying { get; private set; }
         public void Play() { isPlaying = true; }
         public void Stop() { isPlaying = false; }
     }
@@ -119,6 +121,10 @@ namespace UnityEngine
         public Vector3 GetPointVelocity(Vector3 worldPoint) { return linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass); }
     }
 
+    public partial class Collider
+    {
+        public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(); } }
+    }
 }
 
 namespace UnityEngine.AI
