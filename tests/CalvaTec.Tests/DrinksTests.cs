@@ -341,6 +341,48 @@ namespace CalvaTec.Tests
             }
         }
 
+        // A tame on a moving ship settles: it is held at its deck spot, its AI pauses and its weight goes to the
+        // ship; a slow ship wakes it after wake_seconds; a big pet never settles on a small ship.
+        [Fact]
+        public void PetSettlesOnAMovingShipAndWakesWhenItStops()
+        {
+            var shipGo = new GameObject("Karve");
+            shipGo.transform.position = new Vector3(500f, 0f, 500f);
+            shipGo.AddComponent<ZNetView>();
+            Rigidbody hull = shipGo.AddComponent<Rigidbody>();
+            Ship ship = shipGo.AddComponent<Ship>();
+            var deck = new GameObject("deck");
+            deck.transform.SetParent(shipGo.transform, false);
+            ship.m_floatCollider = deck.AddComponent<BoxCollider>();
+            ship.m_floatCollider.size = new Vector3(3f, 1f, 10f);
+            GameObject wolf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), shipGo.transform.position + Vector3.up * 0.5f, Quaternion.identity);
+            GameObject lox = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Lox"), shipGo.transform.position + Vector3.forward * 3f, Quaternion.identity);
+            wolf.GetComponent<Character>().SetTamed(true);
+            lox.GetComponent<Character>().SetTamed(true);
+            try
+            {
+                hull.linearVelocity = new Vector3(0f, 0f, 6f);
+                for (int i = 0; i < 20; i++) { StubEngine.Frame(0.05f); PetShips.FixedStep(wolf.GetComponent<Character>()); PetShips.FixedStep(lox.GetComponent<Character>()); }
+                Assert.True(PetShips.IsSettled(wolf));
+                Assert.False(PetShips.IsSettled(lox));
+                Assert.True(PetShips.KgOn(ship) > 0f);
+                shipGo.transform.position += new Vector3(0f, 0f, 2f);
+                PetShips.FixedStep(wolf.GetComponent<Character>());
+                Assert.Equal(shipGo.transform.position.z, wolf.transform.position.z, 3);
+
+                hull.linearVelocity = Vector3.zero;
+                for (int i = 0; i < 50; i++) { StubEngine.Frame(0.05f); PetShips.FixedStep(wolf.GetComponent<Character>()); }
+                Assert.True(PetShips.IsSettled(wolf));
+                for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); PetShips.FixedStep(wolf.GetComponent<Character>()); }
+                Assert.False(PetShips.IsSettled(wolf));
+                Assert.Equal(0f, PetShips.KgOn(ship));
+            }
+            finally
+            {
+                foreach (GameObject go in new[] { wolf, lox, shipGo }) { UnityEngine.Object.Destroy(go); }
+            }
+        }
+
         // Creatures climb: every agent's step height is doubled (capped below its height), fish agents keep theirs.
         [Fact]
         public void ClimbingDoublesNavmeshStepsExceptFish()
