@@ -383,6 +383,41 @@ namespace CalvaTec.Tests
             }
         }
 
+        // No ship friendly fire: a player's or a tame's hit on a ship piece is blocked while [ships] player_damage is
+        // off; a hit with no attacker, from a wild creature, or on a piece that is not a ship still lands.
+        [Fact]
+        public void ShipPiecesTakeNoFriendlyFire()
+        {
+            var shipGo = new GameObject("Karve");
+            shipGo.AddComponent<Ship>();
+            var plank = new GameObject("plank");
+            plank.transform.SetParent(shipGo.transform, false);
+            WearNTear onShip = plank.AddComponent<WearNTear>();
+            WearNTear wall = new GameObject("wall").AddComponent<WearNTear>();
+            GameObject wolf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), new Vector3(600f, 0f, 0f), Quaternion.identity);
+            Character wild = wolf.GetComponent<Character>();
+            HitData From(ZDOID who) { return new HitData { m_attacker = who }; }
+            ShipPlayerDamage.TestAllow = 0;
+            try
+            {
+                int blocked = ShipPlayerDamage.Blocked;
+                Assert.False(ShipPlayerDamage.Allow(onShip, From(Player.m_localPlayer.GetZDOID())));
+                Assert.Equal(blocked + 1, ShipPlayerDamage.Blocked);
+                Assert.True(ShipPlayerDamage.Allow(onShip, From(ZDOID.None)));
+                Assert.True(ShipPlayerDamage.Allow(onShip, From(wild.GetZDOID())));
+                wild.SetTamed(true);
+                Assert.False(ShipPlayerDamage.Allow(onShip, From(wild.GetZDOID())));
+                Assert.True(ShipPlayerDamage.Allow(wall, From(Player.m_localPlayer.GetZDOID())));
+                ShipPlayerDamage.TestAllow = 1;
+                Assert.True(ShipPlayerDamage.Allow(onShip, From(Player.m_localPlayer.GetZDOID())));
+            }
+            finally
+            {
+                ShipPlayerDamage.TestAllow = -1;
+                foreach (GameObject go in new[] { shipGo, wall.gameObject, wolf }) { UnityEngine.Object.Destroy(go); }
+            }
+        }
+
         // Creatures climb: every agent's step height is doubled (capped below its height), fish agents keep theirs.
         [Fact]
         public void ClimbingDoublesNavmeshStepsExceptFish()
