@@ -224,8 +224,8 @@ public partial class EnvMan
 // The camera follows the local player from behind at m_distance.
 public partial class GameCamera
 {
-    public float m_distance = 4f, m_minDistance = 1f, m_shipCameraTilt;
-    public bool m_freeFly;
+    public float m_distance = 4f, m_minDistance = 1f;
+    public bool m_freeFly, m_shipCameraTilt;
     public HeatDistortImageEffect m_heatDistortImageEffect;
 
     public void Start() { m_heatDistortImageEffect = GetComponent<HeatDistortImageEffect>() ?? gameObject.AddComponent<HeatDistortImageEffect>(); }
