@@ -200,17 +200,10 @@ public partial class Floating : MonoBehaviour
 
 public partial class ZoneSystem
 {
-    // The sea lies below the flat ground of the stand-in world.
-    public float m_waterLevel = -5f;
 }
 
 public partial class WorldGenerator
 {
-    public static WorldGenerator instance = new WorldGenerator();
-    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
-    public float GetHeight(float wx, float wy) { return ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(new Vector3(wx, 0f, wy)) : 0f; }
-    public Heightmap.Biome GetBiome(Vector3 point) { return m_biome; }
-    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) { return m_biome; }
 }
 
 public partial class Heightmap
@@ -231,8 +224,8 @@ public partial class EnvMan
 // The camera follows the local player from behind at m_distance.
 public partial class GameCamera
 {
-    public float m_distance = 4f, m_minDistance = 1f, m_shipCameraTilt;
-    public bool m_freeFly;
+    public float m_distance = 4f, m_minDistance = 1f;
+    public bool m_freeFly, m_shipCameraTilt;
     public HeatDistortImageEffect m_heatDistortImageEffect;
 
     public void Start() { m_heatDistortImageEffect = GetComponent<HeatDistortImageEffect>() ?? gameObject.AddComponent<HeatDistortImageEffect>(); }

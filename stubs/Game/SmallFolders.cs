@@ -4,21 +4,15 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public partial class PieceTable
+public partial class DungeonDB : MonoBehaviour
 {
-    public Piece.PieceCategory m_selectedCategory;
-
-
-    public GameObject GetSelectedPrefab()
-    {
-        return m_availablePieces.Count > 0 ? m_availablePieces[0].gameObject : null;
-    }
+    public static DungeonDB instance;
+    public void Start() { instance = this; }
 }
 
 public partial class Piece
 {
     public bool m_enabled = true;
-
     public Vector3 FindClosestPoint(Vector3 p) { return transform.position; }
 
     public partial class Requirement
@@ -27,22 +21,17 @@ public partial class Piece
     }
 }
 
+public partial class PieceTable
+{
+    public GameObject GetSelectedPrefab() { return m_availablePieces.Count > 0 ? m_availablePieces[0].gameObject : null; }
+}
+
+// The usage tags are the flags of Piece.UsageTagFlags, by index.
 public partial class ByUsagePieceList
 {
-    private readonly string m_label;
-    private readonly List<Piece.UsageTagFlags> m_tags = new List<Piece.UsageTagFlags>();
-
-
-    public int TagCount { get { return m_tags.Count; } }
-
-
-    public Piece.UsageTagFlags GetTagIdByIndex(int i) { return m_tags[i]; }
-    public string GetTagDisplayName(int i) { return m_label + "_" + m_tags[i].ToString().ToLowerInvariant(); }
-
-    public void GetAvailablePiecesWithTag(Piece.UsageTagFlags tag, PieceTable table, List<Piece> result)
-    {
-        result.AddRange(table.m_availablePieces.Where(p => (p.m_usage & tag) != 0));
-    }
+    public int TagCount { get { return Enum.GetValues(typeof(Piece.UsageTagFlags)).Length; } }
+    public int GetTagIdByIndex(int i) { return i; }
+    public string GetTagDisplayName(int i) { return "$hud_usage_" + Enum.GetValues(typeof(Piece.UsageTagFlags)).GetValue(i).ToString().ToLowerInvariant(); }
 }
 
 public partial class CraftingStation
@@ -58,7 +47,6 @@ public partial class ItemDrop
     public partial class ItemData
     {
         public bool m_cheated;
-
         public float GetWeight(int stack = -1) { return m_shared.m_weight * (stack < 0 ? m_stack : stack); }
 
         public partial class SharedData
@@ -82,17 +70,6 @@ public partial struct Vector2i
 public partial class Inventory
 {
 
-
-
-    public Vector2i FindEmptySlot(bool topFirst)
-    {
-        for (int y = 0; y < m_height; y++) { for (int x = 0; x < m_width; x++) { if (GetItemAt(x, y) == null) { return new Vector2i(x, y); } } }
-        return new Vector2i(-1, -1);
-    }
-
-
-
-
     public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
     {
         ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
@@ -101,27 +78,24 @@ public partial class Inventory
         return AddItem(item) ? item : null;
     }
 
+    public void Changed(bool changed, bool cheat) { Changed(); }
 
-
-
-    public void MoveItemToThis(Inventory from, ItemDrop.ItemData item)
+    public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
     {
-        if (from.ContainsItem(item) && AddItem(item)) { from.m_inventory.Remove(item); from.Changed(); }
+        if (fromInventory.ContainsItem(item) && AddItem(item)) { fromInventory.m_inventory.Remove(item); }
     }
 
-    public void MoveAll(Inventory from)
+    public void MoveAll(Inventory fromInventory)
     {
-        foreach (ItemDrop.ItemData i in from.m_inventory.ToList()) { MoveItemToThis(from, i); }
+        foreach (ItemDrop.ItemData i in fromInventory.m_inventory.ToList()) { MoveItemToThis(fromInventory, i); }
     }
-
-    public void Changed(bool a, bool b) { }
 }
 
 public partial class InventoryGrid
 {
     public Inventory m_inventory;
 
-    // Drops an item dragged from another inventory onto a cell of this grid.
+    // An item dragged from another inventory onto a free cell of this grid.
     public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
     {
         if (m_inventory.GetItemAt(pos.x, pos.y) != null || !fromInventory.ContainsItem(item)) { return false; }
@@ -133,10 +107,10 @@ public partial class InventoryGrid
 public partial class InventoryGui
 {
     public InventoryGrid m_playerGrid;
-    public void Hide() { }
     public Recipe m_craftRecipe;
     public ItemDrop.ItemData m_craftUpgradeItem;
 
+    public void Hide() { m_visible = false; }
 
     // Crafts the selected recipe: takes its resources, then adds the item or raises the upgraded item's quality.
     public void DoCrafting(Player player)
@@ -152,42 +126,22 @@ public partial class InventoryGui
     }
 }
 
-public partial class Inventory
-{
-    public void RemoveItem(string name, int amount)
-    {
-        foreach (ItemDrop.ItemData i in m_inventory.Where(i => i.m_shared.m_name == name).ToList())
-        {
-            int take = Math.Min(amount, i.m_stack);
-            RemoveItem(i, take);
-            amount -= take;
-            if (amount <= 0) { break; }
-        }
-    }
-}
-
 public partial class Character
 {
     public float m_radius = 0.5f;
     public float GetRadius() { return m_radius; }
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { MessageHud.instance?.ShowMessage(type, msg); }
-    public Heightmap.Biome GetCurrentBiome() { return Heightmap.FindBiome(transform.position); }
 }
 
-public partial class Humanoid
+public partial class HitData
 {
-
-
 }
 
 public partial class Player
 {
-    public bool m_enableAutoPickup = true;
     public bool m_noPlacementCost;
     public int m_placeRotation;
     public float m_placeRotationDegrees = 22.5f;
     public Transform m_attachPoint;
-    public Ship m_controlledShip, m_standingOnShip;
 
     public bool PlacementCostDisabled { get { return m_noPlacementCost; } }
     public bool AlternativePlacementActive { get { return false; } }
@@ -195,18 +149,14 @@ public partial class Player
     public bool NoCostCheat() { return m_noPlacementCost; }
     public CraftingStation GetCurrentCraftingStation() { return m_currentStation; }
     public Transform GetAttachPoint() { return m_attachPoint; }
-    public Ship GetStandingOnShip() { return m_standingOnShip; }
     public void StopDoodadControl() { m_controlledShip = null; }
+    public Heightmap.Biome GetCurrentBiome() { return m_currentBiome != Heightmap.Biome.None ? m_currentBiome : Heightmap.FindBiome(transform.position); }
     public void SetPlaceMode(PieceTable buildPieces) { m_buildPieces = buildPieces; }
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack) { UnityEngine.Object.Instantiate(piece.gameObject, pos, rot); return true; }
     public bool RemovePiece() { return true; }
     public bool FindClosestSnapPoints(Transform ghost, float maxSnapDistance, out Transform a, out Transform b, List<Piece> pieces) { a = null; b = null; return false; }
-}
 
-public partial class Player
-{
-
-    // The ray from the camera to the build point: here straight down in front of the player.
+    // The build ray: here it hits the ground two metres in front of the player.
     public bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
     {
         point = transform.position + transform.forward * 2f;
@@ -220,12 +170,11 @@ public partial class Player
 
 public partial class Ship
 {
-
     public float m_lastWaterImpactTime, m_lastUpdateWaterForceTime;
     public float m_rudderValue, m_windAngle;
 
 
-    private void OnDestroy() { s_currentShips.Remove(this); }
+    public void OnDestroy() { s_currentShips.Remove(this); }
 
 
     public void UpdateWaterForce(float dt) { m_lastUpdateWaterForceTime = Time.time; }
@@ -240,12 +189,13 @@ public partial class ShipControlls
     public Ship m_ship;
     public Transform m_attachPoint;
     public float m_maxUseRange = 10f;
-    private Player m_user;
+    public Player m_user;
 
-    private void Awake() { if (m_ship == null) { m_ship = GetComponentInParent<Ship>(); } }
+    public void Awake() { if (m_ship == null) { m_ship = GetComponentInParent<Ship>(); } }
     public string GetHoverText() { return "[E] $piece_use"; }
     public Player GetUser() { return m_user; }
 
+    // The player takes the helm.
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         Player p = character as Player;
@@ -263,12 +213,13 @@ public partial class Chair : MonoBehaviour
     public bool m_inShip;
     public float m_useDistance = 2f;
     public Transform m_attachPoint;
+
     public bool Interact(Humanoid human, bool hold, bool alt)
     {
         Player p = human as Player;
         if (p == null) { return false; }
         p.m_attached = true;
-        p.m_attachedToShip = GetComponentInParent<Ship>() != null;
+        p.m_attachedToShip = m_inShip;
         p.m_attachPoint = m_attachPoint != null ? m_attachPoint : transform;
         return true;
     }
@@ -279,17 +230,24 @@ public partial class Hud
     public GameObject m_shipHudRoot, m_shipControlsRoot;
     public GameObject m_rudder, m_rudderLeft, m_rudderRight, m_rudderSlow, m_rudderForward, m_rudderFastForward, m_rudderBackward, m_fullSail, m_halfSail;
     public RectTransform m_shipWindIndicatorRoot, m_shipWindIconRoot;
-    public UnityEngine.UI.Image m_shipWindIcon;
     public UnityEngine.UI.Text m_healthText;
     public static Color s_shipWindIconColor = new Color(0.2f, 0.2f, 0.2f, 1f);
 
+    public void Update() { if (Player.m_localPlayer != null) { UpdateShipHud(Player.m_localPlayer, Time.deltaTime); } }
 
-    private void Update() { if (Player.m_localPlayer != null) { UpdateShipHud(Player.m_localPlayer, Time.deltaTime); } }
-
+    // The ship panel shows while the player steers a ship.
     public void UpdateShipHud(Player player, float dt)
     {
-        Ship ship = player.GetControlledShip();
-        m_shipHudRoot.SetActive(ship != null);
+        if (m_shipHudRoot == null)
+        {
+            m_shipHudRoot = new GameObject("ShipHud");
+            m_shipHudRoot.transform.SetParent(transform, false);
+            m_shipControlsRoot = new GameObject("ShipControls");
+            m_shipControlsRoot.transform.SetParent(m_shipHudRoot.transform, false);
+            m_healthText = new GameObject("HealthText").AddComponent<UnityEngine.UI.Text>();
+            m_healthText.transform.SetParent(transform, false);
+        }
+        m_shipHudRoot.SetActive(player.GetControlledShip() != null);
     }
 }
 
@@ -310,61 +268,37 @@ public partial class GameCamera
     public void ToggleFreeFly() { m_freeFly = !m_freeFly; }
 }
 
-public partial class EnvSetup
-{
-}
-
 public partial class EnvMan
 {
     public static bool s_isWet, s_isCold;
 
-    public bool IsEnvironment(List<string> names) { return names.Contains(m_currentEnv.m_name); }
+    public bool IsEnvironment(List<string> names) { return names.Contains(GetCurrentEnvironment().m_name); }
 
-    // The fraction of the day: pinned by the debug time, else from the world clock.
-    public float GetDayFraction()
+    // Day is the middle half of the day: pinned by the debug time, else from the world clock.
+    public static bool IsDay()
     {
-        if (m_debugTimeOfDay) { return m_debugTime; }
-        double t = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0.0;
-        return (float)(t % m_dayLengthSec / m_dayLengthSec);
+        if (instance == null) { return true; }
+        float f = instance.m_debugTimeOfDay ? instance.m_debugTime
+            : (float)((ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0.0) % instance.m_dayLengthSec / instance.m_dayLengthSec);
+        return f >= 0.25f && f <= 0.75f;
     }
 
-    public static bool IsDay() { float f = instance != null ? instance.GetDayFraction() : 0.5f; return f >= 0.25f && f <= 0.75f; }
     public static bool IsNight() { return !IsDay(); }
-}
-
-public partial class ZNet
-{
-    public bool m_dedicated;
-    public bool IsDedicated() { return m_dedicated; }
 }
 
 public enum GlobalKeys { NoCraftCost, NoBuildCost, AllPiecesUnlocked, PlayerEvents }
 
 public partial class ZoneSystem
 {
-    public static ZoneSystem instance;
-    public readonly Dictionary<string, string> m_globalKeysValues = new Dictionary<string, string>();
-
-    private void Awake() { instance = this; }
     public bool GetGlobalKey(GlobalKeys key) { return GetGlobalKey(key.ToString()); }
-    // "name value" keeps the value under the name.
-    public void SetGlobalKey(string name)
-    {
-        string[] kv = name.Trim().Split(new[] { ' ' }, 2);
-        string key = kv[0].ToLowerInvariant();
-        m_globalKeys.Add(key);
-        m_globalKeysValues[key] = kv.Length > 1 ? kv[1] : "";
-    }
 }
 
-// The world's shape: a height field (flat land at 40 m unless a caller sets another) and one biome.
+// The world's shape: a height field (land at 40 m unless a caller sets another) with one land biome.
 public partial class WorldGenerator
 {
-    public Func<float, float, float> m_height = (x, z) => 40f;
 
     public static float GetAshlandsOceanGradient(float x, float z) { return -10f; }
     public static bool IsDeepnorth(float x, float z) { return false; }
-    private static float ZoneSystemLevel() { return ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f; }
 }
 
 public partial class Heightmap
@@ -372,10 +306,10 @@ public partial class Heightmap
     public static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
     public TerrainComp m_terrainComp;
 
-    private void Awake() { s_heightmaps.Add(this); }
-    private void OnDestroy() { s_heightmaps.Remove(this); }
+    public void Awake() { s_heightmaps.Add(this); }
+    public void OnDestroy() { s_heightmaps.Remove(this); }
 
-    // One heightmap covers the world here; a world without one gets it on first use.
+    // One heightmap covers the world here; the first use makes it.
     public static Heightmap FindHeightmap(Vector3 point)
     {
         if (s_heightmaps.Count == 0) { new GameObject("Heightmap").AddComponent<Heightmap>(); }
@@ -404,13 +338,13 @@ public partial class TerrainComp
 
 public partial class TerrainOp
 {
-    private void Awake() { }
+    public void Awake() { }
 }
 
 public partial class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance;
-    private void Awake() { instance = this; }
+    public void Awake() { instance = this; }
     public void ResetGrass(Vector3 center, float radius) { }
 }
 
@@ -429,11 +363,11 @@ public partial class WaterVolume : MonoBehaviour
 
 public partial class Vagon : MonoBehaviour
 {
+    public static readonly List<Vagon> m_instances = new List<Vagon>();
     public float m_baseMass = 20f;
     public Container m_container;
-    public static readonly List<Vagon> m_instances = new List<Vagon>();
-    private void Awake() { m_instances.Add(this); }
-    private void OnDestroy() { m_instances.Remove(this); }
+    public void Awake() { m_instances.Add(this); }
+    public void OnDestroy() { m_instances.Remove(this); }
 }
 
 public partial class Fireplace
@@ -441,75 +375,35 @@ public partial class Fireplace
     public float m_maxFuel = 10f;
 }
 
-public partial class HitData
-{
-
-    public partial struct DamageTypes
-    {
-    }
-}
-
-public partial class WearNTear
-{
-    public ZNetView m_nview;
-    public float m_lastHealth;
-
-    private void Awake() { m_nview = GetComponent<ZNetView>(); }
-
-
-    // Takes the damage off the health the piece keeps in its ZDO; at none left the piece breaks.
-    public bool ApplyDamage(float damage, HitData hitData = null)
-    {
-        if (m_healthNow < 0f) { m_healthNow = m_health; }
-        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
-        float hp = (zdo != null ? zdo.GetFloat(ZDOVars.s_health, m_healthNow) : m_healthNow) - damage;
-        if (zdo != null) { zdo.Set(ZDOVars.s_health, hp); }
-        m_healthNow = m_lastHealth = hp;
-        if (hp <= 0f) { Destroy(gameObject); }
-        return true;
-    }
-}
-
-public static partial class Utils
-{
-}
-
 public partial class ZNetScene
 {
 }
 
-public static partial class ZDOVars
+public partial class ZInput
 {
+    public static readonly HashSet<string> s_held = new HashSet<string>();
+    public static bool GetButton(string name) { return s_held.Contains(name); }
+    public static bool IsGamepadActive() { return false; }
+    public static bool IsNonClassicFunctionality() { return false; }
 }
 
-public partial struct ZDOID
+public partial class PlayerProfile
 {
+    public static bool s_bypassCheatChecks;
+    public long m_playerID = 1L;
+    public long GetPlayerID() { return m_playerID; }
 }
 
-public partial class ZDO
+public static partial class Achievements
 {
-
-
-
+    public static bool IsCheatedAtAll() { return false; }
 }
 
-public partial class ZDOMan
+public partial class Game
 {
-}
-
-public partial class ZNetView
-{
-
-
-
-}
-
-// A package of values written and read back in order.
-public partial class ZPackage
-{
-    private readonly List<object> m_items = new List<object>();
-    private int m_pos;
-
+    public static int m_worldLevel;
+    public PlayerProfile m_playerProfile = new PlayerProfile();
+    public PlayerProfile GetPlayerProfile() { return m_playerProfile; }
 }
 
 public partial class SpawnSystem
@@ -518,25 +412,24 @@ public partial class SpawnSystem
     public ZNetView m_nview;
     public Heightmap m_heightmap;
 
-    private void Awake()
+    public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_heightmap = Heightmap.FindHeightmap(transform.position);
     }
 
-    // Rolls each enabled spawner whose interval has passed since its last spawn.
+    // Each enabled spawner rolls once its interval has passed since its last roll.
     public void UpdateSpawnList(List<SpawnData> spawners, DateTime currentTime, bool eventSpawners)
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
+        if (zdo == null) { return; }
         foreach (SpawnData d in spawners)
         {
-            if (!d.m_enabled || d.m_prefab == null || zdo == null) { continue; }
-            int key = ("b_" + d.m_name + d.m_enabled).GetStableHashCode();
-            DateTime last = new DateTime(zdo.GetLong(key, 0L));
-            if ((currentTime - last).TotalSeconds < d.m_spawnInterval) { continue; }
+            if (!d.m_enabled || d.m_prefab == null) { continue; }
+            int key = ("b_" + d.m_name).GetStableHashCode();
+            if ((currentTime - new DateTime(zdo.GetLong(key, 0L))).TotalSeconds < d.m_spawnInterval) { continue; }
             zdo.Set(key, currentTime.Ticks);
-            if (UnityEngine.Random.Range(0f, 100f) > d.m_spawnChance) { continue; }
-            d.m_spawned++;
+            if (UnityEngine.Random.Range(0f, 100f) <= d.m_spawnChance) { d.m_spawned++; }
         }
     }
 
@@ -584,44 +477,9 @@ public partial class Pathfinding
     }
 }
 
-public partial class ZInput
-{
-    public static readonly HashSet<string> s_held = new HashSet<string>();
-    public static bool GetButton(string name) { return s_held.Contains(name); }
-    public static bool IsGamepadActive() { return false; }
-    public static bool IsNonClassicFunctionality() { return false; }
-}
-
-public partial class PlayerProfile
-{
-    public static bool s_bypassCheatChecks;
-    public long m_playerID = 1L;
-    public long GetPlayerID() { return m_playerID; }
-}
-
-public static partial class Achievements
-{
-    public static bool IsCheatedAtAll() { return false; }
-}
-
-public partial class Localization
-{
-    public readonly Dictionary<string, string> m_words = new Dictionary<string, string>();
-}
-
-public partial class Game
-{
-    public static int m_worldLevel;
-    public PlayerProfile m_playerProfile = new PlayerProfile();
-    public PlayerProfile GetPlayerProfile() { return m_playerProfile; }
-}
-
 public partial class BaseAI
 {
     public Animator m_animator;
-    public Character m_character;
-
-    private void Awake() { m_character = GetComponent<Character>(); }
 
     // Walks straight toward the point; true once within dist of it.
     public bool MoveTo(float dt, Vector3 point, float dist, bool run)
@@ -629,8 +487,7 @@ public partial class BaseAI
         Vector3 d = point - transform.position;
         d.y = 0f;
         if (d.magnitude <= dist) { return true; }
-        float step = (run ? 6f : 3f) * dt;
-        transform.position += d.normalized * Mathf.Min(step, d.magnitude);
+        transform.position += d.normalized * Mathf.Min((run ? 6f : 3f) * dt, d.magnitude);
         return false;
     }
 
@@ -642,16 +499,14 @@ public partial class MonsterAI
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
     public float m_consumeRange = 2f, m_consumeSearchRange = 5f;
     public ItemDrop m_consumeTarget;
-    public Action<ItemDrop> m_onConsumedItem;
 
-    private void FixedUpdate() { UpdateConsumeItem(m_character as Humanoid, Time.fixedDeltaTime); }
+    public void FixedUpdate() { UpdateConsumeItem(GetComponent<Humanoid>(), Time.fixedDeltaTime); }
 
-    // A hungry tame eats a matching item lying within its search range.
+    // A hungry tame walks to a matching item on the ground within its search range and eats it.
     public bool UpdateConsumeItem(Humanoid humanoid, float dt)
     {
-        if (m_consumeItems.Count == 0) { return false; }
         Tameable t = GetComponent<Tameable>();
-        if (t != null && !t.IsHungry()) { return false; }
+        if (m_consumeItems.Count == 0 || (t != null && !t.IsHungry())) { return false; }
         if (m_consumeTarget == null)
         {
             m_consumeTarget = UnityEngine.Object.FindObjectsOfType<ItemDrop>().FirstOrDefault(d => d.gameObject.activeInHierarchy
@@ -661,10 +516,9 @@ public partial class MonsterAI
         if (m_consumeTarget == null) { return false; }
         if (MoveTo(dt, m_consumeTarget.transform.position, m_consumeRange, false))
         {
-            ItemDrop eaten = m_consumeTarget;
+            UnityEngine.Object.Destroy(m_consumeTarget.gameObject);
             m_consumeTarget = null;
-            m_onConsumedItem?.Invoke(eaten);
-            UnityEngine.Object.Destroy(eaten.gameObject);
+            if (t != null) { t.ResetFeedingTimer(); }
         }
         return true;
     }
@@ -674,47 +528,22 @@ public partial class Tameable
 {
     public float m_fedDuration = 600f;
     public ZNetView m_nview;
-    public MonsterAI m_monsterAI;
-    public Character m_character;
-    private static readonly int s_lastFed = "TameLastFeeding".GetStableHashCode();
 
-    private void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        m_character = GetComponent<Character>();
-        m_monsterAI = GetComponent<MonsterAI>();
-        if (m_monsterAI != null) { m_monsterAI.m_onConsumedItem = OnConsumedItem; }
-    }
+    public void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     public bool IsHungry()
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
-        if (zdo == null) { return false; }
-        DateTime fed = new DateTime(zdo.GetLong(s_lastFed, 0L));
-        return (ZNet.instance.GetTime() - fed).TotalSeconds > m_fedDuration;
+        return zdo != null && (ZNet.instance.GetTime() - new DateTime(zdo.GetLong("TameLastFeeding", 0L))).TotalSeconds > m_fedDuration;
     }
 
-    public void Tame() { if (m_character != null) { m_character.m_tamed = true; } }
-    public void ResetFeedingTimer() { m_nview?.GetZDO()?.Set(s_lastFed, ZNet.instance.GetTime().Ticks); }
-    private void OnConsumedItem(ItemDrop item) { ResetFeedingTimer(); }
+    public void ResetFeedingTimer() { m_nview?.GetZDO()?.Set("TameLastFeeding", ZNet.instance.GetTime().Ticks); }
+    public void Tame() { Character c = GetComponent<Character>(); if (c != null) { c.SetTamed(true); } }
 }
 
 public partial class Container
 {
     public ZNetView m_nview;
-
-    private void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        m_inventory = new Inventory(name, null, m_width, m_height);
-    }
-
-    private void OnDestroy() { OnDestroyed(); }
+    public void Awake() { m_nview = GetComponent<ZNetView>(); }
     public void OnDestroyed() { }
-}
-
-public partial class DungeonDB : MonoBehaviour
-{
-    public static DungeonDB instance;
-    private void Start() { instance = this; }
 }

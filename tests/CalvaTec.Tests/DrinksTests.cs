@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DorveDex;
 using GarnoTia;
 using IxteVel;
 using ObriRen;
@@ -118,8 +119,10 @@ namespace CalvaTec.Tests
                     Assert.True(d.Recipe.m_enabled && d.Recipe.m_craftingStation.m_name == "$piece_MeadCauldron");
                 }
                 Fermenter fer = ZNetScene.instance.GetPrefab("fermenter").GetComponent<Fermenter>();
-                Assert.Equal(5, fer.m_conversion.Count);
-                Assert.All(fer.m_conversion, c => Assert.Equal(6, c.m_producedItems));
+                foreach (DrinkDef d in FunDrinks.Drinks)
+                {
+                    Assert.Equal(6, fer.m_conversion.Single(c => c.m_from.name == d.BaseName).m_producedItems);
+                }
                 Assert.Contains("GB_Kingdom_Ale_Keg not found", FunDrinks.KegNote);
 
                 bool vignetteWas = CameraEffects.instance.m_postProcessing.profile.vignette.enabled;
@@ -183,6 +186,258 @@ namespace CalvaTec.Tests
             finally
             {
                 foreach (GameObject go in new[] { small, big, none }) { UnityEngine.Object.Destroy(go); }
+            }
+        }
+        // A listed player on a ship in a storm: the camera rolls 0.4 of the hull's roll, at most 3 degrees, after a
+        // 1.5 s fade; off the list it fades back to level.
+        [Fact]
+        public void StormCameraRollsWithTheHullCappedAndFades()
+        {
+            StormCamera.TestListed = 1;
+            StormCamera.TestStorm = 1;
+            StormCamera.TestOnShip = 1;
+            try
+            {
+                foreach (float roll in new[] { 5f, 10f })
+                {
+                    StormCamera.TestShipRoll = roll;
+                    StormCamera.ForceEvaluate();
+                    for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); StormCamera.Tick(GameCamera.instance); }
+                    Assert.InRange(StormCamera.LastRoll, Mathf.Min(roll * 0.4f, 3f) - 0.001f, Mathf.Min(roll * 0.4f, 3f) + 0.001f);
+                    Assert.True(StormCamera.RollApplied);
+                }
+                StubEngine.Frame(0.05f);
+                StormCamera.Tick(GameCamera.instance);
+                Assert.InRange(StormCamera.RollAngleWritten, 2.95f, 3.05f);
+                StormCamera.TestListed = 0;
+                StormCamera.ForceEvaluate();
+                for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); StormCamera.Tick(GameCamera.instance); }
+                Assert.Equal(0f, StormCamera.Blend);
+                Assert.False(StormCamera.RollApplied);
+            }
+            finally
+            {
+                StormCamera.TestListed = StormCamera.TestStorm = StormCamera.TestOnShip = -1;
+                StormCamera.TestShipRoll = float.NaN;
+                StormCamera.ForceEvaluate();
+                StubEngine.Frame(0.05f);
+                StormCamera.Tick(GameCamera.instance);
+            }
+        }
+
+        // Ship speed follows the wind: the sail force is scaled by (target / vanilla speed) to the force law, and the
+        // heel lever is divided by the same factor around the ship's step and put back after it.
+        [Fact]
+        public void ShipWindScalesSailForceAndKeepsTheHeel()
+        {
+            var c = new ShipWind.Cfg { Enabled = true, RefWind = 0.5f, Power = 1f, Min = 0.3f, Max = 1.5f };
+            float power = ShipWind.ForcePower();
+            Assert.Equal(Mathf.Pow(1.5f / Mathf.Sqrt(1f / 0.625f), power), ShipWind.ForceFactor(1f, c), 3);
+            Assert.Equal(1f, ShipWind.ForceFactor(0.5f, c), 3);
+            Assert.Equal(Mathf.Pow(0.3f / ShipWind.VanillaSpeed(0f, 0.5f), power), ShipWind.ForceFactor(0f, c), 3);
+            ShipWind.TestEnabled = 0;
+            Assert.Equal(1f, ShipWind.ForceFactor(1f, c));
+            ShipWind.TestEnabled = 1;
+
+            var go = new GameObject("Karve");
+            go.AddComponent<ZNetView>();
+            Ship ship = go.AddComponent<Ship>();
+            float wind = EnvMan.instance.m_windIntensity;
+            try
+            {
+                EnvMan.instance.m_windIntensity = 1f;
+                ship.m_speed = Ship.Speed.Full;
+                ship.m_sailForceOffset = 2f;
+                float f = ShipWind.ForceFactor(1f, ShipWind.Get());
+                var h = default(ShipWind.Heel);
+                ShipWind.HeelApply(ship, ref h);
+                Assert.True(h.Applied);
+                Assert.Equal(2f / f, ship.m_sailForceOffset, 4);
+                ShipWind.HeelRestore(ship, ref h);
+                Assert.Equal(2f, ship.m_sailForceOffset);
+                ShipWind.HeelApply(ship, ref h);
+                ship.m_sailForceOffset = 3f;
+                ShipWind.HeelRestore(ship, ref h);
+                Assert.Equal(3f * f, ship.m_sailForceOffset, 4);
+                ship.m_speed = Ship.Speed.Slow;
+                ShipWind.HeelApply(ship, ref h);
+                Assert.False(h.Applied);
+            }
+            finally
+            {
+                ShipWind.TestEnabled = -1;
+                EnvMan.instance.m_windIntensity = wind;
+                UnityEngine.Object.Destroy(go);
+            }
+        }
+
+        // Giant Mead: the body eases to 4x in about a second and shares it through the ZDO, walks at 2/3 speed,
+        // refuses Tiny Mead while it runs, has no room under a low roof, and goes back to size 1 when it ends.
+        [Fact]
+        public void GiantMeadGrowsSlowsAndShrinksBack()
+        {
+            Player p = Player.m_localPlayer;
+            DorveDex.SizeMeads.Apply(ObjectDB.instance);
+            MeadDef giant = DorveDex.SizeMeads.ByKind(1), tiny = DorveDex.SizeMeads.ByKind(2);
+            var roof = new GameObject("roof");
+            try
+            {
+                Assert.True(Drink(p, giant.DrinkName));
+                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); DorveDex.SizeMeads.Tick(p); }
+                Assert.Equal(4f, p.transform.localScale.y);
+                Assert.Equal(4f, p.GetComponent<ZNetView>().GetZDO().GetFloat(DorveDex.SizeMeads.ScaleKey, 1f));
+                float speed = 10f;
+                p.GetSEMan().ApplyStatusEffectSpeedMods(ref speed, Vector3.forward);
+                Assert.Equal(6.667f, speed, 3);
+                Assert.False(p.CanConsumeItem(ObjectDB.instance.GetItemPrefab(tiny.DrinkName).GetComponent<ItemDrop>().m_itemData));
+
+                Assert.True(DorveDex.SizeMeads.Room(p, 4f, out _));
+                roof.transform.position = p.transform.position + Vector3.up * 4f;
+                roof.AddComponent<BoxCollider>().size = new Vector3(4f, 0.5f, 4f);
+                Assert.False(DorveDex.SizeMeads.Room(p, 4f, out string what));
+                Assert.Equal("roof", what);
+                Assert.True(DorveDex.SizeMeads.Room(p, 1f, out _));
+
+                p.GetSEMan().RemoveStatusEffect(giant.Se.NameHash(), true);
+                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); DorveDex.SizeMeads.Tick(p); }
+                Assert.Equal(1f, p.transform.localScale.y);
+            }
+            finally
+            {
+                p.GetSEMan().RemoveStatusEffect(giant.Se.NameHash(), true);
+                p.transform.localScale = Vector3.one;
+                UnityEngine.Object.Destroy(roof);
+            }
+        }
+
+        // Vanilla recipes: the costs captured before other mods load are forced back while the switch is on, a
+        // later mod's recipe for a vanilla item leaves the list, and switching off gives the live state back.
+        [Fact]
+        public void VanillaRecipesForceCapturedCostsAndGiveThemBack()
+        {
+            GarnoTia.VanillaRecipes.CaptureScene(ZNetScene.instance);
+            GarnoTia.VanillaRecipes.CaptureObjectDB(ObjectDB.instance);
+            Piece wall = ZNetScene.instance.GetPrefab("wood_wall").GetComponent<Piece>();
+            Recipe modded = ScriptableObject.CreateInstance<Recipe>();
+            modded.m_item = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>();
+            try
+            {
+                wall.m_resources[0].m_amount = 5;
+                ObjectDB.instance.m_recipes.Add(modded);
+                GarnoTia.VanillaRecipes.SetTestOverride(1);
+                Assert.Equal(2, wall.m_resources[0].m_amount);
+                Assert.DoesNotContain(modded, ObjectDB.instance.m_recipes);
+                Assert.True(GarnoTia.VanillaRecipes.SkipZalneNexCost("wood_wall"));
+
+                GarnoTia.VanillaRecipes.SetTestOverride(0);
+                Assert.Equal(5, wall.m_resources[0].m_amount);
+                Assert.Contains(modded, ObjectDB.instance.m_recipes);
+                Assert.False(GarnoTia.VanillaRecipes.SkipZalneNexCost("wood_wall"));
+            }
+            finally
+            {
+                wall.m_resources[0].m_amount = 2;
+                ObjectDB.instance.m_recipes.Remove(modded);
+            }
+        }
+
+        // A tame on a moving ship settles: it is held at its deck spot, its AI pauses and its weight goes to the
+        // ship; a slow ship wakes it after wake_seconds; a big pet never settles on a small ship.
+        [Fact]
+        public void PetSettlesOnAMovingShipAndWakesWhenItStops()
+        {
+            var shipGo = new GameObject("Karve");
+            shipGo.transform.position = new Vector3(500f, 0f, 500f);
+            shipGo.AddComponent<ZNetView>();
+            Rigidbody hull = shipGo.AddComponent<Rigidbody>();
+            Ship ship = shipGo.AddComponent<Ship>();
+            var deck = new GameObject("deck");
+            deck.transform.SetParent(shipGo.transform, false);
+            ship.m_floatCollider = deck.AddComponent<BoxCollider>();
+            ship.m_floatCollider.size = new Vector3(3f, 1f, 10f);
+            GameObject wolf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), shipGo.transform.position + Vector3.up * 0.5f, Quaternion.identity);
+            GameObject lox = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Lox"), shipGo.transform.position + Vector3.forward * 3f, Quaternion.identity);
+            wolf.GetComponent<Character>().SetTamed(true);
+            lox.GetComponent<Character>().SetTamed(true);
+            try
+            {
+                hull.linearVelocity = new Vector3(0f, 0f, 6f);
+                for (int i = 0; i < 20; i++) { StubEngine.Frame(0.05f); PetShips.FixedStep(wolf.GetComponent<Character>()); PetShips.FixedStep(lox.GetComponent<Character>()); }
+                Assert.True(PetShips.IsSettled(wolf));
+                Assert.False(PetShips.IsSettled(lox));
+                Assert.True(PetShips.KgOn(ship) > 0f);
+                shipGo.transform.position += new Vector3(0f, 0f, 2f);
+                PetShips.FixedStep(wolf.GetComponent<Character>());
+                Assert.Equal(shipGo.transform.position.z, wolf.transform.position.z, 3);
+
+                hull.linearVelocity = Vector3.zero;
+                for (int i = 0; i < 50; i++) { StubEngine.Frame(0.05f); PetShips.FixedStep(wolf.GetComponent<Character>()); }
+                Assert.True(PetShips.IsSettled(wolf));
+                for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); PetShips.FixedStep(wolf.GetComponent<Character>()); }
+                Assert.False(PetShips.IsSettled(wolf));
+                Assert.Equal(0f, PetShips.KgOn(ship));
+            }
+            finally
+            {
+                foreach (GameObject go in new[] { wolf, lox, shipGo }) { UnityEngine.Object.Destroy(go); }
+            }
+        }
+
+        // No ship friendly fire: a player's or a tame's hit on a ship piece is blocked while [ships] player_damage is
+        // off; a hit with no attacker, from a wild creature, or on a piece that is not a ship still lands.
+        [Fact]
+        public void ShipPiecesTakeNoFriendlyFire()
+        {
+            var shipGo = new GameObject("Karve");
+            shipGo.AddComponent<Ship>();
+            var plank = new GameObject("plank");
+            plank.transform.SetParent(shipGo.transform, false);
+            WearNTear onShip = plank.AddComponent<WearNTear>();
+            WearNTear wall = new GameObject("wall").AddComponent<WearNTear>();
+            GameObject wolf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), new Vector3(600f, 0f, 0f), Quaternion.identity);
+            Character wild = wolf.GetComponent<Character>();
+            HitData From(ZDOID who) { return new HitData { m_attacker = who }; }
+            ShipPlayerDamage.TestAllow = 0;
+            try
+            {
+                int blocked = ShipPlayerDamage.Blocked;
+                Assert.False(ShipPlayerDamage.Allow(onShip, From(Player.m_localPlayer.GetZDOID())));
+                Assert.Equal(blocked + 1, ShipPlayerDamage.Blocked);
+                Assert.True(ShipPlayerDamage.Allow(onShip, From(ZDOID.None)));
+                Assert.True(ShipPlayerDamage.Allow(onShip, From(wild.GetZDOID())));
+                wild.SetTamed(true);
+                Assert.False(ShipPlayerDamage.Allow(onShip, From(wild.GetZDOID())));
+                Assert.True(ShipPlayerDamage.Allow(wall, From(Player.m_localPlayer.GetZDOID())));
+                ShipPlayerDamage.TestAllow = 1;
+                Assert.True(ShipPlayerDamage.Allow(onShip, From(Player.m_localPlayer.GetZDOID())));
+            }
+            finally
+            {
+                ShipPlayerDamage.TestAllow = -1;
+                foreach (GameObject go in new[] { shipGo, wall.gameObject, wolf }) { UnityEngine.Object.Destroy(go); }
+            }
+        }
+
+        // Creatures climb: every agent's step height is doubled (capped below its height), fish agents keep theirs.
+        [Fact]
+        public void ClimbingDoublesNavmeshStepsExceptFish()
+        {
+            Pathfinding was = Pathfinding.instance;
+            Pathfinding pf = new GameObject("pf").AddComponent<Pathfinding>();
+            try
+            {
+                Climbing.ApplyStep(pf);
+                foreach (Pathfinding.AgentSettings a in pf.m_agentSettings)
+                {
+                    float want = Climbing.IsFishAgent((int)a.m_agentType) ? 0.4f : 0.8f;
+                    Assert.Equal(want, a.m_build.agentClimb, 4);
+                    Assert.Equal(want, Climbing.StepOf((int)a.m_agentType), 4);
+                }
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(pf.gameObject);
+                Pathfinding.instance = was;
             }
         }
     }

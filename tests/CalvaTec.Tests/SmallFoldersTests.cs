@@ -569,6 +569,7 @@ namespace CalvaTec.Tests
             gc.m_maxDistance = 8f;
             gc.m_maxDistanceBoat = 16f;
             var hull = new GameObject("ZoomTestLongship");
+            hull.transform.position = new Vector3(1000f, 30f, 1000f);
             Ship ship = hull.AddComponent<Ship>();
             BoxCollider box = hull.AddComponent<BoxCollider>();
             box.size = new Vector3(4f, 2f, 17f);
