@@ -27,6 +27,7 @@ namespace AlbeVik
     {
         internal static readonly string[] Names = new string[0];
         internal static readonly float[] Sizes = { 2f, 4f, 8f };
-        internal static UnityEngine.GameObject Prefab(int i) { return null; }
+        internal static GameObject Prefab(int i) { return null; }
     }
 }
+

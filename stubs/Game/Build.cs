@@ -26,6 +26,9 @@ public partial class WearNTear
     public MeshRenderer m_snowWorn;
     public MeshRenderer m_snowBroken;
 
+    public ZNetView m_nview;
+
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
     private void OnEnable() { if (!s_allInstances.Contains(this)) { s_allInstances.Add(this); } }
     private void OnDestroy() { s_allInstances.Remove(this); }
 
@@ -63,11 +66,10 @@ public partial class ZoneSystem
 
     public void RPC_SetGlobalKey(long sender, string name)
     {
-        string n = name.ToLowerInvariant();
-        int sp = n.IndexOf(' ');
-        string key = sp > 0 ? n.Substring(0, sp) : n;
+        string[] kv = name.Trim().Split(new[] { ' ' }, 2);
+        string key = kv[0].ToLowerInvariant();
         m_globalKeys.Add(key);
-        m_globalKeysValues[key] = sp > 0 ? n.Substring(sp + 1) : "";
+        m_globalKeysValues[key] = kv.Length > 1 ? kv[1] : "";
     }
 
     public void RPC_RemoveGlobalKey(long sender, string name)
@@ -154,7 +156,7 @@ public partial class Player
         foreach (GameObject go in m_buildPieces.m_pieces)
         {
             Piece p = go != null ? go.GetComponent<Piece>() : null;
-            if (p != null && !m_knownRecipes.Contains(go.name)) { AddKnownPiece(p); }
+            if (p != null && !m_knownRecipes.Contains(p.m_name)) { AddKnownPiece(p); }
         }
     }
 

@@ -45,6 +45,8 @@ namespace CalvaTec.Tests
         {
             WearNTear wall = Prefab("woodwall").GetComponent<WearNTear>();
             Piece piece = wall.GetComponent<Piece>();
+            float health = wall.m_health;
+            string cost = string.Join(",", piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
             WithBalance("[health]\nwoodwall = 1000\n[cost]\nwoodwall = Wood 3, Stone 2\n", () =>
             {
                 Assert.Equal(1000f, wall.m_health);
@@ -53,8 +55,8 @@ namespace CalvaTec.Tests
                 Assert.Equal(1, ZNetScene_Awake_PieceBalance.ReassertCosts(ZNetScene.instance));
                 Assert.Equal(2, piece.m_resources.Length);
             });
-            Assert.Equal(400f, wall.m_health);
-            Assert.Equal("Wood:1", string.Join(",", piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount)));
+            Assert.Equal(health, wall.m_health);
+            Assert.Equal(cost, string.Join(",", piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount)));
         }
 
         // Stored health above the maximum is lowered when the piece wakes; below it is kept.
@@ -89,14 +91,14 @@ namespace CalvaTec.Tests
                 {
                     p.m_knownRecipes.Clear();
                     p.UpdateKnownRecipesList();
-                    Assert.DoesNotContain("woodwall", p.m_knownRecipes);
+                    Assert.DoesNotContain(wall.m_name, p.m_knownRecipes);
                     p.UpdateAvailablePiecesList();
                     Assert.Empty(table.m_availablePieces);
                     Assert.False(p.TryPlacePiece(wall));
                     Assert.Contains("Unlocks after The Elder is defeated", MessageHud.instance.m_shown.Concat(p.m_messages));
 
                     ZoneSystem.instance.SetGlobalKey("defeated_gdking");
-                    Assert.Contains("woodwall", p.m_knownRecipes);
+                    Assert.Contains(wall.m_name, p.m_knownRecipes);
                     Assert.Equal(new[] { "woodwall" }, table.m_availablePieces.Select(x => x.name));
                     Assert.True(p.TryPlacePiece(wall));
                 });

@@ -6,10 +6,20 @@ using UnityEngine;
 
 public partial class ZoneSystem : MonoBehaviour
 {
+    public static ZoneSystem instance;
     public const float c_ZoneSize = 64f;
+    public float m_waterLevel = 30f;
+    public HashSet<string> m_globalKeys = new HashSet<string>();
+    public Dictionary<string, string> m_globalKeysValues = new Dictionary<string, string>();
 
-    // The stand-in world is flat ground at height 0, under whatever colliders stand on it.
-    public float GetGroundHeight(Vector3 p) { return 0f; }
+    public void Awake() { instance = this; }
+
+    // The ground is the world generator's height field, under whatever colliders stand on it.
+    public float GetGroundHeight(Vector3 p) { return WorldGenerator.instance.GetHeight(p.x, p.z); }
+    public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
+
+    // A key set goes to the server (this machine), which keeps "name value" as the value under the name.
+    public void SetGlobalKey(string name) { RPC_SetGlobalKey(0L, name); }
 
     public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLowerInvariant()); }
     public bool GetGlobalKey(string name, out string value) { return m_globalKeysValues.TryGetValue(name.ToLowerInvariant(), out value); }
@@ -20,6 +30,22 @@ public partial class ZoneSystem : MonoBehaviour
     public static Vector2i GetZone(Vector3 point) { return new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize)); }
     public static Vector3 GetZonePos(Vector2i id) { return new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize); }
     public bool IsZoneLoaded(Vector3 point) { return true; }
+}
+
+// The world's shape: a height field (land at 40 m unless a caller sets another) with one land biome.
+public partial class WorldGenerator
+{
+    public static WorldGenerator instance = new WorldGenerator();
+    public Func<float, float, float> m_height = (x, z) => 40f;
+    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
+
+    public float GetHeight(float x, float z) { return m_height(x, z); }
+    public Heightmap.Biome GetBiome(Vector3 point) { return GetBiome(point.x, point.z); }
+
+    public Heightmap.Biome GetBiome(float x, float z, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
+    {
+        return GetHeight(x, z) < (ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f) ? Heightmap.Biome.Ocean : m_biome;
+    }
 }
 
 public partial class EnvSetup
@@ -96,11 +122,14 @@ public partial class WearNTear
     public void Damage(HitData hit) { RPC_Damage(0L, hit); }
 
     // The owner applies the hit.
-    public void RPC_Damage(long sender, HitData hit)
+    public void RPC_Damage(long sender, HitData hit) { ApplyDamage(hit.GetTotalDamage(), hit); }
+
+    public bool ApplyDamage(float damage, HitData hitData = null)
     {
         if (m_healthNow < 0f) { m_healthNow = m_health; }
-        m_healthNow -= hit.GetTotalDamage();
+        m_healthNow -= damage;
         if (m_healthNow <= 0f) { Destroy(gameObject); }
+        return true;
     }
 }
 
