@@ -260,6 +260,51 @@ namespace CalvaTec.Tests
             finally { FireAllCfg.ForceRefresh(); UnityEngine.Object.DestroyImmediate(enemy); }
         }
 
+        // Any enemy's fire projectile lights a dry wall through the Surtling rule, is refused when wet, and a
+        // projectile without fire is not hooked at all.
+        [Fact]
+        public void AnyEnemyFireballLightsADryWall()
+        {
+            var wall = UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(0f, 40f, 20f), Quaternion.identity);
+            var col = wall.AddComponent<BoxCollider>();
+            var enemy = UnityEngine.Object.Instantiate(Prefab("Greydwarf"));
+            Character owner = enemy.GetComponent<Character>();
+            Func<float, Projectile> shoot = fire =>
+            {
+                var p = new GameObject("fireball").AddComponent<Projectile>();
+                p.m_damage.m_fire = fire;
+                FireAll.OnProjectileSetup(p, owner);
+                return p;
+            };
+            try
+            {
+                ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                EF.RegisterRpc();
+                StubEngine.Run(0.1f);
+                int hooked = FireAll.Hooked, requested = FireAll.Requested, wet = FireAll.WetRefused;
+                Projectile cold = shoot(0f);
+                Assert.Null(cold.m_onHit);
+                UnityEngine.Object.DestroyImmediate(cold.gameObject);
+                DirectFire.TestWet = 1;
+                shoot(30f).OnHit(col, wall.transform.position, false);
+                Assert.Equal(wet + 1, FireAll.WetRefused);
+                DirectFire.TestWet = 0;
+                shoot(30f).OnHit(col, wall.transform.position, false);
+                Assert.Equal("request sent", FireAll.LastWhy);
+                Assert.Equal(requested + 1, FireAll.Requested);
+                Assert.Equal(hooked + 2, FireAll.Hooked);
+                string id = EF.IdStr(wall.GetComponent<ZNetView>().GetZDO().m_uid);
+                UnityEngine.Object.DestroyImmediate(Fire.s_fires.Single(f => f.GetComponent<ZNetView>().GetZDO().GetString(EF.K_PIECE, "") == id).gameObject);
+            }
+            finally
+            {
+                DirectFire.TestWet = -1;
+                ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+                UnityEngine.Object.DestroyImmediate(wall);
+                UnityEngine.Object.DestroyImmediate(enemy);
+            }
+        }
+
         // Spawn stars: boss share from the home biome's boss on, plus the distance share, never above max_chance.
         [Fact]
         public void LevelChanceGrowsWithBossesAndDistance()
