@@ -192,7 +192,8 @@ namespace CalvaTec.Tests
             finally { foreach (string k in keys) { ZoneSystem.instance.RemoveGlobalKey(k); } }
         }
 
-        // Direct ignition refuses what is not a dry, burnable piece above the sea, and counts the wet refusals.
+        // Direct ignition refuses what is not a dry, burnable, non-storage piece above the sea, counts the wet refusals,
+        // and after the Elder has the server book the piece and a chain fire appear on it.
         [Fact]
         public void IgnitionIsRefusedForWetUnburnableAndSunkPieces()
         {
@@ -215,6 +216,10 @@ namespace CalvaTec.Tests
                 DirectFire.TestWet = 0;
                 Assert.False(DirectFire.TryIgnite(null, owner, null, col, wall.transform.position));
                 Assert.StartsWith("no chain", DirectFire.LastWhy);
+                var chest = wall.AddComponent<Container>();
+                Assert.False(DirectFire.TryIgnite(null, owner, null, col, wall.transform.position));
+                Assert.Equal("fireproof", DirectFire.LastWhy);
+                UnityEngine.Object.DestroyImmediate(chest);
 
                 // After the Elder the server books the piece and the fire appears on it.
                 ZoneSystem.instance.SetGlobalKey("defeated_gdking");
