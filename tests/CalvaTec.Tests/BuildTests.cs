@@ -59,6 +59,42 @@ namespace CalvaTec.Tests
             Assert.Equal(cost, string.Join(",", piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount)));
         }
 
+        // A light given a fuel system from a twin fire gets a gauge like the twin's, and a placed copy gets a
+        // flame holder over its light parts; the next profile takes the graft away.
+        [Fact]
+        public void GraftedFuelSystemGivesPlacedLightsAFlame()
+        {
+            var holder = new GameObject("test prefabs");
+            holder.SetActive(false);
+            var lamp = new GameObject("test_lamp", typeof(ZNetView), typeof(Piece));
+            lamp.transform.SetParent(holder.transform, false);
+            new GameObject("glow", typeof(Light)).transform.SetParent(lamp.transform, false);
+            ZNetScene.instance.m_prefabs.Add(lamp);
+            ZNetScene.instance.m_namedPrefabs["test_lamp".GetStableHashCode()] = lamp;
+            GameObject placed = null;
+            try
+            {
+                WithBalance("[fuel_system]\ntest_lamp = twin fire_pit max 6\n", () =>
+                {
+                    Fireplace fp = lamp.GetComponent<Fireplace>();
+                    Assert.Equal(6f, fp.m_maxFuel);
+                    Assert.Equal(Prefab("fire_pit").GetComponent<Fireplace>().m_secPerFuel, fp.m_secPerFuel);
+                    placed = UnityEngine.Object.Instantiate(lamp);
+                    Fireplace live = placed.GetComponent<Fireplace>();
+                    Assert.Equal("ZalneNex_Flame", live.m_enabledObject.name);
+                    Assert.NotNull(live.m_enabledObject.transform.Find("glow"));
+                });
+                Assert.DoesNotContain("test_lamp", ZNetScene_Awake_PieceBalance.s_flameFor);
+            }
+            finally
+            {
+                ZNetScene.instance.m_prefabs.Remove(lamp);
+                ZNetScene.instance.m_namedPrefabs.Remove("test_lamp".GetStableHashCode());
+                if (placed != null) { UnityEngine.Object.DestroyImmediate(placed); }
+                UnityEngine.Object.DestroyImmediate(holder);
+            }
+        }
+
         // Stored health above the maximum is lowered when the piece wakes; below it is kept.
         [Fact]
         public void StoredHealthIsClampedToTheMaximum()
