@@ -419,6 +419,7 @@ public partial class Player
     public bool m_debugFly, m_inCutscene, m_inWater;
     public float m_teleportTimer, m_baseStamina = 50f;
     public Vector3 m_teleportTargetPos;
+    public Quaternion m_teleportTargetRot = Quaternion.identity;
     public CraftingStation m_currentStation;
     public Skills m_skills;
 
@@ -437,7 +438,14 @@ public partial class Player
     // A teleport takes two seconds; foods burn down.
     public void Update()
     {
-        if (m_teleporting && (m_teleportTimer += Time.deltaTime) >= 2f) { m_teleporting = false; }
+        // The player lands a second in, once the area is there, and the teleport ends a second later.
+        if (m_teleporting)
+        {
+            float was = m_teleportTimer;
+            m_teleportTimer += Time.deltaTime;
+            if (was < 1f && m_teleportTimer >= 1f) { transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot); }
+            if (m_teleportTimer >= 2f) { m_teleporting = false; }
+        }
         foreach (Food f in m_foods.ToArray()) { f.m_time -= Time.deltaTime; if (f.m_time <= 0f) { m_foods.Remove(f); } }
     }
 

@@ -418,6 +418,56 @@ namespace CalvaTec.Tests
             }
         }
 
+        // Through a wood portal a following wolf comes along and is placed beside the player on arrival; the lox
+        // (stone_only) stays, and the player is told it is too big.
+        [Fact]
+        public void PetFollowsThroughAPortalAndTheLoxStays()
+        {
+            Player p = Player.m_localPlayer;
+            Vector3 home = p.transform.position, a = new Vector3(-700f, 0f, 0f), b = new Vector3(-700f, 0f, 220f);
+            var ground = new GameObject("ground") { layer = LayerMask.NameToLayer("terrain") };
+            ground.transform.position = new Vector3(-700f, -0.5f, 110f);
+            ground.AddComponent<BoxCollider>().size = new Vector3(60f, 1f, 300f);
+            GameObject portalA = new GameObject("portal_wood"), portalB = new GameObject("portal_wood");
+            portalA.transform.position = a;
+            portalB.transform.position = b;
+            portalA.AddComponent<ZNetView>();
+            portalB.AddComponent<ZNetView>();
+            TeleportWorld tw = portalA.AddComponent<TeleportWorld>();
+            portalA.GetComponent<ZNetView>().GetZDO().SetConnection(ZDOExtraData.ConnectionType.Portal, portalB.GetComponent<ZNetView>().GetZDO().m_uid);
+            GameObject wolf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), a + Vector3.right * 5f, Quaternion.identity);
+            GameObject lox = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Lox"), a + Vector3.left * 5f, Quaternion.identity);
+            foreach (GameObject pet in new[] { wolf, lox })
+            {
+                pet.GetComponent<Character>().SetTamed(true);
+                pet.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_follow, p.GetPlayerName());
+            }
+            PetPortals.TestEnabled = 1;
+            try
+            {
+                p.transform.position = a;
+                int handled = PetPortals.Handled;
+                PetPortals.Register();
+                tw.Teleport(p);
+                Assert.True(p.IsTeleporting());
+                PetPortals.Begin(p, tw);
+                Assert.Contains("too big for this portal", PetPortals.LastMessage);
+                for (int i = 0; i < 200 && PetPortals.HasJob; i++) { StubEngine.Frame(0.05f); PetPortals.Tick(p); }
+                Assert.False(PetPortals.HasJob);
+                Assert.True(Vector3.Distance(p.transform.position, b) < 3f);
+                Assert.InRange(Vector3.Distance(wolf.GetComponent<ZNetView>().GetZDO().GetPosition(), p.transform.position), 1f, 6f);
+                Assert.InRange(Vector3.Distance(wolf.transform.position, p.transform.position), 1f, 6f);
+                Assert.InRange(Vector3.Distance(lox.transform.position, a), 4f, 6f);
+                Assert.Equal(1, PetPortals.Handled - handled);
+            }
+            finally
+            {
+                PetPortals.TestEnabled = -1;
+                p.transform.position = home;
+                foreach (GameObject go in new[] { ground, portalA, portalB, wolf, lox }) { UnityEngine.Object.Destroy(go); }
+            }
+        }
+
         // Creatures climb: every agent's step height is doubled (capped below its height), fish agents keep theirs.
         [Fact]
         public void ClimbingDoublesNavmeshStepsExceptFish()

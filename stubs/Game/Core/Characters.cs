@@ -32,7 +32,7 @@ public partial class Character : MonoBehaviour
     public int GetLevel() { return m_level; }
     public void SetLevel(int level) { m_level = level; }
     public bool IsTamed() { return m_tamed; }
-    public void SetTamed(bool tamed) { m_tamed = tamed; }
+    public void SetTamed(bool tamed) { m_tamed = tamed; if (m_nview != null && m_nview.GetZDO() != null) { m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed); } }
     public bool IsBoss() { return m_boss; }
     public virtual bool IsPlayer() { return false; }
     public SEMan GetSEMan() { return m_seman; }
@@ -108,8 +108,7 @@ public partial class Player : Humanoid
         m_teleporting = true;
         m_teleportTimer = 0f;
         m_teleportTargetPos = pos;
-        transform.position = pos;
-        transform.rotation = rot;
+        m_teleportTargetRot = rot;
         return true;
     }
 

@@ -40,8 +40,10 @@ public partial class ZRoutedRpc
     {
         if (!m_handlers.TryGetValue(methodName, out Delegate d)) { return; }
         var args = new object[parameters.Length + 1];
-        args[0] = 0L;
+        args[0] = ZDOMan.GetSessionID();
         parameters.CopyTo(args, 1);
+        // A package arrives as the bytes that were sent, read from the start.
+        for (int i = 1; i < args.Length; i++) { if (args[i] is ZPackage z) { args[i] = new ZPackage(z.GetArray()); } }
         d.DynamicInvoke(args);
     }
 }
