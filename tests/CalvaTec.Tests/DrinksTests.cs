@@ -468,6 +468,42 @@ namespace CalvaTec.Tests
             }
         }
 
+        // Not So Blissful Death: every affliction at once, fed damage and kept on, for its seconds; then they go,
+        // the drinker dies, and that death loses no skill.
+        [Fact]
+        public void BlissfulDeathAfflictsThenKillsWithoutSkillLoss()
+        {
+            Player p = Player.m_localPlayer;
+            DorveDex.SizeMeads.Apply(ObjectDB.instance);
+            List<string> neg = BlissfulDeath.Negatives().Select(s => s.name).ToList();
+            Assert.Subset(new HashSet<string>(neg), new HashSet<string> { "Burning", "Poison", "Frost", "Smoked", "Encumbered" });
+            Assert.DoesNotContain("Rested", neg);
+            Assert.DoesNotContain("Wet", neg);
+            BlissfulDeath.TestSeconds = 2f;
+            try
+            {
+                Assert.True(Drink(p, DorveDex.SizeMeads.ByKind(3).DrinkName));
+                for (int i = 0; i < 10; i++) { StubEngine.Frame(0.05f); BlissfulDeath.Tick(p); }
+                Assert.True(BlissfulDeath.Active);
+                Assert.All(neg, n => Assert.True(p.GetSEMan().HaveStatusEffect(n.GetStableHashCode()), n));
+                p.GetSEMan().RemoveStatusEffect("Poison".GetStableHashCode(), true);
+                for (int i = 0; i < 12; i++) { StubEngine.Frame(0.05f); BlissfulDeath.Tick(p); }
+                Assert.True(p.GetSEMan().HaveStatusEffect("Poison".GetStableHashCode()));
+                Assert.Equal(BlissfulDeath.Dot, ((SE_Burning)p.GetSEMan().GetStatusEffect("Burning".GetStableHashCode())).m_fireDamage);
+
+                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); BlissfulDeath.Tick(p); }
+                Assert.False(BlissfulDeath.Active);
+                Assert.DoesNotContain(p.GetSEMan().GetStatusEffects(), s => neg.Contains(s.name));
+                Assert.True(p.IsDead());
+                Assert.True(BlissfulDeath.SkipSkillLoss(p));
+            }
+            finally
+            {
+                BlissfulDeath.TestSeconds = -1f;
+                p.m_health = p.GetMaxHealth();
+            }
+        }
+
         // Creatures climb: every agent's step height is doubled (capped below its height), fish agents keep theirs.
         [Fact]
         public void ClimbingDoublesNavmeshStepsExceptFish()

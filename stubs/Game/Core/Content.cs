@@ -38,7 +38,8 @@ public static class GameContent
             string[] parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts[0] == "statuseffect")
             {
-                var se = ScriptableObject.CreateInstance<StatusEffect>();
+                // An optional class name gives the effect its kind (SE_Burning, SE_Poison, ...).
+                var se = parts.Length > 2 ? (StatusEffect)Activator.CreateInstance(ComponentType(parts[2])) : ScriptableObject.CreateInstance<StatusEffect>();
                 se.name = parts[1];
                 s_effects.Add(se);
                 continue;
