@@ -504,6 +504,44 @@ namespace CalvaTec.Tests
             }
         }
 
+        // A vanilla boat's hold shrinks back to its captured grid: the load first grows the grid so nothing stored
+        // outside it is lost, then the stacks outside go on deck and the grid shrinks.
+        [Fact]
+        public void VanillaBoatHoldShrinksAndDropsTheOverflowOnDeck()
+        {
+            GarnoTia.VanillaRecipes.CaptureScene(ZNetScene.instance);
+            GameObject karve = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(-300f, 0f, -300f), Quaternion.identity);
+            Container hold = karve.GetComponent<Container>();
+            hold.m_width = 3;
+            var grown = new Inventory("grown", null, 3, 2);
+            grown.AddItem("Wood", 7, 1, 0, 0L, "", new Vector2i(0, 0), false, false, false);
+            grown.AddItem("Stone", 5, 1, 0, 0L, "", new Vector2i(2, 1), false, false, false);
+            var pkg = new ZPackage();
+            grown.Save(pkg);
+            karve.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_items, pkg.GetArray());
+            var load = typeof(Container).GetMethod("Load", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            try
+            {
+                GarnoTia.VanillaShips.CargoState cs = GarnoTia.VanillaShips.BeforeLoad(hold);
+                Assert.NotNull(cs);
+                load.Invoke(hold, null);
+                GarnoTia.VanillaShips.AfterLoad(cs);
+                Inventory inv = hold.GetInventory();
+                Assert.True(inv.GetWidth() == 2 && inv.GetHeight() == 2 && hold.m_width == 2);
+                Assert.Equal(7, inv.CountItems("$item_wood"));
+                Assert.Equal(0, inv.CountItems("$item_stone"));
+                ItemDrop deck = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Single(d => d.m_itemData.m_shared.m_name == "$item_stone");
+                Assert.Equal(5, deck.m_itemData.m_stack);
+                Assert.True(Vector3.Distance(deck.transform.position, karve.transform.position) < 3f);
+                UnityEngine.Object.Destroy(deck.gameObject);
+            }
+            finally
+            {
+                GarnoTia.VanillaShips.Forget(karve.GetComponent<Ship>());
+                UnityEngine.Object.Destroy(karve);
+            }
+        }
+
         // Creatures climb: every agent's step height is doubled (capped below its height), fish agents keep theirs.
         [Fact]
         public void ClimbingDoublesNavmeshStepsExceptFish()
