@@ -200,17 +200,10 @@ public partial class Floating : MonoBehaviour
 
 public partial class ZoneSystem
 {
-    // The sea lies below the flat ground of the stand-in world.
-    public float m_waterLevel = -5f;
 }
 
 public partial class WorldGenerator
 {
-    public static WorldGenerator instance = new WorldGenerator();
-    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
-    public float GetHeight(float wx, float wy) { return ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(new Vector3(wx, 0f, wy)) : 0f; }
-    public Heightmap.Biome GetBiome(Vector3 point) { return m_biome; }
-    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) { return m_biome; }
 }
 
 public partial class Heightmap

@@ -155,9 +155,7 @@ public partial class FejdStartup
 
 public partial class ZoneSystem
 {
-    public HashSet<string> m_globalKeys = new HashSet<string>();
 
-    public bool GetGroundHeight(Vector3 p, out float height) { height = 0f; return true; }
 }
 
 public partial class ItemDrop
@@ -227,10 +225,9 @@ public partial class Player
 {
     public float m_nearFireTimer = 1000f;
     public bool m_inShelter;
-    public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
+    public Heightmap.Biome m_currentBiome = Heightmap.Biome.None;
 
     public bool InShelter() { return m_inShelter; }
-    public Heightmap.Biome GetCurrentBiome() { return m_currentBiome; }
     public bool InInterior() { return transform.position.y > 3000f; }
 
     public new void FixedUpdate() { base.FixedUpdate(); UpdateEnvStatusEffects(Time.fixedDeltaTime); }
