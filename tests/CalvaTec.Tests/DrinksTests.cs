@@ -424,9 +424,10 @@ namespace CalvaTec.Tests
         public void PetFollowsThroughAPortalAndTheLoxStays()
         {
             Player p = Player.m_localPlayer;
-            Vector3 home = p.transform.position, a = new Vector3(-700f, 0f, 0f), b = new Vector3(-700f, 0f, 220f);
+            float land = ZoneSystem.instance.GetGroundHeight(new Vector3(-700f, 0f, 0f));
+            Vector3 home = p.transform.position, a = new Vector3(-700f, land, 0f), b = new Vector3(-700f, land, 220f);
             var ground = new GameObject("ground") { layer = LayerMask.NameToLayer("terrain") };
-            ground.transform.position = new Vector3(-700f, -0.5f, 110f);
+            ground.transform.position = new Vector3(-700f, land - 0.5f, 110f);
             ground.AddComponent<BoxCollider>().size = new Vector3(60f, 1f, 300f);
             GameObject portalA = new GameObject("portal_wood"), portalB = new GameObject("portal_wood");
             portalA.transform.position = a;
