@@ -76,9 +76,8 @@ namespace Host
             main.AddComponent<EnvMan>();
             main.AddComponent<MessageHud>();
             main.AddComponent<global::Console>();
-            main.AddComponent<ZoneSystem>();
             main.AddComponent<RandEventSystem>();
-            new GameObject("Main Camera").AddComponent<GameCamera>().gameObject.AddComponent<CameraEffects>();
+            if (!dedicated) { new GameObject("Main Camera").AddComponent<GameCamera>().gameObject.AddComponent<CameraEffects>(); }
             main.AddComponent<Game>();
             StubEngine.Run(1f);
         }
