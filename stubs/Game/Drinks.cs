@@ -385,6 +385,7 @@ public partial class Character
     {
         m_seman.m_character = this;
         m_seman.Update(dt);
+        UpdateHeatEffects(dt);
     }
 
     public bool IsFlying() { return m_flying; }
