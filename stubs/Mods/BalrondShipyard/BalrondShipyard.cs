@@ -1,8 +1,13 @@
 // Stand-in for the BalrondShipyard mod: its ship upgrades (stats, health), its ram damage and its runtime-compat prefix.
+using BepInEx;
 using UnityEngine;
 
 namespace BalrondShipyard
 {
+    // The loader starts the plugin, which brings its assembly in.
+    [BepInPlugin("balrond.astafaraios.BalrondShipyard", "BalrondShipyard", "1.0.0")]
+    public class Launch : BaseUnityPlugin { }
+
     // The upgrades of one ship: Health raises the hull's health, and every shipyard ship sails faster.
     public class ShipExtensionManager : MonoBehaviour
     {

@@ -1,6 +1,12 @@
 // Stand-in for the PersistentRaids mod: its creature rules, its hooks on raids and creatures, and its raid cap.
+using BepInEx;
+
 namespace Cjayride.PersistentRaids
 {
+    // The loader starts the plugin, which brings its assembly in.
+    [BepInPlugin("cjayride.persistentraids", "PersistentRaids", "1.0.0")]
+    public class PersistentRaidsPlugin : BaseUnityPlugin { }
+
     public static class Plugin
     {
         public static int Ticks;
