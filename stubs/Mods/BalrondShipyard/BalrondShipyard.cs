@@ -6,7 +6,11 @@ namespace BalrondShipyard
 {
     // The loader starts the plugin, which brings its assembly in.
     [BepInPlugin("balrond.astafaraios.BalrondShipyard", "BalrondShipyard", "1.0.0")]
-    public class Launch : BaseUnityPlugin { }
+    public class Launch : BaseUnityPlugin
+    {
+        // Its one setting that other mods write.
+        private void Awake() { Config.Bind("1 - General", "Allow Ships To Be Destroyed Using Hammer", false, "A hammer may take a ship apart."); }
+    }
 
     // The upgrades of one ship: Health raises the hull's health, and every shipyard ship sails faster.
     public class ShipExtensionManager : MonoBehaviour
