@@ -423,7 +423,7 @@ public partial class Player
     public bool InWater() { return m_inWater; }
     public float GetMaxCarryWeight() { float w = m_maxCarryWeight; m_seman.ModifyMaxCarryWeight(m_maxCarryWeight, ref w); return w; }
     public bool IsEncumbered() { return GetInventory().GetTotalWeight() > GetMaxCarryWeight(); }
-    public bool IsTeleportable(bool showMessage = false) { return GetInventory().GetAllItems().TrueForAll(d => d.m_shared.m_teleportable); }
+    public bool IsTeleportable(bool showMessage = false) { return GetInventory().IsTeleportable(); }
     public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge) { m_moveDir = movedir; }
 
@@ -541,6 +541,7 @@ public partial class MonsterAI
 
 public partial class TeleportWorld
 {
+    public bool m_allowAllItems;
     public float m_exitDistance = 1f;
 
     // To the linked portal, in front of it.
@@ -551,7 +552,7 @@ public partial class TeleportWorld
         if (zdo == null || !zdo.m_connections.TryGetValue(ZDOExtraData.ConnectionType.Portal, out ZDOID id)) { return; }
         ZDO target = ZDOMan.instance.GetZDO(id);
         if (target == null) { return; }
-        if (!player.IsTeleportable()) { player.Message(MessageHud.MessageType.Center, "$msg_noteleport"); return; }
+        if (!m_allowAllItems && !player.IsTeleportable()) { player.Message(MessageHud.MessageType.Center, "$msg_noteleport"); return; }
         Quaternion rot = target.GetRotation();
         player.TeleportTo(target.GetPosition() + rot * Vector3.forward * m_exitDistance + Vector3.up, rot, true);
     }

@@ -133,6 +133,7 @@ public partial class Inventory
     }
 
     public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
+    public bool IsTeleportable() { return m_inventory.TrueForAll(i => i.m_shared.m_teleportable); }
     public int GetWidth() { return m_width; }
     public int GetHeight() { return m_height; }
     public int GetEmptySlots() { return m_width * m_height - m_inventory.Count; }

@@ -1,4 +1,6 @@
-// Stand-in for the BalrondShipyard mod: its ship upgrades (stats, health), its ram damage and its runtime-compat prefix.
+// Stand-in for the BalrondShipyard mod: its ship upgrades (stats, health), its ram damage, its runtime-compat prefix and its fishnet trap.
+using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace BalrondShipyard
@@ -44,5 +46,44 @@ namespace BalrondShipyard
     {
         public static int Calls;
         public static void Prefix(Ship __0, float __1) { Calls++; }
+    }
+}
+
+namespace BalrondShipyard
+{
+    // The fishnet trap: while bait is in it, one fish per m_secPerFish seconds, up to m_maxFish; time away is
+    // caught up on, up to an hour.
+    public class FishnetTrap : MonoBehaviour
+    {
+        public float m_secPerFish = 120f;
+        public int m_maxFish = 50;
+        public int m_bait;
+        public List<string> m_baitFish = new List<string> { "Fish1", "Fish3", "Fish8" };
+        public readonly List<string> m_caught = new List<string>();
+        public double m_lastTime = -1.0;
+        private float m_progress;
+
+        public void Update()
+        {
+            float dt = GetDeltaTime();
+            if (m_bait <= 0) { m_progress = 0f; return; }
+            m_progress += dt;
+            while (m_progress >= m_secPerFish && m_bait > 0 && m_caught.Count < m_maxFish)
+            {
+                m_progress -= m_secPerFish;
+                m_bait--;
+                m_caught.Add(RollFish());
+            }
+        }
+
+        public float GetDeltaTime()
+        {
+            double now = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
+            double dt = m_lastTime < 0.0 ? 0.0 : now - m_lastTime;
+            m_lastTime = now;
+            return (float)Math.Min(Math.Max(dt, 0.0), 3600.0);
+        }
+
+        public string RollFish() { return m_baitFish[UnityEngine.Random.Range(0, m_baitFish.Count)]; }
     }
 }
