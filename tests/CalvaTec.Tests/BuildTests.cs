@@ -154,13 +154,13 @@ namespace CalvaTec.Tests
         public void ShipPiecesMayStandOnLand()
         {
             Assert.Equal(1, ShipsOnLand.Inserted);
-            Assert.Contains("Karve", ShipsOnLand.Names);
+            Assert.Contains("VikingShip", ShipsOnLand.Names);
             Player p = Player.m_localPlayer;
             var raft = UnityEngine.Object.Instantiate(Prefab("woodwall"));
             raft.GetComponent<Piece>().m_waterPiece = true;
             try
             {
-                foreach (GameObject ghost in new[] { UnityEngine.Object.Instantiate(Prefab("Karve")), raft })
+                foreach (GameObject ghost in new[] { UnityEngine.Object.Instantiate(Prefab("VikingShip")), raft })
                 {
                     ghost.transform.position = new Vector3(0f, 40f, 0f);
                     p.m_placementGhost = ghost;
