@@ -229,7 +229,7 @@ namespace CalvaTec.Tests
         }
 
         // Direct ignition refuses what is not a dry, burnable, non-storage piece above the sea, counts the wet refusals,
-        // and after the Elder has the server book the piece and a chain fire appear on it.
+        // and after the Elder has the server book the piece and a chain fire appear on it, which the hammer puts out.
         [Fact]
         public void IgnitionIsRefusedForWetUnburnableAndSunkPieces()
         {
@@ -266,7 +266,10 @@ namespace CalvaTec.Tests
                 string id = EF.IdStr(wall.GetComponent<ZNetView>().GetZDO().m_uid);
                 Fire fire = Fire.s_fires.Single(f => f.GetComponent<ZNetView>().GetZDO().GetString(EF.K_PIECE, "") == id);
                 Assert.NotEqual("", fire.GetComponent<ZNetView>().GetZDO().GetString(EF.K_CHAIN, ""));
-                UnityEngine.Object.DestroyImmediate(fire.gameObject);
+
+                // The hammer's repair swing puts out the chain fire booked on the piece.
+                Assert.Equal(1, EF.ExtinguishNear(wall.GetComponent<Piece>()));
+                Assert.DoesNotContain(fire, Fire.s_fires);
             }
             finally
             {
