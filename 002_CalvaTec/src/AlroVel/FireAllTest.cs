@@ -114,7 +114,7 @@ namespace AlroVel
             zs.SetGlobalKey(EFCfg.FirstKey);
 
             env.FireKey = zs.GetGlobalKey(GlobalKeys.Fire);
-            // The Burning key is removed so vanilla burning does not light the walls and mask the
+            // The Fire key is removed so vanilla burning does not light the walls and mask the
             // rule under test.
             if (env.FireKey) zs.RemoveGlobalKey(GlobalKeys.Fire);   // off for the duration of the test
 
