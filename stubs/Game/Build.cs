@@ -505,6 +505,8 @@ public partial class Cinder
         transform.position += step;
     }
 
+    public void DestroyNow() { UnityEngine.Object.Destroy(gameObject); }
+
     public void OnHit(Collider collider, Vector3 point, Vector3 normal)
     {
         m_haveHit = true;

@@ -281,6 +281,38 @@ namespace CalvaTec.Tests
             }
         }
 
+        // An enemy fire chain's cinders light building pieces only as far as the chain's budget: after the Elder,
+        // the first tier's four pieces; the server refuses the rest.
+        [Fact]
+        public void EnemyFireChainBurnsAtMostItsBudget()
+        {
+            var walls = Enumerable.Range(0, 6).Select(i => UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(i * 3f, 40f, -30f), Quaternion.identity)).ToList();
+            try
+            {
+                ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                EF.RegisterRpc();
+                StubEngine.Run(0.1f);
+                ChainInfo chain = EF.NewChain("test-chain");
+                Assert.Equal(EFCfg.FirstTier, chain.Budget);
+                foreach (GameObject w in walls)
+                {
+                    Cinder c = UnityEngine.Object.Instantiate(Prefab("Cinder"), w.transform.position + Vector3.up, Quaternion.identity).GetComponent<Cinder>();
+                    EF.TagCinder(c, chain, "src-" + w.GetInstanceID());
+                    ZDO z = c.GetComponent<ZNetView>().GetZDO();
+                    Assert.True(EF.HandleCinderHit(c, z, ChainInfo.Read(z), w.AddComponent<BoxCollider>(), w.transform.position, Vector3.back));
+                }
+                StubEngine.Run(0.5f);
+                Fire[] burning = Fire.s_fires.Where(f => f.GetComponent<ZNetView>().GetZDO().GetString(EF.K_CHAIN, "") == "test-chain").ToArray();
+                Assert.Equal(EFCfg.FirstTier, burning.Length);
+                foreach (Fire f in burning) { UnityEngine.Object.DestroyImmediate(f.gameObject); }
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+                foreach (GameObject w in walls) { UnityEngine.Object.DestroyImmediate(w); }
+            }
+        }
+
         // Any enemy's fire follows the rule unless excluded; players, tamed and excluded creatures never light.
         [Fact]
         public void AnyEnemyFireSkipsPlayersTamedAndExcluded()
