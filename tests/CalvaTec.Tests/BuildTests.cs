@@ -313,6 +313,43 @@ namespace CalvaTec.Tests
             }
         }
 
+        // An enemy's fire projectile throws a spark off the wall it hits (spark_chance 1), not before the Elder.
+        [Fact]
+        public void EnemyFireballThrowsSparksAfterTheElder()
+        {
+            var wall = UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(0f, 40f, -40f), Quaternion.identity);
+            var col = wall.AddComponent<BoxCollider>();
+            var enemy = UnityEngine.Object.Instantiate(Prefab("Greydwarf"));
+            Func<int> hit = () =>
+            {
+                var p = new GameObject("fireball", typeof(ZNetView)).AddComponent<Projectile>();
+                p.m_damage.m_fire = 30f;
+                p.m_owner = enemy.GetComponent<Character>();
+                p.m_vel = Vector3.forward;
+                int before = Sparks.Thrown;
+                Sparks.OnProjectileHit(p, col, wall.transform.position, false);
+                UnityEngine.Object.DestroyImmediate(p.gameObject);
+                return Sparks.Thrown - before;
+            };
+            try
+            {
+                Balance.UseServer("[enemy_fire]\nspark_chance = 1\nspark_cooldown = 0\n");
+                EFCfg.ForceRefresh();
+                Assert.Equal(0, hit());
+                ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                Assert.Equal(EFCfg.SparkCount, hit());
+            }
+            finally
+            {
+                Balance.ResetToLocal();
+                EFCfg.ForceRefresh();
+                ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+                foreach (Cinder c in UnityEngine.Object.FindObjectsOfType<Cinder>()) { UnityEngine.Object.DestroyImmediate(c.gameObject); }
+                UnityEngine.Object.DestroyImmediate(wall);
+                UnityEngine.Object.DestroyImmediate(enemy);
+            }
+        }
+
         // Any enemy's fire follows the rule unless excluded; players, tamed and excluded creatures never light.
         [Fact]
         public void AnyEnemyFireSkipsPlayersTamedAndExcluded()
