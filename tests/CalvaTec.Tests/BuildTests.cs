@@ -39,7 +39,8 @@ namespace CalvaTec.Tests
             Assert.Contains("1/1 health, 1/1 costs", log);
         }
 
-        // Health and costs go onto the prefab; the next profile undoes them first; rewritten costs are put back.
+        // Health and costs go onto the prefab and the standing pieces; the next profile undoes the prefab's first;
+        // rewritten costs are put back.
         [Fact]
         public void HealthAndCostsApplyUndoAndAreReasserted()
         {
@@ -47,9 +48,11 @@ namespace CalvaTec.Tests
             Piece piece = wall.GetComponent<Piece>();
             float health = wall.m_health;
             string cost = string.Join(",", piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
+            var standing = UnityEngine.Object.Instantiate(Prefab("woodwall"));
             WithBalance("[health]\nwoodwall = 1000\n[cost]\nwoodwall = Wood 3, Stone 2\n", () =>
             {
                 Assert.Equal(1000f, wall.m_health);
+                Assert.Equal(1000f, standing.GetComponent<WearNTear>().m_health);
                 Assert.Equal(new[] { "Wood:3", "Stone:2" }, piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
                 piece.m_resources = new Piece.Requirement[0];
                 Assert.Equal(1, ZNetScene_Awake_PieceBalance.ReassertCosts(ZNetScene.instance));
@@ -57,6 +60,7 @@ namespace CalvaTec.Tests
             });
             Assert.Equal(health, wall.m_health);
             Assert.Equal(cost, string.Join(",", piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount)));
+            UnityEngine.Object.DestroyImmediate(standing);
         }
 
         // A light given a fuel system from a twin fire gets a gauge like the twin's, and a placed copy gets a
