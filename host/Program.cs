@@ -73,7 +73,6 @@ namespace Host
             main.AddComponent<ZoneSystem>();
             main.AddComponent<ZNetScene>();
             main.AddComponent<ObjectDB>();
-            main.AddComponent<ZoneSystem>();
             main.AddComponent<EnvMan>();
             main.AddComponent<MessageHud>();
             main.AddComponent<global::Console>();
