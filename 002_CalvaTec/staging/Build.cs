@@ -10,7 +10,7 @@ namespace CalvaTec
         internal static bool TryApply(TalsaVan.StarCfg c, SpawnSystem.SpawnData d, Vector3 pos, ref TalsaVan.StarCtx.Saved state) { return false; }
     }
 
-    internal static class CharacterDrop_DropRates
+    internal static partial class CharacterDrop_DropRates
     {
         internal static bool TestNoItemMult;
         internal static float RareBelow { get { return 0.5f; } }
@@ -24,7 +24,7 @@ namespace CalvaTec
         internal static int VanillaMult(int level) { return level; }
     }
 
-    internal static class CharacterDrop_RaidDrops
+    internal static partial class CharacterDrop_RaidDrops
     {
         internal static bool IsRaidCreature(GameObject go) { return false; }
     }

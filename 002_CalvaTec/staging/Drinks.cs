@@ -3,17 +3,9 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace SelvaVo
-{
-    internal static partial class AutoTest
-    {
-        internal static void TeleportNow(Player p, Vector3 pos, Quaternion rot, bool distant) { p.TeleportTo(pos, rot, distant); }
-    }
-}
-
 namespace CalvaTec
 {
-    internal static class SeasonsLookOnly
+    internal static partial class SeasonsLookOnly
     {
         internal static bool Active { get { return false; } }
         internal static bool ForceForTest(int value) { return false; }

@@ -286,7 +286,7 @@ public partial class EnvMan
     public static bool IsNight() { return !IsDay(); }
 }
 
-public enum GlobalKeys { NoCraftCost, NoBuildCost, AllPiecesUnlocked, PlayerEvents, Fire, PowerUp }
+public enum GlobalKeys { NoCraftCost, NoBuildCost, AllPiecesUnlocked, PlayerEvents, Fire, PowerUp, NoPseudoDrops }
 
 public partial class ZoneSystem
 {

@@ -41,7 +41,7 @@ namespace UnityEngine
         internal ParticleSystemScalingMode m_scalingMode = ParticleSystemScalingMode.Local;
         public MainModule main { get { return new MainModule(this); } }
 
-        public struct MainModule
+        public partial struct MainModule
         {
             private readonly ParticleSystem m_ps;
             public MainModule(ParticleSystem ps) { m_ps = ps; }

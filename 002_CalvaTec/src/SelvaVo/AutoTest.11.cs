@@ -74,7 +74,7 @@ namespace SelvaVo
                 try
                 {
                 // 1. the build menu shows the 6 m right after the 4 m, same category
-                CraftingStation tabStation = CalvaTec.LadderSix.TableOf(tpl);
+                PieceTable tabStation = CalvaTec.LadderSix.TableOf(tpl);
                 // Fail-first probe: the menu is rebuilt with the fix bypassed to see whether the 6
                 // m drops off it, and then rebuilt again with the fix on. The order matters,
                 // because the rebuild after Bypass = false is what restores the real menu for the
@@ -156,7 +156,7 @@ namespace SelvaVo
                 Check("ladder6test: the Worn copy has the same mesh; the collider is the renderer's mesh, convex",
                     mesh6 != null && oneMesh && col6, "mesh " + (mesh6 != null ? mesh6.name + " (" + mesh6.vertexCount + " vertices)" : "none") + ", all the same " + oneMesh + ", collider " + col6);
                 // snap points
-                List<Transform> snap6 = LdSnaps(rig6), snap4 = LdSnaps(rig4), snapV2 = LdSnaps(rigV2);
+                List<Vector3> snap6 = LdSnaps(rig6), snap4 = LdSnaps(rig4), snapV2 = LdSnaps(rigV2);
                 // The 6 m snaps sit at y 5 and -1, and the 4 m's at 3 and -1. The stretched copy
                 // keeps 3, so it must not pass the 5 m pattern.
                 Check("ladder6test: snap points by tag - top (0,5,0) (-1,5,0), bottom (0,-1,0) (-1,-1,0) (the 2.0.1 stretch keeps (-1,3,0): fails)",
@@ -195,7 +195,7 @@ namespace SelvaVo
                     string why = null;
                     // Ready reports a problem through the callback. A non-empty reason means no
                     // valid placement ghost was obtained, and the placement checks are skipped.
-                    IEnumerator ready = Ready(pl0, tool, "ladder_wood_6m_dh", reason => why = reason);
+                    IEnumerator ready = EquipAndSelect(pl0, tool, "ladder_wood_6m_dh", reason => why = reason);
                     while (ready.MoveNext()) yield return ready.Current;
                     if (!string.IsNullOrEmpty(why)) Fail(S + ": placement", "could not get a valid ghost: " + why);
                     else {

@@ -11,6 +11,24 @@ namespace SelvaVo
     {
         private sealed partial class eq : IEnumerator<object>
         {
+            // The state of one placetest case (see Steps below).
+            public Player p;
+            public string pieceName, toolName;
+            public bool big;
+            public Dictionary<string, int> added;
+            private object bjw;
+            private int bjx;
+            private string bjy, bki, bkq;
+            private ItemDrop.ItemData bjz;
+            private IEnumerator bka, bku, blk;
+            private Piece bkb;
+            private GameObject bkc;
+            private bool bkd, blb, blc, bld, ble;
+            private float bke, bkf, bkg, bkl, bkm, bkn, bko, bkp, bkr, bks, bkv, bkw, bky, bkz, blf, blg, blh, bli;
+            private AlbeVik.TerrainCost.Rule bkh;
+            private int bkj, bkk, bkt, bkx, bla, blj, bll;
+            private er bln;
+            private es blm;
             private IEnumerator<object> steps;
 
             object IEnumerator<object>.Current { [System.Diagnostics.DebuggerHidden] get { return bjw; } }
@@ -35,12 +53,12 @@ namespace SelvaVo
 
             private IEnumerator<object> Steps()
             {
-                this.bln = new eo();
+                this.bln = new er();
                 bjy = "placetest " + pieceName + (big ? " big" : " default");
                 bjz = GetTool(p, toolName);
                 if (bjz == null) { Fail(bjy, "no such tool item " + toolName); yield break; }
                 this.bln.why = null;
-                bka = Ready(p, bjz, pieceName, new Action<string>(bln.bjs));
+                bka = EquipAndSelect(p, bjz, pieceName, new Action<string>(bln.SetWhy));
                 while (bka.MoveNext()) { yield return bka.Current; }
                 // Ready reports an empty string when it succeeds. A null means it never reported,
                 // and any text is the reason it failed.
@@ -129,7 +147,7 @@ namespace SelvaVo
                 bkt = bkq != null ? p.GetInventory().CountItems(bkq, -1, true) : 0;
 
                 this.bln.placed = false;
-                bku = PressPlace(p, 3f, new Action<bool>(bln.bjt));
+                bku = PressPlace(p, 3f, new Action<bool>(bln.SetPlaced));
                 while (bku.MoveNext()) { yield return bku.Current; }
 
                 bkv = p.GetStamina();
@@ -182,8 +200,8 @@ namespace SelvaVo
                 // no wear.
                 if (!big || pieceName != "lower_v2") { yield break; }
 
-                blm = new ep();
-                blm.bju = this.bln;
+                blm = new es();
+                blm.outer = this.bln;
                 // This is the full stamina price of the scaled brush, before the world stamina
                 // rate.
                 blf = bkl * bkm;
@@ -215,7 +233,7 @@ namespace SelvaVo
                 blj = bkq != null ? p.GetInventory().CountItems(bkq, -1, true) : 0;
 
                 blm.placed2 = false;
-                blk = PressPlace(p, 0.8f, new Action<bool>(blm.bjv));
+                blk = PressPlace(p, 0.8f, new Action<bool>(blm.SetPlaced));
                 while (blk.MoveNext()) { yield return blk.Current; }
 
                 bll = bkq != null ? p.GetInventory().CountItems(bkq, -1, true) : 0;
@@ -323,7 +341,7 @@ namespace SelvaVo
                     if (tool == null) { Fail(name, "no Bronze hoe item"); yield break; }
 
                     result.why = null;
-                    ready = Ready(player, tool, pieceName, new Action<string>(result.SetWhy));
+                    ready = EquipAndSelect(player, tool, pieceName, new Action<string>(result.SetWhy));
                     while (ready.MoveNext()) { yield return ready.Current; }
 
                     if (result.why == null || result.why.Length > 0)

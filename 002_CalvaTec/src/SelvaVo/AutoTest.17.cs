@@ -100,7 +100,7 @@ namespace SelvaVo
                 vanilla.priority = 0;
                 // Other mods' postfixes on HaveLocalAccess can grant access and hide the ward.
                 // This postfix runs at priority 0, after them, so the game's own answer decides
-                // this step. UnpatchSelf in the finally block removes only this harmony id.
+                // this step. UnpatchAll(harmony.Id) in the finally block removes only this harmony id.
                 harmony.Patch(haveLocalAccess, null, vanilla);
                 Log("doorwards: PrivateArea.HaveLocalAccess already patched by [" + string.Join(", ", owners.ToArray()) + "] - the game's own answer is put back for this step");
 
@@ -202,7 +202,7 @@ namespace SelvaVo
                 }
                 try
                 {
-                    if (harmony != null) harmony.UnpatchSelf();
+                    if (harmony != null) harmony.UnpatchAll(harmony.Id);
                 }
                 catch (Exception) { }
                 // The player can be dead or gone by now, so god mode is restored only on a living
@@ -378,7 +378,7 @@ namespace SelvaVo
                 if (ward != null) Kill(ward);
                 try
                 {
-                    if (harmony != null) harmony.UnpatchSelf();
+                    if (harmony != null) harmony.UnpatchAll(harmony.Id);
                 }
                 catch (Exception) { }
                 if (Alive(me))

@@ -138,7 +138,7 @@ namespace SelvaVo
                     continue;
                 }
                 string why = null;
-                IEnumerator ready = Ready(player, tool, view[1], w => why = w);
+                IEnumerator ready = EquipAndSelect(player, tool, view[1], w => why = w);
                 while (ready.MoveNext())
                 {
                     yield return ready.Current;

@@ -89,7 +89,7 @@ namespace SelvaVo
                 // Cultivator and square.
                 cultivator = GetTool(p, "Cultivator");
                 string why = null;
-                IEnumerator step = Ready(p, cultivator, "cultivate_v2_square", delegate(string w) { why = w; });
+                IEnumerator step = EquipAndSelect(p, cultivator, "cultivate_v2_square", delegate(string w) { why = w; });
                 while (step.MoveNext()) yield return step.Current;
                 // An empty or null reason means the ghost is ready; any text aborts the run,
                 // because every later step needs this ghost.
@@ -136,7 +136,7 @@ namespace SelvaVo
                 // CONTROL - the hoe's paved_road_v2_square ghost, dumped the same way.
                 hoe = GetTool(p, "Hoe");
                 why = null;
-                step = Ready(p, hoe, "paved_road_v2_square", delegate(string w) { why = w; });
+                step = EquipAndSelect(p, hoe, "paved_road_v2_square", delegate(string w) { why = w; });
                 while (step.MoveNext()) yield return step.Current;
                 // A control ghost that is not ready is only logged; the verdict then reads INVALID
                 // instead of the run failing.
@@ -163,7 +163,7 @@ namespace SelvaVo
                 // and how did the terrain change?
                 why = null;
                 // The cultivator is made ready again because the control step switched to the hoe.
-                step = Ready(p, cultivator, "cultivate_v2_square", delegate(string w) { why = w; });
+                step = EquipAndSelect(p, cultivator, "cultivate_v2_square", delegate(string w) { why = w; });
                 while (step.MoveNext()) yield return step.Current;
                 if (!string.IsNullOrEmpty(why))
                 {

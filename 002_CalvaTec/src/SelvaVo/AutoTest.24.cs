@@ -15,6 +15,18 @@ namespace SelvaVo
     {
         private sealed partial class gp : IEnumerator<object>, IEnumerator, IDisposable
         {
+            // The state of one basic command (see the MoveNext below).
+            public string[] c;
+            private object cxz;
+            private int cya;
+            private Player cyb;
+            private float cyc, cyd, cye, cyf, cyg, cyh, cyi, cyj;
+            private Vector3 cyk;
+            private float cyl;
+            private List<Heightmap> cym;
+            private int cyn;
+            private float cyo;
+            private string cyp;
             /// <summary>
             /// Runs one scripted command per fresh instance; returning true hands the value in cxz
             /// to the coroutine runner as the wait before the next resume, and cya records which

@@ -278,7 +278,7 @@ namespace SelvaVo
 
         static IEnumerator FenceView()
         {
-            return PieceRowView("fenceview",
+            return FenceShots("fenceview",
                 new string[] { "wood_plot_1m_bal", "wood_plot_2m_dh", "wood_plot_3m_bal", "wood_plot_gate_bal", "wood_plot_gate_3m_dh" },
                 new float[] { 1f, 2f, 3f, 2f, 3f }, 0.8f, "fences", 11f, 2.5f, 8f, 7f, 9f, 10f);
         }
@@ -386,11 +386,11 @@ namespace SelvaVo
 
         static IEnumerator GrandGateView()
         {
-            IEnumerator row = PieceRowView("grandgateview",
+            IEnumerator row = FenceShots("grandgateview",
                 new string[] { "BFP_HeavyGate", "BFP_HeavyGate_grand_dh", "BFP_HeavyGate_wood_dh", "BFP_HeavyGate_wood_grand_dh" },
                 new float[] { 2f, 3f, 2f, 3f }, 1f, "grandgates", 14f, 3f, 0f, 9f, 11f, 5f);
             while (row.MoveNext()) yield return row.Current;
-            IEnumerator walls = GrandGateWalls();
+            IEnumerator walls = GrandGateViewWalls();
             while (walls.MoveNext()) yield return walls.Current;
         }
 
@@ -469,7 +469,7 @@ namespace SelvaVo
 
         static IEnumerator BeamView()
         {
-            return PieceRowView("beamview",
+            return FenceShots("beamview",
                 new string[] { "wood_beam_26", "wood_beam_26_1m_dh", "wood_beam_45", "wood_beam_45_1m_dh", "wood_beam_67_dh", "wood_beam_67" },
                 new float[] { 2f, 1f, 2f, 1f, 1f, 2f }, 1f, "beams", 13f, 2.5f, 3f, 9f, 10f, 5f);
         }

@@ -426,7 +426,7 @@ namespace SelvaVo
             return list;
         }
 
-        static float FillWeight(Inventory inv, float kg, Dictionary<string, int> track)
+        static float FillWeight(Inventory inv, float kg, Dictionary<string, int> track = null)
         {
             float before = inv.GetTotalWeight();
             float left = kg;
@@ -464,99 +464,65 @@ namespace SelvaVo
             return inv.GetTotalWeight() - before;
         }
 
+        // The runner's own flow: once per game (a respawn spawns the player again), each
+        // script step on the host with its real-time limit, then the count line and quit.
         internal static IEnumerator World(Player p)
         {
-            // The 20 s wait gives the world time to load before any checks run. A player gone by
-            // then skips the whole phase.
-            yield return new WaitForSeconds(20f);
-            Cam().Say();
-            if ((UnityEngine.Object)p == null) { Skip("world", "no Player after 20 s"); yield break; }
-            Log("phase world: " + p.GetPlayerName() + " at " + Pos(p.transform.position));
-            yield return new WaitForSeconds(2f);
-            Cam().Say();
+            if (s_worldStarted) yield break;
+            s_worldStarted = true;
+            // The world gets time to load before any step runs.
+            yield return Rt(2f);
+            List<string[]> steps;
+            try { steps = Script(); }
+            catch (Exception e) { Fail("script", "cannot read " + ScriptPath + ": " + e.Message); steps = new List<string[]>(); }
+            Log("phase world: " + steps.Count + " step(s)");
+            foreach (var c in steps)
+            {
+                float limit = StepLimit(c);
+                float start = Time.realtimeSinceStartup;
+                var run = new StepRun();
+                Host().StartCoroutine(Guard(c, run));
+                while (!run.Done && Time.realtimeSinceStartup - start <= limit) yield return null;
+                if (run.Err != null) Fail(string.Join(" ", c), run.Err.GetType().Name + ": " + run.Err.Message + " @ " + Frames(run.Err, 3));
+                else if (!run.Done)
+                {
+                    // Disposing runs the step's finally blocks, so its cleanup still happens.
+                    run.Stop = true;
+                    while (run.Stack.Count > 0) DisposeIt(run.Stack.Pop());
+                    Fail(string.Join(" ", c), "step " + c[0] + " timed out after " + N(limit, "0") + " s");
+                }
+            }
+            Log("script done, " + s_fail + " FAIL, " + s_pass + " PASS, " + s_skip + " SKIP");
+            s_worldDone = true;
+            Application.Quit();
+        }
 
-            // Each job gets its own chance: one broken corner must not take the rest down with it.
-            if (Has("1") || Has("all"))
-                yield return Job("power:1", EncumberTest.CsPower(p.transform.position));
-            if (Has("3") || Has("all"))
-                yield return Job("place:3", PieceTest.CsPlace());
-            if (Has("4") || Has("all"))
-                yield return Job("refs:4", PieceTest.CsRefs());
-            if (Has("piece:refs") || Has("all"))
-                yield return Job("piece:refs", PieceTest.CsRefSet());
-            // piece:atm runs only when named, and is not included in "all".
-            if (Has("piece:atm"))
-                yield return Job("piece:atm", PieceTest.CsAtmSet());
-            if (Has("piece:tweaks") || Has("all"))
-                yield return Job("piece:tweaks", PieceTest.CsTweaksSet());
-            if (Has("piece:lore") || Has("all"))
-                yield return Job("piece:lore", PieceTest.CsLoreSet());
-            if (Has("piece:tyr") || Has("all"))
-                yield return Job("piece:tyr", PieceTest.CsTyrSet());
-            if (Has("piece:qol") || Has("all"))
-                yield return Job("piece:qol", PieceTest.CsQoLSet());
-            if (Has("piece:artmap") || Has("all"))
-                yield return Job("piece:artmap", PieceTest.CsArtMapSet());
-            if (Has("piece:ip") || Has("all"))
-                yield return Job("piece:ip", PieceTest.CsIps());
-            if (Has("scroll:ips") || Has("all"))
-                yield return Job("scroll:ips", PieceTest.CsScrollIps());
-            if (Has("piece:paint") || Has("all"))
-                yield return Job("piece:paint", PieceTest.CsPaintSet());
-            if (Has("piece:kit") || Has("all"))
-                yield return Job("piece:kit", PieceTest.CsRefKitSet());
-            if (Has("piece:overlay") || Has("all"))
-                yield return Job("piece:overlay", PieceTest.CsOverlayCacheSet());
-            if (Has("piece:guard") || Has("all"))
-                yield return Job("piece:guard", PieceTest.CsGuardSet());
-            if (Has("piece:beacons") || Has("all"))
-                yield return Job("piece:beacons", PieceTest.CsBeaconSet());
-            if (Has("piece:skull") || Has("all"))
-                yield return Job("piece:skull", PieceTest.CsSkullSet());
-            if (Has("piece:piggy") || Has("all"))
-                yield return Job("piece:piggy", PieceTest.CsPiggySet());
-            if (Has("piece:bell") || Has("all"))
-                yield return Job("piece:bell", PieceTest.CsBellSet());
-            if (Has("piece:hearth") || Has("all"))
-                yield return Job("piece:hearth", PieceTest.CsHearthSet());
-            if (Has("piece:hearthref") || Has("all"))
-                yield return Job("piece:hearthref", PieceTest.CsHearthRef());
-            if (Has("piece:log") || Has("all"))
-                yield return Job("piece:log", PieceTest.CsSmallLog());
-            if (Has("probe:treasure") || Has("all"))
-                yield return Job("probe:treasure", PieceTest.CsTreasureRTPC());
-            if (Has("piece:cell") || Has("all"))
-                yield return Job("piece:cell", PieceTest.CsCellSet());
-            if (Has("piece:tutor") || Has("all"))
-                yield return Job("piece:tutor", PieceTest.CsTutorSet());
-            if (Has("piece:im") || Has("all"))
-                yield return Job("piece:im", PieceTest.CsTownImSet());
-            if (Has("piece:sock") || Has("all"))
-                yield return Job("piece:sock", PieceTest.CsSockSet());
-            if (Has("piece:tombstone") || Has("all"))
-                yield return Job("piece:tombstone", PieceTest.CsTomb());
-            if (Has("piece:repstone") || Has("all"))
-                yield return Job("piece:repstone", PieceTest.CsRepSet());
-            if (Has("5") || Has("all"))
-                yield return Job("menu:5", MenuTest.CsMenu());
-            if (Has("2") || Has("all"))
-                yield return Job("overlay:2", TerrainTest.CsGround());
-            if (Has("8") || Has("all"))
-                yield return Job("overlay:8", TerrainTest.CsTownTerrain());
-            // The terrain conformance and branch checks are also left out of "all".
-            if (Has("terraincs") || Has("terrain:operation"))
-                yield return Job("terraincs", TerrainTest.CsTerrainConformance());
-            if (Has("terrain:branch"))
-                yield return Job("terrain:branch", TerrainTest.CsTerrainBranch());
-            // The combined sail key runs every variant in one job. Otherwise only the variants
-            // named one by one run.
-            if (Has("block:sail") || Has("block:block_adjustable_sail"))
-                yield return Job("block:sail", SailTest("all"));
-            else foreach (string which in new[] { "silver", "empty", "iron", "black", "full", "idle" })
-                if (Has("block:sail:" + which))
-                    yield return Job("block:sail:" + which, SailTest(which));
+        sealed class StepRun
+        {
+            internal readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
+            internal bool Done, Stop;
+            internal Exception Err;
+        }
 
-            Log("done - wrote " + ZalneNex.logFile);
+        // Steps one command, running the coroutines it yields inline, so that a throw anywhere
+        // in the step is caught here and not lost inside the engine.
+        static IEnumerator Guard(string[] c, StepRun run)
+        {
+            try { var e = Run(c); if (e != null) run.Stack.Push(e); }
+            catch (Exception e) { run.Err = e; run.Done = true; yield break; }
+            while (run.Stack.Count > 0 && !run.Stop)
+            {
+                object cur;
+                try
+                {
+                    if (!run.Stack.Peek().MoveNext()) { run.Stack.Pop(); continue; }
+                    cur = run.Stack.Peek().Current;
+                }
+                catch (Exception e) { run.Err = e; while (run.Stack.Count > 0) DisposeIt(run.Stack.Pop()); run.Done = true; yield break; }
+                if (cur is IEnumerator inner) run.Stack.Push(inner);
+                else yield return cur;
+            }
+            run.Done = true;
         }
 
         static string Frames(Exception e, int n)

@@ -15,6 +15,25 @@ namespace SelvaVo
         // rule, the stacked rule and vanilla 1.0.20.
         private sealed partial class dl : IEnumerator<object>, IEnumerator, IDisposable
         {
+            // The state of the "drops" step (see the MoveNext below).
+            public string[] args;
+            private object ahv;
+            private int ahw;
+            private Player ahx;
+            private int ahy, aid, aio, aix;
+            private List<string> ahz, aiz;
+            private bool aia, aii, ain;
+            private Dictionary<int, int> aib;
+            private string aic, aih, ail, aim, aiw;
+            private GameObject aie;
+            private Character aif;
+            private CharacterDrop aig;
+            private float aij, aik, aip;
+            private Dictionary<string, float> aiq, air, ais, ait;
+            private Dictionary<string, bool> aiu;
+            private Dictionary<string, int> aiv;
+            private List<KeyValuePair<GameObject, int>> aiy;
+            private List<string>.Enumerator aja;
             /// <summary>
             /// The state value is the resume point: 0 starts the run, 6 and 7 follow a spawn, 10
             /// resumes trials after a 500-call pause, and -1 means finished.
@@ -704,7 +723,7 @@ namespace SelvaVo
                     {
                         // Unpatching and removing the burn effect swallow their errors, so the
                         // rest of the cleanup always runs.
-                        harmony.UnpatchSelf();
+                        harmony.UnpatchAll(harmony.Id);
                     }
                 }
                 catch (Exception)

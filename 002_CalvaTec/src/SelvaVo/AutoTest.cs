@@ -50,7 +50,7 @@ namespace SelvaVo
             if (ok) Pass(name, detail); else Fail(name, detail);
             return ok;
         }
-        static string N(float f, string fmt) => f.ToString(fmt, CultureInfo.InvariantCulture);
+        static string N(float f, string fmt = "0.0") => f.ToString(fmt, CultureInfo.InvariantCulture);
 
         // Keeps the host alive ACROSS world entry.
         internal static MonoBehaviour Host()
@@ -82,13 +82,13 @@ namespace SelvaVo
         {
             int n = 0;
             // Each close has its own try, so one window throwing does not leave the others open.
-            try { if (Menu.instance != null && Menu.IsActive()) { Menu.instance.Hide(); n++; } } catch (Exception) { }
+            try { if (global::Menu.instance != null && global::Menu.IsActive()) { global::Menu.instance.Hide(); n++; } } catch (Exception) { }
             // The Inventory page is left up when KeepInventory is set, so steps that need it are
             // not undone each second.
             try { if (!KeepInventory && InventoryGui.instance != null && InventoryGui.IsVisible()) { InventoryGui.instance.Hide(); n++; } } catch (Exception) { }
             try { if (StoreGui.instance != null && StoreGui.IsVisible()) { StoreGui.instance.Hide(); n++; } } catch (Exception) { }
             try { if (TextViewer.instance != null && TextViewer.instance.IsVisible()) { TextViewer.instance.Hide(); n++; } } catch (Exception) { }
-            try { if (Minimap.instance != null && Minimap.IsOpen()) { Minimap.instance.SetMapMode(Minimap.MapMode.Small); n++; } } catch (Exception) { }
+            try { if (!KeepMap && Minimap.instance != null && Minimap.IsOpen()) { Minimap.instance.SetMapMode(Minimap.MapMode.Small); n++; } } catch (Exception) { }
             // Pop removes one popup per pass. Stacked popups are cleared over later watchdog
             // ticks.
             try { if (UnifiedPopup.IsVisible()) { UnifiedPopup.Pop(); n++; } } catch (Exception) { }

@@ -156,7 +156,7 @@ public partial class PrivateArea
 {
     public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
     public float m_radius = 10f;
-    public GameObject m_areaMarker;
+    public CircleProjector m_areaMarker;
     public bool m_enabled = true;
 
     public void Awake() { m_allAreas.Add(this); }

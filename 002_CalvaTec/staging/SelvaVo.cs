@@ -1,0 +1,400 @@
+// Build staging only (SelvaVo): other parts' classes that the self-test runner calls, until their files come in.
+// Each entry holds only what AutoTest calls; each goes when the file that declares it is built.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace AlbeVik
+{
+    internal static class TerrainCost
+    {
+        internal static float AtmMaxRadius() { return 0f; }
+        internal static float AtmOffset() { return 0f; }
+        internal static float BaseRadius(GameObject piece) { return 0f; }
+        internal static float DefaultRadius(GameObject piece) { return 0f; }
+        internal static float DigFactorOf(GameObject piece) { return 1f; }
+        internal static bool Enabled;
+        internal static float GhostDepth() { return 0f; }
+        internal static bool IsFixed(GameObject piece) { return false; }
+        internal static bool IsStaminaPiece(string piece) { return false; }
+        internal static bool IsWearPiece(string piece) { return false; }
+        internal static float Radius(GameObject piece) { return 0f; }
+        internal static void Report(Action<string> log) { }
+        internal sealed class Rule { internal bool Free, DigFactor; internal string ItemName; internal float Deep; internal int Amount(float r, float depth, float dig) { return 0; } }
+        internal static Rule RuleOf(string piece) { return null; }
+        internal static float StaminaFactor(float r, float defaultR) { return 1f; }
+        internal static float WearAt(float r, float defaultR) { return 1f; }
+    }
+    internal static class SeamScan
+    {
+        internal static int Operations(TerrainComp tc) { return 0; }
+        internal static float Saved(TerrainComp tc, int i) { return 0f; }
+        internal static SeamResult Scan(Vector3 centre, float radius) { return new SeamResult(); }
+    }
+    internal sealed class SeamResult
+    {
+        internal List<string> Worst = new List<string>();
+        internal int Points;
+        internal float MaxDrawn, MaxSaved;
+        internal string Text() { return ""; }
+    }
+    internal static class LevelOp
+    {
+        internal static bool Send(TerrainComp comp, Vector3 pos, float half, float height) { return default; }
+    }
+    internal static class SquareSizes
+    {
+        internal static float Snap(float x, int size) { return default; }
+    }
+    internal static class SizedTools
+    {
+        internal static bool SelectWaterSize(int metres) { return default; }
+    }
+    internal static class SeamFlatTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class RestoreOp
+    {
+        internal static bool ApplyHere(TerrainComp comp, Vector3 pos, float half, float fill) { return default; }
+    }
+    internal static class HoeTiers
+    {
+        internal static void Report(Action<string> log) { }
+    }
+    internal static class Atm16Test
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class Player_TryPlacePiece_SizedTools
+    {
+        internal static bool LastTry;
+        internal static int TryCalls;
+    }
+    internal static class Player_Message_RestoreCost
+    {
+        internal static string LastAny;
+        internal static string LastNeed;
+    }
+}
+
+namespace CalvaTec
+{
+    internal static class RunicStand_SwapEquip_Timed
+    {
+        internal static bool Bypass;
+        internal static int Finished;
+        internal static bool HasCapeSlot(ArmorStand stand) { return default; }
+    }
+    internal static partial class SeasonsLookOnly
+    {
+        internal sealed class Interval { internal double Start, End; internal Interval(double start, double end) { Start = start; End = end; } }
+        internal static bool IsProtected(UnityEngine.Component c) { return default; }
+        internal static IEnumerator KeysAutoTest(Action<string> log, Func<string, bool, string, bool> check) { yield break; }
+        internal static double OnSeconds(double from, double to) { return default; }
+        internal static double PlantCorrection(Plant plant) { return default; }
+        internal static int PruneForTest(long nowMs) { return default; }
+        internal static bool ReflectionReady() { return default; }
+        internal static double Respawn(Pickable pickable, double original, List<Interval> intervals, bool force) { return default; }
+        internal static string SeasonAtForTest(double worldTime) { return default; }
+        internal static float SeasonGrowth(string season) { return default; }
+        internal static List<Interval> TestIntervals() { return default; }
+        internal static double TestPickNoIntervals;
+        internal static double TestPickOriginal;
+        internal static double TestPickOurs;
+        internal static int TestProtectedId;
+        internal static bool TestRecordPickable;
+    }
+    internal static class WardRadius
+    {
+        internal static void ApplyAll() { }
+        internal static List<string> LastPrefabs;
+        internal static float Own(string prefab) { return default; }
+    }
+    internal static class RunicLink
+    {
+        internal static bool Init() { return default; }
+        internal static bool Managed(GameObject go) { return default; }
+    }
+    internal static class Seasons_SwimmingFreeze_LookOnly
+    {
+        internal static bool LastSuppressed;
+    }
+    internal static class SeasonState_GameplayFloats_LookOnly
+    {
+        internal static bool BreedingBypass;
+    }
+    internal static class RaidCircle
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+        internal static IEnumerator RunCustom(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+        internal static IEnumerator RunGroup(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class RaidAI
+    {
+        internal static IEnumerator RunBearing(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+        internal static IEnumerator RunBreach(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+        internal static IEnumerator RunPath(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class Player_UpdateEnvStatusEffects_SeasonExempt
+    {
+        internal static bool LastLookOnlyCleared;
+    }
+    internal static class GrandGatesTest
+    {
+        internal static float MinY(List<Vector3> l) { return default; }
+        internal static IEnumerator Run(System.Action<string> log, System.Func<string, bool, string, bool> check, System.Action<string, string> skip) { yield break; }
+    }
+    internal static class DoorWards
+    {
+        internal static List<string> Census(ZNetScene scene, out int doorPrefabs, out List<string> withContainer) { doorPrefabs = default; withContainer = default; return default; }
+        internal static bool Off { get; set; }
+    }
+    internal static class CraftyBoxTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip, Func<float, IEnumerator> hop) { yield break; }
+        internal static int Stash(Inventory inv, string item, List<ItemDrop.ItemData> kept) { return default; }
+        internal static string Unstash(Inventory inv, List<ItemDrop.ItemData> kept) { return default; }
+    }
+    internal static class RunicLoadoutSwap_ArmorOnly
+    {
+        internal static bool Bypass;
+    }
+    internal sealed class LadderSixDown : MonoBehaviour { }
+    internal static partial class LadderSix
+    {
+        internal static bool Bypass;
+        internal static bool DownBypass;
+                internal static bool FallResetBypass;
+        internal static bool Fallback;
+        internal static string LastLanding;
+        internal static string LastRefusal;
+        internal static bool LinecastBypass;
+        internal static bool LiquidBypass;
+        internal static void SyncHammer() { }
+        internal static PieceTable TableOf(GameObject orig) { return default; }
+        internal static bool TemplateMissing;
+    }
+    internal static class GateGeo
+    {
+        internal static List<Vector3> Snaps(GameObject prefab) { return new List<Vector3>(); }
+    }
+    internal static class GateGapTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+        internal static IEnumerator Scan(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip, float r) { yield break; }
+    }
+    internal static class FenceSizesTest
+    {
+        internal static float Lift(GameObject prefab) { return default; }
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class WoodResinTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class WeaponSetsTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class TarFuelTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class SmallPickablesTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class RaidSpread
+    {
+        internal static IEnumerator AutoTest(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class RaidPersist
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class Plant_TimeSincePlanted_Guard
+    {
+        internal static bool Invalid(Plant p) { return false; }
+    }
+    internal static class PlanBuildTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class PathSpeedTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class NoRespawnTest
+    {
+        internal static System.Collections.IEnumerator Run( Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class MapRevealTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class MapPinTest
+    {
+        internal static IEnumerator Run(System.Action<string> log, System.Func<string, bool, string, bool> check, System.Action<string, string> skip) { yield break; }
+    }
+    internal static class MapItemTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class LightkeeperQuickStackTest
+    {
+        internal static IEnumerator Run( Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip, Func<float, IEnumerator> hop) { yield break; }
+    }
+    internal static class LightkeeperOwnershipTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip, Func<float, IEnumerator> hop) { yield break; }
+    }
+    internal static class LightkeeperFuelTest
+    {
+        internal static System.Collections.IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class KeyBindsTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class HeavyGateWoodTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class HearthWearTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class HarvestRadiusTest
+    {
+        internal static System.Collections.IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class FloatingPickablesTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class ExemptTreesTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class Door_UseItem_NoWard
+    {
+    }
+    internal static class Door_Interact_NoWard
+    {
+    }
+    internal static class Door_GetHoverText_NoWard
+    {
+    }
+    internal static class DoorCategoryTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class BerryWinter
+    {
+        internal static bool Listed(Pickable p) { return default; }
+    }
+    internal static class Beam67Test
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class AutoShieldTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class AshlandsCropsTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class ArmorStandMultiTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+    internal static class BiomeGrowth
+    {
+        internal static float Biome(Plant p) { return default; }
+        internal static float Factor(Plant p) { return default; }
+        internal static bool FireWarmed(Vector3 pos) { return default; }
+        internal static bool IsCrop(Plant p) { return default; }
+        internal static bool IsFieldCrop(Pickable pk) { return default; }
+        internal static bool IsWarmed(Plant p, out bool greenhouse) { greenhouse = default; return default; }
+        internal static bool IsWinter(string season) { return default; }
+        internal static float OffSeasonMul(string season, bool warmed) { return default; }
+        internal static float OffSeasonMul(Plant p, string season, bool warmed) { return default; }
+        internal static float OnSpeed(Plant p) { return default; }
+        internal static double Phase(ZDO zdo) { return default; }
+        internal static double Raw(ZNetView nv) { return default; }
+        internal static bool ReadCheckpoint(ZDO zdo, out double t, out double prog, out double rain, out double warm) { t = default; prog = default; rain = default; warm = default; return default; }
+        internal static void StampForTest(ZNetView nv, bool fresh) { }
+        internal static bool TestNoCheckpoint;
+        internal static bool TestReadOnly;
+        internal static bool TestUnlimited;
+    }
+    internal static class Greenhouse
+    {
+        internal static bool Covers(Plant p) { return default; }
+        internal static int Roof(Plant p) { return default; }
+    }
+    internal static class Plant_GetHoverText_Speed
+    {
+        internal static string Line(Plant plant, ZNetView nv) { return default; }
+    }
+    internal static class Plant_TimeSincePlanted_Rain
+    {
+        internal static void Forget(ZNetView nv) { }
+        internal static float PendingForTest(ZNetView nv) { return 0f; }
+        internal static double RainBanked(Plant p, ZNetView nv) { return 0d; }
+    }
+    internal static class Plant_HaveRoof_Greenhouse
+    {
+    }
+    internal static class Seasons_PlantPerish_Crops
+    {
+        internal static bool LastSkipped;
+    }
+}
+
+namespace RenbeNo
+{
+    internal static class CultivatorBlockTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+}
+
+namespace CalvaTec
+{
+    internal static partial class CharacterDrop_DropRates
+    {
+        internal static bool TestBypass, TestIgnoreList, TestIgnoreRaidMark;
+        internal static bool StackTrophyStars { get { return false; } }
+        internal static int PseudoKey(string prefabName, float chance) { return 0; }
+        internal static float StarFactor(int level) { return 1f; }
+        internal static bool VanillaCreature(GameObject go) { return false; }
+    }
+
+    internal static partial class CharacterDrop_RaidDrops
+    {
+        internal static bool IsRaidNotQuest(GameObject go) { return false; }
+    }
+
+    internal static partial class SeasonExempt
+    {
+        internal static void Forget(Vector3 p) { }
+        internal static bool IsExempt(long playerId) { return false; }
+        internal static bool IsExemptPosition(Vector3 p) { return false; }
+        internal static void Mark(GameObject grown, long planter) { }
+        internal static long PlanterOf(ZNetView nv) { return 0L; }
+        internal static void Register(Component c) { }
+    }
+}
+
+namespace CalvaTec
+{
+    internal static class ChestNames
+    {
+        internal static bool LkBypass;
+        internal static bool Applies(Container c) { return false; }
+    }
+}

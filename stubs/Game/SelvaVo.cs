@@ -1,0 +1,250 @@
+// Stand-in for the game members that the in-game self-test runner (SelvaVo.AutoTest) reaches.
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Pickable
+{
+    public float m_respawnTimeMinutes;
+    public bool m_picked;
+    public void SetPicked(bool picked) { m_picked = picked; }
+    public bool GetPicked() { return m_picked; }
+}
+
+public partial class Plant
+{
+    public float m_growTime = 10f, m_growTimeMax = 10f;
+    public bool m_needCultivatedGround;
+}
+
+public partial class ZNetView
+{
+    public bool m_persistent;
+}
+
+public partial class Ladder
+{
+    public string m_name = "";
+}
+
+public partial class Chair
+{
+    public string m_attachAnimation = "";
+    public Vector3 m_detachOffset;
+}
+
+public partial class Door
+{
+    public bool m_checkGuardStone = true;
+    public string m_name = "";
+    public bool m_open;
+
+    public string GetHoverText() { return m_name; }
+    public bool Interact(Humanoid character, bool hold, bool alt) { if (hold) { return false; } m_open = !m_open; return true; }
+}
+
+public partial class Container
+{
+    public bool m_checkGuardStone = true;
+}
+
+public partial class CircleProjector : MonoBehaviour
+{
+    public float m_radius = 5f;
+}
+
+public partial class PrivateArea
+{
+    public EffectList m_flashEffect = new EffectList();
+}
+
+public partial class Procreation
+{
+    public int m_maxCreatures = 4;
+    public float m_totalCheckRange = 10f, m_partnerCheckRange = 3f, m_pregnancyChance = 0.5f, m_pregnancyDuration = 10f;
+}
+
+public partial class Character
+{
+    public virtual void Damage(HitData hit) { ApplyDamage(hit, true, true); }
+}
+
+public partial class Humanoid
+{
+    public void UnequipAllItems()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetEquippedItems()) { UnequipItem(item, false); }
+    }
+}
+
+public partial class Player
+{
+    public float m_stamina = 50f;
+    public Transform m_eye;
+
+    public float GetStamina() { return m_stamina; }
+    public float GetMaxStamina() { GetTotalFoodValue(out _, out float stamina, out _); return stamina; }
+    public void AddStamina(float v) { m_stamina = Mathf.Min(m_stamina + v, GetMaxStamina()); }
+    public void UseStamina(float v) { m_stamina = Mathf.Max(0f, m_stamina - v * Game.m_staminaRate); }
+    public void Heal(float hp, bool showText = true) { SetHealth(GetHealth() + hp); }
+    public override void Damage(HitData hit) { if (!InGodMode()) { ApplyDamage(hit, true, true); } }
+    public bool InAttack() { return false; }
+    public bool InDodge() { return false; }
+    public int GetActionQueueCount() { return 0; }
+    public ItemDrop.ItemData GetCurrentWeapon() { return m_rightItem; }
+    public CapsuleCollider GetCollider() { return GetComponent<CapsuleCollider>(); }
+    public PlacementStatus GetPlacementStatus() { return m_placementStatus; }
+    public bool SetSelectedPiece(Piece p) { m_selectedPiece = p; return p != null; }
+    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
+    {
+        if (attachPoint != null) { transform.position = attachPoint.position; }
+    }
+}
+
+public partial class Inventory
+{
+    public List<ItemDrop.ItemData> GetEquippedItems() { return m_inventory.FindAll(i => i.m_equipped); }
+    public void RemoveAll() { m_inventory.Clear(); }
+    public bool CanAddItem(GameObject prefab, int stack = -1) { ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null; return drop != null && CanAddItem(drop.m_itemData, stack); }
+}
+
+public partial class ItemDrop
+{
+    public partial class ItemData
+    {
+        public float GetMaxDurability() { return m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel; }
+        public HitData.DamageTypes GetDamage() { return m_shared.m_damages; }
+    }
+}
+
+public partial class Game
+{
+    public static float m_playerDamageRate = 1f, m_staminaRate = 1f, m_durabilityRate = 1f;
+    public int m_forcePlayers;
+    public static bool s_paused;
+
+    public static bool IsPaused() { return s_paused; }
+    public static void Unpause() { s_paused = false; }
+    public void SetForcePlayerDifficulty(int players) { m_forcePlayers = players; }
+    public int GetPlayerDifficulty(Vector3 pos) { return m_forcePlayers > 0 ? m_forcePlayers : 1; }
+}
+
+public partial class Menu
+{
+    public static Menu instance;
+    public static bool IsActive() { return IsVisible(); }
+    public void Hide() { }
+}
+
+public partial class StoreGui
+{
+    public static StoreGui instance;
+    public void Hide() { }
+}
+
+public partial class Minimap
+{
+    public static Minimap instance;
+}
+
+public partial class TextViewer : MonoBehaviour
+{
+    public static TextViewer instance;
+    public bool IsVisible() { return false; }
+    public void Hide() { }
+}
+
+public static partial class UnifiedPopup
+{
+    public static bool IsVisible() { return false; }
+    public static void Pop() { }
+}
+
+public partial class Hud
+{
+    public bool m_pieceSelectionVisible;
+    public static bool IsPieceSelectionVisible() { return instance != null && instance.m_pieceSelectionVisible; }
+    public static void HidePieceSelection() { if (instance != null) { instance.m_pieceSelectionVisible = false; } }
+    public void TogglePieceSelection() { m_pieceSelectionVisible = !m_pieceSelectionVisible; }
+}
+
+public partial class BuildUi : MonoBehaviour { }
+public partial class BuildUiTagButton : MonoBehaviour { public string m_displayName = ""; public int m_tagId; }
+
+public partial class MonsterAI
+{
+    public bool m_alerted;
+    public void Alert() { m_alerted = true; }
+}
+
+public partial class ObjectDB
+{
+    public bool TryGetTerrainOp(string name, out TerrainOp op)
+    {
+        GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
+        op = prefab != null ? prefab.GetComponent<TerrainOp>() : null;
+        return op != null;
+    }
+
+    public bool TryGetTerrainOp(int hash, out TerrainOp op)
+    {
+        GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(hash) : null;
+        op = prefab != null ? prefab.GetComponent<TerrainOp>() : null;
+        return op != null;
+    }
+}
+
+public partial class EffectList
+{
+    public EffectData[] m_effectPrefabs = new EffectData[0];
+    public partial class EffectData { public GameObject m_prefab; }
+}
+
+public partial class Projectile
+{
+    public float m_aoe;
+}
+
+public partial class SEMan
+{
+    public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode();
+    public static readonly int s_statusEffectPoison = "Poison".GetStableHashCode();
+}
+
+public partial class Piece
+{
+    public bool IsCreator() { return Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID(); }
+}
+
+public partial class Heightmap
+{
+    public int m_width = 64;
+    public bool IsDistantLod;
+    public void Poke(int delayed, bool forceBuild) { Poke(delayed != 0, forceBuild); }
+}
+
+public partial class TerrainComp
+{
+    public static TerrainComp FindTerrainCompiler(Vector3 pos)
+    {
+        Heightmap hm = Heightmap.FindHeightmap(pos);
+        return hm != null ? hm.GetAndCreateTerrainCompiler() : null;
+    }
+}
+
+public static partial class Utils
+{
+    public static Camera GetMainCamera() { return GameCamera.instance != null ? GameCamera.instance.GetComponent<Camera>() : null; }
+}
+
+public partial class Ship
+{
+    public void Forward() { if (m_speed < Speed.Full) { m_speed++; } }
+    public float GetSpeed() { return m_body != null ? Vector3.Dot(m_body.velocity, transform.forward) : 0f; }
+}
+
+public partial class FejdStartup
+{
+    // The host boots the world itself after the menu scene; here starting it only records the wish.
+    public bool m_worldStartRequested;
+    public void OnWorldStart() { m_worldStartRequested = true; }
+}
