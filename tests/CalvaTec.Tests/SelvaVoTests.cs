@@ -1,0 +1,137 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using SelvaVo;
+using UnityEngine;
+using Xunit;
+
+namespace CalvaTec.Tests
+{
+    [Collection("world")]
+    public class SelvaVoTests
+    {
+        private static readonly Type T = typeof(AutoTest);
+
+        private static object Get(string field) { return T.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
+        private static void Set(string field, object v) { T.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, v); }
+        private static object Call(string method, params object[] args) { return T.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args); }
+
+        // A runner run with the counters and the once-guards cleared, and the script file removed after.
+        private static List<string> RunScript(string script, Func<IEnumerator> start, Func<bool> done, float maxSeconds)
+        {
+            foreach (string f in new[] { "s_pass", "s_fail", "s_skip" }) { Set(f, 0); }
+            Set("s_worldStarted", false);
+            Set("s_worldDone", false);
+            File.WriteAllText(AutoTest.ScriptPath, script);
+            try
+            {
+                using (var log = new LogCapture())
+                {
+                    AutoTest.Host().StartCoroutine(start());
+                    for (float t = 0f; t < maxSeconds && !done(); t += 0.5f) { StubEngine.Run(0.5f); }
+                    return log.Lines.Where(l => l.StartsWith("AUTOTEST: ")).Select(l => l.Substring(10)).ToList();
+                }
+            }
+            finally
+            {
+                File.Delete(AutoTest.ScriptPath);
+                Set("s_stepLimit", 0f);
+            }
+        }
+
+        // The job: the runner runs each script step on the host, comments aside, fails an unknown word
+        // through RunBasic and an overrunning step as timed out, and closes with the counts it logged.
+        [Fact]
+        public void WorldRunsTheScriptAndClosesWithTheCounts()
+        {
+            string script = "# a comment: not a step\n\n  nosuchword 1\nsteplimit 1\npit 0 0 1 1\nexemptcheck\nwait 1\n";
+            List<string> lines = RunScript(script, () => AutoTest.World(Player.m_localPlayer), () => (bool)Get("s_worldDone"), 120f);
+
+            Assert.Contains("phase world: 5 step(s)", lines);
+            Assert.Contains("FAIL step nosuchword: unknown command", lines);
+            Assert.Contains(lines, l => l.StartsWith("FAIL pit 0 0 1 1: step pit timed out after 1 s"));
+            Assert.Contains(lines, l => l.StartsWith("PASS exemptcheck: fail-first"));
+            Assert.DoesNotContain(lines, l => l.Contains("step #"));
+            int fail = lines.Count(l => l.StartsWith("FAIL ")), pass = lines.Count(l => l.StartsWith("PASS ")), skip = lines.Count(l => l.StartsWith("SKIP "));
+            Assert.Equal("script done, " + fail + " FAIL, " + pass + " PASS, " + skip + " SKIP", lines.Last());
+            Assert.True(Application.isQuitting);
+
+            // Once a game: the next spawn does not start the script again.
+            Set("s_worldDone", false);
+            IEnumerator again = AutoTest.World(Player.m_localPlayer);
+            Assert.False(again.MoveNext());
+        }
+
+        // A step that throws fails with the exception, and the script goes on to its end.
+        [Fact]
+        public void AThrowingStepFailsAndTheScriptGoesOn()
+        {
+            // "wait" without its seconds throws inside the step.
+            List<string> lines = RunScript("wait\nsteplimit 2\n", () => AutoTest.World(Player.m_localPlayer), () => (bool)Get("s_worldDone"), 60f);
+            Assert.Contains(lines, l => l.StartsWith("FAIL wait: IndexOutOfRangeException"));
+            Assert.Contains("default step limit 2 s of real time", lines);
+            Assert.StartsWith("script done, 1 FAIL", lines.Last());
+        }
+
+        // The script limit: the watchdog fails the script and quits once the real-time budget is spent.
+        [Fact]
+        public void WatchdogQuitsPastTheScriptLimit()
+        {
+            float limit = (float)Get("s_scriptLimit");
+            Set("s_scriptStart", Time.realtimeSinceStartup);
+            Set("s_scriptLimit", 3f);
+            try
+            {
+                var wd = (IEnumerator)Call("Watchdog");
+                bool over = false;
+                List<string> lines = RunScript("", () => wd, () => over, 10f);
+                Assert.Contains("FAIL script: ran longer than the 3 s real-time limit - quitting", lines);
+                Assert.StartsWith("script done, 1 FAIL", lines.Last());
+                Assert.Single(lines, l => l.StartsWith("FAIL script"));
+            }
+            finally { Set("s_scriptLimit", limit); }
+        }
+
+        // The file switch and the script's lines: blank and '#' lines are no steps, words split on spaces and tabs.
+        [Fact]
+        public void ScriptFileSwitchesTheRunnerAndHoldsItsSteps()
+        {
+            Assert.False(AutoTest.Enabled);
+            File.WriteAllText(AutoTest.ScriptPath, "# header\n\n   \ndroptest  Boar\t1 50\n  #indented comment\nquit\n");
+            try
+            {
+                Assert.True(AutoTest.Enabled);
+                var steps = (List<string[]>)Call("Script");
+                Assert.Equal(2, steps.Count);
+                Assert.Equal(new[] { "droptest", "Boar", "1", "50" }, steps[0]);
+                Assert.Equal(new[] { "quit" }, steps[1]);
+            }
+            finally { File.Delete(AutoTest.ScriptPath); }
+            Assert.False(AutoTest.Enabled);
+        }
+
+        // Step deadlines: per word, a wait's own length plus 30 s, a bare sailtest longer, the steplimit
+        // default for other words, and 120 s without one.
+        [Fact]
+        public void StepLimitsByWord()
+        {
+            Func<string, float> limit = s => (float)Call("StepLimit", new object[] { s.Split(' ') });
+            Assert.Equal(35f, limit("wait 5"));
+            Assert.Equal(1800f, limit("sailtest"));
+            Assert.Equal(900f, limit("sailtest Karve"));
+            Assert.Equal(120f, limit("cam 1 2 3 4 5"));
+            Assert.Equal(120f, limit("wait soon"));
+            Set("s_stepLimit", 7f);
+            try
+            {
+                Assert.Equal(7f, limit("cam 1 2 3 4 5"));
+                Assert.Equal(240f, limit("droptest Boar 1 10"));
+            }
+            finally { Set("s_stepLimit", 0f); }
+        }
+    }
+}
