@@ -83,7 +83,7 @@ public partial class Inventory { }
 public partial class StatusEffect : ScriptableObject { }
 public partial struct ZDOID { }
 public partial struct Vector2i { }
-public interface TextReceiver { }
+public partial interface TextReceiver { }
 public interface ISocket { }
 public interface IDestructible { }
 

@@ -154,7 +154,7 @@ public partial class ZNetScene : MonoBehaviour
     public List<GameObject> m_prefabs = new List<GameObject>();
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
 
-    private void Awake()
+    public void Awake()
     {
         instance = this;
         m_prefabs.AddRange(GameContent.Prefabs);
@@ -171,7 +171,7 @@ public partial class ObjectDB : MonoBehaviour
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
 
-    private void Awake()
+    public void Awake()
     {
         instance = this;
         m_items.AddRange(GameContent.Prefabs.FindAll(p => p.GetComponent<ItemDrop>() != null));

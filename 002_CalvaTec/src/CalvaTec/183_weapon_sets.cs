@@ -813,4 +813,41 @@ namespace CalvaTec
         }
     }
 
+    // The back pair and the last shield go into the player's custom data before the game writes it.
+    [HarmonyPatch(typeof(Player), "Save")]
+    internal static class Player_Save_WeaponSets
+    {
+        private static void Prefix(Player __instance)
+        {
+            try { WeaponSets.SaveTo(__instance); }
+            catch (Exception e) { Quiet.Once("WeaponSets: save", e); }
+        }
+    }
+
+    // A vanilla show brings back exactly what was hidden: the auto-shield stays out of it, as in
+    // our own shuffles.
+    [HarmonyPatch]
+    internal static class Humanoid_ShowHandItems_WeaponSets
+    {
+        private static MethodBase s_target;
+
+        private static bool Prepare()
+        {
+            s_target = AccessTools.Method(typeof(Humanoid), "ShowHandItems");
+            return s_target != null && WeaponSets.Ready;
+        }
+
+        private static MethodBase TargetMethod() { return s_target; }
+
+        private static void Prefix(Humanoid __instance, out bool __state)
+        {
+            __state = __instance is Player && __instance == Player.m_localPlayer;
+            if (__state) WeaponSets.Busy++;
+        }
+
+        private static void Finalizer(bool __state)
+        {
+            if (__state) WeaponSets.Busy--;
+        }
+    }
 }

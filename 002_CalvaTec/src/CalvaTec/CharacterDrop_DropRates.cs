@@ -171,19 +171,19 @@ namespace CalvaTec
                         if (drop.m_levelMultiplier) { ch *= mult; }             // vanilla scaling...
                         if (Roll(drop.m_prefab.name, ch, drop.m_chance))        // ...coin and pity
                         {
-                            int amt = BaseAmount(drop);
+                            int na = BaseAmount(drop);
                             if (drop.m_levelMultiplier && !drop.m_levelMultiplierNotAmount)
                             {
-                                amt *= mult;
+                                na *= mult;
                             }
                             // One-per-player drops replace the amount with the player count. Every
                             // branch does this, then caps at 100 and skips zero amounts.
                             if (drop.m_onePerPlayer && ZNet.instance != null)
                             {
-                                amt = ZNet.instance.GetNrOfPlayers();
+                                na = ZNet.instance.GetNrOfPlayers();
                             }
-                            if (amt > 100) { amt = 100; }
-                            if (amt > 0) { list.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, amt)); }
+                            if (na > 100) { na = 100; }
+                            if (na > 0) { list.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, na)); }
                         }
                         continue;
                     }

@@ -1,0 +1,225 @@
+// Build staging only (part CalvaTecA): other parts' own classes that its files call, until their files come in.
+using System;
+using UnityEngine;
+
+namespace CalvaTec
+{
+    // qol_ashlands_crops.cs
+    internal static class AshlandsCrops
+    {
+        internal static readonly System.Reflection.FieldInfo GhostField = HarmonyLib.AccessTools.Field(typeof(Player), "m_placementGhost");
+        internal static readonly System.Reflection.FieldInfo StatusField = HarmonyLib.AccessTools.Field(typeof(Player), "m_placementStatus");
+        internal static readonly System.Reflection.MethodInfo ValidMethod = HarmonyLib.AccessTools.Method(typeof(Player), "SetPlacementGhostValid");
+        internal static int TestOverride = -1;
+        internal static bool Refuses(GameObject ghost, Heightmap.Biome biome) { return false; }
+        internal static bool Apply(Player p, Heightmap.Biome biome) { return false; }
+    }
+
+    // LadderSix.cs
+    internal static class LadderSix
+    {
+        internal static PieceTable TableOf(GameObject orig) { return null; }
+    }
+
+    // RaidSize.cs
+    internal static class RaidSize
+    {
+        internal static float LootFactor(GameObject go) { return 1f; }
+    }
+
+    // RunicStandControls.cs, RunicStand_SwapEquip_Timed.cs, RunicTransfer_Finish_Rebaseline.cs
+    internal static class RunicLink
+    {
+        internal static bool Init() { return false; }
+        internal static bool Managed(GameObject go) { return false; }
+    }
+
+    internal static class RunicStand_SwapEquip_Timed
+    {
+        internal static bool HasCapeSlot(ArmorStand stand) { return false; }
+    }
+
+    internal static class RunicTransfer_Finish_Rebaseline
+    {
+        internal static int Rebased;
+        internal static bool Ready { get { return false; } }
+    }
+
+    // SeasonExempt.cs, SeasonsLookOnly.cs
+    internal static class SeasonExempt
+    {
+        internal static bool LocalExempt { get { return false; } }
+    }
+
+    internal static class SeasonsLookOnly
+    {
+        internal static bool ForceForTest(int value) { return false; }
+    }
+
+    // SmallPickables.cs
+    internal static class SmallPickables
+    {
+        internal static string FloatDecision(int instanceId) { return null; }
+    }
+
+    // TorchRain.cs
+    internal static class TorchRain
+    {
+        internal static bool IsSnowing() { return false; }
+        internal static void Update(Fireplace fp) { }
+        internal static bool IsOut(Fireplace fp) { return false; }
+    }
+
+    // WoodResin.cs
+    internal static class WoodResin
+    {
+        internal static float TestMult = -1f;
+        internal static float Mult { get { return TestMult >= 0f ? TestMult : 1f; } }
+        internal static bool Active { get { return false; } }
+        internal static void Enter() { }
+        internal static void Leave() { }
+        internal static bool IsTreeStump(Component c) { return false; }
+        internal static int Count(System.Collections.Generic.List<GameObject> list) { return 0; }
+    }
+
+    internal static class TreeBase_RPC_Damage_WoodResin { }
+    internal static class TreeLog_Destroy_WoodResin { }
+    internal static class DropOnDestroyed_OnDestroyed_WoodResin { }
+    internal static class DropTable_GetDropList_WoodResin { }
+
+    // KeyRowDef.cs
+    internal sealed class KeyRowDef
+    {
+        internal string Id, Label, Guid, Section, Key, Pack;
+        internal bool Main, Hold;
+    }
+
+    // TelveTra/Config.cs
+    internal enum WeaponKeyAct { None, Vanilla, Pick, Tap, Hold }
+
+    // CalvaTec/LightkeeperQuickStack.cs
+    internal static class LightkeeperQuickStack
+    {
+        internal static bool IsLightkeeper(Container c)
+        {
+            return c != null && (Utils.GetPrefabName(c.gameObject) == "FireController" || c.m_name == "$tag_lightkeeper_name_bal");
+        }
+    }
+}
+
+namespace AlbeVik
+{
+    // DigFloor.2.cs
+    internal static class SenderCheck
+    {
+        internal static long PlayerIdOf(long sender) { return sender; }
+        internal static void Refused(long sender, string what, string why) { }
+    }
+
+    // AlbeVik: the terrain issue's TerrainCost.
+    internal static class TerrainCost
+    {
+        internal static string LevelStoneText()
+        {
+            return "Raising more than 0.25 m uses stone; cutting more than 0.25 m into the world's own ground gives 1/4 of a pickaxe's stone";
+        }
+    }
+}
+
+namespace VelreVan
+{
+    // VelreVan/ArchTables.cs (the members Beam67 uses) and the pieces issue's ArchGeoBuild.
+    internal sealed class ArchGeo
+    {
+        internal float Lxx, Lxy, Lyx, Lyy, Tx, Ty;
+        internal Vector2 Map(Vector2 p) { return new Vector2(Lxx * p.x + Lxy * p.y + Tx, Lyx * p.x + Lyy * p.y + Ty); }
+        internal Vector3 MapVector(Vector3 v) { return new Vector3(Lxx * v.x + Lxy * v.y, Lyx * v.x + Lyy * v.y, v.z); }
+    }
+
+    internal static class ArchGeoBuild
+    {
+        internal static Vector3 MapBox(ArchGeo geo, Vector3 centre, ref Vector3 ex, ref Vector3 ey, ref Vector3 ez)
+        {
+            ex = geo.MapVector(ex);
+            ey = geo.MapVector(ey);
+            ez = geo.MapVector(ez);
+            Vector2 c = geo.Map(new Vector2(centre.x, centre.y));
+            return new Vector3(c.x, c.y, centre.z);
+        }
+    }
+}
+
+namespace TalriRo
+{
+    // TalriRo/ZNetScene_Awake_PieceBalance.cs: the hook GrandGates follows.
+    internal static class ZNetScene_Awake_PieceBalance
+    {
+        internal static void ApplyTo(ZNetScene scene, PrireTo.Balance b) { }
+    }
+}
+
+namespace PrireTo
+{
+    // The PrireTo issue's field for [qol] right_click_split.
+    internal partial class Balance
+    {
+        internal bool RightClickSplit;
+    }
+
+    // ArchTab.cs
+    internal static class ArchTab
+    {
+        internal static bool CategoryOk(Piece ours, Piece original) { return ours != null && original != null && ours.m_category == original.m_category; }
+    }
+
+    // PrireTo/SafetyNet.cs
+    internal static class SafetyNet
+    {
+        internal static void Run(string guid, ObjectDB db, Action body) { body(); }
+    }
+}
+
+namespace SelvaVo
+{
+    // AutoTest.cs
+    internal static partial class AutoTest
+    {
+        internal static bool KeepInventory;
+    }
+}
+
+namespace DorveDex
+{
+    // SizeMeads.cs
+    internal static class BlissfulDeath
+    {
+        internal static bool SkipSkillLoss(Player p) { return false; }
+    }
+}
+
+namespace TalsaVan
+{
+    // StarScaling.cs, StarTestUtil.cs
+    internal static class StarCore
+    {
+        internal static bool Match(string pattern, string name)
+        {
+            if (string.IsNullOrEmpty(pattern) || string.IsNullOrEmpty(name)) return false;
+            bool lead = pattern.StartsWith("*"), trail = pattern.EndsWith("*");
+            string core = pattern.Trim('*');
+            if (core.Length == 0) return false;
+            if (lead && trail) return name.IndexOf(core, StringComparison.OrdinalIgnoreCase) >= 0;
+            if (lead) return name.EndsWith(core, StringComparison.OrdinalIgnoreCase);
+            if (trail) return name.StartsWith(core, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(name, core, StringComparison.OrdinalIgnoreCase);
+        }
+    }
+
+    internal static class StarTestUtil
+    {
+        internal static GameObject Spawn(string prefab, Vector3 pos) { return null; }
+        internal static void Freeze(GameObject go) { }
+        internal static void Kill(GameObject go) { }
+        internal static Action Force(string section, string key, string value) { return delegate { }; }
+    }
+}
