@@ -60,6 +60,7 @@ namespace Host
             main.AddComponent<ZNetScene>();
             main.AddComponent<ObjectDB>();
             main.AddComponent<EnvMan>();
+            main.AddComponent<ZoneSystem>();
             main.AddComponent<MessageHud>();
             main.AddComponent<global::Console>();
             main.AddComponent<Game>();

@@ -678,6 +678,32 @@ public partial class InventoryGui : MonoBehaviour
     public InventoryGrid ContainerGrid { get { return m_containerGrid; } }
     public static bool IsVisible() { return instance != null && instance.m_visible; }
     public void Hide() { m_visible = false; }
+    public EffectList m_moveItemEffects = new EffectList();
+
+    // Right click on a slot: the game uses the item.
+    public void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
+    {
+        if (item != null && Player.m_localPlayer != null) { Player.m_localPlayer.EquipItem(item); }
+    }
+
+    public void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod) { }
+
+    public void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
+    {
+        if (m_dragGo != null) { UnityEngine.Object.Destroy(m_dragGo); m_dragGo = null; }
+        m_dragItem = item;
+        m_dragInventory = inventory;
+        m_dragAmount = amount;
+        if (item != null) { m_dragGo = new GameObject("drag"); }
+    }
+
+    // A right click while carrying cancels the drag.
+    public void UpdateItemDrag()
+    {
+        if (m_dragGo != null && ZInput.GetMouseButton(1)) { SetupDragItem(null, null, 1); }
+    }
+
+    public void UpdateCraftingPanel(bool focusView = false) { }
 }
 
 public partial class InventoryGrid : MonoBehaviour

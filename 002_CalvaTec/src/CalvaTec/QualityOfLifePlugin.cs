@@ -321,6 +321,8 @@ m_hooks = new PrireTo.HookReport(Logger, NAME);
             Safe(harmony, typeof(ZalneNexPortals.ObjectDB_CopyOtherDB_PortalBlock339));
             Safe(harmony, typeof(ZalneNexPortals.Inventory_IsTeleportable_PortalBlock339));
             Safe(harmony, typeof(ZalneNexPortals.Inventory_Changed_PortalBlock339));
+            Safe(harmony, typeof(InventoryGui_RightClick_Split));
+            Safe(harmony, typeof(InventoryGui_UpdateItemDrag_KeepRight));
             Safe(harmony, typeof(IxveZo.Slot_ItemFits_XS350));
             Safe(harmony, typeof(IxveZo.Slot_IsFreeQuickSlot_XS350));
             Safe(harmony, typeof(IxveZo.Inventory_AddItem_XS350));

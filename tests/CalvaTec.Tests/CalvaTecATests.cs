@@ -1,0 +1,294 @@
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+namespace CalvaTec.Tests
+{
+    // Part CalvaTec A: weapon sets, boss ladder, death skill loss, star drop rates, right-click split,
+    // key bindings and the gate geometry. QoL, which attaches their hooks, is not in the build yet:
+    // these run the features' own rules on the stand-in world.
+    [Collection("world")]
+    public class CalvaTecATests
+    {
+        private static object Call(System.Type t, string method, params object[] args)
+        {
+            return t.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, args);
+        }
+
+        private static ItemDrop.ItemData Add(Player p, string item, int stack = 1)
+        {
+            return p.GetInventory().AddItem(item, stack, 1, 0, 0L, "", false, false);
+        }
+
+        // Pick stows the sword on the back; a tap draws it with the carried shield; a tap puts it
+        // back; the pair is saved in the player's data and found again after a relog.
+        [Fact]
+        public void WeaponSetsPickTapAutoShieldAndSave()
+        {
+            Player p = Player.m_localPlayer;
+            ItemDrop.ItemData sword = Add(p, "SwordBronze"), shield = Add(p, "ShieldWood");
+            try
+            {
+                p.EquipItem(shield);
+                WeaponSets.OnEquipped(p, shield);
+                p.UnequipItem(shield);
+                p.EquipItem(sword);
+                Assert.True(WeaponSets.Pick(p));
+                Assert.Same(sword, WeaponSets.BackRight);
+                Assert.Null(p.RightItem);
+                Assert.Contains("Back weapons: $item_sword_bronze - tap R to swap", p.m_messages);
+
+                Assert.Equal("draw", WeaponSets.Tap(p));
+                Assert.Same(sword, p.RightItem);
+                Assert.Same(shield, p.LeftItem);
+                Assert.Equal("stow", WeaponSets.Tap(p));
+                Assert.Null(p.RightItem);
+                Assert.Same(shield, WeaponSets.BackLeft);
+
+                WeaponSets.SaveTo(p);
+                Assert.Equal("L=ShieldWood@" + shield.m_gridPos.x + "," + shield.m_gridPos.y + ";R=SwordBronze@" + sword.m_gridPos.x + "," + sword.m_gridPos.y,
+                    p.m_customData[WeaponSets.DataBack]);
+                WeaponSets.SetBack(null, null);
+                WeaponSets.Owner = null;
+                WeaponSets.Validate(p);
+                Assert.Same(sword, WeaponSets.BackRight);
+                Assert.Same(shield, WeaponSets.BackLeft);
+                Assert.Same(shield, WeaponSets.LastShield);
+            }
+            finally
+            {
+                p.UnequipItem(sword); p.UnequipItem(shield);
+                p.GetInventory().RemoveItem(sword); p.GetInventory().RemoveItem(shield);
+                WeaponSets.Validate(p);
+                p.m_customData.Clear();
+            }
+        }
+
+        // The swap key: a release inside the hold time is a tap, holding past it is the vanilla
+        // hide, no back pair is vanilla at once, and the pick key wins over a swap.
+        [Fact]
+        public void WeaponKeyTapHoldAndPick()
+        {
+            var s = new WeaponKeyState();
+            Assert.Equal(WeaponKeyAct.None, WeaponSets.Step(s, true, true, false, true, 0f, 0.4f));
+            Assert.Equal(WeaponKeyAct.Tap, WeaponSets.Step(s, false, false, false, true, 0.3f, 0.4f));
+            Assert.Equal(WeaponKeyAct.None, WeaponSets.Step(s, true, true, false, true, 1f, 0.4f));
+            Assert.Equal(WeaponKeyAct.Hold, WeaponSets.Step(s, false, true, false, true, 1.5f, 0.4f));
+            Assert.Equal(WeaponKeyAct.None, WeaponSets.Step(s, false, false, false, true, 1.6f, 0.4f));
+            Assert.Equal(WeaponKeyAct.Vanilla, WeaponSets.Step(s, true, true, false, false, 2f, 0.4f));
+            Assert.Equal(WeaponKeyAct.Pick, WeaponSets.Step(s, true, true, true, true, 3f, 0.4f));
+        }
+
+        // Keys read "Left Shift + R"; an action the pack does not hold shows its shipped key.
+        [Fact]
+        public void KeyBindingsShowTheKeyOrTheShippedOne()
+        {
+            Assert.Equal("Left Shift + R", KeyBindings.Display(new BepInEx.Configuration.KeyboardShortcut(KeyCode.R, KeyCode.LeftShift)));
+            Assert.Equal("1", KeyBindings.Display(new BepInEx.Configuration.KeyboardShortcut(KeyCode.Alpha1)));
+            Assert.Equal("", KeyBindings.Display(BepInEx.Configuration.KeyboardShortcut.Empty));
+            Assert.Equal("P", KeyBindings.Current("qss.quickstack", "P"));
+            Assert.Contains("<b>tap R</b>", ControlsPage.Build(false));
+        }
+
+        // Bosses take less and hit harder by their ladder step, never below the flat floor while it
+        // is on: Bonemass (step 3) loses 10 / 1.3 of a 10 blunt hit and hits a player for 12.5.
+        [Fact]
+        public void BossLadderStepsAndFloor()
+        {
+            Assert.Equal(1, BossLadder.Step("Eikthyr"));
+            Assert.Equal(3, BossLadder.Step("Bonemass"));
+            Assert.Equal(8, BossLadder.Step("FrozenKing_Mk2"));
+            Assert.Equal(0, BossLadder.Step("Troll"));
+            Assert.Equal(1.3f, BossLadder.Health("Bonemass"), 4);
+            Assert.Equal(1.25f, BossLadder.Health("Eikthyr"), 4);
+            Assert.Equal(1.25f, BossLadder.Damage("Bonemass"), 4);
+            Assert.Equal(1.4f, BossLadder.Damage("FrozenKing"), 4);
+            try
+            {
+                BossLadder.TestFloor = 0;
+                Assert.Equal(1.1f, BossLadder.Health("Eikthyr"), 4);
+                BossLadder.TestLadder = 0;
+                Assert.Equal(1.25f, BossLadder.Health("Fader"), 4);
+            }
+            finally { BossLadder.TestFloor = BossLadder.TestLadder = -1; }
+
+            var boss = new GameObject("Bonemass").AddComponent<Character>();
+            boss.m_boss = true;
+            try
+            {
+                var hit = new HitData();
+                hit.m_damage.m_blunt = 10f;
+                Call(typeof(Character_ApplyDamage_BossDifficulty), "Prefix", boss, hit);
+                Assert.Equal(10f / 1.3f, hit.m_damage.m_blunt, 3);
+
+                var onPlayer = new HitData();
+                onPlayer.m_damage.m_blunt = 10f;
+                onPlayer.SetAttacker(boss);
+                Call(typeof(Character_ApplyDamage_BossDifficulty), "Prefix", Player.m_localPlayer, onPlayer);
+                Assert.Equal(12.5f, onPlayer.m_damage.m_blunt, 3);
+            }
+            finally { Object.Destroy(boss.gameObject); }
+        }
+
+        // With the shipped rates a death costs combat skills 4 %, the listed non-combat ones 2 % and
+        // the stamina ones 3 %; a player on the vanilla list loses the game's share everywhere.
+        [Fact]
+        public void DeathSkillLossByGroup()
+        {
+            var sk = new GameObject("skills").AddComponent<Skills>();
+            sk.m_player = Player.m_localPlayer;
+            PrireTo.Balance b = PrireTo.Balance.Current;
+            try
+            {
+                foreach (Skills.SkillType t in new[] { Skills.SkillType.Swords, Skills.SkillType.Cooking, Skills.SkillType.Run }) sk.GetSkill(t).m_level = 50f;
+                Assert.False((bool)Call(typeof(DeathSkillLoss), "Prefix", sk));
+                Assert.Equal(48f, sk.GetSkill(Skills.SkillType.Swords).m_level, 3);
+                Assert.Equal(49f, sk.GetSkill(Skills.SkillType.Cooking).m_level, 3);
+                Assert.Equal(48.5f, sk.GetSkill(Skills.SkillType.Run).m_level, 3);
+                Assert.Contains("$msg_skills_lowered", Player.m_localPlayer.m_messages);
+
+                b.DeathSkillLossVanillaPlayers.Add(Player.m_localPlayer.GetPlayerID());
+                Assert.False((bool)Call(typeof(DeathSkillLoss), "Prefix", sk));
+                Assert.Equal(48f * 0.75f, sk.GetSkill(Skills.SkillType.Swords).m_level, 3);
+                Assert.Equal(49f * 0.75f, sk.GetSkill(Skills.SkillType.Cooking).m_level, 3);
+            }
+            finally
+            {
+                b.DeathSkillLossVanillaPlayers.Remove(Player.m_localPlayer.GetPlayerID());
+                Object.Destroy(sk.gameObject);
+            }
+        }
+
+        private static List<KeyValuePair<GameObject, int>> Drops(CharacterDrop cd)
+        {
+            var result = new List<KeyValuePair<GameObject, int>>();
+            object[] args = { cd, result, true };
+            typeof(CharacterDrop_DropRates).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
+            return (List<KeyValuePair<GameObject, int>>)args[1];
+        }
+
+        // Common drops scale their amount by the star curve, rare drops their chance; a raider
+        // takes the raid cut per star, a quest spawn does not; fixed items and trophies follow
+        // their own rules.
+        [Fact]
+        public void DropRatesFollowTheStarCurve()
+        {
+            Assert.Equal(new[] { 1f, 1.5f, 2f, 3f, 4f }, System.Array.ConvertAll(new[] { 0, 1, 2, 3, 4 }, CharacterDrop_DropRates.CommonFactor));
+            Assert.Equal(new[] { 0.5f, 0.75f, 1f, 1.5f, 2f }, System.Array.ConvertAll(new[] { 0, 1, 2, 3, 4 }, CharacterDrop_DropRates.RareFactor));
+            Assert.Equal(2, CharacterDrop_DropRates.Stars(3));
+            Assert.Equal(4, CharacterDrop_DropRates.Stars(9));
+            Assert.Equal(0.7f, CharacterDrop_DropRates.RaidCut(2), 4);
+            Assert.True(CharacterDrop_DropRates.IsFixed("MoldArmorBlack"));
+            Assert.True(CharacterDrop_DropRates.IsRare(new CharacterDrop.Drop { m_prefab = ObjectDB.instance.GetItemPrefab("TrophyBoar"), m_chance = 0.9f }, 0.5f));
+
+            var go = new GameObject("Boar");
+            go.AddComponent<ZNetView>();
+            Character c = go.AddComponent<Character>();
+            MonsterAI ai = go.AddComponent<MonsterAI>();
+            CharacterDrop cd = go.AddComponent<CharacterDrop>();
+            cd.m_drops.Add(new CharacterDrop.Drop { m_prefab = ObjectDB.instance.GetItemPrefab("RawMeat"), m_amountMin = 10, m_amountMax = 10, m_chance = 1f });
+            Dictionary<string, string> sec = PrireTo.Balance.Current.Extra["drop_rates"];
+            string cut = sec["raid_star_cut"];
+            try
+            {
+                c.m_level = 3;
+                Assert.Equal(20, Drops(cd)[0].Value);
+                sec["raid_star_cut"] = "0.25";
+                ai.SetEventCreature(true);
+                Assert.True(CharacterDrop_RaidDrops.IsRaidNotQuest(go));
+                Assert.Equal(10, Drops(cd)[0].Value);
+                go.GetComponent<ZNetView>().GetZDO().Set(CharacterDrop_RaidDrops.QuestKey, true);
+                Assert.False(CharacterDrop_RaidDrops.IsRaidNotQuest(go));
+                Assert.Equal(20, Drops(cd)[0].Value);
+            }
+            finally
+            {
+                sec["raid_star_cut"] = cut;
+                Object.Destroy(go);
+            }
+        }
+
+        // Ctrl+right click takes the larger half (5 -> 3, 1 -> 1); while carrying, a right click puts
+        // one down, and the right button no longer cancels the drag.
+        [Fact]
+        public void RightClickSplitTakesHalfAndPutsOneDown()
+        {
+            var guiGo = new GameObject("InventoryGui");
+            InventoryGui gui = guiGo.AddComponent<InventoryGui>();
+            InventoryGrid grid = guiGo.AddComponent<InventoryGrid>();
+            var inv = new Inventory("test", null, 4, 2);
+            grid.m_inventory = inv;
+            PrireTo.Balance.Current.RightClickSplit = true;
+            ZInput.s_held.Add(KeyCode.LeftControl);
+            try
+            {
+                ItemDrop.ItemData wood = inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
+                ItemDrop.ItemData stone = inv.AddItem(ObjectDB.instance.GetItemPrefab("Stone"), 1);
+                Assert.False(RightClick(gui, grid, stone, stone.m_gridPos));
+                Assert.Equal(1, gui.m_dragAmount);
+                gui.SetupDragItem(null, null, 1);
+                Assert.False(RightClick(gui, grid, wood, wood.m_gridPos));
+                Assert.Equal(3, gui.m_dragAmount);
+                Assert.Same(wood, gui.m_dragItem);
+
+                ZInput.s_held.Clear();
+                Assert.False(RightClick(gui, grid, null, new Vector2i(3, 1)));
+                Assert.Equal(1, inv.GetItemAt(3, 1).m_stack);
+                Assert.Equal(4, wood.m_stack);
+                Assert.Equal(2, gui.m_dragAmount);
+                Assert.False((bool)Call(typeof(InventoryGui_UpdateItemDrag_KeepRight), "MouseCancels", 1));
+
+                PrireTo.Balance.Current.RightClickSplit = false;
+                Assert.True(RightClick(gui, grid, wood, wood.m_gridPos));
+            }
+            finally
+            {
+                PrireTo.Balance.Current.RightClickSplit = false;
+                ZInput.s_held.Clear();
+                Object.Destroy(gui.m_dragGo);
+                Object.Destroy(guiGo);
+            }
+        }
+
+        private static bool RightClick(InventoryGui gui, InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
+        {
+            int amount = gui.m_dragAmount;
+            object[] args = { gui, grid, item, pos, gui.m_dragGo, gui.m_dragItem, gui.m_dragInventory, gui.m_dragAmount, gui.m_moveItemEffects };
+            bool r = (bool)typeof(InventoryGui_RightClick_Split).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
+            // Harmony hands the prefix the field itself; a value it changed goes back there.
+            if ((int)args[7] != amount) gui.m_dragAmount = (int)args[7];
+            return r;
+        }
+
+        // Triangles sharing a corner position form one part, split vertices included; the board
+        // underside runs along a board, across a gap and on past the ends.
+        [Fact]
+        public void GatePartsAndBoardUnderside()
+        {
+            var world = new List<Vector3>();
+            var tris = new List<int>();
+            // Two quads of two triangles each, their second triangle on copies of the corners.
+            foreach (float x in new[] { 0f, 5f })
+            {
+                int o = world.Count;
+                world.AddRange(new[] { new Vector3(x, 0, 0), new Vector3(x + 1, 0, 0), new Vector3(x + 1, 1, 0), new Vector3(x + 1, 1, 0), new Vector3(x, 1, 0), new Vector3(x, 0, 0) });
+                tris.AddRange(new[] { o, o + 1, o + 2, o + 3, o + 4, o + 5 });
+            }
+            var parts = new List<List<int>>(GateGeo.Parts(world.ToArray(), tris.ToArray()));
+            Assert.Equal(2, parts.Count);
+            Assert.Equal(new List<int> { 0, 1 }, parts[0]);
+            Assert.Equal(new List<int> { 2, 3 }, parts[1]);
+            Bounds b = GateGeo.PartBounds(world.ToArray(), tris.ToArray(), parts[1]);
+            Assert.Equal(new Vector3(5, 0, 0), b.min);
+            Assert.Equal(new Vector3(6, 1, 0), b.max);
+
+            var unders = new List<Vector4> { new Vector4(0, 2, 1, 3), new Vector4(2, 3, 3, 1) };
+            Assert.Equal(2.5f, GateGeo.Curve(unders, 0.5f), 4);
+            Assert.Equal(3f, GateGeo.Curve(unders, 1.5f), 4);
+            Assert.Equal(2f, GateGeo.Curve(unders, 2.5f), 4);
+            Assert.Equal(1f, GateGeo.Curve(unders, -1f), 4);
+            Assert.Equal(-1f, GateGeo.Curve(unders, 4f), 4);
+        }
+    }
+}
