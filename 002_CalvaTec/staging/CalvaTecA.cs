@@ -15,12 +15,6 @@ namespace CalvaTec
         internal static bool Apply(Player p, Heightmap.Biome biome) { return false; }
     }
 
-    // LadderSix.cs
-    internal static class LadderSix
-    {
-        internal static PieceTable TableOf(GameObject orig) { return null; }
-    }
-
     // RaidSize.cs
     internal static class RaidSize
     {
@@ -45,29 +39,10 @@ namespace CalvaTec
         internal static bool Ready { get { return false; } }
     }
 
-    // SeasonExempt.cs, SeasonsLookOnly.cs
-    internal static class SeasonExempt
-    {
-        internal static bool LocalExempt { get { return false; } }
-    }
-
-    internal static class SeasonsLookOnly
-    {
-        internal static bool ForceForTest(int value) { return false; }
-    }
-
     // SmallPickables.cs
     internal static class SmallPickables
     {
         internal static string FloatDecision(int instanceId) { return null; }
-    }
-
-    // TorchRain.cs
-    internal static class TorchRain
-    {
-        internal static bool IsSnowing() { return false; }
-        internal static void Update(Fireplace fp) { }
-        internal static bool IsOut(Fireplace fp) { return false; }
     }
 
     // WoodResin.cs
@@ -164,18 +139,6 @@ namespace PrireTo
     internal partial class Balance
     {
         internal bool RightClickSplit;
-    }
-
-    // ArchTab.cs
-    internal static class ArchTab
-    {
-        internal static bool CategoryOk(Piece ours, Piece original) { return ours != null && original != null && ours.m_category == original.m_category; }
-    }
-
-    // PrireTo/SafetyNet.cs
-    internal static class SafetyNet
-    {
-        internal static void Run(string guid, ObjectDB db, Action body) { body(); }
     }
 }
 

@@ -23,10 +23,7 @@ public partial class CharacterDrop : MonoBehaviour
 
 public partial class Container : MonoBehaviour
 {
-    public string m_name = "Chest";
     public bool m_checkGuardStone = true;
-    public string GetHoverText() { return m_name; }
-    public bool Interact(Humanoid character, bool hold, bool alt) { return false; }
 }
 
 public partial class ByUsagePieceList
@@ -34,150 +31,26 @@ public partial class ByUsagePieceList
     public void UpdateAvailableTags() { }
 }
 
-public partial class Minimap : MonoBehaviour
-{
-    public void UpdateExplore(float dt, Player player) { }
-}
-
-public partial class EnvMan : MonoBehaviour
-{
-    public bool IsWet() { return false; }
-}
-
 public partial class Fermenter : MonoBehaviour
 {
     public float m_fermentationDuration = 2400f;
-    public string GetHoverText() { return ""; }
-}
-
-public partial class Fireplace : MonoBehaviour
-{
-    public bool IsBurning() { return false; }
-}
-
-public enum GlobalKeys { NoPseudoDrops = 30 }
-
-public static partial class ZDOVars
-{
-    public static readonly int s_state = "state".GetStableHashCode();
-    public static readonly int s_creator = "creator".GetStableHashCode();
-}
-
-public partial class ZDO
-{
-    public ZDOID m_uid;
-    public void Set(string name, string value) { m_values[name.GetStableHashCode()] = value; }
-    public void Set(string name, int value) { m_values[name.GetStableHashCode()] = value; }
-    public void Set(string name, bool value) { m_values[name.GetStableHashCode()] = value; }
-    public void Set(int hash, long value) { m_values[hash] = value; }
-    public void Set(int hash, int value) { m_values[hash] = value; }
-    public string GetString(string name, string defaultValue = "") { return m_values.TryGetValue(name.GetStableHashCode(), out object v) && v is string s ? s : defaultValue; }
-    public int GetInt(int hash, int defaultValue = 0) { return m_values.TryGetValue(hash, out object v) && v is int i ? i : defaultValue; }
-    public int GetInt(string name, int defaultValue = 0) { return GetInt(name.GetStableHashCode(), defaultValue); }
-    public long GetLong(int hash, long defaultValue = 0L) { return m_values.TryGetValue(hash, out object v) && v is long l ? l : defaultValue; }
-    public bool GetBool(string name, bool defaultValue = false) { return m_values.TryGetValue(name.GetStableHashCode(), out object v) && v is bool b ? b : defaultValue; }
-}
-
-public partial struct ZDOID
-{
-    public long UserID;
-    public uint ID;
-}
-
-public partial class ZDOMan
-{
-    public static long GetSessionID() { return 1L; }
 }
 
 public partial class ZNetView : MonoBehaviour
 {
-    public static bool m_forceDisableInit;
     public bool m_syncInitialScale;
-    private readonly Dictionary<string, Delegate> m_rpcs = new Dictionary<string, Delegate>();
-    public bool IsOwner() { return true; }
-    public void ClaimOwnership() { }
-
-    public void Register<T>(string name, Action<long, T> f)
-    {
-        if (m_rpcs.ContainsKey(name)) { throw new ArgumentException("RPC already registered: " + name); }
-        m_rpcs[name] = f;
-    }
 
     // One machine: the call reaches this object's own handler, sent by this peer.
-    public void InvokeRPC(string name, params object[] parameters)
-    {
-        if (!m_rpcs.TryGetValue(name, out Delegate d)) { return; }
-        var args = new object[parameters.Length + 1];
-        args[0] = ZDOMan.GetSessionID();
-        parameters.CopyTo(args, 1);
-        d.DynamicInvoke(args);
-    }
-}
-
-public partial class ZNet : MonoBehaviour
-{
-    public int GetNrOfPlayers() { return Math.Max(1, Player.s_players.Count); }
 }
 
 // A byte buffer of strings, numbers and arrays, written and read in order.
 public partial class ZPackage
 {
-    private readonly System.IO.MemoryStream m_stream;
-    private readonly System.IO.BinaryWriter m_writer;
-    private readonly System.IO.BinaryReader m_reader;
-
-    public ZPackage() : this(new byte[0]) { }
-    public ZPackage(string base64) : this(System.Convert.FromBase64String(base64)) { }
-
-    public ZPackage(byte[] data)
-    {
-        m_stream = new System.IO.MemoryStream();
-        m_stream.Write(data, 0, data.Length);
-        m_stream.Position = 0;
-        m_writer = new System.IO.BinaryWriter(m_stream);
-        m_reader = new System.IO.BinaryReader(m_stream);
-    }
-
-    public byte[] GetArray() { return m_stream.ToArray(); }
     public string GetBase64() { return System.Convert.ToBase64String(GetArray()); }
-    public void Write(int v) { m_writer.Write(v); }
-    public void Write(long v) { m_writer.Write(v); }
-    public void Write(float v) { m_writer.Write(v); }
-    public void Write(bool v) { m_writer.Write(v); }
-    public void Write(string v) { m_writer.Write(v ?? ""); }
-    public int ReadInt() { return m_reader.ReadInt32(); }
-    public long ReadLong() { return m_reader.ReadInt64(); }
-    public float ReadSingle() { return m_reader.ReadSingle(); }
-    public bool ReadBool() { return m_reader.ReadBoolean(); }
-    public string ReadString() { return m_reader.ReadString(); }
-}
-
-public partial struct Vector2i
-{
-    public int x, y;
-    public Vector2i(int x, int y) { this.x = x; this.y = y; }
-}
-
-public partial class Localization
-{
-    public static Localization instance = new Localization();
-    public string Localize(string text) { return text; }
-}
-
-public partial class ZoneSystem : MonoBehaviour
-{
-    public static ZoneSystem instance;
-    public readonly HashSet<string> m_globalKeys = new HashSet<string>();
-    public float m_waterLevel = 30f;
-    public void Awake() { instance = this; }
-    public float GetGroundHeight(Vector3 p) { return 0f; }
-    public bool GetGlobalKey(GlobalKeys key) { return m_globalKeys.Contains(key.ToString().ToLowerInvariant()); }
-    public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLowerInvariant()); }
 }
 
 public partial class RandEventSystem : MonoBehaviour
 {
-    public static RandEventSystem instance;
     public string m_envOverride;
     public string GetEnvOverride() { return m_envOverride; }
 }
@@ -216,17 +89,9 @@ public partial class TextsDialog : MonoBehaviour
     public void UpdateTextsList() { m_texts.Clear(); }
 }
 
-public partial class StatusEffect : ScriptableObject
-{
-    public float m_ttl;
-    public int NameHash() { return name.GetStableHashCode(); }
-}
-
 public partial class SEMan
 {
     public Character m_character;
-    public readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-    public bool HaveStatusEffect(int nameHash) { return m_statusEffects.Exists(s => s.NameHash() == nameHash); }
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
         if (statusEffect == null) { return null; }
@@ -243,12 +108,6 @@ public partial class SEMan
 public partial class StatusEffect
 {
     public StatusEffect Clone() { return (StatusEffect)MemberwiseClone(); }
-}
-
-public partial class ObjectDB : MonoBehaviour
-{
-    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
-    public StatusEffect GetStatusEffect(int nameHash) { return m_StatusEffects.Find(s => s.NameHash() == nameHash); }
 }
 
 public partial class Skills : MonoBehaviour
@@ -308,73 +167,37 @@ public partial class Skills : MonoBehaviour
 public partial class Game : MonoBehaviour
 {
     public static float m_skillReductionRate = 1f;
-    public static int m_worldLevel;
     public float m_healthScalePerPlayer = 0.3f;
     public PlayerProfile m_profile = new PlayerProfile();
-    public PlayerProfile GetPlayerProfile() { return m_profile; }
     public int GetPlayerDifficulty(Vector3 pos) { return Math.Max(1, ZNet.instance != null ? ZNet.instance.GetNrOfPlayers() : 1); }
     public int ScaleDrops(GameObject item, int amountMin, int amountMax) { return UnityEngine.Random.Range(amountMin, amountMax + 1); }
 }
 
-public partial class PlayerProfile
-{
-    public long m_playerID = 12345678L;
-    public long GetPlayerID() { return m_playerID; }
-}
-
 public partial class HitData
 {
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
-
     public partial struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
-        public float GetTotalDamage() { return m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit; }
         public void Modify(float m) { m_damage *= m; m_blunt *= m; m_slash *= m; m_pierce *= m; m_chop *= m; m_pickaxe *= m; m_fire *= m; m_frost *= m; m_lightning *= m; m_poison *= m; m_spirit *= m; }
     }
 
-    public DamageTypes m_damage;
-    public Vector3 m_point;
-    public Vector3 m_dir;
-    public ZDOID m_attacker;
-    private Character m_attackerChar;
-    public float GetTotalDamage() { return m_damage.GetTotalDamage(); }
     public void ApplyModifier(float multiplier) { m_damage.Modify(multiplier); }
-    public void SetAttacker(Character attacker) { m_attackerChar = attacker; }
-    public Character GetAttacker() { return m_attackerChar; }
+    public void SetAttacker(Character attacker) { m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None; }
 }
 
 public partial class Character : MonoBehaviour
 {
-    public string m_name = "";
-    public bool m_boss;
     public string m_defeatSetGlobalKey = "";
-    public float m_health = 100f;
     public ZSyncAnimation m_zanim;
-    public SEMan m_seman;
-    public int m_level = 1;
     private float m_currentHealth = -1f;
 
-    public bool IsBoss() { return m_boss; }
-    public int GetLevel() { return m_level; }
-    public void SetLevel(int level) { m_level = level; }
     public bool IsOwner() { return true; }
     public Vector3 GetCenterPoint() { return transform.position + Vector3.up; }
-    public float GetMaxHealth() { return m_health; }
-    public float GetHealth() { return m_currentHealth < 0f ? m_health : m_currentHealth; }
-    public void SetHealth(float health) { m_currentHealth = health; }
-    public virtual bool IsDead() { return GetHealth() <= 0f; }
 
     public void Damage(HitData hit) { RPC_Damage(0L, hit); }
 
     public void RPC_Damage(long sender, HitData hit)
     {
         ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
-    }
-
-    public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
-    {
-        SetHealth(GetHealth() - hit.GetTotalDamage());
     }
 }
 
@@ -387,47 +210,11 @@ public partial class ZSyncAnimation : MonoBehaviour
 
 public partial class Humanoid : Character
 {
-    public ItemDrop.ItemData m_rightItem, m_leftItem, m_hiddenRightItem, m_hiddenLeftItem, m_shieldItem;
-    public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
-    public VisEquipment m_visEquipment;
+    public ItemDrop.ItemData m_hiddenRightItem, m_hiddenLeftItem;
 
-    public Inventory GetInventory() { return m_inventory; }
     public ItemDrop.ItemData RightItem { get { return m_rightItem; } }
     public ItemDrop.ItemData LeftItem { get { return m_leftItem; } }
     public VisEquipment GetVisEquipment() { return m_visEquipment; }
-    public bool IsItemEquiped(ItemDrop.ItemData item) { return item != null && (item == m_rightItem || item == m_leftItem); }
-
-    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
-    {
-        if (item == null) { return false; }
-        ItemDrop.ItemData.ItemType t = item.m_shared.m_itemType;
-        if (t == ItemDrop.ItemData.ItemType.Shield || t == ItemDrop.ItemData.ItemType.Torch && m_rightItem != null)
-        {
-            UnequipItem(m_leftItem, false);
-            m_leftItem = item;
-        }
-        else
-        {
-            UnequipItem(m_rightItem, false);
-            if (t == ItemDrop.ItemData.ItemType.TwoHandedWeapon || t == ItemDrop.ItemData.ItemType.Bow || t == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft) { UnequipItem(m_leftItem, false); }
-            m_rightItem = item;
-        }
-        m_hiddenLeftItem = m_hiddenRightItem = null;
-        item.m_equipped = true;
-        SetupVisEquipment(m_visEquipment, false);
-        return true;
-    }
-
-    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
-    {
-        if (item == null) { return; }
-        if (item == m_rightItem) { m_rightItem = null; }
-        if (item == m_leftItem) { m_leftItem = null; }
-        if (item == m_hiddenRightItem) { m_hiddenRightItem = null; }
-        if (item == m_hiddenLeftItem) { m_hiddenLeftItem = null; }
-        item.m_equipped = false;
-        SetupVisEquipment(m_visEquipment, false);
-    }
 
     public void HideHandItems(bool onlyRightHand = false, bool animation = true)
     {
@@ -456,37 +243,17 @@ public partial class Player : Humanoid
 {
     public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensiveBuildZone, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon }
 
-    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
-    public float m_hardDeathCooldown = 600f;
     public bool m_isLoading;
     public float m_timeSinceDeath = 999999f;
     public int m_interactMask;
-    public bool m_noPlacementCost;
-    public bool m_godMode;
-    public bool m_ghostMode;
     public Skills m_skills;
-    public readonly List<string> m_messages = new List<string>();
 
-    public long GetPlayerID() { return Game.instance != null ? Game.instance.GetPlayerProfile().GetPlayerID() : 0L; }
-    public string GetPlayerName() { return "Stand-in player"; }
     public Skills GetSkills() { return m_skills; }
     public bool TakeInput() { return true; }
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool ignoreQueue = false) { m_messages.Add(msg); }
-    public void SetGodMode(bool god) { m_godMode = god; }
-    public bool InGodMode() { return m_godMode; }
-    public void SetGhostMode(bool ghost) { m_ghostMode = ghost; }
-    public bool InGhostMode() { return m_ghostMode; }
     public bool InDodge() { return false; }
     public bool InAttack() { return false; }
-    public bool InInterior() { return transform.position.y > 4000f; }
     public bool IsSwimming() { return false; }
-    public bool IsOnGround() { return true; }
-    public bool IsTeleporting() { return false; }
-    public bool IsAttachedToShip() { return false; }
-    public Ship GetStandingOnShip() { return null; }
-    public Ship GetControlledShip() { return null; }
     public void Save(ZPackage pkg) { }
-    public void UpdateAvailablePiecesList() { }
 
     public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
     {
@@ -509,32 +276,14 @@ public partial class Player : Humanoid
 public partial class Ship : MonoBehaviour
 {
     public static Ship s_currentShip;
-    public static Ship GetLocalShip() { return s_currentShip; }
 }
 
 // Items on a grid of width x height.
 public partial class Inventory
 {
-    public string m_name;
-    public int m_width, m_height;
-    public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
-    public int GetWidth() { return m_width; }
-    public int GetHeight() { return m_height; }
-    public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
     public List<ItemDrop.ItemData> GetEquippedItems() { return m_inventory.FindAll(i => i.m_equipped); }
-    public bool ContainsItem(ItemDrop.ItemData item) { return m_inventory.Contains(item); }
-    public ItemDrop.ItemData GetItemAt(int x, int y) { return m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y); }
-    public void Changed() { m_onChanged?.Invoke(); }
-
-    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
-    {
-        int n = 0;
-        foreach (ItemDrop.ItemData i in m_inventory) { if (i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)) { n += i.m_stack; } }
-        return n;
-    }
 
     private bool FindFree(out Vector2i pos)
     {
@@ -544,80 +293,7 @@ public partial class Inventory
         return false;
     }
 
-    public bool AddItem(ItemDrop.ItemData item)
-    {
-        int left = item.m_stack;
-        foreach (ItemDrop.ItemData i in m_inventory)
-        {
-            if (left <= 0) { break; }
-            if (i.m_shared.m_name != item.m_shared.m_name || i.m_quality != item.m_quality || i.m_shared.m_maxStackSize <= 1) { continue; }
-            int take = Math.Min(left, i.m_shared.m_maxStackSize - i.m_stack);
-            i.m_stack += take; left -= take;
-        }
-        if (left > 0)
-        {
-            if (!FindFree(out Vector2i pos)) { return false; }
-            item.m_stack = left;
-            item.m_gridPos = pos;
-            m_inventory.Add(item);
-        }
-        Changed();
-        return true;
-    }
-
-    public bool AddItem(ItemDrop.ItemData item, Vector2i pos) { item.m_gridPos = pos; m_inventory.Add(item); Changed(); return true; }
-
-    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y)
-    {
-        ItemDrop.ItemData at = GetItemAt(x, y);
-        if (at != null) { if (!at.IsSameType(item)) { return false; } at.m_stack += amount; Changed(); return true; }
-        ItemDrop.ItemData c = item.Clone();
-        c.m_stack = amount;
-        return AddItem(c, new Vector2i(x, y));
-    }
-
-    public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
-    {
-        ItemDrop.ItemData c = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        c.m_dropPrefab = prefab;
-        c.m_stack = amount;
-        return AddItem(c) ? c : null;
-    }
-
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false, bool worldLevel = false)
-    {
-        GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
-        if (prefab == null) { return null; }
-        ItemDrop.ItemData c = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        c.m_dropPrefab = prefab;
-        c.m_stack = stack;
-        c.m_quality = quality;
-        return AddItem(c) ? c : null;
-    }
-
-    public bool RemoveItem(ItemDrop.ItemData item) { bool r = m_inventory.Remove(item); Changed(); return r; }
     public void RemoveAll() { m_inventory.Clear(); Changed(); }
-
-    public bool RemoveItem(ItemDrop.ItemData item, int amount)
-    {
-        item.m_stack -= amount;
-        if (item.m_stack <= 0) { m_inventory.Remove(item); }
-        Changed();
-        return true;
-    }
-
-    public void RemoveItem(string name, int amount)
-    {
-        foreach (ItemDrop.ItemData i in m_inventory.ToArray())
-        {
-            if (amount <= 0) { break; }
-            if (i.m_shared.m_name != name) { continue; }
-            int take = Math.Min(amount, i.m_stack);
-            i.m_stack -= take; amount -= take;
-            if (i.m_stack <= 0) { m_inventory.Remove(i); }
-        }
-        Changed();
-    }
 
     public void Save(ZPackage pkg)
     {
@@ -651,8 +327,6 @@ public partial class ItemDrop
 {
     public partial class ItemData
     {
-        public Vector2i m_gridPos;
-        public int m_worldLevel;
         public float GetMaxDurability() { return 100f; }
         public bool IsSameType(ItemData other) { return other != null && m_shared.m_name == other.m_shared.m_name && m_quality == other.m_quality; }
         public void Save(ZPackage pkg) { pkg.Write(m_shared.m_name); pkg.Write(m_stack); }
@@ -666,18 +340,12 @@ public partial class ItemDrop
 
 public partial class InventoryGui : MonoBehaviour
 {
-    public static InventoryGui instance;
-    public bool m_visible;
     public ItemDrop.ItemData m_dragItem;
     public Inventory m_dragInventory;
     public int m_dragAmount;
     public GameObject m_dragGo;
-    public void Awake() { instance = this; }
-    public InventoryGrid m_playerGrid;
     public InventoryGrid m_containerGrid;
     public InventoryGrid ContainerGrid { get { return m_containerGrid; } }
-    public static bool IsVisible() { return instance != null && instance.m_visible; }
-    public void Hide() { m_visible = false; }
     public EffectList m_moveItemEffects = new EffectList();
 
     // Right click on a slot: the game uses the item.
@@ -709,46 +377,27 @@ public partial class InventoryGui : MonoBehaviour
 public partial class InventoryGrid : MonoBehaviour
 {
     public enum Modifier { Select, Split, Move, Drop }
-    public Inventory m_inventory;
     public Inventory GetInventory() { return m_inventory; }
-    public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
-    {
-        if (m_inventory.GetItemAt(pos.x, pos.y) is ItemDrop.ItemData at && !at.IsSameType(item)) { return false; }
-        if (fromInventory == m_inventory && item.m_gridPos.x == pos.x && item.m_gridPos.y == pos.y) { return true; }
-        fromInventory.RemoveItem(item, amount);
-        return m_inventory.AddItem(item, amount, pos.x, pos.y);
-    }
 }
 
 public partial class ZInput
 {
-    public static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
+    public static readonly HashSet<KeyCode> s_keys = new HashSet<KeyCode>();
     public static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
     public static readonly HashSet<string> s_buttonsDown = new HashSet<string>();
     public static readonly HashSet<int> s_mouse = new HashSet<int>();
-    public static bool GetKey(KeyCode key, bool logWarning = true) { return s_held.Contains(key); }
+    public static bool GetKey(KeyCode key, bool logWarning = true) { return s_keys.Contains(key); }
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) { return s_down.Contains(key); }
-    public static bool GetButton(string name) { return s_buttonsDown.Contains(name); }
     public static bool GetButtonDown(string name) { return s_buttonsDown.Contains(name); }
     public static bool GetMouseButton(int button) { return s_mouse.Contains(button); }
-    public static bool IsGamepadActive() { return false; }
     public static bool IsExclusiveGamepadActive() { return false; }
     public static bool IsTouchActive() { return false; }
 }
 
 public partial class Piece : MonoBehaviour
 {
-    public string m_name = "";
-    public string m_description = "";
-    public Sprite m_icon;
-    public PieceCategory m_category;
-    public CraftingStation m_craftingStation;
-    public Requirement[] m_resources = new Requirement[0];
-    public UsageTagFlags m_usage;
     public bool m_removePiece;
     public bool m_repairPiece;
-    public long m_creator;
-    public long GetCreator() { return m_creator; }
 
     // The usage groups the build menu sorts by, as flags of m_usage.
     public static partial class PieceUsage
@@ -758,29 +407,12 @@ public partial class Piece : MonoBehaviour
     }
 }
 
-public partial class PieceTable : MonoBehaviour
-{
-    public List<GameObject> m_pieces = new List<GameObject>();
-    public List<Piece> m_availablePieces = new List<Piece>();
-}
-
 // The build menu's list of pieces by usage tag.
 public partial class ByUsagePieceList
 {
     public string m_name;
-    public ByUsagePieceList(string name) { m_name = name; }
 
     // tagIndex is the tag's position in UsageTagFlags' value list.
-    public void GetAvailablePiecesWithTag(int tagIndex, PieceTable table, List<Piece> result)
-    {
-        var flag = (Piece.UsageTagFlags)Enum.GetValues(typeof(Piece.UsageTagFlags)).GetValue(tagIndex);
-        foreach (Piece p in table.m_availablePieces) { if ((p.m_usage & flag) != 0) { result.Add(p); } }
-    }
-}
-
-public partial class WearNTear : MonoBehaviour
-{
-    public float m_health = 100f;
 }
 
 public partial class Door : MonoBehaviour
@@ -812,30 +444,14 @@ public partial class Door : MonoBehaviour
 
 public partial class PrivateArea : MonoBehaviour
 {
-    public static List<PrivateArea> m_allAreas = new List<PrivateArea>();
-    public float m_radius = 32f;
     public Piece m_piece;
-    public bool m_enabled = true;
     public readonly List<long> m_permitted = new List<long>();
 
-    public void Awake() { m_allAreas.Add(this); m_piece = GetComponent<Piece>(); }
-    public void OnDestroy() { m_allAreas.Remove(this); }
     public bool IsEnabled() { return m_enabled; }
     public bool IsInside(Vector3 point, float radius) { return Vector3.Distance(transform.position, point) < m_radius + radius; }
     public bool IsPermitted(long playerID) { return m_permitted.Contains(playerID); }
 
     // The local player may act at point unless an enabled ward there belongs to someone else and does not permit them.
-    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
-    {
-        long me = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
-        foreach (PrivateArea a in m_allAreas)
-        {
-            if (!a.IsEnabled() || !a.IsInside(point, radius)) { continue; }
-            if (a.m_piece != null && a.m_piece.GetCreator() == me) { continue; }
-            if (!a.IsPermitted(me)) { return false; }
-        }
-        return true;
-    }
 }
 
 public partial class Pickable : MonoBehaviour
@@ -859,31 +475,14 @@ public partial class Pickable : MonoBehaviour
 
 public partial class EnvSetup
 {
-    public string m_name = "Clear";
     public bool m_isWet;
     public float m_windMin;
     public GameObject[] m_psystems = new GameObject[0];
 }
 
-public partial class EnvMan : MonoBehaviour
-{
-    public EnvSetup m_currentEnv = new EnvSetup();
-    public EnvSetup GetCurrentEnvironment() { return m_currentEnv; }
-
-    public static bool IsNight()
-    {
-        if (instance == null) { return false; }
-        long day = instance.m_dayLengthSec;
-        double t = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0.0;
-        double frac = t % day / day;
-        return frac < 0.25 || frac > 0.75;
-    }
-}
-
 public partial class Minimap : MonoBehaviour
 {
     public static Minimap instance;
-    public float m_exploreRadius = 100f;
     public float m_minZoom = 0.01f;
     public void Awake() { instance = this; }
     public void UpdateMap(Player player, float dt, bool takeInput) { }
@@ -983,7 +582,6 @@ public partial class Floating : MonoBehaviour
 public partial class Tameable : MonoBehaviour
 {
     public float m_tamingTime = 1800f;
-    public void Awake() { }
 }
 
 public partial class Procreation : MonoBehaviour
@@ -992,25 +590,8 @@ public partial class Procreation : MonoBehaviour
     public void Awake() { }
 }
 
-public partial class CraftingStation : MonoBehaviour
-{
-    public string m_name = "";
-}
-
-public static partial class Utils
-{
-    public static string GetPrefabName(GameObject go) { return GetPrefabName(go.name); }
-}
-
-public partial class ZNetScene : MonoBehaviour
-{
-    public void Destroy(GameObject go) { UnityEngine.Object.Destroy(go); }
-}
-
 public partial class MonsterAI : BaseAI
 {
-    public bool m_eventCreature;
-    public void SetEventCreature(bool eventCreature) { m_eventCreature = eventCreature; }
     public bool IsEventCreature() { return m_eventCreature; }
 }
 
@@ -1029,8 +610,6 @@ public partial class CharacterDrop : MonoBehaviour
 
 public partial class Container : MonoBehaviour
 {
-    public Inventory m_inventory = new Inventory("Chest", null, 5, 2);
-    public Inventory GetInventory() { return m_inventory; }
     public bool CheckAccess(long playerID) { return true; }
 }
 

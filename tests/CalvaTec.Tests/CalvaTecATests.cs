@@ -113,7 +113,9 @@ namespace CalvaTec.Tests
             }
             finally { BossLadder.TestFloor = BossLadder.TestLadder = -1; }
 
-            var boss = new GameObject("Bonemass").AddComponent<Character>();
+            var bossGo = new GameObject("Bonemass");
+            bossGo.AddComponent<ZNetView>();
+            var boss = bossGo.AddComponent<Character>();
             boss.m_boss = true;
             try
             {
@@ -220,7 +222,7 @@ namespace CalvaTec.Tests
             var inv = new Inventory("test", null, 4, 2);
             grid.m_inventory = inv;
             PrireTo.Balance.Current.RightClickSplit = true;
-            ZInput.s_held.Add(KeyCode.LeftControl);
+            ZInput.s_keys.Add(KeyCode.LeftControl);
             try
             {
                 ItemDrop.ItemData wood = inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
@@ -232,7 +234,7 @@ namespace CalvaTec.Tests
                 Assert.Equal(3, gui.m_dragAmount);
                 Assert.Same(wood, gui.m_dragItem);
 
-                ZInput.s_held.Clear();
+                ZInput.s_keys.Clear();
                 Assert.False(RightClick(gui, grid, null, new Vector2i(3, 1)));
                 Assert.Equal(1, inv.GetItemAt(3, 1).m_stack);
                 Assert.Equal(4, wood.m_stack);
@@ -245,7 +247,7 @@ namespace CalvaTec.Tests
             finally
             {
                 PrireTo.Balance.Current.RightClickSplit = false;
-                ZInput.s_held.Clear();
+                ZInput.s_keys.Clear();
                 Object.Destroy(gui.m_dragGo);
                 Object.Destroy(guiGo);
             }

@@ -1,0 +1,15 @@
+// Stand-in for the mod loader's config file lookups by definition.
+namespace BepInEx.Configuration
+{
+    public partial class ConfigFile
+    {
+    }
+}
+
+namespace BepInEx
+{
+    public partial class PluginInfo
+    {
+        internal string TypeName;
+    }
+}
