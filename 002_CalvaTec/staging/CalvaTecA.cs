@@ -165,16 +165,12 @@ namespace TalsaVan
     // StarScaling.cs, StarTestUtil.cs
     internal static class StarCore
     {
+        // A '*' at either end is a wildcard; case is ignored.
         internal static bool Match(string pattern, string name)
         {
-            if (string.IsNullOrEmpty(pattern) || string.IsNullOrEmpty(name)) return false;
-            bool lead = pattern.StartsWith("*"), trail = pattern.EndsWith("*");
-            string core = pattern.Trim('*');
-            if (core.Length == 0) return false;
-            if (lead && trail) return name.IndexOf(core, StringComparison.OrdinalIgnoreCase) >= 0;
-            if (lead) return name.EndsWith(core, StringComparison.OrdinalIgnoreCase);
-            if (trail) return name.StartsWith(core, StringComparison.OrdinalIgnoreCase);
-            return string.Equals(name, core, StringComparison.OrdinalIgnoreCase);
+            string core = (pattern ?? "").Trim('*');
+            int at = core.Length == 0 || string.IsNullOrEmpty(name) ? -1 : name.IndexOf(core, StringComparison.OrdinalIgnoreCase);
+            return at >= 0 && (pattern.StartsWith("*") || at == 0) && (pattern.EndsWith("*") || at + core.Length == name.Length);
         }
     }
 

@@ -26,11 +26,6 @@ public partial class Container : MonoBehaviour
     public bool m_checkGuardStone = true;
 }
 
-public partial class ByUsagePieceList
-{
-    public void UpdateAvailableTags() { }
-}
-
 public partial class Fermenter : MonoBehaviour
 {
     public float m_fermentationDuration = 2400f;
@@ -636,4 +631,36 @@ public partial class Settings : MonoBehaviour
 
     // The player presses new keys on a row.
     public void SetKeys(string keyName, string keys) { KeySetting k = m_keys.Find(r => r.m_keyName == keyName); if (k != null) { k.m_keys = keys; } }
+}
+
+public partial class Fireplace : MonoBehaviour
+{
+    public bool CanBeRemoved() { return !IsBurning(); }
+    public void UpdateFireplace() { }
+}
+
+public partial class MessageHud : MonoBehaviour
+{
+    public readonly List<string> m_unlocks = new List<string>();
+    public void QueueUnlockMsg(Sprite icon, string topic, string description) { m_unlocks.Add(topic + ": " + description); }
+}
+
+public partial class ZNetScene : MonoBehaviour
+{
+    // An object for a ZDO from its prefab; null when the prefab is gone.
+    public GameObject CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        return prefab != null ? UnityEngine.Object.Instantiate(prefab) : null;
+    }
+}
+
+public partial class Player : Humanoid
+{
+    // Use what the player looks at: a pickable here.
+    public void Interact(GameObject go, bool hold, bool alt)
+    {
+        Pickable pk = go != null ? go.GetComponentInParent<Pickable>() : null;
+        if (pk != null) { pk.Interact(this, hold, alt); }
+    }
 }

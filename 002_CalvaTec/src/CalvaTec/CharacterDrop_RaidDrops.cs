@@ -62,12 +62,12 @@ namespace CalvaTec
     [HarmonyPatch(typeof(MonsterAI), "SetEventCreature")]
     internal static class MonsterAI_SetEventCreature_RaidMark
     {
-        private static void Postfix(MonsterAI __instance, bool eventCreature)
+        private static void Postfix(MonsterAI __instance, bool __0)
         {
             try
             {
                 ZNetView v = __instance.GetComponent<ZNetView>();
-                if (eventCreature && v != null && v.IsValid() && v.IsOwner()) v.GetZDO().Set(CharacterDrop_RaidDrops.RaidKey, true);
+                if (__0 && v != null && v.IsValid() && v.IsOwner()) v.GetZDO().Set(CharacterDrop_RaidDrops.RaidKey, true);
             }
             catch (Exception e) { PrireTo.Quiet.Once("RaidDrops: raid mark", e); }
         }
