@@ -292,5 +292,30 @@ namespace CalvaTec.Tests
             Assert.Equal(1f, GateGeo.Curve(unders, -1f), 4);
             Assert.Equal(-1f, GateGeo.Curve(unders, 4f), 4);
         }
+
+        // AzuCraftyBoxes counts nothing from a chest whose YAML rule excludes the item's prefab, and
+        // counts other chests as before.
+        [Fact]
+        public void CraftyBoxesHonourTheExclusion()
+        {
+            Assert.True(CraftyBoxExclude.Ready());
+            var yaml = (System.Collections.IDictionary)CraftyBoxExclude.s_yaml.GetValue(null);
+            yaml["FireController"] = new Dictionary<string, List<string>> { { "exclude", new List<string> { "Wood" } } };
+            var lk = new GameObject("FireController").AddComponent<Container>();
+            var chest = new GameObject("piece_chest_wood").AddComponent<Container>();
+            try
+            {
+                lk.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 20);
+                chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
+                Assert.False(CraftyBoxExclude.Allowed(System.Activator.CreateInstance(CraftyBoxExclude.VanillaType, new object[] { lk }), "$item_wood"));
+                Assert.True(CraftyBoxExclude.Allowed(System.Activator.CreateInstance(CraftyBoxExclude.VanillaType, new object[] { lk }), "$item_stone"));
+                Assert.True(CraftyBoxExclude.Allowed(System.Activator.CreateInstance(CraftyBoxExclude.VanillaType, new object[] { chest }), "$item_wood"));
+            }
+            finally
+            {
+                yaml.Remove("FireController");
+                Object.Destroy(lk.gameObject); Object.Destroy(chest.gameObject);
+            }
+        }
     }
 }
