@@ -317,5 +317,28 @@ namespace CalvaTec.Tests
                 Object.Destroy(lk.gameObject); Object.Destroy(chest.gameObject);
             }
         }
+
+        // FineWood's Heavy Gate gets a regular-wood twin: FineWood becomes Wood in the cost, the rest
+        // stays, health 1000 on Wood support; FineWood's own gate is untouched.
+        [Fact]
+        public void HeavyGateWoodFromFineWoodsGate()
+        {
+            // Until QoL starts in the host, its log is made here.
+            if (QualityOfLifePlugin.Log == null) QualityOfLifePlugin.Log = BepInEx.Logging.Logger.CreateLogSource("Quality of Life");
+            HeavyGateWood.Register(ZNetScene.instance);
+            GameObject wood = ZNetScene.instance.GetPrefab("BFP_HeavyGate_wood_dh");
+            Assert.NotNull(wood);
+            var cost = new List<string>();
+            foreach (Piece.Requirement r in wood.GetComponent<Piece>().m_resources) cost.Add(r.m_resItem.name + " " + r.m_amount);
+            Assert.Equal(new[] { "Wood 16", "Bronze 6", "BronzeNails 10" }, cost);
+            Assert.Equal(1000f, wood.GetComponent<WearNTear>().m_health);
+            Assert.Equal(WearNTear.MaterialType.Wood, wood.GetComponent<WearNTear>().m_materialType);
+            Assert.Equal("Heavy Wood Gate", wood.GetComponentInChildren<Door>(true).m_name);
+            GameObject fine = ZNetScene.instance.GetPrefab("BFP_HeavyGate");
+            Assert.Equal("FineWood", fine.GetComponent<Piece>().m_resources[0].m_resItem.name);
+            Assert.Equal(1400f, fine.GetComponent<WearNTear>().m_health);
+            List<GameObject> hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+            Assert.Equal(hammer.IndexOf(fine) + 1, hammer.IndexOf(wood));
+        }
     }
 }
