@@ -69,9 +69,6 @@ namespace CalvaTec
         internal bool Main, Hold;
     }
 
-    // TelveTra/Config.cs
-    internal enum WeaponKeyAct { None, Vanilla, Pick, Tap, Hold }
-
     // CalvaTec/LightkeeperQuickStack.cs
     internal static class LightkeeperQuickStack
     {
@@ -124,24 +121,6 @@ namespace VelreVan
     }
 }
 
-namespace TalriRo
-{
-    // TalriRo/ZNetScene_Awake_PieceBalance.cs: the hook GrandGates follows.
-    internal static class ZNetScene_Awake_PieceBalance
-    {
-        internal static void ApplyTo(ZNetScene scene, PrireTo.Balance b) { }
-    }
-}
-
-namespace PrireTo
-{
-    // The PrireTo issue's field for [qol] right_click_split.
-    internal partial class Balance
-    {
-        internal bool RightClickSplit;
-    }
-}
-
 namespace SelvaVo
 {
     // AutoTest.cs
@@ -151,18 +130,9 @@ namespace SelvaVo
     }
 }
 
-namespace DorveDex
-{
-    // SizeMeads.cs
-    internal static class BlissfulDeath
-    {
-        internal static bool SkipSkillLoss(Player p) { return false; }
-    }
-}
-
 namespace TalsaVan
 {
-    // StarScaling.cs, StarTestUtil.cs
+    // StarScaling.cs
     internal static class StarCore
     {
         // A '*' at either end is a wildcard; case is ignored.
@@ -174,11 +144,4 @@ namespace TalsaVan
         }
     }
 
-    internal static class StarTestUtil
-    {
-        internal static GameObject Spawn(string prefab, Vector3 pos) { return null; }
-        internal static void Freeze(GameObject go) { }
-        internal static void Kill(GameObject go) { }
-        internal static Action Force(string section, string key, string value) { return delegate { }; }
-    }
 }

@@ -28,7 +28,6 @@ public partial class Container : MonoBehaviour
 
 public partial class Fermenter : MonoBehaviour
 {
-    public float m_fermentationDuration = 2400f;
 }
 
 public partial class ZNetView : MonoBehaviour
@@ -86,18 +85,6 @@ public partial class TextsDialog : MonoBehaviour
 
 public partial class SEMan
 {
-    public Character m_character;
-    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
-    {
-        if (statusEffect == null) { return null; }
-        StatusEffect se = statusEffect.Clone();
-        m_statusEffects.Add(se);
-        return se;
-    }
-    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
-    {
-        return AddStatusEffect(ObjectDB.instance.GetStatusEffect(nameHash), resetTime, itemLevel, skillLevel);
-    }
 }
 
 public partial class StatusEffect
@@ -111,21 +98,14 @@ public partial class Skills : MonoBehaviour
     public Player m_player;
     public Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
 
-    public partial class SkillDef { public SkillType m_skill; }
-
     public partial class Skill
     {
-        public SkillDef m_info;
-        public float m_level;
         public float m_accumulator;
-        public Skill(SkillDef info) { m_info = info; }
     }
-
-    public List<Skill> GetSkillList() { return new List<Skill>(m_skillData.Values); }
 
     public Skill GetSkill(SkillType t)
     {
-        if (!m_skillData.TryGetValue(t, out Skill s)) { s = new Skill(new SkillDef { m_skill = t }); m_skillData[t] = s; }
+        if (!m_skillData.TryGetValue(t, out Skill s)) { s = new Skill { m_info = new SkillDef { m_skill = t } }; m_skillData[t] = s; m_skills.Add(s); }
         return s;
     }
 
@@ -146,15 +126,15 @@ public partial class Skills : MonoBehaviour
     public void Load(ZPackage pkg)
     {
         m_skillData.Clear();
+        m_skills.Clear();
         int n = pkg.ReadInt();
         for (int i = 0; i < n; i++) { Skill s = GetSkill((SkillType)pkg.ReadInt()); s.m_level = pkg.ReadSingle(); s.m_accumulator = pkg.ReadSingle(); }
     }
 
-    public void OnDeath() { LowerAllSkills(m_DeathLowerFactor * Game.m_skillReductionRate); }
 
     public void LowerAllSkills(float factor)
     {
-        foreach (Skill s in m_skillData.Values) { s.m_level -= s.m_level * factor; s.m_accumulator = 0f; }
+        foreach (Skill s in m_skills) { s.m_level -= s.m_level * factor; s.m_accumulator = 0f; }
         m_player?.Message(MessageHud.MessageType.Center, "$msg_skills_lowered");
     }
 }
@@ -175,7 +155,6 @@ public partial class HitData
         public void Modify(float m) { m_damage *= m; m_blunt *= m; m_slash *= m; m_pierce *= m; m_chop *= m; m_pickaxe *= m; m_fire *= m; m_frost *= m; m_lightning *= m; m_poison *= m; m_spirit *= m; }
     }
 
-    public void ApplyModifier(float multiplier) { m_damage.Modify(multiplier); }
     public void SetAttacker(Character attacker) { m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None; }
 }
 
@@ -186,7 +165,6 @@ public partial class Character : MonoBehaviour
     private float m_currentHealth = -1f;
 
     public bool IsOwner() { return true; }
-    public Vector3 GetCenterPoint() { return transform.position + Vector3.up; }
 
     public void Damage(HitData hit) { RPC_Damage(0L, hit); }
 
@@ -241,31 +219,14 @@ public partial class Player : Humanoid
     public bool m_isLoading;
     public float m_timeSinceDeath = 999999f;
     public int m_interactMask;
-    public Skills m_skills;
 
-    public Skills GetSkills() { return m_skills; }
     public bool TakeInput() { return true; }
     public bool InDodge() { return false; }
     public bool InAttack() { return false; }
     public bool IsSwimming() { return false; }
     public void Save(ZPackage pkg) { }
 
-    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
-    {
-        foreach (Piece.Requirement r in recipe.m_resources)
-        {
-            if (r.m_resItem != null && m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount * amount) { return false; }
-        }
-        return true;
-    }
 
-    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
-    {
-        foreach (Piece.Requirement r in requirements)
-        {
-            if (r.m_resItem != null) { m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount * multiplier); }
-        }
-    }
 }
 
 public partial class Ship : MonoBehaviour
@@ -290,32 +251,7 @@ public partial class Inventory
 
     public void RemoveAll() { m_inventory.Clear(); Changed(); }
 
-    public void Save(ZPackage pkg)
-    {
-        pkg.Write(m_inventory.Count);
-        foreach (ItemDrop.ItemData i in m_inventory)
-        {
-            pkg.Write(i.m_dropPrefab != null ? i.m_dropPrefab.name : ""); pkg.Write(i.m_stack); pkg.Write(i.m_durability);
-            pkg.Write(i.m_gridPos.x); pkg.Write(i.m_gridPos.y); pkg.Write(i.m_equipped); pkg.Write(i.m_quality);
-        }
-    }
 
-    public void Load(ZPackage pkg)
-    {
-        m_inventory.Clear();
-        int n = pkg.ReadInt();
-        for (int k = 0; k < n; k++)
-        {
-            string name = pkg.ReadString();
-            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
-            ItemDrop.ItemData i = prefab != null ? prefab.GetComponent<ItemDrop>().m_itemData.Clone() : new ItemDrop.ItemData();
-            i.m_dropPrefab = prefab;
-            i.m_stack = pkg.ReadInt(); i.m_durability = pkg.ReadSingle();
-            i.m_gridPos = new Vector2i(pkg.ReadInt(), pkg.ReadInt()); i.m_equipped = pkg.ReadBool(); i.m_quality = pkg.ReadInt();
-            m_inventory.Add(i);
-        }
-        Changed();
-    }
 }
 
 public partial class ItemDrop
@@ -587,7 +523,6 @@ public partial class Procreation : MonoBehaviour
 
 public partial class MonsterAI : BaseAI
 {
-    public bool IsEventCreature() { return m_eventCreature; }
 }
 
 public partial class CharacterDrop : MonoBehaviour

@@ -96,38 +96,6 @@ namespace UnityEngine
     // A pixel store; no GPU.
     public partial class Texture2D : Texture
     {
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height, format, mipChain) { }
         public Color[] GetPixels(int x, int y, int w, int h) { var px = new Color[w * h]; for (int j = 0; j < h; j++) { for (int i = 0; i < w; i++) { px[j * w + i] = GetPixel(x + i, y + j); } } return px; }
-
-        // Copies from the active render texture's source.
-        public void ReadPixels(Rect r, int dx, int dy)
-        {
-            if (RenderTexture.active?.m_source is Texture2D src)
-            {
-                for (int y = 0; y < (int)r.height && y < height; y++)
-                    for (int x = 0; x < (int)r.width && x < width; x++) { SetPixel(x, y, src.GetPixel(x + (int)r.x, y + (int)r.y)); }
-            }
-        }
-    }
-
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-
-    public partial class RenderTexture : Texture
-    {
-        internal Texture m_source;
-        public static RenderTexture active { get; set; }
-        public static RenderTexture GetTemporary(int w, int h, int depth, RenderTextureFormat format, RenderTextureReadWrite rw) { return new RenderTexture { width = w, height = h }; }
-        public static void ReleaseTemporary(RenderTexture rt) { }
-    }
-
-    public static partial class Graphics
-    {
-        public static void Blit(Texture source, RenderTexture dest) { dest.m_source = source; }
-    }
-
-    public partial class Sprite : Object
-    {
-        public float pixelsPerUnit { get; set; } = 100f;
     }
 }

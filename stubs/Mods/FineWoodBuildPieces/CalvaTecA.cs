@@ -41,8 +41,10 @@ namespace FineWoodBuildPieces
         internal static void Build(ZNetScene scene)
         {
             if (Prefabs.Count > 0) { return; }
-            ItemDrop fine = Item("FineWood", "$item_finewood");
-            Item("RoundLog", "$item_roundlog");
+            // The timber is the game's where it already has it.
+            GameObject have = scene.GetPrefab("FineWood");
+            ItemDrop fine = have != null ? have.GetComponent<ItemDrop>() : Item("FineWood", "$item_finewood");
+            if (scene.GetPrefab("RoundLog") == null) { Item("RoundLog", "$item_roundlog"); }
             GameObject gate = Make("BFP_HeavyGate");
             Piece p = gate.AddComponent<Piece>();
             p.m_name = "$bfp_heavygate";

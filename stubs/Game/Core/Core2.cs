@@ -124,10 +124,7 @@ public partial class SEMan
         StatusEffect se = m_statusEffects.Find(s => s.NameHash() == nameHash);
         if (se != null) { if (resetTime) { se.m_time = 0f; } return se; }
         se = ObjectDB.instance == null ? null : ObjectDB.instance.GetStatusEffect(nameHash);
-        if (se == null) { return null; }
-        se = Object.Instantiate(se);
-        m_statusEffects.Add(se);
-        return se;
+        return AddStatusEffect(se, resetTime, itemLevel, skillLevel);
     }
 
     public bool RemoveStatusEffect(int nameHash, bool quiet = false) { return m_statusEffects.RemoveAll(s => s.NameHash() == nameHash) > 0; }
@@ -155,7 +152,13 @@ public partial class RandEventSystem
 public partial class Player
 {
     public GameObject m_placementGhost;
-    public void UpdatePlacementGhost(bool flashGuardStone) { }
+    // The ghost stands where the build ray hits, turned by the rotate notches.
+    public void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        if (m_placementGhost == null) { return; }
+        if (PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap hm, out Collider water, false)) { m_placementGhost.transform.position = point; }
+        m_placementGhost.transform.rotation = Quaternion.Euler(0f, m_placeRotationDegrees * m_placeRotation, 0f);
+    }
 }
 
 public partial class PieceTable
@@ -163,7 +166,7 @@ public partial class PieceTable
     public List<GameObject> m_pieces = new List<GameObject>();
     public List<List<Piece>> m_availablePiecesByCategory = new List<List<Piece>>();
 
-    // The pieces the player may build now (here every piece of the table), also by category.
+    // The pieces the player may build now (enabled, and known unless placement is free), also by category.
     public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnknown, bool noPlacementCost)
     {
         m_availablePieces.Clear();
@@ -171,7 +174,7 @@ public partial class PieceTable
         foreach (GameObject go in m_pieces)
         {
             Piece p = go == null ? null : go.GetComponent<Piece>();
-            if (p == null) { continue; }
+            if (p == null || !p.m_enabled || (!noPlacementCost && !knownRecipies.Contains(p.m_name))) { continue; }
             m_availablePieces.Add(p);
             int c = (int)p.m_category;
             while (m_availablePiecesByCategory.Count <= c) { m_availablePiecesByCategory.Add(new List<Piece>()); }

@@ -24,7 +24,9 @@ public partial class ZNet : MonoBehaviour
     public void Update() { m_netTime += Time.deltaTime; }
     public double GetTimeSeconds() { return m_netTime; }
     public void SetNetTime(double time) { m_netTime = time; }
-    public bool IsServer() { return true; }
+    public bool IsServer() { return m_isServer; }
+    public bool m_dedicated;
+    public bool IsDedicated() { return m_dedicated; }
 }
 
 public partial class ZRoutedRpc
@@ -106,6 +108,7 @@ public partial class Game : MonoBehaviour
     {
         var go = new GameObject("Player");
         go.transform.position = spawnPoint;
+        go.AddComponent<ZNetView>();
         Player p = go.AddComponent<Player>();
         Player.m_localPlayer = p;
         p.OnSpawned();
