@@ -221,6 +221,7 @@ namespace CalvaTec.Tests
             InventoryGrid grid = guiGo.AddComponent<InventoryGrid>();
             var inv = new Inventory("test", null, 4, 2);
             grid.m_inventory = inv;
+            bool was = PrireTo.Balance.Current.RightClickSplit;
             PrireTo.Balance.Current.RightClickSplit = true;
             ZInput.s_keys.Add(KeyCode.LeftControl);
             try
@@ -246,7 +247,7 @@ namespace CalvaTec.Tests
             }
             finally
             {
-                PrireTo.Balance.Current.RightClickSplit = false;
+                PrireTo.Balance.Current.RightClickSplit = was;
                 ZInput.s_keys.Clear();
                 Object.Destroy(gui.m_dragGo);
                 Object.Destroy(guiGo);
@@ -339,6 +340,27 @@ namespace CalvaTec.Tests
             Assert.Equal(1400f, fine.GetComponent<WearNTear>().m_health);
             List<GameObject> hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
             Assert.Equal(hammer.IndexOf(fine) + 1, hammer.IndexOf(wood));
+        }
+
+        // The grand gates are the heavy gates at 1.5 times the size, costing 2.25 times as much
+        // (rounded up): Bronze 6 -> 14.
+        [Fact]
+        public void GrandGatesScaleTheHeavyGates()
+        {
+            if (QualityOfLifePlugin.Log == null) QualityOfLifePlugin.Log = BepInEx.Logging.Logger.CreateLogSource("Quality of Life");
+            HeavyGateWood.Register(ZNetScene.instance);
+            GrandGates.Register(ZNetScene.instance);
+            foreach (string name in new[] { GrandGates.FineName, GrandGates.WoodName })
+            {
+                GameObject grand = ZNetScene.instance.GetPrefab(name);
+                Assert.NotNull(grand);
+                Assert.Equal(Vector3.one * 1.5f, grand.transform.localScale);
+                var cost = new Dictionary<string, int>();
+                foreach (Piece.Requirement r in grand.GetComponent<Piece>().m_resources) cost[r.m_resItem.name] = r.m_amount;
+                Assert.Equal(14, cost["Bronze"]);
+                Assert.Equal(23, cost["BronzeNails"]);
+                Assert.Equal(36, cost[name == GrandGates.FineName ? "FineWood" : "Wood"]);
+            }
         }
     }
 }
