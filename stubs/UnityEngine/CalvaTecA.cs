@@ -12,14 +12,8 @@ namespace UnityEngine
         public static Color operator +(Color x, Color y) { return new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a); }
     }
 
-    // Column-major 4x4 matrix, as the engine keeps it.
     public partial struct Matrix4x4
     {
-        private float[] m_m;
-        private float[] M { get { return m_m ?? (m_m = new float[16]); } }
-        public float this[int row, int col] { get { return M[row + col * 4]; } set { M[row + col * 4] = value; } }
-        public float this[int i] { get { return M[i]; } set { M[i] = value; } }
-
         public override string ToString() { return ToString("F5"); }
         public string ToString(string f) { var sb = new System.Text.StringBuilder(); for (int r = 0; r < 4; r++) { for (int c = 0; c < 4; c++) { sb.Append(this[r, c].ToString(f)).Append(c < 3 ? "\t" : "\n"); } } return sb.ToString(); }
         public Vector4 GetColumn(int c) { return new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]); }
@@ -37,13 +31,6 @@ namespace UnityEngine
                 }
             return m;
         }
-
-        // Affine inverse (the engine's transforms have a last row of 0 0 0 1).
-    }
-
-    public partial class Collider : Component
-    {
-        // World bounds, for the queries below.
     }
 
     public partial struct LayerMask

@@ -362,5 +362,30 @@ namespace CalvaTec.Tests
                 Assert.Equal(36, cost[name == GrandGates.FineName ? "FineWood" : "Wood"]);
             }
         }
+
+        // From Balrond's 3 m fence and 2 m gate: a 2 m fence (Wood 1, health 200) after the 1 m one,
+        // and a 3 m gate (Wood 6 and 3 nails, health 600) that the door tab keeps out of use.
+        [Fact]
+        public void FenceSizesByTheMetre()
+        {
+            if (QualityOfLifePlugin.Log == null) QualityOfLifePlugin.Log = BepInEx.Logging.Logger.CreateLogSource("Quality of Life");
+            FenceSizes.Register(ZNetScene.instance);
+            GameObject fence = ZNetScene.instance.GetPrefab("wood_plot_2m_dh"), gate = ZNetScene.instance.GetPrefab("wood_plot_gate_3m_dh");
+            Assert.Equal(new[] { "Wood 1" }, Cost(fence));
+            Assert.Equal(200f, fence.GetComponent<WearNTear>().m_health);
+            Assert.Equal(new[] { "Wood 6", "BronzeNails 3" }, Cost(gate));
+            Assert.Equal(600f, gate.GetComponent<WearNTear>().m_health);
+            Assert.Equal("Plot Fence Gate 3m", gate.GetComponentInChildren<Door>(true).m_name);
+            Assert.Equal(2f, FenceSizes.SnapSpan(fence, out float mid, out int snaps), 3);
+            List<GameObject> hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+            Assert.Equal(hammer.IndexOf(ZNetScene.instance.GetPrefab("wood_plot_1m_bal")) + 1, hammer.IndexOf(fence));
+        }
+
+        private static List<string> Cost(GameObject piece)
+        {
+            var cost = new List<string>();
+            foreach (Piece.Requirement r in piece.GetComponent<Piece>().m_resources) cost.Add(r.m_resItem.name + " " + r.m_amount);
+            return cost;
+        }
     }
 }

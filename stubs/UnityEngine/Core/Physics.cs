@@ -304,26 +304,52 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix { get { return localToWorldMatrix.inverse; } }
     }
 
+    // A 4x4 matrix kept column-major, as the engine keeps it: TRS and products of them.
     public partial struct Matrix4x4
     {
-        internal Vector3 m_pos;
-        internal Quaternion m_rot;
-        internal Vector3 m_scale;
+        private float[] m_m;
+        private float[] M { get { return m_m ?? (m_m = new float[16]); } }
+        public float this[int row, int col] { get { return M[row + col * 4]; } set { M[row + col * 4] = value; } }
+        public float this[int i] { get { return M[i]; } set { M[i] = value; } }
 
-        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) { return new Matrix4x4 { m_pos = pos, m_rot = q, m_scale = s }; }
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            var m = new Matrix4x4();
+            Vector3 cx = q * new Vector3(s.x, 0f, 0f), cy = q * new Vector3(0f, s.y, 0f), cz = q * new Vector3(0f, 0f, s.z);
+            m[0, 0] = cx.x; m[1, 0] = cx.y; m[2, 0] = cx.z;
+            m[0, 1] = cy.x; m[1, 1] = cy.y; m[2, 1] = cy.z;
+            m[0, 2] = cz.x; m[1, 2] = cz.y; m[2, 2] = cz.z;
+            m[0, 3] = pos.x; m[1, 3] = pos.y; m[2, 3] = pos.z; m[3, 3] = 1f;
+            return m;
+        }
+
         public static Matrix4x4 identity { get { return TRS(Vector3.zero, Quaternion.identity, Vector3.one); } }
-        public Vector3 MultiplyPoint3x4(Vector3 p) { return m_pos + m_rot * Vector3.Scale(m_scale, p); }
+        public Vector3 MultiplyPoint3x4(Vector3 p) { return MultiplyVector(p) + new Vector3(this[0, 3], this[1, 3], this[2, 3]); }
         public Vector3 MultiplyPoint(Vector3 p) { return MultiplyPoint3x4(p); }
-        public Vector3 MultiplyVector(Vector3 v) { return m_rot * Vector3.Scale(m_scale, v); }
 
+        public Vector3 MultiplyVector(Vector3 v)
+        {
+            return new Vector3(this[0, 0] * v.x + this[0, 1] * v.y + this[0, 2] * v.z,
+                               this[1, 0] * v.x + this[1, 1] * v.y + this[1, 2] * v.z,
+                               this[2, 0] * v.x + this[2, 1] * v.y + this[2, 2] * v.z);
+        }
+
+        // Inverse of an affine matrix (last row 0 0 0 1).
         public Matrix4x4 inverse
         {
             get
             {
-                var inv = new Vector3(1f / m_scale.x, 1f / m_scale.y, 1f / m_scale.z);
-                Quaternion r = Quaternion.Inverse(m_rot);
-                // Inverse of T*R*S is S^-1*R^-1*T^-1; kept exact for uniform scale.
-                return TRS(Vector3.Scale(inv, r * -m_pos), r, inv);
+                float a = this[0, 0], b = this[0, 1], c = this[0, 2], d = this[1, 0], e = this[1, 1], f = this[1, 2], g = this[2, 0], h = this[2, 1], i = this[2, 2];
+                float det = a * (e * i - f * h) - b * (d * i - f * g) + c * (d * h - e * g);
+                var m = identity;
+                if (Mathf.Abs(det) < 1e-12f) { return m; }
+                float k = 1f / det;
+                m[0, 0] = (e * i - f * h) * k; m[0, 1] = (c * h - b * i) * k; m[0, 2] = (b * f - c * e) * k;
+                m[1, 0] = (f * g - d * i) * k; m[1, 1] = (a * i - c * g) * k; m[1, 2] = (c * d - a * f) * k;
+                m[2, 0] = (d * h - e * g) * k; m[2, 1] = (b * g - a * h) * k; m[2, 2] = (a * e - b * d) * k;
+                Vector3 t = m.MultiplyVector(new Vector3(this[0, 3], this[1, 3], this[2, 3]));
+                m[0, 3] = -t.x; m[1, 3] = -t.y; m[2, 3] = -t.z;
+                return m;
             }
         }
     }
