@@ -387,5 +387,51 @@ namespace CalvaTec.Tests
             foreach (Piece.Requirement r in piece.GetComponent<Piece>().m_resources) cost.Add(r.m_resItem.name + " " + r.m_amount);
             return cost;
         }
+
+        // The explore radius grows with height (base 165.3 at sea, 413.3 at 400 m: 289.3 at 215 m)
+        // and shrinks at night (x0.7); the minimap zooms in twice as close.
+        [Fact]
+        public void MapRevealByHeightAndNightAndZoomCloser()
+        {
+            Minimap mm = new GameObject("Minimap").AddComponent<Minimap>();
+            MapReveal.TestOn = true;
+            MapReveal.TestY = 215f;
+            try
+            {
+                MapReveal.Apply(mm, Player.m_localPlayer);
+                Assert.Equal(289.3f, mm.m_exploreRadius, 1);
+                MapReveal.TestNight = true;
+                MapReveal.Apply(mm, Player.m_localPlayer);
+                Assert.Equal(202.5f, mm.m_exploreRadius, 1);
+                float min = mm.m_minZoom;
+                Minimap_UpdateMap_ZoomCloser.Original = -1f;
+                Minimap_UpdateMap_ZoomCloser.Apply(mm);
+                Minimap_UpdateMap_ZoomCloser.Apply(mm);
+                Assert.Equal(min / 2f, mm.m_minZoom, 5);
+            }
+            finally
+            {
+                MapReveal.TestOn = MapReveal.TestNight = false;
+                Object.Destroy(mm.gameObject);
+            }
+        }
+
+        // A modded gate whose Door sits on a child gets the Doors tab tag; switched off, the tag goes
+        // again, but only where it was added.
+        [Fact]
+        public void DoorCategoryTagsDoorPieces()
+        {
+            PieceTable hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+            Piece gate = ZNetScene.instance.GetPrefab("BFP_HeavyGate").GetComponent<Piece>();
+            Piece wall = ZNetScene.instance.GetPrefab("woodwall").GetComponent<Piece>();
+            try
+            {
+                Assert.True(DoorCategory.ApplyTable(hammer, true) > 0);
+                Assert.Equal(Piece.UsageTagFlags.Door, gate.m_usage & Piece.UsageTagFlags.Door);
+                Assert.Equal((Piece.UsageTagFlags)0, wall.m_usage & Piece.UsageTagFlags.Door);
+            }
+            finally { DoorCategory.ApplyTable(hammer, false); }
+            Assert.Equal((Piece.UsageTagFlags)0, gate.m_usage & Piece.UsageTagFlags.Door);
+        }
     }
 }

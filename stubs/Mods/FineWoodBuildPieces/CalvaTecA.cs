@@ -49,7 +49,6 @@ namespace FineWoodBuildPieces
             Piece p = gate.AddComponent<Piece>();
             p.m_name = "$bfp_heavygate";
             p.m_category = Piece.PieceCategory.BuildingWorkbench;
-            p.m_usage = Piece.UsageTagFlags.Door;
             p.m_resources = new[]
             {
                 new Piece.Requirement { m_resItem = fine, m_amount = 16 },
