@@ -418,6 +418,131 @@ namespace CalvaTec.Tests
             }
         }
 
+        // Through a wood portal a following wolf comes along and is placed beside the player on arrival; the lox
+        // (stone_only) stays, and the player is told it is too big.
+        [Fact]
+        public void PetFollowsThroughAPortalAndTheLoxStays()
+        {
+            Player p = Player.m_localPlayer;
+            float land = ZoneSystem.instance.GetGroundHeight(new Vector3(-700f, 0f, 0f));
+            Vector3 home = p.transform.position, a = new Vector3(-700f, land, 0f), b = new Vector3(-700f, land, 220f);
+            var ground = new GameObject("ground") { layer = LayerMask.NameToLayer("terrain") };
+            ground.transform.position = new Vector3(-700f, land - 0.5f, 110f);
+            ground.AddComponent<BoxCollider>().size = new Vector3(60f, 1f, 300f);
+            GameObject portalA = new GameObject("portal_wood"), portalB = new GameObject("portal_wood");
+            portalA.transform.position = a;
+            portalB.transform.position = b;
+            portalA.AddComponent<ZNetView>();
+            portalB.AddComponent<ZNetView>();
+            TeleportWorld tw = portalA.AddComponent<TeleportWorld>();
+            portalA.GetComponent<ZNetView>().GetZDO().SetConnection(ZDOExtraData.ConnectionType.Portal, portalB.GetComponent<ZNetView>().GetZDO().m_uid);
+            GameObject wolf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), a + Vector3.right * 5f, Quaternion.identity);
+            GameObject lox = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Lox"), a + Vector3.left * 5f, Quaternion.identity);
+            foreach (GameObject pet in new[] { wolf, lox })
+            {
+                pet.GetComponent<Character>().SetTamed(true);
+                pet.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_follow, p.GetPlayerName());
+            }
+            PetPortals.TestEnabled = 1;
+            try
+            {
+                p.transform.position = a;
+                int handled = PetPortals.Handled;
+                PetPortals.Register();
+                tw.Teleport(p);
+                Assert.True(p.IsTeleporting());
+                PetPortals.Begin(p, tw);
+                Assert.Contains("too big for this portal", PetPortals.LastMessage);
+                for (int i = 0; i < 200 && PetPortals.HasJob; i++) { StubEngine.Frame(0.05f); PetPortals.Tick(p); }
+                Assert.False(PetPortals.HasJob);
+                Assert.True(Vector3.Distance(p.transform.position, b) < 3f);
+                Assert.InRange(Vector3.Distance(wolf.GetComponent<ZNetView>().GetZDO().GetPosition(), p.transform.position), 1f, 6f);
+                Assert.InRange(Vector3.Distance(wolf.transform.position, p.transform.position), 1f, 6f);
+                Assert.InRange(Vector3.Distance(lox.transform.position, a), 4f, 6f);
+                Assert.Equal(1, PetPortals.Handled - handled);
+            }
+            finally
+            {
+                PetPortals.TestEnabled = -1;
+                p.transform.position = home;
+                foreach (GameObject go in new[] { ground, portalA, portalB, wolf, lox }) { UnityEngine.Object.Destroy(go); }
+            }
+        }
+
+        // Not So Blissful Death: every affliction at once, fed damage and kept on, for its seconds; then they go,
+        // the drinker dies, and that death loses no skill.
+        [Fact]
+        public void BlissfulDeathAfflictsThenKillsWithoutSkillLoss()
+        {
+            Player p = Player.m_localPlayer;
+            DorveDex.SizeMeads.Apply(ObjectDB.instance);
+            List<string> neg = BlissfulDeath.Negatives().Select(s => s.name).ToList();
+            Assert.Subset(new HashSet<string>(neg), new HashSet<string> { "Burning", "Poison", "Frost", "Smoked", "Encumbered" });
+            Assert.DoesNotContain("Rested", neg);
+            Assert.DoesNotContain("Wet", neg);
+            BlissfulDeath.TestSeconds = 2f;
+            try
+            {
+                Assert.True(Drink(p, DorveDex.SizeMeads.ByKind(3).DrinkName));
+                for (int i = 0; i < 10; i++) { StubEngine.Frame(0.05f); BlissfulDeath.Tick(p); }
+                Assert.True(BlissfulDeath.Active);
+                Assert.All(neg, n => Assert.True(p.GetSEMan().HaveStatusEffect(n.GetStableHashCode()), n));
+                p.GetSEMan().RemoveStatusEffect("Poison".GetStableHashCode(), true);
+                for (int i = 0; i < 12; i++) { StubEngine.Frame(0.05f); BlissfulDeath.Tick(p); }
+                Assert.True(p.GetSEMan().HaveStatusEffect("Poison".GetStableHashCode()));
+                Assert.Equal(BlissfulDeath.Dot, ((SE_Burning)p.GetSEMan().GetStatusEffect("Burning".GetStableHashCode())).m_fireDamage);
+
+                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); BlissfulDeath.Tick(p); }
+                Assert.False(BlissfulDeath.Active);
+                Assert.DoesNotContain(p.GetSEMan().GetStatusEffects(), s => neg.Contains(s.name));
+                Assert.True(p.IsDead());
+                Assert.True(BlissfulDeath.SkipSkillLoss(p));
+            }
+            finally
+            {
+                BlissfulDeath.TestSeconds = -1f;
+                p.m_health = p.GetMaxHealth();
+            }
+        }
+
+        // A vanilla boat's hold shrinks back to its captured grid: the load first grows the grid so nothing stored
+        // outside it is lost, then the stacks outside go on deck and the grid shrinks.
+        [Fact]
+        public void VanillaBoatHoldShrinksAndDropsTheOverflowOnDeck()
+        {
+            GarnoTia.VanillaRecipes.CaptureScene(ZNetScene.instance);
+            GameObject karve = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(-300f, 0f, -300f), Quaternion.identity);
+            Container hold = karve.GetComponent<Container>();
+            hold.m_width = 3;
+            var grown = new Inventory("grown", null, 3, 2);
+            grown.AddItem("Wood", 7, 1, 0, 0L, "", new Vector2i(0, 0), false, false, false);
+            grown.AddItem("Stone", 5, 1, 0, 0L, "", new Vector2i(2, 1), false, false, false);
+            var pkg = new ZPackage();
+            grown.Save(pkg);
+            karve.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_items, pkg.GetArray());
+            var load = typeof(Container).GetMethod("Load", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            try
+            {
+                GarnoTia.VanillaShips.CargoState cs = GarnoTia.VanillaShips.BeforeLoad(hold);
+                Assert.NotNull(cs);
+                load.Invoke(hold, null);
+                GarnoTia.VanillaShips.AfterLoad(cs);
+                Inventory inv = hold.GetInventory();
+                Assert.True(inv.GetWidth() == 2 && inv.GetHeight() == 2 && hold.m_width == 2);
+                Assert.Equal(7, inv.CountItems("$item_wood"));
+                Assert.Equal(0, inv.CountItems("$item_stone"));
+                ItemDrop deck = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Single(d => d.m_itemData.m_shared.m_name == "$item_stone");
+                Assert.Equal(5, deck.m_itemData.m_stack);
+                Assert.True(Vector3.Distance(deck.transform.position, karve.transform.position) < 3f);
+                UnityEngine.Object.Destroy(deck.gameObject);
+            }
+            finally
+            {
+                GarnoTia.VanillaShips.Forget(karve.GetComponent<Ship>());
+                UnityEngine.Object.Destroy(karve);
+            }
+        }
+
         // Creatures climb: every agent's step height is doubled (capped below its height), fish agents keep theirs.
         [Fact]
         public void ClimbingDoublesNavmeshStepsExceptFish()
