@@ -433,5 +433,48 @@ namespace CalvaTec.Tests
             finally { DoorCategory.ApplyTable(hammer, false); }
             Assert.Equal((Piece.UsageTagFlags)0, gate.m_usage & Piece.UsageTagFlags.Door);
         }
+
+        // The game's 2 m beams as they stand: a look, a box collider and a snap point at each end.
+        private static GameObject VanillaBeam(string name, float rise)
+        {
+            var go = new GameObject(name);
+            go.AddComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 2 } };
+            go.AddComponent<WearNTear>().m_health = 200f;
+            new GameObject("model").transform.SetParent(go.transform, false);
+            var col = new GameObject("collider");
+            col.transform.SetParent(go.transform, false);
+            col.transform.localRotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(rise, 1f) * Mathf.Rad2Deg);
+            col.AddComponent<BoxCollider>().size = new Vector3(2f * Mathf.Sqrt(1f + rise * rise), 0.2f, 0.2f);
+            foreach (float x in new[] { -1f, 1f })
+            {
+                var snap = new GameObject("_snappoint") { tag = "snappoint" };
+                snap.transform.SetParent(go.transform, false);
+                snap.transform.localPosition = new Vector3(x, x * rise, 0f);
+            }
+            go.SetActive(false);
+            ZNetScene.instance.m_prefabs.Add(go);
+            ZNetScene.instance.m_namedPrefabs[name.GetStableHashCode()] = go;
+            ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Add(go);
+            return go;
+        }
+
+        // From the game's 45 degree beam: a 67 degree beam of run 1 and rise 2 (length sqrt 5), its
+        // ends at (-0.5, 0) and (0.5, 2), costing and lasting by the metre of the 26 degree beam,
+        // right after the 1 m 45 degree beam on the Hammer.
+        [Fact]
+        public void Beam67FromTheGamesBeams()
+        {
+            if (QualityOfLifePlugin.Log == null) QualityOfLifePlugin.Log = BepInEx.Logging.Logger.CreateLogSource("Quality of Life");
+            if (ZNetScene.instance.GetPrefab("wood_beam_45") == null) { VanillaBeam("wood_beam_45", 1f); VanillaBeam("wood_beam_26", 0.5f); }
+            Beam67.Register(ZNetScene.instance);
+            GameObject beam = ZNetScene.instance.GetPrefab(Beam67.Name);
+            Assert.True(Beam67.Ends(beam, out Vector3 bottom, out Vector3 top));
+            Assert.True((bottom - new Vector3(-0.5f, 0f, 0f)).magnitude < 1e-3f && (top - new Vector3(0.5f, 2f, 0f)).magnitude < 1e-3f, bottom + " " + top);
+            Assert.Equal(Mathf.Sqrt(5f), Beam67.Length, 4);
+            Assert.Equal(new[] { "Wood 2" }, Cost(beam));
+            Assert.Equal(200f, beam.GetComponent<WearNTear>().m_health);
+            List<GameObject> hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+            Assert.Equal(hammer.IndexOf(ZNetScene.instance.GetPrefab(Beam67.Name45)) + 1, hammer.IndexOf(beam));
+        }
     }
 }
