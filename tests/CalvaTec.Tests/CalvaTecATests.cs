@@ -476,5 +476,68 @@ namespace CalvaTec.Tests
             List<GameObject> hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
             Assert.Equal(hammer.IndexOf(ZNetScene.instance.GetPrefab(Beam67.Name45)) + 1, hammer.IndexOf(beam));
         }
+
+        // no_skill_drain_minutes 12: SoftDeath lasts 720 s and so does the death cooldown; 0 gives
+        // the game's own values back.
+        [Fact]
+        public void NoSkillDrainMinutes()
+        {
+            if (QualityOfLifePlugin.Log == null) QualityOfLifePlugin.Log = BepInEx.Logging.Logger.CreateLogSource("Quality of Life");
+            PrireTo.Balance b = PrireTo.Balance.Current;
+            float was = b.NoSkillDrainMinutes;
+            StatusEffect se = ObjectDB.instance.GetStatusEffect("SoftDeath".GetStableHashCode());
+            Player p = Player.m_localPlayer;
+            b.NoSkillDrainMinutes = 0f;
+            NoSkillDrain.ApplyAll();
+            float ttl = se.m_ttl, cooldown = p.m_hardDeathCooldown;
+            try
+            {
+                b.NoSkillDrainMinutes = 12f;
+                NoSkillDrain.ApplyAll();
+                Assert.Equal(720f, se.m_ttl);
+                Assert.Equal(720f, p.m_hardDeathCooldown);
+                b.NoSkillDrainMinutes = 0f;
+                NoSkillDrain.ApplyAll();
+                Assert.Equal(ttl, se.m_ttl);
+                Assert.Equal(cooldown, p.m_hardDeathCooldown);
+            }
+            finally
+            {
+                b.NoSkillDrainMinutes = was;
+                NoSkillDrain.ApplyAll();
+            }
+        }
+
+        // A fire's self-wearing hit on a player spares the fire; on a boar only when characters are
+        // spared too; never with vanilla.
+        [Fact]
+        public void FireWearSparesPlayers()
+        {
+            var fire = new GameObject("fire_pit");
+            fire.AddComponent<Fireplace>();
+            var aoeGo = new GameObject("aoe");
+            aoeGo.transform.SetParent(fire.transform, false);
+            Aoe aoe = aoeGo.AddComponent<Aoe>();
+            aoe.m_damageSelf = 1f;
+            var boar = new GameObject("Boar");
+            boar.AddComponent<Character>();
+            Collider boarCol = boar.AddComponent<CapsuleCollider>();
+            Collider me = Player.m_localPlayer.gameObject.AddComponent<CapsuleCollider>();
+            try
+            {
+                Assert.True(FireWear.ShouldSpare(aoe, me, out Character hit) && hit == Player.m_localPlayer);
+                Assert.False(FireWear.ShouldSpare(aoe, boarCol, out hit));
+                FireWear.ForceSpare = "characters";
+                Assert.True(FireWear.ShouldSpare(aoe, boarCol, out hit));
+                FireWear.ForceSpare = "vanilla";
+                Assert.False(FireWear.ShouldSpare(aoe, me, out hit));
+            }
+            finally
+            {
+                FireWear.ForceSpare = null;
+                Object.Destroy(me);
+                Object.Destroy(fire); Object.Destroy(boar);
+            }
+        }
     }
 }
