@@ -539,5 +539,33 @@ namespace CalvaTec.Tests
                 Object.Destroy(fire); Object.Destroy(boar);
             }
         }
+
+        private static Pickable Mushroom(Vector3 at)
+        {
+            var go = new GameObject("Pickable_Mushroom");
+            go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            go.AddComponent<SphereCollider>().radius = 0.05f;
+            Pickable pk = go.AddComponent<Pickable>();
+            pk.m_itemPrefab = ObjectDB.instance.GetItemPrefab("Raspberry");
+            return pk;
+        }
+
+        // A hand pick also picks the same kind within harvest_radius_m (1.125): one 1.08 m away is
+        // picked, one 1.2 m away is not.
+        [Fact]
+        public void HarvestRadiusPicksTheNearOnes()
+        {
+            Vector3 o = new Vector3(500f, 0f, 500f);
+            Pickable trigger = Mushroom(o), near = Mushroom(o + new Vector3(1.08f, 0f, 0f)), far = Mushroom(o + new Vector3(0f, 0f, 1.2f));
+            try
+            {
+                Assert.Equal(1.125f, PrireTo.Balance.Current.HarvestRadiusMeters);
+                Harvest.Sweep(trigger, Player.m_localPlayer, false);
+                Assert.True(near.GetPicked());
+                Assert.False(far.GetPicked());
+            }
+            finally { foreach (Pickable pk in new[] { trigger, near, far }) Object.Destroy(pk.gameObject); }
+        }
     }
 }
