@@ -567,5 +567,37 @@ namespace CalvaTec.Tests
             }
             finally { foreach (Pickable pk in new[] { trigger, near, far }) Object.Destroy(pk.gameObject); }
         }
+
+        // A built chest takes a name through its "SetName" call (at most 32 characters) and shows it
+        // in place of its label; inside someone else's ward the name is refused.
+        [Fact]
+        public void ChestNamesRenameAndHover()
+        {
+            var go = new GameObject("piece_chest_wood");
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Piece>();
+            Container chest = go.AddComponent<Container>();
+            chest.m_name = "$piece_chestwood";
+            PrivateArea ward = null;
+            try
+            {
+                Call(typeof(ChestNames), "Register", chest);
+                go.GetComponent<ZNetView>().InvokeRPC("SetName", "Ore");
+                object[] hover = { chest, "$piece_chestwood\n[E] Open" };
+                typeof(ChestNames).GetMethod("Hover", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, hover);
+                Assert.StartsWith("Ore\n[E] Open", (string)hover[1]);
+                go.GetComponent<ZNetView>().InvokeRPC("SetName", new string('x', 40));
+                Assert.Equal(32, go.GetComponent<ZNetView>().GetZDO().GetString(ChestNames.Key, "").Length);
+
+                ward = new GameObject("guard_stone").AddComponent<PrivateArea>();
+                go.GetComponent<ZNetView>().InvokeRPC("SetName", "Mine");
+                Assert.Equal(new string('x', 32), go.GetComponent<ZNetView>().GetZDO().GetString(ChestNames.Key, ""));
+            }
+            finally
+            {
+                if (ward != null) Object.DestroyImmediate(ward.gameObject);
+                Object.Destroy(go);
+            }
+        }
     }
 }

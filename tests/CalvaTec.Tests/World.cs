@@ -15,6 +15,8 @@ namespace CalvaTec.Tests
         {
             // The plugin assembly is loaded here first, so the loader starts this copy and the tests see its state.
             GC.KeepAlive(typeof(PrireTo.Kill).Assembly);
+            // A root left by an earlier run under the same process id would keep its old plugins.
+            if (Directory.Exists(Root)) { Directory.Delete(Root, true); }
             Host.Program.Start(Root);
         }
     }
