@@ -599,5 +599,33 @@ namespace CalvaTec.Tests
                 Object.Destroy(go);
             }
         }
+
+        // ward_locks_doors = false: inside someone else's ward a door still opens, the ward check
+        // lifted for the call only.
+        [Fact]
+        public void WardsDoNotLockDoors()
+        {
+            var go = new GameObject("wood_door");
+            go.AddComponent<ZNetView>();
+            Door door = go.AddComponent<Door>();
+            PrivateArea ward = new GameObject("guard_stone").AddComponent<PrivateArea>();
+            try
+            {
+                object[] args = { door, false };
+                typeof(Door_Interact_NoWard).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
+                Assert.False(door.m_checkGuardStone);
+                door.Interact(Player.m_localPlayer, false, false);
+                typeof(Door_Interact_NoWard).GetMethod("Finalizer", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { door, args[1] });
+                Assert.True(door.m_checkGuardStone);
+                Assert.Equal(1, go.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state, 0));
+                door.Interact(Player.m_localPlayer, false, false);
+                Assert.Equal(1, go.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state, 0));
+            }
+            finally
+            {
+                Object.DestroyImmediate(ward.gameObject);
+                Object.Destroy(go);
+            }
+        }
     }
 }
