@@ -88,7 +88,6 @@ namespace CalvaTec.Tests
             Assert.Equal("1", KeyBindings.Display(new BepInEx.Configuration.KeyboardShortcut(KeyCode.Alpha1)));
             Assert.Equal("", KeyBindings.Display(BepInEx.Configuration.KeyboardShortcut.Empty));
             Assert.Equal("P", KeyBindings.Current("qss.quickstack", "P"));
-            Assert.Contains("<b>tap R</b>", ControlsPage.Build(false));
         }
 
         // Bosses take less and hit harder by their ladder step, never below the flat floor while it
@@ -626,6 +625,50 @@ namespace CalvaTec.Tests
                 Object.DestroyImmediate(ward.gameObject);
                 Object.Destroy(go);
             }
+        }
+
+        // The compendium gets "ZalneNex: Controls" as its third topic, once however often the list
+        // is rebuilt.
+        [Fact]
+        public void ControlsPageIsTheThirdTopicOnce()
+        {
+            TextsDialog dialog = new GameObject("TextsDialog").AddComponent<TextsDialog>();
+            try
+            {
+                for (int i = 0; i < 4; i++) dialog.m_texts.Add(new TextsDialog.TextInfo("topic " + i, ""));
+                MethodInfo post = typeof(TextsDialog_UpdateTextsList_Controls).GetMethod("Postfix", BindingFlags.Static | BindingFlags.NonPublic);
+                post.Invoke(null, new object[] { dialog });
+                post.Invoke(null, new object[] { dialog });
+                Assert.Equal(5, dialog.m_texts.Count);
+                Assert.Equal(ControlsPage.Topic, dialog.m_texts[2].m_topic);
+                Assert.Contains("<b>tap R</b>", dialog.m_texts[2].m_text);
+            }
+            finally { Object.Destroy(dialog.gameObject); }
+        }
+
+        // taming_time and breeding_limit replace the prefab's values; 0 keeps them.
+        [Fact]
+        public void TamingTimeAndBreedingLimit()
+        {
+            PrireTo.Balance b = PrireTo.Balance.Current;
+            float taming = b.TamingTime;
+            int limit = b.BreedingLimit;
+            try
+            {
+                b.TamingTime = 1200f; b.BreedingLimit = 8;
+                object[] t = { 1800f }, c = { 4 };
+                typeof(Tameable_Awake).GetMethod("Postfix", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, t);
+                typeof(Procreation_Awake).GetMethod("Postfix", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, c);
+                Assert.Equal(1200f, t[0]);
+                Assert.Equal(8, c[0]);
+                b.TamingTime = 0f; b.BreedingLimit = 0;
+                t[0] = 1800f; c[0] = 4;
+                typeof(Tameable_Awake).GetMethod("Postfix", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, t);
+                typeof(Procreation_Awake).GetMethod("Postfix", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, c);
+                Assert.Equal(1800f, t[0]);
+                Assert.Equal(4, c[0]);
+            }
+            finally { b.TamingTime = taming; b.BreedingLimit = limit; }
         }
     }
 }
