@@ -98,29 +98,6 @@ namespace AlbeVik
     }
 }
 
-namespace VelreVan
-{
-    // VelreVan/ArchTables.cs (the members Beam67 uses) and the pieces issue's ArchGeoBuild.
-    internal sealed class ArchGeo
-    {
-        internal float Lxx, Lxy, Lyx, Lyy, Tx, Ty;
-        internal Vector2 Map(Vector2 p) { return new Vector2(Lxx * p.x + Lxy * p.y + Tx, Lyx * p.x + Lyy * p.y + Ty); }
-        internal Vector3 MapVector(Vector3 v) { return new Vector3(Lxx * v.x + Lxy * v.y, Lyx * v.x + Lyy * v.y, v.z); }
-    }
-
-    internal static class ArchGeoBuild
-    {
-        internal static Vector3 MapBox(ArchGeo geo, Vector3 centre, ref Vector3 ex, ref Vector3 ey, ref Vector3 ez)
-        {
-            ex = geo.MapVector(ex);
-            ey = geo.MapVector(ey);
-            ez = geo.MapVector(ez);
-            Vector2 c = geo.Map(new Vector2(centre.x, centre.y));
-            return new Vector3(c.x, c.y, centre.z);
-        }
-    }
-}
-
 namespace SelvaVo
 {
     // AutoTest.cs
@@ -128,20 +105,4 @@ namespace SelvaVo
     {
         internal static bool KeepInventory;
     }
-}
-
-namespace TalsaVan
-{
-    // StarScaling.cs
-    internal static class StarCore
-    {
-        // A '*' at either end is a wildcard; case is ignored.
-        internal static bool Match(string pattern, string name)
-        {
-            string core = (pattern ?? "").Trim('*');
-            int at = core.Length == 0 || string.IsNullOrEmpty(name) ? -1 : name.IndexOf(core, StringComparison.OrdinalIgnoreCase);
-            return at >= 0 && (pattern.StartsWith("*") || at == 0) && (pattern.EndsWith("*") || at + core.Length == name.Length);
-        }
-    }
-
 }

@@ -3,26 +3,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace TalriRo
-{
-    internal static class ZNetScene_Awake_PieceBalance
-    {
-        internal static readonly Dictionary<string, Piece.Requirement[]> s_costSet = new Dictionary<string, Piece.Requirement[]>();
-        internal static void ApplyTo(ZNetScene scene, PrireTo.Balance b) { }
-    }
-}
-
-namespace TalsaVan
-{
-    internal static class StarTestUtil
-    {
-        internal static Action Force(string section, string key, string value) { return () => { }; }
-        internal static GameObject Spawn(string prefab, Vector3 pos) { return null; }
-        internal static void Freeze(GameObject go) { }
-        internal static void Kill(GameObject go) { }
-    }
-}
-
 namespace SelvaVo
 {
     internal static partial class AutoTest

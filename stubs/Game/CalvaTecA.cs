@@ -5,19 +5,9 @@ using UnityEngine;
 
 public partial class CharacterDrop : MonoBehaviour
 {
-    public static Dictionary<int, int> s_pseudoCounter = new Dictionary<int, int>();
-    public List<Drop> m_drops = new List<Drop>();
 
     public partial class Drop
     {
-        public GameObject m_prefab;
-        public int m_amountMin = 1;
-        public int m_amountMax = 1;
-        public float m_chance = 1f;
-        public bool m_onePerPlayer;
-        public bool m_levelMultiplier = true;
-        public bool m_levelMultiplierNotAmount;
-        public bool m_dontScale;
     }
 }
 
@@ -145,7 +135,6 @@ public partial class Game : MonoBehaviour
     public float m_healthScalePerPlayer = 0.3f;
     public PlayerProfile m_profile = new PlayerProfile();
     public int GetPlayerDifficulty(Vector3 pos) { return Math.Max(1, ZNet.instance != null ? ZNet.instance.GetNrOfPlayers() : 1); }
-    public int ScaleDrops(GameObject item, int amountMin, int amountMax) { return UnityEngine.Random.Range(amountMin, amountMax + 1); }
 }
 
 public partial class HitData
@@ -155,16 +144,13 @@ public partial class HitData
         public void Modify(float m) { m_damage *= m; m_blunt *= m; m_slash *= m; m_pierce *= m; m_chop *= m; m_pickaxe *= m; m_fire *= m; m_frost *= m; m_lightning *= m; m_poison *= m; m_spirit *= m; }
     }
 
-    public void SetAttacker(Character attacker) { m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None; }
 }
 
 public partial class Character : MonoBehaviour
 {
-    public string m_defeatSetGlobalKey = "";
     public ZSyncAnimation m_zanim;
     private float m_currentHealth = -1f;
 
-    public bool IsOwner() { return true; }
 
     public void Damage(HitData hit) { RPC_Damage(0L, hit); }
 
@@ -214,7 +200,6 @@ public partial class VisEquipment : MonoBehaviour { }
 
 public partial class Player : Humanoid
 {
-    public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensiveBuildZone, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon }
 
     public bool m_isLoading;
     public float m_timeSinceDeath = 999999f;
@@ -406,7 +391,6 @@ public partial class Pickable : MonoBehaviour
 
 public partial class EnvSetup
 {
-    public bool m_isWet;
     public float m_windMin;
     public GameObject[] m_psystems = new GameObject[0];
 }
@@ -422,17 +406,10 @@ public partial class Minimap : MonoBehaviour
 public partial class Aoe : MonoBehaviour
 {
     public float m_damageSelf;
-    public bool OnHit(Collider collider, Vector3 hitPoint) { return true; }
 }
 
 public partial class Projectile : MonoBehaviour
 {
-    public static GameObject FindHitObject(Collider collider)
-    {
-        if (collider == null) { return null; }
-        ZNetView v = collider.GetComponentInParent<ZNetView>();
-        return v != null ? v.gameObject : collider.gameObject;
-    }
 }
 
 public partial class DropTable
@@ -490,7 +467,6 @@ public partial class TreeLog : MonoBehaviour
 
 public partial class EffectList
 {
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1) { return new GameObject[0]; }
 }
 
 public partial class Switch : MonoBehaviour
@@ -527,15 +503,6 @@ public partial class MonsterAI : BaseAI
 
 public partial class CharacterDrop : MonoBehaviour
 {
-    public List<KeyValuePair<GameObject, int>> GenerateDropList()
-    {
-        var list = new List<KeyValuePair<GameObject, int>>();
-        foreach (Drop d in m_drops)
-        {
-            if (d.m_prefab != null && UnityEngine.Random.value <= d.m_chance) { list.Add(new KeyValuePair<GameObject, int>(d.m_prefab, UnityEngine.Random.Range(d.m_amountMin, d.m_amountMax + 1))); }
-        }
-        return list;
-    }
 }
 
 public partial class Container : MonoBehaviour

@@ -304,7 +304,7 @@ public partial class EnvMan
     public static bool IsNight() { return !IsDay(); }
 }
 
-public enum GlobalKeys { NoCraftCost, NoBuildCost, AllPiecesUnlocked, PlayerEvents, NoPseudoDrops }
+public enum GlobalKeys { NoCraftCost, NoBuildCost, AllPiecesUnlocked, PlayerEvents, Fire, PowerUp, NoPseudoDrops }
 
 public partial class ZoneSystem
 {

@@ -16,21 +16,8 @@ namespace UnityEngine
     {
         public override string ToString() { return ToString("F5"); }
         public string ToString(string f) { var sb = new System.Text.StringBuilder(); for (int r = 0; r < 4; r++) { for (int c = 0; c < 4; c++) { sb.Append(this[r, c].ToString(f)).Append(c < 3 ? "\t" : "\n"); } } return sb.ToString(); }
-        public Vector4 GetColumn(int c) { return new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]); }
         public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
 
-        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
-        {
-            var m = new Matrix4x4();
-            for (int r = 0; r < 4; r++)
-                for (int c = 0; c < 4; c++)
-                {
-                    float s = 0f;
-                    for (int k = 0; k < 4; k++) { s += a[r, k] * b[k, c]; }
-                    m[r, c] = s;
-                }
-            return m;
-        }
     }
 
     public partial struct LayerMask
@@ -68,11 +55,6 @@ namespace UnityEngine
             distance = best;
             return true;
         }
-    }
-
-    public partial class LODGroup : Component
-    {
-        public void RecalculateBounds() { }
     }
 
     public partial class Texture : Object

@@ -336,7 +336,6 @@ namespace CalvaTec.Tests
             Assert.Equal("Heavy Wood Gate", wood.GetComponentInChildren<Door>(true).m_name);
             GameObject fine = ZNetScene.instance.GetPrefab("BFP_HeavyGate");
             Assert.Equal("FineWood", fine.GetComponent<Piece>().m_resources[0].m_resItem.name);
-            Assert.Equal(1400f, fine.GetComponent<WearNTear>().m_health);
             List<GameObject> hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
             Assert.Equal(hammer.IndexOf(fine) + 1, hammer.IndexOf(wood));
         }

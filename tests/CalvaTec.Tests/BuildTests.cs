@@ -1,0 +1,546 @@
+using System;
+using System.IO;
+using System.Linq;
+using AlroVel;
+using HarmonyLib;
+using PrireTo;
+using TalriRo;
+using UnityEngine;
+using Xunit;
+
+namespace CalvaTec.Tests
+{
+    // Piece Balance (started by the host) and the rules of the fire, piece and star code.
+    [Collection("world")]
+    public class BuildTests
+    {
+        private static GameObject Prefab(string name) { return ZNetScene.instance.GetPrefab(name); }
+
+        // A new profile (as from a server) is applied to the scene's prefabs, as its ZNetScene.Awake postfix does.
+        private static void Rescan(string balance)
+        {
+            if (balance != null) { Balance.UseServer(balance); } else { Balance.ResetToLocal(); }
+            ZNetScene_Awake_PieceBalance.ApplyTo(ZNetScene.instance, Balance.Current);
+        }
+
+        private static void WithBalance(string balance, Action body)
+        {
+            try { Rescan(balance); body(); }
+            finally { Rescan(null); }
+        }
+
+        [Fact]
+        public void PieceBalanceStartsHookedAndAppliesTheProfileFile()
+        {
+            string root = HostRun.NewRoot();
+            File.WriteAllText(Path.Combine(root, "config", "QuanoVel.balance.txt"), "[health]\nwoodwall = 1000\n[cost]\nwoodwall = Wood 3\n");
+            string log = HostRun.Run(root);
+            Assert.Contains("Piece Balance: 11 patch classes, 15 hooks attached, 0 patched nothing", log);
+            Assert.Contains("1/1 health, 1/1 costs", log);
+        }
+
+        // Health and costs go onto the prefab and the standing pieces; the next profile undoes the prefab's first;
+        // rewritten costs are put back.
+        [Fact]
+        public void HealthAndCostsApplyUndoAndAreReasserted()
+        {
+            WearNTear wall = Prefab("woodwall").GetComponent<WearNTear>();
+            Piece piece = wall.GetComponent<Piece>();
+            float health = wall.m_health;
+            string cost = string.Join(",", piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
+            var standing = UnityEngine.Object.Instantiate(Prefab("woodwall"));
+            WithBalance("[health]\nwoodwall = 1000\n[cost]\nwoodwall = Wood 3, Stone 2\n", () =>
+            {
+                Assert.Equal(1000f, wall.m_health);
+                Assert.Equal(1000f, standing.GetComponent<WearNTear>().m_health);
+                Assert.Equal(new[] { "Wood:3", "Stone:2" }, piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
+                piece.m_resources = new Piece.Requirement[0];
+                Assert.Equal(1, ZNetScene_Awake_PieceBalance.ReassertCosts(ZNetScene.instance));
+                Assert.Equal(2, piece.m_resources.Length);
+            });
+            Assert.Equal(health, wall.m_health);
+            Assert.Equal(cost, string.Join(",", piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount)));
+            UnityEngine.Object.DestroyImmediate(standing);
+        }
+
+        // A light given a fuel system from a twin fire gets a gauge like the twin's, and a placed copy gets a
+        // flame holder over its light parts; the next profile takes the graft away.
+        [Fact]
+        public void GraftedFuelSystemGivesPlacedLightsAFlame()
+        {
+            var holder = new GameObject("test prefabs");
+            holder.SetActive(false);
+            var lamp = new GameObject("test_lamp", typeof(ZNetView), typeof(Piece));
+            lamp.transform.SetParent(holder.transform, false);
+            new GameObject("glow", typeof(Light)).transform.SetParent(lamp.transform, false);
+            ZNetScene.instance.m_prefabs.Add(lamp);
+            ZNetScene.instance.m_namedPrefabs["test_lamp".GetStableHashCode()] = lamp;
+            GameObject placed = null;
+            try
+            {
+                WithBalance("[fuel_system]\ntest_lamp = twin fire_pit max 6\n", () =>
+                {
+                    Fireplace fp = lamp.GetComponent<Fireplace>();
+                    Assert.Equal(6f, fp.m_maxFuel);
+                    Assert.Equal(Prefab("fire_pit").GetComponent<Fireplace>().m_secPerFuel, fp.m_secPerFuel);
+                    placed = UnityEngine.Object.Instantiate(lamp);
+                    Fireplace live = placed.GetComponent<Fireplace>();
+                    Assert.Equal("ZalneNex_Flame", live.m_enabledObject.name);
+                    Assert.NotNull(live.m_enabledObject.transform.Find("glow"));
+                });
+                Assert.DoesNotContain("test_lamp", ZNetScene_Awake_PieceBalance.s_flameFor);
+            }
+            finally
+            {
+                ZNetScene.instance.m_prefabs.Remove(lamp);
+                ZNetScene.instance.m_namedPrefabs.Remove("test_lamp".GetStableHashCode());
+                if (placed != null) { UnityEngine.Object.DestroyImmediate(placed); }
+                UnityEngine.Object.DestroyImmediate(holder);
+            }
+        }
+
+        // Stored health above the maximum is lowered when the piece wakes; below it is kept.
+        [Fact]
+        public void StoredHealthIsClampedToTheMaximum()
+        {
+            foreach (float stored in new[] { 1200f, 50f })
+            {
+                var go = new GameObject("clamp");
+                ZNetView nv = go.AddComponent<ZNetView>();
+                nv.GetZDO().Set(ZDOVars.s_health, stored);
+                go.AddComponent<WearNTear>();
+                Assert.Equal(Math.Min(stored, 100f), nv.GetZDO().GetFloat(ZDOVars.s_health));
+                UnityEngine.Object.DestroyImmediate(go);
+            }
+        }
+
+        // A listed piece is off the build menu; a locked one is refused and unlearned until its key is set.
+        [Fact]
+        public void HiddenAndLockedPiecesLeaveTheMenu()
+        {
+            Player p = Player.m_localPlayer;
+            PieceTable keepTable = p.m_buildPieces;
+            var table = new GameObject("hammer table").AddComponent<PieceTable>();
+            table.m_pieces.Add(Prefab("woodwall"));
+            table.m_pieces.Add(Prefab("fire_pit"));
+            p.m_buildPieces = table;
+            Piece wall = Prefab("woodwall").GetComponent<Piece>();
+            try
+            {
+                WithBalance("[hidden_pieces]\nfire_pit\n[unlock_after]\nwoodwall = defeated_gdking\n", () =>
+                {
+                    p.m_knownRecipes.Clear();
+                    p.UpdateKnownRecipesList();
+                    Assert.DoesNotContain(wall.m_name, p.m_knownRecipes);
+                    p.UpdateAvailablePiecesList();
+                    Assert.Empty(table.m_availablePieces);
+                    Assert.False(p.TryPlacePiece(wall));
+                    Assert.Contains("Unlocks after The Elder is defeated", MessageHud.instance.m_shown.Concat(p.m_messages));
+
+                    ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                    Assert.Contains(wall.m_name, p.m_knownRecipes);
+                    Assert.Equal(new[] { "woodwall" }, table.m_availablePieces.Select(x => x.name));
+                    Assert.True(p.TryPlacePiece(wall));
+                });
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+                foreach (GameObject placed in p.m_placed) { UnityEngine.Object.DestroyImmediate(placed); }
+                p.m_placed.Clear();
+                p.m_buildPieces = keepTable;
+                UnityEngine.Object.DestroyImmediate(table.gameObject);
+            }
+        }
+
+        // Ships may be placed on land: the needs-water read is replaced once; other water pieces still need water.
+        [Fact]
+        public void ShipPiecesMayStandOnLand()
+        {
+            Assert.Equal(1, ShipsOnLand.Inserted);
+            Assert.Contains("VikingShip", ShipsOnLand.Names);
+            Player p = Player.m_localPlayer;
+            var raft = UnityEngine.Object.Instantiate(Prefab("woodwall"));
+            raft.GetComponent<Piece>().m_waterPiece = true;
+            try
+            {
+                foreach (GameObject ghost in new[] { UnityEngine.Object.Instantiate(Prefab("VikingShip")), raft })
+                {
+                    ghost.transform.position = new Vector3(0f, 40f, 0f);
+                    p.m_placementGhost = ghost;
+                    p.UpdatePlacementGhost(false);
+                    Assert.Equal(ghost == raft ? Player.PlacementStatus.NeedsWater : Player.PlacementStatus.Valid, p.m_placementStatus);
+                    UnityEngine.Object.DestroyImmediate(ghost);
+                }
+            }
+            finally { p.m_placementGhost = null; }
+        }
+
+        // Shipyard lamps are capped, and in warm mode their heat becomes cosy warmth; the Holk keeps its heat.
+        [Fact]
+        public void ShipLampsAreCappedAndWarm()
+        {
+            Type manager = AccessTools.TypeByName("BalrondShipyard.ShipExtensionManager");
+            foreach (string ship in new[] { "VikingShip", "Holk" })
+            {
+                var go = new GameObject(ship);
+                var light = go.AddComponent<Light>();
+                var heat = go.AddComponent<EffectArea>();
+                heat.m_type = EffectArea.Type.Heat | EffectArea.Type.Fire;
+                var m = go.AddComponent(manager);
+                manager.GetMethod("ApplyLights").Invoke(m, null);
+                Assert.Equal(Balance.Current.ShipLightMax, light.intensity);
+                Assert.Equal(ship == "Holk" ? EffectArea.Type.Heat | EffectArea.Type.Fire : EffectArea.Type.Fire | EffectArea.Type.WarmCozyArea, heat.m_type);
+                UnityEngine.Object.DestroyImmediate(go);
+            }
+        }
+
+        // A listed fireplace near the player drops every fourth puff at smoke_mult 0.75; others keep all.
+        [Fact]
+        public void FireSmokeIsThinnedNearThePlayer()
+        {
+            var near = UnityEngine.Object.Instantiate(Prefab("fire_pit"), Player.m_localPlayer.transform.position + new Vector3(10f, 0f, 0f), Quaternion.identity);
+            var far = UnityEngine.Object.Instantiate(Prefab("fire_pit"), new Vector3(500f, 0f, 0f), Quaternion.identity);
+            try
+            {
+                StubEngine.Run(20f);
+                SmokeSkip.Counts(near.GetComponent<SmokeSpawner>(), out int real, out int dropped);
+                Assert.InRange(dropped / (float)(real + dropped), 0.2f, 0.3f);
+                SmokeSkip.Counts(far.GetComponent<SmokeSpawner>(), out real, out dropped);
+                Assert.Equal(0, dropped);
+                Assert.True(far.GetComponent<SmokeSpawner>().m_puffs > near.GetComponent<SmokeSpawner>().m_puffs);
+            }
+            finally { UnityEngine.Object.DestroyImmediate(near); UnityEngine.Object.DestroyImmediate(far); }
+        }
+
+        // The chain budget: nothing before the Elder, first tier after it, more per boss, capped.
+        [Fact]
+        public void FireBudgetFollowsBossKills()
+        {
+            string[] keys = { "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking", "defeated_queen", "defeated_fader", "defeated_frozenking_p3" };
+            try
+            {
+                EFCfg.ForceRefresh();
+                Assert.Equal(0, EF.BudgetNow());
+                ZoneSystem.instance.SetGlobalKey("defeated_bonemass");
+                Assert.Equal(0, EF.BudgetNow());
+                ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                Assert.Equal(EFCfg.FirstTier + EFCfg.PerBoss, EF.BudgetNow());
+                foreach (string k in keys) { ZoneSystem.instance.SetGlobalKey(k); }
+                Assert.Equal(EFCfg.MaxBudget, EF.BudgetNow());
+            }
+            finally { foreach (string k in keys) { ZoneSystem.instance.RemoveGlobalKey(k); } }
+        }
+
+        // Direct ignition refuses what is not a dry, burnable, non-storage piece above the sea, counts the wet refusals,
+        // and after the Elder has the server book the piece and a chain fire appear on it, which the hammer puts out.
+        [Fact]
+        public void IgnitionIsRefusedForWetUnburnableAndSunkPieces()
+        {
+            var wall = UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(0f, 40f, 10f), Quaternion.identity);
+            var col = wall.AddComponent<BoxCollider>();
+            var rock = new GameObject("rock").AddComponent<BoxCollider>();
+            var enemy = UnityEngine.Object.Instantiate(Prefab("Greydwarf"));
+            Character owner = enemy.GetComponent<Character>();
+            try
+            {
+                Assert.False(DirectFire.TryIgnite(null, owner, null, rock, new Vector3(0f, 40f, 0f)));
+                Assert.Equal("hit rock: not a burnable piece", DirectFire.LastWhy);
+                Assert.False(DirectFire.TryIgnite(null, owner, null, col, new Vector3(0f, 20f, 10f)));
+                Assert.Equal("below sea level / under water", DirectFire.LastWhy);
+                int wet = DirectFire.WetRefused;
+                DirectFire.TestWet = 1;
+                Assert.False(DirectFire.TryIgnite(null, owner, null, col, wall.transform.position));
+                Assert.Equal("wet (rain stops it)", DirectFire.LastWhy);
+                Assert.Equal(wet + 1, DirectFire.WetRefused);
+                DirectFire.TestWet = 0;
+                Assert.False(DirectFire.TryIgnite(null, owner, null, col, wall.transform.position));
+                Assert.StartsWith("no chain", DirectFire.LastWhy);
+                var chest = wall.AddComponent<Container>();
+                Assert.False(DirectFire.TryIgnite(null, owner, null, col, wall.transform.position));
+                Assert.Equal("fireproof", DirectFire.LastWhy);
+                UnityEngine.Object.DestroyImmediate(chest);
+
+                // After the Elder the server books the piece and the fire appears on it.
+                ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                EF.RegisterRpc();
+                StubEngine.Run(0.1f);
+                Assert.True(DirectFire.TryIgnite(null, owner, null, col, wall.transform.position));
+                Assert.Equal("request sent", DirectFire.LastWhy);
+                string id = EF.IdStr(wall.GetComponent<ZNetView>().GetZDO().m_uid);
+                Fire fire = Fire.s_fires.Single(f => f.GetComponent<ZNetView>().GetZDO().GetString(EF.K_PIECE, "") == id);
+                Assert.NotEqual("", fire.GetComponent<ZNetView>().GetZDO().GetString(EF.K_CHAIN, ""));
+
+                // The hammer's repair swing puts out the chain fire booked on the piece.
+                Assert.Equal(1, EF.ExtinguishNear(wall.GetComponent<Piece>()));
+                Assert.DoesNotContain(fire, Fire.s_fires);
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+                DirectFire.TestWet = -1;
+                UnityEngine.Object.DestroyImmediate(wall);
+                UnityEngine.Object.DestroyImmediate(rock.gameObject);
+                UnityEngine.Object.DestroyImmediate(enemy);
+            }
+        }
+
+        // An enemy fire chain's cinders light building pieces only as far as the chain's budget: after the Elder,
+        // the first tier's four pieces; the server refuses the rest.
+        [Fact]
+        public void EnemyFireChainBurnsAtMostItsBudget()
+        {
+            var walls = Enumerable.Range(0, 6).Select(i => UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(i * 3f, 40f, -30f), Quaternion.identity)).ToList();
+            try
+            {
+                ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                EF.RegisterRpc();
+                StubEngine.Run(0.1f);
+                ChainInfo chain = EF.NewChain("test-chain");
+                Assert.Equal(EFCfg.FirstTier, chain.Budget);
+                foreach (GameObject w in walls)
+                {
+                    Cinder c = UnityEngine.Object.Instantiate(Prefab("Cinder"), w.transform.position + Vector3.up, Quaternion.identity).GetComponent<Cinder>();
+                    EF.TagCinder(c, chain, "src-" + w.GetInstanceID());
+                    ZDO z = c.GetComponent<ZNetView>().GetZDO();
+                    Assert.True(EF.HandleCinderHit(c, z, ChainInfo.Read(z), w.AddComponent<BoxCollider>(), w.transform.position, Vector3.back));
+                }
+                StubEngine.Run(0.5f);
+                Fire[] burning = Fire.s_fires.Where(f => f.GetComponent<ZNetView>().GetZDO().GetString(EF.K_CHAIN, "") == "test-chain").ToArray();
+                Assert.Equal(EFCfg.FirstTier, burning.Length);
+                foreach (Fire f in burning) { UnityEngine.Object.DestroyImmediate(f.gameObject); }
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+                foreach (GameObject w in walls) { UnityEngine.Object.DestroyImmediate(w); }
+            }
+        }
+
+        // An enemy's fire projectile throws a spark off the wall it hits (spark_chance 1), not before the Elder.
+        [Fact]
+        public void EnemyFireballThrowsSparksAfterTheElder()
+        {
+            var wall = UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(0f, 40f, -40f), Quaternion.identity);
+            var col = wall.AddComponent<BoxCollider>();
+            var enemy = UnityEngine.Object.Instantiate(Prefab("Greydwarf"));
+            Func<int> hit = () =>
+            {
+                var p = new GameObject("fireball", typeof(ZNetView)).AddComponent<Projectile>();
+                p.m_damage.m_fire = 30f;
+                p.m_owner = enemy.GetComponent<Character>();
+                p.m_vel = Vector3.forward;
+                int before = Sparks.Thrown;
+                Sparks.OnProjectileHit(p, col, wall.transform.position, false);
+                UnityEngine.Object.DestroyImmediate(p.gameObject);
+                return Sparks.Thrown - before;
+            };
+            try
+            {
+                Balance.UseServer("[enemy_fire]\nspark_chance = 1\nspark_cooldown = 0\n");
+                EFCfg.ForceRefresh();
+                Assert.Equal(0, hit());
+                ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                Assert.Equal(EFCfg.SparkCount, hit());
+            }
+            finally
+            {
+                Balance.ResetToLocal();
+                EFCfg.ForceRefresh();
+                ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+                foreach (Cinder c in UnityEngine.Object.FindObjectsOfType<Cinder>()) { UnityEngine.Object.DestroyImmediate(c.gameObject); }
+                UnityEngine.Object.DestroyImmediate(wall);
+                UnityEngine.Object.DestroyImmediate(enemy);
+            }
+        }
+
+        // Any enemy's fire follows the rule unless excluded; players, tamed and excluded creatures never light.
+        [Fact]
+        public void AnyEnemyFireSkipsPlayersTamedAndExcluded()
+        {
+            var enemy = UnityEngine.Object.Instantiate(Prefab("Greydwarf"));
+            Character c = enemy.GetComponent<Character>();
+            try
+            {
+                FireAllCfg.ForceRefresh();
+                Assert.True(FireAll.IsFireEnemy(c));
+                Assert.False(FireAll.IsFireEnemy(Player.m_localPlayer));
+                FireAllCfg.Exclude.Add("Greydwarf");
+                Assert.False(FireAll.IsFireEnemy(c));
+                FireAllCfg.Exclude.Clear();
+                FireAllCfg.AllFireEnemies = false;
+                Assert.False(FireAll.IsFireEnemy(c));
+                c.SetTamed(true);
+                FireAllCfg.AllFireEnemies = true;
+                Assert.False(FireAll.IsFireEnemy(c));
+            }
+            finally { FireAllCfg.ForceRefresh(); UnityEngine.Object.DestroyImmediate(enemy); }
+        }
+
+        // Any enemy's fire projectile lights a dry wall through the Surtling rule, is refused when wet, and a
+        // projectile without fire is not hooked at all.
+        [Fact]
+        public void AnyEnemyFireballLightsADryWall()
+        {
+            var wall = UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(0f, 40f, 20f), Quaternion.identity);
+            var col = wall.AddComponent<BoxCollider>();
+            var enemy = UnityEngine.Object.Instantiate(Prefab("Greydwarf"));
+            Character owner = enemy.GetComponent<Character>();
+            Func<float, Projectile> shoot = fire =>
+            {
+                var p = new GameObject("fireball").AddComponent<Projectile>();
+                p.m_damage.m_fire = fire;
+                FireAll.OnProjectileSetup(p, owner);
+                return p;
+            };
+            try
+            {
+                ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                EF.RegisterRpc();
+                StubEngine.Run(0.1f);
+                int hooked = FireAll.Hooked, requested = FireAll.Requested, wet = FireAll.WetRefused;
+                Projectile cold = shoot(0f);
+                Assert.Null(cold.m_onHit);
+                UnityEngine.Object.DestroyImmediate(cold.gameObject);
+                DirectFire.TestWet = 1;
+                shoot(30f).OnHit(col, wall.transform.position, false);
+                Assert.Equal(wet + 1, FireAll.WetRefused);
+                DirectFire.TestWet = 0;
+                shoot(30f).OnHit(col, wall.transform.position, false);
+                Assert.Equal("request sent", FireAll.LastWhy);
+                Assert.Equal(requested + 1, FireAll.Requested);
+                Assert.Equal(hooked + 2, FireAll.Hooked);
+                string id = EF.IdStr(wall.GetComponent<ZNetView>().GetZDO().m_uid);
+                UnityEngine.Object.DestroyImmediate(Fire.s_fires.Single(f => f.GetComponent<ZNetView>().GetZDO().GetString(EF.K_PIECE, "") == id).gameObject);
+            }
+            finally
+            {
+                DirectFire.TestWet = -1;
+                ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+                UnityEngine.Object.DestroyImmediate(wall);
+                UnityEngine.Object.DestroyImmediate(enemy);
+            }
+        }
+
+        // Spawn stars: boss share from the home biome's boss on, plus the distance share, never above max_chance.
+        [Fact]
+        public void LevelChanceGrowsWithBossesAndDistance()
+        {
+            string[] keys = { "defeated_gdking", "defeated_bonemass", "defeated_dragon" };
+            try
+            {
+                TalsaVan.StarCore.Invalidate();
+                TalsaVan.StarCfg cfg = TalsaVan.StarCore.Cfg();
+                TalsaVan.StarInfo info = TalsaVan.StarCore.Info(Prefab("Greydwarf"));
+                Vector3 far = new Vector3(5000f, 0f, 0f);
+                Assert.Equal(TalsaVan.StarCore.DistancePart(cfg, far), TalsaVan.StarCore.Bonus(cfg, info, far), 3);
+                foreach (string k in keys) { ZoneSystem.instance.SetGlobalKey(k); }
+                float bonus = TalsaVan.StarCore.Bonus(cfg, info, far);
+                Assert.Equal(3 * cfg.BossStep + TalsaVan.StarCore.DistancePart(cfg, far), bonus, 3);
+                Assert.Equal(10f + bonus, TalsaVan.StarCore.Combine(cfg, 10f, bonus), 3);
+                Assert.Equal(cfg.MaxChance, TalsaVan.StarCore.Combine(cfg, 10f, 1000f), 3);
+                Assert.True(TalsaVan.StarCore.MaxLevel(info, 1) >= info.Cap + 1);
+            }
+            finally { foreach (string k in keys) { ZoneSystem.instance.RemoveGlobalKey(k); } }
+        }
+
+        // A summoned boss gets a star per counted kill of its kind; each boss's death counts once.
+        [Fact]
+        public void BossStarsFollowCountedKills()
+        {
+            GameObject prefab = Prefab("Eikthyr");
+            var first = UnityEngine.Object.Instantiate(prefab);
+            var second = UnityEngine.Object.Instantiate(prefab);
+            TalsaVan.StarCfg cfg = TalsaVan.StarCore.Cfg();
+            try
+            {
+                Assert.Equal(1, TalsaVan.StarBoss.Level(prefab));
+                Assert.Equal(1, TalsaVan.StarBoss.CountDeath(first.GetComponent<Character>()));
+                Assert.Equal(0, TalsaVan.StarBoss.CountDeath(first.GetComponent<Character>()));
+                Assert.Equal(2, TalsaVan.StarBoss.CountDeath(second.GetComponent<Character>()));
+                Assert.Equal(1 + Math.Min(2, cfg.BossMaxStars), TalsaVan.StarBoss.Level(prefab));
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey(TalsaVan.StarBoss.KillKey(cfg, "Eikthyr"));
+                UnityEngine.Object.DestroyImmediate(first);
+                UnityEngine.Object.DestroyImmediate(second);
+            }
+        }
+
+        // The capped HUD shows 0 stars for 0-1, one for 2-3 and two for 4 and more, in Enhuddlement's own symbol.
+        [Fact]
+        public void CappedStarHudShowsAtMostTwoInEnhuddlementsSymbol()
+        {
+            Assert.Equal(new[] { 0, 0, 1, 1, 2, 2 }, new[] { 0, 1, 2, 3, 4, 7 }.Select(TalsaVan.StarScaling_TwoStarDisplay.Shown));
+            var entry = BepInEx.Bootstrap.Chainloader.PluginInfos["redseiko.valheim.enhuddlement"].Instance.Config.Bind("EnemyLevel", "enemyLevelStarSymbol", "");
+            string keep = entry.Value;
+            try
+            {
+                entry.Value = "*";
+                Assert.Equal("*", TalsaVan.StarScaling_TwoStarDisplay.Symbol());
+                entry.Value = "";
+                Assert.Equal("\u2605", TalsaVan.StarScaling_TwoStarDisplay.Symbol());
+            }
+            finally { entry.Value = keep; }
+        }
+
+        // Longhouse (15), arch (11) and octagon roof (90) pieces are built from the game's templates, as their
+        // ZNetScene.Awake postfixes do, and follow their [qol] switches on the hammer; darkwood walls follow [pieces].
+        [Fact]
+        public void GeneratedPiecesFollowTheirSwitchesOnTheHammer()
+        {
+            PieceTable table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+            Func<string[]> ours = () => table.m_pieces.Where(p => p.name.StartsWith("zalnenex_")).Select(p => p.name).ToArray();
+            Action sync = () => { BralaRen.LonghousePieces.SyncHammer(); VelreVan.ArchPieces.SyncHammer(); DalriLix.OctagonRoofs.SyncHammer(); };
+            try
+            {
+                Balance.UseServer("[qol]\nlonghouse_pieces = true\narch_pieces = true\noctagon_roofs = true\n");
+                BralaRen.LonghousePieces.Register(ZNetScene.instance);
+                VelreVan.ArchPieces.Register(ZNetScene.instance);
+                // The roofs are built as on a headless server (no menu tab, no icons).
+                Application.isBatchMode = true;
+                try { DalriLix.OctagonRoofs.Register(ZNetScene.instance); }
+                finally { Application.isBatchMode = false; }
+                Assert.Equal(116, ours().Length);
+                Assert.Equal(90, ours().Count(n => DalriLix.OctagonRoofs.AllPieces.Any(p => p.name == n)));
+                GameObject half = ZNetScene.instance.GetPrefab("zalnenex_darkwood_wall_half_h");
+                Assert.Equal("Darkwood Half Wall (boards)", half.GetComponent<Piece>().m_name);
+                Assert.NotNull(half.GetComponent<Piece>().m_icon);
+
+                Balance.UseServer("[qol]\nlonghouse_pieces = false\narch_pieces = false\noctagon_roofs = false\n");
+                sync();
+                Assert.Equal(BralaRen.LonghousePieces.Standalone.OrderBy(n => n), ours().OrderBy(n => n));
+                Balance.UseServer("[qol]\nlonghouse_pieces = false\narch_pieces = false\noctagon_roofs = false\n[pieces]\ndarkwood_walls = false\n");
+                sync();
+                Assert.Empty(ours());
+            }
+            finally
+            {
+                Balance.ResetToLocal();
+                table.m_pieces.RemoveAll(p => p.name.StartsWith("zalnenex_"));
+                ZNetScene.instance.m_prefabs.RemoveAll(p => p.name.StartsWith("zalnenex_"));
+                foreach (int k in ZNetScene.instance.m_namedPrefabs.Where(kv => kv.Value.name.StartsWith("zalnenex_")).Select(kv => kv.Key).ToList()) { ZNetScene.instance.m_namedPrefabs.Remove(k); }
+            }
+        }
+
+        // The generated sets: 15 longhouse geometries (each with a table row), 11 arch pieces whose beams
+        // run joint to joint of the profile, and 90 octagon roof pieces.
+        [Fact]
+        public void PieceGeometriesCoverTheirTables()
+        {
+            Assert.Equal(15, BralaRen.LhGeoBuild.All().Count);
+            Assert.True(BralaRen.LhTable.IsLonghouse("zalnenex_darkwood_wall_half_h"));
+            var arch = VelreVan.ArchGeoBuild.All();
+            Assert.Equal(11, arch.Count);
+            foreach (VelreVan.ArchGeo g in arch.Where(a => a.Kind == "beam"))
+            {
+                Vector3 run = g.Snaps[1] - g.Snaps[0];
+                Assert.Equal(g.Run, run.x, 3);
+                Assert.Equal(g.Rise, run.y, 3);
+            }
+            Assert.All(arch.Where(a => a.Kind != "beam" && a.Kind != "pole"), g => Assert.True(g.Look.Triangles > 0 && g.Hulls.Count == 1));
+            Assert.Equal(90, DalriLix.RoofSet.All().Count);
+        }
+    }
+}
