@@ -74,7 +74,6 @@ namespace Host
             main.AddComponent<ZNetScene>();
             main.AddComponent<ObjectDB>();
             main.AddComponent<EnvMan>();
-            main.AddComponent<ZoneSystem>();
             main.AddComponent<MessageHud>();
             main.AddComponent<global::Console>();
             main.AddComponent<RandEventSystem>();
