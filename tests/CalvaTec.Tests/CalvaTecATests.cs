@@ -5,9 +5,8 @@ using Xunit;
 
 namespace CalvaTec.Tests
 {
-    // Part CalvaTec A: weapon sets, boss ladder, death skill loss, star drop rates, right-click split,
-    // key bindings and the gate geometry. QoL, which attaches their hooks, is not in the build yet:
-    // these run the features' own rules on the stand-in world.
+    // Part CalvaTec A's features (weapon sets to fire wear). QoL, which attaches their hooks, is not in
+    // the build yet: these run the features' own code on the stand-in world and its other mods.
     [Collection("world")]
     public class CalvaTecATests
     {
@@ -362,7 +361,7 @@ namespace CalvaTec.Tests
         }
 
         // From Balrond's 3 m fence and 2 m gate: a 2 m fence (Wood 1, health 200) after the 1 m one,
-        // and a 3 m gate (Wood 6 and 3 nails, health 600) that the door tab keeps out of use.
+        // and a 3 m gate (Wood 6 and 3 nails, health 600) whose door takes the new name.
         [Fact]
         public void FenceSizesByTheMetre()
         {
