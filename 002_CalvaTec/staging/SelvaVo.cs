@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace AlbeVik
 {
-    internal static class TerrainCost
+    internal static partial class TerrainCost
     {
         internal static float AtmMaxRadius() { return 0f; }
         internal static float AtmOffset() { return 0f; }
@@ -81,11 +81,10 @@ namespace AlbeVik
 
 namespace CalvaTec
 {
-    internal static class RunicStand_SwapEquip_Timed
+    internal static partial class RunicStand_SwapEquip_Timed
     {
         internal static bool Bypass;
         internal static int Finished;
-        internal static bool HasCapeSlot(ArmorStand stand) { return default; }
     }
     internal static partial class SeasonsLookOnly
     {
@@ -112,11 +111,6 @@ namespace CalvaTec
         internal static List<string> LastPrefabs;
         internal static float Own(string prefab) { return default; }
     }
-    internal static class RunicLink
-    {
-        internal static bool Init() { return default; }
-        internal static bool Managed(GameObject go) { return default; }
-    }
     internal static class Seasons_SwimmingFreeze_LookOnly
     {
         internal static bool LastSuppressed;
@@ -141,22 +135,6 @@ namespace CalvaTec
     {
         internal static bool LastLookOnlyCleared;
     }
-    internal static class GrandGatesTest
-    {
-        internal static float MinY(List<Vector3> l) { return default; }
-        internal static IEnumerator Run(System.Action<string> log, System.Func<string, bool, string, bool> check, System.Action<string, string> skip) { yield break; }
-    }
-    internal static class DoorWards
-    {
-        internal static List<string> Census(ZNetScene scene, out int doorPrefabs, out List<string> withContainer) { doorPrefabs = default; withContainer = default; return default; }
-        internal static bool Off { get; set; }
-    }
-    internal static class CraftyBoxTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip, Func<float, IEnumerator> hop) { yield break; }
-        internal static int Stash(Inventory inv, string item, List<ItemDrop.ItemData> kept) { return default; }
-        internal static string Unstash(Inventory inv, List<ItemDrop.ItemData> kept) { return default; }
-    }
     internal static class RunicLoadoutSwap_ArmorOnly
     {
         internal static bool Bypass;
@@ -173,26 +151,12 @@ namespace CalvaTec
         internal static bool LinecastBypass;
         internal static bool LiquidBypass;
         internal static void SyncHammer() { }
-        internal static PieceTable TableOf(GameObject orig) { return default; }
         internal static bool TemplateMissing;
-    }
-    internal static class GateGeo
-    {
-        internal static List<Vector3> Snaps(GameObject prefab) { return new List<Vector3>(); }
     }
     internal static class GateGapTest
     {
         internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
         internal static IEnumerator Scan(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip, float r) { yield break; }
-    }
-    internal static class FenceSizesTest
-    {
-        internal static float Lift(GameObject prefab) { return default; }
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
-    internal static class WoodResinTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
     }
     internal static class WeaponSetsTest
     {
@@ -258,19 +222,7 @@ namespace CalvaTec
     {
         internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
     }
-    internal static class HeavyGateWoodTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
     internal static class HearthWearTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
-    internal static class HarvestRadiusTest
-    {
-        internal static System.Collections.IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
-    internal static class FloatingPickablesTest
     {
         internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
     }
@@ -278,36 +230,11 @@ namespace CalvaTec
     {
         internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
     }
-    internal static class Door_UseItem_NoWard
-    {
-    }
-    internal static class Door_Interact_NoWard
-    {
-    }
-    internal static class Door_GetHoverText_NoWard
-    {
-    }
-    internal static class DoorCategoryTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
     internal static class BerryWinter
     {
         internal static bool Listed(Pickable p) { return default; }
     }
-    internal static class Beam67Test
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
     internal static class AutoShieldTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
-    internal static class AshlandsCropsTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
-    internal static class ArmorStandMultiTest
     {
         internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
     }
@@ -365,19 +292,7 @@ namespace RenbeNo
 
 namespace CalvaTec
 {
-    internal static partial class CharacterDrop_DropRates
-    {
-        internal static bool TestBypass, TestIgnoreList, TestIgnoreRaidMark;
-        internal static bool StackTrophyStars { get { return false; } }
-        internal static int PseudoKey(string prefabName, float chance) { return 0; }
-        internal static float StarFactor(int level) { return 1f; }
-        internal static bool VanillaCreature(GameObject go) { return false; }
-    }
 
-    internal static partial class CharacterDrop_RaidDrops
-    {
-        internal static bool IsRaidNotQuest(GameObject go) { return false; }
-    }
 
     internal static partial class SeasonExempt
     {
@@ -390,11 +305,16 @@ namespace CalvaTec
     }
 }
 
+
 namespace CalvaTec
 {
-    internal static class ChestNames
+    // The drops and dropcheck self-tests read these members of the older drop design
+    // (CharacterDrop_DropRates.2.cs, left out); the built CharacterDrop_DropRates.cs has none of them.
+    internal static partial class CharacterDrop_DropRates
     {
-        internal static bool LkBypass;
-        internal static bool Applies(Container c) { return false; }
+        internal static bool TestIgnoreList, TestIgnoreRaidMark;
+        internal static bool StackTrophyStars { get { return false; } }
+        internal static float StarFactor(int level) { return 1f; }
+        internal static bool VanillaCreature(GameObject go) { return false; }
     }
 }

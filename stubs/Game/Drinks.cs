@@ -398,8 +398,8 @@ public partial class Character
 
 public partial class Skills
 {
-    public class SkillDef { public SkillType m_skill; }
-    public class Skill { public SkillDef m_info = new SkillDef(); public float m_level; }
+    public partial class SkillDef { public SkillType m_skill; }
+    public partial class Skill { public SkillDef m_info = new SkillDef(); public float m_level; }
     public readonly List<Skill> m_skills = new List<Skill>();
     public List<Skill> GetSkillList() { return m_skills; }
     public void OnDeath() { foreach (Skill s in m_skills) { s.m_level *= 0.95f; } }

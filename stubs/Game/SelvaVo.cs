@@ -5,9 +5,7 @@ using UnityEngine;
 public partial class Pickable
 {
     public float m_respawnTimeMinutes;
-    public bool m_picked;
     public void SetPicked(bool picked) { m_picked = picked; }
-    public bool GetPicked() { return m_picked; }
 }
 
 public partial class Plant
@@ -32,21 +30,6 @@ public partial class Chair
     public Vector3 m_detachOffset;
 }
 
-public partial class Door
-{
-    public bool m_checkGuardStone = true;
-    public string m_name = "";
-    public bool m_open;
-
-    public string GetHoverText() { return m_name; }
-    public bool Interact(Humanoid character, bool hold, bool alt) { if (hold) { return false; } m_open = !m_open; return true; }
-}
-
-public partial class Container
-{
-    public bool m_checkGuardStone = true;
-}
-
 public partial class CircleProjector : MonoBehaviour
 {
     public float m_radius = 5f;
@@ -59,13 +42,7 @@ public partial class PrivateArea
 
 public partial class Procreation
 {
-    public int m_maxCreatures = 4;
     public float m_totalCheckRange = 10f, m_partnerCheckRange = 3f, m_pregnancyChance = 0.5f, m_pregnancyDuration = 10f;
-}
-
-public partial class Character
-{
-    public virtual void Damage(HitData hit) { ApplyDamage(hit, true, true); }
 }
 
 public partial class Humanoid
@@ -86,9 +63,6 @@ public partial class Player
     public void AddStamina(float v) { m_stamina = Mathf.Min(m_stamina + v, GetMaxStamina()); }
     public void UseStamina(float v) { m_stamina = Mathf.Max(0f, m_stamina - v * Game.m_staminaRate); }
     public void Heal(float hp, bool showText = true) { SetHealth(GetHealth() + hp); }
-    public override void Damage(HitData hit) { if (!InGodMode()) { ApplyDamage(hit, true, true); } }
-    public bool InAttack() { return false; }
-    public bool InDodge() { return false; }
     public int GetActionQueueCount() { return 0; }
     public ItemDrop.ItemData GetCurrentWeapon() { return m_rightItem; }
     public CapsuleCollider GetCollider() { return GetComponent<CapsuleCollider>(); }
@@ -102,8 +76,6 @@ public partial class Player
 
 public partial class Inventory
 {
-    public List<ItemDrop.ItemData> GetEquippedItems() { return m_inventory.FindAll(i => i.m_equipped); }
-    public void RemoveAll() { m_inventory.Clear(); }
     public bool CanAddItem(GameObject prefab, int stack = -1) { ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null; return drop != null && CanAddItem(drop.m_itemData, stack); }
 }
 
@@ -111,7 +83,6 @@ public partial class ItemDrop
 {
     public partial class ItemData
     {
-        public float GetMaxDurability() { return m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel; }
         public HitData.DamageTypes GetDamage() { return m_shared.m_damages; }
     }
 }
@@ -125,7 +96,6 @@ public partial class Game
     public static bool IsPaused() { return s_paused; }
     public static void Unpause() { s_paused = false; }
     public void SetForcePlayerDifficulty(int players) { m_forcePlayers = players; }
-    public int GetPlayerDifficulty(Vector3 pos) { return m_forcePlayers > 0 ? m_forcePlayers : 1; }
 }
 
 public partial class Menu
@@ -139,11 +109,6 @@ public partial class StoreGui
 {
     public static StoreGui instance;
     public void Hide() { }
-}
-
-public partial class Minimap
-{
-    public static Minimap instance;
 }
 
 public partial class TextViewer : MonoBehaviour

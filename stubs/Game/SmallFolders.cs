@@ -98,7 +98,25 @@ public partial class InventoryGrid
     // An item dragged from another inventory onto a free cell of this grid.
     public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
     {
-        if (m_inventory.GetItemAt(pos.x, pos.y) != null || !fromInventory.ContainsItem(item)) { return false; }
+        if (!fromInventory.ContainsItem(item)) { return false; }
+        ItemDrop.ItemData at = m_inventory.GetItemAt(pos.x, pos.y);
+        if (at == item) { return true; }
+        if (at != null)
+        {
+            // The same kind stacks onto it, up to a full stack; anything else stays put.
+            int n = Math.Min(amount, at.m_shared.m_maxStackSize - at.m_stack);
+            if (at.m_shared.m_name != item.m_shared.m_name || at.m_quality != item.m_quality || n <= 0) { return false; }
+            at.m_stack += n;
+            fromInventory.RemoveItem(item, n);
+            return true;
+        }
+        if (amount < item.m_stack)
+        {
+            ItemDrop.ItemData part = item.Clone();
+            part.m_stack = amount;
+            item.m_stack -= amount;
+            return m_inventory.AddItem(part, pos);
+        }
         fromInventory.m_inventory.Remove(item);
         return m_inventory.AddItem(item, pos);
     }

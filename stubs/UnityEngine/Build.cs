@@ -57,22 +57,25 @@ namespace UnityEngine
 
     public partial struct Matrix4x4
     {
-        public Quaternion rotation { get { return m_rot; } }
-        public Vector3 lossyScale { get { return m_scale; } }
+        // The rotation and scale of a TRS matrix, read back from its columns.
+        public Quaternion rotation { get { return Quaternion.LookRotation(GetColumn(2), GetColumn(1)); } }
+        public Vector3 lossyScale { get { return new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude); } }
         public static Matrix4x4 Translate(Vector3 t) { return TRS(t, Quaternion.identity, Vector3.one); }
 
         // Column 3 is the translation; the others are the scaled axes.
-        public Vector4 GetColumn(int i)
-        {
-            if (i == 3) { return new Vector4(m_pos.x, m_pos.y, m_pos.z, 1f); }
-            Vector3 axis = MultiplyVector(i == 0 ? Vector3.right : i == 1 ? Vector3.up : Vector3.forward);
-            return new Vector4(axis.x, axis.y, axis.z, 0f);
-        }
+        public Vector4 GetColumn(int c) { return new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]); }
 
-        // Composition of two frames; exact for uniform scale, as the frames here keep.
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
-            return TRS(a.MultiplyPoint3x4(b.m_pos), a.m_rot * b.m_rot, Vector3.Scale(a.m_scale, b.m_scale));
+            var m = new Matrix4x4();
+            for (int r = 0; r < 4; r++)
+                for (int c = 0; c < 4; c++)
+                {
+                    float s = 0f;
+                    for (int k = 0; k < 4; k++) { s += a[r, k] * b[k, c]; }
+                    m[r, c] = s;
+                }
+            return m;
         }
     }
 

@@ -43,11 +43,6 @@ namespace UnityEngine
         public void Normalize() { float m = Mathf.Sqrt(x * x + y * y); if (m > 1e-5f) { x /= m; y /= m; } else { x = 0f; y = 0f; } }
     }
 
-    public partial struct Color
-    {
-        public static Color operator +(Color a, Color b) { return new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a); }
-        public static Color operator /(Color c, float d) { return new Color(c.r / d, c.g / d, c.b / d, c.a / d); }
-    }
 
     public partial class ParticleSystemRenderer : Renderer { }
 

@@ -63,6 +63,40 @@ namespace CalvaTec
             return fallback;
         }
 
+        /// <summary>
+        /// A mushroom spawned 1.5 m above the ground is removed as floating, with no drop left;
+        /// one spawned on the ground beside it is kept (the control).
+        /// </summary>
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip)
+        {
+            Player p = Player.m_localPlayer;
+            GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Pickable_Mushroom") : null;
+            if (p == null || prefab == null) { skip("floatingpickables", "no player or no Pickable_Mushroom prefab"); yield break; }
+            Vector3 fwd = p.transform.forward;
+            fwd.y = 0f;
+            fwd = fwd.sqrMagnitude > 0.01f ? fwd.normalized : Vector3.forward;
+            Vector3 ground = Clear(p.transform.position + fwd * 6f, fwd * 3f);
+            Vector3 air = Clear(ground + Vector3.Cross(Vector3.up, fwd) * 6f, fwd * 3f) + Vector3.up * 1.5f;
+            int dropsBefore = Drops(air, 3f);
+            GameObject onGround = UnityEngine.Object.Instantiate(prefab, ground, Quaternion.identity);
+            GameObject floating = UnityEngine.Object.Instantiate(prefab, air, Quaternion.identity);
+            int idGround = onGround.GetInstanceID(), idFloat = floating.GetInstanceID();
+            try
+            {
+                yield return WaitDecision(floating, idFloat, 20f);
+                yield return WaitDecision(onGround, idGround, 5f);
+                string dFloat = SmallPickables.FloatDecision(idFloat), dGround = SmallPickables.FloatDecision(idGround);
+                log("floatingpickables: floating '" + dFloat + "', on the ground '" + dGround + "'");
+                check("floatingpickables: a mushroom 1.5 m above the ground is removed, with no drop", Gone(floating) && Drops(air, 3f) == dropsBefore, dFloat ?? "no decision");
+                check("floatingpickables: one on the ground is kept (control)", !Gone(onGround), dGround ?? "no decision");
+            }
+            finally
+            {
+                Kill(onGround);
+                Kill(floating);
+            }
+        }
+
         /// <summary>Polls until a decision exists or the object is gone, then lets the tick settle.</summary>
         private static IEnumerator WaitDecision(GameObject g, int id, float seconds)
         {

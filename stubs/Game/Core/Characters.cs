@@ -177,7 +177,8 @@ public partial class Inventory
         }
         while (left > 0)
         {
-            ItemDrop.ItemData copy = item.Clone();
+            // An item that stacks onto nothing and fits one slot goes in itself, as the game keeps it.
+            ItemDrop.ItemData copy = left == item.m_stack && left <= item.m_shared.m_maxStackSize && !m_inventory.Contains(item) ? item : item.Clone();
             copy.m_stack = Math.Min(left, item.m_shared.m_maxStackSize);
             copy.m_gridPos = FreeSlot();
             m_inventory.Add(copy);
