@@ -318,3 +318,58 @@ namespace CalvaTec
         internal static bool VanillaCreature(GameObject go) { return false; }
     }
 }
+
+namespace WelviRio
+{
+    internal static class BuriedRockTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+        internal static IEnumerator Here(Action<string> log, float radius) { yield break; }
+    }
+
+    internal static class OreCheckTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+        internal static IEnumerator RunFresh(float minDist, Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+}
+
+namespace CalvaTec
+{
+    internal static class MiniZoomTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+
+    internal static class PhotoMapTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+        internal static IEnumerator RunBase(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+
+    internal static class TarMapTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+
+    internal static class WardTerrainTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+
+    internal static class FloatingObjectsTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+
+    internal static class RaidSizeTest
+    {
+        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+        internal static IEnumerator RunWar(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+
+    internal static class RaidFront
+    {
+        internal static IEnumerator RunFront(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
+    }
+}
