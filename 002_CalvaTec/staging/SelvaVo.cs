@@ -158,10 +158,6 @@ namespace CalvaTec
         internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
         internal static IEnumerator Scan(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip, float r) { yield break; }
     }
-    internal static class WeaponSetsTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
     internal static class TarFuelTest
     {
         internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
@@ -233,10 +229,6 @@ namespace CalvaTec
     internal static class BerryWinter
     {
         internal static bool Listed(Pickable p) { return default; }
-    }
-    internal static class AutoShieldTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
     }
     internal static class BiomeGrowth
     {

@@ -642,6 +642,30 @@ namespace SelvaVo
                 }
                 finally
                 {
+                    // The bypasses are cleared first, so a test that stopped part way cannot leave
+                    // the fix switched off for normal play.
+                    CalvaTec.LadderSix.Bypass = false;
+                    CalvaTec.LadderSix.DownBypass = false;
+                    CalvaTec.LadderSix.FallResetBypass = false;
+                    CalvaTec.LadderSix.LinecastBypass = false;
+                    CalvaTec.LadderSix.LiquidBypass = false;
+                    try { CalvaTec.LadderSix.SyncHammer(); } catch (Exception) { }
+                    CamOff();
+                    foreach (GameObject go in extras) if (go != null) Kill(go);
+                    if (Player.m_localPlayer == pl0)
+                    {
+                        // Unstock runs before the Hammer goes and the stashed items come back, so
+                        // those have room in the bag.
+                        Unstock(pl0, spent);
+                        if (tool != null)
+                        {
+                            if (pl0.IsItemEquiped(tool)) pl0.UnequipItem(tool, false);
+                            pl0.GetInventory().RemoveItem(tool);
+                        }
+                        if (held.Count > 0) Log("ladder6test: " + CalvaTec.CraftyBoxTest.Unstash(pl0.GetInventory(), held));
+                        LdPlace(pl0, homePos, homeRot * Vector3.forward);
+                    }
+                    Log("ladder6test: cleaned up (" + extras.Count + " test object(s) removed)");
                     // Restores the environment, the private cost flag, the modes and the health,
                     // whichever stage ended the test.
                     if (usingEnv && EnvMan.instance != null) EnvMan.instance.m_debugEnv = savedEnv;
