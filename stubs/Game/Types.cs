@@ -41,6 +41,7 @@ public partial class TeleportWorld : MonoBehaviour { }
 public partial class Switch : MonoBehaviour { }
 public partial class Pathfinding : MonoBehaviour { }
 public partial class LiquidVolume : MonoBehaviour { }
+public enum LiquidType { Water, Tar, All = 10 }
 public partial class Fire : MonoBehaviour { }
 public partial class MapTable : MonoBehaviour { }
 public partial class ItemStand : MonoBehaviour { }
@@ -85,7 +86,7 @@ public partial struct ZDOID { }
 public partial struct Vector2i { }
 public interface TextReceiver { }
 public interface ISocket { }
-public interface IDestructible { }
+public partial interface IDestructible { }
 
 public partial class Character
 {

@@ -116,9 +116,11 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            AddComponent(typeof(Transform));
+            // A UI object's transform is its RectTransform.
+            bool ui = Array.IndexOf(components, typeof(RectTransform)) >= 0;
+            AddComponent(ui ? typeof(RectTransform) : typeof(Transform));
             s_all.Add(this);
-            foreach (Type t in components) { AddComponent(t); }
+            foreach (Type t in components) { if (t != typeof(RectTransform)) { AddComponent(t); } }
         }
 
         private GameObject(bool bare) { s_all.Add(this); }

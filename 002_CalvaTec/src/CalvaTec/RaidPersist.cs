@@ -24,7 +24,7 @@ namespace CalvaTec
     //  - While Persistent Raids is loaded, all of the above stands down.
     internal static class RaidPersist
     {
-        internal const string PrGuid = "raidkeeper.persistentraids";
+        internal const string PrGuid = "cjayride.persistentraids";
 
         private const string Sec = "raid_persist";
         /// <summary>
@@ -680,7 +680,7 @@ namespace CalvaTec
                 + ", cap " + s_cap + " " + s_capMax + " every " + s_capInterval + " min, timeout " + s_noPlayers + "/" + s_maxRaid
                 + " min; Persistent Raids loaded: " + prLoaded);
             check("raidpersist Persistent Raids is NOT loaded in this profile (3.3.7 removes it)", !prLoaded,
-                prLoaded ? "raidkeeper.persistentraids is still loaded - ZalneNex raid persistence stands down" : "not loaded");
+                prLoaded ? PrGuid + " is still loaded - ZalneNex raid persistence stands down" : "not loaded");
             List<GameObject> spawned = new List<GameObject>();
             List<RandomEvent> testRaids = new List<RandomEvent>();
             float oldChance = rs.m_eventChance;
@@ -1094,4 +1094,7 @@ namespace CalvaTec
             }
         }
     }
+
+    // Marks a raid creature whose ranges were already multiplied, so they are multiplied once.
+    internal sealed class RaidPersistChased : MonoBehaviour { }
 }

@@ -174,6 +174,16 @@ namespace CalvaTec
             return all;
         }
 
+        // Every running raid; with the game's members missing, the one raid the game reports.
+        internal static List<RandomEvent> RunningOrSlot(RandEventSystem rs)
+        {
+            if (Resolve()) return Running(rs);
+            List<RandomEvent> list = new List<RandomEvent>();
+            RandomEvent current = rs != null ? rs.GetCurrentRandomEvent() : null;
+            if (current != null) list.Add(current);
+            return list;
+        }
+
         // A position inside a raid's area (not above 3000 m).
         internal static bool Inside(RandomEvent r, Vector3 p)
         {

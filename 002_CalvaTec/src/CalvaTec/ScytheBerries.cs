@@ -61,4 +61,34 @@ namespace CalvaTec
             Pickable_Awake_ScytheBerries.ResetCache();
         }
     }
+
+    // Each bush that wakes takes the list; the list is read once and kept until Reapply drops it.
+    [HarmonyPatch(typeof(Pickable), "Awake")]
+    internal static class Pickable_Awake_ScytheBerries
+    {
+        private static string s_list;
+
+        internal static void ResetCache() { s_list = null; }
+
+        private static void Postfix(Pickable __instance)
+        {
+            try
+            {
+                if (s_list == null) { s_list = ScytheBerries.List(); }
+                ScytheBerries.Set(__instance, s_list);
+            }
+            catch (Exception e) { PrireTo.Quiet.Once("Scythe berries: Pickable.Awake", e); }
+        }
+    }
+
+    // The prefabs and the bushes already in the world follow the list when the scene loads.
+    [HarmonyPatch(typeof(ZNetScene), "Awake")]
+    internal static class ZNetScene_Awake_ScytheBerries
+    {
+        private static void Postfix()
+        {
+            try { ScytheBerries.Reapply(); }
+            catch (Exception e) { PrireTo.Quiet.Once("Scythe berries: ZNetScene.Awake", e); }
+        }
+    }
 }

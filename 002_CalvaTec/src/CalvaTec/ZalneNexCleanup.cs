@@ -336,4 +336,65 @@ namespace CalvaTec
             }
         }
     }
+    /// <summary>
+    /// The [cleanup] count lists: every object whose prefab hash is listed (count_hashes) or belongs to a listed
+    /// mod's prefabs (count_mods) is counted per zone, and one log line per prefab gives the total, the zones,
+    /// the mean position and the top creators. Nothing is removed.
+    /// </summary>
+    internal static class WorldCount
+    {
+        internal static readonly Dictionary<int, CountCell> Totals = new Dictionary<int, CountCell>();
+
+        internal static void Run(ZDOMan man, FieldInfo objectsByID)
+        {
+            Totals.Clear();
+            PrireTo.Balance bal = PrireTo.Balance.Local;
+            if (bal == null || man == null || objectsByID == null) return;
+            Dictionary<int, string> want = new Dictionary<int, string>();
+            if (bal.CountHashes != null)
+                foreach (int hash in bal.CountHashes) want[hash] = ZNetScene_CreateObject_MissingPrefab.Label(hash);
+            if (bal.CountMods != null)
+                foreach (string mod in bal.CountMods)
+                    foreach (string name in PrireTo.ModSplit.FamilyNames(mod)) want[name.GetStableHashCode()] = name + " (" + mod + ")";
+            if (want.Count == 0) return;
+            Dictionary<ZDOID, ZDO> objects = (Dictionary<ZDOID, ZDO>)objectsByID.GetValue(man);
+            Dictionary<int, Dictionary<Vector2i, CountCell>> cells = new Dictionary<int, Dictionary<Vector2i, CountCell>>();
+            foreach (ZDO zdo in objects.Values)
+            {
+                int hash = zdo.GetPrefab();
+                if (!want.ContainsKey(hash)) continue;
+                Vector3 p = zdo.GetPosition();
+                Vector2i zone = ZoneSystem.GetZone(p);
+                Dictionary<Vector2i, CountCell> byZone;
+                if (!cells.TryGetValue(hash, out byZone)) cells[hash] = byZone = new Dictionary<Vector2i, CountCell>();
+                CountCell cell;
+                if (!byZone.TryGetValue(zone, out cell)) byZone[zone] = cell = new CountCell { Zx = zone.x, Zz = zone.y, Zones = 1 };
+                long creator = zdo.GetLong(ZDOVars.s_creator, 0L);
+                cell.Add(p.x, p.y, p.z, hash, creator != 0L, creator);
+            }
+            int all = 0;
+            foreach (KeyValuePair<int, string> kv in want)
+            {
+                CountCell total = new CountCell();
+                Dictionary<Vector2i, CountCell> byZone;
+                if (cells.TryGetValue(kv.Key, out byZone))
+                    foreach (CountCell c in byZone.Values) total.Merge(c);
+                Totals[kv.Key] = total;
+                all += total.N;
+                if (total.N == 0)
+                {
+                    QualityOfLifePlugin.Log.LogInfo("ZalneNex count: " + kv.Value + " x 0.");
+                    continue;
+                }
+                List<KeyValuePair<long, int>> creators = new List<KeyValuePair<long, int>>(total.ByCreator);
+                creators.Sort((a, b) => b.Value.CompareTo(a.Value));
+                List<string> top = new List<string>();
+                for (int i = 0; i < creators.Count && i < 3; i++) top.Add(creators[i].Key + " x " + creators[i].Value);
+                QualityOfLifePlugin.Log.LogInfo("ZalneNex count: " + kv.Value + " x " + total.N + " (" + total.Pieces + " built) in " + total.Zones + " zones, mean at "
+                    + (total.Sx / total.N).ToString("0") + ", " + (total.Sz / total.N).ToString("0") + ", x " + total.MinX.ToString("0") + ".." + total.MaxX.ToString("0")
+                    + ", z " + total.MinZ.ToString("0") + ".." + total.MaxZ.ToString("0") + (top.Count > 0 ? "; creators " + string.Join(", ", top.ToArray()) : "") + ".");
+            }
+            QualityOfLifePlugin.Log.LogInfo("ZalneNex count: " + all + " listed objects of " + objects.Count + " in the world (" + want.Count + " prefabs listed).");
+        }
+    }
 }

@@ -1,0 +1,178 @@
+// Build staging only (part CalvaTec C): own classes of other parts' folders that this part's files call.
+// Each entry goes when the file that declares it comes into the build.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace CalvaTec
+{
+    // MapItem.cs (QoL part).
+    internal static partial class MapItem
+    {
+        internal static int TestOptIn = -1;
+        internal static void InvalidateCache() { }
+    }
+
+    // QualityOfLife.cs (QoL part).
+    internal static partial class BiomeGrowth
+    {
+        internal static bool IsFieldCrop(Pickable pk) { return false; }
+        internal static bool IsCrop(Plant p) { return false; }
+        internal static float OnSpeed(Plant p) { return 1f; }
+        internal static double OffSecondsToGrow(Plant p, double left) { return left; }
+    }
+
+    // CharacterDrop_DropRates.cs (part A).
+    internal static partial class CharacterDrop_DropRates
+    {
+        internal static bool TestRaid;
+    }
+
+    // LightkeeperWood.cs (QoL part).
+    internal static partial class LightkeeperWood
+    {
+        internal static string SharedName(string prefab) { GameObject go = ObjectDB.instance.GetItemPrefab(prefab); return go != null ? go.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : null; }
+        internal static readonly System.Type ServiceType = HarmonyLib.AccessTools.TypeByName("LightController.LightControllerFuelService");
+    }
+
+    // CalvaTecPatches.cs (part A).
+    internal static partial class ZNetScene_CreateObject_MissingPrefab
+    {
+        internal static string Label(int hash) { return hash.ToString(); }
+    }
+
+    // 183_weapon_sets.cs (part A).
+    internal static partial class WeaponSets
+    {
+        internal static Player Owner;
+        internal static ItemDrop.ItemData BackLeft;
+        internal static ItemDrop.ItemData BackRight;
+        internal static int InEquip;
+        internal static bool Ready { get { return false; } }
+        internal static bool BackEmpty { get { return BackLeft == null && BackRight == null; } }
+        internal static bool SetsActive(Player p) { return false; }
+        internal static ItemDrop.ItemData HiddenL(Humanoid h) { return null; }
+        internal static ItemDrop.ItemData HiddenR(Humanoid h) { return null; }
+        internal static void SetHidden(Humanoid h, ItemDrop.ItemData l, ItemDrop.ItemData r) { }
+        internal static ItemDrop.ItemData Shown(Player p, ItemDrop.ItemData it) { return it; }
+        internal static void OnEquipped(Player p, ItemDrop.ItemData item) { }
+        internal static bool OnUnequipped(Player p, ItemDrop.ItemData item, bool wasEquipped) { return false; }
+    }
+
+    // Written with the terrain part (AlbeVik); the stand swap key.
+    internal static partial class PackKeys
+    {
+        internal static void Bind(BepInEx.Configuration.ConfigFile cfg) { }
+        internal static bool SwapDown() { return false; }
+        internal static string SwapName() { return "Y"; }
+    }
+}
+
+namespace SelvaVo
+{
+    // AutoTest (runner part).
+    internal static partial class AutoTest
+    {
+        internal static bool KeepMap;
+    }
+}
+
+namespace AlbeVik
+{
+    // DigFloor.2.cs (terrain part).
+    internal static partial class SenderCheck
+    {
+        internal static string Ward(long sender, Vector3 pos, float radius) { return null; }
+    }
+}
+
+namespace AlbeVo
+{
+    // Pad.cs (gamepad part).
+    internal static partial class Pad
+    {
+        internal static string AltUseKeys() { return ""; }
+    }
+}
+
+namespace GarnoTia
+{
+    // GarnoTia.cs.
+    internal static partial class RaidGuard
+    {
+        internal static RandomEvent CopyEvent(RandomEvent e) { return e.Clone(); }
+        internal static bool IsVanillaEvent(string name) { return false; }
+    }
+}
+
+namespace PrireTo
+{
+    // The [cleanup] fields of the balance (PrireTo part).
+    internal partial class Balance
+    {
+        internal bool CleanupLocalHost;
+        internal List<int> CleanupHashes = new List<int>();
+        internal List<int> CountHashes = new List<int>();
+        internal List<string> CountMods = new List<string>();
+    }
+
+    // ModSplit.2.cs.
+    internal static partial class ModSplit
+    {
+        internal static List<string> FamilyNames(string guid) { return new List<string>(); }
+    }
+
+    // SeasonsApi.cs.
+    internal static partial class SeasonsApi
+    {
+        internal static System.Type StateType { get { return HarmonyLib.AccessTools.TypeByName("Seasons.SeasonState"); } }
+    }
+}
+
+namespace TalsaVan
+{
+    // StarTestUtil.cs.
+    internal static partial class StarTestUtil
+    {
+        internal static void Freeze(GameObject go) { }
+        internal static void Kill(GameObject go) { }
+        internal static System.Action Force(string section, string key, string value) { return () => { }; }
+    }
+
+    // StarScaling.cs (TalsaVan part).
+    internal sealed class StarInfo
+    {
+        internal bool Included;
+    }
+
+    internal sealed class StarCfg
+    {
+        internal bool Enabled;
+    }
+
+    internal static class StarCore
+    {
+        internal static float TestForceChance = -1f;
+        internal static StarCfg Cfg() { return new StarCfg(); }
+        internal static StarInfo Info(GameObject prefab) { return new StarInfo(); }
+        internal static int MaxLevel(StarInfo i, int vanillaMax) { return vanillaMax; }
+        internal static bool CutoffOff(StarCfg c) { return false; }
+        internal static float Bonus(StarCfg c, StarInfo i, Vector3 pos) { return 0f; }
+    }
+
+    internal static class StarCtx
+    {
+        internal static bool Active;
+        internal static float Bonus;
+        internal static object Owner;
+
+        internal sealed class Saved
+        {
+            internal bool Active;
+            internal float Bonus;
+            internal object Owner;
+            internal System.Action Restore;
+        }
+
+        internal static Saved Push() { return new Saved { Active = Active, Bonus = Bonus, Owner = Owner }; }
+    }
+}
