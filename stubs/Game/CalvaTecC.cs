@@ -161,7 +161,7 @@ public partial class BaseAI
     public void SetAlerted(bool alert) { m_alerted = alert; }
     public bool IsAlerted() { return m_alerted; }
     public void SetHuntPlayer(bool hunt) { m_huntPlayer = hunt; }
-    public bool HuntPlayer() { return m_huntPlayer; }
+    public virtual bool HuntPlayer() { return m_huntPlayer; }
     public bool Flee(float dt, Vector3 from) { return true; }
     public bool DespawnInDay() { return m_despawnInDay; }
     public bool IsEventCreature() { return m_eventCreature; }
@@ -180,6 +180,7 @@ public partial class MonsterAI
     public bool m_attackPlayerObjects = true;
 
     protected override void Awake() { base.Awake(); }
+    public override bool HuntPlayer() { return base.HuntPlayer(); }
 
     public void SetEventCreature(bool despawn)
     {
@@ -474,7 +475,7 @@ public partial class TerrainComp
     public Heightmap m_hmap;
     internal readonly List<KeyValuePair<Vector3, TerrainOp.Settings>> m_ops = new List<KeyValuePair<Vector3, TerrainOp.Settings>>();
 
-    public void DoOperation(Vector3 pos, TerrainOp.Settings modifier)
+    public void DoOperation(Vector3 pos, Vector3 rot, TerrainOp.Settings modifier)
     {
         m_ops.Add(new KeyValuePair<Vector3, TerrainOp.Settings>(pos, modifier));
         if (m_hmap != null) { m_hmap.Regenerate(); }
@@ -1329,4 +1330,132 @@ public partial class ZDO
 public partial class ZRoutedRpc
 {
     public long GetServerPeerID() { return 0L; }
+}
+
+public partial class Attack
+{
+    public static int m_attackMask;
+    public Humanoid m_character;
+    public ItemDrop.ItemData m_weapon;
+    public float m_attackRange = 1.5f;
+
+    public void SpawnOnHitTerrain(Vector3 hitPoint, GameObject prefab, Character character, ItemDrop.ItemData weapon, bool isProjectile) { }
+
+    // A melee swing: every destructible within reach in front of the attacker, on the attack's layers, takes the weapon's damage.
+    public void DoMeleeAttack()
+    {
+        if (m_character == null) { return; }
+        Transform t = m_character.transform;
+        Vector3 at = t.position + t.forward * (m_attackRange * 0.5f) + Vector3.up;
+        foreach (Collider c in Physics.OverlapSphere(at, m_attackRange))
+        {
+            if ((m_attackMask & (1 << c.gameObject.layer)) == 0 || c.transform.IsChildOf(t)) { continue; }
+            IDestructible d = c.gameObject.GetComponentInParent<IDestructible>();
+            if (d == null) { continue; }
+            var hit = new HitData { m_point = c.bounds.center, m_dir = t.forward };
+            hit.m_damage.m_slash = m_weapon != null ? m_weapon.m_shared.m_damages.m_slash : 1f;
+            d.Damage(hit);
+        }
+    }
+}
+
+public partial class ItemDrop
+{
+    public partial class ItemData
+    {
+        public partial class SharedData { public HitData.DamageTypes m_damages; }
+    }
+}
+
+public partial class Plant
+{
+    public float m_growTime = 4000f;
+    public GameObject[] m_grownPrefabs = new GameObject[0];
+    public ZNetView m_nview;
+
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public float GetGrowTime() { return m_growTime; }
+
+    public double TimeSincePlanted()
+    {
+        long planted = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_plantTime, ZNet.instance.GetTime().Ticks) : ZNet.instance.GetTime().Ticks;
+        return (ZNet.instance.GetTime() - new DateTime(planted)).TotalSeconds;
+    }
+
+    // The sapling is replaced by its grown prefab.
+    public GameObject Grow()
+    {
+        if (m_grownPrefabs.Length == 0) { return null; }
+        GameObject grown = UnityEngine.Object.Instantiate(m_grownPrefabs[0], transform.position, transform.rotation);
+        if (m_nview != null) { m_nview.Destroy(); } else { UnityEngine.Object.Destroy(gameObject); }
+        return grown;
+    }
+}
+
+public partial class TreeBase
+{
+    public DropTable m_dropWhenDestroyed = new DropTable();
+    public ZNetView m_nview;
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public void RPC_Damage(long sender, HitData hit) { }
+}
+
+public partial class TreeLog
+{
+    public DropTable m_dropWhenDestroyed = new DropTable();
+    public void Destroy(HitData hitData, bool destroyWithoutDrop) { }
+}
+
+public partial class DropOnDestroyed
+{
+    public DropTable m_dropWhenDestroyed = new DropTable();
+    public void OnDestroyed() { }
+}
+
+
+public partial class Player
+{
+    private void Update() { }
+}
+
+// Interactables that a ward locks; each checks the ward as the game's do.
+public partial class Beehive : MonoBehaviour
+{
+    public bool Interact(Humanoid character, bool repeat, bool alt) { return PrivateArea.CheckAccess(transform.position); }
+    public string GetHoverText() { return "Beehive"; }
+}
+
+public partial class SapCollector : MonoBehaviour
+{
+    public bool Interact(Humanoid character, bool repeat, bool alt) { return PrivateArea.CheckAccess(transform.position); }
+    public string GetHoverText() { return "SapCollector"; }
+}
+
+public partial class Fermenter
+{
+    public bool Interact(Humanoid user, bool hold, bool alt) { return PrivateArea.CheckAccess(transform.position); }
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return PrivateArea.CheckAccess(transform.position); }
+    public string GetHoverText() { return "Fermenter"; }
+}
+
+public partial class Incinerator : MonoBehaviour
+{
+    public bool OnIncinerate(Switch sw, Humanoid user, ItemDrop.ItemData item) { return PrivateArea.CheckAccess(transform.position); }
+    public string GetLeverHoverText() { return "Incinerator"; }
+}
+
+public partial class Sign : MonoBehaviour
+{
+    public string m_text = "";
+    public bool Interact(Humanoid character, bool hold, bool alt) { return PrivateArea.CheckAccess(transform.position); }
+    public string GetHoverText() { return m_text; }
+    public void SetText(string text) { if (PrivateArea.CheckAccess(transform.position)) { m_text = text; } }
+}
+
+public partial class MapTable
+{
+    public bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item, bool showMessage) { return PrivateArea.CheckAccess(transform.position); }
+    public bool OnWrite(Switch caller, Humanoid user, ItemDrop.ItemData item) { return PrivateArea.CheckAccess(transform.position); }
+    public string GetReadHoverText() { return "MapTable"; }
+    public string GetWriteHoverText() { return "MapTable"; }
 }

@@ -832,6 +832,37 @@ namespace CalvaTec
         }
     }
 
+    [HarmonyPatch(typeof(Attack), "DoMeleeAttack")]
+    internal static class Attack_DoMeleeAttack_SmallPickables
+    {
+        private static readonly System.Reflection.FieldInfo s_mask = AccessTools.Field(typeof(Attack), "m_attackMask");
+
+        private static bool Prepare() { return s_mask != null && s_mask.IsStatic && s_mask.FieldType == typeof(int); }
+
+        /// <summary>
+        /// The hit capsule of a small pickable sits on piece_nonsolid, which melee swings do not
+        /// reach; the layer is added to the swing's mask for this one swing.
+        /// </summary>
+        private static void Prefix(out int __state)
+        {
+            __state = -1;
+            try
+            {
+                int layer = SmallPickables.HitLayer;
+                if (!SmallPickables.Active || layer < 0) return;
+                int mask = (int)s_mask.GetValue(null);
+                __state = mask;
+                s_mask.SetValue(null, mask | (1 << layer));
+            }
+            catch (Exception ex) { Quiet.Once("SmallPickables: Attack.DoMeleeAttack", ex); }
+        }
+
+        private static void Finalizer(int __state)
+        {
+            if (__state != -1) s_mask.SetValue(null, __state);
+        }
+    }
+
     [HarmonyPatch(typeof(TerrainComp), "DoOperation")]
     internal static class TerrainComp_DoOperation_SmallPickables
     {
