@@ -61,6 +61,9 @@ namespace Host
             main.AddComponent<ObjectDB>();
             main.AddComponent<EnvMan>();
             main.AddComponent<MessageHud>();
+            main.AddComponent<ZoneSystem>();
+            main.AddComponent<RandEventSystem>();
+            main.AddComponent<Minimap>();
             main.AddComponent<global::Console>();
             main.AddComponent<Game>();
             StubEngine.Run(1f);

@@ -15,7 +15,11 @@ public partial class ZNetView : MonoBehaviour
 
     private void Awake()
     {
-        m_zdo = new ZDO { m_prefab = Utils.GetPrefabName(gameObject.name).GetStableHashCode() };
+        int prefab = Utils.GetPrefabName(gameObject.name).GetStableHashCode();
+        // In a world the object's record is kept by ZDOMan and the scene knows its view.
+        if (ZDOMan.instance == null) { m_zdo = new ZDO { m_prefab = prefab }; return; }
+        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefab);
+        if (ZNetScene.instance != null) { ZNetScene.instance.m_instances[m_zdo] = this; }
     }
 
     public ZDO GetZDO() { return m_zdo; }

@@ -18,10 +18,15 @@ public partial class ZNet : MonoBehaviour
     {
         instance = this;
         ZRoutedRpc.instance = ZRoutedRpc.instance ?? new ZRoutedRpc();
+        new ZDOMan(0);
     }
 
     private void OnDestroy() { if (instance == this) { instance = null; } }
-    private void Update() { m_netTime += Time.deltaTime; }
+    private void Update()
+    {
+        m_netTime += Time.deltaTime;
+        if (ZDOMan.instance != null) { ZDOMan.instance.Update(Time.deltaTime); }
+    }
     public double GetTimeSeconds() { return m_netTime; }
     public void SetNetTime(double time) { m_netTime = time; }
     public bool IsServer() { return true; }

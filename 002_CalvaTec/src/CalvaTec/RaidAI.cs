@@ -388,7 +388,7 @@ namespace CalvaTec
             if (s_logAt < 0f) s_logAt = now + 60f;
             if (now < s_logAt) return;
             s_logAt = now + 60f;
-            QualityOfLifePlugin.Log.LogInfo("Raid AI: path cost " + CostMs.ToString("0.0") + " ms for " + Tiles + " tiles and " + Links + " link rebuilds in the last minute ([raid_ai] path_refresh " + PathRefresh.ToString("0.#") + " s).");
+            Debug.Log("[ZalneNex] raid AI: path cost " + CostMs.ToString("0.0") + " ms for " + Tiles + " tiles and " + Links + " link rebuilds in the last minute ([raid_ai] path_refresh " + PathRefresh.ToString("0.#") + " s).");
             Tiles = 0; Links = 0; CostMs = 0;
         }
 

@@ -223,7 +223,7 @@ namespace CalvaTec
                 ev.m_eventRange = BaseRange(ev) * rec.Mult;
                 Scaled++;
             }
-            QualityOfLifePlugin.Log.LogInfo("Raid circle: '" + ev.m_name + "' at " + ev.m_pos.ToString("F0") + " - " + (rec.Vanilla ? "vanilla raid (" + rec.Who + ")" : "circle " + ev.m_eventRange.ToString("0") + " m (x" + rec.Mult.ToString("0.##") + ")") + ".");
+            Debug.Log("[ZalneNex] raid circle: '" + ev.m_name + "' at " + ev.m_pos.ToString("F0") + " - " + (rec.Vanilla ? "vanilla raid (" + rec.Who + ")" : "circle " + ev.m_eventRange.ToString("0") + " m (x" + rec.Mult.ToString("0.##") + ")") + ".");
         }
 
         internal static RaidRec Rec(RandomEvent ev, bool create)

@@ -148,7 +148,7 @@ namespace CalvaTec
                 // Once cached, the result holds for the rest of the session; only TestPrPresent
                 // can override it.
                 s_pr = has ? 1 : 0;
-                if (has) Debug.LogWarning("[ZalneNex] Persistent Raids still installed - ZalneNex raid persistence off; remove the old mod (raidkeeper-PersistentRaids).");
+                if (has) Debug.LogWarning("[ZalneNex] Persistent Raids still installed - ZalneNex raid persistence off; remove the old mod (cjayride-PersistentRaids).");
                 return has;
             }
         }

@@ -1,0 +1,234 @@
+using System.Collections.Generic;
+using System.Linq;
+using PrireTo;
+using UnityEngine;
+using Xunit;
+
+namespace CalvaTec.Tests
+{
+    // CalvaTec part C: the rules the raid, tar map and cleanup jobs rest on, in the shared world.
+    [Collection("world")]
+    public class CalvaTecCTests
+    {
+        private static GameObject Spawn(string prefab, Vector3 at)
+        {
+            return Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
+        }
+
+        private static RandomEvent Raid(string name, float x)
+        {
+            return new RandomEvent { m_name = name, m_pos = new Vector3(x, 31f, 0f), m_eventRange = 96f, m_duration = 600f };
+        }
+
+        // Above cap_max the raiders farthest from any player go; vanilla raiders and tamed ones are not counted.
+        [Fact]
+        public void CapSweepRemovesTheFarthestRaiders()
+        {
+            var made = new List<GameObject>();
+            try
+            {
+                foreach (float x in new[] { 10f, 50f, 20f, 40f, 30f, 60f })
+                {
+                    GameObject go = Spawn("Greydwarf", new Vector3(x, 31f, 0f));
+                    go.GetComponent<MonsterAI>().SetEventCreature(true);
+                    made.Add(go);
+                }
+                // The one at 60 m raided for a look-only (vanilla) raid, so it is not the cap's.
+                made[5].GetComponent<ZNetView>().GetZDO().Set(RaidAI.ModeHash, 2);
+                var mine = new HashSet<ZDOID>(made.Select(g => g.GetComponent<ZNetView>().GetZDO().m_uid));
+                RaidPersist.TestEnabled = 1; RaidPersist.TestCap = 1; RaidPersist.TestCapMax = 3; RaidPersist.TestPrPresent = 0;
+                RaidPersist.TestCapFilter = z => mine.Contains(z.m_uid);
+
+                Assert.Equal(2, RaidPersist.EnforceCap());
+                StubEngine.Run(0.1f);
+                var left = made.Where(g => g).Select(g => Mathf.RoundToInt(g.transform.position.x)).OrderBy(x => x);
+                Assert.Equal(new[] { 10, 20, 30, 60 }, left);
+                Assert.Equal(0, RaidPersist.EnforceCap());
+
+                // While Persistent Raids is loaded the sweep stands down.
+                RaidPersist.TestCapMax = 0; RaidPersist.TestPrPresent = 1;
+                Assert.Equal(0, RaidPersist.EnforceCap());
+            }
+            finally
+            {
+                RaidPersist.TestEnabled = -1; RaidPersist.TestCap = -1; RaidPersist.TestCapMax = -1f; RaidPersist.TestPrPresent = -1;
+                RaidPersist.TestCapFilter = null;
+                foreach (GameObject go in made) { RaidCircle.Kill(go); }
+            }
+        }
+
+        // A second raid starts only raid_min_distance from the running one and while fewer than max_concurrent_raids run.
+        [Fact]
+        public void SecondRaidNeedsDistanceAndRoom()
+        {
+            RandEventSystem rs = RandEventSystem.instance;
+            try
+            {
+                RaidSpread.TestMulti = 1; RaidSpread.TestMinDistance = 300f; RaidSpread.TestMax = 2;
+                RandomEvent a = Raid("test_a", 0f), near = Raid("test_near", 100f), b = Raid("test_b", 400f), c = Raid("test_c", 900f);
+                Assert.True(RaidSpread.BeforeSet(rs, a, a.m_pos));
+                rs.SetRandomEvent(a, a.m_pos);
+
+                int refusedNear = RaidSpread.RefusedNear;
+                Assert.False(RaidSpread.BeforeSet(rs, near, near.m_pos));
+                Assert.Equal(refusedNear + 1, RaidSpread.RefusedNear);
+
+                Assert.True(RaidSpread.BeforeSet(rs, b, b.m_pos));
+                rs.SetRandomEvent(b, b.m_pos);
+                Assert.Equal(new[] { b, a }, RaidSpread.RunningOrSlot(rs));
+
+                int refusedMax = RaidSpread.RefusedMax;
+                Assert.False(RaidSpread.BeforeSet(rs, c, c.m_pos));
+                Assert.Equal(refusedMax + 1, RaidSpread.RefusedMax);
+
+                // One raid at a time: the game's own rule.
+                RaidSpread.TestMulti = 0;
+                Assert.True(RaidSpread.BeforeSet(rs, c, c.m_pos));
+            }
+            finally
+            {
+                RaidSpread.TestMulti = -1; RaidSpread.TestMinDistance = -1f; RaidSpread.TestMax = -1;
+                RaidSpread.Extras.Clear();
+                rs.ResetRandomEvent();
+            }
+        }
+
+        // The circle is scaled by event_range_mult when the raid starts, except for a look-only (vanilla) raid,
+        // and raiders carry their raid's mode.
+        [Fact]
+        public void RaidCircleScalesAndStampsRaiders()
+        {
+            RandEventSystem rs = RandEventSystem.instance;
+            GameObject raider = null;
+            try
+            {
+                RandomEvent a = Raid("test_circle", 0f);
+                RaidCircle.BeforeStart(a, a.m_pos);
+                rs.SetRandomEvent(a, a.m_pos);
+                RaidCircle.AfterStart(rs);
+                Assert.Equal(120f, a.m_eventRange, 3);
+                Assert.Equal(1.25f, RaidCircle.Rec(a, false).Mult, 3);
+                raider = Spawn("Greydwarf", new Vector3(5f, 31f, 0f));
+                RaidCircle.Stamp(raider.GetComponent<ZNetView>().GetZDO());
+                Assert.Equal(1, RaidAI.Mode(raider.GetComponent<MonsterAI>()));
+                rs.ResetRandomEvent();
+
+                RaidGroup.SimOnlyLookOnly();
+                RaidGroup.TestSwitch = 1;
+                RandomEvent v = Raid("test_vanilla", 0f);
+                RaidCircle.BeforeStart(v, v.m_pos);
+                rs.SetRandomEvent(v, v.m_pos);
+                RaidCircle.AfterStart(rs);
+                Assert.Equal(96f, v.m_eventRange, 3);
+                Assert.True(RaidCircle.Rec(v, false).Vanilla);
+                RaidCircle.Stamp(raider.GetComponent<ZNetView>().GetZDO());
+                Assert.Equal(2, RaidAI.Mode(raider.GetComponent<MonsterAI>()));
+                Assert.False(RaidAI.BreachFor(raider.GetComponent<MonsterAI>()));
+
+                // Mixed company online: the full raid system.
+                RaidGroup.SimMixed();
+                Assert.False(RaidGroup.VanillaNow());
+            }
+            finally
+            {
+                RaidGroup.SimReal();
+                rs.ResetRandomEvent();
+                RaidCircle.Kill(raider);
+            }
+        }
+
+        // All groups of a raid come from within direction_spread of its one bearing; three misses over water = a random side.
+        [Fact]
+        public void RaidGroupsComeFromOneBearing()
+        {
+            Player p = Player.m_localPlayer;
+            RandomEvent ev = Raid("test_bearing", 0f);
+            ev.m_pos = p.transform.position;
+            float land = WorldGenerator.instance.m_landHeight;
+            try
+            {
+                RaidSpread.Extras.Add(ev);
+                RaidCircle.Rec(ev, true).Bearing = 90f;
+                var spawn = new SpawnSystem.SpawnData { m_spawnDistance = 40f };
+                var players = new List<Player> { p };
+                Assert.Equal(-1, RaidAI.OneBearing(null, spawn, players, out _, out _));
+
+                RaidAI.InEventList = true;
+                for (int i = 0; i < 200; i++)
+                {
+                    Assert.Equal(1, RaidAI.OneBearing(null, spawn, players, out Vector3 at, out Player who));
+                    float a = Quaternion.LookRotation(at - p.transform.position).eulerAngles.y;
+                    Assert.InRange(Mathf.DeltaAngle(90f, a), -15.01f, 15.01f);
+                    Assert.Same(p, who);
+                }
+
+                WorldGenerator.instance.m_landHeight = 0f;
+                for (int i = 0; i < 3; i++) { Assert.Equal(0, RaidAI.OneBearing(null, spawn, players, out _, out _)); }
+                Assert.Equal(-1, RaidAI.OneBearing(null, spawn, players, out _, out _));
+            }
+            finally
+            {
+                WorldGenerator.instance.m_landHeight = land;
+                RaidAI.InEventList = false;
+                RaidSpread.Extras.Remove(ev);
+            }
+        }
+
+        // The server's census: a pit whose tar was saved is sent in its shape, the others as starting pools; the
+        // answer decodes to the same pits.
+        [Fact]
+        public void TarPitsRoundTripThroughTheAnswer()
+        {
+            ZoneSystem zs = ZoneSystem.instance;
+            GameObject liquid = Spawn("TarLiquid", new Vector3(100f, 31f, 100f));
+            try
+            {
+                LiquidVolume v = liquid.GetComponent<LiquidVolume>();
+                for (int i = 0; i < 20; i++) { v.m_depth[i * 3] = 1f; }
+                v.Save();
+                zs.m_locationInstances[new Vector2i(90, 90)] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "TarPit1" }, m_position = new Vector3(102f, 31f, 99f) };
+                zs.m_locationInstances[new Vector2i(91, 91)] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "TarPit2" }, m_position = new Vector3(-500f, 31f, 80f) };
+                zs.m_locationInstances[new Vector2i(92, 92)] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "Runestone" }, m_position = new Vector3(0f, 31f, 0f) };
+
+                TarMap.DropServerCache();
+                List<TarPit> srv = TarMap.ServerPits();
+                Assert.Equal(2, TarMap.SrvLocations);
+                Assert.Equal(1, TarMap.SrvFlowed);
+                Assert.Equal(1, TarMap.SrvPools);
+                Assert.Equal(20, TarMap.WetCount(srv.Single(t => t.Flowed)));
+
+                byte[] blob = TarMap.Encode(srv);
+                List<TarPit> back = TarMap.DecodeAnswer(blob, TarMap.StartRadius());
+                Assert.Equal(srv.Select(t => t.Hash + ":" + t.Flowed + ":" + t.Cx), back.Select(t => t.Hash + ":" + t.Flowed + ":" + t.Cx));
+                Assert.True(blob.Length < TarMap.SrvRaw);
+                // The pool is drawn with the receiver's radius.
+                Assert.NotEqual(srv.Single(t => !t.Flowed).Hash, TarMap.DecodeAnswer(blob, 3f).Single(t => !t.Flowed).Hash);
+            }
+            finally
+            {
+                zs.m_locationInstances.Clear();
+                TarMap.DropServerCache();
+                RaidCircle.Kill(liquid);
+            }
+        }
+
+        // The cleanup runs on a dedicated server, and on a local host only with allow_local_host.
+        [Fact]
+        public void CleanupRunsOnDedicatedServersOrWhenAllowed()
+        {
+            Balance bal = Balance.Local;
+            bool was = bal.CleanupLocalHost;
+            try
+            {
+                bal.CleanupLocalHost = false;
+                Assert.False(ZDOMan_Update_WorldCleanup.ShouldRun(false, true, bal));
+                Assert.True(ZDOMan_Update_WorldCleanup.ShouldRun(true, true, null));
+                Assert.False(ZDOMan_Update_WorldCleanup.ShouldRun(true, false, null));
+                Assert.False(ZDOMan_Update_WorldCleanup.ShouldRun(true, false, bal));
+                bal.CleanupLocalHost = true;
+                Assert.True(ZDOMan_Update_WorldCleanup.ShouldRun(true, false, bal));
+            }
+            finally { bal.CleanupLocalHost = was; }
+        }
+    }
+}
