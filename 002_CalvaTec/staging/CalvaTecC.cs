@@ -94,39 +94,7 @@ namespace AlbeVo
     }
 }
 
-namespace GarnoTia
-{
-    // GarnoTia.cs.
-    internal static partial class RaidGuard
-    {
-        internal static RandomEvent CopyEvent(RandomEvent e) { return e.Clone(); }
-        internal static bool IsVanillaEvent(string name) { return false; }
-    }
-}
 
-namespace PrireTo
-{
-    // The [cleanup] fields of the balance (PrireTo part).
-    internal partial class Balance
-    {
-        internal bool CleanupLocalHost;
-        internal List<int> CleanupHashes = new List<int>();
-        internal List<int> CountHashes = new List<int>();
-        internal List<string> CountMods = new List<string>();
-    }
-
-    // ModSplit.2.cs.
-    internal static partial class ModSplit
-    {
-        internal static List<string> FamilyNames(string guid) { return new List<string>(); }
-    }
-
-    // SeasonsApi.cs.
-    internal static partial class SeasonsApi
-    {
-        internal static System.Type StateType { get { return HarmonyLib.AccessTools.TypeByName("Seasons.SeasonState"); } }
-    }
-}
 
 namespace TalsaVan
 {
@@ -135,7 +103,6 @@ namespace TalsaVan
     {
         internal static void Freeze(GameObject go) { }
         internal static void Kill(GameObject go) { }
-        internal static System.Action Force(string section, string key, string value) { return () => { }; }
     }
 
     // StarScaling.cs (TalsaVan part).

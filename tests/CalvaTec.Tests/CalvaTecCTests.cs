@@ -40,8 +40,8 @@ namespace CalvaTec.Tests
                 RaidPersist.TestCapFilter = z => mine.Contains(z.m_uid);
 
                 Assert.Equal(2, RaidPersist.EnforceCap());
-                StubEngine.Run(0.1f);
-                var left = made.Where(g => g).Select(g => Mathf.RoundToInt(g.transform.position.x)).OrderBy(x => x);
+                var left = made.Select(g => g.GetComponent<ZNetView>().GetZDO()).Where(z => ZDOMan.instance.GetZDO(z.m_uid) != null)
+                    .Select(z => Mathf.RoundToInt(z.GetPosition().x)).OrderBy(x => x);
                 Assert.Equal(new[] { 10, 20, 30, 60 }, left);
                 Assert.Equal(0, RaidPersist.EnforceCap());
 
@@ -144,7 +144,7 @@ namespace CalvaTec.Tests
             Player p = Player.m_localPlayer;
             RandomEvent ev = Raid("test_bearing", 0f);
             ev.m_pos = p.transform.position;
-            float land = WorldGenerator.instance.m_landHeight;
+            System.Func<float, float, float> land = WorldGenerator.instance.m_height;
             try
             {
                 RaidSpread.Extras.Add(ev);
@@ -162,13 +162,13 @@ namespace CalvaTec.Tests
                     Assert.Same(p, who);
                 }
 
-                WorldGenerator.instance.m_landHeight = 0f;
+                WorldGenerator.instance.m_height = (x, z) => 0f;
                 for (int i = 0; i < 3; i++) { Assert.Equal(0, RaidAI.OneBearing(null, spawn, players, out _, out _)); }
                 Assert.Equal(-1, RaidAI.OneBearing(null, spawn, players, out _, out _));
             }
             finally
             {
-                WorldGenerator.instance.m_landHeight = land;
+                WorldGenerator.instance.m_height = land;
                 RaidAI.InEventList = false;
                 RaidSpread.Extras.Remove(ev);
             }

@@ -12,16 +12,19 @@ public static class GameContent
 {
     private static List<GameObject> s_prefabs;
     private static List<Recipe> s_recipes;
+    private static List<StatusEffect> s_effects;
     private static GameObject s_holder;
 
     public static List<GameObject> Prefabs { get { Load(); return s_prefabs; } }
     public static List<Recipe> Recipes { get { Load(); return s_recipes; } }
+    public static List<StatusEffect> StatusEffects { get { Load(); return s_effects; } }
 
     private static void Load()
     {
         if (s_prefabs != null) { return; }
         s_prefabs = new List<GameObject>();
         s_recipes = new List<Recipe>();
+        s_effects = new List<StatusEffect>();
         // Prefabs are templates: they sit under an inactive holder, so they never run.
         s_holder = new GameObject("_GamePrefabs");
         UnityEngine.Object.DontDestroyOnLoad(s_holder);
@@ -33,6 +36,13 @@ public static class GameContent
             string line = raw.Trim();
             if (line.Length == 0 || line.StartsWith("#")) { continue; }
             string[] parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts[0] == "statuseffect")
+            {
+                var se = ScriptableObject.CreateInstance<StatusEffect>();
+                se.name = parts[1];
+                s_effects.Add(se);
+                continue;
+            }
             if (parts[0] == "recipe")
             {
                 var r = ScriptableObject.CreateInstance<Recipe>();
@@ -74,8 +84,11 @@ public static class GameContent
         if (target is GameObject go) { obj = go.GetComponent(ComponentType(path[0])); i = 1; }
         for (; i < path.Length; i++)
         {
-            FieldInfo f = obj.GetType().GetField(path[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                ?? throw new InvalidDataException("content.txt: no field " + assign);
+            FieldInfo f = obj.GetType().GetField(path[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            // The engine's components keep their values in properties.
+            PropertyInfo pr = f == null && i == path.Length - 1 ? obj.GetType().GetProperty(path[i]) : null;
+            if (pr != null) { pr.SetValue(obj, Convert(value, pr.PropertyType)); break; }
+            if (f == null) { throw new InvalidDataException("content.txt: no field " + assign); }
             if (i == path.Length - 1) { f.SetValue(obj, Convert(value, f.FieldType)); break; }
             object next = f.GetValue(obj);
             if (next == null) { next = Activator.CreateInstance(f.FieldType, true); f.SetValue(obj, next); }
@@ -90,8 +103,10 @@ public static class GameContent
         if (t.IsEnum) { return Enum.Parse(t, value.Replace('|', ','), true); }
         if (t == typeof(GameObject)) { return Find(value); }
         if (typeof(Component).IsAssignableFrom(t)) { return Find(value).GetComponent(t); }
+        if (t == typeof(List<GameObject>)) { return value.Split(',').Select(Find).ToList(); }
         if (t == typeof(Sprite)) { return new Sprite { name = value }; }
         if (t == typeof(Sprite[])) { return value.Split(',').Select(v => new Sprite { name = v }).ToArray(); }
+        if (t == typeof(List<GameObject>)) { return value.Split(',').Select(Find).ToList(); }
         if (t == typeof(Piece.Requirement[]))
         {
             // Item:amount[:perLevel], ...
@@ -101,6 +116,16 @@ public static class GameContent
                 m_amount = int.Parse(r[1], CultureInfo.InvariantCulture),
                 m_amountPerLevel = r.Length > 2 ? int.Parse(r[2], CultureInfo.InvariantCulture) : 0,
             }).ToArray();
+        }
+        if (t == typeof(List<Fermenter.ItemConversion>))
+        {
+            // From:To:produced, ...
+            return value.Split(',').Select(c => c.Split(':')).Select(c => new Fermenter.ItemConversion
+            {
+                m_from = Find(c[0]).GetComponent<ItemDrop>(),
+                m_to = Find(c[1]).GetComponent<ItemDrop>(),
+                m_producedItems = int.Parse(c[2], CultureInfo.InvariantCulture),
+            }).ToList();
         }
         return System.Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
     }

@@ -1,0 +1,29 @@
+// Build staging only: other parts' own classes that the drinks and ships folders call, until their files come in.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace TalriRo
+{
+    internal static class ZNetScene_Awake_PieceBalance
+    {
+        internal static readonly Dictionary<string, Piece.Requirement[]> s_costSet = new Dictionary<string, Piece.Requirement[]>();
+    }
+}
+
+namespace TalsaVan
+{
+    internal static partial class StarTestUtil
+    {
+        internal static Action Force(string section, string key, string value) { return () => { }; }
+    }
+}
+
+namespace SelvaVo
+{
+    internal static partial class AutoTest
+    {
+        internal static void TeleportNow(Player p, Vector3 pos, Quaternion rot, bool distant) { p.TeleportTo(pos, rot, distant); }
+    }
+}
+
