@@ -509,6 +509,10 @@ public partial class EnvSetup
 public partial class EnvMan
 {
     public List<EnvSetup> m_environments = new List<EnvSetup>();
+
+    // The weather's cold and freezing as the game works them out each frame.
+    public bool CalculateCold() { return IsCold(); }
+    public bool CalculateFreezing() { return IsFreezing(); }
 }
 
 public partial class Cover

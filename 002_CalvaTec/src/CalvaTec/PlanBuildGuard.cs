@@ -15,11 +15,11 @@ namespace CalvaTec
 
         internal static bool On { get { return TestNoFree >= 0 ? TestNoFree == 1 : PrireTo.BalanceExtra.Flag("planbuild", "no_free_build", true); } }
 
-        // PlanBuild's PlacementComponent.PlaceBlueprint(Player, Piece); null without PlanBuild.
+        // PlanBuild's PlacementComponent.PlaceBlueprint; null without PlanBuild.
         internal static MethodInfo PlaceMethod()
         {
             Type component = AccessTools.TypeByName("PlanBuild.Blueprints.Components.PlacementComponent");
-            return component == null ? null : AccessTools.Method(component, "PlaceBlueprint", new Type[] { typeof(Player), typeof(Piece) });
+            return component == null ? null : AccessTools.Method(component, "PlaceBlueprint");
         }
 
         // PlanBuild's build mode setting is on Direct.
@@ -44,13 +44,13 @@ namespace CalvaTec
 
         // Runs before PlanBuild's own placement, so a refused blueprint builds nothing.
         [HarmonyPriority(Priority.High)]
-        private static bool Prefix(Player __0)
+        private static bool Prefix()
         {
             try
             {
                 if (!PlanBuildGuard.On || !PlanBuildGuard.Direct()) return true;
                 PlanBuildGuard.Refused++;
-                if (__0 != null) __0.Message(MessageHud.MessageType.Center, "Direct (free) blueprint building is off on this server - use Planned mode and add the materials.");
+                if (Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, "Direct (free) blueprint building is off on this server - use Planned mode and add the materials.");
                 return false;
             }
             catch (Exception e)

@@ -16,6 +16,7 @@ namespace PlanBuild
         {
             PlanBuild.Config.ShowAllPieces = base.Config.Bind("Plans", "Plan unknown pieces", false, "Plans of pieces the player has not unlocked yet.");
             PlanBuild.Config.PlanBlacklistConfig = base.Config.Bind("Plans", "Plan blacklist", "", "Pieces that never get a plan.");
+            PlanBuild.Config.DefaultBuildModeConfig = base.Config.Bind("Blueprints", "Default build mode", BuildMode.Planned, "Planned: plan pieces to fill with materials; Direct: real pieces at once.");
         }
 
         // Its own content comes once the world's registries are up.
@@ -26,8 +27,11 @@ namespace PlanBuild
         }
     }
 
+    public enum BuildMode { Planned, Direct }
+
     public static class Config
     {
+        public static ConfigEntry<BuildMode> DefaultBuildModeConfig;
         public static ConfigEntry<bool> ShowAllPieces;
         public static ConfigEntry<string> PlanBlacklistConfig;
     }
