@@ -212,6 +212,108 @@ namespace CalvaTec.Tests
             }
         }
 
+        // The client asks, the server answers with its pits, and the map layer draws the explored ones between the
+        // map and the pins; zoomed far out, or switched off, nothing is drawn.
+        [Fact]
+        public void TarMapDrawsExploredPitsOnly()
+        {
+            Minimap mm = Minimap.instance;
+            ZoneSystem zs = ZoneSystem.instance;
+            var made = new List<GameObject>();
+            try
+            {
+                zs.m_locationInstances[new Vector2i(70, 70)] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "TarPit1" }, m_position = new Vector3(100f, 31f, 100f) };
+                zs.m_locationInstances[new Vector2i(71, 71)] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "TarPit3" }, m_position = new Vector3(3000f, 31f, 3000f) };
+                var map = new GameObject("LargeMap", typeof(RectTransform));
+                made.Add(map);
+                map.transform.SetParent(mm.transform, false);
+                new GameObject("SatelliteMap", typeof(RectTransform)).transform.SetParent(map.transform, false);
+                mm.m_mapImageLarge = map.AddComponent<UnityEngine.UI.RawImage>();
+                mm.m_mapImageLarge.rectTransform.sizeDelta = new Vector2(1000f, 1000f);
+                System.Action<float> zoom = mPerPx =>
+                {
+                    float w = mPerPx * 1000f / (mm.m_textureSize * mm.m_pixelSize), f = (100f / mm.m_pixelSize + mm.m_textureSize / 2f) / mm.m_textureSize;
+                    mm.m_mapImageLarge.uvRect = new Rect(f - w / 2f, f - w / 2f, w, w);
+                };
+                zoom(0.5f);
+                mm.SetMapMode(Minimap.MapMode.Large);
+                mm.Explore(new Vector3(100f, 31f, 100f), 200f);
+                TarMap.RegisterRpc();
+                TarMap.DropServerCache();
+                TarMap.Force = 1;
+                TarMap.ResetClient();
+
+                TarMap.Tick(mm);
+                TarMap.Layer big = TarMap.s_layers[1];
+                Assert.Equal(1, TarMap.Replies);
+                Assert.Equal(2, TarMap.s_pits.Count);
+                Assert.Equal(1, big.Drawn);
+                Assert.Equal(0.5f, big.MPerPx, 3);
+                TarPit a = TarMap.Near(TarMap.s_pits, 100f, 100f, 3f), b = TarMap.Near(TarMap.s_pits, 3000f, 3000f, 3f);
+                Assert.True(a.Img[1].gameObject.activeSelf);
+                Assert.Null(b.Img[1]);
+                Assert.Equal(TarMap.WetCount(a), a.Tex.GetPixels32().Count(px => px.a > 128));
+                // The pit's image sits over the pit's spot on the map: the map's centre.
+                Assert.InRange(a.Img[1].transform.position.x - map.transform.position.x, -1f, 1f);
+                Assert.Equal(1, big.Root.GetSiblingIndex());
+                Assert.Equal(TarMap.LayerName, big.Root.name);
+
+                zoom(TarMap.HideMPerPx() + 1f);
+                TarMap.Tick(mm);
+                Assert.Equal(0, big.Drawn);
+                Assert.False(big.Root.gameObject.activeSelf);
+
+                TarMap.Force = 0;
+                TarMap.ResetClient();
+                zoom(0.5f);
+                TarMap.Tick(mm);
+                Assert.Equal(0, TarMap.Replies + TarMap.s_pits.Count + big.Drawn);
+            }
+            finally
+            {
+                TarMap.Force = -1;
+                TarMap.ResetClient();
+                TarMap.DropServerCache();
+                zs.m_locationInstances.Clear();
+                mm.m_mapImageLarge = null;
+                mm.SetMapMode(Minimap.MapMode.Small);
+                System.Array.Clear(mm.m_explored, 0, mm.m_explored.Length);
+                foreach (GameObject go in made) { Object.Destroy(go); }
+            }
+        }
+
+        // The count lists: listed prefabs are counted per zone, with the pieces and their creators.
+        [Fact]
+        public void WorldCountTalliesListedObjectsByZone()
+        {
+            Balance bal = Balance.Local;
+            int hash = "zalnenex_removed_mod_piece".GetStableHashCode();
+            var zdos = new List<ZDO>();
+            try
+            {
+                bal.CountHashes.Add(hash);
+                foreach (float x in new[] { 10f, 20f, 200f })
+                {
+                    ZDO z = ZDOMan.instance.CreateNewZDO(new Vector3(x, 31f, 0f), hash);
+                    if (x < 100f) { z.Set(ZDOVars.s_creator, 42L); }
+                    zdos.Add(z);
+                }
+                WorldCount.Run(ZDOMan.instance, HarmonyLib.AccessTools.Field(typeof(ZDOMan), "m_objectsByID"));
+                CountCell total = WorldCount.Totals[hash];
+                Assert.Equal(3, total.N);
+                Assert.Equal(2, total.Pieces);
+                Assert.Equal(2, total.Zones);
+                Assert.Equal(2, total.ByCreator[42L]);
+                Assert.Equal(10f, total.MinX);
+                Assert.Equal(200f, total.MaxX);
+            }
+            finally
+            {
+                bal.CountHashes.Remove(hash);
+                foreach (ZDO z in zdos) { ZDOMan.instance.DestroyZDO(z); }
+            }
+        }
+
         // The cleanup runs on a dedicated server, and on a local host only with allow_local_host.
         [Fact]
         public void CleanupRunsOnDedicatedServersOrWhenAllowed()

@@ -278,6 +278,7 @@ m_hooks = new PrireTo.HookReport(Logger, NAME);
             Safe(harmony, typeof(AlbeVo.AzuFillAll_Fireplace_Pad));
             Safe(harmony, typeof(MessageHud_QueueUnlockMsg_Quiet));
             Safe(harmony, typeof(ZNetScene_CreateObject_MissingPrefab));
+            Safe(harmony, typeof(ZDOMan_Update_WorldCleanup));
             Safe(harmony, typeof(ZDOMan_SendZDOs_NetStats));
             Safe(harmony, typeof(ZNet_Update_ServerFrames));
             Safe(harmony, typeof(WearNTear_GetMaterialProperties_Support));
