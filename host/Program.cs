@@ -79,9 +79,8 @@ namespace Host
             main.AddComponent<RandEventSystem>();
             main.AddComponent<Minimap>();
             main.AddComponent<global::Console>();
-            main.AddComponent<ZoneSystem>();
             main.AddComponent<RandEventSystem>();
-            new GameObject("Main Camera").AddComponent<GameCamera>().gameObject.AddComponent<CameraEffects>();
+            if (!dedicated) { new GameObject("Main Camera").AddComponent<GameCamera>().gameObject.AddComponent<CameraEffects>(); }
             main.AddComponent<Game>();
             StubEngine.Run(1f);
         }

@@ -220,7 +220,7 @@ namespace CalvaTec.Tests
                 EvbeZa.PlanBuildCosts338.Entry e = EvbeZa.PlanBuildCosts338.Entries[0];
                 Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out string station, out int level, out string cost));
                 Assert.Equal("Bronze:2,FineWood:5,GreydwarfEye:5 @ $piece_forge 1", cost + " @ " + station + " " + level);
-                Assert.Equal(2f, hammerRecipe.m_item.m_itemData.m_shared.m_weight);
+                Assert.Equal(ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_weight, hammerRecipe.m_item.m_itemData.m_shared.m_weight);
                 Piece totem = ZNetScene.instance.GetPrefab("piece_plan_totem").GetComponent<Piece>();
                 Assert.Equal("FineWood:10,Bronze:2,SurtlingCore:1,GreydwarfEye:5", string.Join(",", Array.ConvertAll(totem.m_resources, r => r.m_resItem.name + ":" + r.m_amount)));
 
@@ -314,6 +314,293 @@ namespace CalvaTec.Tests
             {
                 player.m_knownRecipes.Remove("$piece_woodwall");
                 local.Remove("bp");
+            }
+        }
+
+        // Storms grow with the wind between its start and full marks; a beam sea slams hardest,
+        // and the storm multiplier never pushes past the cap left by the load multiplier.
+        [Fact]
+        public void OceanStormScalesWithWindAndWaveAngle()
+        {
+            WelvoTec.OceanCfg c = WelvoTec.OceanCore.GetCfg();
+            float wind = EnvMan.instance.m_windIntensity;
+            Vector3 dir = EnvMan.instance.m_windDir;
+            var ship = new GameObject("Karve").AddComponent<Ship>();
+            try
+            {
+                EnvMan.instance.m_windIntensity = c.StormStart;
+                Assert.Equal(0f, WelvoTec.OceanCore.Storm(c), 3);
+                EnvMan.instance.m_windIntensity = (c.StormStart + c.StormFull) / 2f;
+                Assert.Equal(0.5f, WelvoTec.OceanCore.Storm(c), 3);
+                EnvMan.instance.m_windIntensity = c.StormFull;
+                Assert.Equal(1f, WelvoTec.OceanCore.Storm(c), 3);
+
+                EnvMan.instance.m_windDir = -ship.transform.forward;
+                Assert.Equal(c.WaveFront, WelvoTec.OceanCore.WaveSlamFactor(ship, c), 3);
+                EnvMan.instance.m_windDir = ship.transform.right;
+                Assert.Equal(c.WaveSide, WelvoTec.OceanCore.WaveSlamFactor(ship, c), 3);
+                Assert.Equal(1.183f, WelvoTec.OceanCore.Blend(0.5f, 0.75f, 1.25f, 0.5f), 3);
+
+                Assert.Equal(1.25f, WelvoTec.OceanCore.CappedMultiplier(1.8f, 2f, 2.5f), 3);
+                Assert.Equal(1f, WelvoTec.OceanCore.CappedMultiplier(1.8f, 3f, 2.5f), 3);
+                Assert.Equal(0.9f, WelvoTec.OceanCore.CappedMultiplier(0.9f, 3f, 2.5f), 3);
+            }
+            finally
+            {
+                EnvMan.instance.m_windIntensity = wind;
+                EnvMan.instance.m_windDir = dir;
+                UnityEngine.Object.DestroyImmediate(ship.gameObject);
+            }
+        }
+
+        // A picked-up stack of arrows goes into the empty ammo slot and leaves the bag stack alone;
+        // the quick slots take drinks only.
+        [Fact]
+        public void ArrowsFillTheAmmoSlotAndQuickSlotsTakeOnlyDrinks()
+        {
+            Assert.True(IxveZo.XS.Ready, IxveZo.XS.Missing);
+            Inventory inv = Player.m_localPlayer.GetInventory();
+            var arrow = new GameObject("ArrowWood").AddComponent<ItemDrop>();
+            arrow.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_arrowwood", m_itemType = ItemDrop.ItemData.ItemType.Ammo, m_maxStackSize = 100 };
+            ItemDrop.ItemData regular = arrow.m_itemData.Clone();
+            regular.m_stack = 12;
+            ItemDrop.ItemData picked = arrow.m_itemData.Clone();
+            picked.m_stack = 7;
+            object ammoSlot = IxveZo.XS.Slots(IxveZo.XS.mGetAmmoSlots, true)[0];
+            object quickSlot = IxveZo.XS.Slots(IxveZo.XS.mGetQuickSlots, true)[0];
+            try
+            {
+                Assert.True(inv.AddItem(regular, new Vector2i(7, 3)));
+                regular = inv.GetItemAt(7, 3);
+                Assert.True(IxveZo.XS.AmmoFirst(inv, picked));
+                Assert.Same(picked, IxveZo.XS.SlotItem(ammoSlot));
+                Assert.Equal(7, picked.m_stack);
+                Assert.Equal(12, regular.m_stack);
+
+                var wood = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_wood" } };
+                var mead = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData
+                {
+                    m_name = "$item_mead_hp_minor", m_itemType = ItemDrop.ItemData.ItemType.Consumable, m_isDrink = true,
+                    m_consumeStatusEffect = ScriptableObject.CreateInstance<StatusEffect>(),
+                } };
+                Assert.True(IxveZo.XS.RefuseQuick(quickSlot, wood));
+                Assert.False(IxveZo.XS.RefuseQuick(quickSlot, mead));
+                mead.m_shared.m_food = 10f;
+                Assert.False(IxveZo.XS.IsDrink(mead));
+            }
+            finally
+            {
+                inv.RemoveItem(regular);
+                inv.RemoveItem(picked);
+            }
+        }
+
+        // Each rotate notch turns the ghost a whole grid cell (four 22.5 degree notches).
+        [Fact]
+        public void GridRotationSnapsToWholeCells()
+        {
+            NortaNex.GridState.Bind(new BepInEx.Configuration.ConfigFile(System.IO.Path.Combine(WorldFixture.Root, "grid-test.cfg"), false));
+            var prefix = HarmonyLib.AccessTools.Method(typeof(NortaNex.Player_UpdatePlacementGhost_Grid), "Prefix");
+            object[] args = { Player.m_localPlayer, null, null, 0, 22.5f };
+            prefix.Invoke(null, args);
+            Assert.Equal(0, args[3]);
+            args[3] = 1;
+            prefix.Invoke(null, args);
+            Assert.Equal(4, args[3]);
+            args[3] = 3;
+            prefix.Invoke(null, args);
+            Assert.Equal(0, args[3]);
+            NortaNex.GridState.SnapRotation.Value = false;
+            args[3] = 5;
+            prefix.Invoke(null, args);
+            Assert.Equal(5, args[3]);
+        }
+
+        // A Karve's cargo sets its load: the hover line names it with the speed left, and an
+        // overloaded hull takes more damage.
+        [Fact]
+        public void ShipLoadReadsTheCargoOfAKnownHull()
+        {
+            var karve = new GameObject("Karve(Clone)");
+            karve.AddComponent<ZNetView>();
+            Ship ship = karve.AddComponent<Ship>();
+            var chest = new GameObject("piece_chest_wood(Clone)");
+            chest.transform.SetParent(karve.transform, false);
+            Inventory cargo = chest.AddComponent<Container>().GetInventory();
+            var crate = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_crate", m_weight = 1430f } };
+            cargo.m_inventory.Add(crate);
+            try
+            {
+                Assert.Equal("Load 1430 kg (normal 300, limit 2560) - 70% speed", FentaRix.ShipLoad_Hover.LoadLine(ship));
+                FentaRix.ShipLoadCore.State st = FentaRix.ShipLoadCore.Evaluate(ship);
+                Assert.Equal(1.125f, FentaRix.ShipLoadCore.DamageMultiplier(st, FentaRix.ShipLoadCore.GetCfg()), 3);
+                Assert.Null(FentaRix.ShipLoad_Hover.LoadLine(new GameObject("NoSuchHull").AddComponent<Ship>()));
+                // Under full sail the step sails with the load's speed factor squared, and the
+                // stock force comes back after it.
+                ship.m_speed = Ship.Speed.Full;
+                float sail = ship.m_sailForceFactor;
+                var saved = new FentaRix.ShipLoadCore.Saved();
+                FentaRix.ShipLoadCore.Apply(ship, ref saved);
+                Assert.Equal(sail * 0.49f, ship.m_sailForceFactor, 3);
+                FentaRix.ShipLoadCore.Restore(ship, ref saved);
+                Assert.Equal(sail, ship.m_sailForceFactor);
+
+                // Standing on it while the load passes the limit gives one notice.
+                Player p = Player.m_localPlayer;
+                var notice = HarmonyLib.AccessTools.Method(typeof(FentaRix.ShipLoad_OverloadNotice), "Postfix");
+                p.m_standingOnShip = ship;
+                notice.Invoke(null, new object[] { p });
+                crate.m_shared.m_weight = 2900f;
+                StubEngine.Run(2.1f);
+                int shown = p.m_messages.Count;
+                notice.Invoke(null, new object[] { p });
+                Assert.Equal("The ship is overloaded", p.m_messages[p.m_messages.Count - 1]);
+                StubEngine.Run(1.1f);
+                notice.Invoke(null, new object[] { p });
+                Assert.Equal(shown + 1, p.m_messages.Count);
+            }
+            finally
+            {
+                Player.m_localPlayer.m_standingOnShip = null;
+                UnityEngine.Object.DestroyImmediate(karve);
+            }
+        }
+
+        // Each [idol_recipes] line becomes an enabled recipe at the workbench; a missing
+        // ingredient keeps it off, and an Idol another mod made craftable keeps that mod's recipe.
+        [Fact]
+        public void IdolRecipesComeFromTheFile()
+        {
+            ObjectDB db = ObjectDB.instance;
+            var idol = new GameObject("Upgrader0Weapon").AddComponent<ItemDrop>();
+            var other = new GameObject("Upgrader0Armor").AddComponent<ItemDrop>();
+            Recipe theirs = ScriptableObject.CreateInstance<Recipe>();
+            theirs.m_item = other;
+            db.m_items.Add(idol.gameObject);
+            db.m_items.Add(other.gameObject);
+            db.m_recipes.Add(theirs);
+            try
+            {
+                WithBalance("[idol_recipes]\nUpgrader0Weapon = Stone 5, Wood 10\nUpgrader0Armor = Stone 1\n", () => ElmeTix.IdolRecipes.Apply(db));
+                Recipe ours = ElmeTix.IdolRecipes.Ours("Upgrader0Weapon");
+                Assert.True(ours.m_enabled);
+                Assert.Equal(2, ours.m_resources.Length);
+                Assert.Equal("$piece_workbench", ours.m_craftingStation.m_name);
+                Assert.Equal(1, ours.m_minStationLevel);
+                Assert.Null(ElmeTix.IdolRecipes.Ours("Upgrader0Armor"));
+                Assert.Single(db.m_recipes.FindAll(r => r.m_item == other));
+                WithBalance("[idol_recipes]\nUpgrader0Weapon = Stone 5, Unobtainium 1\n", () => ElmeTix.IdolRecipes.Apply(db));
+                Assert.False(ours.m_enabled);
+            }
+            finally
+            {
+                db.m_items.Remove(idol.gameObject);
+                db.m_items.Remove(other.gameObject);
+                db.m_recipes.Remove(theirs);
+                db.m_recipes.Remove(ElmeTix.IdolRecipes.Ours("Upgrader0Weapon"));
+            }
+        }
+
+        // A hungry tame walks to a player chest in range that holds food it eats, eats one item
+        // and is fed; hits from tames leave player chests whole.
+        [Fact]
+        public void HungryTameFeedsFromAChestAndSparesIt()
+        {
+            GameObject berry = ObjectDB.instance.GetItemPrefab("Raspberry");
+            var boar = new GameObject("Boar(Clone)");
+            boar.AddComponent<ZNetView>();
+            Humanoid body = boar.AddComponent<Humanoid>();
+            MonsterAI ai = boar.AddComponent<MonsterAI>();
+            Tameable tame = boar.AddComponent<Tameable>();
+            ai.m_consumeItems.Add(berry.GetComponent<ItemDrop>());
+            var chestGo = new GameObject("piece_chest_wood(Clone)");
+            chestGo.AddComponent<ZNetView>();
+            chestGo.transform.position = new Vector3(5f, 0f, 0f);
+            Container chest = chestGo.AddComponent<Container>();
+            WearNTear wall = chestGo.AddComponent<WearNTear>();
+            ItemDrop.ItemData food = berry.GetComponent<ItemDrop>().m_itemData.Clone();
+            food.m_dropPrefab = berry;
+            food.m_stack = 3;
+            chest.GetInventory().m_inventory.Add(food);
+            AutoFeed339.Add(chest);
+            AutoFeed339.TestEnabled = 1;
+            AutoFeed339.TestMustReach = 0;
+            AutoFeed339.TestOnly = new List<Container> { chest };
+            var postfix = HarmonyLib.AccessTools.Method(typeof(MonsterAI_UpdateConsumeItem_AutoFeed339), "Postfix");
+            try
+            {
+                Assert.True(tame.IsHungry());
+                int before = AutoFeed339.Consumed;
+                for (int i = 0; i < 40 && AutoFeed339.Consumed == before; i++)
+                {
+                    object[] args = { ai, body, 0.1f, false };
+                    postfix.Invoke(null, args);
+                    Assert.True((bool)args[3]);
+                }
+                Assert.Equal(2, food.m_stack);
+                Assert.False(tame.IsHungry());
+                Assert.InRange(Vector3.Distance(boar.transform.position, chestGo.transform.position), 0f, AutoFeed339.ReachDistance(body));
+
+                var hit = new HitData { m_attacker = body.GetZDOID() };
+                hit.m_damage.m_blunt = 50f;
+                var protect = HarmonyLib.AccessTools.Method(typeof(WearNTear_Damage_AutoFeed339), "Prefix");
+                Assert.False((bool)protect.Invoke(null, new object[] { wall, hit }));
+                hit.m_attacker = ZDOID.None;
+                Assert.True((bool)protect.Invoke(null, new object[] { wall, hit }));
+            }
+            finally
+            {
+                AutoFeed339.TestEnabled = -1;
+                AutoFeed339.TestMustReach = -1;
+                AutoFeed339.TestOnly = null;
+                AutoFeed339.Remove(chest);
+                UnityEngine.Object.DestroyImmediate(boar);
+                UnityEngine.Object.DestroyImmediate(chestGo);
+            }
+        }
+
+        // The camera's far limit on a ship grows with the hull's size step; a seated passenger
+        // gets the boat limit for the frame, and the own limit comes back after it.
+        [Fact]
+        public void ShipCameraLimitFollowsHullAndSeat()
+        {
+            Player p = Player.m_localPlayer;
+            GameCamera gc = new GameObject("ZoomCamera").AddComponent<GameCamera>();
+            gc.m_maxDistance = 8f;
+            gc.m_maxDistanceBoat = 16f;
+            var hull = new GameObject("ZoomTestLongship");
+            hull.transform.position = new Vector3(1000f, 30f, 1000f);
+            Ship ship = hull.AddComponent<Ship>();
+            BoxCollider box = hull.AddComponent<BoxCollider>();
+            box.size = new Vector3(4f, 2f, 17f);
+            ship.m_floatCollider = box;
+            var seat = new GameObject("seat");
+            seat.transform.SetParent(hull.transform, false);
+            try
+            {
+                p.m_controlledShip = ship;
+                Assert.Equal(26.4f, ShipZoom.Limit(16f, gc), 2);
+                Assert.Equal(1, ShipZoom.LastRole);
+                p.m_controlledShip = null;
+                Assert.Equal(8f, ShipZoom.Limit(8f, gc));
+
+                p.m_attached = p.m_attachedToShip = true;
+                p.m_attachPoint = seat.transform;
+                var prefix = HarmonyLib.AccessTools.Method(typeof(FentaRix.GameCamera_UpdateCamera_PassengerZoom), "Prefix");
+                var finalizer = HarmonyLib.AccessTools.Method(typeof(FentaRix.GameCamera_UpdateCamera_PassengerZoom), "Finalizer");
+                prefix.Invoke(null, new object[] { gc });
+                Assert.Equal(16f, gc.m_maxDistance);
+                Assert.Equal(16f, FentaRix.GameCamera_UpdateCamera_PassengerZoom.LastLimit);
+                finalizer.Invoke(null, new object[] { gc });
+                Assert.Equal(8f, gc.m_maxDistance);
+            }
+            finally
+            {
+                p.m_controlledShip = null;
+                p.m_attached = p.m_attachedToShip = false;
+                p.m_attachPoint = null;
+                UnityEngine.Object.DestroyImmediate(hull);
+                UnityEngine.Object.DestroyImmediate(gc.gameObject);
             }
         }
     }
