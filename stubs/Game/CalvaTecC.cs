@@ -43,7 +43,6 @@ public partial class SpawnSystem
 
 public partial class Character
 {
-
     public Faction GetFaction() { return m_faction; }
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
 }
@@ -237,18 +236,12 @@ public partial class ZoneSystem
     private void OnDestroy() { if (instance == this) { instance = null; } }
 
     public void PrepareSave() { m_tempGlobalKeysSaveClone = m_globalKeys.ToList(); }
-
 }
 
 public partial class Heightmap
 {
-    public float m_height = 31f;
-    public int m_width = 64;
-    private TerrainComp m_compiler;
-
     public static bool HaveQueuedRebuild(Vector3 point, float radius) { return false; }
     public void Regenerate() { }
-
 }
 
 public partial class TerrainComp
@@ -258,11 +251,12 @@ public partial class TerrainComp
     public void DoOperation(Vector3 pos, Vector3 rot, TerrainOp.Settings modifier)
     {
         m_ops.Add(new KeyValuePair<Vector3, TerrainOp.Settings>(pos, modifier));
-        if (m_hmap != null) { m_hmap.Regenerate(); }
+        Heightmap hm = m_hmap ?? GetComponent<Heightmap>();
+        if (hm != null) { hm.Regenerate(); }
     }
 
     // Raise and lower ops: the summed delta of the ops whose area holds the point.
-    internal float DeltaAt(Vector3 p)
+    public float DeltaAt(Vector3 p)
     {
         float d = 0f;
         foreach (var op in m_ops)
@@ -310,7 +304,6 @@ public partial class TerrainOp
 
 public partial class ZDOMan
 {
-
     // The objects in the zones around a sector, up to the given area.
     public void FindSectorObjects(Vector2i sector, SimulationDistance area, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null)
     {
@@ -338,7 +331,6 @@ public partial class ZDO
     public bool IsValid() { return m_valid; }
     public void SetOwnerInternal(long uid) { m_owner = uid; }
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) { return m_connections.TryGetValue(type, out ZDOID id) ? id : ZDOID.None; }
-
 }
 
 public partial class ZNetView
@@ -350,12 +342,10 @@ public partial class ZNetView
         if (m_zdo != null && ZDOMan.instance != null) { ZDOMan.instance.DestroyZDO(m_zdo); }
         UnityEngine.Object.Destroy(gameObject);
     }
-
 }
 
 public partial class ZNet
 {
-
     public string m_worldName = "world";
     public ZDOID LocalPlayerCharacterID { get { return Player.m_localPlayer != null ? Player.m_localPlayer.GetZDOID() : ZDOID.None; } }
 
@@ -373,10 +363,8 @@ public partial class ZNet
 
 public partial class Inventory
 {
-
     public int NrOfItems() { return m_inventory.Count; }
     public List<ItemDrop.ItemData> GetEquippedItems() { return m_inventory.FindAll(i => i.m_equipped); }
-
 }
 
 public partial class ItemDrop
@@ -453,7 +441,6 @@ public partial class StaticPhysics : MonoBehaviour { }
 
 public partial class Minimap
 {
-
     public static Minimap instance;
     public RawImage m_mapImageLarge;
     public RawImage m_mapImageSmall;
@@ -562,7 +549,6 @@ public partial class PrivateArea
     public bool IsEnabled() { return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled, false); }
     public bool IsInside(Vector3 point, float radius) { return Utils.DistanceXZ(transform.position, point) < m_radius + radius; }
     public bool HaveLocalAccess() { return m_piece != null && Player.m_localPlayer != null && m_piece.GetCreator() == Player.m_localPlayer.GetPlayerID(); }
-
 }
 
 public partial class CircleProjector : MonoBehaviour { public float m_radius = 5f; }
@@ -599,7 +585,6 @@ public partial class HitData
     }
 
     public partial struct DamageModifiers { }
-
 }
 
 public partial interface IDestructible

@@ -316,7 +316,14 @@ public partial class Heightmap
         return s_heightmaps[0];
     }
 
-    public static bool GetHeight(Vector3 p, out float height) { height = WorldGenerator.instance.GetHeight(p.x, p.z); return true; }
+    // The world's height, raised or lowered by the terrain changes made on the heightmap.
+    public static bool GetHeight(Vector3 p, out float height)
+    {
+        height = WorldGenerator.instance.GetHeight(p.x, p.z);
+        TerrainComp tc = s_heightmaps.Count > 0 ? s_heightmaps[0].GetComponent<TerrainComp>() : null;
+        if (tc != null) { height += tc.DeltaAt(p); }
+        return true;
+    }
     public static Biome FindBiome(Vector3 p) { return WorldGenerator.instance.GetBiome(p.x, p.z); }
     public bool HaveBiome(Biome biome) { return (FindBiome(transform.position) & biome) != 0; }
     public float GetOceanDepth(Vector3 p) { return Mathf.Max(0f, ZoneSystem.instance.m_waterLevel - WorldGenerator.instance.GetHeight(p.x, p.z)); }
