@@ -314,6 +314,34 @@ namespace CalvaTec.Tests
             }
         }
 
+        // The scythe reaps the listed berry bushes; switched off, only the bushes it changed itself go back.
+        [Fact]
+        public void ScytheBerriesRevertOnlyTheirOwnChange()
+        {
+            var extra = Balance.Current.Extra;
+            bool had = extra.TryGetValue("scythe", out Dictionary<string, string> sec);
+            GameObject bush = Spawn("RaspberryBush", new Vector3(5f, 40f, 5f));
+            try
+            {
+                extra["scythe"] = new Dictionary<string, string> { { "enabled", "true" } };
+                ScytheBerries.Reapply();
+                Assert.True(ZNetScene.instance.GetPrefab("RaspberryBush").GetComponent<Pickable>().m_harvestable);
+                Assert.True(bush.GetComponent<Pickable>().m_harvestable);
+
+                extra["scythe"]["enabled"] = "false";
+                ScytheBerries.Reapply();
+                Assert.False(bush.GetComponent<Pickable>().m_harvestable);
+                Assert.False(ZNetScene.instance.GetPrefab("RaspberryBush").GetComponent<Pickable>().m_harvestable);
+                Assert.True(ZNetScene.instance.GetPrefab("CloudberryBush").GetComponent<Pickable>().m_harvestable);
+            }
+            finally
+            {
+                if (had) { extra["scythe"] = sec; } else { extra.Remove("scythe"); }
+                ScytheBerries.Reapply();
+                Object.Destroy(bush);
+            }
+        }
+
         // The cleanup runs on a dedicated server, and on a local host only with allow_local_host.
         [Fact]
         public void CleanupRunsOnDedicatedServersOrWhenAllowed()

@@ -182,7 +182,7 @@ namespace PlanBuild.Blueprints.Components
         public readonly List<string> m_placed = new List<string>();
 
         // Places the plan of every entry of the blueprint that the piece stands for.
-        public void PlaceBlueprint(Piece piece)
+        public void PlaceBlueprint(Player player, Piece piece)
         {
             if (!BlueprintManager.TryGetBlueprint(piece.gameObject.name, out Blueprint bp)) { return; }
             foreach (PieceEntry e in bp.PieceEntries) { m_placed.Add(e.name); }
