@@ -3,22 +3,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace TalriRo
-{
-    internal static class ZNetScene_Awake_PieceBalance
-    {
-        internal static readonly Dictionary<string, Piece.Requirement[]> s_costSet = new Dictionary<string, Piece.Requirement[]>();
-    }
-}
-
-namespace TalsaVan
-{
-    internal static partial class StarTestUtil
-    {
-        internal static Action Force(string section, string key, string value) { return () => { }; }
-    }
-}
-
 namespace SelvaVo
 {
     internal static partial class AutoTest

@@ -17,7 +17,6 @@ public partial class SpawnSystem
         public float m_maxTilt = 35f;
         public bool m_canSpawnCloseToPlayer;
         public bool m_insidePlayerBase;
-        public float m_overrideLevelupChance = -1f;
     }
 
     private void OnDestroy() { m_instances.Remove(this); }
@@ -29,16 +28,6 @@ public partial class SpawnSystem
         return targetPlayer != null;
     }
 
-    // Creates one creature of the block at the spot, as a raid's spawn does.
-    public GameObject Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner)
-    {
-        GameObject go = UnityEngine.Object.Instantiate(critter.m_prefab, spawnPoint, Quaternion.identity);
-        MonsterAI ai = go.GetComponent<MonsterAI>();
-        if (ai != null && eventSpawner) { ai.SetEventCreature(true); }
-        Character ch = go.GetComponent<Character>();
-        if (ch != null && critter.m_maxLevel > 1) { ch.SetLevel(critter.m_minLevel); }
-        return go;
-    }
 }
 
 public partial class Character
@@ -396,9 +385,7 @@ public partial class ArmorStand
 
 public partial class Player
 {
-    public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensionMissingStation, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon, NeedHeath }
 
-    public PlacementStatus m_placementStatus;
     public GameObject m_hovering;
     public bool m_dead;
     public bool m_placeMode;
@@ -485,7 +472,6 @@ public partial class Minimap
 
 public partial class EnvSetup
 {
-    public bool m_isWet;
     public GameObject[] m_psystems = new GameObject[0];
     public bool m_isCold;
     public bool m_isFreezing;
@@ -495,7 +481,6 @@ public partial class EnvSetup
 
 public partial class EnvMan
 {
-    public List<EnvSetup> m_environments = new List<EnvSetup>();
 
     // The weather's cold and freezing as the game works them out each frame.
     public bool CalculateCold() { return IsCold(); }
@@ -514,18 +499,8 @@ public partial class Cover
 
 public partial class Fireplace
 {
-    public float m_startFuel = 3f;
-    public float m_secPerFuel = 3f;
-    public bool m_infiniteFuel;
-    public bool m_canRefill = true;
-    public bool m_canTurnOff;
-    public float m_holdRepeatInterval = 0.2f;
-    public float m_coverCheckOffset = 0.5f;
-    public ItemDrop m_fuelItem;
     public float m_lastUseTime;
-    public ZNetView m_nview;
 
-    private void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     public bool Interact(Humanoid user, bool hold, bool alt) { return false; }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
@@ -626,12 +601,6 @@ public partial class Destructible : IDestructible
 
 public partial class Projectile
 {
-    public static GameObject FindHitObject(Collider collider)
-    {
-        if (collider == null) { return null; }
-        IDestructible d = collider.gameObject.GetComponentInParent<IDestructible>();
-        return d != null ? ((Component)d).gameObject : collider.gameObject;
-    }
 }
 
 public partial class DropTable
@@ -701,29 +670,9 @@ public partial class CharacterDrop
 {
     public partial class Drop
     {
-        public GameObject m_prefab;
-        public int m_amountMin = 1;
-        public int m_amountMax = 1;
-        public float m_chance = 1f;
-        public bool m_levelMultiplier = true;
     }
 
-    public List<Drop> m_drops = new List<Drop>();
-    public Character m_character;
 
-    public List<KeyValuePair<GameObject, int>> GenerateDropList()
-    {
-        var res = new List<KeyValuePair<GameObject, int>>();
-        int level = m_character != null ? m_character.GetLevel() : 1;
-        foreach (Drop d in m_drops)
-        {
-            if (UnityEngine.Random.value > d.m_chance) { continue; }
-            int n = UnityEngine.Random.Range(d.m_amountMin, d.m_amountMax + 1);
-            if (d.m_levelMultiplier) { n *= level; }
-            if (n > 0) { res.Add(new KeyValuePair<GameObject, int>(d.m_prefab, n)); }
-        }
-        return res;
-    }
 }
 
 public partial class MonsterAI
@@ -786,35 +735,17 @@ public partial class ZRoutedRpc
 public partial class Attack
 {
     public static int m_attackMask;
-    public Humanoid m_character;
     public ItemDrop.ItemData m_weapon;
     public float m_attackRange = 1.5f;
 
     public void SpawnOnHitTerrain(Vector3 hitPoint, GameObject prefab, Character character, ItemDrop.ItemData weapon, bool isProjectile) { }
 
-    // A melee swing: every destructible within reach in front of the attacker, on the attack's layers, takes the weapon's damage.
-    public void DoMeleeAttack()
-    {
-        if (m_character == null) { return; }
-        Transform t = m_character.transform;
-        Vector3 at = t.position + t.forward * (m_attackRange * 0.5f) + Vector3.up;
-        foreach (Collider c in Physics.OverlapSphere(at, m_attackRange))
-        {
-            if ((m_attackMask & (1 << c.gameObject.layer)) == 0 || c.transform.IsChildOf(t)) { continue; }
-            IDestructible d = c.gameObject.GetComponentInParent<IDestructible>();
-            if (d == null) { continue; }
-            var hit = new HitData { m_point = c.bounds.center, m_dir = t.forward };
-            hit.m_damage.m_slash = m_weapon != null ? m_weapon.m_shared.m_damages.m_slash : 1f;
-            d.Damage(hit);
-        }
-    }
 }
 
 public partial class ItemDrop
 {
     public partial class ItemData
     {
-        public partial class SharedData { public HitData.DamageTypes m_damages; }
     }
 }
 

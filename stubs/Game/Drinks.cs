@@ -492,7 +492,7 @@ public partial class Player
         foreach (Recipe r in ObjectDB.instance.m_recipes) { if (r.m_enabled && r.m_item != null) { available.Add(r); } }
     }
 
-    private void AddKnownPiece(Piece piece) { m_knownRecipes.Add(piece.gameObject.name); }
+    private void AddKnownPiece(Piece piece) { m_knownRecipes.Add(piece.m_name); }
 }
 
 public partial class Tameable

@@ -18,23 +18,13 @@ public partial class ZoneSystem : MonoBehaviour
     public float GetGroundHeight(Vector3 p) { return WorldGenerator.instance.GetHeight(p.x, p.z); }
     public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
 
-    // "name value" keeps the value under the name.
-    public void SetGlobalKey(string name)
-    {
-        string[] kv = name.Trim().Split(new[] { ' ' }, 2);
-        string key = kv[0].ToLowerInvariant();
-        m_globalKeys.Add(key);
-        m_globalKeysValues[key] = kv.Length > 1 ? kv[1] : "";
-    }
+    // A key set goes to the server (this machine), which keeps "name value" as the value under the name.
+    public void SetGlobalKey(string name) { RPC_SetGlobalKey(0L, name); }
 
     public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLowerInvariant()); }
     public bool GetGlobalKey(string name, out string value) { return m_globalKeysValues.TryGetValue(name.ToLowerInvariant(), out value); }
 
-    public void RemoveGlobalKey(string name)
-    {
-        m_globalKeys.Remove(name.ToLowerInvariant());
-        m_globalKeysValues.Remove(name.ToLowerInvariant());
-    }
+    public void RemoveGlobalKey(string name) { RPC_RemoveGlobalKey(0L, name); }
 
     public List<string> GetGlobalKeys() { return new List<string>(m_globalKeys); }
     public static Vector2i GetZone(Vector3 point) { return new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize)); }
@@ -72,7 +62,7 @@ public partial class EnvMan
     public Vector3 m_windDir = Vector3.forward;
     public float m_windIntensity = 0.5f;
 
-    public EnvSetup GetCurrentEnvironment() { return m_debugEnv.Length > 0 ? new EnvSetup { m_name = m_debugEnv } : m_currentEnv; }
+    public EnvSetup GetCurrentEnvironment() { return m_debugEnv.Length > 0 ? m_environments.Find(e => e.m_name == m_debugEnv) ?? new EnvSetup { m_name = m_debugEnv } : m_currentEnv; }
     public Vector3 GetWindDir() { return m_windDir; }
     public float GetWindIntensity() { return m_windIntensity; }
 

@@ -1,4 +1,4 @@
-// Stand-in for the BalrondShipyard mod: its ship upgrades (stats, health), its ram damage, its runtime-compat prefix and its fishnet trap.
+// Stand-in for the BalrondShipyard mod: its ship upgrades (stats, health), its ram damage, its runtime-compat prefix its fishnet trap and its lamps.
 using System;
 using System.Collections.Generic;
 using BepInEx;
@@ -39,6 +39,10 @@ namespace BalrondShipyard
         }
 
         public void InvalidateLocalVisualCache() { }
+
+        // The ship's lamps, lit at the mod's own intensity.
+        public float m_lightIntensity = 3f;
+        public void ApplyLights() { foreach (Light l in GetComponentsInChildren<Light>(true)) { l.intensity = m_lightIntensity; } }
         public void ApplySavedState() { RefreshConfiguredBaseStats(); }
         public void RPC_ShipyardSetExtension(long sender, string extension) { if (extension == "Health") { m_healthLevel++; CalculateHealth(); } }
     }

@@ -1,12 +1,9 @@
-// Stand-in for the Balrond Lightkeeper mod: a fire's light controller and the fuel service that decides who may use its container.
-using BepInEx;
+// Stand-in for the LightController members that CalvaTec part C reaches: a fire's light controller and the fuel
+// service that decides who may use its container.
 using UnityEngine;
 
 namespace LightController
 {
-    [BepInPlugin("balrond.astafaraios.Lightkeeper", "Lightkeeper", "1.0.0")]
-    public class Launch : BaseUnityPlugin { }
-
     public class FireController : MonoBehaviour
     {
         public ZNetView m_nview;
