@@ -342,6 +342,38 @@ namespace CalvaTec.Tests
             }
         }
 
+        // In a war raid every side but the captain takes the lead side's level rule; other raids keep their own.
+        [Fact]
+        public void WarRaidSidesTakeTheLeadSidesLevels()
+        {
+            var extra = Balance.Current.Extra;
+            bool had = extra.TryGetValue(WarStars.Sec, out Dictionary<string, string> sec);
+            try
+            {
+                extra[WarStars.Sec] = new Dictionary<string, string> { { "war_raids", "test_war" } };
+                WarStars.TestOn = 1;
+                var lead = new SpawnSystem.SpawnData { m_name = "greydwarfs", m_prefab = ZNetScene.instance.GetPrefab("Greydwarf"), m_maxSpawned = 5, m_minLevel = 1, m_maxLevel = 3 };
+                var side = new SpawnSystem.SpawnData { m_name = "boars", m_prefab = ZNetScene.instance.GetPrefab("Boar"), m_maxSpawned = 2, m_minLevel = 1, m_maxLevel = 1 };
+                var captain = new SpawnSystem.SpawnData { m_name = "boar captain", m_prefab = ZNetScene.instance.GetPrefab("Boar"), m_maxSpawned = 9, m_maxLevel = 1 };
+                var war = new RandomEvent { m_name = "test_war", m_spawn = new List<SpawnSystem.SpawnData> { side, lead, captain } };
+                TalsaVan.StarCfg cfg = TalsaVan.StarCore.Cfg();
+
+                Assert.Same(lead, WarStars.Lead(war.m_spawn));
+                WarStars.Rule own = WarStars.Own(cfg, side, Vector3.zero), led = WarStars.Own(cfg, lead, Vector3.zero);
+                Assert.NotEqual(own.Max, led.Max);
+                Assert.Equal(led.Max, WarStars.For(cfg, war, side, Vector3.zero).Max);
+                Assert.Equal(led.From, WarStars.For(cfg, war, side, Vector3.zero).From);
+                Assert.Null(WarStars.For(cfg, war, captain, Vector3.zero));
+                war.m_name = "test_peace";
+                Assert.Null(WarStars.For(cfg, war, side, Vector3.zero));
+            }
+            finally
+            {
+                WarStars.TestOn = -1;
+                if (had) { extra[WarStars.Sec] = sec; } else { extra.Remove(WarStars.Sec); }
+            }
+        }
+
         // The cleanup runs on a dedicated server, and on a local host only with allow_local_host.
         [Fact]
         public void CleanupRunsOnDedicatedServersOrWhenAllowed()
