@@ -57,6 +57,52 @@ namespace CalvaTec.Tests
             }
         }
 
+        // A raider chases with its ranges times chase_range_mult once (chase capped at max_chase_distance); a tameable
+        // raider and a vanilla raider keep the game's ranges.
+        [Fact]
+        public void RaidersChaseWithRangesMultipliedOnce()
+        {
+            var made = new List<GameObject>();
+            try
+            {
+                RaidPersist.TestEnabled = 1; RaidPersist.TestChase = 1; RaidPersist.TestPrPresent = 0; RaidPersist.TestExempt = 1;
+                MonsterAI Raider(string prefab, int mode)
+                {
+                    GameObject go = Spawn(prefab, new Vector3(3f, 40f, 3f));
+                    made.Add(go);
+                    MonsterAI m = go.GetComponent<MonsterAI>();
+                    m.m_viewRange = 30f; m.m_alertRange = 20f; m.m_maxChaseDistance = 100f;
+                    m.SetEventCreature(true);
+                    go.GetComponent<ZNetView>().GetZDO().Set(RaidAI.ModeHash, mode);
+                    RaidPersist.ApplyRaidChase(m);
+                    return m;
+                }
+                MonsterAI raider = Raider("Greydwarf", 1);
+                Assert.Equal(new[] { 90f, 60f, 200f }, new[] { raider.m_viewRange, raider.m_alertRange, raider.m_maxChaseDistance });
+                RaidPersist.ApplyRaidChase(raider);
+                Assert.Equal(90f, raider.m_viewRange);
+                Assert.False(raider.m_fleeIfNotAlerted);
+
+                MonsterAI boar = Raider("Boar", 1), vanilla = Raider("Greydwarf", 2);
+                Assert.Equal(30f, boar.m_viewRange);
+                Assert.Equal(30f, vanilla.m_viewRange);
+            }
+            finally
+            {
+                RaidPersist.TestEnabled = -1; RaidPersist.TestChase = -1; RaidPersist.TestPrPresent = -1; RaidPersist.TestExempt = -1;
+                foreach (GameObject go in made) { RaidCircle.Kill(go); }
+            }
+        }
+
+        // Bigger raids drop less per raider, down to the floor.
+        [Fact]
+        public void RaidSizeScalesLoot()
+        {
+            Assert.Equal(1.2f, RaidSize.Factor(1), 3);
+            Assert.Equal(0.76f, RaidSize.Factor(12), 3);
+            Assert.Equal(0.2f, RaidSize.Factor(40), 3);
+        }
+
         // A second raid starts only raid_min_distance from the running one and while fewer than max_concurrent_raids run.
         [Fact]
         public void SecondRaidNeedsDistanceAndRoom()
