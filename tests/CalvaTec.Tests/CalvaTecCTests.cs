@@ -420,6 +420,49 @@ namespace CalvaTec.Tests
             }
         }
 
+        // ward_radius sets every ward prefab and built ward, marker too; a creator's own entry wins; 0 = the game's own.
+        [Fact]
+        public void WardRadiusFollowsTheSettingAndTheCreator()
+        {
+            Balance bal = Balance.Current;
+            float was = bal.WardRadius;
+            var made = new List<GameObject>();
+            try
+            {
+                PrivateArea prefab = ZNetScene.instance.GetPrefab("guard_stone").GetComponent<PrivateArea>();
+                float own = prefab.m_radius;
+                PrivateArea Ward(long creator)
+                {
+                    GameObject go = Spawn("guard_stone", new Vector3(made.Count * 50f, 40f, 0f));
+                    made.Add(go);
+                    go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, creator);
+                    return go.GetComponent<PrivateArea>();
+                }
+                PrivateArea mine = Ward(42L), other = Ward(7L);
+                bal.WardRadius = 25f;
+                bal.WardRadiusPlayers[42L] = 40f;
+                WardRadius.ApplyAll();
+                Assert.Equal(25f, prefab.m_radius);
+                Assert.Equal(25f, prefab.m_areaMarker.m_radius);
+                Assert.Equal(40f, mine.m_radius);
+                Assert.Equal(40f, mine.m_areaMarker.m_radius);
+                Assert.Equal(25f, other.m_radius);
+
+                bal.WardRadius = 0f;
+                bal.WardRadiusPlayers.Remove(42L);
+                WardRadius.ApplyAll();
+                Assert.Equal(own, prefab.m_radius);
+                Assert.Equal(own, mine.m_radius);
+            }
+            finally
+            {
+                bal.WardRadius = was;
+                bal.WardRadiusPlayers.Remove(42L);
+                foreach (GameObject go in made) { Object.Destroy(go); }
+                WardRadius.ApplyAll();
+            }
+        }
+
         // The cleanup runs on a dedicated server, and on a local host only with allow_local_host.
         [Fact]
         public void CleanupRunsOnDedicatedServersOrWhenAllowed()
