@@ -463,6 +463,32 @@ namespace CalvaTec.Tests
             }
         }
 
+        // Look-only on: the server key is set and the open stretch is kept; off: the stretch is stored as an interval key
+        // and the world is saved.
+        [Fact]
+        public void SeasonsLookOnlyKeepsItsStretchesAsKeys()
+        {
+            ZoneSystem zs = ZoneSystem.instance;
+            try
+            {
+                int saves = ZNet.instance.m_saves;
+                Assert.True(SeasonsLookOnly.ForceForTest(1));
+                Assert.True(SeasonsLookOnly.Active);
+                Assert.Contains(zs.GetGlobalKeys(), k => k.StartsWith(SeasonsLookOnly.StartPrefix));
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 600);
+                Assert.True(SeasonsLookOnly.ForceForTest(0));
+                Assert.False(SeasonsLookOnly.Active);
+                Assert.Contains(zs.GetGlobalKeys(), k => k.StartsWith(SeasonsLookOnly.IntervalPrefix));
+                Assert.DoesNotContain(zs.GetGlobalKeys(), k => k.StartsWith(SeasonsLookOnly.StartPrefix));
+                Assert.True(ZNet.instance.m_saves > saves);
+            }
+            finally
+            {
+                SeasonsLookOnly.ForceForTest(-1);
+                foreach (string k in zs.GetGlobalKeys()) { if (k.StartsWith(SeasonsLookOnly.KeyFamily)) { zs.RemoveGlobalKey(k); } }
+            }
+        }
+
         // The cleanup runs on a dedicated server, and on a local host only with allow_local_host.
         [Fact]
         public void CleanupRunsOnDedicatedServersOrWhenAllowed()
