@@ -489,6 +489,37 @@ namespace CalvaTec.Tests
             }
         }
 
+        // An exempt player's pieces are ignored by Seasons; other players' pieces and (with own pickables off) bushes are not.
+        [Fact]
+        public void SeasonExemptPlayersPiecesAreIgnored()
+        {
+            var made = new List<GameObject>();
+            try
+            {
+                SeasonExempt.TestExempt = new List<long> { 42L };
+                Component Built(string prefab, long creator, float x)
+                {
+                    GameObject go = Spawn(prefab, new Vector3(x, 40f, 77f));
+                    made.Add(go);
+                    go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, creator);
+                    Component c = (Component)go.GetComponent<Piece>() ?? go.GetComponent<Pickable>();
+                    SeasonExempt.Register(c);
+                    return c;
+                }
+                Component mine = Built("wood_wall_half", 42L, 1f), theirs = Built("wood_wall_half", 7L, 2f), bush = Built("RaspberryBush", 42L, 3f);
+                Assert.True(SeasonExempt.IgnoreNow(mine.transform.position));
+                Assert.False(SeasonExempt.IgnoreNow(theirs.transform.position));
+                Assert.Equal(Balance.Current.SeasonExemptOwnPickables, SeasonExempt.IgnoreNow(bush.transform.position));
+                SeasonExempt.TestExempt = new List<long>();
+                Assert.False(SeasonExempt.IgnoreNow(mine.transform.position));
+            }
+            finally
+            {
+                SeasonExempt.TestExempt = null;
+                foreach (GameObject go in made) { SeasonExempt.Forget(go.transform.position); Object.Destroy(go); }
+            }
+        }
+
         // The cleanup runs on a dedicated server, and on a local host only with allow_local_host.
         [Fact]
         public void CleanupRunsOnDedicatedServersOrWhenAllowed()
