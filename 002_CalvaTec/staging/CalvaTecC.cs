@@ -21,41 +21,11 @@ namespace CalvaTec
         internal static double OffSecondsToGrow(Plant p, double left) { return left; }
     }
 
-    // CharacterDrop_DropRates.cs (part A).
-    internal static partial class CharacterDrop_DropRates
-    {
-        internal static bool TestRaid;
-    }
-
     // LightkeeperWood.cs (QoL part).
     internal static partial class LightkeeperWood
     {
         internal static string SharedName(string prefab) { GameObject go = ObjectDB.instance.GetItemPrefab(prefab); return go != null ? go.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : null; }
         internal static readonly System.Type ServiceType = HarmonyLib.AccessTools.TypeByName("LightController.LightControllerFuelService");
-    }
-
-    // CalvaTecPatches.cs (part A).
-    internal static partial class ZNetScene_CreateObject_MissingPrefab
-    {
-        internal static string Label(int hash) { return hash.ToString(); }
-    }
-
-    // 183_weapon_sets.cs (part A).
-    internal static partial class WeaponSets
-    {
-        internal static Player Owner;
-        internal static ItemDrop.ItemData BackLeft;
-        internal static ItemDrop.ItemData BackRight;
-        internal static int InEquip;
-        internal static bool Ready { get { return false; } }
-        internal static bool BackEmpty { get { return BackLeft == null && BackRight == null; } }
-        internal static bool SetsActive(Player p) { return false; }
-        internal static ItemDrop.ItemData HiddenL(Humanoid h) { return null; }
-        internal static ItemDrop.ItemData HiddenR(Humanoid h) { return null; }
-        internal static void SetHidden(Humanoid h, ItemDrop.ItemData l, ItemDrop.ItemData r) { }
-        internal static ItemDrop.ItemData Shown(Player p, ItemDrop.ItemData it) { return it; }
-        internal static void OnEquipped(Player p, ItemDrop.ItemData item) { }
-        internal static bool OnUnequipped(Player p, ItemDrop.ItemData item, bool wasEquipped) { return false; }
     }
 
     // Written with the terrain part (AlbeVik); the stand swap key.

@@ -38,7 +38,6 @@ public partial class Character
 
 public partial class StatusEffect
 {
-    public StatusEffect Clone() { return (StatusEffect)MemberwiseClone(); }
 }
 
 public partial class ItemStand
@@ -177,7 +176,6 @@ public partial class RandEventSystem
 
     public RandomEvent GetEvent(string name) { return m_events.Find(e => e.m_name == name); }
     public RandomEvent GetActiveEvent() { return m_activeEvent; }
-    public string GetEnvOverride() { return m_activeEvent != null && m_activeEvent.m_forceEnvironment.Length > 0 ? m_activeEvent.m_forceEnvironment : null; }
     public string GetMusicOverride() { return m_activeEvent != null && m_activeEvent.m_forceMusic.Length > 0 ? m_activeEvent.m_forceMusic : null; }
 
     // The server tells clients its raid; on one machine the local handler gets it.
@@ -353,7 +351,6 @@ public partial class ZNet
 public partial class Inventory
 {
     public int NrOfItems() { return m_inventory.Count; }
-    public List<ItemDrop.ItemData> GetEquippedItems() { return m_inventory.FindAll(i => i.m_equipped); }
 }
 
 public partial class ItemDrop
@@ -367,7 +364,6 @@ public partial class ItemDrop
 
 public partial class Humanoid
 {
-    public void SetupVisEquipment(VisEquipment visEq, bool isRagdoll) { }
 }
 
 public partial class VisEquipment { }
@@ -380,7 +376,6 @@ public partial class ArmorStand
         public VisSlot m_slot;
     }
 
-    public List<ArmorStandSlot> m_slots = new List<ArmorStandSlot>();
 }
 
 public partial class Player
@@ -428,11 +423,9 @@ public partial class StaticPhysics : MonoBehaviour { }
 
 public partial class Minimap
 {
-    public static Minimap instance;
     public RawImage m_mapImageLarge;
     public RawImage m_mapImageSmall;
     public RectTransform m_pinRootLarge;
-    public float m_minZoom = 0.01f;
     public float m_maxZoom = 1f;
     public float m_largeZoom = 0.1f;
     public float m_smallZoom = 0.01f;
@@ -440,11 +433,10 @@ public partial class Minimap
     public float m_pixelSize = 64f;
     public Vector3 m_mapOffset;
     public Texture2D m_fogTexture;
-    public bool[] m_explored;
-    public bool[] m_exploredOthers;
+    public bool[] m_explored = new bool[256 * 256];
+    public bool[] m_exploredOthers = new bool[256 * 256];
 
-    private void Awake() { instance = this; m_explored = new bool[m_textureSize * m_textureSize]; m_exploredOthers = new bool[m_textureSize * m_textureSize]; }
-    private void Update() { }
+
 
     public void WorldToPixel(Vector3 p, out int px, out int py)
     {
@@ -472,7 +464,6 @@ public partial class Minimap
 
 public partial class EnvSetup
 {
-    public GameObject[] m_psystems = new GameObject[0];
     public bool m_isCold;
     public bool m_isFreezing;
     public bool m_isColdAtNight;
@@ -517,12 +508,9 @@ public partial class Fireplace
 
 public partial class PrivateArea
 {
-    public Piece m_piece;
     public ZNetView m_nview;
 
     public void UpdateStatus() { }
-    public bool IsEnabled() { return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled, false); }
-    public bool IsInside(Vector3 point, float radius) { return Utils.DistanceXZ(transform.position, point) < m_radius + radius; }
     public bool HaveLocalAccess() { return m_piece != null && Player.m_localPlayer != null && m_piece.GetCreator() == Player.m_localPlayer.GetPlayerID(); }
 }
 
@@ -607,39 +595,9 @@ public partial class DropTable
 {
     public partial struct DropData
     {
-        public GameObject m_item;
-        public int m_stackMin;
-        public int m_stackMax;
-        public float m_weight;
     }
 
-    public List<DropData> m_drops = new List<DropData>();
-    public int m_dropMin = 1;
-    public int m_dropMax = 1;
-    public float m_dropChance = 1f;
-    public bool m_oneOfEach;
 
-    // A weighted pick of drops, m_dropMin to m_dropMax of them.
-    public List<GameObject> GetDropList()
-    {
-        var res = new List<GameObject>();
-        if (m_drops.Count == 0 || UnityEngine.Random.value > m_dropChance) { return res; }
-        int n = UnityEngine.Random.Range(m_dropMin, m_dropMax + 1);
-        float total = m_drops.Sum(d => d.m_weight);
-        for (int i = 0; i < n; i++)
-        {
-            float r = UnityEngine.Random.Range(0f, total);
-            foreach (DropData d in m_drops)
-            {
-                r -= d.m_weight;
-                if (r > 0f) { continue; }
-                int stack = UnityEngine.Random.Range(d.m_stackMin, d.m_stackMax + 1);
-                for (int k = 0; k < stack; k++) { res.Add(d.m_item); }
-                break;
-            }
-        }
-        return res;
-    }
 }
 
 public partial class MineRock5
@@ -655,13 +613,10 @@ public partial class MineRock
 
 public partial class Pickable
 {
-    public GameObject m_itemPrefab;
-    public int m_amount = 1;
     public bool m_harvestable;
     public GameObject m_hideWhenPicked;
     public int m_respawnTimeMinutes;
     public ZNetView m_nview;
-    public bool m_picked;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
 }
@@ -776,7 +731,6 @@ public partial class Plant
 
 public partial class TreeBase
 {
-    public DropTable m_dropWhenDestroyed = new DropTable();
     public ZNetView m_nview;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     public void RPC_Damage(long sender, HitData hit) { }
@@ -784,13 +738,11 @@ public partial class TreeBase
 
 public partial class TreeLog
 {
-    public DropTable m_dropWhenDestroyed = new DropTable();
     public void Destroy(HitData hitData, bool destroyWithoutDrop) { }
 }
 
 public partial class DropOnDestroyed
 {
-    public DropTable m_dropWhenDestroyed = new DropTable();
     public void OnDestroyed() { }
 }
 

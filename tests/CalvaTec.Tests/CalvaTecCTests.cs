@@ -263,7 +263,8 @@ namespace CalvaTec.Tests
         [Fact]
         public void TarMapDrawsExploredPitsOnly()
         {
-            Minimap mm = Minimap.instance;
+            // The world's own minimap (a test may leave Minimap.instance on a removed one).
+            Minimap mm = Object.FindObjectOfType<Minimap>();
             ZoneSystem zs = ZoneSystem.instance;
             var made = new List<GameObject>();
             try
