@@ -436,7 +436,7 @@ public partial class Minimap
     public bool[] m_explored = new bool[256 * 256];
     public bool[] m_exploredOthers = new bool[256 * 256];
 
-
+    private void Update() { }
 
     public void WorldToPixel(Vector3 p, out int px, out int py)
     {
@@ -491,7 +491,6 @@ public partial class Cover
 public partial class Fireplace
 {
     public float m_lastUseTime;
-
 
     public bool Interact(Humanoid user, bool hold, bool alt) { return false; }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
@@ -597,7 +596,6 @@ public partial class DropTable
     {
     }
 
-
 }
 
 public partial class MineRock5
@@ -626,7 +624,6 @@ public partial class CharacterDrop
     public partial class Drop
     {
     }
-
 
 }
 
