@@ -75,6 +75,9 @@ namespace Host
             main.AddComponent<ObjectDB>();
             main.AddComponent<EnvMan>();
             main.AddComponent<MessageHud>();
+            main.AddComponent<ZoneSystem>();
+            main.AddComponent<RandEventSystem>();
+            main.AddComponent<Minimap>();
             main.AddComponent<global::Console>();
             main.AddComponent<RandEventSystem>();
             if (!dedicated) { new GameObject("Main Camera").AddComponent<GameCamera>().gameObject.AddComponent<CameraEffects>(); }

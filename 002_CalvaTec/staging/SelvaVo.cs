@@ -81,64 +81,6 @@ namespace AlbeVik
 
 namespace CalvaTec
 {
-    internal static partial class RunicStand_SwapEquip_Timed
-    {
-        internal static bool Bypass;
-        internal static int Finished;
-    }
-    internal static partial class SeasonsLookOnly
-    {
-        internal sealed class Interval { internal double Start, End; internal Interval(double start, double end) { Start = start; End = end; } }
-        internal static bool IsProtected(UnityEngine.Component c) { return default; }
-        internal static IEnumerator KeysAutoTest(Action<string> log, Func<string, bool, string, bool> check) { yield break; }
-        internal static double OnSeconds(double from, double to) { return default; }
-        internal static double PlantCorrection(Plant plant) { return default; }
-        internal static int PruneForTest(long nowMs) { return default; }
-        internal static bool ReflectionReady() { return default; }
-        internal static double Respawn(Pickable pickable, double original, List<Interval> intervals, bool force) { return default; }
-        internal static string SeasonAtForTest(double worldTime) { return default; }
-        internal static float SeasonGrowth(string season) { return default; }
-        internal static List<Interval> TestIntervals() { return default; }
-        internal static double TestPickNoIntervals;
-        internal static double TestPickOriginal;
-        internal static double TestPickOurs;
-        internal static int TestProtectedId;
-        internal static bool TestRecordPickable;
-    }
-    internal static class WardRadius
-    {
-        internal static void ApplyAll() { }
-        internal static List<string> LastPrefabs;
-        internal static float Own(string prefab) { return default; }
-    }
-    internal static class Seasons_SwimmingFreeze_LookOnly
-    {
-        internal static bool LastSuppressed;
-    }
-    internal static class SeasonState_GameplayFloats_LookOnly
-    {
-        internal static bool BreedingBypass;
-    }
-    internal static class RaidCircle
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-        internal static IEnumerator RunCustom(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-        internal static IEnumerator RunGroup(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
-    internal static class RaidAI
-    {
-        internal static IEnumerator RunBearing(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-        internal static IEnumerator RunBreach(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-        internal static IEnumerator RunPath(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
-    internal static class Player_UpdateEnvStatusEffects_SeasonExempt
-    {
-        internal static bool LastLookOnlyCleared;
-    }
-    internal static class RunicLoadoutSwap_ArmorOnly
-    {
-        internal static bool Bypass;
-    }
     internal sealed class LadderSixDown : MonoBehaviour { }
     internal static partial class LadderSix
     {
@@ -162,25 +104,9 @@ namespace CalvaTec
     {
         internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
     }
-    internal static class SmallPickablesTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
-    internal static class RaidSpread
-    {
-        internal static IEnumerator AutoTest(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
-    internal static class RaidPersist
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
     internal static class Plant_TimeSincePlanted_Guard
     {
         internal static bool Invalid(Plant p) { return false; }
-    }
-    internal static class PlanBuildTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
     }
     internal static class PathSpeedTest
     {
@@ -226,22 +152,15 @@ namespace CalvaTec
     {
         internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
     }
-    internal static class BerryWinter
-    {
-        internal static bool Listed(Pickable p) { return default; }
-    }
-    internal static class BiomeGrowth
+    internal static partial class BiomeGrowth
     {
         internal static float Biome(Plant p) { return default; }
         internal static float Factor(Plant p) { return default; }
         internal static bool FireWarmed(Vector3 pos) { return default; }
-        internal static bool IsCrop(Plant p) { return default; }
-        internal static bool IsFieldCrop(Pickable pk) { return default; }
         internal static bool IsWarmed(Plant p, out bool greenhouse) { greenhouse = default; return default; }
         internal static bool IsWinter(string season) { return default; }
         internal static float OffSeasonMul(string season, bool warmed) { return default; }
         internal static float OffSeasonMul(Plant p, string season, bool warmed) { return default; }
-        internal static float OnSpeed(Plant p) { return default; }
         internal static double Phase(ZDO zdo) { return default; }
         internal static double Raw(ZNetView nv) { return default; }
         internal static bool ReadCheckpoint(ZDO zdo, out double t, out double prog, out double rain, out double warm) { t = default; prog = default; rain = default; warm = default; return default; }
@@ -284,22 +203,6 @@ namespace RenbeNo
 
 namespace CalvaTec
 {
-
-
-    internal static partial class SeasonExempt
-    {
-        internal static void Forget(Vector3 p) { }
-        internal static bool IsExempt(long playerId) { return false; }
-        internal static bool IsExemptPosition(Vector3 p) { return false; }
-        internal static void Mark(GameObject grown, long planter) { }
-        internal static long PlanterOf(ZNetView nv) { return 0L; }
-        internal static void Register(Component c) { }
-    }
-}
-
-
-namespace CalvaTec
-{
     // The drops and dropcheck self-tests read these members of the older drop design
     // (CharacterDrop_DropRates.2.cs, left out); the built CharacterDrop_DropRates.cs has none of them.
     internal static partial class CharacterDrop_DropRates
@@ -339,29 +242,8 @@ namespace CalvaTec
         internal static IEnumerator RunBase(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
     }
 
-    internal static class TarMapTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
 
-    internal static class WardTerrainTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
 
-    internal static class FloatingObjectsTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
 
-    internal static class RaidSizeTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-        internal static IEnumerator RunWar(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
 
-    internal static class RaidFront
-    {
-        internal static IEnumerator RunFront(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
 }

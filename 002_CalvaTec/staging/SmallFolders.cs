@@ -17,13 +17,4 @@ namespace AlbeVik
     }
 }
 
-namespace CalvaTec
-{
-    internal static class TorchRain
-    {
-        internal static bool IsSnowing() { return false; }
-        internal static void Update(Fireplace fp) { }
-        internal static bool IsOut(Fireplace fp) { return false; }
-    }
-}
 

@@ -140,7 +140,7 @@ public partial class HitData
 
 public partial class ZDOExtraData
 {
-    public enum ConnectionType { None, Portal, SyncTransform, Spawned }
+    public enum ConnectionType { None, Portal, SyncTransform, Spawned, Target = 16 }
 }
 
 public partial class ZDO

@@ -4,13 +4,12 @@ using UnityEngine;
 
 public partial class Pickable
 {
-    public float m_respawnTimeMinutes;
     public void SetPicked(bool picked) { m_picked = picked; }
 }
 
 public partial class Plant
 {
-    public float m_growTime = 10f, m_growTimeMax = 10f;
+    public float m_growTimeMax = 10f;
     public bool m_needCultivatedGround;
 }
 
@@ -28,11 +27,6 @@ public partial class Chair
 {
     public string m_attachAnimation = "";
     public Vector3 m_detachOffset;
-}
-
-public partial class CircleProjector : MonoBehaviour
-{
-    public float m_radius = 5f;
 }
 
 public partial class PrivateArea
@@ -63,7 +57,6 @@ public partial class Player
     public void AddStamina(float v) { m_stamina = Mathf.Min(m_stamina + v, GetMaxStamina()); }
     public void UseStamina(float v) { m_stamina = Mathf.Max(0f, m_stamina - v * Game.m_staminaRate); }
     public void Heal(float hp, bool showText = true) { SetHealth(GetHealth() + hp); }
-    public int GetActionQueueCount() { return 0; }
     public ItemDrop.ItemData GetCurrentWeapon() { return m_rightItem; }
     public CapsuleCollider GetCollider() { return GetComponent<CapsuleCollider>(); }
     public PlacementStatus GetPlacementStatus() { return m_placementStatus; }

@@ -202,7 +202,12 @@ public partial class Piece
 public partial class MonsterAI
 {
     public bool m_eventCreature;
-    public void SetEventCreature(bool despawn) { m_eventCreature = despawn; }
+    // The flag is kept on the creature's ZDO too, where the server finds its raiders.
+    public void SetEventCreature(bool despawn)
+    {
+        m_eventCreature = despawn;
+        if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set(ZDOVars.s_eventCreature, despawn); }
+    }
 }
 
 public partial class Minimap
