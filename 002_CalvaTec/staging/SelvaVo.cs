@@ -100,10 +100,6 @@ namespace CalvaTec
         internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
         internal static IEnumerator Scan(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip, float r) { yield break; }
     }
-    internal static class TarFuelTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
     internal static class Plant_TimeSincePlanted_Guard
     {
         internal static bool Invalid(Plant p) { return false; }
@@ -139,10 +135,6 @@ namespace CalvaTec
     internal static class LightkeeperFuelTest
     {
         internal static System.Collections.IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
-    internal static class KeyBindsTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
     }
     internal static class HearthWearTest
     {

@@ -331,6 +331,7 @@ public partial class Fireplace
         if (m_nview == null || !m_nview.IsValid()) { return; }
         ZDO z = m_nview.GetZDO();
         if (!z.m_values.ContainsKey(ZDOVars.s_fuel)) { z.Set(ZDOVars.s_fuel, m_startFuel); }
+        m_nview.Register<float>("RPC_AddFuelAmount", RPC_AddFuelAmount);
         }
 }
 
