@@ -140,10 +140,6 @@ namespace CalvaTec
     {
         internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
     }
-    internal static class ExemptTreesTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
     internal static partial class BiomeGrowth
     {
         internal static float Biome(Plant p) { return default; }

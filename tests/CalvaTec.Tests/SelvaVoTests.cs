@@ -48,15 +48,16 @@ namespace CalvaTec.Tests
         [Fact]
         public void WorldRunsTheScriptAndClosesWithTheCounts()
         {
-            string script = "# a comment: not a step\n\n  nosuchword 1\nsteplimit 1\npit 0 0 1 1\nexemptcheck\nweaponsets\nautoshield\ntarfuel\nwait 1\n";
+            string script = "# a comment: not a step\n\n  nosuchword 1\nsteplimit 1\npit 0 0 1 1\nexemptcheck\nweaponsets\nautoshield\ntarfuel\nexempttrees\nwait 1\n";
             List<string> lines = RunScript(script, () => AutoTest.World(Player.m_localPlayer), () => (bool)Get("s_worldDone"), 120f);
 
-            Assert.Contains("phase world: 8 step(s)", lines);
+            Assert.Contains("phase world: 9 step(s)", lines);
             Assert.Contains("FAIL step nosuchword: unknown command", lines);
             Assert.Contains(lines, l => l.StartsWith("FAIL pit 0 0 1 1: step pit timed out after 1 s"));
             Assert.Contains(lines, l => l.StartsWith("PASS exemptcheck: fail-first"));
             // Self-tests written for the dispatcher, through their script words.
             Assert.Contains(lines, l => l.StartsWith("PASS tarfuel: a resin fire takes one tar"));
+            Assert.Contains(lines, l => l.StartsWith("PASS exempttrees: the exempt player's tree is out of the seasons while they are online"));
             Assert.Contains(lines, l => l.StartsWith("PASS weaponsets: a tap puts the back weapon in the hand"));
             Assert.Contains(lines, l => l.StartsWith("PASS autoshield: a one-handed weapon with a free left hand takes the remembered shield back"));
             Assert.DoesNotContain(lines, l => l.Contains("step #"));
