@@ -101,6 +101,28 @@ namespace CalvaTec.Tests
             finally { Set("s_scriptLimit", limit); }
         }
 
+        // The menu part starts the watchdog and the menu watch once; a world script that never
+        // starts within 420 s of the menu fails the script and quits.
+        [Fact]
+        public void MenuWatchQuitsWhenTheWorldScriptNeverStarts()
+        {
+            Set("s_menuDone", false);
+            try
+            {
+                List<string> lines = RunScript("", () => AutoTest.Menu(FejdStartup.instance), () => false, 2f);
+                Assert.Contains(lines, l => l.StartsWith("phase menu: script "));
+                Assert.False(AutoTest.Menu(FejdStartup.instance).MoveNext());
+                Set("s_worldStarted", false);
+                using (var log = new LogCapture())
+                {
+                    StubEngine.Run(421f, 0.05f);
+                    Assert.Contains("AUTOTEST: FAIL script: the world script never started within 420 s of the main menu - quitting", log.Lines);
+                    Assert.StartsWith("AUTOTEST: script done, 1 FAIL", log.Lines.Last(l => l.StartsWith("AUTOTEST: script done")));
+                }
+            }
+            finally { AutoTest.Host().StopAllCoroutines(); }
+        }
+
         // The file switch and the script's lines: blank and '#' lines are no steps, words split on spaces and tabs.
         [Fact]
         public void ScriptFileSwitchesTheRunnerAndHoldsItsSteps()
