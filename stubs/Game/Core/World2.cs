@@ -8,6 +8,7 @@ public partial class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
     public const float c_ZoneSize = 64f;
+    public float m_zoneSize = c_ZoneSize;
     public float m_waterLevel = 30f;
     public HashSet<string> m_globalKeys = new HashSet<string>();
     public Dictionary<string, string> m_globalKeysValues = new Dictionary<string, string>();
@@ -29,7 +30,15 @@ public partial class ZoneSystem : MonoBehaviour
     public List<string> GetGlobalKeys() { return new List<string>(m_globalKeys); }
     public static Vector2i GetZone(Vector3 point) { return new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize)); }
     public static Vector3 GetZonePos(Vector2i id) { return new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize); }
+    public static Vector3 GetZonePos(Vector2s id) { return new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize); }
     public bool IsZoneLoaded(Vector3 point) { return true; }
+}
+
+public partial struct Vector2s
+{
+    public short x;
+    public short y;
+    public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; }
 }
 
 // The world's shape: a height field (land at 40 m unless a caller sets another) with one land biome.
