@@ -202,6 +202,9 @@ public partial class Ship
 
 public partial class FejdStartup
 {
+    // The start screen coming up (the self-test runner's menu hook).
+    public void Start() { }
+
     // The host boots the world itself after the menu scene; here starting it only records the wish.
     public bool m_worldStartRequested;
     public void OnWorldStart() { m_worldStartRequested = true; }
