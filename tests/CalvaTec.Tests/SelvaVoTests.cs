@@ -32,7 +32,7 @@ namespace CalvaTec.Tests
                 using (var log = new LogCapture())
                 {
                     AutoTest.Host().StartCoroutine(start());
-                    for (float t = 0f; t < maxSeconds && !done(); t += 0.5f) { StubEngine.Run(0.5f); }
+                    for (float t = 0f; t < maxSeconds && !done(); t += 0.5f) { StubEngine.Run(0.5f, 0.1f); }
                     return log.Lines.Where(l => l.StartsWith("AUTOTEST: ")).Select(l => l.Substring(10)).ToList();
                 }
             }
@@ -99,6 +99,48 @@ namespace CalvaTec.Tests
                 Assert.Single(lines, l => l.StartsWith("FAIL script"));
             }
             finally { Set("s_scriptLimit", limit); }
+        }
+
+        // Every self-test word of the dispatcher, run as one script: each step ends in its own
+        // PASS, FAIL or SKIP lines, and the closing line follows. Views and diagnostics log
+        // only; the words of classes not yet built (staging) log nothing yet.
+        private const string Words =
+            "archtab archtabshot armorstandmulti armorstandswap atm16offset atmsquare autofeed autoshield beam67 beamview berryswitch " +
+            "bossladder bosstest breedingseasons brushmemory buriedhere buriedrock craftybox cropswitch cultivator4x4 darkwoodwalls " +
+            "deathmead deathskill doorcategory doorwards dropcheck drops drunk exempttrees fencesizes fenceview fireall firesmoke " +
+            "floatingobjects floatingpickables forgeodds fundrinks gategap gatescan grandgates grandgateview gridcam hammermerge " +
+            "harvestradius hearthdump hearthwear heavygateview heavygatewood hiddencheck hop idolrecipes keybinds killhide " +
+            "ladder6test ladderview lightkeeperfires lkfuel lkhover lkopen loadingart loganraids mapitem mappins mapreveal minizoom " +
+            "modlabel modlabels multiraid noashcrops norepeat norespawn orecheck orefresh passengertest pathspeed petportal petship " +
+            "photobase photomap piecedump piecefallback piecepush placetest planbuild planbuildtiers portalblock quickstacklk " +
+            "raidbearing raidbreach raidcircle raidcustom raidfront raidgroup raidmix raidpath raidpersist raidsize raidwar " +
+            "restoretest sailtest seamflat seamtest seasonslook seasonslookkeys shiphideload shiplookonly shipnoff shipwind " +
+            "shipyardlookonly shipzoom sizemead smallpickables sparknokey sparkproj sparkrate sparktest sparkwall squaremarker " +
+            "squareview stardrops starhud stormcam surtlingfire tarfuel targetdump tarmap vanillacargo vanillagrowth vanillarecipes " +
+            "vanillaships wardcrater wardradius wardterrain watercost weaponsets woodresin xsammo xsquick";
+        private static readonly string[] Silent = ("beamview fenceview heavygateview ladderview piecedump hop sparktest " +
+            "atm16offset buriedhere buriedrock cultivator4x4 gategap gatescan hearthwear lkfuel lkopen mapitem mappins mapreveal minizoom " +
+            "norespawn orecheck orefresh pathspeed photobase photomap quickstacklk seamflat").Split(' ');
+
+        [Fact]
+        public void EveryWordEndsInVerdictLines()
+        {
+            string[] words = Words.Split(' ');
+            var args = new Dictionary<string, string> { { "bosstest", " Eikthyr" }, { "sparktest", " woodwall 10" }, { "dropcheck", " Boar 1 10" } };
+            // "steplimit 0" after each word logs a line that marks where the next step begins.
+            string script = string.Join("", words.Select(w => w + (args.ContainsKey(w) ? args[w] : "") + "\nsteplimit 0\n"));
+            List<string> lines = RunScript(script, () => AutoTest.World(Player.m_localPlayer), () => (bool)Get("s_worldDone"), 20000f);
+
+            var steps = new List<List<string>> { new List<string>() };
+            foreach (string l in lines)
+            {
+                if (l == "default step limit 0 s of real time") steps.Add(new List<string>());
+                else steps.Last().Add(l);
+            }
+            Func<string, bool> verdict = l => l.StartsWith("PASS ") || l.StartsWith("FAIL ") || l.StartsWith("SKIP ");
+            var none = words.Where((w, i) => !steps[i].Any(verdict) && !Silent.Contains(w)).ToList();
+            Assert.Empty(none);
+            Assert.StartsWith("script done, ", lines.Last());
         }
 
         // The menu part starts the watchdog and the menu watch once; a world script that never
