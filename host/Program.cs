@@ -81,6 +81,7 @@ namespace Host
             main.AddComponent<global::Console>();
             main.AddComponent<RandEventSystem>();
             if (!dedicated) { new GameObject("Main Camera").AddComponent<GameCamera>().gameObject.AddComponent<CameraEffects>(); }
+            if (!dedicated) { main.AddComponent<Hud>(); main.AddComponent<InventoryGui>(); }
             main.AddComponent<Game>();
             StubEngine.Run(1f);
         }
