@@ -85,7 +85,7 @@ public partial struct ZDOID { }
 public partial struct Vector2i { }
 public interface TextReceiver { }
 public interface ISocket { }
-public interface IDestructible { }
+public interface IDestructible { void Damage(HitData hit); }
 
 public partial class Character
 {

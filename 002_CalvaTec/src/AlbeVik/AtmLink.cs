@@ -52,7 +52,7 @@ namespace AlbeVik
             catch (Exception e) { TerrainSmoothPlugin.Log.LogWarning("AdvancedTerrainModifiers link failed: " + e.Message); }
         }
 
-        static float MaxRadius()
+        internal static float MaxRadius()
         {
             try
             {

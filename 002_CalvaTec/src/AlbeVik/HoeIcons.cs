@@ -15,8 +15,8 @@ namespace AlbeVik
         /// <summary>
         /// Marks painted over the base art; None paints only the tint and the optional digit.
         /// </summary>
-        internal enum Mark { None, Wave, Undo, Level }
-        internal enum Tint { None, Green, Blue }
+        internal enum Mark { None, Wave, Undo, Level, Water = Wave, Round = Wave, Restore = Undo }
+        internal enum Tint { None, Green, Blue, Default = None, Water = Blue, Restore = Green }
 
         /// <summary>
         /// Icon side in pixels; every pixel array here holds N * N colours, bottom row first.

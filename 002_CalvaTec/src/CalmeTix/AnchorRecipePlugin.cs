@@ -27,10 +27,10 @@ namespace CalmeTix
             Log = Logger;
             if (PrireTo.Kill.Off(GUID, Logger)) { enabled = false; return; }
             var harmony = new Harmony(GUID);
-            new PrireTo.HookReport(Logger, NAME)
-                .Patch(harmony, typeof(AnchorRecipePatch))
-                .Patch(harmony, typeof(AnchorAfterShipyardSync))
-                .Summary();
+            var report = new PrireTo.HookReport(Logger, NAME);
+            report.Patch(harmony, typeof(AnchorRecipePatch));
+            report.Patch(harmony, typeof(AnchorAfterShipyardSync));
+            report.Summary();
             Log.LogInfo(NAME + " " + VERSION + " loaded.");
         }
     }

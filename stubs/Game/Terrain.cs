@@ -1,0 +1,1251 @@
+// Stand-in for the game's terrain, mining, building, placement, input and network members that the
+// terrain, mining and building-health mods use. Heights are plain arrays; no rendering, no meshes.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public partial class TerrainOp : MonoBehaviour
+{
+    public Settings m_settings = new Settings();
+    public EffectList m_onPlacedEffect = new EffectList();
+    public GameObject m_spawnOnPlaced;
+    public float m_chanceToSpawn = 0.1f;
+    public int m_maxSpawned = 1;
+    public bool m_spawnAtMaxLevelDepth = true;
+
+    // Applies itself to every terrain patch it touches, then goes, as a placed terrain op does.
+    public void Awake()
+    {
+        if (ZNetView.m_forceDisableInit) { return; }
+        var maps = new List<Heightmap>();
+        Heightmap.FindHeightmap(transform.position, GetRadius(), maps);
+        foreach (Heightmap hm in maps) { hm.GetAndCreateTerrainCompiler()?.ApplyOperation(this); }
+        OnPlaced();
+        Destroy(gameObject);
+    }
+
+    public void OnPlaced() { }
+    public float GetRadius() { return m_settings.GetRadius(); }
+
+    [Serializable]
+    public partial class Settings
+    {
+        public float m_levelOffset;
+        public bool m_level;
+        public float m_levelRadius = 2f;
+        public bool m_square = true;
+        public bool m_raise;
+        public float m_raiseRadius = 2f;
+        public float m_raisePower;
+        public float m_raiseDelta;
+        public bool m_smooth;
+        public float m_smoothRadius = 2f;
+        public float m_smoothPower = 3f;
+        public bool m_paintCleared = true;
+        public bool m_paintHeightCheck;
+        public TerrainModifier.PaintType m_paintType;
+        public float m_paintRadius = 2f;
+        public float m_paintStrength = 1f;
+        public bool m_rotation;
+        public AnimationCurve m_paintCurve;
+
+        public float GetRadius()
+        {
+            float r = 0f;
+            if (m_level) { r = Mathf.Max(r, m_levelRadius); }
+            if (m_raise) { r = Mathf.Max(r, m_raiseRadius); }
+            if (m_smooth) { r = Mathf.Max(r, m_smoothRadius); }
+            if (m_paintCleared) { r = Mathf.Max(r, m_paintRadius); }
+            return r;
+        }
+    }
+}
+
+public partial class AnimationCurve { }
+
+public partial class TerrainModifier : MonoBehaviour
+{
+    public enum PaintType { Dirt, Cultivate, Paved, Reset, ClearVegetation }
+}
+
+// One 64 m patch of ground: its base heights come from the world generator.
+public partial class Heightmap : MonoBehaviour
+{
+    public static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
+    public int m_width = 64;
+    public float m_scale = 1f;
+    public bool m_isDistantLod;
+    internal TerrainComp m_comp;
+
+    public bool IsDistantLod { get { return m_isDistantLod; } }
+
+    private void Awake() { s_heightmaps.Add(this); }
+    private void OnDestroy() { s_heightmaps.Remove(this); }
+
+    public static Heightmap FindHeightmap(Vector3 point)
+    {
+        return s_heightmaps.FirstOrDefault(h => h && !h.m_isDistantLod && h.Covers(point, 0f));
+    }
+
+    public static void FindHeightmap(Vector3 point, float radius, List<Heightmap> heightmaps)
+    {
+        foreach (Heightmap h in s_heightmaps) { if (h && !h.m_isDistantLod && h.Covers(point, radius)) { heightmaps.Add(h); } }
+    }
+
+    private bool Covers(Vector3 p, float r)
+    {
+        float half = m_width * m_scale * 0.5f;
+        Vector3 c = transform.position;
+        return p.x + r >= c.x - half && p.x - r <= c.x + half && p.z + r >= c.z - half && p.z - r <= c.z + half;
+    }
+
+    public static bool HaveQueuedRebuild(Vector3 point, float radius) { return false; }
+
+    public static bool AtMaxLevelDepth(Vector3 point)
+    {
+        Heightmap h = FindHeightmap(point);
+        return h != null && h.AtMaxWorldLevelDepth(point);
+    }
+
+    public bool AtMaxWorldLevelDepth(Vector3 point)
+    {
+        WorldToVertex(point, out int x, out int y);
+        TerrainComp c = GetAndCreateTerrainCompiler();
+        float delta = c.m_levelDelta[y * (m_width + 1) + x] + c.m_smoothDelta[y * (m_width + 1) + x];
+        return Mathf.Max(-delta, 0f) >= 7.95f;
+    }
+
+    public static bool GetHeight(Vector3 p, out float height)
+    {
+        Heightmap h = FindHeightmap(p);
+        height = 0f;
+        if (h == null) { return false; }
+        h.WorldToVertex(p, out int x, out int y);
+        height = h.GetHeight(x, y);
+        return true;
+    }
+
+    public TerrainComp GetAndCreateTerrainCompiler()
+    {
+        if (m_comp) { return m_comp; }
+        var go = new GameObject("_TerrainCompiler");
+        go.transform.position = transform.position;
+        go.AddComponent<ZNetView>();
+        m_comp = go.AddComponent<TerrainComp>();
+        return m_comp;
+    }
+
+    public void WorldToVertex(Vector3 p, out int x, out int y)
+    {
+        Vector3 l = p - transform.position;
+        x = Mathf.FloorToInt(l.x / m_scale + 0.5f) + m_width / 2;
+        y = Mathf.FloorToInt(l.z / m_scale + 0.5f) + m_width / 2;
+    }
+
+    public Vector3 VertexMaskToWorld(int x, int y)
+    {
+        return transform.position + new Vector3((x - m_width / 2) * m_scale, 0f, (y - m_width / 2) * m_scale);
+    }
+
+    // Base height plus the patch's own edits.
+    public float GetHeight(int x, int y)
+    {
+        Vector3 w = VertexMaskToWorld(x, y);
+        float h = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(w.x, w.z) : 0f;
+        TerrainComp c = m_comp;
+        if (c != null && x >= 0 && y >= 0 && x <= m_width && y <= m_width)
+        {
+            int i = y * (m_width + 1) + x;
+            h += c.m_levelDelta[i] + c.m_smoothDelta[i];
+        }
+        return h;
+    }
+
+    public void Poke(bool delayed) { }
+    public void Poke(int step, bool delayed) { }
+}
+
+// The edits of one patch: level and smooth deltas and paint per vertex, applied by terrain ops.
+public partial class TerrainComp : MonoBehaviour
+{
+    public static readonly List<TerrainComp> s_instances = new List<TerrainComp>();
+    public int m_width = 64;
+    public float m_size = 64f;
+    public Heightmap m_hmap;
+    public ZNetView m_nview;
+    public bool m_initialized;
+    public int m_operations;
+    public Vector3 m_lastOpPoint;
+    public float m_lastOpRadius;
+    public bool[] m_modifiedHeight;
+    public float[] m_levelDelta;
+    public float[] m_smoothDelta;
+    public bool[] m_modifiedPaint;
+    public Color[] m_paintMask;
+
+    private void Awake()
+    {
+        s_instances.Add(this);
+        m_nview = GetComponent<ZNetView>();
+        int n = (m_width + 1) * (m_width + 1);
+        m_modifiedHeight = new bool[n];
+        m_levelDelta = new float[n];
+        m_smoothDelta = new float[n];
+        m_modifiedPaint = new bool[n];
+        m_paintMask = new Color[n];
+        m_hmap = Heightmap.FindHeightmap(transform.position);
+        if (m_hmap != null) { m_hmap.m_comp = this; }
+        m_initialized = true;
+    }
+
+    private void OnDestroy() { s_instances.Remove(this); }
+
+    public static TerrainComp FindTerrainCompiler(Vector3 pos)
+    {
+        Heightmap h = Heightmap.FindHeightmap(pos);
+        return h != null ? h.m_comp : null;
+    }
+
+    public void ApplyOperation(TerrainOp modifier)
+    {
+        Vector3 rot = modifier.m_settings.m_rotation ? modifier.transform.forward : Vector3.zero;
+        DoOperation(modifier.transform.position, rot, modifier.m_settings);
+    }
+
+    public void DoOperation(Vector3 pos, Vector3 rot, TerrainOp.Settings modifier)
+    {
+        if (!m_initialized) { return; }
+        if (modifier.m_level) { LevelTerrain(pos + Vector3.up * modifier.m_levelOffset, modifier.m_levelRadius, modifier.m_square); }
+        if (modifier.m_raise) { RaiseTerrain(pos, modifier.m_raiseRadius, modifier.m_raiseDelta, modifier.m_square, modifier.m_raisePower); }
+        if (modifier.m_paintCleared) { PaintCleared(pos, modifier.m_paintRadius, modifier.m_paintType); }
+        m_lastOpPoint = pos;
+        m_lastOpRadius = modifier.GetRadius();
+        m_operations++;
+        Save(true);
+    }
+
+    private IEnumerable<int> Vertices(Vector3 pos, float radius, bool square)
+    {
+        m_hmap.WorldToVertex(pos, out int cx, out int cy);
+        int r = Mathf.CeilToInt(radius / m_hmap.m_scale);
+        for (int y = cy - r; y <= cy + r; y++)
+        {
+            for (int x = cx - r; x <= cx + r; x++)
+            {
+                if (x < 0 || y < 0 || x > m_width || y > m_width) { continue; }
+                if (!square && new Vector2(x - cx, y - cy).magnitude * m_hmap.m_scale > radius) { continue; }
+                yield return y * (m_width + 1) + x;
+            }
+        }
+    }
+
+    public void LevelTerrain(Vector3 worldPos, float radius, bool square)
+    {
+        foreach (int i in Vertices(worldPos, radius, square))
+        {
+            float baseH = m_hmap.GetHeight(i % (m_width + 1), i / (m_width + 1)) - m_levelDelta[i] - m_smoothDelta[i];
+            m_levelDelta[i] = Mathf.Clamp(worldPos.y - baseH, -8f, 8f);
+            m_smoothDelta[i] = 0f;
+            m_modifiedHeight[i] = true;
+        }
+    }
+
+    public float RaiseTerrain(Vector3 worldPos, float radius, float delta, bool square, float power)
+    {
+        float last = 0f;
+        m_hmap.WorldToVertex(worldPos, out int cx, out int cy);
+        foreach (int i in Vertices(worldPos, radius, square))
+        {
+            int x = i % (m_width + 1), y = i / (m_width + 1);
+            float d = new Vector2(x - cx, y - cy).magnitude * m_hmap.m_scale / Mathf.Max(radius, 0.01f);
+            float f = square ? 1f : Mathf.Pow(Mathf.Clamp01(1f - d), power);
+            m_levelDelta[i] = Mathf.Clamp(m_levelDelta[i] + delta * f, -8f, 8f);
+            m_modifiedHeight[i] = true;
+            last = m_levelDelta[i];
+        }
+        return last;
+    }
+
+    public void PaintCleared(Vector3 worldPos, float radius, TerrainModifier.PaintType paintType)
+    {
+        Color c = paintType == TerrainModifier.PaintType.Dirt ? Color.red : paintType == TerrainModifier.PaintType.Cultivate ? Color.green
+            : paintType == TerrainModifier.PaintType.Paved ? new Color(0f, 0f, 1f) : Color.black;
+        foreach (int i in Vertices(worldPos, radius, false))
+        {
+            m_paintMask[i] = c;
+            m_modifiedPaint[i] = paintType != TerrainModifier.PaintType.Reset;
+        }
+    }
+
+    public void ApplyToHeightmap() { }
+
+    public void Save(bool dirty) { }
+}
+
+public partial class WorldGenerator
+{
+    public static WorldGenerator instance;
+    public float maxMarshDistance = 400f;
+    // Flat ground at this height everywhere, unless a test gives its own.
+    public float m_groundHeight = 30f;
+    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
+    public float GetHeight(float x, float z) { return m_groundHeight; }
+    public Heightmap.Biome GetBiome(Vector3 p) { return m_biome; }
+}
+
+public partial class ZoneSystem
+{
+    public static ZoneSystem instance;
+    public float m_waterLevel = 30f;
+
+    private void Awake() { instance = this; if (WorldGenerator.instance == null) { WorldGenerator.instance = new WorldGenerator(); } }
+
+    public static Vector2i GetZone(Vector3 p) { return new Vector2i(Mathf.FloorToInt((p.x + 32f) / 64f), Mathf.FloorToInt((p.z + 32f) / 64f)); }
+    public bool IsZoneLoaded(Vector3 p) { return true; }
+
+    public float GetGroundHeight(Vector3 p)
+    {
+        return Heightmap.GetHeight(p, out float h) ? h : WorldGenerator.instance.GetHeight(p.x, p.z);
+    }
+
+    public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
+    public bool GetSolidHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
+}
+
+public partial struct Vector2i
+{
+    public int x, y;
+    public Vector2i(int x, int y) { this.x = x; this.y = y; }
+}
+
+public partial class SimulationDistance
+{
+    public SimulationDistance(int a, int b, bool c) { }
+}
+
+public partial class ClutterSystem : MonoBehaviour
+{
+    public static ClutterSystem instance;
+    public void ResetGrass(Vector3 center, float radius) { }
+}
+
+public partial class Location : MonoBehaviour
+{
+    public static bool IsInsideNoBuildLocation(Vector3 point) { return false; }
+}
+
+public partial class WaterVolume : MonoBehaviour { }
+public partial class TimedDestruction : MonoBehaviour { public float m_timeout = 1f; }
+
+public partial class ZSFX
+{
+    public float m_minPitch = 1f, m_maxPitch = 1f, m_minVol = 1f, m_maxVol = 1f;
+}
+
+public partial class ZNetView
+{
+    public static bool m_forceDisableInit;
+    public long m_owner;
+    private readonly Dictionary<string, Delegate> m_rpcs = new Dictionary<string, Delegate>();
+
+    public bool IsOwner() { return m_owner == 0L || m_owner == ZDOMan.GetSessionID(); }
+    public void ClaimOwnership() { m_owner = ZDOMan.GetSessionID(); if (m_zdo != null) { m_zdo.m_owner = m_owner; } }
+
+    public void Register<T>(string name, Action<long, T> f)
+    {
+        if (m_rpcs.ContainsKey(name)) { throw new ArgumentException("RPC already registered: " + name); }
+        m_rpcs[name] = f;
+    }
+
+    public void Register<T1, T2>(string name, Action<long, T1, T2> f) { m_rpcs[name] = f; }
+
+    // One machine: the owner is here, so the call reaches the local handler from this session.
+    public void InvokeRPC(string method, params object[] parameters)
+    {
+        if (!m_rpcs.TryGetValue(method, out Delegate d)) { return; }
+        var args = new object[parameters.Length + 1];
+        args[0] = ZDOMan.GetSessionID();
+        for (int i = 0; i < parameters.Length; i++)
+        {
+            args[i + 1] = parameters[i] is ZPackage p ? new ZPackage(p.GetArray()) : parameters[i];
+        }
+        d.DynamicInvoke(args);
+    }
+}
+
+public partial class ZDO
+{
+    public long m_owner;
+    public Vector3 m_position;
+    public ZDOID m_uid;
+
+    public long GetOwner() { return m_owner; }
+    public Vector3 GetPosition() { return m_position; }
+    public void SetPosition(Vector3 p) { m_position = p; }
+    public float GetFloat(string name, float def = 0f) { return GetFloat(name.GetStableHashCode(), def); }
+    public float GetFloat(int hash, float def = 0f) { return m_values.TryGetValue(hash, out object v) ? (float)v : def; }
+    public long GetLong(int hash, long def = 0L) { return m_values.TryGetValue(hash, out object v) ? (long)v : def; }
+    public long GetLong(string name, long def = 0L) { return GetLong(name.GetStableHashCode(), def); }
+    public void Set(string name, float v) { m_values[name.GetStableHashCode()] = v; }
+    public void Set(int hash, float v) { m_values[hash] = v; }
+    public void Set(int hash, long v) { m_values[hash] = v; }
+}
+
+public static partial class ZDOVars
+{
+    public static readonly int s_health = "health".GetStableHashCode();
+    public static readonly int s_creator = "creator".GetStableHashCode();
+    public static readonly int s_owner = "owner".GetStableHashCode();
+    public static readonly int s_playerID = "playerID".GetStableHashCode();
+}
+
+public partial struct ZDOID
+{
+    public long UserID { get; set; }
+    public uint ID { get; set; }
+    public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
+    public static ZDOID None { get { return new ZDOID(0L, 0u); } }
+    public bool IsNone() { return UserID == 0L && ID == 0u; }
+    public static bool operator ==(ZDOID a, ZDOID b) { return a.UserID == b.UserID && a.ID == b.ID; }
+    public static bool operator !=(ZDOID a, ZDOID b) { return !(a == b); }
+    public override bool Equals(object o) { return o is ZDOID z && z == this; }
+    public override int GetHashCode() { return UserID.GetHashCode() ^ ID.GetHashCode(); }
+}
+
+public partial class ZDOMan
+{
+    public static ZDOMan instance = new ZDOMan();
+    public static long s_sessionID = 1001L;
+    public Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+
+    public static long GetSessionID() { return s_sessionID; }
+    public ZDO GetZDO(ZDOID id) { return m_objectsByID.TryGetValue(id, out ZDO z) ? z : null; }
+
+    public void FindSectorObjects(Vector2i sector, SimulationDistance area, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects)
+    {
+        foreach (ZDO z in m_objectsByID.Values)
+        {
+            Vector2i s = ZoneSystem.GetZone(z.m_position);
+            if (Math.Abs(s.x - sector.x) <= 1 && Math.Abs(s.y - sector.y) <= 1) { sectorObjects.Add(z); }
+        }
+    }
+}
+
+public partial class ZNetPeer
+{
+    public long m_uid;
+    public ZDOID m_characterID;
+    public Vector3 m_refPos;
+}
+
+public partial class ZNet
+{
+    public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    public readonly List<PlayerInfo> m_players = new List<PlayerInfo>();
+
+    public struct PlayerInfo
+    {
+        public string m_name;
+        public ZDOID m_characterID;
+        public bool m_publicPosition;
+        public Vector3 m_position;
+    }
+
+    public ZNetPeer GetPeer(long uid) { return m_peers.Find(p => p.m_uid == uid); }
+    public ZNetPeer GetServerPeer() { return null; }
+    public List<PlayerInfo> GetPlayerList() { return m_players; }
+}
+
+// A byte package written and read in order, as the network sends it.
+public partial class ZPackage
+{
+    private System.IO.MemoryStream m_stream = new System.IO.MemoryStream();
+    private System.IO.BinaryWriter m_writer;
+    private System.IO.BinaryReader m_reader;
+
+    public ZPackage() { m_writer = new System.IO.BinaryWriter(m_stream); m_reader = new System.IO.BinaryReader(m_stream); }
+    public ZPackage(byte[] data) : this() { m_writer.Write(data); m_stream.Position = 0; }
+
+    public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
+    public int GetPos() { return (int)m_stream.Position; }
+    public void SetPos(int pos) { m_stream.Position = pos; }
+    public void Write(int v) { m_writer.Write(v); }
+    public void Write(long v) { m_writer.Write(v); }
+    public void Write(float v) { m_writer.Write(v); }
+    public void Write(bool v) { m_writer.Write(v); }
+    public void Write(string v) { m_writer.Write(v); }
+    public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
+    public int ReadInt() { return m_reader.ReadInt32(); }
+    public long ReadLong() { return m_reader.ReadInt64(); }
+    public float ReadSingle() { return m_reader.ReadSingle(); }
+    public bool ReadBool() { return m_reader.ReadBoolean(); }
+    public string ReadString() { return m_reader.ReadString(); }
+    public Vector3 ReadVector3() { return new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle()); }
+}
+
+public partial class HitData
+{
+    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
+
+    public DamageTypes m_damage;
+    public int m_toolTier;
+    public Vector3 m_point;
+    public Vector3 m_dir;
+    public ZDOID m_attacker;
+    public Collider m_hitCollider;
+    public HitType m_hitType;
+
+    public Character GetAttacker()
+    {
+        foreach (Character c in Character.s_characters) { if (c.GetZDOID() == m_attacker) { return c; } }
+        return null;
+    }
+
+    public partial struct DamageTypes
+    {
+        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+    }
+}
+
+public partial class Character
+{
+    public static readonly List<Character> s_characters = new List<Character>();
+    public int m_level = 1;
+    public ZDOID m_zdoid;
+    public bool m_inInterior;
+
+    public int GetLevel() { return m_level; }
+    public bool InInterior() { return m_inInterior; }
+    public ZDOID GetZDOID() { return m_zdoid; }
+    public virtual bool IsDead() { return false; }
+    public bool InAttack() { return false; }
+    public bool InDodge() { return false; }
+    public bool IsTeleporting() { return false; }
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
+
+    public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
+    {
+        foreach (Character c in s_characters) { if (c && Vector3.Distance(c.transform.position, point) < radius) { characters.Add(c); } }
+    }
+}
+
+public partial class Attack
+{
+    public float m_attackRange = 1.5f;
+    public float m_attackHeight = 0.6f;
+    public Humanoid m_character;
+    public ItemDrop.ItemData m_weapon;
+
+    // A hit on the ground places the weapon's terrain op there.
+    public static void SpawnOnHitTerrain(Vector3 hitPoint, GameObject prefab, Character character, float attackHitNoise, ItemDrop.ItemData weapon)
+    {
+        if (prefab != null) { UnityEngine.Object.Instantiate(prefab, hitPoint, Quaternion.identity); }
+    }
+
+    public void DoMeleeAttack() { }
+    public void DoAreaAttack() { }
+}
+
+public partial class Projectile
+{
+    public Character m_owner;
+    public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal) { }
+}
+
+public partial class Humanoid
+{
+    public ItemDrop.ItemData m_rightItem;
+    public ItemDrop.ItemData m_leftItem;
+    public Inventory m_inventory = new Inventory();
+
+    public Inventory GetInventory() { return m_inventory; }
+    public ItemDrop.ItemData GetCurrentWeapon() { return m_rightItem ?? m_leftItem; }
+    public bool IsItemEquiped(ItemDrop.ItemData item) { return item != null && (m_rightItem == item || m_leftItem == item); }
+
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) { return false; }
+        m_rightItem = item;
+        item.m_equipped = true;
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) { return; }
+        if (m_rightItem == item) { m_rightItem = null; }
+        if (m_leftItem == item) { m_leftItem = null; }
+        item.m_equipped = false;
+    }
+}
+
+public partial class Player
+{
+    public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensiveWork, NotInDungeon, NeedCultivated, NeedDirt, NotInBuildArea, NoRayHits }
+
+    public float m_maxPlaceDistance = 5f;
+    public GameObject m_placementGhost;
+    public PlacementStatus m_placementStatus = PlacementStatus.Valid;
+    public int m_placeRotation;
+    public float m_scrollCurrAmount;
+    public float m_lastHoverInteractTime;
+    public HashSet<string> m_knownRecipes = new HashSet<string>();
+    public GameObject m_hovering;
+    public Piece m_hoveringPiece;
+    public bool m_noPlacementCost;
+    public bool m_godMode;
+    public long m_playerID = 77001L;
+    public bool m_dead;
+    public readonly List<string> m_messages = new List<string>();
+
+    public bool AlternativePlacementActive { get; set; }
+
+    public static List<Player> GetAllPlayers() { return s_players; }
+    public long GetPlayerID() { return m_playerID; }
+    public override bool IsDead() { return m_dead; }
+    public bool InCutscene() { return false; }
+    public bool InGodMode() { return m_godMode; }
+    public void SetGodMode(bool on) { m_godMode = on; }
+    public bool NoCostCheat() { return m_noPlacementCost; }
+    public GameObject GetHoverObject() { return m_hovering; }
+    public Piece GetHoveringPiece() { return m_hoveringPiece; }
+    public PlacementStatus GetPlacementStatus() { return m_placementStatus; }
+    public void TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport) { transform.position = pos; transform.rotation = rot; }
+
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        m_messages.Add(msg);
+        if (MessageHud.instance != null) { MessageHud.instance.ShowMessage(type, msg); }
+    }
+
+    // The build tool in hand decides place mode and the selected piece.
+    public bool InPlaceMode() { return m_rightItem != null && m_rightItem.m_shared.m_buildPieces != null; }
+    public PieceTable GetBuildPieces() { return InPlaceMode() ? m_rightItem.m_shared.m_buildPieces : null; }
+    public Piece GetSelectedPiece() { PieceTable t = GetBuildPieces(); return t != null ? t.GetSelectedPiece() : null; }
+
+    private void Update()
+    {
+        if (this != m_localPlayer) { return; }
+        UpdatePlacement(true, Time.deltaTime);
+    }
+
+    public void UpdatePlacement(bool takeInput, float dt)
+    {
+        if (!InPlaceMode()) { return; }
+        UpdatePlacementGhost(false);
+    }
+
+    public void UpdatePlacementGhost(bool flashGuardStone) { }
+
+    public void SetupPlacementGhost()
+    {
+        if (m_placementGhost != null) { Destroy(m_placementGhost); m_placementGhost = null; }
+        Piece p = GetSelectedPiece();
+        if (p == null) { return; }
+        bool was = ZNetView.m_forceDisableInit;
+        ZNetView.m_forceDisableInit = true;
+        m_placementGhost = Instantiate(p.gameObject, transform.position + transform.forward * 2f, Quaternion.identity);
+        ZNetView.m_forceDisableInit = was;
+        m_placementGhost.name = p.gameObject.name;
+    }
+
+    // Places the selected piece where the ghost stands, charging its cost.
+    public bool TryPlacePiece(Piece piece)
+    {
+        if (piece == null || m_placementGhost == null || m_placementStatus != PlacementStatus.Valid) { return false; }
+        if (!m_noPlacementCost)
+        {
+            foreach (Piece.Requirement r in piece.m_resources)
+            {
+                if (m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
+            }
+            foreach (Piece.Requirement r in piece.m_resources) { m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount); }
+        }
+        PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true);
+        UseStamina(GetBuildStamina());
+        ItemDrop.ItemData tool = GetCurrentWeapon();
+        if (tool != null && tool.m_shared.m_useDurability) { tool.m_durability -= GetPlaceDurability(tool); }
+        return true;
+    }
+
+    public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
+    {
+        GameObject go = Instantiate(piece.gameObject, pos, rot);
+        go.name = piece.gameObject.name;
+    }
+
+    public bool CanRotatePiece(Piece piece) { return piece != null && piece.m_canRotate; }
+
+    public bool RemovePiece() { return false; }
+
+    public bool Interact(GameObject go, bool hold, bool alt) { return false; }
+}
+
+public partial class Inventory
+{
+    public readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+
+    public bool AddItem(ItemDrop.ItemData item) { m_inventory.Add(item); return true; }
+
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false)
+    {
+        return AddItem(name, stack, quality, variant, crafterID, crafterName, pickedUp, false);
+    }
+
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp, bool worldLevelBased)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+        if (prefab == null) { return null; }
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_stack = stack;
+        item.m_quality = quality;
+        item.m_dropPrefab = prefab;
+        m_inventory.Add(item);
+        return item;
+    }
+
+    public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
+    {
+        return AddItem(prefab.name, amount, 1, 0, 0L, "");
+    }
+
+    public bool ContainsItem(ItemDrop.ItemData item) { return m_inventory.Contains(item); }
+    public void RemoveItem(ItemDrop.ItemData item) { m_inventory.Remove(item); }
+    public bool RemoveItem(ItemDrop.ItemData item, int amount) { item.m_stack -= amount; if (item.m_stack <= 0) { m_inventory.Remove(item); } return true; }
+
+    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
+    {
+        return m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
+    }
+
+    public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
+    {
+        foreach (ItemDrop.ItemData i in m_inventory.Where(i => i.m_shared.m_name == name).ToList())
+        {
+            int take = Math.Min(i.m_stack, amount);
+            i.m_stack -= take;
+            amount -= take;
+            if (i.m_stack <= 0) { m_inventory.Remove(i); }
+            if (amount <= 0) { break; }
+        }
+    }
+
+    public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
+}
+
+public partial class ItemDrop
+{
+    public static void OnCreateNew(GameObject go) { }
+    public static void OnCreateNew(ItemDrop item) { }
+    public static void OnCreateNew(GameObject go, bool fromNet) { }
+    public void SetStack(int stack) { m_itemData.m_stack = stack; }
+
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        GameObject go = Instantiate(item.m_dropPrefab, position, rotation);
+        ItemDrop d = go.GetComponent<ItemDrop>();
+        d.m_itemData = item.Clone();
+        d.m_itemData.m_stack = amount;
+        return d;
+    }
+
+    public partial class ItemData
+    {
+        public HitData.DamageTypes GetDamage() { return GetDamage(m_quality, 0f); }
+
+        public HitData.DamageTypes GetDamage(int quality, float worldLevel)
+        {
+            HitData.DamageTypes d = m_shared.m_damages;
+            d.m_pickaxe += m_shared.m_damagesPerLevel.m_pickaxe * (quality - 1);
+            d.m_blunt += m_shared.m_damagesPerLevel.m_blunt * (quality - 1);
+            return d;
+        }
+
+        public partial class SharedData
+        {
+            public HitData.DamageTypes m_damages;
+            public HitData.DamageTypes m_damagesPerLevel;
+            public float m_maxDurability = 100f;
+            public float m_durabilityPerLevel = 50f;
+        }
+    }
+}
+
+public partial class Piece
+{
+    public string m_name = "";
+    public string m_description = "";
+    public Sprite m_icon;
+    public bool m_enabled = true;
+    public bool m_canRotate = true;
+    public PieceCategory m_category;
+    public CraftingStation m_craftingStation;
+    public Requirement[] m_resources = new Requirement[0];
+    public ZNetView m_nview;
+
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public long GetCreator() { return m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L) : 0L; }
+    public void SetInvalidPlacementHeightlight(bool enabled) { }
+
+    public partial class Requirement
+    {
+        public bool m_upgraderResource;
+    }
+}
+
+public partial class PieceTable
+{
+    public List<GameObject> m_pieces = new List<GameObject>();
+    public List<Piece> m_availablePieces = new List<Piece>();
+    public List<Piece> m_enabledPieces = new List<Piece>();
+    public List<List<Piece>> m_availablePiecesByCategory = new List<List<Piece>>();
+    public Vector2Int[] m_selectedPiece = new Vector2Int[9];
+    public Piece.PieceCategory m_selectedCategory;
+
+    // The pieces of this tool that the player can place, in table order.
+    public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)
+    {
+        m_availablePieces.Clear();
+        foreach (GameObject go in m_pieces)
+        {
+            Piece p = go != null ? go.GetComponent<Piece>() : null;
+            if (p != null && p.m_enabled) { m_availablePieces.Add(p); }
+        }
+    }
+
+    public Piece GetSelectedPiece()
+    {
+        Vector2Int s = m_selectedPiece[0];
+        int i = s.y * 15 + s.x;
+        return i >= 0 && i < m_availablePieces.Count ? m_availablePieces[i] : null;
+    }
+
+    public void SetSelected(Piece p)
+    {
+        int i = m_availablePieces.IndexOf(p);
+        if (i >= 0) { m_selectedPiece[0] = new Vector2Int(i % 15, i / 15); }
+    }
+}
+
+public partial class CraftingStation
+{
+    public string m_name = "";
+}
+
+public partial class WearNTear
+{
+    public float m_health = 100f;
+    public float m_support = 100f;
+    public ZNetView m_nview;
+
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+
+    public float GetHealthPercentage()
+    {
+        ZDO z = m_nview != null ? m_nview.GetZDO() : null;
+        float hp = z != null ? z.GetFloat(ZDOVars.s_health, m_health) : m_health;
+        return Mathf.Clamp01(hp / m_health);
+    }
+
+    public float GetSupport() { return m_support; }
+
+    public float GetMaxSupport()
+    {
+        GetMaterialProperties(out float max, out float min, out float h, out float v);
+        return max;
+    }
+}
+
+public partial class PrivateArea : MonoBehaviour
+{
+    public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
+    public float m_radius = 10f;
+    public Piece m_piece;
+    public bool m_enabled = true;
+    public readonly List<long> m_permitted = new List<long>();
+
+    private void Awake() { m_piece = GetComponent<Piece>(); m_allAreas.Add(this); }
+    private void OnDestroy() { m_allAreas.Remove(this); }
+
+    public bool IsEnabled() { return m_enabled; }
+    public bool IsInside(Vector3 point, float radius) { return Utils.DistanceXZ(transform.position, point) < m_radius + radius; }
+
+    public bool IsPermitted(long playerID)
+    {
+        return m_permitted.Contains(playerID) || (m_piece != null && m_piece.GetCreator() == playerID);
+    }
+
+    // True when no enabled ward covering the point keeps the local player out.
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
+    {
+        long me = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
+        foreach (PrivateArea a in m_allAreas)
+        {
+            if (a && a.IsEnabled() && a.IsInside(point, radius) && !a.IsPermitted(me)) { return false; }
+        }
+        return true;
+    }
+}
+
+public static partial class Utils
+{
+    public static string GetPrefabName(GameObject go) { return GetPrefabName(go.name); }
+    public static float DistanceXZ(Vector3 a, Vector3 b) { float dx = a.x - b.x, dz = a.z - b.z; return Mathf.Sqrt(dx * dx + dz * dz); }
+}
+
+public static partial class GameObjectExtensions
+{
+    public static string GetPrefabName(this GameObject go) { return Utils.GetPrefabName(go.name); }
+}
+
+public partial class ObjectDB
+{
+    public Dictionary<int, TerrainOp> m_terrainOps = new Dictionary<int, TerrainOp>();
+
+    // Terrain ops of the build pieces, by prefab name hash.
+    public void UpdateRegisters()
+    {
+        m_terrainOps.Clear();
+        foreach (GameObject go in GameContent.Prefabs.Concat(ZNetScene.instance != null ? ZNetScene.instance.m_prefabs : new List<GameObject>()))
+        {
+            TerrainOp op = go != null ? go.GetComponentInChildren<TerrainOp>(true) : null;
+            if (op != null) { m_terrainOps[go.name.GetStableHashCode()] = op; }
+        }
+    }
+
+    public bool TryGetTerrainOp(int hash, out TerrainOp op)
+    {
+        if (m_terrainOps.Count == 0) { UpdateRegisters(); }
+        return m_terrainOps.TryGetValue(hash, out op);
+    }
+
+    public bool TryGetTerrainOp(string name, out TerrainOp op) { return TryGetTerrainOp(name.GetStableHashCode(), out op); }
+}
+
+public partial class ZNetScene
+{
+    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
+    public bool IsAreaReady(Vector3 point) { return true; }
+    public void Destroy(GameObject go) { UnityEngine.Object.Destroy(go); }
+}
+
+public partial class ZNetView
+{
+    public bool m_persistent;
+    public void Destroy() { UnityEngine.Object.Destroy(gameObject); }
+}
+
+public partial class DropTable
+{
+    public List<DropData> m_drops = new List<DropData>();
+    public int m_dropMin = 1, m_dropMax = 1;
+    public float m_dropChance = 1f;
+    public bool m_oneOfEach;
+
+    [Serializable]
+    public partial struct DropData
+    {
+        public GameObject m_item;
+        public int m_stackMin, m_stackMax;
+        public float m_weight;
+    }
+
+    // Every entry once, at its least stack.
+    public List<GameObject> GetDropList()
+    {
+        var l = new List<GameObject>();
+        foreach (DropData d in m_drops) { for (int i = 0; i < Math.Max(1, d.m_stackMin); i++) { l.Add(d.m_item); } }
+        return l;
+    }
+}
+
+public partial class Destructible : IDestructible
+{
+    public GameObject m_spawnWhenDestroyed;
+    public float m_health = 10f;
+    public void Destroy(HitData hit) { UnityEngine.Object.Destroy(gameObject); }
+    public void Damage(HitData hit) { m_health -= hit.m_damage.m_pickaxe; if (m_health <= 0f) { Destroy(hit); } }
+}
+
+public partial class DropOnDestroyed
+{
+    public DropTable m_dropWhenDestroyed = new DropTable();
+}
+
+public partial class MineRock5
+{
+    public DropTable m_dropItems = new DropTable();
+}
+
+public partial class MineRock
+{
+    public float m_health = 2f;
+    public DropTable m_dropItems = new DropTable();
+    public ZNetView m_nview;
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public void RPC_Hit(long sender, HitData hit, int hitAreaIndex) { }
+}
+
+public partial class WaterVolume
+{
+    public MeshRenderer m_waterSurface;
+    public float m_surfaceOffset;
+    public Heightmap m_heightmap;
+    public float m_forceDepth = -1f;
+    public bool m_useGlobalWind = true;
+}
+
+public partial class Hud
+{
+    public static Hud instance;
+    public GuiBar m_pieceHealthBar;
+    public Transform m_pieceHealthRoot;
+    public TMPro.TMP_Text m_healthText;
+    public bool m_userHidden;
+    public bool m_pieceSelectionVisible;
+
+    private void Awake() { instance = this; }
+    public static bool IsPieceSelectionVisible() { return instance != null && instance.m_pieceSelectionVisible; }
+    public static bool IsUserHidden() { return instance != null && instance.m_userHidden; }
+    public static bool InRadial() { return false; }
+    private void Update() { if (Player.m_localPlayer != null) { UpdateCrosshair(Player.m_localPlayer, 0f); } }
+    public void UpdateCrosshair(Player player, float bowDrawPercentage) { }
+}
+
+public partial class GuiBar : MonoBehaviour
+{
+    public float m_value;
+    public Color m_color;
+    public void SetValue(float v) { m_value = v; }
+    public void SetColor(Color c) { m_color = c; }
+}
+
+public partial class Game
+{
+    public PlayerProfile m_playerProfile = new PlayerProfile();
+    public PlayerProfile GetPlayerProfile() { return m_playerProfile; }
+}
+
+public partial class PlayerProfile
+{
+    public long m_playerID = 77001L;
+    public long GetPlayerID() { return m_playerID; }
+}
+
+public partial class GameCamera
+{
+    public static GameCamera instance;
+    private void Awake() { instance = this; }
+}
+
+public partial class ZoneSystem
+{
+    public GameObject m_zonePrefab;
+}
+
+public partial class Minimap
+{
+    public static Minimap instance;
+    public bool m_open;
+    public static bool IsOpen() { return instance != null && instance.m_open; }
+    public void UpdateMap(Player player, float dt, bool takeInput) { }
+}
+
+public partial class InventoryGui
+{
+    public static InventoryGui instance;
+    public static bool IsVisible() { return instance != null && instance.isActiveAndEnabled && instance.m_visible; }
+    public bool m_visible;
+}
+
+public partial class Console
+{
+    public static bool IsVisible() { return false; }
+}
+
+public partial class Chat : MonoBehaviour
+{
+    public static Chat instance;
+    public bool HasFocus() { return false; }
+}
+
+public partial class Menu : MonoBehaviour
+{
+    public static bool IsVisible() { return false; }
+}
+
+public partial class StoreGui : MonoBehaviour
+{
+    public static bool IsVisible() { return false; }
+}
+
+public partial class TextInput : MonoBehaviour
+{
+    public static bool IsVisible() { return false; }
+}
+
+public partial class Localization
+{
+    public static Localization instance = new Localization();
+    public string Localize(string text) { return text; }
+}
+
+public enum InputLayout { Default, Alternative1, Alternative2 }
+
+// Keys and buttons as the test or the player holds them; no device.
+public partial class ZInput
+{
+    public static ZInput instance = new ZInput();
+    public static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
+    public static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
+    public static readonly HashSet<string> s_buttons = new HashSet<string>();
+    public static readonly HashSet<string> s_buttonsDown = new HashSet<string>();
+    public static float s_scroll;
+    public static Vector2 s_rightStick;
+    public static bool s_gamepad;
+    public static InputLayout InputLayout { get; set; }
+    public readonly Dictionary<string, ButtonDef> m_buttons = new Dictionary<string, ButtonDef>();
+
+    public partial class ButtonDef
+    {
+        public string m_name;
+        public string m_path;
+    }
+
+    public static bool GetKey(KeyCode key, bool logWarning = true) { return s_held.Contains(key); }
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) { return s_down.Contains(key); }
+    public static bool GetButton(string name) { return s_buttons.Contains(name); }
+    public static bool GetButtonDown(string name) { return s_buttonsDown.Contains(name); }
+    public static void ResetButtonStatus(string name) { s_buttonsDown.Remove(name); }
+    public static float GetMouseScrollWheel() { return s_scroll; }
+    public static Vector2 GetJoyRightStick(bool smooth = false) { return s_rightStick; }
+    public static bool IsGamepadActive() { return s_gamepad; }
+    public static bool IsNonClassicFunctionality() { return true; }
+    public ButtonDef GetButtonDef(string name) { return m_buttons.TryGetValue(name, out ButtonDef d) ? d : null; }
+
+    public ButtonDef AddButton(string name, string path, bool altKey = false, bool showHints = true, bool rebindable = true, float repeatDelay = 0f, float repeatInterval = 0f)
+    {
+        var d = new ButtonDef { m_name = name, m_path = path };
+        m_buttons[name] = d;
+        return d;
+    }
+}
+
+public partial class Plant
+{
+    public float m_growRadius = 0.5f;
+}
+
+public partial class Player
+{
+    public float m_stamina = 100f;
+    public float m_maxStamina = 100f;
+    public float m_buildStamina = 10f;
+
+    public float GetStamina() { return m_stamina; }
+    public float GetMaxStamina() { return m_maxStamina; }
+    public bool HaveStamina(float amount = 0f) { return m_stamina >= amount; }
+    public void UseStamina(float v) { m_stamina = Mathf.Max(0f, m_stamina - v); }
+    public void AddStamina(float v) { m_stamina = Mathf.Min(m_maxStamina, m_stamina + v); }
+    public float GetBuildStamina() { return m_buildStamina; }
+    public float GetPlaceDurability(ItemDrop.ItemData item) { return item.m_shared.m_useDurabilityDrain; }
+}
+
+public partial class ItemDrop
+{
+    public partial class ItemData
+    {
+        public partial class SharedData
+        {
+            public float m_useDurabilityDrain = 1f;
+        }
+    }
+}
+
+// A rock of several hit areas: each area has its health and collider; a broken area drops the rock's items.
+public partial class MineRock5
+{
+    public static int m_rayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
+    public List<HitArea> m_hitAreas = new List<HitArea>();
+    public float m_health = 10f;
+    public ZNetView m_nview;
+    public bool m_allDestroyed;
+    public bool m_haveSetupBounds;
+
+    public partial class HitArea
+    {
+        public Collider m_collider;
+        public float m_health;
+        public bool m_supported = true;
+        public Bounds m_bound;
+    }
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        SetupColliders();
+    }
+
+    public void SetupColliders()
+    {
+        if (m_hitAreas.Count > 0) { return; }
+        foreach (Collider c in GetComponentsInChildren<Collider>()) { m_hitAreas.Add(new HitArea { m_collider = c, m_health = m_health, m_bound = c.bounds }); }
+    }
+
+    public HitArea GetHitArea(int index) { return index >= 0 && index < m_hitAreas.Count ? m_hitAreas[index] : null; }
+
+    public void RPC_Damage(long sender, HitData hit, int hitAreaIndex)
+    {
+        if (DamageArea(hitAreaIndex, hit)) { CheckSupport(); }
+    }
+
+    public bool DamageArea(int hitAreaIndex, HitData hit)
+    {
+        HitArea a = GetHitArea(hitAreaIndex);
+        if (a == null || a.m_health <= 0f) { return false; }
+        a.m_health -= hit.m_damage.m_pickaxe;
+        SaveHealth();
+        if (a.m_health > 0f) { return false; }
+        foreach (GameObject drop in m_dropItems.GetDropList()) { Instantiate(drop, a.m_collider.bounds.center, Quaternion.identity); }
+        a.m_collider.gameObject.SetActive(false);
+        m_allDestroyed = m_hitAreas.TrueForAll(x => x.m_health <= 0f);
+        if (m_allDestroyed) { Destroy(gameObject); }
+        return true;
+    }
+
+    public void SaveHealth() { }
+    public void UpdateMesh() { }
+    public void CheckForUpdate() { UpdateSupport(); }
+    public void CheckSupport() { UpdateSupport(); }
+
+    // A part is supported when it rests on the ground.
+    public void UpdateSupport()
+    {
+        foreach (HitArea a in m_hitAreas)
+        {
+            if (a.m_health <= 0f || a.m_collider == null) { continue; }
+            a.m_supported = GetSupport(a.m_collider);
+        }
+    }
+
+    public bool GetSupport(Collider c)
+    {
+        Bounds b = c.bounds;
+        return ZoneSystem.instance == null || b.min.y <= ZoneSystem.instance.GetGroundHeight(b.center) + 0.3f;
+    }
+}
+
+public partial class TerrainComp
+{
+    // The owner's end of a remote player's terrain op: position, then the settings' fields in order.
+    public void RPC_ApplyOperation(long sender, ZPackage pkg)
+    {
+        Vector3 pos = pkg.ReadVector3();
+        var s = new TerrainOp.Settings();
+        s.m_levelOffset = pkg.ReadSingle(); s.m_level = pkg.ReadBool(); s.m_levelRadius = pkg.ReadSingle(); s.m_square = pkg.ReadBool();
+        s.m_raise = pkg.ReadBool(); s.m_raiseRadius = pkg.ReadSingle(); s.m_raisePower = pkg.ReadSingle(); s.m_raiseDelta = pkg.ReadSingle();
+        s.m_paintCleared = pkg.ReadBool(); s.m_paintType = (TerrainModifier.PaintType)pkg.ReadInt(); s.m_paintRadius = pkg.ReadSingle();
+        DoOperation(pos, Vector3.zero, s);
+    }
+}
