@@ -12,16 +12,19 @@ public static class GameContent
 {
     private static List<GameObject> s_prefabs;
     private static List<Recipe> s_recipes;
+    private static List<StatusEffect> s_effects;
     private static GameObject s_holder;
 
     public static List<GameObject> Prefabs { get { Load(); return s_prefabs; } }
     public static List<Recipe> Recipes { get { Load(); return s_recipes; } }
+    public static List<StatusEffect> StatusEffects { get { Load(); return s_effects; } }
 
     private static void Load()
     {
         if (s_prefabs != null) { return; }
         s_prefabs = new List<GameObject>();
         s_recipes = new List<Recipe>();
+        s_effects = new List<StatusEffect>();
         // Prefabs are templates: they sit under an inactive holder, so they never run.
         s_holder = new GameObject("_GamePrefabs");
         UnityEngine.Object.DontDestroyOnLoad(s_holder);
@@ -33,6 +36,13 @@ public static class GameContent
             string line = raw.Trim();
             if (line.Length == 0 || line.StartsWith("#")) { continue; }
             string[] parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts[0] == "statuseffect")
+            {
+                var se = ScriptableObject.CreateInstance<StatusEffect>();
+                se.name = parts[1];
+                s_effects.Add(se);
+                continue;
+            }
             if (parts[0] == "recipe")
             {
                 var r = ScriptableObject.CreateInstance<Recipe>();

@@ -64,11 +64,6 @@ public partial class TerrainOp : MonoBehaviour
 
 public partial class AnimationCurve { }
 
-public partial class TerrainModifier : MonoBehaviour
-{
-    public enum PaintType { Dirt, Cultivate, Paved, Reset, ClearVegetation }
-}
-
 // One 64 m patch of ground: its base heights come from the world generator.
 public partial class Heightmap : MonoBehaviour
 {
@@ -296,27 +291,9 @@ public partial class WorldGenerator
 
 public partial class ZoneSystem
 {
-    public static ZoneSystem instance;
     public float m_waterLevel = 30f;
 
-    private void Awake() { instance = this; if (WorldGenerator.instance == null) { WorldGenerator.instance = new WorldGenerator(); } }
-
-    public static Vector2i GetZone(Vector3 p) { return new Vector2i(Mathf.FloorToInt((p.x + 32f) / 64f), Mathf.FloorToInt((p.z + 32f) / 64f)); }
-    public bool IsZoneLoaded(Vector3 p) { return true; }
-
-    public float GetGroundHeight(Vector3 p)
-    {
-        return Heightmap.GetHeight(p, out float h) ? h : WorldGenerator.instance.GetHeight(p.x, p.z);
-    }
-
-    public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
     public bool GetSolidHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
-}
-
-public partial struct Vector2i
-{
-    public int x, y;
-    public Vector2i(int x, int y) { this.x = x; this.y = y; }
 }
 
 public partial class SimulationDistance
@@ -345,82 +322,17 @@ public partial class ZSFX
 
 public partial class ZNetView
 {
-    public static bool m_forceDisableInit;
     public long m_owner;
-    private readonly Dictionary<string, Delegate> m_rpcs = new Dictionary<string, Delegate>();
 
-    public bool IsOwner() { return m_owner == 0L || m_owner == ZDOMan.GetSessionID(); }
-    public void ClaimOwnership() { m_owner = ZDOMan.GetSessionID(); if (m_zdo != null) { m_zdo.m_owner = m_owner; } }
-
-    public void Register<T>(string name, Action<long, T> f)
-    {
-        if (m_rpcs.ContainsKey(name)) { throw new ArgumentException("RPC already registered: " + name); }
-        m_rpcs[name] = f;
-    }
-
-    public void Register<T1, T2>(string name, Action<long, T1, T2> f) { m_rpcs[name] = f; }
-
-    // One machine: the owner is here, so the call reaches the local handler from this session.
-    public void InvokeRPC(string method, params object[] parameters)
-    {
-        if (!m_rpcs.TryGetValue(method, out Delegate d)) { return; }
-        var args = new object[parameters.Length + 1];
-        args[0] = ZDOMan.GetSessionID();
-        for (int i = 0; i < parameters.Length; i++)
-        {
-            args[i + 1] = parameters[i] is ZPackage p ? new ZPackage(p.GetArray()) : parameters[i];
-        }
-        d.DynamicInvoke(args);
-    }
-}
-
-public partial class ZDO
-{
-    public long m_owner;
-    public Vector3 m_position;
-    public ZDOID m_uid;
-
-    public long GetOwner() { return m_owner; }
-    public Vector3 GetPosition() { return m_position; }
-    public void SetPosition(Vector3 p) { m_position = p; }
-    public float GetFloat(string name, float def = 0f) { return GetFloat(name.GetStableHashCode(), def); }
-    public float GetFloat(int hash, float def = 0f) { return m_values.TryGetValue(hash, out object v) ? (float)v : def; }
-    public long GetLong(int hash, long def = 0L) { return m_values.TryGetValue(hash, out object v) ? (long)v : def; }
-    public long GetLong(string name, long def = 0L) { return GetLong(name.GetStableHashCode(), def); }
-    public void Set(string name, float v) { m_values[name.GetStableHashCode()] = v; }
-    public void Set(int hash, float v) { m_values[hash] = v; }
-    public void Set(int hash, long v) { m_values[hash] = v; }
 }
 
 public static partial class ZDOVars
 {
-    public static readonly int s_health = "health".GetStableHashCode();
-    public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_owner = "owner".GetStableHashCode();
-    public static readonly int s_playerID = "playerID".GetStableHashCode();
-}
-
-public partial struct ZDOID
-{
-    public long UserID { get; set; }
-    public uint ID { get; set; }
-    public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public static ZDOID None { get { return new ZDOID(0L, 0u); } }
-    public bool IsNone() { return UserID == 0L && ID == 0u; }
-    public static bool operator ==(ZDOID a, ZDOID b) { return a.UserID == b.UserID && a.ID == b.ID; }
-    public static bool operator !=(ZDOID a, ZDOID b) { return !(a == b); }
-    public override bool Equals(object o) { return o is ZDOID z && z == this; }
-    public override int GetHashCode() { return UserID.GetHashCode() ^ ID.GetHashCode(); }
 }
 
 public partial class ZDOMan
 {
-    public static ZDOMan instance = new ZDOMan();
     public static long s_sessionID = 1001L;
-    public Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
-
-    public static long GetSessionID() { return s_sessionID; }
-    public ZDO GetZDO(ZDOID id) { return m_objectsByID.TryGetValue(id, out ZDO z) ? z : null; }
 
     public void FindSectorObjects(Vector2i sector, SimulationDistance area, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects)
     {
@@ -432,16 +344,8 @@ public partial class ZDOMan
     }
 }
 
-public partial class ZNetPeer
-{
-    public long m_uid;
-    public ZDOID m_characterID;
-    public Vector3 m_refPos;
-}
-
 public partial class ZNet
 {
-    public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public readonly List<PlayerInfo> m_players = new List<PlayerInfo>();
 
     public struct PlayerInfo
@@ -458,41 +362,11 @@ public partial class ZNet
 }
 
 // A byte package written and read in order, as the network sends it.
-public partial class ZPackage
-{
-    private System.IO.MemoryStream m_stream = new System.IO.MemoryStream();
-    private System.IO.BinaryWriter m_writer;
-    private System.IO.BinaryReader m_reader;
-
-    public ZPackage() { m_writer = new System.IO.BinaryWriter(m_stream); m_reader = new System.IO.BinaryReader(m_stream); }
-    public ZPackage(byte[] data) : this() { m_writer.Write(data); m_stream.Position = 0; }
-
-    public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public int GetPos() { return (int)m_stream.Position; }
-    public void SetPos(int pos) { m_stream.Position = pos; }
-    public void Write(int v) { m_writer.Write(v); }
-    public void Write(long v) { m_writer.Write(v); }
-    public void Write(float v) { m_writer.Write(v); }
-    public void Write(bool v) { m_writer.Write(v); }
-    public void Write(string v) { m_writer.Write(v); }
-    public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
-    public int ReadInt() { return m_reader.ReadInt32(); }
-    public long ReadLong() { return m_reader.ReadInt64(); }
-    public float ReadSingle() { return m_reader.ReadSingle(); }
-    public bool ReadBool() { return m_reader.ReadBoolean(); }
-    public string ReadString() { return m_reader.ReadString(); }
-    public Vector3 ReadVector3() { return new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle()); }
-}
 
 public partial class HitData
 {
     public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
 
-    public DamageTypes m_damage;
-    public int m_toolTier;
-    public Vector3 m_point;
-    public Vector3 m_dir;
-    public ZDOID m_attacker;
     public Collider m_hitCollider;
     public HitType m_hitType;
 
@@ -502,23 +376,14 @@ public partial class HitData
         return null;
     }
 
-    public partial struct DamageTypes
-    {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
-    }
 }
 
 public partial class Character
 {
-    public static readonly List<Character> s_characters = new List<Character>();
-    public int m_level = 1;
     public ZDOID m_zdoid;
     public bool m_inInterior;
 
-    public int GetLevel() { return m_level; }
     public bool InInterior() { return m_inInterior; }
-    public ZDOID GetZDOID() { return m_zdoid; }
-    public virtual bool IsDead() { return false; }
     public bool InAttack() { return false; }
     public bool InDodge() { return false; }
     public bool IsTeleporting() { return false; }
@@ -555,29 +420,9 @@ public partial class Projectile
 
 public partial class Humanoid
 {
-    public ItemDrop.ItemData m_rightItem;
-    public ItemDrop.ItemData m_leftItem;
-    public Inventory m_inventory = new Inventory();
 
-    public Inventory GetInventory() { return m_inventory; }
     public ItemDrop.ItemData GetCurrentWeapon() { return m_rightItem ?? m_leftItem; }
-    public bool IsItemEquiped(ItemDrop.ItemData item) { return item != null && (m_rightItem == item || m_leftItem == item); }
 
-    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
-    {
-        if (item == null) { return false; }
-        m_rightItem = item;
-        item.m_equipped = true;
-        return true;
-    }
-
-    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
-    {
-        if (item == null) { return; }
-        if (m_rightItem == item) { m_rightItem = null; }
-        if (m_leftItem == item) { m_leftItem = null; }
-        item.m_equipped = false;
-    }
 }
 
 public partial class Player
@@ -585,33 +430,22 @@ public partial class Player
     public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensiveWork, NotInDungeon, NeedCultivated, NeedDirt, NotInBuildArea, NoRayHits }
 
     public float m_maxPlaceDistance = 5f;
-    public GameObject m_placementGhost;
     public PlacementStatus m_placementStatus = PlacementStatus.Valid;
     public int m_placeRotation;
     public float m_scrollCurrAmount;
     public float m_lastHoverInteractTime;
-    public HashSet<string> m_knownRecipes = new HashSet<string>();
     public GameObject m_hovering;
     public Piece m_hoveringPiece;
     public bool m_noPlacementCost;
-    public bool m_godMode;
-    public long m_playerID = 77001L;
     public bool m_dead;
-    public readonly List<string> m_messages = new List<string>();
 
     public bool AlternativePlacementActive { get; set; }
 
-    public static List<Player> GetAllPlayers() { return s_players; }
-    public long GetPlayerID() { return m_playerID; }
-    public override bool IsDead() { return m_dead; }
     public bool InCutscene() { return false; }
-    public bool InGodMode() { return m_godMode; }
-    public void SetGodMode(bool on) { m_godMode = on; }
     public bool NoCostCheat() { return m_noPlacementCost; }
     public GameObject GetHoverObject() { return m_hovering; }
     public Piece GetHoveringPiece() { return m_hoveringPiece; }
     public PlacementStatus GetPlacementStatus() { return m_placementStatus; }
-    public void TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport) { transform.position = pos; transform.rotation = rot; }
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
@@ -619,10 +453,7 @@ public partial class Player
         if (MessageHud.instance != null) { MessageHud.instance.ShowMessage(type, msg); }
     }
 
-    // The build tool in hand decides place mode and the selected piece.
-    public bool InPlaceMode() { return m_rightItem != null && m_rightItem.m_shared.m_buildPieces != null; }
     public PieceTable GetBuildPieces() { return InPlaceMode() ? m_rightItem.m_shared.m_buildPieces : null; }
-    public Piece GetSelectedPiece() { PieceTable t = GetBuildPieces(); return t != null ? t.GetSelectedPiece() : null; }
 
     private void Update()
     {
@@ -635,8 +466,6 @@ public partial class Player
         if (!InPlaceMode()) { return; }
         UpdatePlacementGhost(false);
     }
-
-    public void UpdatePlacementGhost(bool flashGuardStone) { }
 
     public void SetupPlacementGhost()
     {
@@ -682,64 +511,11 @@ public partial class Player
     public bool Interact(GameObject go, bool hold, bool alt) { return false; }
 }
 
-public partial class Inventory
-{
-    public readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-
-    public bool AddItem(ItemDrop.ItemData item) { m_inventory.Add(item); return true; }
-
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false)
-    {
-        return AddItem(name, stack, quality, variant, crafterID, crafterName, pickedUp, false);
-    }
-
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp, bool worldLevelBased)
-    {
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
-        if (prefab == null) { return null; }
-        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_stack = stack;
-        item.m_quality = quality;
-        item.m_dropPrefab = prefab;
-        m_inventory.Add(item);
-        return item;
-    }
-
-    public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
-    {
-        return AddItem(prefab.name, amount, 1, 0, 0L, "");
-    }
-
-    public bool ContainsItem(ItemDrop.ItemData item) { return m_inventory.Contains(item); }
-    public void RemoveItem(ItemDrop.ItemData item) { m_inventory.Remove(item); }
-    public bool RemoveItem(ItemDrop.ItemData item, int amount) { item.m_stack -= amount; if (item.m_stack <= 0) { m_inventory.Remove(item); } return true; }
-
-    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
-    {
-        return m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
-    }
-
-    public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
-    {
-        foreach (ItemDrop.ItemData i in m_inventory.Where(i => i.m_shared.m_name == name).ToList())
-        {
-            int take = Math.Min(i.m_stack, amount);
-            i.m_stack -= take;
-            amount -= take;
-            if (i.m_stack <= 0) { m_inventory.Remove(i); }
-            if (amount <= 0) { break; }
-        }
-    }
-
-    public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
-}
-
 public partial class ItemDrop
 {
     public static void OnCreateNew(GameObject go) { }
     public static void OnCreateNew(ItemDrop item) { }
     public static void OnCreateNew(GameObject go, bool fromNet) { }
-    public void SetStack(int stack) { m_itemData.m_stack = stack; }
 
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
@@ -774,45 +550,20 @@ public partial class ItemDrop
 
 public partial class Piece
 {
-    public string m_name = "";
-    public string m_description = "";
-    public Sprite m_icon;
     public bool m_enabled = true;
     public bool m_canRotate = true;
-    public PieceCategory m_category;
-    public CraftingStation m_craftingStation;
-    public Requirement[] m_resources = new Requirement[0];
     public ZNetView m_nview;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
-    public long GetCreator() { return m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L) : 0L; }
     public void SetInvalidPlacementHeightlight(bool enabled) { }
 
-    public partial class Requirement
-    {
-        public bool m_upgraderResource;
-    }
 }
 
 public partial class PieceTable
 {
-    public List<GameObject> m_pieces = new List<GameObject>();
-    public List<Piece> m_availablePieces = new List<Piece>();
     public List<Piece> m_enabledPieces = new List<Piece>();
-    public List<List<Piece>> m_availablePiecesByCategory = new List<List<Piece>>();
     public Vector2Int[] m_selectedPiece = new Vector2Int[9];
     public Piece.PieceCategory m_selectedCategory;
-
-    // The pieces of this tool that the player can place, in table order.
-    public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)
-    {
-        m_availablePieces.Clear();
-        foreach (GameObject go in m_pieces)
-        {
-            Piece p = go != null ? go.GetComponent<Piece>() : null;
-            if (p != null && p.m_enabled) { m_availablePieces.Add(p); }
-        }
-    }
 
     public Piece GetSelectedPiece()
     {
@@ -828,25 +579,12 @@ public partial class PieceTable
     }
 }
 
-public partial class CraftingStation
-{
-    public string m_name = "";
-}
-
 public partial class WearNTear
 {
-    public float m_health = 100f;
     public float m_support = 100f;
     public ZNetView m_nview;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
-
-    public float GetHealthPercentage()
-    {
-        ZDO z = m_nview != null ? m_nview.GetZDO() : null;
-        float hp = z != null ? z.GetFloat(ZDOVars.s_health, m_health) : m_health;
-        return Mathf.Clamp01(hp / m_health);
-    }
 
     public float GetSupport() { return m_support; }
 
@@ -859,14 +597,8 @@ public partial class WearNTear
 
 public partial class PrivateArea : MonoBehaviour
 {
-    public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
-    public float m_radius = 10f;
     public Piece m_piece;
-    public bool m_enabled = true;
     public readonly List<long> m_permitted = new List<long>();
-
-    private void Awake() { m_piece = GetComponent<Piece>(); m_allAreas.Add(this); }
-    private void OnDestroy() { m_allAreas.Remove(this); }
 
     public bool IsEnabled() { return m_enabled; }
     public bool IsInside(Vector3 point, float radius) { return Utils.DistanceXZ(transform.position, point) < m_radius + radius; }
@@ -876,22 +608,10 @@ public partial class PrivateArea : MonoBehaviour
         return m_permitted.Contains(playerID) || (m_piece != null && m_piece.GetCreator() == playerID);
     }
 
-    // True when no enabled ward covering the point keeps the local player out.
-    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
-    {
-        long me = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
-        foreach (PrivateArea a in m_allAreas)
-        {
-            if (a && a.IsEnabled() && a.IsInside(point, radius) && !a.IsPermitted(me)) { return false; }
-        }
-        return true;
-    }
 }
 
 public static partial class Utils
 {
-    public static string GetPrefabName(GameObject go) { return GetPrefabName(go.name); }
-    public static float DistanceXZ(Vector3 a, Vector3 b) { float dx = a.x - b.x, dz = a.z - b.z; return Mathf.Sqrt(dx * dx + dz * dz); }
 }
 
 public static partial class GameObjectExtensions
@@ -998,14 +718,12 @@ public partial class WaterVolume
 
 public partial class Hud
 {
-    public static Hud instance;
     public GuiBar m_pieceHealthBar;
     public Transform m_pieceHealthRoot;
     public TMPro.TMP_Text m_healthText;
     public bool m_userHidden;
     public bool m_pieceSelectionVisible;
 
-    private void Awake() { instance = this; }
     public static bool IsPieceSelectionVisible() { return instance != null && instance.m_pieceSelectionVisible; }
     public static bool IsUserHidden() { return instance != null && instance.m_userHidden; }
     public static bool InRadial() { return false; }
@@ -1033,12 +751,6 @@ public partial class PlayerProfile
     public long GetPlayerID() { return m_playerID; }
 }
 
-public partial class GameCamera
-{
-    public static GameCamera instance;
-    private void Awake() { instance = this; }
-}
-
 public partial class ZoneSystem
 {
     public GameObject m_zonePrefab;
@@ -1050,13 +762,6 @@ public partial class Minimap
     public bool m_open;
     public static bool IsOpen() { return instance != null && instance.m_open; }
     public void UpdateMap(Player player, float dt, bool takeInput) { }
-}
-
-public partial class InventoryGui
-{
-    public static InventoryGui instance;
-    public static bool IsVisible() { return instance != null && instance.isActiveAndEnabled && instance.m_visible; }
-    public bool m_visible;
 }
 
 public partial class Console
@@ -1083,12 +788,6 @@ public partial class StoreGui : MonoBehaviour
 public partial class TextInput : MonoBehaviour
 {
     public static bool IsVisible() { return false; }
-}
-
-public partial class Localization
-{
-    public static Localization instance = new Localization();
-    public string Localize(string text) { return text; }
 }
 
 public enum InputLayout { Default, Alternative1, Alternative2 }

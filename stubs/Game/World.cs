@@ -99,7 +99,8 @@ public partial class Game : MonoBehaviour
     public bool m_sleeping;
 
     public void Awake() { instance = this; }
-    public void Start() { SpawnPlayer(Vector3.zero); }
+    // A dedicated server has no player of its own.
+    public void Start() { if (!ZNet.instance.IsDedicated()) { SpawnPlayer(Vector3.zero); } }
 
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
@@ -132,18 +133,14 @@ public partial class Game : MonoBehaviour
     }
 }
 
-public partial class Character : MonoBehaviour { }
-
-public partial class Humanoid : Character { }
-
 public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
     public bool m_inBed;
 
-    public void Awake() { s_players.Add(this); }
-    public void OnDestroy() { s_players.Remove(this); }
+    public override void Awake() { base.Awake(); s_players.Add(this); }
+    public override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); }
     public bool InBed() { return m_inBed; }
     public void OnSpawned() { }
 }
@@ -176,6 +173,7 @@ public partial class ObjectDB : MonoBehaviour
         instance = this;
         m_items.AddRange(GameContent.Prefabs.FindAll(p => p.GetComponent<ItemDrop>() != null));
         m_recipes.AddRange(GameContent.Recipes);
+        m_StatusEffects.AddRange(GameContent.StatusEffects);
     }
 
     // The menu's copy of the database is copied into the world's.

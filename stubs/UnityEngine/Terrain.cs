@@ -6,34 +6,9 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum TextureWrapMode { Repeat, Clamp }
     public enum RenderTextureFormat { ARGB32 = 0 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum FindObjectsSortMode { None, InstanceID }
     public enum EventType { MouseDown, MouseUp, KeyDown = 4, KeyUp, Repaint = 7, Layout }
-
-    public partial class Object
-    {
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object { return FindObjectsOfType<T>(); }
-    }
-
-    public partial struct Rect
-    {
-        public float x, y, width, height;
-        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    }
-
-    public partial struct Color32
-    {
-        public byte r, g, b, a;
-        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public static implicit operator Color(Color32 c) { return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f); }
-        public static implicit operator Color32(Color c)
-        {
-            return new Color32((byte)Mathf.RoundToInt(Mathf.Clamp01(c.r) * 255f), (byte)Mathf.RoundToInt(Mathf.Clamp01(c.g) * 255f),
-                (byte)Mathf.RoundToInt(Mathf.Clamp01(c.b) * 255f), (byte)Mathf.RoundToInt(Mathf.Clamp01(c.a) * 255f));
-        }
-    }
 
     public partial struct Color
     {
@@ -53,49 +28,15 @@ namespace UnityEngine
         }
     }
 
-    public partial struct Bounds
-    {
-        public Vector3 center, extents;
-        public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-        public Vector3 size { get { return extents * 2f; } }
-        public Vector3 min { get { return center - extents; } }
-        public Vector3 max { get { return center + extents; } }
-        public bool Contains(Vector3 p) { return p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z; }
-    }
-
-    public partial struct Ray
-    {
-        public Vector3 origin, direction;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-    }
-
-    public partial struct RaycastHit
-    {
-        public Vector3 point;
-        public float distance;
-        public Collider collider;
-    }
-
     public partial struct Vector2Int
     {
         public int x, y;
         public Vector2Int(int x, int y) { this.x = x; this.y = y; }
     }
 
-    public partial struct LayerMask
-    {
-        private static readonly string[] s_names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character", "piece", "terrain", "item", "ghost", "character_trigger", "static_solid", "Default_small", "character_net", "vehicle", "piece_nonsolid", "character_ghost", "hitbox", "character_noenv", "smoke", "mist", "viewblock", "WaterVolume", "pathblock", "blocker", "Hidden", "camera", "terrainVisual" };
-        public static int GetMask(params string[] names) { int m = 0; foreach (string n in names) { int i = NameToLayer(n); if (i >= 0) { m |= 1 << i; } } return m; }
-        public static int NameToLayer(string n) { return Array.IndexOf(s_names, n); }
-        public static string LayerToName(int i) { return i >= 0 && i < s_names.Length ? s_names[i] : ""; }
-    }
-
     public partial class Collider
     {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(); } }
-        public virtual Bounds bounds { get { return new Bounds(transform.position, Vector3.Scale(transform.lossyScale, Vector3.one)); } }
 
         // Only the ray's crossing of the bounds: the stand-in has no meshes.
         public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
@@ -116,24 +57,8 @@ namespace UnityEngine
         }
     }
 
-    public partial class BoxCollider
-    {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-        public override Bounds bounds { get { return new Bounds(transform.TransformPoint(center), Vector3.Scale(transform.lossyScale, size)); } }
-    }
-
-    public partial class MeshCollider : Collider { public Mesh sharedMesh { get; set; } public bool convex { get; set; } }
-    public partial class Mesh { public Bounds bounds { get; set; } }
-    public partial class MeshFilter { public Mesh sharedMesh { get; set; } }
     public partial class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
-        public Material sharedMaterial { get; set; }
-        public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
-        public Material[] sharedMaterials { get; set; } = new Material[0];
-        public Material[] materials { get { return sharedMaterials; } set { sharedMaterials = value; } }
-        public Bounds bounds { get { return new Bounds(transform.position, transform.lossyScale); } }
         public void SetPropertyBlock(MaterialPropertyBlock block) { }
         public void GetPropertyBlock(MaterialPropertyBlock block) { }
     }
@@ -152,12 +77,6 @@ namespace UnityEngine
         public void Clear() { m_values.Clear(); }
     }
 
-    public partial class Rigidbody
-    {
-        public Vector3 linearVelocity { get; set; }
-        public bool isKinematic { get; set; }
-    }
-
     public static partial class Physics
     {
         // Every enabled collider of the world whose bounds meet the query.
@@ -173,13 +92,8 @@ namespace UnityEngine
 
         public static Collider[] OverlapSphere(Vector3 p, float r) { return OverlapSphere(p, r, -1); }
         public static Collider[] OverlapSphere(Vector3 p, float r, int mask) { return All(mask).Where(c => Meets(c.bounds, p, Vector3.one * r)).ToArray(); }
-        public static Collider[] OverlapSphere(Vector3 p, float r, int mask, QueryTriggerInteraction q) { return OverlapSphere(p, r, mask); }
-        public static int OverlapSphereNonAlloc(Vector3 p, float r, Collider[] results, int mask) { return Fill(OverlapSphere(p, r, mask), results); }
-        public static int OverlapSphereNonAlloc(Vector3 p, float r, Collider[] results, int mask, QueryTriggerInteraction q) { return Fill(OverlapSphere(p, r, mask), results); }
         public static Collider[] OverlapBox(Vector3 c, Vector3 half, Quaternion rot, int mask) { return All(mask).Where(x => Meets(x.bounds, c, half)).ToArray(); }
-        public static Collider[] OverlapBox(Vector3 c, Vector3 half, Quaternion rot, int mask, QueryTriggerInteraction q) { return OverlapBox(c, half, rot, mask); }
         public static int OverlapBoxNonAlloc(Vector3 c, Vector3 half, Collider[] results, Quaternion rot, int mask) { return Fill(OverlapBox(c, half, rot, mask), results); }
-        public static int OverlapBoxNonAlloc(Vector3 c, Vector3 half, Collider[] results, Quaternion rot, int mask, QueryTriggerInteraction q) { return Fill(OverlapBox(c, half, rot, mask), results); }
 
         private static int Fill(Collider[] found, Collider[] results)
         {
@@ -213,38 +127,13 @@ namespace UnityEngine
         }
 
         public static int RaycastNonAlloc(Vector3 o, Vector3 d, RaycastHit[] results, float max, int mask) { return RaycastNonAlloc(new Ray(o, d), results, max, mask); }
-        public static int RaycastNonAlloc(Vector3 o, Vector3 d, RaycastHit[] results, float max, int mask, QueryTriggerInteraction q) { return RaycastNonAlloc(new Ray(o, d), results, max, mask); }
-        public static void SyncTransforms() { }
-    }
-
-    public partial class Texture
-    {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
-        public FilterMode filterMode { get; set; }
-        public TextureWrapMode wrapMode { get; set; }
     }
 
     public partial class Texture2D
     {
-        private Color[] m_pixels;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
-        {
-            this.width = width;
-            this.height = height;
-            m_pixels = new Color[width * height];
-        }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height, format, mipChain) { }
 
-        public Color[] GetPixels() { return (Color[])m_pixels.Clone(); }
-        public void SetPixels(Color[] px) { m_pixels = (Color[])px.Clone(); }
-        public void SetPixels32(Color32[] px) { m_pixels = px.Select(p => (Color)p).ToArray(); }
-        public Color GetPixel(int x, int y) { return m_pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)]; }
-        public Color GetPixelBilinear(float u, float v) { return GetPixel((int)(u * width), (int)(v * height)); }
-        public void SetPixel(int x, int y, Color c) { m_pixels[y * width + x] = c; }
-        public void Apply() { }
         // No rendering: a read from a render target leaves blank pixels.
         public void ReadPixels(Rect source, int destX, int destY) { }
     }
@@ -263,41 +152,15 @@ namespace UnityEngine
 
     public partial class Sprite
     {
-        public Texture2D texture { get; set; }
-        public Rect textureRect { get; set; }
-        public Rect rect { get { return textureRect; } }
         public float pixelsPerUnit { get; set; } = 100f;
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-        {
-            return new Sprite { texture = texture, textureRect = rect, pixelsPerUnit = pixelsPerUnit };
-        }
-    }
-
-    public partial class Shader : Object
-    {
-        public static Shader Find(string name) { return new Shader { name = name }; }
-        public static int PropertyToID(string name) { return name.GetHashCode(); }
     }
 
     public partial class Material
     {
-        private readonly Dictionary<string, object> m_props = new Dictionary<string, object>();
 
-        public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; m_props = new Dictionary<string, object>(source.m_props); name = source.name; }
-        public Shader shader { get; set; }
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
         public Vector2 mainTextureOffset { get; set; }
         public Vector2 mainTextureScale { get; set; } = Vector2.one;
-        public bool HasProperty(string n) { return m_props.ContainsKey(n); }
-        public Color GetColor(string n) { return m_props.TryGetValue(n, out object v) && v is Color c ? c : Color.white; }
-        public void SetColor(string n, Color c) { m_props[n] = c; }
-        public float GetFloat(string n) { return m_props.TryGetValue(n, out object v) && v is float f ? f : 0f; }
-        public void SetFloat(string n, float f) { m_props[n] = f; }
-        public Texture GetTexture(string n) { return m_props.TryGetValue(n, out object v) ? v as Texture : null; }
-        public void SetTexture(string n, Texture t) { m_props[n] = t; }
     }
 
     public partial class ParticleSystem
@@ -349,11 +212,6 @@ namespace UnityEngine
         }
     }
 
-    public partial class Transform
-    {
-        public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.parent) { if (t == p) { return true; } } return false; }
-    }
-
     public partial class RectTransform
     {
         public Vector2 anchoredPosition { get; set; }
@@ -362,12 +220,6 @@ namespace UnityEngine
 
     public static partial class Random
     {
-        private static readonly System.Random s_rng = new System.Random(1234);
-        public static float value { get { return (float)s_rng.NextDouble(); } }
-        public static float Range(float min, float max) { return min + (max - min) * value; }
-        public static int Range(int min, int max) { return max <= min ? min : s_rng.Next(min, max); }
-        public static Vector2 insideUnitCircle { get { float a = value * Mathf.PI * 2f, r = Mathf.Sqrt(value); return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r); } }
-        public static Vector3 insideUnitSphere { get { Vector2 c = insideUnitCircle; return new Vector3(c.x, value * 2f - 1f, c.y) * value; } }
     }
 
     public static partial class Screen
@@ -378,7 +230,6 @@ namespace UnityEngine
 
     public static partial class SystemInfo
     {
-        public static Rendering.GraphicsDeviceType graphicsDeviceType { get { return Rendering.GraphicsDeviceType.Null; } }
     }
 
     public partial class Event
