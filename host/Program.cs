@@ -76,6 +76,7 @@ namespace Host
             main.AddComponent<ObjectDB>();
             main.AddComponent<EnvMan>();
             main.AddComponent<MessageHud>();
+            main.AddComponent<Hud>();
             main.AddComponent<global::Console>();
             main.AddComponent<Game>();
             StubEngine.Run(1f);

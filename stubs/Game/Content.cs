@@ -82,6 +82,7 @@ public static class GameContent
         object obj = target;
         int i = 0;
         if (target is GameObject go) { obj = go.GetComponent(ComponentType(path[0])); i = 1; }
+        var chain = new List<KeyValuePair<object, FieldInfo>>();
         for (; i < path.Length; i++)
         {
             FieldInfo f = obj.GetType().GetField(path[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
@@ -89,7 +90,13 @@ public static class GameContent
             if (i == path.Length - 1) { f.SetValue(obj, Convert(value, f.FieldType)); break; }
             object next = f.GetValue(obj);
             if (next == null) { next = Activator.CreateInstance(f.FieldType, true); f.SetValue(obj, next); }
+            chain.Add(new KeyValuePair<object, FieldInfo>(obj, f));
             obj = next;
+        }
+        // A struct on the way (damage values) was changed in a boxed copy: put each copy back.
+        for (int k = chain.Count - 1; k >= 0; k--)
+        {
+            if (chain[k].Value.FieldType.IsValueType) { chain[k].Value.SetValue(chain[k].Key, k + 1 < chain.Count ? chain[k + 1].Key : obj); }
         }
     }
 
@@ -102,6 +109,15 @@ public static class GameContent
         if (typeof(Component).IsAssignableFrom(t)) { return Find(value).GetComponent(t); }
         if (t == typeof(Sprite)) { return new Sprite { name = value }; }
         if (t == typeof(Sprite[])) { return value.Split(',').Select(v => new Sprite { name = v }).ToArray(); }
+        if (t == typeof(List<GameObject>)) { return value.Split(',').Select(Find).ToList(); }
+        if (t == typeof(List<DropTable.DropData>))
+        {
+            // Item:min:max, ...
+            return value.Split(',').Select(r => r.Split(':')).Select(r => new DropTable.DropData
+            {
+                m_item = Find(r[0]), m_stackMin = int.Parse(r[1], CultureInfo.InvariantCulture), m_stackMax = int.Parse(r[2], CultureInfo.InvariantCulture), m_weight = 1f,
+            }).ToList();
+        }
         if (t == typeof(Piece.Requirement[]))
         {
             // Item:amount[:perLevel], ...

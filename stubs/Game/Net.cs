@@ -152,6 +152,8 @@ public partial class ZNetView : MonoBehaviour
         var args = new object[parameters.Length + 1];
         args[0] = ZDOMan.GetSessionID();
         parameters.CopyTo(args, 1);
+        // A package arrives as the network delivers it: a copy read from its start.
+        for (int i = 1; i < args.Length; i++) { if (args[i] is ZPackage p) { args[i] = new ZPackage(p.GetArray()); } }
         d.DynamicInvoke(args);
     }
 

@@ -40,6 +40,7 @@ public partial class Hud
     {
         instance = this;
         m_pieceDescription = gameObject.AddComponent<UnityEngine.UI.Text>();
+        SetupPieceHealth();
     }
 
     public void SetupPieceInfo(Piece piece) { m_pieceDescription.text = piece != null ? piece.m_description : ""; }

@@ -174,7 +174,7 @@ public partial class ZoneSystem
         m_globalKeysValues[key] = kv.Length > 1 ? kv[1] : "";
     }
 
-    public bool GetGroundHeight(Vector3 p, out float height) { height = 0f; return true; }
+    public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
 }
 
 public partial class ItemDrop

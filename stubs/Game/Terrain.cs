@@ -280,10 +280,10 @@ public partial class TerrainComp : MonoBehaviour
 
 public partial class WorldGenerator
 {
-    public static WorldGenerator instance;
+    public static WorldGenerator instance = new WorldGenerator();
     public float maxMarshDistance = 400f;
-    // Flat ground at this height everywhere, unless a test gives its own.
-    public float m_groundHeight = 30f;
+    // Flat ground at this height everywhere, as the zone system has it.
+    public float m_groundHeight = 0f;
     public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
     public float GetHeight(float x, float z) { return m_groundHeight; }
     public Heightmap.Biome GetBiome(Vector3 p) { return m_biome; }
@@ -291,7 +291,8 @@ public partial class WorldGenerator
 
 public partial class ZoneSystem
 {
-    public float m_waterLevel = 30f;
+    // The sea lies well below the flat world's ground.
+    public float m_waterLevel = -30f;
 
     public bool GetSolidHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
 }
@@ -724,6 +725,19 @@ public partial class Hud
     public bool m_userHidden;
     public bool m_pieceSelectionVisible;
 
+    // The hovered piece's health bar and its text, as the HUD prefab holds them.
+    private void SetupPieceHealth()
+    {
+        var root = new GameObject("PieceHealthRoot");
+        root.transform.SetParent(transform, false);
+        m_pieceHealthRoot = root.transform;
+        m_pieceHealthBar = new GameObject("PieceHealthBar").AddComponent<GuiBar>();
+        m_pieceHealthBar.transform.SetParent(root.transform, false);
+        var text = new GameObject("HealthText", typeof(RectTransform));
+        text.transform.SetParent(transform, false);
+        m_healthText = text.AddComponent<TMPro.TextMeshProUGUI>();
+    }
+
     public static bool IsPieceSelectionVisible() { return instance != null && instance.m_pieceSelectionVisible; }
     public static bool IsUserHidden() { return instance != null && instance.m_userHidden; }
     public static bool InRadial() { return false; }
@@ -753,7 +767,7 @@ public partial class PlayerProfile
 
 public partial class ZoneSystem
 {
-    public GameObject m_zonePrefab;
+    public GameObject m_zonePrefab = GameContent.Prefabs.Find(p => p.name == "_zone");
 }
 
 public partial class Minimap

@@ -8,8 +8,9 @@ public partial class ZoneSystem : MonoBehaviour
 {
     public const float c_ZoneSize = 64f;
 
-    // The stand-in world is flat ground at height 0, under whatever colliders stand on it.
-    public float GetGroundHeight(Vector3 p) { return 0f; }
+    // The stand-in world is flat ground at height 0, under whatever colliders stand on it; a ground
+    // patch (Heightmap) where there is one gives its edited height.
+    public float GetGroundHeight(Vector3 p) { return Heightmap.GetHeight(p, out float h) ? h : 0f; }
 
     public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLowerInvariant()); }
     public bool GetGlobalKey(string name, out string value) { return m_globalKeysValues.TryGetValue(name.ToLowerInvariant(), out value); }

@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AlbeVik;
+using UnityEngine;
+using Xunit;
+
+namespace CalvaTec.Tests
+{
+    // Ground made in the stand-in world: 64 m patches with their edits, and the local player with a tool.
+    internal static class Ground64
+    {
+        internal static TerrainComp Patch(float x, float z)
+        {
+            var go = new GameObject("hm " + x + "," + z);
+            go.transform.position = new Vector3(x, 0f, z);
+            return go.AddComponent<Heightmap>().GetAndCreateTerrainCompiler();
+        }
+
+        internal static float Delta(TerrainComp c, Vector3 p)
+        {
+            c.m_hmap.WorldToVertex(p, out int x, out int y);
+            int i = y * (c.m_width + 1) + x;
+            return c.m_levelDelta[i] + c.m_smoothDelta[i];
+        }
+
+        internal static void Drop(params TerrainComp[] comps)
+        {
+            foreach (TerrainComp c in comps) { UnityEngine.Object.Destroy(c.m_hmap.gameObject); UnityEngine.Object.Destroy(c.gameObject); }
+        }
+
+        // The local player at a spot, holding a fresh copy of the item.
+        internal static ItemDrop.ItemData Hold(string item, Vector3 at)
+        {
+            Player p = Player.m_localPlayer;
+            p.transform.position = at;
+            ItemDrop.ItemData tool = ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.Clone();
+            tool.m_dropPrefab = ObjectDB.instance.GetItemPrefab(item);
+            tool.m_durability = tool.m_shared.m_maxDurability;
+            p.m_rightItem = tool;
+            return tool;
+        }
+
+        // Selects the piece on the held tool and places it through the player's own placement.
+        internal static bool Place(string piece, Vector3 at)
+        {
+            Player p = Player.m_localPlayer;
+            PieceTable t = p.m_rightItem.m_shared.m_buildPieces;
+            t.UpdateAvailable(p.m_knownRecipes, p, false, false);
+            Piece sel = t.m_availablePieces.First(x => x.gameObject.name == piece);
+            t.SetSelected(sel);
+            p.SetupPlacementGhost();
+            p.m_placementGhost.transform.position = at;
+            p.UpdatePlacement(true, 0.02f);
+            bool ok = p.TryPlacePiece(sel);
+            StubEngine.Run(0.1f);
+            return ok;
+        }
+
+        internal static int Count(string item)
+        {
+            return Player.m_localPlayer.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+        }
+    }
+
+    [Collection("world")]
+    public class TerrainHealthTests
+    {
+        // The pickaxe's ground op, as its prefab: woken without running.
+        private static GameObject DigPrefab()
+        {
+            ZNetView.m_forceDisableInit = true;
+            var go = new GameObject("digg_v3");
+            go.transform.position = new Vector3(-5000f, 0f, -5000f);
+            TerrainOp op = go.AddComponent<TerrainOp>();
+            ZNetView.m_forceDisableInit = false;
+            op.m_settings = new TerrainOp.Settings { m_raise = true, m_raiseDelta = -0.5f, m_raiseRadius = 1.5f, m_raisePower = 0.5f, m_square = false, m_paintCleared = false };
+            return go;
+        }
+
+        // A pickaxe swing digs pickaxe damage / ground health of a vanilla swing; at the balance's
+        // bedrock (20 m, not 8) the ground stops and the swing says so.
+        [Fact]
+        public void PickaxeDigFollowsGroundHealthAndStopsAtTheBedrockFloor()
+        {
+            TerrainComp c = Ground64.Patch(1000f, 1000f);
+            Vector3 at = new Vector3(1000f, 0f, 1000f);
+            ItemDrop.ItemData pick = Ground64.Hold("PickaxeIron", at + Vector3.right * 2f);
+            GameObject dig = DigPrefab();
+            try
+            {
+                Attack.SpawnOnHitTerrain(at, dig, Player.m_localPlayer, 0f, pick);
+                StubEngine.Run(0.1f);
+                Assert.Equal(-0.5f / Ground.VanillaSwingVolume, Ground64.Delta(c, at), 3);
+                Assert.Equal(-0.5f, dig.GetComponent<TerrainOp>().m_settings.m_raiseDelta);
+                Assert.False(Attack_SpawnOnHitTerrain_Dig.Pending);
+
+                c.RaiseTerrain(at, 1f, -30f, false, 1f);
+                Assert.Equal(-20f, Ground64.Delta(c, at), 3);
+                Attack.SpawnOnHitTerrain(at, dig, Player.m_localPlayer, 0f, pick);
+                StubEngine.Run(0.1f);
+                Assert.Equal(-20f, Ground64.Delta(c, at), 3);
+                Assert.Contains("Bedrock: you can't dig any deeper here", Player.m_localPlayer.m_messages);
+            }
+            finally { Ground64.Drop(c); UnityEngine.Object.Destroy(dig); }
+        }
+
+        // An edit 2.5 m from a patch seam reaches the next patch only with the seam fix (+1 m).
+        [Fact]
+        public void SeamFixReachesThePatchTheBrushTouches()
+        {
+            TerrainComp west = Ground64.Patch(2000f, 2000f), east = Ground64.Patch(2064f, 2000f);
+            GameObject lower = ZNetScene.instance.GetPrefab("lower_v2");
+            PrireTo.Balance b = PrireTo.Balance.Current;
+            try
+            {
+                int ops = SeamScan.Operations(east);
+                UnityEngine.Object.Instantiate(lower, new Vector3(2029.5f, 0f, 2000f), Quaternion.identity);
+                Assert.Equal(ops + 1, SeamScan.Operations(east));
+                Assert.Equal(3f, Atm16.LastSearch, 3);
+                Assert.Equal(0, SeamScan.Scan(new Vector3(2032f, 0f, 2000f), 10f).OverSaved);
+
+                b.SeamFix = false;
+                UnityEngine.Object.Instantiate(lower, new Vector3(2029.5f, 0f, 2000f), Quaternion.identity);
+                Assert.Equal(ops + 1, SeamScan.Operations(east));
+            }
+            finally { b.SeamFix = true; Ground64.Drop(west, east); }
+        }
+    }
+}
