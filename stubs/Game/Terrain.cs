@@ -138,15 +138,16 @@ public partial class Heightmap : MonoBehaviour
         y = Mathf.FloorToInt(l.z / m_scale + 0.5f) + m_width / 2;
     }
 
+    // A paint-mask point lies at the centre of its ground cell.
     public Vector3 VertexMaskToWorld(int x, int y)
     {
-        return transform.position + new Vector3((x - m_width / 2) * m_scale, 0f, (y - m_width / 2) * m_scale);
+        return transform.position + new Vector3((x - m_width / 2 + 0.5f) * m_scale, 0f, (y - m_width / 2 + 0.5f) * m_scale);
     }
 
     // Base height plus the patch's own edits.
     public float GetHeight(int x, int y)
     {
-        Vector3 w = VertexMaskToWorld(x, y);
+        Vector3 w = transform.position + new Vector3((x - m_width / 2) * m_scale, 0f, (y - m_width / 2) * m_scale);
         float h = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(w.x, w.z) : 0f;
         TerrainComp c = m_comp;
         if (c != null && x >= 0 && y >= 0 && x <= m_width && y <= m_width)

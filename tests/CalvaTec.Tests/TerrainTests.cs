@@ -49,12 +49,21 @@ namespace CalvaTec.Tests
             t.UpdateAvailable(p.m_knownRecipes, p, false, false);
             Piece sel = t.m_availablePieces.First(x => x.gameObject.name == piece);
             t.SetSelected(sel);
-            p.SetupPlacementGhost();
-            p.m_placementGhost.transform.position = at;
-            p.UpdatePlacement(true, 0.02f);
-            bool ok = p.TryPlacePiece(sel);
-            StubEngine.Run(0.1f);
-            return ok;
+            p.m_selectedPiece = sel;
+            try
+            {
+                p.SetupPlacementGhost();
+                p.m_placementGhost.transform.position = at;
+                p.UpdatePlacement(true, 0.02f);
+                bool ok = p.TryPlacePiece(sel);
+                StubEngine.Run(0.1f);
+                return ok;
+            }
+            finally
+            {
+                p.m_selectedPiece = null;
+                if (p.m_placementGhost != null) { UnityEngine.Object.Destroy(p.m_placementGhost); }
+            }
         }
 
         internal static int Count(string item)
@@ -125,6 +134,115 @@ namespace CalvaTec.Tests
                 Assert.Equal(ops + 1, SeamScan.Operations(east));
             }
             finally { b.SeamFix = true; Ground64.Drop(west, east); }
+        }
+    }
+}
+
+namespace CalvaTec.Tests
+{
+    [Collection("world")]
+    public class TerrainSmoothTests
+    {
+        private static PieceTable HoeTable { get { return ObjectDB.instance.GetItemPrefab("Hoe").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces; } }
+
+        // The hoe gets the Smooth, Level, Restore and Water tools in the fixed menu order; a wooden
+        // hoe does not offer Lower ground or the Water tools. Smooth (round) halves a lone bump.
+        [Fact]
+        public void HoeOffersTheSmoothToolsInOrderAndSmoothHalvesABump()
+        {
+            TerrainComp c = Ground64.Patch(3000f, 3000f);
+            Vector3 at = new Vector3(3000f, 0f, 3000f);
+            try
+            {
+                Ground64.Hold("Hoe", at + Vector3.back * 3f);
+                Player p = Player.m_localPlayer;
+                HoeTable.UpdateAvailable(p.m_knownRecipes, p, false, false);
+                List<string> names = HoeTable.m_pieces.Select(g => g.name).ToList();
+                Assert.Equal(new[] { "mud_road_v2", "zalnenex_level", "raise_v2", "lower_v2", "zalnenex_smooth_round", "zalnenex_smooth_square" }, names.Take(6));
+                Assert.Contains("zalnenex_restore_square", names);
+                List<string> offered = HoeTable.m_availablePieces.Select(x => x.gameObject.name).ToList();
+                Assert.DoesNotContain("lower_v2", offered);
+                Assert.DoesNotContain(offered, n => n.StartsWith("zalnenex_water", StringComparison.Ordinal));
+
+                c.m_hmap.WorldToVertex(at, out int x, out int y);
+                int i = y * (c.m_width + 1) + x;
+                c.m_levelDelta[i] = 1f;
+                c.m_modifiedHeight[i] = true;
+                Assert.True(Ground64.Place("zalnenex_smooth_round", at));
+                Assert.Equal(0.5f, Ground64.Delta(c, at), 3);
+                Assert.Equal(0.5f / 6f, Ground64.Delta(c, at + Vector3.right), 3);
+            }
+            finally { Ground64.Drop(c); }
+        }
+
+        // Restore ground (square) puts a dug square back to the world's own height and ground.
+        [Fact]
+        public void RestoreSquarePutsAPitBack()
+        {
+            TerrainComp c = Ground64.Patch(3200f, 3000f);
+            Vector3 at = new Vector3(3200.5f, 0f, 3000.5f);
+            try
+            {
+                c.RaiseTerrain(at, 1f, -2f, true, 0f);
+                c.PaintCleared(at, 1f, TerrainModifier.PaintType.Dirt);
+                Assert.Equal(-2f, Ground64.Delta(c, at), 3);
+                Ground64.Hold("Hoe", at + Vector3.back * 3f);
+                Player.m_localPlayer.GetInventory().AddItem("GreydwarfEye", 10, 1, 0, 0L, "");
+                Assert.True(Ground64.Place("zalnenex_restore_square", at));
+                Assert.Equal(0f, Ground64.Delta(c, at), 3);
+                c.m_hmap.WorldToVertex(at - new Vector3(0.5f, 0f, 0.5f), out int x, out int y);
+                Assert.Equal(at, c.m_hmap.VertexMaskToWorld(x, y));
+                Assert.False(c.m_modifiedPaint[y * (c.m_width + 1) + x]);
+            }
+            finally { Ground64.Drop(c); }
+        }
+
+        // Level (4x4) to the feet fills a 2 m pit with stone; without stone it is refused and says
+        // what it needs.
+        [Fact]
+        public void LevelSquareFillsWithStoneOrIsRefused()
+        {
+            TerrainComp c = Ground64.Patch(3400f, 3000f);
+            Vector3 at = new Vector3(3400f, 0f, 3000f);
+            Inventory inv = Player.m_localPlayer.GetInventory();
+            try
+            {
+                c.RaiseTerrain(at, 3f, -2f, true, 0f);
+                Ground64.Hold("Hoe", at + Vector3.back * 3f);
+                inv.RemoveItem("$item_stone", 999);
+                SizedTools.LevelSize = 0;
+                Ground64.Place("zalnenex_level", at);
+                Assert.Equal(-2f, Ground64.Delta(c, at), 3);
+                Assert.Contains(Player.m_localPlayer.m_messages, m => m.StartsWith("Need ", StringComparison.Ordinal) && m.EndsWith(" stone to level here", StringComparison.Ordinal));
+
+                inv.AddItem("Stone", 50, 1, 0, 0L, "");
+                Ground64.Place("zalnenex_level", at);
+                Assert.Equal(0f, Ground64.Delta(c, at), 2);
+                Assert.InRange(Ground64.Count("Stone"), 1, 49);
+            }
+            finally { inv.RemoveItem("$item_stone", 999); Ground64.Drop(c); }
+        }
+
+        // A bronze hoe places a water pool lined with tar; a refused spot gives the tar back.
+        [Fact]
+        public void WaterPoolCostsTarAndStandsAtTheFeet()
+        {
+            TerrainComp c = Ground64.Patch(3600f, 3000f);
+            Vector3 at = new Vector3(3600.3f, 0f, 3000.2f);
+            Inventory inv = Player.m_localPlayer.GetInventory();
+            try
+            {
+                Ground64.Hold("HoeBronze", at + Vector3.back * 3f);
+                inv.AddItem("Tar", 10, 1, 0, 0L, "");
+                SizedTools.WaterSize = 0;
+                Assert.True(Ground64.Place("zalnenex_watertool", at));
+                GameObject pool = GameObject.Find("zalnenex_water_2(Clone)") ?? UnityEngine.Object.FindObjectsOfType<WaterVolume>().Select(w => w.gameObject).FirstOrDefault(g => g.name.StartsWith("zalnenex_water_2", StringComparison.Ordinal));
+                Assert.NotNull(pool);
+                Assert.Equal(8, Ground64.Count("Tar"));
+                Assert.Equal(-0.25f, pool.transform.position.y, 2);
+                UnityEngine.Object.Destroy(pool);
+            }
+            finally { inv.RemoveItem("$item_tar", 999); Ground64.Drop(c); }
         }
     }
 }

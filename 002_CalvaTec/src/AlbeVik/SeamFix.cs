@@ -143,6 +143,11 @@ namespace AlbeVik
             return tc != null && f_ops != null ? (int)f_ops.GetValue(tc) : 0;
         }
 
+        private static Vector3 Point(Heightmap hm, int x, int y)
+        {
+            return hm.transform.position + new Vector3((x - hm.m_width / 2) * hm.m_scale, 0f, (y - hm.m_width / 2) * hm.m_scale);
+        }
+
         // Every shared ground point within radius of the centre, compared patch against patch.
         internal static SeamResult Scan(Vector3 centre, float radius)
         {
@@ -162,11 +167,11 @@ namespace AlbeVik
                         for (int x = 0; x <= w; x++)
                         {
                             if (x != 0 && y != 0 && x != w && y != w) continue;
-                            Vector3 p = ha.VertexMaskToWorld(x, y);
+                            Vector3 p = Point(ha, x, y);
                             if (Utils.DistanceXZ(p, centre) > radius) continue;
                             int bx, by;
                             hb.WorldToVertex(p, out bx, out by);
-                            if (bx < 0 || by < 0 || bx > w || by > w || (hb.VertexMaskToWorld(bx, by) - p).sqrMagnitude > 0.01f) continue;
+                            if (bx < 0 || by < 0 || bx > w || by > w || (Point(hb, bx, by) - p).sqrMagnitude > 0.01f) continue;
                             float saved = Mathf.Abs(Saved(ta, y * (w + 1) + x) - Saved(tb, by * (w + 1) + bx));
                             float drawn = Mathf.Abs(ha.GetHeight(x, y) - hb.GetHeight(bx, by));
                             res.Points++;
