@@ -479,6 +479,7 @@ public partial class Player
         m_placementGhost = Instantiate(p.gameObject, transform.position + transform.forward * 2f, Quaternion.identity);
         ZNetView.m_forceDisableInit = was;
         m_placementGhost.name = p.gameObject.name;
+        m_placementGhost.layer = LayerMask.NameToLayer("ghost");
     }
 
     // Places the selected piece where the ghost stands, charging its cost.

@@ -246,3 +246,75 @@ namespace CalvaTec.Tests
         }
     }
 }
+
+namespace CalvaTec.Tests
+{
+    [Collection("world")]
+    public class ToolTierTests
+    {
+        private static Recipe RecipeOf(string item) { return ObjectDB.instance.m_recipes.Find(r => r.m_item != null && r.m_item.gameObject.name == item); }
+
+        private static string Costs(Recipe r)
+        {
+            return string.Join(",", r.m_resources.Select(q => q.m_resItem.gameObject.name + ":" + q.m_amount + "+" + q.m_amountPerLevel).ToArray());
+        }
+
+        // The Bronze hoe and the Black metal cultivator are registered as items, scene prefabs and
+        // forge recipes with the balance's costs and qualities; the shipped Bronze hoe is spawn-only.
+        [Fact]
+        public void BronzeHoeAndBlackCultivatorAreForgeRecipes()
+        {
+            Recipe hoe = RecipeOf("HoeBronze"), cult = RecipeOf("CultivatorBlackMetal");
+            Assert.False(hoe.m_enabled);
+            Assert.Equal("Wood:5+1,Bronze:5+2", Costs(hoe));
+            Assert.Equal("$piece_forge", hoe.m_craftingStation.m_name);
+            Assert.True(cult.m_enabled);
+            Assert.Equal("BlackMetal:5+3,FineWood:4+2", Costs(cult));
+            Assert.Equal(4, cult.m_minStationLevel);
+            ItemDrop.ItemData.SharedData s = cult.m_item.m_itemData.m_shared;
+            Assert.Equal(4, s.m_maxQuality);
+            Assert.Equal(300f, s.m_durabilityPerLevel);
+            Assert.Same(ObjectDB.instance.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces, s.m_buildPieces);
+            Assert.Same(cult.m_item.gameObject, ZNetScene.instance.GetPrefab("CultivatorBlackMetal"));
+            Assert.NotNull(ZNetScene.instance.GetPrefab("HoeBronze"));
+        }
+
+        // Holding the block key, the black metal cultivator plants a 4x4 block around the click,
+        // each plant paying its seed, stamina and wear; a taken spot is skipped and not charged.
+        [Fact]
+        public void BlackCultivatorPlantsABlockWithTheBlockKey()
+        {
+            Vector3 at = new Vector3(4000f, 0f, 4000f);
+            Player p = Player.m_localPlayer;
+            Inventory inv = p.GetInventory();
+            var made = new List<GameObject>();
+            try
+            {
+                ItemDrop.ItemData tool = Ground64.Hold("CultivatorBlackMetal", at + Vector3.back * 3f);
+                inv.AddItem("TurnipSeeds", 20, 1, 0, 0L, "");
+                GameObject taken = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("sapling_turnip"), at + new Vector3(1f, 0f, 1f), Quaternion.identity);
+                made.Add(taken);
+                p.m_stamina = p.m_maxStamina = 1000f;
+                ZInput.s_held.Add(KeyCode.LeftShift);
+                Assert.True(Ground64.Place("sapling_turnip", at));
+                made.AddRange(UnityEngine.Object.FindObjectsOfType<Plant>().Select(x => x.gameObject).Where(g => g.layer != LayerMask.NameToLayer("ghost") && Utils.DistanceXZ(g.transform.position, at) < 4f));
+                Assert.Equal(16, made.Distinct().Count());
+                Assert.Equal(20 - 15, Ground64.Count("TurnipSeeds"));
+                Assert.Equal(1000f - 15 * p.GetBuildStamina(), p.m_stamina, 2);
+                Assert.Equal(tool.m_shared.m_maxDurability - 15f, tool.m_durability, 2);
+
+                ZInput.s_held.Clear();
+                int before = Ground64.Count("TurnipSeeds");
+                Assert.True(Ground64.Place("sapling_turnip", at + Vector3.right * 10f));
+                Assert.Equal(before - 1, Ground64.Count("TurnipSeeds"));
+            }
+            finally
+            {
+                ZInput.s_held.Clear();
+                inv.RemoveItem("$item_turnipseeds", 999);
+                foreach (Plant x in UnityEngine.Object.FindObjectsOfType<Plant>()) { UnityEngine.Object.Destroy(x.gameObject); }
+                p.m_maxStamina = p.m_stamina = 100f;
+            }
+        }
+    }
+}

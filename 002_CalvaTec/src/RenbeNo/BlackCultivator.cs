@@ -266,7 +266,9 @@ internal static class CultBlock
 
   private static bool Blocked(Vector3 spot, float radius)
   {
-    foreach (Collider c in Physics.OverlapSphere(spot, radius))
+    // The placement ghost and the preview copies do not take a spot; a neighbour at the block's
+    // spacing (2 x the grow radius) leaves it free.
+    foreach (Collider c in Physics.OverlapSphere(spot, radius * 0.9f, ~LayerMask.GetMask("ghost")))
       if (c != null && (c.GetComponentInParent<Plant>() != null || c.GetComponentInParent<Piece>() != null)) return true;
     return false;
   }
