@@ -386,7 +386,8 @@ public partial class Character
     public bool m_inInterior;
 
     public bool InInterior() { return m_inInterior; }
-    public bool InAttack() { return false; }
+    public bool m_inAttack;
+    public bool InAttack() { return m_inAttack; }
     public bool InDodge() { return false; }
     public bool IsTeleporting() { return false; }
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }

@@ -318,3 +318,191 @@ namespace CalvaTec.Tests
         }
     }
 }
+
+namespace CalvaTec.Tests
+{
+    [Collection("world")]
+    public class CraterAndMiningTests
+    {
+        private static Humanoid Creature(string name, Vector3 at)
+        {
+            var go = new GameObject(name + "(Clone)");
+            go.transform.position = at;
+            return go.AddComponent<Humanoid>();
+        }
+
+        // A 0-star Troll's blow lowers the ground in front of it by its [craters] depth; a second blow
+        // within the shared cooldown and a player's blow dig nothing, nor a blow inside a ward when
+        // respect_wards is on.
+        [Fact]
+        public void CreatureBlowDigsACraterOutsideWardsOncePerCooldown()
+        {
+            TerrainComp c = Ground64.Patch(5000f, 5000f);
+            Humanoid troll = Creature("Troll", new Vector3(5000f, 0f, 4997.5f));
+            var wardGo = new GameObject("guard_stone");
+            Dictionary<string, string> craters = PrireTo.Balance.Current.CraterSettings;
+            try
+            {
+                var atk = new Attack { m_character = troll };
+                Vector3 hit = new Vector3(5000f, 0f, 5000f);
+                StubEngine.Run(3.5f);
+                atk.DoMeleeAttack();
+                StubEngine.Run(0.1f);
+                Assert.Equal(-0.434f, Ground64.Delta(c, hit), 3);
+                atk.DoMeleeAttack();
+                StubEngine.Run(0.1f);
+                Assert.Equal(-0.434f, Ground64.Delta(c, hit), 3);
+
+                StubEngine.Run(3.5f);
+                new Attack { m_character = Player.m_localPlayer }.DoMeleeAttack();
+                wardGo.transform.position = hit + Vector3.left * 8f;
+                wardGo.AddComponent<PrivateArea>().m_radius = 10f;
+                // The shipped [craters] respect_wards = false: creatures dig inside wards too.
+                atk.DoMeleeAttack();
+                StubEngine.Run(0.1f);
+                Assert.Equal(-0.868f, Ground64.Delta(c, hit), 3);
+                craters["respect_wards"] = "true";
+                StubEngine.Run(3.5f);
+                atk.DoMeleeAttack();
+                StubEngine.Run(0.1f);
+                Assert.Equal(-0.868f, Ground64.Delta(c, hit), 3);
+            }
+            finally { craters["respect_wards"] = "false"; UnityEngine.Object.Destroy(troll.gameObject); UnityEngine.Object.Destroy(wardGo); Ground64.Drop(c); }
+        }
+
+        private static MineRock5 Rock(string name, Vector3 at, params float[] partHeights)
+        {
+            var root = new GameObject(name);
+            root.SetActive(false);
+            root.transform.position = at;
+            root.AddComponent<ZNetView>();
+            MineRock5 rock = root.AddComponent<MineRock5>();
+            rock.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ZNetScene.instance.GetPrefab("Stone"), m_stackMin = 1, m_stackMax = 1, m_weight = 1f });
+            foreach (float h in partHeights)
+            {
+                var part = new GameObject("part");
+                part.transform.SetParent(root.transform, false);
+                part.transform.localPosition = new Vector3(0f, h, 0f);
+                part.AddComponent<BoxCollider>();
+            }
+            root.SetActive(true);
+            return rock;
+        }
+
+        private static HitData Blow(Vector3 at)
+        {
+            var hit = new HitData { m_point = at, m_toolTier = 2, m_attacker = Player.m_localPlayer.GetZDOID() };
+            hit.m_damage.m_pickaxe = 1000f;
+            return hit;
+        }
+
+        private static int Near(string item, Vector3 at)
+        {
+            return UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.gameObject.name.StartsWith(item + "(", StringComparison.Ordinal) && Vector3.Distance(d.transform.position, at) < 2f);
+        }
+
+        // Breaking a chunk of a plain stone rock rolls [mining] rock.All; a rock whose parts left
+        // standing are all buried is removed after a hit, and an untouched one is kept.
+        [Fact]
+        public void RockChunksRollExtraDropsAndBuriedRemainsGo()
+        {
+            PrireTo.Balance b = PrireTo.Balance.Current;
+            List<PrireTo.MiningDrop> old = b.Mining["rock.All"];
+            MineRock5 rock = Rock("rock4_heath", new Vector3(6000f, 0f, 6000f), 3f, -3f);
+            MineRock5 untouched = Rock("rock4_heath", new Vector3(6010f, 0f, 6000f), 3f, -3f);
+            try
+            {
+                b.Mining["rock.All"] = new List<PrireTo.MiningDrop> { new PrireTo.MiningDrop { Item = "Flint", Percent = 100f } };
+                Vector3 top = new Vector3(6000f, 3f, 6000f);
+                rock.RPC_Damage(0L, Blow(top), 0);
+                StubEngine.Run(0.5f);
+                Assert.Equal(1, Near("Flint", top));
+                Assert.False(rock);
+                Assert.True(untouched);
+            }
+            finally
+            {
+                b.Mining["rock.All"] = old;
+                foreach (ItemDrop d in UnityEngine.Object.FindObjectsOfType<ItemDrop>()) { UnityEngine.Object.Destroy(d.gameObject); }
+                if (rock) { UnityEngine.Object.Destroy(rock.gameObject); }
+                UnityEngine.Object.Destroy(untouched.gameObject);
+            }
+        }
+
+        // A player's pickaxe dig gives stone for the ground it really removes, as one stack, in
+        // place of the game's chance of one.
+        [Fact]
+        public void PickaxeDigGivesStoneByVolume()
+        {
+            TerrainComp c = Ground64.Patch(7000f, 7000f);
+            Vector3 at = new Vector3(7000f, 0f, 7000f);
+            Player p = Player.m_localPlayer;
+            ZNetView.m_forceDisableInit = true;
+            var dig = new GameObject("digg_v3");
+            TerrainOp op = dig.AddComponent<TerrainOp>();
+            ZNetView.m_forceDisableInit = false;
+            try
+            {
+                op.m_settings = new TerrainOp.Settings { m_raise = true, m_raiseDelta = -1f, m_raiseRadius = 3f, m_raisePower = 0.5f, m_square = false, m_paintCleared = false };
+                op.m_spawnOnPlaced = ZNetScene.instance.GetPrefab("Stone");
+                Ground64.Hold("PickaxeIron", at + Vector3.back * 2f);
+                p.m_inAttack = true;
+                float expected = Ground.DigStone(at, op.m_settings);
+                UnityEngine.Object.Instantiate(dig, at, Quaternion.identity);
+                ItemDrop stone = UnityEngine.Object.FindObjectsOfType<ItemDrop>().FirstOrDefault(d => d.gameObject.name.StartsWith("Stone(", StringComparison.Ordinal) && Vector3.Distance(d.transform.position, at) < 2f);
+                Assert.InRange(expected, 2f, 10f);
+                Assert.InRange(stone.m_itemData.m_stack, Mathf.FloorToInt(expected), Mathf.FloorToInt(expected) + 1);
+                Assert.Single(UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => d.gameObject.name.StartsWith("Stone(", StringComparison.Ordinal)));
+            }
+            finally
+            {
+                p.m_inAttack = false;
+                foreach (ItemDrop d in UnityEngine.Object.FindObjectsOfType<ItemDrop>()) { UnityEngine.Object.Destroy(d.gameObject); }
+                UnityEngine.Object.Destroy(dig);
+                Ground64.Drop(c);
+            }
+        }
+    }
+
+    [Collection("world")]
+    public class AnchorAndHealthTests
+    {
+        // The Anchor gets the [anchor] damage per level and recipe.
+        [Fact]
+        public void AnchorTakesTheBalanceStatsAndRecipe()
+        {
+            ItemDrop.ItemData.SharedData s = ObjectDB.instance.GetItemPrefab("SledgeAnchor").GetComponent<ItemDrop>().m_itemData.m_shared;
+            Assert.Equal(42f, s.m_damages.m_blunt);
+            Assert.Equal(4f, s.m_damagesPerLevel.m_blunt);
+            Assert.Equal(30f, s.m_damages.m_pickaxe);
+            Recipe r = ObjectDB.instance.m_recipes.Find(x => x.m_item != null && x.m_item.gameObject.name == "SledgeAnchor");
+            Assert.Equal("Iron:44+22,LeatherScraps:20+10,Chain:4+1,TrophySerpent:1+0",
+                string.Join(",", r.m_resources.Select(q => q.m_resItem.gameObject.name + ":" + q.m_amount + "+" + q.m_amountPerLevel).ToArray()));
+        }
+
+        // The piece under the crosshair shows its health and its support as rows under the bar.
+        [Fact]
+        public void HoveredPieceShowsHealthAndSupportRows()
+        {
+            var go = new GameObject("woodwall");
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Piece>();
+            WearNTear w = go.AddComponent<WearNTear>();
+            Player p = Player.m_localPlayer;
+            try
+            {
+                w.m_health = 1000f;
+                w.m_support = 50f;
+                w.m_healthNow = 600f;
+                go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, 600f);
+                p.m_hoveringPiece = go.GetComponent<Piece>();
+                StubEngine.Run(0.1f);
+                Transform root = Hud.instance.m_pieceHealthRoot;
+                Assert.Equal("600/1000 (60%)", root.Find("_HealthText").GetComponent<TMPro.TMP_Text>().text);
+                Assert.Equal("50/100 (50%)", root.Find("_IntegrityText").GetComponent<TMPro.TMP_Text>().text);
+                Assert.Equal(0.6f, Hud.instance.m_pieceHealthBar.m_value, 3);
+            }
+            finally { p.m_hoveringPiece = null; UnityEngine.Object.Destroy(go); }
+        }
+    }
+}
