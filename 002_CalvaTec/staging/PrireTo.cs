@@ -44,8 +44,4 @@ namespace CalvaTec
     }
 }
 
-namespace TelveTra
-{
-    internal sealed class DrinkDef { internal readonly string BaseName, DrinkName; }
-    internal static class FunDrinks { internal static readonly DrinkDef[] Drinks = new DrinkDef[0]; }
-}
+

@@ -53,13 +53,10 @@ public partial class ZNet
 {
     public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed }
 
-    // Set by the host's dedicated-server mode before the world boots.
-    public static bool s_dedicated;
     public static ConnectionStatus m_connectionStatus = ConnectionStatus.None;
     public bool m_isServer = true;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
-    public bool IsDedicated() { return s_dedicated; }
     public List<ZNetPeer> GetPeers() { return m_peers; }
     public static ConnectionStatus GetConnectionStatus() { return m_connectionStatus; }
 
@@ -75,7 +72,7 @@ public partial class ZNet
     public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
     {
         ZNetPeer peer = m_peers.Find(p => p.m_rpc == rpc);
-        if (peer != null) { peer.m_server = !m_isServer; peer.m_ready = true; }
+        if (peer != null) { peer.m_ready = true; }
     }
 
     // A client told by the server why it was dropped.
@@ -97,7 +94,6 @@ public partial class ZNetPeer
     public ZNetPeer(ISocket socket, bool server) { m_rpc = new ZRpc(socket); m_server = server; }
     public bool IsReady() { return m_ready; }
 }
-
 
 // One RPC end of a connection: Invoke reaches the handlers registered on the other end.
 public partial class ZRpc
@@ -128,11 +124,11 @@ public partial class ZLoopbackSocket : ISocket
     public bool IsConnected() { return m_connected; }
     public string GetEndPointString() { return m_endPoint; }
 
-    // Two peers joined by one connection, the first on this machine's side.
+    // The two ends of one connection: this machine's peer for the other side, and the other side's.
     public static ZNetPeer[] Connect(string endPoint)
     {
         var a = new ZNetPeer(new ZLoopbackSocket(endPoint), false);
-        var b = new ZNetPeer(new ZLoopbackSocket("server"), true);
+        var b = new ZNetPeer(new ZLoopbackSocket("local"), false);
         a.m_rpc.m_remote = b.m_rpc;
         b.m_rpc.m_remote = a.m_rpc;
         return new[] { a, b };
@@ -159,27 +155,13 @@ public partial class FejdStartup
 
 public partial class ZoneSystem
 {
-    public static ZoneSystem instance;
-    public HashSet<string> m_globalKeys = new HashSet<string>();
-    public Dictionary<string, string> m_globalKeysValues = new Dictionary<string, string>();
 
-    public void Awake() { instance = this; }
-
-    // "name value" keeps the value under the name.
-    public void SetGlobalKey(string name)
-    {
-        string[] kv = name.Trim().Split(new[] { ' ' }, 2);
-        string key = kv[0].ToLowerInvariant();
-        m_globalKeys.Add(key);
-        m_globalKeysValues[key] = kv.Length > 1 ? kv[1] : "";
-    }
-
-    public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
 }
 
 public partial class ItemDrop
 {
-    public void SetStack(int stack) { m_itemData.m_stack = stack; }
+    // Each copy of a drop has its own item data, as the engine's copy of a prefab gives it.
+    public void Awake() { m_itemData = m_itemData.Clone(); }
 }
 
 public partial class Character
@@ -200,7 +182,6 @@ public partial class HitData
 
 public partial class StatusEffect
 {
-    public virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers) { }
 }
 
 // The status effects a character has, by name hash.
@@ -210,9 +191,7 @@ public partial class SEMan
     public static readonly int s_statusEffectResting = "Resting".GetStableHashCode();
     public static readonly int s_statusEffectCold = "Cold".GetStableHashCode();
     public static readonly int s_statusEffectFreezing = "Freezing".GetStableHashCode();
-    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
 
-    public bool HaveStatusEffect(int nameHash) { return m_statusEffects.Exists(s => s.NameHash() == nameHash); }
 
     public void ApplyDamageMods(ref HitData.DamageModifiers mods)
     {
@@ -223,8 +202,6 @@ public partial class SEMan
 public partial class EnvMan
 {
     public static bool s_isFreezing;
-    public static bool s_isCold;
-    public static bool s_isWet;
 
     public static bool IsFreezing() { return s_isFreezing; }
     public static bool IsCold() { return s_isCold; }
@@ -248,27 +225,13 @@ public partial class Player
 {
     public float m_nearFireTimer = 1000f;
     public bool m_inShelter;
-    public Ship m_standingOnShip;
-    public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
+    public Heightmap.Biome m_currentBiome = Heightmap.Biome.None;
 
     public bool InShelter() { return m_inShelter; }
-    public override Ship GetStandingOnShip() { return m_standingOnShip; }
-    public Heightmap.Biome GetCurrentBiome() { return m_currentBiome; }
     public bool InInterior() { return transform.position.y > 3000f; }
 
-    private void FixedUpdate() { UpdateEnvStatusEffects(Time.fixedDeltaTime); }
+    public new void FixedUpdate() { base.FixedUpdate(); UpdateEnvStatusEffects(Time.fixedDeltaTime); }
 
-    // The weather's effects: Freezing or Cold away from fire, Resting by a fire under a roof.
-    public void UpdateEnvStatusEffects(float dt)
-    {
-        m_nearFireTimer += dt;
-        bool fire = m_nearFireTimer < 0.25f;
-        if (EnvMan.IsFreezing() && !fire) { m_seman.AddStatusEffect(SEMan.s_statusEffectFreezing); m_seman.RemoveStatusEffect(SEMan.s_statusEffectCold); }
-        else if (EnvMan.IsCold() && !fire) { m_seman.AddStatusEffect(SEMan.s_statusEffectCold); m_seman.RemoveStatusEffect(SEMan.s_statusEffectFreezing); }
-        else { m_seman.RemoveStatusEffect(SEMan.s_statusEffectCold); m_seman.RemoveStatusEffect(SEMan.s_statusEffectFreezing); }
-        if (fire && InShelter()) { m_seman.AddStatusEffect(SEMan.s_statusEffectResting); }
-        else { m_seman.RemoveStatusEffect(SEMan.s_statusEffectResting); }
-    }
 }
 
 public partial class Fireplace
@@ -287,7 +250,6 @@ public partial class Fireplace
 
 public partial class EffectArea
 {
-    public Type m_type;
     public bool m_isHeatType;
 }
 

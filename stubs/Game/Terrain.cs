@@ -14,16 +14,17 @@ public partial class TerrainOp : MonoBehaviour
     public int m_maxSpawned = 1;
     public bool m_spawnAtMaxLevelDepth = true;
 
-    // Applies itself to every terrain patch it touches, then goes, as a placed terrain op does.
+    // Applies itself to every ground patch it touches, then goes, as a placed terrain op does.
     public void Awake()
     {
         if (ZNetView.m_forceDisableInit) { return; }
         var maps = new List<Heightmap>();
         Heightmap.FindHeightmap(transform.position, GetRadius(), maps);
-        foreach (Heightmap hm in maps) { hm.GetAndCreateTerrainCompiler()?.ApplyOperation(this); }
+        foreach (Heightmap hm in maps) { hm.GetAndCreateTerrainCompiler().ApplyOperation(this); }
         OnPlaced();
         Destroy(gameObject);
     }
+
 
     public void OnPlaced() { }
     public float GetRadius() { return m_settings.GetRadius(); }
@@ -62,34 +63,20 @@ public partial class TerrainOp : MonoBehaviour
     }
 }
 
-public partial class AnimationCurve { }
 
-// One 64 m patch of ground: its base heights come from the world generator.
+// One 64 m patch of ground: its base heights come from the world generator; the one made on
+// first use covers the whole world.
 public partial class Heightmap : MonoBehaviour
 {
-    public static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
     public int m_width = 64;
-    public float m_scale = 1f;
     public bool m_isDistantLod;
-    internal TerrainComp m_comp;
+    public bool m_coversWorld;
 
     public bool IsDistantLod { get { return m_isDistantLod; } }
 
-    private void Awake() { s_heightmaps.Add(this); }
-    private void OnDestroy() { s_heightmaps.Remove(this); }
-
-    public static Heightmap FindHeightmap(Vector3 point)
+    internal bool Covers(Vector3 p, float r)
     {
-        return s_heightmaps.FirstOrDefault(h => h && !h.m_isDistantLod && h.Covers(point, 0f));
-    }
-
-    public static void FindHeightmap(Vector3 point, float radius, List<Heightmap> heightmaps)
-    {
-        foreach (Heightmap h in s_heightmaps) { if (h && !h.m_isDistantLod && h.Covers(point, radius)) { heightmaps.Add(h); } }
-    }
-
-    private bool Covers(Vector3 p, float r)
-    {
+        if (m_coversWorld) { return true; }
         float half = m_width * m_scale * 0.5f;
         Vector3 c = transform.position;
         return p.x + r >= c.x - half && p.x - r <= c.x + half && p.z + r >= c.z - half && p.z - r <= c.z + half;
@@ -107,29 +94,12 @@ public partial class Heightmap : MonoBehaviour
     {
         WorldToVertex(point, out int x, out int y);
         TerrainComp c = GetAndCreateTerrainCompiler();
+        if (x < 0 || y < 0 || x > m_width || y > m_width) { return false; }
         float delta = c.m_levelDelta[y * (m_width + 1) + x] + c.m_smoothDelta[y * (m_width + 1) + x];
         return Mathf.Max(-delta, 0f) >= 7.95f;
     }
 
-    public static bool GetHeight(Vector3 p, out float height)
-    {
-        Heightmap h = FindHeightmap(p);
-        height = 0f;
-        if (h == null) { return false; }
-        h.WorldToVertex(p, out int x, out int y);
-        height = h.GetHeight(x, y);
-        return true;
-    }
 
-    public TerrainComp GetAndCreateTerrainCompiler()
-    {
-        if (m_comp) { return m_comp; }
-        var go = new GameObject("_TerrainCompiler");
-        go.transform.position = transform.position;
-        go.AddComponent<ZNetView>();
-        m_comp = go.AddComponent<TerrainComp>();
-        return m_comp;
-    }
 
     public void WorldToVertex(Vector3 p, out int x, out int y)
     {
@@ -138,19 +108,14 @@ public partial class Heightmap : MonoBehaviour
         y = Mathf.FloorToInt(l.z / m_scale + 0.5f) + m_width / 2;
     }
 
-    // A paint-mask point lies at the centre of its ground cell.
-    public Vector3 VertexMaskToWorld(int x, int y)
-    {
-        return transform.position + new Vector3((x - m_width / 2 + 0.5f) * m_scale, 0f, (y - m_width / 2 + 0.5f) * m_scale);
-    }
 
     // Base height plus the patch's own edits.
     public float GetHeight(int x, int y)
     {
         Vector3 w = transform.position + new Vector3((x - m_width / 2) * m_scale, 0f, (y - m_width / 2) * m_scale);
         float h = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(w.x, w.z) : 0f;
-        TerrainComp c = m_comp;
-        if (c != null && x >= 0 && y >= 0 && x <= m_width && y <= m_width)
+        TerrainComp c = GetComponent<TerrainComp>();
+        if (c != null && c.m_levelDelta != null && x >= 0 && y >= 0 && x <= m_width && y <= m_width)
         {
             int i = y * (m_width + 1) + x;
             h += c.m_levelDelta[i] + c.m_smoothDelta[i];
@@ -166,19 +131,12 @@ public partial class Heightmap : MonoBehaviour
 public partial class TerrainComp : MonoBehaviour
 {
     public static readonly List<TerrainComp> s_instances = new List<TerrainComp>();
-    public int m_width = 64;
     public float m_size = 64f;
-    public Heightmap m_hmap;
     public ZNetView m_nview;
     public bool m_initialized;
-    public int m_operations;
-    public Vector3 m_lastOpPoint;
-    public float m_lastOpRadius;
     public bool[] m_modifiedHeight;
     public float[] m_levelDelta;
     public float[] m_smoothDelta;
-    public bool[] m_modifiedPaint;
-    public Color[] m_paintMask;
 
     private void Awake()
     {
@@ -190,8 +148,7 @@ public partial class TerrainComp : MonoBehaviour
         m_smoothDelta = new float[n];
         m_modifiedPaint = new bool[n];
         m_paintMask = new Color[n];
-        m_hmap = Heightmap.FindHeightmap(transform.position);
-        if (m_hmap != null) { m_hmap.m_comp = this; }
+        m_hmap = GetComponent<Heightmap>() ?? Heightmap.FindHeightmap(transform.position);
         m_initialized = true;
     }
 
@@ -200,7 +157,7 @@ public partial class TerrainComp : MonoBehaviour
     public static TerrainComp FindTerrainCompiler(Vector3 pos)
     {
         Heightmap h = Heightmap.FindHeightmap(pos);
-        return h != null ? h.m_comp : null;
+        return h != null ? h.GetComponent<TerrainComp>() : null;
     }
 
     public void ApplyOperation(TerrainOp modifier)
@@ -276,24 +233,15 @@ public partial class TerrainComp : MonoBehaviour
 
     public void ApplyToHeightmap() { }
 
-    public void Save(bool dirty) { }
 }
 
 public partial class WorldGenerator
 {
-    public static WorldGenerator instance = new WorldGenerator();
     public float maxMarshDistance = 400f;
-    // Flat ground at this height everywhere, as the zone system has it.
-    public float m_groundHeight = 0f;
-    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
-    public float GetHeight(float x, float z) { return m_groundHeight; }
-    public Heightmap.Biome GetBiome(Vector3 p) { return m_biome; }
 }
 
 public partial class ZoneSystem
 {
-    // The sea lies well below the flat world's ground.
-    public float m_waterLevel = -30f;
 
     public bool GetSolidHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
 }
@@ -305,8 +253,6 @@ public partial class SimulationDistance
 
 public partial class ClutterSystem : MonoBehaviour
 {
-    public static ClutterSystem instance;
-    public void ResetGrass(Vector3 center, float radius) { }
 }
 
 public partial class Location : MonoBehaviour
@@ -348,35 +294,20 @@ public partial class ZDOMan
 
 public partial class ZNet
 {
-    public readonly List<PlayerInfo> m_players = new List<PlayerInfo>();
 
-    public struct PlayerInfo
-    {
-        public string m_name;
-        public ZDOID m_characterID;
-        public bool m_publicPosition;
-        public Vector3 m_position;
-    }
+
 
     public ZNetPeer GetPeer(long uid) { return m_peers.Find(p => p.m_uid == uid); }
     public ZNetPeer GetServerPeer() { return null; }
-    public List<PlayerInfo> GetPlayerList() { return m_players; }
 }
 
 // A byte package written and read in order, as the network sends it.
 
 public partial class HitData
 {
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
 
     public Collider m_hitCollider;
-    public HitType m_hitType;
 
-    public Character GetAttacker()
-    {
-        foreach (Character c in Character.s_characters) { if (c.GetZDOID() == m_attacker) { return c; } }
-        return null;
-    }
 
 }
 
@@ -434,18 +365,13 @@ public partial class Player
 
     public float m_maxPlaceDistance = 5f;
     public PlacementStatus m_placementStatus = PlacementStatus.Valid;
-    public int m_placeRotation;
     public float m_scrollCurrAmount;
     public float m_lastHoverInteractTime;
     public GameObject m_hovering;
     public Piece m_hoveringPiece;
-    public bool m_noPlacementCost;
     public bool m_dead;
 
-    public bool AlternativePlacementActive { get; set; }
 
-    public bool InCutscene() { return false; }
-    public bool NoCostCheat() { return m_noPlacementCost; }
     public GameObject GetHoverObject() { return m_hovering; }
     public Piece GetHoveringPiece() { return m_hoveringPiece; }
     public PlacementStatus GetPlacementStatus() { return m_placementStatus; }
@@ -458,11 +384,6 @@ public partial class Player
 
     public PieceTable GetBuildPieces() { return InPlaceMode() ? m_rightItem.m_shared.m_buildPieces : null; }
 
-    private void Update()
-    {
-        if (this != m_localPlayer) { return; }
-        UpdatePlacement(true, Time.deltaTime);
-    }
 
     public void UpdatePlacement(bool takeInput, float dt)
     {
@@ -502,15 +423,9 @@ public partial class Player
         return true;
     }
 
-    public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
-    {
-        GameObject go = Instantiate(piece.gameObject, pos, rot);
-        go.name = piece.gameObject.name;
-    }
 
     public bool CanRotatePiece(Piece piece) { return piece != null && piece.m_canRotate; }
 
-    public bool RemovePiece() { return false; }
 
     public bool Interact(GameObject go, bool hold, bool alt) { return false; }
 }
@@ -521,14 +436,6 @@ public partial class ItemDrop
     public static void OnCreateNew(ItemDrop item) { }
     public static void OnCreateNew(GameObject go, bool fromNet) { }
 
-    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
-    {
-        GameObject go = Instantiate(item.m_dropPrefab, position, rotation);
-        ItemDrop d = go.GetComponent<ItemDrop>();
-        d.m_itemData = item.Clone();
-        d.m_itemData.m_stack = amount;
-        return d;
-    }
 
     public partial class ItemData
     {
@@ -554,7 +461,6 @@ public partial class ItemDrop
 
 public partial class Piece
 {
-    public bool m_enabled = true;
     public bool m_canRotate = true;
     public ZNetView m_nview;
 
@@ -650,8 +556,6 @@ public partial class ObjectDB
 public partial class ZNetScene
 {
     public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
-    public bool IsAreaReady(Vector3 point) { return true; }
-    public void Destroy(GameObject go) { UnityEngine.Object.Destroy(go); }
 }
 
 public partial class ZNetView
@@ -713,10 +617,7 @@ public partial class MineRock
 
 public partial class WaterVolume
 {
-    public MeshRenderer m_waterSurface;
-    public float m_surfaceOffset;
     public Heightmap m_heightmap;
-    public float m_forceDepth = -1f;
     public bool m_useGlobalWind = true;
 }
 
@@ -724,7 +625,6 @@ public partial class Hud
 {
     public GuiBar m_pieceHealthBar;
     public Transform m_pieceHealthRoot;
-    public TMPro.TMP_Text m_healthText;
     public bool m_userHidden;
     public bool m_pieceSelectionVisible;
 
@@ -744,7 +644,6 @@ public partial class Hud
     public static bool IsPieceSelectionVisible() { return instance != null && instance.m_pieceSelectionVisible; }
     public static bool IsUserHidden() { return instance != null && instance.m_userHidden; }
     public static bool InRadial() { return false; }
-    private void Update() { if (Player.m_localPlayer != null) { UpdateCrosshair(Player.m_localPlayer, 0f); } }
     public void UpdateCrosshair(Player player, float bowDrawPercentage) { }
 }
 
@@ -758,14 +657,10 @@ public partial class GuiBar : MonoBehaviour
 
 public partial class Game
 {
-    public PlayerProfile m_playerProfile = new PlayerProfile();
-    public PlayerProfile GetPlayerProfile() { return m_playerProfile; }
 }
 
 public partial class PlayerProfile
 {
-    public long m_playerID = 77001L;
-    public long GetPlayerID() { return m_playerID; }
 }
 
 public partial class ZoneSystem
@@ -777,13 +672,11 @@ public partial class Minimap
 {
     public static Minimap instance;
     public bool m_open;
-    public static bool IsOpen() { return instance != null && instance.m_open; }
     public void UpdateMap(Player player, float dt, bool takeInput) { }
 }
 
 public partial class Console
 {
-    public static bool IsVisible() { return false; }
 }
 
 public partial class Chat : MonoBehaviour
@@ -794,17 +687,14 @@ public partial class Chat : MonoBehaviour
 
 public partial class Menu : MonoBehaviour
 {
-    public static bool IsVisible() { return false; }
 }
 
 public partial class StoreGui : MonoBehaviour
 {
-    public static bool IsVisible() { return false; }
 }
 
 public partial class TextInput : MonoBehaviour
 {
-    public static bool IsVisible() { return false; }
 }
 
 public enum InputLayout { Default, Alternative1, Alternative2 }
@@ -813,9 +703,8 @@ public enum InputLayout { Default, Alternative1, Alternative2 }
 public partial class ZInput
 {
     public static ZInput instance = new ZInput();
-    public static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
+    public static readonly HashSet<KeyCode> s_keys = new HashSet<KeyCode>();
     public static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-    public static readonly HashSet<string> s_buttons = new HashSet<string>();
     public static readonly HashSet<string> s_buttonsDown = new HashSet<string>();
     public static float s_scroll;
     public static Vector2 s_rightStick;
@@ -829,15 +718,12 @@ public partial class ZInput
         public string m_path;
     }
 
-    public static bool GetKey(KeyCode key, bool logWarning = true) { return s_held.Contains(key); }
+    public static bool GetKey(KeyCode key, bool logWarning = true) { return s_keys.Contains(key); }
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) { return s_down.Contains(key); }
-    public static bool GetButton(string name) { return s_buttons.Contains(name); }
     public static bool GetButtonDown(string name) { return s_buttonsDown.Contains(name); }
     public static void ResetButtonStatus(string name) { s_buttonsDown.Remove(name); }
     public static float GetMouseScrollWheel() { return s_scroll; }
     public static Vector2 GetJoyRightStick(bool smooth = false) { return s_rightStick; }
-    public static bool IsGamepadActive() { return s_gamepad; }
-    public static bool IsNonClassicFunctionality() { return true; }
     public ButtonDef GetButtonDef(string name) { return m_buttons.TryGetValue(name, out ButtonDef d) ? d : null; }
 
     public ButtonDef AddButton(string name, string path, bool altKey = false, bool showHints = true, bool rebindable = true, float repeatDelay = 0f, float repeatInterval = 0f)

@@ -6,8 +6,6 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum RenderTextureFormat { ARGB32 = 0 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
     public enum EventType { MouseDown, MouseUp, KeyDown = 4, KeyUp, Repaint = 7, Layout }
 
     public partial struct Color
@@ -36,7 +34,6 @@ namespace UnityEngine
 
     public partial class Collider
     {
-        public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(); } }
 
         // Only the ray's crossing of the bounds: the stand-in has no meshes.
         public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
@@ -77,82 +74,17 @@ namespace UnityEngine
         public void Clear() { m_values.Clear(); }
     }
 
-    public static partial class Physics
-    {
-        // Every enabled collider of the world whose bounds meet the query.
-        private static IEnumerable<Collider> All(int mask)
-        {
-            return Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0);
-        }
-
-        private static bool Meets(Bounds b, Vector3 c, Vector3 half)
-        {
-            return Mathf.Abs(b.center.x - c.x) <= b.extents.x + half.x && Mathf.Abs(b.center.y - c.y) <= b.extents.y + half.y && Mathf.Abs(b.center.z - c.z) <= b.extents.z + half.z;
-        }
-
-        public static Collider[] OverlapSphere(Vector3 p, float r) { return OverlapSphere(p, r, -1); }
-        public static Collider[] OverlapSphere(Vector3 p, float r, int mask) { return All(mask).Where(c => Meets(c.bounds, p, Vector3.one * r)).ToArray(); }
-        public static Collider[] OverlapBox(Vector3 c, Vector3 half, Quaternion rot, int mask) { return All(mask).Where(x => Meets(x.bounds, c, half)).ToArray(); }
-        public static int OverlapBoxNonAlloc(Vector3 c, Vector3 half, Collider[] results, Quaternion rot, int mask) { return Fill(OverlapBox(c, half, rot, mask), results); }
-
-        private static int Fill(Collider[] found, Collider[] results)
-        {
-            int n = Math.Min(found.Length, results.Length);
-            Array.Copy(found, results, n);
-            return n;
-        }
-
-        public static bool Raycast(Vector3 o, Vector3 d, out RaycastHit hit, float max, int mask)
-        {
-            RaycastHit[] hits = RaycastAll(new Ray(o, d), max, mask);
-            hit = hits.Length > 0 ? hits[0] : default(RaycastHit);
-            return hits.Length > 0;
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hit, float max, int mask) { return Raycast(ray.origin, ray.direction, out hit, max, mask); }
-
-        public static RaycastHit[] RaycastAll(Ray ray, float max, int mask)
-        {
-            var hits = new List<RaycastHit>();
-            foreach (Collider c in All(mask)) { if (c.Raycast(ray, out RaycastHit h, max)) { hits.Add(h); } }
-            return hits.OrderBy(h => h.distance).ToArray();
-        }
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float max, int mask)
-        {
-            RaycastHit[] hits = RaycastAll(ray, max, mask);
-            int n = Math.Min(hits.Length, results.Length);
-            Array.Copy(hits, results, n);
-            return n;
-        }
-
-        public static int RaycastNonAlloc(Vector3 o, Vector3 d, RaycastHit[] results, float max, int mask) { return RaycastNonAlloc(new Ray(o, d), results, max, mask); }
-    }
 
     public partial class Texture2D
     {
 
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height, format, mipChain) { }
 
-        // No rendering: a read from a render target leaves blank pixels.
-        public void ReadPixels(Rect source, int destX, int destY) { }
     }
 
-    public partial class RenderTexture
-    {
-        public static RenderTexture active { get; set; }
-        public static RenderTexture GetTemporary(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite rw) { return new RenderTexture { width = width, height = height }; }
-        public static void ReleaseTemporary(RenderTexture t) { }
-    }
 
-    public static partial class Graphics
-    {
-        public static void Blit(Texture source, RenderTexture dest) { }
-    }
 
     public partial class Sprite
     {
-        public float pixelsPerUnit { get; set; } = 100f;
 
     }
 
@@ -165,26 +97,26 @@ namespace UnityEngine
 
     public partial class ParticleSystem
     {
-        private MainModule m_main = new MainModule();
+        internal MinMaxCurve m_startSize = new MinMaxCurve(1f);
+        internal float m_startSizeMultiplier = 1f;
+        internal MinMaxGradient m_startColor;
+        internal MinMaxCurve m_startSpeed = new MinMaxCurve(5f);
         private SizeOverLifetimeModule m_size = new SizeOverLifetimeModule();
-        public MainModule main { get { return m_main; } }
         public SizeOverLifetimeModule sizeOverLifetime { get { return m_size; } }
 
         internal override Component CopyFor(GameObject go)
         {
             var c = (ParticleSystem)base.CopyFor(go);
-            c.m_main = new MainModule { startSize = m_main.startSize, startSizeMultiplier = m_main.startSizeMultiplier, startColor = m_main.startColor };
             c.m_size = new SizeOverLifetimeModule { enabled = m_size.enabled, size = m_size.size, sizeMultiplier = m_size.sizeMultiplier };
             return c;
         }
 
-        // Modules are handles onto the system in the engine; here they are shared holders.
-        public partial class MainModule
+        public partial struct MainModule
         {
-            public MinMaxCurve startSize { get; set; } = new MinMaxCurve(1f);
-            public float startSizeMultiplier { get; set; } = 1f;
-            public MinMaxGradient startColor { get; set; }
-            public MinMaxCurve startSpeed { get; set; }
+            public MinMaxCurve startSize { get { return m_ps.m_startSize; } set { m_ps.m_startSize = value; } }
+            public float startSizeMultiplier { get { return m_ps.m_startSizeMultiplier; } set { m_ps.m_startSizeMultiplier = value; } }
+            public MinMaxGradient startColor { get { return m_ps.m_startColor; } set { m_ps.m_startColor = value; } }
+            public MinMaxCurve startSpeed { get { return m_ps.m_startSpeed; } set { m_ps.m_startSpeed = value; } }
         }
 
         public partial class SizeOverLifetimeModule
@@ -212,14 +144,11 @@ namespace UnityEngine
         }
     }
 
-    public partial class RectTransform
-    {
-        public Vector2 anchoredPosition { get; set; }
-        public Vector2 sizeDelta { get; set; }
-    }
 
-    public static partial class Random
+
+    public static partial class Physics
     {
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask) { return RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask); }
     }
 
     public static partial class Screen
@@ -228,9 +157,6 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
-    public static partial class SystemInfo
-    {
-    }
 
     public partial class Event
     {

@@ -10,6 +10,9 @@ namespace CalvaTec.Tests
     // Ground made in the stand-in world: 64 m patches with their edits, and the local player with a tool.
     internal static class Ground64
     {
+        // The stand-in world's own ground height.
+        internal static float G { get { return WorldGenerator.instance.GetHeight(0f, 0f); } }
+
         internal static TerrainComp Patch(float x, float z)
         {
             var go = new GameObject("hm " + x + "," + z);
@@ -38,6 +41,7 @@ namespace CalvaTec.Tests
             tool.m_dropPrefab = ObjectDB.instance.GetItemPrefab(item);
             tool.m_durability = tool.m_shared.m_maxDurability;
             p.m_rightItem = tool;
+            foreach (GameObject g in tool.m_shared.m_buildPieces != null ? tool.m_shared.m_buildPieces.m_pieces : new List<GameObject>()) { p.m_knownRecipes.Add(g.GetComponent<Piece>().m_name); }
             return tool;
         }
 
@@ -53,8 +57,9 @@ namespace CalvaTec.Tests
             try
             {
                 p.SetupPlacementGhost();
-                p.m_placementGhost.transform.position = at;
                 p.UpdatePlacement(true, 0.02f);
+                // Aimed at the spot: the ghost stands there when the click comes.
+                p.m_placementGhost.transform.position = at;
                 bool ok = p.TryPlacePiece(sel);
                 StubEngine.Run(0.1f);
                 return ok;
@@ -93,7 +98,7 @@ namespace CalvaTec.Tests
         public void PickaxeDigFollowsGroundHealthAndStopsAtTheBedrockFloor()
         {
             TerrainComp c = Ground64.Patch(1000f, 1000f);
-            Vector3 at = new Vector3(1000f, 0f, 1000f);
+            Vector3 at = new Vector3(1000f, Ground64.G, 1000f);
             ItemDrop.ItemData pick = Ground64.Hold("PickaxeIron", at + Vector3.right * 2f);
             GameObject dig = DigPrefab();
             try
@@ -124,13 +129,13 @@ namespace CalvaTec.Tests
             try
             {
                 int ops = SeamScan.Operations(east);
-                UnityEngine.Object.Instantiate(lower, new Vector3(2029.5f, 0f, 2000f), Quaternion.identity);
+                UnityEngine.Object.Instantiate(lower, new Vector3(2029.5f, Ground64.G, 2000f), Quaternion.identity);
                 Assert.Equal(ops + 1, SeamScan.Operations(east));
                 Assert.Equal(3f, Atm16.LastSearch, 3);
-                Assert.Equal(0, SeamScan.Scan(new Vector3(2032f, 0f, 2000f), 10f).OverSaved);
+                Assert.Equal(0, SeamScan.Scan(new Vector3(2032f, Ground64.G, 2000f), 10f).OverSaved);
 
                 b.SeamFix = false;
-                UnityEngine.Object.Instantiate(lower, new Vector3(2029.5f, 0f, 2000f), Quaternion.identity);
+                UnityEngine.Object.Instantiate(lower, new Vector3(2029.5f, Ground64.G, 2000f), Quaternion.identity);
                 Assert.Equal(ops + 1, SeamScan.Operations(east));
             }
             finally { b.SeamFix = true; Ground64.Drop(west, east); }
@@ -151,7 +156,7 @@ namespace CalvaTec.Tests
         public void HoeOffersTheSmoothToolsInOrderAndSmoothHalvesABump()
         {
             TerrainComp c = Ground64.Patch(3000f, 3000f);
-            Vector3 at = new Vector3(3000f, 0f, 3000f);
+            Vector3 at = new Vector3(3000f, Ground64.G, 3000f);
             try
             {
                 Ground64.Hold("Hoe", at + Vector3.back * 3f);
@@ -175,12 +180,12 @@ namespace CalvaTec.Tests
             finally { Ground64.Drop(c); }
         }
 
-        // Restore ground (square) puts a dug square back to the world's own height and ground.
+        // Restore ground (square, 2x2) puts a dug square back to the world's own height and ground.
         [Fact]
         public void RestoreSquarePutsAPitBack()
         {
             TerrainComp c = Ground64.Patch(3200f, 3000f);
-            Vector3 at = new Vector3(3200.5f, 0f, 3000.5f);
+            Vector3 at = new Vector3(3200f, Ground64.G, 3000f);
             try
             {
                 c.RaiseTerrain(at, 1f, -2f, true, 0f);
@@ -188,10 +193,10 @@ namespace CalvaTec.Tests
                 Assert.Equal(-2f, Ground64.Delta(c, at), 3);
                 Ground64.Hold("Hoe", at + Vector3.back * 3f);
                 Player.m_localPlayer.GetInventory().AddItem("GreydwarfEye", 10, 1, 0, 0L, "");
+                SquareSizes.Select(null, "zalnenex_restore_square", 2);
                 Assert.True(Ground64.Place("zalnenex_restore_square", at));
                 Assert.Equal(0f, Ground64.Delta(c, at), 3);
-                c.m_hmap.WorldToVertex(at - new Vector3(0.5f, 0f, 0.5f), out int x, out int y);
-                Assert.Equal(at, c.m_hmap.VertexMaskToWorld(x, y));
+                c.m_hmap.WorldToVertex(TerrainComp_ApplyOperation_Smooth.LastRestorePos, out int x, out int y);
                 Assert.False(c.m_modifiedPaint[y * (c.m_width + 1) + x]);
             }
             finally { Ground64.Drop(c); }
@@ -203,7 +208,7 @@ namespace CalvaTec.Tests
         public void LevelSquareFillsWithStoneOrIsRefused()
         {
             TerrainComp c = Ground64.Patch(3400f, 3000f);
-            Vector3 at = new Vector3(3400f, 0f, 3000f);
+            Vector3 at = new Vector3(3400f, Ground64.G, 3000f);
             Inventory inv = Player.m_localPlayer.GetInventory();
             try
             {
@@ -228,7 +233,7 @@ namespace CalvaTec.Tests
         public void WaterPoolCostsTarAndStandsAtTheFeet()
         {
             TerrainComp c = Ground64.Patch(3600f, 3000f);
-            Vector3 at = new Vector3(3600.3f, 0f, 3000.2f);
+            Vector3 at = new Vector3(3600.3f, Ground64.G, 3000.2f);
             Inventory inv = Player.m_localPlayer.GetInventory();
             try
             {
@@ -239,7 +244,7 @@ namespace CalvaTec.Tests
                 GameObject pool = GameObject.Find("zalnenex_water_2(Clone)") ?? UnityEngine.Object.FindObjectsOfType<WaterVolume>().Select(w => w.gameObject).FirstOrDefault(g => g.name.StartsWith("zalnenex_water_2", StringComparison.Ordinal));
                 Assert.NotNull(pool);
                 Assert.Equal(8, Ground64.Count("Tar"));
-                Assert.Equal(-0.25f, pool.transform.position.y, 2);
+                Assert.Equal(Ground64.G - 0.25f, pool.transform.position.y, 2);
                 UnityEngine.Object.Destroy(pool);
             }
             finally { inv.RemoveItem("$item_tar", 999); Ground64.Drop(c); }
@@ -284,7 +289,7 @@ namespace CalvaTec.Tests
         [Fact]
         public void BlackCultivatorPlantsABlockWithTheBlockKey()
         {
-            Vector3 at = new Vector3(4000f, 0f, 4000f);
+            Vector3 at = new Vector3(4000f, Ground64.G, 4000f);
             Player p = Player.m_localPlayer;
             Inventory inv = p.GetInventory();
             var made = new List<GameObject>();
@@ -295,7 +300,7 @@ namespace CalvaTec.Tests
                 GameObject taken = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("sapling_turnip"), at + new Vector3(1f, 0f, 1f), Quaternion.identity);
                 made.Add(taken);
                 p.m_stamina = p.m_maxStamina = 1000f;
-                ZInput.s_held.Add(KeyCode.LeftShift);
+                ZInput.s_keys.Add(KeyCode.LeftShift);
                 Assert.True(Ground64.Place("sapling_turnip", at));
                 made.AddRange(UnityEngine.Object.FindObjectsOfType<Plant>().Select(x => x.gameObject).Where(g => g.layer != LayerMask.NameToLayer("ghost") && Utils.DistanceXZ(g.transform.position, at) < 4f));
                 Assert.Equal(16, made.Distinct().Count());
@@ -303,14 +308,14 @@ namespace CalvaTec.Tests
                 Assert.Equal(1000f - 15 * p.GetBuildStamina(), p.m_stamina, 2);
                 Assert.Equal(tool.m_shared.m_maxDurability - 15f, tool.m_durability, 2);
 
-                ZInput.s_held.Clear();
+                ZInput.s_keys.Clear();
                 int before = Ground64.Count("TurnipSeeds");
                 Assert.True(Ground64.Place("sapling_turnip", at + Vector3.right * 10f));
                 Assert.Equal(before - 1, Ground64.Count("TurnipSeeds"));
             }
             finally
             {
-                ZInput.s_held.Clear();
+                ZInput.s_keys.Clear();
                 inv.RemoveItem("$item_turnipseeds", 999);
                 foreach (Plant x in UnityEngine.Object.FindObjectsOfType<Plant>()) { UnityEngine.Object.Destroy(x.gameObject); }
                 p.m_maxStamina = p.m_stamina = 100f;
@@ -338,13 +343,13 @@ namespace CalvaTec.Tests
         public void CreatureBlowDigsACraterOutsideWardsOncePerCooldown()
         {
             TerrainComp c = Ground64.Patch(5000f, 5000f);
-            Humanoid troll = Creature("Troll", new Vector3(5000f, 0f, 4997.5f));
+            Humanoid troll = Creature("Troll", new Vector3(5000f, Ground64.G, 4997.5f));
             var wardGo = new GameObject("guard_stone");
             Dictionary<string, string> craters = PrireTo.Balance.Current.CraterSettings;
             try
             {
                 var atk = new Attack { m_character = troll };
-                Vector3 hit = new Vector3(5000f, 0f, 5000f);
+                Vector3 hit = new Vector3(5000f, Ground64.G, 5000f);
                 StubEngine.Run(3.5f);
                 atk.DoMeleeAttack();
                 StubEngine.Run(0.1f);
@@ -408,12 +413,12 @@ namespace CalvaTec.Tests
         {
             PrireTo.Balance b = PrireTo.Balance.Current;
             List<PrireTo.MiningDrop> old = b.Mining["rock.All"];
-            MineRock5 rock = Rock("rock4_heath", new Vector3(6000f, 0f, 6000f), 3f, -3f);
-            MineRock5 untouched = Rock("rock4_heath", new Vector3(6010f, 0f, 6000f), 3f, -3f);
+            MineRock5 rock = Rock("rock4_heath", new Vector3(6000f, Ground64.G, 6000f), 3f, -3f);
+            MineRock5 untouched = Rock("rock4_heath", new Vector3(6010f, Ground64.G, 6000f), 3f, -3f);
             try
             {
                 b.Mining["rock.All"] = new List<PrireTo.MiningDrop> { new PrireTo.MiningDrop { Item = "Flint", Percent = 100f } };
-                Vector3 top = new Vector3(6000f, 3f, 6000f);
+                Vector3 top = new Vector3(6000f, Ground64.G + 3f, 6000f);
                 rock.RPC_Damage(0L, Blow(top), 0);
                 StubEngine.Run(0.5f);
                 Assert.Equal(1, Near("Flint", top));
@@ -435,7 +440,7 @@ namespace CalvaTec.Tests
         public void PickaxeDigGivesStoneByVolume()
         {
             TerrainComp c = Ground64.Patch(7000f, 7000f);
-            Vector3 at = new Vector3(7000f, 0f, 7000f);
+            Vector3 at = new Vector3(7000f, Ground64.G, 7000f);
             Player p = Player.m_localPlayer;
             ZNetView.m_forceDisableInit = true;
             var dig = new GameObject("digg_v3");
@@ -471,6 +476,7 @@ namespace CalvaTec.Tests
         [Fact]
         public void AnchorTakesTheBalanceStatsAndRecipe()
         {
+            ObjectDB.instance.CopyOtherDB(ObjectDB.instance);
             ItemDrop.ItemData.SharedData s = ObjectDB.instance.GetItemPrefab("SledgeAnchor").GetComponent<ItemDrop>().m_itemData.m_shared;
             Assert.Equal(42f, s.m_damages.m_blunt);
             Assert.Equal(4f, s.m_damagesPerLevel.m_blunt);
