@@ -512,3 +512,50 @@ namespace CalvaTec.Tests
         }
     }
 }
+
+namespace CalvaTec.Tests
+{
+    [Collection("world")]
+    public class TerrainCostRuleTests
+    {
+        // [terrain_cost] as shipped: Raise ground pays stone by area, paved roads flint by radius
+        // (capped), Lower ground flint by area, dig depth and ground depth, dirt paths nothing.
+        [Fact]
+        public void MaterialFollowsRadiusAreaDepthAndLimits()
+        {
+            TerrainCost.Rule stone = TerrainCost.RuleOf("raise_v2"), flint = TerrainCost.RuleOf("paved_road_v2"), dig = TerrainCost.RuleOf("lower_v2");
+            Assert.Equal("Stone", stone.ItemName);
+            Assert.Equal(new[] { 1, 2, 7, 45, 50 }, new[] { 1f, 2f, 4f, 10f, 12f }.Select(r => stone.Amount(r, 0f, 1f)));
+            Assert.Equal(new[] { 1, 2, 5 }, new[] { 2f, 4f, 20f }.Select(r => flint.Amount(r, 0f, 1f)));
+            Assert.Equal(1, dig.Amount(2f, 0f, 1f));
+            Assert.Equal(6, dig.Amount(4f, 5f, 1f));
+            Assert.Equal(1, dig.Amount(4f, 0f, 0.25f));
+            Assert.True(TerrainCost.RuleOf("path_v2").Free);
+            Assert.Null(TerrainCost.RuleOf("mud_road_v2"));
+
+            GameObject lower = ZNetScene.instance.GetPrefab("lower_v2");
+            Assert.Equal(2f, TerrainCost.Radius(lower));
+            Assert.Equal(1f, TerrainCost.DigFactorOf(lower));
+            Assert.True(TerrainCost.IsFixed(ZNetScene.instance.GetPrefab("zalnenex_restore_square")));
+            Assert.False(TerrainCost.IsFixed(lower));
+        }
+
+        // Lower ground's stamina and every listed tool's wear grow with the radius against the
+        // tool's own; Reset / Restore ground cost Greydwarf eyes by square size.
+        [Fact]
+        public void StaminaWearAndRestoreCostRules()
+        {
+            Assert.True(TerrainCost.IsStaminaPiece("lower_v2"));
+            Assert.False(TerrainCost.IsStaminaPiece("raise_v2"));
+            Assert.Equal(2f, TerrainCost.StaminaFactor(4f, 2f));
+            Assert.Equal(1f, TerrainCost.StaminaFactor(1f, 2f));
+            Assert.True(TerrainCost.IsWearPiece("zalnenex_smooth_round"));
+            Assert.Equal(2f, TerrainCost.WearAt(4f, 2f));
+            Assert.Equal(1f, TerrainCost.WearAt(1f, 2f));
+            Assert.Equal(new[] { 1, 1, 4, 16 }, new[] { 1, 2, 4, 8 }.Select(TerrainCost.RestoreCost));
+            Assert.True(TerrainCost.IsRestoreTool("remove_terrain_mods"));
+            Assert.Equal("4 $item_greydwarfeye", TerrainCost.RestoreCostText(4));
+            Assert.Contains("1.5 m", TerrainCost.LevelStoneText());
+        }
+    }
+}
