@@ -559,3 +559,53 @@ namespace CalvaTec.Tests
         }
     }
 }
+
+namespace CalvaTec.Tests
+{
+    [Collection("world")]
+    public class AtmLinkTests
+    {
+        private static readonly Type s_radius = HarmonyLib.AccessTools.TypeByName("TerrainTools.Core.RadiusModifier");
+        private static readonly Type s_precise = HarmonyLib.AccessTools.TypeByName("TerrainTools.Core.PreciseTerrainModifier");
+
+        private static object Static(Type t, string field) { return HarmonyLib.AccessTools.Field(t, field).GetValue(null); }
+
+        // With Advanced Terrain Modifiers: its Shift+scroll size is in the priced radius; its
+        // precise prefix leaves this mod's brushes alone; it never resizes an edit applied for a
+        // sender (the owner's side of a terrain message).
+        [Fact]
+        public void AtmSizeIsPricedButKeptOffOwnAndRemoteEdits()
+        {
+            GameObject raise = ZNetScene.instance.GetPrefab("raise_v2"), smooth = ZNetScene.instance.GetPrefab("zalnenex_smooth_round");
+            HarmonyLib.AccessTools.Field(s_radius, "lastTotalDelta").SetValue(null, 2f);
+            ZNetView.m_forceDisableInit = true;
+            var probe = new GameObject("probe").AddComponent<TerrainOp>();
+            ZNetView.m_forceDisableInit = false;
+            try
+            {
+                Assert.Equal(4f, TerrainCost.Radius(raise));
+                Assert.Equal(7, TerrainCost.RuleOf("raise_v2").Amount(TerrainCost.Radius(raise), 0f, 1f));
+
+                int handled = (int)Static(s_precise, "Handled");
+                HarmonyLib.AccessTools.Method(s_precise, "ApplyOperationPrefix").Invoke(null, new object[] { null, smooth.GetComponent<TerrainOp>() });
+                Assert.Equal(handled, (int)Static(s_precise, "Handled"));
+                HarmonyLib.AccessTools.Method(s_precise, "ApplyOperationPrefix").Invoke(null, new object[] { null, raise.GetComponent<TerrainOp>() });
+                Assert.Equal(handled + 1, (int)Static(s_precise, "Handled"));
+
+                probe.m_settings = new TerrainOp.Settings { m_raise = true, m_raiseRadius = 2f };
+                RemoteOp.Applying = true;
+                HarmonyLib.AccessTools.Method(s_radius, "TerrainOpAwakeModifyRadius").Invoke(null, new object[] { probe });
+                Assert.Equal(2f, probe.m_settings.m_raiseRadius);
+                RemoteOp.Applying = false;
+                HarmonyLib.AccessTools.Method(s_radius, "TerrainOpAwakeModifyRadius").Invoke(null, new object[] { probe });
+                Assert.Equal(4f, probe.m_settings.m_raiseRadius);
+            }
+            finally
+            {
+                RemoteOp.Applying = false;
+                HarmonyLib.AccessTools.Field(s_radius, "lastTotalDelta").SetValue(null, 0f);
+                UnityEngine.Object.Destroy(probe.gameObject);
+            }
+        }
+    }
+}
