@@ -119,6 +119,45 @@ namespace CalvaTec.Tests
             finally { Ground64.Drop(c); UnityEngine.Object.Destroy(dig); }
         }
 
+        // A stroke as another player's game sends it: the settings' value fields in name order.
+        private static ZPackage Stroke(Vector3 pos, TerrainOp.Settings s)
+        {
+            var pkg = new ZPackage();
+            pkg.Write(pos);
+            pkg.Write(Vector3.zero);
+            pkg.Write(0);
+            pkg.Write(0f);
+            var fields = typeof(TerrainOp.Settings).GetFields().Where(f => f.FieldType == typeof(bool) || f.FieldType == typeof(float) || f.FieldType == typeof(int) || f.FieldType.IsEnum)
+                .OrderBy(f => f.Name, StringComparer.Ordinal).ToList();
+            pkg.Write(fields.Count);
+            foreach (var f in fields)
+            {
+                object v = f.GetValue(s);
+                if (v is bool b) { pkg.Write(b); } else if (v is float x) { pkg.Write(x); } else { pkg.Write(Convert.ToInt32(v)); }
+            }
+            return new ZPackage(pkg.GetArray());
+        }
+
+        // The terrain's owner applies a sender's stroke only where that sender could have made it.
+        [Fact]
+        public void OwnerRefusesAStrokeFarFromItsSender()
+        {
+            TerrainComp c = Ground64.Patch(1200f, 1000f);
+            Vector3 at = new Vector3(1200f, Ground64.G, 1000f);
+            var peer = new ZNetPeer(null, false) { m_uid = 4242L, m_refPos = at + Vector3.right * 300f };
+            ZNet.instance.m_peers.Add(peer);
+            var s = new TerrainOp.Settings { m_raise = true, m_raiseDelta = -0.5f, m_raiseRadius = 1.5f, m_raisePower = 0.5f, m_square = false, m_paintCleared = false };
+            try
+            {
+                RemoteOp.Handle(c, 4242L, Stroke(at, s));
+                Assert.Equal(0f, Ground64.Delta(c, at));
+                peer.m_refPos = at + Vector3.right * 10f;
+                RemoteOp.Handle(c, 4242L, Stroke(at, s));
+                Assert.Equal(-0.5f, Ground64.Delta(c, at), 3);
+            }
+            finally { ZNet.instance.m_peers.Remove(peer); Ground64.Drop(c); }
+        }
+
         // An edit 2.5 m from a patch seam reaches the next patch only with the seam fix (+1 m).
         [Fact]
         public void SeamFixReachesThePatchTheBrushTouches()
@@ -606,6 +645,27 @@ namespace CalvaTec.Tests
                 HarmonyLib.AccessTools.Field(s_radius, "lastTotalDelta").SetValue(null, 0f);
                 UnityEngine.Object.Destroy(probe.gameObject);
             }
+        }
+    }
+}
+
+namespace CalvaTec.Tests
+{
+    public class TerrainStartTests
+    {
+        // Switched off, Terrain Smooth still registers its tools (hoe tools, water, bronze hoe, black
+        // metal cultivator) so placed pieces keep loading, but they leave the build tools.
+        [Fact]
+        public void SwitchedOffTerrainSmoothKeepsItsToolsRegistered()
+        {
+            string root = HostRun.NewRoot();
+            System.IO.File.WriteAllText(System.IO.Path.Combine(root, "config", "QuanoVel.disable.txt"), "zalnenex.terrainsmooth\n");
+            string log = HostRun.Run(root);
+            Assert.Contains("Terrain Smooth (registration only): 10 patch classes, 10 hooks attached, 0 patched nothing", log);
+            Assert.Contains("zalnenex.terrainsmooth is switched OFF by QuanoVel.disable.txt: only its prefab registration runs (10 hook classes)", log);
+            Assert.Contains("Smooth tools made from mud_road_v2", log);
+            Assert.Contains("zalnenex.terrainsmooth is switched off in QuanoVel.disable.txt: its 15 prefab(s) stay REGISTERED (placed pieces keep loading) but hidden - 5 build-tool entries", log);
+            Assert.DoesNotContain("Terrain Smooth: 31 patch classes", log);
         }
     }
 }
