@@ -669,3 +669,51 @@ namespace CalvaTec.Tests
         }
     }
 }
+
+namespace CalvaTec.Tests
+{
+    [Collection("world")]
+    public class SizedToolTests
+    {
+        // With the merged Level tool out, the wheel sets its height in 0.25 m steps and the size key
+        // + wheel its size; the readout names a Smooth tool's size and strength.
+        [Fact]
+        public void WheelSetsLevelHeightAndSizeKeyItsSize()
+        {
+            Player p = Player.m_localPlayer;
+            Ground64.Hold("Hoe", new Vector3(8000f, Ground64.G, 8000f));
+            PieceTable t = p.m_rightItem.m_shared.m_buildPieces;
+            t.UpdateAvailable(p.m_knownRecipes, p, false, false);
+            Piece level = t.m_availablePieces.First(x => x.gameObject.name == "zalnenex_level");
+            p.m_selectedPiece = level;
+            SizedTools.LevelSize = 0;
+            SizedTools.LevelOffset = 0f;
+            try
+            {
+                p.SetupPlacementGhost();
+                ZInput.s_scroll = 1f;
+                StubEngine.Frame();
+                Assert.Equal(0.25f, SizedTools.LevelOffset);
+                ZInput.s_keys.Add(KeyCode.LeftShift);
+                StubEngine.Frame();
+                Assert.Equal(1, SizedTools.LevelSize);
+                Assert.Equal(0.25f, SizedTools.LevelOffset);
+                Assert.Contains(MessageHud.instance.m_shown, m => m.Contains("8x8"));
+
+                Piece square = t.m_availablePieces.First(x => x.gameObject.name == SmoothTool.SquareName);
+                SquareSizes.Select(null, SmoothTool.SquareName, 4);
+                p.m_selectedPiece = square;
+                Assert.Equal("4 x 4 m  -  strength 50%", TerrainSmoothPlugin.ReadoutText(square));
+            }
+            finally
+            {
+                ZInput.s_scroll = 0f;
+                ZInput.s_keys.Clear();
+                p.m_selectedPiece = null;
+                if (p.m_placementGhost != null) { UnityEngine.Object.Destroy(p.m_placementGhost); }
+                SizedTools.LevelSize = 0;
+                SizedTools.LevelOffset = 0f;
+            }
+        }
+    }
+}
