@@ -3,30 +3,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace DalriLix
-{
-    internal sealed class PieceGeo { internal string Name; }
-    internal static class RoofSet { internal static List<PieceGeo> All() { return new List<PieceGeo>(); } }
-    internal static class OctagonRoofs
-    {
-        internal static List<GameObject> AllPieces { get { return s_pieces; } }
-        internal static bool Enabled { get { return false; } }
-        static readonly List<GameObject> s_pieces = new List<GameObject>();
-    }
-}
-
-namespace BralaRen
-{
-    internal static class LhTable { internal static readonly string[][] Pieces = new string[0][]; }
-    internal static class LonghousePieces { internal static bool Enabled { get { return false; } } }
-}
-
-namespace VelreVan
-{
-    internal static class ArchTable { internal static readonly string[][] Pieces = new string[0][]; }
-    static class ArchPieces { internal static bool Enabled { get { return false; } } }
-}
-
 namespace CalvaTec
 {
     internal sealed class FenceSpec { internal readonly string Name; }

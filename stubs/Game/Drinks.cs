@@ -391,6 +391,7 @@ public partial class Character
     {
         m_seman.m_character = this;
         m_seman.Update(dt);
+        UpdateHeatEffects(dt);
     }
 
     public bool IsFlying() { return m_flying; }
@@ -418,6 +419,7 @@ public partial class Player
     public bool m_debugFly, m_inCutscene, m_inWater;
     public float m_teleportTimer, m_baseStamina = 50f;
     public Vector3 m_teleportTargetPos;
+    public Quaternion m_teleportTargetRot = Quaternion.identity;
     public CraftingStation m_currentStation;
     public Skills m_skills;
 
@@ -429,14 +431,21 @@ public partial class Player
     public bool InWater() { return m_inWater; }
     public float GetMaxCarryWeight() { float w = m_maxCarryWeight; m_seman.ModifyMaxCarryWeight(m_maxCarryWeight, ref w); return w; }
     public bool IsEncumbered() { return GetInventory().GetTotalWeight() > GetMaxCarryWeight(); }
-    public bool IsTeleportable(bool showMessage = false) { return GetInventory().GetAllItems().TrueForAll(d => d.m_shared.m_teleportable); }
+    public bool IsTeleportable(bool showMessage = false) { return GetInventory().IsTeleportable(); }
     public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge) { m_moveDir = movedir; }
 
     // A teleport takes two seconds; foods burn down.
     public void Update()
     {
-        if (m_teleporting && (m_teleportTimer += Time.deltaTime) >= 2f) { m_teleporting = false; }
+        // The player lands a second in, once the area is there, and the teleport ends a second later.
+        if (m_teleporting)
+        {
+            float was = m_teleportTimer;
+            m_teleportTimer += Time.deltaTime;
+            if (was < 1f && m_teleportTimer >= 1f) { transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot); }
+            if (m_teleportTimer >= 2f) { m_teleporting = false; }
+        }
         foreach (Food f in m_foods.ToArray()) { f.m_time -= Time.deltaTime; if (f.m_time <= 0f) { m_foods.Remove(f); } }
     }
 
@@ -489,7 +498,7 @@ public partial class Player
         foreach (Recipe r in ObjectDB.instance.m_recipes) { if (r.m_enabled && r.m_item != null) { available.Add(r); } }
     }
 
-    private void AddKnownPiece(Piece piece) { m_knownRecipes.Add(piece.gameObject.name); }
+    private void AddKnownPiece(Piece piece) { m_knownRecipes.Add(piece.m_name); }
 }
 
 public partial class Tameable
@@ -547,6 +556,7 @@ public partial class MonsterAI
 
 public partial class TeleportWorld
 {
+    public bool m_allowAllItems;
     public float m_exitDistance = 1f;
 
     // To the linked portal, in front of it.
@@ -557,7 +567,7 @@ public partial class TeleportWorld
         if (zdo == null || !zdo.m_connections.TryGetValue(ZDOExtraData.ConnectionType.Portal, out ZDOID id)) { return; }
         ZDO target = ZDOMan.instance.GetZDO(id);
         if (target == null) { return; }
-        if (!player.IsTeleportable()) { player.Message(MessageHud.MessageType.Center, "$msg_noteleport"); return; }
+        if (!m_allowAllItems && !player.IsTeleportable()) { player.Message(MessageHud.MessageType.Center, "$msg_noteleport"); return; }
         Quaternion rot = target.GetRotation();
         player.TeleportTo(target.GetPosition() + rot * Vector3.forward * m_exitDistance + Vector3.up, rot, true);
     }

@@ -152,7 +152,7 @@ public partial class Player
     public void StopDoodadControl() { m_controlledShip = null; }
     public Heightmap.Biome GetCurrentBiome() { return m_currentBiome != Heightmap.Biome.None ? m_currentBiome : Heightmap.FindBiome(transform.position); }
     public void SetPlaceMode(PieceTable buildPieces) { m_buildPieces = buildPieces; }
-    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack) { UnityEngine.Object.Instantiate(piece.gameObject, pos, rot); return true; }
+    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack) { m_placed.Add(UnityEngine.Object.Instantiate(piece.gameObject, pos, rot)); return true; }
     public bool RemovePiece() { return true; }
     public bool FindClosestSnapPoints(Transform ghost, float maxSnapDistance, out Transform a, out Transform b, List<Piece> pieces) { a = null; b = null; return false; }
 
@@ -286,7 +286,7 @@ public partial class EnvMan
     public static bool IsNight() { return !IsDay(); }
 }
 
-public enum GlobalKeys { NoCraftCost, NoBuildCost, AllPiecesUnlocked, PlayerEvents }
+public enum GlobalKeys { NoCraftCost, NoBuildCost, AllPiecesUnlocked, PlayerEvents, Fire, PowerUp }
 
 public partial class ZoneSystem
 {

@@ -265,7 +265,7 @@ public partial class TimedDestruction : MonoBehaviour { public float m_timeout =
 
 public partial class ZSFX
 {
-    public float m_minPitch = 1f, m_maxPitch = 1f, m_minVol = 1f, m_maxVol = 1f;
+    public float m_minPitch = 1f, m_maxPitch = 1f;
 }
 
 public partial class ZNetView
@@ -306,7 +306,6 @@ public partial class ZNet
 public partial class HitData
 {
 
-    public Collider m_hitCollider;
 
 
 }
@@ -333,7 +332,6 @@ public partial class Attack
 {
     public float m_attackRange = 1.5f;
     public float m_attackHeight = 0.6f;
-    public Humanoid m_character;
     public ItemDrop.ItemData m_weapon;
 
     // A hit on the ground places the weapon's terrain op there.
@@ -342,14 +340,10 @@ public partial class Attack
         if (prefab != null) { UnityEngine.Object.Instantiate(prefab, hitPoint, Quaternion.identity); }
     }
 
-    public void DoMeleeAttack() { }
-    public void DoAreaAttack() { }
 }
 
 public partial class Projectile
 {
-    public Character m_owner;
-    public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal) { }
 }
 
 public partial class Humanoid
@@ -361,19 +355,15 @@ public partial class Humanoid
 
 public partial class Player
 {
-    public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensiveWork, NotInDungeon, NeedCultivated, NeedDirt, NotInBuildArea, NoRayHits }
 
     public float m_maxPlaceDistance = 5f;
-    public PlacementStatus m_placementStatus = PlacementStatus.Valid;
     public float m_scrollCurrAmount;
     public float m_lastHoverInteractTime;
     public GameObject m_hovering;
-    public Piece m_hoveringPiece;
     public bool m_dead;
 
 
     public GameObject GetHoverObject() { return m_hovering; }
-    public Piece GetHoveringPiece() { return m_hoveringPiece; }
     public PlacementStatus GetPlacementStatus() { return m_placementStatus; }
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
@@ -404,24 +394,6 @@ public partial class Player
         m_placementGhost.layer = LayerMask.NameToLayer("ghost");
     }
 
-    // Places the selected piece where the ghost stands, charging its cost.
-    public bool TryPlacePiece(Piece piece)
-    {
-        if (piece == null || m_placementGhost == null || m_placementStatus != PlacementStatus.Valid) { return false; }
-        if (!m_noPlacementCost)
-        {
-            foreach (Piece.Requirement r in piece.m_resources)
-            {
-                if (m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
-            }
-            foreach (Piece.Requirement r in piece.m_resources) { m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount); }
-        }
-        PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true);
-        UseStamina(GetBuildStamina());
-        ItemDrop.ItemData tool = GetCurrentWeapon();
-        if (tool != null && tool.m_shared.m_useDurability) { tool.m_durability -= GetPlaceDurability(tool); }
-        return true;
-    }
 
 
     public bool CanRotatePiece(Piece piece) { return piece != null && piece.m_canRotate; }
@@ -451,10 +423,7 @@ public partial class ItemDrop
 
         public partial class SharedData
         {
-            public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
-            public float m_maxDurability = 100f;
-            public float m_durabilityPerLevel = 50f;
         }
     }
 }
@@ -471,8 +440,6 @@ public partial class Piece
 
 public partial class PieceTable
 {
-    public List<Piece> m_enabledPieces = new List<Piece>();
-    public Vector2Int[] m_selectedPiece = new Vector2Int[9];
     public Piece.PieceCategory m_selectedCategory;
 
     public Piece GetSelectedPiece()
@@ -492,9 +459,7 @@ public partial class PieceTable
 public partial class WearNTear
 {
     public float m_support = 100f;
-    public ZNetView m_nview;
 
-    private void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     public float GetSupport() { return m_support; }
 

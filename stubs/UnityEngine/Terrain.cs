@@ -28,8 +28,6 @@ namespace UnityEngine
 
     public partial struct Vector2Int
     {
-        public int x, y;
-        public Vector2Int(int x, int y) { this.x = x; this.y = y; }
     }
 
     public partial class Collider
@@ -91,8 +89,6 @@ namespace UnityEngine
     public partial class Material
     {
 
-        public Vector2 mainTextureOffset { get; set; }
-        public Vector2 mainTextureScale { get; set; } = Vector2.one;
     }
 
     public partial class ParticleSystem

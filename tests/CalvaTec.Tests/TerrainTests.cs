@@ -71,6 +71,12 @@ namespace CalvaTec.Tests
             }
         }
 
+        // A tool piece as the hoe's menu holds it.
+        internal static GameObject HoePiece(string name)
+        {
+            return ObjectDB.instance.GetItemPrefab("Hoe").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.First(g => g.name == name);
+        }
+
         internal static int Count(string item)
         {
             return Player.m_localPlayer.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
@@ -575,7 +581,7 @@ namespace CalvaTec.Tests
             GameObject lower = ZNetScene.instance.GetPrefab("lower_v2");
             Assert.Equal(2f, TerrainCost.Radius(lower));
             Assert.Equal(1f, TerrainCost.DigFactorOf(lower));
-            Assert.True(TerrainCost.IsFixed(ZNetScene.instance.GetPrefab("zalnenex_restore_square")));
+            Assert.True(TerrainCost.IsFixed(Ground64.HoePiece("zalnenex_restore_square")));
             Assert.False(TerrainCost.IsFixed(lower));
         }
 
@@ -615,7 +621,7 @@ namespace CalvaTec.Tests
         [Fact]
         public void AtmSizeIsPricedButKeptOffOwnAndRemoteEdits()
         {
-            GameObject raise = ZNetScene.instance.GetPrefab("raise_v2"), smooth = ZNetScene.instance.GetPrefab("zalnenex_smooth_round");
+            GameObject raise = ZNetScene.instance.GetPrefab("raise_v2"), smooth = Ground64.HoePiece("zalnenex_smooth_round");
             HarmonyLib.AccessTools.Field(s_radius, "lastTotalDelta").SetValue(null, 2f);
             ZNetView.m_forceDisableInit = true;
             var probe = new GameObject("probe").AddComponent<TerrainOp>();

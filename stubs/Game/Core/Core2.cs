@@ -107,7 +107,8 @@ public partial class Fireplace
 public partial class EnvMan
 {
     public bool m_wet;
-    public bool IsWet() { return m_wet; }
+    // Rain: the current environment is a wet one.
+    public static bool IsWet() { return s_isWet || (instance != null && (instance.m_wet || instance.GetCurrentEnvironment().m_isWet)); }
 }
 
 public partial class Character
@@ -152,12 +153,19 @@ public partial class RandEventSystem
 public partial class Player
 {
     public GameObject m_placementGhost;
-    // The ghost stands where the build ray hits, turned by the rotate notches.
+    // The ghost stands where the build ray hits, turned by the rotate notches; a water piece's ghost rides on the
+    // water, and it may not stand where the ground is above the water.
     public void UpdatePlacementGhost(bool flashGuardStone)
     {
         if (m_placementGhost == null) { return; }
         if (PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap hm, out Collider water, false)) { m_placementGhost.transform.position = point; }
         m_placementGhost.transform.rotation = Quaternion.Euler(0f, m_placeRotationDegrees * m_placeRotation, 0f);
+        if (ZoneSystem.instance == null) { return; }
+        Piece ghost = m_placementGhost.GetComponent<Piece>();
+        Vector3 pos = m_placementGhost.transform.position;
+        if (ghost.m_waterPiece) { pos.y = Mathf.Max(pos.y, ZoneSystem.instance.m_waterLevel); m_placementGhost.transform.position = pos; }
+        m_placementStatus = PlacementStatus.Valid;
+        if (ghost.m_waterPiece && ZoneSystem.instance.GetGroundHeight(pos) > ZoneSystem.instance.m_waterLevel) { m_placementStatus = PlacementStatus.NeedsWater; }
     }
 }
 
