@@ -479,6 +479,21 @@ namespace CalvaTec.Tests
             }
         }
 
+        // An ore deposit part stands only on the ground or on a standing part under it: a part
+        // left above a dug-out hole comes down.
+        [Fact]
+        public void OreDepositPartsNeedSupportFromBelow()
+        {
+            MineRock5 rock = Rock("rock4_copper", new Vector3(6100f, Ground64.G, 6000f), 0.4f, 1.4f, 4f);
+            try
+            {
+                rock.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ZNetScene.instance.GetPrefab("CopperOre"), m_stackMin = 1, m_stackMax = 1, m_weight = 1f });
+                rock.UpdateSupport();
+                Assert.Equal(new[] { true, true, false }, rock.m_hitAreas.Select(a => a.m_supported));
+            }
+            finally { UnityEngine.Object.Destroy(rock.gameObject); }
+        }
+
         // A player's pickaxe dig gives stone for the ground it really removes, as one stack, in
         // place of the game's chance of one.
         [Fact]
@@ -610,6 +625,28 @@ namespace CalvaTec.Tests
     [Collection("world")]
     public class AtmLinkTests
     {
+        // The controller's radius step (AlbeVo) goes through ATM's own SetRadius and says the size.
+        [Fact]
+        public void PadRadiusStepUsesAtmAndSaysTheSize()
+        {
+            Player p = Player.m_localPlayer;
+            Ground64.Hold("Hoe", new Vector3(8100f, Ground64.G, 8000f));
+            p.m_selectedPiece = ZNetScene.instance.GetPrefab("raise_v2").GetComponent<Piece>();
+            try
+            {
+                Assert.True(AlbeVo.AtmPad.IsRoundTool(p));
+                AlbeVo.AtmPad.StepRadius(p, 1);
+                Assert.Equal(0.5f, (float)Static(s_radius, "lastTotalDelta"));
+                Assert.Contains("Brush radius 2.5 m", MessageHud.instance.m_shown);
+            }
+            finally
+            {
+                p.m_selectedPiece = null;
+                HarmonyLib.AccessTools.Field(s_radius, "lastTotalDelta").SetValue(null, 0f);
+                HarmonyLib.AccessTools.Field(s_radius, "RadiusToolIsInUse").SetValue(null, false);
+            }
+        }
+
         private static readonly Type s_radius = HarmonyLib.AccessTools.TypeByName("TerrainTools.Core.RadiusModifier");
         private static readonly Type s_precise = HarmonyLib.AccessTools.TypeByName("TerrainTools.Core.PreciseTerrainModifier");
 
