@@ -25,7 +25,6 @@ public partial class TerrainOp : MonoBehaviour
         Destroy(gameObject);
     }
 
-
     public void OnPlaced() { }
     public float GetRadius() { return m_settings.GetRadius(); }
 
@@ -63,7 +62,6 @@ public partial class TerrainOp : MonoBehaviour
     }
 }
 
-
 // One 64 m patch of ground: its base heights come from the world generator; the one made on
 // first use covers the whole world.
 public partial class Heightmap : MonoBehaviour
@@ -99,15 +97,12 @@ public partial class Heightmap : MonoBehaviour
         return Mathf.Max(-delta, 0f) >= 7.95f;
     }
 
-
-
     public void WorldToVertex(Vector3 p, out int x, out int y)
     {
         Vector3 l = p - transform.position;
         x = Mathf.FloorToInt(l.x / m_scale + 0.5f) + m_width / 2;
         y = Mathf.FloorToInt(l.z / m_scale + 0.5f) + m_width / 2;
     }
-
 
     // Base height plus the patch's own edits.
     public float GetHeight(int x, int y)
@@ -232,7 +227,6 @@ public partial class TerrainComp : MonoBehaviour
     }
 
     public void ApplyToHeightmap() { }
-
 }
 
 public partial class WorldGenerator
@@ -242,17 +236,12 @@ public partial class WorldGenerator
 
 public partial class ZoneSystem
 {
-
     public bool GetSolidHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
 }
 
 public partial class SimulationDistance
 {
     public SimulationDistance(int a, int b, bool c) { }
-}
-
-public partial class ClutterSystem : MonoBehaviour
-{
 }
 
 public partial class Location : MonoBehaviour
@@ -271,11 +260,6 @@ public partial class ZSFX
 public partial class ZNetView
 {
     public long m_owner;
-
-}
-
-public static partial class ZDOVars
-{
 }
 
 public partial class ZDOMan
@@ -294,21 +278,11 @@ public partial class ZDOMan
 
 public partial class ZNet
 {
-
-
-
     public ZNetPeer GetPeer(long uid) { return m_peers.Find(p => p.m_uid == uid); }
     public ZNetPeer GetServerPeer() { return null; }
 }
 
 // A byte package written and read in order, as the network sends it.
-
-public partial class HitData
-{
-
-
-
-}
 
 public partial class Character
 {
@@ -339,29 +313,20 @@ public partial class Attack
     {
         if (prefab != null) { UnityEngine.Object.Instantiate(prefab, hitPoint, Quaternion.identity); }
     }
-
-}
-
-public partial class Projectile
-{
 }
 
 public partial class Humanoid
 {
-
     public ItemDrop.ItemData GetCurrentWeapon() { return m_rightItem ?? m_leftItem; }
-
 }
 
 public partial class Player
 {
-
     public float m_maxPlaceDistance = 5f;
     public float m_scrollCurrAmount;
     public float m_lastHoverInteractTime;
     public GameObject m_hovering;
     public bool m_dead;
-
 
     public GameObject GetHoverObject() { return m_hovering; }
     public PlacementStatus GetPlacementStatus() { return m_placementStatus; }
@@ -373,7 +338,6 @@ public partial class Player
     }
 
     public PieceTable GetBuildPieces() { return InPlaceMode() ? m_rightItem.m_shared.m_buildPieces : null; }
-
 
     public void UpdatePlacement(bool takeInput, float dt)
     {
@@ -394,10 +358,7 @@ public partial class Player
         m_placementGhost.layer = LayerMask.NameToLayer("ghost");
     }
 
-
-
     public bool CanRotatePiece(Piece piece) { return piece != null && piece.m_canRotate; }
-
 
     public bool Interact(GameObject go, bool hold, bool alt) { return false; }
 }
@@ -407,7 +368,6 @@ public partial class ItemDrop
     public static void OnCreateNew(GameObject go) { }
     public static void OnCreateNew(ItemDrop item) { }
     public static void OnCreateNew(GameObject go, bool fromNet) { }
-
 
     public partial class ItemData
     {
@@ -435,7 +395,6 @@ public partial class Piece
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     public void SetInvalidPlacementHeightlight(bool enabled) { }
-
 }
 
 public partial class PieceTable
@@ -460,7 +419,6 @@ public partial class WearNTear
 {
     public float m_support = 100f;
 
-
     public float GetSupport() { return m_support; }
 
     public float GetMaxSupport()
@@ -482,11 +440,6 @@ public partial class PrivateArea : MonoBehaviour
     {
         return m_permitted.Contains(playerID) || (m_piece != null && m_piece.GetCreator() == playerID);
     }
-
-}
-
-public static partial class Utils
-{
 }
 
 public static partial class GameObjectExtensions
@@ -620,14 +573,6 @@ public partial class GuiBar : MonoBehaviour
     public void SetColor(Color c) { m_color = c; }
 }
 
-public partial class Game
-{
-}
-
-public partial class PlayerProfile
-{
-}
-
 public partial class ZoneSystem
 {
     public GameObject m_zonePrefab = GameContent.Prefabs.Find(p => p.name == "_zone");
@@ -640,26 +585,10 @@ public partial class Minimap
     public void UpdateMap(Player player, float dt, bool takeInput) { }
 }
 
-public partial class Console
-{
-}
-
 public partial class Chat : MonoBehaviour
 {
     public static Chat instance;
     public bool HasFocus() { return false; }
-}
-
-public partial class Menu : MonoBehaviour
-{
-}
-
-public partial class StoreGui : MonoBehaviour
-{
-}
-
-public partial class TextInput : MonoBehaviour
-{
 }
 
 public enum InputLayout { Default, Alternative1, Alternative2 }

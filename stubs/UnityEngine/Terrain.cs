@@ -26,13 +26,8 @@ namespace UnityEngine
         }
     }
 
-    public partial struct Vector2Int
-    {
-    }
-
     public partial class Collider
     {
-
         // Only the ray's crossing of the bounds: the stand-in has no meshes.
         public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
         {
@@ -70,25 +65,6 @@ namespace UnityEngine
         public Color GetColor(int id) { return Color.clear; }
         public void SetColor(int id, Color c) { }
         public void Clear() { m_values.Clear(); }
-    }
-
-
-    public partial class Texture2D
-    {
-
-
-    }
-
-
-
-    public partial class Sprite
-    {
-
-    }
-
-    public partial class Material
-    {
-
     }
 
     public partial class ParticleSystem
@@ -140,8 +116,6 @@ namespace UnityEngine
         }
     }
 
-
-
     public static partial class Physics
     {
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask) { return RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask); }
@@ -152,7 +126,6 @@ namespace UnityEngine
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
     }
-
 
     public partial class Event
     {
