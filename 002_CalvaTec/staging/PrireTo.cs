@@ -5,18 +5,21 @@ using UnityEngine;
 
 namespace CalvaTec
 {
-    internal sealed class FenceSpec { internal readonly string Name; }
-    internal static class FenceSizes { internal static bool Enabled { get { return false; } } internal static readonly FenceSpec[] Specs = new FenceSpec[0]; }
-    internal sealed class GrandSpec { internal readonly string Name; }
-    internal static class GrandGates { internal static bool Enabled { get { return false; } } internal static readonly GrandSpec[] Specs = new GrandSpec[0]; }
-    internal sealed class BeamSpec { internal readonly string Name; }
-    internal static class Beam67 { internal static readonly BeamSpec[] Specs = new BeamSpec[0]; }
-    internal static class LadderSix { internal static bool Enabled { get { return false; } } }
-    internal static class HeavyGateWood { internal static bool Enabled { get { return false; } } }
-    internal static class DoorCategory
+    internal static class LadderSix
     {
-        internal static bool IsDoor(Piece p) { return false; }
-        internal static List<PieceTable> Tables() { return new List<PieceTable>(); }
+        internal static bool Enabled { get { return false; } }
+        // The build table that holds the piece.
+        internal static PieceTable TableOf(UnityEngine.GameObject orig)
+        {
+            if (ObjectDB.instance == null || orig == null) return null;
+            foreach (UnityEngine.GameObject g in ObjectDB.instance.m_items)
+            {
+                ItemDrop d = g != null ? g.GetComponent<ItemDrop>() : null;
+                PieceTable t = d != null ? d.m_itemData.m_shared.m_buildPieces : null;
+                if (t != null && t.m_pieces.Contains(orig)) return t;
+            }
+            return null;
+        }
     }
 }
 

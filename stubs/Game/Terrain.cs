@@ -360,7 +360,6 @@ public partial class Player
 
     public bool CanRotatePiece(Piece piece) { return piece != null && piece.m_canRotate; }
 
-    public bool Interact(GameObject go, bool hold, bool alt) { return false; }
 }
 
 public partial class ItemDrop
@@ -430,16 +429,8 @@ public partial class WearNTear
 
 public partial class PrivateArea : MonoBehaviour
 {
-    public Piece m_piece;
-    public readonly List<long> m_permitted = new List<long>();
 
-    public bool IsEnabled() { return m_enabled; }
-    public bool IsInside(Vector3 point, float radius) { return Utils.DistanceXZ(transform.position, point) < m_radius + radius; }
 
-    public bool IsPermitted(long playerID)
-    {
-        return m_permitted.Contains(playerID) || (m_piece != null && m_piece.GetCreator() == playerID);
-    }
 }
 
 public static partial class GameObjectExtensions
@@ -484,26 +475,12 @@ public partial class ZNetView
 
 public partial class DropTable
 {
-    public List<DropData> m_drops = new List<DropData>();
-    public int m_dropMin = 1, m_dropMax = 1;
-    public float m_dropChance = 1f;
-    public bool m_oneOfEach;
 
     [Serializable]
     public partial struct DropData
     {
-        public GameObject m_item;
-        public int m_stackMin, m_stackMax;
-        public float m_weight;
     }
 
-    // Every entry once, at its least stack.
-    public List<GameObject> GetDropList()
-    {
-        var l = new List<GameObject>();
-        foreach (DropData d in m_drops) { for (int i = 0; i < Math.Max(1, d.m_stackMin); i++) { l.Add(d.m_item); } }
-        return l;
-    }
 }
 
 public partial class Destructible : IDestructible
@@ -516,7 +493,6 @@ public partial class Destructible : IDestructible
 
 public partial class DropOnDestroyed
 {
-    public DropTable m_dropWhenDestroyed = new DropTable();
 }
 
 public partial class MineRock5
@@ -580,9 +556,7 @@ public partial class ZoneSystem
 
 public partial class Minimap
 {
-    public static Minimap instance;
     public bool m_open;
-    public void UpdateMap(Player player, float dt, bool takeInput) { }
 }
 
 public partial class Chat : MonoBehaviour
@@ -597,9 +571,6 @@ public enum InputLayout { Default, Alternative1, Alternative2 }
 public partial class ZInput
 {
     public static ZInput instance = new ZInput();
-    public static readonly HashSet<KeyCode> s_keys = new HashSet<KeyCode>();
-    public static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-    public static readonly HashSet<string> s_buttonsDown = new HashSet<string>();
     public static float s_scroll;
     public static Vector2 s_rightStick;
     public static bool s_gamepad;
@@ -612,9 +583,6 @@ public partial class ZInput
         public string m_path;
     }
 
-    public static bool GetKey(KeyCode key, bool logWarning = true) { return s_keys.Contains(key); }
-    public static bool GetKeyDown(KeyCode key, bool logWarning = true) { return s_down.Contains(key); }
-    public static bool GetButtonDown(string name) { return s_buttonsDown.Contains(name); }
     public static void ResetButtonStatus(string name) { s_buttonsDown.Remove(name); }
     public static float GetMouseScrollWheel() { return s_scroll; }
     public static Vector2 GetJoyRightStick(bool smooth = false) { return s_rightStick; }

@@ -10,8 +10,6 @@ namespace UnityEngine
 
     public partial struct Color
     {
-        public static Color operator +(Color a, Color b) { return new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a); }
-        public static Color operator /(Color a, float d) { return new Color(a.r / d, a.g / d, a.b / d, a.a / d); }
 
         public static void RGBToHSV(Color c, out float h, out float s, out float v)
         {
