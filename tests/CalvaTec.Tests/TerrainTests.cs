@@ -625,6 +625,45 @@ namespace CalvaTec.Tests
     [Collection("world")]
     public class AtmLinkTests
     {
+        // Each hoe tool starts at 50% sharpness and keeps the sharpness set on it with ATM, across
+        // a switch to another tool and back.
+        [Fact]
+        public void HoeToolsRememberTheirOwnSharpness()
+        {
+            Type sharp = HarmonyLib.AccessTools.TypeByName("TerrainTools.Core.SharpnessModifier");
+            Player p = Player.m_localPlayer;
+            Ground64.Hold("Hoe", new Vector3(8200f, Ground64.G, 8000f));
+            TerrainOp road = ZNetScene.instance.GetPrefab("mud_road_v2").GetComponent<TerrainOp>();
+            float keep = road.m_settings.m_smoothPower;
+            try
+            {
+                p.m_selectedPiece = road.GetComponent<Piece>();
+                StubEngine.Frame();
+                Assert.Equal(15.5f, road.m_settings.m_smoothPower);
+                HarmonyLib.AccessTools.Field(sharp, "SmoothToolIsInUse").SetValue(null, true);
+                HarmonyLib.AccessTools.Field(sharp, "lastModdedSmoothPwr").SetValue(null, 20f);
+                HarmonyLib.AccessTools.Field(sharp, "lastTotalSmoothDelta").SetValue(null, 4.5f);
+                StubEngine.Frame();
+                Assert.Equal(20f, road.m_settings.m_smoothPower);
+                HarmonyLib.AccessTools.Field(sharp, "SmoothToolIsInUse").SetValue(null, false);
+
+                p.m_selectedPiece = ZNetScene.instance.GetPrefab("raise_v2").GetComponent<Piece>();
+                StubEngine.Frame();
+                road.m_settings.m_smoothPower = 3f;
+                p.m_selectedPiece = road.GetComponent<Piece>();
+                StubEngine.Frame();
+                Assert.Equal(20f, road.m_settings.m_smoothPower, 3);
+            }
+            finally
+            {
+                p.m_selectedPiece = null;
+                StubEngine.Frame();
+                road.m_settings.m_smoothPower = keep;
+                HarmonyLib.AccessTools.Field(sharp, "SmoothToolIsInUse").SetValue(null, false);
+                HarmonyLib.AccessTools.Field(sharp, "lastTotalSmoothDelta").SetValue(null, 0f);
+            }
+        }
+
         // The controller's radius step (AlbeVo) goes through ATM's own SetRadius and says the size.
         [Fact]
         public void PadRadiusStepUsesAtmAndSaysTheSize()
