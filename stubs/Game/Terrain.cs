@@ -208,7 +208,11 @@ public partial class TerrainComp : MonoBehaviour
             int x = i % (m_width + 1), y = i / (m_width + 1);
             float d = new Vector2(x - cx, y - cy).magnitude * m_hmap.m_scale / Mathf.Max(radius, 0.01f);
             float f = square ? 1f : Mathf.Pow(Mathf.Clamp01(1f - d), power);
-            m_levelDelta[i] = Mathf.Clamp(m_levelDelta[i] + delta * f, -8f, 8f);
+            // The stroke moves the ground to the hit height + delta, never past where it already is.
+            float target = worldPos.y - m_hmap.GetHeight(x, y) + m_levelDelta[i] + m_smoothDelta[i] + delta * f;
+            float now = m_levelDelta[i] + m_smoothDelta[i];
+            if (delta < 0f ? target >= now : target <= now) { continue; }
+            m_levelDelta[i] = Mathf.Clamp(target - m_smoothDelta[i], -8f, 8f);
             m_modifiedHeight[i] = true;
             last = m_levelDelta[i];
         }

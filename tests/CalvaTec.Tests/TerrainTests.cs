@@ -420,6 +420,28 @@ namespace CalvaTec.Tests
             finally { craters["respect_wards"] = "false"; UnityEngine.Object.Destroy(troll.gameObject); UnityEngine.Object.Destroy(wardGo); Ground64.Drop(c); }
         }
 
+        // Ground standing more than crater_wall_band above the blow is worn down from its own top,
+        // not cut to the crater floor, so a terrain wall keeps its shape.
+        [Fact]
+        public void CraterWearsAWallFromItsTop()
+        {
+            TerrainComp c = Ground64.Patch(5200f, 5000f);
+            Humanoid troll = Creature("Troll", new Vector3(5200f, Ground64.G, 4997.5f));
+            Vector3 hit = new Vector3(5200f, Ground64.G, 5000f), wall = hit + Vector3.right * 2f;
+            try
+            {
+                c.m_hmap.WorldToVertex(wall, out int x, out int y);
+                c.m_levelDelta[y * (c.m_width + 1) + x] = 3f;
+                c.m_modifiedHeight[y * (c.m_width + 1) + x] = true;
+                StubEngine.Run(3.5f);
+                new Attack { m_character = troll }.DoMeleeAttack();
+                StubEngine.Run(0.1f);
+                Assert.Equal(-0.434f, Ground64.Delta(c, hit), 3);
+                Assert.InRange(Ground64.Delta(c, wall), 2.5f, 2.99f);
+            }
+            finally { UnityEngine.Object.Destroy(troll.gameObject); Ground64.Drop(c); }
+        }
+
         private static MineRock5 Rock(string name, Vector3 at, params float[] partHeights)
         {
             var root = new GameObject(name);
