@@ -76,6 +76,9 @@ namespace Host
             main.AddComponent<EnvMan>();
             main.AddComponent<MessageHud>();
             main.AddComponent<Hud>();
+            main.AddComponent<ZoneSystem>();
+            main.AddComponent<RandEventSystem>();
+            main.AddComponent<Minimap>();
             main.AddComponent<global::Console>();
             main.AddComponent<RandEventSystem>();
             if (!dedicated) { new GameObject("Main Camera").AddComponent<GameCamera>().gameObject.AddComponent<CameraEffects>(); }

@@ -3,13 +3,4 @@ using System.Collections.Generic;
 using BepInEx.Logging;
 using UnityEngine;
 
-namespace CalvaTec
-{
-    internal static class TorchRain
-    {
-        internal static bool IsSnowing() { return false; }
-        internal static void Update(Fireplace fp) { }
-        internal static bool IsOut(Fireplace fp) { return false; }
-    }
-}
 

@@ -10,17 +10,3 @@ namespace SelvaVo
     internal static class FejdStartup_Start_AutoTest { }
     internal static class Player_OnSpawned_AutoTest { }
 }
-
-namespace CalvaTec
-{
-    internal static partial class SeasonExempt
-    {
-        internal static bool Any { get { return false; } }
-        internal static bool IsExempt(long playerId) { return false; }
-    }
-
-    internal static partial class RunicLink
-    {
-        internal static bool PadSwap(UnityEngine.GameObject go, Player p) { return false; }
-    }
-}

@@ -7,7 +7,6 @@ using UnityEngine;
 
 public partial class TerrainOp : MonoBehaviour
 {
-    public Settings m_settings = new Settings();
     public EffectList m_onPlacedEffect = new EffectList();
     public GameObject m_spawnOnPlaced;
     public float m_chanceToSpawn = 0.1f;
@@ -32,33 +31,11 @@ public partial class TerrainOp : MonoBehaviour
     public partial class Settings
     {
         public float m_levelOffset;
-        public bool m_level;
-        public float m_levelRadius = 2f;
-        public bool m_square = true;
-        public bool m_raise;
-        public float m_raiseRadius = 2f;
-        public float m_raisePower;
-        public float m_raiseDelta;
-        public bool m_smooth;
-        public float m_smoothRadius = 2f;
         public float m_smoothPower = 3f;
-        public bool m_paintCleared = true;
         public bool m_paintHeightCheck;
-        public TerrainModifier.PaintType m_paintType;
-        public float m_paintRadius = 2f;
-        public float m_paintStrength = 1f;
         public bool m_rotation;
         public AnimationCurve m_paintCurve;
 
-        public float GetRadius()
-        {
-            float r = 0f;
-            if (m_level) { r = Mathf.Max(r, m_levelRadius); }
-            if (m_raise) { r = Mathf.Max(r, m_raiseRadius); }
-            if (m_smooth) { r = Mathf.Max(r, m_smoothRadius); }
-            if (m_paintCleared) { r = Mathf.Max(r, m_paintRadius); }
-            return r;
-        }
     }
 }
 
@@ -80,7 +57,6 @@ public partial class Heightmap : MonoBehaviour
         return p.x + r >= c.x - half && p.x - r <= c.x + half && p.z + r >= c.z - half && p.z - r <= c.z + half;
     }
 
-    public static bool HaveQueuedRebuild(Vector3 point, float radius) { return false; }
 
     public static bool AtMaxLevelDepth(Vector3 point)
     {
@@ -243,11 +219,6 @@ public partial class ZoneSystem
     public bool GetSolidHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
 }
 
-public partial class SimulationDistance
-{
-    public SimulationDistance(int a, int b, bool c) { }
-}
-
 public partial class Location : MonoBehaviour
 {
     public static bool IsInsideNoBuildLocation(Vector3 point) { return false; }
@@ -270,14 +241,6 @@ public partial class ZDOMan
 {
     public static long s_sessionID = 1001L;
 
-    public void FindSectorObjects(Vector2i sector, SimulationDistance area, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects)
-    {
-        foreach (ZDO z in m_objectsByID.Values)
-        {
-            Vector2i s = ZoneSystem.GetZone(z.m_position);
-            if (Math.Abs(s.x - sector.x) <= 1 && Math.Abs(s.y - sector.y) <= 1) { sectorObjects.Add(z); }
-        }
-    }
 }
 
 public partial class ZNet
@@ -298,7 +261,6 @@ public partial class Character
     public bool InAttack() { return m_inAttack; }
     public bool InDodge() { return false; }
     public bool IsTeleporting() { return false; }
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
 
     public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
     {
@@ -308,9 +270,7 @@ public partial class Character
 
 public partial class Attack
 {
-    public float m_attackRange = 1.5f;
     public float m_attackHeight = 0.6f;
-    public ItemDrop.ItemData m_weapon;
 
     // A hit on the ground places the weapon's terrain op there.
     public static void SpawnOnHitTerrain(Vector3 hitPoint, GameObject prefab, Character character, float attackHitNoise, ItemDrop.ItemData weapon)
@@ -329,17 +289,9 @@ public partial class Player
     public float m_maxPlaceDistance = 5f;
     public float m_scrollCurrAmount;
     public float m_lastHoverInteractTime;
-    public GameObject m_hovering;
-    public bool m_dead;
 
-    public GameObject GetHoverObject() { return m_hovering; }
     public PlacementStatus GetPlacementStatus() { return m_placementStatus; }
 
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
-    {
-        m_messages.Add(msg);
-        if (MessageHud.instance != null) { MessageHud.instance.ShowMessage(type, msg); }
-    }
 
     public PieceTable GetBuildPieces() { return InPlaceMode() ? m_rightItem.m_shared.m_buildPieces : null; }
 
@@ -394,9 +346,7 @@ public partial class ItemDrop
 public partial class Piece
 {
     public bool m_canRotate = true;
-    public ZNetView m_nview;
 
-    private void Awake() { m_nview = GetComponent<ZNetView>(); }
     public void SetInvalidPlacementHeightlight(bool enabled) { }
 }
 
@@ -474,7 +424,6 @@ public partial class ZNetScene
 public partial class ZNetView
 {
     public bool m_persistent;
-    public void Destroy() { UnityEngine.Object.Destroy(gameObject); }
 }
 
 public partial class DropTable
@@ -489,10 +438,6 @@ public partial class DropTable
 
 public partial class Destructible : IDestructible
 {
-    public GameObject m_spawnWhenDestroyed;
-    public float m_health = 10f;
-    public void Destroy(HitData hit) { UnityEngine.Object.Destroy(gameObject); }
-    public void Damage(HitData hit) { m_health -= hit.m_damage.m_pickaxe; if (m_health <= 0f) { Destroy(hit); } }
 }
 
 public partial class DropOnDestroyed
@@ -501,13 +446,11 @@ public partial class DropOnDestroyed
 
 public partial class MineRock5
 {
-    public DropTable m_dropItems = new DropTable();
 }
 
 public partial class MineRock
 {
     public float m_health = 2f;
-    public DropTable m_dropItems = new DropTable();
     public ZNetView m_nview;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     public void RPC_Hit(long sender, HitData hit, int hitAreaIndex) { }
@@ -565,8 +508,6 @@ public partial class Minimap
 
 public partial class Chat : MonoBehaviour
 {
-    public static Chat instance;
-    public bool HasFocus() { return false; }
 }
 
 public enum InputLayout { Default, Alternative1, Alternative2 }

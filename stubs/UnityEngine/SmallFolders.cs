@@ -19,10 +19,26 @@ namespace UnityEngine
         }
     }
 
+    // Anchored at one point of the parent's rect: the rect follows the pivot, the local position the anchored position.
     public partial class RectTransform
     {
-        public Vector2 sizeDelta, anchorMin, anchorMax, pivot, anchoredPosition;
-        public Rect rect { get { return new Rect(0f, 0f, sizeDelta.x, sizeDelta.y); } }
+        private Vector2 m_anchored;
+        public Vector2 sizeDelta { get; set; }
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Rect rect { get { return new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y); } }
+
+        public Vector2 anchoredPosition
+        {
+            get { return m_anchored; }
+            set
+            {
+                m_anchored = value;
+                Rect pr = parent is RectTransform p ? p.rect : new Rect(0f, 0f, 0f, 0f);
+                localPosition = new Vector3(pr.x + pr.width * anchorMin.x + value.x, pr.y + pr.height * anchorMin.y + value.y, localPosition.z);
+            }
+        }
     }
 
     public partial struct ContactPoint

@@ -120,7 +120,7 @@ namespace CalvaTec.Tests
                 Attack.SpawnOnHitTerrain(at, dig, Player.m_localPlayer, 0f, pick);
                 StubEngine.Run(0.1f);
                 Assert.Equal(-20f, Ground64.Delta(c, at), 3);
-                Assert.Contains("Bedrock: you can't dig any deeper here", Player.m_localPlayer.m_messages);
+                Assert.Contains("Bedrock: you can't dig any deeper here", MessageHud.instance.m_shown.Concat(Player.m_localPlayer.m_messages));
             }
             finally { Ground64.Drop(c); UnityEngine.Object.Destroy(dig); }
         }
