@@ -75,11 +75,10 @@ namespace Host
             main.AddComponent<ObjectDB>();
             main.AddComponent<EnvMan>();
             main.AddComponent<MessageHud>();
-            main.AddComponent<ZoneSystem>();
+            main.AddComponent<Hud>();
             main.AddComponent<RandEventSystem>();
             main.AddComponent<Minimap>();
             main.AddComponent<global::Console>();
-            main.AddComponent<RandEventSystem>();
             if (!dedicated) { new GameObject("Main Camera").AddComponent<GameCamera>().gameObject.AddComponent<CameraEffects>(); }
             main.AddComponent<Game>();
             StubEngine.Run(1f);

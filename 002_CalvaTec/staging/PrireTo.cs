@@ -23,14 +23,4 @@ namespace CalvaTec
     }
 }
 
-namespace AlbeVik
-{
-    internal static class SmoothTool { internal static readonly string[] WaterToolNames = new string[0]; }
-    internal static class WaterPieces
-    {
-        internal static readonly string[] Names = new string[0];
-        internal static readonly float[] Sizes = { 2f, 4f, 8f };
-        internal static GameObject Prefab(int i) { return null; }
-    }
-}
 

@@ -231,32 +231,6 @@ public partial class Heightmap
     public void Regenerate() { }
 }
 
-public partial class TerrainComp
-{
-    internal readonly List<KeyValuePair<Vector3, TerrainOp.Settings>> m_ops = new List<KeyValuePair<Vector3, TerrainOp.Settings>>();
-
-    public void DoOperation(Vector3 pos, Vector3 rot, TerrainOp.Settings modifier)
-    {
-        m_ops.Add(new KeyValuePair<Vector3, TerrainOp.Settings>(pos, modifier));
-        Heightmap hm = m_hmap ?? GetComponent<Heightmap>();
-        if (hm != null) { hm.Regenerate(); }
-    }
-
-    // Raise and lower ops: the summed delta of the ops whose area holds the point.
-    public float DeltaAt(Vector3 p)
-    {
-        float d = 0f;
-        foreach (var op in m_ops)
-        {
-            if (!op.Value.m_raise) { continue; }
-            float dx = Mathf.Abs(p.x - op.Key.x), dz = Mathf.Abs(p.z - op.Key.z), r = op.Value.m_raiseRadius;
-            bool inside = op.Value.m_square ? dx <= r && dz <= r : dx * dx + dz * dz <= r * r;
-            if (inside) { d += op.Value.m_raiseDelta; }
-        }
-        return d;
-    }
-}
-
 public partial class TerrainOp
 {
     public Settings m_settings = new Settings();
@@ -690,7 +664,6 @@ public partial class Attack
     public ItemDrop.ItemData m_weapon;
     public float m_attackRange = 1.5f;
 
-    public void SpawnOnHitTerrain(Vector3 hitPoint, GameObject prefab, Character character, ItemDrop.ItemData weapon, bool isProjectile) { }
 
 }
 

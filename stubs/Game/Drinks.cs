@@ -209,8 +209,14 @@ public partial class WorldGenerator
 public partial class Heightmap
 {
     public float m_scale = 1f;
-    public static void FindHeightmap(Vector3 point, float radius, List<Heightmap> heightmaps) { heightmaps.AddRange(UnityEngine.Object.FindObjectsOfType<Heightmap>()); }
-    public TerrainComp GetAndCreateTerrainCompiler() { return GetComponent<TerrainComp>() ?? gameObject.AddComponent<TerrainComp>(); }
+    // Every ground patch that the circle touches.
+    public static void FindHeightmap(Vector3 point, float radius, List<Heightmap> heightmaps) { heightmaps.AddRange(s_heightmaps.FindAll(h => h && !h.m_isDistantLod && h.Covers(point, radius))); }
+    // The patch's edits, a networked object of its own.
+    public TerrainComp GetAndCreateTerrainCompiler()
+    {
+        if (GetComponent<ZNetView>() == null) { gameObject.AddComponent<ZNetView>(); }
+        return GetComponent<TerrainComp>() ?? gameObject.AddComponent<TerrainComp>();
+    }
     public void Poke(bool delayed, bool forceBuild = false) { }
 }
 

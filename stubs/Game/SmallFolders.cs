@@ -170,7 +170,7 @@ public partial class Player
     public void StopDoodadControl() { m_controlledShip = null; }
     public Heightmap.Biome GetCurrentBiome() { return m_currentBiome != Heightmap.Biome.None ? m_currentBiome : Heightmap.FindBiome(transform.position); }
     public void SetPlaceMode(PieceTable buildPieces) { m_buildPieces = buildPieces; }
-    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack) { UnityEngine.Object.Instantiate(piece.gameObject, pos, rot); return true; }
+    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack) { m_placed.Add(UnityEngine.Object.Instantiate(piece.gameObject, pos, rot)); return true; }
     public bool RemovePiece() { return true; }
     public bool FindClosestSnapPoints(Transform ghost, float maxSnapDistance, out Transform a, out Transform b, List<Piece> pieces) { a = null; b = null; return false; }
 
@@ -248,10 +248,10 @@ public partial class Hud
     public GameObject m_shipHudRoot, m_shipControlsRoot;
     public GameObject m_rudder, m_rudderLeft, m_rudderRight, m_rudderSlow, m_rudderForward, m_rudderFastForward, m_rudderBackward, m_fullSail, m_halfSail;
     public RectTransform m_shipWindIndicatorRoot, m_shipWindIconRoot;
-    public UnityEngine.UI.Text m_healthText;
+    public TMPro.TMP_Text m_healthText;
     public static Color s_shipWindIconColor = new Color(0.2f, 0.2f, 0.2f, 1f);
 
-    public void Update() { if (Player.m_localPlayer != null) { UpdateShipHud(Player.m_localPlayer, Time.deltaTime); } }
+    public void Update() { if (Player.m_localPlayer != null) { UpdateShipHud(Player.m_localPlayer, Time.deltaTime); UpdateCrosshair(Player.m_localPlayer, 0f); } }
 
     // The ship panel shows while the player steers a ship.
     public void UpdateShipHud(Player player, float dt)
@@ -262,7 +262,7 @@ public partial class Hud
             m_shipHudRoot.transform.SetParent(transform, false);
             m_shipControlsRoot = new GameObject("ShipControls");
             m_shipControlsRoot.transform.SetParent(m_shipHudRoot.transform, false);
-            m_healthText = new GameObject("HealthText").AddComponent<UnityEngine.UI.Text>();
+            m_healthText = new GameObject("HealthText", typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>();
             m_healthText.transform.SetParent(transform, false);
         }
         m_shipHudRoot.SetActive(player.GetControlledShip() != null);
@@ -327,19 +327,21 @@ public partial class Heightmap
     public void Awake() { s_heightmaps.Add(this); }
     public void OnDestroy() { s_heightmaps.Remove(this); }
 
-    // One heightmap covers the world here; the first use makes it.
+    // The ground patch under the point; the first use without one makes one that covers the world.
     public static Heightmap FindHeightmap(Vector3 point)
     {
-        if (s_heightmaps.Count == 0) { new GameObject("Heightmap").AddComponent<Heightmap>(); }
-        return s_heightmaps[0];
+        Heightmap h = s_heightmaps.Find(x => x && !x.m_coversWorld && x.Covers(point, 0f)) ?? s_heightmaps.Find(x => x && x.m_coversWorld);
+        if (h == null) { h = new GameObject("Heightmap").AddComponent<Heightmap>(); h.m_coversWorld = true; }
+        return h;
     }
 
-    // The world's height, raised or lowered by the terrain changes made on the heightmap.
+    // The world's height, with the edits of a ground patch there.
     public static bool GetHeight(Vector3 p, out float height)
     {
-        height = WorldGenerator.instance.GetHeight(p.x, p.z);
-        TerrainComp tc = s_heightmaps.Count > 0 ? s_heightmaps[0].GetComponent<TerrainComp>() : null;
-        if (tc != null) { height += tc.DeltaAt(p); }
+        Heightmap h = s_heightmaps.Find(x => x && !x.m_coversWorld && x.Covers(p, 0f));
+        if (h == null) { height = WorldGenerator.instance.GetHeight(p.x, p.z); return true; }
+        h.WorldToVertex(p, out int vx, out int vy);
+        height = h.GetHeight(vx, vy);
         return true;
     }
     public static Biome FindBiome(Vector3 p) { return WorldGenerator.instance.GetBiome(p.x, p.z); }
@@ -359,11 +361,6 @@ public partial class TerrainComp
     public Vector3 m_lastOpPoint;
     public float m_lastOpRadius;
     public void Save(bool forceSave) { }
-}
-
-public partial class TerrainOp
-{
-    public void Awake() { }
 }
 
 public partial class ClutterSystem : MonoBehaviour

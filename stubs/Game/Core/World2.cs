@@ -15,8 +15,9 @@ public partial class ZoneSystem : MonoBehaviour
 
     public void Awake() { instance = this; }
 
-    // The ground is the world generator's height field, under whatever colliders stand on it.
-    public float GetGroundHeight(Vector3 p) { return WorldGenerator.instance.GetHeight(p.x, p.z); }
+    // The ground is the world generator's height field with the ground patches' edits, under
+    // whatever colliders stand on it.
+    public float GetGroundHeight(Vector3 p) { Heightmap.GetHeight(p, out float h); return h; }
     public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
 
     // A key set goes to the server (this machine), which keeps "name value" as the value under the name.
