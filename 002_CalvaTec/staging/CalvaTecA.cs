@@ -21,22 +21,3 @@ namespace CalvaTec
     }
 }
 
-namespace AlbeVik
-{
-    // DigFloor.2.cs
-    internal static partial class SenderCheck
-    {
-        internal static long PlayerIdOf(long sender) { return sender; }
-        internal static void Refused(long sender, string what, string why) { }
-    }
-
-    // AlbeVik: the terrain issue's TerrainCost.
-    internal static partial class TerrainCost
-    {
-        internal static string LevelStoneText()
-        {
-            return "Raising more than 0.25 m uses stone; cutting more than 0.25 m into the world's own ground gives 1/4 of a pickaxe's stone";
-        }
-    }
-}
-

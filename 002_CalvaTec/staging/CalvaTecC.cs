@@ -27,30 +27,5 @@ namespace CalvaTec
         internal static string SharedName(string prefab) { GameObject go = ObjectDB.instance.GetItemPrefab(prefab); return go != null ? go.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : null; }
         internal static readonly System.Type ServiceType = HarmonyLib.AccessTools.TypeByName("LightController.LightControllerFuelService");
     }
-
-    // Written with the terrain part (AlbeVik); the stand swap key.
-    internal static partial class PackKeys
-    {
-        internal static void Bind(BepInEx.Configuration.ConfigFile cfg) { }
-        internal static bool SwapDown() { return false; }
-        internal static string SwapName() { return "Y"; }
-    }
 }
 
-namespace AlbeVik
-{
-    // DigFloor.2.cs (terrain part).
-    internal static partial class SenderCheck
-    {
-        internal static string Ward(long sender, Vector3 pos, float radius) { return null; }
-    }
-}
-
-namespace AlbeVo
-{
-    // Pad.cs (gamepad part).
-    internal static partial class Pad
-    {
-        internal static string AltUseKeys() { return ""; }
-    }
-}

@@ -5,80 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace AlbeVik
-{
-    internal static partial class TerrainCost
-    {
-        internal static float AtmMaxRadius() { return 0f; }
-        internal static float AtmOffset() { return 0f; }
-        internal static float BaseRadius(GameObject piece) { return 0f; }
-        internal static float DefaultRadius(GameObject piece) { return 0f; }
-        internal static float DigFactorOf(GameObject piece) { return 1f; }
-        internal static bool Enabled;
-        internal static float GhostDepth() { return 0f; }
-        internal static bool IsFixed(GameObject piece) { return false; }
-        internal static bool IsStaminaPiece(string piece) { return false; }
-        internal static bool IsWearPiece(string piece) { return false; }
-        internal static float Radius(GameObject piece) { return 0f; }
-        internal static void Report(Action<string> log) { }
-        internal sealed class Rule { internal bool Free, DigFactor; internal string ItemName; internal float Deep; internal int Amount(float r, float depth, float dig) { return 0; } }
-        internal static Rule RuleOf(string piece) { return null; }
-        internal static float StaminaFactor(float r, float defaultR) { return 1f; }
-        internal static float WearAt(float r, float defaultR) { return 1f; }
-    }
-    internal static class SeamScan
-    {
-        internal static int Operations(TerrainComp tc) { return 0; }
-        internal static float Saved(TerrainComp tc, int i) { return 0f; }
-        internal static SeamResult Scan(Vector3 centre, float radius) { return new SeamResult(); }
-    }
-    internal sealed class SeamResult
-    {
-        internal List<string> Worst = new List<string>();
-        internal int Points;
-        internal float MaxDrawn, MaxSaved;
-        internal string Text() { return ""; }
-    }
-    internal static class LevelOp
-    {
-        internal static bool Send(TerrainComp comp, Vector3 pos, float half, float height) { return default; }
-    }
-    internal static class SquareSizes
-    {
-        internal static float Snap(float x, int size) { return default; }
-    }
-    internal static class SizedTools
-    {
-        internal static bool SelectWaterSize(int metres) { return default; }
-    }
-    internal static class SeamFlatTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
-    internal static class RestoreOp
-    {
-        internal static bool ApplyHere(TerrainComp comp, Vector3 pos, float half, float fill) { return default; }
-    }
-    internal static class HoeTiers
-    {
-        internal static void Report(Action<string> log) { }
-    }
-    internal static class Atm16Test
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
-    internal static class Player_TryPlacePiece_SizedTools
-    {
-        internal static bool LastTry;
-        internal static int TryCalls;
-    }
-    internal static class Player_Message_RestoreCost
-    {
-        internal static string LastAny;
-        internal static string LastNeed;
-    }
-}
-
 namespace CalvaTec
 {
     internal sealed class LadderSixDown : MonoBehaviour { }
@@ -199,21 +125,6 @@ namespace CalvaTec
         internal static bool StackTrophyStars { get { return false; } }
         internal static float StarFactor(int level) { return 1f; }
         internal static bool VanillaCreature(GameObject go) { return false; }
-    }
-}
-
-namespace WelviRio
-{
-    internal static class BuriedRockTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-        internal static IEnumerator Here(Action<string> log, float radius) { yield break; }
-    }
-
-    internal static class OreCheckTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-        internal static IEnumerator RunFresh(float minDist, Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
     }
 }
 

@@ -3,18 +3,4 @@ using System.Collections.Generic;
 using BepInEx.Logging;
 using UnityEngine;
 
-namespace AlbeVik
-{
-    internal static class RemoteOp
-    {
-        internal static bool Ready { get { return false; } }
-        internal static ZNetView ViewOf(TerrainComp c) { return c != null ? c.GetComponent<ZNetView>() : null; }
-    }
-
-    public class TerrainSmoothPlugin
-    {
-        internal static ManualLogSource Log = Logger.CreateLogSource("TerrainSmooth");
-    }
-}
-
 

@@ -13,11 +13,6 @@ public partial class Plant
     public bool m_needCultivatedGround;
 }
 
-public partial class ZNetView
-{
-    public bool m_persistent;
-}
-
 public partial class Ladder
 {
     public string m_name = "";
@@ -49,17 +44,10 @@ public partial class Humanoid
 
 public partial class Player
 {
-    public float m_stamina = 50f;
     public Transform m_eye;
 
-    public float GetStamina() { return m_stamina; }
-    public float GetMaxStamina() { GetTotalFoodValue(out _, out float stamina, out _); return stamina; }
-    public void AddStamina(float v) { m_stamina = Mathf.Min(m_stamina + v, GetMaxStamina()); }
-    public void UseStamina(float v) { m_stamina = Mathf.Max(0f, m_stamina - v * Game.m_staminaRate); }
     public void Heal(float hp, bool showText = true) { SetHealth(GetHealth() + hp); }
-    public ItemDrop.ItemData GetCurrentWeapon() { return m_rightItem; }
     public CapsuleCollider GetCollider() { return GetComponent<CapsuleCollider>(); }
-    public PlacementStatus GetPlacementStatus() { return m_placementStatus; }
     public bool SetSelectedPiece(Piece p) { m_selectedPiece = p; return p != null; }
     public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
     {
@@ -76,7 +64,6 @@ public partial class ItemDrop
 {
     public partial class ItemData
     {
-        public HitData.DamageTypes GetDamage() { return m_shared.m_damages; }
     }
 }
 
@@ -119,8 +106,6 @@ public static partial class UnifiedPopup
 
 public partial class Hud
 {
-    public bool m_pieceSelectionVisible;
-    public static bool IsPieceSelectionVisible() { return instance != null && instance.m_pieceSelectionVisible; }
     public static void HidePieceSelection() { if (instance != null) { instance.m_pieceSelectionVisible = false; } }
     public void TogglePieceSelection() { m_pieceSelectionVisible = !m_pieceSelectionVisible; }
 }
@@ -132,23 +117,6 @@ public partial class MonsterAI
 {
     public bool m_alerted;
     public void Alert() { m_alerted = true; }
-}
-
-public partial class ObjectDB
-{
-    public bool TryGetTerrainOp(string name, out TerrainOp op)
-    {
-        GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
-        op = prefab != null ? prefab.GetComponent<TerrainOp>() : null;
-        return op != null;
-    }
-
-    public bool TryGetTerrainOp(int hash, out TerrainOp op)
-    {
-        GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(hash) : null;
-        op = prefab != null ? prefab.GetComponent<TerrainOp>() : null;
-        return op != null;
-    }
 }
 
 public partial class EffectList
@@ -171,22 +139,6 @@ public partial class SEMan
 public partial class Piece
 {
     public bool IsCreator() { return Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID(); }
-}
-
-public partial class Heightmap
-{
-    public int m_width = 64;
-    public bool IsDistantLod;
-    public void Poke(int delayed, bool forceBuild) { Poke(delayed != 0, forceBuild); }
-}
-
-public partial class TerrainComp
-{
-    public static TerrainComp FindTerrainCompiler(Vector3 pos)
-    {
-        Heightmap hm = Heightmap.FindHeightmap(pos);
-        return hm != null ? hm.GetAndCreateTerrainCompiler() : null;
-    }
 }
 
 public static partial class Utils

@@ -12,19 +12,7 @@ namespace UnityEngine
 
     public partial class ParticleSystem
     {
-        public float m_startSize = 1f;
         public int particleCount { get { return 0; } }
-
-        public partial struct MainModule
-        {
-            public MinMaxCurve startSize { get { return new MinMaxCurve(m_ps.m_startSize); } }
-        }
-
-        public struct MinMaxCurve
-        {
-            public float constant;
-            public MinMaxCurve(float c) { constant = c; }
-        }
     }
 
     public sealed partial class GameObject

@@ -140,6 +140,7 @@ namespace CalvaTec.Tests
                     ZoneSystem.instance.SetGlobalKey("defeated_gdking");
                     Assert.Contains(wall.m_name, p.m_knownRecipes);
                     Assert.Equal(new[] { "woodwall" }, table.m_availablePieces.Select(x => x.name));
+                    p.GetInventory().AddItem("Wood", 2, 1, 0, 0L, "");
                     Assert.True(p.TryPlacePiece(wall));
                 });
             }
@@ -491,6 +492,7 @@ namespace CalvaTec.Tests
         public void GeneratedPiecesFollowTheirSwitchesOnTheHammer()
         {
             PieceTable table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+            var before = new System.Collections.Generic.HashSet<GameObject>(ZNetScene.instance.m_prefabs);
             Func<string[]> ours = () => table.m_pieces.Where(p => p.name.StartsWith("zalnenex_")).Select(p => p.name).ToArray();
             Action sync = () => { BralaRen.LonghousePieces.SyncHammer(); VelreVan.ArchPieces.SyncHammer(); DalriLix.OctagonRoofs.SyncHammer(); };
             try
@@ -519,8 +521,8 @@ namespace CalvaTec.Tests
             {
                 Balance.ResetToLocal();
                 table.m_pieces.RemoveAll(p => p.name.StartsWith("zalnenex_"));
-                ZNetScene.instance.m_prefabs.RemoveAll(p => p.name.StartsWith("zalnenex_"));
-                foreach (int k in ZNetScene.instance.m_namedPrefabs.Where(kv => kv.Value.name.StartsWith("zalnenex_")).Select(kv => kv.Key).ToList()) { ZNetScene.instance.m_namedPrefabs.Remove(k); }
+                ZNetScene.instance.m_prefabs.RemoveAll(p => p.name.StartsWith("zalnenex_") && !before.Contains(p));
+                foreach (int k in ZNetScene.instance.m_namedPrefabs.Where(kv => kv.Value.name.StartsWith("zalnenex_") && !before.Contains(kv.Value)).Select(kv => kv.Key).ToList()) { ZNetScene.instance.m_namedPrefabs.Remove(k); }
             }
         }
 

@@ -101,9 +101,9 @@ namespace CalvaTec.Tests
             finally { Set("s_scriptLimit", limit); }
         }
 
-        // Every self-test word of the dispatcher, run as one script: each step ends in its own
-        // PASS, FAIL or SKIP lines, and the closing line follows. Views and diagnostics log
-        // only; the words of classes not yet built (staging) log nothing yet.
+        // Every self-test word of the dispatcher: each step ends in its own PASS, FAIL or SKIP
+        // lines. Views and diagnostics log only; the words of classes not yet built (staging)
+        // log nothing yet.
         private const string Words =
             "archtab archtabshot armorstandmulti armorstandswap atm16offset atmsquare autofeed autoshield beam67 beamview berryswitch " +
             "bossladder bosstest breedingseasons brushmemory buriedhere buriedrock craftybox cropswitch cultivator4x4 darkwoodwalls " +
@@ -118,19 +118,25 @@ namespace CalvaTec.Tests
             "shipyardlookonly shipzoom sizemead smallpickables sparknokey sparkproj sparkrate sparktest sparkwall squaremarker " +
             "squareview stardrops starhud stormcam surtlingfire tarfuel targetdump tarmap vanillacargo vanillagrowth vanillarecipes " +
             "vanillaships wardcrater wardradius wardterrain watercost weaponsets woodresin xsammo xsquick";
-        private static readonly string[] Silent = ("beamview fenceview heavygateview ladderview piecedump hop sparktest " +
-            "atm16offset buriedhere buriedrock cultivator4x4 gategap gatescan hearthwear lkfuel lkopen mapitem mappins mapreveal minizoom " +
-            "norespawn orecheck orefresh pathspeed photobase photomap quickstacklk seamflat").Split(' ');
+        private static readonly string[] Silent = ("beamview fenceview heavygateview ladderview piecedump hop sparktest buriedhere " +
+            "cultivator4x4 gategap gatescan hearthwear lkfuel lkopen mapitem mappins mapreveal minizoom norespawn pathspeed photobase photomap quickstacklk").Split(' ');
 
+        // The job from the program's start: a config folder holding QuanoVel.autotest.txt with every
+        // word; the Terrain Smooth plugin's start patches run it in the host to its closing line.
         [Fact]
-        public void EveryWordEndsInVerdictLines()
+        public void HostRunsEveryWordToTheClosingLine()
         {
+            string root = HostRun.NewRoot();
             string[] words = Words.Split(' ');
             var args = new Dictionary<string, string> { { "bosstest", " Eikthyr" }, { "sparktest", " woodwall 10" }, { "dropcheck", " Boar 1 10" } };
             // "steplimit 0" after each word logs a line that marks where the next step begins.
-            string script = string.Join("", words.Select(w => w + (args.ContainsKey(w) ? args[w] : "") + "\nsteplimit 0\n"));
-            List<string> lines = RunScript(script, () => AutoTest.World(Player.m_localPlayer), () => (bool)Get("s_worldDone"), 20000f);
+            File.WriteAllText(Path.Combine(root, "config", "QuanoVel.autotest.txt"),
+                "# every word\n" + string.Join("", words.Select(w => w + (args.ContainsKey(w) ? args[w] : "") + "\nsteplimit 0\n")));
+            // Each line of input runs a second of frames; the script needs about 500.
+            string output = HostRun.Run(root, string.Concat(Enumerable.Repeat("help\n", 800)));
+            List<string> lines = output.Split('\n').Where(l => l.Contains("AUTOTEST: ")).Select(l => l.Substring(l.IndexOf("AUTOTEST: ") + 10).TrimEnd('\r')).ToList();
 
+            Assert.Contains("phase world: " + 2 * words.Length + " step(s)", lines);
             var steps = new List<List<string>> { new List<string>() };
             foreach (string l in lines)
             {
@@ -141,6 +147,7 @@ namespace CalvaTec.Tests
             var none = words.Where((w, i) => !steps[i].Any(verdict) && !Silent.Contains(w)).ToList();
             Assert.Empty(none);
             Assert.StartsWith("script done, ", lines.Last());
+            Directory.Delete(root, true);
         }
 
         // The menu part starts the watchdog and the menu watch once; a world script that never

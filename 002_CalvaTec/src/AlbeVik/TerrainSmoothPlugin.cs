@@ -39,7 +39,14 @@ namespace AlbeVik
             Log = Logger;
             // When the kill switch is on, the plugin disables itself before binding config or
             // patching anything, so OnGUI then sees a null ShowReadout and draws nothing.
-            if (Kill.Off(GUID, Logger)) { enabled = false; return; }
+            if (Kill.Off(GUID, Logger))
+            {
+                // The tools' pieces stay registered, so placed ones keep loading.
+                try { ModSplit.RegisterOnly(new Harmony(GUID), Logger, NAME, GUID); }
+                catch (System.Exception e) { Logger.LogWarning("registration-only mode failed: " + e); }
+                enabled = false;
+                return;
+            }
 
             ShowReadout = Config.Bind("Display", "show_readout", true,
                 "While a Smooth tool is selected, show its size and strength at the bottom of " +
