@@ -29,7 +29,7 @@ namespace SelvaVo
 
 namespace CalvaTec
 {
-    internal static class SeasonsLookOnly
+    internal static partial class SeasonsLookOnly
     {
         internal static bool Active { get { return false; } }
         internal static bool ForceForTest(int value) { return false; }

@@ -35,7 +35,6 @@ namespace CalvaTec
     internal static class GrandGates { internal static bool Enabled { get { return false; } } internal static readonly GrandSpec[] Specs = new GrandSpec[0]; }
     internal sealed class BeamSpec { internal readonly string Name; }
     internal static class Beam67 { internal static readonly BeamSpec[] Specs = new BeamSpec[0]; }
-    internal static class LadderSix { internal static bool Enabled { get { return false; } } }
     internal static class HeavyGateWood { internal static bool Enabled { get { return false; } } }
     internal static class DoorCategory
     {

@@ -76,9 +76,9 @@ namespace CalvaTec
 
         private static void ProbesOff(Harmony h)
         {
-            // UnpatchSelf removes only the patches made under this Harmony id. A failure is logged
+            // UnpatchAll with this id removes only the patches made under it. A failure is logged
             // once and swallowed, so the restore steps still run.
-            try { h.UnpatchSelf(); }
+            try { h.UnpatchAll(h.Id); }
             catch (Exception e) { PrireTo.Quiet.Once("MapItemTest: unpatch", e); }
         }
 

@@ -6,7 +6,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using Utils = Utils;
 
 namespace CalvaTec
 {

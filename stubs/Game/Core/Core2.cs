@@ -28,7 +28,7 @@ public partial class Minimap
         public long m_ownerID;
         public bool m_save = true;
         public bool m_checked;
-        public GameObject m_NamePinData;
+        public PinNameData m_NamePinData;
     }
 
     public MapMode m_mode;
@@ -107,7 +107,7 @@ public partial class Fireplace
 public partial class EnvMan
 {
     public bool m_wet;
-    public bool IsWet() { return m_wet; }
+    public static bool IsWet() { return instance != null && instance.m_wet; }
 }
 
 public partial class Character
@@ -194,7 +194,15 @@ public partial class MonsterAI
 public partial class Minimap
 {
     public float m_exploreRadius = 100f;
-    public void UpdateExplore(float dt, Player player) { }
+    public void UpdateExplore(float dt, Player player)
+    {
+        m_exploreTimer += dt;
+        if (m_exploreTimer > m_exploreInterval)
+        {
+            m_exploreTimer = 0f;
+            Explore(player.transform.position, m_exploreRadius);
+        }
+    }
 }
 
 public partial class ByUsagePieceList

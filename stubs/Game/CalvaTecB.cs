@@ -1,0 +1,524 @@
+// Stand-in for the game's map, map table, pickable, plant, ladder, settings, network-socket and world members that the CalvaTec map item, pins, Lightkeeper, crops, ladder, path speed, net stats and photo map parts reach.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+public partial class Minimap
+{
+    public static Minimap instance;
+    public GameObject m_smallRoot, m_largeRoot;
+    public RawImage m_mapImageSmall, m_mapImageLarge;
+    public RectTransform m_pinRootSmall, m_pinRootLarge;
+    public int m_textureSize = 64;
+    public float m_pixelSize = 64f;
+    public float m_minZoom = 0.01f, m_maxZoom = 1f, m_showNamesZoom = 0.5f, m_largeZoom = 0.1f;
+    public float m_exploreTimer, m_exploreInterval = 2f;
+    public bool m_showSharedMapData = true;
+    public float m_sharedMapDataFade;
+    public bool[] m_explored;
+
+    public float LargeZoom { get { return m_largeZoom; } set { m_largeZoom = Mathf.Clamp(value, m_minZoom, m_maxZoom); } }
+
+    public partial class PinNameData
+    {
+        public GameObject PinNameGameObject;
+    }
+
+    public partial class PinData
+    {
+        public RectTransform m_uiElement;
+    }
+
+    public void Awake()
+    {
+        instance = this;
+        m_explored = new bool[m_textureSize * m_textureSize];
+        m_smallRoot = Root("small");
+        m_largeRoot = Root("large");
+        m_mapImageSmall = m_smallRoot.AddComponent<RawImage>();
+        m_mapImageLarge = m_largeRoot.AddComponent<RawImage>();
+        m_pinRootSmall = Root("pins_small").AddComponent<RectTransform>();
+        m_pinRootLarge = Root("pins_large").AddComponent<RectTransform>();
+        m_pinRootSmall.gameObject.transform.SetParent(m_smallRoot.transform, false);
+        m_pinRootLarge.gameObject.transform.SetParent(m_largeRoot.transform, false);
+        SetMapMode(MapMode.Small);
+    }
+
+    private GameObject Root(string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(transform, false);
+        return go;
+    }
+
+    public void OnDestroy() { if (instance == this) { instance = null; } }
+
+    public void Update()
+    {
+        if (m_smallRoot != null) { m_smallRoot.SetActive(m_mode == MapMode.Small); }
+        if (m_largeRoot != null) { m_largeRoot.SetActive(m_mode == MapMode.Large); }
+        Player p = Player.m_localPlayer;
+        if (p != null) { UpdateExplore(Time.deltaTime, p); }
+        UpdatePins();
+    }
+
+    public void ShowPointOnMap(Vector3 point) { SetMapMode(MapMode.Large); }
+
+    // Shown pins get an icon under the open map's pin root; names only on the big map, zoomed in.
+    public void UpdatePins()
+    {
+        RectTransform root = m_mode == MapMode.Large ? m_pinRootLarge : m_pinRootSmall;
+        foreach (PinData pin in m_pins)
+        {
+            if (pin.m_uiElement == null)
+            {
+                pin.m_uiElement = new GameObject("pin").AddComponent<RectTransform>();
+                pin.m_NamePinData = new PinNameData { PinNameGameObject = new GameObject("pin_name") };
+                pin.m_NamePinData.PinNameGameObject.transform.SetParent(pin.m_uiElement.gameObject.transform, false);
+            }
+            if (root != null) { pin.m_uiElement.gameObject.transform.SetParent(root.gameObject.transform, false); }
+            pin.m_uiElement.gameObject.SetActive(m_mode != MapMode.None);
+            pin.m_NamePinData.PinNameGameObject.SetActive(m_mode == MapMode.Large && pin.m_name.Length > 0 && m_largeZoom < m_showNamesZoom);
+        }
+    }
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L)
+    {
+        var pin = new PinData { m_type = type, m_name = name ?? "", m_pos = pos, m_save = save, m_checked = isChecked, m_ownerID = ownerID };
+        m_pins.Add(pin);
+        return pin;
+    }
+
+    public void RemovePin(PinData pin)
+    {
+        if (pin.m_uiElement != null) { UnityEngine.Object.Destroy(pin.m_uiElement.gameObject); pin.m_uiElement = null; }
+        m_pins.Remove(pin);
+    }
+
+    public bool HavePinInRange(Vector3 pos, float radius)
+    {
+        foreach (PinData pin in m_pins) { if (Utils.DistanceXZ(pos, pin.m_pos) < radius) { return true; } }
+        return false;
+    }
+
+    public bool DiscoverLocation(Vector3 pos, PinType type, string name, bool showMap)
+    {
+        if (HavePinInRange(pos, 1f)) { return false; }
+        AddPin(pos, type, name, true, false);
+        if (showMap) { ShowPointOnMap(pos); }
+        return true;
+    }
+
+    // Marks the map pixels within the radius as explored; true when any was new.
+    public bool Explore(Vector3 p, float radius)
+    {
+        int half = m_textureSize / 2, r = Mathf.CeilToInt(radius / m_pixelSize), cx = Mathf.FloorToInt(p.x / m_pixelSize) + half, cy = Mathf.FloorToInt(p.z / m_pixelSize) + half;
+        bool any = false;
+        for (int y = cy - r; y <= cy + r; y++)
+        {
+            for (int x = cx - r; x <= cx + r; x++)
+            {
+                if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize || m_explored[y * m_textureSize + x]) { continue; }
+                m_explored[y * m_textureSize + x] = true;
+                any = true;
+            }
+        }
+        return any;
+    }
+
+    // The table's map: version, the explored pixels, then the pins (owner, name, position, type, checked, author).
+    public byte[] GetSharedMapData(byte[] oldMapData)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(3);
+        pkg.Write(m_explored.Length);
+        foreach (bool b in m_explored) { pkg.Write(b); }
+        var shared = m_pins.FindAll(p => p.m_save && p.m_type != PinType.Player);
+        pkg.Write(shared.Count);
+        foreach (PinData pin in shared)
+        {
+            pkg.Write(pin.m_ownerID != 0L ? pin.m_ownerID : Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L);
+            pkg.Write(pin.m_name);
+            pkg.Write(pin.m_pos);
+            pkg.Write((int)pin.m_type);
+            pkg.Write(pin.m_checked);
+            pkg.Write("");
+        }
+        return pkg.GetArray();
+    }
+
+    public bool AddSharedMapData(byte[] dataArray)
+    {
+        var pkg = new ZPackage(dataArray);
+        pkg.ReadInt();
+        int n = pkg.ReadInt();
+        bool any = false;
+        for (int i = 0; i < n; i++)
+        {
+            bool b = pkg.ReadBool();
+            if (b && i < m_explored.Length && !m_explored[i]) { m_explored[i] = true; any = true; }
+        }
+        int pins = pkg.ReadInt();
+        long me = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
+        for (int i = 0; i < pins; i++)
+        {
+            long owner = pkg.ReadLong();
+            string name = pkg.ReadString();
+            Vector3 pos = pkg.ReadVector3();
+            var type = (PinType)pkg.ReadInt();
+            bool isChecked = pkg.ReadBool();
+            pkg.ReadString();
+            if (owner == me || HavePinInRange(pos, 1f)) { continue; }
+            AddPin(pos, type, name, true, isChecked, owner);
+            any = true;
+        }
+        return any;
+    }
+}
+
+public partial class MapTable
+{
+    public Switch m_readSwitch, m_writeSwitch;
+    public ZNetView m_nview;
+
+    public void Awake() { m_nview = GetComponent<ZNetView>(); }
+
+    public bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item, bool showMessage)
+    {
+        if (item != null || Minimap.instance == null || m_nview == null || !m_nview.IsValid()) { return false; }
+        byte[] data = m_nview.GetZDO().GetByteArray(ZDOVars.s_data, null);
+        if (data != null) { Minimap.instance.AddSharedMapData(data); }
+        return false;
+    }
+
+    public bool OnWrite(Switch caller, Humanoid user, ItemDrop.ItemData item)
+    {
+        if (item != null || Minimap.instance == null || m_nview == null || !m_nview.IsValid()) { return false; }
+        byte[] old = m_nview.GetZDO().GetByteArray(ZDOVars.s_data, null);
+        m_nview.GetZDO().Set(ZDOVars.s_data, Minimap.instance.GetSharedMapData(old));
+        return true;
+    }
+
+    public string GetReadHoverText() { return "$piece_cartographytable_read"; }
+    public string GetWriteHoverText() { return "$piece_cartographytable_write"; }
+}
+
+public partial class Hud
+{
+    public List<string> m_loadingTips = new List<string>();
+}
+
+public partial class Ladder
+{
+    public string m_name = "$piece_ladder";
+}
+
+public partial class Pickable
+{
+    public GameObject m_itemPrefab;
+    public float m_respawnTimeMinutes;
+    public GameObject m_hideWhenPicked;
+    public bool m_picked;
+    public long m_pickedTime;
+    public ZNetView m_nview;
+
+    public void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public bool GetPicked() { return m_picked; }
+
+    public void SetPicked(bool picked)
+    {
+        m_picked = picked;
+        if (picked && ZNet.instance != null) { m_pickedTime = (long)(ZNet.instance.GetTimeSeconds() * 10000000.0); }
+        if (m_hideWhenPicked != null) { m_hideWhenPicked.SetActive(!picked); }
+    }
+
+    // A picked pickable respawns once its respawn time has passed since it was picked.
+    public bool ShouldRespawn()
+    {
+        if (m_respawnTimeMinutes <= 0f || ZNet.instance == null) { return false; }
+        return ZNet.instance.GetTimeSeconds() - m_pickedTime / 10000000.0 > m_respawnTimeMinutes * 60f;
+    }
+}
+
+public partial class Plant
+{
+    public GameObject[] m_grownPrefabs = new GameObject[0];
+}
+
+public partial class Vine : MonoBehaviour { }
+public partial class Fish : MonoBehaviour { }
+public partial class Ragdoll : MonoBehaviour { }
+public partial class RandomFlyingBird : MonoBehaviour { }
+public partial class TimedDestruction : MonoBehaviour { }
+
+public partial class Player
+{
+    public float m_runStaminaDrain = 10f;
+    public Collider m_lastGroundCollider;
+    public bool IsRiding() { return false; }
+    public Collider GetLastGroundCollider() { return m_lastGroundCollider; }
+    public CapsuleCollider GetCollider() { return GetComponent<CapsuleCollider>(); }
+    public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 0f) { transform.rotation = Quaternion.LookRotation(dir); } }
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f) { }
+}
+
+public partial class Humanoid
+{
+    public ItemDrop.ItemData m_utilityItem;
+
+    // Right-click: an equipable item is equipped, or unequipped when it already is.
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        if (item == null || !item.IsEquipable()) { return; }
+        if (IsItemEquiped(item)) { UnequipItem(item); } else { EquipItem(item); }
+    }
+}
+
+public partial class ItemDrop
+{
+    public partial class ItemData
+    {
+        public bool IsEquipable()
+        {
+            var t = m_shared.m_itemType;
+            return t == ItemType.Utility || t == ItemType.OneHandedWeapon || t == ItemType.TwoHandedWeapon || t == ItemType.Bow || t == ItemType.Shield
+                || t == ItemType.Helmet || t == ItemType.Chest || t == ItemType.Legs || t == ItemType.Shoulder || t == ItemType.Tool || t == ItemType.Torch;
+        }
+
+        public float GetMaxDurability() { return GetMaxDurability(m_quality); }
+        public float GetMaxDurability(int quality) { return m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel; }
+
+        public partial class SharedData
+        {
+            public bool m_canBeReparied = true;
+            public float m_maxDurability = 100f, m_durabilityPerLevel = 50f;
+        }
+    }
+}
+
+public partial class Inventory
+{
+    public void RemoveAll() { m_inventory.Clear(); Changed(); }
+
+    public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
+    {
+        if (item == null || amount <= 0) { return false; }
+        ItemDrop.ItemData copy = item.Clone();
+        copy.m_stack = Mathf.Min(amount, item.m_stack);
+        copy.m_gridPos = new Vector2i(x, y);
+        m_inventory.Add(copy);
+        fromInventory.RemoveItem(item, copy.m_stack);
+        Changed();
+        return true;
+    }
+}
+
+public partial class InventoryGui
+{
+    public Container m_currentContainer;
+    public bool IsContainerOpen() { return m_currentContainer != null; }
+    public void Show(Container container, int activeGroup = 1) { m_currentContainer = container; }
+}
+
+public partial class Container
+{
+    public bool IsOwner() { ZNetView nview = GetComponent<ZNetView>(); return nview == null || nview.IsOwner(); }
+}
+
+public partial class CraftingStation
+{
+    public EffectList m_repairItemDoneEffects = new EffectList();
+    public int GetLevel() { return 1; }
+}
+
+public partial class WearNTear
+{
+    public bool m_supports = true;
+}
+
+public partial class Fireplace
+{
+    public GameObject m_fuelItem;
+    public bool m_infiniteFuel;
+}
+
+public partial class Game
+{
+    public float m_worldLevelPieceHPMultiplier = 1f;
+    public static bool m_noMap;
+}
+
+public partial class EnvMan
+{
+    public Light m_dirLight;
+}
+
+public partial class Heightmap
+{
+    public Texture2D m_paintMask;
+    public Texture2D GetPaintMask() { return m_paintMask; }
+    public Color GetPaintMask(Vector3 point) { return m_paintMask != null ? m_paintMask.GetPixel(0, 0) : Color.black; }
+
+    public bool GetWorldHeight(Vector3 worldPos, out float height)
+    {
+        height = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(worldPos) : 0f;
+        return true;
+    }
+}
+
+public partial interface ISocket
+{
+    int GetSendQueueSize();
+    int GetCurrentSendRate();
+    void GetConnectionQuality(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec);
+}
+
+// A socket of the game's transports: nothing is sent on one machine, so its queue and rates stay 0.
+public abstract partial class ZTransportSocket : ISocket
+{
+    public bool IsConnected() { return true; }
+    public string GetEndPointString() { return GetType().Name; }
+    public int GetSendQueueSize() { return 0; }
+    public int GetCurrentSendRate() { return 0; }
+    public void GetConnectionQuality(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec)
+    {
+        localQuality = remoteQuality = 1f; ping = 0; outByteSec = inByteSec = 0f;
+    }
+}
+
+public partial class ZSteamSocket : ZTransportSocket { public object m_con; }
+public partial class ZPlayFabSocket : ZTransportSocket { }
+
+public partial class ZLoopbackSocket
+{
+    public int GetSendQueueSize() { return 0; }
+    public int GetCurrentSendRate() { return 0; }
+    public void GetConnectionQuality(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec)
+    {
+        localQuality = remoteQuality = 1f; ping = 0; outByteSec = inByteSec = 0f;
+    }
+}
+
+public partial struct Vector2s
+{
+    public short x, y;
+    public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; }
+    public static implicit operator Vector2s(Vector2i v) { return new Vector2s(v.x, v.y); }
+    public static implicit operator Vector2i(Vector2s v) { return new Vector2i(v.x, v.y); }
+}
+
+public partial struct SimulationDistance
+{
+    public int m_near, m_far;
+    public bool m_includeDistant;
+    public SimulationDistance(int near, int far, bool includeDistant) { m_near = near; m_far = far; m_includeDistant = includeDistant; }
+}
+
+public partial class ZDOMan
+{
+    // The objects whose position lies in the zone.
+    public void FindSectorObjects(Vector2s sector, SimulationDistance area, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null)
+    {
+        foreach (ZDO zdo in m_objectsByID.Values)
+        {
+            Vector2i z = ZoneSystem.GetZone(zdo.GetPosition());
+            if (z.x == sector.x && z.y == sector.y) { sectorObjects.Add(zdo); }
+        }
+    }
+}
+
+public partial class ZNet
+{
+    public long m_worldUID = 1L;
+    public long GetWorldUID() { return m_worldUID; }
+}
+
+public partial class ZNetView
+{
+    public void SetLocalScale(Vector3 scale) { transform.localScale = scale; if (GetZDO() != null) { GetZDO().Set("scale".GetStableHashCode(), scale); } }
+}
+
+public partial class Menu
+{
+    public static Menu instance;
+    public void Awake() { instance = this; }
+    public void OnSettings() { }
+}
+
+public partial class Settings : MonoBehaviour
+{
+    public static Settings instance;
+    public void OnBack() { if (instance == this) { instance = null; } Destroy(gameObject); }
+}
+
+public partial class UIGamePad : MonoBehaviour { }
+
+public partial class BuildUiPieceButton : MonoBehaviour
+{
+    public List<string> LocalizedSearchTerms = new List<string>();
+}
+
+public static partial class Utils
+{
+    public static string GetSaveDataPath(FileHelpers.FileSource fileSource) { return Application.persistentDataPath; }
+    public static byte[] Compress(byte[] inputArray)
+    {
+        using (var output = new System.IO.MemoryStream())
+        {
+            using (var gz = new System.IO.Compression.GZipStream(output, System.IO.Compression.CompressionMode.Compress)) { gz.Write(inputArray, 0, inputArray.Length); }
+            return output.ToArray();
+        }
+    }
+    public static byte[] Decompress(byte[] inputArray)
+    {
+        using (var input = new System.IO.Compression.GZipStream(new System.IO.MemoryStream(inputArray), System.IO.Compression.CompressionMode.Decompress))
+        using (var output = new System.IO.MemoryStream())
+        {
+            input.CopyTo(output);
+            return output.ToArray();
+        }
+    }
+}
+
+namespace FileHelpers
+{
+    public enum FileSource { Auto, Local, Cloud, Legacy, SDK }
+}
+
+public partial class ZRoutedRpc
+{
+    public void InvokeRoutedRPC(string methodName, params object[] parameters) { InvokeRoutedRPC(Everybody, methodName, parameters); }
+}
+
+public partial class Terminal
+{
+    public partial class ConsoleCommand
+    {
+        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat, bool isNetwork,
+            bool onlyServer, bool isSecret, bool allowInDevBuild, bool hidden, ConsoleOptionsFetcher optionsFetcher,
+            bool alwaysRefetch, bool remoteCommand, bool onlyAdmin)
+            : this(command, description, action)
+        {
+            OnlyServer = onlyServer;
+            RemoteCommand = remoteCommand;
+            OnlyAdmin = onlyAdmin;
+        }
+    }
+}
+
+public partial class ZInput
+{
+    public static readonly HashSet<string> s_down = new HashSet<string>();
+    public static bool GetButtonDown(string name) { return s_down.Contains(name); }
+}
+
+public partial class EffectList
+{
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1) { return new GameObject[0]; }
+}
+
+public partial class ZoneSystem
+{
+    public bool IsZoneLoaded(Vector2i zoneID) { return true; }
+}

@@ -1,0 +1,248 @@
+// Stand-in for the engine's camera, render settings, image codec, UI switch and layout members that the CalvaTec map, photo map, ladder and settings-row parts reach.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    public partial class Camera
+    {
+        public bool allowHDR, allowMSAA, orthographic, useOcclusionCulling = true;
+        public float aspect = 1f, nearClipPlane = 0.3f, farClipPlane = 1000f, orthographicSize = 5f;
+        public Color backgroundColor;
+        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
+        public int cullingMask = -1;
+        public DepthTextureMode depthTextureMode;
+        public float[] layerCullDistances = new float[32];
+        public RenderTexture targetTexture;
+        // No renderer: a render leaves the target as it is.
+        public void Render() { }
+    }
+
+    public partial class Light
+    {
+        public LightShadows shadows;
+        public float shadowStrength = 1f;
+    }
+
+    public static partial class RenderSettings
+    {
+        public static bool fog;
+        public static float fogDensity;
+        public static Rendering.AmbientMode ambientMode;
+        public static Color ambientLight;
+    }
+
+    public partial class Shader
+    {
+        private static readonly Dictionary<int, object> s_byId = new Dictionary<int, object>();
+        public static void SetGlobalFloat(int id, float value) { s_byId[id] = value; }
+        public static void SetGlobalVector(int id, Vector4 value) { s_byId[id] = value; }
+        public static void SetGlobalColor(int id, Color value) { s_byId[id] = value; }
+        public static float GetGlobalFloat(int id) { return s_byId.TryGetValue(id, out object v) && v is float f ? f : 0f; }
+        public static Vector4 GetGlobalVector(int id) { return s_byId.TryGetValue(id, out object v) && v is Vector4 f ? f : default(Vector4); }
+        public static Color GetGlobalColor(int id) { return s_byId.TryGetValue(id, out object v) && v is Color f ? f : default(Color); }
+    }
+
+    public static partial class Application
+    {
+        public static string persistentDataPath { get; set; } = Environment.CurrentDirectory;
+    }
+
+    public static partial class SystemInfo
+    {
+        public static bool supportsAsyncGPUReadback { get { return false; } }
+    }
+
+    public static partial class QualitySettings
+    {
+        public static float lodBias = 1f;
+    }
+
+    public static partial class Screen
+    {
+        public static int width = 1920, height = 1080;
+    }
+
+    public partial struct Vector4
+    {
+        public static Vector4 zero { get { return new Vector4(0f, 0f, 0f, 0f); } }
+    }
+
+    public static partial class Physics
+    {
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) { return false; }
+    }
+
+    public partial class Transform
+    {
+        public void SetSiblingIndex(int index)
+        {
+            if (m_parent == null) { return; }
+            m_parent.m_children.Remove(this);
+            m_parent.m_children.Insert(Mathf.Clamp(index, 0, m_parent.m_children.Count), this);
+        }
+
+        public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
+    }
+
+    public partial class RectTransform
+    {
+        public Vector2 offsetMin, offsetMax;
+    }
+
+    public partial class Component
+    {
+        public Component GetComponentInChildren(Type t, bool includeInactive) { return gameObject.GetComponentsInChildren(t, includeInactive).Length > 0 ? gameObject.GetComponentsInChildren(t, includeInactive)[0] : null; }
+    }
+
+    public partial class RenderTexture
+    {
+        public int antiAliasing = 1;
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) { this.width = width; this.height = height; }
+        public RenderTexture() { }
+        public bool Create() { return true; }
+        public void Release() { }
+    }
+
+    public partial class Texture2D
+    {
+        public int anisoLevel = 1;
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) { ReadPixels(source, destX, destY); }
+
+        public byte[] GetRawTextureData()
+        {
+            Color32[] px = GetPixels32();
+            var raw = new byte[px.Length * 4];
+            for (int i = 0; i < px.Length; i++) { raw[i * 4] = px[i].r; raw[i * 4 + 1] = px[i].g; raw[i * 4 + 2] = px[i].b; raw[i * 4 + 3] = px[i].a; }
+            return raw;
+        }
+    }
+
+    // The engine's codec is not rebuilt: images are kept as a marker, the size and the raw pixels.
+    public static partial class ImageConversion
+    {
+        public static byte[] EncodeToJPG(Texture2D tex, int quality) { return Encode(tex, new byte[] { 0xFF, 0xD8 }); }
+        public static byte[] EncodeToPNG(Texture2D tex) { return Encode(tex, new byte[] { 0x89, 0x50 }); }
+
+        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
+        {
+            if (tex == null || data == null || data.Length < 10) { return false; }
+            int w = BitConverter.ToInt32(data, 2), h = BitConverter.ToInt32(data, 6);
+            if (w <= 0 || h <= 0 || data.Length < 10 + w * h * 4) { return false; }
+            tex.Reinitialize(w, h);
+            var px = new Color32[w * h];
+            for (int i = 0; i < px.Length; i++) { px[i] = new Color32(data[10 + i * 4], data[11 + i * 4], data[12 + i * 4], data[13 + i * 4]); }
+            tex.SetPixels32(px);
+            return true;
+        }
+
+        private static byte[] Encode(Texture2D tex, byte[] marker)
+        {
+            byte[] raw = tex.GetRawTextureData();
+            var all = new List<byte>(marker);
+            all.AddRange(BitConverter.GetBytes(tex.width));
+            all.AddRange(BitConverter.GetBytes(tex.height));
+            all.AddRange(raw);
+            return all.ToArray();
+        }
+    }
+
+    public partial class LODGroup : Component
+    {
+        public void RecalculateBounds() { }
+    }
+
+    public partial class ParticleSystemRenderer : Renderer { }
+
+    public partial class Canvas : Behaviour
+    {
+        public RenderMode renderMode;
+        public float scaleFactor = 1f;
+        public Camera worldCamera;
+    }
+
+    public partial class CanvasRenderer : Component { }
+
+    public static partial class RectTransformUtility
+    {
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) { return new Vector2(worldPoint.x, worldPoint.y); }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+
+    public partial struct AsyncGPUReadbackRequest
+    {
+        // No graphics device: every read-back reports an error.
+        public bool hasError { get { return true; } }
+        public Unity.Collections.NativeArray<T> GetData<T>(int layer = 0) where T : struct { return new Unity.Collections.NativeArray<T>(new T[0]); }
+    }
+
+    public static partial class AsyncGPUReadback
+    {
+        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback)
+        {
+            var req = new AsyncGPUReadbackRequest();
+            if (callback != null) { callback(req); }
+            return req;
+        }
+    }
+}
+
+namespace Unity.Collections
+{
+    public partial struct NativeArray<T> where T : struct
+    {
+        private readonly T[] m_items;
+        public NativeArray(T[] items) { m_items = items; }
+        public T[] ToArray() { return (T[])m_items.Clone(); }
+    }
+}
+
+namespace UnityEngine.Events
+{
+    public partial class UnityEvent<T0>
+    {
+        private readonly List<Action<T0>> m_calls = new List<Action<T0>>();
+        public void AddListener(Action<T0> call) { m_calls.Add(call); }
+        public void RemoveAllListeners() { m_calls.Clear(); }
+        public void Invoke(T0 arg) { foreach (Action<T0> c in m_calls.ToArray()) { c(arg); } }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public partial class RawImage
+    {
+        public Texture texture;
+        public Rect uvRect = new Rect(0f, 0f, 1f, 1f);
+        public bool raycastTarget = true;
+        public RectTransform rectTransform { get { return transform as RectTransform ?? GetComponent<RectTransform>(); } }
+        public Canvas canvas { get { return GetComponentInParent<Canvas>(); } }
+    }
+
+    public partial class Toggle
+    {
+        public class ToggleEvent : Events.UnityEvent<bool> { }
+
+        private bool m_isOn;
+        public ToggleEvent onValueChanged = new ToggleEvent();
+
+        public bool isOn
+        {
+            get { return m_isOn; }
+            set { if (m_isOn == value) { return; } m_isOn = value; onValueChanged.Invoke(value); }
+        }
+
+        public void SetIsOnWithoutNotify(bool value) { m_isOn = value; }
+    }
+
+    public partial class LayoutGroup : Behaviour { }
+    public partial class RectMask2D : Behaviour { }
+}
