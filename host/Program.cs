@@ -20,9 +20,8 @@ namespace Host
             if (args.Length > 1 && args[1] == "--dedicated")
             {
                 // A dedicated server: standard input is left to the plugins, and the world runs in real time.
-                ZNet.s_dedicated = true;
                 double seconds = args.Length > 2 ? double.Parse(args[2], System.Globalization.CultureInfo.InvariantCulture) : double.MaxValue;
-                Start(args[0]);
+                Start(args[0], true);
                 var clock = System.Diagnostics.Stopwatch.StartNew();
                 while (clock.Elapsed.TotalSeconds < seconds) { StubEngine.Frame(); System.Threading.Thread.Sleep(20); }
                 System.Console.WriteLine("[host] dedicated server stopped.");
@@ -43,7 +42,7 @@ namespace Host
         }
 
         // Lays out ROOT (config/, plugins/ with the built DLLs, cache/), starts the loader, boots the world.
-        public static void Start(string root)
+        public static void Start(string root, bool dedicated = false)
         {
             Paths.SetRoot(root);
             Directory.CreateDirectory(Paths.ConfigPath);
@@ -59,27 +58,26 @@ namespace Host
                 if (!File.Exists(to) || File.GetLastWriteTimeUtc(to) != File.GetLastWriteTimeUtc(dll)) { File.Copy(dll, to, true); }
             }
             Chainloader.Start();
-            BootWorld();
+            BootWorld(dedicated);
         }
 
-        // As the game does: the menu scene, then the world with its registries, then the local player.
-        public static void BootWorld()
+        // As the game does: the menu scene, then the world with its registries, then the local player (none on a dedicated server).
+        public static void BootWorld(bool dedicated = false)
         {
             SceneManager.LoadScene("start");
             new GameObject("FejdStartup").AddComponent<FejdStartup>();
             StubEngine.Run(1f);
             SceneManager.LoadScene("main");
             var main = new GameObject("_GameMain");
-            main.AddComponent<ZNet>();
+            main.AddComponent<ZNet>().m_dedicated = dedicated;
             main.AddComponent<ZoneSystem>();
             main.AddComponent<ZNetScene>();
             main.AddComponent<ObjectDB>();
             main.AddComponent<EnvMan>();
             main.AddComponent<MessageHud>();
             main.AddComponent<global::Console>();
-            main.AddComponent<ZoneSystem>();
             main.AddComponent<RandEventSystem>();
-            new GameObject("Main Camera").AddComponent<GameCamera>().gameObject.AddComponent<CameraEffects>();
+            if (!dedicated) { new GameObject("Main Camera").AddComponent<GameCamera>().gameObject.AddComponent<CameraEffects>(); }
             main.AddComponent<Game>();
             StubEngine.Run(1f);
         }

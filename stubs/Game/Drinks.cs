@@ -200,17 +200,10 @@ public partial class Floating : MonoBehaviour
 
 public partial class ZoneSystem
 {
-    // The sea lies below the flat ground of the stand-in world.
-    public float m_waterLevel = -5f;
 }
 
 public partial class WorldGenerator
 {
-    public static WorldGenerator instance = new WorldGenerator();
-    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
-    public float GetHeight(float wx, float wy) { return ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(new Vector3(wx, 0f, wy)) : 0f; }
-    public Heightmap.Biome GetBiome(Vector3 point) { return m_biome; }
-    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) { return m_biome; }
 }
 
 public partial class Heightmap
@@ -231,8 +224,8 @@ public partial class EnvMan
 // The camera follows the local player from behind at m_distance.
 public partial class GameCamera
 {
-    public float m_distance = 4f, m_minDistance = 1f, m_shipCameraTilt;
-    public bool m_freeFly;
+    public float m_distance = 4f, m_minDistance = 1f;
+    public bool m_freeFly, m_shipCameraTilt;
     public HeatDistortImageEffect m_heatDistortImageEffect;
 
     public void Start() { m_heatDistortImageEffect = GetComponent<HeatDistortImageEffect>() ?? gameObject.AddComponent<HeatDistortImageEffect>(); }
@@ -392,6 +385,7 @@ public partial class Character
     {
         m_seman.m_character = this;
         m_seman.Update(dt);
+        UpdateHeatEffects(dt);
     }
 
     public bool IsFlying() { return m_flying; }
@@ -419,6 +413,7 @@ public partial class Player
     public bool m_debugFly, m_inCutscene, m_inWater;
     public float m_teleportTimer, m_baseStamina = 50f;
     public Vector3 m_teleportTargetPos;
+    public Quaternion m_teleportTargetRot = Quaternion.identity;
     public CraftingStation m_currentStation;
     public Skills m_skills;
 
@@ -430,15 +425,21 @@ public partial class Player
     public bool InWater() { return m_inWater; }
     public float GetMaxCarryWeight() { float w = m_maxCarryWeight; m_seman.ModifyMaxCarryWeight(m_maxCarryWeight, ref w); return w; }
     public bool IsEncumbered() { return GetInventory().GetTotalWeight() > GetMaxCarryWeight(); }
-    public bool IsTeleportable(bool showMessage = false) { return GetInventory().GetAllItems().TrueForAll(d => d.m_shared.m_teleportable); }
+    public bool IsTeleportable(bool showMessage = false) { return GetInventory().IsTeleportable(); }
     public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge) { m_moveDir = movedir; }
 
     // A teleport takes two seconds; foods burn down.
     public void Update()
     {
-        if (m_teleporting && (m_teleportTimer += Time.deltaTime) >= 2f) { m_teleporting = false; }
-        UpdateEnvStatusEffects(Time.deltaTime);
+        // The player lands a second in, once the area is there, and the teleport ends a second later.
+        if (m_teleporting)
+        {
+            float was = m_teleportTimer;
+            m_teleportTimer += Time.deltaTime;
+            if (was < 1f && m_teleportTimer >= 1f) { transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot); }
+            if (m_teleportTimer >= 2f) { m_teleporting = false; }
+        }
         foreach (Food f in m_foods.ToArray()) { f.m_time -= Time.deltaTime; if (f.m_time <= 0f) { m_foods.Remove(f); } }
     }
 
@@ -549,6 +550,7 @@ public partial class MonsterAI
 
 public partial class TeleportWorld
 {
+    public bool m_allowAllItems;
     public float m_exitDistance = 1f;
 
     // To the linked portal, in front of it.
@@ -559,7 +561,7 @@ public partial class TeleportWorld
         if (zdo == null || !zdo.m_connections.TryGetValue(ZDOExtraData.ConnectionType.Portal, out ZDOID id)) { return; }
         ZDO target = ZDOMan.instance.GetZDO(id);
         if (target == null) { return; }
-        if (!player.IsTeleportable()) { player.Message(MessageHud.MessageType.Center, "$msg_noteleport"); return; }
+        if (!m_allowAllItems && !player.IsTeleportable()) { player.Message(MessageHud.MessageType.Center, "$msg_noteleport"); return; }
         Quaternion rot = target.GetRotation();
         player.TeleportTo(target.GetPosition() + rot * Vector3.forward * m_exitDistance + Vector3.up, rot, true);
     }

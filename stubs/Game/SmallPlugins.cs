@@ -53,8 +53,6 @@ public partial class ZNet
 {
     public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed }
 
-    // Set by the host's dedicated-server mode before the world boots.
-    public static bool s_dedicated;
     public static ConnectionStatus m_connectionStatus = ConnectionStatus.None;
     public bool m_isServer = true;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
@@ -74,7 +72,7 @@ public partial class ZNet
     public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
     {
         ZNetPeer peer = m_peers.Find(p => p.m_rpc == rpc);
-        if (peer != null) { peer.m_server = !m_isServer; peer.m_ready = true; }
+        if (peer != null) { peer.m_ready = true; }
     }
 
     // A client told by the server why it was dropped.
@@ -96,7 +94,6 @@ public partial class ZNetPeer
     public ZNetPeer(ISocket socket, bool server) { m_rpc = new ZRpc(socket); m_server = server; }
     public bool IsReady() { return m_ready; }
 }
-
 
 // One RPC end of a connection: Invoke reaches the handlers registered on the other end.
 public partial class ZRpc
@@ -127,11 +124,11 @@ public partial class ZLoopbackSocket : ISocket
     public bool IsConnected() { return m_connected; }
     public string GetEndPointString() { return m_endPoint; }
 
-    // Two peers joined by one connection, the first on this machine's side.
+    // The two ends of one connection: this machine's peer for the other side, and the other side's.
     public static ZNetPeer[] Connect(string endPoint)
     {
         var a = new ZNetPeer(new ZLoopbackSocket(endPoint), false);
-        var b = new ZNetPeer(new ZLoopbackSocket("server"), true);
+        var b = new ZNetPeer(new ZLoopbackSocket("local"), false);
         a.m_rpc.m_remote = b.m_rpc;
         b.m_rpc.m_remote = a.m_rpc;
         return new[] { a, b };
@@ -158,15 +155,13 @@ public partial class FejdStartup
 
 public partial class ZoneSystem
 {
-    public HashSet<string> m_globalKeys = new HashSet<string>();
 
-
-
-    public bool GetGroundHeight(Vector3 p, out float height) { height = 0f; return true; }
 }
 
 public partial class ItemDrop
 {
+    // Each copy of a drop has its own item data, as the engine's copy of a prefab gives it.
+    public void Awake() { m_itemData = m_itemData.Clone(); }
 }
 
 public partial class Character
@@ -230,10 +225,9 @@ public partial class Player
 {
     public float m_nearFireTimer = 1000f;
     public bool m_inShelter;
-    public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
+    public Heightmap.Biome m_currentBiome = Heightmap.Biome.None;
 
     public bool InShelter() { return m_inShelter; }
-    public Heightmap.Biome GetCurrentBiome() { return m_currentBiome; }
     public bool InInterior() { return transform.position.y > 3000f; }
 
     public new void FixedUpdate() { base.FixedUpdate(); UpdateEnvStatusEffects(Time.fixedDeltaTime); }

@@ -32,12 +32,13 @@ public partial class Character : MonoBehaviour
     public int GetLevel() { return m_level; }
     public void SetLevel(int level) { m_level = level; }
     public bool IsTamed() { return m_tamed; }
-    public void SetTamed(bool tamed) { m_tamed = tamed; }
+    public void SetTamed(bool tamed) { m_tamed = tamed; if (m_nview != null && m_nview.GetZDO() != null) { m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed); } }
     public bool IsBoss() { return m_boss; }
     public virtual bool IsPlayer() { return false; }
     public SEMan GetSEMan() { return m_seman; }
     public ZDOID GetZDOID() { return m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None; }
-    public virtual Ship GetStandingOnShip() { return Ship.s_currentShips.Find(s => s.Holds(transform.position)); }
+    public Ship m_standingOnShip;
+    public virtual Ship GetStandingOnShip() { return m_standingOnShip ?? Ship.s_currentShips.Find(s => s.Holds(transform.position)); }
 
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
@@ -100,7 +101,8 @@ public partial class Player : Humanoid
     public bool InGhostMode() { return m_ghostMode; }
     public void SetGhostMode(bool ghostmode) { m_ghostMode = ghostmode; }
     public bool IsTeleporting() { return m_teleporting; }
-    public Ship GetControlledShip() { return null; }
+    public Ship m_controlledShip;
+    public Ship GetControlledShip() { return m_controlledShip; }
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
@@ -108,8 +110,7 @@ public partial class Player : Humanoid
         m_teleporting = true;
         m_teleportTimer = 0f;
         m_teleportTargetPos = pos;
-        transform.position = pos;
-        transform.rotation = rot;
+        m_teleportTargetRot = rot;
         return true;
     }
 
@@ -131,6 +132,7 @@ public partial class Inventory
     }
 
     public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
+    public bool IsTeleportable() { return m_inventory.TrueForAll(i => i.m_shared.m_teleportable); }
     public int GetWidth() { return m_width; }
     public int GetHeight() { return m_height; }
     public int GetEmptySlots() { return m_width * m_height - m_inventory.Count; }

@@ -24,7 +24,9 @@ public partial class ZNet : MonoBehaviour
     public void Update() { m_netTime += Time.deltaTime; }
     public double GetTimeSeconds() { return m_netTime; }
     public void SetNetTime(double time) { m_netTime = time; }
-    public bool IsServer() { return true; }
+    public bool IsServer() { return m_isServer; }
+    public bool m_dedicated;
+    public bool IsDedicated() { return m_dedicated; }
 }
 
 public partial class ZRoutedRpc
@@ -40,8 +42,10 @@ public partial class ZRoutedRpc
     {
         if (!m_handlers.TryGetValue(methodName, out Delegate d)) { return; }
         var args = new object[parameters.Length + 1];
-        args[0] = 0L;
+        args[0] = ZDOMan.GetSessionID();
         parameters.CopyTo(args, 1);
+        // A package arrives as the bytes that were sent, read from the start.
+        for (int i = 1; i < args.Length; i++) { if (args[i] is ZPackage z) { args[i] = new ZPackage(z.GetArray()); } }
         d.DynamicInvoke(args);
     }
 }
@@ -106,6 +110,7 @@ public partial class Game : MonoBehaviour
     {
         var go = new GameObject("Player");
         go.transform.position = spawnPoint;
+        go.AddComponent<ZNetView>();
         Player p = go.AddComponent<Player>();
         Player.m_localPlayer = p;
         p.OnSpawned();

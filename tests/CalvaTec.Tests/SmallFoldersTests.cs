@@ -1,0 +1,607 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ElmeTix;
+using FentaRix;
+using ObdeNix;
+using ObraTec;
+using PrileDor;
+using PrireTo;
+using UnityEngine;
+using Xunit;
+
+namespace CalvaTec.Tests
+{
+    // The rules under the small folders' jobs: forge odds, the load-to-speed curve, the feed range,
+    // the flow stopping reasons and the ship zoom factor.
+    [Collection("world")]
+    public class SmallFoldersTests
+    {
+        // Runs with the server's balance text in force, then goes back to the local file.
+        private static void WithBalance(string text, Action body)
+        {
+            Balance.UseServer(text);
+            try { body(); }
+            finally { Balance.ResetToLocal(); }
+        }
+
+        [Fact]
+        public void ForgeOddsKeepTheGamesSuccessCapBreakAndRestoreWhenOff()
+        {
+            var sd = new ItemDrop.ItemData.SharedData { m_upgradeChance = 0.5f, m_breakChance = 0.2f };
+            ForgeOdds.ApplyTo(sd, "TestIdol");
+            Assert.Equal(0.5f, sd.m_upgradeChance, 3);
+            Assert.Equal(0.05f, sd.m_breakChance, 3);
+            Assert.Equal("success", ForgeOdds.Outcome(0.3f, 0.5f, 0.05f));
+            Assert.Equal("downgrade", ForgeOdds.Outcome(0.7f, 0.5f, 0.05f));
+            Assert.Equal("break", ForgeOdds.Outcome(0.97f, 0.5f, 0.05f));
+            // Success plus break never passes 1, and switching off puts the game's own numbers back.
+            WithBalance("[forge]\nsuccess_chance = 0.97\nbreak_chance = 0.05\n", () => ForgeOdds.ApplyTo(sd, "TestIdol"));
+            Assert.Equal(0.97f, sd.m_upgradeChance, 3);
+            Assert.Equal(0.03f, sd.m_breakChance, 3);
+            WithBalance("[forge]\nenabled = false\n", () => ForgeOdds.ApplyTo(sd, "TestIdol"));
+            Assert.Equal(0.5f, sd.m_upgradeChance, 3);
+            Assert.Equal(0.2f, sd.m_breakChance, 3);
+        }
+
+        [Fact]
+        public void ForgeRefundCountsEveryLevelButNeverTheIdol()
+        {
+            var iron = new GameObject("Iron").AddComponent<ItemDrop>();
+            var idol = new GameObject("Upgrader0Weapon").AddComponent<ItemDrop>();
+            Recipe r = ScriptableObject.CreateInstance<Recipe>();
+            r.m_resources = new[]
+            {
+                new Piece.Requirement { m_resItem = iron, m_amount = 10, m_amountPerLevel = 5 },
+                new Piece.Requirement { m_resItem = idol, m_amount = 1, m_amountPerLevel = 1, m_upgraderResource = true },
+            };
+            List<KeyValuePair<ItemDrop, int>> back = ForgeRefund.Amounts(r, 4, 0.7f);
+            Assert.Single(back);
+            Assert.Same(iron, back[0].Key);
+            Assert.Equal(28, back[0].Value); // (10 + 5 + 10 + 15) x 0.7
+        }
+
+        [Fact]
+        public void LoadSlowsTheShipDownToItsFloor()
+        {
+            Cfg c = new Cfg { EmptyBonus = 0.05f, MaxFactor = 0.4f, Floor = 1f / 3f };
+            Assert.Equal(1.05f, ShipLoadCore.SpeedFactor(0f, 300f, 2560f, c), 3);
+            Assert.Equal(1.025f, ShipLoadCore.SpeedFactor(150f, 300f, 2560f, c), 3);
+            Assert.Equal(0.70f, ShipLoadCore.SpeedFactor(1430f, 300f, 2560f, c), 3);
+            Assert.Equal(0.40f, ShipLoadCore.SpeedFactor(2560f, 300f, 2560f, c), 3);
+            Assert.Equal(1f / 3f, ShipLoadCore.SpeedFactor(9000f, 300f, 2560f, c), 3);
+            Assert.Equal(1f, ShipLoadCore.SpeedFactor(0f, 0f, 100f, c), 3);
+        }
+
+        [Fact]
+        public void FeedRangeCountsOnlyPlayerChestsWithinReach()
+        {
+            var body = new GameObject("Boar").AddComponent<Character>();
+            body.m_radius = 0.5f;
+            Vector3 chest = new Vector3(10f, 0f, 0f);
+            // walk_distance 1 + radius 0.5 + 0.25 on the ground, and at most 2 m up or down.
+            Assert.True(AutoFeed339.Within(new Vector3(8.3f, 0f, 0f), chest, body));
+            Assert.False(AutoFeed339.Within(new Vector3(8.2f, 0f, 0f), chest, body));
+            Assert.False(AutoFeed339.Within(new Vector3(10f, 2.5f, 0f), chest, body));
+
+            var mine = new GameObject("piece_chest_wood(Clone)").AddComponent<Container>();
+            var loot = new GameObject("TreasureChest_forest(Clone)").AddComponent<Container>();
+            var far = new GameObject("piece_chest(Clone)").AddComponent<Container>();
+            far.transform.position = new Vector3(100f, 0f, 0f);
+            Assert.True(AutoFeed339.IsPlayerContainer(mine));
+            Assert.False(AutoFeed339.IsPlayerContainer(loot));
+            AutoFeed339.Add(mine);
+            AutoFeed339.Add(loot);
+            AutoFeed339.Add(far);
+            AutoFeed339.Add(mine);
+            var near = new List<Container>();
+            AutoFeed339.Nearby(Vector3.zero, 30f, near);
+            Assert.Equal(new[] { mine }, near.ToArray());
+            UnityEngine.Object.DestroyImmediate(mine.gameObject);
+            AutoFeed339.Nearby(Vector3.zero, 300f, near);
+            Assert.Equal(new[] { far }, near.ToArray());
+            AutoFeed339.Remove(far);
+            Assert.Empty(AutoFeed339.All);
+            Assert.True(AutoFeed339.IsBanned("SerpentMeat"));
+            Assert.False(AutoFeed339.IsBanned("Raspberry"));
+        }
+
+        [Fact]
+        public void FlowStopsForEachReason()
+        {
+            // A bowl: the stream runs to its bottom and closes in a pool there.
+            var bowl = new FlowSolver((x, z) => (x * x + z * z) / 10f + 40f, (x, z) => false);
+            Assert.Equal(FlowEnd.Flat, bowl.RunAll(5, 0));
+            Assert.Equal(6, bowl.Stream.Count);
+            Assert.Single(bowl.Pools);
+            Assert.True(bowl.Pools[0].Closed);
+            FlowData saved = FlowData.Load(FlowData.From(bowl, new List<List<FlowSpring.RectI>>()).Save());
+            Assert.Equal(FlowEnd.Flat, saved.End);
+            Assert.Equal(6, saved.Stream.Count);
+
+            Assert.Equal(FlowEnd.Sea, new FlowSolver((x, z) => 40f - x, (x, z) => false).RunAll(0, 0));
+            Assert.Equal(FlowEnd.Blocked, new FlowSolver((x, z) => 40f, (x, z) => true).RunAll(0, 0));
+            var slope = new FlowSolver((x, z) => 1000f - x, (x, z) => false) { MaxStream = 20f };
+            Assert.Equal(FlowEnd.LengthCap, slope.RunAll(0, 0));
+            var capped = new FlowSolver((x, z) => 1000f - x, (x, z) => false) { MaxWork = 50 };
+            Assert.Equal(FlowEnd.WorkCap, capped.RunAll(0, 0));
+        }
+
+        [Fact]
+        public void ZoomFactorStepsByHullSizeWithTheBoost()
+        {
+            // Defaults: 10 % a step, then x 1.5 for every ship.
+            Assert.Equal(1.5f, ShipZoom.Factor(0), 3);
+            Assert.Equal(1.65f, ShipZoom.Factor(1), 3);
+            Assert.Equal(1.35f, ShipZoom.Factor(-1), 3);
+            Assert.Equal(0.15f, ShipZoom.Factor(-20), 3);
+            WithBalance("[ship_zoom]\nstep_percent = 20\nboost_percent = 0\n", () => Assert.Equal(1.4f, ShipZoom.Factor(2), 3));
+            Assert.Equal(-1, ShipZoom.StepOf("Raft", 6.91f));
+            Assert.Equal(1, ShipZoom.StepOf("VikingShip", 17f));
+            Assert.Equal(2, ShipZoom.StepOf("VikingShip_Ashlands", 22.5f));
+        }
+
+        private static PieceTable Table(string name)
+        {
+            foreach (GameObject item in ObjectDB.instance.m_items)
+            {
+                PieceTable t = item.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces;
+                if (t != null && t.name == name) { return t; }
+            }
+            return null;
+        }
+
+        private static Piece NewPiece(string name, Piece.PieceCategory cat)
+        {
+            var go = new GameObject(name);
+            Piece p = go.AddComponent<Piece>();
+            p.m_name = "$" + name;
+            p.m_category = cat;
+            return p;
+        }
+
+        // Odin Architect's pieces move onto the hammer with their tabs mapped, its hammer can no
+        // longer be crafted, and enabled = false puts everything back.
+        [Fact]
+        public void HammerMergeMovesRowsOntoTheHammerAndBack()
+        {
+            PieceTable hammer = Table("_HammerPieceTable");
+            var odinTable = new GameObject("_HammerPieceTable2").AddComponent<PieceTable>();
+            Piece misc = NewPiece("odin_bench", Piece.PieceCategory.Misc);
+            Piece other = NewPiece("odin_lamp", Piece.PieceCategory.Feasts);
+            odinTable.m_pieces.Add(misc.gameObject);
+            odinTable.m_pieces.Add(other.gameObject);
+            var odinHammer = new GameObject("OdinHammer").AddComponent<ItemDrop>();
+            odinHammer.m_itemData.m_shared.m_buildPieces = odinTable;
+            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.m_item = odinHammer;
+            ObjectDB.instance.m_items.Add(odinHammer.gameObject);
+            ObjectDB.instance.m_recipes.Add(recipe);
+            try
+            {
+                GarviFen.HammerMerge339.Apply("test");
+                Assert.Empty(odinTable.m_pieces);
+                Assert.Contains(misc.gameObject, hammer.m_pieces);
+                Assert.Contains(other.gameObject, hammer.m_pieces);
+                Assert.Equal(Piece.PieceCategory.Crafting, misc.m_category);
+                Assert.Equal(Piece.PieceCategory.Feasts, other.m_category);
+                Assert.False(recipe.m_enabled);
+                // A mod that puts a piece back on its own table is merged again at the next menu refresh.
+                Piece late = NewPiece("odin_door", Piece.PieceCategory.Misc);
+                odinTable.m_pieces.Add(late.gameObject);
+                GarviFen.HammerMerge339.Reassert(hammer);
+                Assert.Contains(late.gameObject, hammer.m_pieces);
+
+                GarviFen.HammerMerge339.TestEnabled = 0;
+                GarviFen.HammerMerge339.Apply("test off");
+                Assert.Equal(3, odinTable.m_pieces.Count);
+                Assert.DoesNotContain(misc.gameObject, hammer.m_pieces);
+                Assert.Equal(Piece.PieceCategory.Misc, misc.m_category);
+                Assert.True(recipe.m_enabled);
+            }
+            finally
+            {
+                GarviFen.HammerMerge339.TestEnabled = -1;
+                ObjectDB.instance.m_items.Remove(odinHammer.gameObject);
+                ObjectDB.instance.m_recipes.Remove(recipe);
+                GarviFen.HammerMerge339.Apply("test cleanup");
+            }
+        }
+
+        // The [planbuild] costs and weights replace PlanBuild's own, and the bypass puts PlanBuild's back.
+        [Fact]
+        public void PlanBuildCostsAndWeightsFollowTheFile()
+        {
+            Recipe hammerRecipe = ObjectDB.instance.m_recipes.Find(r => r.m_item != null && r.m_item.name == "PlanHammer");
+            Assert.NotNull(hammerRecipe);
+            try
+            {
+                Assert.Equal(5, EvbeZa.PlanBuildCosts338.ApplyAll("test"));
+                EvbeZa.PlanBuildCosts338.Entry e = EvbeZa.PlanBuildCosts338.Entries[0];
+                Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out string station, out int level, out string cost));
+                Assert.Equal("Bronze:2,FineWood:5,GreydwarfEye:5 @ $piece_forge 1", cost + " @ " + station + " " + level);
+                Assert.Equal(ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_weight, hammerRecipe.m_item.m_itemData.m_shared.m_weight);
+                Piece totem = ZNetScene.instance.GetPrefab("piece_plan_totem").GetComponent<Piece>();
+                Assert.Equal("FineWood:10,Bronze:2,SurtlingCore:1,GreydwarfEye:5", string.Join(",", Array.ConvertAll(totem.m_resources, r => r.m_resItem.name + ":" + r.m_amount)));
+
+                EvbeZa.PlanBuildCosts338.TestBypass = true;
+                EvbeZa.PlanBuildCosts338.ApplyAll("test bypass");
+                Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out station, out level, out cost));
+                Assert.Equal("Wood:1 @ $piece_workbench 1", cost + " @ " + station + " " + level);
+                Assert.Equal(0f, hammerRecipe.m_item.m_itemData.m_shared.m_weight);
+
+                // An unknown item keeps PlanBuild's own cost for that one thing.
+                EvbeZa.PlanBuildCosts338.TestBypass = false;
+                WithBalance("[planbuild]\nhammer_cost = Unobtainium:3\n", () => EvbeZa.PlanBuildCosts338.ApplyAll("test unknown"));
+                Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out station, out level, out cost));
+                Assert.Equal("Wood:1", cost);
+            }
+            finally
+            {
+                EvbeZa.PlanBuildCosts338.TestBypass = false;
+                EvbeZa.PlanBuildCosts338.ApplyAll("test cleanup");
+            }
+        }
+
+        // Plans take their original's category and tags, and hide while the original is locked on the hammer.
+        [Fact]
+        public void PlanHammerMirrorsTheHammer()
+        {
+            PieceTable plans = EvbeZa.PbApi338.PlanTable();
+            Player player = Player.m_localPlayer;
+            var known = new HashSet<string> { "$piece_woodwall", "$piece_stonewall2x1" };
+            Piece woodwall = ZNetScene.instance.GetPrefab("woodwall").GetComponent<Piece>();
+            Piece wallPlan = ZNetScene.instance.GetPrefab("woodwall_planned").GetComponent<Piece>();
+            Piece stonePlan = ZNetScene.instance.GetPrefab("stone_wall_2x1_planned").GetComponent<Piece>();
+            Piece.UsageTagFlags usage = woodwall.m_usage;
+            try
+            {
+                woodwall.m_usage |= Piece.UsageTagFlags.Door;
+                HashSet<Piece> allowed = EvbeZa.PlanBuildMirror338.Before(plans, known, player, false);
+                Assert.Equal(woodwall.m_usage, wallPlan.m_usage);
+                Assert.Contains(wallPlan, allowed);
+                known.Remove("$piece_stonewall2x1");
+                known.Add(stonePlan.m_name);
+                plans.UpdateAvailable(known, player, false, false);
+                allowed = EvbeZa.PlanBuildMirror338.Before(plans, known, player, false);
+                EvbeZa.PlanBuildMirror338.After(plans, allowed, plans.m_availablePiecesByCategory);
+                Assert.DoesNotContain(stonePlan, plans.m_availablePieces);
+                EvbeZa.PlanBuildMirror338.TestBypass = true;
+                Assert.Null(EvbeZa.PlanBuildMirror338.Before(plans, known, player, false));
+            }
+            finally
+            {
+                EvbeZa.PlanBuildMirror338.TestBypass = false;
+                woodwall.m_usage = usage;
+            }
+        }
+
+        // While a blueprint is placed, the pieces the player has not unlocked are left out, and the lists come back.
+        [Fact]
+        public void BlueprintSkipsLockedPieces()
+        {
+            Player player = Player.m_localPlayer;
+            Type bpType = HarmonyLib.AccessTools.TypeByName("PlanBuild.Blueprints.Blueprint");
+            Type entryType = HarmonyLib.AccessTools.TypeByName("PlanBuild.Blueprints.PieceEntry");
+            var local = (System.Collections.IDictionary)HarmonyLib.AccessTools.Field(HarmonyLib.AccessTools.TypeByName("PlanBuild.Blueprints.BlueprintManager"), "LocalBlueprints").GetValue(null);
+            Array entries = Array.CreateInstance(entryType, 3);
+            string[] names = { "woodwall", "stone_wall_2x1", "foo" };
+            for (int i = 0; i < 3; i++)
+            {
+                object e = Activator.CreateInstance(entryType);
+                entryType.GetField("name").SetValue(e, names[i]);
+                entries.SetValue(e, i);
+            }
+            object bp = Activator.CreateInstance(bpType);
+            bpType.GetField("PieceEntries").SetValue(bp, entries);
+            bpType.GetField("MirroredPieceEntries").SetValue(bp, entries);
+            Func<string[]> now = () => ((Array)bpType.GetField("PieceEntries").GetValue(bp)).Cast<object>().Select(e => (string)entryType.GetField("name").GetValue(e)).ToArray();
+            local["bp"] = bp;
+            var bpPiece = new GameObject("bp").AddComponent<Piece>();
+            player.m_knownRecipes.Add("$piece_woodwall");
+            try
+            {
+                EvbeZa.PlanBuildLocked338.Swap swap = EvbeZa.PlanBuildLocked338.Filter(bpPiece);
+                Assert.Equal(new[] { "woodwall", "foo" }, now());
+                Assert.Null(bpType.GetField("MirroredPieceEntries").GetValue(bp));
+                EvbeZa.PlanBuildLocked338.Restore(swap, true);
+                Assert.Equal(names, now());
+                Assert.NotNull(bpType.GetField("MirroredPieceEntries").GetValue(bp));
+                Assert.Equal("Blueprint: 1 of 3 pieces skipped (not unlocked yet)", EvbeZa.PlanBuildLocked338.LastMessage);
+                WithBalance("[planbuild]\nblueprint_locked = place\n", () => Assert.Null(EvbeZa.PlanBuildLocked338.Filter(bpPiece)));
+            }
+            finally
+            {
+                player.m_knownRecipes.Remove("$piece_woodwall");
+                local.Remove("bp");
+            }
+        }
+
+        // Storms grow with the wind between its start and full marks; a beam sea slams hardest,
+        // and the storm multiplier never pushes past the cap left by the load multiplier.
+        [Fact]
+        public void OceanStormScalesWithWindAndWaveAngle()
+        {
+            WelvoTec.OceanCfg c = WelvoTec.OceanCore.GetCfg();
+            float wind = EnvMan.instance.m_windIntensity;
+            Vector3 dir = EnvMan.instance.m_windDir;
+            var ship = new GameObject("Karve").AddComponent<Ship>();
+            try
+            {
+                EnvMan.instance.m_windIntensity = c.StormStart;
+                Assert.Equal(0f, WelvoTec.OceanCore.Storm(c), 3);
+                EnvMan.instance.m_windIntensity = (c.StormStart + c.StormFull) / 2f;
+                Assert.Equal(0.5f, WelvoTec.OceanCore.Storm(c), 3);
+                EnvMan.instance.m_windIntensity = c.StormFull;
+                Assert.Equal(1f, WelvoTec.OceanCore.Storm(c), 3);
+
+                EnvMan.instance.m_windDir = -ship.transform.forward;
+                Assert.Equal(c.WaveFront, WelvoTec.OceanCore.WaveSlamFactor(ship, c), 3);
+                EnvMan.instance.m_windDir = ship.transform.right;
+                Assert.Equal(c.WaveSide, WelvoTec.OceanCore.WaveSlamFactor(ship, c), 3);
+                Assert.Equal(1.183f, WelvoTec.OceanCore.Blend(0.5f, 0.75f, 1.25f, 0.5f), 3);
+
+                Assert.Equal(1.25f, WelvoTec.OceanCore.CappedMultiplier(1.8f, 2f, 2.5f), 3);
+                Assert.Equal(1f, WelvoTec.OceanCore.CappedMultiplier(1.8f, 3f, 2.5f), 3);
+                Assert.Equal(0.9f, WelvoTec.OceanCore.CappedMultiplier(0.9f, 3f, 2.5f), 3);
+            }
+            finally
+            {
+                EnvMan.instance.m_windIntensity = wind;
+                EnvMan.instance.m_windDir = dir;
+                UnityEngine.Object.DestroyImmediate(ship.gameObject);
+            }
+        }
+
+        // A picked-up stack of arrows goes into the empty ammo slot and leaves the bag stack alone;
+        // the quick slots take drinks only.
+        [Fact]
+        public void ArrowsFillTheAmmoSlotAndQuickSlotsTakeOnlyDrinks()
+        {
+            Assert.True(IxveZo.XS.Ready, IxveZo.XS.Missing);
+            Inventory inv = Player.m_localPlayer.GetInventory();
+            var arrow = new GameObject("ArrowWood").AddComponent<ItemDrop>();
+            arrow.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_arrowwood", m_itemType = ItemDrop.ItemData.ItemType.Ammo, m_maxStackSize = 100 };
+            ItemDrop.ItemData regular = arrow.m_itemData.Clone();
+            regular.m_stack = 12;
+            ItemDrop.ItemData picked = arrow.m_itemData.Clone();
+            picked.m_stack = 7;
+            object ammoSlot = IxveZo.XS.Slots(IxveZo.XS.mGetAmmoSlots, true)[0];
+            object quickSlot = IxveZo.XS.Slots(IxveZo.XS.mGetQuickSlots, true)[0];
+            try
+            {
+                Assert.True(inv.AddItem(regular, new Vector2i(7, 3)));
+                regular = inv.GetItemAt(7, 3);
+                Assert.True(IxveZo.XS.AmmoFirst(inv, picked));
+                Assert.Same(picked, IxveZo.XS.SlotItem(ammoSlot));
+                Assert.Equal(7, picked.m_stack);
+                Assert.Equal(12, regular.m_stack);
+
+                var wood = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_wood" } };
+                var mead = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData
+                {
+                    m_name = "$item_mead_hp_minor", m_itemType = ItemDrop.ItemData.ItemType.Consumable, m_isDrink = true,
+                    m_consumeStatusEffect = ScriptableObject.CreateInstance<StatusEffect>(),
+                } };
+                Assert.True(IxveZo.XS.RefuseQuick(quickSlot, wood));
+                Assert.False(IxveZo.XS.RefuseQuick(quickSlot, mead));
+                mead.m_shared.m_food = 10f;
+                Assert.False(IxveZo.XS.IsDrink(mead));
+            }
+            finally
+            {
+                inv.RemoveItem(regular);
+                inv.RemoveItem(picked);
+            }
+        }
+
+        // Each rotate notch turns the ghost a whole grid cell (four 22.5 degree notches).
+        [Fact]
+        public void GridRotationSnapsToWholeCells()
+        {
+            NortaNex.GridState.Bind(new BepInEx.Configuration.ConfigFile(System.IO.Path.Combine(WorldFixture.Root, "grid-test.cfg"), false));
+            var prefix = HarmonyLib.AccessTools.Method(typeof(NortaNex.Player_UpdatePlacementGhost_Grid), "Prefix");
+            object[] args = { Player.m_localPlayer, null, null, 0, 22.5f };
+            prefix.Invoke(null, args);
+            Assert.Equal(0, args[3]);
+            args[3] = 1;
+            prefix.Invoke(null, args);
+            Assert.Equal(4, args[3]);
+            args[3] = 3;
+            prefix.Invoke(null, args);
+            Assert.Equal(0, args[3]);
+            NortaNex.GridState.SnapRotation.Value = false;
+            args[3] = 5;
+            prefix.Invoke(null, args);
+            Assert.Equal(5, args[3]);
+        }
+
+        // A Karve's cargo sets its load: the hover line names it with the speed left, and an
+        // overloaded hull takes more damage.
+        [Fact]
+        public void ShipLoadReadsTheCargoOfAKnownHull()
+        {
+            var karve = new GameObject("Karve(Clone)");
+            karve.AddComponent<ZNetView>();
+            Ship ship = karve.AddComponent<Ship>();
+            var chest = new GameObject("piece_chest_wood(Clone)");
+            chest.transform.SetParent(karve.transform, false);
+            Inventory cargo = chest.AddComponent<Container>().GetInventory();
+            var crate = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_crate", m_weight = 1430f } };
+            cargo.m_inventory.Add(crate);
+            try
+            {
+                Assert.Equal("Load 1430 kg (normal 300, limit 2560) - 70% speed", FentaRix.ShipLoad_Hover.LoadLine(ship));
+                FentaRix.ShipLoadCore.State st = FentaRix.ShipLoadCore.Evaluate(ship);
+                Assert.Equal(1.125f, FentaRix.ShipLoadCore.DamageMultiplier(st, FentaRix.ShipLoadCore.GetCfg()), 3);
+                Assert.Null(FentaRix.ShipLoad_Hover.LoadLine(new GameObject("NoSuchHull").AddComponent<Ship>()));
+                // Under full sail the step sails with the load's speed factor squared, and the
+                // stock force comes back after it.
+                ship.m_speed = Ship.Speed.Full;
+                float sail = ship.m_sailForceFactor;
+                var saved = new FentaRix.ShipLoadCore.Saved();
+                FentaRix.ShipLoadCore.Apply(ship, ref saved);
+                Assert.Equal(sail * 0.49f, ship.m_sailForceFactor, 3);
+                FentaRix.ShipLoadCore.Restore(ship, ref saved);
+                Assert.Equal(sail, ship.m_sailForceFactor);
+
+                // Standing on it while the load passes the limit gives one notice.
+                Player p = Player.m_localPlayer;
+                var notice = HarmonyLib.AccessTools.Method(typeof(FentaRix.ShipLoad_OverloadNotice), "Postfix");
+                p.m_standingOnShip = ship;
+                notice.Invoke(null, new object[] { p });
+                crate.m_shared.m_weight = 2900f;
+                StubEngine.Run(2.1f);
+                int shown = p.m_messages.Count;
+                notice.Invoke(null, new object[] { p });
+                Assert.Equal("The ship is overloaded", p.m_messages[p.m_messages.Count - 1]);
+                StubEngine.Run(1.1f);
+                notice.Invoke(null, new object[] { p });
+                Assert.Equal(shown + 1, p.m_messages.Count);
+            }
+            finally
+            {
+                Player.m_localPlayer.m_standingOnShip = null;
+                UnityEngine.Object.DestroyImmediate(karve);
+            }
+        }
+
+        // Each [idol_recipes] line becomes an enabled recipe at the workbench; a missing
+        // ingredient keeps it off, and an Idol another mod made craftable keeps that mod's recipe.
+        [Fact]
+        public void IdolRecipesComeFromTheFile()
+        {
+            ObjectDB db = ObjectDB.instance;
+            var idol = new GameObject("Upgrader0Weapon").AddComponent<ItemDrop>();
+            var other = new GameObject("Upgrader0Armor").AddComponent<ItemDrop>();
+            Recipe theirs = ScriptableObject.CreateInstance<Recipe>();
+            theirs.m_item = other;
+            db.m_items.Add(idol.gameObject);
+            db.m_items.Add(other.gameObject);
+            db.m_recipes.Add(theirs);
+            try
+            {
+                WithBalance("[idol_recipes]\nUpgrader0Weapon = Stone 5, Wood 10\nUpgrader0Armor = Stone 1\n", () => ElmeTix.IdolRecipes.Apply(db));
+                Recipe ours = ElmeTix.IdolRecipes.Ours("Upgrader0Weapon");
+                Assert.True(ours.m_enabled);
+                Assert.Equal(2, ours.m_resources.Length);
+                Assert.Equal("$piece_workbench", ours.m_craftingStation.m_name);
+                Assert.Equal(1, ours.m_minStationLevel);
+                Assert.Null(ElmeTix.IdolRecipes.Ours("Upgrader0Armor"));
+                Assert.Single(db.m_recipes.FindAll(r => r.m_item == other));
+                WithBalance("[idol_recipes]\nUpgrader0Weapon = Stone 5, Unobtainium 1\n", () => ElmeTix.IdolRecipes.Apply(db));
+                Assert.False(ours.m_enabled);
+            }
+            finally
+            {
+                db.m_items.Remove(idol.gameObject);
+                db.m_items.Remove(other.gameObject);
+                db.m_recipes.Remove(theirs);
+                db.m_recipes.Remove(ElmeTix.IdolRecipes.Ours("Upgrader0Weapon"));
+            }
+        }
+
+        // A hungry tame walks to a player chest in range that holds food it eats, eats one item
+        // and is fed; hits from tames leave player chests whole.
+        [Fact]
+        public void HungryTameFeedsFromAChestAndSparesIt()
+        {
+            GameObject berry = ObjectDB.instance.GetItemPrefab("Raspberry");
+            var boar = new GameObject("Boar(Clone)");
+            boar.AddComponent<ZNetView>();
+            Humanoid body = boar.AddComponent<Humanoid>();
+            MonsterAI ai = boar.AddComponent<MonsterAI>();
+            Tameable tame = boar.AddComponent<Tameable>();
+            ai.m_consumeItems.Add(berry.GetComponent<ItemDrop>());
+            var chestGo = new GameObject("piece_chest_wood(Clone)");
+            chestGo.AddComponent<ZNetView>();
+            chestGo.transform.position = new Vector3(5f, 0f, 0f);
+            Container chest = chestGo.AddComponent<Container>();
+            WearNTear wall = chestGo.AddComponent<WearNTear>();
+            ItemDrop.ItemData food = berry.GetComponent<ItemDrop>().m_itemData.Clone();
+            food.m_dropPrefab = berry;
+            food.m_stack = 3;
+            chest.GetInventory().m_inventory.Add(food);
+            AutoFeed339.Add(chest);
+            AutoFeed339.TestEnabled = 1;
+            AutoFeed339.TestMustReach = 0;
+            AutoFeed339.TestOnly = new List<Container> { chest };
+            var postfix = HarmonyLib.AccessTools.Method(typeof(MonsterAI_UpdateConsumeItem_AutoFeed339), "Postfix");
+            try
+            {
+                Assert.True(tame.IsHungry());
+                int before = AutoFeed339.Consumed;
+                for (int i = 0; i < 40 && AutoFeed339.Consumed == before; i++)
+                {
+                    object[] args = { ai, body, 0.1f, false };
+                    postfix.Invoke(null, args);
+                    Assert.True((bool)args[3]);
+                }
+                Assert.Equal(2, food.m_stack);
+                Assert.False(tame.IsHungry());
+                Assert.InRange(Vector3.Distance(boar.transform.position, chestGo.transform.position), 0f, AutoFeed339.ReachDistance(body));
+
+                var hit = new HitData { m_attacker = body.GetZDOID() };
+                hit.m_damage.m_blunt = 50f;
+                var protect = HarmonyLib.AccessTools.Method(typeof(WearNTear_Damage_AutoFeed339), "Prefix");
+                Assert.False((bool)protect.Invoke(null, new object[] { wall, hit }));
+                hit.m_attacker = ZDOID.None;
+                Assert.True((bool)protect.Invoke(null, new object[] { wall, hit }));
+            }
+            finally
+            {
+                AutoFeed339.TestEnabled = -1;
+                AutoFeed339.TestMustReach = -1;
+                AutoFeed339.TestOnly = null;
+                AutoFeed339.Remove(chest);
+                UnityEngine.Object.DestroyImmediate(boar);
+                UnityEngine.Object.DestroyImmediate(chestGo);
+            }
+        }
+
+        // The camera's far limit on a ship grows with the hull's size step; a seated passenger
+        // gets the boat limit for the frame, and the own limit comes back after it.
+        [Fact]
+        public void ShipCameraLimitFollowsHullAndSeat()
+        {
+            Player p = Player.m_localPlayer;
+            GameCamera gc = new GameObject("ZoomCamera").AddComponent<GameCamera>();
+            gc.m_maxDistance = 8f;
+            gc.m_maxDistanceBoat = 16f;
+            var hull = new GameObject("ZoomTestLongship");
+            hull.transform.position = new Vector3(1000f, 30f, 1000f);
+            Ship ship = hull.AddComponent<Ship>();
+            BoxCollider box = hull.AddComponent<BoxCollider>();
+            box.size = new Vector3(4f, 2f, 17f);
+            ship.m_floatCollider = box;
+            var seat = new GameObject("seat");
+            seat.transform.SetParent(hull.transform, false);
+            try
+            {
+                p.m_controlledShip = ship;
+                Assert.Equal(26.4f, ShipZoom.Limit(16f, gc), 2);
+                Assert.Equal(1, ShipZoom.LastRole);
+                p.m_controlledShip = null;
+                Assert.Equal(8f, ShipZoom.Limit(8f, gc));
+
+                p.m_attached = p.m_attachedToShip = true;
+                p.m_attachPoint = seat.transform;
+                var prefix = HarmonyLib.AccessTools.Method(typeof(FentaRix.GameCamera_UpdateCamera_PassengerZoom), "Prefix");
+                var finalizer = HarmonyLib.AccessTools.Method(typeof(FentaRix.GameCamera_UpdateCamera_PassengerZoom), "Finalizer");
+                prefix.Invoke(null, new object[] { gc });
+                Assert.Equal(16f, gc.m_maxDistance);
+                Assert.Equal(16f, FentaRix.GameCamera_UpdateCamera_PassengerZoom.LastLimit);
+                finalizer.Invoke(null, new object[] { gc });
+                Assert.Equal(8f, gc.m_maxDistance);
+            }
+            finally
+            {
+                p.m_controlledShip = null;
+                p.m_attached = p.m_attachedToShip = false;
+                p.m_attachPoint = null;
+                UnityEngine.Object.DestroyImmediate(hull);
+                UnityEngine.Object.DestroyImmediate(gc.gameObject);
+            }
+        }
+    }
+}
