@@ -77,6 +77,7 @@ namespace Host
             main.AddComponent<MessageHud>();
             main.AddComponent<global::Console>();
             main.AddComponent<RandEventSystem>();
+            main.AddComponent<Minimap>();
             if (!dedicated) { new GameObject("Main Camera").AddComponent<GameCamera>().gameObject.AddComponent<CameraEffects>(); }
             main.AddComponent<Game>();
             StubEngine.Run(1f);

@@ -220,6 +220,7 @@ namespace CalvaTec
             GameObject go = UnityEngine.Object.Instantiate(basePrefab, holder.transform);
             go.name = ItemName;
             ItemDrop drop = go.GetComponent<ItemDrop>();
+            drop.m_itemData = drop.m_itemData.Clone();
             var shared = (ItemDrop.ItemData.SharedData)AccessTools.Method(typeof(object), "MemberwiseClone").Invoke(drop.m_itemData.m_shared, null);
             shared.m_name = "Map";
             shared.m_description = "Equip it to use the map.";

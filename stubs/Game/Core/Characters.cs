@@ -177,7 +177,8 @@ public partial class Inventory
         }
         while (left > 0)
         {
-            ItemDrop.ItemData copy = item.Clone();
+            // An item that goes whole into a free slot is kept as it is, as in the game.
+            ItemDrop.ItemData copy = left == item.m_stack && left <= item.m_shared.m_maxStackSize ? item : item.Clone();
             copy.m_stack = Math.Min(left, item.m_shared.m_maxStackSize);
             copy.m_gridPos = FreeSlot();
             m_inventory.Add(copy);
