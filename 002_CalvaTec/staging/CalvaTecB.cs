@@ -64,6 +64,8 @@ namespace CalvaTec
 
     internal static class TarMap { internal static int Force = -1; }
 
+    internal static class DayText { internal static string Days(double seconds) { return (seconds / 1800.0).ToString("0.#") + " days"; } }
+
     internal static partial class SeasonExempt { internal static long PlanterOf(ZNetView nv) { return 0L; } }
 
     internal static partial class SeasonsLookOnly

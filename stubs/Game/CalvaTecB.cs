@@ -244,6 +244,47 @@ public partial class Pickable
 public partial class Plant
 {
     public GameObject[] m_grownPrefabs = new GameObject[0];
+    public float m_growTime = 10f;
+    public ZNetView m_nview;
+
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_plantTime, 0L) == 0L && ZNet.instance != null)
+        {
+            m_nview.GetZDO().Set(ZDOVars.s_plantTime, (long)(ZNet.instance.GetTimeSeconds() * 10000000.0));
+        }
+    }
+
+    // Seconds since the plant was planted, from its ZDO.
+    public double TimeSincePlanted()
+    {
+        return ZNet.instance.GetTimeSeconds() - m_nview.GetZDO().GetLong(ZDOVars.s_plantTime, 0L) / 10000000.0;
+    }
+
+    // The slow update: a healthy plant that has grown long enough would turn into its grown prefab.
+    public void SUpdate()
+    {
+        if (!m_nview.IsValid() || !m_nview.IsOwner()) { return; }
+        TimeSincePlanted();
+    }
+}
+
+public partial class StaticPhysics : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public void SUpdate() { }
+}
+
+public partial class ZNetView
+{
+    public void OnDestroy() { }
+}
+
+public partial class ZDOMan
+{
+    public void PrepareSave() { }
 }
 
 public partial class Vine : MonoBehaviour { }
@@ -511,6 +552,9 @@ public partial class ZInput
 {
     public static readonly HashSet<string> s_down = new HashSet<string>();
     public static bool GetButtonDown(string name) { return s_down.Contains(name); }
+    public static readonly HashSet<KeyCode> s_keysHeld = new HashSet<KeyCode>(), s_keysDown = new HashSet<KeyCode>();
+    public static bool GetKey(KeyCode key, bool logWarning = true) { return s_keysHeld.Contains(key); }
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) { return s_keysDown.Contains(key); }
 }
 
 public partial class EffectList

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
@@ -125,6 +126,16 @@ namespace CalvaTec
             }
         }
 
+        // Open clocks of plants no longer here or no longer this machine's are banked and closed.
+        internal static void CheckOpen()
+        {
+            foreach (KeyValuePair<ZNetView, Plant> kv in new List<KeyValuePair<ZNetView, Plant>>(s_open))
+            {
+                if (kv.Key == null || kv.Value == null || !kv.Key.IsValid()) { s_open.Remove(kv.Key); continue; }
+                if (!kv.Key.IsOwner()) Forget(kv.Key);
+            }
+        }
+
         // A plant leaving this machine banks its rain and stops its clock, so no unloaded time counts.
         internal static void Unload(ZNetView nv)
         {
@@ -181,6 +192,64 @@ namespace CalvaTec
         {
             try { Plant_TimeSincePlanted_Rain.FlushAll(true); }
             catch (Exception ex) { PrireTo.Quiet.Once("Crops: rain bank on save", ex); }
+        }
+    }
+
+    // A plant whose network object is gone (destroyed or unloaded this frame) skips its slow update.
+    [HarmonyPatch(typeof(Plant), "SUpdate")]
+    internal static class Plant_SUpdate_Net
+    {
+        [HarmonyPriority(Priority.First)]
+        private static bool Prefix(Plant __instance) { return !Plant_TimeSincePlanted_Guard.Invalid(__instance); }
+    }
+
+    [HarmonyPatch(typeof(StaticPhysics), "SUpdate")]
+    internal static class StaticPhysics_SUpdate_Net
+    {
+        [HarmonyPriority(Priority.First)]
+        private static bool Prefix(StaticPhysics __instance)
+        {
+            ZNetView nv = __instance != null ? __instance.GetComponent<ZNetView>() : null;
+            return nv != null && nv.IsValid();
+        }
+    }
+
+    // Every few seconds the open rain clocks are checked: a plant that left this machine or its
+    // ownership banks its rain and stops its clock.
+    [HarmonyPatch(typeof(ZNet), "Update")]
+    internal static class ZNet_Update_PlantCheck
+    {
+        private static float s_next;
+
+        private static void Postfix()
+        {
+            if (Time.time < s_next) return;
+            s_next = Time.time + 5f;
+            try { Plant_TimeSincePlanted_Rain.CheckOpen(); }
+            catch (Exception ex) { PrireTo.Quiet.Once("Crops: plant check", ex); }
+        }
+    }
+
+    // timer_in_days - PlantEverything's crop and bush timers show in-game days instead of clock time.
+    [HarmonyPatch]
+    internal static class PlantEverything_FormatTime_Days
+    {
+        private static MethodBase TargetMethod()
+        {
+            Type t = AccessTools.TypeByName("PlantEverything");
+            return t != null ? AccessTools.Method(t, "FormatTime") : null;
+        }
+
+        private static bool Prepare() { return TargetMethod() != null; }
+
+        private static void Postfix(object[] __args, ref string __result)
+        {
+            try
+            {
+                if (!PrireTo.Balance.Current.TimerInDays || __args.Length == 0 || !(__args[0] is IConvertible)) return;
+                __result = DayText.Days(Convert.ToDouble(__args[0], System.Globalization.CultureInfo.InvariantCulture));
+            }
+            catch (Exception ex) { PrireTo.Quiet.Once("Crops: PlantEverything timer in days", ex); }
         }
     }
 }
