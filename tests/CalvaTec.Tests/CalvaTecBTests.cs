@@ -71,6 +71,50 @@ namespace CalvaTec.Tests
         }
 
         [Fact]
+        public void LightkeeperCreditIsKeptOnTheKeepersZdo()
+        {
+            GameObject keeper = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("FireController"));
+            try
+            {
+                Component kc = keeper.GetComponent(LightkeeperCoverage.EnablerType.Assembly.GetType("LightController.FireController"));
+                keeper.GetComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Blackwood"), 10);
+                List<KeyValuePair<string, float>> fuels = LightkeeperFuel.FuelsFor("$item_wood", out string self);
+                List<LightkeeperFuel.Stock> pile = LightkeeperFuel.Stocks(new[] { kc }, self);
+                Assert.Equal(22, LightkeeperFuel.Available(pile, fuels));
+                // 10 units at 2.25 a piece: 5 pieces, 1.25 kept with the keeper.
+                Assert.Equal(10, LightkeeperFuel.Take(pile, fuels, 10));
+                LightkeeperFuel.Save(pile, self);
+                Assert.Equal(5, keeper.GetComponent<Container>().GetInventory().CountItems("$item_blackwood"));
+                Assert.Equal(1.25f, keeper.GetComponent<ZNetView>().GetZDO().GetFloat(LightkeeperFuel.CreditHash("Wood"), 0f), 3);
+                Assert.Equal(1.25f, LightkeeperFuel.Stocks(new[] { kc }, self)[0].Credit, 3);
+            }
+            finally { ZNetScene.instance.Destroy(keeper); }
+        }
+
+        [Fact]
+        public void LightkeeperCoverageGivesLateFiresTheEnablerUnlessSwitchedOff()
+        {
+            var late = new GameObject("late_modded_fire");
+            late.AddComponent<Piece>();
+            late.AddComponent<ZNetView>();
+            late.AddComponent<Fireplace>().m_fuelItem = ObjectDB.instance.GetItemPrefab("Wood");
+            ZNetScene.instance.m_prefabs.Add(late);
+            try
+            {
+                WithBalance("[lightkeeper]\ncover_all_fires = false\n", () => LightkeeperCoverage.SpawnPass());
+                Assert.False(LightkeeperCoverage.HasEnabler(late));
+                LightkeeperCoverage.SpawnPass();
+                Assert.True(LightkeeperCoverage.HasEnabler(late));
+                Assert.Contains("late_modded_fire", LightkeeperCoverage.Added);
+            }
+            finally
+            {
+                ZNetScene.instance.m_prefabs.Remove(late);
+                ZNetScene.instance.Destroy(late);
+            }
+        }
+
+        [Fact]
         public void PinDedupeSkipsOnlySameIconSameNameWithinRange()
         {
             var own = new Minimap.PinData { m_name = "DH test copper", m_type = Minimap.PinType.Icon1, m_pos = new Vector3(100f, 0f, 100f) };

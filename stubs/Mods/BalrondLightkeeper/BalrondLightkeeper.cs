@@ -1,0 +1,90 @@
+// Stand-in for the BalrondLightkeeper mod: the Lightkeeper piece (a chest that fuels the fires around it), its fuel service and the enabler it gives the fires it finds.
+using System.Collections.Generic;
+using BepInEx;
+using UnityEngine;
+
+namespace LightController
+{
+    // The loader starts the plugin; once the scene is up it adds the Lightkeeper and marks the fires it finds.
+    [BepInPlugin("balrond.astafaraios.BalrondLightkeeper", "BalrondLightkeeper", "1.0.0")]
+    public class Launch : BaseUnityPlugin
+    {
+        private ZNetScene m_done;
+
+        private void Update()
+        {
+            ZNetScene zs = ZNetScene.instance;
+            if (zs == null || zs == m_done) { return; }
+            m_done = zs;
+            if (zs.GetPrefab("FireController") == null)
+            {
+                var holder = new GameObject("LightkeeperPrefabs");
+                holder.SetActive(false);
+                var go = new GameObject("FireController");
+                go.transform.SetParent(holder.transform, false);
+                go.AddComponent<Piece>().m_name = "$tag_lightkeeper_name_bal";
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Container>().m_name = "$tag_lightkeeper_name_bal";
+                go.AddComponent<FireController>();
+                zs.m_prefabs.Add(go);
+                zs.m_namedPrefabs[go.name.GetStableHashCode()] = go;
+            }
+            foreach (GameObject p in zs.m_prefabs)
+            {
+                if (p != null && p.GetComponent<Fireplace>() != null && p.GetComponent<LightEnabler>() == null) { p.AddComponent<LightEnabler>(); }
+            }
+        }
+    }
+
+    // A fire the Lightkeeper looks after.
+    public class LightEnabler : MonoBehaviour { }
+
+    public class FireController : MonoBehaviour
+    {
+        public LightControllerFuelService m_fuelService = new LightControllerFuelService();
+        public ZNetView m_nview;
+        public float m_radius = 20f;
+        public bool m_on = true, m_autoFuel = true;
+
+        private void Awake() { m_nview = GetComponent<ZNetView>(); }
+        public void SetNetworkState(bool on) { m_on = on; }
+        public void SetNetworkAutoFuel(bool on) { m_autoFuel = on; }
+        public float GetRadius() { return m_radius; }
+    }
+
+    // Fuel from the keepers' own chests, piece for piece.
+    public class LightControllerFuelService
+    {
+        public bool CanUseControllerContainer(FireController controller)
+        {
+            if (controller == null || controller.m_nview == null || !controller.m_nview.IsValid()) { return false; }
+            if (!controller.m_nview.IsOwner()) { controller.m_nview.ClaimOwnership(); }
+            return true;
+        }
+
+        public int CountAvailableFuel(List<FireController> controllers, string fuelName)
+        {
+            int n = 0;
+            foreach (FireController c in controllers)
+            {
+                Container chest = c != null ? c.GetComponent<Container>() : null;
+                if (chest != null && CanUseControllerContainer(c)) { n += chest.GetInventory().CountItems(fuelName); }
+            }
+            return n;
+        }
+
+        public int RemoveFuelFromNetwork(List<FireController> controllers, string fuelName, int amount)
+        {
+            int taken = 0;
+            foreach (FireController c in controllers)
+            {
+                Container chest = c != null ? c.GetComponent<Container>() : null;
+                if (chest == null || taken >= amount || !CanUseControllerContainer(c)) { continue; }
+                int take = Mathf.Min(amount - taken, chest.GetInventory().CountItems(fuelName));
+                chest.GetInventory().RemoveItem(fuelName, take);
+                taken += take;
+            }
+            return taken;
+        }
+    }
+}
