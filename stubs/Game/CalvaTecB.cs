@@ -333,7 +333,6 @@ public partial class ItemDrop
         public partial class SharedData
         {
             public bool m_canBeReparied = true;
-            public float m_maxDurability = 100f, m_durabilityPerLevel = 50f;
         }
     }
 }
@@ -371,17 +370,6 @@ public partial class CraftingStation
 {
     public EffectList m_repairItemDoneEffects = new EffectList();
     public int GetLevel() { return 1; }
-}
-
-public partial class WearNTear
-{
-    public bool m_supports = true;
-}
-
-public partial class Fireplace
-{
-    public GameObject m_fuelItem;
-    public bool m_infiniteFuel;
 }
 
 public partial class Game
@@ -527,11 +515,6 @@ namespace FileHelpers
     public enum FileSource { Auto, Local, Cloud, Legacy, SDK }
 }
 
-public partial class ZRoutedRpc
-{
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) { InvokeRoutedRPC(Everybody, methodName, parameters); }
-}
-
 public partial class Terminal
 {
     public partial class ConsoleCommand
@@ -555,11 +538,6 @@ public partial class ZInput
     public static readonly HashSet<KeyCode> s_keysHeld = new HashSet<KeyCode>(), s_keysDown = new HashSet<KeyCode>();
     public static bool GetKey(KeyCode key, bool logWarning = true) { return s_keysHeld.Contains(key); }
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) { return s_keysDown.Contains(key); }
-}
-
-public partial class EffectList
-{
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1) { return new GameObject[0]; }
 }
 
 public partial class ZoneSystem

@@ -286,7 +286,7 @@ public partial class EnvMan
     public static bool IsNight() { return !IsDay(); }
 }
 
-public enum GlobalKeys { NoCraftCost, NoBuildCost, AllPiecesUnlocked, PlayerEvents }
+public enum GlobalKeys { NoCraftCost, NoBuildCost, AllPiecesUnlocked, PlayerEvents, Fire, PowerUp }
 
 public partial class ZoneSystem
 {

@@ -151,10 +151,7 @@ namespace UnityEngine
         }
     }
 
-    public partial class LODGroup : Component
-    {
-        public void RecalculateBounds() { }
-    }
+    public partial class LODGroup : Component { }
 
     public partial class ParticleSystemRenderer : Renderer { }
 

@@ -97,7 +97,7 @@ namespace CalvaTec.Tests
             var late = new GameObject("late_modded_fire");
             late.AddComponent<Piece>();
             late.AddComponent<ZNetView>();
-            late.AddComponent<Fireplace>().m_fuelItem = ObjectDB.instance.GetItemPrefab("Wood");
+            late.AddComponent<Fireplace>().m_fuelItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>();
             ZNetScene.instance.m_prefabs.Add(late);
             try
             {

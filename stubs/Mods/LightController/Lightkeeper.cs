@@ -1,13 +1,11 @@
-// Stand-in for the BalrondLightkeeper mod: the Lightkeeper piece (a chest that fuels the fires around it), its fuel service and the enabler it gives the fires it finds.
+// Stand-in for the LightController mod's Lightkeeper: the piece (a chest that fuels the fires around it) and its fuel service.
 using System.Collections.Generic;
-using BepInEx;
 using UnityEngine;
 
 namespace LightController
 {
-    // The loader starts the plugin; once the scene is up it adds the Lightkeeper and marks the fires it finds.
-    [BepInPlugin("balrond.astafaraios.BalrondLightkeeper", "BalrondLightkeeper", "1.0.0")]
-    public class Launch : BaseUnityPlugin
+    // Once the scene is up the plugin adds the Lightkeeper and marks the fires it finds.
+    public partial class LightControllerPlugin
     {
         private ZNetScene m_done;
 
@@ -35,9 +33,6 @@ namespace LightController
             }
         }
     }
-
-    // A fire the Lightkeeper looks after.
-    public class LightEnabler : MonoBehaviour { }
 
     public class FireController : MonoBehaviour
     {
