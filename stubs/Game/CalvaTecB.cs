@@ -244,6 +244,16 @@ public partial class Pickable
 public partial class Plant
 {
     public GameObject[] m_grownPrefabs = new GameObject[0];
+
+    // A roof: any collider straight above the plant.
+    public bool HaveRoof()
+    {
+        foreach (RaycastHit hit in Physics.RaycastAll(transform.position + Vector3.up * 0.5f, Vector3.up, 100f))
+        {
+            if (hit.collider != null && !hit.collider.transform.IsChildOf(transform)) { return true; }
+        }
+        return false;
+    }
     public float m_growTime = 10f;
     public ZNetView m_nview;
 
@@ -285,6 +295,14 @@ public partial class ZNetView
 public partial class ZDOMan
 {
     public void PrepareSave() { }
+
+    public partial class ZDOPeer
+    {
+        public ZNetPeer m_peer;
+    }
+
+    // One machine: nothing is queued, so a send round always has room.
+    public bool SendZDOs(ZDOPeer peer, bool flush) { return peer != null && peer.m_peer != null; }
 }
 
 public partial class Vine : MonoBehaviour { }
@@ -302,6 +320,34 @@ public partial class Player
     public CapsuleCollider GetCollider() { return GetComponent<CapsuleCollider>(); }
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 0f) { transform.rotation = Quaternion.LookRotation(dir); } }
     public void RaiseSkill(Skills.SkillType skill, float value = 1f) { }
+
+    // A tombstone takes what the player carries.
+    public void CreateTombStone()
+    {
+        var stone = new GameObject("Player_tombstone");
+        stone.transform.position = transform.position;
+        Container c = stone.AddComponent<Container>();
+        c.m_width = 8; c.m_height = 4;
+        foreach (ItemDrop.ItemData it in new List<ItemDrop.ItemData>(GetInventory().GetAllItems()))
+        {
+            if (IsItemEquiped(it)) { UnequipItem(it, false); }
+            c.GetInventory().AddItem(it);
+            GetInventory().RemoveItem(it);
+        }
+    }
+
+    public bool ToggleDebugFly() { m_debugFly = !m_debugFly; return true; }
+    public float GetJogSpeedFactor() { return 1f; }
+    public float GetRunSpeedFactor() { return 1f; }
+
+    // Running drains stamina at m_runStaminaDrain a second.
+    public bool CheckRun(Vector3 moveDir, float dt)
+    {
+        m_lastRunDrain = m_runStaminaDrain * dt;
+        return true;
+    }
+
+    public float m_lastRunDrain;
 }
 
 public partial class Humanoid
@@ -486,6 +532,14 @@ public partial class UIGamePad : MonoBehaviour { }
 public partial class BuildUiPieceButton : MonoBehaviour
 {
     public List<string> LocalizedSearchTerms = new List<string>();
+    public Piece m_piece;
+
+    public void Setup(Piece pieceInfo)
+    {
+        m_piece = pieceInfo;
+        LocalizedSearchTerms.Clear();
+        if (pieceInfo != null) { LocalizedSearchTerms.Add(pieceInfo.m_name.ToLowerInvariant()); }
+    }
 }
 
 public static partial class Utils
@@ -543,4 +597,24 @@ public partial class ZInput
 public partial class ZoneSystem
 {
     public bool IsZoneLoaded(Vector2i zoneID) { return true; }
+}
+
+namespace Valheim.SettingsGui
+{
+    // The Gameplay tab of the settings: its switches, laid out on the tab.
+    public partial class GameplaySettings : MonoBehaviour
+    {
+        public Toggle m_showKeyHints;
+
+        public void Initialize()
+        {
+            if (m_showKeyHints != null) { return; }
+            var row = new GameObject("ShowKeyHints", typeof(RectTransform));
+            row.transform.SetParent(transform, false);
+            m_showKeyHints = row.AddComponent<Toggle>();
+            row.AddComponent<UnityEngine.UI.Text>().text = "Show key hints";
+        }
+
+        public void OnOkAsync(Action done) { if (done != null) { done(); } }
+    }
 }
