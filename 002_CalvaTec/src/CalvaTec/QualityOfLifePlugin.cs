@@ -381,6 +381,7 @@ m_hooks = new PrireTo.HookReport(Logger, NAME);
             Safe(harmony, typeof(WardFreeUse_Lift));
             Safe(harmony, typeof(Player_ToggleDebugFly_NoFly));
             Safe(harmony, typeof(Player_Update_NoFly));
+            Safe(harmony, typeof(Player_Update_Clock));
             Safe(harmony, typeof(Player_OnSpawned_KnownPieces));
             Safe(harmony, typeof(Player_Update_KnownPieces));
             Safe(harmony, typeof(ZNet_Update_SeasonsLookOnly));
