@@ -30,41 +30,7 @@ namespace CalvaTec
         internal static readonly System.Type ControllerType = HarmonyLib.AccessTools.TypeByName("LightController.FireController");
     }
 
-    internal sealed class MapRevealCfg { public float SeaY = 30f, TopY = 400f; }
-
-    internal static class MapReveal
-    {
-        internal static bool TestOn; internal static float TestY;
-        internal static bool TestShip, TestNight, TestInterior;
-        internal static int TestWeather;
-        internal static MapRevealCfg TestCfg;
-        internal static System.Collections.Generic.HashSet<long> TestListed;
-        internal static int Applied;
-        internal static float VanillaRadius { get { return 0f; } }
-        internal static float Radius(MapRevealCfg c, float vanilla, float y, bool ship, bool night, int weather, bool exempt) { return vanilla; }
-        internal static bool IsExempt(long id, MapRevealCfg c) { return false; }
-    }
-
-    internal static class Minimap_UpdateMap_ZoomCloser
-    {
-        internal static float Factor { get { return 1f; } }
-        internal static float Original = -1f;
-        internal static void Apply(Minimap mm) { }
-    }
-
-    internal static class CraftyBoxTest
-    {
-        internal static GameObject Place(GameObject pf, Vector3 at, Player p) { return null; }
-        internal static void Quiet(GameObject lk) { }
-        internal static void Remove(GameObject go) { }
-        internal static int Held(Container c, string item) { return 0; }
-        internal static int Stash(Inventory inv, string item, System.Collections.Generic.List<ItemDrop.ItemData> kept) { return 0; }
-        internal static string Unstash(Inventory inv, System.Collections.Generic.List<ItemDrop.ItemData> kept) { return ""; }
-    }
-
     internal static class TarMap { internal static int Force = -1; }
-
-    internal static class DayText { internal static string Days(double seconds) { return (seconds / 1800.0).ToString("0.#") + " days"; } }
 
     internal static partial class SeasonExempt { internal static long PlanterOf(ZNetView nv) { return 0L; } }
 
@@ -83,7 +49,7 @@ namespace CalvaTec
 
 namespace AlbeVik
 {
-    internal static class SenderCheck { internal static bool Trusted(long sender) { return true; } }
+    internal static partial class SenderCheck { internal static bool Trusted(long sender) { return true; } }
     internal static class DigDepth { internal static float Depth() { return 8f; } }
 }
 
@@ -91,7 +57,6 @@ namespace SelvaVo
 {
     internal static partial class AutoTest
     {
-        internal static bool KeepInventory;
         internal static bool KeepMap;
     }
 }

@@ -137,7 +137,7 @@ public partial class Player
     public PlacementStatus m_placementStatus;
     public readonly List<GameObject> m_placed = new List<GameObject>();
 
-    public enum PlacementStatus { Valid, Invalid, NeedsWater }
+    public enum PlacementStatus { Valid, Invalid, NeedsWater, WrongBiome }
 
 
     // Places the piece where the ghost stands.

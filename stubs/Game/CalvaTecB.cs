@@ -6,17 +6,16 @@ using UnityEngine.UI;
 
 public partial class Minimap
 {
-    public static Minimap instance;
     public GameObject m_smallRoot, m_largeRoot;
     public RawImage m_mapImageSmall, m_mapImageLarge;
     public RectTransform m_pinRootSmall, m_pinRootLarge;
     public int m_textureSize = 64;
     public float m_pixelSize = 64f;
-    public float m_minZoom = 0.01f, m_maxZoom = 1f, m_showNamesZoom = 0.5f, m_largeZoom = 0.1f;
+    public float m_maxZoom = 1f, m_showNamesZoom = 0.5f, m_largeZoom = 0.1f;
     public float m_exploreTimer, m_exploreInterval = 2f;
     public bool m_showSharedMapData = true;
     public float m_sharedMapDataFade;
-    public bool[] m_explored;
+    public bool[] m_explored = new bool[64 * 64];
 
     public float LargeZoom { get { return m_largeZoom; } set { m_largeZoom = Mathf.Clamp(value, m_minZoom, m_maxZoom); } }
 
@@ -30,10 +29,9 @@ public partial class Minimap
         public RectTransform m_uiElement;
     }
 
-    public void Awake()
+    // The map's two views and their pin roots, made on the first frame.
+    public void Start()
     {
-        instance = this;
-        m_explored = new bool[m_textureSize * m_textureSize];
         m_smallRoot = Root("small");
         m_largeRoot = Root("large");
         m_mapImageSmall = m_smallRoot.AddComponent<RawImage>();
@@ -216,15 +214,12 @@ public partial class Ladder
 
 public partial class Pickable
 {
-    public GameObject m_itemPrefab;
     public float m_respawnTimeMinutes;
     public GameObject m_hideWhenPicked;
-    public bool m_picked;
     public long m_pickedTime;
     public ZNetView m_nview;
 
     public void Awake() { m_nview = GetComponent<ZNetView>(); }
-    public bool GetPicked() { return m_picked; }
 
     public void SetPicked(bool picked)
     {
@@ -373,7 +368,6 @@ public partial class ItemDrop
                 || t == ItemType.Helmet || t == ItemType.Chest || t == ItemType.Legs || t == ItemType.Shoulder || t == ItemType.Tool || t == ItemType.Torch;
         }
 
-        public float GetMaxDurability() { return GetMaxDurability(m_quality); }
         public float GetMaxDurability(int quality) { return m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel; }
 
         public partial class SharedData
@@ -385,8 +379,6 @@ public partial class ItemDrop
 
 public partial class Inventory
 {
-    public void RemoveAll() { m_inventory.Clear(); Changed(); }
-
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
         if (item == null || amount <= 0) { return false; }
@@ -523,7 +515,6 @@ public partial class Menu
 
 public partial class Settings : MonoBehaviour
 {
-    public static Settings instance;
     public void OnBack() { if (instance == this) { instance = null; } Destroy(gameObject); }
 }
 
@@ -587,11 +578,7 @@ public partial class Terminal
 
 public partial class ZInput
 {
-    public static readonly HashSet<string> s_down = new HashSet<string>();
-    public static bool GetButtonDown(string name) { return s_down.Contains(name); }
-    public static readonly HashSet<KeyCode> s_keysHeld = new HashSet<KeyCode>(), s_keysDown = new HashSet<KeyCode>();
-    public static bool GetKey(KeyCode key, bool logWarning = true) { return s_keysHeld.Contains(key); }
-    public static bool GetKeyDown(KeyCode key, bool logWarning = true) { return s_keysDown.Contains(key); }
+
 }
 
 public partial class ZoneSystem
