@@ -298,6 +298,17 @@ public partial class ZDOMan
 
     // One machine: nothing is queued, so a send round always has room.
     public bool SendZDOs(ZDOPeer peer, bool flush) { return peer != null && peer.m_peer != null; }
+
+    private float m_sendTimer;
+
+    // The server sends every peer a round of objects twenty times a second.
+    public void Update(float dt)
+    {
+        m_sendTimer += dt;
+        if (m_sendTimer < 0.05f || ZNet.instance == null || !ZNet.instance.IsServer()) { return; }
+        m_sendTimer = 0f;
+        foreach (ZNetPeer p in ZNet.instance.GetPeers().ToArray()) { SendZDOs(new ZDOPeer { m_peer = p }, false); }
+    }
 }
 
 public partial class Vine : MonoBehaviour { }
@@ -459,7 +470,9 @@ public partial class ZPlayFabSocket : ZTransportSocket { }
 
 public partial class ZLoopbackSocket
 {
-    public int GetSendQueueSize() { return 0; }
+    // Bytes waiting to go out; nothing drains it on one machine.
+    public int m_sendQueueSize;
+    public int GetSendQueueSize() { return m_sendQueueSize; }
     public int GetCurrentSendRate() { return 0; }
     public void GetConnectionQuality(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec)
     {

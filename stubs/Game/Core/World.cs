@@ -21,7 +21,7 @@ public partial class ZNet : MonoBehaviour
     }
 
     public void OnDestroy() { if (instance == this) { instance = null; } }
-    public void Update() { m_netTime += Time.deltaTime; }
+    public void Update() { m_netTime += Time.deltaTime; ZDOMan.instance.Update(Time.deltaTime); }
     public double GetTimeSeconds() { return m_netTime; }
     public void SetNetTime(double time) { m_netTime = time; }
     public bool IsServer() { return m_isServer; }
