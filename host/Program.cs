@@ -78,6 +78,7 @@ namespace Host
             main.AddComponent<global::Console>();
             main.AddComponent<RandEventSystem>();
             main.AddComponent<Minimap>();
+            main.AddComponent<Hud>();
             if (!dedicated) { new GameObject("Main Camera").AddComponent<GameCamera>().gameObject.AddComponent<CameraEffects>(); }
             main.AddComponent<Game>();
             StubEngine.Run(1f);
