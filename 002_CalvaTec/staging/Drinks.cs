@@ -11,21 +11,3 @@ namespace SelvaVo
     }
 }
 
-namespace CalvaTec
-{
-    internal static partial class SeasonsLookOnly
-    {
-        internal static bool Active { get { return false; } }
-        internal static bool ForceForTest(int value) { return false; }
-    }
-
-    internal static class RaidGroup
-    {
-        internal static int TestSwitch = -1;
-        internal static bool VanillaNow() { return false; }
-        internal static void SimOnlyLookOnly() { }
-        internal static void SimMixed() { }
-        internal static void SimOthersOnly() { }
-        internal static void SimReal() { TestSwitch = -1; }
-    }
-}

@@ -137,15 +137,28 @@ public partial class Player
     public PlacementStatus m_placementStatus;
     public readonly List<GameObject> m_placed = new List<GameObject>();
 
-    public enum PlacementStatus { Valid, Invalid, NeedsWater, WrongBiome }
+    public enum PlacementStatus { Valid, Invalid, NeedsWater, WrongBiome, NoRayHits }
 
 
-    // Places the piece where the ghost stands.
+    // Places the piece where the ghost stands, taking its cost (unless building is free), the
+    // build stamina and the tool's wear.
     public bool TryPlacePiece(Piece piece)
     {
+        if (piece == null) { return false; }
+        if (!m_noPlacementCost)
+        {
+            foreach (Piece.Requirement r in piece.m_resources)
+            {
+                if (r.m_resItem != null && m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
+            }
+            foreach (Piece.Requirement r in piece.m_resources) { if (r.m_resItem != null) { m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount); } }
+        }
         Vector3 pos = m_placementGhost != null ? m_placementGhost.transform.position : transform.position;
         Quaternion rot = m_placementGhost != null ? m_placementGhost.transform.rotation : Quaternion.identity;
-        m_placed.Add(UnityEngine.Object.Instantiate(piece.gameObject, pos, rot));
+        PlacePiece(piece, pos, rot, true);
+        UseStamina(GetBuildStamina());
+        ItemDrop.ItemData tool = GetCurrentWeapon();
+        if (tool != null && tool.m_shared.m_useDurability) { tool.m_durability -= GetPlaceDurability(tool); }
         return true;
     }
 

@@ -206,8 +206,7 @@ public partial class Player : Humanoid
     public int m_interactMask;
 
     public bool TakeInput() { return true; }
-    public bool InDodge() { return false; }
-    public bool InAttack() { return false; }
+
     public bool IsSwimming() { return false; }
     public void Save(ZPackage pkg) { }
 

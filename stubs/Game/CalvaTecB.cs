@@ -7,15 +7,11 @@ using UnityEngine.UI;
 public partial class Minimap
 {
     public GameObject m_smallRoot, m_largeRoot;
-    public RawImage m_mapImageSmall, m_mapImageLarge;
-    public RectTransform m_pinRootSmall, m_pinRootLarge;
-    public int m_textureSize = 64;
-    public float m_pixelSize = 64f;
-    public float m_maxZoom = 1f, m_showNamesZoom = 0.5f, m_largeZoom = 0.1f;
+    public RectTransform m_pinRootSmall;
+    public float m_showNamesZoom = 0.5f;
     public float m_exploreTimer, m_exploreInterval = 2f;
     public bool m_showSharedMapData = true;
     public float m_sharedMapDataFade;
-    public bool[] m_explored = new bool[64 * 64];
 
     public float LargeZoom { get { return m_largeZoom; } set { m_largeZoom = Mathf.Clamp(value, m_minZoom, m_maxZoom); } }
 
@@ -34,8 +30,6 @@ public partial class Minimap
     {
         m_smallRoot = Root("small");
         m_largeRoot = Root("large");
-        m_mapImageSmall = m_smallRoot.AddComponent<RawImage>();
-        m_mapImageLarge = m_largeRoot.AddComponent<RawImage>();
         m_pinRootSmall = Root("pins_small").AddComponent<RectTransform>();
         m_pinRootLarge = Root("pins_large").AddComponent<RectTransform>();
         m_pinRootSmall.gameObject.transform.SetParent(m_smallRoot.transform, false);
@@ -51,15 +45,6 @@ public partial class Minimap
     }
 
     public void OnDestroy() { if (instance == this) { instance = null; } }
-
-    public void Update()
-    {
-        if (m_smallRoot != null) { m_smallRoot.SetActive(m_mode == MapMode.Small); }
-        if (m_largeRoot != null) { m_largeRoot.SetActive(m_mode == MapMode.Large); }
-        Player p = Player.m_localPlayer;
-        if (p != null) { UpdateExplore(Time.deltaTime, p); }
-        UpdatePins();
-    }
 
     public void ShowPointOnMap(Vector3 point) { SetMapMode(MapMode.Large); }
 
@@ -106,23 +91,6 @@ public partial class Minimap
         AddPin(pos, type, name, true, false);
         if (showMap) { ShowPointOnMap(pos); }
         return true;
-    }
-
-    // Marks the map pixels within the radius as explored; true when any was new.
-    public bool Explore(Vector3 p, float radius)
-    {
-        int half = m_textureSize / 2, r = Mathf.CeilToInt(radius / m_pixelSize), cx = Mathf.FloorToInt(p.x / m_pixelSize) + half, cy = Mathf.FloorToInt(p.z / m_pixelSize) + half;
-        bool any = false;
-        for (int y = cy - r; y <= cy + r; y++)
-        {
-            for (int x = cx - r; x <= cx + r; x++)
-            {
-                if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize || m_explored[y * m_textureSize + x]) { continue; }
-                m_explored[y * m_textureSize + x] = true;
-                any = true;
-            }
-        }
-        return any;
     }
 
     // The table's map: version, the explored pixels, then the pins (owner, name, position, type, checked, author).
@@ -178,28 +146,12 @@ public partial class Minimap
 public partial class MapTable
 {
     public Switch m_readSwitch, m_writeSwitch;
-    public ZNetView m_nview;
+}
 
-    public void Awake() { m_nview = GetComponent<ZNetView>(); }
-
-    public bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item, bool showMessage)
-    {
-        if (item != null || Minimap.instance == null || m_nview == null || !m_nview.IsValid()) { return false; }
-        byte[] data = m_nview.GetZDO().GetByteArray(ZDOVars.s_data, null);
-        if (data != null) { Minimap.instance.AddSharedMapData(data); }
-        return false;
-    }
-
-    public bool OnWrite(Switch caller, Humanoid user, ItemDrop.ItemData item)
-    {
-        if (item != null || Minimap.instance == null || m_nview == null || !m_nview.IsValid()) { return false; }
-        byte[] old = m_nview.GetZDO().GetByteArray(ZDOVars.s_data, null);
-        m_nview.GetZDO().Set(ZDOVars.s_data, Minimap.instance.GetSharedMapData(old));
-        return true;
-    }
-
-    public string GetReadHoverText() { return "$piece_cartographytable_read"; }
-    public string GetWriteHoverText() { return "$piece_cartographytable_write"; }
+public partial struct Vector2s
+{
+    public static implicit operator Vector2s(Vector2i v) { return new Vector2s(v.x, v.y); }
+    public static implicit operator Vector2i(Vector2s v) { return new Vector2i(v.x, v.y); }
 }
 
 public partial class Hud
@@ -214,12 +166,7 @@ public partial class Ladder
 
 public partial class Pickable
 {
-    public float m_respawnTimeMinutes;
-    public GameObject m_hideWhenPicked;
     public long m_pickedTime;
-    public ZNetView m_nview;
-
-    public void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     public void SetPicked(bool picked)
     {
@@ -238,8 +185,6 @@ public partial class Pickable
 
 public partial class Plant
 {
-    public GameObject[] m_grownPrefabs = new GameObject[0];
-
     // A roof: any collider straight above the plant.
     public bool HaveRoof()
     {
@@ -249,25 +194,8 @@ public partial class Plant
         }
         return false;
     }
-    public float m_growTime = 10f;
-    public ZNetView m_nview;
 
-    public void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        if (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_plantTime, 0L) == 0L && ZNet.instance != null)
-        {
-            m_nview.GetZDO().Set(ZDOVars.s_plantTime, (long)(ZNet.instance.GetTimeSeconds() * 10000000.0));
-        }
-    }
-
-    // Seconds since the plant was planted, from its ZDO.
-    public double TimeSincePlanted()
-    {
-        return ZNet.instance.GetTimeSeconds() - m_nview.GetZDO().GetLong(ZDOVars.s_plantTime, 0L) / 10000000.0;
-    }
-
-    // The slow update: a healthy plant that has grown long enough would turn into its grown prefab.
+    // The slow update: the owner reads the plant's growth.
     public void SUpdate()
     {
         if (!m_nview.IsValid() || !m_nview.IsOwner()) { return; }
@@ -299,16 +227,6 @@ public partial class ZDOMan
     // One machine: nothing is queued, so a send round always has room.
     public bool SendZDOs(ZDOPeer peer, bool flush) { return peer != null && peer.m_peer != null; }
 
-    private float m_sendTimer;
-
-    // The server sends every peer a round of objects twenty times a second.
-    public void Update(float dt)
-    {
-        m_sendTimer += dt;
-        if (m_sendTimer < 0.05f || ZNet.instance == null || !ZNet.instance.IsServer()) { return; }
-        m_sendTimer = 0f;
-        foreach (ZNetPeer p in ZNet.instance.GetPeers().ToArray()) { SendZDOs(new ZDOPeer { m_peer = p }, false); }
-    }
 }
 
 public partial class Vine : MonoBehaviour { }
@@ -477,34 +395,6 @@ public partial class ZLoopbackSocket
     public void GetConnectionQuality(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec)
     {
         localQuality = remoteQuality = 1f; ping = 0; outByteSec = inByteSec = 0f;
-    }
-}
-
-public partial struct Vector2s
-{
-    public short x, y;
-    public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; }
-    public static implicit operator Vector2s(Vector2i v) { return new Vector2s(v.x, v.y); }
-    public static implicit operator Vector2i(Vector2s v) { return new Vector2i(v.x, v.y); }
-}
-
-public partial struct SimulationDistance
-{
-    public int m_near, m_far;
-    public bool m_includeDistant;
-    public SimulationDistance(int near, int far, bool includeDistant) { m_near = near; m_far = far; m_includeDistant = includeDistant; }
-}
-
-public partial class ZDOMan
-{
-    // The objects whose position lies in the zone.
-    public void FindSectorObjects(Vector2s sector, SimulationDistance area, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null)
-    {
-        foreach (ZDO zdo in m_objectsByID.Values)
-        {
-            Vector2i z = ZoneSystem.GetZone(zdo.GetPosition());
-            if (z.x == sector.x && z.y == sector.y) { sectorObjects.Add(zdo); }
-        }
     }
 }
 

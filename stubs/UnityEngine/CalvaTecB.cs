@@ -62,11 +62,6 @@ namespace UnityEngine
         public static float lodBias = 1f;
     }
 
-    public static partial class Screen
-    {
-        public static int width = 1920, height = 1080;
-    }
-
     public partial struct Vector4
     {
         public static Vector4 zero { get { return new Vector4(0f, 0f, 0f, 0f); } }
@@ -79,13 +74,6 @@ namespace UnityEngine
 
     public partial class Transform
     {
-        public void SetSiblingIndex(int index)
-        {
-            if (m_parent == null) { return; }
-            m_parent.m_children.Remove(this);
-            m_parent.m_children.Insert(Mathf.Clamp(index, 0, m_parent.m_children.Count), this);
-        }
-
         public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
     }
 
@@ -158,7 +146,6 @@ namespace UnityEngine
     public partial class Canvas : Behaviour
     {
         public RenderMode renderMode;
-        public float scaleFactor = 1f;
         public Camera worldCamera;
     }
 
@@ -217,11 +204,7 @@ namespace UnityEngine.UI
 {
     public partial class RawImage
     {
-        public Texture texture;
-        public Rect uvRect = new Rect(0f, 0f, 1f, 1f);
         public bool raycastTarget = true;
-        public RectTransform rectTransform { get { return transform as RectTransform ?? GetComponent<RectTransform>(); } }
-        public Canvas canvas { get { return GetComponentInParent<Canvas>(); } }
     }
 
     public partial class Toggle

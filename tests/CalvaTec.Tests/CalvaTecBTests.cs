@@ -155,7 +155,8 @@ namespace CalvaTec.Tests
                 float extra = Balance.Current.RainGrowthMultiplier - 1f;
                 Assert.Equal(0.0, Plant_TimeSincePlanted_Rain.RainBanked(plant, nv));
 
-                // 100 s of rain since the clock, at x1.5: 50 s banked; 300 s stops at the 110 s cap.
+                // 100 s of rain since the clock, at x1.5: 50 s banked (times the season's growth); 300 s stops at the 110 s cap.
+                extra *= Plant_TimeSincePlanted_Rain.SeasonGrowth(go.transform.position);
                 zdo.Set(Plant_TimeSincePlanted_Rain.ClockKey, (long)Math.Round((now - 100.0) * 1000.0));
                 Assert.Equal(100.0 * extra, Plant_TimeSincePlanted_Rain.RainBanked(plant, nv), 2);
                 zdo.Set(Plant_TimeSincePlanted_Rain.BonusKey, 2f);
@@ -220,6 +221,11 @@ namespace CalvaTec.Tests
                 MapItem.TestOptIn = -1; MapItem.TestKeep = -1;
                 MapItem.InvalidateCache(); MapItem.RefreshRecipe();
                 mm.SetMapMode(Minimap.MapMode.Small);
+                // The world goes back to having no Map registered, as before the test.
+                ZNetScene.instance.m_prefabs.Remove(item);
+                ZNetScene.instance.m_namedPrefabs.Remove(MapItem.ItemName.GetStableHashCode());
+                ObjectDB.instance.m_items.Remove(item);
+                ObjectDB.instance.m_recipes.Remove(recipe);
             }
         }
 

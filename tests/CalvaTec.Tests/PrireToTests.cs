@@ -140,14 +140,14 @@ namespace CalvaTec.Tests
             {
                 try
                 {
-                    SafetyNet.Run("zalnenex.tools", null, () => { made = AddPrefab("zalnenex_watertool"); });
-                    Assert.Contains("zalnenex_watertool", SafetyNet.Session("zalnenex.tools"));
-                    Assert.Same(made, ZNetScene.instance.GetPrefab("zalnenex_watertool"));
+                    SafetyNet.Run("zalnenex.tools", null, () => { made = AddPrefab("ZalneNexMap"); });
+                    Assert.Contains("ZalneNexMap", SafetyNet.Session("zalnenex.tools"));
+                    Assert.Same(made, ZNetScene.instance.GetPrefab("ZalneNexMap"));
                     StubEngine.Run(0.1f);
                     StubEngine.Run(0.1f);
                     Assert.Equal(before + 1, SafetyNet.Warnings("zalnenex.tools"));
                     Assert.Single(log.Lines, l => l.StartsWith("ZalneNex Tools did not register 1 prefab for this world - QuanoVel registered them so built pieces keep loading (it is not loaded: ")
-                        && l.EndsWith("): zalnenex_watertool."));
+                        && l.EndsWith("): ZalneNexMap."));
                 }
                 finally { if (made != null) { RemovePrefab(made); } }
             }

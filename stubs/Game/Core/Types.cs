@@ -85,7 +85,7 @@ public partial struct ZDOID { }
 public partial struct Vector2i { }
 public partial interface TextReceiver { }
 public partial interface ISocket { }
-public interface IDestructible { }
+public partial interface IDestructible { }
 
 public partial class Character
 {

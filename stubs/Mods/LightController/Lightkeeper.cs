@@ -34,29 +34,20 @@ namespace LightController
         }
     }
 
-    public class FireController : MonoBehaviour
+    public partial class FireController
     {
         public LightControllerFuelService m_fuelService = new LightControllerFuelService();
-        public ZNetView m_nview;
         public float m_radius = 20f;
         public bool m_on = true, m_autoFuel = true;
 
-        private void Awake() { m_nview = GetComponent<ZNetView>(); }
         public void SetNetworkState(bool on) { m_on = on; }
         public void SetNetworkAutoFuel(bool on) { m_autoFuel = on; }
         public float GetRadius() { return m_radius; }
     }
 
     // Fuel from the keepers' own chests, piece for piece.
-    public class LightControllerFuelService
+    public partial class LightControllerFuelService
     {
-        public bool CanUseControllerContainer(FireController controller)
-        {
-            if (controller == null || controller.m_nview == null || !controller.m_nview.IsValid()) { return false; }
-            if (!controller.m_nview.IsOwner()) { controller.m_nview.ClaimOwnership(); }
-            return true;
-        }
-
         public int CountAvailableFuel(List<FireController> controllers, string fuelName)
         {
             int n = 0;

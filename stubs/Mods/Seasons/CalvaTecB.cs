@@ -8,7 +8,6 @@ namespace Seasons
         // A fire's heat (an EffectArea of heat type) protects a plant from the cold.
         public static bool ProtectedWithHeat(Vector3 position) { return EffectArea.IsPointInsideArea(position, EffectArea.Type.Heat) != null; }
         public static bool ControlPlantGrowth(GameObject gameObject) { return gameObject != null && (gameObject.GetComponent<Plant>() != null || gameObject.GetComponent<Pickable>() != null); }
-        public static bool IsIgnoredPosition(Vector3 position) { return false; }
     }
 
     public partial class SeasonState
@@ -17,11 +16,6 @@ namespace Seasons
         public double GetSecondsLeftWithSeasonalMultiplier(double secondsLeft)
         {
             return m_season == Seasons.Season.Winter ? double.PositiveInfinity : secondsLeft;
-        }
-
-        public double GetSecondsToGrowPlant(Plant plant)
-        {
-            return GetSecondsLeftWithSeasonalMultiplier(Mathf.Max(0f, plant.m_growTime - (float)plant.TimeSincePlanted()));
         }
     }
 
