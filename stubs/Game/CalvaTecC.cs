@@ -275,7 +275,16 @@ public partial class ZDOMan
         }
     }
 
-    public void Update(float dt) { }
+    private float m_sendTimer;
+
+    // The server sends every peer a round of objects twenty times a second.
+    public void Update(float dt)
+    {
+        m_sendTimer += dt;
+        if (m_sendTimer < 0.05f || ZNet.instance == null || !ZNet.instance.IsServer()) { return; }
+        m_sendTimer = 0f;
+        foreach (ZNetPeer p in ZNet.instance.GetPeers().ToArray()) { SendZDOs(new ZDOPeer { m_peer = p }, false); }
+    }
 }
 
 public partial struct SimulationDistance
@@ -587,7 +596,7 @@ public partial class Pickable
 {
     public bool m_harvestable;
     public GameObject m_hideWhenPicked;
-    public int m_respawnTimeMinutes;
+    public float m_respawnTimeMinutes;
     public ZNetView m_nview;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }

@@ -4,7 +4,6 @@ using UnityEngine;
 
 public partial class Pickable
 {
-    public void SetPicked(bool picked) { m_picked = picked; }
 }
 
 public partial class Plant
@@ -15,7 +14,6 @@ public partial class Plant
 
 public partial class Ladder
 {
-    public string m_name = "";
 }
 
 public partial class Chair
@@ -47,7 +45,6 @@ public partial class Player
     public Transform m_eye;
 
     public void Heal(float hp, bool showText = true) { SetHealth(GetHealth() + hp); }
-    public CapsuleCollider GetCollider() { return GetComponent<CapsuleCollider>(); }
     public bool SetSelectedPiece(Piece p) { m_selectedPiece = p; return p != null; }
     public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
     {
@@ -80,7 +77,6 @@ public partial class Game
 
 public partial class Menu
 {
-    public static Menu instance;
     public static bool IsActive() { return IsVisible(); }
     public void Hide() { }
 }

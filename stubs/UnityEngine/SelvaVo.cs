@@ -23,7 +23,6 @@ namespace UnityEngine
     public partial class Component
     {
         public Component GetComponentInChildren(System.Type t) { return gameObject.GetComponentInChildren(t, false); }
-        public Component GetComponentInChildren(System.Type t, bool includeInactive) { return gameObject.GetComponentInChildren(t, includeInactive); }
     }
 
     public partial struct Vector2

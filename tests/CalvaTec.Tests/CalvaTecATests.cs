@@ -390,6 +390,7 @@ namespace CalvaTec.Tests
         [Fact]
         public void MapRevealByHeightAndNightAndZoomCloser()
         {
+            Minimap world = Minimap.instance;
             Minimap mm = new GameObject("Minimap").AddComponent<Minimap>();
             MapReveal.TestOn = true;
             MapReveal.TestY = 215f;
@@ -410,6 +411,7 @@ namespace CalvaTec.Tests
             {
                 MapReveal.TestOn = MapReveal.TestNight = false;
                 Object.Destroy(mm.gameObject);
+                Minimap.instance = world;
             }
         }
 

@@ -4,15 +4,15 @@ using UnityEngine;
 
 namespace LightController
 {
-    public class FireController : MonoBehaviour
+    public partial class FireController : MonoBehaviour
     {
         public ZNetView m_nview;
         private void Awake() { m_nview = GetComponent<ZNetView>(); }
     }
 
-    public static class LightControllerFuelService
+    public partial class LightControllerFuelService
     {
         // The container is usable while its view is valid.
-        public static bool CanUseControllerContainer(FireController controller) { return controller != null && controller.m_nview != null && controller.m_nview.IsValid(); }
+        public bool CanUseControllerContainer(FireController controller) { return controller != null && controller.m_nview != null && controller.m_nview.IsValid(); }
     }
 }

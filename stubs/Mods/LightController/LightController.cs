@@ -6,7 +6,7 @@ using UnityEngine;
 namespace LightController
 {
     [BepInPlugin("LightController", "LightController", "1.0.0")]
-    public class LightControllerPlugin : BaseUnityPlugin { }
+    public partial class LightControllerPlugin : BaseUnityPlugin { }
 
     public class LightEnabler : MonoBehaviour
     {
