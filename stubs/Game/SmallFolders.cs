@@ -78,7 +78,6 @@ public partial class Inventory
         return AddItem(item) ? item : null;
     }
 
-    public void Changed(bool changed, bool cheat) { Changed(); }
 
     public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
     {

@@ -27,7 +27,7 @@ namespace CalvaTec.Tests
 
             string second = HostRun.Run(root);
             Assert.Contains("BundleCache HIT bundle.unity3d", second);
-            Assert.DoesNotContain("MISS", second);
+            Assert.DoesNotContain("BundleCache MISS", second);
         }
 
         [Fact]

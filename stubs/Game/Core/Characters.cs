@@ -246,7 +246,7 @@ public partial class Inventory
         Changed();
     }
 
-    public void Changed() { }
+    public void Changed(bool changed = true, bool cheat = false) { }
 
     private Vector2i FreeSlot()
     {

@@ -154,6 +154,7 @@ public partial class Player
     public bool m_attached;
     public bool m_attachedToShip;
     public bool m_onGround = true;
+    public bool m_underRoof;
 
     public bool InPlaceMode() { return m_selectedPiece != null; }
     public Piece GetSelectedPiece() { return m_selectedPiece; }

@@ -9,7 +9,7 @@ using UnityEngine;
 namespace AzuCraftyBoxes
 {
     [BepInPlugin("Azumatt.AzuCraftyBoxes", "AzuCraftyBoxes", "1.0.0")]
-    public class AzuCraftyBoxesPlugin : BaseUnityPlugin
+    public partial class AzuCraftyBoxesPlugin : BaseUnityPlugin
     {
         public enum Toggle { Off, On }
 
@@ -22,6 +22,7 @@ namespace AzuCraftyBoxes
         {
             mRange = Config.Bind("General", "Container Range", 20f, "How far away chests are used.");
             leaveOne = Config.Bind("General", "Leave One Item", Toggle.Off, "Leave one of each item in a chest.");
+            fillAllModKey = Config.Bind("Hotkeys", "Fill All Modifier", new KeyboardShortcut(KeyCode.LeftShift), "Hold to fill a fire with everything that fits.");
         }
     }
 }

@@ -11,7 +11,16 @@ namespace BalrondShipyard
     public class Launch : BaseUnityPlugin
     {
         // Its one setting that other mods write.
-        private void Awake() { Config.Bind("1 - General", "Allow Ships To Be Destroyed Using Hammer", false, "A hammer may take a ship apart."); }
+        private void Awake()
+        {
+            Config.Bind("1 - General", "Allow Ships To Be Destroyed Using Hammer", false, "A hammer may take a ship apart.");
+            ApplySynchronizedConfiguration();
+        }
+
+        // Its settings (the server's, once synced) are applied to its items; counted here.
+        public void ApplySynchronizedConfiguration() { SyncCount++; }
+
+        public static int SyncCount;
     }
 
     // The upgrades of one ship: Health raises the hull's health, and every shipyard ship sails faster.

@@ -18,7 +18,7 @@ namespace Seasons
     public partial class ZoneSystemVariantController
     {
         // Floes grow with the water's depth, full size at 50 m.
-        public static float GetOceanDepthFactor(float depth) { return Mathf.Clamp01(depth / 50f); }
+        public static float GetOceanDepthFactor(float value) { return Mathf.Clamp01(value / 50f); }
     }
 
     public static class SeasonalIceFloeSettings

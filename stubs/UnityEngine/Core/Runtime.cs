@@ -111,3 +111,13 @@ namespace UnityEngine
         public static T CreateInstance<T>() where T : ScriptableObject, new() { return new T(); }
     }
 }
+
+namespace UnityEngine
+{
+    // No keyboard: a key counts as held only while a caller has put it in Held.
+    public static class Input
+    {
+        public static readonly System.Collections.Generic.HashSet<KeyCode> Held = new System.Collections.Generic.HashSet<KeyCode>();
+        public static bool GetKey(KeyCode key) { return Held.Contains(key); }
+    }
+}
