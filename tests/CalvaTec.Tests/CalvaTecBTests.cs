@@ -71,27 +71,6 @@ namespace CalvaTec.Tests
         }
 
         [Fact]
-        public void LightkeeperCreditIsKeptOnTheKeepersZdo()
-        {
-            GameObject keeper = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("FireController"));
-            try
-            {
-                Component kc = keeper.GetComponent(LightkeeperCoverage.EnablerType.Assembly.GetType("LightController.FireController"));
-                keeper.GetComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Blackwood"), 10);
-                List<KeyValuePair<string, float>> fuels = LightkeeperFuel.FuelsFor("$item_wood", out string self);
-                List<LightkeeperFuel.Stock> pile = LightkeeperFuel.Stocks(new[] { kc }, self);
-                Assert.Equal(22, LightkeeperFuel.Available(pile, fuels));
-                // 10 units at 2.25 a piece: 5 pieces, 1.25 kept with the keeper.
-                Assert.Equal(10, LightkeeperFuel.Take(pile, fuels, 10));
-                LightkeeperFuel.Save(pile, self);
-                Assert.Equal(5, keeper.GetComponent<Container>().GetInventory().CountItems("$item_blackwood"));
-                Assert.Equal(1.25f, keeper.GetComponent<ZNetView>().GetZDO().GetFloat(LightkeeperFuel.CreditHash("Wood"), 0f), 3);
-                Assert.Equal(1.25f, LightkeeperFuel.Stocks(new[] { kc }, self)[0].Credit, 3);
-            }
-            finally { ZNetScene.instance.Destroy(keeper); }
-        }
-
-        [Fact]
         public void LightkeeperCoverageGivesLateFiresTheEnablerUnlessSwitchedOff()
         {
             var late = new GameObject("late_modded_fire");
@@ -178,6 +157,10 @@ namespace CalvaTec.Tests
         {
             Player p = Player.m_localPlayer;
             Minimap mm = Minimap.instance;
+            var items = new List<GameObject>(ObjectDB.instance.m_items);
+            var recipes = new List<Recipe>(ObjectDB.instance.m_recipes);
+            var prefabs = new List<GameObject>(ZNetScene.instance.m_prefabs);
+            ZNetScene.instance.m_namedPrefabs.TryGetValue(MapItem.ItemName.GetStableHashCode(), out GameObject named);
             MapItem.Apply(ObjectDB.instance);
             GameObject item = ObjectDB.instance.GetItemPrefab(MapItem.ItemName);
             ItemDrop drop = item.GetComponent<ItemDrop>();
@@ -221,11 +204,12 @@ namespace CalvaTec.Tests
                 MapItem.TestOptIn = -1; MapItem.TestKeep = -1;
                 MapItem.InvalidateCache(); MapItem.RefreshRecipe();
                 mm.SetMapMode(Minimap.MapMode.Small);
-                // The world goes back to having no Map registered, as before the test.
-                ZNetScene.instance.m_prefabs.Remove(item);
-                ZNetScene.instance.m_namedPrefabs.Remove(MapItem.ItemName.GetStableHashCode());
-                ObjectDB.instance.m_items.Remove(item);
-                ObjectDB.instance.m_recipes.Remove(recipe);
+                // The world's registries go back to what they held before the test.
+                ZNetScene.instance.m_prefabs.Clear(); ZNetScene.instance.m_prefabs.AddRange(prefabs);
+                ObjectDB.instance.m_items.Clear(); ObjectDB.instance.m_items.AddRange(items);
+                ObjectDB.instance.m_recipes.Clear(); ObjectDB.instance.m_recipes.AddRange(recipes);
+                if (named != null) ZNetScene.instance.m_namedPrefabs[MapItem.ItemName.GetStableHashCode()] = named;
+                else ZNetScene.instance.m_namedPrefabs.Remove(MapItem.ItemName.GetStableHashCode());
             }
         }
 

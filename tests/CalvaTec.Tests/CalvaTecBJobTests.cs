@@ -1,0 +1,333 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using HarmonyLib;
+using PrireTo;
+using UnityEngine;
+using Xunit;
+
+namespace CalvaTec.Tests
+{
+    // CalvaTec part b's jobs as the Quality of Life plugin joins them: its patches are attached by the host's start.
+    [Collection("world")]
+    public class CalvaTecBJobTests
+    {
+        private static void WithBalance(string text, Action body)
+        {
+            Balance.UseServer(text);
+            try { body(); }
+            finally { Balance.ResetToLocal(); }
+        }
+
+        // A copy of a prefab made in an inactive holder, so its fields are set before Awake runs on the copy.
+        private static GameObject Spawn(string name, Action<GameObject> setup)
+        {
+            var holder = new GameObject("test holder");
+            holder.SetActive(false);
+            var go = new GameObject(name);
+            go.transform.SetParent(holder.transform, false);
+            setup(go);
+            GameObject copy = UnityEngine.Object.Instantiate(go);
+            UnityEngine.Object.Destroy(holder);
+            return copy;
+        }
+
+        // The host starts QoL with every class hooked; the host's test kit is given and its file renamed; the
+        // mapitem command typed on standard input saves this PC's switch; the no-skill-drain time is set.
+        [Fact]
+        public void QualityOfLifeStartsHookedGivesTheTestKitAndTakesMapitemFromInput()
+        {
+            string root = HostRun.NewRoot();
+            string config = Path.Combine(root, "config");
+            File.WriteAllText(Path.Combine(config, "QuanoVel.testkit.txt"), "Wood 30\nNoSuch 1\n");
+            string log = HostRun.Run(root, "mapitem on\n");
+            Assert.Matches(@"Quality of Life: 394 patch classes, \d+ hooks attached, 0 patched nothing", log);
+            Assert.DoesNotContain("failed", log);
+            Assert.Contains("Test kit: 1 stacks into the inventory, 0 dropped at your feet; unknown items: NoSuch.", log);
+            Assert.False(File.Exists(Path.Combine(config, "QuanoVel.testkit.txt")));
+            Assert.Single(Directory.GetFiles(config, "QuanoVel.testkit.txt.given-*"));
+            Assert.Contains("mapitem: Map needs the map item is ON on this PC", log);
+            Assert.Contains("map_item = true", File.ReadAllText(Path.Combine(config, "ZalneNex.mapitem.txt")));
+            Assert.Contains("No skill drain after respawning: 12 min - SoftDeath ttl 720 s", log);
+        }
+
+        // The Hud's loading tips hold the pack's tips once, the dig depth filled in.
+        [Fact]
+        public void LoadingTipsCarryTheDigDepth()
+        {
+            var tips = Hud.instance.m_loadingTips;
+            string depth = AlbeVik.DigDepth.Depth().ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
+            Assert.Contains("You can dig " + depth + " m down. A deep thud and icy ground mean you've hit bedrock.", tips);
+            Assert.DoesNotContain(tips, t => t.Contains("{depth}"));
+            Assert.Equal(tips.Count, tips.Distinct().Count());
+        }
+
+        // The typed command switches the rule on: the small map closes; off gives it back.
+        [Fact]
+        public void MapitemCommandClosesTheSmallMap()
+        {
+            string scratch = Path.Combine(Path.GetTempPath(), "mapitem-" + Guid.NewGuid().ToString("N") + ".txt");
+            Minimap mm = Minimap.instance;
+            MapItem.TestFilePath = scratch;
+            try
+            {
+                global::Console.instance.TryRunCommand("mapitem on");
+                mm.SetMapMode(Minimap.MapMode.Small);
+                Assert.Equal(Minimap.MapMode.None, mm.m_mode);
+                global::Console.instance.TryRunCommand("mapitem off");
+                mm.SetMapMode(Minimap.MapMode.Small);
+                Assert.Equal(Minimap.MapMode.Small, mm.m_mode);
+            }
+            finally
+            {
+                MapItem.TestFilePath = null;
+                MapItem.Load();
+                MapItem.InvalidateCache();
+                mm.SetMapMode(Minimap.MapMode.Small);
+                File.Delete(scratch);
+            }
+        }
+
+        // The Lightkeeper's fuel service, asked for Wood, counts and takes Blackwood by value and keeps the
+        // fraction on the keeper's ZDO.
+        [Fact]
+        public void LightkeeperServiceFeedsWoodFiresByValue()
+        {
+            GameObject keeper = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("FireController"));
+            try
+            {
+                Type fc = LightkeeperWood.ServiceType.Assembly.GetType("LightController.FireController");
+                Component kc = keeper.GetComponent(fc);
+                object service = AccessTools.Field(fc, "m_fuelService").GetValue(kc);
+                var list = (IList)Activator.CreateInstance(typeof(System.Collections.Generic.List<>).MakeGenericType(fc));
+                list.Add(kc);
+                Inventory inv = keeper.GetComponent<Container>().GetInventory();
+                inv.AddItem(ObjectDB.instance.GetItemPrefab("Blackwood"), 10);
+                // 10 Blackwood at 2.25 is 22 units, of which the service offers its cap of 20.
+                Assert.Equal(LightkeeperWood.Cap, (int)AccessTools.Method(service.GetType(), "CountAvailableFuel").Invoke(service, new object[] { list, "$item_wood" }));
+                // 10 units at 2.25 a piece: 5 pieces, 1.25 kept with the keeper.
+                Assert.Equal(10, (int)AccessTools.Method(service.GetType(), "RemoveFuelFromNetwork").Invoke(service, new object[] { list, "$item_wood", 10 }));
+                Assert.Equal(5, inv.CountItems("$item_blackwood"));
+                Assert.Equal(1.25f, keeper.GetComponent<ZNetView>().GetZDO().GetFloat(LightkeeperFuel.CreditHash("Wood"), 0f), 3);
+                // The next unit comes out of the kept credit: no piece taken.
+                Assert.Equal(1, (int)AccessTools.Method(service.GetType(), "RemoveFuelFromNetwork").Invoke(service, new object[] { list, "$item_wood", 1 }));
+                Assert.Equal(5, inv.CountItems("$item_blackwood"));
+                Assert.Equal(0.25f, keeper.GetComponent<ZNetView>().GetZDO().GetFloat(LightkeeperFuel.CreditHash("Wood"), 0f), 3);
+            }
+            finally { ZNetScene.instance.Destroy(keeper); }
+        }
+
+        // Area quick stack and restock pass over the Lightkeeper's chest, not over a plain chest, and not when switched off.
+        [Fact]
+        public void AreaQuickStackSkipsTheLightkeeper()
+        {
+            MethodInfo gate = AccessTools.Method(LightkeeperQuickStack.HelperType, "ShouldAffectNonOwnerContainer");
+            GameObject keeper = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("FireController"));
+            var chest = new GameObject("piece_chest_wood");
+            Container plain = chest.AddComponent<Container>();
+            try
+            {
+                Func<Container, bool> affects = c => (bool)gate.Invoke(null, new object[] { c, 0L, true });
+                Assert.False(affects(keeper.GetComponent<Container>()));
+                Assert.True(affects(plain));
+                WithBalance("[lightkeeper]\nno_area_stack = false\n", () => Assert.True(affects(keeper.GetComponent<Container>())));
+            }
+            finally { ZNetScene.instance.Destroy(keeper); UnityEngine.Object.Destroy(chest); }
+        }
+
+        // no_fly refuses the debug fly toggle with a message and keeps the flag off each frame.
+        [Fact]
+        public void NoFlyRefusesDebugFly()
+        {
+            Player p = Player.m_localPlayer;
+            WithBalance("[qol]\nno_fly = true\n", () =>
+            {
+                Assert.False(p.ToggleDebugFly());
+                Assert.False(p.m_debugFly);
+                p.m_debugFly = true;
+                StubEngine.Frame();
+                Assert.False(p.m_debugFly);
+            });
+            Assert.True(p.ToggleDebugFly());
+            p.m_debugFly = false;
+        }
+
+        // A listed pickable wakes with no respawn time and never respawns; another keeps its time.
+        [Fact]
+        public void ListedPickablesNeverRespawn()
+        {
+            Func<string, Pickable> make = n => Spawn(n, go => go.AddComponent<Pickable>().m_respawnTimeMinutes = 240f).GetComponent<Pickable>();
+            Pickable branch = make("Pickable_Branch"), other = make("Pickable_Mushroom");
+            try
+            {
+                Assert.Equal(0f, branch.m_respawnTimeMinutes);
+                Assert.Equal(240f, other.m_respawnTimeMinutes);
+                branch.m_respawnTimeMinutes = 240f;
+                branch.m_pickedTime = other.m_pickedTime = (long)((ZNet.instance.GetTimeSeconds() - 20000.0) * 10000000.0);
+                Assert.False(branch.ShouldRespawn());
+                Assert.True(other.ShouldRespawn());
+            }
+            finally { UnityEngine.Object.Destroy(branch.gameObject); UnityEngine.Object.Destroy(other.gameObject); }
+        }
+
+        // The local player carries the sundial clock; [clock] enabled = false takes it off.
+        [Fact]
+        public void SundialClockFollowsItsSwitch()
+        {
+            SEMan sem = Player.m_localPlayer.GetSEMan();
+            int clock = SE_ZalneNexClock.Make().NameHash();
+            StubEngine.Run(3.5f);
+            Assert.True(sem.HaveStatusEffect(clock));
+            WithBalance("[clock]\nenabled = false\n", () =>
+            {
+                StubEngine.Run(3.5f);
+                Assert.False(sem.HaveStatusEffect(clock));
+            });
+            StubEngine.Run(3.5f);
+            Assert.True(sem.HaveStatusEffect(clock));
+        }
+
+        // On a wooden floor the local player runs faster and spends less stamina running.
+        [Fact]
+        public void PathSpeedOnAWoodenFloor()
+        {
+            Player p = Player.m_localPlayer;
+            var floor = new GameObject("test_floor");
+            floor.layer = LayerMask.NameToLayer("piece");
+            floor.AddComponent<WearNTear>().m_materialType = WearNTear.MaterialType.Wood;
+            PathSpeed.TestOn = true;
+            PathSpeed.TestCollider = floor.AddComponent<BoxCollider>();
+            try
+            {
+                float drain = p.m_runStaminaDrain;
+                Assert.Equal(1.08f, p.GetRunSpeedFactor(), 3);
+                Assert.Equal(1.08f, p.GetJogSpeedFactor(), 3);
+                p.CheckRun(Vector3.forward, 1f);
+                Assert.Equal(drain * 0.92f, p.m_lastRunDrain, 4);
+                Assert.Equal(drain, p.m_runStaminaDrain);
+            }
+            finally { PathSpeed.TestOn = false; PathSpeed.TestCollider = null; PathSpeed.ResetCache(); UnityEngine.Object.Destroy(floor); }
+        }
+
+        // The 6 m ladder is on the hammer after the 4 m; near its top, Use sets the player down on the floor at its foot.
+        [Fact]
+        public void SixMetreLadderClimbsDownFromTheTop()
+        {
+            Player p = Player.m_localPlayer;
+            Vector3 was = p.transform.position;
+            GameObject six = ZNetScene.instance.GetPrefab(LadderSix.Name);
+            var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+            Assert.Equal(hammer.IndexOf(ZNetScene.instance.GetPrefab("ladder_wood_4m_bal")) + 1, hammer.IndexOf(six));
+            GameObject ladder = UnityEngine.Object.Instantiate(six, new Vector3(700f, 300f, 700f), Quaternion.identity);
+            var floor = new GameObject("test_floor");
+            floor.layer = LayerMask.NameToLayer("piece");
+            floor.transform.position = new Vector3(700f, 299.9f, 700f);
+            floor.AddComponent<BoxCollider>().size = new Vector3(10f, 0.2f, 10f);
+            try
+            {
+                Ladder l = ladder.GetComponent<Ladder>();
+                p.transform.position = l.m_targetPos.position;
+                Assert.Contains("Climb down", l.GetHoverText());
+                Assert.False(l.Interact(p, false, false));
+                Assert.Null(LadderSix.LastRefusal);
+                Assert.Equal(300.02f, p.transform.position.y, 2);
+            }
+            finally
+            {
+                p.transform.position = was;
+                UnityEngine.Object.Destroy(ladder); UnityEngine.Object.Destroy(floor);
+            }
+        }
+
+        private static readonly System.Collections.Generic.List<GameObject> s_roofs = new System.Collections.Generic.List<GameObject>();
+
+        // A crop (its harvest a pickable) at x, with a roof piece above it when one is named.
+        private static Plant Crop(float x, string roof, GameObject harvest)
+        {
+            var go = new GameObject("test_crop");
+            go.transform.position = new Vector3(x, 300f, 900f);
+            go.AddComponent<ZNetView>();
+            Plant plant = go.AddComponent<Plant>();
+            plant.m_name = "Test crop";
+            plant.m_grownPrefabs = new[] { harvest };
+            if (roof != null)
+            {
+                var top = new GameObject(roof);
+                top.layer = LayerMask.NameToLayer("piece");
+                top.AddComponent<Piece>();
+                top.AddComponent<BoxCollider>().size = new Vector3(2f, 0.2f, 2f);
+                top.transform.position = go.transform.position + new Vector3(0f, 3f, 0f);
+                s_roofs.Add(top);
+            }
+            return plant;
+        }
+
+        // In winter a crop under glass grows (counted warm, not roof-blocked) and says so, one under wood does not,
+        // and Seasons' perish pass spares crops only; in spring a crop's seconds to grow follow its biome.
+        [Fact]
+        public void CropsByBiomeGreenhouseWinterAndHover()
+        {
+            var harvest = new GameObject("test_harvest");
+            harvest.AddComponent<Pickable>();
+            Plant glass = Crop(900f, "wood_window", harvest), wood = Crop(920f, "woodwall", harvest), open = Crop(940f, null, harvest);
+            Plant sapling = Crop(960f, null, harvest);
+            sapling.m_grownPrefabs = new GameObject[0];
+            Type seasons = AccessTools.TypeByName("Seasons.Seasons");
+            object state = AccessTools.Field(seasons, "seasonState").GetValue(null);
+            FieldInfo season = AccessTools.Field(state.GetType(), "m_season");
+            object was = season.GetValue(state);
+            try
+            {
+                Assert.False(glass.HaveRoof());
+                Assert.True(wood.HaveRoof());
+
+                season.SetValue(state, Enum.ToObject(season.FieldType, 3));
+                MethodInfo perish = AccessTools.Method(AccessTools.TypeByName("Seasons.SeasonStatePatches+Pickable_UpdateHealth_PlantsPerishInWinter"), "Postfix");
+                perish.Invoke(null, new object[] { open });
+                perish.Invoke(null, new object[] { sapling });
+                Assert.Equal(Plant.Status.Healthy, open.m_status);
+                Assert.Equal(Plant.Status.TooCold, sapling.m_status);
+                Assert.Contains("(greenhouse)", glass.GetHoverText());
+                Assert.EndsWith("Not growing (winter)</color>", open.GetHoverText());
+
+                season.SetValue(state, Enum.ToObject(season.FieldType, 0));
+                Assert.Contains("Growing at", open.GetHoverText());
+                object st = state;
+                MethodInfo grow = AccessTools.Method(state.GetType(), "GetSecondsToGrowPlant");
+                string biome = Heightmap.FindBiome(open.transform.position).ToString().ToLowerInvariant();
+                Func<string, double> seconds = speed =>
+                {
+                    double r = 0;
+                    WithBalance("[crops]\nbiome_" + biome + " = " + speed + "\n", () => r = (double)grow.Invoke(st, new object[] { open }));
+                    return r;
+                };
+                // Twice the biome speed: at least about half the time left (what has grown counts faster too); 0 never ripens.
+                Assert.InRange(seconds("1") / seconds("2"), 1.95, 2.2);
+                Assert.Equal(BiomeGrowth.NeverSeconds, seconds("0"));
+            }
+            finally
+            {
+                season.SetValue(state, was);
+                foreach (Plant p in new[] { glass, wood, open, sapling }) UnityEngine.Object.Destroy(p.gameObject);
+                foreach (GameObject r in s_roofs) UnityEngine.Object.Destroy(r);
+                s_roofs.Clear();
+                UnityEngine.Object.Destroy(harvest);
+            }
+        }
+
+        // taming_time and breeding_limit replace a creature's own values when it wakes.
+        [Fact]
+        public void TamingAndBreedingSettingsApplyOnAwake()
+        {
+            WithBalance("[creatures]\ntaming_time = 1200\nbreeding_limit = 8\n", () =>
+            {
+                GameObject boar = Spawn("test_boar", go => { go.AddComponent<Tameable>(); go.AddComponent<Procreation>(); });
+                Assert.Equal(1200f, boar.GetComponent<Tameable>().m_tamingTime);
+                Assert.Equal(8, boar.GetComponent<Procreation>().m_maxCreatures);
+                UnityEngine.Object.Destroy(boar);
+            });
+        }
+    }
+}
