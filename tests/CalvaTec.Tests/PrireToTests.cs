@@ -130,7 +130,8 @@ namespace CalvaTec.Tests
             finally { Balance.ResetToLocal(); }
         }
 
-        // What a host added, but its own mod did not register, is registered and warned about once, next frame.
+        // What a host added, but its own mod did not register, is registered and warned about once, next
+        // frame (a name no host registers, so the world's own prefabs stay).
         [Fact]
         public void SafetyNetRegistersAndWarnsOnce()
         {
@@ -140,60 +141,35 @@ namespace CalvaTec.Tests
             {
                 try
                 {
-                    SafetyNet.Run("zalnenex.tools", null, () => { made = AddPrefab("ZalneNexMap"); });
-                    Assert.Contains("ZalneNexMap", SafetyNet.Session("zalnenex.tools"));
-                    Assert.Same(made, ZNetScene.instance.GetPrefab("ZalneNexMap"));
+                    SafetyNet.Run("zalnenex.tools", null, () => { made = AddPrefab("zalnenex_probe_tool"); });
+                    Assert.Contains("zalnenex_probe_tool", SafetyNet.Session("zalnenex.tools"));
+                    Assert.Same(made, ZNetScene.instance.GetPrefab("zalnenex_probe_tool"));
                     StubEngine.Run(0.1f);
                     StubEngine.Run(0.1f);
                     Assert.Equal(before + 1, SafetyNet.Warnings("zalnenex.tools"));
                     Assert.Single(log.Lines, l => l.StartsWith("ZalneNex Tools did not register 1 prefab for this world - QuanoVel registered them so built pieces keep loading (it is not loaded: ")
-                        && l.EndsWith("): ZalneNexMap."));
+                        && l.EndsWith("): zalnenex_probe_tool."));
                 }
                 finally { if (made != null) { RemovePrefab(made); } }
             }
         }
 
-        // A switched-off host's pieces stay registered but leave every build tool and the recipe list.
+        // The self-tests of the kill switch's hiding and of the piece fallback, as the runner's script
+        // words: each passes, fail-first included, and leaves the build tools as they were.
         [Fact]
-        public void SwitchedOffHostsPiecesAreHiddenButRegistered()
+        public void KillHideAndPieceFallbackSelfTestsPass()
         {
-            ObjectDB db = ObjectDB.instance;
-            PieceTable hammer = Hammer();
-            int pieces = ModSplit.HiddenPieces, recipes = ModSplit.HiddenRecipes;
-            GameObject ladder = null, drink = null;
-            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
-            Kill.TestOff.Add(ModSplit.QolGuid);
-            using (var log = new LogCapture())
-            {
-                try
-                {
-                    SafetyNet.Run(ModSplit.ArchGuid, db, () =>
-                    {
-                        ladder = AddPrefab("ladder_wood_6m_dh");
-                        ladder.AddComponent<Piece>();
-                        hammer.m_pieces.Add(ladder);
-                        drink = new GameObject("zalnenex_probe_drink");
-                        recipe.m_item = drink.AddComponent<ItemDrop>();
-                        db.m_items.Add(drink);
-                        db.m_recipes.Add(recipe);
-                    });
-                    Assert.DoesNotContain(ladder, hammer.m_pieces);
-                    Assert.DoesNotContain(recipe, db.m_recipes);
-                    Assert.Same(ladder, ZNetScene.instance.GetPrefab("ladder_wood_6m_dh"));
-                    Assert.Contains(drink, db.m_items);
-                    Assert.Equal(pieces + 1, ModSplit.HiddenPieces);
-                    Assert.Equal(recipes + 1, ModSplit.HiddenRecipes);
-                    Assert.Contains(log.Lines, l => l.StartsWith(ModSplit.QolGuid + " is switched off in QuanoVel.disable.txt: its ")
-                        && l.EndsWith(" stay REGISTERED (placed pieces keep loading) but hidden - 1 build-tool entry and 1 recipe(s) removed."));
-                }
-                finally
-                {
-                    Kill.TestOff.Remove(ModSplit.QolGuid);
-                    db.m_items.Remove(drink);
-                    if (ladder != null) { RemovePrefab(ladder); }
-                    UnityEngine.Object.Destroy(drink);
-                }
-            }
+            var pieces = new List<GameObject>(Hammer().m_pieces);
+            int recipes = ObjectDB.instance.m_recipes.Count;
+            List<string> lines = SelvaVoTests.RunScript("killhide\npiecefallback\n", () => SelvaVo.AutoTest.World(Player.m_localPlayer),
+                () => (bool)typeof(SelvaVo.AutoTest).GetField("s_worldDone", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null), 60f);
+            Assert.Contains(lines, l => l.StartsWith("PASS killhide A FAIL-FIRST: host on - "));
+            Assert.Contains(lines, l => l.StartsWith("PASS killhide B: host off - ") && l.EndsWith("on a tool False, registered True"));
+            Assert.Contains(lines, l => l.StartsWith("PASS piecefallback B: registered (GetPrefab), the template's piece untouched, on no build tool"));
+            Assert.Equal("script done, 0 FAIL, 4 PASS, 0 SKIP", lines.Last());
+            Assert.Equal(pieces, Hammer().m_pieces);
+            Assert.Equal(recipes, ObjectDB.instance.m_recipes.Count);
+            Assert.Null(ZNetScene.instance.GetPrefab("dh_test_piece_fallback"));
         }
 
         // A piece that could not be built is registered as one inactive, untouched copy on no tool;
@@ -222,52 +198,59 @@ namespace CalvaTec.Tests
             Assert.Null(scene.GetPrefab("lh_x"));
         }
 
-        // The architecture family moves into its own Jotunn tab, keeping only the Doors and Windows tag;
-        // bypassed, each piece goes back to its own category and tags, a change made elsewhere becoming
-        // its new home; a headless run touches nothing.
+        // The architecture family sits in its own Jotunn tab once the hammer's table updates, keeping
+        // only the Doors and Windows tag (the half walls also Walls); switched off in the balance file,
+        // each piece goes back to its own category and tags, a change made elsewhere becoming its new
+        // home; a headless run touches nothing.
         [Fact]
         public void ArchitectureTabMovesTheFamilyAndPutsItBack()
         {
-            GameObject ladder = AddPrefab("ladder_wood_6m_dh");
-            Piece piece = ladder.AddComponent<Piece>();
-            piece.m_category = Piece.PieceCategory.Furniture;
-            piece.m_usage = Piece.UsageTagFlags.GateDoor | Piece.UsageTagFlags.Wall;
+            Player player = Player.m_localPlayer;
+            PieceTable hammer = Hammer();
+            Action update = () => hammer.UpdateAvailable(player.m_knownRecipes, player, false, false);
+            Action off = () => { Balance.UseServer("[pieces]\narchitecture_tab = false\n"); update(); };
+            Piece ladder = ZNetScene.instance.GetPrefab("ladder_wood_6m_dh").GetComponent<Piece>();
+            Piece half = ZNetScene.instance.GetPrefab("zalnenex_darkwood_wall_half").GetComponent<Piece>();
+            const Piece.UsageTagFlags both = Piece.UsageTagFlags.GateDoor | Piece.UsageTagFlags.Wall;
+            off();
+            Piece.PieceCategory home = ladder.m_category;
+            Piece.UsageTagFlags homeUsage = ladder.m_usage;
+            Assert.Equal(Piece.UsageTagFlags.None, half.m_usage & Piece.UsageTagFlags.Wall);
             try
             {
-                ArchTab.Apply();
-                Piece.PieceCategory tab, found;
-                Assert.True(ArchTab.Tab(out tab));
-                Assert.True(ArchTab.Existing(ArchTab.TabName, out found));
-                Assert.Equal(tab, found);
+                Balance.ResetToLocal();
+                update();
+                Piece.PieceCategory tab;
+                Assert.True(ArchTab.Existing(ArchTab.TabName, out tab));
                 Assert.True(tab > Piece.PieceCategory.Max);
-                Assert.Equal(tab, piece.m_category);
-                Assert.Equal(Piece.UsageTagFlags.GateDoor, piece.m_usage);
-                Assert.False(ArchTab.Existing("Octagon", out found));
+                Assert.Equal(tab, ladder.m_category);
+                Assert.Equal(tab, half.m_category);
+                Assert.Equal(Piece.UsageTagFlags.Wall, half.m_usage & Piece.UsageTagFlags.Wall);
 
-                ArchTab.Bypass = true;
-                ArchTab.Apply();
-                Assert.Equal(Piece.PieceCategory.Furniture, piece.m_category);
-                Assert.Equal(Piece.UsageTagFlags.GateDoor | Piece.UsageTagFlags.Wall, piece.m_usage);
+                ladder.m_category = Piece.PieceCategory.Furniture;
+                ladder.m_usage = both;
+                update();
+                Assert.Equal(tab, ladder.m_category);
+                Assert.Equal(Piece.UsageTagFlags.GateDoor, ladder.m_usage);
 
-                ArchTab.Bypass = false;
-                ArchTab.Apply();
-                piece.m_category = Piece.PieceCategory.Misc;
-                ArchTab.Apply();
-                Assert.Equal(tab, piece.m_category);
-                ArchTab.Bypass = true;
-                ArchTab.Apply();
-                Assert.Equal(Piece.PieceCategory.Misc, piece.m_category);
+                off();
+                Assert.Equal(Piece.PieceCategory.Furniture, ladder.m_category);
+                Assert.Equal(both, ladder.m_usage);
+                Assert.Equal(Piece.UsageTagFlags.None, half.m_usage & Piece.UsageTagFlags.Wall);
 
-                ArchTab.Bypass = false;
+                Balance.ResetToLocal();
                 Application.isBatchMode = true;
-                Assert.Equal(0, ArchTab.Apply());
-                Assert.Equal(Piece.PieceCategory.Misc, piece.m_category);
+                update();
+                Assert.Equal(Piece.PieceCategory.Furniture, ladder.m_category);
             }
             finally
             {
                 Application.isBatchMode = false;
-                ArchTab.Bypass = false;
-                RemovePrefab(ladder);
+                off();
+                ladder.m_category = home;
+                ladder.m_usage = homeUsage;
+                Balance.ResetToLocal();
+                update();
             }
         }
 
@@ -317,6 +300,32 @@ namespace CalvaTec.Tests
             Assert.Equal("Seasons.SeasonState", SeasonsApi.StateType.FullName);
             Assert.True(SeasonsApi.SeasonEnum.IsEnum);
             Assert.Same(seasons, SeasonsApi.SeasonEnum.DeclaringType);
+        }
+    }
+
+    public class PrireToStartTests
+    {
+        // Switched off in the kill file, QoL patches only its registration hooks (ModSplit.Pairs): its
+        // pieces and drinks stay registered, so built ones keep loading, but leave the build tools
+        // and the recipe list; none of its other features runs.
+        [Fact]
+        public void SwitchedOffHostsPiecesAreHiddenButRegistered()
+        {
+            string root = HostRun.NewRoot();
+            File.WriteAllText(Path.Combine(root, "config", "QuanoVel.disable.txt"), "zalnenex.qualityoflife\n");
+            File.WriteAllText(Path.Combine(root, "config", "QuanoVel.autotest.txt"), "killhide\npiecedump ladder_wood_6m_dh\n");
+            string log = HostRun.Run(root, "help\nhelp\nhelp\n");
+            // The 29 host classes that ModSplit.Pairs gives QoL: octagon, longhouse and arch pieces,
+            // ladder, gates, fences, grand gates, beams, map item and drinks.
+            Assert.Contains("Quality of Life (registration only): 29 patch classes, 29 hooks attached, 0 patched nothing", log);
+            Assert.Contains("zalnenex.qualityoflife is switched OFF by QuanoVel.disable.txt: only its prefab registration runs (29 hook classes)", log);
+            Assert.DoesNotMatch("Quality of Life: [0-9]+ patch classes", log);
+            Assert.DoesNotContain("ZalneNex Architecture tab:", log);
+            Assert.Contains("Wood Ladder 6m: built ladder_wood_6m_dh", log);
+            Assert.Matches("zalnenex.qualityoflife is switched off in QuanoVel.disable.txt: its [0-9]+ prefab\\(s\\) stay REGISTERED \\(placed pieces keep loading\\) but hidden - [0-9]+ build-tool entr(y|ies) and [1-9][0-9]* recipe\\(s\\) removed.", log);
+            Assert.Contains("AUTOTEST: INFO piecedump ladder_wood_6m_dh: name Wood Ladder 6m (Wood Ladder 6m), enabled True, category Misc, station none, in tables [],", log);
+            Assert.Contains("AUTOTEST: SKIP killhide: no ZalneNex Architecture piece is on any build tool in this profile", log);
+            Directory.Delete(root, true);
         }
     }
 

@@ -21,7 +21,7 @@ namespace CalvaTec.Tests
         private static object Call(string method, params object[] args) { return T.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args); }
 
         // A runner run with the counters and the once-guards cleared, and the script file removed after.
-        private static List<string> RunScript(string script, Func<IEnumerator> start, Func<bool> done, float maxSeconds)
+        internal static List<string> RunScript(string script, Func<IEnumerator> start, Func<bool> done, float maxSeconds)
         {
             foreach (string f in new[] { "s_pass", "s_fail", "s_skip" }) { Set(f, 0); }
             Set("s_worldStarted", false);
