@@ -325,6 +325,9 @@ namespace CalvaTec.Tests
             Assert.Matches("zalnenex.qualityoflife is switched off in QuanoVel.disable.txt: its [0-9]+ prefab\\(s\\) stay REGISTERED \\(placed pieces keep loading\\) but hidden - [0-9]+ build-tool entr(y|ies) and [1-9][0-9]* recipe\\(s\\) removed.", log);
             Assert.Contains("AUTOTEST: INFO piecedump ladder_wood_6m_dh: name Wood Ladder 6m (Wood Ladder 6m), enabled True, category Misc, station none, in tables [],", log);
             Assert.Contains("AUTOTEST: SKIP killhide: no ZalneNex Architecture piece is on any build tool in this profile", log);
+            // The safety net: what QoL registered for the absent architecture mod, warned about once.
+            Assert.Single(log.Split('\n'), l => l.Contains("ZalneNex Architecture did not register ")
+                && l.Contains(" prefabs for this world - QuanoVel registered them so built pieces keep loading (it is not loaded: "));
             Directory.Delete(root, true);
         }
     }
