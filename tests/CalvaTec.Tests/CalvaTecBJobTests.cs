@@ -317,6 +317,64 @@ namespace CalvaTec.Tests
             }
         }
 
+        // A client's photo upload reaches the server's store as a tile file and an index line while the photo map is on;
+        // switched off, the server refuses it.
+        [Fact]
+        public void PhotoMapServerStoresAnUploadedTile()
+        {
+            Func<ZPackage> upload = () =>
+            {
+                var pkg = new ZPackage();
+                pkg.Write(PhotoMap.Format); pkg.Write(7); pkg.Write(9); pkg.Write(0); pkg.Write(5); pkg.Write(0);
+                byte[] jpg = new byte[100];
+                jpg[0] = 0xFF; jpg[1] = 0xD8;
+                pkg.Write(jpg);
+                return pkg;
+            };
+            int refused = PhotoMap.SrvRejected;
+            WithBalance("[photo_map]\nenabled = false\n", () => ZRoutedRpc.instance.InvokeRoutedRPC(0L, PhotoMap.RpcUp, upload()));
+            Assert.Equal(refused + 1, PhotoMap.SrvRejected);
+            WithBalance("[photo_map]\nenabled = true\n", () => ZRoutedRpc.instance.InvokeRoutedRPC(0L, PhotoMap.RpcUp, upload()));
+            string tile = Path.Combine(PhotoMap.StoreDir, "z7_9.jpg");
+            try
+            {
+                Assert.Equal(100, new FileInfo(tile).Length);
+                Assert.Contains(File.ReadAllLines(Path.Combine(PhotoMap.StoreDir, "index.log")), l => l.StartsWith("7 9 "));
+            }
+            finally { File.Delete(tile); }
+        }
+
+        // On a dedicated server the probe counts each player's send rounds and those its queue blocks, and reports
+        // them with the server's frame times.
+        [Fact]
+        public void NetProbeCountsRoundsBlockedByTheQueue()
+        {
+            ZNet zn = ZNet.instance;
+            bool dedicated = zn.m_dedicated;
+            int mode = ZDOMan_SendZDOs_NetStats.s_mode;
+            var socket = new ZLoopbackSocket("probe") { m_sendQueueSize = 9000 };
+            var peer = new ZNetPeer(socket, false) { m_socket = socket, m_playerName = "Prober", m_uid = 4242L };
+            zn.m_dedicated = true;
+            ZDOMan_SendZDOs_NetStats.s_mode = 0;
+            zn.m_peers.Add(peer);
+            try
+            {
+                using (var log = new LogCapture())
+                {
+                    StubEngine.Run(0.5f);
+                    ZDOMan_SendZDOs_NetStats.Report();
+                    Assert.Contains(log.Lines, l => l.StartsWith("Net: Prober - send rounds ") && l.Contains(", blocked by the queue 100.0%, queue avg 9000 B / peak 9000 B"));
+                    Assert.Contains(log.Lines, l => l.StartsWith("Net: server - frames "));
+                }
+            }
+            finally
+            {
+                zn.m_peers.Remove(peer);
+                zn.m_dedicated = dedicated;
+                ZDOMan_SendZDOs_NetStats.s_mode = mode;
+            }
+        }
+
         // taming_time and breeding_limit replace a creature's own values when it wakes.
         [Fact]
         public void TamingAndBreedingSettingsApplyOnAwake()
