@@ -160,8 +160,9 @@ namespace CalvaTec.Tests
             return p;
         }
 
-        // Odin Architect's pieces move onto the hammer with their tabs mapped, its hammer can no
-        // longer be crafted, and enabled = false puts everything back.
+        // When the player spawns, Odin Architect's pieces move onto the hammer with their tabs mapped and
+        // its hammer can no longer be crafted; a hammer menu refresh merges late pieces; enabled = false
+        // puts everything back.
         [Fact]
         public void HammerMergeMovesRowsOntoTheHammerAndBack()
         {
@@ -179,7 +180,7 @@ namespace CalvaTec.Tests
             ObjectDB.instance.m_recipes.Add(recipe);
             try
             {
-                GarviFen.HammerMerge339.Apply("test");
+                Player.m_localPlayer.OnSpawned();
                 Assert.Empty(odinTable.m_pieces);
                 Assert.Contains(misc.gameObject, hammer.m_pieces);
                 Assert.Contains(other.gameObject, hammer.m_pieces);
@@ -189,11 +190,11 @@ namespace CalvaTec.Tests
                 // A mod that puts a piece back on its own table is merged again at the next menu refresh.
                 Piece late = NewPiece("odin_door", Piece.PieceCategory.Misc);
                 odinTable.m_pieces.Add(late.gameObject);
-                GarviFen.HammerMerge339.Reassert(hammer);
+                hammer.UpdateAvailable(Player.m_localPlayer.m_knownRecipes, Player.m_localPlayer, false, false);
                 Assert.Contains(late.gameObject, hammer.m_pieces);
 
                 GarviFen.HammerMerge339.TestEnabled = 0;
-                GarviFen.HammerMerge339.Apply("test off");
+                Player.m_localPlayer.OnSpawned();
                 Assert.Equal(3, odinTable.m_pieces.Count);
                 Assert.DoesNotContain(misc.gameObject, hammer.m_pieces);
                 Assert.Equal(Piece.PieceCategory.Misc, misc.m_category);
@@ -204,19 +205,21 @@ namespace CalvaTec.Tests
                 GarviFen.HammerMerge339.TestEnabled = -1;
                 ObjectDB.instance.m_items.Remove(odinHammer.gameObject);
                 ObjectDB.instance.m_recipes.Remove(recipe);
-                GarviFen.HammerMerge339.Apply("test cleanup");
+                Player.m_localPlayer.OnSpawned();
             }
         }
 
-        // The [planbuild] costs and weights replace PlanBuild's own, and the bypass puts PlanBuild's back.
+        // When the player spawns, the [planbuild] costs and weights replace PlanBuild's own, and the bypass
+        // puts PlanBuild's back.
         [Fact]
         public void PlanBuildCostsAndWeightsFollowTheFile()
         {
+            Player player = Player.m_localPlayer;
             Recipe hammerRecipe = ObjectDB.instance.m_recipes.Find(r => r.m_item != null && r.m_item.name == "PlanHammer");
             Assert.NotNull(hammerRecipe);
             try
             {
-                Assert.Equal(5, EvbeZa.PlanBuildCosts338.ApplyAll("test"));
+                player.OnSpawned();
                 EvbeZa.PlanBuildCosts338.Entry e = EvbeZa.PlanBuildCosts338.Entries[0];
                 Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out string station, out int level, out string cost));
                 Assert.Equal("Bronze:2,FineWood:5,GreydwarfEye:5 @ $piece_forge 1", cost + " @ " + station + " " + level);
@@ -225,21 +228,21 @@ namespace CalvaTec.Tests
                 Assert.Equal("FineWood:10,Bronze:2,SurtlingCore:1,GreydwarfEye:5", string.Join(",", Array.ConvertAll(totem.m_resources, r => r.m_resItem.name + ":" + r.m_amount)));
 
                 EvbeZa.PlanBuildCosts338.TestBypass = true;
-                EvbeZa.PlanBuildCosts338.ApplyAll("test bypass");
+                player.OnSpawned();
                 Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out station, out level, out cost));
                 Assert.Equal("Wood:1 @ $piece_workbench 1", cost + " @ " + station + " " + level);
                 Assert.Equal(0f, hammerRecipe.m_item.m_itemData.m_shared.m_weight);
 
                 // An unknown item keeps PlanBuild's own cost for that one thing.
                 EvbeZa.PlanBuildCosts338.TestBypass = false;
-                WithBalance("[planbuild]\nhammer_cost = Unobtainium:3\n", () => EvbeZa.PlanBuildCosts338.ApplyAll("test unknown"));
+                WithBalance("[planbuild]\nhammer_cost = Unobtainium:3\n", () => player.OnSpawned());
                 Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out station, out level, out cost));
                 Assert.Equal("Wood:1", cost);
             }
             finally
             {
                 EvbeZa.PlanBuildCosts338.TestBypass = false;
-                EvbeZa.PlanBuildCosts338.ApplyAll("test cleanup");
+                player.OnSpawned();
             }
         }
 
@@ -257,22 +260,22 @@ namespace CalvaTec.Tests
             try
             {
                 woodwall.m_usage |= Piece.UsageTagFlags.Door;
-                HashSet<Piece> allowed = EvbeZa.PlanBuildMirror338.Before(plans, known, player, false);
+                plans.UpdateAvailable(known, player, false, false);
                 Assert.Equal(woodwall.m_usage, wallPlan.m_usage);
-                Assert.Contains(wallPlan, allowed);
+                // The stone wall's plan is known, but the wall is still locked on the hammer.
                 known.Remove("$piece_stonewall2x1");
                 known.Add(stonePlan.m_name);
                 plans.UpdateAvailable(known, player, false, false);
-                allowed = EvbeZa.PlanBuildMirror338.Before(plans, known, player, false);
-                EvbeZa.PlanBuildMirror338.After(plans, allowed, plans.m_availablePiecesByCategory);
                 Assert.DoesNotContain(stonePlan, plans.m_availablePieces);
                 EvbeZa.PlanBuildMirror338.TestBypass = true;
-                Assert.Null(EvbeZa.PlanBuildMirror338.Before(plans, known, player, false));
+                plans.UpdateAvailable(known, player, false, false);
+                Assert.Contains(stonePlan, plans.m_availablePieces);
             }
             finally
             {
                 EvbeZa.PlanBuildMirror338.TestBypass = false;
                 woodwall.m_usage = usage;
+                plans.UpdateAvailable(known, player, false, false);
             }
         }
 
@@ -298,22 +301,27 @@ namespace CalvaTec.Tests
             Func<string[]> now = () => ((Array)bpType.GetField("PieceEntries").GetValue(bp)).Cast<object>().Select(e => (string)entryType.GetField("name").GetValue(e)).ToArray();
             local["bp"] = bp;
             var bpPiece = new GameObject("bp").AddComponent<Piece>();
+            Type placerType = HarmonyLib.AccessTools.TypeByName("PlanBuild.Blueprints.Components.PlacementComponent");
+            Component placer = new GameObject("placer").AddComponent(placerType);
+            var placed = (List<string>)placerType.GetField("m_placed").GetValue(placer);
+            Action place = () => placerType.GetMethod("PlaceBlueprint").Invoke(placer, new object[] { player, bpPiece });
             player.m_knownRecipes.Add("$piece_woodwall");
             try
             {
-                EvbeZa.PlanBuildLocked338.Swap swap = EvbeZa.PlanBuildLocked338.Filter(bpPiece);
-                Assert.Equal(new[] { "woodwall", "foo" }, now());
-                Assert.Null(bpType.GetField("MirroredPieceEntries").GetValue(bp));
-                EvbeZa.PlanBuildLocked338.Restore(swap, true);
+                place();
+                Assert.Equal(new[] { "woodwall", "foo" }, placed.ToArray());
                 Assert.Equal(names, now());
                 Assert.NotNull(bpType.GetField("MirroredPieceEntries").GetValue(bp));
                 Assert.Equal("Blueprint: 1 of 3 pieces skipped (not unlocked yet)", EvbeZa.PlanBuildLocked338.LastMessage);
-                WithBalance("[planbuild]\nblueprint_locked = place\n", () => Assert.Null(EvbeZa.PlanBuildLocked338.Filter(bpPiece)));
+                placed.Clear();
+                WithBalance("[planbuild]\nblueprint_locked = place\n", place);
+                Assert.Equal(names, placed.ToArray());
             }
             finally
             {
                 player.m_knownRecipes.Remove("$piece_woodwall");
                 local.Remove("bp");
+                UnityEngine.Object.DestroyImmediate(placer.gameObject);
             }
         }
 
@@ -353,8 +361,8 @@ namespace CalvaTec.Tests
             }
         }
 
-        // A picked-up stack of arrows goes into the empty ammo slot and leaves the bag stack alone;
-        // the quick slots take drinks only.
+        // A stack of arrows the player picks up goes into the empty ammo slot and leaves the bag stack
+        // alone; ExtraSlots' quick slots take drinks only.
         [Fact]
         public void ArrowsFillTheAmmoSlotAndQuickSlotsTakeOnlyDrinks()
         {
@@ -372,7 +380,9 @@ namespace CalvaTec.Tests
             {
                 Assert.True(inv.AddItem(regular, new Vector2i(7, 3)));
                 regular = inv.GetItemAt(7, 3);
-                Assert.True(IxveZo.XS.AmmoFirst(inv, picked));
+                var drop = new GameObject("ArrowWood");
+                drop.AddComponent<ItemDrop>().m_itemData = picked;
+                Assert.True(Player.m_localPlayer.Pickup(drop));
                 Assert.Same(picked, IxveZo.XS.SlotItem(ammoSlot));
                 Assert.Equal(7, picked.m_stack);
                 Assert.Equal(12, regular.m_stack);
@@ -383,8 +393,9 @@ namespace CalvaTec.Tests
                     m_name = "$item_mead_hp_minor", m_itemType = ItemDrop.ItemData.ItemType.Consumable, m_isDrink = true,
                     m_consumeStatusEffect = ScriptableObject.CreateInstance<StatusEffect>(),
                 } };
-                Assert.True(IxveZo.XS.RefuseQuick(quickSlot, wood));
-                Assert.False(IxveZo.XS.RefuseQuick(quickSlot, mead));
+                Func<ItemDrop.ItemData, bool> fits = it => (bool)IxveZo.XS.mItemFits.Invoke(quickSlot, new object[] { it });
+                Assert.False(fits(wood));
+                Assert.True(fits(mead));
                 mead.m_shared.m_food = 10f;
                 Assert.False(IxveZo.XS.IsDrink(mead));
             }
@@ -395,35 +406,63 @@ namespace CalvaTec.Tests
             }
         }
 
-        // Each rotate notch turns the ghost a whole grid cell (four 22.5 degree notches).
+        // The ghost stands on the centre of the 1 m cell under the cursor, and each rotate notch
+        // turns it a whole grid cell (four 22.5 degree notches); both switches give stock placement back.
         [Fact]
-        public void GridRotationSnapsToWholeCells()
+        public void GridPlacementCentresTheGhostAndTurnsWholeCells()
         {
-            NortaNex.GridState.Bind(new BepInEx.Configuration.ConfigFile(System.IO.Path.Combine(WorldFixture.Root, "grid-test.cfg"), false));
-            var prefix = HarmonyLib.AccessTools.Method(typeof(NortaNex.Player_UpdatePlacementGhost_Grid), "Prefix");
-            object[] args = { Player.m_localPlayer, null, null, 0, 22.5f };
-            prefix.Invoke(null, args);
-            Assert.Equal(0, args[3]);
-            args[3] = 1;
-            prefix.Invoke(null, args);
-            Assert.Equal(4, args[3]);
-            args[3] = 3;
-            prefix.Invoke(null, args);
-            Assert.Equal(0, args[3]);
-            NortaNex.GridState.SnapRotation.Value = false;
-            args[3] = 5;
-            prefix.Invoke(null, args);
-            Assert.Equal(5, args[3]);
+            Player p = Player.m_localPlayer;
+            Vector3 pos = p.transform.position;
+            Quaternion rot = p.transform.rotation;
+            PieceTable tools = p.m_buildPieces;
+            var ghost = new GameObject("woodwall(Ghost)");
+            ghost.AddComponent<Piece>();
+            Func<int, int> turn = r => { p.m_placeRotation = r; p.UpdatePlacementGhost(false); return p.m_placeRotation; };
+            try
+            {
+                p.transform.position = new Vector3(10.3f, pos.y, 20.2f);
+                p.transform.rotation = Quaternion.identity;
+                p.m_buildPieces = null;
+                p.m_placementGhost = ghost;
+                Assert.Equal(0, turn(0));
+                Assert.Equal(10.5f, ghost.transform.position.x, 3);
+                Assert.Equal(22.5f, ghost.transform.position.z, 3);
+                Assert.Equal(4, turn(1));
+                Assert.Equal(0, turn(3));
+                NortaNex.GridState.SnapRotation.Value = false;
+                NortaNex.GridState.SnapPlacement.Value = false;
+                Assert.Equal(5, turn(5));
+                Assert.Equal(22.2f, ghost.transform.position.z, 3);
+            }
+            finally
+            {
+                NortaNex.GridState.SnapRotation.Value = true;
+                NortaNex.GridState.SnapPlacement.Value = true;
+                p.m_placementGhost = null;
+                p.m_buildPieces = tools;
+                p.transform.position = pos;
+                p.transform.rotation = rot;
+                UnityEngine.Object.DestroyImmediate(ghost);
+            }
         }
 
-        // A Karve's cargo sets its load: the hover line names it with the speed left, and an
-        // overloaded hull takes more damage.
+        // A Karve's cargo sets its load: the helm's hover line names it with the speed left, the sail
+        // pushes with the load's speed factor squared, an overloaded hull takes more damage, and the
+        // player standing on it is told once when it becomes overloaded.
         [Fact]
         public void ShipLoadReadsTheCargoOfAKnownHull()
         {
+            Player p = Player.m_localPlayer;
             var karve = new GameObject("Karve(Clone)");
+            karve.transform.position = p.transform.position;
             karve.AddComponent<ZNetView>();
+            Rigidbody body = karve.AddComponent<Rigidbody>();
             Ship ship = karve.AddComponent<Ship>();
+            WearNTear hull = karve.AddComponent<WearNTear>();
+            hull.m_health = 1000f;
+            ShipControlls helm = new GameObject("helm").AddComponent<ShipControlls>();
+            helm.transform.SetParent(karve.transform, false);
+            helm.m_ship = ship;
             var chest = new GameObject("piece_chest_wood(Clone)");
             chest.transform.SetParent(karve.transform, false);
             Inventory cargo = chest.AddComponent<Container>().GetInventory();
@@ -431,42 +470,43 @@ namespace CalvaTec.Tests
             cargo.m_inventory.Add(crate);
             try
             {
-                Assert.Equal("Load 1430 kg (normal 300, limit 2560) - 70% speed", FentaRix.ShipLoad_Hover.LoadLine(ship));
-                FentaRix.ShipLoadCore.State st = FentaRix.ShipLoadCore.Evaluate(ship);
-                Assert.Equal(1.125f, FentaRix.ShipLoadCore.DamageMultiplier(st, FentaRix.ShipLoadCore.GetCfg()), 3);
-                Assert.Null(FentaRix.ShipLoad_Hover.LoadLine(new GameObject("NoSuchHull").AddComponent<Ship>()));
-                // Under full sail the step sails with the load's speed factor squared, and the
-                // stock force comes back after it.
-                ship.m_speed = Ship.Speed.Full;
+                Assert.Contains("Load 1430 kg (normal 300, limit 2560) - 70% speed", helm.GetHoverText());
+                // A hull the rules do not know sails as the game has it.
+                var unknown = new GameObject("NoSuchHull");
+                unknown.transform.SetParent(karve.transform, false);
+                unknown.AddComponent<ZNetView>();
+                Rigidbody freeBody = unknown.AddComponent<Rigidbody>();
+                Ship other = unknown.AddComponent<Ship>();
+                Assert.Null(FentaRix.ShipLoad_Hover.LoadLine(other));
+                ship.m_speed = other.m_speed = Ship.Speed.Full;
                 float sail = ship.m_sailForceFactor;
-                var saved = new FentaRix.ShipLoadCore.Saved();
-                FentaRix.ShipLoadCore.Apply(ship, ref saved);
-                Assert.Equal(sail * 0.49f, ship.m_sailForceFactor, 3);
-                FentaRix.ShipLoadCore.Restore(ship, ref saved);
+                ship.CustomFixedUpdate(0.02f);
+                other.CustomFixedUpdate(0.02f);
+                Assert.Equal(0.49f, body.linearVelocity.magnitude / freeBody.linearVelocity.magnitude, 3);
                 Assert.Equal(sail, ship.m_sailForceFactor);
 
-                // Standing on it while the load passes the limit gives one notice.
-                Player p = Player.m_localPlayer;
-                var notice = HarmonyLib.AccessTools.Method(typeof(FentaRix.ShipLoad_OverloadNotice), "Postfix");
+                hull.ApplyDamage(100f);
+                Assert.Equal(1000f - 112.5f, hull.m_healthNow, 2);
+
                 p.m_standingOnShip = ship;
-                notice.Invoke(null, new object[] { p });
+                StubEngine.Run(1.1f);
+                Func<int> notices = () => p.m_messages.Count(m => m == "The ship is overloaded");
+                int shown = notices();
                 crate.m_shared.m_weight = 2900f;
                 StubEngine.Run(2.1f);
-                int shown = p.m_messages.Count;
-                notice.Invoke(null, new object[] { p });
-                Assert.Equal("The ship is overloaded", p.m_messages[p.m_messages.Count - 1]);
+                Assert.Equal(shown + 1, notices());
                 StubEngine.Run(1.1f);
-                notice.Invoke(null, new object[] { p });
-                Assert.Equal(shown + 1, p.m_messages.Count);
+                Assert.Equal(shown + 1, notices());
             }
             finally
             {
-                Player.m_localPlayer.m_standingOnShip = null;
+                p.m_standingOnShip = null;
                 UnityEngine.Object.DestroyImmediate(karve);
             }
         }
 
-        // Each [idol_recipes] line becomes an enabled recipe at the workbench; a missing
+        // When the world copies the item database, each [idol_recipes] line becomes an enabled recipe
+        // at the workbench; a missing
         // ingredient keeps it off, and an Idol another mod made craftable keeps that mod's recipe.
         [Fact]
         public void IdolRecipesComeFromTheFile()
@@ -481,7 +521,7 @@ namespace CalvaTec.Tests
             db.m_recipes.Add(theirs);
             try
             {
-                WithBalance("[idol_recipes]\nUpgrader0Weapon = Stone 5, Wood 10\nUpgrader0Armor = Stone 1\n", () => ElmeTix.IdolRecipes.Apply(db));
+                WithBalance("[idol_recipes]\nUpgrader0Weapon = Stone 5, Wood 10\nUpgrader0Armor = Stone 1\n", () => db.CopyOtherDB(db));
                 Recipe ours = ElmeTix.IdolRecipes.Ours("Upgrader0Weapon");
                 Assert.True(ours.m_enabled);
                 Assert.Equal(2, ours.m_resources.Length);
@@ -489,7 +529,7 @@ namespace CalvaTec.Tests
                 Assert.Equal(1, ours.m_minStationLevel);
                 Assert.Null(ElmeTix.IdolRecipes.Ours("Upgrader0Armor"));
                 Assert.Single(db.m_recipes.FindAll(r => r.m_item == other));
-                WithBalance("[idol_recipes]\nUpgrader0Weapon = Stone 5, Unobtainium 1\n", () => ElmeTix.IdolRecipes.Apply(db));
+                WithBalance("[idol_recipes]\nUpgrader0Weapon = Stone 5, Unobtainium 1\n", () => db.CopyOtherDB(db));
                 Assert.False(ours.m_enabled);
             }
             finally
@@ -501,8 +541,8 @@ namespace CalvaTec.Tests
             }
         }
 
-        // A hungry tame walks to a player chest in range that holds food it eats, eats one item
-        // and is fed; hits from tames leave player chests whole.
+        // A built chest joins the feed list; a hungry tame walks to it through its own AI update,
+        // eats one item and is fed; hits from tames leave player chests whole.
         [Fact]
         public void HungryTameFeedsFromAChestAndSparesIt()
         {
@@ -522,38 +562,32 @@ namespace CalvaTec.Tests
             food.m_dropPrefab = berry;
             food.m_stack = 3;
             chest.GetInventory().m_inventory.Add(food);
-            AutoFeed339.Add(chest);
             AutoFeed339.TestEnabled = 1;
             AutoFeed339.TestMustReach = 0;
             AutoFeed339.TestOnly = new List<Container> { chest };
-            var postfix = HarmonyLib.AccessTools.Method(typeof(MonsterAI_UpdateConsumeItem_AutoFeed339), "Postfix");
             try
             {
+                Assert.Contains(chest, AutoFeed339.All);
                 Assert.True(tame.IsHungry());
                 int before = AutoFeed339.Consumed;
-                for (int i = 0; i < 40 && AutoFeed339.Consumed == before; i++)
-                {
-                    object[] args = { ai, body, 0.1f, false };
-                    postfix.Invoke(null, args);
-                    Assert.True((bool)args[3]);
-                }
+                for (int i = 0; i < 40 && AutoFeed339.Consumed == before; i++) { StubEngine.Run(0.2f); }
                 Assert.Equal(2, food.m_stack);
                 Assert.False(tame.IsHungry());
                 Assert.InRange(Vector3.Distance(boar.transform.position, chestGo.transform.position), 0f, AutoFeed339.ReachDistance(body));
 
                 var hit = new HitData { m_attacker = body.GetZDOID() };
                 hit.m_damage.m_blunt = 50f;
-                var protect = HarmonyLib.AccessTools.Method(typeof(WearNTear_Damage_AutoFeed339), "Prefix");
-                Assert.False((bool)protect.Invoke(null, new object[] { wall, hit }));
+                wall.Damage(hit);
+                Assert.Equal(1f, wall.GetHealthPercentage());
                 hit.m_attacker = ZDOID.None;
-                Assert.True((bool)protect.Invoke(null, new object[] { wall, hit }));
+                wall.Damage(hit);
+                Assert.Equal(0.5f, wall.GetHealthPercentage());
             }
             finally
             {
                 AutoFeed339.TestEnabled = -1;
                 AutoFeed339.TestMustReach = -1;
                 AutoFeed339.TestOnly = null;
-                AutoFeed339.Remove(chest);
                 UnityEngine.Object.DestroyImmediate(boar);
                 UnityEngine.Object.DestroyImmediate(chestGo);
             }
@@ -576,22 +610,19 @@ namespace CalvaTec.Tests
             ship.m_floatCollider = box;
             var seat = new GameObject("seat");
             seat.transform.SetParent(hull.transform, false);
+            Func<float> zoomOut = () => { gc.m_distance = 100f; gc.UpdateCamera(0.02f); return gc.m_distance; };
             try
             {
                 p.m_controlledShip = ship;
-                Assert.Equal(26.4f, ShipZoom.Limit(16f, gc), 2);
+                Assert.Equal(26.4f, zoomOut(), 2);
                 Assert.Equal(1, ShipZoom.LastRole);
                 p.m_controlledShip = null;
-                Assert.Equal(8f, ShipZoom.Limit(8f, gc));
+                Assert.Equal(8f, zoomOut());
 
                 p.m_attached = p.m_attachedToShip = true;
                 p.m_attachPoint = seat.transform;
-                var prefix = HarmonyLib.AccessTools.Method(typeof(FentaRix.GameCamera_UpdateCamera_PassengerZoom), "Prefix");
-                var finalizer = HarmonyLib.AccessTools.Method(typeof(FentaRix.GameCamera_UpdateCamera_PassengerZoom), "Finalizer");
-                prefix.Invoke(null, new object[] { gc });
-                Assert.Equal(16f, gc.m_maxDistance);
+                Assert.Equal(26.4f, zoomOut(), 2);
                 Assert.Equal(16f, FentaRix.GameCamera_UpdateCamera_PassengerZoom.LastLimit);
-                finalizer.Invoke(null, new object[] { gc });
                 Assert.Equal(8f, gc.m_maxDistance);
             }
             finally
@@ -601,6 +632,64 @@ namespace CalvaTec.Tests
                 p.m_attachPoint = null;
                 UnityEngine.Object.DestroyImmediate(hull);
                 UnityEngine.Object.DestroyImmediate(gc.gameObject);
+            }
+        }
+
+        // Crafting a refinement with an Idol sets the Idol's odds from [forge] and, with the refund on,
+        // takes the game's own break return away.
+        [Fact]
+        public void CraftingAnUpgradeSetsTheIdolsOdds()
+        {
+            var idol = new GameObject("Upgrader0Weapon").AddComponent<ItemDrop>();
+            ItemDrop.ItemData.SharedData sd = idol.m_itemData.m_shared;
+            sd.m_upgradeChance = 0.5f;
+            sd.m_breakChance = 0.2f;
+            sd.m_breakReturnIngreientsAmount = 1f;
+            Recipe r = ScriptableObject.CreateInstance<Recipe>();
+            r.m_resources = new[] { new Piece.Requirement { m_resItem = idol, m_amount = 1, m_upgraderResource = true } };
+            InventoryGui gui = new GameObject("CraftGui").AddComponent<InventoryGui>();
+            gui.m_craftRecipe = r;
+            gui.m_craftUpgradeItem = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_sword_iron" }, m_quality = 1 };
+            try
+            {
+                gui.DoCrafting(Player.m_localPlayer);
+                Assert.Equal(0.5f, sd.m_upgradeChance, 3);
+                Assert.Equal(0.05f, sd.m_breakChance, 3);
+                Assert.Equal(0f, sd.m_breakReturnIngreientsAmount);
+                Assert.Equal(2, gui.m_craftUpgradeItem.m_quality);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(gui.gameObject);
+            }
+        }
+
+        // A zone's spawn system gets a night and a storm serpent cloned from the stock one, once;
+        // they sit out the game's own spawn rolls and are back on afterwards.
+        [Fact]
+        public void OceanSerpentsJoinTheSpawnListButWaitForTheirClock()
+        {
+            var go = new GameObject("ZoneSpawns");
+            go.AddComponent<ZNetView>();
+            SpawnSystem spawns = go.AddComponent<SpawnSystem>();
+            SpawnSystemList list = go.AddComponent<SpawnSystemList>();
+            list.m_spawners.Add(new SpawnSystem.SpawnData { m_name = "Serpent", m_prefab = new GameObject("Serpent") });
+            spawns.m_spawnLists.Add(list);
+            try
+            {
+                spawns.Awake();
+                spawns.Awake();
+                Assert.Equal(new[] { "Serpent", "ZalneNex Serpent Night", "ZalneNex Serpent Storm" }, list.m_spawners.Select(d => d.m_name).ToArray());
+                Assert.Equal(Heightmap.Biome.Ocean, list.m_spawners[2].m_biome);
+                Assert.False(list.m_spawners[1].m_spawnAtDay);
+                spawns.UpdateSpawnList(list.m_spawners, ZNet.instance.GetTime(), false);
+                Assert.Equal(new[] { 1, 0, 0 }, list.m_spawners.Select(d => d.m_spawned).ToArray());
+                Assert.True(list.m_spawners[1].m_enabled && list.m_spawners[2].m_enabled);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(list.m_spawners[0].m_prefab);
+                UnityEngine.Object.DestroyImmediate(go);
             }
         }
     }
