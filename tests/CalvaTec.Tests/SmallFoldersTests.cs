@@ -594,11 +594,13 @@ namespace CalvaTec.Tests
         }
 
         // The camera's far limit on a ship grows with the hull's size step; a seated passenger
-        // gets the boat limit for the frame, and the own limit comes back after it.
+        // gets the boat limit for the frame, and the own limit comes back after it. The passenger
+        // also gets the ship HUD without the helm controls, which come back on leaving the seat.
         [Fact]
         public void ShipCameraLimitFollowsHullAndSeat()
         {
             Player p = Player.m_localPlayer;
+            GameCamera worldCamera = GameCamera.instance;
             GameCamera gc = new GameObject("ZoomCamera").AddComponent<GameCamera>();
             gc.m_maxDistance = 8f;
             gc.m_maxDistanceBoat = 16f;
@@ -611,6 +613,7 @@ namespace CalvaTec.Tests
             var seat = new GameObject("seat");
             seat.transform.SetParent(hull.transform, false);
             Func<float> zoomOut = () => { gc.m_distance = 100f; gc.UpdateCamera(0.02f); return gc.m_distance; };
+            Hud hud = Hud.instance;
             try
             {
                 p.m_controlledShip = ship;
@@ -624,6 +627,15 @@ namespace CalvaTec.Tests
                 Assert.Equal(26.4f, zoomOut(), 2);
                 Assert.Equal(16f, FentaRix.GameCamera_UpdateCamera_PassengerZoom.LastLimit);
                 Assert.Equal(8f, gc.m_maxDistance);
+
+                hud.UpdateShipHud(p, 0.02f);
+                Assert.True(FentaRix.ShipLoad_HelmHud.Passenger);
+                Assert.True(hud.m_shipHudRoot.activeSelf);
+                Assert.False(hud.m_shipControlsRoot.activeSelf);
+                p.m_attached = p.m_attachedToShip = false;
+                hud.UpdateShipHud(p, 0.02f);
+                Assert.False(FentaRix.ShipLoad_HelmHud.Passenger);
+                Assert.True(hud.m_shipControlsRoot.activeSelf);
             }
             finally
             {
@@ -632,6 +644,7 @@ namespace CalvaTec.Tests
                 p.m_attachPoint = null;
                 UnityEngine.Object.DestroyImmediate(hull);
                 UnityEngine.Object.DestroyImmediate(gc.gameObject);
+                GameCamera.instance = worldCamera;
             }
         }
 
@@ -689,6 +702,45 @@ namespace CalvaTec.Tests
             finally
             {
                 UnityEngine.Object.DestroyImmediate(list.m_spawners[0].m_prefab);
+                UnityEngine.Object.DestroyImmediate(go);
+            }
+        }
+
+        // A spring solves its stream on the land around it and stores it on its ZDO; a piece the player
+        // places near it has it solve again within seconds, on the land's new shape.
+        [Fact]
+        public void SpringStoresItsStreamAndSolvesAgainAfterAPiecePlaced()
+        {
+            Player p = Player.m_localPlayer;
+            Func<float, float, float> land = WorldGenerator.instance.m_height;
+            Vector3 at = new Vector3(Mathf.Round(p.transform.position.x) + 100f, 40f, Mathf.Round(p.transform.position.z));
+            var go = new GameObject("ZalneNexSpring");
+            go.transform.position = at;
+            ZNetView nview = go.AddComponent<ZNetView>();
+            var stake = new GameObject("stake").AddComponent<Piece>();
+            int placed = p.m_placed.Count;
+            Func<FlowEnd?> end = () =>
+            {
+                byte[] bytes = nview.GetZDO().GetByteArray(FlowSpring.KeyData, null);
+                return bytes != null ? FlowData.Load(bytes).End : (FlowEnd?)null;
+            };
+            try
+            {
+                WorldGenerator.instance.m_height = (x, z) => 40f - (x - at.x) * 0.2f;
+                go.AddComponent<FlowSpring>();
+                for (int i = 0; i < 20 && end() == null; i++) { StubEngine.Run(0.5f); }
+                Assert.Equal(FlowEnd.Sea, end());
+
+                WorldGenerator.instance.m_height = (x, z) => ((x - at.x) * (x - at.x) + (z - at.z) * (z - at.z)) / 10f + 40f;
+                p.PlacePiece(stake, at + new Vector3(0f, 0f, 200f), Quaternion.identity, false);
+                for (int i = 0; i < 10 && end() == FlowEnd.Sea; i++) { StubEngine.Run(0.5f); }
+                Assert.Equal(FlowEnd.Flat, end());
+            }
+            finally
+            {
+                WorldGenerator.instance.m_height = land;
+                for (int i = p.m_placed.Count - 1; i >= placed; i--) { UnityEngine.Object.DestroyImmediate(p.m_placed[i]); p.m_placed.RemoveAt(i); }
+                UnityEngine.Object.DestroyImmediate(stake.gameObject);
                 UnityEngine.Object.DestroyImmediate(go);
             }
         }
