@@ -744,5 +744,37 @@ namespace CalvaTec.Tests
                 UnityEngine.Object.DestroyImmediate(go);
             }
         }
+
+        // Every ship that wakes gets the impact watcher; a Karve running bow-first into a rock at
+        // 6 m/s takes blunt damage by the square of its speed and its mass.
+        [Fact]
+        public void ShipHittingARockTakesDamageBySpeedAndMass()
+        {
+            var karve = new GameObject("Karve(Clone)");
+            karve.AddComponent<ZNetView>();
+            karve.AddComponent<Rigidbody>().mass = 1000f;
+            WearNTear hull = karve.AddComponent<WearNTear>();
+            hull.m_health = 1000f;
+            Ship ship = karve.AddComponent<Ship>();
+            var rock = new GameObject("rock").AddComponent<BoxCollider>();
+            try
+            {
+                WelvoTec.OceanShipImpact impact = karve.GetComponent<WelvoTec.OceanShipImpact>();
+                Assert.NotNull(impact);
+                var hit = new Collision
+                {
+                    collider = rock,
+                    relativeVelocity = ship.transform.forward * 6f,
+                    m_contacts = new[] { new ContactPoint { point = ship.transform.position + ship.transform.forward * 5f, normal = -ship.transform.forward } },
+                };
+                StubEngine.Send(impact, "OnCollisionEnter", hit);
+                Assert.Equal(1000f - 75f, hull.m_healthNow, 1);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(karve);
+                UnityEngine.Object.DestroyImmediate(rock.gameObject);
+            }
+        }
     }
 }
