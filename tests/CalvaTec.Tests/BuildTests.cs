@@ -272,12 +272,17 @@ namespace CalvaTec.Tests
                 Fire fire = Fire.s_fires.Single(f => f.GetComponent<ZNetView>().GetZDO().GetString(EF.K_PIECE, "") == id);
                 Assert.NotEqual("", fire.GetComponent<ZNetView>().GetZDO().GetString(EF.K_CHAIN, ""));
 
-                // The hammer's repair swing puts out the chain fire booked on the piece.
-                Assert.Equal(1, EF.ExtinguishNear(wall.GetComponent<Piece>()));
+                // The hammer's repair swing on the hovered piece puts out the chain fire booked on it.
+                Player p = Player.m_localPlayer;
+                p.m_hoveringPiece = wall.GetComponent<Piece>();
+                p.Repair(null, p.m_hoveringPiece);
+                StubEngine.Run(0.1f);
                 Assert.DoesNotContain(fire, Fire.s_fires);
+                Assert.Contains("Fire put out", MessageHud.instance.m_shown.Concat(p.m_messages));
             }
             finally
             {
+                Player.m_localPlayer.m_hoveringPiece = null;
                 ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
                 DirectFire.TestWet = -1;
                 UnityEngine.Object.DestroyImmediate(wall);
@@ -286,12 +291,13 @@ namespace CalvaTec.Tests
             }
         }
 
-        // An enemy fire chain's cinders light building pieces only as far as the chain's budget: after the Elder,
-        // the first tier's four pieces; the server refuses the rest.
+        // An enemy fire chain's cinders, landing on building pieces, light them only as far as the chain's budget:
+        // after the Elder, the first tier's four pieces; the server refuses the rest.
         [Fact]
         public void EnemyFireChainBurnsAtMostItsBudget()
         {
             var walls = Enumerable.Range(0, 6).Select(i => UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(i * 3f, 40f, -30f), Quaternion.identity)).ToList();
+            var fires = Fire.s_fires.ToList();
             try
             {
                 ZoneSystem.instance.SetGlobalKey("defeated_gdking");
@@ -303,16 +309,15 @@ namespace CalvaTec.Tests
                 {
                     Cinder c = UnityEngine.Object.Instantiate(Prefab("Cinder"), w.transform.position + Vector3.up, Quaternion.identity).GetComponent<Cinder>();
                     EF.TagCinder(c, chain, "src-" + w.GetInstanceID());
-                    ZDO z = c.GetComponent<ZNetView>().GetZDO();
-                    Assert.True(EF.HandleCinderHit(c, z, ChainInfo.Read(z), w.AddComponent<BoxCollider>(), w.transform.position, Vector3.back));
+                    c.OnHit(w.AddComponent<BoxCollider>(), w.transform.position, Vector3.back);
                 }
                 StubEngine.Run(0.5f);
                 Fire[] burning = Fire.s_fires.Where(f => f.GetComponent<ZNetView>().GetZDO().GetString(EF.K_CHAIN, "") == "test-chain").ToArray();
                 Assert.Equal(EFCfg.FirstTier, burning.Length);
-                foreach (Fire f in burning) { UnityEngine.Object.DestroyImmediate(f.gameObject); }
             }
             finally
             {
+                foreach (Fire f in Fire.s_fires.Except(fires).ToList()) { UnityEngine.Object.DestroyImmediate(f.gameObject); }
                 ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
                 foreach (GameObject w in walls) { UnityEngine.Object.DestroyImmediate(w); }
             }
@@ -329,17 +334,16 @@ namespace CalvaTec.Tests
             {
                 var p = new GameObject("fireball", typeof(ZNetView)).AddComponent<Projectile>();
                 p.m_damage.m_fire = 30f;
-                p.m_owner = enemy.GetComponent<Character>();
-                p.m_vel = Vector3.forward;
+                p.Setup(enemy.GetComponent<Character>(), Vector3.forward, 0f, null, null, null);
                 int before = Sparks.Thrown;
-                Sparks.OnProjectileHit(p, col, wall.transform.position, false);
-                UnityEngine.Object.DestroyImmediate(p.gameObject);
+                p.OnHit(col, wall.transform.position, false);
                 return Sparks.Thrown - before;
             };
             try
             {
-                Balance.UseServer("[enemy_fire]\nspark_chance = 1\nspark_cooldown = 0\n");
+                Balance.UseServer("[enemy_fire]\nspark_chance = 1\nspark_cooldown = 0\n[enemy_fire_all]\nenabled = false\n");
                 EFCfg.ForceRefresh();
+                FireAllCfg.ForceRefresh();
                 Assert.Equal(0, hit());
                 ZoneSystem.instance.SetGlobalKey("defeated_gdking");
                 Assert.Equal(EFCfg.SparkCount, hit());
@@ -348,6 +352,7 @@ namespace CalvaTec.Tests
             {
                 Balance.ResetToLocal();
                 EFCfg.ForceRefresh();
+                FireAllCfg.ForceRefresh();
                 ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
                 foreach (Cinder c in UnityEngine.Object.FindObjectsOfType<Cinder>()) { UnityEngine.Object.DestroyImmediate(c.gameObject); }
                 UnityEngine.Object.DestroyImmediate(wall);
@@ -378,24 +383,30 @@ namespace CalvaTec.Tests
             finally { FireAllCfg.ForceRefresh(); UnityEngine.Object.DestroyImmediate(enemy); }
         }
 
-        // Any enemy's fire projectile lights a dry wall through the Surtling rule, is refused when wet, and a
-        // projectile without fire is not hooked at all.
+        // Any enemy's fire projectile, as it is set up and hits, lights a dry wall through the Surtling rule, is
+        // refused when wet, and a projectile without fire is not hooked at all; its fire explosion lights too.
         [Fact]
         public void AnyEnemyFireballLightsADryWall()
         {
             var wall = UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(0f, 40f, 20f), Quaternion.identity);
             var col = wall.AddComponent<BoxCollider>();
+            var wall2 = UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(6f, 40f, 20f), Quaternion.identity);
+            var col2 = wall2.AddComponent<BoxCollider>();
             var enemy = UnityEngine.Object.Instantiate(Prefab("Greydwarf"));
             Character owner = enemy.GetComponent<Character>();
+            var fires = Fire.s_fires.ToList();
             Func<float, Projectile> shoot = fire =>
             {
                 var p = new GameObject("fireball").AddComponent<Projectile>();
                 p.m_damage.m_fire = fire;
-                FireAll.OnProjectileSetup(p, owner);
+                p.Setup(owner, Vector3.forward, 0f, null, null, null);
                 return p;
             };
             try
             {
+                Balance.UseServer("[enemy_fire]\nenemy_sparks = false\n");
+                EFCfg.ForceRefresh();
+                FireAllCfg.ForceRefresh();
                 ZoneSystem.instance.SetGlobalKey("defeated_gdking");
                 EF.RegisterRpc();
                 StubEngine.Run(0.1f);
@@ -411,15 +422,76 @@ namespace CalvaTec.Tests
                 Assert.Equal("request sent", FireAll.LastWhy);
                 Assert.Equal(requested + 1, FireAll.Requested);
                 Assert.Equal(hooked + 2, FireAll.Hooked);
-                string id = EF.IdStr(wall.GetComponent<ZNetView>().GetZDO().m_uid);
-                UnityEngine.Object.DestroyImmediate(Fire.s_fires.Single(f => f.GetComponent<ZNetView>().GetZDO().GetString(EF.K_PIECE, "") == id).gameObject);
+
+                // A fire Aoe of the enemy's hitting the second wall.
+                var aoe = new GameObject("fire_aoe").AddComponent<Aoe>();
+                aoe.m_damage.m_fire = 30f;
+                aoe.Setup(owner, Vector3.zero, 0f, null, null, null);
+                Assert.True(aoe.OnHit(col2, wall2.transform.position));
+                Assert.Equal(requested + 2, FireAll.Requested);
+                UnityEngine.Object.DestroyImmediate(aoe.gameObject);
+                StubEngine.Run(0.1f);
+                foreach (GameObject w in new[] { wall, wall2 })
+                {
+                    string id = EF.IdStr(w.GetComponent<ZNetView>().GetZDO().m_uid);
+                    Assert.Single(Fire.s_fires, f => f.GetComponent<ZNetView>().GetZDO().GetString(EF.K_PIECE, "") == id);
+                }
             }
             finally
             {
+                foreach (Fire f in Fire.s_fires.Except(fires).ToList()) { UnityEngine.Object.DestroyImmediate(f.gameObject); }
+                Balance.ResetToLocal();
+                EFCfg.ForceRefresh();
+                FireAllCfg.ForceRefresh();
                 DirectFire.TestWet = -1;
                 ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
                 UnityEngine.Object.DestroyImmediate(wall);
+                UnityEngine.Object.DestroyImmediate(wall2);
                 UnityEngine.Object.DestroyImmediate(enemy);
+            }
+        }
+
+        // A chain fire burns its piece through in about burn_seconds, a fireproof piece takes nothing, and the
+        // fire goes once its piece is gone.
+        [Fact]
+        public void ChainFireBurnsInBurnSecondsAndGoesWithItsPiece()
+        {
+            var wall = UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(0f, 40f, -50f), Quaternion.identity);
+            WearNTear w = wall.GetComponent<WearNTear>();
+            Func<bool, Fire> light = chain =>
+            {
+                Fire f = new GameObject("HouseFire", typeof(ZNetView)).AddComponent<Fire>();
+                ZDO z = f.GetComponent<ZNetView>().GetZDO();
+                if (chain) { z.Set(EF.K_CHAIN, "test-burn"); z.Set(EF.K_PIECE, EF.IdStr(wall.GetComponent<ZNetView>().GetZDO().m_uid)); }
+                return f;
+            };
+            Func<Fire, float> tick = f => { float before = w.m_healthNow < 0f ? w.m_health : w.m_healthNow; f.DoDamage(w); return before - w.m_healthNow; };
+            Fire plain = light(false), chained = light(true);
+            try
+            {
+                Balance.UseServer("[enemy_fire]\nburn_seconds = 100\n");
+                EFCfg.ForceRefresh();
+                Assert.Equal(20f, tick(plain), 3);
+                Assert.Equal(w.m_health / 100f, tick(chained), 3);
+                Assert.Equal(10f, chained.m_fireDamage);
+                var chest = wall.AddComponent<Container>();
+                Assert.Equal(0f, tick(plain), 3);
+                UnityEngine.Object.DestroyImmediate(chest);
+
+                chained.UpdateFire();
+                Assert.Contains(chained, Fire.s_fires);
+                wall.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, 0f);
+                chained.UpdateFire();
+                StubEngine.Run(0.1f);
+                Assert.DoesNotContain(chained, Fire.s_fires);
+            }
+            finally
+            {
+                Balance.ResetToLocal();
+                EFCfg.ForceRefresh();
+                if (plain != null) { UnityEngine.Object.DestroyImmediate(plain.gameObject); }
+                if (chained != null) { UnityEngine.Object.DestroyImmediate(chained.gameObject); }
+                UnityEngine.Object.DestroyImmediate(wall);
             }
         }
 
@@ -445,85 +517,190 @@ namespace CalvaTec.Tests
             finally { foreach (string k in keys) { ZoneSystem.instance.RemoveGlobalKey(k); } }
         }
 
-        // A summoned boss gets a star per counted kill of its kind; each boss's death counts once.
+        // Each spawner kind, at a sure level-up chance, rolls its creature up to the home biome's star cap (vanilla:
+        // its own maximum of 1) and gets its maximum back; far out after three bosses a zero chance still gives stars.
+        [Fact]
+        public void SpawnersRollStarsUpToTheCap()
+        {
+            GameObject greydwarf = Prefab("Greydwarf");
+            int cap = TalsaVan.StarCore.MaxLevel(TalsaVan.StarCore.Info(greydwarf), 1);
+            Assert.True(cap > 1);
+            var go = new GameObject("spawners");
+            var spawned = new System.Collections.Generic.List<GameObject>();
+            Func<GameObject, int> level = c => { spawned.Add(c); return c.GetComponent<Character>().GetLevel(); };
+            string[] keys = { "defeated_gdking", "defeated_bonemass", "defeated_dragon" };
+            try
+            {
+                TalsaVan.StarCore.Invalidate();
+                var system = go.AddComponent<SpawnSystem>();
+                system.m_levelupChance = 100f;
+                var data = new SpawnSystem.SpawnData { m_prefab = greydwarf, m_maxLevel = 1 };
+                Assert.Equal(cap, level(system.Spawn(data, Vector3.zero, false)));
+                Assert.Equal(1, data.m_maxLevel);
+
+                var creature = go.AddComponent<CreatureSpawner>();
+                creature.m_creaturePrefab = greydwarf;
+                creature.m_levelupChance = 100f;
+                Assert.Equal(cap, level(creature.Spawn()));
+                Assert.Equal(1, creature.m_maxLevel);
+
+                var area = go.AddComponent<SpawnArea>();
+                area.m_levelupChance = 100f;
+                area.m_prefabs.Add(new SpawnArea.SpawnData { m_prefab = greydwarf });
+                Assert.Equal(cap, level(area.SpawnOne()));
+                Assert.Equal(1, area.m_prefabs[0].m_maxLevel);
+
+                var trigger = go.AddComponent<TriggerSpawner>();
+                trigger.m_creaturePrefabs = new[] { greydwarf };
+                trigger.m_levelupChance = 100f;
+                Assert.Equal(cap, level(trigger.Spawn()));
+                Assert.Equal(1, trigger.m_maxLevel);
+
+                system.m_levelupChance = 0f;
+                Assert.Equal(1, level(system.Spawn(data, Vector3.zero, false)));
+                foreach (string k in keys) { ZoneSystem.instance.SetGlobalKey(k); }
+                Assert.Contains(Enumerable.Range(0, 100).Select(i => level(system.Spawn(data, new Vector3(5000f, 0f, 0f), false))), l => l > 1);
+            }
+            finally
+            {
+                foreach (string k in keys) { ZoneSystem.instance.RemoveGlobalKey(k); }
+                foreach (GameObject c in spawned) { UnityEngine.Object.DestroyImmediate(c); }
+                UnityEngine.Object.DestroyImmediate(go);
+            }
+        }
+
+        // A boss summoned at its altar gets a star per counted kill of its kind; each boss's death counts once.
         [Fact]
         public void BossStarsFollowCountedKills()
         {
             GameObject prefab = Prefab("Eikthyr");
-            var first = UnityEngine.Object.Instantiate(prefab);
-            var second = UnityEngine.Object.Instantiate(prefab);
             TalsaVan.StarCfg cfg = TalsaVan.StarCore.Cfg();
+            var bowl = new GameObject("altar").AddComponent<OfferingBowl>();
+            bowl.m_bossPrefab = prefab;
+            var bosses = new System.Collections.Generic.List<GameObject>();
+            Func<Character> summon = () => { GameObject b = bowl.DelayedSpawnBoss(); bosses.Add(b); return b.GetComponent<Character>(); };
             try
             {
-                Assert.Equal(1, TalsaVan.StarBoss.Level(prefab));
-                Assert.Equal(1, TalsaVan.StarBoss.CountDeath(first.GetComponent<Character>()));
-                Assert.Equal(0, TalsaVan.StarBoss.CountDeath(first.GetComponent<Character>()));
-                Assert.Equal(2, TalsaVan.StarBoss.CountDeath(second.GetComponent<Character>()));
-                Assert.Equal(1 + Math.Min(2, cfg.BossMaxStars), TalsaVan.StarBoss.Level(prefab));
+                Character first = summon();
+                Assert.Equal(1, first.GetLevel());
+                first.OnDeath();
+                first.OnDeath();
+                Assert.Equal(2, summon().GetLevel());
+                ZoneSystem.instance.SetGlobalKey(TalsaVan.StarBoss.KillKey(cfg, "Eikthyr") + " 5");
+                Assert.Equal(1 + Math.Min(5, cfg.BossMaxStars), summon().GetLevel());
             }
             finally
             {
                 ZoneSystem.instance.RemoveGlobalKey(TalsaVan.StarBoss.KillKey(cfg, "Eikthyr"));
-                UnityEngine.Object.DestroyImmediate(first);
-                UnityEngine.Object.DestroyImmediate(second);
+                ZoneSystem.instance.RemoveGlobalKey(prefab.GetComponent<Character>().m_defeatSetGlobalKey);
+                foreach (GameObject b in bosses) { UnityEngine.Object.DestroyImmediate(b); }
+                UnityEngine.Object.DestroyImmediate(bowl.gameObject);
             }
         }
 
-        // The capped HUD shows 0 stars for 0-1, one for 2-3 and two for 4 and more, in Enhuddlement's own symbol.
+        // Enhuddlement's HUD shows a listed player 0 stars for 0-1, one for 2-3 and two for 4 and more, in its own
+        // symbol, and the game's star icons to match; others see every star.
         [Fact]
         public void CappedStarHudShowsAtMostTwoInEnhuddlementsSymbol()
         {
-            Assert.Equal(new[] { 0, 0, 1, 1, 2, 2 }, new[] { 0, 1, 2, 3, 4, 7 }.Select(TalsaVan.StarScaling_TwoStarDisplay.Shown));
+            Type manager = AccessTools.TypeByName("Enhuddlement.EnemyHudManager");
             var entry = BepInEx.Bootstrap.Chainloader.PluginInfos["redseiko.valheim.enhuddlement"].Instance.Config.Bind("EnemyLevel", "enemyLevelStarSymbol", "");
             string keep = entry.Value;
+            var enemy = UnityEngine.Object.Instantiate(Prefab("Greydwarf"));
+            var hud = new EnemyHud.HudData { m_character = enemy.GetComponent<Character>() };
+            hud.m_level2 = new GameObject("level2").AddComponent<RectTransform>();
+            hud.m_level3 = new GameObject("level3").AddComponent<RectTransform>();
+            Func<int, string> text = lvl =>
+            {
+                hud.m_character.SetLevel(lvl);
+                manager.GetMethod("SetupEnemyLevelStars").Invoke(null, new object[] { hud });
+                var t = (UnityEngine.UI.Text)manager.GetMethod("CreateEnemyLevelText").Invoke(null, new object[] { hud });
+                UnityEngine.Object.DestroyImmediate(t.gameObject);
+                return t.text;
+            };
             try
             {
                 entry.Value = "*";
-                Assert.Equal("*", TalsaVan.StarScaling_TwoStarDisplay.Symbol());
+                Assert.Equal("****", text(5));
+                Balance.UseServer("[seasons_look_only]\nplayers = " + Player.m_localPlayer.GetPlayerID() + "\n");
+                Assert.Equal(new[] { "", "", "*", "*", "**", "**" }, new[] { 1, 2, 3, 4, 5, 8 }.Select(text));
+                Assert.True(hud.m_level3.gameObject.activeSelf);
+                Assert.False(hud.m_level2.gameObject.activeSelf);
                 entry.Value = "";
-                Assert.Equal("\u2605", TalsaVan.StarScaling_TwoStarDisplay.Symbol());
+                Assert.Equal("\u2605\u2605", text(5));
             }
-            finally { entry.Value = keep; }
+            finally
+            {
+                entry.Value = keep;
+                Balance.ResetToLocal();
+                UnityEngine.Object.DestroyImmediate(enemy);
+                UnityEngine.Object.DestroyImmediate(hud.m_level2.gameObject);
+                UnityEngine.Object.DestroyImmediate(hud.m_level3.gameObject);
+            }
         }
 
-        // Longhouse (15), arch (11) and octagon roof (90) pieces are built from the game's templates, as their
-        // ZNetScene.Awake postfixes do, and follow their [qol] switches on the hammer; darkwood walls follow [pieces].
+        // Longhouse (15), arch (11) and octagon roof (90) pieces are built from the game's templates as the scene
+        // wakes, each set under its own tab; the hammer follows their [qol] switches as the player spawns, and the
+        // darkwood walls follow [pieces].
         [Fact]
         public void GeneratedPiecesFollowTheirSwitchesOnTheHammer()
         {
+            Player player = Player.m_localPlayer;
             PieceTable table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
-            var before = new System.Collections.Generic.HashSet<GameObject>(ZNetScene.instance.m_prefabs);
             Func<string[]> ours = () => table.m_pieces.Where(p => p.name.StartsWith("zalnenex_")).Select(p => p.name).ToArray();
-            Action sync = () => { BralaRen.LonghousePieces.SyncHammer(); VelreVan.ArchPieces.SyncHammer(); DalriLix.OctagonRoofs.SyncHammer(); };
+            object jotunn = AccessTools.Property(AccessTools.TypeByName("Jotunn.Managers.PieceManager"), "Instance").GetValue(null, null);
+            Func<string, Piece.PieceCategory> tab = name => (Piece.PieceCategory)jotunn.GetType().GetMethod("GetPieceCategory").Invoke(jotunn, new object[] { name });
+            // As the host starts: the arch pieces and the darkwood walls only.
+            Assert.Equal(11 + BralaRen.LonghousePieces.Standalone.Count(), ours().Length);
             try
             {
                 Balance.UseServer("[qol]\nlonghouse_pieces = true\narch_pieces = true\noctagon_roofs = true\n");
-                BralaRen.LonghousePieces.Register(ZNetScene.instance);
-                VelreVan.ArchPieces.Register(ZNetScene.instance);
-                // The roofs are built as on a headless server (no menu tab, no icons).
-                Application.isBatchMode = true;
-                try { DalriLix.OctagonRoofs.Register(ZNetScene.instance); }
-                finally { Application.isBatchMode = false; }
+                player.OnSpawned();
                 Assert.Equal(116, ours().Length);
                 Assert.Equal(90, ours().Count(n => DalriLix.OctagonRoofs.AllPieces.Any(p => p.name == n)));
-                GameObject half = ZNetScene.instance.GetPrefab("zalnenex_darkwood_wall_half_h");
-                Assert.Equal("Darkwood Half Wall (boards)", half.GetComponent<Piece>().m_name);
-                Assert.NotNull(half.GetComponent<Piece>().m_icon);
+                foreach (var set in new[] { Tuple.Create("Longhouse", "zalnenex_darkwood_wall_half_h"), Tuple.Create("Arch", "zalnenex_arch_beam_52"), Tuple.Create("Octagon", DalriLix.OctagonRoofs.AllPieces[0].name) })
+                {
+                    Piece piece = ZNetScene.instance.GetPrefab(set.Item2).GetComponent<Piece>();
+                    Assert.Equal(tab(set.Item1), piece.m_category);
+                }
+                Piece half = ZNetScene.instance.GetPrefab("zalnenex_darkwood_wall_half_h").GetComponent<Piece>();
+                Assert.Equal("Darkwood Half Wall (boards)", half.m_name);
+                Assert.NotNull(half.m_icon);
 
                 Balance.UseServer("[qol]\nlonghouse_pieces = false\narch_pieces = false\noctagon_roofs = false\n");
-                sync();
+                player.OnSpawned();
                 Assert.Equal(BralaRen.LonghousePieces.Standalone.OrderBy(n => n), ours().OrderBy(n => n));
                 Balance.UseServer("[qol]\nlonghouse_pieces = false\narch_pieces = false\noctagon_roofs = false\n[pieces]\ndarkwood_walls = false\n");
-                sync();
+                player.OnSpawned();
                 Assert.Empty(ours());
             }
             finally
             {
                 Balance.ResetToLocal();
-                table.m_pieces.RemoveAll(p => p.name.StartsWith("zalnenex_"));
-                ZNetScene.instance.m_prefabs.RemoveAll(p => p.name.StartsWith("zalnenex_") && !before.Contains(p));
-                foreach (int k in ZNetScene.instance.m_namedPrefabs.Where(kv => kv.Value.name.StartsWith("zalnenex_") && !before.Contains(kv.Value)).Select(kv => kv.Key).ToList()) { ZNetScene.instance.m_namedPrefabs.Remove(k); }
+                player.OnSpawned();
             }
+        }
+
+        // After Piece Balance applies a profile, the pieces derived from a vanilla one take its new costs again,
+        // and the standing pieces of the pack's families get their prefab's health and costs.
+        [Fact]
+        public void PieceBalanceReachesDerivedAndFamilyPieces()
+        {
+            Piece six = Prefab("ladder_wood_6m_dh").GetComponent<Piece>();
+            var standing = UnityEngine.Object.Instantiate(Prefab("ladder_wood_6m_dh"));
+            WearNTear wear = standing.GetComponent<WearNTear>();
+            try
+            {
+                WithBalance("[cost]\nladder_wood_4m_bal = Wood 6\n", () =>
+                {
+                    Assert.Equal(new[] { "Wood:11" }, six.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
+                    Assert.Same(six.m_resources, standing.GetComponent<Piece>().m_resources);
+                    wear.m_health = 1f;
+                });
+                Assert.Equal(Prefab("ladder_wood_6m_dh").GetComponent<WearNTear>().m_health, wear.m_health);
+                Assert.Same(six.m_resources, standing.GetComponent<Piece>().m_resources);
+            }
+            finally { UnityEngine.Object.DestroyImmediate(standing); }
         }
 
         // The generated sets: 15 longhouse geometries (each with a table row), 11 arch pieces whose beams
