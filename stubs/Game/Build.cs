@@ -203,7 +203,23 @@ public partial class Attack
     public Humanoid m_character;
     public GameObject m_attackProjectile;
     public HitData.DamageTypes m_damage;
-    public void DoMeleeAttack() { }
+    // A swing hits each piece within reach in front of the attacker once, with the attack's damage.
+    public void DoMeleeAttack()
+    {
+        if (m_character == null) { return; }
+        Transform t = m_character.transform;
+        var struck = new HashSet<WearNTear>();
+        foreach (Collider c in Physics.OverlapSphere(t.position + t.forward * m_attackRange, m_attackRange))
+        {
+            WearNTear w = c.GetComponentInParent<WearNTear>();
+            if (w == null || !struck.Add(w)) { continue; }
+            var hit = new HitData { m_damage = m_damage, m_point = c.transform.position, m_dir = t.forward, m_hitCollider = c };
+            hit.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
+            hit.SetAttacker(m_character);
+            w.Damage(hit);
+        }
+    }
+
     public void DoAreaAttack() { }
 }
 

@@ -291,13 +291,14 @@ namespace CalvaTec.Tests
             }
         }
 
-        // An enemy fire chain's cinders, landing on building pieces, light them only as far as the chain's budget:
-        // after the Elder, the first tier's four pieces; the server refuses the rest.
+        // An enemy fire chain's spawner throws cinders that carry the chain; landing on building pieces they light
+        // them only as far as the chain's budget: after the Elder, the first tier's four pieces; the server refuses the rest.
         [Fact]
         public void EnemyFireChainBurnsAtMostItsBudget()
         {
             var walls = Enumerable.Range(0, 6).Select(i => UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(i * 3f, 40f, -30f), Quaternion.identity)).ToList();
             var fires = Fire.s_fires.ToList();
+            CinderSpawner spawner = null;
             try
             {
                 ZoneSystem.instance.SetGlobalKey("defeated_gdking");
@@ -305,10 +306,17 @@ namespace CalvaTec.Tests
                 StubEngine.Run(0.1f);
                 ChainInfo chain = EF.NewChain("test-chain");
                 Assert.Equal(EFCfg.FirstTier, chain.Budget);
+                // A burning piece of the chain: its cinder spawner may spawn outside the Ashlands, and its cinders carry the chain.
+                spawner = new GameObject("chain fire", typeof(ZNetView)).AddComponent<CinderSpawner>();
+                spawner.transform.position = new Vector3(0f, 40f, -300f);
+                spawner.m_cinderPrefab = Prefab("Cinder");
+                chain.Write(spawner.GetComponent<ZNetView>().GetZDO());
                 foreach (GameObject w in walls)
                 {
-                    Cinder c = UnityEngine.Object.Instantiate(Prefab("Cinder"), w.transform.position + Vector3.up, Quaternion.identity).GetComponent<Cinder>();
-                    EF.TagCinder(c, chain, "src-" + w.GetInstanceID());
+                    var before = UnityEngine.Object.FindObjectsOfType<Cinder>();
+                    Assert.True(spawner.CanSpawnCinder());
+                    spawner.SpawnCinder();
+                    Cinder c = UnityEngine.Object.FindObjectsOfType<Cinder>().Except(before).Single();
                     c.OnHit(w.AddComponent<BoxCollider>(), w.transform.position, Vector3.back);
                 }
                 StubEngine.Run(0.5f);
@@ -318,6 +326,8 @@ namespace CalvaTec.Tests
             finally
             {
                 foreach (Fire f in Fire.s_fires.Except(fires).ToList()) { UnityEngine.Object.DestroyImmediate(f.gameObject); }
+                foreach (Cinder c in UnityEngine.Object.FindObjectsOfType<Cinder>()) { UnityEngine.Object.DestroyImmediate(c.gameObject); }
+                if (spawner != null) { UnityEngine.Object.DestroyImmediate(spawner.gameObject); }
                 ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
                 foreach (GameObject w in walls) { UnityEngine.Object.DestroyImmediate(w); }
             }
@@ -384,7 +394,8 @@ namespace CalvaTec.Tests
         }
 
         // Any enemy's fire projectile, as it is set up and hits, lights a dry wall through the Surtling rule, is
-        // refused when wet, and a projectile without fire is not hooked at all; its fire explosion lights too.
+        // refused when wet, and a projectile without fire is not hooked at all; its fire Aoe and its burning
+        // melee swing light too.
         [Fact]
         public void AnyEnemyFireballLightsADryWall()
         {
@@ -392,6 +403,12 @@ namespace CalvaTec.Tests
             var col = wall.AddComponent<BoxCollider>();
             var wall2 = UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(6f, 40f, 20f), Quaternion.identity);
             var col2 = wall2.AddComponent<BoxCollider>();
+            var wall3 = UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(12f, 40f, 20f), Quaternion.identity);
+            wall3.AddComponent<BoxCollider>();
+            var brute = new GameObject("Greydwarf", typeof(ZNetView));
+            brute.transform.position = new Vector3(12f, 40f, 18.5f);
+            var swing = new Attack { m_character = brute.AddComponent<Humanoid>() };
+            swing.m_damage.m_fire = 30f;
             var enemy = UnityEngine.Object.Instantiate(Prefab("Greydwarf"));
             Character owner = enemy.GetComponent<Character>();
             var fires = Fire.s_fires.ToList();
@@ -430,8 +447,10 @@ namespace CalvaTec.Tests
                 Assert.True(aoe.OnHit(col2, wall2.transform.position));
                 Assert.Equal(requested + 2, FireAll.Requested);
                 UnityEngine.Object.DestroyImmediate(aoe.gameObject);
+                swing.DoMeleeAttack();
+                Assert.Equal(requested + 3, FireAll.Requested);
                 StubEngine.Run(0.1f);
-                foreach (GameObject w in new[] { wall, wall2 })
+                foreach (GameObject w in new[] { wall, wall2, wall3 })
                 {
                     string id = EF.IdStr(w.GetComponent<ZNetView>().GetZDO().m_uid);
                     Assert.Single(Fire.s_fires, f => f.GetComponent<ZNetView>().GetZDO().GetString(EF.K_PIECE, "") == id);
@@ -447,6 +466,8 @@ namespace CalvaTec.Tests
                 ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
                 UnityEngine.Object.DestroyImmediate(wall);
                 UnityEngine.Object.DestroyImmediate(wall2);
+                UnityEngine.Object.DestroyImmediate(wall3);
+                UnityEngine.Object.DestroyImmediate(brute);
                 UnityEngine.Object.DestroyImmediate(enemy);
             }
         }
