@@ -14,13 +14,10 @@ namespace CalvaTec.Tests
     [Collection("world")]
     public class DrinksTests
     {
-        // One frame of the world, then the drunk hooks as the game camera and the player run them.
+        // One frame of the world: the game camera and the player run the attached drunk hooks.
         private static void Frame(float dt)
         {
             StubEngine.Frame(dt);
-            DrunkLook.CameraTick(GameCamera.instance);
-            DrunkLook.DofTick(CameraEffects.instance);
-            DrunkLook.AfterVanillaHeat(Player.m_localPlayer);
         }
 
         private static bool Drink(Player p, string item)
@@ -189,7 +186,7 @@ namespace CalvaTec.Tests
             }
         }
         // A listed player on a ship in a storm: the camera rolls 0.4 of the hull's roll, at most 3 degrees, after a
-        // 1.5 s fade; off the list it fades back to level.
+        // 1.5 s fade; off the list it fades back to level. The game camera's LateUpdate runs it (attached postfix).
         [Fact]
         public void StormCameraRollsWithTheHullCappedAndFades()
         {
@@ -202,16 +199,15 @@ namespace CalvaTec.Tests
                 {
                     StormCamera.TestShipRoll = roll;
                     StormCamera.ForceEvaluate();
-                    for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); StormCamera.Tick(GameCamera.instance); }
+                    for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); }
                     Assert.InRange(StormCamera.LastRoll, Mathf.Min(roll * 0.4f, 3f) - 0.001f, Mathf.Min(roll * 0.4f, 3f) + 0.001f);
                     Assert.True(StormCamera.RollApplied);
                 }
                 StubEngine.Frame(0.05f);
-                StormCamera.Tick(GameCamera.instance);
                 Assert.InRange(StormCamera.RollAngleWritten, 2.95f, 3.05f);
                 StormCamera.TestListed = 0;
                 StormCamera.ForceEvaluate();
-                for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); StormCamera.Tick(GameCamera.instance); }
+                for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); }
                 Assert.Equal(0f, StormCamera.Blend);
                 Assert.False(StormCamera.RollApplied);
             }
@@ -221,7 +217,6 @@ namespace CalvaTec.Tests
                 StormCamera.TestShipRoll = float.NaN;
                 StormCamera.ForceEvaluate();
                 StubEngine.Frame(0.05f);
-                StormCamera.Tick(GameCamera.instance);
             }
         }
 
@@ -283,7 +278,7 @@ namespace CalvaTec.Tests
             try
             {
                 Assert.True(Drink(p, giant.DrinkName));
-                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); DorveDex.SizeMeads.Tick(p); }
+                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); }
                 Assert.Equal(4f, p.transform.localScale.y);
                 Assert.Equal(4f, p.GetComponent<ZNetView>().GetZDO().GetFloat(DorveDex.SizeMeads.ScaleKey, 1f));
                 float speed = 10f;
@@ -299,7 +294,7 @@ namespace CalvaTec.Tests
                 Assert.True(DorveDex.SizeMeads.Room(p, 1f, out _));
 
                 p.GetSEMan().RemoveStatusEffect(giant.Se.NameHash(), true);
-                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); DorveDex.SizeMeads.Tick(p); }
+                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); }
                 Assert.Equal(1f, p.transform.localScale.y);
             }
             finally
@@ -362,18 +357,18 @@ namespace CalvaTec.Tests
             try
             {
                 hull.linearVelocity = new Vector3(0f, 0f, 6f);
-                for (int i = 0; i < 20; i++) { StubEngine.Frame(0.05f); PetShips.FixedStep(wolf.GetComponent<Character>()); PetShips.FixedStep(lox.GetComponent<Character>()); }
+                for (int i = 0; i < 20; i++) { StubEngine.Frame(0.05f); }
                 Assert.True(PetShips.IsSettled(wolf));
                 Assert.False(PetShips.IsSettled(lox));
                 Assert.True(PetShips.KgOn(ship) > 0f);
                 shipGo.transform.position += new Vector3(0f, 0f, 2f);
-                PetShips.FixedStep(wolf.GetComponent<Character>());
+                StubEngine.Frame(0.05f);
                 Assert.Equal(shipGo.transform.position.z, wolf.transform.position.z, 3);
 
                 hull.linearVelocity = Vector3.zero;
-                for (int i = 0; i < 50; i++) { StubEngine.Frame(0.05f); PetShips.FixedStep(wolf.GetComponent<Character>()); }
+                for (int i = 0; i < 50; i++) { StubEngine.Frame(0.05f); }
                 Assert.True(PetShips.IsSettled(wolf));
-                for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); PetShips.FixedStep(wolf.GetComponent<Character>()); }
+                for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); }
                 Assert.False(PetShips.IsSettled(wolf));
                 Assert.Equal(0f, PetShips.KgOn(ship));
             }
@@ -419,7 +414,7 @@ namespace CalvaTec.Tests
         }
 
         // Through a wood portal a following wolf comes along and is placed beside the player on arrival; the lox
-        // (stone_only) stays, and the player is told it is too big.
+        // (stone_only) stays, and the player is told it is too big. The game's Teleport and the player's Update run it.
         [Fact]
         public void PetFollowsThroughAPortalAndTheLoxStays()
         {
@@ -448,12 +443,10 @@ namespace CalvaTec.Tests
             {
                 p.transform.position = a;
                 int handled = PetPortals.Handled;
-                PetPortals.Register();
                 tw.Teleport(p);
                 Assert.True(p.IsTeleporting());
-                PetPortals.Begin(p, tw);
                 Assert.Contains("too big for this portal", PetPortals.LastMessage);
-                for (int i = 0; i < 200 && PetPortals.HasJob; i++) { StubEngine.Frame(0.05f); PetPortals.Tick(p); }
+                for (int i = 0; i < 200 && PetPortals.HasJob; i++) { StubEngine.Frame(0.05f); }
                 Assert.False(PetPortals.HasJob);
                 Assert.True(Vector3.Distance(p.transform.position, b) < 3f);
                 Assert.InRange(Vector3.Distance(wolf.GetComponent<ZNetView>().GetZDO().GetPosition(), p.transform.position), 1f, 6f);
@@ -484,15 +477,15 @@ namespace CalvaTec.Tests
             try
             {
                 Assert.True(Drink(p, DorveDex.SizeMeads.ByKind(3).DrinkName));
-                for (int i = 0; i < 10; i++) { StubEngine.Frame(0.05f); BlissfulDeath.Tick(p); }
+                for (int i = 0; i < 10; i++) { StubEngine.Frame(0.05f); }
                 Assert.True(BlissfulDeath.Active);
                 Assert.All(neg, n => Assert.True(p.GetSEMan().HaveStatusEffect(n.GetStableHashCode()), n));
                 p.GetSEMan().RemoveStatusEffect("Poison".GetStableHashCode(), true);
-                for (int i = 0; i < 12; i++) { StubEngine.Frame(0.05f); BlissfulDeath.Tick(p); }
+                for (int i = 0; i < 12; i++) { StubEngine.Frame(0.05f); }
                 Assert.True(p.GetSEMan().HaveStatusEffect("Poison".GetStableHashCode()));
                 Assert.Equal(BlissfulDeath.Dot, ((SE_Burning)p.GetSEMan().GetStatusEffect("Burning".GetStableHashCode())).m_fireDamage);
 
-                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); BlissfulDeath.Tick(p); }
+                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); }
                 Assert.False(BlissfulDeath.Active);
                 Assert.DoesNotContain(p.GetSEMan().GetStatusEffects(), s => neg.Contains(s.name));
                 Assert.True(p.IsDead());
@@ -543,7 +536,8 @@ namespace CalvaTec.Tests
             }
         }
 
-        // Creatures climb: every agent's step height is doubled (capped below its height), fish agents keep theirs.
+        // Creatures climb: every agent's step height is doubled (capped below its height), fish agents keep theirs;
+        // the game's own SetupAgents (run when Pathfinding wakes) does it through the attached postfix.
         [Fact]
         public void ClimbingDoublesNavmeshStepsExceptFish()
         {
@@ -551,7 +545,6 @@ namespace CalvaTec.Tests
             Pathfinding pf = new GameObject("pf").AddComponent<Pathfinding>();
             try
             {
-                Climbing.ApplyStep(pf);
                 foreach (Pathfinding.AgentSettings a in pf.m_agentSettings)
                 {
                     float want = Climbing.IsFishAgent((int)a.m_agentType) ? 0.4f : 0.8f;
