@@ -97,7 +97,8 @@ namespace CalvaTec.Tests
             }
         }
 
-        // The fun drinks are made from the meads, brewed at the Mead ketill and fermented in the Fermenter;
+        // The fun drinks, registered as the game's ObjectDB wakes, are made from the meads, brewed at the Mead ketill and
+        // fermented in the Fermenter;
         // Moonshine's look tints the view and leaves footprints, with no light and no harm, and is given back.
         [Fact]
         public void FunDrinksRegisterAndMoonshineLooksThenRestores()
@@ -106,7 +107,6 @@ namespace CalvaTec.Tests
             Player p = Player.m_localPlayer;
             try
             {
-                FunDrinks.Apply(ObjectDB.instance);
                 foreach (DrinkDef d in FunDrinks.Drinks)
                 {
                     Assert.NotNull(ObjectDB.instance.GetItemPrefab(d.BaseName));
@@ -221,7 +221,7 @@ namespace CalvaTec.Tests
         }
 
         // Ship speed follows the wind: the sail force is scaled by (target / vanilla speed) to the force law, and the
-        // heel lever is divided by the same factor around the ship's step and put back after it.
+        // heel lever is divided by the same factor around the ship's step and put back after it (the game's step).
         [Fact]
         public void ShipWindScalesSailForceAndKeepsTheHeel()
         {
@@ -236,7 +236,16 @@ namespace CalvaTec.Tests
 
             var go = new GameObject("Karve");
             go.AddComponent<ZNetView>();
+            Rigidbody body = go.AddComponent<Rigidbody>();
             Ship ship = go.AddComponent<Ship>();
+            // One step of the game's sail from rest, with the wind rule off or on.
+            Vector3 Step(int on)
+            {
+                ShipWind.TestEnabled = on;
+                ship.m_sailForce = ship.m_windChangeVelocity = body.linearVelocity = Vector3.zero;
+                ship.CustomFixedUpdate(0.02f);
+                return body.linearVelocity;
+            }
             float wind = EnvMan.instance.m_windIntensity;
             try
             {
@@ -244,6 +253,9 @@ namespace CalvaTec.Tests
                 ship.m_speed = Ship.Speed.Full;
                 ship.m_sailForceOffset = 2f;
                 float f = ShipWind.ForceFactor(1f, ShipWind.Get());
+                Assert.Equal(f, Step(1).magnitude / Step(0).magnitude, 3);
+                ShipWind.TestEnabled = 1;
+                Assert.Equal(2f, ship.m_sailForceOffset);
                 var h = default(ShipWind.Heel);
                 ShipWind.HeelApply(ship, ref h);
                 Assert.True(h.Applied);
@@ -266,13 +278,12 @@ namespace CalvaTec.Tests
             }
         }
 
-        // Giant Mead: the body eases to 4x in about a second and shares it through the ZDO, walks at 2/3 speed,
+        // Giant Mead (registered at the start, run by the player's Update): the body eases to 4x in about a second and shares it through the ZDO, walks at 2/3 speed,
         // refuses Tiny Mead while it runs, has no room under a low roof, and goes back to size 1 when it ends.
         [Fact]
         public void GiantMeadGrowsSlowsAndShrinksBack()
         {
             Player p = Player.m_localPlayer;
-            DorveDex.SizeMeads.Apply(ObjectDB.instance);
             MeadDef giant = DorveDex.SizeMeads.ByKind(1), tiny = DorveDex.SizeMeads.ByKind(2);
             var roof = new GameObject("roof");
             try
@@ -323,6 +334,17 @@ namespace CalvaTec.Tests
                 Assert.Equal(2, wall.m_resources[0].m_amount);
                 Assert.DoesNotContain(modded, ObjectDB.instance.m_recipes);
                 Assert.True(GarnoTia.VanillaRecipes.SkipZalneNexCost("wood_wall"));
+                // A later change is forced back by the game's own piece-list and recipe-list updates.
+                wall.m_resources[0].m_amount = 5;
+                ObjectDB.instance.m_recipes.Add(modded);
+                var table = new GameObject("table").AddComponent<PieceTable>();
+                table.m_pieces.Add(wall.gameObject);
+                table.UpdateAvailable(new HashSet<string>(), Player.m_localPlayer, false, true);
+                UnityEngine.Object.Destroy(table.gameObject);
+                Assert.Equal(2, wall.m_resources[0].m_amount);
+                var args = new object[] { new List<Recipe>() };
+                typeof(Player).GetMethod("GetAvailableRecipes", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(Player.m_localPlayer, args);
+                Assert.DoesNotContain(modded, (List<Recipe>)args[0]);
 
                 GarnoTia.VanillaRecipes.SetTestOverride(0);
                 Assert.Equal(5, wall.m_resources[0].m_amount);
@@ -379,7 +401,8 @@ namespace CalvaTec.Tests
         }
 
         // No ship friendly fire: a player's or a tame's hit on a ship piece is blocked while [ships] player_damage is
-        // off; a hit with no attacker, from a wild creature, or on a piece that is not a ship still lands.
+        // off; a hit with no attacker, from a wild creature, or on a piece that is not a ship still lands. The game's
+        // RPC_Damage on the piece asks it.
         [Fact]
         public void ShipPiecesTakeNoFriendlyFire()
         {
@@ -403,8 +426,14 @@ namespace CalvaTec.Tests
                 wild.SetTamed(true);
                 Assert.False(ShipPlayerDamage.Allow(onShip, From(wild.GetZDOID())));
                 Assert.True(ShipPlayerDamage.Allow(wall, From(Player.m_localPlayer.GetZDOID())));
+                HitData blow = From(Player.m_localPlayer.GetZDOID());
+                blow.m_damage.m_blunt = 10f;
+                onShip.RPC_Damage(0L, blow);
+                Assert.Equal(1f, onShip.GetHealthPercentage());
                 ShipPlayerDamage.TestAllow = 1;
                 Assert.True(ShipPlayerDamage.Allow(onShip, From(Player.m_localPlayer.GetZDOID())));
+                onShip.RPC_Damage(0L, blow);
+                Assert.True(onShip.GetHealthPercentage() < 1f);
             }
             finally
             {
@@ -468,7 +497,6 @@ namespace CalvaTec.Tests
         public void BlissfulDeathAfflictsThenKillsWithoutSkillLoss()
         {
             Player p = Player.m_localPlayer;
-            DorveDex.SizeMeads.Apply(ObjectDB.instance);
             List<string> neg = BlissfulDeath.Negatives().Select(s => s.name).ToList();
             Assert.Subset(new HashSet<string>(neg), new HashSet<string> { "Burning", "Poison", "Frost", "Smoked", "Encumbered" });
             Assert.DoesNotContain("Rested", neg);
@@ -499,7 +527,7 @@ namespace CalvaTec.Tests
         }
 
         // A vanilla boat's hold shrinks back to its captured grid: the load first grows the grid so nothing stored
-        // outside it is lost, then the stacks outside go on deck and the grid shrinks.
+        // outside it is lost, then the stacks outside go on deck and the grid shrinks (the game's Container.Load).
         [Fact]
         public void VanillaBoatHoldShrinksAndDropsTheOverflowOnDeck()
         {
@@ -516,10 +544,7 @@ namespace CalvaTec.Tests
             var load = typeof(Container).GetMethod("Load", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             try
             {
-                GarnoTia.VanillaShips.CargoState cs = GarnoTia.VanillaShips.BeforeLoad(hold);
-                Assert.NotNull(cs);
                 load.Invoke(hold, null);
-                GarnoTia.VanillaShips.AfterLoad(cs);
                 Inventory inv = hold.GetInventory();
                 Assert.True(inv.GetWidth() == 2 && inv.GetHeight() == 2 && hold.m_width == 2);
                 Assert.Equal(7, inv.CountItems("$item_wood"));
@@ -533,6 +558,81 @@ namespace CalvaTec.Tests
             {
                 GarnoTia.VanillaShips.Forget(karve.GetComponent<Ship>());
                 UnityEngine.Object.Destroy(karve);
+            }
+        }
+
+        // A vanilla boat while the look-only switch is on with shipyard_boosts off: the game's ship step puts the captured
+        // vanilla stats back over another mod's boost on every step; with the switch off a boost stays.
+        [Fact]
+        public void VanillaBoatSailsOnCapturedStatsWhileLookOnly()
+        {
+            GarnoTia.VanillaRecipes.CaptureScene(ZNetScene.instance);
+            GameObject karve = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(-320f, 0f, -300f), Quaternion.identity);
+            Ship ship = karve.GetComponent<Ship>();
+            float vanilla = ship.m_sailForceFactor;
+            ShipsLookOnly.TestKeys = new Dictionary<string, bool> { { "shipyard_boosts", false } };
+            ZoneSystem.instance.m_globalKeys.Add(CalvaTec.SeasonsLookOnly.Key);
+            try
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    ship.m_sailForceFactor = vanilla * 3f;
+                    ship.CustomFixedUpdate(0.02f);
+                    Assert.Equal(vanilla, ship.m_sailForceFactor);
+                }
+                ZoneSystem.instance.m_globalKeys.Remove(CalvaTec.SeasonsLookOnly.Key);
+                ship.CustomFixedUpdate(0.02f);
+                ship.m_sailForceFactor = vanilla * 3f;
+                ship.CustomFixedUpdate(0.02f);
+                Assert.Equal(vanilla * 3f, ship.m_sailForceFactor);
+            }
+            finally
+            {
+                ZoneSystem.instance.m_globalKeys.Remove(CalvaTec.SeasonsLookOnly.Key);
+                ShipsLookOnly.TestKeys = null;
+                GarnoTia.VanillaShips.Forget(ship);
+                UnityEngine.Object.Destroy(karve);
+            }
+        }
+
+        // Raids through the game's roll and start: a started raid's type leaves the next rolls (no-repeat); while only
+        // look-only players are online, a raid not captured as vanilla leaves the roll and is refused, and is not recorded.
+        [Fact]
+        public void RaidRollLeavesOutRecentTypesAndNonVanillaRaidsForLookOnly()
+        {
+            RandEventSystem rs = RandEventSystem.instance;
+            var pool = typeof(RandEventSystem).GetMethod("GetPossibleRandomEvents", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            string[] Roll() { return ((List<KeyValuePair<RandomEvent, Vector3>>)pool.Invoke(rs, null)).Select(e => e.Key.m_name).ToArray(); }
+            RandomEvent horde = new RandomEvent { m_name = "Horde_T1", m_enabled = true, m_random = true };
+            RandomEvent march = new RandomEvent { m_name = "GiantsMarch_T2", m_enabled = true, m_random = true };
+            rs.m_events.Add(horde);
+            rs.m_events.Add(march);
+            RaidNoRepeat.Clear();
+            RaidNoRepeat.TestLast = 2;
+            try
+            {
+                rs.SetRandomEvent(horde, Vector3.zero);
+                Assert.Same(horde, rs.GetCurrentRandomEvent());
+                Assert.Equal("horde", RaidNoRepeat.Recent);
+                Assert.DoesNotContain("Horde_T1", Roll());
+                Assert.Contains("GiantsMarch_T2", Roll());
+                rs.ResetRandomEvent();
+
+                RaidGroup.SimOnlyLookOnly();
+                RaidGroup.TestSwitch = 1;
+                Assert.DoesNotContain("GiantsMarch_T2", Roll());
+                rs.SetRandomEvent(march, Vector3.zero);
+                Assert.Null(rs.GetCurrentRandomEvent());
+                Assert.Equal("horde", RaidNoRepeat.Recent);
+            }
+            finally
+            {
+                RaidGroup.SimReal();
+                rs.ResetRandomEvent();
+                rs.m_events.Remove(horde);
+                rs.m_events.Remove(march);
+                RaidNoRepeat.TestLast = -1;
+                RaidNoRepeat.Clear();
             }
         }
 
