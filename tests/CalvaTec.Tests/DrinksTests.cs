@@ -658,6 +658,36 @@ namespace CalvaTec.Tests
                 Pathfinding.instance = was;
             }
         }
+        // A creature walking a path that rises onto a ledge within its doubled step is pushed up and over it by its
+        // own physics step (Character.CustomFixedUpdate).
+        [Fact]
+        public void CreatureIsPushedUpALedgeOnItsPath()
+        {
+            Vector3 at = new Vector3(900f, 200f, 900f);
+            GameObject wolf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), at, Quaternion.identity);
+            wolf.layer = LayerMask.NameToLayer("character");
+            var ledge = new GameObject("ledge") { layer = LayerMask.NameToLayer("terrain") };
+            ledge.transform.position = at + new Vector3(0f, -0.7f, 1.8f);
+            ledge.AddComponent<BoxCollider>().size = new Vector3(4f, 2.6f, 2f);
+            ledge.AddComponent<Heightmap>();
+            Character c = wolf.GetComponent<Character>();
+            Climbing.TestPush = 1;
+            try
+            {
+                c.m_moveDir = Vector3.forward;
+                wolf.GetComponent<BaseAI>().m_path.Add(at + new Vector3(0f, 1f, 3f));
+                int pushes = Climbing.Pushes;
+                StubEngine.Frame(0.02f);
+                Assert.Equal(pushes + 1, Climbing.Pushes);
+                Vector3 v = wolf.GetComponent<Rigidbody>().linearVelocity;
+                Assert.True(v.y >= Climbing.PushSpeed && v.z >= 1.5f, v.ToString());
+            }
+            finally
+            {
+                Climbing.TestPush = -1;
+                foreach (GameObject go in new[] { wolf, ledge }) { UnityEngine.Object.Destroy(go); }
+            }
+        }
     }
 
     public class RaidNoRepeatTests
