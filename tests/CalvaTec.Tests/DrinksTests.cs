@@ -359,7 +359,8 @@ namespace CalvaTec.Tests
         }
 
         // A tame on a moving ship settles: it is held at its deck spot, its AI pauses and its weight goes to the
-        // ship; a slow ship wakes it after wake_seconds; a big pet never settles on a small ship.
+        // ship; a slow ship wakes it after wake_seconds; a big pet never settles on a small ship. Run by the creatures'
+        // own physics step and AI.
         [Fact]
         public void PetSettlesOnAMovingShipAndWakesWhenItStops()
         {
@@ -393,6 +394,17 @@ namespace CalvaTec.Tests
                 for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); }
                 Assert.False(PetShips.IsSettled(wolf));
                 Assert.Equal(0f, PetShips.KgOn(ship));
+
+                // Under way again it settles and the game's AI step stands it still; a command (RPC_Command) wakes it.
+                hull.linearVelocity = new Vector3(0f, 0f, 6f);
+                for (int i = 0; i < 20; i++) { StubEngine.Frame(0.05f); }
+                Assert.True(PetShips.IsSettled(wolf));
+                wolf.GetComponent<BaseAI>().m_path.Add(Vector3.zero);
+                Assert.True(wolf.GetComponent<MonsterAI>().UpdateAI(0.05f));
+                Assert.Empty(wolf.GetComponent<BaseAI>().m_path);
+                typeof(Tameable).GetMethod("RPC_Command", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(wolf.GetComponent<Tameable>(), new object[] { 0L, Player.m_localPlayer.GetZDOID(), false });
+                for (int i = 0; i < 20; i++) { StubEngine.Frame(0.05f); }
+                Assert.False(PetShips.IsSettled(wolf));
             }
             finally
             {
