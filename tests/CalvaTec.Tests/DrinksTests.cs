@@ -14,13 +14,10 @@ namespace CalvaTec.Tests
     [Collection("world")]
     public class DrinksTests
     {
-        // One frame of the world, then the drunk hooks as the game camera and the player run them.
+        // One frame of the world: the game camera and the player run the attached drunk hooks.
         private static void Frame(float dt)
         {
             StubEngine.Frame(dt);
-            DrunkLook.CameraTick(GameCamera.instance);
-            DrunkLook.DofTick(CameraEffects.instance);
-            DrunkLook.AfterVanillaHeat(Player.m_localPlayer);
         }
 
         private static bool Drink(Player p, string item)
@@ -100,7 +97,8 @@ namespace CalvaTec.Tests
             }
         }
 
-        // The fun drinks are made from the meads, brewed at the Mead ketill and fermented in the Fermenter;
+        // The fun drinks, registered as the game's ObjectDB wakes, are made from the meads, brewed at the Mead ketill and
+        // fermented in the Fermenter;
         // Moonshine's look tints the view and leaves footprints, with no light and no harm, and is given back.
         [Fact]
         public void FunDrinksRegisterAndMoonshineLooksThenRestores()
@@ -109,7 +107,6 @@ namespace CalvaTec.Tests
             Player p = Player.m_localPlayer;
             try
             {
-                FunDrinks.Apply(ObjectDB.instance);
                 foreach (DrinkDef d in FunDrinks.Drinks)
                 {
                     Assert.NotNull(ObjectDB.instance.GetItemPrefab(d.BaseName));
@@ -189,7 +186,7 @@ namespace CalvaTec.Tests
             }
         }
         // A listed player on a ship in a storm: the camera rolls 0.4 of the hull's roll, at most 3 degrees, after a
-        // 1.5 s fade; off the list it fades back to level.
+        // 1.5 s fade; off the list it fades back to level. The game camera's LateUpdate runs it (attached postfix).
         [Fact]
         public void StormCameraRollsWithTheHullCappedAndFades()
         {
@@ -202,16 +199,15 @@ namespace CalvaTec.Tests
                 {
                     StormCamera.TestShipRoll = roll;
                     StormCamera.ForceEvaluate();
-                    for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); StormCamera.Tick(GameCamera.instance); }
+                    for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); }
                     Assert.InRange(StormCamera.LastRoll, Mathf.Min(roll * 0.4f, 3f) - 0.001f, Mathf.Min(roll * 0.4f, 3f) + 0.001f);
                     Assert.True(StormCamera.RollApplied);
                 }
                 StubEngine.Frame(0.05f);
-                StormCamera.Tick(GameCamera.instance);
                 Assert.InRange(StormCamera.RollAngleWritten, 2.95f, 3.05f);
                 StormCamera.TestListed = 0;
                 StormCamera.ForceEvaluate();
-                for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); StormCamera.Tick(GameCamera.instance); }
+                for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); }
                 Assert.Equal(0f, StormCamera.Blend);
                 Assert.False(StormCamera.RollApplied);
             }
@@ -221,12 +217,11 @@ namespace CalvaTec.Tests
                 StormCamera.TestShipRoll = float.NaN;
                 StormCamera.ForceEvaluate();
                 StubEngine.Frame(0.05f);
-                StormCamera.Tick(GameCamera.instance);
             }
         }
 
         // Ship speed follows the wind: the sail force is scaled by (target / vanilla speed) to the force law, and the
-        // heel lever is divided by the same factor around the ship's step and put back after it.
+        // heel lever is divided by the same factor around the ship's step and put back after it (the game's step).
         [Fact]
         public void ShipWindScalesSailForceAndKeepsTheHeel()
         {
@@ -241,7 +236,16 @@ namespace CalvaTec.Tests
 
             var go = new GameObject("Karve");
             go.AddComponent<ZNetView>();
+            Rigidbody body = go.AddComponent<Rigidbody>();
             Ship ship = go.AddComponent<Ship>();
+            // One step of the game's sail from rest, with the wind rule off or on.
+            Vector3 Step(int on)
+            {
+                ShipWind.TestEnabled = on;
+                ship.m_sailForce = ship.m_windChangeVelocity = body.linearVelocity = Vector3.zero;
+                ship.CustomFixedUpdate(0.02f);
+                return body.linearVelocity;
+            }
             float wind = EnvMan.instance.m_windIntensity;
             try
             {
@@ -249,6 +253,9 @@ namespace CalvaTec.Tests
                 ship.m_speed = Ship.Speed.Full;
                 ship.m_sailForceOffset = 2f;
                 float f = ShipWind.ForceFactor(1f, ShipWind.Get());
+                Assert.Equal(f, Step(1).magnitude / Step(0).magnitude, 3);
+                ShipWind.TestEnabled = 1;
+                Assert.Equal(2f, ship.m_sailForceOffset);
                 var h = default(ShipWind.Heel);
                 ShipWind.HeelApply(ship, ref h);
                 Assert.True(h.Applied);
@@ -271,19 +278,18 @@ namespace CalvaTec.Tests
             }
         }
 
-        // Giant Mead: the body eases to 4x in about a second and shares it through the ZDO, walks at 2/3 speed,
+        // Giant Mead (registered at the start, run by the player's Update): the body eases to 4x in about a second and shares it through the ZDO, walks at 2/3 speed,
         // refuses Tiny Mead while it runs, has no room under a low roof, and goes back to size 1 when it ends.
         [Fact]
         public void GiantMeadGrowsSlowsAndShrinksBack()
         {
             Player p = Player.m_localPlayer;
-            DorveDex.SizeMeads.Apply(ObjectDB.instance);
             MeadDef giant = DorveDex.SizeMeads.ByKind(1), tiny = DorveDex.SizeMeads.ByKind(2);
             var roof = new GameObject("roof");
             try
             {
                 Assert.True(Drink(p, giant.DrinkName));
-                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); DorveDex.SizeMeads.Tick(p); }
+                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); }
                 Assert.Equal(4f, p.transform.localScale.y);
                 Assert.Equal(4f, p.GetComponent<ZNetView>().GetZDO().GetFloat(DorveDex.SizeMeads.ScaleKey, 1f));
                 float speed = 10f;
@@ -299,7 +305,7 @@ namespace CalvaTec.Tests
                 Assert.True(DorveDex.SizeMeads.Room(p, 1f, out _));
 
                 p.GetSEMan().RemoveStatusEffect(giant.Se.NameHash(), true);
-                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); DorveDex.SizeMeads.Tick(p); }
+                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); }
                 Assert.Equal(1f, p.transform.localScale.y);
             }
             finally
@@ -328,6 +334,17 @@ namespace CalvaTec.Tests
                 Assert.Equal(2, wall.m_resources[0].m_amount);
                 Assert.DoesNotContain(modded, ObjectDB.instance.m_recipes);
                 Assert.True(GarnoTia.VanillaRecipes.SkipZalneNexCost("wood_wall"));
+                // A later change is forced back by the game's own piece-list and recipe-list updates.
+                wall.m_resources[0].m_amount = 5;
+                ObjectDB.instance.m_recipes.Add(modded);
+                var table = new GameObject("table").AddComponent<PieceTable>();
+                table.m_pieces.Add(wall.gameObject);
+                table.UpdateAvailable(new HashSet<string>(), Player.m_localPlayer, false, true);
+                UnityEngine.Object.Destroy(table.gameObject);
+                Assert.Equal(2, wall.m_resources[0].m_amount);
+                var args = new object[] { new List<Recipe>() };
+                typeof(Player).GetMethod("GetAvailableRecipes", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(Player.m_localPlayer, args);
+                Assert.DoesNotContain(modded, (List<Recipe>)args[0]);
 
                 GarnoTia.VanillaRecipes.SetTestOverride(0);
                 Assert.Equal(5, wall.m_resources[0].m_amount);
@@ -342,7 +359,8 @@ namespace CalvaTec.Tests
         }
 
         // A tame on a moving ship settles: it is held at its deck spot, its AI pauses and its weight goes to the
-        // ship; a slow ship wakes it after wake_seconds; a big pet never settles on a small ship.
+        // ship; a slow ship wakes it after wake_seconds; a big pet never settles on a small ship. Run by the creatures'
+        // own physics step and AI.
         [Fact]
         public void PetSettlesOnAMovingShipAndWakesWhenItStops()
         {
@@ -362,20 +380,31 @@ namespace CalvaTec.Tests
             try
             {
                 hull.linearVelocity = new Vector3(0f, 0f, 6f);
-                for (int i = 0; i < 20; i++) { StubEngine.Frame(0.05f); PetShips.FixedStep(wolf.GetComponent<Character>()); PetShips.FixedStep(lox.GetComponent<Character>()); }
+                for (int i = 0; i < 20; i++) { StubEngine.Frame(0.05f); }
                 Assert.True(PetShips.IsSettled(wolf));
                 Assert.False(PetShips.IsSettled(lox));
                 Assert.True(PetShips.KgOn(ship) > 0f);
                 shipGo.transform.position += new Vector3(0f, 0f, 2f);
-                PetShips.FixedStep(wolf.GetComponent<Character>());
+                StubEngine.Frame(0.05f);
                 Assert.Equal(shipGo.transform.position.z, wolf.transform.position.z, 3);
 
                 hull.linearVelocity = Vector3.zero;
-                for (int i = 0; i < 50; i++) { StubEngine.Frame(0.05f); PetShips.FixedStep(wolf.GetComponent<Character>()); }
+                for (int i = 0; i < 50; i++) { StubEngine.Frame(0.05f); }
                 Assert.True(PetShips.IsSettled(wolf));
-                for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); PetShips.FixedStep(wolf.GetComponent<Character>()); }
+                for (int i = 0; i < 40; i++) { StubEngine.Frame(0.05f); }
                 Assert.False(PetShips.IsSettled(wolf));
                 Assert.Equal(0f, PetShips.KgOn(ship));
+
+                // Under way again it settles and the game's AI step stands it still; a command (RPC_Command) wakes it.
+                hull.linearVelocity = new Vector3(0f, 0f, 6f);
+                for (int i = 0; i < 20; i++) { StubEngine.Frame(0.05f); }
+                Assert.True(PetShips.IsSettled(wolf));
+                wolf.GetComponent<BaseAI>().m_path.Add(Vector3.zero);
+                Assert.True(wolf.GetComponent<MonsterAI>().UpdateAI(0.05f));
+                Assert.Empty(wolf.GetComponent<BaseAI>().m_path);
+                typeof(Tameable).GetMethod("RPC_Command", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(wolf.GetComponent<Tameable>(), new object[] { 0L, Player.m_localPlayer.GetZDOID(), false });
+                for (int i = 0; i < 20; i++) { StubEngine.Frame(0.05f); }
+                Assert.False(PetShips.IsSettled(wolf));
             }
             finally
             {
@@ -384,7 +413,8 @@ namespace CalvaTec.Tests
         }
 
         // No ship friendly fire: a player's or a tame's hit on a ship piece is blocked while [ships] player_damage is
-        // off; a hit with no attacker, from a wild creature, or on a piece that is not a ship still lands.
+        // off; a hit with no attacker, from a wild creature, or on a piece that is not a ship still lands. The game's
+        // RPC_Damage on the piece asks it.
         [Fact]
         public void ShipPiecesTakeNoFriendlyFire()
         {
@@ -408,8 +438,14 @@ namespace CalvaTec.Tests
                 wild.SetTamed(true);
                 Assert.False(ShipPlayerDamage.Allow(onShip, From(wild.GetZDOID())));
                 Assert.True(ShipPlayerDamage.Allow(wall, From(Player.m_localPlayer.GetZDOID())));
+                HitData blow = From(Player.m_localPlayer.GetZDOID());
+                blow.m_damage.m_blunt = 10f;
+                onShip.RPC_Damage(0L, blow);
+                Assert.Equal(1f, onShip.GetHealthPercentage());
                 ShipPlayerDamage.TestAllow = 1;
                 Assert.True(ShipPlayerDamage.Allow(onShip, From(Player.m_localPlayer.GetZDOID())));
+                onShip.RPC_Damage(0L, blow);
+                Assert.True(onShip.GetHealthPercentage() < 1f);
             }
             finally
             {
@@ -419,7 +455,7 @@ namespace CalvaTec.Tests
         }
 
         // Through a wood portal a following wolf comes along and is placed beside the player on arrival; the lox
-        // (stone_only) stays, and the player is told it is too big.
+        // (stone_only) stays, and the player is told it is too big. The game's Teleport and the player's Update run it.
         [Fact]
         public void PetFollowsThroughAPortalAndTheLoxStays()
         {
@@ -448,12 +484,10 @@ namespace CalvaTec.Tests
             {
                 p.transform.position = a;
                 int handled = PetPortals.Handled;
-                PetPortals.Register();
                 tw.Teleport(p);
                 Assert.True(p.IsTeleporting());
-                PetPortals.Begin(p, tw);
                 Assert.Contains("too big for this portal", PetPortals.LastMessage);
-                for (int i = 0; i < 200 && PetPortals.HasJob; i++) { StubEngine.Frame(0.05f); PetPortals.Tick(p); }
+                for (int i = 0; i < 200 && PetPortals.HasJob; i++) { StubEngine.Frame(0.05f); }
                 Assert.False(PetPortals.HasJob);
                 Assert.True(Vector3.Distance(p.transform.position, b) < 3f);
                 Assert.InRange(Vector3.Distance(wolf.GetComponent<ZNetView>().GetZDO().GetPosition(), p.transform.position), 1f, 6f);
@@ -475,7 +509,6 @@ namespace CalvaTec.Tests
         public void BlissfulDeathAfflictsThenKillsWithoutSkillLoss()
         {
             Player p = Player.m_localPlayer;
-            DorveDex.SizeMeads.Apply(ObjectDB.instance);
             List<string> neg = BlissfulDeath.Negatives().Select(s => s.name).ToList();
             Assert.Subset(new HashSet<string>(neg), new HashSet<string> { "Burning", "Poison", "Frost", "Smoked", "Encumbered" });
             Assert.DoesNotContain("Rested", neg);
@@ -484,15 +517,15 @@ namespace CalvaTec.Tests
             try
             {
                 Assert.True(Drink(p, DorveDex.SizeMeads.ByKind(3).DrinkName));
-                for (int i = 0; i < 10; i++) { StubEngine.Frame(0.05f); BlissfulDeath.Tick(p); }
+                for (int i = 0; i < 10; i++) { StubEngine.Frame(0.05f); }
                 Assert.True(BlissfulDeath.Active);
                 Assert.All(neg, n => Assert.True(p.GetSEMan().HaveStatusEffect(n.GetStableHashCode()), n));
                 p.GetSEMan().RemoveStatusEffect("Poison".GetStableHashCode(), true);
-                for (int i = 0; i < 12; i++) { StubEngine.Frame(0.05f); BlissfulDeath.Tick(p); }
+                for (int i = 0; i < 12; i++) { StubEngine.Frame(0.05f); }
                 Assert.True(p.GetSEMan().HaveStatusEffect("Poison".GetStableHashCode()));
                 Assert.Equal(BlissfulDeath.Dot, ((SE_Burning)p.GetSEMan().GetStatusEffect("Burning".GetStableHashCode())).m_fireDamage);
 
-                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); BlissfulDeath.Tick(p); }
+                for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); }
                 Assert.False(BlissfulDeath.Active);
                 Assert.DoesNotContain(p.GetSEMan().GetStatusEffects(), s => neg.Contains(s.name));
                 Assert.True(p.IsDead());
@@ -506,7 +539,7 @@ namespace CalvaTec.Tests
         }
 
         // A vanilla boat's hold shrinks back to its captured grid: the load first grows the grid so nothing stored
-        // outside it is lost, then the stacks outside go on deck and the grid shrinks.
+        // outside it is lost, then the stacks outside go on deck and the grid shrinks (the game's Container.Load).
         [Fact]
         public void VanillaBoatHoldShrinksAndDropsTheOverflowOnDeck()
         {
@@ -523,10 +556,7 @@ namespace CalvaTec.Tests
             var load = typeof(Container).GetMethod("Load", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             try
             {
-                GarnoTia.VanillaShips.CargoState cs = GarnoTia.VanillaShips.BeforeLoad(hold);
-                Assert.NotNull(cs);
                 load.Invoke(hold, null);
-                GarnoTia.VanillaShips.AfterLoad(cs);
                 Inventory inv = hold.GetInventory();
                 Assert.True(inv.GetWidth() == 2 && inv.GetHeight() == 2 && hold.m_width == 2);
                 Assert.Equal(7, inv.CountItems("$item_wood"));
@@ -543,7 +573,83 @@ namespace CalvaTec.Tests
             }
         }
 
-        // Creatures climb: every agent's step height is doubled (capped below its height), fish agents keep theirs.
+        // A vanilla boat while the look-only switch is on with shipyard_boosts off: the game's ship step puts the captured
+        // vanilla stats back over another mod's boost on every step; with the switch off a boost stays.
+        [Fact]
+        public void VanillaBoatSailsOnCapturedStatsWhileLookOnly()
+        {
+            GarnoTia.VanillaRecipes.CaptureScene(ZNetScene.instance);
+            GameObject karve = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(-320f, 0f, -300f), Quaternion.identity);
+            Ship ship = karve.GetComponent<Ship>();
+            float vanilla = ship.m_sailForceFactor;
+            ShipsLookOnly.TestKeys = new Dictionary<string, bool> { { "shipyard_boosts", false } };
+            ZoneSystem.instance.m_globalKeys.Add(CalvaTec.SeasonsLookOnly.Key);
+            try
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    ship.m_sailForceFactor = vanilla * 3f;
+                    ship.CustomFixedUpdate(0.02f);
+                    Assert.Equal(vanilla, ship.m_sailForceFactor);
+                }
+                ZoneSystem.instance.m_globalKeys.Remove(CalvaTec.SeasonsLookOnly.Key);
+                ship.CustomFixedUpdate(0.02f);
+                ship.m_sailForceFactor = vanilla * 3f;
+                ship.CustomFixedUpdate(0.02f);
+                Assert.Equal(vanilla * 3f, ship.m_sailForceFactor);
+            }
+            finally
+            {
+                ZoneSystem.instance.m_globalKeys.Remove(CalvaTec.SeasonsLookOnly.Key);
+                ShipsLookOnly.TestKeys = null;
+                GarnoTia.VanillaShips.Forget(ship);
+                UnityEngine.Object.Destroy(karve);
+            }
+        }
+
+        // Raids through the game's roll and start: a started raid's type leaves the next rolls (no-repeat); while only
+        // look-only players are online, a raid not captured as vanilla leaves the roll and is refused, and is not recorded.
+        [Fact]
+        public void RaidRollLeavesOutRecentTypesAndNonVanillaRaidsForLookOnly()
+        {
+            RandEventSystem rs = RandEventSystem.instance;
+            var pool = typeof(RandEventSystem).GetMethod("GetPossibleRandomEvents", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            string[] Roll() { return ((List<KeyValuePair<RandomEvent, Vector3>>)pool.Invoke(rs, null)).Select(e => e.Key.m_name).ToArray(); }
+            RandomEvent horde = new RandomEvent { m_name = "Horde_T1", m_enabled = true, m_random = true };
+            RandomEvent march = new RandomEvent { m_name = "GiantsMarch_T2", m_enabled = true, m_random = true };
+            rs.m_events.Add(horde);
+            rs.m_events.Add(march);
+            RaidNoRepeat.Clear();
+            RaidNoRepeat.TestLast = 2;
+            try
+            {
+                rs.SetRandomEvent(horde, Vector3.zero);
+                Assert.Same(horde, rs.GetCurrentRandomEvent());
+                Assert.Equal("horde", RaidNoRepeat.Recent);
+                Assert.DoesNotContain("Horde_T1", Roll());
+                Assert.Contains("GiantsMarch_T2", Roll());
+                rs.ResetRandomEvent();
+
+                RaidGroup.SimOnlyLookOnly();
+                RaidGroup.TestSwitch = 1;
+                Assert.DoesNotContain("GiantsMarch_T2", Roll());
+                rs.SetRandomEvent(march, Vector3.zero);
+                Assert.Null(rs.GetCurrentRandomEvent());
+                Assert.Equal("horde", RaidNoRepeat.Recent);
+            }
+            finally
+            {
+                RaidGroup.SimReal();
+                rs.ResetRandomEvent();
+                rs.m_events.Remove(horde);
+                rs.m_events.Remove(march);
+                RaidNoRepeat.TestLast = -1;
+                RaidNoRepeat.Clear();
+            }
+        }
+
+        // Creatures climb: every agent's step height is doubled (capped below its height), fish agents keep theirs;
+        // the game's own SetupAgents (run when Pathfinding wakes) does it through the attached postfix.
         [Fact]
         public void ClimbingDoublesNavmeshStepsExceptFish()
         {
@@ -551,7 +657,6 @@ namespace CalvaTec.Tests
             Pathfinding pf = new GameObject("pf").AddComponent<Pathfinding>();
             try
             {
-                Climbing.ApplyStep(pf);
                 foreach (Pathfinding.AgentSettings a in pf.m_agentSettings)
                 {
                     float want = Climbing.IsFishAgent((int)a.m_agentType) ? 0.4f : 0.8f;
@@ -563,6 +668,36 @@ namespace CalvaTec.Tests
             {
                 UnityEngine.Object.Destroy(pf.gameObject);
                 Pathfinding.instance = was;
+            }
+        }
+        // A creature walking a path that rises onto a ledge within its doubled step is pushed up and over it by its
+        // own physics step (Character.CustomFixedUpdate).
+        [Fact]
+        public void CreatureIsPushedUpALedgeOnItsPath()
+        {
+            Vector3 at = new Vector3(900f, 200f, 900f);
+            GameObject wolf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), at, Quaternion.identity);
+            wolf.layer = LayerMask.NameToLayer("character");
+            var ledge = new GameObject("ledge") { layer = LayerMask.NameToLayer("terrain") };
+            ledge.transform.position = at + new Vector3(0f, -0.7f, 1.8f);
+            ledge.AddComponent<BoxCollider>().size = new Vector3(4f, 2.6f, 2f);
+            ledge.AddComponent<Heightmap>();
+            Character c = wolf.GetComponent<Character>();
+            Climbing.TestPush = 1;
+            try
+            {
+                c.m_moveDir = Vector3.forward;
+                wolf.GetComponent<BaseAI>().m_path.Add(at + new Vector3(0f, 1f, 3f));
+                int pushes = Climbing.Pushes;
+                StubEngine.Frame(0.02f);
+                Assert.Equal(pushes + 1, Climbing.Pushes);
+                Vector3 v = wolf.GetComponent<Rigidbody>().linearVelocity;
+                Assert.True(v.y >= Climbing.PushSpeed && v.z >= 1.5f, v.ToString());
+            }
+            finally
+            {
+                Climbing.TestPush = -1;
+                foreach (GameObject go in new[] { wolf, ledge }) { UnityEngine.Object.Destroy(go); }
             }
         }
     }
