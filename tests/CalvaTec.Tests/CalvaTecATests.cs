@@ -20,8 +20,9 @@ namespace CalvaTec.Tests
             return p.GetInventory().AddItem(item, stack, 1, 0, 0L, "", false, false);
         }
 
-        // Pick stows the sword on the back; a tap draws it with the carried shield; a tap puts it
-        // back; the pair is saved in the player's data and found again after a relog.
+        // A one-handed weapon brings the carried shield back (auto-shield); pick stows the pair on
+        // the back, a tap draws it, a tap puts it back; the game's save writes the pair into the
+        // player's data and a relog finds it again.
         [Fact]
         public void WeaponSetsPickTapAutoShieldAndSave()
         {
@@ -30,22 +31,23 @@ namespace CalvaTec.Tests
             try
             {
                 p.EquipItem(shield);
-                WeaponSets.OnEquipped(p, shield);
                 p.UnequipItem(shield);
                 p.EquipItem(sword);
+                Assert.Same(shield, p.LeftItem);
                 Assert.True(WeaponSets.Pick(p));
                 Assert.Same(sword, WeaponSets.BackRight);
+                Assert.Same(shield, WeaponSets.BackLeft);
                 Assert.Null(p.RightItem);
-                Assert.Contains("Back weapons: $item_sword_bronze - tap R to swap", p.m_messages);
+                Assert.Contains("Back weapons: $item_sword_bronze + $item_shield_wood - tap R to swap", p.m_messages);
 
                 Assert.Equal("draw", WeaponSets.Tap(p));
                 Assert.Same(sword, p.RightItem);
                 Assert.Same(shield, p.LeftItem);
                 Assert.Equal("stow", WeaponSets.Tap(p));
                 Assert.Null(p.RightItem);
-                Assert.Same(shield, WeaponSets.BackLeft);
+                Assert.Null(p.LeftItem);
 
-                WeaponSets.SaveTo(p);
+                p.Save(new ZPackage());
                 Assert.Equal("L=ShieldWood@" + shield.m_gridPos.x + "," + shield.m_gridPos.y + ";R=SwordBronze@" + sword.m_gridPos.x + "," + sword.m_gridPos.y,
                     p.m_customData[WeaponSets.DataBack]);
                 WeaponSets.SetBack(null, null);
@@ -317,14 +319,12 @@ namespace CalvaTec.Tests
             }
         }
 
-        // FineWood's Heavy Gate gets a regular-wood twin: FineWood becomes Wood in the cost, the rest
-        // stays, health 1000 on Wood support; FineWood's own gate is untouched.
+        // FineWood's Heavy Gate gets a regular-wood twin at the world's start: FineWood becomes Wood
+        // in the cost, the rest stays, health 1000 on Wood support; FineWood's own gate is untouched.
+        // On the Hammer it follows the grand FineWood gate, which follows FineWood's gate.
         [Fact]
         public void HeavyGateWoodFromFineWoodsGate()
         {
-            // Until QoL starts in the host, its log is made here.
-            if (QualityOfLifePlugin.Log == null) QualityOfLifePlugin.Log = BepInEx.Logging.Logger.CreateLogSource("Quality of Life");
-            HeavyGateWood.Register(ZNetScene.instance);
             GameObject wood = ZNetScene.instance.GetPrefab("BFP_HeavyGate_wood_dh");
             Assert.NotNull(wood);
             var cost = new List<string>();
@@ -336,7 +336,8 @@ namespace CalvaTec.Tests
             GameObject fine = ZNetScene.instance.GetPrefab("BFP_HeavyGate");
             Assert.Equal("FineWood", fine.GetComponent<Piece>().m_resources[0].m_resItem.name);
             List<GameObject> hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
-            Assert.Equal(hammer.IndexOf(fine) + 1, hammer.IndexOf(wood));
+            Assert.Equal(GrandGates.FineName, hammer[hammer.IndexOf(fine) + 1].name);
+            Assert.Equal(hammer.IndexOf(fine) + 2, hammer.IndexOf(wood));
         }
 
         // The grand gates are the heavy gates at 1.5 times the size, costing 2.25 times as much
@@ -415,8 +416,8 @@ namespace CalvaTec.Tests
             }
         }
 
-        // A modded gate whose Door sits on a child gets the Doors tab tag; switched off, the tag goes
-        // again, but only where it was added.
+        // From the world's start a modded gate whose Door sits on a child has the Doors tab tag;
+        // switched off, the tag goes again; on again, it comes back.
         [Fact]
         public void DoorCategoryTagsDoorPieces()
         {
@@ -425,12 +426,13 @@ namespace CalvaTec.Tests
             Piece wall = ZNetScene.instance.GetPrefab("woodwall").GetComponent<Piece>();
             try
             {
-                Assert.True(DoorCategory.ApplyTable(hammer, true) > 0);
                 Assert.Equal(Piece.UsageTagFlags.Door, gate.m_usage & Piece.UsageTagFlags.Door);
                 Assert.Equal((Piece.UsageTagFlags)0, wall.m_usage & Piece.UsageTagFlags.Door);
+                DoorCategory.ApplyTable(hammer, false);
+                Assert.Equal((Piece.UsageTagFlags)0, gate.m_usage & Piece.UsageTagFlags.Door);
             }
-            finally { DoorCategory.ApplyTable(hammer, false); }
-            Assert.Equal((Piece.UsageTagFlags)0, gate.m_usage & Piece.UsageTagFlags.Door);
+            finally { DoorCategory.ApplyTable(hammer, true); }
+            Assert.Equal(Piece.UsageTagFlags.Door, gate.m_usage & Piece.UsageTagFlags.Door);
         }
 
         // The game's 2 m beams as they stand: a look, a box collider and a snap point at each end.
@@ -600,7 +602,7 @@ namespace CalvaTec.Tests
         }
 
         // ward_locks_doors = false: inside someone else's ward a door still opens, the ward check
-        // lifted for the call only.
+        // lifted for the call only; with the setting true the ward locks it again.
         [Fact]
         public void WardsDoNotLockDoors()
         {
@@ -608,20 +610,22 @@ namespace CalvaTec.Tests
             go.AddComponent<ZNetView>();
             Door door = go.AddComponent<Door>();
             PrivateArea ward = new GameObject("guard_stone").AddComponent<PrivateArea>();
+            PrireTo.Balance b = PrireTo.Balance.Current;
             try
             {
-                object[] args = { door, false };
-                typeof(Door_Interact_NoWard).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
-                Assert.False(door.m_checkGuardStone);
-                door.Interact(Player.m_localPlayer, false, false);
-                typeof(Door_Interact_NoWard).GetMethod("Finalizer", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { door, args[1] });
+                Assert.False(b.WardLocksDoors);
+                Assert.True(door.Interact(Player.m_localPlayer, false, false));
                 Assert.True(door.m_checkGuardStone);
                 Assert.Equal(1, go.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state, 0));
+                Assert.DoesNotContain("$piece_noaccess", door.GetHoverText());
+                b.WardLocksDoors = true;
                 door.Interact(Player.m_localPlayer, false, false);
                 Assert.Equal(1, go.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state, 0));
+                Assert.Contains("$piece_noaccess", door.GetHoverText());
             }
             finally
             {
+                b.WardLocksDoors = false;
                 Object.DestroyImmediate(ward.gameObject);
                 Object.Destroy(go);
             }
