@@ -589,14 +589,18 @@ public partial class Aoe
 
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo) { m_owner = owner; }
 
-    // A hit damages the piece or creature the collider belongs to.
+    // A hit damages the piece or creature the collider belongs to; a self-wearing Aoe (a fire's)
+    // then wears the piece it sits on by m_damageSelf.
     public bool OnHit(Collider collider, Vector3 hitPoint)
     {
         WearNTear w = collider != null ? collider.GetComponentInParent<WearNTear>() : null;
-        if (w == null) { return false; }
+        Character c = w == null && collider != null ? collider.GetComponentInParent<Character>() : null;
+        if (w == null && c == null) { return false; }
         var hit = new HitData { m_damage = m_damage, m_point = hitPoint };
         hit.SetAttacker(m_owner);
-        w.Damage(hit);
+        if (w != null) { w.Damage(hit); } else { c.Damage(hit); }
+        WearNTear self = m_damageSelf > 0f ? GetComponentInParent<WearNTear>() : null;
+        if (self != null) { self.ApplyDamage(m_damageSelf); }
         return true;
     }
 }

@@ -1,20 +1,14 @@
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
 namespace CalvaTec.Tests
 {
-    // Part CalvaTec A's features (weapon sets to fire wear). QoL, which attaches their hooks, is not in
-    // the build yet: these run the features' own code on the stand-in world and its other mods.
+    // Part CalvaTec A's features (weapon sets to fire wear), through the hooks QoL attached at the
+    // host's start, on the stand-in world and its other mods.
     [Collection("world")]
     public class CalvaTecATests
     {
-        private static object Call(System.Type t, string method, params object[] args)
-        {
-            return t.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, args);
-        }
-
         private static ItemDrop.ItemData Add(Player p, string item, int stack = 1)
         {
             return p.GetInventory().AddItem(item, stack, 1, 0, 0L, "", false, false);
@@ -92,7 +86,7 @@ namespace CalvaTec.Tests
         }
 
         // Bosses take less and hit harder by their ladder step, never below the flat floor while it
-        // is on: Bonemass (step 3) loses 10 / 1.3 of a 10 blunt hit and hits a player for 12.5.
+        // is on: a 10 blunt hit costs Bonemass (step 3) 10 / 1.3 of its health, its hit costs a player 12.5.
         [Fact]
         public void BossLadderStepsAndFloor()
         {
@@ -117,20 +111,26 @@ namespace CalvaTec.Tests
             bossGo.AddComponent<ZNetView>();
             var boss = bossGo.AddComponent<Character>();
             boss.m_boss = true;
+            float health = Player.m_localPlayer.m_health;
             try
             {
+                boss.m_health = 100f;
                 var hit = new HitData();
                 hit.m_damage.m_blunt = 10f;
-                Call(typeof(Character_ApplyDamage_BossDifficulty), "Prefix", boss, hit);
-                Assert.Equal(10f / 1.3f, hit.m_damage.m_blunt, 3);
+                boss.ApplyDamage(hit, false, false);
+                Assert.Equal(100f - 10f / 1.3f, boss.m_health, 3);
 
                 var onPlayer = new HitData();
                 onPlayer.m_damage.m_blunt = 10f;
                 onPlayer.SetAttacker(boss);
-                Call(typeof(Character_ApplyDamage_BossDifficulty), "Prefix", Player.m_localPlayer, onPlayer);
-                Assert.Equal(12.5f, onPlayer.m_damage.m_blunt, 3);
+                Player.m_localPlayer.ApplyDamage(onPlayer, false, false);
+                Assert.Equal(health - 12.5f, Player.m_localPlayer.m_health, 3);
             }
-            finally { Object.Destroy(boss.gameObject); }
+            finally
+            {
+                Player.m_localPlayer.m_health = health;
+                Object.Destroy(boss.gameObject);
+            }
         }
 
         // With the shipped rates a death costs combat skills 4 %, the listed non-combat ones 2 % and
@@ -144,14 +144,14 @@ namespace CalvaTec.Tests
             try
             {
                 foreach (Skills.SkillType t in new[] { Skills.SkillType.Swords, Skills.SkillType.Cooking, Skills.SkillType.Run }) sk.GetSkill(t).m_level = 50f;
-                Assert.False((bool)Call(typeof(DeathSkillLoss), "Prefix", sk));
+                sk.OnDeath();
                 Assert.Equal(48f, sk.GetSkill(Skills.SkillType.Swords).m_level, 3);
                 Assert.Equal(49f, sk.GetSkill(Skills.SkillType.Cooking).m_level, 3);
                 Assert.Equal(48.5f, sk.GetSkill(Skills.SkillType.Run).m_level, 3);
                 Assert.Contains("$msg_skills_lowered", Player.m_localPlayer.m_messages);
 
                 b.DeathSkillLossVanillaPlayers.Add(Player.m_localPlayer.GetPlayerID());
-                Assert.False((bool)Call(typeof(DeathSkillLoss), "Prefix", sk));
+                sk.OnDeath();
                 Assert.Equal(48f * 0.75f, sk.GetSkill(Skills.SkillType.Swords).m_level, 3);
                 Assert.Equal(49f * 0.75f, sk.GetSkill(Skills.SkillType.Cooking).m_level, 3);
             }
@@ -164,10 +164,7 @@ namespace CalvaTec.Tests
 
         private static List<KeyValuePair<GameObject, int>> Drops(CharacterDrop cd)
         {
-            var result = new List<KeyValuePair<GameObject, int>>();
-            object[] args = { cd, result, true };
-            typeof(CharacterDrop_DropRates).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
-            return (List<KeyValuePair<GameObject, int>>)args[1];
+            return cd.GenerateDropList();
         }
 
         // Common drops scale their amount by the star curve, rare drops their chance; a raider
@@ -212,7 +209,7 @@ namespace CalvaTec.Tests
         }
 
         // Ctrl+right click takes the larger half (5 -> 3, 1 -> 1); while carrying, a right click puts
-        // one down, and the right button no longer cancels the drag.
+        // one down, and the right button no longer cancels the drag; switched off, both are the game's.
         [Fact]
         public void RightClickSplitTakesHalfAndPutsOneDown()
         {
@@ -228,40 +225,37 @@ namespace CalvaTec.Tests
             {
                 ItemDrop.ItemData wood = inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
                 ItemDrop.ItemData stone = inv.AddItem(ObjectDB.instance.GetItemPrefab("Stone"), 1);
-                Assert.False(RightClick(gui, grid, stone, stone.m_gridPos));
+                gui.OnRightClickItem(grid, stone, stone.m_gridPos);
                 Assert.Equal(1, gui.m_dragAmount);
+                Assert.Same(stone, gui.m_dragItem);
                 gui.SetupDragItem(null, null, 1);
-                Assert.False(RightClick(gui, grid, wood, wood.m_gridPos));
+                gui.OnRightClickItem(grid, wood, wood.m_gridPos);
                 Assert.Equal(3, gui.m_dragAmount);
                 Assert.Same(wood, gui.m_dragItem);
 
                 ZInput.s_keys.Clear();
-                Assert.False(RightClick(gui, grid, null, new Vector2i(3, 1)));
+                gui.OnRightClickItem(grid, null, new Vector2i(3, 1));
                 Assert.Equal(1, inv.GetItemAt(3, 1).m_stack);
                 Assert.Equal(4, wood.m_stack);
                 Assert.Equal(2, gui.m_dragAmount);
-                Assert.False((bool)Call(typeof(InventoryGui_UpdateItemDrag_KeepRight), "MouseCancels", 1));
+                ZInput.s_mouse.Add(1);
+                gui.UpdateItemDrag();
+                Assert.Same(wood, gui.m_dragItem);
 
                 PrireTo.Balance.Current.RightClickSplit = false;
-                Assert.True(RightClick(gui, grid, wood, wood.m_gridPos));
+                gui.OnRightClickItem(grid, null, new Vector2i(3, 0));
+                Assert.Null(inv.GetItemAt(3, 0));
+                gui.UpdateItemDrag();
+                Assert.Null(gui.m_dragItem);
             }
             finally
             {
                 PrireTo.Balance.Current.RightClickSplit = was;
                 ZInput.s_keys.Clear();
+                ZInput.s_mouse.Clear();
                 Object.Destroy(gui.m_dragGo);
                 Object.Destroy(guiGo);
             }
-        }
-
-        private static bool RightClick(InventoryGui gui, InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
-        {
-            int amount = gui.m_dragAmount;
-            object[] args = { gui, grid, item, pos, gui.m_dragGo, gui.m_dragItem, gui.m_dragInventory, gui.m_dragAmount, gui.m_moveItemEffects };
-            bool r = (bool)typeof(InventoryGui_RightClick_Split).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
-            // Harmony hands the prefix the field itself; a value it changed goes back there.
-            if ((int)args[7] != amount) gui.m_dragAmount = (int)args[7];
-            return r;
         }
 
         // Triangles sharing a corner position form one part, split vertices included; the board
@@ -345,9 +339,6 @@ namespace CalvaTec.Tests
         [Fact]
         public void GrandGatesScaleTheHeavyGates()
         {
-            if (QualityOfLifePlugin.Log == null) QualityOfLifePlugin.Log = BepInEx.Logging.Logger.CreateLogSource("Quality of Life");
-            HeavyGateWood.Register(ZNetScene.instance);
-            GrandGates.Register(ZNetScene.instance);
             foreach (string name in new[] { GrandGates.FineName, GrandGates.WoodName })
             {
                 GameObject grand = ZNetScene.instance.GetPrefab(name);
@@ -366,8 +357,6 @@ namespace CalvaTec.Tests
         [Fact]
         public void FenceSizesByTheMetre()
         {
-            if (QualityOfLifePlugin.Log == null) QualityOfLifePlugin.Log = BepInEx.Logging.Logger.CreateLogSource("Quality of Life");
-            FenceSizes.Register(ZNetScene.instance);
             GameObject fence = ZNetScene.instance.GetPrefab("wood_plot_2m_dh"), gate = ZNetScene.instance.GetPrefab("wood_plot_gate_3m_dh");
             Assert.Equal(new[] { "Wood 1" }, Cost(fence));
             Assert.Equal(200f, fence.GetComponent<WearNTear>().m_health);
@@ -397,15 +386,15 @@ namespace CalvaTec.Tests
             MapReveal.TestY = 215f;
             try
             {
-                MapReveal.Apply(mm, Player.m_localPlayer);
+                mm.UpdateExplore(0f, Player.m_localPlayer);
                 Assert.Equal(289.3f, mm.m_exploreRadius, 1);
                 MapReveal.TestNight = true;
-                MapReveal.Apply(mm, Player.m_localPlayer);
+                mm.UpdateExplore(0f, Player.m_localPlayer);
                 Assert.Equal(202.5f, mm.m_exploreRadius, 1);
                 float min = mm.m_minZoom;
                 Minimap_UpdateMap_ZoomCloser.Original = -1f;
-                Minimap_UpdateMap_ZoomCloser.Apply(mm);
-                Minimap_UpdateMap_ZoomCloser.Apply(mm);
+                mm.UpdateMap(Player.m_localPlayer, 0f, false);
+                mm.UpdateMap(Player.m_localPlayer, 0f, false);
                 Assert.Equal(min / 2f, mm.m_minZoom, 5);
             }
             finally
@@ -509,13 +498,14 @@ namespace CalvaTec.Tests
             }
         }
 
-        // A fire's self-wearing hit on a player spares the fire; on a boar only when characters are
-        // spared too; never with vanilla.
+        // A fire's self-wearing hit on a player spares the fire (its wear restored after the hit); on
+        // a boar only when characters are spared too; never with vanilla.
         [Fact]
         public void FireWearSparesPlayers()
         {
             var fire = new GameObject("fire_pit");
             fire.AddComponent<Fireplace>();
+            WearNTear wear = fire.AddComponent<WearNTear>();
             var aoeGo = new GameObject("aoe");
             aoeGo.transform.SetParent(fire.transform, false);
             Aoe aoe = aoeGo.AddComponent<Aoe>();
@@ -524,8 +514,16 @@ namespace CalvaTec.Tests
             boar.AddComponent<Character>();
             Collider boarCol = boar.AddComponent<CapsuleCollider>();
             Collider me = Player.m_localPlayer.gameObject.AddComponent<CapsuleCollider>();
+            int spared = FireWear.SparedHits;
             try
             {
+                Assert.True(aoe.OnHit(me, Vector3.zero));
+                Assert.Equal(spared + 1, FireWear.SparedHits);
+                Assert.Equal(1f, aoe.m_damageSelf);
+                Assert.Equal(1f, wear.GetHealthPercentage());
+                Assert.True(aoe.OnHit(boarCol, Vector3.zero));
+                Assert.Equal(spared + 1, FireWear.SparedHits);
+                Assert.Equal(wear.m_health - 1f, wear.m_healthNow);
                 Assert.True(FireWear.ShouldSpare(aoe, me, out Character hit) && hit == Player.m_localPlayer);
                 Assert.False(FireWear.ShouldSpare(aoe, boarCol, out hit));
                 FireWear.ForceSpare = "characters";
@@ -562,7 +560,8 @@ namespace CalvaTec.Tests
             try
             {
                 Assert.Equal(1.125f, PrireTo.Balance.Current.HarvestRadiusMeters);
-                Harvest.Sweep(trigger, Player.m_localPlayer, false);
+                Player.m_localPlayer.Interact(trigger.gameObject, false, false);
+                Assert.True(trigger.GetPicked());
                 Assert.True(near.GetPicked());
                 Assert.False(far.GetPicked());
             }
@@ -582,11 +581,8 @@ namespace CalvaTec.Tests
             PrivateArea ward = null;
             try
             {
-                Call(typeof(ChestNames), "Register", chest);
                 go.GetComponent<ZNetView>().InvokeRPC("SetName", "Ore");
-                object[] hover = { chest, "$piece_chestwood\n[E] Open" };
-                typeof(ChestNames).GetMethod("Hover", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, hover);
-                Assert.StartsWith("Ore\n[E] Open", (string)hover[1]);
+                Assert.StartsWith("Ore", chest.GetHoverText());
                 go.GetComponent<ZNetView>().InvokeRPC("SetName", new string('x', 40));
                 Assert.Equal(32, go.GetComponent<ZNetView>().GetZDO().GetString(ChestNames.Key, "").Length);
 
@@ -631,48 +627,45 @@ namespace CalvaTec.Tests
             }
         }
 
-        // The compendium gets "ZalneNex: Controls" as its third topic, once however often the list
-        // is rebuilt.
+        // The compendium's list gets the "ZalneNex: Controls" page with the swap key, once however
+        // often the list is rebuilt.
         [Fact]
-        public void ControlsPageIsTheThirdTopicOnce()
+        public void ControlsPageJoinsTheCompendiumOnce()
         {
             TextsDialog dialog = new GameObject("TextsDialog").AddComponent<TextsDialog>();
             try
             {
-                for (int i = 0; i < 4; i++) dialog.m_texts.Add(new TextsDialog.TextInfo("topic " + i, ""));
-                MethodInfo post = typeof(TextsDialog_UpdateTextsList_Controls).GetMethod("Postfix", BindingFlags.Static | BindingFlags.NonPublic);
-                post.Invoke(null, new object[] { dialog });
-                post.Invoke(null, new object[] { dialog });
-                Assert.Equal(5, dialog.m_texts.Count);
-                Assert.Equal(ControlsPage.Topic, dialog.m_texts[2].m_topic);
-                Assert.Contains("<b>tap R</b>", dialog.m_texts[2].m_text);
+                dialog.UpdateTextsList();
+                dialog.UpdateTextsList();
+                Assert.Single(dialog.m_texts);
+                Assert.Equal(ControlsPage.Topic, dialog.m_texts[0].m_topic);
+                Assert.Contains("<b>tap R</b>", dialog.m_texts[0].m_text);
             }
             finally { Object.Destroy(dialog.gameObject); }
         }
 
-        // taming_time and breeding_limit replace the prefab's values; 0 keeps them.
+        // taming_time and breeding_limit replace a new creature's values; 0 keeps them.
         [Fact]
         public void TamingTimeAndBreedingLimit()
         {
             PrireTo.Balance b = PrireTo.Balance.Current;
             float taming = b.TamingTime;
             int limit = b.BreedingLimit;
+            var go = new GameObject("Boar");
             try
             {
                 b.TamingTime = 1200f; b.BreedingLimit = 8;
-                object[] t = { 1800f }, c = { 4 };
-                typeof(Tameable_Awake).GetMethod("Postfix", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, t);
-                typeof(Procreation_Awake).GetMethod("Postfix", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, c);
-                Assert.Equal(1200f, t[0]);
-                Assert.Equal(8, c[0]);
+                Assert.Equal(1200f, go.AddComponent<Tameable>().m_tamingTime);
+                Assert.Equal(8, go.AddComponent<Procreation>().m_maxCreatures);
                 b.TamingTime = 0f; b.BreedingLimit = 0;
-                t[0] = 1800f; c[0] = 4;
-                typeof(Tameable_Awake).GetMethod("Postfix", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, t);
-                typeof(Procreation_Awake).GetMethod("Postfix", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, c);
-                Assert.Equal(1800f, t[0]);
-                Assert.Equal(4, c[0]);
+                Assert.Equal(1800f, go.AddComponent<Tameable>().m_tamingTime);
+                Assert.Equal(4, go.AddComponent<Procreation>().m_maxCreatures);
             }
-            finally { b.TamingTime = taming; b.BreedingLimit = limit; }
+            finally
+            {
+                b.TamingTime = taming; b.BreedingLimit = limit;
+                Object.Destroy(go);
+            }
         }
     }
 }
