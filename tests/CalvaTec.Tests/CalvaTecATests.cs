@@ -14,8 +14,19 @@ namespace CalvaTec.Tests
             return p.GetInventory().AddItem(item, stack, 1, 0, 0L, "", false, false);
         }
 
-        // A one-handed weapon brings the carried shield back (auto-shield); pick stows the pair on
-        // the back, a tap draws it, a tap puts it back; the game's save writes the pair into the
+        // A key pressed for a frame and let go the next.
+        private static void Press(params KeyCode[] keys)
+        {
+            ZInput.s_down.Add(keys[0]);
+            ZInput.s_keys.UnionWith(keys);
+            StubEngine.Frame(0.05f);
+            ZInput.s_down.Clear();
+            ZInput.s_keys.Clear();
+            StubEngine.Frame(0.05f);
+        }
+
+        // A one-handed weapon brings the carried shield back (auto-shield); Shift+R stows the pair on
+        // the back, a tap of R draws it, a tap puts it back; the game's save writes the pair into the
         // player's data and a relog finds it again.
         [Fact]
         public void WeaponSetsPickTapAutoShieldAndSave()
@@ -28,16 +39,18 @@ namespace CalvaTec.Tests
                 p.UnequipItem(shield);
                 p.EquipItem(sword);
                 Assert.Same(shield, p.LeftItem);
-                Assert.True(WeaponSets.Pick(p));
+                Press(KeyCode.R, KeyCode.LeftShift);
                 Assert.Same(sword, WeaponSets.BackRight);
                 Assert.Same(shield, WeaponSets.BackLeft);
                 Assert.Null(p.RightItem);
                 Assert.Contains("Back weapons: $item_sword_bronze + $item_shield_wood - tap R to swap", p.m_messages);
 
-                Assert.Equal("draw", WeaponSets.Tap(p));
+                Press(KeyCode.R);
+                Assert.Equal("draw", WeaponSets.LastTap);
                 Assert.Same(sword, p.RightItem);
                 Assert.Same(shield, p.LeftItem);
-                Assert.Equal("stow", WeaponSets.Tap(p));
+                Press(KeyCode.R);
+                Assert.Equal("stow", WeaponSets.LastTap);
                 Assert.Null(p.RightItem);
                 Assert.Null(p.LeftItem);
 
@@ -83,6 +96,39 @@ namespace CalvaTec.Tests
             Assert.Equal("1", KeyBindings.Display(new BepInEx.Configuration.KeyboardShortcut(KeyCode.Alpha1)));
             Assert.Equal("", KeyBindings.Display(BepInEx.Configuration.KeyboardShortcut.Empty));
             Assert.Equal("P", KeyBindings.Current("qss.quickstack", "P"));
+        }
+
+        // Settings > Controls gets the pack's rows: a key set there and kept with OK is the swap key
+        // the controls page shows; Reset puts the shipped key in the row and Back drops it unsaved.
+        [Fact]
+        public void KeyBindingsPageRebindsTheSwapKey()
+        {
+            Settings settings = new GameObject("Settings").AddComponent<Settings>();
+            try
+            {
+                settings.Initialize();
+                Assert.Contains(settings.m_keys, k => k.m_keyName == "qol.weaponpick" && k.m_label.StartsWith("ZalneNex: "));
+                settings.SetKeys("qol.weaponswap", "T");
+                settings.Ok();
+                Assert.DoesNotContain(settings.m_keys, k => k.m_keyName == "qol.weaponswap");
+                Assert.Equal("T", KeyBindings.Current("qol.weaponswap", "R"));
+                Assert.Equal("T", WeaponSetKeys.SwapName());
+
+                settings.Initialize();
+                settings.Reset();
+                Assert.Equal("R", settings.m_keys.Find(k => k.m_keyName == "qol.weaponswap").m_keys);
+                settings.Back();
+                Assert.Empty(settings.m_keys);
+                Assert.Equal("T", KeyBindings.Current("qol.weaponswap", "R"));
+            }
+            finally
+            {
+                settings.Initialize();
+                settings.Reset();
+                settings.Ok();
+                Object.Destroy(settings.gameObject);
+            }
+            Assert.Equal("R", WeaponSetKeys.SwapName());
         }
 
         // Bosses take less and hit harder by their ladder step, never below the flat floor while it
