@@ -58,38 +58,47 @@ namespace CalvaTec.Tests
         }
 
         // A raider chases with its ranges times chase_range_mult once (chase capped at max_chase_distance); a tameable
-        // raider and a vanilla raider keep the game's ranges.
+        // raider and a vanilla raider keep the game's ranges. The game's event mark drives it, through the attached patches.
         [Fact]
         public void RaidersChaseWithRangesMultipliedOnce()
         {
+            RandEventSystem rs = RandEventSystem.instance;
             var made = new List<GameObject>();
             try
             {
                 RaidPersist.TestEnabled = 1; RaidPersist.TestChase = 1; RaidPersist.TestPrPresent = 0; RaidPersist.TestExempt = 1;
-                MonsterAI Raider(string prefab, int mode)
+                MonsterAI Raider(string prefab)
                 {
                     GameObject go = Spawn(prefab, new Vector3(3f, 40f, 3f));
                     made.Add(go);
                     MonsterAI m = go.GetComponent<MonsterAI>();
                     m.m_viewRange = 30f; m.m_alertRange = 20f; m.m_maxChaseDistance = 100f;
                     m.SetEventCreature(true);
-                    go.GetComponent<ZNetView>().GetZDO().Set(RaidAI.ModeHash, mode);
-                    RaidPersist.ApplyRaidChase(m);
                     return m;
                 }
-                MonsterAI raider = Raider("Greydwarf", 1);
+                MonsterAI raider = Raider("Greydwarf");
                 Assert.Equal(new[] { 90f, 60f, 200f }, new[] { raider.m_viewRange, raider.m_alertRange, raider.m_maxChaseDistance });
-                RaidPersist.ApplyRaidChase(raider);
+                raider.SetEventCreature(true);
                 Assert.Equal(90f, raider.m_viewRange);
                 Assert.False(raider.m_fleeIfNotAlerted);
+                Assert.Equal(30f, Raider("Boar").m_viewRange);
 
-                MonsterAI boar = Raider("Boar", 1), vanilla = Raider("Greydwarf", 2);
-                Assert.Equal(30f, boar.m_viewRange);
+                // A raider of a look-only (vanilla) raid.
+                RaidGroup.SimOnlyLookOnly();
+                RaidGroup.TestSwitch = 1;
+                GarnoTia.RaidGuard.TestAllowName = n => n == "test_vanilla";
+                RandomEvent v = Raid("test_vanilla", 0f);
+                rs.SetRandomEvent(v, v.m_pos);
+                MonsterAI vanilla = Raider("Greydwarf");
+                Assert.Equal(2, RaidAI.Mode(vanilla));
                 Assert.Equal(30f, vanilla.m_viewRange);
             }
             finally
             {
                 RaidPersist.TestEnabled = -1; RaidPersist.TestChase = -1; RaidPersist.TestPrPresent = -1; RaidPersist.TestExempt = -1;
+                GarnoTia.RaidGuard.TestAllowName = null;
+                RaidGroup.SimReal();
+                rs.ResetRandomEvent();
                 foreach (GameObject go in made) { RaidCircle.Kill(go); }
             }
         }
@@ -140,7 +149,7 @@ namespace CalvaTec.Tests
         }
 
         // The circle is scaled by event_range_mult when the raid starts, except for a look-only (vanilla) raid,
-        // and raiders carry their raid's mode.
+        // and raiders carry their raid's mode: the game's own start and event mark, through the attached patches.
         [Fact]
         public void RaidCircleScalesAndStampsRaiders()
         {
@@ -149,27 +158,27 @@ namespace CalvaTec.Tests
             try
             {
                 RandomEvent a = Raid("test_circle", 0f);
-                RaidCircle.BeforeStart(a, a.m_pos);
                 rs.SetRandomEvent(a, a.m_pos);
-                RaidCircle.AfterStart(rs);
                 Assert.Equal(120f, a.m_eventRange, 3);
                 Assert.Equal(1.25f, RaidCircle.Rec(a, false).Mult, 3);
                 raider = Spawn("Greydwarf", new Vector3(5f, 31f, 0f));
-                RaidCircle.Stamp(raider.GetComponent<ZNetView>().GetZDO());
-                Assert.Equal(1, RaidAI.Mode(raider.GetComponent<MonsterAI>()));
+                MonsterAI m = raider.GetComponent<MonsterAI>();
+                m.SetEventCreature(true);
+                Assert.Equal(1, RaidAI.Mode(m));
                 rs.ResetRandomEvent();
 
+                // Only look-only players online: the raid guard lets this one through as if it were the game's own.
                 RaidGroup.SimOnlyLookOnly();
                 RaidGroup.TestSwitch = 1;
+                GarnoTia.RaidGuard.TestAllowName = n => n == "test_vanilla";
                 RandomEvent v = Raid("test_vanilla", 0f);
-                RaidCircle.BeforeStart(v, v.m_pos);
                 rs.SetRandomEvent(v, v.m_pos);
-                RaidCircle.AfterStart(rs);
+                Assert.Same(v, rs.GetCurrentRandomEvent());
                 Assert.Equal(96f, v.m_eventRange, 3);
                 Assert.True(RaidCircle.Rec(v, false).Vanilla);
-                RaidCircle.Stamp(raider.GetComponent<ZNetView>().GetZDO());
-                Assert.Equal(2, RaidAI.Mode(raider.GetComponent<MonsterAI>()));
-                Assert.False(RaidAI.BreachFor(raider.GetComponent<MonsterAI>()));
+                m.SetEventCreature(true);
+                Assert.Equal(2, RaidAI.Mode(m));
+                Assert.False(RaidAI.BreachFor(m));
 
                 // Mixed company online: the full raid system.
                 RaidGroup.SimMixed();
@@ -177,6 +186,7 @@ namespace CalvaTec.Tests
             }
             finally
             {
+                GarnoTia.RaidGuard.TestAllowName = null;
                 RaidGroup.SimReal();
                 rs.ResetRandomEvent();
                 RaidCircle.Kill(raider);
@@ -431,7 +441,11 @@ namespace CalvaTec.Tests
             try
             {
                 PrivateArea prefab = ZNetScene.instance.GetPrefab("guard_stone").GetComponent<PrivateArea>();
-                float own = prefab.m_radius;
+                // From the start the prefab carries the balance's ward_radius; its own radius is remembered.
+                Assert.Equal(25f, was);
+                Assert.Equal(was, prefab.m_radius);
+                float own = WardRadius.Own("guard_stone");
+                Assert.Equal(10f, own);
                 PrivateArea Ward(long creator)
                 {
                     GameObject go = Spawn("guard_stone", new Vector3(made.Count * 50f, 40f, 0f));
