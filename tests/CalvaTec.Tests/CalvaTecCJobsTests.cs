@@ -1,0 +1,293 @@
+using System.Collections.Generic;
+using System.Linq;
+using PrireTo;
+using UnityEngine;
+using Xunit;
+
+namespace CalvaTec.Tests
+{
+    // CalvaTec part C's jobs from the host's start: the game's own calls, with QoL's patches attached.
+    [Collection("world")]
+    public class CalvaTecCJobsTests
+    {
+        private static GameObject Spawn(string prefab, Vector3 at)
+        {
+            return Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
+        }
+
+        // Rain puts out a torch in the open: it reads as not burning, yet may not be removed as if it were cold;
+        // a fire pit, a covered torch and a dry one burn on.
+        [Fact]
+        public void TorchesGoOutInRainInTheOpen()
+        {
+            EnvMan env = EnvMan.instance;
+            bool wet = env.m_wet;
+            var made = new List<GameObject>();
+            try
+            {
+                Fireplace Fire(string name, float x)
+                {
+                    var go = new GameObject(name);
+                    go.transform.position = new Vector3(x, 40f, 900f);
+                    made.Add(go);
+                    return go.AddComponent<Fireplace>();
+                }
+                Fireplace torch = Fire("piece_groundtorch", 0f), pit = Fire("fire_pit", 5f), covered = Fire("piece_groundtorch_wood", 10f);
+                GameObject roof = Spawn("wood_wall_half", new Vector3(10f, 44f, 900f));
+                made.Add(roof);
+                env.m_wet = true;
+                foreach (Fireplace f in new[] { torch, pit, covered }) { f.UpdateFireplace(); }
+                Assert.False(torch.IsBurning());
+                Assert.False(torch.CanBeRemoved());
+                Assert.True(pit.IsBurning());
+                Assert.True(covered.IsBurning());
+
+                env.m_wet = false;
+                torch.UpdateFireplace();
+                Assert.True(torch.IsBurning());
+            }
+            finally
+            {
+                env.m_wet = wet;
+                foreach (GameObject go in made) { Object.Destroy(go); }
+            }
+        }
+
+        // [support_loss] lowers a material's loss per step (a line asking for more than the game's is skipped whole);
+        // the pieces listed in [support_fine_wood] use the FineWood line.
+        [Fact]
+        public void SupportFollowsTheMaterialLines()
+        {
+            GameObject wall = Spawn("wood_wall_half", new Vector3(0f, 40f, 910f));
+            try
+            {
+                WearNTear w = wall.GetComponent<WearNTear>();
+                float h, v;
+                const string wood = "[support_loss]\nWood = vertical_loss 0.1 horizontal_loss 0.15\n";
+                Balance.UseServer(wood);
+                w.GetMaterialProperties(out _, out _, out h, out v);
+                Assert.Equal(new[] { 0.1f, 0.15f }, new[] { v, h });
+
+                Balance.UseServer(wood + "FineWood = vertical_loss 0.05 horizontal_loss 0.1\n[support_fine_wood]\nwood_wall_half\n");
+                w.GetMaterialProperties(out _, out _, out h, out v);
+                Assert.Equal(new[] { 0.05f, 0.1f }, new[] { v, h });
+
+                Balance.UseServer("[support_loss]\nWood = vertical_loss 0.1 horizontal_loss 0.3\n");
+                w.GetMaterialProperties(out _, out _, out h, out v);
+                Assert.Equal(new[] { 0.125f, 0.2f }, new[] { v, h });
+            }
+            finally
+            {
+                Balance.ResetToLocal();
+                Object.Destroy(wall);
+            }
+        }
+
+        // A field crop's ghost in the Ashlands turns to WrongBiome; in the Meadows, or a piece that is no crop, stays valid.
+        [Fact]
+        public void NoFieldCropsInTheAshlands()
+        {
+            Player p = Player.m_localPlayer;
+            WorldGenerator world = WorldGenerator.instance;
+            Heightmap.Biome biome = world.m_biome;
+            var made = new List<GameObject>();
+            try
+            {
+                GameObject Ghost(string name, bool crop)
+                {
+                    var go = new GameObject(name);
+                    made.Add(go);
+                    go.AddComponent<Piece>();
+                    if (crop) { go.AddComponent<Plant>().m_grownPrefabs = new[] { ZNetScene.instance.GetPrefab("RaspberryBush") }; }
+                    go.transform.position = p.transform.position + Vector3.forward * 3f;
+                    return go;
+                }
+                Player.PlacementStatus Place(GameObject ghost)
+                {
+                    p.m_placementGhost = ghost;
+                    p.UpdatePlacementGhost(false);
+                    return p.m_placementStatus;
+                }
+                GameObject seed = Ghost("sapling_testcrop", true), post = Ghost("test_post", false);
+                Assert.Equal(Player.PlacementStatus.Valid, Place(seed));
+                world.m_biome = Heightmap.Biome.AshLands;
+                Assert.Equal(Player.PlacementStatus.WrongBiome, Place(seed));
+                Assert.Equal(Player.PlacementStatus.Valid, Place(post));
+            }
+            finally
+            {
+                world.m_biome = biome;
+                p.m_placementGhost = null;
+                foreach (GameObject go in made) { Object.Destroy(go); }
+            }
+        }
+
+        // A resin fire takes tar: the tar is used up and the fire gets tar's fuel value.
+        [Fact]
+        public void ResinFiresBurnTar()
+        {
+            Player p = Player.m_localPlayer;
+            Inventory inv = p.GetInventory();
+            GameObject go = Spawn("fire_pit", new Vector3(0f, 40f, 920f));
+            try
+            {
+                Fireplace f = go.GetComponent<Fireplace>();
+                f.m_fuelItem = ZNetScene.instance.GetPrefab("Resin").GetComponent<ItemDrop>();
+                f.m_maxFuel = 10f;
+                ZDO z = go.GetComponent<ZNetView>().GetZDO();
+                z.Set(ZDOVars.s_fuel, 1f);
+                ItemDrop.ItemData tar = inv.AddItem("Tar", 3, 1, 0, 0L, "");
+                int had = inv.CountItems("$item_tar");
+
+                Assert.True(f.UseItem(p, tar));
+                Assert.Equal(3f, z.GetFloat(ZDOVars.s_fuel, 0f), 3);
+                Assert.Equal(had - 1, inv.CountItems("$item_tar"));
+            }
+            finally
+            {
+                foreach (ItemDrop.ItemData i in inv.GetAllItems().Where(i => i.m_shared.m_name == "$item_tar").ToList()) { inv.RemoveItem(i); }
+                Object.Destroy(go);
+            }
+        }
+        // A raider is kept: its object is saved with the world, and the game's walk-off-and-despawn is refused; a raider
+        // of a look-only (vanilla) raid walks off as the game has it.
+        [Fact]
+        public void RaidersStayInTheWorld()
+        {
+            RandEventSystem rs = RandEventSystem.instance;
+            var made = new List<GameObject>();
+            try
+            {
+                RaidPersist.TestEnabled = 1; RaidPersist.TestPrPresent = 0;
+                GameObject Raider()
+                {
+                    GameObject go = Spawn("Greydwarf", new Vector3(3f, 40f, 930f));
+                    made.Add(go);
+                    go.GetComponent<Character>().m_faction = Character.Faction.ForestMonsters;
+                    go.GetComponent<ZNetView>().GetZDO().Persistent = false;
+                    go.GetComponent<MonsterAI>().SetEventCreature(true);
+                    return go;
+                }
+                GameObject kept = Raider();
+                Assert.True(kept.GetComponent<ZNetView>().GetZDO().Persistent);
+                int blocked = RaidPersist.DespawnBlocked;
+                kept.GetComponent<MonsterAI>().MoveAwayAndDespawn(0.1f, true);
+                Assert.Equal(blocked + 1, RaidPersist.DespawnBlocked);
+                Assert.True(kept.GetComponent<ZNetView>().IsValid());
+
+                RaidGroup.SimOnlyLookOnly();
+                RaidGroup.TestSwitch = 1;
+                GarnoTia.RaidGuard.TestAllowName = n => n == "test_vanilla";
+                RandomEvent v = new RandomEvent { m_name = "test_vanilla", m_eventRange = 96f, m_duration = 600f };
+                rs.SetRandomEvent(v, new Vector3(0f, 31f, 930f));
+                GameObject walks = Raider();
+                ZDO zdo = walks.GetComponent<ZNetView>().GetZDO();
+                Assert.False(zdo.Persistent);
+                walks.GetComponent<MonsterAI>().MoveAwayAndDespawn(0.1f, true);
+                Assert.Null(ZDOMan.instance.GetZDO(zdo.m_uid));
+            }
+            finally
+            {
+                RaidPersist.TestEnabled = -1; RaidPersist.TestPrPresent = -1;
+                GarnoTia.RaidGuard.TestAllowName = null;
+                RaidGroup.SimReal();
+                rs.ResetRandomEvent();
+                foreach (GameObject go in made) { RaidCircle.Kill(go); }
+            }
+        }
+
+        // A raider marked while a raid is on carries the raid's size, and its loot follows it: 12 raiders drop less each.
+        [Fact]
+        public void RaidersCarryTheirRaidsSizeForLoot()
+        {
+            RandEventSystem rs = RandEventSystem.instance;
+            GameObject go = Spawn("Greydwarf", new Vector3(3f, 40f, 940f));
+            try
+            {
+                var greydwarfs = new SpawnSystem.SpawnData { m_name = "greydwarfs", m_prefab = ZNetScene.instance.GetPrefab("Greydwarf"), m_maxSpawned = 12, m_groupSizeMin = 3, m_groupSizeMax = 3, m_spawnChance = 100f, m_spawnAtDay = true };
+                rs.m_activeEvent = new RandomEvent { m_name = "test_size", m_spawn = new List<SpawnSystem.SpawnData> { greydwarfs } };
+                go.GetComponent<MonsterAI>().SetEventCreature(true);
+                Assert.Equal(12, go.GetComponent<ZNetView>().GetZDO().GetInt(RaidSize.SizeKey, 0));
+                Assert.Equal(0.76f, RaidSize.LootFactor(go), 3);
+            }
+            finally
+            {
+                rs.m_activeEvent = null;
+                RaidCircle.Kill(go);
+            }
+        }
+
+        // On a new session the cleanup removes the listed objects of a mod that is gone; a listed hash the game still
+        // has is refused and its objects stay.
+        [Fact]
+        public void CleanupRemovesObjectsOfRemovedMods()
+        {
+            Balance bal = Balance.Local;
+            bool local = bal.CleanupLocalHost;
+            int gone = "zalnenex_removed_mod_chest".GetStableHashCode(), has = "wood_wall_half".GetStableHashCode();
+            ZDO a = ZDOMan.instance.CreateNewZDO(new Vector3(10f, 31f, 950f), gone), b = ZDOMan.instance.CreateNewZDO(new Vector3(12f, 31f, 950f), has);
+            try
+            {
+                bal.CleanupLocalHost = true;
+                bal.CleanupHashes.AddRange(new[] { gone, has });
+                // A new session: the cleanup runs once for it, from the world's next update.
+                HarmonyLib.AccessTools.Field(typeof(ZDOMan_Update_WorldCleanup), "s_doneFor").SetValue(null, null);
+                StubEngine.Run(0.1f);
+                Assert.Null(ZDOMan.instance.GetZDO(a.m_uid));
+                Assert.NotNull(ZDOMan.instance.GetZDO(b.m_uid));
+            }
+            finally
+            {
+                bal.CleanupLocalHost = local;
+                bal.CleanupHashes.Remove(gone);
+                bal.CleanupHashes.Remove(has);
+                if (ZDOMan.instance.GetZDO(a.m_uid) != null) { ZDOMan.instance.DestroyZDO(a); }
+                ZDOMan.instance.DestroyZDO(b);
+            }
+        }
+
+        // With PlanBuild in Direct (free) mode a blueprint is refused; in Planned mode it is placed as plans.
+        [Fact]
+        public void PlanBuildFreeBuildIsRefused()
+        {
+            System.Type pcType = HarmonyLib.AccessTools.TypeByName("PlanBuild.Blueprints.Components.PlacementComponent");
+            var mode = (BepInEx.Configuration.ConfigEntryBase)HarmonyLib.AccessTools.Field(HarmonyLib.AccessTools.TypeByName("PlanBuild.Config"), "DefaultBuildModeConfig").GetValue(null);
+            var blueprints = (System.Collections.IDictionary)HarmonyLib.AccessTools.Field(HarmonyLib.AccessTools.TypeByName("PlanBuild.Blueprints.BlueprintManager"), "LocalBlueprints").GetValue(null);
+            object was = mode.BoxedValue;
+            var go = new GameObject("test_blueprint");
+            try
+            {
+                System.Type entryType = HarmonyLib.AccessTools.TypeByName("PlanBuild.Blueprints.PieceEntry");
+                object entry = System.Activator.CreateInstance(entryType);
+                HarmonyLib.AccessTools.Field(entryType, "name").SetValue(entry, "wood_wall_half");
+                object bp = System.Activator.CreateInstance(HarmonyLib.AccessTools.TypeByName("PlanBuild.Blueprints.Blueprint"));
+                System.Array entries = System.Array.CreateInstance(entryType, 1);
+                entries.SetValue(entry, 0);
+                HarmonyLib.AccessTools.Field(bp.GetType(), "PieceEntries").SetValue(bp, entries);
+                blueprints["test_blueprint"] = bp;
+                Piece piece = go.AddComponent<Piece>();
+                Component pc = go.AddComponent(pcType);
+                var placed = (List<string>)HarmonyLib.AccessTools.Field(pcType, "m_placed").GetValue(pc);
+                int refused = PlanBuildGuard.Refused;
+                // The blueprint's pieces are placed whether the player has them unlocked or not.
+                EvbeZa.PlanBuildLocked338.TestMode = 0;
+
+                mode.SetSerializedValue("Direct");
+                PlanBuildGuard.PlaceMethod().Invoke(pc, new object[] { Player.m_localPlayer, piece });
+                Assert.Empty(placed);
+                Assert.Equal(refused + 1, PlanBuildGuard.Refused);
+
+                mode.SetSerializedValue("Planned");
+                PlanBuildGuard.PlaceMethod().Invoke(pc, new object[] { Player.m_localPlayer, piece });
+                Assert.Equal(new[] { "wood_wall_half" }, placed);
+            }
+            finally
+            {
+                mode.BoxedValue = was;
+                EvbeZa.PlanBuildLocked338.TestMode = -1;
+                blueprints.Remove("test_blueprint");
+                Object.Destroy(go);
+            }
+        }
+    }
+}
