@@ -289,5 +289,65 @@ namespace CalvaTec.Tests
                 Object.Destroy(go);
             }
         }
+        // Inside another's ward the listed things stay free to use (ward_free_use), while the ward still guards the
+        // rest; a thing taken off the list is locked again.
+        [Fact]
+        public void WardsLeaveTheListedThingsFreeToUse()
+        {
+            Player p = Player.m_localPlayer;
+            var at = new Vector3(0f, 40f, 970f);
+            GameObject ward = Spawn("guard_stone", at), hive = new GameObject("beehive"), sign = new GameObject("sign");
+            try
+            {
+                Beehive b = hive.AddComponent<Beehive>();
+                Sign s = sign.AddComponent<Sign>();
+                hive.transform.position = sign.transform.position = at + Vector3.right * 2f;
+                Assert.False(PrivateArea.CheckAccess(at));
+                Assert.True(b.Interact(p, false, false));
+                Assert.True(s.Interact(p, false, false));
+
+                Balance.UseServer("[qol]\nward_free_use = Beehive\n");
+                Assert.True(b.Interact(p, false, false));
+                Assert.False(s.Interact(p, false, false));
+            }
+            finally
+            {
+                Balance.ResetToLocal();
+                foreach (GameObject go in new[] { ward, hive, sign }) { Object.Destroy(go); }
+            }
+        }
+
+        // A Lightkeeper's container that another player holds open stays theirs: the fuel service may not take it over.
+        [Fact]
+        public void LightkeeperKeepsTheHoldersOwnership()
+        {
+            var go = new GameObject("FireController");
+            go.AddComponent<ZNetView>();
+            try
+            {
+                Component controller = go.AddComponent(LightkeeperOwnership.ControllerType);
+                object service = System.Activator.CreateInstance(LightkeeperWood.ServiceType);
+                System.Reflection.MethodInfo canUse = HarmonyLib.AccessTools.Method(LightkeeperWood.ServiceType, "CanUseControllerContainer");
+                ZDO z = go.GetComponent<ZNetView>().GetZDO();
+                z.SetOwner(ZDOMan.GetSessionID());
+                Assert.True((bool)canUse.Invoke(service, new object[] { controller }));
+                z.SetOwner(ZDOMan.GetSessionID() + 1);
+                Assert.False((bool)canUse.Invoke(service, new object[] { controller }));
+            }
+            finally { Object.Destroy(go); }
+        }
+
+        // always_known_pieces: the pieces are known from the player's spawn, without their recipes.
+        [Fact]
+        public void AlwaysKnownPiecesAreKnownOnSpawn()
+        {
+            Player p = Player.m_localPlayer;
+            string ship = ZNetScene.instance.GetPrefab("VikingShip").GetComponent<Piece>().m_name;
+            Assert.Contains("VikingShip", Balance.Current.AlwaysKnownPieces);
+            Assert.Contains(ship, p.m_knownRecipes);
+            p.m_knownRecipes.Remove(ship);
+            p.OnSpawned();
+            Assert.Contains(ship, p.m_knownRecipes);
+        }
     }
 }
