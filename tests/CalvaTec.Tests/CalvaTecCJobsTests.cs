@@ -349,5 +349,45 @@ namespace CalvaTec.Tests
             p.OnSpawned();
             Assert.Contains(ship, p.m_knownRecipes);
         }
+        // A small pickable (a mushroom) breaks to any hit and leaves nothing; one left floating when its area loads is
+        // removed; a berry bush is no small pickable.
+        [Fact]
+        public void SmallPickablesBreakAndFloatingOnesGo()
+        {
+            var made = new List<GameObject>();
+            GameObject Grow(string name, float x, float y)
+            {
+                var go = new GameObject(name);
+                go.transform.position = new Vector3(x, y, 980f);
+                made.Add(go);
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Pickable>();
+                return go;
+            }
+            try
+            {
+                // The terrain's collider under them, its top at the ground's 40 m.
+                var ground = new GameObject("terrain_patch") { layer = LayerMask.NameToLayer("terrain") };
+                made.Add(ground);
+                ground.transform.position = new Vector3(5f, 39.5f, 980f);
+                ground.AddComponent<BoxCollider>().size = new Vector3(30f, 1f, 30f);
+                GameObject mushroom = Grow("Pickable_Mushroom", 0f, 40f), floating = Grow("Pickable_Mushroom", 5f, 41f), bush = Grow("RaspberryBush", 10f, 40f);
+                ZDO m = mushroom.GetComponent<ZNetView>().GetZDO(), f = floating.GetComponent<ZNetView>().GetZDO();
+                Assert.Null(bush.GetComponent<Destructible>());
+                var hit = new HitData();
+                hit.m_damage.m_slash = 5f;
+                mushroom.GetComponent<Destructible>().Damage(hit);
+                Assert.Null(ZDOMan.instance.GetZDO(m.m_uid));
+
+                // Once its area has settled (2 s).
+                StubEngine.Run(2.5f);
+                Assert.Null(ZDOMan.instance.GetZDO(f.m_uid));
+                Assert.NotNull(bush.GetComponent<ZNetView>().GetZDO());
+            }
+            finally
+            {
+                foreach (GameObject go in made) { if (go != null) { Object.Destroy(go); } }
+            }
+        }
     }
 }
