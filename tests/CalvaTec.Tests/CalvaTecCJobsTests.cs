@@ -350,9 +350,9 @@ namespace CalvaTec.Tests
             Assert.Contains(ship, p.m_knownRecipes);
         }
         // A small pickable (a mushroom) breaks to any hit and leaves nothing; one left floating when its area loads is
-        // removed; a berry bush is no small pickable.
+        // removed; a berry bush is no small pickable. A tree left floating drops to the ground; one on it stays.
         [Fact]
-        public void SmallPickablesBreakAndFloatingOnesGo()
+        public void SmallPickablesBreakAndFloatingThingsGoOrDrop()
         {
             var made = new List<GameObject>();
             GameObject Grow(string name, float x, float y)
@@ -373,6 +373,9 @@ namespace CalvaTec.Tests
                 ground.AddComponent<BoxCollider>().size = new Vector3(30f, 1f, 30f);
                 GameObject mushroom = Grow("Pickable_Mushroom", 0f, 40f), floating = Grow("Pickable_Mushroom", 5f, 41f), bush = Grow("RaspberryBush", 10f, 40f);
                 ZDO m = mushroom.GetComponent<ZNetView>().GetZDO(), f = floating.GetComponent<ZNetView>().GetZDO();
+                GameObject tree = Spawn("Beech1", new Vector3(-5f, 45f, 980f)), standing = Spawn("Beech1", new Vector3(15f, 40f, 980f));
+                made.Add(tree);
+                made.Add(standing);
                 Assert.Null(bush.GetComponent<Destructible>());
                 var hit = new HitData();
                 hit.m_damage.m_slash = 5f;
@@ -383,6 +386,9 @@ namespace CalvaTec.Tests
                 StubEngine.Run(2.5f);
                 Assert.Null(ZDOMan.instance.GetZDO(f.m_uid));
                 Assert.NotNull(bush.GetComponent<ZNetView>().GetZDO());
+                Assert.Equal(40f, tree.transform.position.y, 2);
+                Assert.Equal(40f, tree.GetComponent<ZNetView>().GetZDO().GetPosition().y, 2);
+                Assert.Equal(40f, standing.transform.position.y, 2);
             }
             finally
             {

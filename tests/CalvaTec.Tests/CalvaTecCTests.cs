@@ -269,7 +269,7 @@ namespace CalvaTec.Tests
         }
 
         // The client asks, the server answers with its pits, and the map layer draws the explored ones between the
-        // map and the pins; zoomed far out, or switched off, nothing is drawn.
+        // map and the pins, as the minimap updates each frame; zoomed far out, or switched off, nothing is drawn.
         [Fact]
         public void TarMapDrawsExploredPitsOnly()
         {
@@ -300,7 +300,7 @@ namespace CalvaTec.Tests
                 TarMap.Force = 1;
                 TarMap.ResetClient();
 
-                TarMap.Tick(mm);
+                StubEngine.Frame();
                 TarMap.Layer big = TarMap.s_layers[1];
                 Assert.Equal(1, TarMap.Replies);
                 Assert.Equal(2, TarMap.s_pits.Count);
@@ -316,14 +316,14 @@ namespace CalvaTec.Tests
                 Assert.Equal(TarMap.LayerName, big.Root.name);
 
                 zoom(TarMap.HideMPerPx() + 1f);
-                TarMap.Tick(mm);
+                StubEngine.Frame();
                 Assert.Equal(0, big.Drawn);
                 Assert.False(big.Root.gameObject.activeSelf);
 
                 TarMap.Force = 0;
                 TarMap.ResetClient();
                 zoom(0.5f);
-                TarMap.Tick(mm);
+                StubEngine.Frame();
                 Assert.Equal(0, TarMap.Replies + TarMap.s_pits.Count + big.Drawn);
             }
             finally
