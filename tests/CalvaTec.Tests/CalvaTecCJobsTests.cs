@@ -395,5 +395,64 @@ namespace CalvaTec.Tests
                 foreach (GameObject go in made) { if (go != null) { Object.Destroy(go); } }
             }
         }
+        // A Runic-managed armor stand: using an item on its switch is taken over, and its
+        // hover names the swap key; a plain switch keeps the game's own answer.
+        [Fact]
+        public void RunicStandsTakeOverTheirSwitches()
+        {
+            Player p = Player.m_localPlayer;
+            var stand = new GameObject("ArmorStand_Male");
+            var plain = new GameObject("lever");
+            try
+            {
+                stand.AddComponent<ArmorStand>();
+                var sw = new GameObject("switch");
+                sw.transform.SetParent(stand.transform, false);
+                Switch standSwitch = sw.AddComponent<Switch>(), lever = plain.AddComponent<Switch>();
+                ItemDrop.ItemData sword = ZNetScene.instance.GetPrefab("SwordBronze").GetComponent<ItemDrop>().m_itemData;
+                Assert.True(standSwitch.UseItem(p, sword));
+                Assert.False(lever.UseItem(p, sword));
+                Assert.Contains("Swap armor", standSwitch.GetHoverText());
+                Assert.DoesNotContain("Swap armor", lever.GetHoverText() ?? "");
+            }
+            finally
+            {
+                Object.Destroy(stand);
+                Object.Destroy(plain);
+            }
+        }
+        // A raider breaches: it picks a building piece near it, doors door_weight times as often as walls; a creature
+        // that is no raider is left to the game's own pick.
+        [Fact]
+        public void RaidersBreachDoorsFirst()
+        {
+            var made = new List<GameObject>();
+            GameObject Put(string prefab, float x)
+            {
+                GameObject go = Spawn(prefab, new Vector3(x, 40f, 1000f));
+                made.Add(go);
+                return go;
+            }
+            try
+            {
+                StaticTarget door = Put("wood_door", -3f).GetComponent<StaticTarget>(), wall = Put("wood_wall_half", 3f).GetComponent<StaticTarget>();
+                MonsterAI raider = Put("Greydwarf", 0f).GetComponent<MonsterAI>(), idle = Put("Greydwarf", 1f).GetComponent<MonsterAI>();
+                raider.SetEventCreature(true);
+                Assert.Equal(1, RaidAI.Mode(raider));
+                int doors = 0, walls = 0;
+                for (int i = 0; i < 400; i++)
+                {
+                    StaticTarget t = raider.FindRandomStaticTarget(10f);
+                    if (t == door) { doors++; } else if (t == wall) { walls++; }
+                }
+                Assert.Equal(400, doors + walls);
+                Assert.InRange(doors, 260, 380);
+                Assert.Null(idle.FindRandomStaticTarget(10f));
+            }
+            finally
+            {
+                foreach (GameObject go in made) { RaidCircle.Kill(go); }
+            }
+        }
     }
 }
