@@ -147,9 +147,10 @@ public partial class Player
         if (piece == null) { return false; }
         if (!m_noPlacementCost)
         {
+            // The refusal goes through the game's own Message (Character's, overridden by the player).
             foreach (Piece.Requirement r in piece.m_resources)
             {
-                if (r.m_resItem != null && m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
+                if (r.m_resItem != null && m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) { ((Character)this).Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
             }
             foreach (Piece.Requirement r in piece.m_resources) { if (r.m_resItem != null) { m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount); } }
         }

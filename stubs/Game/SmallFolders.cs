@@ -404,7 +404,7 @@ public partial class ZInput
 {
     public static readonly HashSet<string> s_held = new HashSet<string>();
     public static bool GetButton(string name) { return s_held.Contains(name); }
-    public static bool IsGamepadActive() { return false; }
+    public static bool IsGamepadActive() { return s_gamepad; }
     public static bool IsNonClassicFunctionality() { return false; }
 }
 

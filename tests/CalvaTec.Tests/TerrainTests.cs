@@ -237,14 +237,19 @@ namespace CalvaTec.Tests
                 c.PaintCleared(at, 1f, TerrainModifier.PaintType.Dirt);
                 Assert.Equal(-2f, Ground64.Delta(c, at), 3);
                 Ground64.Hold("Hoe", at + Vector3.back * 3f);
-                Player.m_localPlayer.GetInventory().AddItem("GreydwarfEye", 10, 1, 0, 0L, "");
+                Player.m_localPlayer.GetInventory().RemoveItem("$item_greydwarfeye", 999);
                 SquareSizes.Select(null, "zalnenex_restore_square", 2);
+                Assert.False(Ground64.Place("zalnenex_restore_square", at));
+                Assert.Contains("Need 1 $item_greydwarfeye to restore the ground here", MessageHud.instance.m_shown);
+                Assert.Equal(-2f, Ground64.Delta(c, at), 3);
+                Player.m_localPlayer.GetInventory().AddItem("GreydwarfEye", 10, 1, 0, 0L, "");
                 Assert.True(Ground64.Place("zalnenex_restore_square", at));
+                Assert.Equal(9, Ground64.Count("GreydwarfEye"));
                 Assert.Equal(0f, Ground64.Delta(c, at), 3);
                 c.m_hmap.WorldToVertex(TerrainComp_ApplyOperation_Smooth.LastRestorePos, out int x, out int y);
                 Assert.False(c.m_modifiedPaint[y * (c.m_width + 1) + x]);
             }
-            finally { Ground64.Drop(c); }
+            finally { Player.m_localPlayer.GetInventory().RemoveItem("$item_greydwarfeye", 999); Ground64.Drop(c); }
         }
 
         // Level (4x4) to the feet fills a 2 m pit with stone; without stone it is refused and says
@@ -638,6 +643,90 @@ namespace CalvaTec.Tests
             Assert.True(TerrainCost.IsRestoreTool("remove_terrain_mods"));
             Assert.Equal("4 $item_greydwarfeye", TerrainCost.RestoreCostText(4));
             Assert.Contains("1.5 m", TerrainCost.LevelStoneText());
+        }
+    }
+}
+
+namespace CalvaTec.Tests
+{
+    [Collection("world")]
+    public class TerrainCostJobTests
+    {
+        // With ATM's brush 2 m wider, the HUD prices Raise ground at 7 stone and placing it takes
+        // them and wears the hoe by radius; Lower ground's stamina doubles, a 4x4 square wears 4x.
+        [Fact]
+        public void BrushRadiusSetsTheChargeStaminaAndWear()
+        {
+            Type radius = HarmonyLib.AccessTools.TypeByName("TerrainTools.Core.RadiusModifier");
+            TerrainComp c = Ground64.Patch(3800f, 3000f);
+            Vector3 at = new Vector3(3800f, Ground64.G, 3000f);
+            Player p = Player.m_localPlayer;
+            Inventory inv = p.GetInventory();
+            HarmonyLib.AccessTools.Field(radius, "lastTotalDelta").SetValue(null, 2f);
+            try
+            {
+                ItemDrop.ItemData hoe = Ground64.Hold("Hoe", at + Vector3.back * 3f);
+                inv.RemoveItem("$item_stone", 999);
+                inv.AddItem("Stone", 10, 1, 0, 0L, "");
+                Assert.True(Ground64.Place("raise_v2", at));
+                Assert.Equal(3, Ground64.Count("Stone"));
+                Piece.Requirement hud = Assert.Single(ZNetScene.instance.GetPrefab("raise_v2").GetComponent<Piece>().m_resources);
+                Assert.Equal(7, hud.m_amount);
+                Assert.Equal(hoe.m_shared.m_maxDurability - 2f, hoe.m_durability);
+
+                p.m_selectedPiece = ZNetScene.instance.GetPrefab("lower_v2").GetComponent<Piece>();
+                Assert.Equal(2f * p.m_buildStamina, p.GetBuildStamina());
+                p.m_selectedPiece = Ground64.HoePiece(SmoothTool.SquareName).GetComponent<Piece>();
+                SquareSizes.Select(null, SmoothTool.SquareName, 4);
+                Assert.Equal(4f * hoe.m_shared.m_useDurabilityDrain, p.GetPlaceDurability(hoe));
+            }
+            finally
+            {
+                p.m_selectedPiece = null;
+                HarmonyLib.AccessTools.Field(radius, "lastTotalDelta").SetValue(null, 0f);
+                inv.RemoveItem("$item_stone", 999);
+                Ground64.Drop(c);
+            }
+        }
+    }
+
+    [Collection("world")]
+    public class PadComboTests
+    {
+        // With a controller out, holding its alt button counts as AzuCraftyBoxes' fill-all key, at
+        // its key check and in its fire prefix; other keys and the keyboard keep their own answer.
+        [Fact]
+        public void PadAltHoldCountsAsTheFillAllKey()
+        {
+            Type plugin = HarmonyLib.AccessTools.TypeByName("AzuCraftyBoxes.AzuCraftyBoxesPlugin");
+            System.Reflection.MethodInfo held = HarmonyLib.AccessTools.Method(HarmonyLib.AccessTools.TypeByName("AzuCraftyBoxes.KeyboardExtensions"), "IsKeyHeld");
+            System.Reflection.MethodInfo fire = HarmonyLib.AccessTools.Method(HarmonyLib.AccessTools.TypeByName("AzuCraftyBoxes.Patches.FireplaceInteractPatch"), "Prefix");
+            System.Reflection.FieldInfo fills = HarmonyLib.AccessTools.Field(fire.DeclaringType, "FillCount");
+            var cfg = new BepInEx.Configuration.ConfigFile(System.IO.Path.Combine(WorldFixture.Root, "azu-test.cfg"), false);
+            var fillAll = new BepInEx.Configuration.KeyboardShortcut(KeyCode.LeftShift, KeyCode.LeftControl);
+            HarmonyLib.AccessTools.Field(plugin, "fillAllModKey").SetValue(null, cfg.Bind("General", "Fill All", fillAll));
+            var place = new GameObject("fire_pit").AddComponent<Fireplace>();
+            try
+            {
+                Assert.False((bool)held.Invoke(null, new object[] { fillAll }));
+                ZInput.s_gamepad = true;
+                ZInput.s_held.Add("JoyAltPlace");
+                Assert.True((bool)held.Invoke(null, new object[] { fillAll }));
+                Assert.False((bool)held.Invoke(null, new object[] { new BepInEx.Configuration.KeyboardShortcut(KeyCode.LeftShift) }));
+                int before = (int)fills.GetValue(null);
+                fire.Invoke(null, new object[] { place });
+                Assert.Equal(before + 1, (int)fills.GetValue(null));
+                ZInput.s_gamepad = false;
+                fire.Invoke(null, new object[] { place });
+                Assert.Equal(before + 1, (int)fills.GetValue(null));
+            }
+            finally
+            {
+                ZInput.s_gamepad = false;
+                ZInput.s_held.Remove("JoyAltPlace");
+                HarmonyLib.AccessTools.Field(plugin, "fillAllModKey").SetValue(null, null);
+                UnityEngine.Object.Destroy(place.gameObject);
+            }
         }
     }
 }

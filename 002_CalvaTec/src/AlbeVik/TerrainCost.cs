@@ -366,8 +366,9 @@ namespace AlbeVik
         }
     }
 
-    // A Reset / Restore ground placement refused for want of its item says what it needs.
-    [HarmonyPatch(typeof(Character), "Message")]
+    // A Reset / Restore ground placement refused for want of its item says what it needs. The
+    // player's own Message: it overrides Character's, so a patch there never sees the player's.
+    [HarmonyPatch(typeof(Player), "Message", new[] { typeof(MessageHud.MessageType), typeof(string), typeof(int), typeof(Sprite) })]
     internal static class Player_Message_RestoreCost
     {
         internal static string LastAny;
