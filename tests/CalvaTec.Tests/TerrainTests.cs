@@ -693,6 +693,45 @@ namespace CalvaTec.Tests
     [Collection("world")]
     public class PadComboTests
     {
+        // With a controller out and LT held, Use on a Lightkeeper switches its lights (not the game's
+        // use), X its auto fuel, the d-pad steps its radius, and the map's d-pad zoom is cleared.
+        [Fact]
+        public void LtCombosDriveTheLightkeeperOverTheMapZoom()
+        {
+            Type fc = HarmonyLib.AccessTools.TypeByName("LightController.FireController");
+            var go = new GameObject("FireController");
+            Component keeper = go.AddComponent(fc);
+            Func<string, object> field = f => HarmonyLib.AccessTools.Field(fc, f).GetValue(keeper);
+            Player p = Player.m_localPlayer;
+            try
+            {
+                ZInput.s_gamepad = true;
+                ZInput.s_held.Add("JoyAltKeys");
+                p.Interact(go, false, false);
+                Assert.False((bool)field("m_on"));
+                p.m_hovering = go;
+                ZInput.s_buttonsDown.Add(AlbeVo.Pad.LtX);
+                StubEngine.Frame();
+                ZInput.s_buttonsDown.Clear();
+                Assert.False((bool)field("m_autoFuel"));
+                ZInput.s_buttonsDown.Add(AlbeVo.Pad.LtRight);
+                StubEngine.Frame();
+                ZInput.s_buttonsDown.Clear();
+                Assert.Equal(21f, (float)field("m_radius"));
+                ZInput.s_buttonsDown.Add("JoyMiniMapZoomIn");
+                Minimap.instance.UpdateMap(p, 0.02f, true);
+                Assert.DoesNotContain("JoyMiniMapZoomIn", ZInput.s_buttonsDown);
+            }
+            finally
+            {
+                ZInput.s_gamepad = false;
+                ZInput.s_held.Remove("JoyAltKeys");
+                ZInput.s_buttonsDown.Clear();
+                p.m_hovering = null;
+                UnityEngine.Object.Destroy(go);
+            }
+        }
+
         // With a controller out, holding its alt button counts as AzuCraftyBoxes' fill-all key, at
         // its key check and in its fire prefix; other keys and the keyboard keep their own answer.
         [Fact]

@@ -8,7 +8,7 @@ namespace LightController
     [BepInPlugin("LightController", "LightController", "1.0.0")]
     public partial class LightControllerPlugin : BaseUnityPlugin { }
 
-    public class LightEnabler : MonoBehaviour
+    public partial class LightEnabler : MonoBehaviour
     {
         private void Update()
         {
