@@ -688,6 +688,20 @@ namespace CalvaTec.Tests
                 Ground64.Drop(c);
             }
         }
+
+        // The compendium's controls page tells the Level tool's stone rule from [terrain_cost].
+        [Fact]
+        public void ControlsPageTellsTheLevelStoneRule()
+        {
+            TextsDialog dialog = new GameObject("TextsDialog").AddComponent<TextsDialog>();
+            try
+            {
+                dialog.UpdateTextsList();
+                string page = dialog.m_texts.Single(t => t.m_topic == CalvaTec.ControlsPage.Topic).m_text;
+                Assert.Contains("Raising ground more than 1.5 m uses stone; cutting more than 1.5 m into the world's own ground gives back 25% of what digging it would", page);
+            }
+            finally { UnityEngine.Object.Destroy(dialog.gameObject); }
+        }
     }
 
     [Collection("world")]
