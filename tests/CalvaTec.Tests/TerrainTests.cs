@@ -708,7 +708,8 @@ namespace CalvaTec.Tests
     public class PadComboTests
     {
         // With a controller out and LT held, Use on a Lightkeeper switches its lights (not the game's
-        // use), X its auto fuel, the d-pad steps its radius, and the map's d-pad zoom is cleared.
+        // use), X its auto fuel, the d-pad steps its radius, and the map's d-pad zoom is cleared;
+        // its hover text names those pad chords.
         [Fact]
         public void LtCombosDriveTheLightkeeperOverTheMapZoom()
         {
@@ -735,6 +736,10 @@ namespace CalvaTec.Tests
                 ZInput.s_buttonsDown.Add("JoyMiniMapZoomIn");
                 Minimap.instance.UpdateMap(p, 0.02f, true);
                 Assert.DoesNotContain("JoyMiniMapZoomIn", ZInput.s_buttonsDown);
+                string hover = (string)HarmonyLib.AccessTools.Method(fc, "GetHoverText").Invoke(keeper, null);
+                Assert.Contains("\n$KEY_AltKeys + $KEY_Use Lights", hover);
+                Assert.Contains("\n$KEY_AltKeys + $KEY_ButtonX Auto fuel", hover);
+                Assert.Contains("\n$KEY_AltKeys + $KEY_DPadLeft / $KEY_DPadRight Radius", hover);
             }
             finally
             {

@@ -8,6 +8,13 @@ namespace LightController
         public void ToggleNetworkFromUser(Humanoid user) { SetNetworkState(!m_on); }
         public void ToggleNetworkAutoFuelFromUser(Humanoid user) { SetNetworkAutoFuel(!m_autoFuel); }
         public void ChangeRadius(float delta) { m_radius += delta; }
+
+        // Its hover text names the keyboard chords of those actions.
+        public string GetHoverText()
+        {
+            string use = Localization.instance != null ? Localization.instance.Localize("$KEY_Use") : "$KEY_Use";
+            return "Lightkeeper\nAlt + " + use + " Lights on/off\nCtrl + " + use + " Auto fuel on/off\n+ / - Radius " + m_radius;
+        }
     }
 
     public partial class LightEnabler
