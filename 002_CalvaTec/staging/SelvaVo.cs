@@ -18,14 +18,6 @@ namespace CalvaTec
     }
 }
 
-namespace RenbeNo
-{
-    internal static class CultivatorBlockTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
-}
-
 namespace CalvaTec
 {
     // The drops and dropcheck self-tests read these members of the older drop design
