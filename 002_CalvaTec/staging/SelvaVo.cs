@@ -12,10 +12,6 @@ namespace CalvaTec
         internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
         internal static IEnumerator Scan(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip, float r) { yield break; }
     }
-    internal static class HearthWearTest
-    {
-        internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip) { yield break; }
-    }
 }
 
 namespace RenbeNo

@@ -119,7 +119,7 @@ namespace CalvaTec.Tests
             "squareview stardrops starhud stormcam surtlingfire tarfuel targetdump tarmap vanillacargo vanillagrowth vanillarecipes " +
             "vanillaships wardcrater wardradius wardterrain watercost weaponsets woodresin xsammo xsquick";
         private static readonly string[] Silent = ("beamview fenceview heavygateview ladderview piecedump hop sparktest buriedhere " +
-            "cultivator4x4 gategap gatescan hearthwear lkfuel lkopen mapitem mappins mapreveal minizoom norespawn pathspeed photobase photomap quickstacklk").Split(' ');
+            "cultivator4x4 gategap gatescan lkfuel lkopen mapitem mappins mapreveal minizoom norespawn pathspeed photobase photomap quickstacklk").Split(' ');
 
         // The job from the program's start: a config folder holding QuanoVel.autotest.txt with every
         // word; the Terrain Smooth plugin's start patches run it in the host to its closing line.
