@@ -139,7 +139,6 @@ public partial class Player
 
     public enum PlacementStatus { Valid, Invalid, NeedsWater, WrongBiome, NoRayHits }
 
-
     // Places the piece where the ghost stands, taking its cost (unless building is free), the
     // build stamina and the tool's wear.
     public bool TryPlacePiece(Piece piece)
@@ -313,7 +312,6 @@ public partial class Aoe
 
 public partial class SmokeSpawner
 {
-    public GameObject m_smokePrefab;
     public float m_interval = 0.5f;
     public LayerMask m_testMask;
     public float m_testRadius = 0.5f;

@@ -6,9 +6,6 @@ using UnityEngine;
 public partial class CharacterDrop : MonoBehaviour
 {
 
-    public partial class Drop
-    {
-    }
 }
 
 public partial class Container : MonoBehaviour
@@ -73,10 +70,6 @@ public partial class TextsDialog : MonoBehaviour
     public void UpdateTextsList() { m_texts.Clear(); }
 }
 
-public partial class SEMan
-{
-}
-
 public partial class StatusEffect
 {
     public StatusEffect Clone() { return (StatusEffect)MemberwiseClone(); }
@@ -121,7 +114,6 @@ public partial class Skills : MonoBehaviour
         for (int i = 0; i < n; i++) { Skill s = GetSkill((SkillType)pkg.ReadInt()); s.m_level = pkg.ReadSingle(); s.m_accumulator = pkg.ReadSingle(); }
     }
 
-
     public void LowerAllSkills(float factor)
     {
         foreach (Skill s in m_skills) { s.m_level -= s.m_level * factor; s.m_accumulator = 0f; }
@@ -133,7 +125,6 @@ public partial class Game : MonoBehaviour
 {
     public static float m_skillReductionRate = 1f;
     public float m_healthScalePerPlayer = 0.3f;
-    public PlayerProfile m_profile = new PlayerProfile();
     public int GetPlayerDifficulty(Vector3 pos) { return Math.Max(1, ZNet.instance != null ? ZNet.instance.GetNrOfPlayers() : 1); }
 }
 
@@ -141,7 +132,6 @@ public partial class HitData
 {
     public partial struct DamageTypes
     {
-        public void Modify(float m) { m_damage *= m; m_blunt *= m; m_slash *= m; m_pierce *= m; m_chop *= m; m_pickaxe *= m; m_fire *= m; m_frost *= m; m_lightning *= m; m_poison *= m; m_spirit *= m; }
     }
 
 }
@@ -150,7 +140,6 @@ public partial class Character : MonoBehaviour
 {
     public ZSyncAnimation m_zanim;
     private float m_currentHealth = -1f;
-
 
     public void Damage(HitData hit) { RPC_Damage(0L, hit); }
 
@@ -163,7 +152,6 @@ public partial class Character : MonoBehaviour
 public partial class ZSyncAnimation : MonoBehaviour
 {
     public readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
-    public void SetBool(string name, bool value) { m_values[name] = value; }
     public void SetTrigger(string name) { m_values[name] = true; }
 }
 
@@ -210,18 +198,15 @@ public partial class Player : Humanoid
     public bool IsSwimming() { return false; }
     public void Save(ZPackage pkg) { }
 
-
 }
 
 public partial class Ship : MonoBehaviour
 {
-    public static Ship s_currentShip;
 }
 
 // Items on a grid of width x height.
 public partial class Inventory
 {
-    public Action m_onChanged;
 
     public List<ItemDrop.ItemData> GetEquippedItems() { return m_inventory.FindAll(i => i.m_equipped); }
 
@@ -234,7 +219,6 @@ public partial class Inventory
     }
 
     public void RemoveAll() { m_inventory.Clear(); Changed(); }
-
 
 }
 
@@ -462,10 +446,6 @@ public partial class TreeBase : MonoBehaviour
 public partial class TreeLog : MonoBehaviour
 {
     public DropTable m_dropWhenDestroyed = new DropTable();
-}
-
-public partial class EffectList
-{
 }
 
 public partial class Switch : MonoBehaviour

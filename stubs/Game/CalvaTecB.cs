@@ -479,11 +479,6 @@ public partial class Terminal
     }
 }
 
-public partial class ZInput
-{
-
-}
-
 public partial class ZoneSystem
 {
     public bool IsZoneLoaded(Vector2i zoneID) { return true; }

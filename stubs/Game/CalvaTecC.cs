@@ -36,10 +36,6 @@ public partial class Character
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
 }
 
-public partial class StatusEffect
-{
-}
-
 public partial class ItemStand
 {
     public string GetHoverName() { return m_name; }
@@ -80,7 +76,6 @@ public partial class MonsterAI
     public bool m_fleeIfNotAlerted;
     public bool m_fleeIfHurtWhenTargetCantBeReached = true;
     public float m_fleeIfLowHealth;
-    public bool m_attackPlayerObjects = true;
 
     protected override void Awake() { base.Awake(); }
     public override bool HuntPlayer() { return base.HuntPlayer(); }
@@ -113,7 +108,6 @@ public partial class RandomEvent
     }
 
     public void OnStart() { m_time = 0f; m_firstActivation = true; }
-    public void OnStop() { }
     public void OnActivate() { m_active = true; if (m_firstActivation) { m_firstActivation = false; } }
     public void OnDeactivate(bool end) { m_active = false; }
 
@@ -128,9 +122,7 @@ public partial class RandomEvent
 
 public partial class RandEventSystem
 {
-    public float m_eventIntervalMin = 1f;
     public float m_eventChance = 25f;
-    public float m_randomEventRange = 200f;
     public RandomEvent m_forcedEvent;
     public RandomEvent m_activeEvent;
 
@@ -316,7 +308,6 @@ public partial class ZNetView
 
 public partial class ZNet
 {
-    public string m_worldName = "world";
     public ZDOID LocalPlayerCharacterID { get { return Player.m_localPlayer != null ? Player.m_localPlayer.GetZDOID() : ZDOID.None; } }
 
     public List<ZDO> GetAllCharacterZDOS()
@@ -345,10 +336,6 @@ public partial class ItemDrop
     }
 }
 
-public partial class Humanoid
-{
-}
-
 public partial class VisEquipment { }
 public enum VisSlot { HandLeft, HandRight, BackLeft, BackRight, Chest, Legs, Helmet, Shoulder, Utility, Beard, Hair }
 
@@ -365,10 +352,7 @@ public partial class Player
 {
 
     public GameObject m_hovering;
-    public bool m_dead;
-    public bool m_placeMode;
     public readonly List<KeyValuePair<ItemDrop.ItemData, float>> m_actionQueue = new List<KeyValuePair<ItemDrop.ItemData, float>>();
-    public int m_piecesListUpdates;
 
     public GameObject GetHoverObject() { return m_hovering; }
     public int GetActionQueueCount() { return m_actionQueue.Count; }
@@ -525,9 +509,6 @@ public partial class ZPackage
 
 public partial class HitData
 {
-    public partial struct DamageTypes
-    {
-    }
 
     public partial struct DamageModifiers { }
 }
@@ -569,18 +550,6 @@ public partial class Destructible : IDestructible
     }
 }
 
-public partial class Projectile
-{
-}
-
-public partial class DropTable
-{
-    public partial struct DropData
-    {
-    }
-
-}
-
 public partial class MineRock5
 {
     public DropTable m_dropItems = new DropTable();
@@ -600,14 +569,6 @@ public partial class Pickable
     public ZNetView m_nview;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
-}
-
-public partial class CharacterDrop
-{
-    public partial class Drop
-    {
-    }
-
 }
 
 public partial class MonsterAI
@@ -670,17 +631,8 @@ public partial class ZRoutedRpc
 public partial class Attack
 {
     public static int m_attackMask;
-    public ItemDrop.ItemData m_weapon;
     public float m_attackRange = 1.5f;
 
-
-}
-
-public partial class ItemDrop
-{
-    public partial class ItemData
-    {
-    }
 }
 
 public partial class Plant

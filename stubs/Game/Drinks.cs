@@ -198,14 +198,6 @@ public partial class Floating : MonoBehaviour
     }
 }
 
-public partial class ZoneSystem
-{
-}
-
-public partial class WorldGenerator
-{
-}
-
 public partial class Heightmap
 {
     public float m_scale = 1f;
@@ -577,10 +569,6 @@ public partial class WearNTear
 {
     public HitData.DamageModifiers m_damages;
     public bool m_noRoofWear = true;
-}
-
-public partial class SpawnSystem
-{
 }
 
 public partial class RandomEvent

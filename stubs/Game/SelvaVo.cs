@@ -2,18 +2,10 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class Pickable
-{
-}
-
 public partial class Plant
 {
     public float m_growTimeMax = 10f;
     public bool m_needCultivatedGround;
-}
-
-public partial class Ladder
-{
 }
 
 public partial class Chair
@@ -55,13 +47,6 @@ public partial class Player
 public partial class Inventory
 {
     public bool CanAddItem(GameObject prefab, int stack = -1) { ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null; return drop != null && CanAddItem(drop.m_itemData, stack); }
-}
-
-public partial class ItemDrop
-{
-    public partial class ItemData
-    {
-    }
 }
 
 public partial class Game

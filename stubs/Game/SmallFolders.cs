@@ -78,7 +78,6 @@ public partial class Inventory
         return AddItem(item) ? item : null;
     }
 
-
     public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
     {
         if (fromInventory.ContainsItem(item) && AddItem(item)) { fromInventory.m_inventory.Remove(item); }
@@ -149,10 +148,6 @@ public partial class Character
     public float GetRadius() { return m_radius; }
 }
 
-public partial class HitData
-{
-}
-
 public partial class Player
 {
     public bool m_noPlacementCost;
@@ -190,9 +185,7 @@ public partial class Ship
     public float m_lastWaterImpactTime, m_lastUpdateWaterForceTime;
     public float m_rudderValue, m_windAngle;
 
-
     public void OnDestroy() { s_currentShips.Remove(this); }
-
 
     public void UpdateWaterForce(float dt) { m_lastUpdateWaterForceTime = Time.time; }
 
@@ -273,7 +266,6 @@ public partial class GameCamera
     public float m_freeFlyYaw, m_freeFlyPitch;
     public Vector3 m_freeFlyVel;
 
-
     // The zoom limit: on a ship the boat limit, else the on-foot limit.
     public void UpdateCamera(float dt)
     {
@@ -321,7 +313,6 @@ public partial class WorldGenerator
 public partial class Heightmap
 {
     public static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
-    public TerrainComp m_terrainComp;
 
     public void Awake() { s_heightmaps.Add(this); }
     public void OnDestroy() { s_heightmaps.Remove(this); }
@@ -369,11 +360,6 @@ public partial class ClutterSystem : MonoBehaviour
     public void ResetGrass(Vector3 center, float radius) { }
 }
 
-
-public partial class Floating
-{
-}
-
 public partial class WaterVolume : MonoBehaviour
 {
     public static float s_waterTime;
@@ -394,10 +380,6 @@ public partial class Vagon : MonoBehaviour
 public partial class Fireplace
 {
     public float m_maxFuel = 10f;
-}
-
-public partial class ZNetScene
-{
 }
 
 public partial class ZInput

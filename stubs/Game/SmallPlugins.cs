@@ -153,11 +153,6 @@ public partial class FejdStartup
     }
 }
 
-public partial class ZoneSystem
-{
-
-}
-
 public partial class ItemDrop
 {
     // Each copy of a drop has its own item data, as the engine's copy of a prefab gives it.
@@ -180,10 +175,6 @@ public partial class HitData
     }
 }
 
-public partial class StatusEffect
-{
-}
-
 // The status effects a character has, by name hash.
 public partial class SEMan
 {
@@ -191,7 +182,6 @@ public partial class SEMan
     public static readonly int s_statusEffectResting = "Resting".GetStableHashCode();
     public static readonly int s_statusEffectCold = "Cold".GetStableHashCode();
     public static readonly int s_statusEffectFreezing = "Freezing".GetStableHashCode();
-
 
     public void ApplyDamageMods(ref HitData.DamageModifiers mods)
     {

@@ -7,7 +7,6 @@ using UnityEngine;
 
 public partial class TerrainOp : MonoBehaviour
 {
-    public EffectList m_onPlacedEffect = new EffectList();
     public GameObject m_spawnOnPlaced;
     public float m_chanceToSpawn = 0.1f;
     public int m_maxSpawned = 1;
@@ -56,7 +55,6 @@ public partial class Heightmap : MonoBehaviour
         Vector3 c = transform.position;
         return p.x + r >= c.x - half && p.x - r <= c.x + half && p.z + r >= c.z - half && p.z - r <= c.z + half;
     }
-
 
     public static bool AtMaxLevelDepth(Vector3 point)
     {
@@ -216,7 +214,6 @@ public partial class WorldGenerator
 
 public partial class ZoneSystem
 {
-    public bool GetSolidHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
 }
 
 public partial class Location : MonoBehaviour
@@ -239,7 +236,6 @@ public partial class ZNetView
 
 public partial class ZDOMan
 {
-    public static long s_sessionID = 1001L;
 
 }
 
@@ -253,7 +249,6 @@ public partial class ZNet
 
 public partial class Character
 {
-    public ZDOID m_zdoid;
     public bool m_inInterior;
 
     public bool InInterior() { return m_inInterior; }
@@ -292,8 +287,6 @@ public partial class Player
 
     public PlacementStatus GetPlacementStatus() { return m_placementStatus; }
 
-
-    public PieceTable GetBuildPieces() { return InPlaceMode() ? m_rightItem.m_shared.m_buildPieces : null; }
 
     public void UpdatePlacement(bool takeInput, float dt)
     {
@@ -352,7 +345,6 @@ public partial class Piece
 
 public partial class PieceTable
 {
-    public Piece.PieceCategory m_selectedCategory;
 
     public Piece GetSelectedPiece()
     {
@@ -379,12 +371,6 @@ public partial class WearNTear
         GetMaterialProperties(out float max, out float min, out float h, out float v);
         return max;
     }
-}
-
-public partial class PrivateArea : MonoBehaviour
-{
-
-
 }
 
 public static partial class GameObjectExtensions
@@ -426,25 +412,7 @@ public partial class ZNetView
     public bool m_persistent;
 }
 
-public partial class DropTable
-{
-
-    [Serializable]
-    public partial struct DropData
-    {
-    }
-
-}
-
 public partial class Destructible : IDestructible
-{
-}
-
-public partial class DropOnDestroyed
-{
-}
-
-public partial class MineRock5
 {
 }
 
@@ -503,7 +471,6 @@ public partial class ZoneSystem
 
 public partial class Minimap
 {
-    public bool m_open;
 }
 
 public partial class Chat : MonoBehaviour

@@ -34,7 +34,6 @@ namespace UnityEngine
     {
         public LOD[] m_lods = new LOD[0];
         public LOD[] GetLODs() { return m_lods; }
-        public void SetLODs(LOD[] lods) { m_lods = lods; }
         public void RecalculateBounds() { }
     }
 

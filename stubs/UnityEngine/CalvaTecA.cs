@@ -16,7 +16,6 @@ namespace UnityEngine
     {
         public override string ToString() { return ToString("F5"); }
         public string ToString(string f) { var sb = new System.Text.StringBuilder(); for (int r = 0; r < 4; r++) { for (int c = 0; c < 4; c++) { sb.Append(this[r, c].ToString(f)).Append(c < 3 ? "\t" : "\n"); } } return sb.ToString(); }
-        public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
 
     }
 

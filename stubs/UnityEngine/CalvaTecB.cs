@@ -195,7 +195,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Action<T0>> m_calls = new List<Action<T0>>();
         public void AddListener(Action<T0> call) { m_calls.Add(call); }
-        public void RemoveAllListeners() { m_calls.Clear(); }
         public void Invoke(T0 arg) { foreach (Action<T0> c in m_calls.ToArray()) { c(arg); } }
     }
 }

@@ -30,7 +30,6 @@ namespace UnityEngine
         public void Normalize() { float m = Mathf.Sqrt(x * x + y * y); if (m > 1e-5f) { x /= m; y /= m; } else { x = 0f; y = 0f; } }
     }
 
-
     public partial class ParticleSystemRenderer : Renderer { }
 
     public partial class TextMesh : Component

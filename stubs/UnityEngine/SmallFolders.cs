@@ -68,10 +68,6 @@ namespace UnityEngine
         public void SetColors(List<Color> c) { colors = c.ToArray(); }
     }
 
-    public partial class AudioSource
-    {
-    }
-
     public partial class AudioListener : Behaviour
     {
         public static float volume = 1f;

@@ -47,7 +47,6 @@ namespace UnityEngine
 
     public partial class Renderer : Component
     {
-        public void SetPropertyBlock(MaterialPropertyBlock block) { }
         public void GetPropertyBlock(MaterialPropertyBlock block) { }
     }
     public partial class MeshRenderer : Renderer { }
@@ -84,8 +83,6 @@ namespace UnityEngine
         public partial struct MainModule
         {
             public MinMaxCurve startSize { get { return m_ps.m_startSize; } set { m_ps.m_startSize = value; } }
-            public float startSizeMultiplier { get { return m_ps.m_startSizeMultiplier; } set { m_ps.m_startSizeMultiplier = value; } }
-            public MinMaxGradient startColor { get { return m_ps.m_startColor; } set { m_ps.m_startColor = value; } }
             public MinMaxCurve startSpeed { get { return m_ps.m_startSpeed; } set { m_ps.m_startSpeed = value; } }
         }
 

@@ -199,18 +199,15 @@ public partial class ZPackage
     public int ReadInt() { return m_reader.ReadInt32(); }
     public uint ReadUInt() { return m_reader.ReadUInt32(); }
     public long ReadLong() { return m_reader.ReadInt64(); }
-    public ulong ReadULong() { return m_reader.ReadUInt64(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
     public double ReadDouble() { return m_reader.ReadDouble(); }
     public bool ReadBool() { return m_reader.ReadBoolean(); }
     public byte ReadByte() { return m_reader.ReadByte(); }
-    public short ReadShort() { return m_reader.ReadInt16(); }
     public string ReadString() { return m_reader.ReadString(); }
     public byte[] ReadByteArray() { return m_reader.ReadBytes(m_reader.ReadInt32()); }
     public Vector3 ReadVector3() { return new Vector3(ReadSingle(), ReadSingle(), ReadSingle()); }
     public Quaternion ReadQuaternion() { return new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle()); }
     public ZDOID ReadZDOID() { return new ZDOID(ReadLong(), ReadUInt()); }
-    public ZPackage ReadPackage() { return new ZPackage(ReadByteArray()); }
 }
 
 public static partial class Utils

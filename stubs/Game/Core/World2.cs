@@ -222,5 +222,4 @@ public partial class Localization
         return text;
     }
 
-    public void AddWord(string key, string value) { m_translations[key] = value; }
 }

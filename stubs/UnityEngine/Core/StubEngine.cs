@@ -257,12 +257,10 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime { get { return time; } }
         public static float timeScale { get; set; } = 1f;
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; } = 0.02f;
         public static float realtimeSinceStartup { get { return unscaledTime; } }
-        public static float timeSinceLevelLoad { get { return time; } }
         public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)

@@ -73,7 +73,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) { return position + rotation * Vector3.Scale(lossyScale, p); }
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
 
         public Vector3 InverseTransformPoint(Vector3 p)
         {
@@ -83,7 +82,6 @@ namespace UnityEngine
         }
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void Rotate(Vector3 euler) { localRotation = localRotation * Quaternion.Euler(euler); }
         public void LookAt(Vector3 target) { Vector3 d = target - position; if (d.sqrMagnitude > 0f) { rotation = Quaternion.LookRotation(d); } }
     }
 }
