@@ -545,6 +545,7 @@ public partial class Destructible : IDestructible
     public void Destroy(HitData hit = null)
     {
         m_destroyed = true;
+        GetComponent<DropOnDestroyed>()?.OnDestroyed();
         if (m_spawnWhenDestroyed != null) { UnityEngine.Object.Instantiate(m_spawnWhenDestroyed, transform.position, transform.rotation); }
         if (m_nview != null) { m_nview.Destroy(); } else { UnityEngine.Object.Destroy(gameObject); }
     }
@@ -569,6 +570,13 @@ public partial class Pickable
     public ZNetView m_nview;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
+
+    // The owner's respawn tick: a picked one whose time has passed grows back.
+    public void UpdateRespawn()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || !m_picked) { return; }
+        if (ShouldRespawn()) { SetPicked(false); }
+    }
 }
 
 public partial class MonsterAI
@@ -660,21 +668,40 @@ public partial class Plant
     }
 }
 
+// A standing tree: the owner takes the hit off its health; felled, it drops its table and goes.
 public partial class TreeBase
 {
     public ZNetView m_nview;
+    public float m_health = 20f;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
-    public void RPC_Damage(long sender, HitData hit) { }
+    public void RPC_Damage(long sender, HitData hit)
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) { return; }
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health > 0f) { return; }
+        foreach (GameObject drop in m_dropWhenDestroyed.GetDropList()) { UnityEngine.Object.Instantiate(drop, transform.position + Vector3.up, Quaternion.identity); }
+        m_nview.Destroy();
+    }
 }
 
 public partial class TreeLog
 {
-    public void Destroy(HitData hitData, bool destroyWithoutDrop) { }
+    public void Destroy(HitData hitData, bool destroyWithoutDrop)
+    {
+        if (!destroyWithoutDrop) { foreach (GameObject drop in m_dropWhenDestroyed.GetDropList()) { UnityEngine.Object.Instantiate(drop, transform.position + Vector3.up, Quaternion.identity); } }
+        ZNetView view = GetComponent<ZNetView>();
+        if (view != null) { view.Destroy(); } else { UnityEngine.Object.Destroy(gameObject); }
+    }
 }
 
+// Drops its table where the destructible it sits on breaks.
 public partial class DropOnDestroyed
 {
-    public void OnDestroyed() { }
+    public void OnDestroyed()
+    {
+        foreach (GameObject drop in m_dropWhenDestroyed.GetDropList()) { UnityEngine.Object.Instantiate(drop, transform.position + Vector3.up, Quaternion.identity); }
+    }
 }
 
 // Interactables that a ward locks; each checks the ward as the game's do.

@@ -421,7 +421,7 @@ public partial class SpawnSystem
         m_heightmap = Heightmap.FindHeightmap(transform.position);
     }
 
-    // Each enabled spawner rolls once its interval has passed since its last roll.
+    // Each enabled spawner rolls once its interval has passed since its last roll; a hit spawns at the base spawn point.
     public void UpdateSpawnList(List<SpawnData> spawners, DateTime currentTime, bool eventSpawners)
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
@@ -432,7 +432,10 @@ public partial class SpawnSystem
             int key = ("b_" + d.m_name).GetStableHashCode();
             if ((currentTime - new DateTime(zdo.GetLong(key, 0L))).TotalSeconds < d.m_spawnInterval) { continue; }
             zdo.Set(key, currentTime.Ticks);
-            if (UnityEngine.Random.Range(0f, 100f) <= d.m_spawnChance) { d.m_spawned++; }
+            if (UnityEngine.Random.Range(0f, 100f) > d.m_spawnChance) { continue; }
+            d.m_spawned++;
+            // The group comes at the base spawn point found around the players.
+            if (FindBaseSpawnPoint(d, Player.GetAllPlayers(), out Vector3 at, out Player _)) { Spawn(d, at, eventSpawners); }
         }
     }
 

@@ -267,10 +267,13 @@ public partial class Attack
 {
     public float m_attackHeight = 0.6f;
 
-    // A hit on the ground places the weapon's terrain op there.
+    // A hit on the ground places the weapon's terrain op there, unless a ward covers the spot.
     public static void SpawnOnHitTerrain(Vector3 hitPoint, GameObject prefab, Character character, float attackHitNoise, ItemDrop.ItemData weapon)
     {
-        if (prefab != null) { UnityEngine.Object.Instantiate(prefab, hitPoint, Quaternion.identity); }
+        if (prefab == null) { return; }
+        TerrainOp op = prefab.GetComponentInChildren<TerrainOp>();
+        if (op != null && !PrivateArea.CheckAccess(hitPoint, op.GetRadius())) { return; }
+        UnityEngine.Object.Instantiate(prefab, hitPoint, Quaternion.identity);
     }
 }
 

@@ -454,5 +454,112 @@ namespace CalvaTec.Tests
                 foreach (GameObject go in made) { RaidCircle.Kill(go); }
             }
         }
+
+        private static object SeasonState(out System.Reflection.FieldInfo season)
+        {
+            object state = HarmonyLib.AccessTools.Field(HarmonyLib.AccessTools.TypeByName("Seasons.Seasons"), "seasonState").GetValue(null);
+            season = HarmonyLib.AccessTools.Field(state.GetType(), "m_season");
+            return state;
+        }
+
+        // A listed berry bush refills in winter at winter_berry_speed, and in the other seasons at Seasons' own speed
+        // times the other-season scale; an unlisted pickable waits for spring.
+        [Fact]
+        public void ListedBerryBushesRefillInWinter()
+        {
+            object state = SeasonState(out System.Reflection.FieldInfo season);
+            object was = season.GetValue(state);
+            System.Reflection.MethodInfo respawn = HarmonyLib.AccessTools.Method(state.GetType(), "GetSecondsToRespawnPickable");
+            GameObject bush = Spawn("RaspberryBush", new Vector3(0f, 40f, 1010f)), other = new GameObject("Pickable_Thistle");
+            try
+            {
+                other.AddComponent<Pickable>().m_respawnTimeMinutes = 300f;
+                Balance.UseServer("[crops]\nwinter_berry_bushes = RaspberryBush\nwinter_berry_speed = 0.5\nberry_other_seasons_scale = 0.5\n");
+                System.Func<GameObject, int, double> seconds = (go, s) =>
+                {
+                    season.SetValue(state, System.Enum.ToObject(season.FieldType, s));
+                    return (double)respawn.Invoke(state, new object[] { go.GetComponent<Pickable>() });
+                };
+                Assert.Equal(300 * 60 / 0.5, seconds(bush, 3), 3);
+                Assert.Equal(double.PositiveInfinity, seconds(other, 3));
+                Assert.Equal(300 * 60 / (1.25 * 0.5), seconds(bush, 0), 3);
+                Assert.Equal(300 * 60 / 1.25, seconds(other, 0), 3);
+            }
+            finally
+            {
+                season.SetValue(state, was);
+                Balance.ResetToLocal();
+                Object.Destroy(bush);
+                Object.Destroy(other);
+            }
+        }
+
+        // A felled tree and a split log drop wood_resin_mult (2) times the Resin of their tables; the same table
+        // outside woodcutting keeps its own.
+        [Fact]
+        public void TreesAndLogsDropMoreResin()
+        {
+            GameObject resin = ZNetScene.instance.GetPrefab("Resin");
+            System.Func<DropTable> table = () => new DropTable { m_drops = { new DropTable.DropData { m_item = resin, m_stackMin = 1, m_stackMax = 1, m_weight = 1f } } };
+            var at = new Vector3(0f, 40f, 1020f);
+            GameObject tree = Spawn("Beech1", at), log = new GameObject("beech_log");
+            System.Func<int> dropped = () => Object.FindObjectsOfType<ItemDrop>().Count(d => d.name == "Resin(Clone)" && Utils.DistanceXZ(d.transform.position, at) < 5f);
+            try
+            {
+                tree.GetComponent<TreeBase>().m_dropWhenDestroyed = table();
+                log.transform.position = at + Vector3.right * 2f;
+                log.AddComponent<ZNetView>();
+                TreeLog l = log.AddComponent<TreeLog>();
+                l.m_dropWhenDestroyed = table();
+                var hit = new HitData();
+                hit.m_damage.m_chop = 1000f;
+                tree.GetComponent<TreeBase>().RPC_Damage(0L, hit);
+                Assert.Equal(2, dropped());
+                l.Destroy(hit, false);
+                Assert.Equal(4, dropped());
+                Assert.Single(table().GetDropList());
+            }
+            finally
+            {
+                foreach (ItemDrop d in Object.FindObjectsOfType<ItemDrop>().Where(d => d.name == "Resin(Clone)").ToList()) { Object.Destroy(d.gameObject); }
+                if (tree != null) { Object.Destroy(tree); }
+                if (log != null) { Object.Destroy(log); }
+            }
+        }
+
+        // With the shipped ward_protects_terrain = false a tool's stroke changes the ground inside another's ward;
+        // with true, the ward refuses it.
+        [Fact]
+        public void WardsDoNotLockTheGround()
+        {
+            TerrainComp c = Ground64.Patch(1200f, 1200f);
+            var at = new Vector3(1200f, Ground64.G, 1200f);
+            GameObject ward = Spawn("guard_stone", at + Vector3.right * 3f);
+            ZNetView.m_forceDisableInit = true;
+            var hoe = new GameObject("test_hoe_op");
+            hoe.transform.position = new Vector3(-5000f, 0f, -5000f);
+            hoe.AddComponent<TerrainOp>().m_settings = new TerrainOp.Settings { m_raise = true, m_raiseDelta = 0.5f, m_raiseRadius = 1.5f, m_raisePower = 0.5f, m_square = false, m_paintCleared = false };
+            ZNetView.m_forceDisableInit = false;
+            try
+            {
+                Assert.False(PrivateArea.CheckAccess(at));
+                Attack.SpawnOnHitTerrain(at, hoe, Player.m_localPlayer, 0f, null);
+                StubEngine.Run(0.1f);
+                float raised = Ground64.Delta(c, at);
+                Assert.True(raised > 0f);
+
+                Balance.UseServer("[qol]\nward_protects_terrain = true\n");
+                Attack.SpawnOnHitTerrain(at, hoe, Player.m_localPlayer, 0f, null);
+                StubEngine.Run(0.1f);
+                Assert.Equal(raised, Ground64.Delta(c, at));
+            }
+            finally
+            {
+                Balance.ResetToLocal();
+                Ground64.Drop(c);
+                Object.Destroy(hoe);
+                Object.Destroy(ward);
+            }
+        }
     }
 }

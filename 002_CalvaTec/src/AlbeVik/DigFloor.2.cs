@@ -600,10 +600,11 @@ namespace AlbeVik
                 || Mathf.Abs(half - 2f) < 0.01f || Mathf.Abs(half - 4f) < 0.01f;
         }
 
-        // A stroke inside an enabled ward is refused unless the sender created it or is permitted on it.
+        // A stroke inside an enabled ward is refused unless the sender created it or is permitted on it,
+        // or wards do not protect the ground ([qol] ward_protects_terrain = false).
         internal static string Ward(long sender, Vector3 pos, float radius)
         {
-            if (Trusted(sender)) return null;
+            if (Trusted(sender) || CalvaTec.WardTerrain.Unlocked) return null;
             // If any reflection lookup failed, strokes from untrusted senders are refused rather
             // than let through unchecked.
             if (s_allAreas == null || s_wardPiece == null || s_wardEnabled == null

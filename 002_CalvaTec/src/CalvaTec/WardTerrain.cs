@@ -45,9 +45,7 @@ namespace CalvaTec
         // forces the config bool for the in-game test, with no config write.
         internal static bool Allows(Vector3 pos, float radius, bool flash)
         {
-            // TestOff -1 follows the config. 0 forces protection on and 1 forces it off.
-            var off = TestOff < 0 ? Off : TestOff == 1;
-            if (off) { return true; }
+            if (Unlocked) { return true; }
             // This call passes through the CheckAccess prefix below, so an open free-use scope
             // still grants it.
             return PrivateArea.CheckAccess(pos, radius, flash, false);
@@ -90,6 +88,9 @@ namespace CalvaTec
             }
             catch (Exception e) { return "ward access check failed: " + e.Message; }
         }
+
+        // TestOff -1 follows the config. 0 forces protection on and 1 forces it off.
+        internal static bool Unlocked { get { return TestOff < 0 ? Off : TestOff == 1; } }
 
         /// <summary>
         /// The test sets 0 or 1, and its Cleanup restores -1.

@@ -85,7 +85,7 @@ public partial class EnvMan
 
 public partial class ZNet
 {
-    public DateTime GetTime() { return new DateTime(2000, 1, 1).AddSeconds(m_netTime); }
+    public DateTime GetTime() { return new DateTime((long)(m_netTime * 10000000.0)); }
     public int GetNrOfPlayers() { return Player.s_players.Count; }
     public string GetWorldName() { return "StandInWorld"; }
 }
@@ -107,7 +107,12 @@ public partial class Piece
     public long m_creator;
 
     public long GetCreator() { return m_creator; }
-    public void SetCreator(long uid) { m_creator = uid; }
+    public void SetCreator(long uid)
+    {
+        m_creator = uid;
+        ZNetView nview = GetComponent<ZNetView>();
+        if (nview != null && nview.IsValid()) { nview.GetZDO().Set(ZDOVars.s_creator, uid); }
+    }
 }
 
 public partial class Piece

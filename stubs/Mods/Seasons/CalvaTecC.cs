@@ -19,6 +19,9 @@ namespace Seasons
         private static readonly float[] s_growth = { 1.25f, 1f, 0.75f, 0f };
         private static readonly float[] s_drain = { 1f, 1f, 1f, 1.25f };
 
+        // The seasons run once the world's state is there.
+        public static bool IsActive { get { return Seasons.seasonState != null; } }
+
         private int Index { get { return Mathf.Max(0, (int)GetCurrentSeason()); } }
         public float GetPlantsGrowthMultiplier() { return s_growth[Index]; }
         public float GetPlantsGrowthMultiplier(Seasons.Season season) { return s_growth[Mathf.Max(0, (int)season)]; }
@@ -54,7 +57,7 @@ namespace Seasons
         // Respawn and growth take longer as the season's growth multiplier falls; none in winter.
         public double GetSecondsToRespawnPickable(Pickable pickable)
         {
-            float m = GetPlantsGrowthMultiplier();
+            float m = GetPlantsGrowthMultiplier(GetCurrentSeason());
             return m <= 0f ? double.PositiveInfinity : pickable.m_respawnTimeMinutes * 60.0 / m;
         }
 
@@ -130,6 +133,9 @@ namespace Seasons
             if (winter) { SetFreezing(pickable, true); }
             return winter;
         }
+
+        // A pickable at an ignored spot is left to the game.
+        public static bool IsIgnored(this Pickable pickable) { return Seasons.IsIgnoredPosition(pickable.transform.position); }
 
         public static void SetFreezing(this Pickable pickable, bool freezing) { pickable.m_picked = freezing || pickable.m_picked; }
     }
