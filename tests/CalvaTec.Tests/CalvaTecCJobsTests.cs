@@ -561,5 +561,240 @@ namespace CalvaTec.Tests
                 Object.Destroy(ward);
             }
         }
+        // An exempt player's sapling grows into a tree that Seasons leaves alone while they are online, and takes
+        // back while they are away; another player's tree stays seasonal. Placement, growth and Seasons' own check drive it.
+        [Fact]
+        public void SeasonExemptPlayersTreesAreLeftAlone()
+        {
+            var made = new List<GameObject>();
+            System.Reflection.MethodInfo ignored = HarmonyLib.AccessTools.Method(HarmonyLib.AccessTools.TypeByName("Seasons.Seasons"), "IsIgnoredPosition", new[] { typeof(Vector3) });
+            System.Func<GameObject, bool> Ignored = go => (bool)ignored.Invoke(null, new object[] { go.transform.position });
+            try
+            {
+                SeasonExempt.TestExempt = new List<long> { 42L };
+                SeasonExempt.TestOnline = new HashSet<long> { 42L };
+                GameObject Tree(long planter, float x)
+                {
+                    var sapling = new GameObject("sapling_beech");
+                    sapling.transform.position = new Vector3(x, 40f, 1030f);
+                    sapling.AddComponent<ZNetView>();
+                    Piece piece = sapling.AddComponent<Piece>();
+                    Plant plant = sapling.AddComponent<Plant>();
+                    plant.m_grownPrefabs = new[] { ZNetScene.instance.GetPrefab("Beech1") };
+                    piece.SetCreator(planter);
+                    GameObject tree = plant.Grow();
+                    made.Add(tree);
+                    return tree;
+                }
+                GameObject mine = Tree(42L, 0f), theirs = Tree(7L, 5f);
+                Assert.True(Ignored(mine));
+                Assert.False(Ignored(theirs));
+                SeasonExempt.TestOnline = new HashSet<long>();
+                Assert.False(Ignored(mine));
+            }
+            finally
+            {
+                SeasonExempt.TestExempt = null;
+                SeasonExempt.TestOnline = null;
+                foreach (GameObject go in made) { SeasonExempt.Forget(go.transform.position); Object.Destroy(go); }
+            }
+        }
+
+        // While a listed player is on, the server switches Seasons to look-only as the world updates: growth goes
+        // neutral and torches drain slowly; once they are gone (after the off delay) the seasons are back.
+        [Fact]
+        public void SeasonsGoLookOnlyWhileAListedPlayerIsOn()
+        {
+            object state = SeasonState(out System.Reflection.FieldInfo season);
+            object was = season.GetValue(state);
+            System.Func<string, float> get = name => (float)HarmonyLib.AccessTools.Method(state.GetType(), name, System.Type.EmptyTypes).Invoke(state, null);
+            try
+            {
+                season.SetValue(state, System.Enum.ToObject(season.FieldType, 0));
+                Assert.Equal(1.25f, get("GetPlantsGrowthMultiplier"));
+                Balance.UseServer("[seasons_look_only]\nplayers = " + Player.m_localPlayer.GetPlayerID() + "\n");
+                StubEngine.Run(4f, 0.5f);
+                Assert.True(ZoneSystem.instance.GetGlobalKey(SeasonsLookOnly.Key));
+                Assert.Equal(1f, get("GetPlantsGrowthMultiplier"));
+                Assert.Equal(0.0333f, get("GetTorchDurabilityDrain"));
+
+                Balance.ResetToLocal();
+                StubEngine.Run(SeasonsLookOnly.OffDelay + 4f, 0.5f);
+                Assert.False(ZoneSystem.instance.GetGlobalKey(SeasonsLookOnly.Key));
+                Assert.Equal(1.25f, get("GetPlantsGrowthMultiplier"));
+            }
+            finally
+            {
+                season.SetValue(state, was);
+                Balance.ResetToLocal();
+                SeasonsLookOnly.ForceForTest(-1);
+                foreach (string k in ZoneSystem.instance.GetGlobalKeys()) { if (k.StartsWith(SeasonsLookOnly.KeyFamily)) { ZoneSystem.instance.RemoveGlobalKey(k); } }
+                SeasonsLookOnly.ResetSaveTestState();
+            }
+        }
+
+        // A berry bush that wakes in the world can be reaped with the scythe; a pickable of an unlisted item cannot.
+        [Fact]
+        public void WakingBerryBushesAreReapable()
+        {
+            var made = new List<GameObject>();
+            GameObject Wake(string item)
+            {
+                var template = new GameObject("test_bush_" + item);
+                made.Add(template);
+                Pickable pk = template.AddComponent<Pickable>();
+                pk.m_itemPrefab = ZNetScene.instance.GetPrefab(item);
+                pk.m_harvestable = false;
+                GameObject bush = Object.Instantiate(template, new Vector3(0f, 40f, 1040f), Quaternion.identity);
+                made.Add(bush);
+                return bush;
+            }
+            try
+            {
+                Assert.True(Wake("Raspberry").GetComponent<Pickable>().m_harvestable);
+                Assert.False(Wake("Wood").GetComponent<Pickable>().m_harvestable);
+            }
+            finally
+            {
+                foreach (GameObject go in made) { Object.Destroy(go); }
+            }
+        }
+
+        // A raid on a base with a door comes from the door's side (front_chance 1): the game's event spawn finds its
+        // base spawn point on that bearing.
+        [Fact]
+        public void RaidsComeFromTheFrontOfTheBase()
+        {
+            RandEventSystem rs = RandEventSystem.instance;
+            Player p = Player.m_localPlayer;
+            Vector3 home = p.transform.position;
+            var made = new List<GameObject>();
+            GameObject Put(string prefab, Vector3 at)
+            {
+                GameObject go = Spawn(prefab, at);
+                made.Add(go);
+                return go;
+            }
+            try
+            {
+                foreach (Vector3 d in new[] { Vector3.forward, Vector3.back, Vector3.left, Vector3.right }) { Put("wood_wall_half", home + d * 4f).GetComponent<Piece>().SetCreator(42L); }
+                Put("wood_door", home + Vector3.right * 8f).GetComponent<Piece>().SetCreator(42L);
+                Balance.UseServer("[raid_ai]\nfront_chance = 1\n");
+                RandomEvent ev = new RandomEvent { m_name = "test_front", m_pos = home, m_eventRange = 96f, m_duration = 600f };
+                rs.SetRandomEvent(ev, home);
+                var spawns = new GameObject("test_spawns");
+                made.Add(spawns);
+                spawns.AddComponent<ZNetView>();
+                SpawnSystem ss = spawns.AddComponent<SpawnSystem>();
+                var greydwarfs = new SpawnSystem.SpawnData { m_name = "greydwarfs", m_prefab = ZNetScene.instance.GetPrefab("Greydwarf"), m_spawnDistance = 40f };
+                int before = Object.FindObjectsOfType<MonsterAI>().Length;
+                ss.UpdateSpawnList(new List<SpawnSystem.SpawnData> { greydwarfs }, ZNet.instance.GetTime(), true);
+                MonsterAI raider = Object.FindObjectsOfType<MonsterAI>().Single(m => Utils.DistanceXZ(m.transform.position, home) > 30f && m.name == "Greydwarf(Clone)");
+                made.Add(raider.gameObject);
+                Assert.Equal(before + 1, Object.FindObjectsOfType<MonsterAI>().Length);
+                float bearing = Quaternion.LookRotation(raider.transform.position - home).eulerAngles.y;
+                Assert.InRange(Mathf.DeltaAngle(90f, bearing), -20.1f, 20.1f);
+            }
+            finally
+            {
+                Balance.ResetToLocal();
+                rs.ResetRandomEvent();
+                foreach (GameObject go in made) { RaidCircle.Kill(go); }
+            }
+        }
+
+        // In a war raid a side spawns with the lead side's levels; in any other raid it keeps its own.
+        [Fact]
+        public void WarRaidSidesSpawnAtTheLeadsLevels()
+        {
+            RandEventSystem rs = RandEventSystem.instance;
+            var extra = Balance.Current.Extra;
+            bool had = extra.TryGetValue(WarStars.Sec, out Dictionary<string, string> sec);
+            var spawns = new GameObject("test_spawns");
+            var made = new List<GameObject> { spawns };
+            try
+            {
+                extra[WarStars.Sec] = new Dictionary<string, string> { { "war_raids", "test_war" } };
+                // No level-ups past the rule's minimum.
+                TalsaVan.StarCore.TestForceChance = 0f;
+                SpawnSystem ss = spawns.AddComponent<SpawnSystem>();
+                var lead = new SpawnSystem.SpawnData { m_name = "greydwarfs", m_prefab = ZNetScene.instance.GetPrefab("Greydwarf"), m_maxSpawned = 5, m_minLevel = 3, m_maxLevel = 3 };
+                var side = new SpawnSystem.SpawnData { m_name = "boars", m_prefab = ZNetScene.instance.GetPrefab("Boar"), m_maxSpawned = 2, m_minLevel = 1, m_maxLevel = 1 };
+                rs.m_activeEvent = new RandomEvent { m_name = "test_war", m_spawn = new List<SpawnSystem.SpawnData> { side, lead } };
+                GameObject boar = ss.Spawn(side, new Vector3(0f, 40f, 1050f), true);
+                made.Add(boar);
+                Assert.Equal(3, boar.GetComponent<Character>().GetLevel());
+                Assert.Equal(1, side.m_minLevel);
+
+                rs.m_activeEvent.m_name = "test_peace";
+                boar = ss.Spawn(side, new Vector3(0f, 40f, 1050f), true);
+                made.Add(boar);
+                Assert.Equal(1, boar.GetComponent<Character>().GetLevel());
+            }
+            finally
+            {
+                rs.m_activeEvent = null;
+                TalsaVan.StarCore.TestForceChance = -1f;
+                if (had) { extra[WarStars.Sec] = sec; } else { extra.Remove(WarStars.Sec); }
+                foreach (GameObject go in made) { RaidCircle.Kill(go); }
+            }
+        }
+        // A Runic stand swap that puts timed gear on the player leaves it off and queued with its equip time.
+        [Fact]
+        public void RunicStandSwapQueuesTimedGear()
+        {
+            Player p = Player.m_localPlayer;
+            Inventory inv = p.GetInventory();
+            List<ItemDrop.ItemData> worn = inv.GetEquippedItems().ToList();
+            var stand = new GameObject("ArmorStand_Male");
+            var helmet = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_test_helmet", m_itemType = ItemDrop.ItemData.ItemType.Helmet, m_equipDuration = 1f } };
+            try
+            {
+                foreach (ItemDrop.ItemData w in worn) { p.UnequipItem(w, false); }
+                stand.AddComponent<ArmorStand>();
+                System.Type bridgeType = HarmonyLib.AccessTools.TypeByName("RunicDisplayStands.ContainerBridge");
+                object bridge = HarmonyLib.AccessTools.Method(bridgeType, "GetOrCreate").Invoke(null, new object[] { stand });
+                HarmonyLib.AccessTools.Field(bridgeType, "_user").SetValue(bridge, p);
+                ((Inventory)HarmonyLib.AccessTools.Method(bridgeType, "ReadStand").Invoke(bridge, null)).AddItem(helmet);
+                HarmonyLib.AccessTools.Method(bridgeType, "SwapEquip").Invoke(bridge, null);
+                Assert.Contains(helmet, inv.GetAllItems());
+                Assert.False(p.IsItemEquiped(helmet));
+                Assert.True(p.IsEquipActionQueued(helmet));
+            }
+            finally
+            {
+                p.RemoveEquipAction(helmet);
+                inv.RemoveItem(helmet);
+                foreach (ItemDrop.ItemData w in worn) { p.EquipItem(w, false); }
+                Object.Destroy(stand);
+            }
+        }
+
+        // After a move in a Runic stand's window the mod's baseline is read again from the stand; a failed move
+        // leaves it.
+        [Fact]
+        public void RunicStandTransferRereadsTheStand()
+        {
+            var stand = new GameObject("ArmorStand_Female");
+            try
+            {
+                stand.AddComponent<ArmorStand>();
+                System.Type bridgeType = HarmonyLib.AccessTools.TypeByName("RunicDisplayStands.ContainerBridge");
+                object bridge = HarmonyLib.AccessTools.Method(bridgeType, "GetOrCreate").Invoke(null, new object[] { stand });
+                ((Inventory)HarmonyLib.AccessTools.Method(bridgeType, "ReadStand").Invoke(bridge, null)).AddItem("SwordBronze", 1, 1, 0, 0L, "");
+                System.Reflection.FieldInfo baseline = HarmonyLib.AccessTools.Field(bridgeType, "_baseline");
+                System.Type transferType = HarmonyLib.AccessTools.Inner(bridgeType, "Transfer");
+                object transfer = System.Activator.CreateInstance(transferType);
+                HarmonyLib.AccessTools.Field(transferType, "_bridge").SetValue(transfer, bridge);
+                System.Reflection.MethodInfo finish = HarmonyLib.AccessTools.Method(transferType, "Finish");
+
+                baseline.SetValue(bridge, "stale");
+                finish.Invoke(transfer, new object[] { false });
+                Assert.Equal("stale", baseline.GetValue(bridge));
+                finish.Invoke(transfer, new object[] { true });
+                Assert.Equal("0:$item_sword_bronze", baseline.GetValue(bridge));
+            }
+            finally { Object.Destroy(stand); }
+        }
     }
 }

@@ -121,24 +121,25 @@ namespace CalvaTec.Tests
             {
                 RaidSpread.TestMulti = 1; RaidSpread.TestMinDistance = 300f; RaidSpread.TestMax = 2;
                 RandomEvent a = Raid("test_a", 0f), near = Raid("test_near", 100f), b = Raid("test_b", 400f), c = Raid("test_c", 900f);
-                Assert.True(RaidSpread.BeforeSet(rs, a, a.m_pos));
                 rs.SetRandomEvent(a, a.m_pos);
 
                 int refusedNear = RaidSpread.RefusedNear;
-                Assert.False(RaidSpread.BeforeSet(rs, near, near.m_pos));
+                rs.SetRandomEvent(near, near.m_pos);
                 Assert.Equal(refusedNear + 1, RaidSpread.RefusedNear);
+                Assert.Equal(new[] { a }, RaidSpread.RunningOrSlot(rs));
 
-                Assert.True(RaidSpread.BeforeSet(rs, b, b.m_pos));
                 rs.SetRandomEvent(b, b.m_pos);
                 Assert.Equal(new[] { b, a }, RaidSpread.RunningOrSlot(rs));
 
                 int refusedMax = RaidSpread.RefusedMax;
-                Assert.False(RaidSpread.BeforeSet(rs, c, c.m_pos));
+                rs.SetRandomEvent(c, c.m_pos);
                 Assert.Equal(refusedMax + 1, RaidSpread.RefusedMax);
+                Assert.Equal(new[] { b, a }, RaidSpread.RunningOrSlot(rs));
 
-                // One raid at a time: the game's own rule.
+                // One raid at a time: the game's own rule, the new raid takes the slot.
                 RaidSpread.TestMulti = 0;
-                Assert.True(RaidSpread.BeforeSet(rs, c, c.m_pos));
+                rs.SetRandomEvent(c, c.m_pos);
+                Assert.Same(c, rs.GetCurrentRandomEvent());
             }
             finally
             {
@@ -501,37 +502,6 @@ namespace CalvaTec.Tests
             {
                 SeasonsLookOnly.ForceForTest(-1);
                 foreach (string k in zs.GetGlobalKeys()) { if (k.StartsWith(SeasonsLookOnly.KeyFamily)) { zs.RemoveGlobalKey(k); } }
-            }
-        }
-
-        // An exempt player's pieces are ignored by Seasons; other players' pieces and (with own pickables off) bushes are not.
-        [Fact]
-        public void SeasonExemptPlayersPiecesAreIgnored()
-        {
-            var made = new List<GameObject>();
-            try
-            {
-                SeasonExempt.TestExempt = new List<long> { 42L };
-                Component Built(string prefab, long creator, float x)
-                {
-                    GameObject go = Spawn(prefab, new Vector3(x, 40f, 77f));
-                    made.Add(go);
-                    go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, creator);
-                    Component c = (Component)go.GetComponent<Piece>() ?? go.GetComponent<Pickable>();
-                    SeasonExempt.Register(c);
-                    return c;
-                }
-                Component mine = Built("wood_wall_half", 42L, 1f), theirs = Built("wood_wall_half", 7L, 2f), bush = Built("RaspberryBush", 42L, 3f);
-                Assert.True(SeasonExempt.IgnoreNow(mine.transform.position));
-                Assert.False(SeasonExempt.IgnoreNow(theirs.transform.position));
-                Assert.Equal(Balance.Current.SeasonExemptOwnPickables, SeasonExempt.IgnoreNow(bush.transform.position));
-                SeasonExempt.TestExempt = new List<long>();
-                Assert.False(SeasonExempt.IgnoreNow(mine.transform.position));
-            }
-            finally
-            {
-                SeasonExempt.TestExempt = null;
-                foreach (GameObject go in made) { SeasonExempt.Forget(go.transform.position); Object.Destroy(go); }
             }
         }
 

@@ -46,12 +46,18 @@ namespace RunicDisplayStands
         public Inventory ReadStand() { return _inventory; }
         public string StandContents(Inventory stand) { return string.Join(",", stand.GetAllItems().Select(i => i.m_gridPos.x + ":" + i.m_shared.m_name).ToArray()); }
 
-        // The user's worn gear goes to the stand slot by slot.
+        // The user's worn gear goes to the stand slot by slot, and what the stand held is put on the user.
         public void SwapEquip()
         {
             if (_user == null) { return; }
+            List<ItemDrop.ItemData> incoming = _inventory.GetAllItems().ToList();
+            _inventory.GetAllItems().Clear();
             ItemDrop.ItemData[] outgoing = _user.GetInventory().GetEquippedItems().Take(8).ToArray();
             LoadoutSwap.Apply(_user.GetInventory(), _inventory, outgoing, item => _user.UnequipItem(item, false));
+            foreach (ItemDrop.ItemData item in incoming)
+            {
+                if (_user.GetInventory().AddItem(item)) { _user.EquipItem(item, false); }
+            }
         }
 
         // A move between the stand window and the player.
