@@ -738,3 +738,15 @@ public partial class MapTable
     public string GetReadHoverText() { return "MapTable"; }
     public string GetWriteHoverText() { return "MapTable"; }
 }
+
+public partial class InventoryGui
+{
+    // The container panel: shown while an open container is owned here.
+    public RectTransform m_container;
+
+    private void Update()
+    {
+        if (m_container == null) { m_container = new GameObject("Container", typeof(RectTransform)).GetComponent<RectTransform>(); m_container.SetParent(transform, false); }
+        m_container.gameObject.SetActive(m_currentContainer != null && m_currentContainer.IsOwner());
+    }
+}

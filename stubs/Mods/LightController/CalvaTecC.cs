@@ -12,7 +12,14 @@ namespace LightController
 
     public partial class LightControllerFuelService
     {
-        // The container is usable while its view is valid.
-        public bool CanUseControllerContainer(FireController controller) { return controller != null && controller.m_nview != null && controller.m_nview.IsValid(); }
+        // An open (in use) chest is left alone; otherwise this machine takes the keeper to use its chest.
+        public bool CanUseControllerContainer(FireController controller)
+        {
+            if (controller == null || controller.m_nview == null || !controller.m_nview.IsValid()) { return false; }
+            Container chest = controller.GetComponent<Container>();
+            if (chest != null && chest.IsInUse()) { return false; }
+            if (!controller.m_nview.IsOwner()) { controller.m_nview.ClaimOwnership(); }
+            return true;
+        }
     }
 }

@@ -28,6 +28,7 @@ namespace RunicDisplayStands
         public Inventory _inventory = new Inventory("Stand", null, 8, 1);
 
         public bool IsArmorStand { get { return _armorStand != null; } }
+        public Inventory StandInventory { get { return _inventory; } }
 
         public static ContainerBridge GetOrCreate(GameObject stand)
         {
