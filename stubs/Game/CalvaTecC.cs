@@ -750,3 +750,8 @@ public partial class InventoryGui
         m_container.gameObject.SetActive(m_currentContainer != null && m_currentContainer.IsOwner());
     }
 }
+
+public partial class Skills
+{
+    private void Awake() { m_player = GetComponent<Player>(); }
+}

@@ -400,7 +400,8 @@ public partial class Skills
     public partial class Skill { public SkillDef m_info = new SkillDef(); public float m_level; }
     public readonly List<Skill> m_skills = new List<Skill>();
     public List<Skill> GetSkillList() { return m_skills; }
-    public void OnDeath() { foreach (Skill s in m_skills) { s.m_level *= 0.95f; } }
+    // A death lowers every skill by the game's share, times the world's rate.
+    public void OnDeath() { LowerAllSkills(m_DeathLowerFactor * Game.m_skillReductionRate); }
 }
 
 public partial class Player

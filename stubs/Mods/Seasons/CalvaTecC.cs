@@ -34,7 +34,11 @@ namespace Seasons
         public float GetRestedBuffDurationMultiplier() { return 1f / s_drain[Index]; }
         public float GetFireplaceDrainMultiplier() { return s_drain[Index]; }
         public float GetTorchDurabilityDrain() { return 0.1f * s_drain[Index]; }
-        public float GetLivestockProcreationMultiplier() { return s_growth[Index]; }
+        public float GetLivestockProcreationMultiplier() { return settings.m_livestockProcreationMultiplier; }
+
+        // Each season's settings, the breeding rhythm among them.
+        private readonly SeasonSettings[] m_settings = { new SeasonSettings(1.25f), new SeasonSettings(1f), new SeasonSettings(0.75f), new SeasonSettings(0f) };
+        public SeasonSettings settings { get { return m_settings[Index]; } }
         public float GetWindIntensityMultiplier() { return s_drain[Index]; }
         public float GetTreesReqrowthChance() { return s_growth[Index]; }
         public float GetWaterSurfaceFreezeStatus() { return GetCurrentSeason() == Seasons.Season.Winter ? 1f : 0f; }
@@ -166,5 +170,23 @@ namespace Seasons
         public void RevertState() { m_reverted = true; }
         public void RemoveFromPrefabList() { PrefabVariantController.instance?.m_prefabVariants.Remove(gameObject); }
         public void UpdateColors() { m_reverted = false; m_colorUpdates++; }
+    }
+
+    public partial class SeasonSettings
+    {
+        public float m_livestockProcreationMultiplier;
+        public SeasonSettings(float livestock) { m_livestockProcreationMultiplier = livestock; }
+    }
+
+    // The snow cover: in winter every biome takes the mountains' snow.
+    public partial class SeasonalSnowController
+    {
+        public static SeasonalSnowController Instance { get; } = new SeasonalSnowController();
+
+        public Heightmap.Biome GetSnowBiome(Vector3 position)
+        {
+            bool winter = Seasons.seasonState != null && Seasons.seasonState.GetCurrentSeason() == Seasons.Season.Winter;
+            return winter ? Heightmap.Biome.Mountain : Heightmap.FindBiome(position);
+        }
     }
 }
