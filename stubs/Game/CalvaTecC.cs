@@ -403,7 +403,8 @@ public partial class Minimap
     public bool[] m_explored = new bool[256 * 256];
     public bool[] m_exploredOthers = new bool[256 * 256];
 
-    private void Update() { }
+    // The map is updated for the local player every frame, as the game does.
+    private void Update() { if (Player.m_localPlayer != null) { UpdateMap(Player.m_localPlayer, Time.deltaTime, true); } }
 
     public void WorldToPixel(Vector3 p, out int px, out int py)
     {

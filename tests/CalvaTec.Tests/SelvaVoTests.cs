@@ -102,8 +102,7 @@ namespace CalvaTec.Tests
         }
 
         // Every self-test word of the dispatcher: each step ends in its own PASS, FAIL or SKIP
-        // lines. Views and diagnostics log only; the words of classes not yet built (staging)
-        // log nothing yet.
+        // lines. Views and diagnostics log only.
         private const string Words =
             "archtab archtabshot armorstandmulti armorstandswap atm16offset atmsquare autofeed autoshield beam67 beamview berryswitch " +
             "bossladder bosstest breedingseasons brushmemory buriedhere buriedrock craftybox cropswitch cultivator4x4 darkwoodwalls " +
@@ -118,8 +117,7 @@ namespace CalvaTec.Tests
             "shipyardlookonly shipzoom sizemead smallpickables sparknokey sparkproj sparkrate sparktest sparkwall squaremarker " +
             "squareview stardrops starhud stormcam surtlingfire tarfuel targetdump tarmap vanillacargo vanillagrowth vanillarecipes " +
             "vanillaships wardcrater wardradius wardterrain watercost weaponsets woodresin xsammo xsquick";
-        private static readonly string[] Silent = ("beamview fenceview heavygateview ladderview piecedump hop sparktest buriedhere " +
-            "gategap gatescan lkfuel lkopen mapitem mappins mapreveal minizoom norespawn pathspeed photobase photomap quickstacklk").Split(' ');
+        private static readonly string[] Silent = "beamview fenceview heavygateview ladderview piecedump hop sparktest buriedhere".Split(' ');
 
         // The job from the program's start: a config folder holding QuanoVel.autotest.txt with every
         // word; the Terrain Smooth plugin's start patches run it in the host to its closing line.

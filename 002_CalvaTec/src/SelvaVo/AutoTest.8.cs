@@ -230,9 +230,9 @@ namespace SelvaVo
                 AutoTest.Log("drops: NoPseudoDrops " + aia + ", " + aib.Count + " pseudo counters before, stack_trophy_stars "
                     + CalvaTec.CharacterDrop_DropRates.StackTrophyStars
                     + " (expected = " + (CalvaTec.CharacterDrop_DropRates.StackTrophyStars ? "stacked" : "1.0.17")
-                    + " rule), rare_star0/1/2 " + AutoTest.N(CalvaTec.CharacterDrop_DropRates.StarFactor(1), "0.###")
-                    + "/" + AutoTest.N(CalvaTec.CharacterDrop_DropRates.StarFactor(2), "0.###")
-                    + "/" + AutoTest.N(CalvaTec.CharacterDrop_DropRates.StarFactor(3), "0.###"));
+                    + " rule), star_rare_0/1/2 " + AutoTest.N(CalvaTec.CharacterDrop_DropRates.RareFactor(CalvaTec.CharacterDrop_DropRates.Stars(1)), "0.###")
+                    + "/" + AutoTest.N(CalvaTec.CharacterDrop_DropRates.RareFactor(CalvaTec.CharacterDrop_DropRates.Stars(2)), "0.###")
+                    + "/" + AutoTest.N(CalvaTec.CharacterDrop_DropRates.RareFactor(CalvaTec.CharacterDrop_DropRates.Stars(3)), "0.###"));
                 ahw = 2;
                 // The state is 2 while DropsExact runs and is only raised to 4 once the enumerator
                 // exists. This order lets a failure before that point undo the drop state without
@@ -293,7 +293,7 @@ namespace SelvaVo
                 // This is the vanilla level multiplier: 1 at level 1, 2 at level 2 and 4 at level
                 // 3.
                 aio = aid <= 1 ? 1 : aid == 2 ? 2 : 4;
-                aip = CalvaTec.CharacterDrop_DropRates.StarFactor(aid);
+                aip = CalvaTec.CharacterDrop_DropRates.RareFactor(CalvaTec.CharacterDrop_DropRates.Stars(aid));
                 aiq = new Dictionary<string, float>();
                 air = new Dictionary<string, float>();
                 ais = new Dictionary<string, float>();
