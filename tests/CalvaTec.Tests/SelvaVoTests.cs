@@ -48,10 +48,10 @@ namespace CalvaTec.Tests
         [Fact]
         public void WorldRunsTheScriptAndClosesWithTheCounts()
         {
-            string script = "# a comment: not a step\n\n  nosuchword 1\nsteplimit 1\npit 0 0 1 1\nexemptcheck\nweaponsets\nautoshield\ntarfuel\nexempttrees\nwait 1\n";
+            string script = "# a comment: not a step\n\n  nosuchword 1\nsteplimit 1\npit 0 0 1 1\nexemptcheck\nweaponsets\nautoshield\ntarfuel\nexempttrees\ngategap\nwait 1\n";
             List<string> lines = RunScript(script, () => AutoTest.World(Player.m_localPlayer), () => (bool)Get("s_worldDone"), 120f);
 
-            Assert.Contains("phase world: 9 step(s)", lines);
+            Assert.Contains("phase world: 10 step(s)", lines);
             Assert.Contains("FAIL step nosuchword: unknown command", lines);
             Assert.Contains(lines, l => l.StartsWith("FAIL pit 0 0 1 1: step pit timed out after 1 s"));
             Assert.Contains(lines, l => l.StartsWith("PASS exemptcheck: fail-first"));
@@ -60,6 +60,8 @@ namespace CalvaTec.Tests
             Assert.Contains(lines, l => l.StartsWith("PASS exempttrees: the exempt player's tree is out of the seasons while they are online"));
             Assert.Contains(lines, l => l.StartsWith("PASS weaponsets: a tap puts the back weapon in the hand"));
             Assert.Contains(lines, l => l.StartsWith("PASS autoshield: a one-handed weapon with a free left hand takes the remembered shield back"));
+            Assert.Contains(lines, l => l.StartsWith("PASS gategap wood_plot_gate_bal: closed, the leaf meets its posts"));
+            Assert.Contains(lines, l => l.StartsWith("PASS gategap: fail-first - wood_plot_gate_bal's leaf moved 3 cm"));
             Assert.DoesNotContain(lines, l => l.Contains("step #"));
             int fail = lines.Count(l => l.StartsWith("FAIL ")), pass = lines.Count(l => l.StartsWith("PASS ")), skip = lines.Count(l => l.StartsWith("SKIP "));
             Assert.Equal("script done, " + fail + " FAIL, " + pass + " PASS, " + skip + " SKIP", lines.Last());
@@ -69,6 +71,23 @@ namespace CalvaTec.Tests
             Set("s_worldDone", false);
             IEnumerator again = AutoTest.World(Player.m_localPlayer);
             Assert.False(again.MoveNext());
+        }
+
+        // gatescan: the gates built near the player, each with the gap to the pieces snapped to it;
+        // a gate set 3 cm off its neighbour's snap point fails, the pair snapped exactly passes.
+        [Fact]
+        public void GateScanFindsTheGapToASnappedNeighbour()
+        {
+            GameObject prefab = ZNetScene.instance.GetPrefab("wood_plot_gate_bal");
+            Vector3 at = Player.m_localPlayer.transform.position + Vector3.forward * 3f;
+            var gates = new[] { 0f, 2f, 4.03f }.Select(x => UnityEngine.Object.Instantiate(prefab, at + Vector3.right * x, Quaternion.identity)).ToList();
+            try
+            {
+                List<string> lines = RunScript("gatescan 8\n", () => AutoTest.World(Player.m_localPlayer), () => (bool)Get("s_worldDone"), 30f);
+                Assert.Single(lines, l => l.StartsWith("PASS gatescan wood_plot_gate_bal") && l.EndsWith("widest 0.000 m"));
+                Assert.Equal(2, lines.Count(l => l.StartsWith("FAIL gatescan wood_plot_gate_bal") && l.EndsWith("widest 0.030 m")));
+            }
+            finally { gates.ForEach(g => UnityEngine.Object.Destroy(g)); }
         }
 
         // A step that throws fails with the exception, and the script goes on to its end.

@@ -12,6 +12,7 @@ namespace CalvaTec
     // r metres of the player, and the gap to each piece snapped to them.
     internal static class GateGapTest
     {
+        // Wider than this, a gap shows light (grandgateview's detector trips at 3 cm).
         private const float MaxGap = 0.01f;
 
         private static string M(float f)
@@ -205,8 +206,8 @@ namespace CalvaTec
                         }
                         foreach (Transform s in o.GetComponentsInChildren<Transform>(true))
                         {
-                            float d = FenceSizes.IsSnap(o.transform, s) ? Vector3.Distance(t.position, s.position) : 1f;
-                            if (d < 0.1f)
+                            float d = Vector3.Distance(t.position, s.position);
+                            if (FenceSizes.IsSnap(o.transform, s) && d < 0.1f)
                             {
                                 snapped++;
                                 worst = Mathf.Max(worst, d);
