@@ -707,8 +707,23 @@ public partial class Sign : MonoBehaviour
 
 public partial class MapTable
 {
-    public bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item, bool showMessage) { return PrivateArea.CheckAccess(transform.position); }
-    public bool OnWrite(Switch caller, Humanoid user, ItemDrop.ItemData item) { return PrivateArea.CheckAccess(transform.position); }
+    // Reading merges the table's map into the player's; writing stores the player's map on the table's ZDO.
+    public bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item, bool showMessage)
+    {
+        if (!PrivateArea.CheckAccess(transform.position)) { return false; }
+        ZDO z = GetComponent<ZNetView>()?.GetZDO();
+        byte[] data = z?.GetByteArray(ZDOVars.s_data, null);
+        if (data != null && Minimap.instance != null) { Minimap.instance.AddSharedMapData(data); }
+        return true;
+    }
+
+    public bool OnWrite(Switch caller, Humanoid user, ItemDrop.ItemData item)
+    {
+        if (!PrivateArea.CheckAccess(transform.position)) { return false; }
+        ZDO z = GetComponent<ZNetView>()?.GetZDO();
+        if (z != null && Minimap.instance != null) { z.Set(ZDOVars.s_data, Minimap.instance.GetSharedMapData(z.GetByteArray(ZDOVars.s_data, null))); }
+        return true;
+    }
     public string GetReadHoverText() { return "MapTable"; }
     public string GetWriteHoverText() { return "MapTable"; }
 }

@@ -34,7 +34,13 @@ public partial class Minimap
     public MapMode m_mode;
     public List<PinData> m_pins = new List<PinData>();
 
-    public void SetMapMode(MapMode mode) { m_mode = mode; }
+    // The mode shows its own map root and hides the other.
+    public void SetMapMode(MapMode mode)
+    {
+        m_mode = mode;
+        if (m_smallRoot != null) { m_smallRoot.SetActive(mode == MapMode.Small); }
+        if (m_largeRoot != null) { m_largeRoot.SetActive(mode == MapMode.Large); }
+    }
 }
 
 public partial class CraftingStation
