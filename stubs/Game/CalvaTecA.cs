@@ -346,7 +346,12 @@ public partial class PrivateArea : MonoBehaviour
     public Piece m_piece;
     public readonly List<long> m_permitted = new List<long>();
 
-    public bool IsEnabled() { return m_enabled; }
+    // On or off as its ZDO says, once it has one; else as set on the component.
+    public bool IsEnabled()
+    {
+        ZNetView nv = GetComponent<ZNetView>();
+        return nv != null && nv.IsValid() ? nv.GetZDO().GetBool(ZDOVars.s_enabled, m_enabled) : m_enabled;
+    }
     public bool IsInside(Vector3 point, float radius) { return Vector3.Distance(transform.position, point) < m_radius + radius; }
     public bool IsPermitted(long playerID) { return m_permitted.Contains(playerID); }
 

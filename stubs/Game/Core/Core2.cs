@@ -95,7 +95,15 @@ public partial class ItemStand
 public partial class Container
 {
     public string m_name = "";
-    public bool Interact(Humanoid character, bool hold, bool alt) { return !hold; }
+
+    // Opens the chest in the inventory screen, unless a ward that the user has no access to covers it.
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold) { return false; }
+        if (m_checkGuardStone && !PrivateArea.CheckAccess(transform.position, 0f, true, false)) { return true; }
+        if (InventoryGui.instance != null) { InventoryGui.instance.Show(this); }
+        return true;
+    }
     public string GetHoverText() { return m_name; }
 }
 

@@ -178,7 +178,7 @@ public partial class PrivateArea
     {
         foreach (PrivateArea a in m_allAreas)
         {
-            if (a.m_enabled && Vector3.Distance(a.transform.position, point) <= a.m_radius + radius) { return false; }
+            if (a.IsEnabled() && Vector3.Distance(a.transform.position, point) <= a.m_radius + radius) { return false; }
         }
         return true;
     }
