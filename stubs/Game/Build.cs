@@ -206,10 +206,20 @@ public partial class Attack
     // A swing hits each piece within reach in front of the attacker once, with the attack's damage.
     public void DoMeleeAttack()
     {
-        if (m_character == null) { return; }
+        if (m_character != null) { Strike(m_character.transform.position + m_character.transform.forward * m_attackRange); }
+    }
+
+    // An area attack hits each piece within reach around the attacker once.
+    public void DoAreaAttack()
+    {
+        if (m_character != null) { Strike(m_character.transform.position); }
+    }
+
+    private void Strike(Vector3 centre)
+    {
         Transform t = m_character.transform;
         var struck = new HashSet<WearNTear>();
-        foreach (Collider c in Physics.OverlapSphere(t.position + t.forward * m_attackRange, m_attackRange))
+        foreach (Collider c in Physics.OverlapSphere(centre, m_attackRange))
         {
             WearNTear w = c.GetComponentInParent<WearNTear>();
             if (w == null || !struck.Add(w)) { continue; }
@@ -219,8 +229,6 @@ public partial class Attack
             w.Damage(hit);
         }
     }
-
-    public void DoAreaAttack() { }
 }
 
 public partial class EffectList

@@ -395,16 +395,12 @@ namespace CalvaTec.Tests
 
         // Any enemy's fire projectile, as it is set up and hits, lights a dry wall through the Surtling rule, is
         // refused when wet, and a projectile without fire is not hooked at all; its fire Aoe and its burning
-        // melee swing light too.
+        // melee and area swings light too.
         [Fact]
         public void AnyEnemyFireballLightsADryWall()
         {
-            var wall = UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(0f, 40f, 20f), Quaternion.identity);
-            var col = wall.AddComponent<BoxCollider>();
-            var wall2 = UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(6f, 40f, 20f), Quaternion.identity);
-            var col2 = wall2.AddComponent<BoxCollider>();
-            var wall3 = UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(12f, 40f, 20f), Quaternion.identity);
-            wall3.AddComponent<BoxCollider>();
+            GameObject[] walls = new[] { 0f, 6f, 12f, 18f }.Select(x => UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(x, 40f, 20f), Quaternion.identity)).ToArray();
+            BoxCollider[] cols = walls.Select(w => w.AddComponent<BoxCollider>()).ToArray();
             var brute = new GameObject("Greydwarf", typeof(ZNetView));
             brute.transform.position = new Vector3(12f, 40f, 18.5f);
             var swing = new Attack { m_character = brute.AddComponent<Humanoid>() };
@@ -432,10 +428,10 @@ namespace CalvaTec.Tests
                 Assert.Null(cold.m_onHit);
                 UnityEngine.Object.DestroyImmediate(cold.gameObject);
                 DirectFire.TestWet = 1;
-                shoot(30f).OnHit(col, wall.transform.position, false);
+                shoot(30f).OnHit(cols[0], walls[0].transform.position, false);
                 Assert.Equal(wet + 1, FireAll.WetRefused);
                 DirectFire.TestWet = 0;
-                shoot(30f).OnHit(col, wall.transform.position, false);
+                shoot(30f).OnHit(cols[0], walls[0].transform.position, false);
                 Assert.Equal("request sent", FireAll.LastWhy);
                 Assert.Equal(requested + 1, FireAll.Requested);
                 Assert.Equal(hooked + 2, FireAll.Hooked);
@@ -444,13 +440,17 @@ namespace CalvaTec.Tests
                 var aoe = new GameObject("fire_aoe").AddComponent<Aoe>();
                 aoe.m_damage.m_fire = 30f;
                 aoe.Setup(owner, Vector3.zero, 0f, null, null, null);
-                Assert.True(aoe.OnHit(col2, wall2.transform.position));
+                Assert.True(aoe.OnHit(cols[1], walls[1].transform.position));
                 Assert.Equal(requested + 2, FireAll.Requested);
                 UnityEngine.Object.DestroyImmediate(aoe.gameObject);
                 swing.DoMeleeAttack();
                 Assert.Equal(requested + 3, FireAll.Requested);
+                // Its area swing (a slam around it) beside the fourth wall.
+                brute.transform.position = new Vector3(18f, 40f, 19f);
+                swing.DoAreaAttack();
+                Assert.Equal(requested + 4, FireAll.Requested);
                 StubEngine.Run(0.1f);
-                foreach (GameObject w in new[] { wall, wall2, wall3 })
+                foreach (GameObject w in walls)
                 {
                     string id = EF.IdStr(w.GetComponent<ZNetView>().GetZDO().m_uid);
                     Assert.Single(Fire.s_fires, f => f.GetComponent<ZNetView>().GetZDO().GetString(EF.K_PIECE, "") == id);
@@ -464,16 +464,14 @@ namespace CalvaTec.Tests
                 FireAllCfg.ForceRefresh();
                 DirectFire.TestWet = -1;
                 ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
-                UnityEngine.Object.DestroyImmediate(wall);
-                UnityEngine.Object.DestroyImmediate(wall2);
-                UnityEngine.Object.DestroyImmediate(wall3);
+                foreach (GameObject w in walls) { UnityEngine.Object.DestroyImmediate(w); }
                 UnityEngine.Object.DestroyImmediate(brute);
                 UnityEngine.Object.DestroyImmediate(enemy);
             }
         }
 
-        // A chain fire burns its piece through in about burn_seconds, a fireproof piece takes nothing, and the
-        // fire goes once its piece is gone.
+        // A chain fire burns its piece through in about burn_seconds, a fireproof piece takes nothing and never
+        // catches, and the fire goes once its piece is gone.
         [Fact]
         public void ChainFireBurnsInBurnSecondsAndGoesWithItsPiece()
         {
@@ -497,6 +495,14 @@ namespace CalvaTec.Tests
                 Assert.Equal(10f, chained.m_fireDamage);
                 var chest = wall.AddComponent<Container>();
                 Assert.Equal(0f, tick(plain), 3);
+                // Nor from a cinder-fire hit (its chop too), and no cinder lights it.
+                var hit = new HitData { m_hitType = HitData.HitType.CinderFire };
+                hit.m_damage.m_fire = 20f;
+                hit.m_damage.m_chop = 5f;
+                float health = w.m_healthNow;
+                w.Damage(hit);
+                Assert.Equal(health, w.m_healthNow);
+                Assert.False(Cinder.CanBurn(wall.AddComponent<BoxCollider>(), wall.transform.position, out bool terrain));
                 UnityEngine.Object.DestroyImmediate(chest);
 
                 chained.UpdateFire();
@@ -678,6 +684,8 @@ namespace CalvaTec.Tests
                 Balance.UseServer("[qol]\nlonghouse_pieces = true\narch_pieces = true\noctagon_roofs = true\n");
                 player.OnSpawned();
                 Assert.Equal(116, ours().Length);
+                // Each has an icon: the longhouse and roof ones a blank placeholder, the arch ones their template's.
+                Assert.All(table.m_pieces.Where(p => p.name.StartsWith("zalnenex_")), p => Assert.NotNull(p.GetComponent<Piece>().m_icon));
                 Assert.Equal(90, ours().Count(n => DalriLix.OctagonRoofs.AllPieces.Any(p => p.name == n)));
                 foreach (var set in new[] { Tuple.Create("Longhouse", "zalnenex_darkwood_wall_half_h"), Tuple.Create("Arch", "zalnenex_arch_beam_52"), Tuple.Create("Octagon", DalriLix.OctagonRoofs.AllPieces[0].name) })
                 {
