@@ -231,6 +231,36 @@ public partial class Attack
     }
 }
 
+public partial class Hud
+{
+    public BuildUi m_buildUi;
+}
+
+// The build menu: a tag button for each piece category on the local player's build table, named by the category.
+public partial class BuildUi
+{
+    public List<BuildUiTagButton> m_tagButtons = new List<BuildUiTagButton>();
+    public int m_selectedTag = -1;
+
+    public void SelectPieceList(int index, bool scrollToTop)
+    {
+        foreach (BuildUiTagButton b in m_tagButtons) { UnityEngine.Object.Destroy(b.gameObject); }
+        m_tagButtons.Clear();
+        PieceTable table = Player.m_localPlayer != null ? Player.m_localPlayer.m_buildPieces : null;
+        if (table == null) { return; }
+        foreach (Piece.PieceCategory cat in table.m_pieces.Where(p => p != null && p.GetComponent<Piece>() != null).Select(p => p.GetComponent<Piece>().m_category).Distinct().OrderBy(c => c))
+        {
+            var b = new GameObject("tag " + cat).AddComponent<BuildUiTagButton>();
+            b.transform.SetParent(transform, false);
+            b.m_tagId = (int)cat;
+            b.m_displayName = cat.ToString();
+            m_tagButtons.Add(b);
+        }
+    }
+
+    public void OnSelectTag(int tagId) { m_selectedTag = tagId; }
+}
+
 public partial class EffectList
 {
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1) { return new GameObject[0]; }

@@ -40,6 +40,7 @@ public partial class Hud
     {
         instance = this;
         m_pieceDescription = gameObject.AddComponent<UnityEngine.UI.Text>();
+        m_buildUi = gameObject.AddComponent<BuildUi>();
         SetupPieceHealth();
     }
 

@@ -81,15 +81,13 @@ namespace SelvaVo
             p.AddStamina(p.GetMaxStamina());
         }
 
-        static readonly string[] BossKeys = { "defeated_eikthyr", "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking", "defeated_queen", "defeated_fader" };
-
         static string BossKeyList()
         {
             var on = ZoneSystem.instance.GetGlobalKeys().Where(k => k.StartsWith("defeated_")).ToArray();
             return on.Length > 0 ? string.Join(",", on) : "none";
         }
 
-        // The world for a fire tier: the first `tier` boss keys, Fire key off, clear weather.
+        // The world for a fire tier: the first `tier` of the fire budget's boss keys, Fire key off, clear weather.
         // ExitFire puts back what was there.
         static FireEnv EnterFire(int tier)
         {
@@ -97,7 +95,9 @@ namespace SelvaVo
             var env = new FireEnv { FireKey = zs.GetGlobalKey(GlobalKeys.Fire), Env = EnvMan.instance != null ? EnvMan.instance.m_debugEnv : "" };
             env.All.AddRange(zs.GetGlobalKeys().Where(k => k.StartsWith("defeated_")));
             foreach (string k in env.All) zs.RemoveGlobalKey(k);
-            for (int i = 0; i < tier && i < BossKeys.Length; i++) { zs.SetGlobalKey(BossKeys[i]); env.Keys.Add(BossKeys[i]); }
+            AlroVel.EFCfg.Refresh();
+            string[] keys = AlroVel.EFCfg.BossKeys;
+            for (int i = 0; i < tier && i < keys.Length; i++) { zs.SetGlobalKey(keys[i]); env.Keys.Add(keys[i]); }
             if (env.FireKey) zs.RemoveGlobalKey(GlobalKeys.Fire.ToString());
             if (EnvMan.instance != null) EnvMan.instance.m_debugEnv = "Clear";
             env.Applied = true;

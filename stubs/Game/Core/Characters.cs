@@ -60,6 +60,8 @@ public partial class Humanoid : Character
         if (item == null) { return false; }
         item.m_equipped = true;
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) { m_leftItem = item; } else { m_rightItem = item; }
+        // A build tool in hand puts the player in place mode with its pieces.
+        if (this is Player && item.m_shared.m_buildPieces != null) { ((Player)this).SetPlaceMode(item.m_shared.m_buildPieces); }
         return true;
     }
 
@@ -69,6 +71,7 @@ public partial class Humanoid : Character
         item.m_equipped = false;
         if (m_rightItem == item) { m_rightItem = null; }
         if (m_leftItem == item) { m_leftItem = null; }
+        if (this is Player && item.m_shared.m_buildPieces != null) { ((Player)this).SetPlaceMode(null); }
     }
 
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
