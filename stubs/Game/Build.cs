@@ -335,6 +335,19 @@ public partial class Projectile : IProjectile
 
     public Vector3 GetVelocity() { return m_vel; }
 
+    private float m_flown;
+
+    // In flight it moves by its velocity and hits the first collider on its way; it is gone after 10 s.
+    private void FixedUpdate()
+    {
+        if (m_vel == Vector3.zero) { return; }
+        m_flown += Time.fixedDeltaTime;
+        if (m_flown > 10f) { UnityEngine.Object.Destroy(gameObject); return; }
+        Vector3 step = m_vel * Time.fixedDeltaTime;
+        if (Physics.Raycast(transform.position, step.normalized, out RaycastHit hit, step.magnitude)) { OnHit(hit.collider, hit.point, false); return; }
+        transform.position += step;
+    }
+
     // What a collider belongs to: the nearest object up its tree with a network view.
     public static GameObject FindHitObject(Collider collider)
     {

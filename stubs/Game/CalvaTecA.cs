@@ -125,7 +125,8 @@ public partial class Game : MonoBehaviour
 {
     public static float m_skillReductionRate = 1f;
     public float m_healthScalePerPlayer = 0.3f;
-    public int GetPlayerDifficulty(Vector3 pos) { return Math.Max(1, ZNet.instance != null ? ZNet.instance.GetNrOfPlayers() : 1); }
+    // A forced player count (the console's setting) stands for the players near pos.
+    public int GetPlayerDifficulty(Vector3 pos) { return m_forcePlayers > 0 ? m_forcePlayers : Math.Max(1, ZNet.instance != null ? ZNet.instance.GetNrOfPlayers() : 1); }
 }
 
 public partial class HitData
@@ -145,6 +146,8 @@ public partial class Character : MonoBehaviour
 
     public void RPC_Damage(long sender, HitData hit)
     {
+        // A creature's health counts m_healthScalePerPlayer more for each further player near it.
+        if (!IsPlayer() && Game.instance != null) { hit.ApplyModifier(1f / (1f + Game.instance.m_healthScalePerPlayer * (Game.instance.GetPlayerDifficulty(transform.position) - 1))); }
         ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
     }
 }
