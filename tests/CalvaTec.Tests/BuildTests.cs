@@ -63,8 +63,8 @@ namespace CalvaTec.Tests
             UnityEngine.Object.DestroyImmediate(standing);
         }
 
-        // A light given a fuel system from a twin fire gets a gauge like the twin's, and a placed copy gets a
-        // flame holder over its light parts; the next profile takes the graft away.
+        // A light given a fuel system and smoke from a twin fire gets a gauge like the twin's, and a placed copy
+        // gets a flame holder over its light parts with the twin's smoke; the next profile takes the graft away.
         [Fact]
         public void GraftedFuelSystemGivesPlacedLightsAFlame()
         {
@@ -78,7 +78,7 @@ namespace CalvaTec.Tests
             GameObject placed = null;
             try
             {
-                WithBalance("[fuel_system]\ntest_lamp = twin fire_pit max 6\n", () =>
+                WithBalance("[fuel_system]\ntest_lamp = twin fire_pit max 6\n[smoke]\ntest_lamp = twin fire_pit\n", () =>
                 {
                     Fireplace fp = lamp.GetComponent<Fireplace>();
                     Assert.Equal(6f, fp.m_maxFuel);
@@ -87,6 +87,7 @@ namespace CalvaTec.Tests
                     Fireplace live = placed.GetComponent<Fireplace>();
                     Assert.Equal("ZalneNex_Flame", live.m_enabledObject.name);
                     Assert.NotNull(live.m_enabledObject.transform.Find("glow"));
+                    Assert.NotNull(live.m_enabledObject.transform.Find("ZalneNex_Smoke").GetComponent<SmokeSpawner>());
                 });
                 Assert.DoesNotContain("test_lamp", ZNetScene_Awake_PieceBalance.s_flameFor);
             }
