@@ -137,6 +137,15 @@ public static class GameContent
                 m_amountPerLevel = r.Length > 2 ? int.Parse(r[2], CultureInfo.InvariantCulture) : 0,
             }).ToArray();
         }
+        if (t == typeof(List<CharacterDrop.Drop>))
+        {
+            // Item:min:max:chance, ...
+            return value.Split(',').Select(r => r.Split(':')).Select(r => new CharacterDrop.Drop
+            {
+                m_prefab = Find(r[0]), m_amountMin = int.Parse(r[1], CultureInfo.InvariantCulture), m_amountMax = int.Parse(r[2], CultureInfo.InvariantCulture),
+                m_chance = float.Parse(r[3], CultureInfo.InvariantCulture),
+            }).ToList();
+        }
         if (t == typeof(List<Fermenter.ItemConversion>))
         {
             // From:To:produced, ...
