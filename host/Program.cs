@@ -80,7 +80,7 @@ namespace Host
             main.AddComponent<Minimap>();
             main.AddComponent<global::Console>();
             if (!dedicated) { new GameObject("Main Camera").AddComponent<GameCamera>().gameObject.AddComponent<CameraEffects>(); }
-            if (!dedicated) { main.AddComponent<Hud>(); main.AddComponent<InventoryGui>(); }
+            if (!dedicated) { main.AddComponent<Hud>(); main.AddComponent<InventoryGui>(); main.AddComponent<EnemyHud>(); }
             main.AddComponent<Game>();
             StubEngine.Run(1f);
         }

@@ -539,6 +539,33 @@ public partial class EnemyHud
     }
 
     public Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
+    public float m_maxShowDistance = 10f;
+
+    // A HUD over each creature near the local player; a gone creature's HUD goes with it.
+    private void LateUpdate()
+    {
+        Player p = Player.m_localPlayer;
+        foreach (Character c in Character.s_characters.ToList())
+        {
+            if (p != null && c && c != p && Vector3.Distance(c.transform.position, p.transform.position) < m_maxShowDistance) { ShowHud(c, false); }
+        }
+        foreach (Character gone in m_huds.Keys.Where(c => !c).ToList()) { Destroy(m_huds[gone].m_gui); m_huds.Remove(gone); }
+    }
+
+    // A new HUD shows the 1-star icon at level 2 and the 2-star icon at level 3.
+    public void ShowHud(Character c, bool isMount)
+    {
+        if (m_huds.ContainsKey(c)) { return; }
+        var hud = new HudData { m_character = c, m_gui = new GameObject("EnemyHud " + c.name) };
+        hud.m_gui.transform.SetParent(transform, false);
+        hud.m_level2 = new GameObject("level_2").AddComponent<RectTransform>();
+        hud.m_level3 = new GameObject("level_3").AddComponent<RectTransform>();
+        hud.m_level2.SetParent(hud.m_gui.transform, false);
+        hud.m_level3.SetParent(hud.m_gui.transform, false);
+        hud.m_level2.gameObject.SetActive(c.GetLevel() == 2);
+        hud.m_level3.gameObject.SetActive(c.GetLevel() == 3);
+        m_huds[c] = hud;
+    }
 }
 
 // The hook targets of the fire and star patches, with the game's plain behaviour.
