@@ -24,7 +24,7 @@ namespace SelvaVo
             private List<string> ahz, aiz;
             private bool aia, aii, ain;
             private Dictionary<int, int> aib;
-            private string aic, aih, ail, aim, aiw;
+            private string aic, aih, ail, aiw;
             private GameObject aie;
             private Character aif;
             private CharacterDrop aig;
@@ -288,7 +288,6 @@ namespace SelvaVo
                 // ",name," only matches whole entries. For example, ",TrophyDeer," does not match
                 // inside ",TrophyDeerWhite,".
                 ail = "," + PrireTo.BalanceExtra.StrList("drop_rates", "summon_items", "TrophyDeer,AncientSeed,GoblinTotem").Replace(" ", "") + ",";
-                aim = "," + PrireTo.BalanceExtra.StrList("drop_rates", "exempt_items", "chest_hildir1,chest_hildir2,chest_hildir3,DyrnwynHiltFragment,KnifeVoid,MemorialCoal,BloodGoldKey,MoldKeys,MoldArmorGoldChest,MoldArmorGoldHelmet,MoldArmorGoldLegs,MoldArmorMageChest,MoldArmorMageHelmet,MoldArmorMageLegs,MoldArmorMediumHelmet,MoldArmorMediumLegs,MoldArmormediumChest,TrophyDeerWhite,TrophyCultist_Hildir,TrophySkeletonHildir,TrophyGoblinBruteBrosBrute,TrophyGoblinBruteBrosShaman,TrophyKvastur,RawMeat,DeerMeat,NeckTail,WolfMeat,LoxMeat,ChickenMeat,HareMeat,SerpentMeat,BugMeat,AsksvinMeat,VoltureMeat,BoneMawSerpentMeat,BjornMeat,MooseMeat,SealBlubber,Resin").Replace(" ", "") + ",";
                 ain = CalvaTec.CharacterDrop_DropRates.StackTrophyStars;
                 // This is the vanilla level multiplier: 1 at level 1, 2 at level 2 and 4 at level
                 // 3.
@@ -307,8 +306,8 @@ namespace SelvaVo
                     }
                     string name = drop.m_prefab.name;
                     // A drop whose prefab has no ItemDrop is treated as exempt, the same as the
-                    // items in the configured exempt list.
-                    bool exempt = drop.m_prefab.GetComponent<ItemDrop>() == null || aim.IndexOf("," + name + ",") >= 0;
+                    // items in the configured fixed list.
+                    bool exempt = drop.m_prefab.GetComponent<ItemDrop>() == null || CalvaTec.CharacterDrop_DropRates.IsFixed(name);
                     bool summon = ail.IndexOf("," + name + ",") >= 0;
                     // A drop counts as rare if it is a summon item, has a chance below rare_below
                     // (0.5 by default), or is a trophy.

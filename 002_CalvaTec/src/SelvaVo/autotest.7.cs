@@ -83,11 +83,11 @@ namespace SelvaVo
             {
                 if (failFirstItem)
                 {
-                    // Removes the judged item from the live exempt_items value so the mod treats
+                    // Removes the judged item from the live fixed_items value so the mod treats
                     // it as non-exempt; the original string is kept in exemptItems and put back in
                     // finally. Failing here ends the run before god mode or any spawn.
                     if (PrireTo.Balance.Current.Extra.TryGetValue("drop_rates", out dropRates)
-                        && dropRates.TryGetValue("exempt_items", out exemptItems) && exemptItems != null)
+                        && dropRates.TryGetValue("fixed_items", out exemptItems) && exemptItems != null)
                     {
                         List<string> kept = new List<string>();
                         foreach (string part in exemptItems.Split(','))
@@ -97,11 +97,11 @@ namespace SelvaVo
                             if (part.Trim().Length > 0 && !string.Equals(part.Trim(), item, StringComparison.Ordinal))
                                 kept.Add(part.Trim());
                         }
-                        dropRates["exempt_items"] = string.Join(", ", kept.ToArray());
+                        dropRates["fixed_items"] = string.Join(", ", kept.ToArray());
                     }
                     else
                     {
-                        Fail(name, "no [drop_rates] exempt_items line to bypass");
+                        Fail(name, "no [drop_rates] fixed_items line to bypass");
                         yield break;
                     }
                 }
@@ -168,13 +168,12 @@ namespace SelvaVo
                     + " ([drop_rates] exempt_creatures = \"" + PrireTo.BalanceExtra.StrList("drop_rates", "exempt_creatures", "")
                     + "\", vanilla_unless_raid = \"" + PrireTo.BalanceExtra.StrList("drop_rates", "vanilla_unless_raid", "") + "\")");
                 float rareBelow = PrireTo.BalanceExtra.Num("drop_rates", "rare_below", 0.5f);
-                float commonMult = PrireTo.BalanceExtra.Num("drop_rates", "common_mult", 0.75f);
-                float rareStar0 = PrireTo.BalanceExtra.Num("drop_rates", "rare_star0", 0.2f);
+                float commonMult = CalvaTec.CharacterDrop_DropRates.CommonFactor(0);
+                float rareStar0 = CalvaTec.CharacterDrop_DropRates.RareFactor(0);
                 float summonMult = PrireTo.BalanceExtra.Num("drop_rates", "summon_mult", 1f);
                 // Both lists are wrapped in commas with spaces removed so a ",name," lookup
                 // matches whole entries only; "Trophy" does not match "TrophyDeer".
                 string summonList = "," + PrireTo.BalanceExtra.StrList("drop_rates", "summon_items", "TrophyDeer,AncientSeed,GoblinTotem").Replace(" ", "") + ",";
-                string exemptList = "," + PrireTo.BalanceExtra.StrList("drop_rates", "exempt_items", "").Replace(" ", "") + ",";
                 bool globalKey = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey((GlobalKeys)36);
 
                 Dictionary<string, float> vanillaMean = new Dictionary<string, float>();
@@ -208,19 +207,19 @@ namespace SelvaVo
                     float meanSq = (float)(sumSq / 20000d);
                     float chance = d.m_chance;
                     // A drop prefab without an ItemDrop is exempt as well as anything in
-                    // exempt_items, so the rule never changes it.
-                    bool exempt = d.m_prefab.GetComponent<ItemDrop>() == null || exemptList.IndexOf("," + dropName + ",") >= 0;
+                    // fixed_items, so the rule never changes it.
+                    bool exempt = d.m_prefab.GetComponent<ItemDrop>() == null || CalvaTec.CharacterDrop_DropRates.IsFixed(dropName);
                     bool summon = summonList.IndexOf("," + dropName + ",") >= 0;
                     // Summon items and Trophy prefixes count as rare whatever their chance;
                     // otherwise a chance below rare_below (default 0.5) does.
                     bool rare = summon || chance < rareBelow || dropName.StartsWith("Trophy");
                     float itemMult = exempt ? 1f : CalvaTec.CharacterDrop_DropRates.ItemMultConfigured(creature, dropName);
                     // Exempt and common lines keep their chance; rare lines have it scaled by
-                    // rare_star0, by summon_mult if a summon item, and by item_mult. Example:
-                    // chance 0.1, rare_star0 0.2, item_mult 1 gives 0.02.
+                    // star_rare_0, by summon_mult if a summon item, and by item_mult. Example:
+                    // chance 0.1, star_rare_0 0.2, item_mult 1 gives 0.02.
                     float ruleChance = exempt ? chance : rare ? chance * rareStar0 * (summon ? summonMult : 1f) * itemMult : chance;
                     float mult = commonMult * itemMult;
-                    // Common lines keep their chance but have the amount scaled by common_mult *
+                    // Common lines keep their chance but have the amount scaled by star_common_0 *
                     // item_mult; rare and exempt lines keep the sampled amount.
                     float ruleAmount = exempt || rare ? mean : mean * mult;
                     // Second moment of the scaled amount: mean^2 and meanSq scale by mult^2, plus
@@ -292,7 +291,7 @@ namespace SelvaVo
                         if (dropName != item)
                             Log(name + " (info, not the item judged) " + line);
                         else if (failFirstItem)
-                            Check(name + ": fail-first - with " + dropName + " out of exempt_items it does NOT follow the " + mode + " rule",
+                            Check(name + ": fail-first - with " + dropName + " out of fixed_items it does NOT follow the " + mode + " rule",
                                 Mathf.Abs(measured - expected) > tolerance, line + " over " + n + " kills");
                         else if (failFirstMult)
                             Check(name + ": fail-first - with [drop_rates] item_mult ignored, " + dropName + " does NOT follow the " + mode + " rule",
@@ -345,10 +344,10 @@ namespace SelvaVo
             }
             finally
             {
-                // Restores exempt_items only when it was read; both stay null unless
+                // Restores fixed_items only when it was read; both stay null unless
                 // failfirst-item was given.
                 if (dropRates != null && exemptItems != null)
-                    dropRates["exempt_items"] = exemptItems;
+                    dropRates["fixed_items"] = exemptItems;
                 // Test bypass flags are static, so they are cleared on every exit path, including
                 // the early yield breaks, or later checks would run with the fix off.
                 CalvaTec.CharacterDrop_DropRates.TestIgnoreList = false;
