@@ -87,7 +87,7 @@ namespace BalrondConstructions
             var leaf = new GameObject("door");
             leaf.transform.SetParent(gate.transform, false);
             leaf.transform.localPosition = new Vector3(-0.95f, 0f, 0f);
-            leaf.AddComponent<Door>().m_name = "$wood_plot_gate_bal";
+            leaf.AddComponent<Door>().m_name = "$piece_wooddoor";
             Look(leaf.transform, Plank(0f, 1.9f));
         }
     }
