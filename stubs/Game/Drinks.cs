@@ -439,6 +439,7 @@ public partial class Player
             if (m_teleportTimer >= 2f) { m_teleporting = false; }
         }
         foreach (Food f in m_foods.ToArray()) { f.m_time -= Time.deltaTime; if (f.m_time <= 0f) { m_foods.Remove(f); } }
+        if (this == m_localPlayer) { UpdatePlacement(true, Time.deltaTime); }
     }
 
     private void UpdateEnvStatusEffects(float dt) { }

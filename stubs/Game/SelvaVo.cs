@@ -37,7 +37,14 @@ public partial class Player
     public Transform m_eye;
 
     public void Heal(float hp, bool showText = true) { SetHealth(GetHealth() + hp); }
-    public bool SetSelectedPiece(Piece p) { m_selectedPiece = p; return p != null; }
+    public bool SetSelectedPiece(Piece p)
+    {
+        m_selectedPiece = p;
+        if (p == null) { return false; }
+        if (m_buildPieces != null) { m_buildPieces.SetSelected(p); }
+        SetupPlacementGhost();
+        return true;
+    }
     public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
     {
         if (attachPoint != null) { transform.position = attachPoint.position; }

@@ -163,7 +163,15 @@ public partial class Player
     public Transform GetAttachPoint() { return m_attachPoint; }
     public void StopDoodadControl() { m_controlledShip = null; }
     public Heightmap.Biome GetCurrentBiome() { return m_currentBiome != Heightmap.Biome.None ? m_currentBiome : Heightmap.FindBiome(transform.position); }
-    public void SetPlaceMode(PieceTable buildPieces) { m_buildPieces = buildPieces; }
+    // The build menu of the tool in hand: its known pieces, with its selected one.
+    public void SetPlaceMode(PieceTable buildPieces)
+    {
+        m_buildPieces = buildPieces;
+        if (buildPieces == null) { m_selectedPiece = null; return; }
+        UpdateKnownRecipesList();
+        UpdateAvailablePiecesList();
+        m_selectedPiece = buildPieces.GetSelectedPiece();
+    }
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack) { m_placed.Add(UnityEngine.Object.Instantiate(piece.gameObject, pos, rot)); return true; }
     public bool RemovePiece() { return true; }
     public bool FindClosestSnapPoints(Transform ghost, float maxSnapDistance, out Transform a, out Transform b, List<Piece> pieces) { a = null; b = null; return false; }

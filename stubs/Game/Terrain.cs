@@ -288,10 +288,18 @@ public partial class Player
     public PlacementStatus GetPlacementStatus() { return m_placementStatus; }
 
 
+    public float m_placePressedTime = -1000f;
+    public float m_lastToolUseTime;
+
+    // The ghost follows the build ray; a press of the place button in the last 0.2 s places the
+    // selected piece where a valid ghost stands, and that placement is the tool's use.
     public void UpdatePlacement(bool takeInput, float dt)
     {
         if (!InPlaceMode()) { return; }
         UpdatePlacementGhost(false);
+        if (!takeInput || Time.time - m_placePressedTime > 0.2f || m_placementGhost == null || m_placementStatus != PlacementStatus.Valid) { return; }
+        m_placePressedTime = -1000f;
+        if (TryPlacePiece(GetSelectedPiece())) { m_lastToolUseTime = Time.time; }
     }
 
     public void SetupPlacementGhost()
@@ -614,14 +622,19 @@ public partial class MineRock5
 
 public partial class TerrainComp
 {
-    // The owner's end of a remote player's terrain op: position, then the settings' fields in order.
+    // The owner's end of another peer's terrain op: its position, a flag, and the op's prefab hash. The
+    // registered op wakes there (so what resizes ops as they wake sees it) and is applied to this patch.
     public void RPC_ApplyOperation(long sender, ZPackage pkg)
     {
         Vector3 pos = pkg.ReadVector3();
-        var s = new TerrainOp.Settings();
-        s.m_levelOffset = pkg.ReadSingle(); s.m_level = pkg.ReadBool(); s.m_levelRadius = pkg.ReadSingle(); s.m_square = pkg.ReadBool();
-        s.m_raise = pkg.ReadBool(); s.m_raiseRadius = pkg.ReadSingle(); s.m_raisePower = pkg.ReadSingle(); s.m_raiseDelta = pkg.ReadSingle();
-        s.m_paintCleared = pkg.ReadBool(); s.m_paintType = (TerrainModifier.PaintType)pkg.ReadInt(); s.m_paintRadius = pkg.ReadSingle();
-        DoOperation(pos, Vector3.zero, s);
+        pkg.ReadBool();
+        if (ObjectDB.instance == null || !ObjectDB.instance.TryGetTerrainOp(pkg.ReadInt(), out TerrainOp registered)) { return; }
+        bool was = ZNetView.m_forceDisableInit;
+        ZNetView.m_forceDisableInit = true;
+        TerrainOp op;
+        try { op = Instantiate(registered, pos, Quaternion.identity); }
+        finally { ZNetView.m_forceDisableInit = was; }
+        ApplyOperation(op);
+        Destroy(op.gameObject);
     }
 }

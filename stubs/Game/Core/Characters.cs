@@ -59,7 +59,10 @@ public partial class Humanoid : Character
     {
         if (item == null) { return false; }
         item.m_equipped = true;
-        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) { m_leftItem = item; } else { m_rightItem = item; }
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) { m_leftItem = item; return true; }
+        m_rightItem = item;
+        // A build tool in hand opens its build mode; anything else in hand closes it.
+        if (this is Player player) { player.SetPlaceMode(item.m_shared.m_buildPieces); }
         return true;
     }
 
@@ -67,7 +70,7 @@ public partial class Humanoid : Character
     {
         if (item == null) { return; }
         item.m_equipped = false;
-        if (m_rightItem == item) { m_rightItem = null; }
+        if (m_rightItem == item) { m_rightItem = null; if (this is Player player) { player.SetPlaceMode(null); } }
         if (m_leftItem == item) { m_leftItem = null; }
     }
 

@@ -2,6 +2,7 @@
 // Shift / Ctrl + scroll offsets), its precise ground tools and its overlay, plain.
 using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
 using UnityEngine;
 
 namespace TerrainTools
@@ -16,7 +17,13 @@ namespace TerrainTools
         public bool IsEnableRadiusModifier { get; set; } = true;
         public bool IsEnableSharpnessModifier { get; set; } = true;
 
-        private void Awake() { Instance = this; }
+        // Ops are resized as they wake, by the radius modifier's prefix on TerrainOp.Awake.
+        private void Awake()
+        {
+            Instance = this;
+            new Harmony("Searica.Valheim.TerrainTools").Patch(AccessTools.Method(typeof(TerrainOp), "Awake"),
+                new HarmonyMethod(typeof(Core.RadiusModifier), nameof(Core.RadiusModifier.TerrainOpAwakeModifyRadius)));
+        }
     }
 }
 

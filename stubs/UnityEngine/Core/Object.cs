@@ -304,11 +304,20 @@ namespace UnityEngine
             var c = (Component)MemberwiseClone();
             c.m_id = ++s_nextId;
             c.m_go = go;
+            // A serializable plain class held in a field is the copy's own, as the engine copies it.
+            foreach (FieldInfo f in GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+            {
+                if (f.FieldType.IsClass && f.FieldType.IsSerializable && f.FieldType.Assembly != typeof(object).Assembly && !typeof(Object).IsAssignableFrom(f.FieldType) && f.GetValue(c) is object v)
+                {
+                    f.SetValue(c, s_clone.Invoke(v, null));
+                }
+            }
             c.AfterCopy();
             return c;
         }
 
         internal virtual void AfterCopy() { }
+        private static readonly MethodInfo s_clone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
 
         public T GetComponent<T>() { return m_go.GetComponent<T>(); }
         public Component GetComponent(Type t) { return m_go.GetComponent(t); }
