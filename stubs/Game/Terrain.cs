@@ -212,8 +212,29 @@ public partial class WorldGenerator
     public float maxMarshDistance = 400f;
 }
 
+// The zones around the local player are loaded, each with its 64 m ground patch; a loaded zone stays.
 public partial class ZoneSystem
 {
+    public int m_activeArea = 1;
+    public readonly Dictionary<Vector2i, GameObject> m_zones = new Dictionary<Vector2i, GameObject>();
+
+    private void Update()
+    {
+        if (Player.m_localPlayer == null) { return; }
+        Vector2i c = GetZone(Player.m_localPlayer.transform.position);
+        for (int y = c.y - m_activeArea; y <= c.y + m_activeArea; y++)
+        {
+            for (int x = c.x - m_activeArea; x <= c.x + m_activeArea; x++)
+            {
+                var id = new Vector2i { x = x, y = y };
+                if (m_zones.ContainsKey(id)) { continue; }
+                var zone = new GameObject("_zone");
+                zone.transform.position = GetZonePos(id);
+                zone.AddComponent<Heightmap>();
+                m_zones[id] = zone;
+            }
+        }
+    }
 }
 
 public partial class Location : MonoBehaviour
