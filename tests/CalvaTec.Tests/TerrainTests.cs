@@ -653,7 +653,8 @@ namespace CalvaTec.Tests
     public class TerrainCostJobTests
     {
         // With ATM's brush 2 m wider, the HUD prices Raise ground at 7 stone and placing it takes
-        // them and wears the hoe by radius; Lower ground's stamina doubles, a 4x4 square wears 4x.
+        // them and wears the hoe by radius; Lower ground's dig takes double stamina (and is refused
+        // with less, though the game's own check asks the plain amount), a 4x4 square wears 4x.
         [Fact]
         public void BrushRadiusSetsTheChargeStaminaAndWear()
         {
@@ -674,8 +675,15 @@ namespace CalvaTec.Tests
                 Assert.Equal(7, hud.m_amount);
                 Assert.Equal(hoe.m_shared.m_maxDurability - 2f, hoe.m_durability);
 
-                p.m_selectedPiece = ZNetScene.instance.GetPrefab("lower_v2").GetComponent<Piece>();
-                Assert.Equal(2f * p.m_buildStamina, p.GetBuildStamina());
+                Piece lower = ZNetScene.instance.GetPrefab("lower_v2").GetComponent<Piece>();
+                p.m_selectedPiece = lower;
+                inv.AddItem("Flint", 20, 1, 0, 0L, "");
+                Assert.Equal(p.m_buildStamina, p.GetBuildStamina());
+                p.m_stamina = 1.5f * p.m_buildStamina;
+                Assert.False(p.TryPlacePiece(lower));
+                p.m_stamina = p.m_maxStamina;
+                Assert.True(p.TryPlacePiece(lower));
+                Assert.Equal(p.m_maxStamina - 2f * p.m_buildStamina, p.m_stamina);
                 p.m_selectedPiece = Ground64.HoePiece(SmoothTool.SquareName).GetComponent<Piece>();
                 SquareSizes.Select(null, SmoothTool.SquareName, 4);
                 Assert.Equal(4f * hoe.m_shared.m_useDurabilityDrain, p.GetPlaceDurability(hoe));
@@ -683,8 +691,10 @@ namespace CalvaTec.Tests
             finally
             {
                 p.m_selectedPiece = null;
+                p.m_stamina = p.m_maxStamina;
                 HarmonyLib.AccessTools.Field(radius, "lastTotalDelta").SetValue(null, 0f);
                 inv.RemoveItem("$item_stone", 999);
+                inv.RemoveItem("$item_flint", 999);
                 Ground64.Drop(c);
             }
         }

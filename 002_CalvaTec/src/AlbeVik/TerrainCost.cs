@@ -318,24 +318,37 @@ namespace AlbeVik
         }
     }
 
-    // Priced again right before the charge, so a size changed this frame is what is paid.
+    // Priced again right before the charge, so a size changed this frame is what is paid. A dig
+    // the player lacks the scaled stamina for is refused, and while it is placed its stamina is
+    // the scaled one.
     [HarmonyPatch(typeof(Player), "TryPlacePiece")]
     internal static class Player_TryPlacePiece_TerrainCost
     {
-        private static void Prefix(Player __instance, Piece piece)
+        private static bool Prefix(Player __instance, Piece piece)
         {
-            if (__instance != Player.m_localPlayer) return;
-            try { TerrainCost.Price(piece); }
-            catch (Exception e) { Quiet.Once("TerrainCost: TryPlacePiece", e); }
+            if (__instance != Player.m_localPlayer) return true;
+            try
+            {
+                TerrainCost.Price(piece);
+                Player_GetBuildStamina_TerrainCost.Placing = true;
+                return piece == null || !TerrainCost.IsStaminaPiece(piece.gameObject.name) || __instance.HaveStamina(__instance.GetBuildStamina());
+            }
+            catch (Exception e) { Quiet.Once("TerrainCost: TryPlacePiece", e); return true; }
         }
+
+        private static void Finalizer() { Player_GetBuildStamina_TerrainCost.Placing = false; }
     }
 
-    // Lower ground's stamina grows with the brush radius.
+    // Lower ground's stamina grows with the brush radius, for the placement itself; the game's own
+    // check before it asks for the tool's plain stamina.
     [HarmonyPatch(typeof(Player), "GetBuildStamina")]
     internal static class Player_GetBuildStamina_TerrainCost
     {
+        internal static bool Placing;
+
         private static void Postfix(Player __instance, ref float __result)
         {
+            if (!Placing) return;
             try
             {
                 string name;
