@@ -907,6 +907,39 @@ namespace CalvaTec.Tests
                 UnityEngine.Object.Destroy(probe.gameObject);
             }
         }
+
+        // Another player's Lower ground, applied here as the patch's owner, keeps its own 2 m size
+        // under this player's ATM size; with the seam fix off ATM widens it.
+        [Fact]
+        public void AnotherPlayersEditKeepsItsOwnSize()
+        {
+            TerrainComp c = Ground64.Patch(4000f, 3000f);
+            Vector3 at = new Vector3(4000f, Ground64.G, 3000f), near = at + Vector3.right * 3f;
+            PrireTo.Balance b = PrireTo.Balance.Current;
+            HarmonyLib.AccessTools.Field(s_radius, "lastTotalDelta").SetValue(null, 4f);
+            Action lower = () =>
+            {
+                var pkg = new ZPackage();
+                pkg.Write(at); pkg.Write(false); pkg.Write("lower_v2".GetStableHashCode());
+                pkg.SetPos(0);
+                c.RPC_ApplyOperation(12345L, pkg);
+            };
+            try
+            {
+                lower();
+                Assert.True(Ground64.Delta(c, at) < 0f);
+                Assert.Equal(0f, Ground64.Delta(c, near));
+                b.SeamFix = false;
+                lower();
+                Assert.True(Ground64.Delta(c, near) < 0f);
+            }
+            finally
+            {
+                b.SeamFix = true;
+                HarmonyLib.AccessTools.Field(s_radius, "lastTotalDelta").SetValue(null, 0f);
+                Ground64.Drop(c);
+            }
+        }
     }
 }
 
