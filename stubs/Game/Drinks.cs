@@ -441,7 +441,13 @@ public partial class Player
         foreach (Food f in m_foods.ToArray()) { f.m_time -= Time.deltaTime; if (f.m_time <= 0f) { m_foods.Remove(f); } }
     }
 
-    private void UpdateEnvStatusEffects(float dt) { }
+    // Wet or cold weather reaches a player who is not under a roof.
+    private void UpdateEnvStatusEffects(float dt)
+    {
+        if (m_underRoof) { return; }
+        if (EnvMan.IsWet()) { m_seman.AddStatusEffect(SEMan.s_statusEffectWet, true); }
+        if (EnvMan.IsCold()) { m_seman.AddStatusEffect(SEMan.s_statusEffectCold); }
+    }
 
     private void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
     {
@@ -697,12 +703,14 @@ public partial class Ship
         return m_sailForce;
     }
 
-    // The owner pushes the hull by the sail at half or full sail.
+    // The owner pushes the hull by the sail at half or full sail, the water damps its roll, and the waves meet it.
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
         if (!IsOwner() || m_body == null) { return; }
         float sail = m_speed == Speed.Full ? 1f : m_speed == Speed.Half ? 0.5f : 0f;
         if (sail > 0f) { m_body.linearVelocity += GetSailForce(sail, fixedDeltaTime) * m_sailForceFactor * fixedDeltaTime; }
+        m_body.angularVelocity -= m_body.angularVelocity * m_angularDamping;
+        UpdateWaterForce(fixedDeltaTime);
     }
 }
 

@@ -187,7 +187,20 @@ public partial class Ship
 
     public void OnDestroy() { s_currentShips.Remove(this); }
 
-    public void UpdateWaterForce(float dt) { m_lastUpdateWaterForceTime = Time.time; }
+    // A hull that meets the water faster than the least impact force is slammed, at most once an interval;
+    // a ship with a crew takes the slam's damage.
+    public void UpdateWaterForce(float dt)
+    {
+        m_lastUpdateWaterForceTime = Time.time;
+        float force = m_body != null ? -m_body.linearVelocity.y : 0f;
+        if (force < m_minWaterImpactForce || Time.time - m_lastWaterImpactTime < m_minWaterImpactInterval) { return; }
+        m_lastWaterImpactTime = Time.time;
+        WearNTear hull = GetComponent<WearNTear>();
+        if (hull == null || m_players.Count == 0) { return; }
+        HitData hit = new HitData { m_point = transform.position, m_dir = Vector3.up };
+        hit.m_damage.m_blunt = m_waterImpactDamage;
+        hull.Damage(hit);
+    }
 
     public float GetRudderValue() { return m_rudderValue; }
     public float GetWindAngle() { return m_windAngle; }

@@ -238,6 +238,8 @@ namespace CalvaTec.Tests
             go.AddComponent<ZNetView>();
             Rigidbody body = go.AddComponent<Rigidbody>();
             Ship ship = go.AddComponent<Ship>();
+            // Crewed, so that the storm does not drift it as an empty ship.
+            ship.m_players.Add(Player.m_localPlayer);
             // One step of the game's sail from rest, with the wind rule off or on.
             Vector3 Step(int on)
             {

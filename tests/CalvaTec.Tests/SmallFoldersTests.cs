@@ -361,6 +361,121 @@ namespace CalvaTec.Tests
             }
         }
 
+        // A hull of no known ship rules, falling onto the water at 5 m/s.
+        private static Ship StormHull(string name)
+        {
+            var go = new GameObject(name);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Rigidbody>().linearVelocity = Vector3.down * 5f;
+            go.AddComponent<WearNTear>().m_health = 1000f;
+            return go.AddComponent<Ship>();
+        }
+
+        // In a storm with the sea abeam, a wave slams a crewed ship under full sail harder and the game's
+        // own damage value is back after the step; an empty ship over deep water takes its slam itself.
+        [Fact]
+        public void StormSlamsHitHarderAndEmptyShipsTakeThemToo()
+        {
+            EnvMan env = EnvMan.instance;
+            float wind = env.m_windIntensity;
+            Vector3 dir = env.m_windDir;
+            Func<float, float, float> land = WorldGenerator.instance.m_height;
+            Ship crewed = StormHull("StormHullCrewed");
+            Ship empty = StormHull("StormHullEmpty");
+            try
+            {
+                env.m_windIntensity = 1f;
+                env.m_windDir = crewed.transform.right;
+                WorldGenerator.instance.m_height = (x, z) => 10f;
+                crewed.m_players.Add(Player.m_localPlayer);
+                crewed.m_speed = Ship.Speed.Full;
+                crewed.CustomFixedUpdate(0.02f);
+                empty.CustomFixedUpdate(0.02f);
+                // 10 x (1 + storm 1 x full sail) x beam sea 1.25; the empty ship has no sail share.
+                Assert.Equal(1000f - 25f, crewed.GetComponent<WearNTear>().m_healthNow, 1);
+                Assert.Equal(10f, crewed.m_waterImpactDamage);
+                Assert.Equal(1000f - 12.5f, empty.GetComponent<WearNTear>().m_healthNow, 1);
+            }
+            finally
+            {
+                env.m_windIntensity = wind;
+                env.m_windDir = dir;
+                WorldGenerator.instance.m_height = land;
+                UnityEngine.Object.DestroyImmediate(crewed.gameObject);
+                UnityEngine.Object.DestroyImmediate(empty.gameObject);
+            }
+        }
+
+        // In a storm an empty ship drifts downwind, and with the sea abeam it rolls more for the step;
+        // its roll damping is the game's own again after it.
+        [Fact]
+        public void StormDriftsEmptyShipsAndRollsThemAbeam()
+        {
+            EnvMan env = EnvMan.instance;
+            float wind = env.m_windIntensity;
+            Vector3 dir = env.m_windDir;
+            Ship ship = StormHull("StormHullDrift");
+            Rigidbody body = ship.GetComponent<Rigidbody>();
+            try
+            {
+                env.m_windIntensity = 1f;
+                env.m_windDir = ship.transform.right;
+                ship.m_angularDamping = 0.5f;
+                body.linearVelocity = Vector3.forward;
+                body.angularVelocity = Vector3.forward;
+                ship.CustomFixedUpdate(0.02f);
+                // Full storm: 4 x the way kept, plus 1.5 x 0.6 m/s downwind; roll damping x 0.8 abeam.
+                Assert.Equal(0.9f, body.linearVelocity.x, 3);
+                Assert.Equal(4f, body.linearVelocity.z, 3);
+                Assert.Equal(0.6f, body.angularVelocity.z, 3);
+                Assert.Equal(0.5f, ship.m_angularDamping);
+            }
+            finally
+            {
+                env.m_windIntensity = wind;
+                env.m_windDir = dir;
+                UnityEngine.Object.DestroyImmediate(ship.gameObject);
+            }
+        }
+
+        // At night on a ship at sea in a strong wind, the player's weather check sees wet and cold, so
+        // both take hold; the weather's own flags are as they were afterwards.
+        [Fact]
+        public void NightAtSeaChillsThePlayerOnDeck()
+        {
+            Player p = Player.m_localPlayer;
+            EnvMan env = EnvMan.instance;
+            float wind = env.m_windIntensity;
+            bool pinned = env.m_debugTimeOfDay;
+            float time = env.m_debugTime;
+            Ship ship = StormHull("NightHull");
+            SEMan se = p.GetSEMan();
+            try
+            {
+                env.m_debugTimeOfDay = true;
+                env.m_debugTime = 0f;
+                env.m_windIntensity = 0.8f;
+                p.m_currentBiome = Heightmap.Biome.Ocean;
+                p.m_standingOnShip = ship;
+                ship.m_players.Add(p);
+                p.FixedUpdate();
+                Assert.True(se.HaveStatusEffect(SEMan.s_statusEffectWet));
+                Assert.True(se.HaveStatusEffect(SEMan.s_statusEffectCold));
+                Assert.False(EnvMan.s_isWet || EnvMan.s_isCold);
+            }
+            finally
+            {
+                env.m_windIntensity = wind;
+                env.m_debugTimeOfDay = pinned;
+                env.m_debugTime = time;
+                p.m_currentBiome = Heightmap.Biome.None;
+                p.m_standingOnShip = null;
+                se.RemoveStatusEffect(SEMan.s_statusEffectWet);
+                se.RemoveStatusEffect(SEMan.s_statusEffectCold);
+                UnityEngine.Object.DestroyImmediate(ship.gameObject);
+            }
+        }
+
         // A stack of arrows the player picks up goes into the empty ammo slot and leaves the bag stack
         // alone; ExtraSlots' quick slots take drinks only.
         [Fact]
