@@ -129,16 +129,28 @@ public partial class InventoryGui
     public void Hide() { m_visible = false; }
 
     // Crafts the selected recipe: takes its resources, then adds the item or raises the upgraded item's quality.
+    // A refinement with an upgrade resource rolls that resource's odds: above the success band it falls back a
+    // level, in the break band the item is destroyed and the resource's return share of the level comes back.
     public void DoCrafting(Player player)
     {
         if (m_craftRecipe == null) { return; }
         int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        ItemDrop.ItemData.SharedData odds = null;
         foreach (Piece.Requirement r in m_craftRecipe.m_resources)
         {
+            if (r.m_resItem != null && r.m_upgraderResource) { odds = r.m_resItem.m_itemData.m_shared; }
             if (r.m_resItem != null) { player.GetInventory().RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.GetAmount(quality)); }
         }
-        if (m_craftUpgradeItem != null) { m_craftUpgradeItem.m_quality = quality; return; }
-        player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject, m_craftRecipe.m_amount);
+        if (m_craftUpgradeItem == null) { player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject, m_craftRecipe.m_amount); return; }
+        float roll = UnityEngine.Random.value;
+        if (odds == null || roll < odds.m_upgradeChance) { m_craftUpgradeItem.m_quality = quality; return; }
+        if (roll < 1f - odds.m_breakChance) { m_craftUpgradeItem.m_quality = Mathf.Max(1, quality - 2); return; }
+        player.GetInventory().RemoveItem(m_craftUpgradeItem);
+        foreach (Piece.Requirement r in m_craftRecipe.m_resources)
+        {
+            int back = r.m_resItem != null && !r.m_upgraderResource ? Mathf.RoundToInt(r.GetAmount(quality) * odds.m_breakReturnIngreientsAmount) : 0;
+            if (back > 0) { player.GetInventory().AddItem(r.m_resItem.gameObject, back); }
+        }
     }
 }
 

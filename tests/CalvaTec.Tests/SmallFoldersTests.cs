@@ -784,11 +784,77 @@ namespace CalvaTec.Tests
                 Assert.Equal(0.5f, sd.m_upgradeChance, 3);
                 Assert.Equal(0.05f, sd.m_breakChance, 3);
                 Assert.Equal(0f, sd.m_breakReturnIngreientsAmount);
-                Assert.Equal(2, gui.m_craftUpgradeItem.m_quality);
             }
             finally
             {
                 UnityEngine.Object.DestroyImmediate(gui.gameObject);
+            }
+        }
+
+        // A refinement at the forge that breaks the item gives back 60-80 % of the materials of every level
+        // up to the target, in place of the game's own return, and never the Idol.
+        [Fact]
+        public void ABrokenRefinementRefundsEveryLevelsMaterials()
+        {
+            Player p = Player.m_localPlayer;
+            Inventory inv = p.GetInventory();
+            ItemDrop wood = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>();
+            var idol = new GameObject("Upgrader0Weapon").AddComponent<ItemDrop>();
+            idol.m_itemData.m_shared.m_breakReturnIngreientsAmount = 1f;
+            Recipe r = ScriptableObject.CreateInstance<Recipe>();
+            r.m_resources = new[]
+            {
+                new Piece.Requirement { m_resItem = wood, m_amount = 10, m_amountPerLevel = 5 },
+                new Piece.Requirement { m_resItem = idol, m_amount = 1, m_upgraderResource = true },
+            };
+            var sword = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_sword_iron" }, m_quality = 3 };
+            InventoryGui gui = new GameObject("ForgeGui").AddComponent<InventoryGui>();
+            gui.m_craftRecipe = r;
+            gui.m_craftUpgradeItem = sword;
+            CraftingStation station = p.m_currentStation;
+            int had = inv.CountItems("$item_wood");
+            try
+            {
+                inv.AddItem(sword);
+                inv.AddItem(wood.gameObject, 20);
+                p.m_currentStation = ZNetScene.instance.GetPrefab("piece_forge").GetComponent<CraftingStation>();
+                WithBalance("[forge]\nsuccess_chance = 0\nbreak_chance = 1\n", () => gui.DoCrafting(p));
+                Assert.DoesNotContain(sword, inv.GetAllItems());
+                // 20 - 15 for level 4, then (10 + 5 + 10 + 15) x 0.6..0.8 back.
+                Assert.InRange(inv.CountItems("$item_wood") - had, 5 + 24, 5 + 32);
+            }
+            finally
+            {
+                p.m_currentStation = station;
+                inv.RemoveItem("$item_wood", inv.CountItems("$item_wood") - had);
+                inv.RemoveItem(sword);
+                UnityEngine.Object.DestroyImmediate(gui.gameObject);
+            }
+        }
+
+        // The senses commands as the runner's script words: "time" pins the time of day, "cfg" sets a
+        // plugin's setting by guid, section and key, and an unknown setting is reported.
+        [Fact]
+        public void SensesWordsPinTheTimeAndSetAPluginSetting()
+        {
+            EnvMan env = EnvMan.instance;
+            bool pinned = env.m_debugTimeOfDay;
+            float time = env.m_debugTime;
+            try
+            {
+                List<string> lines = SelvaVoTests.RunScript("time 0.3\ncfg zalnenex.qualityoflife|Grid|SnapRotation|false\ncfg zalnenex.qualityoflife|Grid|NoSuchKey|1\n",
+                    () => SelvaVo.AutoTest.World(Player.m_localPlayer),
+                    () => (bool)typeof(SelvaVo.AutoTest).GetField("s_worldDone", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null), 30f);
+                Assert.True(env.m_debugTimeOfDay);
+                Assert.Equal(0.3f, env.m_debugTime, 3);
+                Assert.False(NortaNex.GridState.SnapRotation.Value);
+                Assert.Contains(lines, l => l.StartsWith("FAIL cfg zalnenex.qualityoflife|Grid|NoSuchKey|1: no setting [Grid] NoSuchKey"));
+            }
+            finally
+            {
+                env.m_debugTimeOfDay = pinned;
+                env.m_debugTime = time;
+                NortaNex.GridState.SnapRotation.Value = true;
             }
         }
 
