@@ -306,7 +306,15 @@ public partial class Container
 
 public partial class Inventory
 {
-    public bool AddItem(ItemDrop.ItemData item, Vector2i pos) { return AddItem(item, item.m_stack, pos.x, pos.y); }
+    // The item itself goes into a free cell.
+    public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
+    {
+        if (GetItemAt(pos.x, pos.y) != null) { return false; }
+        item.m_gridPos = pos;
+        m_inventory.Add(item);
+        Changed();
+        return true;
+    }
 
     public void Save(ZPackage pkg)
     {

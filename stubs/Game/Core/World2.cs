@@ -197,7 +197,13 @@ public partial class InventoryGui
 {
     public static InventoryGui instance;
     public bool m_visible;
-    public void Awake() { instance = this; }
+    // The panel holds the grid that shows the player's inventory.
+    public void Awake()
+    {
+        instance = this;
+        m_playerGrid = new GameObject("PlayerGrid").AddComponent<InventoryGrid>();
+        m_playerGrid.transform.SetParent(transform, false);
+    }
     public static bool IsVisible() { return instance != null && instance.m_visible; }
 }
 

@@ -1,4 +1,5 @@
-// Stand-in for the Jotunn mod library: its plugin, and its piece manager, which hands out custom build-menu categories by name.
+// Stand-in for the Jotunn mod library: its plugin, its piece manager, which hands out custom build-menu categories by name,
+// and its synchronization manager's admin flag.
 using System.Collections.Generic;
 using BepInEx;
 
@@ -34,5 +35,11 @@ namespace Jotunn.Managers
             Piece.PieceCategory cat;
             return m_categories.TryGetValue(name, out cat) ? cat : (Piece.PieceCategory?)null;
         }
+    }
+
+    public class SynchronizationManager
+    {
+        public static SynchronizationManager Instance { get; } = new SynchronizationManager();
+        public bool PlayerIsAdmin { get; private set; }
     }
 }
