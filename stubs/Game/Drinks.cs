@@ -232,6 +232,7 @@ public partial class GameCamera
     public void LateUpdate()
     {
         if (Player.m_localPlayer == null) { return; }
+        UpdateCamera(Time.deltaTime);
         GetCameraPosition(Time.deltaTime, out Vector3 pos, out Quaternion rot);
         transform.SetPositionAndRotation(pos, rot);
     }

@@ -138,6 +138,8 @@ public partial class WearNTear
     {
         if (m_healthNow < 0f) { m_healthNow = m_health; }
         m_healthNow -= damage;
+        // The piece's health is kept on its ZDO for everyone.
+        if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set(ZDOVars.s_health, m_healthNow); }
         if (m_healthNow <= 0f) { Destroy(gameObject); }
         return true;
     }
