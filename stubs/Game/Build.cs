@@ -206,10 +206,20 @@ public partial class Attack
     // A swing hits each piece within reach in front of the attacker once, with the attack's damage.
     public void DoMeleeAttack()
     {
-        if (m_character == null) { return; }
+        if (m_character != null) { Strike(m_character.transform.position + m_character.transform.forward * m_attackRange); }
+    }
+
+    // An area attack hits each piece within reach around the attacker once.
+    public void DoAreaAttack()
+    {
+        if (m_character != null) { Strike(m_character.transform.position); }
+    }
+
+    private void Strike(Vector3 centre)
+    {
         Transform t = m_character.transform;
         var struck = new HashSet<WearNTear>();
-        foreach (Collider c in Physics.OverlapSphere(t.position + t.forward * m_attackRange, m_attackRange))
+        foreach (Collider c in Physics.OverlapSphere(centre, m_attackRange))
         {
             WearNTear w = c.GetComponentInParent<WearNTear>();
             if (w == null || !struck.Add(w)) { continue; }
@@ -219,8 +229,36 @@ public partial class Attack
             w.Damage(hit);
         }
     }
+}
 
-    public void DoAreaAttack() { }
+public partial class Hud
+{
+    public BuildUi m_buildUi;
+}
+
+// The build menu: a tag button for each piece category on the local player's build table, named by the category.
+public partial class BuildUi
+{
+    public List<BuildUiTagButton> m_tagButtons = new List<BuildUiTagButton>();
+    public int m_selectedTag = -1;
+
+    public void SelectPieceList(int index, bool scrollToTop)
+    {
+        foreach (BuildUiTagButton b in m_tagButtons) { UnityEngine.Object.Destroy(b.gameObject); }
+        m_tagButtons.Clear();
+        PieceTable table = Player.m_localPlayer != null ? Player.m_localPlayer.m_buildPieces : null;
+        if (table == null) { return; }
+        foreach (Piece.PieceCategory cat in table.m_pieces.Where(p => p != null && p.GetComponent<Piece>() != null).Select(p => p.GetComponent<Piece>().m_category).Distinct().OrderBy(c => c))
+        {
+            var b = new GameObject("tag " + cat).AddComponent<BuildUiTagButton>();
+            b.transform.SetParent(transform, false);
+            b.m_tagId = (int)cat;
+            b.m_displayName = cat.ToString();
+            m_tagButtons.Add(b);
+        }
+    }
+
+    public void OnSelectTag(int tagId) { m_selectedTag = tagId; }
 }
 
 public partial class EffectList
@@ -296,6 +334,19 @@ public partial class Projectile : IProjectile
     }
 
     public Vector3 GetVelocity() { return m_vel; }
+
+    private float m_flown;
+
+    // In flight it moves by its velocity and hits the first collider on its way; it is gone after 10 s.
+    private void FixedUpdate()
+    {
+        if (m_vel == Vector3.zero) { return; }
+        m_flown += Time.fixedDeltaTime;
+        if (m_flown > 10f) { UnityEngine.Object.Destroy(gameObject); return; }
+        Vector3 step = m_vel * Time.fixedDeltaTime;
+        if (Physics.Raycast(transform.position, step.normalized, out RaycastHit hit, step.magnitude)) { OnHit(hit.collider, hit.point, false); return; }
+        transform.position += step;
+    }
 
     // What a collider belongs to: the nearest object up its tree with a network view.
     public static GameObject FindHitObject(Collider collider)
@@ -488,6 +539,33 @@ public partial class EnemyHud
     }
 
     public Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
+    public float m_maxShowDistance = 10f;
+
+    // A HUD over each creature near the local player; a gone creature's HUD goes with it.
+    private void LateUpdate()
+    {
+        Player p = Player.m_localPlayer;
+        foreach (Character c in Character.s_characters.ToList())
+        {
+            if (p != null && c && c != p && Vector3.Distance(c.transform.position, p.transform.position) < m_maxShowDistance) { ShowHud(c, false); }
+        }
+        foreach (Character gone in m_huds.Keys.Where(c => !c).ToList()) { Destroy(m_huds[gone].m_gui); m_huds.Remove(gone); }
+    }
+
+    // A new HUD shows the 1-star icon at level 2 and the 2-star icon at level 3.
+    public void ShowHud(Character c, bool isMount)
+    {
+        if (m_huds.ContainsKey(c)) { return; }
+        var hud = new HudData { m_character = c, m_gui = new GameObject("EnemyHud " + c.name) };
+        hud.m_gui.transform.SetParent(transform, false);
+        hud.m_level2 = new GameObject("level_2").AddComponent<RectTransform>();
+        hud.m_level3 = new GameObject("level_3").AddComponent<RectTransform>();
+        hud.m_level2.SetParent(hud.m_gui.transform, false);
+        hud.m_level3.SetParent(hud.m_gui.transform, false);
+        hud.m_level2.gameObject.SetActive(c.GetLevel() == 2);
+        hud.m_level3.gameObject.SetActive(c.GetLevel() == 3);
+        m_huds[c] = hud;
+    }
 }
 
 // The hook targets of the fire and star patches, with the game's plain behaviour.
