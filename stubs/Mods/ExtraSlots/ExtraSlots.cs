@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
 using UnityEngine;
 
 namespace ExtraSlots
@@ -12,7 +13,25 @@ namespace ExtraSlots
     {
         public static ConfigEntry<bool> preventAutoPickup;
 
-        public void Awake() { preventAutoPickup = Config.Bind("General", "Prevent auto pickup", false, "Auto pickup never fills the extra slots."); }
+        public void Awake()
+        {
+            preventAutoPickup = Config.Bind("General", "Prevent auto pickup", false, "Auto pickup never fills the extra slots.");
+            new Harmony("shudnal.ExtraSlots").PatchAll(typeof(ExtraSlots).Assembly);
+        }
+    }
+
+    // An item dragged onto an extra slot of the player's grid goes there only if it fits the slot.
+    [HarmonyPatch(typeof(InventoryGrid), "DropItem")]
+    internal static class InventoryGrid_DropItem_Slots
+    {
+        private static bool Prefix(InventoryGrid __instance, ItemDrop.ItemData item, Vector2i pos, ref bool __result)
+        {
+            if (__instance.GetInventory() != Slots.PlayerInventory) { return true; }
+            Slots.Slot slot = Slots.All().FirstOrDefault(s => s.GridPosition == pos);
+            if (slot == null || slot.ItemFits(item)) { return true; }
+            __result = false;
+            return false;
+        }
     }
 
     public static class Slots
