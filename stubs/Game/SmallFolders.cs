@@ -65,6 +65,7 @@ public partial struct Vector2i
     public static bool operator !=(Vector2i a, Vector2i b) { return !(a == b); }
     public override bool Equals(object o) { return o is Vector2i v && v == this; }
     public override int GetHashCode() { return x * 397 ^ y; }
+    public override string ToString() { return "(" + x + ", " + y + ")"; }
 }
 
 public partial class Inventory
