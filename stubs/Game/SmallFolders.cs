@@ -65,6 +65,7 @@ public partial struct Vector2i
     public static bool operator !=(Vector2i a, Vector2i b) { return !(a == b); }
     public override bool Equals(object o) { return o is Vector2i v && v == this; }
     public override int GetHashCode() { return x * 397 ^ y; }
+    public override string ToString() { return "(" + x + ", " + y + ")"; }
 }
 
 public partial class Inventory
@@ -129,16 +130,28 @@ public partial class InventoryGui
     public void Hide() { m_visible = false; }
 
     // Crafts the selected recipe: takes its resources, then adds the item or raises the upgraded item's quality.
+    // A refinement with an upgrade resource rolls that resource's odds: above the success band it falls back a
+    // level, in the break band the item is destroyed and the resource's return share of the level comes back.
     public void DoCrafting(Player player)
     {
         if (m_craftRecipe == null) { return; }
         int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        ItemDrop.ItemData.SharedData odds = null;
         foreach (Piece.Requirement r in m_craftRecipe.m_resources)
         {
+            if (r.m_resItem != null && r.m_upgraderResource) { odds = r.m_resItem.m_itemData.m_shared; }
             if (r.m_resItem != null) { player.GetInventory().RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.GetAmount(quality)); }
         }
-        if (m_craftUpgradeItem != null) { m_craftUpgradeItem.m_quality = quality; return; }
-        player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject, m_craftRecipe.m_amount);
+        if (m_craftUpgradeItem == null) { player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject, m_craftRecipe.m_amount); return; }
+        float roll = UnityEngine.Random.value;
+        if (odds == null || roll < odds.m_upgradeChance) { m_craftUpgradeItem.m_quality = quality; return; }
+        if (roll < 1f - odds.m_breakChance) { m_craftUpgradeItem.m_quality = Mathf.Max(1, quality - 2); return; }
+        player.GetInventory().RemoveItem(m_craftUpgradeItem);
+        foreach (Piece.Requirement r in m_craftRecipe.m_resources)
+        {
+            int back = r.m_resItem != null && !r.m_upgraderResource ? Mathf.RoundToInt(r.GetAmount(quality) * odds.m_breakReturnIngreientsAmount) : 0;
+            if (back > 0) { player.GetInventory().AddItem(r.m_resItem.gameObject, back); }
+        }
     }
 }
 
@@ -195,7 +208,20 @@ public partial class Ship
 
     public void OnDestroy() { s_currentShips.Remove(this); }
 
-    public void UpdateWaterForce(float dt) { m_lastUpdateWaterForceTime = Time.time; }
+    // A hull that meets the water faster than the least impact force is slammed, at most once an interval;
+    // a ship with a crew takes the slam's damage.
+    public void UpdateWaterForce(float dt)
+    {
+        m_lastUpdateWaterForceTime = Time.time;
+        float force = m_body != null ? -m_body.linearVelocity.y : 0f;
+        if (force < m_minWaterImpactForce || Time.time - m_lastWaterImpactTime < m_minWaterImpactInterval) { return; }
+        m_lastWaterImpactTime = Time.time;
+        WearNTear hull = GetComponent<WearNTear>();
+        if (hull == null || m_players.Count == 0) { return; }
+        HitData hit = new HitData { m_point = transform.position, m_dir = Vector3.up };
+        hit.m_damage.m_blunt = m_waterImpactDamage;
+        hull.Damage(hit);
+    }
 
     public float GetRudderValue() { return m_rudderValue; }
     public float GetWindAngle() { return m_windAngle; }

@@ -361,6 +361,121 @@ namespace CalvaTec.Tests
             }
         }
 
+        // A hull of no known ship rules, falling onto the water at 5 m/s.
+        private static Ship StormHull(string name)
+        {
+            var go = new GameObject(name);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Rigidbody>().linearVelocity = Vector3.down * 5f;
+            go.AddComponent<WearNTear>().m_health = 1000f;
+            return go.AddComponent<Ship>();
+        }
+
+        // In a storm with the sea abeam, a wave slams a crewed ship under full sail harder and the game's
+        // own damage value is back after the step; an empty ship over deep water takes its slam itself.
+        [Fact]
+        public void StormSlamsHitHarderAndEmptyShipsTakeThemToo()
+        {
+            EnvMan env = EnvMan.instance;
+            float wind = env.m_windIntensity;
+            Vector3 dir = env.m_windDir;
+            Func<float, float, float> land = WorldGenerator.instance.m_height;
+            Ship crewed = StormHull("StormHullCrewed");
+            Ship empty = StormHull("StormHullEmpty");
+            try
+            {
+                env.m_windIntensity = 1f;
+                env.m_windDir = crewed.transform.right;
+                WorldGenerator.instance.m_height = (x, z) => 10f;
+                crewed.m_players.Add(Player.m_localPlayer);
+                crewed.m_speed = Ship.Speed.Full;
+                crewed.CustomFixedUpdate(0.02f);
+                empty.CustomFixedUpdate(0.02f);
+                // 10 x (1 + storm 1 x full sail) x beam sea 1.25; the empty ship has no sail share.
+                Assert.Equal(1000f - 25f, crewed.GetComponent<WearNTear>().m_healthNow, 1);
+                Assert.Equal(10f, crewed.m_waterImpactDamage);
+                Assert.Equal(1000f - 12.5f, empty.GetComponent<WearNTear>().m_healthNow, 1);
+            }
+            finally
+            {
+                env.m_windIntensity = wind;
+                env.m_windDir = dir;
+                WorldGenerator.instance.m_height = land;
+                UnityEngine.Object.DestroyImmediate(crewed.gameObject);
+                UnityEngine.Object.DestroyImmediate(empty.gameObject);
+            }
+        }
+
+        // In a storm an empty ship drifts downwind, and with the sea abeam it rolls more for the step;
+        // its roll damping is the game's own again after it.
+        [Fact]
+        public void StormDriftsEmptyShipsAndRollsThemAbeam()
+        {
+            EnvMan env = EnvMan.instance;
+            float wind = env.m_windIntensity;
+            Vector3 dir = env.m_windDir;
+            Ship ship = StormHull("StormHullDrift");
+            Rigidbody body = ship.GetComponent<Rigidbody>();
+            try
+            {
+                env.m_windIntensity = 1f;
+                env.m_windDir = ship.transform.right;
+                ship.m_angularDamping = 0.5f;
+                body.linearVelocity = Vector3.forward;
+                body.angularVelocity = Vector3.forward;
+                ship.CustomFixedUpdate(0.02f);
+                // Full storm: 4 x the way kept, plus 1.5 x 0.6 m/s downwind; roll damping x 0.8 abeam.
+                Assert.Equal(0.9f, body.linearVelocity.x, 3);
+                Assert.Equal(4f, body.linearVelocity.z, 3);
+                Assert.Equal(0.6f, body.angularVelocity.z, 3);
+                Assert.Equal(0.5f, ship.m_angularDamping);
+            }
+            finally
+            {
+                env.m_windIntensity = wind;
+                env.m_windDir = dir;
+                UnityEngine.Object.DestroyImmediate(ship.gameObject);
+            }
+        }
+
+        // At night on a ship at sea in a strong wind, the player's weather check sees wet and cold, so
+        // both take hold; the weather's own flags are as they were afterwards.
+        [Fact]
+        public void NightAtSeaChillsThePlayerOnDeck()
+        {
+            Player p = Player.m_localPlayer;
+            EnvMan env = EnvMan.instance;
+            float wind = env.m_windIntensity;
+            bool pinned = env.m_debugTimeOfDay;
+            float time = env.m_debugTime;
+            Ship ship = StormHull("NightHull");
+            SEMan se = p.GetSEMan();
+            try
+            {
+                env.m_debugTimeOfDay = true;
+                env.m_debugTime = 0f;
+                env.m_windIntensity = 0.8f;
+                p.m_currentBiome = Heightmap.Biome.Ocean;
+                p.m_standingOnShip = ship;
+                ship.m_players.Add(p);
+                p.FixedUpdate();
+                Assert.True(se.HaveStatusEffect(SEMan.s_statusEffectWet));
+                Assert.True(se.HaveStatusEffect(SEMan.s_statusEffectCold));
+                Assert.False(EnvMan.s_isWet || EnvMan.s_isCold);
+            }
+            finally
+            {
+                env.m_windIntensity = wind;
+                env.m_debugTimeOfDay = pinned;
+                env.m_debugTime = time;
+                p.m_currentBiome = Heightmap.Biome.None;
+                p.m_standingOnShip = null;
+                se.RemoveStatusEffect(SEMan.s_statusEffectWet);
+                se.RemoveStatusEffect(SEMan.s_statusEffectCold);
+                UnityEngine.Object.DestroyImmediate(ship.gameObject);
+            }
+        }
+
         // A stack of arrows the player picks up goes into the empty ammo slot and leaves the bag stack
         // alone; ExtraSlots' quick slots take drinks only.
         [Fact]
@@ -669,11 +784,77 @@ namespace CalvaTec.Tests
                 Assert.Equal(0.5f, sd.m_upgradeChance, 3);
                 Assert.Equal(0.05f, sd.m_breakChance, 3);
                 Assert.Equal(0f, sd.m_breakReturnIngreientsAmount);
-                Assert.Equal(2, gui.m_craftUpgradeItem.m_quality);
             }
             finally
             {
                 UnityEngine.Object.DestroyImmediate(gui.gameObject);
+            }
+        }
+
+        // A refinement at the forge that breaks the item gives back 60-80 % of the materials of every level
+        // up to the target, in place of the game's own return, and never the Idol.
+        [Fact]
+        public void ABrokenRefinementRefundsEveryLevelsMaterials()
+        {
+            Player p = Player.m_localPlayer;
+            Inventory inv = p.GetInventory();
+            ItemDrop wood = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>();
+            var idol = new GameObject("Upgrader0Weapon").AddComponent<ItemDrop>();
+            idol.m_itemData.m_shared.m_breakReturnIngreientsAmount = 1f;
+            Recipe r = ScriptableObject.CreateInstance<Recipe>();
+            r.m_resources = new[]
+            {
+                new Piece.Requirement { m_resItem = wood, m_amount = 10, m_amountPerLevel = 5 },
+                new Piece.Requirement { m_resItem = idol, m_amount = 1, m_upgraderResource = true },
+            };
+            var sword = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_sword_iron" }, m_quality = 3 };
+            InventoryGui gui = new GameObject("ForgeGui").AddComponent<InventoryGui>();
+            gui.m_craftRecipe = r;
+            gui.m_craftUpgradeItem = sword;
+            CraftingStation station = p.m_currentStation;
+            int had = inv.CountItems("$item_wood");
+            try
+            {
+                inv.AddItem(sword);
+                inv.AddItem(wood.gameObject, 20);
+                p.m_currentStation = ZNetScene.instance.GetPrefab("piece_forge").GetComponent<CraftingStation>();
+                WithBalance("[forge]\nsuccess_chance = 0\nbreak_chance = 1\n", () => gui.DoCrafting(p));
+                Assert.DoesNotContain(sword, inv.GetAllItems());
+                // 20 - 15 for level 4, then (10 + 5 + 10 + 15) x 0.6..0.8 back.
+                Assert.InRange(inv.CountItems("$item_wood") - had, 5 + 24, 5 + 32);
+            }
+            finally
+            {
+                p.m_currentStation = station;
+                inv.RemoveItem("$item_wood", inv.CountItems("$item_wood") - had);
+                inv.RemoveItem(sword);
+                UnityEngine.Object.DestroyImmediate(gui.gameObject);
+            }
+        }
+
+        // The senses commands as the runner's script words: "time" pins the time of day, "cfg" sets a
+        // plugin's setting by guid, section and key, and an unknown setting is reported.
+        [Fact]
+        public void SensesWordsPinTheTimeAndSetAPluginSetting()
+        {
+            EnvMan env = EnvMan.instance;
+            bool pinned = env.m_debugTimeOfDay;
+            float time = env.m_debugTime;
+            try
+            {
+                List<string> lines = SelvaVoTests.RunScript("time 0.3\ncfg zalnenex.qualityoflife|Grid|SnapRotation|false\ncfg zalnenex.qualityoflife|Grid|NoSuchKey|1\n",
+                    () => SelvaVo.AutoTest.World(Player.m_localPlayer),
+                    () => (bool)typeof(SelvaVo.AutoTest).GetField("s_worldDone", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null), 30f);
+                Assert.True(env.m_debugTimeOfDay);
+                Assert.Equal(0.3f, env.m_debugTime, 3);
+                Assert.False(NortaNex.GridState.SnapRotation.Value);
+                Assert.Contains(lines, l => l.StartsWith("FAIL cfg zalnenex.qualityoflife|Grid|NoSuchKey|1: no setting [Grid] NoSuchKey"));
+            }
+            finally
+            {
+                env.m_debugTimeOfDay = pinned;
+                env.m_debugTime = time;
+                NortaNex.GridState.SnapRotation.Value = true;
             }
         }
 
