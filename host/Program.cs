@@ -34,6 +34,8 @@ namespace Host
                 if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) { continue; }
                 global::Console.instance.TryRunCommand(line);
                 StubEngine.Run(1f);
+                // The game's Application.Quit ends the program.
+                if (Application.isQuitting) { break; }
             }
             // Time for work that plugins leave for later (coroutines, Invokes).
             StubEngine.Run(30f);
