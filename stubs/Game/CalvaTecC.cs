@@ -403,7 +403,8 @@ public partial class Minimap
     public bool[] m_explored = new bool[256 * 256];
     public bool[] m_exploredOthers = new bool[256 * 256];
 
-    private void Update() { }
+    // The map is updated for the local player every frame, as the game does.
+    private void Update() { if (Player.m_localPlayer != null) { UpdateMap(Player.m_localPlayer, Time.deltaTime, true); } }
 
     public void WorldToPixel(Vector3 p, out int px, out int py)
     {
@@ -733,8 +734,23 @@ public partial class Sign : MonoBehaviour
 
 public partial class MapTable
 {
-    public bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item, bool showMessage) { return PrivateArea.CheckAccess(transform.position); }
-    public bool OnWrite(Switch caller, Humanoid user, ItemDrop.ItemData item) { return PrivateArea.CheckAccess(transform.position); }
+    // Reading merges the table's map into the player's; writing stores the player's map on the table's ZDO.
+    public bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item, bool showMessage)
+    {
+        if (!PrivateArea.CheckAccess(transform.position)) { return false; }
+        ZDO z = GetComponent<ZNetView>()?.GetZDO();
+        byte[] data = z?.GetByteArray(ZDOVars.s_data, null);
+        if (data != null && Minimap.instance != null) { Minimap.instance.AddSharedMapData(data); }
+        return true;
+    }
+
+    public bool OnWrite(Switch caller, Humanoid user, ItemDrop.ItemData item)
+    {
+        if (!PrivateArea.CheckAccess(transform.position)) { return false; }
+        ZDO z = GetComponent<ZNetView>()?.GetZDO();
+        if (z != null && Minimap.instance != null) { z.Set(ZDOVars.s_data, Minimap.instance.GetSharedMapData(z.GetByteArray(ZDOVars.s_data, null))); }
+        return true;
+    }
     public string GetReadHoverText() { return "MapTable"; }
     public string GetWriteHoverText() { return "MapTable"; }
 }

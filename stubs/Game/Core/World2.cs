@@ -143,6 +143,8 @@ public partial class WearNTear
     {
         if (m_healthNow < 0f) { m_healthNow = m_health; }
         m_healthNow -= damage;
+        // The piece's health is kept on its ZDO for everyone.
+        if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set(ZDOVars.s_health, m_healthNow); }
         if (m_healthNow <= 0f) { Destroy(gameObject); }
         return true;
     }
@@ -183,7 +185,7 @@ public partial class PrivateArea
     {
         foreach (PrivateArea a in m_allAreas)
         {
-            if (a.m_enabled && Vector3.Distance(a.transform.position, point) <= a.m_radius + radius) { return false; }
+            if (a.IsEnabled() && Vector3.Distance(a.transform.position, point) <= a.m_radius + radius) { return false; }
         }
         return true;
     }
@@ -202,7 +204,13 @@ public partial class InventoryGui
 {
     public static InventoryGui instance;
     public bool m_visible;
-    public void Awake() { instance = this; }
+    // The panel holds the grid that shows the player's inventory.
+    public void Awake()
+    {
+        instance = this;
+        m_playerGrid = new GameObject("PlayerGrid").AddComponent<InventoryGrid>();
+        m_playerGrid.transform.SetParent(transform, false);
+    }
     public static bool IsVisible() { return instance != null && instance.m_visible; }
 }
 
