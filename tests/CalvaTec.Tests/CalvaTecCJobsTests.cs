@@ -196,24 +196,32 @@ namespace CalvaTec.Tests
             }
         }
 
-        // A raider marked while a raid is on carries the raid's size, and its loot follows it: 12 raiders drop less each.
+        // A raider marked while a raid is on carries the raid's size, and its loot follows it: of 12 raiders each drops
+        // 0.76 of what a creature outside the raid drops.
         [Fact]
         public void RaidersCarryTheirRaidsSizeForLoot()
         {
             RandEventSystem rs = RandEventSystem.instance;
-            GameObject go = Spawn("Greydwarf", new Vector3(3f, 40f, 940f));
+            GameObject go = Spawn("Greydwarf", new Vector3(3f, 40f, 940f)), wild = Spawn("Greydwarf", new Vector3(6f, 40f, 940f));
             try
             {
                 var greydwarfs = new SpawnSystem.SpawnData { m_name = "greydwarfs", m_prefab = ZNetScene.instance.GetPrefab("Greydwarf"), m_maxSpawned = 12, m_groupSizeMin = 3, m_groupSizeMax = 3, m_spawnChance = 100f, m_spawnAtDay = true };
                 rs.m_activeEvent = new RandomEvent { m_name = "test_size", m_spawn = new List<SpawnSystem.SpawnData> { greydwarfs } };
                 go.GetComponent<MonsterAI>().SetEventCreature(true);
                 Assert.Equal(12, go.GetComponent<ZNetView>().GetZDO().GetInt(RaidSize.SizeKey, 0));
-                Assert.Equal(0.76f, RaidSize.LootFactor(go), 3);
+                int Wood(GameObject creature)
+                {
+                    CharacterDrop drops = creature.AddComponent<CharacterDrop>();
+                    drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = ZNetScene.instance.GetPrefab("Wood"), m_amountMin = 100, m_amountMax = 100, m_dontScale = true });
+                    return drops.GenerateDropList().Sum(d => d.Value);
+                }
+                Assert.Equal(0.76f, Wood(go) / (float)Wood(wild), 2);
             }
             finally
             {
                 rs.m_activeEvent = null;
                 RaidCircle.Kill(go);
+                RaidCircle.Kill(wild);
             }
         }
 
