@@ -163,14 +163,11 @@ public partial class Player
     public Transform GetAttachPoint() { return m_attachPoint; }
     public void StopDoodadControl() { m_controlledShip = null; }
     public Heightmap.Biome GetCurrentBiome() { return m_currentBiome != Heightmap.Biome.None ? m_currentBiome : Heightmap.FindBiome(transform.position); }
-    // The build menu of the tool in hand: its known pieces, with its selected one.
+    // The build table of the tool in hand; without one no piece stays selected.
     public void SetPlaceMode(PieceTable buildPieces)
     {
         m_buildPieces = buildPieces;
-        if (buildPieces == null) { m_selectedPiece = null; return; }
-        UpdateKnownRecipesList();
-        UpdateAvailablePiecesList();
-        m_selectedPiece = buildPieces.GetSelectedPiece();
+        if (buildPieces == null) { m_selectedPiece = null; }
     }
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack) { m_placed.Add(UnityEngine.Object.Instantiate(piece.gameObject, pos, rot)); return true; }
     public bool RemovePiece() { return true; }
@@ -325,18 +322,16 @@ public partial class Heightmap
     public void Awake() { s_heightmaps.Add(this); }
     public void OnDestroy() { s_heightmaps.Remove(this); }
 
-    // The ground patch under the point; the first use without one makes one that covers the world.
+    // The ground patch under the point; where none is there yet, the zone there is loaded.
     public static Heightmap FindHeightmap(Vector3 point)
     {
-        Heightmap h = s_heightmaps.Find(x => x && !x.m_coversWorld && x.Covers(point, 0f)) ?? s_heightmaps.Find(x => x && x.m_coversWorld);
-        if (h == null) { h = new GameObject("Heightmap").AddComponent<Heightmap>(); h.m_coversWorld = true; }
-        return h;
+        return s_heightmaps.Find(x => x && x.Covers(point, 0f)) ?? ZoneSystem.LoadZone(ZoneSystem.GetZone(point));
     }
 
     // The world's height, with the edits of a ground patch there.
     public static bool GetHeight(Vector3 p, out float height)
     {
-        Heightmap h = s_heightmaps.Find(x => x && !x.m_coversWorld && x.Covers(p, 0f));
+        Heightmap h = s_heightmaps.Find(x => x && x.Covers(p, 0f));
         if (h == null) { height = WorldGenerator.instance.GetHeight(p.x, p.z); return true; }
         h.WorldToVertex(p, out int vx, out int vy);
         height = h.GetHeight(vx, vy);

@@ -44,13 +44,11 @@ public partial class Heightmap : MonoBehaviour
 {
     public int m_width = 64;
     public bool m_isDistantLod;
-    public bool m_coversWorld;
 
     public bool IsDistantLod { get { return m_isDistantLod; } }
 
     internal bool Covers(Vector3 p, float r)
     {
-        if (m_coversWorld) { return true; }
         float half = m_width * m_scale * 0.5f;
         Vector3 c = transform.position;
         return p.x + r >= c.x - half && p.x - r <= c.x + half && p.z + r >= c.z - half && p.z - r <= c.z + half;
@@ -216,7 +214,7 @@ public partial class WorldGenerator
 public partial class ZoneSystem
 {
     public int m_activeArea = 1;
-    public readonly Dictionary<Vector2i, GameObject> m_zones = new Dictionary<Vector2i, GameObject>();
+    public static readonly Dictionary<Vector2i, Heightmap> s_zones = new Dictionary<Vector2i, Heightmap>();
 
     private void Update()
     {
@@ -224,16 +222,16 @@ public partial class ZoneSystem
         Vector2i c = GetZone(Player.m_localPlayer.transform.position);
         for (int y = c.y - m_activeArea; y <= c.y + m_activeArea; y++)
         {
-            for (int x = c.x - m_activeArea; x <= c.x + m_activeArea; x++)
-            {
-                var id = new Vector2i { x = x, y = y };
-                if (m_zones.ContainsKey(id)) { continue; }
-                var zone = new GameObject("_zone");
-                zone.transform.position = GetZonePos(id);
-                zone.AddComponent<Heightmap>();
-                m_zones[id] = zone;
-            }
+            for (int x = c.x - m_activeArea; x <= c.x + m_activeArea; x++) { LoadZone(new Vector2i { x = x, y = y }); }
         }
+    }
+
+    public static Heightmap LoadZone(Vector2i id)
+    {
+        if (s_zones.TryGetValue(id, out Heightmap h) && h) { return h; }
+        var zone = new GameObject("_zone");
+        zone.transform.position = GetZonePos(id);
+        return s_zones[id] = zone.AddComponent<Heightmap>();
     }
 }
 

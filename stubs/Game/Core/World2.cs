@@ -156,7 +156,7 @@ public partial class Player
     public bool m_onGround = true;
     public bool m_underRoof;
 
-    public bool InPlaceMode() { return m_selectedPiece != null; }
+    public bool InPlaceMode() { return m_buildPieces != null || m_selectedPiece != null; }
     public Piece GetSelectedPiece() { return m_selectedPiece; }
     public bool IsAttached() { return m_attached; }
     public bool IsAttachedToShip() { return m_attachedToShip; }
