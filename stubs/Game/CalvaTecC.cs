@@ -403,7 +403,8 @@ public partial class Minimap
     public bool[] m_explored = new bool[256 * 256];
     public bool[] m_exploredOthers = new bool[256 * 256];
 
-    private void Update() { }
+    // The map is updated for the local player every frame, as the game does.
+    private void Update() { if (Player.m_localPlayer != null) { UpdateMap(Player.m_localPlayer, Time.deltaTime, true); } }
 
     public void WorldToPixel(Vector3 p, out int px, out int py)
     {
@@ -545,6 +546,7 @@ public partial class Destructible : IDestructible
     public void Destroy(HitData hit = null)
     {
         m_destroyed = true;
+        GetComponent<DropOnDestroyed>()?.OnDestroyed();
         if (m_spawnWhenDestroyed != null) { UnityEngine.Object.Instantiate(m_spawnWhenDestroyed, transform.position, transform.rotation); }
         if (m_nview != null) { m_nview.Destroy(); } else { UnityEngine.Object.Destroy(gameObject); }
     }
@@ -569,6 +571,13 @@ public partial class Pickable
     public ZNetView m_nview;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
+
+    // The owner's respawn tick: a picked one whose time has passed grows back.
+    public void UpdateRespawn()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || !m_picked) { return; }
+        if (ShouldRespawn()) { SetPicked(false); }
+    }
 }
 
 public partial class MonsterAI
@@ -660,21 +669,40 @@ public partial class Plant
     }
 }
 
+// A standing tree: the owner takes the hit off its health; felled, it drops its table and goes.
 public partial class TreeBase
 {
     public ZNetView m_nview;
+    public float m_health = 20f;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
-    public void RPC_Damage(long sender, HitData hit) { }
+    public void RPC_Damage(long sender, HitData hit)
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) { return; }
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health > 0f) { return; }
+        foreach (GameObject drop in m_dropWhenDestroyed.GetDropList()) { UnityEngine.Object.Instantiate(drop, transform.position + Vector3.up, Quaternion.identity); }
+        m_nview.Destroy();
+    }
 }
 
 public partial class TreeLog
 {
-    public void Destroy(HitData hitData, bool destroyWithoutDrop) { }
+    public void Destroy(HitData hitData, bool destroyWithoutDrop)
+    {
+        if (!destroyWithoutDrop) { foreach (GameObject drop in m_dropWhenDestroyed.GetDropList()) { UnityEngine.Object.Instantiate(drop, transform.position + Vector3.up, Quaternion.identity); } }
+        ZNetView view = GetComponent<ZNetView>();
+        if (view != null) { view.Destroy(); } else { UnityEngine.Object.Destroy(gameObject); }
+    }
 }
 
+// Drops its table where the destructible it sits on breaks.
 public partial class DropOnDestroyed
 {
-    public void OnDestroyed() { }
+    public void OnDestroyed()
+    {
+        foreach (GameObject drop in m_dropWhenDestroyed.GetDropList()) { UnityEngine.Object.Instantiate(drop, transform.position + Vector3.up, Quaternion.identity); }
+    }
 }
 
 // Interactables that a ward locks; each checks the ward as the game's do.
@@ -706,8 +734,35 @@ public partial class Sign : MonoBehaviour
 
 public partial class MapTable
 {
-    public bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item, bool showMessage) { return PrivateArea.CheckAccess(transform.position); }
-    public bool OnWrite(Switch caller, Humanoid user, ItemDrop.ItemData item) { return PrivateArea.CheckAccess(transform.position); }
+    // Reading merges the table's map into the player's; writing stores the player's map on the table's ZDO.
+    public bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item, bool showMessage)
+    {
+        if (!PrivateArea.CheckAccess(transform.position)) { return false; }
+        ZDO z = GetComponent<ZNetView>()?.GetZDO();
+        byte[] data = z?.GetByteArray(ZDOVars.s_data, null);
+        if (data != null && Minimap.instance != null) { Minimap.instance.AddSharedMapData(data); }
+        return true;
+    }
+
+    public bool OnWrite(Switch caller, Humanoid user, ItemDrop.ItemData item)
+    {
+        if (!PrivateArea.CheckAccess(transform.position)) { return false; }
+        ZDO z = GetComponent<ZNetView>()?.GetZDO();
+        if (z != null && Minimap.instance != null) { z.Set(ZDOVars.s_data, Minimap.instance.GetSharedMapData(z.GetByteArray(ZDOVars.s_data, null))); }
+        return true;
+    }
     public string GetReadHoverText() { return "MapTable"; }
     public string GetWriteHoverText() { return "MapTable"; }
+}
+
+public partial class InventoryGui
+{
+    // The container panel: shown while an open container is owned here.
+    public RectTransform m_container;
+
+    private void Update()
+    {
+        if (m_container == null) { m_container = new GameObject("Container", typeof(RectTransform)).GetComponent<RectTransform>(); m_container.SetParent(transform, false); }
+        m_container.gameObject.SetActive(m_currentContainer != null && m_currentContainer.IsOwner());
+    }
 }

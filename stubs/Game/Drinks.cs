@@ -232,6 +232,7 @@ public partial class GameCamera
     public void LateUpdate()
     {
         if (Player.m_localPlayer == null) { return; }
+        UpdateCamera(Time.deltaTime);
         GetCameraPosition(Time.deltaTime, out Vector3 pos, out Quaternion rot);
         transform.SetPositionAndRotation(pos, rot);
     }
@@ -306,7 +307,15 @@ public partial class Container
 
 public partial class Inventory
 {
-    public bool AddItem(ItemDrop.ItemData item, Vector2i pos) { return AddItem(item, item.m_stack, pos.x, pos.y); }
+    // The item itself goes into a free cell.
+    public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
+    {
+        if (GetItemAt(pos.x, pos.y) != null) { return false; }
+        item.m_gridPos = pos;
+        m_inventory.Add(item);
+        Changed();
+        return true;
+    }
 
     public void Save(ZPackage pkg)
     {
@@ -442,7 +451,13 @@ public partial class Player
         if (this == m_localPlayer) { UpdatePlacement(true, Time.deltaTime); }
     }
 
-    private void UpdateEnvStatusEffects(float dt) { }
+    // Wet or cold weather reaches a player who is not under a roof.
+    private void UpdateEnvStatusEffects(float dt)
+    {
+        if (m_underRoof) { return; }
+        if (EnvMan.IsWet()) { m_seman.AddStatusEffect(SEMan.s_statusEffectWet, true); }
+        if (EnvMan.IsCold()) { m_seman.AddStatusEffect(SEMan.s_statusEffectCold); }
+    }
 
     private void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
     {
@@ -698,12 +713,14 @@ public partial class Ship
         return m_sailForce;
     }
 
-    // The owner pushes the hull by the sail at half or full sail.
+    // The owner pushes the hull by the sail at half or full sail, the water damps its roll, and the waves meet it.
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
         if (!IsOwner() || m_body == null) { return; }
         float sail = m_speed == Speed.Full ? 1f : m_speed == Speed.Half ? 0.5f : 0f;
         if (sail > 0f) { m_body.linearVelocity += GetSailForce(sail, fixedDeltaTime) * m_sailForceFactor * fixedDeltaTime; }
+        m_body.angularVelocity -= m_body.angularVelocity * m_angularDamping;
+        UpdateWaterForce(fixedDeltaTime);
     }
 }
 
