@@ -149,8 +149,8 @@ namespace CalvaTec.Tests
             // "steplimit 0" after each word logs a line that marks where the next step begins.
             File.WriteAllText(Path.Combine(root, "config", "QuanoVel.autotest.txt"),
                 "# every word\n" + string.Join("", words.Select(w => w + (args.ContainsKey(w) ? args[w] : "") + "\nsteplimit 0\n")));
-            // Each line of input runs a second of frames; the script needs about 500.
-            string output = HostRun.Run(root, string.Concat(Enumerable.Repeat("help\n", 800)));
+            // Each line of input runs a second of frames; the script needs about 950.
+            string output = HostRun.Run(root, string.Concat(Enumerable.Repeat("help\n", 1200)));
             List<string> lines = output.Split('\n').Where(l => l.Contains("AUTOTEST: ")).Select(l => l.Substring(l.IndexOf("AUTOTEST: ") + 10).TrimEnd('\r')).ToList();
 
             Assert.Contains("phase world: " + 2 * words.Length + " step(s)", lines);
