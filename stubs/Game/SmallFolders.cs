@@ -176,11 +176,11 @@ public partial class Player
     public Transform GetAttachPoint() { return m_attachPoint; }
     public void StopDoodadControl() { m_controlledShip = null; }
     public Heightmap.Biome GetCurrentBiome() { return m_currentBiome != Heightmap.Biome.None ? m_currentBiome : Heightmap.FindBiome(transform.position); }
-    // The build table of the tool in hand; without one no piece stays selected.
+    // The build menu of the tool in hand, brought up to date; without one no piece stays selected.
     public void SetPlaceMode(PieceTable buildPieces)
     {
         m_buildPieces = buildPieces;
-        if (buildPieces == null) { m_selectedPiece = null; }
+        if (buildPieces == null) { m_selectedPiece = null; } else { UpdateAvailablePiecesList(); }
     }
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack) { m_placed.Add(UnityEngine.Object.Instantiate(piece.gameObject, pos, rot)); return true; }
     public bool RemovePiece() { return true; }
