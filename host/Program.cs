@@ -78,6 +78,7 @@ namespace Host
             main.AddComponent<Hud>();
             main.AddComponent<RandEventSystem>();
             main.AddComponent<Minimap>();
+            main.AddComponent<Pathfinding>();
             main.AddComponent<global::Console>();
             if (!dedicated) { new GameObject("Main Camera").AddComponent<GameCamera>().gameObject.AddComponent<CameraEffects>(); }
             if (!dedicated) { main.AddComponent<Hud>(); main.AddComponent<InventoryGui>(); main.AddComponent<EnemyHud>(); }
