@@ -114,6 +114,7 @@ public static class GameContent
         if (t == typeof(GameObject)) { return Find(value); }
         if (typeof(Component).IsAssignableFrom(t)) { return Find(value).GetComponent(t); }
         if (t == typeof(List<GameObject>)) { return value.Split(',').Select(Find).ToList(); }
+        if (typeof(StatusEffect).IsAssignableFrom(t)) { return s_effects.Find(e => e.name == value); }
         if (t == typeof(List<ItemDrop>)) { return value.Split(',').Select(v => Find(v).GetComponent<ItemDrop>()).ToList(); }
         if (t == typeof(Sprite)) { return new Sprite { name = value }; }
         // Materials and meshes are shared by name, as the game's assets are.

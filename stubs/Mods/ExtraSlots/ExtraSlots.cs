@@ -20,6 +20,47 @@ namespace ExtraSlots
         }
     }
 
+    // With the player's regular grid full, an item goes to a free extra slot that takes it; a quick slot
+    // is free as its IsFreeQuickSlot says. Auto pickup leaves the extra slots alone while the mod prevents it.
+    internal static class Overflow
+    {
+        internal static Slots.Slot Free(Inventory inv, ItemDrop.ItemData item)
+        {
+            if (inv == null || inv != Slots.PlayerInventory || item == null || InventoryInteraction.Player_AutoPickup_PreventAutoPickupInExtraSlots.preventAddItem) { return null; }
+            return Slots.All().FirstOrDefault(s => s.IsActive && s.Item == null && (!s.IsQuickSlot || s.IsFreeQuickSlot()) && s.ItemFits(item));
+        }
+
+        // A free cell of the regular grid, or a stack of the same item with room for it.
+        internal static bool GridRoom(Inventory inv, ItemDrop.ItemData item)
+        {
+            if (inv.m_inventory.Count(i => i.m_gridPos.y < inv.GetHeight()) < inv.GetWidth() * inv.GetHeight()) { return true; }
+            return inv.m_inventory.Any(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality && i.m_stack + item.m_stack <= i.m_shared.m_maxStackSize);
+        }
+    }
+
+    [HarmonyPatch(typeof(Inventory), "CanAddItem", new[] { typeof(ItemDrop.ItemData), typeof(int) })]
+    internal static class Inventory_CanAddItem_Slots
+    {
+        private static void Postfix(Inventory __instance, ItemDrop.ItemData item, ref bool __result)
+        {
+            if (!__result && Overflow.Free(__instance, item) != null) { __result = true; }
+        }
+    }
+
+    [HarmonyPatch(typeof(Inventory), "AddItem", new[] { typeof(ItemDrop.ItemData) })]
+    internal static class Inventory_AddItem_Slots
+    {
+        [HarmonyPriority(Priority.Low)]
+        private static bool Prefix(Inventory __instance, ItemDrop.ItemData item, ref bool __result)
+        {
+            if (item == null || Overflow.GridRoom(__instance, item)) { return true; }
+            Slots.Slot slot = Overflow.Free(__instance, item);
+            if (slot == null) { return true; }
+            __result = PlayerInventoryOperations.InsertExisting(item, slot.GridPosition);
+            return false;
+        }
+    }
+
     // An item dragged onto an extra slot of the player's grid goes there only if it fits the slot.
     [HarmonyPatch(typeof(InventoryGrid), "DropItem")]
     internal static class InventoryGrid_DropItem_Slots
