@@ -439,7 +439,8 @@ namespace CalvaTec.Tests
         }
 
         // At night on a ship at sea in a strong wind, the player's weather check sees wet and cold, so
-        // both take hold; the weather's own flags are as they were afterwards.
+        // both take hold; the weather's own flags are as they were afterwards. (The winter rule is off,
+        // whatever season an earlier test left.)
         [Fact]
         public void NightAtSeaChillsThePlayerOnDeck()
         {
@@ -458,7 +459,7 @@ namespace CalvaTec.Tests
                 p.m_currentBiome = Heightmap.Biome.Ocean;
                 p.m_standingOnShip = ship;
                 ship.m_players.Add(p);
-                p.FixedUpdate();
+                WithBalance("[winter]\nenabled = false\n", p.FixedUpdate);
                 Assert.True(se.HaveStatusEffect(SEMan.s_statusEffectWet));
                 Assert.True(se.HaveStatusEffect(SEMan.s_statusEffectCold));
                 Assert.False(EnvMan.s_isWet || EnvMan.s_isCold);
