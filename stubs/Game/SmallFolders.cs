@@ -176,7 +176,15 @@ public partial class Player
     public Transform GetAttachPoint() { return m_attachPoint; }
     public void StopDoodadControl() { m_controlledShip = null; }
     public Heightmap.Biome GetCurrentBiome() { return m_currentBiome != Heightmap.Biome.None ? m_currentBiome : Heightmap.FindBiome(transform.position); }
-    public void SetPlaceMode(PieceTable buildPieces) { m_buildPieces = buildPieces; }
+    // The build menu of the tool in hand: its known pieces, with its selected one.
+    public void SetPlaceMode(PieceTable buildPieces)
+    {
+        m_buildPieces = buildPieces;
+        if (buildPieces == null) { m_selectedPiece = null; return; }
+        UpdateKnownRecipesList();
+        UpdateAvailablePiecesList();
+        m_selectedPiece = buildPieces.GetSelectedPiece();
+    }
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack) { m_placed.Add(UnityEngine.Object.Instantiate(piece.gameObject, pos, rot)); return true; }
     public bool RemovePiece() { return true; }
     public bool FindClosestSnapPoints(Transform ghost, float maxSnapDistance, out Transform a, out Transform b, List<Piece> pieces) { a = null; b = null; return false; }
@@ -447,7 +455,7 @@ public partial class SpawnSystem
         m_heightmap = Heightmap.FindHeightmap(transform.position);
     }
 
-    // Each enabled spawner rolls once its interval has passed since its last roll.
+    // Each enabled spawner rolls once its interval has passed since its last roll; a hit spawns at the base spawn point.
     public void UpdateSpawnList(List<SpawnData> spawners, DateTime currentTime, bool eventSpawners)
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
@@ -458,7 +466,10 @@ public partial class SpawnSystem
             int key = ("b_" + d.m_name).GetStableHashCode();
             if ((currentTime - new DateTime(zdo.GetLong(key, 0L))).TotalSeconds < d.m_spawnInterval) { continue; }
             zdo.Set(key, currentTime.Ticks);
-            if (UnityEngine.Random.Range(0f, 100f) <= d.m_spawnChance) { d.m_spawned++; }
+            if (UnityEngine.Random.Range(0f, 100f) > d.m_spawnChance) { continue; }
+            d.m_spawned++;
+            // The group comes at the base spawn point found around the players.
+            if (FindBaseSpawnPoint(d, Player.GetAllPlayers(), out Vector3 at, out Player _)) { Spawn(d, at, eventSpawners); }
         }
     }
 

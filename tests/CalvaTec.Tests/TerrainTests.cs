@@ -653,7 +653,8 @@ namespace CalvaTec.Tests
     public class TerrainCostJobTests
     {
         // With ATM's brush 2 m wider, the HUD prices Raise ground at 7 stone and placing it takes
-        // them and wears the hoe by radius; Lower ground's stamina doubles, a 4x4 square wears 4x.
+        // them and wears the hoe by radius; Lower ground's dig takes double stamina (and is refused
+        // with less, though the game's own check asks the plain amount), a 4x4 square wears 4x.
         [Fact]
         public void BrushRadiusSetsTheChargeStaminaAndWear()
         {
@@ -674,8 +675,15 @@ namespace CalvaTec.Tests
                 Assert.Equal(7, hud.m_amount);
                 Assert.Equal(hoe.m_shared.m_maxDurability - 2f, hoe.m_durability);
 
-                p.m_selectedPiece = ZNetScene.instance.GetPrefab("lower_v2").GetComponent<Piece>();
-                Assert.Equal(2f * p.m_buildStamina, p.GetBuildStamina());
+                Piece lower = ZNetScene.instance.GetPrefab("lower_v2").GetComponent<Piece>();
+                p.m_selectedPiece = lower;
+                inv.AddItem("Flint", 20, 1, 0, 0L, "");
+                Assert.Equal(p.m_buildStamina, p.GetBuildStamina());
+                p.m_stamina = 1.5f * p.m_buildStamina;
+                Assert.False(p.TryPlacePiece(lower));
+                p.m_stamina = p.m_maxStamina;
+                Assert.True(p.TryPlacePiece(lower));
+                Assert.Equal(p.m_maxStamina - 2f * p.m_buildStamina, p.m_stamina);
                 p.m_selectedPiece = Ground64.HoePiece(SmoothTool.SquareName).GetComponent<Piece>();
                 SquareSizes.Select(null, SmoothTool.SquareName, 4);
                 Assert.Equal(4f * hoe.m_shared.m_useDurabilityDrain, p.GetPlaceDurability(hoe));
@@ -683,8 +691,10 @@ namespace CalvaTec.Tests
             finally
             {
                 p.m_selectedPiece = null;
+                p.m_stamina = p.m_maxStamina;
                 HarmonyLib.AccessTools.Field(radius, "lastTotalDelta").SetValue(null, 0f);
                 inv.RemoveItem("$item_stone", 999);
+                inv.RemoveItem("$item_flint", 999);
                 Ground64.Drop(c);
             }
         }
@@ -895,6 +905,39 @@ namespace CalvaTec.Tests
                 RemoteOp.Applying = false;
                 HarmonyLib.AccessTools.Field(s_radius, "lastTotalDelta").SetValue(null, 0f);
                 UnityEngine.Object.Destroy(probe.gameObject);
+            }
+        }
+
+        // Another player's Lower ground, applied here as the patch's owner, keeps its own 2 m size
+        // under this player's ATM size; with the seam fix off ATM widens it.
+        [Fact]
+        public void AnotherPlayersEditKeepsItsOwnSize()
+        {
+            TerrainComp c = Ground64.Patch(4000f, 3000f);
+            Vector3 at = new Vector3(4000f, Ground64.G, 3000f), near = at + Vector3.right * 3f;
+            PrireTo.Balance b = PrireTo.Balance.Current;
+            HarmonyLib.AccessTools.Field(s_radius, "lastTotalDelta").SetValue(null, 4f);
+            Action lower = () =>
+            {
+                var pkg = new ZPackage();
+                pkg.Write(at); pkg.Write(false); pkg.Write("lower_v2".GetStableHashCode());
+                pkg.SetPos(0);
+                c.RPC_ApplyOperation(12345L, pkg);
+            };
+            try
+            {
+                lower();
+                Assert.True(Ground64.Delta(c, at) < 0f);
+                Assert.Equal(0f, Ground64.Delta(c, near));
+                b.SeamFix = false;
+                lower();
+                Assert.True(Ground64.Delta(c, near) < 0f);
+            }
+            finally
+            {
+                b.SeamFix = true;
+                HarmonyLib.AccessTools.Field(s_radius, "lastTotalDelta").SetValue(null, 0f);
+                Ground64.Drop(c);
             }
         }
     }
