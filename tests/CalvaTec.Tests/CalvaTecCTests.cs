@@ -432,7 +432,8 @@ namespace CalvaTec.Tests
             }
         }
 
-        // ward_radius sets every ward prefab and built ward, marker too; a creator's own entry wins; 0 = the game's own.
+        // ward_radius sets the ward prefab as the scene wakes and each ward as it wakes; a creator's own entry wins
+        // on the ward's next status update; 0 = the game's own.
         [Fact]
         public void WardRadiusFollowsTheSettingAndTheCreator()
         {
@@ -445,37 +446,31 @@ namespace CalvaTec.Tests
                 // From the start the prefab carries the balance's ward_radius; its own radius is remembered.
                 Assert.Equal(25f, was);
                 Assert.Equal(was, prefab.m_radius);
-                float own = WardRadius.Own("guard_stone");
-                Assert.Equal(10f, own);
+                Assert.Equal(10f, WardRadius.Own("guard_stone"));
                 PrivateArea Ward(long creator)
                 {
                     GameObject go = Spawn("guard_stone", new Vector3(made.Count * 50f, 40f, 0f));
                     made.Add(go);
                     go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, creator);
-                    return go.GetComponent<PrivateArea>();
+                    PrivateArea area = go.GetComponent<PrivateArea>();
+                    area.UpdateStatus();
+                    return area;
                 }
-                PrivateArea mine = Ward(42L), other = Ward(7L);
-                bal.WardRadius = 25f;
                 bal.WardRadiusPlayers[42L] = 40f;
-                WardRadius.ApplyAll();
-                Assert.Equal(25f, prefab.m_radius);
-                Assert.Equal(25f, prefab.m_areaMarker.m_radius);
+                PrivateArea mine = Ward(42L), other = Ward(7L);
                 Assert.Equal(40f, mine.m_radius);
                 Assert.Equal(40f, mine.m_areaMarker.m_radius);
                 Assert.Equal(25f, other.m_radius);
 
                 bal.WardRadius = 0f;
                 bal.WardRadiusPlayers.Remove(42L);
-                WardRadius.ApplyAll();
-                Assert.Equal(own, prefab.m_radius);
-                Assert.Equal(own, mine.m_radius);
+                Assert.Equal(10f, Ward(42L).m_radius);
             }
             finally
             {
                 bal.WardRadius = was;
                 bal.WardRadiusPlayers.Remove(42L);
                 foreach (GameObject go in made) { Object.Destroy(go); }
-                WardRadius.ApplyAll();
             }
         }
 
