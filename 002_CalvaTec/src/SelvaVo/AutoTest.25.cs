@@ -408,7 +408,7 @@ namespace SelvaVo
             yield return Rt(0.5f);
             if (touched == 0) { TerrRestore(before); Skip("restoretest " + half, "no terrain to disturb here"); yield break; }
             TerrainComp tc = TerrainComp.FindTerrainCompiler(c);
-            bool applied = tc != null && AlbeVik.RestoreOp.ApplyHere(tc, c, half, 0f);
+            bool applied = tc != null && AlbeVik.RestoreOp.ApplyHere(tc, c, half, 1f);
             yield return Rt(0.5f);
             bool same;
             string diff = TerrVerify(before, out same);
