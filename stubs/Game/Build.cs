@@ -240,7 +240,6 @@ public partial class Hud
 public partial class BuildUi
 {
     public List<BuildUiTagButton> m_tagButtons = new List<BuildUiTagButton>();
-    public int m_selectedTag = -1;
 
     public void SelectPieceList(int index, bool scrollToTop)
     {
@@ -258,7 +257,7 @@ public partial class BuildUi
         }
     }
 
-    public void OnSelectTag(int tagId) { m_selectedTag = tagId; }
+    public void OnSelectTag(int tagId) { }
 }
 
 public partial class EffectList
@@ -539,15 +538,13 @@ public partial class EnemyHud
     }
 
     public Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
-    public float m_maxShowDistance = 10f;
-
-    // A HUD over each creature near the local player; a gone creature's HUD goes with it.
+    // A HUD over each creature within 10 m of the local player; a gone creature's HUD goes with it.
     private void LateUpdate()
     {
         Player p = Player.m_localPlayer;
         foreach (Character c in Character.s_characters.ToList())
         {
-            if (p != null && c && c != p && Vector3.Distance(c.transform.position, p.transform.position) < m_maxShowDistance) { ShowHud(c, false); }
+            if (p != null && c && c != p && Vector3.Distance(c.transform.position, p.transform.position) < 10f) { ShowHud(c, false); }
         }
         foreach (Character gone in m_huds.Keys.Where(c => !c).ToList()) { Destroy(m_huds[gone].m_gui); m_huds.Remove(gone); }
     }
