@@ -425,6 +425,31 @@ namespace CalvaTec.Tests
             finally { craters["respect_wards"] = "false"; UnityEngine.Object.Destroy(troll.gameObject); UnityEngine.Object.Destroy(wardGo); Ground64.Drop(c); }
         }
 
+        // A swing with another character within contact_radius of the crater struck that, not the ground, and
+        // digs nothing; the same swing with no one near digs its depth.
+        [Fact]
+        public void SwingNearACharacterDigsNoCrater()
+        {
+            TerrainComp c = Ground64.Patch(5400f, 5000f);
+            Humanoid brute = Creature("Greydwarf_Elite", new Vector3(5400f, Ground64.G, 4998.8f));
+            Humanoid near = Creature("Boar", new Vector3(5400.5f, Ground64.G, 5000f));
+            Vector3 hit = new Vector3(5400f, Ground64.G, 5000f);
+            try
+            {
+                var atk = new Attack { m_character = brute };
+                StubEngine.Run(3.5f);
+                atk.DoMeleeAttack();
+                StubEngine.Run(0.1f);
+                Assert.Equal(0f, Ground64.Delta(c, hit), 3);
+                UnityEngine.Object.Destroy(near.gameObject);
+                StubEngine.Run(0.1f);
+                atk.DoMeleeAttack();
+                StubEngine.Run(0.1f);
+                Assert.Equal(-0.231f, Ground64.Delta(c, hit), 3);
+            }
+            finally { UnityEngine.Object.Destroy(brute.gameObject); UnityEngine.Object.Destroy(near.gameObject); Ground64.Drop(c); }
+        }
+
         // Ground standing more than crater_wall_band above the blow is worn down from its own top,
         // not cut to the crater floor, so a terrain wall keeps its shape.
         [Fact]

@@ -395,6 +395,8 @@ namespace CreatureTerrainDamage
                     {
                         // A swing from higher above the ground than its reach cannot touch it.
                         if (character.transform.position.y - groundNow > _reach + contact) { if (CreatureTerrainDamagePlugin.Verbose.Value) CreatureTerrainDamagePlugin.VerboseOnce("swing out of reach", "Swing by " + key + " did not reach the ground (" + (character.transform.position.y - groundNow).ToString("0.00") + " m above it, reach " + _reach.ToString("0.0") + " m) - no crater."); return; }
+                        // A swing with a character or a building piece that near the crater struck that, not the ground.
+                        if (StruckSomethingSolid(center, contact, character)) { if (CreatureTerrainDamagePlugin.Verbose.Value) CreatureTerrainDamagePlugin.VerboseOnce("swing struck something", "Swing by " + key + " struck a character or a piece within " + contact.ToString("0.0") + " m - no crater."); return; }
                     }
                 }
                 // The crater is centred on the surface, not at the hit height, so the lowering
