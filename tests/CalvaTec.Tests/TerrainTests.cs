@@ -450,6 +450,34 @@ namespace CalvaTec.Tests
             finally { UnityEngine.Object.Destroy(brute.gameObject); UnityEngine.Object.Destroy(near.gameObject); Ground64.Drop(c); }
         }
 
+        // A protected bed's cover follows the bed: it blocks craters within protect_bed_radius of where it
+        // stands, and moved 500 m away, no longer at its old spot from the next rescan.
+        [Fact]
+        public void ProtectedBedCoverFollowsTheBed()
+        {
+            TerrainComp c = Ground64.Patch(5600f, 5000f);
+            Humanoid troll = Creature("Troll", new Vector3(5600f, Ground64.G, 4997.5f));
+            var bed = new GameObject("bed", typeof(ZNetView));
+            bed.AddComponent<Bed>();
+            bed.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_owner, 1723951585L);
+            bed.transform.position = new Vector3(5620f, Ground64.G, 5000f);
+            Vector3 hit = new Vector3(5600f, Ground64.G, 5000f);
+            try
+            {
+                var atk = new Attack { m_character = troll };
+                StubEngine.Run(10.5f);
+                atk.DoMeleeAttack();
+                StubEngine.Run(0.1f);
+                Assert.Equal(0f, Ground64.Delta(c, hit), 3);
+                bed.transform.position += Vector3.right * 500f;
+                StubEngine.Run(10.5f);
+                atk.DoMeleeAttack();
+                StubEngine.Run(0.1f);
+                Assert.Equal(-0.434f, Ground64.Delta(c, hit), 3);
+            }
+            finally { UnityEngine.Object.Destroy(troll.gameObject); UnityEngine.Object.Destroy(bed); Ground64.Drop(c); }
+        }
+
         // Ground standing more than crater_wall_band above the blow is worn down from its own top,
         // not cut to the crater floor, so a terrain wall keeps its shape.
         [Fact]

@@ -140,6 +140,10 @@ namespace CreatureTerrainDamage
                 {
                     _bedsAt = Time.time;
                     _beds = new List<Bed>(UnityEngine.Object.FindObjectsOfType<Bed>());
+                    // Rebuilt from the beds standing now, so a bed that is destroyed or moved stops
+                    // protecting its old spot.
+                    _bedPos.Clear();
+                    _bedOwner.Clear();
                     for (int i = 0; i < _beds.Count; i++)
                     {
                         Bed b = _beds[i];
@@ -152,8 +156,6 @@ namespace CreatureTerrainDamage
                         bool dup = false;
                         for (int k = 0; k < _bedPos.Count; k++)
                             if (_bedOwner[k] == owner && (_bedPos[k] - bp).sqrMagnitude < 0.25f) { dup = true; break; }
-                        // Positions are only ever added, never removed, so a bed that is destroyed
-                        // or moved keeps protecting its old spot.
                         if (!dup) { _bedPos.Add(bp); _bedOwner.Add(owner); }
                     }
                 }
