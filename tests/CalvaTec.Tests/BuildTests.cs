@@ -471,6 +471,38 @@ namespace CalvaTec.Tests
             }
         }
 
+        // A lava blob's death blast, a fire Aoe the game spawns with no owner, lights a dry wall under a balance without
+        // an ownerless_aoe_prefabs line: the code's default is the built-in text's list.
+        [Fact]
+        public void OwnerlessLavaBlastLightsADryWallWithoutTheLine()
+        {
+            GameObject wall = UnityEngine.Object.Instantiate(Prefab("woodwall"), new Vector3(30f, 40f, 20f), Quaternion.identity);
+            BoxCollider col = wall.AddComponent<BoxCollider>();
+            var blast = new GameObject("BlobLava_explosion").AddComponent<Aoe>();
+            blast.m_damage.m_fire = 30f;
+            var fires = Fire.s_fires.ToList();
+            try
+            {
+                Balance.UseServer("[enemy_fire]\nenemy_sparks = false\n");
+                EFCfg.ForceRefresh();
+                FireAllCfg.ForceRefresh();
+                ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                int requested = FireAll.Requested;
+                Assert.True(blast.OnHit(col, wall.transform.position));
+                Assert.Equal(requested + 1, FireAll.Requested);
+            }
+            finally
+            {
+                foreach (Fire f in Fire.s_fires.Except(fires).ToList()) { UnityEngine.Object.DestroyImmediate(f.gameObject); }
+                Balance.ResetToLocal();
+                EFCfg.ForceRefresh();
+                FireAllCfg.ForceRefresh();
+                ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+                UnityEngine.Object.DestroyImmediate(blast.gameObject);
+                UnityEngine.Object.DestroyImmediate(wall);
+            }
+        }
+
         // A chain fire burns its piece through in about burn_seconds, a fireproof piece takes nothing and never
         // catches, and the fire goes once its piece is gone.
         [Fact]

@@ -33,7 +33,7 @@ namespace AlroVel
                 AllFireEnemies = BalanceExtra.Flag(Sec, "all_fire_enemies", true);
                 Prefabs = Names(BalanceExtra.StrList(Sec, "prefabs", "") + "," + BalanceExtra.StrList(Sec, "extra_prefabs", ""));
                 Exclude = Names(BalanceExtra.StrList(Sec, "exclude_prefabs", ""));
-                OwnerlessAoe = Names(BalanceExtra.StrList(Sec, "ownerless_aoe_prefabs", ""));
+                OwnerlessAoe = Names(BalanceExtra.StrList(Sec, "ownerless_aoe_prefabs", "BlobLava_explosion,Fader_Fissure_AOE,Fader_WallOfFire_AOE,Fader_DroppedFire_AOE,aspect_Fader_Fissure_AOE,aspect_Fader_WallOfFire_AOE"));
                 Projectiles = BalanceExtra.Flag(Sec, "projectiles", true);
                 Aoes = BalanceExtra.Flag(Sec, "aoes", true);
                 Melee = BalanceExtra.Flag(Sec, "melee", true);
