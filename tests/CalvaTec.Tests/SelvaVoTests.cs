@@ -124,7 +124,7 @@ namespace CalvaTec.Tests
         // lines. Views and diagnostics log only.
         private const string Words =
             "archtab archtabshot armorstandmulti armorstandswap atm16offset atmsquare autofeed autoshield beam67 beamview berryswitch " +
-            "bossladder bosstest breedingseasons brushmemory buriedhere buriedrock craftybox cropswitch cultivator4x4 darkwoodwalls " +
+            "bossladder bosstest breedingseasons brushmemory buriedhere buriedrock climbtest craftybox cropswitch cultivator4x4 darkwoodwalls " +
             "deathmead deathskill doorcategory doorwards dropcheck drops drunk exempttrees fencesizes fenceview fireall firesmoke " +
             "floatingobjects floatingpickables forgeodds fundrinks gategap gatescan grandgates grandgateview gridcam hammermerge " +
             "harvestradius hearthdump hearthwear heavygateview heavygatewood hiddencheck hop idolrecipes keybinds killhide " +
@@ -135,7 +135,7 @@ namespace CalvaTec.Tests
             "restoretest sailtest seamflat seamtest seasonslook seasonslookkeys shiphideload shiplookonly shipnoff shipwind " +
             "shipyardlookonly shipzoom sizemead smallpickables sparknokey sparkproj sparkrate sparktest sparkwall squaremarker " +
             "squareview stardrops starhud stormcam surtlingfire tarfuel targetdump tarmap vanillacargo vanillagrowth vanillarecipes " +
-            "vanillaships wardcrater wardradius wardterrain watercost weaponsets woodresin xsammo xsquick";
+            "vanillaships wardcrater wardradius wardterrain watercost weaponsets wispmap woodresin xsammo xsquick";
         private static readonly string[] Silent = "beamview fenceview heavygateview ladderview piecedump hop sparktest buriedhere".Split(' ');
 
         // The job from the program's start: a config folder holding QuanoVel.autotest.txt with every

@@ -319,5 +319,75 @@ namespace IxteVel
       }
       why(meadow + " Meadows point(s) checked by the world generator, " + found.Count + " flat enough, the flattest varies " + N(best) + " m");
     }
+
+    // One creature each, a small, a wolf-sized and a huge one.
+    internal static readonly string[] Prefabs = { "Boar", "Wolf", "Lox" };
+    // 1 m: over the doubled step of most creatures (0.6 m), within the push's reach of twice that.
+    private const float Wall = 1f;
+
+    internal static float Wait { get { return Mathf.Max(1f, PrireTo.BalanceExtra.Num(Climbing.Sec, "test_wait", 20f)); } }
+
+    // climbtest: a strip is judged here first, then at the far candidates, with the player standing on each so its
+    // ground loads; the first usable one gets a wall from 6 to 14 m ahead, the player stands on top and each prefab
+    // gets test_wait seconds to follow him up. The ground, the player's place and god mode are put back after.
+    internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip)
+    {
+      Player p = Player.m_localPlayer;
+      if (p == null || ZNetScene.instance == null || ZoneSystem.instance == null)
+      {
+        skip("climbtest", "needs a world with a player");
+        yield break;
+      }
+      float wait = Wait;
+      log("climbtest: navmesh step heights " + Climbing.AgentLine + "; " + N(wait) + " s a wall");
+      Vector3 home = p.transform.position, fwd = p.transform.forward;
+      fwd.y = 0f;
+      fwd = fwd.sqrMagnitude < 0.01f ? Vector3.forward : fwd.normalized;
+      List<Vector3> sites = new List<Vector3> { home };
+      yield return FarCandidates(home, fwd, 400f, sites, w => log("climbtest: " + w));
+      bool godWas = p.InGodMode();
+      List<Snap> snaps = new List<Snap>();
+      try
+      {
+        p.SetGodMode(true);
+        Vector3 low = home;
+        float range;
+        string why = "";
+        bool found = false;
+        foreach (Vector3 site in sites)
+        {
+          PlacePlayer(p, site + Vector3.up * 0.5f);
+          // A few seconds for the zones around the player to load.
+          yield return new WaitForSeconds(3f);
+          low = site;
+          low.y = ZoneSystem.instance.GetGroundHeight(site);
+          found = Judge(low, fwd, out range, out why);
+          if (found) break;
+          log("climbtest: not at " + V(site) + " - " + why);
+        }
+        if (!found) { skip("climbtest", "no flat dry strip clear of buildings (" + why + ")"); yield break; }
+
+        Vector3 mid = low + fwd * 10f;
+        snaps = Take(mid, 12f);
+        Plateau(snaps, mid, fwd, 5f, 4f, Wall);
+        yield return new WaitForSeconds(1f);
+        mid.y = ZoneSystem.instance.GetGroundHeight(mid) + 0.3f;
+        PlacePlayer(p, mid);
+        log("climbtest: a " + N(Wall) + " m wall 6 to 14 m ahead of " + V(low) + " facing " + V(fwd) + ", the player on top at " + V(mid));
+        bool[] result = new bool[1];
+        string[] note = new string[1];
+        foreach (string prefab in Prefabs)
+        {
+          yield return Attempt(p, prefab, low, fwd, Wall, wait, result, note);
+          check("climbtest: a tamed " + prefab + " following the player climbs a " + N(Wall) + " m dirt wall", result[0], note[0]);
+        }
+      }
+      finally
+      {
+        Restore(snaps);
+        PlacePlayer(p, home);
+        p.SetGodMode(godWas);
+      }
+    }
   }
 }

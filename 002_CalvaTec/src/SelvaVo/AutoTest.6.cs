@@ -413,6 +413,7 @@ internal static partial class AutoTest
       case "loadingart": return ClientStep("ZalneNexClientTweaks.LoadingArt", "loadingart");
       case "mapreveal": return CalvaTec.MapRevealTest.Run(Log, Check, Skip);
       case "mappins": return CalvaTec.MapPinTest.Run(Log, Check, Skip);
+      case "wispmap": return CalvaTec.MapReveal.WispTest(Log, Check, Skip);
       case "keybinds": return CalvaTec.KeyBindsTest.Run(Log, Check, Skip);
       case "raidpersist": return CalvaTec.RaidPersist.Run(Log, Check, Skip);
       case "exempttrees": return CalvaTec.ExemptTreesTest.Run(Log, Check, Skip);
@@ -466,6 +467,7 @@ internal static partial class AutoTest
       case "shipyardlookonly": return GarnoTia.VanillaShips.BoostTest(Log, Check);
       case "petportal": return IxteVel.PetPortalTest350.Run(Log, Check, Skip);
       case "petship": return IxteVel.PetShipTest350.Run(Log, Check, Skip);
+      case "climbtest": return IxteVel.ClimbTest350.Run(Log, Check, Skip);
       case "shiplookonly": return ObriRen.ShipRulesTest350.RunLookOnly(Log, Check, Skip);
       case "shiphideload": return ObriRen.ShipRulesTest350.RunHideHud(Log, Check, Skip);
       case "shipwind": return ObriRen.ShipRulesTest350.RunWind(Log, Check, Skip);
