@@ -323,13 +323,13 @@ namespace CalvaTec.Tests
         [Fact]
         public void VanillaRecipesForceCapturedCostsAndGiveThemBack()
         {
-            GarnoTia.VanillaRecipes.CaptureScene(ZNetScene.instance);
-            GarnoTia.VanillaRecipes.CaptureObjectDB(ObjectDB.instance);
             Piece wall = ZNetScene.instance.GetPrefab("wood_wall").GetComponent<Piece>();
             Recipe modded = ScriptableObject.CreateInstance<Recipe>();
             modded.m_item = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>();
             try
             {
+                // On since the world woke (the built-in balance): off first, so switching on saves the live state below.
+                GarnoTia.VanillaRecipes.SetTestOverride(0);
                 wall.m_resources[0].m_amount = 5;
                 ObjectDB.instance.m_recipes.Add(modded);
                 GarnoTia.VanillaRecipes.SetTestOverride(1);
@@ -357,6 +357,7 @@ namespace CalvaTec.Tests
             {
                 wall.m_resources[0].m_amount = 2;
                 ObjectDB.instance.m_recipes.Remove(modded);
+                GarnoTia.VanillaRecipes.SetTestOverride(-1);
             }
         }
 
@@ -545,7 +546,6 @@ namespace CalvaTec.Tests
         [Fact]
         public void VanillaBoatHoldShrinksAndDropsTheOverflowOnDeck()
         {
-            GarnoTia.VanillaRecipes.CaptureScene(ZNetScene.instance);
             GameObject karve = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(-300f, 0f, -300f), Quaternion.identity);
             Container hold = karve.GetComponent<Container>();
             hold.m_width = 3;
@@ -580,7 +580,6 @@ namespace CalvaTec.Tests
         [Fact]
         public void VanillaBoatSailsOnCapturedStatsWhileLookOnly()
         {
-            GarnoTia.VanillaRecipes.CaptureScene(ZNetScene.instance);
             GameObject karve = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(-320f, 0f, -300f), Quaternion.identity);
             Ship ship = karve.GetComponent<Ship>();
             float vanilla = ship.m_sailForceFactor;

@@ -153,7 +153,7 @@ public partial class StatusEffect
 
 public partial class ObjectDB
 {
-    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
+    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>(GameContent.StatusEffects);
     public StatusEffect GetStatusEffect(int nameHash) { return m_StatusEffects.Find(s => s.NameHash() == nameHash); }
 }
 

@@ -157,13 +157,13 @@ public partial class Player : Humanoid
 public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
-    public List<GameObject> m_prefabs = new List<GameObject>();
+    // Full before Awake, as the game's list is saved on its prefab.
+    public List<GameObject> m_prefabs = new List<GameObject>(GameContent.Prefabs);
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
 
     public void Awake()
     {
         instance = this;
-        m_prefabs.AddRange(GameContent.Prefabs);
         foreach (GameObject p in m_prefabs) { m_namedPrefabs[p.name.GetStableHashCode()] = p; }
     }
 
@@ -174,16 +174,11 @@ public partial class ZNetScene : MonoBehaviour
 public partial class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
-    public List<GameObject> m_items = new List<GameObject>();
-    public List<Recipe> m_recipes = new List<Recipe>();
+    // Full before Awake, as the game's lists are saved on its prefab.
+    public List<GameObject> m_items = GameContent.Prefabs.FindAll(p => p.GetComponent<ItemDrop>() != null);
+    public List<Recipe> m_recipes = new List<Recipe>(GameContent.Recipes);
 
-    public void Awake()
-    {
-        instance = this;
-        m_items.AddRange(GameContent.Prefabs.FindAll(p => p.GetComponent<ItemDrop>() != null));
-        m_recipes.AddRange(GameContent.Recipes);
-        m_StatusEffects.AddRange(GameContent.StatusEffects);
-    }
+    public void Awake() { instance = this; }
 
     // The menu's copy of the database is copied into the world's.
     public void CopyOtherDB(ObjectDB other)

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using BepInEx;
+using HarmonyLib;
 using UnityEngine;
 
 namespace BalrondShipyard
@@ -15,6 +16,7 @@ namespace BalrondShipyard
         {
             Config.Bind("1 - General", "Allow Ships To Be Destroyed Using Hammer", false, "A hammer may take a ship apart.");
             ApplySynchronizedConfiguration();
+            new Harmony("balrond.astafaraios.BalrondShipyard").PatchAll(typeof(Launch).Assembly);
         }
 
         // Its settings (the server's, once synced) are applied to its items; counted here.
