@@ -603,7 +603,8 @@ public partial class RandomEvent
 
 public partial class RandEventSystem
 {
-    public List<RandomEvent> m_events = new List<RandomEvent>();
+    // Full before Awake, as the game's list is saved on its prefab; each world has its own copies.
+    public List<RandomEvent> m_events = GameContent.Events.ConvertAll(e => e.Clone());
 
     public void Awake() { instance = this; }
     public void Start() { }
@@ -619,7 +620,12 @@ public partial class RandEventSystem
 
     public RandomEvent GetCurrentRandomEvent() { return m_randomEvent; }
     public void ResetRandomEvent() { m_randomEvent = null; }
-    public void SetRandomEventByName(string name, Vector3 pos) { SetRandomEvent(m_events.Find(e => e.m_name == name), pos); }
+    // The game starts a copy of its event.
+    public void SetRandomEventByName(string name, Vector3 pos)
+    {
+        RandomEvent ev = GetEvent(name);
+        if (ev != null) { SetRandomEvent(ev.Clone(), pos); }
+    }
 }
 
 public partial class Fermenter

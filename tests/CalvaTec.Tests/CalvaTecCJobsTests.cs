@@ -196,8 +196,8 @@ namespace CalvaTec.Tests
             }
         }
 
-        // A raider marked while a raid is on carries the raid's size, and its loot follows it: of 12 raiders each drops
-        // 0.76 of what a creature outside the raid drops.
+        // A raider marked while a raid is on where the player is carries the raid's size, and its loot follows it: of
+        // the Elder's army of 12 each raider drops 0.76 of what a creature outside the raid drops.
         [Fact]
         public void RaidersCarryTheirRaidsSizeForLoot()
         {
@@ -205,8 +205,8 @@ namespace CalvaTec.Tests
             GameObject go = Spawn("Greydwarf", new Vector3(3f, 40f, 940f)), wild = Spawn("Greydwarf", new Vector3(6f, 40f, 940f));
             try
             {
-                var greydwarfs = new SpawnSystem.SpawnData { m_name = "greydwarfs", m_prefab = ZNetScene.instance.GetPrefab("Greydwarf"), m_maxSpawned = 12, m_groupSizeMin = 3, m_groupSizeMax = 3, m_spawnChance = 100f, m_spawnAtDay = true };
-                rs.m_activeEvent = new RandomEvent { m_name = "test_size", m_spawn = new List<SpawnSystem.SpawnData> { greydwarfs } };
+                rs.SetRandomEventByName("army_theelder", Player.m_localPlayer.transform.position);
+                StubEngine.Frame();
                 go.GetComponent<MonsterAI>().SetEventCreature(true);
                 Assert.Equal(12, go.GetComponent<ZNetView>().GetZDO().GetInt(RaidSize.SizeKey, 0));
                 int Wood(GameObject creature)
@@ -219,7 +219,8 @@ namespace CalvaTec.Tests
             }
             finally
             {
-                rs.m_activeEvent = null;
+                rs.ResetRandomEvent();
+                StubEngine.Frame();
                 RaidCircle.Kill(go);
                 RaidCircle.Kill(wild);
             }
@@ -728,20 +729,24 @@ namespace CalvaTec.Tests
                 SpawnSystem ss = spawns.AddComponent<SpawnSystem>();
                 var lead = new SpawnSystem.SpawnData { m_name = "greydwarfs", m_prefab = ZNetScene.instance.GetPrefab("Greydwarf"), m_maxSpawned = 5, m_minLevel = 3, m_maxLevel = 3 };
                 var side = new SpawnSystem.SpawnData { m_name = "boars", m_prefab = ZNetScene.instance.GetPrefab("Boar"), m_maxSpawned = 2, m_minLevel = 1, m_maxLevel = 1 };
-                rs.m_activeEvent = new RandomEvent { m_name = "test_war", m_spawn = new List<SpawnSystem.SpawnData> { side, lead } };
+                // A war raid of another mod, started where the player is.
+                var war = new RandomEvent { m_name = "test_war", m_spawn = new List<SpawnSystem.SpawnData> { side, lead } };
+                rs.SetRandomEvent(war, Player.m_localPlayer.transform.position);
+                StubEngine.Frame();
                 GameObject boar = ss.Spawn(side, new Vector3(0f, 40f, 1050f), true);
                 made.Add(boar);
                 Assert.Equal(3, boar.GetComponent<Character>().GetLevel());
                 Assert.Equal(1, side.m_minLevel);
 
-                rs.m_activeEvent.m_name = "test_peace";
+                war.m_name = "test_peace";
                 boar = ss.Spawn(side, new Vector3(0f, 40f, 1050f), true);
                 made.Add(boar);
                 Assert.Equal(1, boar.GetComponent<Character>().GetLevel());
             }
             finally
             {
-                rs.m_activeEvent = null;
+                rs.ResetRandomEvent();
+                StubEngine.Frame();
                 TalsaVan.StarCore.TestForceChance = -1f;
                 if (had) { extra[WarStars.Sec] = sec; } else { extra.Remove(WarStars.Sec); }
                 foreach (GameObject go in made) { RaidCircle.Kill(go); }

@@ -117,29 +117,29 @@ namespace CalvaTec.Tests
         public void SecondRaidNeedsDistanceAndRoom()
         {
             RandEventSystem rs = RandEventSystem.instance;
+            float[] Running() { return RaidSpread.RunningOrSlot(rs).Select(r => r.m_pos.x).ToArray(); }
             try
             {
                 RaidSpread.TestMulti = 1; RaidSpread.TestMinDistance = 300f; RaidSpread.TestMax = 2;
-                RandomEvent a = Raid("test_a", 0f), near = Raid("test_near", 100f), b = Raid("test_b", 400f), c = Raid("test_c", 900f);
-                rs.SetRandomEvent(a, a.m_pos);
+                rs.SetRandomEventByName("army_eikthyr", new Vector3(0f, 40f, 0f));
 
                 int refusedNear = RaidSpread.RefusedNear;
-                rs.SetRandomEvent(near, near.m_pos);
+                rs.SetRandomEventByName("wolves", new Vector3(100f, 40f, 0f));
                 Assert.Equal(refusedNear + 1, RaidSpread.RefusedNear);
-                Assert.Equal(new[] { a }, RaidSpread.RunningOrSlot(rs));
+                Assert.Equal(new[] { 0f }, Running());
 
-                rs.SetRandomEvent(b, b.m_pos);
-                Assert.Equal(new[] { b, a }, RaidSpread.RunningOrSlot(rs));
+                rs.SetRandomEventByName("wolves", new Vector3(400f, 40f, 0f));
+                Assert.Equal(new[] { 400f, 0f }, Running());
 
                 int refusedMax = RaidSpread.RefusedMax;
-                rs.SetRandomEvent(c, c.m_pos);
+                rs.SetRandomEventByName("army_theelder", new Vector3(900f, 40f, 0f));
                 Assert.Equal(refusedMax + 1, RaidSpread.RefusedMax);
-                Assert.Equal(new[] { b, a }, RaidSpread.RunningOrSlot(rs));
+                Assert.Equal(new[] { 400f, 0f }, Running());
 
                 // One raid at a time: the game's own rule, the new raid takes the slot.
                 RaidSpread.TestMulti = 0;
-                rs.SetRandomEvent(c, c.m_pos);
-                Assert.Same(c, rs.GetCurrentRandomEvent());
+                rs.SetRandomEventByName("army_theelder", new Vector3(900f, 40f, 0f));
+                Assert.Equal("army_theelder", rs.GetCurrentRandomEvent().m_name);
             }
             finally
             {
@@ -158,8 +158,8 @@ namespace CalvaTec.Tests
             GameObject raider = null;
             try
             {
-                RandomEvent a = Raid("test_circle", 0f);
-                rs.SetRandomEvent(a, a.m_pos);
+                rs.SetRandomEventByName("army_eikthyr", new Vector3(0f, 31f, 0f));
+                RandomEvent a = rs.GetCurrentRandomEvent();
                 Assert.Equal(120f, a.m_eventRange, 3);
                 Assert.Equal(1.25f, RaidCircle.Rec(a, false).Mult, 3);
                 raider = Spawn("Greydwarf", new Vector3(5f, 31f, 0f));
@@ -168,13 +168,11 @@ namespace CalvaTec.Tests
                 Assert.Equal(1, RaidAI.Mode(m));
                 rs.ResetRandomEvent();
 
-                // Only look-only players online: the raid guard lets this one through as if it were the game's own.
+                // Only look-only players online: the game's own raid runs as captured, with its own circle.
                 RaidGroup.SimOnlyLookOnly();
                 RaidGroup.TestSwitch = 1;
-                GarnoTia.RaidGuard.TestAllowName = n => n == "test_vanilla";
-                RandomEvent v = Raid("test_vanilla", 0f);
-                rs.SetRandomEvent(v, v.m_pos);
-                Assert.Same(v, rs.GetCurrentRandomEvent());
+                rs.SetRandomEventByName("army_eikthyr", new Vector3(0f, 31f, 0f));
+                RandomEvent v = rs.GetCurrentRandomEvent();
                 Assert.Equal(96f, v.m_eventRange, 3);
                 Assert.True(RaidCircle.Rec(v, false).Vanilla);
                 m.SetEventCreature(true);
@@ -187,7 +185,6 @@ namespace CalvaTec.Tests
             }
             finally
             {
-                GarnoTia.RaidGuard.TestAllowName = null;
                 RaidGroup.SimReal();
                 rs.ResetRandomEvent();
                 RaidCircle.Kill(raider);

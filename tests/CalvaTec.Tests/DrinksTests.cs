@@ -609,40 +609,39 @@ namespace CalvaTec.Tests
         }
 
         // Raids through the game's roll and start: a started raid's type leaves the next rolls (no-repeat); while only
-        // look-only players are online, a raid not captured as vanilla leaves the roll and is refused, and is not recorded.
+        // look-only players are online, only the game's own raids (captured as the world woke) stay in the roll, and
+        // another mod's raid is refused and not recorded.
         [Fact]
         public void RaidRollLeavesOutRecentTypesAndNonVanillaRaidsForLookOnly()
         {
             RandEventSystem rs = RandEventSystem.instance;
             var pool = typeof(RandEventSystem).GetMethod("GetPossibleRandomEvents", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             string[] Roll() { return ((List<KeyValuePair<RandomEvent, Vector3>>)pool.Invoke(rs, null)).Select(e => e.Key.m_name).ToArray(); }
-            RandomEvent horde = new RandomEvent { m_name = "Horde_T1", m_enabled = true, m_random = true };
+            // Another mod's raid, added to the game's list as that mod does.
             RandomEvent march = new RandomEvent { m_name = "GiantsMarch_T2", m_enabled = true, m_random = true };
-            rs.m_events.Add(horde);
             rs.m_events.Add(march);
             RaidNoRepeat.Clear();
             RaidNoRepeat.TestLast = 2;
             try
             {
-                rs.SetRandomEvent(horde, Vector3.zero);
-                Assert.Same(horde, rs.GetCurrentRandomEvent());
-                Assert.Equal("horde", RaidNoRepeat.Recent);
-                Assert.DoesNotContain("Horde_T1", Roll());
+                rs.SetRandomEventByName("army_theelder", Vector3.zero);
+                Assert.Equal("army_theelder", rs.GetCurrentRandomEvent().m_name);
+                Assert.Equal("army_theelder", RaidNoRepeat.Recent);
+                Assert.DoesNotContain("army_theelder", Roll());
                 Assert.Contains("GiantsMarch_T2", Roll());
                 rs.ResetRandomEvent();
 
                 RaidGroup.SimOnlyLookOnly();
                 RaidGroup.TestSwitch = 1;
-                Assert.DoesNotContain("GiantsMarch_T2", Roll());
-                rs.SetRandomEvent(march, Vector3.zero);
+                Assert.Equal(new[] { "army_eikthyr", "wolves" }, Roll());
+                rs.SetRandomEventByName("GiantsMarch_T2", Vector3.zero);
                 Assert.Null(rs.GetCurrentRandomEvent());
-                Assert.Equal("horde", RaidNoRepeat.Recent);
+                Assert.Equal("army_theelder", RaidNoRepeat.Recent);
             }
             finally
             {
                 RaidGroup.SimReal();
                 rs.ResetRandomEvent();
-                rs.m_events.Remove(horde);
                 rs.m_events.Remove(march);
                 RaidNoRepeat.TestLast = -1;
                 RaidNoRepeat.Clear();

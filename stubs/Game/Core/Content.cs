@@ -1,5 +1,5 @@
-// Stand-in for the game's own content: the prefabs, items and recipes of content.txt, built once and
-// handed to ZNetScene and ObjectDB when they wake.
+// Stand-in for the game's own content: the prefabs, items, recipes and raids of content.txt, built once and
+// put in ZNetScene, ObjectDB and RandEventSystem as they are made.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -13,11 +13,13 @@ public static class GameContent
     private static List<GameObject> s_prefabs;
     private static List<Recipe> s_recipes;
     private static List<StatusEffect> s_effects;
+    private static List<RandomEvent> s_events;
     private static GameObject s_holder;
 
     public static List<GameObject> Prefabs { get { Load(); return s_prefabs; } }
     public static List<Recipe> Recipes { get { Load(); return s_recipes; } }
     public static List<StatusEffect> StatusEffects { get { Load(); return s_effects; } }
+    public static List<RandomEvent> Events { get { Load(); return s_events; } }
 
     private static void Load()
     {
@@ -25,6 +27,7 @@ public static class GameContent
         s_prefabs = new List<GameObject>();
         s_recipes = new List<Recipe>();
         s_effects = new List<StatusEffect>();
+        s_events = new List<RandomEvent>();
         // Prefabs are templates: they sit under an inactive holder, so they never run.
         s_holder = new GameObject("_GamePrefabs");
         UnityEngine.Object.DontDestroyOnLoad(s_holder);
@@ -52,6 +55,13 @@ public static class GameContent
                 fields.Add(new KeyValuePair<object, string[]>(r, parts.Skip(2).ToArray()));
                 continue;
             }
+            if (parts[0] == "event")
+            {
+                var e = new RandomEvent { m_name = parts[1] };
+                s_events.Add(e);
+                fields.Add(new KeyValuePair<object, string[]>(e, parts.Skip(2).ToArray()));
+                continue;
+            }
             // "prefab/child/..." is a child object of a prefab, not a prefab itself.
             int slash = parts[0].LastIndexOf('/');
             var go = new GameObject(parts[0].Substring(slash + 1));
@@ -76,7 +86,7 @@ public static class GameContent
             ?? throw new InvalidDataException("content.txt: unknown component " + name);
     }
 
-    // "Component.field.field=value" on a prefab, "field=value" on a recipe.
+    // "Component.field.field=value" on a prefab, "field=value" on a recipe or a raid.
     private static void Assign(object target, string assign)
     {
         int eq = assign.IndexOf('=');
@@ -138,6 +148,15 @@ public static class GameContent
                 m_amount = int.Parse(r[1], CultureInfo.InvariantCulture),
                 m_amountPerLevel = r.Length > 2 ? int.Parse(r[2], CultureInfo.InvariantCulture) : 0,
             }).ToArray();
+        }
+        if (t == typeof(List<SpawnSystem.SpawnData>))
+        {
+            // Prefab:max:groupMin:groupMax, ...
+            return value.Split(',').Select(s => s.Split(':')).Select(s => new SpawnSystem.SpawnData
+            {
+                m_name = s[0], m_prefab = Find(s[0]), m_maxSpawned = int.Parse(s[1], CultureInfo.InvariantCulture),
+                m_groupSizeMin = int.Parse(s[2], CultureInfo.InvariantCulture), m_groupSizeMax = int.Parse(s[3], CultureInfo.InvariantCulture),
+            }).ToList();
         }
         if (t == typeof(List<CharacterDrop.Drop>))
         {

@@ -161,7 +161,12 @@ public partial class RandEventSystem
 {
     public static RandEventSystem instance;
     public RandomEvent m_randomEvent;
-    public void SetRandomEvent(RandomEvent ev, Vector3 pos) { m_randomEvent = ev; }
+    // The event starts where it is given, from its beginning.
+    public void SetRandomEvent(RandomEvent ev, Vector3 pos)
+    {
+        m_randomEvent = ev;
+        if (ev != null) { ev.m_pos = pos; ev.OnStart(); }
+    }
 }
 
 public partial class Player
