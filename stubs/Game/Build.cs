@@ -58,7 +58,8 @@ public partial class ZRoutedRpc
     public void InvokeRoutedRPC(string methodName, params object[] parameters) { InvokeRoutedRPC(0L, methodName, parameters); }
 }
 
-// The world's global keys: a set key goes to the server (this machine), which keeps "name value" keys by name.
+// The world's global keys: a set key goes to the server (this machine), which keeps the whole "name value" line
+// and the value by name.
 public partial class ZoneSystem
 {
     public void SetGlobalKey(GlobalKeys key) { SetGlobalKey(key.ToString()); }
@@ -68,20 +69,23 @@ public partial class ZoneSystem
     {
         string[] kv = name.Trim().Split(new[] { ' ' }, 2);
         string key = kv[0].ToLowerInvariant();
-        m_globalKeys.Add(key);
+        m_globalKeys.RemoveWhere(k => k.Split(' ')[0] == key);
+        m_globalKeys.Add(kv.Length > 1 ? key + " " + kv[1] : key);
         m_globalKeysValues[key] = kv.Length > 1 ? kv[1] : "";
     }
 
     public void RPC_RemoveGlobalKey(long sender, string name)
     {
-        m_globalKeys.Remove(name.ToLowerInvariant());
-        m_globalKeysValues.Remove(name.ToLowerInvariant());
+        string key = name.Trim().Split(' ')[0].ToLowerInvariant();
+        m_globalKeys.RemoveWhere(k => k.Split(' ')[0] == key);
+        m_globalKeysValues.Remove(key);
     }
 
     public void RPC_GlobalKeys(long sender, List<string> keys) { ResetGlobalKeys(); foreach (string k in keys) { RPC_SetGlobalKey(sender, k); } }
     public void ResetGlobalKeys() { m_globalKeys.Clear(); m_globalKeysValues.Clear(); }
-    // World saves are not simulated: a loaded world has the keys it holds.
-    public void Load() { }
+    // The last saved world's keys (the stand-in writes no world file): the next world loads them as it wakes.
+    public static List<string> s_savedGlobalKeys;
+    public void Load() { if (s_savedGlobalKeys != null) { foreach (string k in s_savedGlobalKeys) { RPC_SetGlobalKey(0L, k); } } }
 }
 
 public partial class EnvSetup

@@ -203,7 +203,7 @@ public partial class RandEventSystem
 public partial class ZoneSystem
 {
     public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
-    public List<string> m_tempGlobalKeysSaveClone = new List<string>();
+    public HashSet<string> m_tempGlobalKeysSaveClone = new HashSet<string>();
 
     public partial class ZoneVegetation
     {
@@ -214,7 +214,7 @@ public partial class ZoneSystem
 
     private void OnDestroy() { if (instance == this) { instance = null; } }
 
-    public void PrepareSave() { m_tempGlobalKeysSaveClone = m_globalKeys.ToList(); }
+    public void PrepareSave() { m_tempGlobalKeysSaveClone = new HashSet<string>(m_globalKeys); }
 }
 
 public partial class Heightmap
@@ -318,7 +318,15 @@ public partial class ZNet
         return res;
     }
 
-    public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false) { m_saves++; }
+    // The world save: the keys' save copy is made, the raids add theirs, and the copy is what the world keeps.
+    public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false)
+    {
+        m_saves++;
+        if (ZoneSystem.instance == null) { return; }
+        ZoneSystem.instance.PrepareSave();
+        if (RandEventSystem.instance != null) { RandEventSystem.instance.PrepareSave(); }
+        ZoneSystem.s_savedGlobalKeys = new List<string>(ZoneSystem.instance.m_tempGlobalKeysSaveClone);
+    }
     public int m_saves;
 }
 

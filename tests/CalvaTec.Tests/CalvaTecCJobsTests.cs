@@ -712,6 +712,28 @@ namespace CalvaTec.Tests
             }
         }
 
+        // A world saved while a raid runs has it back when it is loaded again: the raid goes into the save's copy of
+        // the global keys, and the next world starts it again where it ran and drops the key.
+        [Fact]
+        public void RaidRunningAtSaveIsBackInTheNextWorld()
+        {
+            Vector3 at = new Vector3(600f, 40f, 0f);
+            try
+            {
+                RandEventSystem.instance.SetRandomEventByName("wolves", at);
+                ZNet.instance.Save(true);
+                Host.Program.BootWorld();
+                RandomEvent back = RandEventSystem.instance.GetCurrentRandomEvent();
+                Assert.Equal("wolves", back.m_name);
+                Assert.Equal(at, back.m_pos);
+                Assert.DoesNotContain(ZoneSystem.instance.GetGlobalKeys(), k => k.StartsWith(RaidSpread.KeyPrefix));
+            }
+            finally
+            {
+                RandEventSystem.instance.ResetRandomEvent();
+            }
+        }
+
         // In a war raid a side spawns with the lead side's levels; in any other raid it keeps its own.
         [Fact]
         public void WarRaidSidesSpawnAtTheLeadsLevels()

@@ -584,7 +584,7 @@ namespace CalvaTec.Tests
             Ship ship = karve.GetComponent<Ship>();
             float vanilla = ship.m_sailForceFactor;
             ShipsLookOnly.TestKeys = new Dictionary<string, bool> { { "shipyard_boosts", false } };
-            ZoneSystem.instance.m_globalKeys.Add(CalvaTec.SeasonsLookOnly.Key);
+            ZoneSystem.instance.SetGlobalKey(CalvaTec.SeasonsLookOnly.Key);
             try
             {
                 for (int i = 0; i < 2; i++)
@@ -593,7 +593,7 @@ namespace CalvaTec.Tests
                     ship.CustomFixedUpdate(0.02f);
                     Assert.Equal(vanilla, ship.m_sailForceFactor);
                 }
-                ZoneSystem.instance.m_globalKeys.Remove(CalvaTec.SeasonsLookOnly.Key);
+                ZoneSystem.instance.RemoveGlobalKey(CalvaTec.SeasonsLookOnly.Key);
                 ship.CustomFixedUpdate(0.02f);
                 ship.m_sailForceFactor = vanilla * 3f;
                 ship.CustomFixedUpdate(0.02f);
@@ -601,7 +601,7 @@ namespace CalvaTec.Tests
             }
             finally
             {
-                ZoneSystem.instance.m_globalKeys.Remove(CalvaTec.SeasonsLookOnly.Key);
+                ZoneSystem.instance.RemoveGlobalKey(CalvaTec.SeasonsLookOnly.Key);
                 ShipsLookOnly.TestKeys = null;
                 GarnoTia.VanillaShips.Forget(ship);
                 UnityEngine.Object.Destroy(karve);

@@ -13,7 +13,7 @@ public partial class ZoneSystem : MonoBehaviour
     public HashSet<string> m_globalKeys = new HashSet<string>();
     public Dictionary<string, string> m_globalKeysValues = new Dictionary<string, string>();
 
-    public void Awake() { instance = this; }
+    public void Awake() { instance = this; Load(); }
 
     // The ground is the world generator's height field with the ground patches' edits, under
     // whatever colliders stand on it.
@@ -23,7 +23,7 @@ public partial class ZoneSystem : MonoBehaviour
     // A key set goes to the server (this machine), which keeps "name value" as the value under the name.
     public void SetGlobalKey(string name) { RPC_SetGlobalKey(0L, name); }
 
-    public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLowerInvariant()); }
+    public bool GetGlobalKey(string name) { return m_globalKeysValues.ContainsKey(name.ToLowerInvariant()); }
     public bool GetGlobalKey(string name, out string value) { return m_globalKeysValues.TryGetValue(name.ToLowerInvariant(), out value); }
 
     public void RemoveGlobalKey(string name) { RPC_RemoveGlobalKey(0L, name); }

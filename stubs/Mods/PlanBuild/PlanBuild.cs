@@ -32,13 +32,15 @@ namespace PlanBuild
         }
     }
 
-    // Its own items and pieces come as the game wakes its item database.
+    // Its own items and pieces come as the game wakes its item database, in every world.
     [HarmonyPatch(typeof(ObjectDB), "Awake")]
     internal static class ObjectDB_Awake_PlanBuild
     {
         private static void Postfix()
         {
-            if (!PlanDB.Instance.m_setUp && ZNetScene.instance != null) { PlanDB.Instance.Setup(); }
+            if (ZNetScene.instance == null) { return; }
+            if (!PlanDB.Instance.m_setUp) { PlanDB.Instance.Setup(); }
+            else { PlanDB.Instance.Register(); }
         }
     }
 
@@ -115,6 +117,19 @@ namespace PlanBuild.Plans
         public readonly Dictionary<string, Piece> OriginalToPlanMap = new Dictionary<string, Piece>();
         public bool m_setUp, m_rescanned;
         private GameObject m_holder;
+        private readonly List<Recipe> m_recipes = new List<Recipe>();
+
+        // A later world's scene and item database get the prefabs and recipes made for the first.
+        public void Register()
+        {
+            for (int i = 0; i < m_holder.transform.childCount; i++)
+            {
+                GameObject go = m_holder.transform.GetChild(i).gameObject;
+                if (!ZNetScene.instance.m_prefabs.Contains(go)) { ZNetScene.instance.m_prefabs.Add(go); ZNetScene.instance.m_namedPrefabs[go.name.GetStableHashCode()] = go; }
+                if (go.GetComponent<ItemDrop>() != null && !ObjectDB.instance.m_items.Contains(go)) { ObjectDB.instance.m_items.Add(go); }
+            }
+            foreach (Recipe r in m_recipes) { if (!ObjectDB.instance.m_recipes.Contains(r)) { ObjectDB.instance.m_recipes.Add(r); } }
+        }
 
         // The plan hammer with its table, the rune and the crystal, and the pieces built with the real hammer.
         public void Setup()
@@ -191,6 +206,7 @@ namespace PlanBuild.Plans
             r.m_craftingStation = Station("$piece_workbench");
             r.m_resources = Requirements(cost);
             ObjectDB.instance.m_recipes.Add(r);
+            m_recipes.Add(r);
         }
 
         private GameObject Piece(string name, string cost)
