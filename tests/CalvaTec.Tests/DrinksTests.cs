@@ -323,13 +323,13 @@ namespace CalvaTec.Tests
         [Fact]
         public void VanillaRecipesForceCapturedCostsAndGiveThemBack()
         {
-            GarnoTia.VanillaRecipes.CaptureScene(ZNetScene.instance);
-            GarnoTia.VanillaRecipes.CaptureObjectDB(ObjectDB.instance);
             Piece wall = ZNetScene.instance.GetPrefab("wood_wall").GetComponent<Piece>();
             Recipe modded = ScriptableObject.CreateInstance<Recipe>();
             modded.m_item = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>();
             try
             {
+                // On since the world woke (the built-in balance): off first, so switching on saves the live state below.
+                GarnoTia.VanillaRecipes.SetTestOverride(0);
                 wall.m_resources[0].m_amount = 5;
                 ObjectDB.instance.m_recipes.Add(modded);
                 GarnoTia.VanillaRecipes.SetTestOverride(1);
@@ -357,6 +357,7 @@ namespace CalvaTec.Tests
             {
                 wall.m_resources[0].m_amount = 2;
                 ObjectDB.instance.m_recipes.Remove(modded);
+                GarnoTia.VanillaRecipes.SetTestOverride(-1);
             }
         }
 
@@ -545,7 +546,6 @@ namespace CalvaTec.Tests
         [Fact]
         public void VanillaBoatHoldShrinksAndDropsTheOverflowOnDeck()
         {
-            GarnoTia.VanillaRecipes.CaptureScene(ZNetScene.instance);
             GameObject karve = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(-300f, 0f, -300f), Quaternion.identity);
             Container hold = karve.GetComponent<Container>();
             hold.m_width = 3;
@@ -580,12 +580,11 @@ namespace CalvaTec.Tests
         [Fact]
         public void VanillaBoatSailsOnCapturedStatsWhileLookOnly()
         {
-            GarnoTia.VanillaRecipes.CaptureScene(ZNetScene.instance);
             GameObject karve = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(-320f, 0f, -300f), Quaternion.identity);
             Ship ship = karve.GetComponent<Ship>();
             float vanilla = ship.m_sailForceFactor;
             ShipsLookOnly.TestKeys = new Dictionary<string, bool> { { "shipyard_boosts", false } };
-            ZoneSystem.instance.m_globalKeys.Add(CalvaTec.SeasonsLookOnly.Key);
+            ZoneSystem.instance.SetGlobalKey(CalvaTec.SeasonsLookOnly.Key);
             try
             {
                 for (int i = 0; i < 2; i++)
@@ -594,7 +593,7 @@ namespace CalvaTec.Tests
                     ship.CustomFixedUpdate(0.02f);
                     Assert.Equal(vanilla, ship.m_sailForceFactor);
                 }
-                ZoneSystem.instance.m_globalKeys.Remove(CalvaTec.SeasonsLookOnly.Key);
+                ZoneSystem.instance.RemoveGlobalKey(CalvaTec.SeasonsLookOnly.Key);
                 ship.CustomFixedUpdate(0.02f);
                 ship.m_sailForceFactor = vanilla * 3f;
                 ship.CustomFixedUpdate(0.02f);
@@ -602,7 +601,7 @@ namespace CalvaTec.Tests
             }
             finally
             {
-                ZoneSystem.instance.m_globalKeys.Remove(CalvaTec.SeasonsLookOnly.Key);
+                ZoneSystem.instance.RemoveGlobalKey(CalvaTec.SeasonsLookOnly.Key);
                 ShipsLookOnly.TestKeys = null;
                 GarnoTia.VanillaShips.Forget(ship);
                 UnityEngine.Object.Destroy(karve);
@@ -610,40 +609,39 @@ namespace CalvaTec.Tests
         }
 
         // Raids through the game's roll and start: a started raid's type leaves the next rolls (no-repeat); while only
-        // look-only players are online, a raid not captured as vanilla leaves the roll and is refused, and is not recorded.
+        // look-only players are online, only the game's own raids (captured as the world woke) stay in the roll, and
+        // another mod's raid is refused and not recorded.
         [Fact]
         public void RaidRollLeavesOutRecentTypesAndNonVanillaRaidsForLookOnly()
         {
             RandEventSystem rs = RandEventSystem.instance;
             var pool = typeof(RandEventSystem).GetMethod("GetPossibleRandomEvents", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             string[] Roll() { return ((List<KeyValuePair<RandomEvent, Vector3>>)pool.Invoke(rs, null)).Select(e => e.Key.m_name).ToArray(); }
-            RandomEvent horde = new RandomEvent { m_name = "Horde_T1", m_enabled = true, m_random = true };
+            // Another mod's raid, added to the game's list as that mod does.
             RandomEvent march = new RandomEvent { m_name = "GiantsMarch_T2", m_enabled = true, m_random = true };
-            rs.m_events.Add(horde);
             rs.m_events.Add(march);
             RaidNoRepeat.Clear();
             RaidNoRepeat.TestLast = 2;
             try
             {
-                rs.SetRandomEvent(horde, Vector3.zero);
-                Assert.Same(horde, rs.GetCurrentRandomEvent());
-                Assert.Equal("horde", RaidNoRepeat.Recent);
-                Assert.DoesNotContain("Horde_T1", Roll());
+                rs.SetRandomEventByName("army_theelder", Vector3.zero);
+                Assert.Equal("army_theelder", rs.GetCurrentRandomEvent().m_name);
+                Assert.Equal("army_theelder", RaidNoRepeat.Recent);
+                Assert.DoesNotContain("army_theelder", Roll());
                 Assert.Contains("GiantsMarch_T2", Roll());
                 rs.ResetRandomEvent();
 
                 RaidGroup.SimOnlyLookOnly();
                 RaidGroup.TestSwitch = 1;
-                Assert.DoesNotContain("GiantsMarch_T2", Roll());
-                rs.SetRandomEvent(march, Vector3.zero);
+                Assert.Equal(new[] { "army_eikthyr", "wolves" }, Roll());
+                rs.SetRandomEventByName("GiantsMarch_T2", Vector3.zero);
                 Assert.Null(rs.GetCurrentRandomEvent());
-                Assert.Equal("horde", RaidNoRepeat.Recent);
+                Assert.Equal("army_theelder", RaidNoRepeat.Recent);
             }
             finally
             {
                 RaidGroup.SimReal();
                 rs.ResetRandomEvent();
-                rs.m_events.Remove(horde);
                 rs.m_events.Remove(march);
                 RaidNoRepeat.TestLast = -1;
                 RaidNoRepeat.Clear();

@@ -153,7 +153,7 @@ public partial class StatusEffect
 
 public partial class ObjectDB
 {
-    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
+    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>(GameContent.StatusEffects);
     public StatusEffect GetStatusEffect(int nameHash) { return m_StatusEffects.Find(s => s.NameHash() == nameHash); }
 }
 
@@ -161,7 +161,12 @@ public partial class RandEventSystem
 {
     public static RandEventSystem instance;
     public RandomEvent m_randomEvent;
-    public void SetRandomEvent(RandomEvent ev, Vector3 pos) { m_randomEvent = ev; }
+    // The event starts where it is given, from its beginning.
+    public void SetRandomEvent(RandomEvent ev, Vector3 pos)
+    {
+        m_randomEvent = ev;
+        if (ev != null) { ev.m_pos = pos; ev.OnStart(); }
+    }
 }
 
 public partial class Player
