@@ -279,7 +279,7 @@ namespace CalvaTec.Tests
             }
         }
 
-        // While a blueprint is placed, the pieces the player has not unlocked are left out, and the lists come back.
+        // While a blueprint's own piece is placed, the pieces the player has not unlocked are left out, and the lists come back.
         [Fact]
         public void BlueprintSkipsLockedPieces()
         {
@@ -296,13 +296,16 @@ namespace CalvaTec.Tests
                 entries.SetValue(e, i);
             }
             object bp = Activator.CreateInstance(bpType);
+            bpType.GetField("ID").SetValue(bp, "bp");
             bpType.GetField("PieceEntries").SetValue(bp, entries);
             bpType.GetField("MirroredPieceEntries").SetValue(bp, entries);
             Func<string[]> now = () => ((Array)bpType.GetField("PieceEntries").GetValue(bp)).Cast<object>().Select(e => (string)entryType.GetField("name").GetValue(e)).ToArray();
             local["bp"] = bp;
-            var bpPiece = new GameObject("bp").AddComponent<Piece>();
+            // The build-menu piece PlanBuild makes for it, named "piece_blueprint:bp".
+            bpType.GetMethod("CreatePiece").Invoke(bp, null);
+            var bpPiece = (Piece)bpType.GetProperty("PiecePrefab").GetValue(bp);
             Type placerType = HarmonyLib.AccessTools.TypeByName("PlanBuild.Blueprints.Components.PlacementComponent");
-            Component placer = new GameObject("placer").AddComponent(placerType);
+            Component placer = bpPiece.GetComponent(placerType);
             var placed = (List<string>)placerType.GetField("m_placed").GetValue(placer);
             Action place = () => placerType.GetMethod("PlaceBlueprint").Invoke(placer, new object[] { player, bpPiece });
             player.m_knownRecipes.Add("$piece_woodwall");
@@ -321,7 +324,7 @@ namespace CalvaTec.Tests
             {
                 player.m_knownRecipes.Remove("$piece_woodwall");
                 local.Remove("bp");
-                UnityEngine.Object.DestroyImmediate(placer.gameObject);
+                UnityEngine.Object.DestroyImmediate(bpPiece.gameObject);
             }
         }
 

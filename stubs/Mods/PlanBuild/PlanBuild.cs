@@ -292,7 +292,12 @@ namespace PlanBuild.Blueprints
     {
         public static readonly Dictionary<string, Blueprint> LocalBlueprints = new Dictionary<string, Blueprint>();
 
-        public static bool TryGetBlueprint(string id, out Blueprint bp) { return LocalBlueprints.TryGetValue(id, out bp); }
+        // Takes a blueprint's id or its build piece's own name, "piece_blueprint:<id>".
+        public static bool TryGetBlueprint(string id, out Blueprint bp)
+        {
+            if (id.StartsWith(Blueprint.PiecePrefix)) { id = id.Substring(Blueprint.PiecePrefix.Length); }
+            return LocalBlueprints.TryGetValue(id, out bp);
+        }
     }
 }
 
@@ -306,8 +311,7 @@ namespace PlanBuild.Blueprints.Components
         // down its plan, or in Direct build mode the piece itself.
         public void PlaceBlueprint(Player player, Piece piece)
         {
-            string id = piece.gameObject.name.StartsWith(Blueprint.PiecePrefix) ? piece.gameObject.name.Substring(Blueprint.PiecePrefix.Length) : piece.gameObject.name;
-            if (!BlueprintManager.TryGetBlueprint(id, out Blueprint bp)) { return; }
+            if (!BlueprintManager.TryGetBlueprint(piece.gameObject.name, out Blueprint bp)) { return; }
             GameObject ghost = player.m_placementGhost;
             bool direct = PlanBuild.Config.DefaultBuildModeConfig != null && PlanBuild.Config.DefaultBuildModeConfig.Value == BuildMode.Direct;
             foreach (PieceEntry e in bp.PieceEntries)
