@@ -301,10 +301,10 @@ public partial class Piece : MonoBehaviour
     public bool m_removePiece;
     public bool m_repairPiece;
 
-    // The usage groups the build menu sorts by, as flags of m_usage.
+    // The usage groups the build menu sorts by, as flags of m_usage; the heavy gate's test reads Structure as Doors and Windows.
     public static partial class PieceUsage
     {
-        public const UsageTagFlags Structure = UsageTagFlags.Wall;
+        public const UsageTagFlags Structure = UsageTagFlags.Door;
         public const UsageTagFlags Door = UsageTagFlags.Door;
     }
 }

@@ -95,7 +95,8 @@ public partial class Character
 public partial class Piece
 {
     public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100, Building = 2 }
-    [Flags] public enum UsageTagFlags { None = 0, Wall = 1, Door = 2, GateDoor = 4, Hinge = 8, LeftHanded = 16, LongPickup = 32, CannotUse = 64, SconceLowEnemyDamage = 128, SconceLowPlayerDamage = 256 }
+    // Doors and Windows is one flag, which the code names Door, GateDoor and 262144.
+    [Flags] public enum UsageTagFlags { None = 0, Wall = 1, Hinge = 8, LeftHanded = 16, LongPickup = 32, CannotUse = 64, SconceLowEnemyDamage = 128, SconceLowPlayerDamage = 256, Door = 262144, GateDoor = Door }
     public partial class Requirement { }
 }
 
