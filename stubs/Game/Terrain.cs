@@ -1,5 +1,5 @@
 // Stand-in for the game's terrain, mining, building, placement, input and network members that the
-// terrain, mining and building-health mods use. Heights are plain arrays; no rendering, no meshes.
+// terrain, mining and building-health mods use. Heights are plain arrays; no rendering; the ground's collider mesh is its vertices.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -88,6 +88,20 @@ public partial class Heightmap : MonoBehaviour
             h += c.m_levelDelta[i] + c.m_smoothDelta[i];
         }
         return h;
+    }
+
+    // The patch's vertices at their heights; the stand-in physics reports it by its bounds.
+    internal Mesh CollisionMesh()
+    {
+        var v = new Vector3[(m_width + 1) * (m_width + 1)];
+        for (int i = 0; i < v.Length; i++)
+        {
+            int x = i % (m_width + 1), y = i / (m_width + 1);
+            v[i] = new Vector3((x - m_width / 2) * m_scale, GetHeight(x, y) - transform.position.y, (y - m_width / 2) * m_scale);
+        }
+        var mesh = new Mesh { name = "terrain", vertices = v };
+        mesh.RecalculateBounds();
+        return mesh;
     }
 
     public void Poke(bool delayed) { }
@@ -229,9 +243,12 @@ public partial class ZoneSystem
     public static Heightmap LoadZone(Vector2i id)
     {
         if (s_zones.TryGetValue(id, out Heightmap h) && h) { return h; }
-        var zone = new GameObject("_zone");
+        // The zone's ground is on the terrain layer, with a collider over its heights that physics queries report.
+        var zone = new GameObject("_zone") { layer = LayerMask.NameToLayer("terrain") };
         zone.transform.position = GetZonePos(id);
-        return s_zones[id] = zone.AddComponent<Heightmap>();
+        h = zone.AddComponent<Heightmap>();
+        zone.AddComponent<MeshCollider>().sharedMesh = h.CollisionMesh();
+        return s_zones[id] = h;
     }
 }
 

@@ -372,13 +372,12 @@ namespace CalvaTec.Tests
                 go.AddComponent<Pickable>();
                 return go;
             }
+            Player p = Player.m_localPlayer;
+            Vector3 home = p.transform.position;
             try
             {
-                // The terrain's collider under them, its top at the ground's 40 m.
-                var ground = new GameObject("terrain_patch") { layer = LayerMask.NameToLayer("terrain") };
-                made.Add(ground);
-                ground.transform.position = new Vector3(5f, 39.5f, 980f);
-                ground.AddComponent<BoxCollider>().size = new Vector3(30f, 1f, 30f);
+                // The player is there, so their zone's ground is loaded, as in the game.
+                p.transform.position = new Vector3(5f, 40f, 980f);
                 GameObject mushroom = Grow("Pickable_Mushroom", 0f, 40f), floating = Grow("Pickable_Mushroom", 5f, 41f), bush = Grow("RaspberryBush", 10f, 40f);
                 ZDO m = mushroom.GetComponent<ZNetView>().GetZDO(), f = floating.GetComponent<ZNetView>().GetZDO();
                 GameObject tree = Spawn("Beech1", new Vector3(-5f, 45f, 980f)), standing = Spawn("Beech1", new Vector3(15f, 40f, 980f));
@@ -400,6 +399,7 @@ namespace CalvaTec.Tests
             }
             finally
             {
+                p.transform.position = home;
                 foreach (GameObject go in made) { if (go != null) { Object.Destroy(go); } }
             }
         }

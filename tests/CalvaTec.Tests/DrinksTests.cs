@@ -464,9 +464,6 @@ namespace CalvaTec.Tests
             Player p = Player.m_localPlayer;
             float land = ZoneSystem.instance.GetGroundHeight(new Vector3(-700f, 0f, 0f));
             Vector3 home = p.transform.position, a = new Vector3(-700f, land, 0f), b = new Vector3(-700f, land, 220f);
-            var ground = new GameObject("ground") { layer = LayerMask.NameToLayer("terrain") };
-            ground.transform.position = new Vector3(-700f, land - 0.5f, 110f);
-            ground.AddComponent<BoxCollider>().size = new Vector3(60f, 1f, 300f);
             GameObject portalA = new GameObject("portal_wood"), portalB = new GameObject("portal_wood");
             portalA.transform.position = a;
             portalB.transform.position = b;
@@ -501,7 +498,7 @@ namespace CalvaTec.Tests
             {
                 PetPortals.TestEnabled = -1;
                 p.transform.position = home;
-                foreach (GameObject go in new[] { ground, portalA, portalB, wolf, lox }) { UnityEngine.Object.Destroy(go); }
+                foreach (GameObject go in new[] { portalA, portalB, wolf, lox }) { UnityEngine.Object.Destroy(go); }
             }
         }
 

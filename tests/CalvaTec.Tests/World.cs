@@ -10,6 +10,8 @@ namespace CalvaTec.Tests
     public sealed class WorldFixture
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "calvatec-tests-" + Process.GetCurrentProcess().Id);
+        // Where the start put the local player, before any test moves them.
+        public static Vector3 Spawned;
 
         public WorldFixture()
         {
@@ -18,6 +20,7 @@ namespace CalvaTec.Tests
             // A root left by an earlier run under the same process id would keep its old plugins.
             if (Directory.Exists(Root)) { Directory.Delete(Root, true); }
             Host.Program.Start(Root);
+            Spawned = Player.m_localPlayer.transform.position;
         }
     }
 

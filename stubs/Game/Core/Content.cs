@@ -76,12 +76,13 @@ public static class GameContent
             ?? throw new InvalidDataException("content.txt: unknown component " + name);
     }
 
-    // "Component.field.field=value" on a prefab, "field=value" on a recipe.
+    // "Component.field.field=value" or "layer=NAME" on a prefab, "field=value" on a recipe.
     private static void Assign(object target, string assign)
     {
         int eq = assign.IndexOf('=');
         string[] path = assign.Substring(0, eq).Split('.');
         string value = assign.Substring(eq + 1);
+        if (target is GameObject g && path[0] == "layer") { g.layer = LayerMask.NameToLayer(value); return; }
         object obj = target;
         int i = 0;
         if (target is GameObject go) { obj = go.GetComponent(ComponentType(path[0])); i = 1; }

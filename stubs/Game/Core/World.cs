@@ -107,8 +107,8 @@ public partial class Game : MonoBehaviour
     public bool m_sleeping;
 
     public void Awake() { instance = this; }
-    // A dedicated server has no player of its own.
-    public void Start() { if (!ZNet.instance.IsDedicated()) { SpawnPlayer(Vector3.zero); } }
+    // A dedicated server has no player of its own; the local player spawns on the ground at the world's centre.
+    public void Start() { if (!ZNet.instance.IsDedicated()) { SpawnPlayer(new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero), 0f)); } }
 
     public Player SpawnPlayer(Vector3 spawnPoint)
     {

@@ -146,8 +146,9 @@ namespace UnityEngine
                     continue;
                 }
                 float t1 = (b.min[i] - origin[i]) / dir[i], t2 = (b.max[i] - origin[i]) / dir[i];
-                float s = -1f;
-                if (t1 > t2) { float t = t1; t1 = t2; t2 = t; s = 1f; }
+                // The face the ray enters faces against it, also on a flat box (the ground).
+                float s = dir[i] > 0f ? -1f : 1f;
+                if (t1 > t2) { float t = t1; t1 = t2; t2 = t; }
                 if (t1 > tmin) { tmin = t1; axis = i; sign = s; }
                 tmax = Mathf.Min(tmax, t2);
                 if (tmin > tmax) { return false; }
