@@ -23,11 +23,12 @@ namespace Seasons
             seasonState = new SeasonState();
         }
 
-        // The calendar follows its clock; the local player carries the heat meter.
+        // The calendar follows its clock; new zones get their ice; the local player carries the heat meter.
         private void Update()
         {
             if (ZNet.instance == null) { return; }
             seasonState.UpdateState(false, false);
+            if (ZoneSystem.instance != null) { SeasonalIceFloes.LayOutNewZones(); }
             Player p = Player.m_localPlayer;
             if (p != null && p.GetComponent<SummerHeatController>() == null) { p.gameObject.AddComponent<SummerHeatController>(); }
         }

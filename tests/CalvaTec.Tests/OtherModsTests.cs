@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
+using HarmonyLib;
+using PrireTo;
+using SelvaVo;
+using UnityEngine;
+using Xunit;
+
+namespace CalvaTec.Tests
+{
+    // Jobs that rest on what other mods' stand-ins and the game's do on their own: Seasons' winter ice floes, the
+    // Lightkeeper's container window and fuelling, Shipyard's manager on the ships, and the fermenter's hover.
+    [Collection("world")]
+    public class OtherModsTests
+    {
+        private static int s_far;
+
+        // The floes Seasons lays out when the zones around a far spot of flat ground at that height load in winter.
+        private static List<GameObject> WinterFloes(float height)
+        {
+            Player p = Player.m_localPlayer;
+            Vector3 was = p.transform.position;
+            Func<float, float, float> land = WorldGenerator.instance.m_height;
+            object state = AccessTools.Field(AccessTools.TypeByName("Seasons.Seasons"), "seasonState").GetValue(null);
+            FieldInfo season = AccessTools.Field(state.GetType(), "m_season");
+            object seasonWas = season.GetValue(state);
+            var overrideSeason = (ConfigEntry<bool>)AccessTools.Field(AccessTools.TypeByName("Seasons.Seasons"), "overrideSeason").GetValue(null);
+            var floes = (List<GameObject>)AccessTools.Field(AccessTools.TypeByName("Seasons.SeasonalIceFloes"), "m_floes").GetValue(null);
+            int before = floes.Count;
+            overrideSeason.Value = true;
+            season.SetValue(state, Enum.ToObject(season.FieldType, 3));
+            try
+            {
+                WorldGenerator.instance.m_height = (x, z) => height;
+                p.transform.position = new Vector3(20000f + 1000f * ++s_far, 30f, 20000f);
+                StubEngine.Run(0.1f);
+                return floes.Skip(before).ToList();
+            }
+            finally
+            {
+                p.transform.position = was;
+                WorldGenerator.instance.m_height = land;
+                season.SetValue(state, seasonWas);
+                overrideSeason.Value = false;
+            }
+        }
+
+        // Deep water (30 m): each zone that loads in winter gets Seasons' 3 floes times iceberg_count_mult 2.
+        [Fact]
+        public void DeepWinterZonesGetMoreFloes()
+        {
+            Balance.UseServer("[ocean]\niceberg_count_mult = 2\n");
+            List<GameObject> floes = null;
+            try
+            {
+                // The ocean settings are read again once 5 s have passed.
+                StubEngine.Run(5.1f, 0.1f);
+                floes = WinterFloes(0f);
+                Assert.Equal(9, floes.GroupBy(f => ZoneSystem.GetZone(f.transform.position)).Count(g => g.Count() == 6));
+            }
+            finally
+            {
+                Balance.ResetToLocal();
+                floes?.ForEach(UnityEngine.Object.Destroy);
+            }
+        }
+
+        // A floe on 30 m of water is 1.5 times Seasons' depth factor (0.6) times its top size 2.5; on 20 m, Seasons' own.
+        [Fact]
+        public void DeepWaterFloesAreBigger()
+        {
+            List<GameObject> deep = WinterFloes(0f), shallow = WinterFloes(10f);
+            try
+            {
+                Assert.NotEmpty(deep);
+                Assert.All(deep, f => Assert.Equal(2.25f, f.transform.localScale.x, 3));
+                Assert.NotEmpty(shallow);
+                Assert.All(shallow, f => Assert.Equal(1f, f.transform.localScale.x, 3));
+            }
+            finally { deep.Concat(shallow).ToList().ForEach(UnityEngine.Object.Destroy); }
+        }
+    }
+}
