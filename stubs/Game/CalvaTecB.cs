@@ -325,7 +325,8 @@ public partial class InventoryGui
 {
     public Container m_currentContainer;
     public bool IsContainerOpen() { return m_currentContainer != null; }
-    public void Show(Container container, int activeGroup = 1) { m_currentContainer = container; }
+    // An open container is in use until the screen closes.
+    public void Show(Container container, int activeGroup = 1) { m_currentContainer = container; if (container != null) { container.m_inUse = true; } }
 }
 
 public partial class Container

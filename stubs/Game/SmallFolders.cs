@@ -127,7 +127,12 @@ public partial class InventoryGui
     public Recipe m_craftRecipe;
     public ItemDrop.ItemData m_craftUpgradeItem;
 
-    public void Hide() { m_visible = false; }
+    // Closing the screen closes the open container.
+    public void Hide()
+    {
+        m_visible = false;
+        if (m_currentContainer != null) { m_currentContainer.m_inUse = false; m_currentContainer = null; }
+    }
 
     // Crafts the selected recipe: takes its resources, then adds the item or raises the upgraded item's quality.
     // A refinement with an upgrade resource rolls that resource's odds: above the success band it falls back a

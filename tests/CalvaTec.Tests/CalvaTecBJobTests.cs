@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -90,33 +89,25 @@ namespace CalvaTec.Tests
             }
         }
 
-        // The Lightkeeper's fuel service, asked for Wood, counts and takes Blackwood by value and keeps the
-        // fraction on the keeper's ZDO.
+        // A Lightkeeper with Blackwood in its chest fuels the fire pit beside it on its own, by value: the seven units
+        // that fill the pit take four pieces at 2.25 and keep the 2 left over on the keeper's ZDO.
         [Fact]
-        public void LightkeeperServiceFeedsWoodFiresByValue()
+        public void LightkeeperFeedsWoodFiresByValue()
         {
-            GameObject keeper = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("FireController"));
+            Vector3 at = new Vector3(-700f, 40f, 700f);
+            GameObject keeper = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("FireController"), at, Quaternion.identity);
+            GameObject pit = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("fire_pit"), at + Vector3.right * 3f, Quaternion.identity);
             try
             {
-                Type fc = LightkeeperWood.ServiceType.Assembly.GetType("LightController.FireController");
-                Component kc = keeper.GetComponent(fc);
-                object service = AccessTools.Field(fc, "m_fuelService").GetValue(kc);
-                var list = (IList)Activator.CreateInstance(typeof(System.Collections.Generic.List<>).MakeGenericType(fc));
-                list.Add(kc);
                 Inventory inv = keeper.GetComponent<Container>().GetInventory();
                 inv.AddItem(ObjectDB.instance.GetItemPrefab("Blackwood"), 10);
-                // 10 Blackwood at 2.25 is 22 units, of which the service offers its cap of 20.
-                Assert.Equal(LightkeeperWood.Cap, (int)AccessTools.Method(service.GetType(), "CountAvailableFuel").Invoke(service, new object[] { list, "$item_wood" }));
-                // 10 units at 2.25 a piece: 5 pieces, 1.25 kept with the keeper.
-                Assert.Equal(10, (int)AccessTools.Method(service.GetType(), "RemoveFuelFromNetwork").Invoke(service, new object[] { list, "$item_wood", 10 }));
-                Assert.Equal(5, inv.CountItems("$item_blackwood"));
-                Assert.Equal(1.25f, keeper.GetComponent<ZNetView>().GetZDO().GetFloat(LightkeeperFuel.CreditHash("Wood"), 0f), 3);
-                // The next unit comes out of the kept credit: no piece taken.
-                Assert.Equal(1, (int)AccessTools.Method(service.GetType(), "RemoveFuelFromNetwork").Invoke(service, new object[] { list, "$item_wood", 1 }));
-                Assert.Equal(5, inv.CountItems("$item_blackwood"));
-                Assert.Equal(0.25f, keeper.GetComponent<ZNetView>().GetZDO().GetFloat(LightkeeperFuel.CreditHash("Wood"), 0f), 3);
+                Assert.Equal(3f, pit.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel, 0f));
+                StubEngine.Run(10f, 0.1f);
+                Assert.Equal(10f, pit.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel, 0f));
+                Assert.Equal(6, inv.CountItems("$item_blackwood"));
+                Assert.Equal(2f, keeper.GetComponent<ZNetView>().GetZDO().GetFloat(LightkeeperFuel.CreditHash("Wood"), 0f), 3);
             }
-            finally { ZNetScene.instance.Destroy(keeper); }
+            finally { ZNetScene.instance.Destroy(keeper); ZNetScene.instance.Destroy(pit); }
         }
 
         // Area quick stack and restock pass over the Lightkeeper's chest, not over a plain chest, and not when switched off.

@@ -83,5 +83,21 @@ namespace CalvaTec.Tests
             }
             finally { deep.Concat(shallow).ToList().ForEach(UnityEngine.Object.Destroy); }
         }
+
+        // lkopen from a host: the keeper's window marks it in use, so its own fuelling loop leaves it alone while
+        // open; Wood goes into its first empty slot; closed and ours, or unowned, it fuels the fires, and owned by
+        // another machine it does not.
+        [Fact]
+        public void LightkeeperOpenPassesFromTheHost()
+        {
+            string root = HostRun.NewRoot();
+            File.WriteAllText(Path.Combine(root, "config", "QuanoVel.autotest.txt"), "lkopen\n");
+            // Each line of input runs a second of frames; the script quits at its end.
+            string output = HostRun.Run(root, string.Concat(Enumerable.Repeat("help\n", 200)));
+            Assert.Contains("AUTOTEST: PASS lkopen: 4 one Wood moved into the open keeper", output);
+            Assert.Contains("AUTOTEST: PASS lkopen: 5e keeper with no owner", output);
+            Assert.Contains("AUTOTEST: script done, 0 FAIL", output);
+            Directory.Delete(root, true);
+        }
     }
 }

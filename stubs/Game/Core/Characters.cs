@@ -183,7 +183,7 @@ public partial class Inventory
             // An item that stacks onto nothing and fits one slot goes in itself, as the game keeps it.
             ItemDrop.ItemData copy = left == item.m_stack && left <= item.m_shared.m_maxStackSize && !m_inventory.Contains(item) ? item : item.Clone();
             copy.m_stack = Math.Min(left, item.m_shared.m_maxStackSize);
-            copy.m_gridPos = FreeSlot();
+            copy.m_gridPos = FindEmptySlot(true);
             m_inventory.Add(copy);
             left -= copy.m_stack;
         }
@@ -251,10 +251,12 @@ public partial class Inventory
 
     public void Changed(bool changed = true, bool cheat = false) { }
 
-    private Vector2i FreeSlot()
+    // The first free slot, row by row from the top (or from the bottom).
+    public Vector2i FindEmptySlot(bool topFirst)
     {
-        for (int y = 0; y < m_height; y++)
+        for (int row = 0; row < m_height; row++)
         {
+            int y = topFirst ? row : m_height - 1 - row;
             for (int x = 0; x < m_width; x++)
             {
                 if (GetItemAt(x, y) == null) { return new Vector2i(x, y); }

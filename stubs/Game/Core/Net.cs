@@ -129,10 +129,12 @@ public partial class ZNetView : MonoBehaviour
 {
     public static bool m_forceDisableInit;
     public ZDO m_zdo;
-    private readonly Dictionary<string, Delegate> m_rpcs = new Dictionary<string, Delegate>();
+    private Dictionary<string, Delegate> m_rpcs = new Dictionary<string, Delegate>();
 
     public void Awake()
     {
+        // A copy's handlers are its own, not its original's.
+        m_rpcs = new Dictionary<string, Delegate>();
         if (m_forceDisableInit) { return; }
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject.name).GetStableHashCode());
     }

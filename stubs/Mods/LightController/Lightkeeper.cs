@@ -43,6 +43,39 @@ namespace LightController
         public void SetNetworkState(bool on) { m_on = on; }
         public void SetNetworkAutoFuel(bool on) { m_autoFuel = on; }
         public float GetRadius() { return m_radius; }
+
+        private float m_nextFuel;
+
+        // Once a second a lit keeper on auto fuel gives one unit to the emptiest enabled fire in its radius, from
+        // the keepers that reach that fire and may use their chests.
+        private void Update()
+        {
+            if (!m_on || !m_autoFuel || Time.time < m_nextFuel) { return; }
+            m_nextFuel = Time.time + 1f;
+            Fireplace fire = null;
+            float least = float.MaxValue;
+            foreach (LightEnabler e in FindObjectsOfType<LightEnabler>())
+            {
+                Fireplace f = e.GetComponent<Fireplace>();
+                ZNetView nv = e.GetComponent<ZNetView>();
+                if (e.IsIgnored() || f == null || f.m_infiniteFuel || f.m_fuelItem == null || nv == null || !nv.IsValid()
+                    || Vector3.Distance(f.transform.position, transform.position) > m_radius) { continue; }
+                float fuel = nv.GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
+                if (fuel <= f.m_maxFuel - 1f && fuel < least) { fire = f; least = fuel; }
+            }
+            if (fire == null) { return; }
+            var network = new List<FireController>();
+            foreach (FireController c in FindObjectsOfType<FireController>())
+            {
+                if (c.m_on && c.m_autoFuel && Vector3.Distance(fire.transform.position, c.transform.position) <= c.m_radius
+                    && m_fuelService.CanUseControllerContainer(c)) { network.Add(c); }
+            }
+            string name = fire.m_fuelItem.m_itemData.m_shared.m_name;
+            if (network.Count > 0 && m_fuelService.CountAvailableFuel(network, name) > 0 && m_fuelService.RemoveFuelFromNetwork(network, name, 1) > 0)
+            {
+                fire.GetComponent<ZNetView>().InvokeRPC("RPC_AddFuelAmount", 1f);
+            }
+        }
     }
 
     // Fuel from the keepers' own chests, piece for piece.
