@@ -583,7 +583,7 @@ namespace CalvaTec.Tests
             GarnoTia.VanillaRecipes.CaptureScene(ZNetScene.instance);
             GameObject karve = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(-320f, 0f, -300f), Quaternion.identity);
             Ship ship = karve.GetComponent<Ship>();
-            float vanilla = ship.m_sailForceFactor;
+            float vanilla = ZNetScene.instance.GetPrefab("Karve").GetComponent<Ship>().m_sailForceFactor;
             ShipsLookOnly.TestKeys = new Dictionary<string, bool> { { "shipyard_boosts", false } };
             ZoneSystem.instance.m_globalKeys.Add(CalvaTec.SeasonsLookOnly.Key);
             try

@@ -99,5 +99,18 @@ namespace CalvaTec.Tests
             Assert.Contains("AUTOTEST: script done, 0 FAIL", output);
             Directory.Delete(root, true);
         }
+
+        // shipyardlookonly from the runner: a Karve from the scene carries Shipyard's upgrade manager, whose Health
+        // upgrade raises its hull; look-only with shipyard_boosts off puts the vanilla Karve back, on keeps the upgrade.
+        [Fact]
+        public void ShipyardLookOnlyPassesFromTheRunner()
+        {
+            // The vanilla capture that the scene's wake takes once its lists are full.
+            GarnoTia.VanillaRecipes.CaptureScene(ZNetScene.instance);
+            FieldInfo done = typeof(AutoTest).GetField("s_worldDone", BindingFlags.NonPublic | BindingFlags.Static);
+            List<string> lines = SelvaVoTests.RunScript("shipyardlookonly\n", () => AutoTest.World(Player.m_localPlayer), () => (bool)done.GetValue(null), 60f);
+            Assert.Contains(lines, l => l.StartsWith("PASS shipyardlookonly: ON + shipyard_boosts = true"));
+            Assert.DoesNotContain(lines, l => l.StartsWith("FAIL "));
+        }
     }
 }

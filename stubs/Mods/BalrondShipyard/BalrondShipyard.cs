@@ -1,4 +1,4 @@
-// Stand-in for the BalrondShipyard mod: its ship upgrades (stats, health), its ram damage, its runtime-compat prefix its fishnet trap and its lamps.
+// Stand-in for the BalrondShipyard mod: its ship upgrades (stats, health) on every ship, its ram damage, its runtime-compat prefix its fishnet trap and its lamps.
 using System;
 using System.Collections.Generic;
 using BepInEx;
@@ -19,6 +19,20 @@ namespace BalrondShipyard
 
         // Its settings (the server's, once synced) are applied to its items; counted here.
         public void ApplySynchronizedConfiguration() { SyncCount++; }
+
+        private ZNetScene m_done;
+
+        // Once the scene is up, every ship prefab carries the upgrade manager.
+        private void Update()
+        {
+            ZNetScene zs = ZNetScene.instance;
+            if (zs == null || zs == m_done) { return; }
+            m_done = zs;
+            foreach (GameObject p in zs.m_prefabs)
+            {
+                if (p != null && p.GetComponent<Ship>() != null && p.GetComponent<ShipExtensionManager>() == null) { p.AddComponent<ShipExtensionManager>(); }
+            }
+        }
 
         public static int SyncCount;
     }
