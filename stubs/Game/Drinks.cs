@@ -631,17 +631,34 @@ public partial class Fermenter
     public Transform m_outputPoint;
     public ZNetView m_nview;
 
+    public enum Status { Empty, Fermenting, Ready }
+
+    public bool m_hasRoof, m_exposed;
+
     private void Awake() { m_nview = GetComponent<ZNetView>(); m_outputPoint = m_outputPoint ?? transform; }
+
+    // Each frame the barrel looks for the roof above it.
+    private void Update()
+    {
+        Cover.GetCoverForPoint(transform.position + Vector3.up, out float cover, out m_hasRoof);
+        m_exposed = cover < 0.5f;
+    }
 
     private ItemConversion GetItemConversion(string itemName) { return m_conversion.Find(c => c.m_from != null && c.m_from.gameObject.name == itemName); }
     private string Content() { return m_nview.GetZDO().GetString(ZDOVars.s_content, ""); }
 
-    // Empty, Fermenting or Ready, by the clock since the content went in.
-    private int GetStatus()
+    // Seconds since the content went in; -1 when empty.
+    private double GetFermentationTime()
     {
-        if (Content() == "") { return 0; }
-        double start = new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_startTime, 0L)).Subtract(new DateTime(2000, 1, 1)).TotalSeconds;
-        return ZNet.instance.GetTimeSeconds() - start >= m_fermentationDuration ? 2 : 1;
+        if (Content() == "") { return -1.0; }
+        return (ZNet.instance.GetTime() - new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_startTime, 0L))).TotalSeconds;
+    }
+
+    // Empty, Fermenting or Ready, by the clock since the content went in.
+    private Status GetStatus()
+    {
+        if (Content() == "") { return Status.Empty; }
+        return GetFermentationTime() >= m_fermentationDuration ? Status.Ready : Status.Fermenting;
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
@@ -656,7 +673,7 @@ public partial class Fermenter
     // A ready batch comes out at the output point.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        if (GetStatus() != 2) { return false; }
+        if (GetStatus() != Status.Ready) { return false; }
         ItemConversion c = GetItemConversion(Content());
         m_nview.GetZDO().Set(ZDOVars.s_content, "");
         m_nview.GetZDO().Set(ZDOVars.s_startTime, 0L);

@@ -112,5 +112,34 @@ namespace CalvaTec.Tests
             Assert.Contains(lines, l => l.StartsWith("PASS shipyardlookonly: ON + shipyard_boosts = true"));
             Assert.DoesNotContain(lines, l => l.StartsWith("FAIL "));
         }
+
+        // A fermenting barrel under a roof shows the days left on its hover; one in the open does not.
+        [Fact]
+        public void FermenterUnderARoofShowsItsDaysLeft()
+        {
+            Player p = Player.m_localPlayer;
+            Vector3 at = new Vector3(-650f, 40f, 650f);
+            GameObject roofed = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("fermenter"), at, Quaternion.identity);
+            GameObject open = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("fermenter"), at + Vector3.right * 10f, Quaternion.identity);
+            var roof = new GameObject("woodwall");
+            roof.layer = LayerMask.NameToLayer("piece");
+            roof.AddComponent<BoxCollider>().size = new Vector3(2f, 0.2f, 2f);
+            roof.transform.position = at + Vector3.up * 3f;
+            try
+            {
+                ItemDrop.ItemData mead = p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("MeadBaseTasty"), 2);
+                Assert.True(roofed.GetComponent<Fermenter>().UseItem(p, mead));
+                Assert.True(open.GetComponent<Fermenter>().UseItem(p, mead));
+                StubEngine.Run(0.1f);
+                Assert.EndsWith("\nReady in <color=#8fd16a>2 days</color>", roofed.GetComponent<Fermenter>().GetHoverText());
+                Assert.DoesNotContain("Ready in", open.GetComponent<Fermenter>().GetHoverText());
+            }
+            finally
+            {
+                ZNetScene.instance.Destroy(roofed);
+                ZNetScene.instance.Destroy(open);
+                UnityEngine.Object.Destroy(roof);
+            }
+        }
     }
 }
