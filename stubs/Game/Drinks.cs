@@ -455,6 +455,8 @@ public partial class Player
     // Wet or cold weather reaches a player who is not under a roof.
     private void UpdateEnvStatusEffects(float dt)
     {
+        // Counts up from the last time a fire was near (a fire sets it back to 0).
+        m_nearFireTimer += dt;
         if (m_underRoof) { return; }
         if (EnvMan.IsWet()) { m_seman.AddStatusEffect(SEMan.s_statusEffectWet, true); }
         if (EnvMan.IsCold()) { m_seman.AddStatusEffect(SEMan.s_statusEffectCold); }

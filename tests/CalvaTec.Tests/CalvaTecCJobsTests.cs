@@ -685,6 +685,8 @@ namespace CalvaTec.Tests
             }
             try
             {
+                // The raiders earlier tests destroyed leave at the end of a frame.
+                StubEngine.Frame();
                 foreach (Vector3 d in new[] { Vector3.forward, Vector3.back, Vector3.left, Vector3.right }) { Put("wood_wall_half", home + d * 4f).GetComponent<Piece>().SetCreator(42L); }
                 Put("wood_door", home + Vector3.right * 8f).GetComponent<Piece>().SetCreator(42L);
                 Balance.UseServer("[raid_ai]\nfront_chance = 1\n");

@@ -290,6 +290,8 @@ namespace CalvaTec.Tests
             var roof = new GameObject("roof");
             try
             {
+                // What earlier tests destroyed leaves the room at the end of a frame.
+                StubEngine.Frame();
                 Assert.True(Drink(p, giant.DrinkName));
                 for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); }
                 Assert.Equal(4f, p.transform.localScale.y);

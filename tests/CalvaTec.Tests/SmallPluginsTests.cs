@@ -339,12 +339,13 @@ namespace CalvaTec.Tests
                 Assert.Equal("Your mods don't match the server:\nX 0.9.0 (server 1.0.0)\n", fejd.m_connectionFailedError.text);
 
                 Object.Destroy(go);
+                StubEngine.Frame();
                 Assert.Same(Balance.Local, Balance.Current);
             }
             finally
             {
-                Object.Destroy(go);
-                Object.Destroy(fejd.gameObject);
+                Object.DestroyImmediate(go);
+                Object.DestroyImmediate(fejd.gameObject);
                 ZNet.instance = server;
                 ZNet.m_connectionStatus = ZNet.ConnectionStatus.None;
                 Balance.ResetToLocal();
@@ -568,7 +569,7 @@ namespace CalvaTec.Tests
             }
             finally
             {
-                Object.Destroy(ev.gameObject);
+                Object.DestroyImmediate(ev.gameObject);
                 Balance.ResetToLocal();
             }
         }
@@ -604,7 +605,7 @@ namespace CalvaTec.Tests
             }
             finally
             {
-                Object.Destroy(ev.gameObject);
+                Object.DestroyImmediate(ev.gameObject);
                 Balance.ResetToLocal();
             }
         }

@@ -425,6 +425,29 @@ namespace CalvaTec.Tests
             finally { craters["respect_wards"] = "false"; UnityEngine.Object.Destroy(troll.gameObject); UnityEngine.Object.Destroy(wardGo); Ground64.Drop(c); }
         }
 
+        // A creature's projectile that hits the ground digs the crater where it lands, and is gone after the frame.
+        [Fact]
+        public void CreatureProjectileDigsWhereItHitsTheGround()
+        {
+            TerrainComp c = Ground64.Patch(5400f, 5000f);
+            BoxCollider ground = c.m_hmap.gameObject.AddComponent<BoxCollider>();
+            ground.size = new Vector3(64f, 1f, 64f);
+            ground.center = new Vector3(0f, Ground64.G - 0.5f, 0f);
+            Humanoid troll = Creature("Troll", new Vector3(5400f, Ground64.G, 4990f));
+            Vector3 hit = new Vector3(5400f, Ground64.G, 5000f);
+            var shot = new GameObject("troll_throw").AddComponent<Projectile>();
+            shot.transform.position = hit + Vector3.up * 2f;
+            try
+            {
+                StubEngine.Run(3.5f);
+                shot.Setup(troll, Vector3.down * 10f, 0f, null, null, null);
+                StubEngine.Run(0.5f);
+                Assert.True(shot == null);
+                Assert.Equal(-0.434f, Ground64.Delta(c, hit), 3);
+            }
+            finally { UnityEngine.Object.Destroy(troll.gameObject); Ground64.Drop(c); }
+        }
+
         // Ground standing more than crater_wall_band above the blow is worn down from its own top,
         // not cut to the crater floor, so a terrain wall keeps its shape.
         [Fact]

@@ -39,11 +39,12 @@ namespace UnityEngine
 
         public static void Destroy(Object o) { Destroy(o, 0f); }
 
+        // As the engine: the object goes at the end of the frame (after the delay, if one is given).
         public static void Destroy(Object o, float t)
         {
             if (!o) { return; }
-            if (t > 0f) { StubEngine.After(t, () => DestroyImmediate(o)); return; }
-            DestroyImmediate(o);
+            if (t > 0f) { StubEngine.After(t, () => StubEngine.DestroyAtFrameEnd(o)); return; }
+            StubEngine.DestroyAtFrameEnd(o);
         }
 
         public static void DestroyImmediate(Object o)

@@ -12,6 +12,7 @@ namespace UnityEngine
         private static readonly Dictionary<string, MethodInfo> s_messages = new Dictionary<string, MethodInfo>();
         private static readonly List<Coroutine> s_routines = new List<Coroutine>();
         private static readonly List<Pending> s_invokes = new List<Pending>();
+        private static readonly List<Object> s_doomed = new List<Object>();
 
         private sealed class Pending
         {
@@ -60,7 +61,7 @@ namespace UnityEngine
             if (b.enabled && !b.m_destroyed) { Send(b, "OnEnable"); }
         }
 
-        // One frame: Start for new behaviours, FixedUpdate, Update, coroutines, Invokes, LateUpdate.
+        // One frame: Start for new behaviours, FixedUpdate, Update, coroutines, Invokes, LateUpdate, then the destroyed objects go.
         public static void Frame(float dt = 0.02f)
         {
             Time.Advance(dt);
@@ -74,7 +75,16 @@ namespace UnityEngine
             RunRoutines();
             RunInvokes();
             foreach (MonoBehaviour b in live) { if (b.isActiveAndEnabled) { Send(b, "LateUpdate"); } }
+            // What Destroy marked this frame goes now, and what its OnDestroy marks goes with it.
+            while (s_doomed.Count > 0)
+            {
+                Object[] doomed = s_doomed.ToArray();
+                s_doomed.Clear();
+                foreach (Object o in doomed) { Object.DestroyImmediate(o); }
+            }
         }
+
+        internal static void DestroyAtFrameEnd(Object o) { s_doomed.Add(o); }
 
         // Runs frames for this much simulated time.
         public static void Run(float seconds, float dt = 0.02f)
