@@ -212,7 +212,11 @@ public partial class StaticPhysics : MonoBehaviour
 
 public partial class ZNetView
 {
-    public void OnDestroy() { }
+    public void OnDestroy()
+    {
+        ZNetScene s = ZNetScene.instance;
+        if (s != null && m_zdo != null && s.m_instances.TryGetValue(m_zdo, out ZNetView v) && ReferenceEquals(v, this)) { s.m_instances.Remove(m_zdo); }
+    }
 }
 
 public partial class ZDOMan

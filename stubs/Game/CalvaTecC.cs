@@ -500,6 +500,25 @@ public partial class Piece
 public partial class ZNetScene
 {
     public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+
+    public void Update() { RemoveObjects(); }
+
+    // An object whose ZDO was destroyed leaves the world.
+    private void RemoveObjects()
+    {
+        List<ZDO> gone = null;
+        foreach (KeyValuePair<ZDO, ZNetView> kv in m_instances)
+        {
+            if (ZDOMan.instance.GetZDO(kv.Key.m_uid) != kv.Key) { (gone = gone ?? new List<ZDO>()).Add(kv.Key); }
+        }
+        if (gone == null) { return; }
+        foreach (ZDO zdo in gone)
+        {
+            ZNetView v = m_instances[zdo];
+            m_instances.Remove(zdo);
+            if (v != null) { UnityEngine.Object.Destroy(v.gameObject); }
+        }
+    }
 }
 
 public partial class ZPackage

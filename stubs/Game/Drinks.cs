@@ -562,7 +562,13 @@ public partial class MonsterAI
     public void SetFollowTarget(GameObject go) { m_follow = go; }
     public GameObject GetFollowTarget() { return m_follow; }
     public bool IsEventCreature() { return m_eventCreature; }
-    public override bool UpdateAI(float dt) { return base.UpdateAI(dt); }
+    // The AI's step, which the base's FixedUpdate runs: a hungry tame goes for food.
+    public override bool UpdateAI(float dt)
+    {
+        if (!base.UpdateAI(dt)) { return false; }
+        UpdateConsumeItem(GetComponent<Humanoid>(), dt);
+        return true;
+    }
 }
 
 public partial class TeleportWorld

@@ -535,8 +535,6 @@ public partial class MonsterAI
     public float m_consumeRange = 2f, m_consumeSearchRange = 5f;
     public ItemDrop m_consumeTarget;
 
-    public void FixedUpdate() { UpdateConsumeItem(GetComponent<Humanoid>(), Time.fixedDeltaTime); }
-
     // A hungry tame walks to a matching item on the ground within its search range and eats it.
     public bool UpdateConsumeItem(Humanoid humanoid, float dt)
     {

@@ -43,6 +43,9 @@ namespace CalvaTec.Tests
                 var left = made.Select(g => g.GetComponent<ZNetView>().GetZDO()).Where(z => ZDOMan.instance.GetZDO(z.m_uid) != null)
                     .Select(z => Mathf.RoundToInt(z.GetPosition().x)).OrderBy(x => x);
                 Assert.Equal(new[] { 10, 20, 30, 60 }, left);
+                // The removed raiders leave the world with their ZDOs.
+                StubEngine.Frame();
+                Assert.Equal(4, made.Count(g => g != null));
                 Assert.Equal(0, RaidPersist.EnforceCap());
 
                 // While Persistent Raids is loaded the sweep stands down.
@@ -100,6 +103,29 @@ namespace CalvaTec.Tests
                 RaidGroup.SimReal();
                 rs.ResetRandomEvent();
                 foreach (GameObject go in made) { RaidCircle.Kill(go); }
+            }
+        }
+
+        // A raider marked while the rules were off gets its chase ranges once, from the game's AI step, when they are on.
+        [Fact]
+        public void LateRaiderChasesOnceTheRulesAreOn()
+        {
+            GameObject go = Spawn("Greydwarf", new Vector3(3f, 40f, 6f));
+            MonsterAI m = go.GetComponent<MonsterAI>();
+            try
+            {
+                RaidPersist.TestEnabled = 0; RaidPersist.TestChase = 1; RaidPersist.TestPrPresent = 0; RaidPersist.TestExempt = 1;
+                m.m_viewRange = 30f; m.m_alertRange = 20f; m.m_maxChaseDistance = 100f;
+                m.SetEventCreature(true);
+                Assert.Equal(30f, m.m_viewRange);
+                RaidPersist.TestEnabled = 1;
+                StubEngine.Run(0.1f);
+                Assert.Equal(new[] { 90f, 60f, 200f }, new[] { m.m_viewRange, m.m_alertRange, m.m_maxChaseDistance });
+            }
+            finally
+            {
+                RaidPersist.TestEnabled = -1; RaidPersist.TestChase = -1; RaidPersist.TestPrPresent = -1; RaidPersist.TestExempt = -1;
+                RaidCircle.Kill(go);
             }
         }
 

@@ -404,7 +404,7 @@ namespace CalvaTec.Tests
                 for (int i = 0; i < 20; i++) { StubEngine.Frame(0.05f); }
                 Assert.True(PetShips.IsSettled(wolf));
                 wolf.GetComponent<BaseAI>().m_path.Add(Vector3.zero);
-                Assert.True(wolf.GetComponent<MonsterAI>().UpdateAI(0.05f));
+                StubEngine.Frame(0.05f);
                 Assert.Empty(wolf.GetComponent<BaseAI>().m_path);
                 typeof(Tameable).GetMethod("RPC_Command", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(wolf.GetComponent<Tameable>(), new object[] { 0L, Player.m_localPlayer.GetZDOID(), false });
                 for (int i = 0; i < 20; i++) { StubEngine.Frame(0.05f); }

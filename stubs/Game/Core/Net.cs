@@ -135,6 +135,8 @@ public partial class ZNetView : MonoBehaviour
     {
         if (m_forceDisableInit) { return; }
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject.name).GetStableHashCode());
+        // The scene knows each object by its ZDO, and takes it out of the world when the ZDO goes.
+        if (ZNetScene.instance != null) { ZNetScene.instance.m_instances[m_zdo] = this; }
     }
 
     public ZDO GetZDO() { return m_zdo; }
