@@ -478,9 +478,9 @@ namespace CalvaTec.Tests
                     GameObject go = Spawn("guard_stone", new Vector3(made.Count * 50f, 40f, 0f));
                     made.Add(go);
                     go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, creator);
-                    PrivateArea area = go.GetComponent<PrivateArea>();
-                    area.UpdateStatus();
-                    return area;
+                    // The ward's own status update, which it repeats every second.
+                    StubEngine.Frame();
+                    return go.GetComponent<PrivateArea>();
                 }
                 bal.WardRadiusPlayers[42L] = 40f;
                 PrivateArea mine = Ward(42L), other = Ward(7L);

@@ -164,6 +164,27 @@ namespace CalvaTec.Tests
             finally { ZNet.instance.m_peers.Remove(peer); Ground64.Drop(c); }
         }
 
+        // Inside a ward a sender's stroke passes only when the sender built the ward (its piece, from the ward's wake).
+        [Fact]
+        public void WardTakesStrokesFromItsBuilderOnly()
+        {
+            Vector3 at = new Vector3(1400f, Ground64.G, 1000f);
+            ZDO character = ZDOMan.instance.CreateNewZDO(at, 0);
+            character.Set(ZDOVars.s_playerID, 77L);
+            var peer = new ZNetPeer(null, false) { m_uid = 4243L, m_refPos = at, m_characterID = character.m_uid };
+            ZNet.instance.m_peers.Add(peer);
+            GameObject ward = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("guard_stone"), at, Quaternion.identity);
+            try
+            {
+                CalvaTec.WardTerrain.TestOff = 0;
+                ward.GetComponent<Piece>().SetCreator(7L);
+                Assert.Equal("ward", AlbeVik.SenderCheck.Ward(4243L, at, 1f));
+                ward.GetComponent<Piece>().SetCreator(77L);
+                Assert.Null(AlbeVik.SenderCheck.Ward(4243L, at, 1f));
+            }
+            finally { CalvaTec.WardTerrain.TestOff = -1; ZNet.instance.m_peers.Remove(peer); ZDOMan.instance.DestroyZDO(character); UnityEngine.Object.DestroyImmediate(ward); }
+        }
+
         // An edit 2.5 m from a patch seam reaches the next patch only with the seam fix (+1 m).
         [Fact]
         public void SeamFixReachesThePatchTheBrushTouches()

@@ -177,7 +177,13 @@ public partial class PrivateArea
     public CircleProjector m_areaMarker;
     public bool m_enabled = true;
 
-    public void Awake() { m_allAreas.Add(this); }
+    // As the game: the ward knows its piece, and repeats its status update every second.
+    public void Awake()
+    {
+        m_piece = GetComponent<Piece>();
+        m_allAreas.Add(this);
+        InvokeRepeating("UpdateStatus", 0f, 1f);
+    }
     public void OnDestroy() { m_allAreas.Remove(this); }
 
     // Whether the local player may act at this point: no enabled ward of another covers it.
