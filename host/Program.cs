@@ -77,7 +77,6 @@ namespace Host
             main.AddComponent<ObjectDB>();
             main.AddComponent<EnvMan>();
             main.AddComponent<MessageHud>();
-            main.AddComponent<Hud>();
             main.AddComponent<RandEventSystem>();
             main.AddComponent<Minimap>();
             main.AddComponent<Pathfinding>();
