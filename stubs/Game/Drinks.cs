@@ -455,6 +455,8 @@ public partial class Player
     // Wet or cold weather reaches a player who is not under a roof.
     private void UpdateEnvStatusEffects(float dt)
     {
+        // Counts up from the last time a fire was near (a fire sets it back to 0).
+        m_nearFireTimer += dt;
         if (m_underRoof) { return; }
         if (EnvMan.IsWet()) { m_seman.AddStatusEffect(SEMan.s_statusEffectWet, true); }
         if (EnvMan.IsCold()) { m_seman.AddStatusEffect(SEMan.s_statusEffectCold); }
@@ -560,7 +562,13 @@ public partial class MonsterAI
     public void SetFollowTarget(GameObject go) { m_follow = go; }
     public GameObject GetFollowTarget() { return m_follow; }
     public bool IsEventCreature() { return m_eventCreature; }
-    public override bool UpdateAI(float dt) { return base.UpdateAI(dt); }
+    // The AI's step, which the base's FixedUpdate runs: a hungry tame goes for food.
+    public override bool UpdateAI(float dt)
+    {
+        if (!base.UpdateAI(dt)) { return false; }
+        UpdateConsumeItem(GetComponent<Humanoid>(), dt);
+        return true;
+    }
 }
 
 public partial class TeleportWorld

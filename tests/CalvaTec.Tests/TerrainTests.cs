@@ -164,6 +164,27 @@ namespace CalvaTec.Tests
             finally { ZNet.instance.m_peers.Remove(peer); Ground64.Drop(c); }
         }
 
+        // Inside a ward a sender's stroke passes only when the sender built the ward (its piece, from the ward's wake).
+        [Fact]
+        public void WardTakesStrokesFromItsBuilderOnly()
+        {
+            Vector3 at = new Vector3(1400f, Ground64.G, 1000f);
+            ZDO character = ZDOMan.instance.CreateNewZDO(at, 0);
+            character.Set(ZDOVars.s_playerID, 77L);
+            var peer = new ZNetPeer(null, false) { m_uid = 4243L, m_refPos = at, m_characterID = character.m_uid };
+            ZNet.instance.m_peers.Add(peer);
+            GameObject ward = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("guard_stone"), at, Quaternion.identity);
+            try
+            {
+                CalvaTec.WardTerrain.TestOff = 0;
+                ward.GetComponent<Piece>().SetCreator(7L);
+                Assert.Equal("ward", AlbeVik.SenderCheck.Ward(4243L, at, 1f));
+                ward.GetComponent<Piece>().SetCreator(77L);
+                Assert.Null(AlbeVik.SenderCheck.Ward(4243L, at, 1f));
+            }
+            finally { CalvaTec.WardTerrain.TestOff = -1; ZNet.instance.m_peers.Remove(peer); ZDOMan.instance.DestroyZDO(character); UnityEngine.Object.DestroyImmediate(ward); }
+        }
+
         // An edit 2.5 m from a patch seam reaches the next patch only with the seam fix (+1 m).
         [Fact]
         public void SeamFixReachesThePatchTheBrushTouches()
@@ -476,6 +497,30 @@ namespace CalvaTec.Tests
                 Assert.Equal(-0.434f, Ground64.Delta(c, hit), 3);
             }
             finally { UnityEngine.Object.Destroy(troll.gameObject); UnityEngine.Object.Destroy(bed); Ground64.Drop(c); }
+        }
+
+        // A creature's projectile that hits the ground digs the crater where it lands, and is gone after the frame.
+        [Fact]
+        public void CreatureProjectileDigsWhereItHitsTheGround()
+        {
+            TerrainComp c = Ground64.Patch(5400f, 5000f);
+            // The player is there, so their zone's ground, with its collider, is loaded, as in the game.
+            Player p = Player.m_localPlayer;
+            Vector3 home = p.transform.position;
+            p.transform.position = new Vector3(5400f, Ground64.G, 4980f);
+            Humanoid troll = Creature("Troll", new Vector3(5400f, Ground64.G, 4990f));
+            Vector3 hit = new Vector3(5400f, Ground64.G, 5000f);
+            var shot = new GameObject("troll_throw").AddComponent<Projectile>();
+            shot.transform.position = hit + Vector3.up * 2f;
+            try
+            {
+                StubEngine.Run(3.5f);
+                shot.Setup(troll, Vector3.down * 10f, 0f, null, null, null);
+                StubEngine.Run(0.5f);
+                Assert.True(shot == null);
+                Assert.Equal(-0.434f, Ground64.Delta(c, hit), 3);
+            }
+            finally { p.transform.position = home; UnityEngine.Object.Destroy(troll.gameObject); Ground64.Drop(c); }
         }
 
         // Ground standing more than crater_wall_band above the blow is worn down from its own top,
