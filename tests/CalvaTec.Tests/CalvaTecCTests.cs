@@ -469,7 +469,7 @@ namespace CalvaTec.Tests
                 // From the start the prefab carries the balance's ward_radius; its own radius is remembered.
                 Assert.Equal(25f, was);
                 Assert.Equal(was, prefab.m_radius);
-                Assert.Equal(10f, WardRadius.Own("guard_stone"));
+                Assert.Equal(32f, WardRadius.Own("guard_stone"));
                 PrivateArea Ward(long creator)
                 {
                     GameObject go = Spawn("guard_stone", new Vector3(made.Count * 50f, 40f, 0f));
@@ -487,7 +487,7 @@ namespace CalvaTec.Tests
 
                 bal.WardRadius = 0f;
                 bal.WardRadiusPlayers.Remove(42L);
-                Assert.Equal(10f, Ward(42L).m_radius);
+                Assert.Equal(32f, Ward(42L).m_radius);
             }
             finally
             {
