@@ -82,7 +82,7 @@ namespace Host
             main.AddComponent<Pathfinding>();
             main.AddComponent<global::Console>();
             if (!dedicated) { new GameObject("Main Camera").AddComponent<GameCamera>().gameObject.AddComponent<CameraEffects>(); }
-            if (!dedicated) { main.AddComponent<Hud>(); main.AddComponent<InventoryGui>(); main.AddComponent<EnemyHud>(); }
+            if (!dedicated) { main.AddComponent<Hud>(); main.AddComponent<InventoryGui>(); main.AddComponent<EnemyHud>(); main.AddComponent<MusicMan>(); }
             main.AddComponent<Game>();
             StubEngine.Run(1f);
         }

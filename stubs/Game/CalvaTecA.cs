@@ -32,8 +32,7 @@ public partial class ZPackage
 
 public partial class RandEventSystem : MonoBehaviour
 {
-    public string m_envOverride;
-    public string GetEnvOverride() { return m_envOverride; }
+    public string GetEnvOverride() { return m_activeEvent != null && m_activeEvent.m_forceEnvironment.Length > 0 ? m_activeEvent.m_forceEnvironment : null; }
 }
 
 public partial class Terminal : MonoBehaviour

@@ -108,8 +108,24 @@ public partial class RandomEvent
     }
 
     public void OnStart() { m_time = 0f; m_firstActivation = true; }
-    public void OnActivate() { m_active = true; if (m_firstActivation) { m_firstActivation = false; } }
-    public void OnDeactivate(bool end) { m_active = false; }
+
+    // The start message shows the first time the event shows here, the end message when it ends while shown.
+    public void OnActivate()
+    {
+        m_active = true;
+        if (m_firstActivation) { m_firstActivation = false; Announce(m_startMessage); }
+    }
+
+    public void OnDeactivate(bool end)
+    {
+        m_active = false;
+        if (end) { Announce(m_endMessage); }
+    }
+
+    private static void Announce(string text)
+    {
+        if (!string.IsNullOrEmpty(text) && MessageHud.instance != null) { MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, text); }
+    }
 
     // Time runs while a player is inside (or always, if the raid does not pause); true once it has run its course.
     public bool Update(bool server, bool active, bool playerInArea, float dt)
@@ -136,6 +152,8 @@ public partial class RandEventSystem
 
     private void OnDestroy() { if (instance == this) { instance = null; } }
 
+    private float m_sendTimer;
+
     private void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
@@ -143,6 +161,9 @@ public partial class RandEventSystem
         {
             SetRandomEvent(null, Vector3.zero);
         }
+        // The server tells the clients its event every couple of seconds.
+        m_sendTimer += dt;
+        if (m_sendTimer > 2f && ZNet.instance != null && ZNet.instance.IsServer()) { m_sendTimer = 0f; SendCurrentRandomEvent(); }
         RandomEvent want = m_forcedEvent ?? m_randomEvent;
         SetActiveEvent(want != null && IsInsideRandomEventArea(want, Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero) ? want : null, false);
     }
@@ -393,7 +414,15 @@ public partial class Localization
 }
 
 public partial class Chat : MonoBehaviour { public static Chat instance; public bool HasFocus() { return false; } }
-public partial class MusicMan : MonoBehaviour { public static MusicMan instance; public string m_randomEventMusic; }
+public partial class MusicMan : MonoBehaviour
+{
+    public static MusicMan instance;
+    public string m_randomEventMusic;
+
+    public void Awake() { instance = this; }
+    // The active event's music plays while it lasts.
+    private void Update() { m_randomEventMusic = RandEventSystem.instance != null ? RandEventSystem.instance.GetMusicOverride() : null; }
+}
 public partial class StaticPhysics : MonoBehaviour { }
 
 public partial class Minimap

@@ -161,11 +161,14 @@ public partial class RandEventSystem
 {
     public static RandEventSystem instance;
     public RandomEvent m_randomEvent;
-    // The event starts where it is given, from its beginning.
+    // The event starts where it is given, from its beginning; the one it stops ends where the player sees it, and
+    // the clients are told.
     public void SetRandomEvent(RandomEvent ev, Vector3 pos)
     {
+        if (m_randomEvent != null && m_randomEvent == m_activeEvent) { SetActiveEvent(null, true); }
         m_randomEvent = ev;
         if (ev != null) { ev.m_pos = pos; ev.OnStart(); }
+        SendCurrentRandomEvent();
     }
 }
 

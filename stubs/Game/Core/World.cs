@@ -60,14 +60,22 @@ public partial class MessageHud : MonoBehaviour
 
     public static MessageHud instance;
     public readonly List<string> m_shown = new List<string>();
+    public TMPro.TMP_Text m_messageCenterText;
 
     public void Awake()
     {
         instance = this;
+        m_messageCenterText = new GameObject("CenterText", typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>();
+        m_messageCenterText.transform.SetParent(transform, false);
         ZRoutedRpc.instance?.Register<int, string>("ShowMessage", (sender, type, text) => ShowMessage((MessageType)type, text));
     }
 
-    public void ShowMessage(MessageType type, string text) { m_shown.Add(text); }
+    // A centre message stays on the centre text until the next one.
+    public void ShowMessage(MessageType type, string text)
+    {
+        m_shown.Add(text);
+        if (type == MessageType.Center) { m_messageCenterText.text = text; }
+    }
 }
 
 public partial class EnvMan : MonoBehaviour
@@ -94,6 +102,9 @@ public partial class EnvMan : MonoBehaviour
 
     public void Update()
     {
+        // The active event's weather takes the sky while it lasts; the stand-in's own sky is clear.
+        string env = (RandEventSystem.instance != null ? RandEventSystem.instance.GetEnvOverride() : null) ?? "Clear";
+        if (m_currentEnv.m_name != env) { m_currentEnv = m_environments.Find(e => e.m_name == env) ?? new EnvSetup { m_name = env }; }
         if (!m_skipTime || ZNet.instance == null) { return; }
         double t = ZNet.instance.GetTimeSeconds() + m_timeSkipSpeed * Time.deltaTime;
         if (t >= m_skipToTime) { t = m_skipToTime; m_skipTime = false; }
