@@ -728,9 +728,13 @@ public partial class SpawnSystem
 {
     public float m_levelupChance = 10f;
 
+    // An event's spawn is one of its raiders.
     public GameObject Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner)
     {
-        return Spawning.Spawn(critter.m_prefab, spawnPoint, critter.m_minLevel, critter.m_maxLevel, GetLevelUpChance(spawnPoint, critter.m_overrideLevelupChance));
+        GameObject go = Spawning.Spawn(critter.m_prefab, spawnPoint, critter.m_minLevel, critter.m_maxLevel, GetLevelUpChance(spawnPoint, critter.m_overrideLevelupChance));
+        MonsterAI ai = go != null ? go.GetComponent<MonsterAI>() : null;
+        if (ai != null && eventSpawner) { ai.SetEventCreature(true); }
+        return go;
     }
 
     public float GetLevelUpChance(Vector3 point, float overrideChance) { return overrideChance >= 0f ? overrideChance : m_levelupChance; }

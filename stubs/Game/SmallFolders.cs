@@ -451,8 +451,20 @@ public partial class SpawnSystem
 
     public void Awake()
     {
+        m_instances.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_heightmap = Heightmap.FindHeightmap(transform.position);
+        InvokeRepeating("UpdateSpawning", 10f, 4f);
+    }
+
+    // While the local player is in its zone, the zone's spawner rolls its lists, and the spawns of the event shown here.
+    private void UpdateSpawning()
+    {
+        if (m_nview == null || !m_nview.IsOwner() || Player.m_localPlayer == null || !ZoneSystem.GetZone(Player.m_localPlayer.transform.position).Equals(ZoneSystem.GetZone(transform.position))) { return; }
+        DateTime now = ZNet.instance.GetTime();
+        foreach (SpawnSystemList list in m_spawnLists) { UpdateSpawnList(list.m_spawners, now, false); }
+        RandomEvent ev = RandEventSystem.instance != null ? RandEventSystem.instance.GetActiveEvent() : null;
+        if (ev != null && ev.m_time >= ev.m_spawnerDelay) { UpdateSpawnList(ev.m_spawn, now, true); }
     }
 
     // Each enabled spawner rolls once its interval has passed since its last roll; a hit spawns at the base spawn point.

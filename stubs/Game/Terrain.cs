@@ -248,7 +248,10 @@ public partial class ZoneSystem
         zone.transform.position = GetZonePos(id);
         h = zone.AddComponent<Heightmap>();
         zone.AddComponent<MeshCollider>().sharedMesh = h.CollisionMesh();
-        return s_zones[id] = h;
+        s_zones[id] = h;
+        // The zone's networked controller with its spawn system comes with it.
+        UnityEngine.Object.Instantiate(GameContent.Prefabs.Find(p => p.name == "_ZoneCtrl"), zone.transform.position, Quaternion.identity);
+        return h;
     }
 }
 

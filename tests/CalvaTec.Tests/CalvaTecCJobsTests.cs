@@ -669,8 +669,8 @@ namespace CalvaTec.Tests
             }
         }
 
-        // A raid on a base with a door comes from the door's side (front_chance 1): the game's event spawn finds its
-        // base spawn point on that bearing.
+        // A raid on a base with a door comes from the door's side (front_chance 1): the zone's spawn system finds the
+        // raid's base spawn point on that bearing.
         [Fact]
         public void RaidsComeFromTheFrontOfTheBase()
         {
@@ -686,23 +686,21 @@ namespace CalvaTec.Tests
             }
             try
             {
-                // The raiders earlier tests destroyed leave at the end of a frame.
-                StubEngine.Frame();
                 foreach (Vector3 d in new[] { Vector3.forward, Vector3.back, Vector3.left, Vector3.right }) { Put("wood_wall_half", home + d * 4f).GetComponent<Piece>().SetCreator(42L); }
                 Put("wood_door", home + Vector3.right * 8f).GetComponent<Piece>().SetCreator(42L);
                 Balance.UseServer("[raid_ai]\nfront_chance = 1\n");
-                RandomEvent ev = new RandomEvent { m_name = "test_front", m_pos = home, m_eventRange = 96f, m_duration = 600f };
-                rs.SetRandomEvent(ev, home);
-                var spawns = new GameObject("test_spawns");
-                made.Add(spawns);
-                spawns.AddComponent<ZNetView>();
-                SpawnSystem ss = spawns.AddComponent<SpawnSystem>();
                 var greydwarfs = new SpawnSystem.SpawnData { m_name = "greydwarfs", m_prefab = ZNetScene.instance.GetPrefab("Greydwarf"), m_spawnDistance = 40f };
-                int before = Object.FindObjectsOfType<MonsterAI>().Length;
-                ss.UpdateSpawnList(new List<SpawnSystem.SpawnData> { greydwarfs }, ZNet.instance.GetTime(), true);
-                MonsterAI raider = Object.FindObjectsOfType<MonsterAI>().Single(m => Utils.DistanceXZ(m.transform.position, home) > 30f && m.name == "Greydwarf(Clone)");
+                RandomEvent ev = new RandomEvent { m_name = "test_front", m_eventRange = 96f, m_duration = 600f, m_spawn = { greydwarfs } };
+                var before = new HashSet<MonsterAI>(Object.FindObjectsOfType<MonsterAI>());
+                rs.SetRandomEvent(ev, home);
+                MonsterAI raider = null;
+                // The zone's spawn system rolls every 4 s, its first roll 10 s after the zone loads.
+                for (int i = 0; i < 150 && raider == null; i++)
+                {
+                    StubEngine.Run(0.1f);
+                    raider = Object.FindObjectsOfType<MonsterAI>().FirstOrDefault(m => !before.Contains(m) && m.IsEventCreature());
+                }
                 made.Add(raider.gameObject);
-                Assert.Equal(before + 1, Object.FindObjectsOfType<MonsterAI>().Length);
                 float bearing = Quaternion.LookRotation(raider.transform.position - home).eulerAngles.y;
                 Assert.InRange(Mathf.DeltaAngle(90f, bearing), -20.1f, 20.1f);
             }
@@ -733,6 +731,44 @@ namespace CalvaTec.Tests
             finally
             {
                 RandEventSystem.instance.ResetRandomEvent();
+            }
+        }
+
+        // Of two raids at once the one where the player stands is shown, as the game shows it: its start message, weather
+        // and music, and its raiders from the zone's spawn system, carrying its size; walking to the other shows that one.
+        [Fact]
+        public void TheRaidWhereThePlayerStandsShowsAndSendsItsRaiders()
+        {
+            RandEventSystem rs = RandEventSystem.instance;
+            Player p = Player.m_localPlayer;
+            Vector3 home = p.transform.position, away = home + Vector3.right * 400f;
+            var before = new HashSet<Character>(Character.GetAllCharacters());
+            try
+            {
+                RaidSpread.TestMulti = 1; RaidSpread.TestMinDistance = 300f; RaidSpread.TestMax = 2;
+                rs.SetRandomEventByName("army_theelder", away);
+                rs.SetRandomEventByName("army_eikthyr", home);
+                // The zone's spawn system rolls every 4 s, its first roll 10 s after the zone loads.
+                StubEngine.Run(14.1f);
+                Assert.Equal(new[] { "army_eikthyr", "The ground is shaking", "ThunderStorm", "CombatEventL1" },
+                    new[] { rs.GetActiveEvent().m_name, MessageHud.instance.m_messageCenterText.text, EnvMan.instance.GetCurrentEnvironment().m_name, MusicMan.instance.m_randomEventMusic });
+                Character raider = Character.GetAllCharacters().First(c => !before.Contains(c));
+                Assert.True(raider.GetComponent<MonsterAI>().IsEventCreature());
+                Assert.Equal(10, raider.GetComponent<ZNetView>().GetZDO().GetInt(RaidSize.SizeKey, 0));
+
+                p.transform.position = away;
+                StubEngine.Run(0.1f);
+                Assert.Equal(new[] { "army_theelder", "The forest is moving", "Rain", "CombatEventL2" },
+                    new[] { rs.GetActiveEvent().m_name, MessageHud.instance.m_messageCenterText.text, EnvMan.instance.GetCurrentEnvironment().m_name, MusicMan.instance.m_randomEventMusic });
+                Assert.Equal(2, RaidSpread.RunningOrSlot(rs).Count);
+            }
+            finally
+            {
+                RaidSpread.TestMulti = -1; RaidSpread.TestMinDistance = -1f; RaidSpread.TestMax = -1;
+                rs.ResetRandomEvent();
+                p.transform.position = home;
+                foreach (Character c in Character.GetAllCharacters().Where(c => !before.Contains(c)).ToList()) { RaidCircle.Kill(c.gameObject); }
+                StubEngine.Frame();
             }
         }
 
