@@ -475,6 +475,8 @@ public partial class SpawnSystem
         foreach (SpawnData d in spawners)
         {
             if (!d.m_enabled || d.m_prefab == null) { continue; }
+            // No more of a kind while as many are about (raiders counted apart from the zone's own).
+            if (Character.GetAllCharacters().Count(c => c != null && Utils.GetPrefabName(c.gameObject) == d.m_prefab.name && c.GetComponent<MonsterAI>() != null && c.GetComponent<MonsterAI>().IsEventCreature() == eventSpawners) >= d.m_maxSpawned) { continue; }
             int key = ("b_" + d.m_name).GetStableHashCode();
             if ((currentTime - new DateTime(zdo.GetLong(key, 0L))).TotalSeconds < d.m_spawnInterval) { continue; }
             zdo.Set(key, currentTime.Ticks);
