@@ -29,8 +29,8 @@ namespace CalvaTec.Tests
             FieldInfo season = AccessTools.Field(state.GetType(), "m_season");
             object seasonWas = season.GetValue(state);
             var overrideSeason = (ConfigEntry<bool>)AccessTools.Field(AccessTools.TypeByName("Seasons.Seasons"), "overrideSeason").GetValue(null);
-            var floes = (List<GameObject>)AccessTools.Field(AccessTools.TypeByName("Seasons.SeasonalIceFloes"), "m_floes").GetValue(null);
-            int before = floes.Count;
+            Func<List<GameObject>> floes = () => UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).Where(g => g.name == "IceFloe").ToList();
+            List<GameObject> before = floes();
             overrideSeason.Value = true;
             season.SetValue(state, Enum.ToObject(season.FieldType, 3));
             try
@@ -38,7 +38,7 @@ namespace CalvaTec.Tests
                 WorldGenerator.instance.m_height = (x, z) => height;
                 p.transform.position = new Vector3(20000f + 1000f * ++s_far, 30f, 20000f);
                 StubEngine.Run(0.1f);
-                return floes.Skip(before).ToList();
+                return floes().Except(before).ToList();
             }
             finally
             {

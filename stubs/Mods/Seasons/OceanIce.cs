@@ -15,7 +15,6 @@ namespace Seasons
         // A zone's floes to place: a fixed few here.
         public static void InitializeRandom(ZoneWork work) { work.Remaining = 3; }
 
-        public static readonly List<GameObject> m_floes = new List<GameObject>();
         private static readonly HashSet<Vector2i> s_zonesSeen = new HashSet<Vector2i>();
 
         // A zone that loads in the placement season gets its floes: InitializeRandom counts them, and each one on
@@ -36,7 +35,6 @@ namespace Seasons
                     var floe = new GameObject("IceFloe");
                     floe.transform.position = new Vector3(p.x, water, p.z);
                     floe.transform.localScale = Vector3.one * (SeasonalIceFloeSettings.Scale.y * ZoneSystemVariantController.GetOceanDepthFactor(depth));
-                    m_floes.Add(floe);
                 }
             }
         }
