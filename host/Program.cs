@@ -47,6 +47,8 @@ namespace Host
         public static void Start(string root, bool dedicated = false)
         {
             Paths.SetRoot(root);
+            // Save data goes into the root, as the game's goes into the user's own data folder.
+            Application.persistentDataPath = Path.GetFullPath(root);
             Directory.CreateDirectory(Paths.ConfigPath);
             Directory.CreateDirectory(Paths.PluginPath);
             Directory.CreateDirectory(Paths.CachePath);

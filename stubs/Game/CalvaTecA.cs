@@ -390,7 +390,6 @@ public partial class Minimap : MonoBehaviour
     public static Minimap instance;
     public float m_minZoom = 0.01f;
     public void Awake() { instance = this; }
-    public void UpdateMap(Player player, float dt, bool takeInput) { }
 }
 
 public partial class Aoe : MonoBehaviour

@@ -25,16 +25,41 @@ public partial class Minimap
         public RectTransform m_uiElement;
     }
 
-    // The map's two views and their pin roots, made on the first frame.
+    // The map's two views, their pin roots and the fog texture, sized like the explored map, made on the first frame.
     public void Start()
     {
+        m_fogTexture = new Texture2D(m_textureSize, m_textureSize);
         m_smallRoot = Root("small");
         m_largeRoot = Root("large");
-        m_pinRootSmall = Root("pins_small").AddComponent<RectTransform>();
-        m_pinRootLarge = Root("pins_large").AddComponent<RectTransform>();
-        m_pinRootSmall.gameObject.transform.SetParent(m_smallRoot.transform, false);
-        m_pinRootLarge.gameObject.transform.SetParent(m_largeRoot.transform, false);
+        m_mapImageSmall = Ui("map_small", m_smallRoot.transform, 256f).gameObject.AddComponent<RawImage>();
+        m_mapImageLarge = Ui("map_large", m_largeRoot.transform, Screen.height).gameObject.AddComponent<RawImage>();
+        m_pinRootSmall = Ui("pins_small", m_mapImageSmall.transform, 256f);
+        m_pinRootLarge = Ui("pins_large", m_mapImageLarge.transform, Screen.height);
         SetMapMode(MapMode.Small);
+    }
+
+    private static RectTransform Ui(string name, Transform parent, float size)
+    {
+        var rt = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+        rt.SetParent(parent, false);
+        rt.sizeDelta = new Vector2(size, size);
+        return rt;
+    }
+
+    // Each map image shows its zoom's share of the map round the player; the big map is moved by the map offset.
+    public void UpdateMap(Player player, float dt, bool takeInput)
+    {
+        Center(m_mapImageSmall, player.transform.position, m_smallZoom);
+        Center(m_mapImageLarge, player.transform.position + m_mapOffset, m_largeZoom);
+    }
+
+    private void Center(RawImage img, Vector3 at, float zoom)
+    {
+        if (img == null) { return; }
+        Rect r = img.rectTransform.rect;
+        float h = zoom * r.height / r.width;
+        float u = (at.x / m_pixelSize + m_textureSize / 2) / m_textureSize, v = (at.z / m_pixelSize + m_textureSize / 2) / m_textureSize;
+        img.uvRect = new Rect(u - zoom / 2f, v - h / 2f, zoom, h);
     }
 
     private GameObject Root(string name)

@@ -49,6 +49,7 @@ namespace UnityEngine
 
     public static partial class Application
     {
+        // The host points it into the root it was given.
         public static string persistentDataPath { get; set; } = Environment.CurrentDirectory;
     }
 
@@ -110,22 +111,54 @@ namespace UnityEngine
         }
     }
 
-    // The engine's codec is not rebuilt: images are kept as a marker, the size and the raw pixels.
+    // The engine's codec is not rebuilt: a JPG is written and read through Mono's System.Drawing; a PNG is kept as a marker, the size and the raw pixels.
     public static partial class ImageConversion
     {
-        public static byte[] EncodeToJPG(Texture2D tex, int quality) { return Encode(tex, new byte[] { 0xFF, 0xD8 }); }
+        public static byte[] EncodeToJPG(Texture2D tex, int quality)
+        {
+            int w = tex.width, h = tex.height;
+            Color32[] px = tex.GetPixels32();
+            var argb = new int[w * h];
+            // Texture rows run bottom up, image rows top down.
+            for (int y = 0; y < h; y++) { for (int x = 0; x < w; x++) { Color32 c = px[(h - 1 - y) * w + x]; argb[y * w + x] = (255 << 24) | (c.r << 16) | (c.g << 8) | c.b; } }
+            using (var bmp = new System.Drawing.Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+            using (var ms = new System.IO.MemoryStream())
+            {
+                System.Drawing.Imaging.BitmapData bits = bmp.LockBits(new System.Drawing.Rectangle(0, 0, w, h), System.Drawing.Imaging.ImageLockMode.WriteOnly, bmp.PixelFormat);
+                System.Runtime.InteropServices.Marshal.Copy(argb, 0, bits.Scan0, argb.Length);
+                bmp.UnlockBits(bits);
+                var codec = Array.Find(System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders(), e => e.FormatID == System.Drawing.Imaging.ImageFormat.Jpeg.Guid);
+                var ps = new System.Drawing.Imaging.EncoderParameters(1);
+                ps.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
+                bmp.Save(ms, codec, ps);
+                return ms.ToArray();
+            }
+        }
+
         public static byte[] EncodeToPNG(Texture2D tex) { return Encode(tex, new byte[] { 0x89, 0x50 }); }
 
+        // Reads an image file into the texture's pixels, resized to the image.
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
         {
-            if (tex == null || data == null || data.Length < 10) { return false; }
-            int w = BitConverter.ToInt32(data, 2), h = BitConverter.ToInt32(data, 6);
-            if (w <= 0 || h <= 0 || data.Length < 10 + w * h * 4) { return false; }
-            tex.Reinitialize(w, h);
-            var px = new Color32[w * h];
-            for (int i = 0; i < px.Length; i++) { px[i] = new Color32(data[10 + i * 4], data[11 + i * 4], data[12 + i * 4], data[13 + i * 4]); }
-            tex.SetPixels32(px);
-            return true;
+            if (tex == null || data == null || data.Length == 0) { return false; }
+            try
+            {
+                using (var ms = new System.IO.MemoryStream(data))
+                using (var bmp = new System.Drawing.Bitmap(ms))
+                {
+                    int w = bmp.Width, h = bmp.Height;
+                    var argb = new int[w * h];
+                    System.Drawing.Imaging.BitmapData bits = bmp.LockBits(new System.Drawing.Rectangle(0, 0, w, h), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    System.Runtime.InteropServices.Marshal.Copy(bits.Scan0, argb, 0, argb.Length);
+                    bmp.UnlockBits(bits);
+                    var px = new Color32[w * h];
+                    for (int y = 0; y < h; y++) { for (int x = 0; x < w; x++) { int c = argb[y * w + x]; px[(h - 1 - y) * w + x] = new Color32((byte)(c >> 16), (byte)(c >> 8), (byte)c, (byte)(c >> 24)); } }
+                    tex.Reinitialize(w, h);
+                    tex.SetPixels32(px);
+                    return true;
+                }
+            }
+            catch (ArgumentException) { return false; }
         }
 
         private static byte[] Encode(Texture2D tex, byte[] marker)

@@ -335,6 +335,23 @@ namespace CalvaTec.Tests
             finally { File.Delete(tile); }
         }
 
+        // From the host's start with the photo map on, the client photographs the zones round the player and the server
+        // accepts its photos: the store under the root holds them as JPG files and the index a line each.
+        [Fact]
+        public void PhotoMapStoresTheClientsOwnCapturesFromTheHostsStart()
+        {
+            string root = HostRun.NewRoot();
+            File.WriteAllText(Path.Combine(root, "config", "QuanoVel.balance.txt"), "[photo_map]\nenabled = true\n");
+            HostRun.Run(root, string.Concat(Enumerable.Repeat("help\n", 20)));
+            string store = Directory.GetDirectories(Path.Combine(root, "zalnenex_photomap")).Single();
+            string[] photos = Directory.GetFiles(store, "z*_*.jpg");
+            Assert.NotEmpty(photos);
+            Assert.Equal(photos.Length, File.ReadAllLines(Path.Combine(store, "index.log")).Length);
+            byte[] jpg = File.ReadAllBytes(photos[0]);
+            Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF }, jpg.Take(3));
+            Assert.Equal(new byte[] { 0xFF, 0xD9 }, jpg.Skip(jpg.Length - 2));
+        }
+
         // On a dedicated server the probe counts each player's send rounds and those its queue blocks, and reports
         // them with the server's frame times.
         [Fact]

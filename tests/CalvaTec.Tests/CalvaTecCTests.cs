@@ -301,6 +301,8 @@ namespace CalvaTec.Tests
             Minimap mm = Object.FindObjectOfType<Minimap>();
             ZoneSystem zs = ZoneSystem.instance;
             var made = new List<GameObject>();
+            UnityEngine.UI.RawImage own = mm.m_mapImageLarge;
+            float ownZoom = mm.m_largeZoom;
             try
             {
                 zs.m_locationInstances[new Vector2i(70, 70)] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "TarPit1" }, m_position = new Vector3(100f, 31f, 100f) };
@@ -311,10 +313,11 @@ namespace CalvaTec.Tests
                 new GameObject("SatelliteMap", typeof(RectTransform)).transform.SetParent(map.transform, false);
                 mm.m_mapImageLarge = map.AddComponent<UnityEngine.UI.RawImage>();
                 mm.m_mapImageLarge.rectTransform.sizeDelta = new Vector2(1000f, 1000f);
+                // The big map's zoom and offset, which the map turns into the image's view round the pit.
                 System.Action<float> zoom = mPerPx =>
                 {
-                    float w = mPerPx * 1000f / (mm.m_textureSize * mm.m_pixelSize), f = (100f / mm.m_pixelSize + mm.m_textureSize / 2f) / mm.m_textureSize;
-                    mm.m_mapImageLarge.uvRect = new Rect(f - w / 2f, f - w / 2f, w, w);
+                    mm.m_largeZoom = mPerPx * 1000f / (mm.m_textureSize * mm.m_pixelSize);
+                    mm.m_mapOffset = new Vector3(100f, 0f, 100f) - Player.m_localPlayer.transform.position;
                 };
                 zoom(0.5f);
                 mm.SetMapMode(Minimap.MapMode.Large);
@@ -356,7 +359,9 @@ namespace CalvaTec.Tests
                 TarMap.ResetClient();
                 TarMap.DropServerCache();
                 zs.m_locationInstances.Clear();
-                mm.m_mapImageLarge = null;
+                mm.m_mapImageLarge = own;
+                mm.m_largeZoom = ownZoom;
+                mm.m_mapOffset = Vector3.zero;
                 mm.SetMapMode(Minimap.MapMode.Small);
                 System.Array.Clear(mm.m_explored, 0, mm.m_explored.Length);
                 foreach (GameObject go in made) { Object.Destroy(go); }

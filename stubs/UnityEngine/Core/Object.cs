@@ -154,6 +154,16 @@ namespace UnityEngine
 
         public Component AddComponent(Type t)
         {
+            // A RectTransform takes the place of the plain Transform, in its parent and over its children.
+            if (t == typeof(RectTransform) && m_components.Count > 0 && m_components[0].GetType() == typeof(Transform))
+            {
+                Transform old = transform;
+                var rt = new RectTransform { m_go = this, m_parent = old.m_parent, m_children = old.m_children, localPosition = old.localPosition, localRotation = old.localRotation, localScale = old.localScale };
+                if (old.m_parent != null) { old.m_parent.m_children[old.m_parent.m_children.IndexOf(old)] = rt; }
+                foreach (Transform child in rt.m_children) { child.m_parent = rt; }
+                m_components[0] = rt;
+                return rt;
+            }
             var c = (Component)Activator.CreateInstance(t, true);
             c.m_go = this;
             m_components.Add(c);
