@@ -46,11 +46,12 @@ public partial class Minimap
         return rt;
     }
 
-    // Each map image shows its zoom's share of the map round the player; the big map is moved by the map offset.
+    // Each map image shows its zoom's share of the map round the player; the big map is moved by the map offset. Then the pins are updated.
     public void UpdateMap(Player player, float dt, bool takeInput)
     {
         Center(m_mapImageSmall, player.transform.position, m_smallZoom);
         Center(m_mapImageLarge, player.transform.position + m_mapOffset, m_largeZoom);
+        UpdatePins();
     }
 
     private void Center(RawImage img, Vector3 at, float zoom)

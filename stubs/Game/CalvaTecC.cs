@@ -440,8 +440,8 @@ public partial class Minimap
     public bool[] m_explored = new bool[256 * 256];
     public bool[] m_exploredOthers = new bool[256 * 256];
 
-    // The map is updated for the local player every frame, as the game does.
-    private void Update() { if (Player.m_localPlayer != null) { UpdateMap(Player.m_localPlayer, Time.deltaTime, true); } }
+    // The map is explored round the local player and updated every frame, as the game does.
+    private void Update() { if (Player.m_localPlayer != null) { UpdateExplore(Time.deltaTime, Player.m_localPlayer); UpdateMap(Player.m_localPlayer, Time.deltaTime, true); } }
 
     public void WorldToPixel(Vector3 p, out int px, out int py)
     {

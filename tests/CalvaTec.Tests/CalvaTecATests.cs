@@ -432,10 +432,10 @@ namespace CalvaTec.Tests
             MapReveal.TestY = 215f;
             try
             {
-                mm.UpdateExplore(0f, Player.m_localPlayer);
+                StubEngine.Frame();
                 Assert.Equal(289.3f, mm.m_exploreRadius, 1);
                 MapReveal.TestNight = true;
-                mm.UpdateExplore(0f, Player.m_localPlayer);
+                StubEngine.Frame();
                 Assert.Equal(202.5f, mm.m_exploreRadius, 1);
                 float min = mm.m_minZoom;
                 Minimap_UpdateMap_ZoomCloser.Original = -1f;

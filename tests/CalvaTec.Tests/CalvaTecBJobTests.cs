@@ -352,6 +352,28 @@ namespace CalvaTec.Tests
             Assert.Equal(new byte[] { 0xFF, 0xD9 }, jpg.Skip(jpg.Length - 2));
         }
 
+        // From the host's start, frames alone explore the map round the player, and the photo layer draws its chunks on the small map.
+        [Fact]
+        public void FramesExploreTheMapAndThePhotoLayerDrawsOnIt()
+        {
+            Minimap mm = Minimap.instance;
+            bool[] explored = (bool[])mm.m_explored.Clone();
+            Array.Clear(mm.m_explored, 0, mm.m_explored.Length);
+            PhotoMap.Force = 1;
+            try
+            {
+                StubEngine.Run(60f);
+                mm.WorldToPixel(Player.m_localPlayer.transform.position, out int px, out int py);
+                Assert.True(mm.m_explored[py * mm.m_textureSize + px]);
+                Assert.True(PhotoMap.s_layers[0].Drawn > 0);
+            }
+            finally
+            {
+                PhotoMap.Force = -1;
+                explored.CopyTo(mm.m_explored, 0);
+            }
+        }
+
         // On a dedicated server the probe counts each player's send rounds and those its queue blocks, and reports
         // them with the server's frame times.
         [Fact]

@@ -313,7 +313,7 @@ namespace CalvaTec {
         static readonly FieldInfo f_explored = AccessTools.Field(typeof(Minimap), "m_explored");
         static readonly FieldInfo f_others = AccessTools.Field(typeof(Minimap), "m_exploredOthers");
         static readonly FieldInfo f_shared = AccessTools.Field(typeof(Minimap), "m_showSharedMapData");
-        static BitArray s_e, s_o;
+        static bool[] s_e, s_o;
         static bool s_sh;
         static int s_ts;
         static float s_ps;
@@ -1394,8 +1394,8 @@ namespace CalvaTec {
         // Reads the minimap's explored bits; false when they are unusable.
         internal static bool View(Minimap mm) {
             if (mm == null || f_explored == null || f_others == null) return false;
-            s_e = f_explored.GetValue(mm) as BitArray;
-            s_o = f_others.GetValue(mm) as BitArray;
+            s_e = f_explored.GetValue(mm) as bool[];
+            s_o = f_others.GetValue(mm) as bool[];
             // While shared map data is shown, other players' explored bits count too.
             s_sh = f_shared != null && (bool)f_shared.GetValue(mm);
             s_ts = mm.m_textureSize;
