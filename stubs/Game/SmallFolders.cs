@@ -472,12 +472,13 @@ public partial class SpawnSystem
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
         if (zdo == null) { return; }
-        foreach (SpawnData d in spawners)
+        for (int i = 0; i < spawners.Count; i++)
         {
+            SpawnData d = spawners[i];
             if (!d.m_enabled || d.m_prefab == null) { continue; }
             // No more of a kind while as many are about (raiders counted apart from the zone's own).
             if (Character.GetAllCharacters().Count(c => c != null && Utils.GetPrefabName(c.gameObject) == d.m_prefab.name && c.GetComponent<MonsterAI>() != null && c.GetComponent<MonsterAI>().IsEventCreature() == eventSpawners) >= d.m_maxSpawned) { continue; }
-            int key = ("b_" + d.m_name).GetStableHashCode();
+            int key = ("b_" + d.m_prefab.name + (i + 1)).GetStableHashCode();
             if ((currentTime - new DateTime(zdo.GetLong(key, 0L))).TotalSeconds < d.m_spawnInterval) { continue; }
             zdo.Set(key, currentTime.Ticks);
             if (UnityEngine.Random.Range(0f, 100f) > d.m_spawnChance) { continue; }

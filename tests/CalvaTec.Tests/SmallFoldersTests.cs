@@ -862,31 +862,50 @@ namespace CalvaTec.Tests
             }
         }
 
-        // A zone's spawn system gets a night and a storm serpent cloned from the stock one, once;
-        // they sit out the game's own spawn rolls and are back on afterwards.
+        // A zone's spawn system gets a night and a storm serpent cloned from the stock one, once. At night
+        // over deep sea the night serpent rolls on the mod's clock: once it has spawned, the clock starts
+        // again and the spawner's own rolls every 4 s bring no more.
         [Fact]
         public void OceanSerpentsJoinTheSpawnListButWaitForTheirClock()
         {
+            Player p = Player.m_localPlayer;
+            EnvMan env = EnvMan.instance;
+            Func<float, float, float> land = WorldGenerator.instance.m_height;
+            bool pinned = env.m_debugTimeOfDay;
+            float time = env.m_debugTime;
             var go = new GameObject("ZoneSpawns");
+            go.SetActive(false);
+            go.transform.position = p.transform.position;
             go.AddComponent<ZNetView>();
             SpawnSystem spawns = go.AddComponent<SpawnSystem>();
             SpawnSystemList list = go.AddComponent<SpawnSystemList>();
-            list.m_spawners.Add(new SpawnSystem.SpawnData { m_name = "Serpent", m_prefab = new GameObject("Serpent") });
+            list.m_spawners.Add(new SpawnSystem.SpawnData { m_name = "Serpent", m_enabled = false, m_prefab = new GameObject("Serpent") });
             spawns.m_spawnLists.Add(list);
             try
             {
-                spawns.Awake();
-                spawns.Awake();
-                Assert.Equal(new[] { "Serpent", "ZalneNex Serpent Night", "ZalneNex Serpent Storm" }, list.m_spawners.Select(d => d.m_name).ToArray());
-                Assert.Equal(Heightmap.Biome.Ocean, list.m_spawners[2].m_biome);
-                Assert.False(list.m_spawners[1].m_spawnAtDay);
-                spawns.UpdateSpawnList(list.m_spawners, ZNet.instance.GetTime(), false);
-                Assert.Equal(new[] { 1, 0, 0 }, list.m_spawners.Select(d => d.m_spawned).ToArray());
+                env.m_debugTimeOfDay = true;
+                env.m_debugTime = 0f;
+                WorldGenerator.instance.m_height = (x, z) => 0f;
+                WithBalance("[ocean]\nserpent_chance = 100\n", () =>
+                {
+                    go.SetActive(true);
+                    spawns.Awake();
+                    Assert.Equal(new[] { "Serpent", "ZalneNex Serpent Night", "ZalneNex Serpent Storm" }, list.m_spawners.Select(d => d.m_name).ToArray());
+                    Assert.Equal(Heightmap.Biome.Ocean, list.m_spawners[2].m_biome);
+                    Assert.False(list.m_spawners[1].m_spawnAtDay);
+                    for (int i = 0; i < 1300 && list.m_spawners[1].m_spawned == 0; i++) { StubEngine.Run(0.5f, 0.5f); }
+                    Assert.Equal(1, list.m_spawners[1].m_spawned);
+                    StubEngine.Run(60f, 0.5f);
+                });
+                Assert.Equal(new[] { 0, 1, 0 }, list.m_spawners.Select(d => d.m_spawned).ToArray());
                 Assert.True(list.m_spawners[1].m_enabled && list.m_spawners[2].m_enabled);
             }
             finally
             {
-                UnityEngine.Object.DestroyImmediate(list.m_spawners[0].m_prefab);
+                env.m_debugTimeOfDay = pinned;
+                env.m_debugTime = time;
+                WorldGenerator.instance.m_height = land;
+                foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name.StartsWith("Serpent"))) { UnityEngine.Object.DestroyImmediate(t.gameObject); }
                 UnityEngine.Object.DestroyImmediate(go);
             }
         }
