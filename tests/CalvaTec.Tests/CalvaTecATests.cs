@@ -132,7 +132,8 @@ namespace CalvaTec.Tests
         }
 
         // Bosses take less and hit harder by their ladder step, never below the flat floor while it
-        // is on: a 10 blunt hit costs Bonemass (step 3) 10 / 1.3 of its health, its hit costs a player 12.5.
+        // is on: a 10 blunt hit costs Bonemass (step 3) 10 / 1.3 of its health, its hit costs a player 12.5;
+        // generic damage is scaled once, as every other type.
         [Fact]
         public void BossLadderStepsAndFloor()
         {
@@ -170,6 +171,18 @@ namespace CalvaTec.Tests
                 onPlayer.m_damage.m_blunt = 10f;
                 onPlayer.SetAttacker(boss);
                 Player.m_localPlayer.ApplyDamage(onPlayer, false, false);
+                Assert.Equal(health - 12.5f, Player.m_localPlayer.m_health, 3);
+
+                boss.m_health = 100f;
+                var generic = new HitData();
+                generic.m_damage.m_damage = 10f;
+                boss.ApplyDamage(generic, false, false);
+                Assert.Equal(100f - 10f / 1.3f, boss.m_health, 3);
+                Player.m_localPlayer.m_health = health;
+                var genericOnPlayer = new HitData();
+                genericOnPlayer.m_damage.m_damage = 10f;
+                genericOnPlayer.SetAttacker(boss);
+                Player.m_localPlayer.ApplyDamage(genericOnPlayer, false, false);
                 Assert.Equal(health - 12.5f, Player.m_localPlayer.m_health, 3);
             }
             finally

@@ -371,7 +371,6 @@ namespace CalvaTec
                     // of 0.3 and group_extras "0.30", healthMult is 1.25 + 0.3 + 0.3 = 1.85,
                     // hpScale is 1.6, and hits land at about 0.86x.
                     hit.ApplyModifier(hpScale / healthMult);
-                    hit.m_damage.m_damage *= hpScale / healthMult;
                     // The player branch below is skipped once a boss has been handled.
                     return;
                 }
@@ -385,7 +384,6 @@ namespace CalvaTec
 
                     float damageMult = BossLadder.Damage(BossLadder.PrefabOf(attacker));
                     hit.ApplyModifier(damageMult);
-                    hit.m_damage.m_damage *= damageMult;
                 }
             }
             catch (Exception ex) { PrireTo.Quiet.Once("BossDifficulty: Character_ApplyDamage_BossDifficulty.Prefix", ex); }
