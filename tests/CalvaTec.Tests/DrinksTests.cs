@@ -505,8 +505,8 @@ namespace CalvaTec.Tests
             }
         }
 
-        // Not So Blissful Death: every affliction at once, fed damage and kept on, for its seconds; then they go,
-        // the drinker dies, and that death loses no skill.
+        // Not So Blissful Death: every affliction at once, fed damage and kept on, for its seconds; a hit while it
+        // may not kill leaves one health; then they go, the drinker dies, and that death loses no skill.
         [Fact]
         public void BlissfulDeathAfflictsThenKillsWithoutSkillLoss()
         {
@@ -526,6 +526,16 @@ namespace CalvaTec.Tests
                 for (int i = 0; i < 12; i++) { StubEngine.Frame(0.05f); }
                 Assert.True(p.GetSEMan().HaveStatusEffect("Poison".GetStableHashCode()));
                 Assert.Equal(BlissfulDeath.Dot, ((SE_Burning)p.GetSEMan().GetStatusEffect("Burning".GetStableHashCode())).m_fireDamage);
+                PrireTo.Balance.UseServer("[size_meads]\nblissful_death_can_kill = false\n");
+                try
+                {
+                    p.m_health = 30f;
+                    var generic = new HitData();
+                    generic.m_damage.m_damage = 50f;
+                    p.ApplyDamage(generic, false, false);
+                    Assert.Equal(1f, p.GetHealth(), 3);
+                }
+                finally { PrireTo.Balance.ResetToLocal(); }
 
                 for (int i = 0; i < 30; i++) { StubEngine.Frame(0.05f); }
                 Assert.False(BlissfulDeath.Active);

@@ -598,7 +598,6 @@ namespace DorveDex
         // alone reaches health - 1, the scale is 0.
         float scale = (dot <= 0f) ? 0f : Mathf.Clamp01((health - 1f - rest) / dot);
         hit.ApplyModifier(scale);
-        hit.m_damage.m_damage *= scale;
       }
       catch (Exception e) { PrireTo.Quiet.Once("BlissfulDeath: floor", e); }
     }
