@@ -385,8 +385,7 @@ namespace GalraDex
             if (p == null || s_vis == null || hand == null) return null;
             object visual = s_vis.GetValue(p);
             if (visual == null) return null;
-            GameObject go = hand.GetValue(visual) as GameObject;
-            return go;
+            return hand.GetValue(visual) as GameObject;
         }
 
         internal static bool IsHeld(Player p, Transform t)

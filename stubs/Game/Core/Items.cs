@@ -16,8 +16,7 @@ public partial class ItemDrop : MonoBehaviour
 
         public ItemData Clone()
         {
-            var c = (ItemData)MemberwiseClone();
-            return c;
+            return (ItemData)MemberwiseClone();
         }
 
         public partial class SharedData
