@@ -319,7 +319,7 @@ namespace AlbeVik
             op.m_maxSpawned = 0;
 
             // A tool with no fixed size gets an outline for the 4 m default radius.
-            ShapeGhost(go, baseRadius, square, half > 0f ? half : 4f, water);
+            ShapeGhost(go, baseRadius, square, half > 0f ? half : DefaultRadius, water);
 
             // Logged once per session, for the first clone only.
             if (!s_logged)

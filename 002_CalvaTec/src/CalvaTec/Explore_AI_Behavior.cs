@@ -13,7 +13,7 @@ namespace CalvaTec
         public float LookOnlyScale = 1f, LookOnlyShipScale = 1f;
         public float NightCut = 0.3f, WeatherCut = 0.3f, StormCut = 0.4f, MaxCut = 0.6f;
         public float ShipNightCut = 0.6f, ShipWeatherCut = 0.6f, ShipStormCut = 0.8f, ShipMaxCut = 0.8f;
-        public float SeaY = 30f, TopY = 400f;
+        public float SeaY = MapReveal.DefaultSeaY, TopY = MapReveal.DefaultTopY;
         public string WeatherEnvs = "", StormEnvs = "";
         /// <summary>
         /// ReadCfg always replaces this set. The empty default only matters for a config built
