@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace CalvaTec
 {
-    // Tweak #6 - Repair all on crafting / repair-table open: repairs every damaged repairable in the local
+    // Repair all on crafting / repair-table open: repairs every damaged repairable in the local
     // player's inventory at that station.
     //
     // * An item qualifies when its recipe lists the station as its crafting or repair station, or when
@@ -118,7 +118,7 @@ namespace CalvaTec
         }
     }
 
-    // Tweak #17 - Comfort details + structure health lines when hovering a build piece.
+    // Comfort details + structure health lines when hovering a build piece.
     //
     // * "Comfort +N" also tells HOW comfort behaves: grouped pieces only count the single best one
     //   of the group, while ungrouped pieces count once per piece TYPE. Retune: edit ComfortLine.
