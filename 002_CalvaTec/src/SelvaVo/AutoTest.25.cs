@@ -28,7 +28,7 @@ namespace SelvaVo
         }
 
         static IEnumerator RunBasic(string[] c) { return new gp(0) { c = c }; }
-        static IEnumerator DropsStep(string[] args) { return new dl(0) { args = args }; }
+        static IEnumerator DropsStep(string[] args) { return new DropsRun(0) { args = args }; }
         static IEnumerator PlaceCase(Player p, string piece, string tool, bool big, Dictionary<string, int> added)
         {
             return new eq(0) { p = p, pieceName = piece, toolName = tool, big = big, added = added };

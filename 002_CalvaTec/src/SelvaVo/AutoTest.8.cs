@@ -13,44 +13,44 @@ namespace SelvaVo
         // Drops: 2000 calls per creature and star by default, with a 4-sigma band on the
         // observed drop percent. Each result is set against the expected rule, the 1.0.17
         // rule, the stacked rule and vanilla 1.0.20.
-        private sealed partial class dl : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class DropsRun : IEnumerator<object>, IEnumerator, IDisposable
         {
             // The state of the "drops" step (see the MoveNext below).
             public string[] args;
-            private object ahv;
-            private int ahw;
-            private Player ahx;
-            private int ahy, aid, aio, aix;
-            private List<string> ahz, aiz;
-            private bool aia, aii, ain;
-            private Dictionary<int, int> aib;
-            private string aic, aih, ail, aiw;
-            private GameObject aie;
-            private Character aif;
-            private CharacterDrop aig;
-            private float aij, aik, aip;
-            private Dictionary<string, float> aiq, air, ais, ait;
-            private Dictionary<string, bool> aiu;
-            private Dictionary<string, int> aiv;
-            private List<KeyValuePair<GameObject, int>> aiy;
-            private List<string>.Enumerator aja;
+            private object current;
+            private int state;
+            private Player player;
+            private int callCount, level, levelMultiplier, callIndex;
+            private List<string> creatureNames, tableLines;
+            private bool noPseudoDrops, exemptCreature, stackTrophyStars;
+            private Dictionary<int, int> savedPseudoCounters;
+            private string creatureName, starLabel, summonItems, dropError;
+            private GameObject creature;
+            private Character character;
+            private CharacterDrop characterDrop;
+            private float rareBelow, summonMult, rareFactor;
+            private Dictionary<string, float> expectedMiss, oldRuleMiss, vanillaMiss, stackedMiss;
+            private Dictionary<string, bool> bandCheck;
+            private Dictionary<string, int> hitCounts;
+            private List<KeyValuePair<GameObject, int>> dropList;
+            private List<string>.Enumerator names;
             /// <summary>
             /// The state value is the resume point: 0 starts the run, 6 and 7 follow a spawn, 10
             /// resumes trials after a 500-call pause, and -1 means finished.
             /// </summary>
-            public dl(int state)
+            public DropsRun(int state)
             {
-                ahw = state;
+                this.state = state;
             }
 
             object IEnumerator<object>.Current
             {
-                get { return ahv; }
+                get { return current; }
             }
 
             object IEnumerator.Current
             {
-                get { return ahv; }
+                get { return current; }
             }
 
             void IEnumerator.Reset()
@@ -89,7 +89,7 @@ namespace SelvaVo
             /// </summary>
             void IDisposable.Dispose()
             {
-                int state = ahw;
+                int state = this.state;
                 if (state != 2 && state != 4 && state != 5 && state != 6 && state != 7 && state != 10)
                 {
                     return;
@@ -120,7 +120,7 @@ namespace SelvaVo
             private bool Advance()
             {
                 bool trials = false;
-                switch (ahw)
+                switch (state)
                 {
                     case 0:
                         if (!Begin())
@@ -131,19 +131,19 @@ namespace SelvaVo
                     // State 6 yields one extra frame after the spawn, so the creature's components
                     // settle before the expectations read its level and drops.
                     case 6:
-                        ahv = null;
-                        ahw = 7;
+                        current = null;
+                        state = 7;
                         return true;
                     case 7:
-                        ahw = 5;
+                        state = 5;
                         PrepareExpectations();
                         trials = true;
                         break;
                     // This resumes after a pause. The loop's own increment was skipped by the
                     // early return, so the trial counter is advanced here instead.
                     case 10:
-                        ahw = 5;
-                        aix++;
+                        state = 5;
+                        callIndex++;
                         trials = true;
                         break;
                     default:
@@ -162,30 +162,30 @@ namespace SelvaVo
                         {
                             return true;
                         }
-                        aid++;
-                        nextCreature = aid > 3;
+                        level++;
+                        nextCreature = level > 3;
                     }
                     if (nextCreature)
                     {
                         // Once the list runs out, the names and the drop state are released here,
                         // not in Dispose. Both helpers set the state back, so a later Dispose does
                         // nothing more.
-                        if (!aja.MoveNext())
+                        if (!names.MoveNext())
                         {
                             DisposeNames();
                             RestoreDropState();
                             return false;
                         }
-                        aic = aja.Current;
-                        aid = 1;
+                        creatureName = names.Current;
+                        level = 1;
                     }
                     // If a spawn fails, the loop moves straight on to the next name, not the next
                     // star. That is why nextCreature is forced to true before the spawn attempt.
                     nextCreature = true;
                     if (SpawnCreature())
                     {
-                        ahv = null;
-                        ahw = 6;
+                        current = null;
+                        state = 6;
                         return true;
                     }
                 }
@@ -196,50 +196,50 @@ namespace SelvaVo
                 // Setting -1 first means an early return or a throw here leaves a state that
                 // Dispose ignores. The state becomes 2 only once the pseudo-counter snapshot
                 // exists.
-                ahw = -1;
-                ahx = Player.m_localPlayer;
-                if (ahx == null || ZNetScene.instance == null || ZoneSystem.instance == null || Game.instance == null)
+                state = -1;
+                player = Player.m_localPlayer;
+                if (player == null || ZNetScene.instance == null || ZoneSystem.instance == null || Game.instance == null)
                 {
                     AutoTest.Fail("drops", "no player / ZNetScene / ZoneSystem / Game");
                     return false;
                 }
                 // A numeric argument sets the call count and is floored at 100, so "50" still runs
                 // 100 calls. Any other argument is a creature prefab name.
-                ahy = 2000;
-                ahz = new List<string>();
+                callCount = 2000;
+                creatureNames = new List<string>();
                 foreach (string arg in args)
                 {
                     int count;
                     if (int.TryParse(arg, out count))
                     {
-                        ahy = Math.Max(100, count);
+                        callCount = Math.Max(100, count);
                     }
                     else
                     {
-                        ahz.Add(arg);
+                        creatureNames.Add(arg);
                     }
                 }
-                if (ahz.Count == 0)
+                if (creatureNames.Count == 0)
                 {
-                    ahz.AddRange(new string[] { "Boar", "Neck", "Deer", "Troll", "Skeleton", "Greydwarf" });
+                    creatureNames.AddRange(new string[] { "Boar", "Neck", "Deer", "Troll", "Skeleton", "Greydwarf" });
                 }
-                aia = ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoPseudoDrops);
+                noPseudoDrops = ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoPseudoDrops);
                 // This takes a copy of the pseudo-random drop counters, so RestoreDropState can
                 // put them back after thousands of test rolls have changed them.
-                aib = new Dictionary<int, int>(CharacterDrop.s_pseudoCounter);
-                AutoTest.Log("drops: NoPseudoDrops " + aia + ", " + aib.Count + " pseudo counters before, stack_trophy_stars "
+                savedPseudoCounters = new Dictionary<int, int>(CharacterDrop.s_pseudoCounter);
+                AutoTest.Log("drops: NoPseudoDrops " + noPseudoDrops + ", " + savedPseudoCounters.Count + " pseudo counters before, stack_trophy_stars "
                     + CalvaTec.CharacterDrop_DropRates.StackTrophyStars
                     + " (expected = " + (CalvaTec.CharacterDrop_DropRates.StackTrophyStars ? "stacked" : "1.0.17")
                     + " rule), star_rare_0/1/2 " + AutoTest.N(CalvaTec.CharacterDrop_DropRates.RareFactor(CalvaTec.CharacterDrop_DropRates.Stars(1)), "0.###")
                     + "/" + AutoTest.N(CalvaTec.CharacterDrop_DropRates.RareFactor(CalvaTec.CharacterDrop_DropRates.Stars(2)), "0.###")
                     + "/" + AutoTest.N(CalvaTec.CharacterDrop_DropRates.RareFactor(CalvaTec.CharacterDrop_DropRates.Stars(3)), "0.###"));
-                ahw = 2;
+                state = 2;
                 // The state is 2 while DropsExact runs and is only raised to 4 once the enumerator
                 // exists. This order lets a failure before that point undo the drop state without
                 // touching an enumerator that has not been created.
-                AutoTest.DropsExact("drops", aia);
-                aja = ahz.GetEnumerator();
-                ahw = 4;
+                AutoTest.DropsExact("drops", noPseudoDrops);
+                names = creatureNames.GetEnumerator();
+                state = 4;
                 return true;
             }
 
@@ -247,25 +247,25 @@ namespace SelvaVo
             {
                 // The creature is spawned 300 m above the player and has its AI frozen, so it
                 // cannot reach or fight the player during the trials.
-                aie = AutoTest.SpawnAt(aic, ahx.transform.position + Vector3.up * 300f);
-                if (aie == null)
+                creature = AutoTest.SpawnAt(creatureName, player.transform.position + Vector3.up * 300f);
+                if (creature == null)
                 {
-                    AutoTest.Fail("drops " + aic, "no such prefab");
+                    AutoTest.Fail("drops " + creatureName, "no such prefab");
                     return false;
                 }
                 // The state becomes 5 as soon as the creature exists, so any later failure in this
                 // method or in the trials leads Dispose to kill it.
-                ahw = 5;
-                AutoTest.FreezeAi(aie);
-                aif = aie.GetComponent<Character>();
-                if (aif != null)
+                state = 5;
+                AutoTest.FreezeAi(creature);
+                character = creature.GetComponent<Character>();
+                if (character != null)
                 {
-                    aif.SetLevel(aid);
+                    character.SetLevel(level);
                 }
-                aig = aie.GetComponent<CharacterDrop>();
-                if (aig == null || aig.m_drops == null)
+                characterDrop = creature.GetComponent<CharacterDrop>();
+                if (characterDrop == null || characterDrop.m_drops == null)
                 {
-                    AutoTest.Fail("drops " + aic, "no CharacterDrop");
+                    AutoTest.Fail("drops " + creatureName, "no CharacterDrop");
                     KillCreature();
                     return false;
                 }
@@ -274,31 +274,31 @@ namespace SelvaVo
 
             private void PrepareExpectations()
             {
-                // aid is 1-based, so level 1 is labelled "0-star" and level 3 is labelled
+                // level is 1-based, so level 1 is labelled "0-star" and level 3 is labelled
                 // "2-star".
-                aih = (aid - 1) + "-star";
+                starLabel = (level - 1) + "-star";
                 // Vanilla creatures, bosses, tamed creatures, and runs with drop_rates turned off
                 // all expect unchanged vanilla chances.
-                aii = CalvaTec.CharacterDrop_DropRates.VanillaCreature(aie)
-                    || aif != null && (aif.IsBoss() || aif.IsTamed())
+                exemptCreature = CalvaTec.CharacterDrop_DropRates.VanillaCreature(creature)
+                    || character != null && (character.IsBoss() || character.IsTamed())
                     || !PrireTo.BalanceExtra.Flag("drop_rates", "enabled", true);
-                aij = PrireTo.BalanceExtra.Num("drop_rates", "rare_below", 0.5f);
-                aik = PrireTo.BalanceExtra.Num("drop_rates", "summon_mult", 1f);
+                rareBelow = PrireTo.BalanceExtra.Num("drop_rates", "rare_below", 0.5f);
+                summonMult = PrireTo.BalanceExtra.Num("drop_rates", "summon_mult", 1f);
                 // The lists are wrapped in commas and stripped of spaces, so an IndexOf on
                 // ",name," only matches whole entries. For example, ",TrophyDeer," does not match
                 // inside ",TrophyDeerWhite,".
-                ail = "," + PrireTo.BalanceExtra.StrList("drop_rates", "summon_items", "TrophyDeer,AncientSeed,GoblinTotem").Replace(" ", "") + ",";
-                ain = CalvaTec.CharacterDrop_DropRates.StackTrophyStars;
+                summonItems = "," + PrireTo.BalanceExtra.StrList("drop_rates", "summon_items", "TrophyDeer,AncientSeed,GoblinTotem").Replace(" ", "") + ",";
+                stackTrophyStars = CalvaTec.CharacterDrop_DropRates.StackTrophyStars;
                 // This is the vanilla level multiplier: 1 at level 1, 2 at level 2 and 4 at level
                 // 3.
-                aio = aid <= 1 ? 1 : aid == 2 ? 2 : 4;
-                aip = CalvaTec.CharacterDrop_DropRates.RareFactor(CalvaTec.CharacterDrop_DropRates.Stars(aid));
-                aiq = new Dictionary<string, float>();
-                air = new Dictionary<string, float>();
-                ais = new Dictionary<string, float>();
-                ait = new Dictionary<string, float>();
-                aiu = new Dictionary<string, bool>();
-                foreach (CharacterDrop.Drop drop in aig.m_drops)
+                levelMultiplier = level <= 1 ? 1 : level == 2 ? 2 : 4;
+                rareFactor = CalvaTec.CharacterDrop_DropRates.RareFactor(CalvaTec.CharacterDrop_DropRates.Stars(level));
+                expectedMiss = new Dictionary<string, float>();
+                oldRuleMiss = new Dictionary<string, float>();
+                vanillaMiss = new Dictionary<string, float>();
+                stackedMiss = new Dictionary<string, float>();
+                bandCheck = new Dictionary<string, bool>();
+                foreach (CharacterDrop.Drop drop in characterDrop.m_drops)
                 {
                     if (drop == null || drop.m_prefab == null)
                     {
@@ -308,15 +308,15 @@ namespace SelvaVo
                     // A drop whose prefab has no ItemDrop is treated as exempt, the same as the
                     // items in the configured fixed list.
                     bool exempt = drop.m_prefab.GetComponent<ItemDrop>() == null || CalvaTec.CharacterDrop_DropRates.IsFixed(name);
-                    bool summon = ail.IndexOf("," + name + ",") >= 0;
+                    bool summon = summonItems.IndexOf("," + name + ",") >= 0;
                     // A drop counts as rare if it is a summon item, has a chance below rare_below
                     // (0.5 by default), or is a trophy.
-                    bool rare = summon || drop.m_chance < aij || name.StartsWith("Trophy");
-                    float vanilla = drop.m_chance * (drop.m_levelMultiplier ? aio : 1);
+                    bool rare = summon || drop.m_chance < rareBelow || name.StartsWith("Trophy");
+                    float vanilla = drop.m_chance * (drop.m_levelMultiplier ? levelMultiplier : 1);
                     float expected;
                     float oldRule;
                     float stacked;
-                    if (aii || exempt)
+                    if (exemptCreature || exempt)
                     {
                         expected = vanilla;
                         oldRule = vanilla;
@@ -328,11 +328,11 @@ namespace SelvaVo
                         // its chance with level rather than its amount. For example, a 0.1 trophy
                         // at level 3 with a star factor of 2 gives 0.1*4*2 = 0.8 stacked, and
                         // 0.1*2 = 0.2 under the 1.0.17 rule.
-                        float levels = drop.m_levelMultiplier && drop.m_levelMultiplierNotAmount ? aio : 1;
-                        float mult = summon ? aik : 1f;
-                        expected = drop.m_chance * (ain ? levels : 1f) * aip * mult;
-                        oldRule = drop.m_chance * aip * mult;
-                        stacked = drop.m_chance * levels * aip * mult;
+                        float levels = drop.m_levelMultiplier && drop.m_levelMultiplierNotAmount ? levelMultiplier : 1;
+                        float mult = summon ? summonMult : 1f;
+                        expected = drop.m_chance * (stackTrophyStars ? levels : 1f) * rareFactor * mult;
+                        oldRule = drop.m_chance * rareFactor * mult;
+                        stacked = drop.m_chance * levels * rareFactor * mult;
                     }
                     else
                     {
@@ -340,10 +340,10 @@ namespace SelvaVo
                         oldRule = drop.m_chance;
                         stacked = drop.m_chance;
                     }
-                    AddMiss(aiq, name, expected);
-                    AddMiss(air, name, oldRule);
-                    AddMiss(ais, name, vanilla);
-                    AddMiss(ait, name, stacked);
+                    AddMiss(expectedMiss, name, expected);
+                    AddMiss(oldRuleMiss, name, oldRule);
+                    AddMiss(vanillaMiss, name, vanilla);
+                    AddMiss(stackedMiss, name, stacked);
                     // A name is checked against the band only if every table entry for that name
                     // is rare and drops at least one item. A single non-qualifying duplicate entry
                     // turns the check off for that name.
@@ -352,11 +352,11 @@ namespace SelvaVo
                     // The same prefab can appear several times in a table. The miss probabilities
                     // multiply, so the chance that it drops at all is 1 minus the product. For
                     // example, two entries at 0.5 give 1 - 0.25 = 0.75.
-                    aiu[name] = aiu.TryGetValue(name, out before) ? before && checkable : checkable;
+                    bandCheck[name] = bandCheck.TryGetValue(name, out before) ? before && checkable : checkable;
                 }
-                aiv = new Dictionary<string, int>();
-                aiw = null;
-                aix = 0;
+                hitCounts = new Dictionary<string, int>();
+                dropError = null;
+                callIndex = 0;
             }
 
             /// <summary>
@@ -369,23 +369,23 @@ namespace SelvaVo
                 {
                     miss = 1f;
                 }
-                misses[name] = miss * (1f - AutoTest.DropsRate(chance, aia));
+                misses[name] = miss * (1f - AutoTest.DropsRate(chance, noPseudoDrops));
             }
 
             private bool RunTrials()
             {
                 // The loop stops at the call count or at the first exception from DropsOnce. Every
                 // 500 calls it yields a frame so the game does not stall.
-                for (; aix < ahy && aiw == null; aix++)
+                for (; callIndex < callCount && dropError == null; callIndex++)
                 {
-                    aiy = AutoTest.DropsOnce(aig, out aiw);
-                    if (aiy != null)
+                    dropList = AutoTest.DropsOnce(characterDrop, out dropError);
+                    if (dropList != null)
                     {
                         // Each name is counted at most once per call, so hits measure how often
                         // the item dropped at all, not how many were dropped. This matches the
                         // "any drop" probability built in AddMiss.
                         Dictionary<string, bool> seen = new Dictionary<string, bool>();
-                        foreach (KeyValuePair<GameObject, int> dropped in aiy)
+                        foreach (KeyValuePair<GameObject, int> dropped in dropList)
                         {
                             if (dropped.Key == null || seen.ContainsKey(dropped.Key.name))
                             {
@@ -393,16 +393,16 @@ namespace SelvaVo
                             }
                             seen[dropped.Key.name] = true;
                             int count;
-                            aiv.TryGetValue(dropped.Key.name, out count);
-                            aiv[dropped.Key.name] = count + 1;
+                            hitCounts.TryGetValue(dropped.Key.name, out count);
+                            hitCounts[dropped.Key.name] = count + 1;
                         }
                     }
                     // The return skips the loop's increment. The state-10 branch in Advance makes
                     // up for it.
-                    if (aix % 500 == 499)
+                    if (callIndex % 500 == 499)
                     {
-                        ahv = null;
-                        ahw = 10;
+                        current = null;
+                        state = 10;
                         return true;
                     }
                 }
@@ -412,36 +412,36 @@ namespace SelvaVo
 
             private void Report()
             {
-                if (aiw != null)
+                if (dropError != null)
                 {
-                    AutoTest.Fail("drops " + aic + " " + aih, "GenerateDropList threw: " + aiw);
+                    AutoTest.Fail("drops " + creatureName + " " + starLabel, "GenerateDropList threw: " + dropError);
                     KillCreature();
                     return;
                 }
-                aiz = new List<string>();
-                foreach (KeyValuePair<string, float> miss in aiq)
+                tableLines = new List<string>();
+                foreach (KeyValuePair<string, float> miss in expectedMiss)
                 {
                     int hits;
-                    aiv.TryGetValue(miss.Key, out hits);
-                    float observed = (float)hits / (float)ahy;
+                    hitCounts.TryGetValue(miss.Key, out hits);
+                    float observed = (float)hits / (float)callCount;
                     float expected = 1f - miss.Value;
                     string line = miss.Key + " " + AutoTest.N(100f * observed, "0.0") + "% (expected " + AutoTest.N(100f * expected, "0.0")
-                        + "% = " + (ain ? "stacked" : "1.0.17") + " rule; 1.0.17 rule " + AutoTest.N(100f * (1f - air[miss.Key]), "0.0")
-                        + "%, stacked rule " + AutoTest.N(100f * (1f - ait[miss.Key]), "0.0")
-                        + "%, vanilla 1.0.20 " + AutoTest.N(100f * (1f - ais[miss.Key]), "0.0") + "%)";
-                    aiz.Add(line);
-                    if (aiu[miss.Key])
+                        + "% = " + (stackTrophyStars ? "stacked" : "1.0.17") + " rule; 1.0.17 rule " + AutoTest.N(100f * (1f - oldRuleMiss[miss.Key]), "0.0")
+                        + "%, stacked rule " + AutoTest.N(100f * (1f - stackedMiss[miss.Key]), "0.0")
+                        + "%, vanilla 1.0.20 " + AutoTest.N(100f * (1f - vanillaMiss[miss.Key]), "0.0") + "%)";
+                    tableLines.Add(line);
+                    if (bandCheck[miss.Key])
                     {
                         // The tolerance is the larger of two values: 4 binomial standard
                         // deviations, or 12% of the expected value with a floor of 0.6 points. For
                         // example, with p = 0.5 and 2000 calls, 4*sqrt(0.25/2000) ≈ 0.089, while
                         // 12% of 0.5 = 0.06, so the band is ±8.9 points.
-                        float band = Mathf.Max(4f * Mathf.Sqrt(Mathf.Max(expected * (1f - expected), 0f) / ahy), Mathf.Max(0.12f * expected, 0.006f));
-                        AutoTest.Check("drops " + aic + " " + aih + " " + miss.Key, Mathf.Abs(observed - expected) <= band,
-                            line + " +-" + AutoTest.N(100f * band, "0.0") + " over " + ahy + " calls" + (aii ? " (exempt creature: vanilla)" : ""));
+                        float band = Mathf.Max(4f * Mathf.Sqrt(Mathf.Max(expected * (1f - expected), 0f) / callCount), Mathf.Max(0.12f * expected, 0.006f));
+                        AutoTest.Check("drops " + creatureName + " " + starLabel + " " + miss.Key, Mathf.Abs(observed - expected) <= band,
+                            line + " +-" + AutoTest.N(100f * band, "0.0") + " over " + callCount + " calls" + (exemptCreature ? " (exempt creature: vanilla)" : ""));
                     }
                 }
-                AutoTest.Log("drops " + aic + " " + aih + " table: " + string.Join(" | ", aiz.ToArray()));
+                AutoTest.Log("drops " + creatureName + " " + starLabel + " table: " + string.Join(" | ", tableLines.ToArray()));
                 KillCreature();
             }
 
@@ -450,10 +450,10 @@ namespace SelvaVo
             /// </summary>
             private void RestoreDropState()
             {
-                ahw = -1;
+                state = -1;
                 CalvaTec.CharacterDrop_DropRates.TestBypass = false;
                 CharacterDrop.s_pseudoCounter.Clear();
-                foreach (KeyValuePair<int, int> pair in aib)
+                foreach (KeyValuePair<int, int> pair in savedPseudoCounters)
                 {
                     CharacterDrop.s_pseudoCounter[pair.Key] = pair.Value;
                 }
@@ -464,8 +464,8 @@ namespace SelvaVo
             /// </summary>
             private void DisposeNames()
             {
-                ahw = 2;
-                aja.Dispose();
+                state = 2;
+                names.Dispose();
             }
 
             /// <summary>
@@ -473,8 +473,8 @@ namespace SelvaVo
             /// </summary>
             private void KillCreature()
             {
-                ahw = 4;
-                AutoTest.Kill(aie);
+                state = 4;
+                AutoTest.Kill(creature);
             }
         }
 
