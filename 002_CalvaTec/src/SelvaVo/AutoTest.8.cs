@@ -869,26 +869,26 @@ namespace SelvaVo
             }
         }
 
-        private sealed partial class dq : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class HiddenCheckRun : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private object akc;
-            private int akd;
-            public Player ake;
-            public string akf;
-            public FieldInfo akg;
-            public MethodInfo akh;
-            public FieldInfo aki;
-            public bool akj;
-            public ItemDrop.ItemData akk;
-            public bool akl;
-            public int akm;
-            public PieceTable akn;
-            public FieldInfo ako;
-            public IList akp;
-            public HashSet<string> akq;
-            public bool akr;
-            public bool aks;
-            public bool akt;
+            private object current;
+            private int state;
+            public Player player;
+            public string label;
+            public FieldInfo noPlacementCostField;
+            public MethodInfo updateAvailablePieces;
+            public FieldInfo buildPiecesField;
+            public bool wasNoPlacementCost;
+            public ItemDrop.ItemData hammer;
+            public bool addedHammer;
+            public int equipTries;
+            public PieceTable table;
+            public FieldInfo availablePiecesField;
+            public IList availablePieces;
+            public HashSet<string> availableNames;
+            public bool tableHasFishnetTrap;
+            public bool tableHasFoodSmelter;
+            public bool tableHasFishnetWall;
         }
     }
 }

@@ -12,113 +12,113 @@ namespace SelvaVo
 {
     internal static partial class AutoTest
     {
-        private sealed partial class dq : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        private sealed partial class HiddenCheckRun : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             bool System.Collections.IEnumerator.MoveNext()
             {
-                bool bc = false;
-                bool flag = false;
+                bool ok = false;
+                bool more = false;
                 try
                 {
                     // proceed is false on every path that fails or finishes. Only states 0 and 5
                     // go on to the equip or refresh step below.
                     bool proceed = true;
-                    switch (this.akd)
+                    switch (this.state)
                     {
                         case 0:
-                            this.akd = -1;
-                            this.ake = Player.m_localPlayer;
-                            this.akf = "hiddencheck";
-                            if ((UnityEngine.Object) this.ake == (UnityEngine.Object) null || (UnityEngine.Object) ObjectDB.instance == (UnityEngine.Object) null)
+                            this.state = -1;
+                            this.player = Player.m_localPlayer;
+                            this.label = "hiddencheck";
+                            if ((UnityEngine.Object) this.player == (UnityEngine.Object) null || (UnityEngine.Object) ObjectDB.instance == (UnityEngine.Object) null)
                             {
-                                AutoTest.Fail(this.akf, "no player / ObjectDB");
+                                AutoTest.Fail(this.label, "no player / ObjectDB");
                                 proceed = false;
                                 break;
                             }
-                            this.akg = AccessTools.Field(typeof (Player), "m_noPlacementCost");
-                            this.akh = AccessTools.Method(typeof (Player), "UpdateAvailablePiecesList", (System.Type[]) null, (System.Type[]) null);
-                            this.aki = AccessTools.Field(typeof (Player), "m_buildPieces");
+                            this.noPlacementCostField = AccessTools.Field(typeof (Player), "m_noPlacementCost");
+                            this.updateAvailablePieces = AccessTools.Method(typeof (Player), "UpdateAvailablePiecesList", (System.Type[]) null, (System.Type[]) null);
+                            this.buildPiecesField = AccessTools.Field(typeof (Player), "m_buildPieces");
                             // The starting no-placement-cost value is kept so Cleanup can put it
                             // back. If the field is not found this is false, and Cleanup then
                             // writes nothing.
-                            this.akj = this.akg != (FieldInfo) null && (bool) this.akg.GetValue((object) this.ake);
-                            this.akk = (ItemDrop.ItemData) null;
-                            this.akl = false;
+                            this.wasNoPlacementCost = this.noPlacementCostField != (FieldInfo) null && (bool) this.noPlacementCostField.GetValue((object) this.player);
+                            this.hammer = (ItemDrop.ItemData) null;
+                            this.addedHammer = false;
                             // The state is set to 1 before the inventory is touched. From here on,
                             // any throw or early Dispose reaches Cleanup, which restores the cost
                             // flag and removes a hammer that was added.
-                            this.akd = 1;
-                            using (System.Collections.Generic.IEnumerator<ItemDrop.ItemData> enumerator = ((Humanoid) this.ake).GetInventory().GetAllItems().GetEnumerator())
+                            this.state = 1;
+                            using (System.Collections.Generic.IEnumerator<ItemDrop.ItemData> enumerator = ((Humanoid) this.player).GetInventory().GetAllItems().GetEnumerator())
                             {
                                 while (((System.Collections.IEnumerator) enumerator).MoveNext())
                                 {
                                     ItemDrop.ItemData current = enumerator.Current;
                                     if (current != null && current.m_shared != null && current.m_shared.m_name == "$item_hammer")
                                     {
-                                        this.akk = current;
+                                        this.hammer = current;
                                         break;
                                     }
                                 }
                             }
-                            if (this.akk == null)
+                            if (this.hammer == null)
                             {
-                                // A hammer is added only when none is found. akl records that this
+                                // A hammer is added only when none is found. addedHammer records that this
                                 // run owns it, so Cleanup removes only an added hammer and never
                                 // the player's own.
-                                this.akk = ((Humanoid) this.ake).GetInventory().AddItem("Hammer", 1, 1, 0, 0L, "", false, false);
-                                this.akl = this.akk != null;
+                                this.hammer = ((Humanoid) this.player).GetInventory().AddItem("Hammer", 1, 1, 0, 0L, "", false, false);
+                                this.addedHammer = this.hammer != null;
                             }
                             // Dispose runs Cleanup here, because the state is already 1.
-                            if (this.akk == null)
+                            if (this.hammer == null)
                             {
-                                AutoTest.Fail(this.akf, "no hammer");
+                                AutoTest.Fail(this.label, "no hammer");
                                 ((System.IDisposable) this).Dispose();
                                 proceed = false;
                                 break;
                             }
-                            this.akm = 0;
+                            this.equipTries = 0;
                             break;
                         // This resumes after a one-second equip wait and counts the attempt.
                         case 5:
-                            this.akd = 1;
-                            ++this.akm;
+                            this.state = 1;
+                            ++this.equipTries;
                             break;
                         // This resumes half a second after the piece list was refreshed.
                         case 6:
-                            this.akd = 1;
+                            this.state = 1;
                             // If the m_buildPieces field is not found, the hammer's own shared
                             // table is read instead.
-                            this.akn = this.aki != (FieldInfo) null ? this.aki.GetValue((object) this.ake) as PieceTable : this.akk.m_shared.m_buildPieces;
-                            this.ako = AccessTools.Field(typeof (PieceTable), "m_availablePieces");
+                            this.table = this.buildPiecesField != (FieldInfo) null ? this.buildPiecesField.GetValue((object) this.player) as PieceTable : this.hammer.m_shared.m_buildPieces;
+                            this.availablePiecesField = AccessTools.Field(typeof (PieceTable), "m_availablePieces");
                             // m_availablePieces is read as a list of lists, one inner list per
                             // build category. Anything that is not a list, or not a Piece, is
                             // skipped.
-                            this.akp = (UnityEngine.Object) this.akn != (UnityEngine.Object) null && this.ako != (FieldInfo) null ? this.ako.GetValue((object) this.akn) as System.Collections.IList : (System.Collections.IList) null;
+                            this.availablePieces = (UnityEngine.Object) this.table != (UnityEngine.Object) null && this.availablePiecesField != (FieldInfo) null ? this.availablePiecesField.GetValue((object) this.table) as System.Collections.IList : (System.Collections.IList) null;
                             // Names go into a set, so a piece listed under several categories is
                             // counted once.
-                            this.akq = new System.Collections.Generic.HashSet<string>();
-                            if (this.akp != null)
+                            this.availableNames = new System.Collections.Generic.HashSet<string>();
+                            if (this.availablePieces != null)
                             {
-                                foreach (object current1 in (System.Collections.IEnumerable) this.akp)
+                                foreach (object category in (System.Collections.IEnumerable) this.availablePieces)
                                 {
-                                    System.Collections.IList list = current1 as System.Collections.IList;
+                                    System.Collections.IList list = category as System.Collections.IList;
                                     if (list != null)
                                     {
-                                        foreach (object current2 in (System.Collections.IEnumerable) list)
+                                        foreach (object entry in (System.Collections.IEnumerable) list)
                                         {
-                                            Piece piece = current2 as Piece;
+                                            Piece piece = entry as Piece;
                                             if ((UnityEngine.Object) piece != (UnityEngine.Object) null)
-                                                this.akq.Add(((UnityEngine.Object) ((Component) piece).gameObject).name);
+                                                this.availableNames.Add(((UnityEngine.Object) ((Component) piece).gameObject).name);
                                         }
                                     }
                                 }
                             }
-                            this.akr = false;
-                            this.aks = false;
-                            this.akt = false;
-                            if ((UnityEngine.Object) this.akn != (UnityEngine.Object) null && this.akn.m_pieces != null)
+                            this.tableHasFishnetTrap = false;
+                            this.tableHasFoodSmelter = false;
+                            this.tableHasFishnetWall = false;
+                            if ((UnityEngine.Object) this.table != (UnityEngine.Object) null && this.table.m_pieces != null)
                             {
-                                using (List<GameObject>.Enumerator enumerator = this.akn.m_pieces.GetEnumerator())
+                                using (List<GameObject>.Enumerator enumerator = this.table.m_pieces.GetEnumerator())
                                 {
                                     while (enumerator.MoveNext())
                                     {
@@ -126,11 +126,11 @@ namespace SelvaVo
                                         if (!((UnityEngine.Object) current == (UnityEngine.Object) null))
                                         {
                                             if (current.name == "FishnetTrap")
-                                                this.akr = true;
+                                                this.tableHasFishnetTrap = true;
                                             if (current.name == "food_smelter")
-                                                this.aks = true;
+                                                this.tableHasFoodSmelter = true;
                                             if (current.name == "fishnet_wall")
-                                                this.akt = true;
+                                                this.tableHasFishnetWall = true;
                                         }
                                     }
                                 }
@@ -139,24 +139,24 @@ namespace SelvaVo
                             // cannot pass by simply lacking FishnetTrap. The message also reports
                             // whether the table holds the piece at all, which tells "hidden" apart
                             // from "never there".
-                            AutoTest.Check(this.akf + ": FishnetTrap off the hammer", this.akq.Count > 50 && !this.akq.Contains("FishnetTrap"), string.Concat(new object[4]
+                            AutoTest.Check(this.label + ": FishnetTrap off the hammer", this.availableNames.Count > 50 && !this.availableNames.Contains("FishnetTrap"), string.Concat(new object[4]
                             {
-                                (object) this.akq.Count,
+                                (object) this.availableNames.Count,
                                 (object) " pieces available; FishnetTrap available ",
-                                (object) this.akq.Contains("FishnetTrap"),
+                                (object) this.availableNames.Contains("FishnetTrap"),
                                 (object) " (in the hammer's table "
-                            }) + this.akr + ", hidden by [hidden_pieces])");
+                            }) + this.tableHasFishnetTrap + ", hidden by [hidden_pieces])");
                             // This uses the same rule as above: the list must be filled and
                             // food_smelter must be absent from it.
-                            AutoTest.Check(this.akf + ": Food Smelter (food_smelter) off the hammer", this.akq.Count > 50 && !this.akq.Contains("food_smelter"), string.Concat(new object[3]
+                            AutoTest.Check(this.label + ": Food Smelter (food_smelter) off the hammer", this.availableNames.Count > 50 && !this.availableNames.Contains("food_smelter"), string.Concat(new object[3]
                             {
                                 (object) "food_smelter available ",
-                                (object) this.akq.Contains("food_smelter"),
+                                (object) this.availableNames.Contains("food_smelter"),
                                 (object) " (in the hammer's table "
-                            }) + this.aks + ", Odin's Architect [Food Smelter] Enabled = false)");
+                            }) + this.tableHasFoodSmelter + ", Odin's Architect [Food Smelter] Enabled = false)");
                             // This is the control check. fishnet_wall must still be listed, or the
                             // two checks above would also pass when the filter hides too much.
-                            AutoTest.Check(this.akf + ": fishnet_wall still on the hammer", this.akq.Contains("fishnet_wall"), "fishnet_wall available " + (object) this.akq.Contains("fishnet_wall") + " (in the table " + this.akt + ")");
+                            AutoTest.Check(this.label + ": fishnet_wall still on the hammer", this.availableNames.Contains("fishnet_wall"), "fishnet_wall available " + (object) this.availableNames.Contains("fishnet_wall") + " (in the table " + this.tableHasFishnetWall + ")");
                             // Cleanup sets the state to -1, so a later Dispose does nothing.
                             this.Cleanup();
                             proceed = false;
@@ -171,42 +171,42 @@ namespace SelvaVo
                         // The hammer is equipped at most three times, with a one-second wait after
                         // each try. After that the test goes on even if it is still not equipped,
                         // so a refused equip cannot loop forever.
-                        if (this.akm < 3 && !((Humanoid) this.ake).IsItemEquiped(this.akk))
+                        if (this.equipTries < 3 && !((Humanoid) this.player).IsItemEquiped(this.hammer))
                         {
-                            ((Humanoid) this.ake).EquipItem(this.akk, false);
-                            this.akc = (object) AutoTest.Rt(1f);
-                            this.akd = 5;
+                            ((Humanoid) this.player).EquipItem(this.hammer, false);
+                            this.current = (object) AutoTest.Rt(1f);
+                            this.state = 5;
                         }
                         else
                         {
                             // With no placement cost on, UpdateAvailablePiecesList lists every
                             // piece in the table whatever the player carries. A piece missing from
                             // the list is then hidden, not just unaffordable.
-                            if (this.akg != (FieldInfo) null)
-                                this.akg.SetValue((object) this.ake, (object) true);
-                            if (this.akh != (MethodInfo) null)
-                                this.akh.Invoke((object) this.ake, (object[]) null);
-                            this.akc = (object) AutoTest.Rt(0.5f);
-                            this.akd = 6;
+                            if (this.noPlacementCostField != (FieldInfo) null)
+                                this.noPlacementCostField.SetValue((object) this.player, (object) true);
+                            if (this.updateAvailablePieces != (MethodInfo) null)
+                                this.updateAvailablePieces.Invoke((object) this.player, (object[]) null);
+                            this.current = (object) AutoTest.Rt(0.5f);
+                            this.state = 6;
                         }
-                        flag = true;
+                        more = true;
                     }
-                    bc = true;
+                    ok = true;
                 }
                 finally
                 {
-                    // Any exception leaves bc false. Dispose then restores the player before the
+                    // Any exception leaves ok false. Dispose then restores the player before the
                     // exception goes on.
-                    if (!bc)
+                    if (!ok)
                         ((System.IDisposable) this).Dispose();
                 }
-                return flag;
+                return more;
             }
             object IEnumerator<object>.Current
             {
                 [DebuggerHidden] get
                 {
-                    return this.akc;
+                    return this.current;
                 }
             }
             [DebuggerHidden]
@@ -220,7 +220,7 @@ namespace SelvaVo
             /// </summary>
             void System.IDisposable.Dispose()
             {
-                switch (this.akd)
+                switch (this.state)
                 {
                     case 1:
                     case 5:
@@ -239,13 +239,13 @@ namespace SelvaVo
             {
                 [DebuggerHidden] get
                 {
-                    return this.akc;
+                    return this.current;
                 }
             }
             [DebuggerHidden]
-            public dq(int initialState)
+            public HiddenCheckRun(int initialState)
             {
-                this.akd = initialState;
+                this.state = initialState;
             }
             /// <summary>
             /// The state goes to -1 first, so running Cleanup twice does no harm. Each restore step
@@ -254,13 +254,13 @@ namespace SelvaVo
             /// </summary>
             private void Cleanup()
             {
-                this.akd = -1;
+                this.state = -1;
                 try
                 {
-                    if (this.akg != (FieldInfo) null)
-                        this.akg.SetValue((object) this.ake, (object) this.akj);
-                    if (this.akh != (MethodInfo) null)
-                        this.akh.Invoke((object) this.ake, (object[]) null);
+                    if (this.noPlacementCostField != (FieldInfo) null)
+                        this.noPlacementCostField.SetValue((object) this.player, (object) this.wasNoPlacementCost);
+                    if (this.updateAvailablePieces != (MethodInfo) null)
+                        this.updateAvailablePieces.Invoke((object) this.player, (object[]) null);
                 }
                 catch (Exception ex)
                 {
@@ -269,11 +269,11 @@ namespace SelvaVo
                 {
                     // The hammer is unequipped before it is removed from the inventory. Nothing is
                     // touched if the player is no longer alive.
-                    if (this.akl && this.akk != null && AutoTest.Alive(this.ake))
+                    if (this.addedHammer && this.hammer != null && AutoTest.Alive(this.player))
                     {
-                        if (((Humanoid) this.ake).IsItemEquiped(this.akk))
-                            ((Humanoid) this.ake).UnequipItem(this.akk, false);
-                        ((Humanoid) this.ake).GetInventory().RemoveItem(this.akk);
+                        if (((Humanoid) this.player).IsItemEquiped(this.hammer))
+                            ((Humanoid) this.player).UnequipItem(this.hammer, false);
+                        ((Humanoid) this.player).GetInventory().RemoveItem(this.hammer);
                     }
                 }
                 catch (Exception ex)
