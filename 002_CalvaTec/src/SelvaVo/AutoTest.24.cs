@@ -13,37 +13,37 @@ namespace SelvaVo
 {
     internal static partial class AutoTest
     {
-        private sealed partial class gp : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class BasicRun : IEnumerator<object>, IEnumerator, IDisposable
         {
             // The state of one basic command (see the MoveNext below).
             public string[] c;
-            private object cxz;
-            private int cya;
-            private Player cyb;
-            private float cyc, cyd, cye, cyf, cyg, cyh, cyi, cyj;
-            private Vector3 cyk;
-            private float cyl;
-            private List<Heightmap> cym;
-            private int cyn;
-            private float cyo;
-            private string cyp;
+            private object current;
+            private int resumeState;
+            private Player player;
+            private float gotoX, gotoZ, gotoY, gotoWaited, pitX, pitZ, pitHalfWidth, pitDepth;
+            private Vector3 pitCentre;
+            private float pitGround;
+            private List<Heightmap> pitHeightmaps;
+            private int pitPatches;
+            private float foundWaited;
+            private string shotPath;
             /// <summary>
-            /// Runs one scripted command per fresh instance; returning true hands the value in cxz
-            /// to the coroutine runner as the wait before the next resume, and cya records which
+            /// Runs one scripted command per fresh instance; returning true hands the value in current
+            /// to the coroutine runner as the wait before the next resume, and resumeState records which
             /// case to resume at. Returning false ends the step.
             /// </summary>
             bool IEnumerator.MoveNext()
             {
-                // The entry state is kept in a local because cya is set to -1 at the top of every
+                // The entry state is kept in a local because resumeState is set to -1 at the top of every
                 // case, so a second call with no pending wait finishes at once.
-                int state = cya;
+                int state = resumeState;
                 switch (state)
                 {
                 case 0:
-                    cya = -1;
+                    resumeState = -1;
                     // The local player is read once per step; it may be null in the menu, so
-                    // commands that need a player check cyb before using it.
-                    cyb = Player.m_localPlayer;
+                    // commands that need a player check player before using it.
+                    player = Player.m_localPlayer;
                     // c is the command split into words; c[0] picks the command and the remaining
                     // words are its arguments, parsed with F as floats or int.Parse as integers.
                     switch (c[0])
@@ -51,8 +51,8 @@ namespace SelvaVo
                     case "wait":
                         // The wait length is taken from the script in seconds and resumed in state
                         // 3, which only ends the step.
-                        cxz = Rt(F(c[1]));
-                        cya = 3;
+                        current = Rt(F(c[1]));
+                        resumeState = 3;
                         return true;
                     case "cam":
                     {
@@ -94,45 +94,45 @@ namespace SelvaVo
                         // With no radius argument the scan covers 30 m around the player, or
                         // around the world origin when there is no player.
                         float radius = ((c.Length > 1) ? F(c[1]) : 30f);
-                        AlbeVik.SeamResult seamResult = AlbeVik.SeamScan.Scan((cyb != null) ? cyb.transform.position : Vector3.zero, radius);
+                        AlbeVik.SeamResult seamResult = AlbeVik.SeamScan.Scan((player != null) ? player.transform.position : Vector3.zero, radius);
                         SeamLog("seamscan", seamResult);
                         Pass("seamscan (read-only report, " + N(radius, "0") + " m)", seamResult.Text());
                         break;
                     }
                     case "pit":
                     {
-                        cyg = F(c[1]);
-                        cyh = F(c[2]);
-                        cyi = F(c[3]);
-                        cyj = F(c[4]);
+                        pitX = F(c[1]);
+                        pitZ = F(c[2]);
+                        pitHalfWidth = F(c[3]);
+                        pitDepth = F(c[4]);
                         // The centre is rounded to whole metres so the pit lines up with the
                         // terrain grid; for example "pit 10.4 20.6 3 1" centres at (10, 0, 21).
-                        cyk = new Vector3(Mathf.Round(cyg), 0f, Mathf.Round(cyh));
+                        pitCentre = new Vector3(Mathf.Round(pitX), 0f, Mathf.Round(pitZ));
                         // Ground height is sampled from 500 m up so the probe starts above any
                         // terrain.
-                        cyl = ZoneSystem.instance.GetGroundHeight(new Vector3(cyk.x, 500f, cyk.z));
-                        cyk.y = cyl;
-                        cym = new List<Heightmap>();
+                        pitGround = ZoneSystem.instance.GetGroundHeight(new Vector3(pitCentre.x, 500f, pitCentre.z));
+                        pitCentre.y = pitGround;
+                        pitHeightmaps = new List<Heightmap>();
                         // The search radius is the pit half-width plus 2 m so heightmaps that the
                         // pit's edge only touches are included.
-                        Heightmap.FindHeightmap(cyk, cyi + 2f, cym);
-                        cyn = 0;
-                        foreach (Heightmap item in cym)
+                        Heightmap.FindHeightmap(pitCentre, pitHalfWidth + 2f, pitHeightmaps);
+                        pitPatches = 0;
+                        foreach (Heightmap item in pitHeightmaps)
                         {
                             TerrainComp terrainComp = item.GetAndCreateTerrainCompiler();
                             // The pit is levelled to the ground height minus the depth at the
-                            // centre; cyn counts only the patches whose send succeeded.
-                            if (terrainComp != null && AlbeVik.LevelOp.Send(terrainComp, cyk, cyi, cyl - cyj))
+                            // centre; pitPatches counts only the patches whose send succeeded.
+                            if (terrainComp != null && AlbeVik.LevelOp.Send(terrainComp, pitCentre, pitHalfWidth, pitGround - pitDepth))
                             {
-                                cyn++;
+                                pitPatches++;
                             }
                         }
-                        // cyi is a half-width, so "pit x z 3 1" reports a 6 m square.
-                        Log("pit " + (2f * cyi) + " m square, " + cyj + " m deep at " + cyk + " (" + cyn + " ground patches)");
+                        // pitHalfWidth is a half-width, so "pit x z 3 1" reports a 6 m square.
+                        Log("pit " + (2f * pitHalfWidth) + " m square, " + pitDepth + " m deep at " + pitCentre + " (" + pitPatches + " ground patches)");
                         // Waits two seconds so the terrain change can apply before the next
                         // command, for example a screenshot.
-                        cxz = Rt(2f);
-                        cya = 5;
+                        current = Rt(2f);
+                        resumeState = 5;
                         return true;
                     }
                     case "findowner":
@@ -212,16 +212,16 @@ namespace SelvaVo
                         break;
                     }
                     case "gotofound":
-                        if (!s_haveFound || cyb == null)
+                        if (!s_haveFound || player == null)
                         {
                             Log("gotofound: nothing found");
                             break;
                         }
                         // Lands 1 m above the found position to avoid spawning inside the object
                         // or the ground.
-                        cyb.TeleportTo(s_found + Vector3.up * 1f, cyb.transform.rotation, true);
-                        cxz = Rt(1f);
-                        cya = 9;
+                        player.TeleportTo(s_found + Vector3.up * 1f, player.transform.rotation, true);
+                        current = Rt(1f);
+                        resumeState = 9;
                         return true;
                     case "camfound":
                     {
@@ -246,17 +246,17 @@ namespace SelvaVo
                         CamOff();
                         break;
                     case "shot":
-                        cyp = Path.Combine(OutDir, c[1] + ".png");
+                        shotPath = Path.Combine(OutDir, c[1] + ".png");
                         // An older file of the same name is deleted first. CaptureScreenshot
                         // writes later in the frame, so state 11 waits a second before logging the
                         // path.
-                        if (File.Exists(cyp))
+                        if (File.Exists(shotPath))
                         {
-                            File.Delete(cyp);
+                            File.Delete(shotPath);
                         }
-                        ScreenCapture.CaptureScreenshot(cyp);
-                        cxz = Rt(1f);
-                        cya = 11;
+                        ScreenCapture.CaptureScreenshot(shotPath);
+                        current = Rt(1f);
+                        resumeState = 11;
                         return true;
                     case "day":
                         if (EnvMan.instance != null)
@@ -270,7 +270,7 @@ namespace SelvaVo
                     case "cleartrees":
                     {
                         float radius = F(c[1]);
-                        Vector3 center = ((cyb != null) ? cyb.transform.position : Vector3.zero);
+                        Vector3 center = ((player != null) ? player.transform.position : Vector3.zero);
                         if (c.Length >= 4)
                         {
                             center = new Vector3(F(c[2]), center.y, F(c[3]));
@@ -360,24 +360,24 @@ namespace SelvaVo
                         Log("script limit " + s_scriptLimit + " s of real time");
                         break;
                     case "god":
-                        if (cyb != null)
+                        if (player != null)
                         {
-                            cyb.SetGodMode(true);
-                            cyb.SetGhostMode(true);
+                            player.SetGodMode(true);
+                            player.SetGhostMode(true);
                         }
                         break;
                     case "goto":
-                        cyc = F(c[1]);
-                        cyd = F(c[2]);
+                        gotoX = F(c[1]);
+                        gotoZ = F(c[2]);
                         // Lands 2 m above the generated terrain height; with no world generator it
                         // falls back to a height of 100.
-                        cye = ((WorldGenerator.instance != null) ? (WorldGenerator.instance.GetHeight(cyc, cyd) + 2f) : 100f);
-                        if (cyb != null)
+                        gotoY = ((WorldGenerator.instance != null) ? (WorldGenerator.instance.GetHeight(gotoX, gotoZ) + 2f) : 100f);
+                        if (player != null)
                         {
-                            cyb.TeleportTo(new Vector3(cyc, cye, cyd), cyb.transform.rotation, true);
+                            player.TeleportTo(new Vector3(gotoX, gotoY, gotoZ), player.transform.rotation, true);
                         }
-                        cxz = Rt(1f);
-                        cya = 1;
+                        current = Rt(1f);
+                        resumeState = 1;
                         return true;
                     case "quit":
                         Log("quitting");
@@ -393,45 +393,45 @@ namespace SelvaVo
                 // teleport that never finishes cannot stall the script.
                 case 1:
                 case 2:
-                    cya = -1;
+                    resumeState = -1;
                     if (state == 1)
                     {
-                        cyf = 0f;
+                        gotoWaited = 0f;
                     }
-                    if (cyb != null && cyb.IsTeleporting() && cyf < 30f)
+                    if (player != null && player.IsTeleporting() && gotoWaited < 30f)
                     {
-                        cyf += 0.5f;
-                        cxz = Rt(0.5f);
-                        cya = 2;
+                        gotoWaited += 0.5f;
+                        current = Rt(0.5f);
+                        resumeState = 2;
                         return true;
                     }
                     break;
                 case 3:
-                    cya = -1;
+                    resumeState = -1;
                     break;
                 case 5:
-                    cya = -1;
+                    resumeState = -1;
                     break;
                 // Same polling as states 1 and 2, for the gotofound teleport, with its own counter
-                // cyo.
+                // foundWaited.
                 case 9:
                 case 10:
-                    cya = -1;
+                    resumeState = -1;
                     if (state == 9)
                     {
-                        cyo = 0f;
+                        foundWaited = 0f;
                     }
-                    if (cyb != null && cyb.IsTeleporting() && cyo < 30f)
+                    if (player != null && player.IsTeleporting() && foundWaited < 30f)
                     {
-                        cyo += 0.5f;
-                        cxz = Rt(0.5f);
-                        cya = 10;
+                        foundWaited += 0.5f;
+                        current = Rt(0.5f);
+                        resumeState = 10;
                         return true;
                     }
                     break;
                 case 11:
-                    cya = -1;
-                    Log("screenshot " + cyp);
+                    resumeState = -1;
+                    Log("screenshot " + shotPath);
                     break;
                 }
                 return false;
@@ -441,7 +441,7 @@ namespace SelvaVo
             {
                 get
                 {
-                    return cxz;
+                    return current;
                 }
             }
 
@@ -462,7 +462,7 @@ namespace SelvaVo
             {
                 get
                 {
-                    return cxz;
+                    return current;
                 }
             }
 
@@ -470,9 +470,9 @@ namespace SelvaVo
             /// The state passed in is the case the first MoveNext call starts from, normally 0.
             /// </summary>
             [DebuggerHidden]
-            public gp(int state)
+            public BasicRun(int state)
             {
-                cya = state;
+                resumeState = state;
             }
         }
     }

@@ -27,7 +27,7 @@ namespace SelvaVo
             if (Player.m_localPlayer == null && fs != null) fs.OnWorldStart();
         }
 
-        static IEnumerator RunBasic(string[] c) { return new gp(0) { c = c }; }
+        static IEnumerator RunBasic(string[] c) { return new BasicRun(0) { c = c }; }
         static IEnumerator DropsStep(string[] args) { return new DropsRun(0) { args = args }; }
         static IEnumerator PlaceCase(Player p, string piece, string tool, bool big, Dictionary<string, int> added)
         {
