@@ -9,33 +9,33 @@ namespace SelvaVo
 {
     internal static partial class AutoTest
     {
-        private sealed partial class eq : IEnumerator<object>
+        private sealed partial class PlaceCaseRun : IEnumerator<object>
         {
             // The state of one placetest case (see Steps below).
             public Player p;
             public string pieceName, toolName;
             public bool big;
             public Dictionary<string, int> added;
-            private object bjw;
-            private int bjx;
-            private string bjy, bki, bkq;
-            private ItemDrop.ItemData bjz;
-            private IEnumerator bka, bku, blk;
-            private Piece bkb;
-            private GameObject bkc;
-            private bool bkd, blb, blc, bld, ble;
-            private float bke, bkf, bkg, bkl, bkm, bkn, bko, bkp, bkr, bks, bkv, bkw, bky, bkz, blf, blg, blh, bli;
-            private AlbeVik.TerrainCost.Rule bkh;
-            private int bkj, bkk, bkt, bkx, bla, blj, bll;
-            private er bln;
-            private es blm;
+            private object current;
+            private int state;
+            private string label, itemName, sharedName;
+            private ItemDrop.ItemData tool;
+            private IEnumerator ready, press, gatePress;
+            private Piece piece;
+            private GameObject pieceObject;
+            private bool fixedSize, itemsOk, hudOk, staminaOk, wearOk;
+            private float radius, defaultRadius, groundDepth, buildStamina, staminaFactor, expectedStamina, placeWear, expectedWear, staminaBefore, durabilityBefore, staminaAfter, durabilityAfter, staminaUsed, wear, brushStamina, targetStamina, gateStamina, gateDurability;
+            private AlbeVik.TerrainCost.Rule rule;
+            private int expectedAmount, hudAmount, itemsBefore, itemsAfter, itemsUsed, gateItemsBefore, gateItemsAfter;
+            private er outcome;
+            private es gateOutcome;
             private IEnumerator<object> steps;
 
-            object IEnumerator<object>.Current { [System.Diagnostics.DebuggerHidden] get { return bjw; } }
+            object IEnumerator<object>.Current { [System.Diagnostics.DebuggerHidden] get { return current; } }
             [System.Diagnostics.DebuggerHidden] void IEnumerator.Reset() { throw new NotSupportedException(); }
             void IDisposable.Dispose() { }
-            object System.Collections.IEnumerator.Current { [System.Diagnostics.DebuggerHidden] get { return bjw; } }
-            [System.Diagnostics.DebuggerHidden] public eq(int a) { this.bjx = a; }
+            object System.Collections.IEnumerator.Current { [System.Diagnostics.DebuggerHidden] get { return current; } }
+            [System.Diagnostics.DebuggerHidden] public PlaceCaseRun(int a) { this.state = a; }
 
             bool System.Collections.IEnumerator.MoveNext()
             {
@@ -43,45 +43,45 @@ namespace SelvaVo
                 // other starting value yields nothing.
                 if (steps == null)
                 {
-                    if (bjx != 0) { return false; }
-                    bjx = -1;
+                    if (state != 0) { return false; }
+                    state = -1;
                     steps = Steps();
                 }
-                if (steps.MoveNext()) { bjw = steps.Current; return true; }
+                if (steps.MoveNext()) { current = steps.Current; return true; }
                 return false;
             }
 
             private IEnumerator<object> Steps()
             {
-                this.bln = new er();
-                bjy = "placetest " + pieceName + (big ? " big" : " default");
-                bjz = GetTool(p, toolName);
-                if (bjz == null) { Fail(bjy, "no such tool item " + toolName); yield break; }
-                this.bln.why = null;
-                bka = EquipAndSelect(p, bjz, pieceName, new Action<string>(bln.SetWhy));
-                while (bka.MoveNext()) { yield return bka.Current; }
+                this.outcome = new er();
+                label = "placetest " + pieceName + (big ? " big" : " default");
+                tool = GetTool(p, toolName);
+                if (tool == null) { Fail(label, "no such tool item " + toolName); yield break; }
+                this.outcome.why = null;
+                ready = EquipAndSelect(p, tool, pieceName, new Action<string>(outcome.SetWhy));
+                while (ready.MoveNext()) { yield return ready.Current; }
                 // Ready reports an empty string when it succeeds. A null means it never reported,
                 // and any text is the reason it failed.
-                if (bln.why == null || bln.why.Length > 0)
+                if (outcome.why == null || outcome.why.Length > 0)
                 {
                     // A NOPIECE reason means the piece is not offered at all, so this counts as a
                     // skip rather than a failure.
-                    if (bln.why != null && bln.why.StartsWith("NOPIECE")) { Skip(bjy, bln.why); yield break; }
-                    Fail(bjy, bln.why ?? "not ready"); yield break;
+                    if (outcome.why != null && outcome.why.StartsWith("NOPIECE")) { Skip(label, outcome.why); yield break; }
+                    Fail(label, outcome.why ?? "not ready"); yield break;
                 }
-                bkb = FindPiece(bjz, pieceName);
-                bkc = bkb.gameObject;
+                piece = FindPiece(tool, pieceName);
+                pieceObject = piece.gameObject;
 
-                bkd = TerrainCost.IsFixed(bkc);
+                fixedSize = TerrainCost.IsFixed(pieceObject);
                 // A fixed-size tool has only one brush, so the big variant has nothing to measure.
-                if (big && bkd) { Skip(bjy, "a fixed-size (ATM square/precision) tool - no second brush size"); yield break; }
+                if (big && fixedSize) { Skip(label, "a fixed-size (ATM square/precision) tool - no second brush size"); yield break; }
                 if (big)
                 {
                     // The wanted radius is capped at 10 m and at the ATM maximum. The offset
                     // passed on is that radius minus the tool's base radius, so a base radius of 2
                     // and a cap of 10 gives an offset of 8.
                     float r = Mathf.Min(10f, TerrainCost.AtmMaxRadius());
-                    if (!AtmSet(r - TerrainCost.BaseRadius(bkc))) { Skip(bjy, "AdvancedTerrainModifiers is not loaded - only the default brush size exists"); yield break; }
+                    if (!AtmSet(r - TerrainCost.BaseRadius(pieceObject))) { Skip(label, "AdvancedTerrainModifiers is not loaded - only the default brush size exists"); yield break; }
                 }
                 else
                 {
@@ -91,70 +91,70 @@ namespace SelvaVo
                 }
                 yield return Rt(0.4f);
 
-                bke = TerrainCost.Radius(bkc);
-                bkf = TerrainCost.DefaultRadius(bkc);
-                bkg = TerrainCost.GhostDepth();
-                bkh = TerrainCost.RuleOf(pieceName);
-                bki = null;
-                bkj = 0;
-                bkk = 0;
-                if (bkb.m_resources != null && bkb.m_resources.Length > 0 && bkb.m_resources[0].m_resItem != null)
+                radius = TerrainCost.Radius(pieceObject);
+                defaultRadius = TerrainCost.DefaultRadius(pieceObject);
+                groundDepth = TerrainCost.GhostDepth();
+                rule = TerrainCost.RuleOf(pieceName);
+                itemName = null;
+                expectedAmount = 0;
+                hudAmount = 0;
+                if (piece.m_resources != null && piece.m_resources.Length > 0 && piece.m_resources[0].m_resItem != null)
                 {
-                    bki = bkb.m_resources[0].m_resItem.gameObject.name;
-                    bkk = bkb.m_resources[0].m_amount;
+                    itemName = piece.m_resources[0].m_resItem.gameObject.name;
+                    hudAmount = piece.m_resources[0].m_amount;
                 }
-                if (TerrainCost.Enabled && bkh != null)
+                if (TerrainCost.Enabled && rule != null)
                 {
-                    if (bkh.Free) { bki = null; bkj = 0; }
+                    if (rule.Free) { itemName = null; expectedAmount = 0; }
                     else
                     {
-                        bki = bkh.ItemName;
+                        itemName = rule.ItemName;
                         // Ground depth feeds the price only for rules with a Deep value above
                         // zero. The dig factor is used only when the rule asks for it; otherwise
                         // it is 1.
-                        bkj = bkh.Amount(bke, bkh.Deep > 0f ? bkg : 0f, bkh.DigFactor ? TerrainCost.DigFactorOf(bkc) : 1f);
+                        expectedAmount = rule.Amount(radius, rule.Deep > 0f ? groundDepth : 0f, rule.DigFactor ? TerrainCost.DigFactorOf(pieceObject) : 1f);
                     }
                 }
                 else
                 {
                     // Without the mod's cost or without a rule, the expected charge is the
                     // recipe's first resource amount.
-                    bkj = bkk;
+                    expectedAmount = hudAmount;
                 }
-                bkl = M_buildStamina != null ? (float)M_buildStamina.Invoke(p, null) : 0f;
-                bkm = TerrainCost.Enabled && TerrainCost.IsStaminaPiece(pieceName) ? TerrainCost.StaminaFactor(bke, bkf) : 1f;
-                bkn = bkl * bkm * Game.m_staminaRate;
-                bko = M_placeDur != null ? (float)M_placeDur.Invoke(p, new object[] { bjz }) : 1f;
+                buildStamina = M_buildStamina != null ? (float)M_buildStamina.Invoke(p, null) : 0f;
+                staminaFactor = TerrainCost.Enabled && TerrainCost.IsStaminaPiece(pieceName) ? TerrainCost.StaminaFactor(radius, defaultRadius) : 1f;
+                expectedStamina = buildStamina * staminaFactor * Game.m_staminaRate;
+                placeWear = M_placeDur != null ? (float)M_placeDur.Invoke(p, new object[] { tool }) : 1f;
                 // Fixed-size tools and pieces without wear scaling are expected to wear the plain
                 // placement amount.
-                bkp = (TerrainCost.Enabled && TerrainCost.IsWearPiece(pieceName) && !bkd ? TerrainCost.WearAt(bke, bkf) : bko) * Game.m_durabilityRate;
+                expectedWear = (TerrainCost.Enabled && TerrainCost.IsWearPiece(pieceName) && !fixedSize ? TerrainCost.WearAt(radius, defaultRadius) : placeWear) * Game.m_durabilityRate;
 
                 // Stocking 60 of the item keeps the placement from being refused for lack of
                 // material. The added items are tracked in added.
-                if (bki != null) { Ensure(p, bki, 60, added); }
-                bkq = bki != null ? SharedName(bki) : null;
+                if (itemName != null) { Ensure(p, itemName, 60, added); }
+                sharedName = itemName != null ? SharedName(itemName) : null;
 
                 // Full durability and full stamina make both drops measurable and keep low stamina
                 // from blocking the press.
-                bjz.m_durability = bjz.GetMaxDurability();
+                tool.m_durability = tool.GetMaxDurability();
                 p.AddStamina(p.GetMaxStamina());
 
                 // This wait lets the refill settle before the before-values are read.
                 yield return Rt(0.3f);
 
-                bkr = p.GetStamina();
-                bks = bjz.m_durability;
-                bkt = bkq != null ? p.GetInventory().CountItems(bkq, -1, true) : 0;
+                staminaBefore = p.GetStamina();
+                durabilityBefore = tool.m_durability;
+                itemsBefore = sharedName != null ? p.GetInventory().CountItems(sharedName, -1, true) : 0;
 
-                this.bln.placed = false;
-                bku = PressPlace(p, 3f, new Action<bool>(bln.SetPlaced));
-                while (bku.MoveNext()) { yield return bku.Current; }
+                this.outcome.placed = false;
+                press = PressPlace(p, 3f, new Action<bool>(outcome.SetPlaced));
+                while (press.MoveNext()) { yield return press.Current; }
 
-                bkv = p.GetStamina();
-                bkw = bjz.m_durability;
-                bkx = bkq != null ? p.GetInventory().CountItems(bkq, -1, true) : 0;
+                staminaAfter = p.GetStamina();
+                durabilityAfter = tool.m_durability;
+                itemsAfter = sharedName != null ? p.GetInventory().CountItems(sharedName, -1, true) : 0;
 
-                if (!bln.placed)
+                if (!outcome.placed)
                 {
                     string wstate = "";
 
@@ -169,81 +169,81 @@ namespace SelvaVo
                     }
                     catch (Exception) { }
 
-                    Fail(bjy, "the placement never ran in 3 s (status " + Status(p) + wstate + ", stamina " + N(p.GetStamina(), "0.0") + ", radius " + N(bke, "0.0") + ")"); yield break;
+                    Fail(label, "the placement never ran in 3 s (status " + Status(p) + wstate + ", stamina " + N(p.GetStamina(), "0.0") + ", radius " + N(radius, "0.0") + ")"); yield break;
                 }
 
-                bky = bkr - bkv;
-                bkz = bks - bkw;
-                bla = bkt - bkx;
+                staminaUsed = staminaBefore - staminaAfter;
+                wear = durabilityBefore - durabilityAfter;
+                itemsUsed = itemsBefore - itemsAfter;
                 // With no cost item, nothing may be consumed. Otherwise exactly the computed
                 // amount must leave the inventory.
-                blb = bki == null ? bla == 0 : bla == bkj;
+                itemsOk = itemName == null ? itemsUsed == 0 : itemsUsed == expectedAmount;
                 // When the mod's cost is on, the HUD recipe amount must equal what is actually
                 // charged.
-                blc = bki == null || !TerrainCost.Enabled || bkk == bkj;
+                hudOk = itemName == null || !TerrainCost.Enabled || hudAmount == expectedAmount;
                 // The stamina tolerance is 6% of the expected value, but never less than 0.3. An
                 // expected 10 allows 0.6; an expected 2 allows 0.3.
-                bld = Mathf.Abs(bky - bkn) <= Mathf.Max(0.3f, 0.06f * bkn);
-                ble = Mathf.Abs(bkz - bkp) <= 0.05f;
+                staminaOk = Mathf.Abs(staminaUsed - expectedStamina) <= Mathf.Max(0.3f, 0.06f * expectedStamina);
+                wearOk = Mathf.Abs(wear - expectedWear) <= 0.05f;
 
-                Check(bjy, blb && blc && bld && ble,
-                    "tool " + bjz.m_shared.m_name +
-                    ", radius " + N(bke, "0.0") + " m (tool's own " + N(bkf, "0.0") +
-                    ", ATM offset " + N(TerrainCost.AtmOffset(), "0.0") + "), ground depth " + N(bkg, "0.0") + " m | " +
-                    (bki != null ? bki : "no item") +
-                    " expected " + bkj + " actual " + bla + " (HUD " + bkk + ") | " +
-                    "stamina expected " + N(bkn, "0.00") + " actual " + N(bky, "0.00") + " (x" + N(bkm, "0.00") + ") | " +
-                    "wear expected " + N(bkp, "0.00") + " actual " + N(bkz, "0.00"));
+                Check(label, itemsOk && hudOk && staminaOk && wearOk,
+                    "tool " + tool.m_shared.m_name +
+                    ", radius " + N(radius, "0.0") + " m (tool's own " + N(defaultRadius, "0.0") +
+                    ", ATM offset " + N(TerrainCost.AtmOffset(), "0.0") + "), ground depth " + N(groundDepth, "0.0") + " m | " +
+                    (itemName != null ? itemName : "no item") +
+                    " expected " + expectedAmount + " actual " + itemsUsed + " (HUD " + hudAmount + ") | " +
+                    "stamina expected " + N(expectedStamina, "0.00") + " actual " + N(staminaUsed, "0.00") + " (x" + N(staminaFactor, "0.00") + ") | " +
+                    "wear expected " + N(expectedWear, "0.00") + " actual " + N(wear, "0.00"));
 
                 // The stamina gate: the same wide brush again with the stamina
                 // drained below what it costs must be refused - no item used,
                 // no wear.
                 if (!big || pieceName != "lower_v2") { yield break; }
 
-                blm = new es();
-                blm.outer = this.bln;
+                gateOutcome = new es();
+                gateOutcome.outer = this.outcome;
                 // This is the full stamina price of the scaled brush, before the world stamina
                 // rate.
-                blf = bkl * bkm;
+                brushStamina = buildStamina * staminaFactor;
 
                 // Below a factor of 1.2, the stamina that vanilla requires and the stamina the
                 // brush costs are too close to leave room between them.
-                if (bkm < 1.2f)
+                if (staminaFactor < 1.2f)
                 {
-                    Skip(bjy + " stamina gate", "the brush is only x" + N(bkm, "0.00") + " the tool's stamina - no gate to test");
+                    Skip(label + " stamina gate", "the brush is only x" + N(staminaFactor, "0.00") + " the tool's stamina - no gate to test");
                     yield break;
                 }
 
-                bjz.m_durability = bjz.GetMaxDurability();
+                tool.m_durability = tool.GetMaxDurability();
                 p.AddStamina(p.GetMaxStamina());
                 yield return Rt(0.3f);
 
                 // The target is halfway between the vanilla requirement and the brush price. With
-                // bkl 10 and factor 1.5, blf is 15 and the target is 12.5: enough for vanilla's
+                // buildStamina 10 and factor 1.5, brushStamina is 15 and the target is 12.5: enough for vanilla's
                 // check, too little for the brush.
-                blg = bkl + 0.5f * (blf - bkl);
+                targetStamina = buildStamina + 0.5f * (brushStamina - buildStamina);
                 // UseStamina is scaled by the stamina rate, so the drop is divided by the rate to
                 // land on the target. The 0.01 floor keeps the division from being by zero.
-                p.UseStamina(Mathf.Max(0f, p.GetStamina() - blg) / Mathf.Max(0.01f, Game.m_staminaRate));
+                p.UseStamina(Mathf.Max(0f, p.GetStamina() - targetStamina) / Mathf.Max(0.01f, Game.m_staminaRate));
                 // One frame passes so the drained stamina is in place before the values are read.
                 yield return null;
 
-                blh = p.GetStamina();
-                bli = bjz.m_durability;
-                blj = bkq != null ? p.GetInventory().CountItems(bkq, -1, true) : 0;
+                gateStamina = p.GetStamina();
+                gateDurability = tool.m_durability;
+                gateItemsBefore = sharedName != null ? p.GetInventory().CountItems(sharedName, -1, true) : 0;
 
-                blm.placed2 = false;
-                blk = PressPlace(p, 0.8f, new Action<bool>(blm.SetPlaced));
-                while (blk.MoveNext()) { yield return blk.Current; }
+                gateOutcome.placed2 = false;
+                gatePress = PressPlace(p, 0.8f, new Action<bool>(gateOutcome.SetPlaced));
+                while (gatePress.MoveNext()) { yield return gatePress.Current; }
 
-                bll = bkq != null ? p.GetInventory().CountItems(bkq, -1, true) : 0;
+                gateItemsAfter = sharedName != null ? p.GetInventory().CountItems(sharedName, -1, true) : 0;
 
                 // A refusal means no placement, no item used and unchanged durability. Durability
                 // is compared approximately because it is a float.
-                Check(bjy + " stamina gate", !blm.placed2 && bll == blj && Mathf.Approximately(bli, bjz.m_durability),
-                    "stamina " + N(blh, "0.0") + " of the " + N(blf, "0.0") + " a x" + N(bkm, "0.00") + " dig needs (vanilla's own " +
-                    "check wants " + N(bkl, "0.0") + "): " + (blm.placed2 ? "it dug anyway" : "refused") + ", " +
-                    "items used " + (blj - bll) + ", wear " + N(bli - bjz.m_durability, "0.00"));
+                Check(label + " stamina gate", !gateOutcome.placed2 && gateItemsAfter == gateItemsBefore && Mathf.Approximately(gateDurability, tool.m_durability),
+                    "stamina " + N(gateStamina, "0.0") + " of the " + N(brushStamina, "0.0") + " a x" + N(staminaFactor, "0.00") + " dig needs (vanilla's own " +
+                    "check wants " + N(buildStamina, "0.0") + "): " + (gateOutcome.placed2 ? "it dug anyway" : "refused") + ", " +
+                    "items used " + (gateItemsBefore - gateItemsAfter) + ", wear " + N(gateDurability - tool.m_durability, "0.00"));
             }
         }
         private sealed class er

@@ -31,7 +31,7 @@ namespace SelvaVo
         static IEnumerator DropsStep(string[] args) { return new DropsRun(0) { args = args }; }
         static IEnumerator PlaceCase(Player p, string piece, string tool, bool big, Dictionary<string, int> added)
         {
-            return new eq(0) { p = p, pieceName = piece, toolName = tool, big = big, added = added };
+            return new PlaceCaseRun(0) { p = p, pieceName = piece, toolName = tool, big = big, added = added };
         }
         static IEnumerator WaterCost(int size) { return new et(0) { size = size }; }
         static IEnumerator ArmorStandSwapTest() { return new ed(0); }
