@@ -27,8 +27,8 @@ namespace SelvaVo
             private float radius, defaultRadius, groundDepth, buildStamina, staminaFactor, expectedStamina, placeWear, expectedWear, staminaBefore, durabilityBefore, staminaAfter, durabilityAfter, staminaUsed, wear, brushStamina, targetStamina, gateStamina, gateDurability;
             private AlbeVik.TerrainCost.Rule rule;
             private int expectedAmount, hudAmount, itemsBefore, itemsAfter, itemsUsed, gateItemsBefore, gateItemsAfter;
-            private er outcome;
-            private es gateOutcome;
+            private CaseOutcome outcome;
+            private SecondPressOutcome gateOutcome;
             private IEnumerator<object> steps;
 
             object IEnumerator<object>.Current { [System.Diagnostics.DebuggerHidden] get { return current; } }
@@ -53,7 +53,7 @@ namespace SelvaVo
 
             private IEnumerator<object> Steps()
             {
-                this.outcome = new er();
+                this.outcome = new CaseOutcome();
                 label = "placetest " + pieceName + (big ? " big" : " default");
                 tool = GetTool(p, toolName);
                 if (tool == null) { Fail(label, "no such tool item " + toolName); yield break; }
@@ -200,7 +200,7 @@ namespace SelvaVo
                 // no wear.
                 if (!big || pieceName != "lower_v2") { yield break; }
 
-                gateOutcome = new es();
+                gateOutcome = new SecondPressOutcome();
                 gateOutcome.outer = this.outcome;
                 // This is the full stamina price of the scaled brush, before the world stamina
                 // rate.
@@ -246,16 +246,16 @@ namespace SelvaVo
                     "items used " + (gateItemsBefore - gateItemsAfter) + ", wear " + N(gateDurability - tool.m_durability, "0.00"));
             }
         }
-        private sealed class er
+        private sealed class CaseOutcome
         {
             internal string why;
             internal bool placed;
             public void SetWhy(string s) { why = s; }
             public void SetPlaced(bool b) { placed = b; }
         }
-        private sealed class es
+        private sealed class SecondPressOutcome
         {
-            internal er outer;
+            internal CaseOutcome outer;
             internal bool placed2;
             public void SetPlaced(bool b) { placed2 = b; }
         }
@@ -289,8 +289,8 @@ namespace SelvaVo
             internal int poolsBeforeWard, tarBeforeWard;
             internal IEnumerator pressWard;
             internal int poolsAfterWard, tarAfterWard;
-            internal es wardResult;
-            internal er result;
+            internal SecondPressOutcome wardResult;
+            internal CaseOutcome result;
             private object current;
             private int state;
             private IEnumerator<object> steps;
@@ -328,7 +328,7 @@ namespace SelvaVo
                 state = 1;
                 try
                 {
-                    result = new er();
+                    result = new CaseOutcome();
                     if (!AlbeVik.SizedTools.SelectWaterSize(size)) { Fail(name, "no " + size + "x" + size + " pool size"); yield break; }
                     // God mode is switched off so that costs apply. Cleanup restores the player's
                     // own setting.
@@ -425,7 +425,7 @@ namespace SelvaVo
                     // not tried.
                     for (gapIndex = 0; gapIndex < gaps.Length && !refused; gapIndex++)
                     {
-                        wardResult = new es();
+                        wardResult = new SecondPressOutcome();
                         wardResult.outer = result;
                         ghost = GhostPos(player);
                         forward = Fwd(player);
@@ -526,7 +526,7 @@ namespace SelvaVo
                 player.SetGodMode(godMode);
             }
         }
-        private sealed class eu
+        private sealed class PressOutcome
         {
             internal bool placed;
             public void SetPlaced(bool b) { placed = b; }
@@ -541,7 +541,7 @@ namespace SelvaVo
             internal int attempt, callsBefore, calls;
             internal string message;
             internal IEnumerator press;
-            internal eu pressed;
+            internal PressOutcome pressed;
             private object current;
             private int state;
             private IEnumerator<object> steps;
@@ -570,7 +570,7 @@ namespace SelvaVo
                 // a TryPlacePiece call, or a message) ends the loop with that result.
                 for (attempt = 1; attempt <= 3; attempt++)
                 {
-                    pressed = new eu();
+                    pressed = new PressOutcome();
                     // The counter is read before the press so only calls made by this press are
                     // counted.
                     callsBefore = Player_TryPlacePiece_SizedTools.TryCalls;
