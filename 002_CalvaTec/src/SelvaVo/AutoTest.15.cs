@@ -259,7 +259,7 @@ namespace SelvaVo
             internal bool placed2;
             public void SetPlaced(bool b) { placed2 = b; }
         }
-        private sealed class et : IEnumerator<object>
+        private sealed class WaterCostRun : IEnumerator<object>
         {
             internal int size;
 
@@ -303,7 +303,7 @@ namespace SelvaVo
                 if (steps != null) { steps.Dispose(); }
             }
             object System.Collections.IEnumerator.Current { [System.Diagnostics.DebuggerHidden] get { return current; } }
-            [System.Diagnostics.DebuggerHidden] public et(int a) { this.state = a; }
+            [System.Diagnostics.DebuggerHidden] public WaterCostRun(int a) { this.state = a; }
 
             bool System.Collections.IEnumerator.MoveNext()
             {

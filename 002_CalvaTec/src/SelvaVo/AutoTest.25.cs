@@ -33,7 +33,7 @@ namespace SelvaVo
         {
             return new PlaceCaseRun(0) { p = p, pieceName = piece, toolName = tool, big = big, added = added };
         }
-        static IEnumerator WaterCost(int size) { return new et(0) { size = size }; }
+        static IEnumerator WaterCost(int size) { return new WaterCostRun(0) { size = size }; }
         static IEnumerator ArmorStandSwapTest() { return new ed(0); }
         static IEnumerator HearthDump() { return new dn(0); }
         static IEnumerator HiddenCheck() { return new HiddenCheckRun(0); }
