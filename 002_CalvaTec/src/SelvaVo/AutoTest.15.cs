@@ -531,7 +531,7 @@ namespace SelvaVo
             internal bool placed;
             public void SetPlaced(bool b) { placed = b; }
         }
-        private sealed class ew : IEnumerator<object>
+        private sealed class PressRetryRun : IEnumerator<object>
         {
             internal Player p;
             internal float wait;
@@ -549,7 +549,7 @@ namespace SelvaVo
             [System.Diagnostics.DebuggerHidden] void IEnumerator.Reset() { throw new NotSupportedException(); }
             void IDisposable.Dispose() { }
             object System.Collections.IEnumerator.Current { [System.Diagnostics.DebuggerHidden] get { return current; } }
-            [System.Diagnostics.DebuggerHidden] public ew(int a) { this.state = a; }
+            [System.Diagnostics.DebuggerHidden] public PressRetryRun(int a) { this.state = a; }
 
             bool System.Collections.IEnumerator.MoveNext()
             {
