@@ -599,7 +599,7 @@ namespace SelvaVo
                 done(false, log + " - the click never reached the placement in 3 tries");
             }
         }
-        private sealed class ey : IEnumerator<object>
+        private sealed class HopLineRun : IEnumerator<object>
         {
             internal float dist;
 
@@ -615,7 +615,7 @@ namespace SelvaVo
             [System.Diagnostics.DebuggerHidden] void IEnumerator.Reset() { throw new NotSupportedException(); }
             void IDisposable.Dispose() { }
             object System.Collections.IEnumerator.Current { [System.Diagnostics.DebuggerHidden] get { return current; } }
-            [System.Diagnostics.DebuggerHidden] public ey(int a) { this.state = a; }
+            [System.Diagnostics.DebuggerHidden] public HopLineRun(int a) { this.state = a; }
 
             bool System.Collections.IEnumerator.MoveNext()
             {
