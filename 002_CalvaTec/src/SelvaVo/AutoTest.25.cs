@@ -35,7 +35,7 @@ namespace SelvaVo
         }
         static IEnumerator WaterCost(int size) { return new WaterCostRun(0) { size = size }; }
         static IEnumerator ArmorStandSwapTest() { return new ed(0); }
-        static IEnumerator HearthDump() { return new dn(0); }
+        static IEnumerator HearthDump() { return new HearthDumpRun(0); }
         static IEnumerator HiddenCheck() { return new HiddenCheckRun(0); }
         static IEnumerator PieceDump(string prefab) { return new dp(0) { prefab = prefab }; }
         static IEnumerator WardCraterTest() { return new dr(0); }

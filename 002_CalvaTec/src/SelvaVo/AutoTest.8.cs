@@ -493,7 +493,7 @@ namespace SelvaVo
             }
         }
 
-        private sealed class dn : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class HearthDumpRun : IEnumerator<object>, IEnumerator, IDisposable
         {
             private object current;
             private int state;
@@ -521,7 +521,7 @@ namespace SelvaVo
             /// player, 6 moves the player into the fire, and 7 takes one sample per second for up
             /// to 10 seconds.
             /// </summary>
-            public dn(int state)
+            public HearthDumpRun(int state)
             {
                 this.state = state;
             }
