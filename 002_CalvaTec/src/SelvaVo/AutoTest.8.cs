@@ -749,13 +749,13 @@ namespace SelvaVo
         }
 
         // Piece-table dump for one placeable.
-        private sealed class dp : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class PieceDumpRun : IEnumerator<object>, IEnumerator, IDisposable
         {
             private object current;
             private int state;
             public string prefab;
 
-            public dp(int state)
+            public PieceDumpRun(int state)
             {
                 this.state = state;
             }
