@@ -38,7 +38,7 @@ namespace SelvaVo
         static IEnumerator HearthDump() { return new HearthDumpRun(0); }
         static IEnumerator HiddenCheck() { return new HiddenCheckRun(0); }
         static IEnumerator PieceDump(string prefab) { return new PieceDumpRun(0) { prefab = prefab }; }
-        static IEnumerator WardCraterTest() { return new dr(0); }
+        static IEnumerator WardCraterTest() { return new WardCraterRun(0); }
 
         // Teleports at once (the other folders' self-tests call it as a statement): the game's
         // teleport for the zone load, and the player put there now.

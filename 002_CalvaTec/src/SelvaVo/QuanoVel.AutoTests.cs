@@ -282,7 +282,7 @@ namespace SelvaVo
             }
         }
 
-        private sealed class dr : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        private sealed class WardCraterRun : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             private object current;
             private int state;
@@ -318,9 +318,9 @@ namespace SelvaVo
             public float heightAfter;
             bool System.Collections.IEnumerator.MoveNext()
             {
-                bool z = false;
+                bool ok = false;
                 PrivateArea privateArea;
-                bool flag = false;
+                bool more = false;
                 try
                 {
                     bool search = false;
@@ -440,7 +440,7 @@ namespace SelvaVo
                             // height is read again.
                             this.current = (object) AutoTest.Rt(1.5f);
                             this.state = 6;
-                            flag = true;
+                            more = true;
                             break;
                         case 6:
                             // The height read here is not checked for success. If it fails,
@@ -496,7 +496,7 @@ namespace SelvaVo
                         }
                         if (yielded)
                         {
-                            flag = true;
+                            more = true;
                         }
                         else
                         {
@@ -540,21 +540,21 @@ namespace SelvaVo
                                     // heights are read.
                                     this.current = (object) AutoTest.Rt(2f);
                                     this.state = 5;
-                                    flag = true;
+                                    more = true;
                                 }
                             }
                         }
                     }
-                    z = true;
+                    ok = true;
                 }
                 finally
                 {
-                    // Any exception leaves z false, so Dispose runs Cleanup before the exception
+                    // Any exception leaves ok false, so Dispose runs Cleanup before the exception
                     // goes on.
-                    if (!z)
+                    if (!ok)
                         ((System.IDisposable) this).Dispose();
                 }
-                return flag;
+                return more;
             }
             object IEnumerator<object>.Current
             {
@@ -598,7 +598,7 @@ namespace SelvaVo
                 }
             }
             [DebuggerHidden]
-            public dr(int initialState)
+            public WardCraterRun(int initialState)
             {
                 this.state = initialState;
             }
