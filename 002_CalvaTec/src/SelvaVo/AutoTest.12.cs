@@ -10,7 +10,7 @@ namespace SelvaVo;
 
 internal static partial class AutoTest
 {
-	private sealed partial class ed : IEnumerator<object>, IEnumerator, IDisposable
+	private sealed partial class ArmorStandSwapRun : IEnumerator<object>, IEnumerator, IDisposable
 	{
 		private object current;
 		private int state;
@@ -768,7 +768,7 @@ internal static partial class AutoTest
 		}
 
 		[DebuggerHidden]
-		public ed(int initialState)
+		public ArmorStandSwapRun(int initialState)
 		{
 			this.state = initialState;
 		}

@@ -34,7 +34,7 @@ namespace SelvaVo
             return new PlaceCaseRun(0) { p = p, pieceName = piece, toolName = tool, big = big, added = added };
         }
         static IEnumerator WaterCost(int size) { return new WaterCostRun(0) { size = size }; }
-        static IEnumerator ArmorStandSwapTest() { return new ed(0); }
+        static IEnumerator ArmorStandSwapTest() { return new ArmorStandSwapRun(0); }
         static IEnumerator HearthDump() { return new HearthDumpRun(0); }
         static IEnumerator HiddenCheck() { return new HiddenCheckRun(0); }
         static IEnumerator PieceDump(string prefab) { return new PieceDumpRun(0) { prefab = prefab }; }
