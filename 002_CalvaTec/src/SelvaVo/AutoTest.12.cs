@@ -144,7 +144,7 @@ internal static partial class AutoTest
 					this.wasGodMode = this.player.InGodMode();
 					this.wasGhostMode = this.player.InGhostMode();
 					// State 2 is set before god mode, ghost mode and unequipping, so any exit from
-					// here on runs bdf and restores the player.
+					// here on runs Cleanup and restores the player.
 					this.state = 2;
 					this.player.SetGodMode(true);
 					this.player.SetGhostMode(true);
@@ -685,7 +685,7 @@ internal static partial class AutoTest
 						step = StepEnd;
 						break;
 					case StepEnd:
-						this.bdf();
+						this.Cleanup();
 						result = false;
 						step = StepNone;
 						break;
@@ -722,7 +722,7 @@ internal static partial class AutoTest
 
 		void IDisposable.Dispose()
 		{
-			// These are the states from 2 onward; bdf runs only when setup has changed the player.
+			// These are the states from 2 onward; Cleanup runs only when setup has changed the player.
 			switch (this.state)
 			{
 			case 2:
@@ -745,7 +745,7 @@ internal static partial class AutoTest
 			case 31:
 			case 33:
 			case 35:
-				this.bdf();
+				this.Cleanup();
 				break;
 			}
 		}
@@ -760,7 +760,7 @@ internal static partial class AutoTest
 		}
 
 		// The cleanup: state -1 first so a second Dispose does nothing, then the shared teardown.
-		private void bdf()
+		private void Cleanup()
 		{
 			this.state = -1;
 			AutoTest.ArmorStandSwapCleanup(this.player, this.testNames, this.inventory, this.takenOff, this.stashed, this.stones,
