@@ -27,18 +27,18 @@ namespace SelvaVo
             if (Player.m_localPlayer == null && fs != null) fs.OnWorldStart();
         }
 
-        static IEnumerator RunBasic(string[] c) { return new gp(0) { c = c }; }
-        static IEnumerator DropsStep(string[] args) { return new dl(0) { args = args }; }
+        static IEnumerator RunBasic(string[] c) { return new BasicRun(0) { c = c }; }
+        static IEnumerator DropsStep(string[] args) { return new DropsRun(0) { args = args }; }
         static IEnumerator PlaceCase(Player p, string piece, string tool, bool big, Dictionary<string, int> added)
         {
-            return new eq(0) { p = p, pieceName = piece, toolName = tool, big = big, added = added };
+            return new PlaceCaseRun(0) { p = p, pieceName = piece, toolName = tool, big = big, added = added };
         }
-        static IEnumerator WaterCost(int size) { return new et(0) { size = size }; }
-        static IEnumerator ArmorStandSwapTest() { return new ed(0); }
-        static IEnumerator HearthDump() { return new dn(0); }
-        static IEnumerator HiddenCheck() { return new dq(0); }
-        static IEnumerator PieceDump(string prefab) { return new dp(0) { prefab = prefab }; }
-        static IEnumerator WardCraterTest() { return new dr(0); }
+        static IEnumerator WaterCost(int size) { return new WaterCostRun(0) { size = size }; }
+        static IEnumerator ArmorStandSwapTest() { return new ArmorStandSwapRun(0); }
+        static IEnumerator HearthDump() { return new HearthDumpRun(0); }
+        static IEnumerator HiddenCheck() { return new HiddenCheckRun(0); }
+        static IEnumerator PieceDump(string prefab) { return new PieceDumpRun(0) { prefab = prefab }; }
+        static IEnumerator WardCraterTest() { return new WardCraterRun(0); }
 
         // Teleports at once (the other folders' self-tests call it as a statement): the game's
         // teleport for the zone load, and the player put there now.
