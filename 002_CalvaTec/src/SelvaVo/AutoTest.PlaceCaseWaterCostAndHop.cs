@@ -674,36 +674,36 @@ namespace SelvaVo
                 Log("hop line: water for " + N(dist * 12f, "0") + " m ahead - turning 90 deg");
             }
         }
-        private sealed class fa
+        private sealed class SecondReadyOutcome
         {
             internal string why2;
-            public void bof(string s) { why2 = s; }
+            public void SetWhy2(string s) { why2 = s; }
         }
-        private sealed class fc
+        private sealed class ReadyOutcome
         {
-            internal fa bog;
+            internal SecondReadyOutcome outer;
             internal string why;
-            public void boh(string s) { why = s; }
-            public void boi(string s) { why = s; }
-            public void boj(string s) { why = s; }
+            public void SetWhyFirst(string s) { why = s; }
+            public void SetWhySecond(string s) { why = s; }
+            public void SetWhyThird(string s) { why = s; }
         }
-        private sealed class fd
+        private sealed class RetriedPressOutcome
         {
-            internal fc bok;
-            internal fa bol;
+            internal ReadyOutcome outer;
+            internal SecondReadyOutcome outermost;
             internal bool placed;
             internal string how;
-            public void bom(bool b, string w) { placed = b; how = w; }
-            public void bon(bool b, string w) { placed = b; how = w; }
+            public void SetPlacedFirst(bool b, string w) { placed = b; how = w; }
+            public void SetPlacedSecond(bool b, string w) { placed = b; how = w; }
         }
-        private sealed partial class fe
+        private sealed partial class ReadyAndRetriedPressOutcome
         {
-            internal fa boo;
+            internal SecondReadyOutcome outer;
             internal string why;
             internal bool placed;
             internal string how;
-            public void bop(string s) { why = s; }
-            public void boq(bool b, string w) { placed = b; how = w; }
+            public void SetWhy(string s) { why = s; }
+            public void SetPlaced(bool b, string w) { placed = b; how = w; }
         }
     }
 }
