@@ -279,7 +279,7 @@ namespace CalvaTec.Tests
                 var placed = (List<string>)HarmonyLib.AccessTools.Field(pcType, "m_placed").GetValue(pc);
                 int refused = PlanBuildGuard.Refused;
                 // The blueprint's pieces are placed whether the player has them unlocked or not.
-                EvbeZa.PlanBuildLocked338.TestMode = 0;
+                EvbeZa.PlanBuildLocked.TestMode = 0;
 
                 mode.SetSerializedValue("Direct");
                 PlanBuildGuard.PlaceMethod().Invoke(pc, new object[] { Player.m_localPlayer, piece });
@@ -293,7 +293,7 @@ namespace CalvaTec.Tests
             finally
             {
                 mode.BoxedValue = was;
-                EvbeZa.PlanBuildLocked338.TestMode = -1;
+                EvbeZa.PlanBuildLocked.TestMode = -1;
                 blueprints.Remove("test_blueprint");
                 Object.Destroy(go);
             }

@@ -57,7 +57,7 @@ namespace CalvaTec.Tests
         {
             Player player = Player.m_localPlayer;
             PieceTable hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
-            PieceTable plans = EvbeZa.PbApi338.PlanTable();
+            PieceTable plans = EvbeZa.PbApi.PlanTable();
             int tag = Array.IndexOf((Piece.UsageTagFlags[])Enum.GetValues(typeof(Piece.UsageTagFlags)), DoorCategory.Tag);
             Func<PieceTable, List<string>> doors = t =>
             {

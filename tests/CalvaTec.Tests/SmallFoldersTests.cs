@@ -220,28 +220,28 @@ namespace CalvaTec.Tests
             try
             {
                 player.OnSpawned();
-                EvbeZa.PlanBuildCosts338.Entry e = EvbeZa.PlanBuildCosts338.Entries[0];
-                Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out string station, out int level, out string cost));
+                EvbeZa.PlanBuildCosts.Entry e = EvbeZa.PlanBuildCosts.Entries[0];
+                Assert.True(EvbeZa.PlanBuildCosts.Current(e, out string station, out int level, out string cost));
                 Assert.Equal("Bronze:2,FineWood:5,GreydwarfEye:5 @ $piece_forge 1", cost + " @ " + station + " " + level);
                 Assert.Equal(ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_weight, hammerRecipe.m_item.m_itemData.m_shared.m_weight);
                 Piece totem = ZNetScene.instance.GetPrefab("piece_plan_totem").GetComponent<Piece>();
                 Assert.Equal("FineWood:10,Bronze:2,SurtlingCore:1,GreydwarfEye:5", string.Join(",", Array.ConvertAll(totem.m_resources, r => r.m_resItem.name + ":" + r.m_amount)));
 
-                EvbeZa.PlanBuildCosts338.TestBypass = true;
+                EvbeZa.PlanBuildCosts.TestBypass = true;
                 player.OnSpawned();
-                Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out station, out level, out cost));
+                Assert.True(EvbeZa.PlanBuildCosts.Current(e, out station, out level, out cost));
                 Assert.Equal("Wood:1 @ $piece_workbench 1", cost + " @ " + station + " " + level);
                 Assert.Equal(0f, hammerRecipe.m_item.m_itemData.m_shared.m_weight);
 
                 // An unknown item keeps PlanBuild's own cost for that one thing.
-                EvbeZa.PlanBuildCosts338.TestBypass = false;
+                EvbeZa.PlanBuildCosts.TestBypass = false;
                 WithBalance("[planbuild]\nhammer_cost = Unobtainium:3\n", () => player.OnSpawned());
-                Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out station, out level, out cost));
+                Assert.True(EvbeZa.PlanBuildCosts.Current(e, out station, out level, out cost));
                 Assert.Equal("Wood:1", cost);
             }
             finally
             {
-                EvbeZa.PlanBuildCosts338.TestBypass = false;
+                EvbeZa.PlanBuildCosts.TestBypass = false;
                 player.OnSpawned();
             }
         }
@@ -250,7 +250,7 @@ namespace CalvaTec.Tests
         [Fact]
         public void PlanHammerMirrorsTheHammer()
         {
-            PieceTable plans = EvbeZa.PbApi338.PlanTable();
+            PieceTable plans = EvbeZa.PbApi.PlanTable();
             Player player = Player.m_localPlayer;
             var known = new HashSet<string> { "$piece_woodwall", "$piece_stonewall2x1" };
             Piece woodwall = ZNetScene.instance.GetPrefab("woodwall").GetComponent<Piece>();
@@ -267,13 +267,13 @@ namespace CalvaTec.Tests
                 known.Add(stonePlan.m_name);
                 plans.UpdateAvailable(known, player, false, false);
                 Assert.DoesNotContain(stonePlan, plans.m_availablePieces);
-                EvbeZa.PlanBuildMirror338.TestBypass = true;
+                EvbeZa.PlanBuildMirror.TestBypass = true;
                 plans.UpdateAvailable(known, player, false, false);
                 Assert.Contains(stonePlan, plans.m_availablePieces);
             }
             finally
             {
-                EvbeZa.PlanBuildMirror338.TestBypass = false;
+                EvbeZa.PlanBuildMirror.TestBypass = false;
                 woodwall.m_usage = usage;
                 plans.UpdateAvailable(known, player, false, false);
             }
@@ -315,7 +315,7 @@ namespace CalvaTec.Tests
                 Assert.Equal(new[] { "woodwall", "foo" }, placed.ToArray());
                 Assert.Equal(names, now());
                 Assert.NotNull(bpType.GetField("MirroredPieceEntries").GetValue(bp));
-                Assert.Equal("Blueprint: 1 of 3 pieces skipped (not unlocked yet)", EvbeZa.PlanBuildLocked338.LastMessage);
+                Assert.Equal("Blueprint: 1 of 3 pieces skipped (not unlocked yet)", EvbeZa.PlanBuildLocked.LastMessage);
                 placed.Clear();
                 WithBalance("[planbuild]\nblueprint_locked = place\n", place);
                 Assert.Equal(names, placed.ToArray());

@@ -340,12 +340,12 @@ namespace CalvaTec
             Safe(harmony, typeof(GameplaySettings_Initialize_MapItem338));
             Safe(harmony, typeof(GameplaySettings_OnOkAsync_MapItem338));
             SafeCounted(harmony, typeof(PlacementComponent_PlaceBlueprint_PlanBuildGuard));
-            SafeCounted(harmony, typeof(EvbeZa.PlacementComponent_PlaceBlueprint_Locked338));
-            SafeCounted(harmony, typeof(EvbeZa.ObjectDB_Awake_PlanBuildCosts338));
-            SafeCounted(harmony, typeof(EvbeZa.ObjectDB_CopyOtherDB_PlanBuildCosts338));
-            SafeCounted(harmony, typeof(EvbeZa.Player_OnSpawned_PlanBuildCosts338));
-            SafeCounted(harmony, typeof(EvbeZa.PieceTable_UpdateAvailable_PlanBuildMirror338));
-            SafeCounted(harmony, typeof(EvbeZa.Player_SetPlaceMode_PlanBuildRescan338));
+            SafeCounted(harmony, typeof(EvbeZa.PlacementComponent_PlaceBlueprint_Locked));
+            SafeCounted(harmony, typeof(EvbeZa.ObjectDB_Awake_PlanBuildCosts));
+            SafeCounted(harmony, typeof(EvbeZa.ObjectDB_CopyOtherDB_PlanBuildCosts));
+            SafeCounted(harmony, typeof(EvbeZa.Player_OnSpawned_PlanBuildCosts));
+            SafeCounted(harmony, typeof(EvbeZa.PieceTable_UpdateAvailable_PlanBuildMirror));
+            SafeCounted(harmony, typeof(EvbeZa.Player_SetPlaceMode_PlanBuildRescan));
             SafeCounted(harmony, typeof(GarviFen.PlanDB_ScanPieceTables_HammerMerge339));
             Safe(harmony, typeof(GarviFen.DungeonDB_Start_HammerMerge339));
             Safe(harmony, typeof(GarviFen.PieceTable_UpdateAvailable_HammerMerge339));

@@ -420,7 +420,7 @@ internal static partial class AutoTest
       case "armorstandmulti": return CalvaTec.ArmorStandMultiTest.Run(Log, Check, Skip);
       case "pathspeed": return CalvaTec.PathSpeedTest.Run(Log, Check, Skip);
       case "planbuild": return CalvaTec.PlanBuildTest.Run(Log, Check, Skip);
-      case "planbuildtiers": return EvbeZa.PlanBuildTiersTest338.Run(Log, Check, Skip);
+      case "planbuildtiers": return EvbeZa.PlanBuildTiersTest.Run(Log, Check, Skip);
       case "mapitem": return CalvaTec.MapItemTest.Run(Log, Check, Skip);
       case "cultivator4x4": return RenbeNo.CultivatorBlockTest.Run(Log, Check, Skip);
       case "weaponsets": return CalvaTec.WeaponSetsTest.Run(Log, Check, Skip);

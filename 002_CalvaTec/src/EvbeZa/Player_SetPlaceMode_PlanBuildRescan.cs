@@ -8,7 +8,7 @@ namespace EvbeZa
     // 3.3.8 - Switching the local player into the planner's piece table rescans the plan palette.
 
     [HarmonyPatch(typeof(Player), "SetPlaceMode")]
-    internal static class Player_SetPlaceMode_PlanBuildRescan338
+    internal static class Player_SetPlaceMode_PlanBuildRescan
     {
         private static bool Prepare()
         {
@@ -27,7 +27,7 @@ namespace EvbeZa
                     return;
                 }
 
-                PlanBuildMirror338.RescanIfMissing();
+                PlanBuildMirror.RescanIfMissing();
             }
             catch (Exception error)
             {

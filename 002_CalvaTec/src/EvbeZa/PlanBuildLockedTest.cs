@@ -9,7 +9,7 @@ namespace EvbeZa
 {
     // The locked-piece filter on a blueprint of three entries: a known piece, a locked hammer
     // piece and a name with no prefab. Only the locked one may be left out, and the lists come back.
-    internal static class PlanBuildLockedTest338
+    internal static class PlanBuildLockedTest
     {
         internal static IEnumerator Run(string tag, Action<string> log, Func<string, bool, string, bool> check,
             Action<string, string> skip, Player player, HashSet<string> known, Piece knownPiece, Piece lockedPiece)
@@ -40,29 +40,29 @@ namespace EvbeZa
             GameObject bpPiece = new GameObject(key);
             bpPiece.AddComponent<Piece>();
             bool wasKnown = known.Contains(lockedPiece.m_name), knewFirst = known.Contains(knownPiece.m_name);
-            int mode = PlanBuildLocked338.TestMode;
+            int mode = PlanBuildLocked.TestMode;
             local[key] = bp;
             try
             {
                 known.Remove(lockedPiece.m_name);
                 known.Add(knownPiece.m_name);
-                PlanBuildLocked338.TestMode = 1;
-                PlanBuildLocked338.Swap swap = PlanBuildLocked338.Filter(bpPiece.GetComponent<Piece>());
+                PlanBuildLocked.TestMode = 1;
+                PlanBuildLocked.Swap swap = PlanBuildLocked.Filter(bpPiece.GetComponent<Piece>());
                 Array during = fEntries.GetValue(bp) as Array;
                 bool filtered = swap != null && during != null && during.Length == 2 && Array.IndexOf(NamesOf(during), lockedPiece.gameObject.name) < 0;
-                if (swap != null) PlanBuildLocked338.Restore(swap, true);
+                if (swap != null) PlanBuildLocked.Restore(swap, true);
                 Array after = fEntries.GetValue(bp) as Array;
                 check(tag + " locked blueprint: the locked " + lockedPiece.gameObject.name + " is left out while placing, the lists come back",
-                    filtered && after != null && after.Length == 3 && PlanBuildLocked338.LastMessage == "Blueprint: 1 of 3 pieces skipped (not unlocked yet)",
+                    filtered && after != null && after.Length == 3 && PlanBuildLocked.LastMessage == "Blueprint: 1 of 3 pieces skipped (not unlocked yet)",
                     "during " + (during != null ? string.Join(", ", NamesOf(during)) : "none") + "; after " + (after != null ? after.Length : 0)
-                    + " entries; message " + (PlanBuildLocked338.LastMessage ?? "none") + "; " + PlanBuildLocked338.LastReason);
-                PlanBuildLocked338.TestMode = 0;
-                check(tag + " locked blueprint: blueprint_locked = place leaves the blueprint whole", PlanBuildLocked338.Filter(bpPiece.GetComponent<Piece>()) == null,
-                    PlanBuildLocked338.LastReason);
+                    + " entries; message " + (PlanBuildLocked.LastMessage ?? "none") + "; " + PlanBuildLocked.LastReason);
+                PlanBuildLocked.TestMode = 0;
+                check(tag + " locked blueprint: blueprint_locked = place leaves the blueprint whole", PlanBuildLocked.Filter(bpPiece.GetComponent<Piece>()) == null,
+                    PlanBuildLocked.LastReason);
             }
             finally
             {
-                PlanBuildLocked338.TestMode = mode;
+                PlanBuildLocked.TestMode = mode;
                 local.Remove(key);
                 UnityEngine.Object.Destroy(bpPiece);
                 if (wasKnown) known.Add(lockedPiece.m_name);

@@ -8,7 +8,7 @@ namespace EvbeZa
 {
     // [planbuild] costs and weights: PlanBuild's hard-coded costs of its items and pieces are
     // replaced by the file's; costs = false (or the test bypass) puts PlanBuild's own back.
-    internal static class PlanBuildCosts338
+    internal static class PlanBuildCosts
     {
         internal const string Section = "planbuild";
         internal static bool TestBypass;
@@ -201,39 +201,39 @@ namespace EvbeZa
     }
 
     [HarmonyPatch(typeof(ObjectDB), "Awake")]
-    internal static class ObjectDB_Awake_PlanBuildCosts338
+    internal static class ObjectDB_Awake_PlanBuildCosts
     {
-        private static bool Prepare() { return PbApi338.Installed; }
+        private static bool Prepare() { return PbApi.Installed; }
 
         [HarmonyPriority(Priority.Last)]
         private static void Postfix()
         {
-            try { PlanBuildCosts338.ApplyAll("ObjectDB.Awake"); }
+            try { PlanBuildCosts.ApplyAll("ObjectDB.Awake"); }
             catch (Exception e) { PrireTo.Quiet.Once("PlanBuild 3.3.8: costs (ObjectDB.Awake)", e); }
         }
     }
 
     [HarmonyPatch(typeof(ObjectDB), "CopyOtherDB")]
-    internal static class ObjectDB_CopyOtherDB_PlanBuildCosts338
+    internal static class ObjectDB_CopyOtherDB_PlanBuildCosts
     {
-        private static bool Prepare() { return PbApi338.Installed; }
+        private static bool Prepare() { return PbApi.Installed; }
 
         [HarmonyPriority(Priority.Last)]
         private static void Postfix()
         {
-            try { PlanBuildCosts338.ApplyAll("ObjectDB.CopyOtherDB"); }
+            try { PlanBuildCosts.ApplyAll("ObjectDB.CopyOtherDB"); }
             catch (Exception e) { PrireTo.Quiet.Once("PlanBuild 3.3.8: costs (ObjectDB.CopyOtherDB)", e); }
         }
     }
 
     [HarmonyPatch(typeof(Player), "OnSpawned")]
-    internal static class Player_OnSpawned_PlanBuildCosts338
+    internal static class Player_OnSpawned_PlanBuildCosts
     {
-        private static bool Prepare() { return PbApi338.Installed; }
+        private static bool Prepare() { return PbApi.Installed; }
 
         private static void Postfix(Player __instance)
         {
-            try { if (__instance == Player.m_localPlayer) PlanBuildCosts338.ApplyAll("Player.OnSpawned"); }
+            try { if (__instance == Player.m_localPlayer) PlanBuildCosts.ApplyAll("Player.OnSpawned"); }
             catch (Exception e) { PrireTo.Quiet.Once("PlanBuild 3.3.8: costs (Player.OnSpawned)", e); }
         }
     }

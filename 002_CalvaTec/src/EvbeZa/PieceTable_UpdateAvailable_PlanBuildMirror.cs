@@ -6,7 +6,7 @@ using UnityEngine;
 namespace EvbeZa
 {
     [HarmonyPatch(typeof(PieceTable), nameof(PieceTable.UpdateAvailable))]
-    internal static class PieceTable_UpdateAvailable_PlanBuildMirror338
+    internal static class PieceTable_UpdateAvailable_PlanBuildMirror
     {
         private static bool Prepare()
         {
@@ -20,13 +20,13 @@ namespace EvbeZa
             __state = null;
             try
             {
-                if (__instance == null || !PbApi338.Installed) return;
+                if (__instance == null || !PbApi.Installed) return;
                 // The plan hammer table is recognised by its name, while a refresh of the normal
                 // hammer reapplies the plan piece costs.
                 if (__instance.name == "_PlanHammerPieceTable")
-                    __state = PlanBuildMirror338.Before(__instance, knownRecipies, player, noPlacementCost);
-                else if (__instance == PbApi338.HammerTable())
-                    PlanBuildCosts338.ReassertPieces();
+                    __state = PlanBuildMirror.Before(__instance, knownRecipies, player, noPlacementCost);
+                else if (__instance == PbApi.HammerTable())
+                    PlanBuildCosts.ReassertPieces();
             }
             catch (Exception ex) { PrireTo.Quiet.Once("PlanBuild 3.3.8: plan hammer menu (prefix)", ex); __state = null; }
         }
@@ -39,7 +39,7 @@ namespace EvbeZa
             // A null state means the prefix saw another table or failed, so the mirror's second
             // half never runs without its first.
             if (__state == null) return;
-            try { PlanBuildMirror338.After(__instance, __state, ___m_availablePiecesByCategory); }
+            try { PlanBuildMirror.After(__instance, __state, ___m_availablePiecesByCategory); }
             catch (Exception ex) { PrireTo.Quiet.Once("PlanBuild 3.3.8: plan hammer menu (postfix)", ex); }
         }
     }

@@ -18,7 +18,7 @@ namespace EvbeZa
   // bypassing them restores PlanBuild's own values. Every change it makes is
   // restored when the run ends.
   // ============================================================
-  internal static class PlanBuildTiersTest338
+  internal static class PlanBuildTiersTest
   {
     private static readonly FieldInfo f_known =
       AccessTools.Field(typeof(Player), "m_knownRecipes");
@@ -57,15 +57,15 @@ namespace EvbeZa
         foreach (Piece p in pieces)
         {
           if (p == null) continue;
-          string prefab = PbApi338.PrefabName(p.gameObject);
+          string prefab = PbApi.PrefabName(p.gameObject);
           if (isPlan)
           {
             Piece o;
             // Plans with no known original are dropped and not reported.
             if (p2o.TryGetValue(prefab, out o) && o != null)
-              set.Add(PbApi338.PrefabName(o.gameObject));
+              set.Add(PbApi.PrefabName(o.gameObject));
           }
-          else if (o2p.Contains(prefab) && !PbApi338.Blacklisted(p))
+          else if (o2p.Contains(prefab) && !PbApi.Blacklisted(p))
             set.Add(prefab);
         }
       }
@@ -75,7 +75,7 @@ namespace EvbeZa
     internal static IEnumerator Run(Action<string> log,
       Func<string, bool, string, bool> check, Action<string, string> skip)
     {
-      if (!PbApi338.Installed)
+      if (!PbApi.Installed)
       {
         skip("planbuildtiers", "PlanBuild (marcopogo.PlanBuild) is not installed in this profile");
         yield break;
@@ -90,10 +90,10 @@ namespace EvbeZa
       // read.
       yield return null;
 
-      Dictionary<string, Piece> planMap = PbApi338.PlanToOriginal;
-      IDictionary planned = PbApi338.OriginalToPlan;
-      PieceTable hammer = PbApi338.HammerTable();
-      PieceTable plans = PbApi338.PlanTable();
+      Dictionary<string, Piece> planMap = PbApi.PlanToOriginal;
+      IDictionary planned = PbApi.OriginalToPlan;
+      PieceTable hammer = PbApi.HammerTable();
+      PieceTable plans = PbApi.PlanTable();
       // This is the live set, not a copy. Every Add or Remove changes the player's knowledge, so
       // each one has a matching undo.
       HashSet<string> known = f_known != null ? f_known.GetValue(player) as HashSet<string> : null;
@@ -114,7 +114,7 @@ namespace EvbeZa
         hammer.m_pieces.Count + " pieces; plan hammer table " + plans.m_pieces.Count +
         "; mirror_hammer " + PrireTo.BalanceExtra.Flag("planbuild", "mirror_hammer", true) +
         ", costs " + PrireTo.BalanceExtra.Flag("planbuild", "costs", true) +
-        ", PlanBuild 'Plan unknown pieces' " + PbApi338.ShowAll());
+        ", PlanBuild 'Plan unknown pieces' " + PbApi.ShowAll());
 
       GameObject woodwall = ZNetScene.instance.GetPrefab("woodwall");
       GameObject woodwallPlan = ZNetScene.instance.GetPrefab("woodwall_planned");
@@ -131,40 +131,40 @@ namespace EvbeZa
       {
         // ---- [planbuild] costs -----------------------------------------------
         List<string> addonNotApplied = new List<string>();
-        foreach (PlanBuildCosts338.Entry e in PlanBuildCosts338.Entries)
+        foreach (PlanBuildCosts.Entry e in PlanBuildCosts.Entries)
         {
           string station; int level; string cost;
-          bool got = PlanBuildCosts338.Current(e, out station, out level, out cost);
+          bool got = PlanBuildCosts.Current(e, out station, out level, out cost);
           // Cost strings are compared after Normalize, so formatting differences do not count. The
           // level is compared only for items.
-          if (!got || station != e.Station || cost != PlanBuildCosts338.Normalize(e.Cost) ||
+          if (!got || station != e.Station || cost != PlanBuildCosts.Normalize(e.Cost) ||
               (e.IsItem && level != e.Level))
           {
             addonNotApplied.Add(e.Label + " = " +
               (got ? (cost + " @ " + station + " " + level) : "not registered"));
           }
         }
-        if (PlanBuildCosts338.Active)
+        if (PlanBuildCosts.Active)
         {
           check("planbuildtiers costs: already the [planbuild] values at world load",
             addonNotApplied.Count == 0,
-            addonNotApplied.Count == 0 ? PlanBuildCosts338.Summary() :
+            addonNotApplied.Count == 0 ? PlanBuildCosts.Summary() :
               "differ: " + J(addonNotApplied, 6) +
               " (0 applied = ObjectDB_Awake_PlanBuildCosts338 not registered in QualityOfLife.cs)");
         }
         else log("planbuildtiers: [planbuild] costs = false - the world-load check is skipped");
 
         // Fail-first: with the bypass held the entries carry PlanBuild's own values.
-        PlanBuildCosts338.TestBypass = true;
-        PlanBuildCosts338.ApplyAll("AutoTest bypass");
+        PlanBuildCosts.TestBypass = true;
+        PlanBuildCosts.ApplyAll("AutoTest bypass");
         List<string> bypassStill = new List<string>();
         List<string> bypassAll = new List<string>();
-        foreach (PlanBuildCosts338.Entry e in PlanBuildCosts338.Entries)
+        foreach (PlanBuildCosts.Entry e in PlanBuildCosts.Entries)
         {
           string s2, c2; int l2;
-          bool got = PlanBuildCosts338.Current(e, out s2, out l2, out c2);
+          bool got = PlanBuildCosts.Current(e, out s2, out l2, out c2);
           bypassAll.Add(e.Label + " " + c2 + " @ " + s2);
-          if (!got || s2 != e.PbStation || c2 != PlanBuildCosts338.Normalize(e.PbCost) ||
+          if (!got || s2 != e.PbStation || c2 != PlanBuildCosts.Normalize(e.PbCost) ||
               (e.IsItem && l2 != e.PbLevel))
             bypassStill.Add(e.Label + " = " + (got ? (c2 + " @ " + s2 + " " + l2) : "not registered"));
         }
@@ -173,21 +173,21 @@ namespace EvbeZa
           bypassStill.Count == 0 ? J(bypassAll, 6) : "not PlanBuild's own: " + J(bypassStill, 6));
         // Clearing the bypass and applying again puts the configured values back for the checks
         // that follow.
-        PlanBuildCosts338.TestBypass = false;
-        PlanBuildCosts338.ApplyAll("AutoTest");
+        PlanBuildCosts.TestBypass = false;
+        PlanBuildCosts.ApplyAll("AutoTest");
         List<string> ownBad = new List<string>();
         List<string> ownSeen = new List<string>();
-        foreach (PlanBuildCosts338.Entry e in PlanBuildCosts338.Entries)
+        foreach (PlanBuildCosts.Entry e in PlanBuildCosts.Entries)
           foreach (string prefab in e.Prefabs)
           {
             // A one-prefab copy of the entry, so each item or piece is read and reported on its
             // own. Only the defaults and PlanBuild's values are copied over.
-            PlanBuildCosts338.Entry single = new PlanBuildCosts338.Entry(e.Key,
+            PlanBuildCosts.Entry single = new PlanBuildCosts.Entry(e.Key,
               e.Label + " (" + prefab + ")", e.IsItem, new string[] { prefab },
               e.DefStation, e.DefLevel, e.DefCost, e.PbStation, e.PbLevel, e.PbCost);
             string s2, c2; int l2;
-            bool got = PlanBuildCosts338.Current(single, out s2, out l2, out c2);
-            string want = PlanBuildCosts338.Normalize(e.Cost);
+            bool got = PlanBuildCosts.Current(single, out s2, out l2, out c2);
+            string want = PlanBuildCosts.Normalize(e.Cost);
             ownSeen.Add(prefab + " " + c2 + " @ " + s2 + (e.IsItem ? (" " + l2) : ""));
             if (!got || s2 != e.Station || c2 != want || (e.IsItem && l2 != e.Level))
               ownBad.Add(prefab + " = " + (got ? (c2 + " @ " + s2 + " " + l2) : "not registered") +
@@ -215,12 +215,12 @@ namespace EvbeZa
           if ((ww0 & flag) == 0) { addTag = flag; break; }
         }
         wwPiece.m_usage = (Piece.UsageTagFlags)(ww0 | addTag);
-        PlanBuildMirror338.TestBypass = true;
+        PlanBuildMirror.TestBypass = true;
         // With the mirror bypassed the plan must keep its old tags. This proves the sync below
         // comes from the mirror and not from PlanBuild itself.
         plans.UpdateAvailable(known, player, false, true);
         bool stale = wwPlan.m_usage != wwPiece.m_usage;
-        PlanBuildMirror338.TestBypass = false;
+        PlanBuildMirror.TestBypass = false;
         plans.UpdateAvailable(known, player, false, true);
         bool synced = wwPlan.m_usage == wwPiece.m_usage &&
           wwPlan.m_category == wwPiece.m_category;
@@ -308,7 +308,7 @@ namespace EvbeZa
         else log("planbuildtiers: [pieces] architecture_tab is off / no Jotunn tab - the ZalneNex Architecture tab check is skipped");
 
         // ---- unlocked-only hide ----------------------------------------------
-        if (PbApi338.ShowAll())
+        if (PbApi.ShowAll())
         {
           skip("planbuildtiers unlocked only", "PlanBuild 'Plan unknown pieces' is ON on this server: every piece is plannable by design");
           // Leaving here still runs the finally block, so the cost and tag changes made so far are
@@ -331,7 +331,7 @@ namespace EvbeZa
           // woodwall is excluded because the woodwall checks later in the run expect its known
           // state to be untouched.
           if (op == null || !op.m_enabled || op.gameObject.name == "woodwall" ||
-              PbApi338.Blacklisted(op)) continue;
+              PbApi.Blacklisted(op)) continue;
           GameObject pg = ZNetScene.instance.GetPrefab(op.gameObject.name + "_planned");
           Piece pp = pg != null ? pg.GetComponent<Piece>() : null;
           if (pp == null || !plans.m_pieces.Contains(pg)) continue;
@@ -364,10 +364,10 @@ namespace EvbeZa
           // The plan's own name is marked known, so only the original's unlock state can hide it.
           // synthKnown keeps the earlier state for the restore.
           known.Add(synthPlan.m_name);
-          PlanBuildMirror338.TestBypass = true;
+          PlanBuildMirror.TestBypass = true;
           plans.UpdateAvailable(known, player, false, false);
           bool bypPlanShown = plans.m_availablePieces.Contains(synthPlan);
-          PlanBuildMirror338.TestBypass = false;
+          PlanBuildMirror.TestBypass = false;
           hammer.UpdateAvailable(known, player, false, false);
           // This is true when the hammer hides the original. The variable name describes the
           // opposite.
@@ -413,7 +413,7 @@ namespace EvbeZa
         plans.UpdateAvailable(known, player, false, false);
         int hTot = 0, pTot = 0;
         foreach (Piece pc in hammer.m_availablePieces)
-          if (pc != null && planned.Contains(pc.gameObject.name) && !PbApi338.Blacklisted(pc)) hTot++;
+          if (pc != null && planned.Contains(pc.gameObject.name) && !PbApi.Blacklisted(pc)) hTot++;
         foreach (Piece pc in plans.m_availablePieces)
           if (pc != null && planMap.ContainsKey(pc.gameObject.name)) pTot++;
         check("planbuildtiers unlocked only: with this player's knowledge the plan hammer lists exactly the plannable pieces the hammer shows",
@@ -427,7 +427,7 @@ namespace EvbeZa
           b1 == b2, "hammer " + b1 + ", plan hammer " + b2);
         // Passed by reference, the nested test runs inside this try. Its changes are followed by
         // this method's Restore.
-        IEnumerator locked = PlanBuildLockedTest338.Run("planbuildtiers", log, check, skip, player, known, wwPiece, wired);
+        IEnumerator locked = PlanBuildLockedTest.Run("planbuildtiers", log, check, skip, player, known, wwPiece, wired);
         while (locked.MoveNext())
           yield return locked.Current;
       }
@@ -446,8 +446,8 @@ namespace EvbeZa
       HashSet<string> known, Piece wwPiece, Piece.UsageTagFlags ww0, Piece synth,
       Piece synthPlan, bool addedBack, bool synthKnown)
     {
-      PlanBuildCosts338.TestBypass = false;
-      PlanBuildMirror338.TestBypass = false;
+      PlanBuildCosts.TestBypass = false;
+      PlanBuildMirror.TestBypass = false;
       // Each cleanup step is guarded on its own, so one failure does not stop the later steps.
       try { if (wwPiece != null) wwPiece.m_usage = ww0; } catch (Exception) { }
       try
@@ -461,7 +461,7 @@ namespace EvbeZa
       catch (Exception ex) { log("planbuildtiers cleanup (known list): " + ex.Message); }
       // Applies again with both bypass flags cleared, so the configured costs are in place
       // whatever step the run stopped at.
-      try { PlanBuildCosts338.ApplyAll("AutoTest cleanup"); }
+      try { PlanBuildCosts.ApplyAll("AutoTest cleanup"); }
       catch (Exception ex) { log("planbuildtiers cleanup (costs): " + ex.Message); }
       try { if (plans != null && known != null && player != null) plans.UpdateAvailable(known, player, false, false); } catch (Exception) { }
       // Rebuilds the player's piece menu from the restored tables.

@@ -12,20 +12,20 @@ namespace EvbeZa
     // The skip is reported on the screen and in the BepInEx log.
 
     [HarmonyPatch]
-    internal static class PlacementComponent_PlaceBlueprint_Locked338
+    internal static class PlacementComponent_PlaceBlueprint_Locked
     {
         private static bool Prepare()
         {
-            return PlanBuildLocked338.PlaceMethod() != null;
+            return PlanBuildLocked.PlaceMethod() != null;
         }
 
         private static MethodBase TargetMethod()
         {
-            return PlanBuildLocked338.PlaceMethod();
+            return PlanBuildLocked.PlaceMethod();
         }
 
         [HarmonyPriority(HarmonyLib.Priority.Low)]
-        private static void Prefix(Piece piece, bool __runOriginal, out PlanBuildLocked338.Swap __state)
+        private static void Prefix(Piece piece, bool __runOriginal, out PlanBuildLocked.Swap __state)
         {
             __state = null;
             if (!__runOriginal)
@@ -37,7 +37,7 @@ namespace EvbeZa
             {
                 // A null state means the blueprint was left untouched, and the finalizer then does
                 // nothing.
-                __state = PlanBuildLocked338.Filter(piece);
+                __state = PlanBuildLocked.Filter(piece);
             }
             catch (Exception error)
             {
@@ -51,7 +51,7 @@ namespace EvbeZa
         /// The finalizer runs even when PlaceBlueprint throws, so the swapped lists are always put
         /// back. The exception is returned unchanged, so it is never swallowed.
         /// </summary>
-        private static Exception Finalizer(Exception __exception, PlanBuildLocked338.Swap __state)
+        private static Exception Finalizer(Exception __exception, PlanBuildLocked.Swap __state)
         {
             if (__state != null)
             {
@@ -59,7 +59,7 @@ namespace EvbeZa
                 {
                     // The skip message is shown only when the original finished without an
                     // exception.
-                    PlanBuildLocked338.Restore(__state, __exception == null);
+                    PlanBuildLocked.Restore(__state, __exception == null);
                 }
                 catch (Exception error)
                 {
@@ -71,7 +71,7 @@ namespace EvbeZa
         }
     }
 
-    internal static class PlanBuildLocked338
+    internal static class PlanBuildLocked
     {
         // -1 = use the config setting.
         internal static int TestMode = -1;
@@ -133,7 +133,7 @@ namespace EvbeZa
                 return s_ok;
             }
 
-            if (!PbApi338.Installed)
+            if (!PbApi.Installed)
             {
                 return false;
             }
@@ -210,7 +210,7 @@ namespace EvbeZa
 
             Player player = Player.m_localPlayer;
             HashSet<string> known = (player != null) ? f_known.GetValue(player) as HashSet<string> : null;
-            PieceTable table = PbApi338.HammerTable();
+            PieceTable table = PbApi.HammerTable();
             if (known == null || table == null || ZNetScene.instance == null)
             {
                 LastReason = "no local player / hammer table / scene";
@@ -236,7 +236,7 @@ namespace EvbeZa
             bool noCost = player.PlacementCostDisabled;
             bool allUnlocked = ZoneSystem.instance != null
                                && ZoneSystem.instance.GetGlobalKey(GlobalKeys.AllPiecesUnlocked);
-            bool showAll = PbApi338.ShowAll();
+            bool showAll = PbApi.ShowAll();
             // When placement is free, the AllPiecesUnlocked key is set, or Plan shows unknown
             // pieces, the available set covers every piece, so nothing is skipped.
             bool unlocked = noCost || allUnlocked || showAll;
@@ -252,7 +252,7 @@ namespace EvbeZa
             {
                 if (candidate != null)
                 {
-                    available.Add(PbApi338.PrefabName(candidate.gameObject));
+                    available.Add(PbApi.PrefabName(candidate.gameObject));
                 }
             }
 

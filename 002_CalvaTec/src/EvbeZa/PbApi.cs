@@ -10,7 +10,7 @@ using UnityEngine;
 namespace EvbeZa
 {
     // PlanBuild (written against 0.20.0), reached by name so nothing breaks when it is absent.
-    internal static class PbApi338
+    internal static class PbApi
     {
         internal const string Guid = "marcopogo.PlanBuild";
 
@@ -99,7 +99,7 @@ namespace EvbeZa
 
     // The plan hammer's menu follows the real hammer's: each plan takes its original's category
     // and usage tags, and is hidden while the original is not on the hammer's list.
-    internal static class PlanBuildMirror338
+    internal static class PlanBuildMirror
     {
         internal static bool TestBypass;
 
@@ -108,8 +108,8 @@ namespace EvbeZa
         /// <summary>Asks PlanBuild to scan the piece tables again when a hammer piece it maps has no plan yet.</summary>
         internal static void RescanIfMissing()
         {
-            IDictionary o2p = PbApi338.OriginalToPlan;
-            PieceTable hammer = PbApi338.HammerTable();
+            IDictionary o2p = PbApi.OriginalToPlan;
+            PieceTable hammer = PbApi.HammerTable();
             if (!On || o2p == null || hammer == null) return;
             foreach (GameObject p in hammer.m_pieces)
             {
@@ -127,8 +127,8 @@ namespace EvbeZa
         internal static HashSet<Piece> Before(PieceTable plans, HashSet<string> known, Player player, bool noPlacementCost)
         {
             if (!On) return null;
-            Dictionary<string, Piece> p2o = PbApi338.PlanToOriginal;
-            PieceTable hammer = PbApi338.HammerTable();
+            Dictionary<string, Piece> p2o = PbApi.PlanToOriginal;
+            PieceTable hammer = PbApi.HammerTable();
             if (p2o == null || hammer == null || known == null) return null;
             hammer.UpdateAvailable(known, player, false, noPlacementCost);
             var shown = new HashSet<Piece>(hammer.m_availablePieces);
@@ -149,7 +149,7 @@ namespace EvbeZa
         /// <summary>Drops from the plan table's lists every plan whose original is not shown.</summary>
         internal static void After(PieceTable plans, HashSet<Piece> allowed, List<List<Piece>> byCategory)
         {
-            Dictionary<string, Piece> p2o = PbApi338.PlanToOriginal;
+            Dictionary<string, Piece> p2o = PbApi.PlanToOriginal;
             if (p2o == null) return;
             Predicate<Piece> hide = p => p != null && p2o.ContainsKey(p.gameObject.name) && !allowed.Contains(p);
             plans.m_availablePieces.RemoveAll(hide);
