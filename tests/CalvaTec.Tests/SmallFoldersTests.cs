@@ -193,7 +193,7 @@ namespace CalvaTec.Tests
                 hammer.UpdateAvailable(Player.m_localPlayer.m_knownRecipes, Player.m_localPlayer, false, false);
                 Assert.Contains(late.gameObject, hammer.m_pieces);
 
-                GarviFen.HammerMerge339.TestEnabled = 0;
+                GarviFen.HammerMerge.TestEnabled = 0;
                 Player.m_localPlayer.OnSpawned();
                 Assert.Equal(3, odinTable.m_pieces.Count);
                 Assert.DoesNotContain(misc.gameObject, hammer.m_pieces);
@@ -202,7 +202,7 @@ namespace CalvaTec.Tests
             }
             finally
             {
-                GarviFen.HammerMerge339.TestEnabled = -1;
+                GarviFen.HammerMerge.TestEnabled = -1;
                 ObjectDB.instance.m_items.Remove(odinHammer.gameObject);
                 ObjectDB.instance.m_recipes.Remove(recipe);
                 Player.m_localPlayer.OnSpawned();

@@ -346,10 +346,10 @@ namespace CalvaTec
             SafeCounted(harmony, typeof(EvbeZa.Player_OnSpawned_PlanBuildCosts));
             SafeCounted(harmony, typeof(EvbeZa.PieceTable_UpdateAvailable_PlanBuildMirror));
             SafeCounted(harmony, typeof(EvbeZa.Player_SetPlaceMode_PlanBuildRescan));
-            SafeCounted(harmony, typeof(GarviFen.PlanDB_ScanPieceTables_HammerMerge339));
-            Safe(harmony, typeof(GarviFen.DungeonDB_Start_HammerMerge339));
-            Safe(harmony, typeof(GarviFen.PieceTable_UpdateAvailable_HammerMerge339));
-            Safe(harmony, typeof(GarviFen.Player_OnSpawned_HammerMerge339));
+            SafeCounted(harmony, typeof(GarviFen.PlanDB_ScanPieceTables_HammerMerge));
+            Safe(harmony, typeof(GarviFen.DungeonDB_Start_HammerMerge));
+            Safe(harmony, typeof(GarviFen.PieceTable_UpdateAvailable_HammerMerge));
+            Safe(harmony, typeof(GarviFen.Player_OnSpawned_HammerMerge));
             Safe(harmony, typeof(KeyBindings_Initialize));
             Safe(harmony, typeof(KeyBindings_Ok));
             Safe(harmony, typeof(KeyBindings_Back));

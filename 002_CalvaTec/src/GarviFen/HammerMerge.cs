@@ -10,7 +10,7 @@ namespace GarviFen
 {
     // [hammer_merge]: other mods' piece tables move onto the vanilla hammer, their tabs mapped by
     // the section's rows; enabled = false puts every piece back on its own tool and in its own tab.
-    internal static class HammerMerge339
+    internal static class HammerMerge
     {
         internal const string Section = "hammer_merge";
         internal const string Hammer = "_HammerPieceTable";
@@ -149,7 +149,7 @@ namespace GarviFen
 
     // PlanBuild scans the piece tables for its plans: the merge goes first, so the plans follow the hammer.
     [HarmonyPatch]
-    internal static class PlanDB_ScanPieceTables_HammerMerge339
+    internal static class PlanDB_ScanPieceTables_HammerMerge
     {
         private static MethodBase Target()
         {
@@ -162,52 +162,52 @@ namespace GarviFen
 
         private static void Prefix()
         {
-            try { HammerMerge339.Apply("PlanDB.ScanPieceTables"); }
+            try { HammerMerge.Apply("PlanDB.ScanPieceTables"); }
             catch (Exception e) { PrireTo.Quiet.Once("HammerMerge 3.3.9: PlanDB.ScanPieceTables", e); }
         }
     }
 
     // The other mods' tables are complete once the world's locations have loaded.
     [HarmonyPatch(typeof(DungeonDB), "Start")]
-    internal static class DungeonDB_Start_HammerMerge339
+    internal static class DungeonDB_Start_HammerMerge
     {
         private static void Postfix()
         {
-            try { HammerMerge339.Apply("DungeonDB.Start"); }
+            try { HammerMerge.Apply("DungeonDB.Start"); }
             catch (Exception e) { PrireTo.Quiet.Once("HammerMerge 3.3.9: DungeonDB.Start", e); }
         }
     }
 
-    internal static class HammerMergeTest339
+    internal static class HammerMergeTest
     {
         internal static IEnumerator Run(Action<string> log, Func<string, bool, string, bool> check, Action<string, string> skip)
         {
-            PieceTable hammer = HammerMerge339.Table(HammerMerge339.Hammer);
-            PieceTable odin = HammerMerge339.Table("_HammerPieceTable2");
+            PieceTable hammer = HammerMerge.Table(HammerMerge.Hammer);
+            PieceTable odin = HammerMerge.Table("_HammerPieceTable2");
             if (hammer == null || odin == null)
             {
                 skip("hammermerge", "needs the hammer and Odin Architect's table (_HammerPieceTable2)");
                 yield break;
             }
             yield return null;
-            int saved = HammerMerge339.TestEnabled;
+            int saved = HammerMerge.TestEnabled;
             try
             {
-                HammerMerge339.TestEnabled = 0;
-                HammerMerge339.Apply("AutoTest off");
+                HammerMerge.TestEnabled = 0;
+                HammerMerge.Apply("AutoTest off");
                 int own = odin.m_pieces.Count;
-                HammerMerge339.TestEnabled = 1;
-                HammerMerge339.Apply("AutoTest on");
+                HammerMerge.TestEnabled = 1;
+                HammerMerge.Apply("AutoTest on");
                 check("hammermerge: Odin Architect's pieces are on the hammer and off its own table",
-                    own > 0 && odin.m_pieces.Count == 0 && HammerMerge339.Moved >= own, own + " own pieces, " + odin.m_pieces.Count + " left, " + HammerMerge339.Moved + " moved");
-                HammerMerge339.TestEnabled = 0;
-                HammerMerge339.Apply("AutoTest off");
+                    own > 0 && odin.m_pieces.Count == 0 && HammerMerge.Moved >= own, own + " own pieces, " + odin.m_pieces.Count + " left, " + HammerMerge.Moved + " moved");
+                HammerMerge.TestEnabled = 0;
+                HammerMerge.Apply("AutoTest off");
                 check("hammermerge: enabled = false puts them back", odin.m_pieces.Count == own, odin.m_pieces.Count + " of " + own);
             }
             finally
             {
-                HammerMerge339.TestEnabled = saved;
-                HammerMerge339.Apply("AutoTest cleanup");
+                HammerMerge.TestEnabled = saved;
+                HammerMerge.Apply("AutoTest cleanup");
             }
             log("hammermerge: done");
         }

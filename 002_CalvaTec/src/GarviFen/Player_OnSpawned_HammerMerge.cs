@@ -6,7 +6,7 @@ using HarmonyLib;
 namespace GarviFen;
 
 [HarmonyPatch(typeof(Player), "OnSpawned")]
-internal static class Player_OnSpawned_HammerMerge339
+internal static class Player_OnSpawned_HammerMerge
 {
     static bool Prepare()
     {
@@ -22,7 +22,7 @@ internal static class Player_OnSpawned_HammerMerge339
             // OnSpawned runs for every player, so the merge applies only to the local one.
             if (__instance == Player.m_localPlayer)
             {
-                HammerMerge339.Apply("Player.OnSpawned");
+                HammerMerge.Apply("Player.OnSpawned");
             }
         }
         catch (Exception e)

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace GarviFen
 {
     [HarmonyPatch(typeof(PieceTable), "UpdateAvailable")]
-    internal static class PieceTable_UpdateAvailable_HammerMerge339
+    internal static class PieceTable_UpdateAvailable_HammerMerge
     {
         /// <summary>
         /// If the method is absent, Harmony skips this patch instead of failing.
@@ -24,13 +24,13 @@ namespace GarviFen
         private static void Prefix(PieceTable __instance)
         {
             // Errors are logged once and swallowed so UpdateAvailable still runs.
-            try { HammerMerge339.Reassert(__instance); }
+            try { HammerMerge.Reassert(__instance); }
             catch (Exception e) { PrireTo.Quiet.Once("HammerMerge 3.3.9: hammer menu", e); }
         }
     }
 
     [HarmonyPatch(typeof(Player), "OnSpawned")]
-    internal static class Player_OnSpawned_HammerMerge339
+    internal static class Player_OnSpawned_HammerMerge
     {
         private static bool Prepare()
         {
@@ -44,7 +44,7 @@ namespace GarviFen
                 // Only the local player's spawn reapplies the merge.
                 if (__instance == Player.m_localPlayer)
                 {
-                    HammerMerge339.Apply("Player.OnSpawned");
+                    HammerMerge.Apply("Player.OnSpawned");
                 }
             }
             catch (Exception e) { PrireTo.Quiet.Once("HammerMerge 3.3.9: Player.OnSpawned", e); }
