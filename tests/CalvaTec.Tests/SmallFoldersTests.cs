@@ -80,30 +80,30 @@ namespace CalvaTec.Tests
             body.m_radius = 0.5f;
             Vector3 chest = new Vector3(10f, 0f, 0f);
             // walk_distance 1 + radius 0.5 + 0.25 on the ground, and at most 2 m up or down.
-            Assert.True(AutoFeed339.Within(new Vector3(8.3f, 0f, 0f), chest, body));
-            Assert.False(AutoFeed339.Within(new Vector3(8.2f, 0f, 0f), chest, body));
-            Assert.False(AutoFeed339.Within(new Vector3(10f, 2.5f, 0f), chest, body));
+            Assert.True(AutoFeed.Within(new Vector3(8.3f, 0f, 0f), chest, body));
+            Assert.False(AutoFeed.Within(new Vector3(8.2f, 0f, 0f), chest, body));
+            Assert.False(AutoFeed.Within(new Vector3(10f, 2.5f, 0f), chest, body));
 
             var mine = new GameObject("piece_chest_wood(Clone)").AddComponent<Container>();
             var loot = new GameObject("TreasureChest_forest(Clone)").AddComponent<Container>();
             var far = new GameObject("piece_chest(Clone)").AddComponent<Container>();
             far.transform.position = new Vector3(100f, 0f, 0f);
-            Assert.True(AutoFeed339.IsPlayerContainer(mine));
-            Assert.False(AutoFeed339.IsPlayerContainer(loot));
-            AutoFeed339.Add(mine);
-            AutoFeed339.Add(loot);
-            AutoFeed339.Add(far);
-            AutoFeed339.Add(mine);
+            Assert.True(AutoFeed.IsPlayerContainer(mine));
+            Assert.False(AutoFeed.IsPlayerContainer(loot));
+            AutoFeed.Add(mine);
+            AutoFeed.Add(loot);
+            AutoFeed.Add(far);
+            AutoFeed.Add(mine);
             var near = new List<Container>();
-            AutoFeed339.Nearby(Vector3.zero, 30f, near);
+            AutoFeed.Nearby(Vector3.zero, 30f, near);
             Assert.Equal(new[] { mine }, near.ToArray());
             UnityEngine.Object.DestroyImmediate(mine.gameObject);
-            AutoFeed339.Nearby(Vector3.zero, 300f, near);
+            AutoFeed.Nearby(Vector3.zero, 300f, near);
             Assert.Equal(new[] { far }, near.ToArray());
-            AutoFeed339.Remove(far);
-            Assert.Empty(AutoFeed339.All);
-            Assert.True(AutoFeed339.IsBanned("SerpentMeat"));
-            Assert.False(AutoFeed339.IsBanned("Raspberry"));
+            AutoFeed.Remove(far);
+            Assert.Empty(AutoFeed.All);
+            Assert.True(AutoFeed.IsBanned("SerpentMeat"));
+            Assert.False(AutoFeed.IsBanned("Raspberry"));
         }
 
         [Fact]
@@ -681,18 +681,18 @@ namespace CalvaTec.Tests
             food.m_dropPrefab = berry;
             food.m_stack = 3;
             chest.GetInventory().m_inventory.Add(food);
-            AutoFeed339.TestEnabled = 1;
-            AutoFeed339.TestMustReach = 0;
-            AutoFeed339.TestOnly = new List<Container> { chest };
+            AutoFeed.TestEnabled = 1;
+            AutoFeed.TestMustReach = 0;
+            AutoFeed.TestOnly = new List<Container> { chest };
             try
             {
-                Assert.Contains(chest, AutoFeed339.All);
+                Assert.Contains(chest, AutoFeed.All);
                 Assert.True(tame.IsHungry());
-                int before = AutoFeed339.Consumed;
-                for (int i = 0; i < 40 && AutoFeed339.Consumed == before; i++) { StubEngine.Run(0.2f); }
+                int before = AutoFeed.Consumed;
+                for (int i = 0; i < 40 && AutoFeed.Consumed == before; i++) { StubEngine.Run(0.2f); }
                 Assert.Equal(2, food.m_stack);
                 Assert.False(tame.IsHungry());
-                Assert.InRange(Vector3.Distance(boar.transform.position, chestGo.transform.position), 0f, AutoFeed339.ReachDistance(body));
+                Assert.InRange(Vector3.Distance(boar.transform.position, chestGo.transform.position), 0f, AutoFeed.ReachDistance(body));
 
                 var hit = new HitData { m_attacker = body.GetZDOID() };
                 hit.m_damage.m_blunt = 50f;
@@ -704,9 +704,9 @@ namespace CalvaTec.Tests
             }
             finally
             {
-                AutoFeed339.TestEnabled = -1;
-                AutoFeed339.TestMustReach = -1;
-                AutoFeed339.TestOnly = null;
+                AutoFeed.TestEnabled = -1;
+                AutoFeed.TestMustReach = -1;
+                AutoFeed.TestOnly = null;
                 UnityEngine.Object.DestroyImmediate(boar);
                 UnityEngine.Object.DestroyImmediate(chestGo);
             }

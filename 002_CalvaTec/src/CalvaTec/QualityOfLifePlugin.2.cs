@@ -123,11 +123,11 @@ namespace CalvaTec
             // patched one by one, so one hook of a set can fail while the rest of that set stays
             // applied.
             Safe(harmony, typeof(Tameable_Awake));
-            Safe(harmony, typeof(ObdeNix.MonsterAI_UpdateConsumeItem_AutoFeed339));
-            Safe(harmony, typeof(ObdeNix.Tameable_Awake_AutoFeed339));
-            Safe(harmony, typeof(ObdeNix.Container_Awake_AutoFeed339));
-            Safe(harmony, typeof(ObdeNix.Container_OnDestroyed_AutoFeed339));
-            Safe(harmony, typeof(ObdeNix.WearNTear_Damage_AutoFeed339));
+            Safe(harmony, typeof(ObdeNix.MonsterAI_UpdateConsumeItem_AutoFeed));
+            Safe(harmony, typeof(ObdeNix.Tameable_Awake_AutoFeed));
+            Safe(harmony, typeof(ObdeNix.Container_Awake_AutoFeed));
+            Safe(harmony, typeof(ObdeNix.Container_OnDestroyed_AutoFeed));
+            Safe(harmony, typeof(ObdeNix.WearNTear_Damage_AutoFeed));
             Safe(harmony, typeof(Procreation_Awake));
             Safe(harmony, typeof(ChestNames));
             Safe(harmony, typeof(Player_OnSpawned_TestKit));

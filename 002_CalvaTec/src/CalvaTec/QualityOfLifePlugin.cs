@@ -70,11 +70,11 @@ m_hooks = new PrireTo.HookReport(Logger, NAME);
             try { NortaNex.GridState.Bind(Config); }
             catch (Exception e) { Logger.LogWarning("ZalneNex grid: " + e.Message); }
             Safe(harmony, typeof(Tameable_Awake));
-            Safe(harmony, typeof(ObdeNix.MonsterAI_UpdateConsumeItem_AutoFeed339));
-            Safe(harmony, typeof(ObdeNix.Tameable_Awake_AutoFeed339));
-            Safe(harmony, typeof(ObdeNix.Container_Awake_AutoFeed339));
-            Safe(harmony, typeof(ObdeNix.Container_OnDestroyed_AutoFeed339));
-            Safe(harmony, typeof(ObdeNix.WearNTear_Damage_AutoFeed339));
+            Safe(harmony, typeof(ObdeNix.MonsterAI_UpdateConsumeItem_AutoFeed));
+            Safe(harmony, typeof(ObdeNix.Tameable_Awake_AutoFeed));
+            Safe(harmony, typeof(ObdeNix.Container_Awake_AutoFeed));
+            Safe(harmony, typeof(ObdeNix.Container_OnDestroyed_AutoFeed));
+            Safe(harmony, typeof(ObdeNix.WearNTear_Damage_AutoFeed));
             Safe(harmony, typeof(Procreation_Awake));
             Safe(harmony, typeof(ChestNames));
             Safe(harmony, typeof(Player_OnSpawned_TestKit));

@@ -428,7 +428,7 @@ internal static partial class AutoTest
       case "hearthwear": return CalvaTec.HearthWearTest.Run(Log, Check, Skip);
       case "raidgroup": return CalvaTec.RaidCircle.RunGroup(Log, Check, Skip);
       case "hammermerge": return GarviFen.HammerMergeTest.Run(Log, Check, Skip);
-      case "autofeed": return ObdeNix.AutoFeedTest339.Run(Log, Check, Skip);
+      case "autofeed": return ObdeNix.AutoFeedTest.Run(Log, Check, Skip);
       case "portalblock": return ZalneNexPortals.PortalBlockTest.Run(Log, Check, Skip);
       case "shipzoom": return PrileDor.ShipZoomTest.Run(Log, Check, Skip);
       case "seamflat": return AlbeVik.SeamFlatTest.Run(Log, Check, Skip);

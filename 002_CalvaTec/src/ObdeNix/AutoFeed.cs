@@ -9,7 +9,7 @@ using UnityEngine;
 namespace ObdeNix
 {
     // Tame auto-feed from nearby containers: settings, the container registry and the reach test.
-    internal static class AutoFeed339
+    internal static class AutoFeed
     {
         internal const string Section = "auto_feed";
         internal const string OldGuid = "vapok.mods.AutoFeedRedux";
