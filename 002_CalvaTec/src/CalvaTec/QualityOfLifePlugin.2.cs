@@ -331,10 +331,10 @@ namespace CalvaTec
             Safe(harmony, typeof(Terminal_InitTerminal_MapItem338));
             Safe(harmony, typeof(Minimap_DiscoverLocation_MapItem338));
             Safe(harmony, typeof(Humanoid_EquipItem_MapItem338));
-            Safe(harmony, typeof(ZalneNexPortals.ObjectDB_Awake_PortalBlock339));
-            Safe(harmony, typeof(ZalneNexPortals.ObjectDB_CopyOtherDB_PortalBlock339));
-            Safe(harmony, typeof(ZalneNexPortals.Inventory_IsTeleportable_PortalBlock339));
-            Safe(harmony, typeof(ZalneNexPortals.Inventory_Changed_PortalBlock339));
+            Safe(harmony, typeof(ZalneNexPortals.ObjectDB_Awake_PortalBlock));
+            Safe(harmony, typeof(ZalneNexPortals.ObjectDB_CopyOtherDB_PortalBlock));
+            Safe(harmony, typeof(ZalneNexPortals.Inventory_IsTeleportable_PortalBlock));
+            Safe(harmony, typeof(ZalneNexPortals.Inventory_Changed_PortalBlock));
             Safe(harmony, typeof(PrileDor.GameCamera_UpdateCamera_ShipZoom340));
             Safe(harmony, typeof(PrileDor.ZNetScene_Awake_ShipZoom340));
             Safe(harmony, typeof(GameplaySettings_Initialize_MapItem338));

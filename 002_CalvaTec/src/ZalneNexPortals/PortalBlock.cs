@@ -10,7 +10,7 @@ namespace ZalneNexPortals
     // [portals] block_items: rare late-game items that no portal takes but the stone one (which takes
     // everything, as in vanilla). The game's own teleport flag carries the block, so the refusal message
     // and the item tooltip are the game's.
-    internal static class PortalBlock339
+    internal static class PortalBlock
     {
         internal const string DefaultItems = "BlackCore,DvergrKeyFragment,DvergrKey,MoltenCore,BellFragment,Bell,FrostCore,HatefulBlood";
 
@@ -56,38 +56,38 @@ namespace ZalneNexPortals
     }
 
     [HarmonyPatch(typeof(ObjectDB), "Awake")]
-    internal static class ObjectDB_Awake_PortalBlock339
+    internal static class ObjectDB_Awake_PortalBlock
     {
         private static void Postfix(ObjectDB __instance)
         {
-            try { PortalBlock339.Apply(__instance); }
+            try { PortalBlock.Apply(__instance); }
             catch (Exception e) { Quiet.Once("PortalBlock: ObjectDB.Awake", e); }
         }
     }
 
     [HarmonyPatch(typeof(ObjectDB), "CopyOtherDB")]
-    internal static class ObjectDB_CopyOtherDB_PortalBlock339
+    internal static class ObjectDB_CopyOtherDB_PortalBlock
     {
         private static void Postfix(ObjectDB __instance)
         {
-            try { PortalBlock339.Apply(__instance); }
+            try { PortalBlock.Apply(__instance); }
             catch (Exception e) { Quiet.Once("PortalBlock: ObjectDB.CopyOtherDB", e); }
         }
     }
 
     // Items whose shared data another mod replaced still count by their prefab name.
     [HarmonyPatch(typeof(Inventory), "IsTeleportable")]
-    internal static class Inventory_IsTeleportable_PortalBlock339
+    internal static class Inventory_IsTeleportable_PortalBlock
     {
         private static void Postfix(Inventory __instance, ref bool __result)
         {
             try
             {
                 if (!__result) { return; }
-                HashSet<string> blocked = PortalBlock339.Blocked();
+                HashSet<string> blocked = PortalBlock.Blocked();
                 foreach (ItemDrop.ItemData item in __instance.GetAllItems())
                 {
-                    if (PortalBlock339.IsBlocked(item, blocked)) { __result = false; return; }
+                    if (PortalBlock.IsBlocked(item, blocked)) { __result = false; return; }
                 }
             }
             catch (Exception e) { Quiet.Once("PortalBlock: Inventory.IsTeleportable", e); }
@@ -96,16 +96,16 @@ namespace ZalneNexPortals
 
     // A blocked item that arrives in an inventory shows the game's "cannot be teleported" line.
     [HarmonyPatch(typeof(Inventory), "Changed")]
-    internal static class Inventory_Changed_PortalBlock339
+    internal static class Inventory_Changed_PortalBlock
     {
         private static void Postfix(Inventory __instance)
         {
             try
             {
-                HashSet<string> blocked = PortalBlock339.Blocked();
+                HashSet<string> blocked = PortalBlock.Blocked();
                 foreach (ItemDrop.ItemData item in __instance.GetAllItems())
                 {
-                    if (PortalBlock339.IsBlocked(item, blocked)) { item.m_shared.m_teleportable = false; }
+                    if (PortalBlock.IsBlocked(item, blocked)) { item.m_shared.m_teleportable = false; }
                 }
             }
             catch (Exception e) { Quiet.Once("PortalBlock: Inventory.Changed", e); }
