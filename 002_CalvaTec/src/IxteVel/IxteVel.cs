@@ -555,7 +555,7 @@ namespace IxteVel
     }
 
     [HarmonyPatch(typeof(TeleportWorld), "Teleport")]
-    internal static class TeleportWorld_Teleport_PetPortal350
+    internal static class TeleportWorld_Teleport_PetPortal
     {
         /// The effect keys on a FRESH teleport, so the state has to be taken before
         /// the original runs.
@@ -585,7 +585,7 @@ namespace IxteVel
     }
 
     [HarmonyPatch(typeof(Player), "Update")]
-    internal static class Player_Update_PetPortal350
+    internal static class Player_Update_PetPortal
     {
         private static void Postfix(Player __instance)
         {
@@ -597,7 +597,7 @@ namespace IxteVel
     }
 
     [HarmonyPatch(typeof(Game), "Start")]
-    internal static class Game_Start_PetPortal350
+    internal static class Game_Start_PetPortal
     {
         private static void Postfix()
         {

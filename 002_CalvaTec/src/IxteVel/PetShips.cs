@@ -418,7 +418,7 @@ namespace IxteVel
 
     // every physics step of a creature: settle, hold or wake it
     [HarmonyPatch(typeof(Character), "CustomFixedUpdate", new System.Type[] { typeof(float) })]
-    internal static class Character_CustomFixedUpdate_PetShip350
+    internal static class Character_CustomFixedUpdate_PetShip
     {
         static void Postfix(Character __instance)
         {
@@ -431,7 +431,7 @@ namespace IxteVel
     // A settled pet is held still and carried by the ship, so it must stop thinking about where
     // to stand
     [HarmonyPatch(typeof(MonsterAI), "UpdateAI", typeof(float))]
-    internal static class MonsterAI_UpdateAI_PetShip350
+    internal static class MonsterAI_UpdateAI_PetShip
     {
         static bool Prefix(MonsterAI __instance, ref bool __result)
         {
@@ -450,7 +450,7 @@ namespace IxteVel
 
     // told to STAY or FOLLOW, a settled pet wakes and does not settle again for wake_grace
     [HarmonyPatch(typeof(Tameable), "RPC_Command")]
-    internal static class Tameable_RPC_Command_PetShip350
+    internal static class Tameable_RPC_Command_PetShip
     {
         private static void Prefix(Tameable __instance)
         {

@@ -465,9 +465,9 @@ internal static partial class AutoTest
       case "norepeat": return GarnoTia.RaidNoRepeat.RunTest(Log, Check);
       case "raidmix": return GarnoTia.RaidNoRepeat.RaidMixTest(Log, Check, Skip);
       case "shipyardlookonly": return GarnoTia.VanillaShips.BoostTest(Log, Check);
-      case "petportal": return IxteVel.PetPortalTest350.Run(Log, Check, Skip);
-      case "petship": return IxteVel.PetShipTest350.Run(Log, Check, Skip);
-      case "climbtest": return IxteVel.ClimbTest350.Run(Log, Check, Skip);
+      case "petportal": return IxteVel.PetPortalTest.Run(Log, Check, Skip);
+      case "petship": return IxteVel.PetShipTest.Run(Log, Check, Skip);
+      case "climbtest": return IxteVel.ClimbTest.Run(Log, Check, Skip);
       case "shiplookonly": return ObriRen.ShipRulesTest350.RunLookOnly(Log, Check, Skip);
       case "shiphideload": return ObriRen.ShipRulesTest350.RunHideHud(Log, Check, Skip);
       case "shipwind": return ObriRen.ShipRulesTest350.RunWind(Log, Check, Skip);

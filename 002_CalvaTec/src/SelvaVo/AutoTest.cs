@@ -213,7 +213,7 @@ namespace SelvaVo
                     case "mappins": return 30f;
                     case "wispmap": return 30f;
                     // Each creature's wall time, and the search for a strip around it.
-                    case "climbtest": return IxteVel.ClimbTest350.Prefabs.Length * IxteVel.ClimbTest350.Wait + 120f;
+                    case "climbtest": return IxteVel.ClimbTest.Prefabs.Length * IxteVel.ClimbTest.Wait + 120f;
                     case "keybinds": return 60f;
                     case "raidpersist": return 125f;
                     case "exempttrees": return 45f;

@@ -10,7 +10,7 @@ namespace IxteVel
 {
   // Climb test helpers: terrain snapshots and a raised strip, a search for flat dry ground, and one scripted
   // attempt per prefab in which a tamed creature follows the player and is watched until it reaches the top.
-  internal static class ClimbTest350
+  internal static class ClimbTest
   {
     /// <summary>
     /// The terrain and AI fields are private and are reached through reflection. Each lookup is

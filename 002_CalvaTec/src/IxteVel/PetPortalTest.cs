@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace IxteVel
 {
-    internal static class PetPortalTest350
+    internal static class PetPortalTest
     {
         /// <summary>
         /// Both formatters use the invariant culture so the logged numbers read the same on every

@@ -4,7 +4,7 @@ using HarmonyLib;
 namespace IxteVel
 {
 	[HarmonyPatch(typeof(Pathfinding), "SetupAgents")]
-	internal static class Pathfinding_SetupAgents_Climb350
+	internal static class Pathfinding_SetupAgents_Climb
 	{
 		private static void Postfix(Pathfinding __instance)
 		{

@@ -4,7 +4,7 @@ using HarmonyLib;
 namespace IxteVel
 {
 	[HarmonyPatch(typeof(Character), "CustomFixedUpdate", new Type[] { typeof(float) })]
-	internal static class Character_CustomFixedUpdate_Climb350
+	internal static class Character_CustomFixedUpdate_Climb
 	{
 		private static void Postfix(Character __instance, float dt)
 		{

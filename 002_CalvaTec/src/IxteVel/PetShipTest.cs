@@ -9,7 +9,7 @@ namespace IxteVel
 {
     // In-game test for pets on ships: a tamed wolf on a Karve at sea is driven,
     // stopped and finally loses its ship; each stage is checked and logged.
-    internal static class PetShipTest350
+    internal static class PetShipTest
     {
         /// <summary>
         /// AccessTools.Field gives null when a field is not found. Each use below checks for that
