@@ -94,7 +94,7 @@ namespace ObriRen
     /// skips the patch if the method is not found.
     /// </summary>
     [HarmonyPatch(typeof(WearNTear), "RPC_Damage")]
-    internal static class WearNTear_RPC_Damage_ShipFF350
+    internal static class WearNTear_RPC_Damage_ShipFF
     {
         private static bool Prepare()
         {

@@ -183,7 +183,7 @@ namespace ObriRen
     /// the world's current wind intensity.
     /// </summary>
     [HarmonyPatch(typeof(Ship), "GetSailForce")]
-    internal static class Ship_GetSailForce_Wind350
+    internal static class Ship_GetSailForce_Wind
     {
         private static bool Prepare()
         {
@@ -210,7 +210,7 @@ namespace ObriRen
     /// vanilla body throws. heel_follows_wind = true leaves the offset alone.
     /// </summary>
     [HarmonyPatch(typeof(Ship), "CustomFixedUpdate", new[] { typeof(float) })]
-    internal static class Ship_CustomFixedUpdate_WindHeel350
+    internal static class Ship_CustomFixedUpdate_WindHeel
     {
         // 850 is above Priority.First (800), so this prefix runs before other prefixes.
         [HarmonyPriority(850)]

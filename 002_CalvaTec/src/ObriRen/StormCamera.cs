@@ -734,7 +734,7 @@ namespace ObriRen
 
     // Runs after the game's camera has computed its own pose.
     [HarmonyPatch(typeof(GameCamera), "LateUpdate")]
-    internal static class GameCamera_LateUpdate_StormCamera350
+    internal static class GameCamera_LateUpdate_StormCamera
     {
         /// <summary>
         /// Skips the patch when LateUpdate is missing, instead of failing the patch.

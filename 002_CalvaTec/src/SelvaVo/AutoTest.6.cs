@@ -468,11 +468,11 @@ internal static partial class AutoTest
       case "petportal": return IxteVel.PetPortalTest.Run(Log, Check, Skip);
       case "petship": return IxteVel.PetShipTest.Run(Log, Check, Skip);
       case "climbtest": return IxteVel.ClimbTest.Run(Log, Check, Skip);
-      case "shiplookonly": return ObriRen.ShipRulesTest350.RunLookOnly(Log, Check, Skip);
-      case "shiphideload": return ObriRen.ShipRulesTest350.RunHideHud(Log, Check, Skip);
-      case "shipwind": return ObriRen.ShipRulesTest350.RunWind(Log, Check, Skip);
-      case "shipnoff": return ObriRen.ShipRulesTest350.RunPlayerDamage(Log, Check, Skip);
-      case "stormcam": return ObriRen.StormCameraTest350.Run(Log, Check, Skip);
+      case "shiplookonly": return ObriRen.ShipRulesTest.RunLookOnly(Log, Check, Skip);
+      case "shiphideload": return ObriRen.ShipRulesTest.RunHideHud(Log, Check, Skip);
+      case "shipwind": return ObriRen.ShipRulesTest.RunWind(Log, Check, Skip);
+      case "shipnoff": return ObriRen.ShipRulesTest.RunPlayerDamage(Log, Check, Skip);
+      case "stormcam": return ObriRen.StormCameraTest.Run(Log, Check, Skip);
       case "sizemead": return DorveDex.SizeMeadTest.Run(Log, Check, Skip);
       case "deathmead": return DorveDex.SizeMeadTest.RunDeath(Log, Check, Skip);
       case "hop": return Hop(c.Length > 1 ? F(c[1]) : 50f);

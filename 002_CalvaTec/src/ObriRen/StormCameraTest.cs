@@ -9,7 +9,7 @@ using UnityEngine;
 namespace ObriRen
 {
     // Runtime tests for the per-player storm camera; need a local player and the game camera.
-    internal static class StormCameraTest350
+    internal static class StormCameraTest
     {
         private static string N(float v, string f) { return v.ToString(f, CultureInfo.InvariantCulture); }
 

@@ -28,7 +28,7 @@ namespace ObriRen
     ///   * runtests shiphideload — [seasons_look_only] hide_load_hud: a listed player's helm
     ///     panel, wheel hover line and overload notice show no load.
     /// </summary>
-    internal static class ShipRulesTest350
+    internal static class ShipRulesTest
     {
         private static string N(float v, string f)
         {
@@ -383,10 +383,10 @@ namespace ObriRen
             float windIntensity = env.m_debugWindIntensity;
             // Taken before anything is forced, so every interval key the run writes is at or after
             // fromMs and is dropped in the finally block.
-            long fromMs = ShipRulesTest350.NowMs();
+            long fromMs = ShipRulesTest.NowMs();
 
             // One dummy ship.
-            GameObject ship = ShipRulesTest350.SpawnShip(p, "Karve", 15f);
+            GameObject ship = ShipRulesTest.SpawnShip(p, "Karve", 15f);
             if (ship == null)
             {
                 skip("shiplookonly", "no Karve prefab");
@@ -423,7 +423,7 @@ namespace ObriRen
                     yield break;
                 }
 
-                ShipsLookOnly.TestKeys = ShipRulesTest350.Keys(false, false, false, false, false, false, false);
+                ShipsLookOnly.TestKeys = ShipRulesTest.Keys(false, false, false, false, false, false, false);
                 yield return new WaitForSecondsRealtime(2.2f);
                 ShipLoadCore.State loadOff = ShipLoadCore.Evaluate(sh);
                 float stormOff = OceanCore.Storm(ocfg);
@@ -467,7 +467,7 @@ namespace ObriRen
                     "load state " + (loadNeutral != null) + ", storm " + N(stormNeutral, "0.00") + ", wave " + N(ffNeutral, "0.00") + ", impact off " + ShipsLookOnly.ImpactOff + ", serpents off " + ShipsLookOnly.SerpentsOff + ", cold off " + ShipsLookOnly.NightColdOff + ", Karve vanilla " + vanillaNeutral + ", unmanned off " + ShipsLookOnly.UnmannedOff);
 
                 // Every key true except unmanned matches the defaults described above.
-                ShipsLookOnly.TestKeys = ShipRulesTest350.Keys(true, true, true, true, true, true, false);
+                ShipsLookOnly.TestKeys = ShipRulesTest.Keys(true, true, true, true, true, true, false);
                 for (var w = 0; w < 3; w++)
                 {
                     yield return new WaitForFixedUpdate();
@@ -504,7 +504,7 @@ namespace ObriRen
                 // cleaned. The wind is restored and the ship removed last.
                 ShipsLookOnly.TestKeys = null;
                 SeasonsLookOnly.ForceForTest(-1);
-                ShipRulesTest350.CleanIntervals(fromMs);
+                ShipRulesTest.CleanIntervals(fromMs);
                 if (windOn)
                 {
                     env.SetDebugWind(windAngle, windIntensity);
@@ -514,7 +514,7 @@ namespace ObriRen
                     env.ResetDebugWind();
                 }
 
-                ShipRulesTest350.Kill(ship);
+                ShipRulesTest.Kill(ship);
                 log("shiplookonly: cleaned up (keys back to the file, look-only switch back to the player list, wind back)");
             }
         }
@@ -550,7 +550,7 @@ namespace ObriRen
             }
 
             // one dummy ship for the panel / hover text
-            GameObject ship = ShipRulesTest350.SpawnShip(p, "Karve", 15f);
+            GameObject ship = ShipRulesTest.SpawnShip(p, "Karve", 15f);
             if (ship == null)
             {
                 skip("shiphideload", "no Karve prefab");
@@ -605,7 +605,7 @@ namespace ObriRen
             {
                 ShipsLookOnly.TestKeys = null;
                 ShipsLookOnly.TestLocalListed = -1;
-                ShipRulesTest350.Kill(ship);
+                ShipRulesTest.Kill(ship);
             }
         }
 
@@ -672,7 +672,7 @@ namespace ObriRen
             float windAngle = env.m_debugWindAngle;
             float windIntensity = env.m_debugWindIntensity;
 
-            GameObject ship = ShipRulesTest350.SpawnShip(p, "Karve", 15f);
+            GameObject ship = ShipRulesTest.SpawnShip(p, "Karve", 15f);
             if (ship == null)
             {
                 skip("shipwind", "no Karve prefab");
@@ -717,9 +717,9 @@ namespace ObriRen
                     // 0 forces the curve off, 1 forces it on, and -1 hands the switch back to the
                     // file. The same ship and wind are measured both ways.
                     ShipWind.TestEnabled = 0;
-                    float fixWOff = ShipRulesTest350.Sail(sh);
+                    float fixWOff = ShipRulesTest.Sail(sh);
                     ShipWind.TestEnabled = 1;
-                    float fixWOn = ShipRulesTest350.Sail(sh);
+                    float fixWOn = ShipRulesTest.Sail(sh);
                     ShipWind.TestEnabled = -1;
                     float ff = ShipWind.ForceFactor(wnow, refCfg);
                     // -1 marks a zero vanilla force; it avoids dividing by zero, and the check
@@ -733,7 +733,7 @@ namespace ObriRen
                         "shipwind: wind " + N(wnow * 100f, "0") + "% - real sail force: off = vanilla, on = x the curve (speed " + N(ShipWind.VanillaSpeed(wnow, refCfg.RefWind), "0.00") + " -> " + N(ShipWind.TargetSpeed(wnow, refCfg), "0.00") + ")",
                         fixWOff > 0.000001f && Mathf.Abs(expect - ff) <= (0.01f * ff)
                             && Mathf.Abs(ff - 1f) > 0.05f,
-                        "force off " + N(fixWOff, "0.000000") + ", on " + N(fixWOn, "0.000000") + ", ratio " + N(expect, "0.000") + " (want " + N(ff, "0.000") + ") | asked " + N(wt * 100f, "0") + "%, raw wind " + (F_wind != null ? N(((Vector4)F_wind.GetValue(EnvMan.instance)).w, "0.000") : "?") + ", read (Seasons-scaled) " + N(ShipWind.WindNow(), "0.000") + ", wind angle factor " + N(angleFactor, "0.00") + " (0.7 = from astern, 0 = head wind), wind dir (" + N(windDir.x, "0.00") + ", " + N(windDir.z, "0.00") + ") vs ship forward (" + N(sh.transform.forward.x, "0.00") + ", " + N(sh.transform.forward.z, "0.00") + "), deltaTime " + N(Time.deltaTime, "0.0000") + " s, sail factor " + N(sh.m_sailForceFactor, "0.0000") + ", GetSailForce patches: " + ShipRulesTest350.PatchOwners(M_sailForce));
+                        "force off " + N(fixWOff, "0.000000") + ", on " + N(fixWOn, "0.000000") + ", ratio " + N(expect, "0.000") + " (want " + N(ff, "0.000") + ") | asked " + N(wt * 100f, "0") + "%, raw wind " + (F_wind != null ? N(((Vector4)F_wind.GetValue(EnvMan.instance)).w, "0.000") : "?") + ", read (Seasons-scaled) " + N(ShipWind.WindNow(), "0.000") + ", wind angle factor " + N(angleFactor, "0.00") + " (0.7 = from astern, 0 = head wind), wind dir (" + N(windDir.x, "0.00") + ", " + N(windDir.z, "0.00") + ") vs ship forward (" + N(sh.transform.forward.x, "0.00") + ", " + N(sh.transform.forward.z, "0.00") + "), deltaTime " + N(Time.deltaTime, "0.0000") + " s, sail factor " + N(sh.m_sailForceFactor, "0.0000") + ", GetSailForce patches: " + ShipRulesTest.PatchOwners(M_sailForce));
                 }
 
                 // ---- the heel part: with heel_follows_wind = false the sail lever is divided by
@@ -762,7 +762,7 @@ namespace ObriRen
                     // the exact original float, so it is compared with ==.
                     check(
                         "shipwind: heel_follows_wind = false - the sail lever is divided by the force multiplier for the step, then exactly restored",
-                        ShipRulesTest350.Near(lever1, lever0 / factor0, 0.0001f + (0.0001f * Mathf.Abs(lever0)))
+                        ShipRulesTest.Near(lever1, lever0 / factor0, 0.0001f + (0.0001f * Mathf.Abs(lever0)))
                         && sh.m_sailForceOffset == lever0,
                         "lever " + N(lever0, "0.0000") + " -> " + N(lever1, "0.0000") + " (want " + N(lever0 / factor0, "0.0000") + ", multiplier " + N(factor0, "0.000") + ") -> " + N(sh.m_sailForceOffset, "0.0000"));
                 }
@@ -782,7 +782,7 @@ namespace ObriRen
                     env.ResetDebugWind();
                 }
 
-                ShipRulesTest350.Kill(ship);
+                ShipRulesTest.Kill(ship);
             }
         }
 
@@ -810,7 +810,7 @@ namespace ObriRen
             log("shipnoff: [ships] player_damage in this file = "
                 + PrireTo.Balance.Current.ShipPlayerDamage);
 
-            GameObject ship = ShipRulesTest350.SpawnShip(p, "Karve", 15f);
+            GameObject ship = ShipRulesTest.SpawnShip(p, "Karve", 15f);
             GameObject wall = null;
             GameObject pet = null;
             if (ship == null)
@@ -845,7 +845,7 @@ namespace ObriRen
                 // 1. player_damage forced on
                 ShipPlayerDamage.TestAllow = 1;
                 float hBefore = health();
-                w.Damage(ShipRulesTest350.Hit(p.GetZDOID(), hp));
+                w.Damage(ShipRulesTest.Hit(p.GetZDOID(), hp));
                 yield return null;
                 yield return null;
                 float hAfter = health();
@@ -857,7 +857,7 @@ namespace ObriRen
                 ShipPlayerDamage.TestAllow = 0;
                 // Exactly one refusal must be counted for the one blocked hit.
                 int blockedBefore = ShipPlayerDamage.Blocked;
-                w.Damage(ShipRulesTest350.Hit(p.GetZDOID(), hp));
+                w.Damage(ShipRulesTest.Hit(p.GetZDOID(), hp));
                 yield return null;
                 yield return null;
                 float hAfter2 = health();
@@ -868,7 +868,7 @@ namespace ObriRen
                         + (ShipPlayerDamage.Blocked - blockedBefore));
 
                 // no attacker (a storm slam / crash / ash): damages even with the rule off
-                w.Damage(ShipRulesTest350.Hit(ZDOID.None, hp));
+                w.Damage(ShipRulesTest.Hit(ZDOID.None, hp));
                 yield return null;
                 yield return null;
                 float hAfter3 = health();
@@ -899,7 +899,7 @@ namespace ObriRen
                     yield return null;
                     yield return null;
                     var cr = pet.GetComponent<Character>();
-                    w.Damage(ShipRulesTest350.Hit(cr.GetZDOID(), hp));
+                    w.Damage(ShipRulesTest.Hit(cr.GetZDOID(), hp));
                     yield return null;
                     yield return null;
                     float hWild = health();
@@ -911,7 +911,7 @@ namespace ObriRen
                     // hits.
                     cr.SetTamed(true);
                     yield return null;
-                    w.Damage(ShipRulesTest350.Hit(cr.GetZDOID(), hp));
+                    w.Damage(ShipRulesTest.Hit(cr.GetZDOID(), hp));
                     yield return null;
                     yield return null;
                     float hTame = health();
@@ -947,7 +947,7 @@ namespace ObriRen
                     else
                     {
                         float wBefore = wlNv.GetZDO().GetFloat(ZDOVars.s_health, wl.m_health);
-                        wl.Damage(ShipRulesTest350.Hit(p.GetZDOID(), wall.transform.position));
+                        wl.Damage(ShipRulesTest.Hit(p.GetZDOID(), wall.transform.position));
                         yield return null;
                         yield return null;
                         float wAfter = wlNv.GetZDO().GetFloat(ZDOVars.s_health, wl.m_health);
@@ -964,9 +964,9 @@ namespace ObriRen
             {
                 // TestAllow -1 hands the rule back to the file; Kill ignores a null pet or wall.
                 ShipPlayerDamage.TestAllow = -1;
-                ShipRulesTest350.Kill(pet);
-                ShipRulesTest350.Kill(wall);
-                ShipRulesTest350.Kill(ship);
+                ShipRulesTest.Kill(pet);
+                ShipRulesTest.Kill(wall);
+                ShipRulesTest.Kill(ship);
             }
         }
     }
