@@ -316,7 +316,7 @@ namespace IxveZo
 	// ------------------------------------------------------------------------------------
 
 	[HarmonyPatch]
-	internal static class Slot_ItemFits_XS350
+	internal static class Slot_ItemFits_XS
 	{
 		/// <summary>
 		/// The patch is applied only when every required member resolved.
@@ -332,7 +332,7 @@ namespace IxveZo
 		}
 	}
 	[HarmonyPatch]
-	internal static class Slot_IsFreeQuickSlot_XS350
+	internal static class Slot_IsFreeQuickSlot_XS
 	{
 		static bool Prepare() { return XS.Ready; }
 		static MethodBase TargetMethod() { return XS.mIsFreeQuickSlot; }
@@ -352,7 +352,7 @@ namespace IxveZo
 	// ------------------------------------------------------------------------------------
 
 	[HarmonyPatch]
-	internal static class Inventory_AddItem_XS350
+	internal static class Inventory_AddItem_XS
 	{
 		private static MethodBase s_target;
 		static bool Prepare() { s_target = AccessTools.Method(typeof(Inventory), "AddItem", new[] { typeof(ItemDrop.ItemData) }); return s_target != null && XS.Ready; }
@@ -385,7 +385,7 @@ namespace IxveZo
 	}
 
 	[HarmonyPatch]
-	internal static class Inventory_CanAddItem_XS350
+	internal static class Inventory_CanAddItem_XS
 	{
 		private static MethodBase s_target;
 		static bool Prepare() { s_target = AccessTools.Method(typeof(Inventory), "CanAddItem", new[] { typeof(ItemDrop.ItemData), typeof(int) }); return s_target != null && XS.Ready; }
@@ -397,7 +397,7 @@ namespace IxveZo
 
 	// Counts how deep the local player's pickups are nested.
 	[HarmonyPatch]
-	internal static class Humanoid_Pickup_XS350
+	internal static class Humanoid_Pickup_XS
 	{
 		private static MethodBase s_target;
 		static bool Prepare() { s_target = AccessTools.Method(typeof(Humanoid), "Pickup", new[] { typeof(GameObject), typeof(bool), typeof(bool) }); return s_target != null && XS.Ready; }
@@ -410,7 +410,7 @@ namespace IxveZo
 	}
 
 	[HarmonyPatch]
-	internal static class ExtraSlots_OnDeathPostfix_XS350
+	internal static class ExtraSlots_OnDeathPostfix_XS
 	{
 		static bool Prepare() { return XS.Ready && XS.mOnDeathPostfix != null; }
 		static MethodBase TargetMethod() { return XS.mOnDeathPostfix; }

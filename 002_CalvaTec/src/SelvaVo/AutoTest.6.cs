@@ -337,8 +337,8 @@ internal static partial class AutoTest
     {
       case "forgeodds": return ElmeTix.ForgeOdds.Test(Log, Check, Skip);
       case "idolrecipes": return ElmeTix.IdolRecipes.Test(Log, Check, Skip);
-      case "xsammo": return IxveZo.ExtraSlotsTest350.RunAmmo(Log, Check, Skip);
-      case "xsquick": return IxveZo.ExtraSlotsTest350.RunQuick(Log, Check, Skip);
+      case "xsammo": return IxveZo.ExtraSlotsTest.RunAmmo(Log, Check, Skip);
+      case "xsquick": return IxveZo.ExtraSlotsTest.RunQuick(Log, Check, Skip);
       case "bosstest": return BossTest(c[1]);
       case "sparktest": return SparkTest(c[1], F(c[2]), c.Length > 3 ? c[3] : null);
       case "sparkproj": return SparkProj();

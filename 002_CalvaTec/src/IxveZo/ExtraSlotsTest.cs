@@ -9,7 +9,7 @@ namespace IxveZo
 {
     // In-world checks of ExtraSlots ammo pickup and quick slot rules, run against the
     // loaded world, the live player and its real inventory grid.
-    internal static class ExtraSlotsTest350
+    internal static class ExtraSlotsTest
     {
         /// <summary>
         /// These are test arrow and bolt prefabs. Unused takes the first one the character carries
