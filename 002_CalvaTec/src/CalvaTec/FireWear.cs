@@ -47,7 +47,7 @@ namespace CalvaTec
     }
 
     [HarmonyPatch(typeof(Aoe), "OnHit", new Type[] { typeof(Collider), typeof(Vector3) })]
-    internal static class Aoe_OnHit_FireWear338
+    internal static class Aoe_OnHit_FireWear
     {
         // Skip the patch if the target method or field is missing.
         private static bool Prepare()

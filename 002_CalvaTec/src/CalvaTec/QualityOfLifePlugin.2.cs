@@ -240,7 +240,7 @@ namespace CalvaTec
             Safe(harmony, typeof(AlroVel.EnemyFire_HammerPutsOut));
             Safe(harmony, typeof(AlroVel.EnemyFire_ProjectileSparks));
             Safe(harmony, typeof(AlroVel.EnemyFire_AoeSparks));
-            Safe(harmony, typeof(Aoe_OnHit_FireWear338));
+            Safe(harmony, typeof(Aoe_OnHit_FireWear));
             Safe(harmony, typeof(AlroVel.EnemyFire_MeleeSwing));
             Safe(harmony, typeof(AlroVel.EnemyFire_AreaSwing));
             Safe(harmony, typeof(AlroVel.EnemyFire_MeleeSparks));

@@ -148,7 +148,7 @@ namespace CalvaTec
 
     // stamp every raid creature with the active raid's size once it becomes an event creature
     [HarmonyPatch(typeof(MonsterAI), nameof(MonsterAI.SetEventCreature))]
-    internal static class MonsterAI_SetEventCreature_RaidSize350
+    internal static class MonsterAI_SetEventCreature_RaidSize
     {
         private static void Postfix(MonsterAI __instance, bool despawn)
         {
