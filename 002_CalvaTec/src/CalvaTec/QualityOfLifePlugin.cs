@@ -140,7 +140,7 @@ m_hooks = new PrireTo.HookReport(Logger, NAME);
             Safe(harmony, typeof(MonsterAI_SetEventCreature_RaidMark));
             Safe(harmony, typeof(Plant_TimeSincePlanted_Rain));
             Safe(harmony, typeof(Plant_TimeSincePlanted_Guard));
-            Safe(harmony, typeof(ElmeTix.InventoryGui_DoCrafting_Forge350));
+            Safe(harmony, typeof(ElmeTix.InventoryGui_DoCrafting_Forge));
             Safe(harmony, typeof(MonsterAI_SetEventCreature_RaidSize));
             Safe(harmony, typeof(ElmeTix.ObjectDB_Awake_IdolRecipes));
             Safe(harmony, typeof(ElmeTix.ObjectDB_CopyOtherDB_IdolRecipes));

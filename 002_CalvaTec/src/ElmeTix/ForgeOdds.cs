@@ -343,7 +343,7 @@ namespace ElmeTix
     }
 
     [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
-    internal static class InventoryGui_DoCrafting_Forge350
+    internal static class InventoryGui_DoCrafting_Forge
     {
         /// <summary>
         /// If the game's field cannot be found, Harmony skips the whole patch.
