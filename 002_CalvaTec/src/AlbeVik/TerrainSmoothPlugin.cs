@@ -68,9 +68,9 @@ namespace AlbeVik
             report.Patch(harmony, typeof(RenbeNo.ObjectDB_Awake_BlackCult338));
             report.Patch(harmony, typeof(RenbeNo.ObjectDB_CopyOtherDB_BlackCult338));
             report.Patch(harmony, typeof(RenbeNo.ZNetScene_Awake_BlackCult338));
-            report.Patch(harmony, typeof(RenbeNo.Player_TryPlacePiece_CultBlock338));
-            report.Patch(harmony, typeof(RenbeNo.Player_UpdatePlacement_CultBlock338));
-            report.Patch(harmony, typeof(RenbeNo.Player_UpdatePlacementGhost_CultBlock338));
+            report.Patch(harmony, typeof(RenbeNo.Player_TryPlacePiece_CultBlock));
+            report.Patch(harmony, typeof(RenbeNo.Player_UpdatePlacement_CultBlock));
+            report.Patch(harmony, typeof(RenbeNo.Player_UpdatePlacementGhost_CultBlock));
             report.Patch(harmony, typeof(ZNetScene_Awake_Water));
             report.Patch(harmony, typeof(Player_RemovePiece_Water));
             // The auto-test hooks are patched only when AutoTest is enabled, so a normal run never

@@ -353,7 +353,7 @@ internal static class CultBlock
 }
 
 [HarmonyPatch(typeof(Player), "TryPlacePiece")]
-internal static class Player_TryPlacePiece_CultBlock338
+internal static class Player_TryPlacePiece_CultBlock
 {
   private static void Prefix(Player __instance, Piece piece, out Vector3 __state)
   {
@@ -371,7 +371,7 @@ internal static class Player_TryPlacePiece_CultBlock338
 
 // No block key or no black cultivator: the preview goes.
 [HarmonyPatch(typeof(Player), "UpdatePlacement")]
-internal static class Player_UpdatePlacement_CultBlock338
+internal static class Player_UpdatePlacement_CultBlock
 {
   private static void Postfix(Player __instance)
   {
@@ -381,7 +381,7 @@ internal static class Player_UpdatePlacement_CultBlock338
 }
 
 [HarmonyPatch(typeof(Player), "UpdatePlacementGhost")]
-internal static class Player_UpdatePlacementGhost_CultBlock338
+internal static class Player_UpdatePlacementGhost_CultBlock
 {
   private static void Postfix(Player __instance)
   {
