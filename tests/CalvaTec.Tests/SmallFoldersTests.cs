@@ -80,30 +80,30 @@ namespace CalvaTec.Tests
             body.m_radius = 0.5f;
             Vector3 chest = new Vector3(10f, 0f, 0f);
             // walk_distance 1 + radius 0.5 + 0.25 on the ground, and at most 2 m up or down.
-            Assert.True(AutoFeed339.Within(new Vector3(8.3f, 0f, 0f), chest, body));
-            Assert.False(AutoFeed339.Within(new Vector3(8.2f, 0f, 0f), chest, body));
-            Assert.False(AutoFeed339.Within(new Vector3(10f, 2.5f, 0f), chest, body));
+            Assert.True(AutoFeed.Within(new Vector3(8.3f, 0f, 0f), chest, body));
+            Assert.False(AutoFeed.Within(new Vector3(8.2f, 0f, 0f), chest, body));
+            Assert.False(AutoFeed.Within(new Vector3(10f, 2.5f, 0f), chest, body));
 
             var mine = new GameObject("piece_chest_wood(Clone)").AddComponent<Container>();
             var loot = new GameObject("TreasureChest_forest(Clone)").AddComponent<Container>();
             var far = new GameObject("piece_chest(Clone)").AddComponent<Container>();
             far.transform.position = new Vector3(100f, 0f, 0f);
-            Assert.True(AutoFeed339.IsPlayerContainer(mine));
-            Assert.False(AutoFeed339.IsPlayerContainer(loot));
-            AutoFeed339.Add(mine);
-            AutoFeed339.Add(loot);
-            AutoFeed339.Add(far);
-            AutoFeed339.Add(mine);
+            Assert.True(AutoFeed.IsPlayerContainer(mine));
+            Assert.False(AutoFeed.IsPlayerContainer(loot));
+            AutoFeed.Add(mine);
+            AutoFeed.Add(loot);
+            AutoFeed.Add(far);
+            AutoFeed.Add(mine);
             var near = new List<Container>();
-            AutoFeed339.Nearby(Vector3.zero, 30f, near);
+            AutoFeed.Nearby(Vector3.zero, 30f, near);
             Assert.Equal(new[] { mine }, near.ToArray());
             UnityEngine.Object.DestroyImmediate(mine.gameObject);
-            AutoFeed339.Nearby(Vector3.zero, 300f, near);
+            AutoFeed.Nearby(Vector3.zero, 300f, near);
             Assert.Equal(new[] { far }, near.ToArray());
-            AutoFeed339.Remove(far);
-            Assert.Empty(AutoFeed339.All);
-            Assert.True(AutoFeed339.IsBanned("SerpentMeat"));
-            Assert.False(AutoFeed339.IsBanned("Raspberry"));
+            AutoFeed.Remove(far);
+            Assert.Empty(AutoFeed.All);
+            Assert.True(AutoFeed.IsBanned("SerpentMeat"));
+            Assert.False(AutoFeed.IsBanned("Raspberry"));
         }
 
         [Fact]
@@ -193,7 +193,7 @@ namespace CalvaTec.Tests
                 hammer.UpdateAvailable(Player.m_localPlayer.m_knownRecipes, Player.m_localPlayer, false, false);
                 Assert.Contains(late.gameObject, hammer.m_pieces);
 
-                GarviFen.HammerMerge339.TestEnabled = 0;
+                GarviFen.HammerMerge.TestEnabled = 0;
                 Player.m_localPlayer.OnSpawned();
                 Assert.Equal(3, odinTable.m_pieces.Count);
                 Assert.DoesNotContain(misc.gameObject, hammer.m_pieces);
@@ -202,7 +202,7 @@ namespace CalvaTec.Tests
             }
             finally
             {
-                GarviFen.HammerMerge339.TestEnabled = -1;
+                GarviFen.HammerMerge.TestEnabled = -1;
                 ObjectDB.instance.m_items.Remove(odinHammer.gameObject);
                 ObjectDB.instance.m_recipes.Remove(recipe);
                 Player.m_localPlayer.OnSpawned();
@@ -220,28 +220,28 @@ namespace CalvaTec.Tests
             try
             {
                 player.OnSpawned();
-                EvbeZa.PlanBuildCosts338.Entry e = EvbeZa.PlanBuildCosts338.Entries[0];
-                Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out string station, out int level, out string cost));
+                EvbeZa.PlanBuildCosts.Entry e = EvbeZa.PlanBuildCosts.Entries[0];
+                Assert.True(EvbeZa.PlanBuildCosts.Current(e, out string station, out int level, out string cost));
                 Assert.Equal("Bronze:2,FineWood:5,GreydwarfEye:5 @ $piece_forge 1", cost + " @ " + station + " " + level);
                 Assert.Equal(ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_weight, hammerRecipe.m_item.m_itemData.m_shared.m_weight);
                 Piece totem = ZNetScene.instance.GetPrefab("piece_plan_totem").GetComponent<Piece>();
                 Assert.Equal("FineWood:10,Bronze:2,SurtlingCore:1,GreydwarfEye:5", string.Join(",", Array.ConvertAll(totem.m_resources, r => r.m_resItem.name + ":" + r.m_amount)));
 
-                EvbeZa.PlanBuildCosts338.TestBypass = true;
+                EvbeZa.PlanBuildCosts.TestBypass = true;
                 player.OnSpawned();
-                Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out station, out level, out cost));
+                Assert.True(EvbeZa.PlanBuildCosts.Current(e, out station, out level, out cost));
                 Assert.Equal("Wood:1 @ $piece_workbench 1", cost + " @ " + station + " " + level);
                 Assert.Equal(0f, hammerRecipe.m_item.m_itemData.m_shared.m_weight);
 
                 // An unknown item keeps PlanBuild's own cost for that one thing.
-                EvbeZa.PlanBuildCosts338.TestBypass = false;
+                EvbeZa.PlanBuildCosts.TestBypass = false;
                 WithBalance("[planbuild]\nhammer_cost = Unobtainium:3\n", () => player.OnSpawned());
-                Assert.True(EvbeZa.PlanBuildCosts338.Current(e, out station, out level, out cost));
+                Assert.True(EvbeZa.PlanBuildCosts.Current(e, out station, out level, out cost));
                 Assert.Equal("Wood:1", cost);
             }
             finally
             {
-                EvbeZa.PlanBuildCosts338.TestBypass = false;
+                EvbeZa.PlanBuildCosts.TestBypass = false;
                 player.OnSpawned();
             }
         }
@@ -250,7 +250,7 @@ namespace CalvaTec.Tests
         [Fact]
         public void PlanHammerMirrorsTheHammer()
         {
-            PieceTable plans = EvbeZa.PbApi338.PlanTable();
+            PieceTable plans = EvbeZa.PbApi.PlanTable();
             Player player = Player.m_localPlayer;
             var known = new HashSet<string> { "$piece_woodwall", "$piece_stonewall2x1" };
             Piece woodwall = ZNetScene.instance.GetPrefab("woodwall").GetComponent<Piece>();
@@ -267,13 +267,13 @@ namespace CalvaTec.Tests
                 known.Add(stonePlan.m_name);
                 plans.UpdateAvailable(known, player, false, false);
                 Assert.DoesNotContain(stonePlan, plans.m_availablePieces);
-                EvbeZa.PlanBuildMirror338.TestBypass = true;
+                EvbeZa.PlanBuildMirror.TestBypass = true;
                 plans.UpdateAvailable(known, player, false, false);
                 Assert.Contains(stonePlan, plans.m_availablePieces);
             }
             finally
             {
-                EvbeZa.PlanBuildMirror338.TestBypass = false;
+                EvbeZa.PlanBuildMirror.TestBypass = false;
                 woodwall.m_usage = usage;
                 plans.UpdateAvailable(known, player, false, false);
             }
@@ -315,7 +315,7 @@ namespace CalvaTec.Tests
                 Assert.Equal(new[] { "woodwall", "foo" }, placed.ToArray());
                 Assert.Equal(names, now());
                 Assert.NotNull(bpType.GetField("MirroredPieceEntries").GetValue(bp));
-                Assert.Equal("Blueprint: 1 of 3 pieces skipped (not unlocked yet)", EvbeZa.PlanBuildLocked338.LastMessage);
+                Assert.Equal("Blueprint: 1 of 3 pieces skipped (not unlocked yet)", EvbeZa.PlanBuildLocked.LastMessage);
                 placed.Clear();
                 WithBalance("[planbuild]\nblueprint_locked = place\n", place);
                 Assert.Equal(names, placed.ToArray());
@@ -681,18 +681,18 @@ namespace CalvaTec.Tests
             food.m_dropPrefab = berry;
             food.m_stack = 3;
             chest.GetInventory().m_inventory.Add(food);
-            AutoFeed339.TestEnabled = 1;
-            AutoFeed339.TestMustReach = 0;
-            AutoFeed339.TestOnly = new List<Container> { chest };
+            AutoFeed.TestEnabled = 1;
+            AutoFeed.TestMustReach = 0;
+            AutoFeed.TestOnly = new List<Container> { chest };
             try
             {
-                Assert.Contains(chest, AutoFeed339.All);
+                Assert.Contains(chest, AutoFeed.All);
                 Assert.True(tame.IsHungry());
-                int before = AutoFeed339.Consumed;
-                for (int i = 0; i < 40 && AutoFeed339.Consumed == before; i++) { StubEngine.Run(0.2f); }
+                int before = AutoFeed.Consumed;
+                for (int i = 0; i < 40 && AutoFeed.Consumed == before; i++) { StubEngine.Run(0.2f); }
                 Assert.Equal(2, food.m_stack);
                 Assert.False(tame.IsHungry());
-                Assert.InRange(Vector3.Distance(boar.transform.position, chestGo.transform.position), 0f, AutoFeed339.ReachDistance(body));
+                Assert.InRange(Vector3.Distance(boar.transform.position, chestGo.transform.position), 0f, AutoFeed.ReachDistance(body));
 
                 var hit = new HitData { m_attacker = body.GetZDOID() };
                 hit.m_damage.m_blunt = 50f;
@@ -704,9 +704,9 @@ namespace CalvaTec.Tests
             }
             finally
             {
-                AutoFeed339.TestEnabled = -1;
-                AutoFeed339.TestMustReach = -1;
-                AutoFeed339.TestOnly = null;
+                AutoFeed.TestEnabled = -1;
+                AutoFeed.TestMustReach = -1;
+                AutoFeed.TestOnly = null;
                 UnityEngine.Object.DestroyImmediate(boar);
                 UnityEngine.Object.DestroyImmediate(chestGo);
             }
