@@ -150,7 +150,7 @@ namespace EvbeZa
             addonNotApplied.Count == 0,
             addonNotApplied.Count == 0 ? PlanBuildCosts.Summary() :
               "differ: " + J(addonNotApplied, 6) +
-              " (0 applied = ObjectDB_Awake_PlanBuildCosts338 not registered in QualityOfLife.cs)");
+              " (0 applied = ObjectDB_Awake_PlanBuildCosts not registered in QualityOfLife.cs)");
         }
         else log("planbuildtiers: [planbuild] costs = false - the world-load check is skipped");
 
@@ -228,7 +228,7 @@ namespace EvbeZa
           addTag != 0 && stale && synced,
           "added " + addTag + "; bypassed plan usage " + wwPlan.m_usage + " vs woodwall " +
           wwPiece.m_usage + " (stale " + stale + "); mirror on: synced " + synced +
-          " (false = PieceTable_UpdateAvailable_PlanBuildMirror338 not registered)");
+          " (false = PieceTable_UpdateAvailable_PlanBuildMirror not registered)");
         // woodwall's tags are put back and both tables rebuilt before the agreement checks, so the
         // added tag does not leak into them.
         wwPiece.m_usage = ww0;
