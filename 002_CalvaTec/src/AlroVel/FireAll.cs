@@ -176,7 +176,7 @@ namespace AlroVel
 
     // The five hooks mirror the EnemyFire_* ones: projectile setup, Aoe hit, the two swings and the melee hit.
     [HarmonyPatch(typeof(Projectile), "Setup")]
-    internal static class FireAll338_ProjectileSetup
+    internal static class FireAll_ProjectileSetup
     {
         private static void Postfix(Projectile __instance, Character owner)
         {
@@ -186,7 +186,7 @@ namespace AlroVel
     }
 
     [HarmonyPatch(typeof(Aoe), "OnHit", new Type[] { typeof(Collider), typeof(Vector3) })]
-    internal static class FireAll338_AoeHit
+    internal static class FireAll_AoeHit
     {
         private static void Postfix(Aoe __instance, Collider collider, Vector3 hitPoint, bool __result)
         {
@@ -197,21 +197,21 @@ namespace AlroVel
     }
 
     [HarmonyPatch(typeof(Attack), "DoMeleeAttack")]
-    internal static class FireAll338_MeleeSwing
+    internal static class FireAll_MeleeSwing
     {
         private static void Prefix(Attack __instance) { try { FireAll.EnterMelee(__instance); } catch (Exception e) { EF.Warn("fire-all swing", e); } }
         private static void Finalizer() { FireAll.ExitMelee(); }
     }
 
     [HarmonyPatch(typeof(Attack), "DoAreaAttack")]
-    internal static class FireAll338_AreaSwing
+    internal static class FireAll_AreaSwing
     {
         private static void Prefix(Attack __instance) { try { FireAll.EnterMelee(__instance); } catch (Exception e) { EF.Warn("fire-all swing", e); } }
         private static void Finalizer() { FireAll.ExitMelee(); }
     }
 
     [HarmonyPatch(typeof(WearNTear), "Damage", new Type[] { typeof(HitData) })]
-    internal static class FireAll338_MeleeHit
+    internal static class FireAll_MeleeHit
     {
         private static void Prefix(WearNTear __instance, HitData hit)
         {

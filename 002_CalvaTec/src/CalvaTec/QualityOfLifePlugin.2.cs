@@ -246,11 +246,11 @@ namespace CalvaTec
             Safe(harmony, typeof(AlroVel.EnemyFire_MeleeSparks));
             Safe(harmony, typeof(AlroVel.EnemyFire_SpawnOnHitContext));
             Safe(harmony, typeof(AlroVel.EnemyFire_AoeJoinsChain));
-            Safe(harmony, typeof(AlroVel.FireAll338_ProjectileSetup));
-            Safe(harmony, typeof(AlroVel.FireAll338_AoeHit));
-            Safe(harmony, typeof(AlroVel.FireAll338_MeleeSwing));
-            Safe(harmony, typeof(AlroVel.FireAll338_AreaSwing));
-            Safe(harmony, typeof(AlroVel.FireAll338_MeleeHit));
+            Safe(harmony, typeof(AlroVel.FireAll_ProjectileSetup));
+            Safe(harmony, typeof(AlroVel.FireAll_AoeHit));
+            Safe(harmony, typeof(AlroVel.FireAll_MeleeSwing));
+            Safe(harmony, typeof(AlroVel.FireAll_AreaSwing));
+            Safe(harmony, typeof(AlroVel.FireAll_MeleeHit));
             Safe(harmony, typeof(Character_ApplyDamage_BossDifficulty));
             Safe(harmony, typeof(Character_RPC_Damage_BossDots));
             Safe(harmony, typeof(Pickable_Awake_ScytheBerries));
