@@ -61,6 +61,7 @@ namespace AlroVel
             }
             s_saved.Clear();
             EFCfg.ForceRefresh();   // put the real values back in the game as well
+            FireAllCfg.ForceRefresh();
         }
 
         // What Enter changed: the boss keys, the ones that were set before,
