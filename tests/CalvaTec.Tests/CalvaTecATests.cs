@@ -200,6 +200,7 @@ namespace CalvaTec.Tests
             var sk = new GameObject("skills").AddComponent<Skills>();
             sk.m_player = Player.m_localPlayer;
             PrireTo.Balance b = PrireTo.Balance.Current;
+            float loss = b.DeathSkillLoss;
             try
             {
                 foreach (Skills.SkillType t in new[] { Skills.SkillType.Swords, Skills.SkillType.Cooking, Skills.SkillType.Run }) sk.GetSkill(t).m_level = 50f;
@@ -213,9 +214,17 @@ namespace CalvaTec.Tests
                 sk.OnDeath();
                 Assert.Equal(48f * 0.75f, sk.GetSkill(Skills.SkillType.Swords).m_level, 3);
                 Assert.Equal(49f * 0.75f, sk.GetSkill(Skills.SkillType.Cooking).m_level, 3);
+
+                // An overall share equal to the game's own still leaves the group rates in force.
+                b.DeathSkillLossVanillaPlayers.Remove(Player.m_localPlayer.GetPlayerID());
+                b.DeathSkillLoss = sk.m_DeathLowerFactor;
+                sk.GetSkill(Skills.SkillType.Cooking).m_level = 50f;
+                sk.OnDeath();
+                Assert.Equal(49f, sk.GetSkill(Skills.SkillType.Cooking).m_level, 3);
             }
             finally
             {
+                b.DeathSkillLoss = loss;
                 b.DeathSkillLossVanillaPlayers.Remove(Player.m_localPlayer.GetPlayerID());
                 Object.Destroy(sk.gameObject);
             }

@@ -111,10 +111,9 @@ namespace CalvaTec
                 }
                 float f = FactorFor(__instance, p);
                 LastFactor = f;
-                // When the resolved factor equals the game's own, the per-group rates are ignored,
-                // so a player on the vanilla list loses at one uniform rate. The same happens if
-                // the configured loss is exactly the game's factor.
-                bool old = f == __instance.m_DeathLowerFactor;
+                // When the game's own factor applies to this player, the per-group rates are
+                // ignored, so a player on the vanilla list loses at one uniform rate.
+                bool old = p == null || balance.DeathSkillLossVanillaPlayers.Contains(p.GetPlayerID());
                 // For example, f 0.25 with a non-combat setting of 0.05 gives 0.05. With the
                 // setting at 0 it gives 0.25.
                 float nonCombat = old || balance.DeathSkillLossNonCombat <= 0f ? f : balance.DeathSkillLossNonCombat;
