@@ -575,6 +575,7 @@ namespace CalvaTec
                     s_inUse.SetValue(container, false);
                     yield return null;
                 }
+                took = took || zdo.GetOwner() == us;
                 float bypassedMin = MinFuel(fires);
                 LightkeeperOwnership.Bypass = false;
                 // Both 5d checks are reported only after Bypass has been switched off, so an early
