@@ -61,6 +61,7 @@ namespace CalvaTec
         private static double[] s_starU, s_starV, s_starW;
         private static volatile bool s_ready;
         private static int s_building;
+        private static readonly object s_buildLock = new object();
         internal static volatile string BuildError;
         private static double s_fineMean, s_fineMax = 1, s_stoneMean, s_stoneMax = 1;
 
@@ -73,7 +74,7 @@ namespace CalvaTec
             if (Interlocked.Exchange(ref s_building, 1) != 0) return;
             ThreadPool.QueueUserWorkItem(delegate
             {
-                try { Build(); s_ready = true; }
+                try { lock (s_buildLock) { if (!s_ready) { Build(); s_ready = true; } } }
                 catch (Exception e) { BuildError = e.Message; }
             });
         }
@@ -392,9 +393,9 @@ namespace CalvaTec
 
         internal static void Paint(double frac, double sunrise, double sunset, byte[] rgba)
         {
-            // If the background build has not finished, the build runs inline here so the first
-            // frame has data to composite.
-            if (!s_ready) { Build(); s_ready = true; }
+            // If the background build has not finished, Paint waits for it, or runs the build
+            // inline here, so the first frame has data to composite.
+            if (!s_ready) lock (s_buildLock) { if (!s_ready) { Build(); s_ready = true; } }
             double noon = (sunrise + sunset) * 0.5;
             // The half day length, as a fraction of the day, is clamped to 0.01..0.49 so that
             // hBite stays strictly inside (0, π). For example, sunrise 0.25 and sunset 0.75 give
