@@ -90,6 +90,11 @@ namespace CalvaTec
 				ZNetView nv = __instance.GetComponent<ZNetView>();
 				// Only an unowned view is claimed. One owned by another peer is left as it is.
 				if (nv != null && nv.IsValid() && !nv.HasOwner()) nv.ClaimOwnership();
+				if (hold)
+				{
+					System.Reflection.FieldInfo lastUse = AccessTools.Field(typeof(Fireplace), "m_lastUseTime");
+					if (lastUse != null) lastUse.SetValue(__instance, Time.time);
+				}
 				__result = TarFuel.AddTar(__instance, user, inv, null);
 				return false;
 			}
