@@ -159,9 +159,9 @@ namespace GarnoTia
             // Captured recipes that another add-on removed are put back at the end, so every
             // captured recipe is present after enforcement even if its position changes.
             foreach (var s in s_recipes) if (!output.Contains(s.Target)) output.Add(s.Target);
-            // Swapping happens only when the count changed; a list with the same count but
-            // different members is left as it is.
-            if (output.Count != db.m_recipes.Count) { db.m_recipes.Clear(); db.m_recipes.AddRange(output); }
+            // Swapping happens whenever the members or their order changed; an identical list is
+            // left as it is.
+            if (!System.Linq.Enumerable.SequenceEqual(output, db.m_recipes)) { db.m_recipes.Clear(); db.m_recipes.AddRange(output); }
         }
         private static void RestoreRuntime()
         {
