@@ -136,7 +136,7 @@ namespace IxteVel
         {
           Vector3 wp = new Vector3(o.x + (x - half) * hm.m_scale, 0, o.z + (z - half) * hm.m_scale);
           Vector3 d = wp - new Vector3(c.x, 0, c.z);
-          if (Mathf.Abs(Vector3.Dot(d, fwd)) > halfAcross || Mathf.Abs(Vector3.Dot(d, side)) > halfAlong) continue;
+          if (Mathf.Abs(Vector3.Dot(d, fwd)) > halfAlong || Mathf.Abs(Vector3.Dot(d, side)) > halfAcross) continue;
           int i = z * stride + x;
           // The height is added to the snapshot, not the current level, so calling this again does
           // not stack.
