@@ -514,7 +514,12 @@ namespace ObraTec
                 return;
             Material template = FlowLocalWater.SurfaceMaterial();
             if (template == null)
+            {
+                // Forget what was read so the next Update reads the data again and retries.
+                m_dataHash = 0;
+                m_rev = 0xFFFFFFFFu;
                 return;
+            }
 
             m_root = new GameObject("ZalneNex_Flow");
 
