@@ -39,7 +39,7 @@ namespace CalvaTec.Tests
             Assert.Contains("1/1 health, 1/1 costs", log);
         }
 
-        // Health and costs go onto the prefab and the standing pieces; the next profile undoes the prefab's first;
+        // Health and costs go onto the prefab and the standing pieces; the next profile undoes them on both;
         // rewritten costs are put back.
         [Fact]
         public void HealthAndCostsApplyUndoAndAreReasserted()
@@ -59,6 +59,7 @@ namespace CalvaTec.Tests
                 Assert.Equal(2, piece.m_resources.Length);
             });
             Assert.Equal(health, wall.m_health);
+            Assert.Equal(health, standing.GetComponent<WearNTear>().m_health);
             Assert.Equal(cost, string.Join(",", piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount)));
             UnityEngine.Object.DestroyImmediate(standing);
         }

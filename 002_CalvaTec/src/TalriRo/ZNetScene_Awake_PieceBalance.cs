@@ -31,6 +31,9 @@ namespace TalriRo
         internal static readonly Dictionary<string, Piece.Requirement[]> s_costSet
             = new Dictionary<string, Piece.Requirement[]>(StringComparer.Ordinal);
 
+        // prefabs whose standing pieces got profile health or costs on the last apply
+        private static readonly HashSet<string> s_standingBefore = new HashSet<string>();
+
         // fuel systems grafted on by us
         private static readonly HashSet<Fireplace> s_ours = new HashSet<Fireplace>();
 
@@ -506,7 +509,12 @@ namespace TalriRo
             {
                 standingTargets.Add(p);
             }
-            int standingHealth = PushToStanding(scene, standingTargets);
+            // pieces the previous profile changed are pushed too, so they get the restored values
+            HashSet<string> pushTargets = new HashSet<string>(standingTargets);
+            pushTargets.UnionWith(s_standingBefore);
+            s_standingBefore.Clear();
+            s_standingBefore.UnionWith(standingTargets);
+            int standingHealth = PushToStanding(scene, pushTargets);
 
             PieceBalancePlugin.Log.LogInfo("Piece balance applied (" + b.Source + "): " + health + "/" + b.Health.Count
                 + " health, " + costs + "/" + b.Costs.Count + " costs, " + support + "/" + b.StoneSupport.Count + " stone-support, " + materials + "/" + b.Support.Count + " support, " + names + "/" + b.Names.Count + " names; "
