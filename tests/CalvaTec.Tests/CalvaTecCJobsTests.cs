@@ -142,6 +142,11 @@ namespace CalvaTec.Tests
                 Assert.True(f.UseItem(p, tar));
                 Assert.Equal(3f, z.GetFloat(ZDOVars.s_fuel, 0f), 3);
                 Assert.Equal(had - 1, inv.CountItems("$item_tar"));
+                // Holding use adds one tar, then waits out the fire's repeat interval.
+                f.m_lastUseTime = Time.time - 1f;
+                Assert.True(f.Interact(p, true, false));
+                Assert.False(f.Interact(p, true, false));
+                Assert.Equal(had - 2, inv.CountItems("$item_tar"));
             }
             finally
             {

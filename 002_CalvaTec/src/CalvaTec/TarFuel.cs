@@ -110,7 +110,7 @@ namespace CalvaTec
             return Time.time - last < f.m_holdRepeatInterval;
         }
 
-        private static readonly FieldInfo s_lastUse = AccessTools.Field(typeof(Fireplace), "m_lastUseTime");
+        internal static readonly FieldInfo s_lastUse = AccessTools.Field(typeof(Fireplace), "m_lastUseTime");
     }
 
     /// <summary>
@@ -139,6 +139,8 @@ namespace CalvaTec
                 // Only an unowned ZDO is claimed. A fire owned by another peer receives the fuel
                 // through the RPC instead.
                 if (nv != null && nv.IsValid() && !nv.HasOwner()) nv.ClaimOwnership();
+                // The vanilla Interact and its hold throttle are skipped, so a held use is noted here.
+                if (hold && TarFuel.s_lastUse != null) TarFuel.s_lastUse.SetValue(__instance, Time.time);
                 // Returning false skips the vanilla Interact, so resin is not also added or the
                 // fire switched.
                 __result = TarFuel.AddTar(__instance, user, inv, null);
